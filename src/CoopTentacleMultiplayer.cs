@@ -10,20 +10,6 @@ namespace EtgMultiplayer
         public byte R, G, B, A;
     }
 
-    /// <summary>
-    /// Unity requires Normals, UVs and Colors to match Vertices in length. Triangles must index
-    /// into Vertices and hold a multiple of three entries.
-    /// </summary>
-    internal sealed class CompatBeamMeshFrame
-    {
-        internal int Version;
-        internal Vector3[] Vertices;
-        internal Vector3[] Normals;
-        internal Vector2[] UVs;
-        internal Color32[] Colors;
-        internal int[] Triangles;
-    }
-
     internal interface ICompatBeamRenderSink
     {
         /// <summary>

@@ -151,88 +151,6 @@ namespace EtgMultiplayer
     }
 
     /// <summary>
-    /// deliveryMode ends at offset 20, so 4 padding bytes come before negotiationDeadlineUsec at
-    /// 24. ownsSteamRuntime and reserved0 finish the struct at 56 bytes.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetContextConfig
-    {
-        public uint structSize;
-        public uint abiVersion;
-        public ulong gameSteamId;
-        public int deliveryMode;
-        public long negotiationDeadlineUsec;
-        public int pollTimeoutMs;
-        public int defaultSendFlags;
-        public int defaultLaneCount;
-        public int maxEventsPerDrain;
-        public int ownsSteamRuntime;
-        public int reserved0;
-    }
-
-    /// <summary>
-    /// 4 + 4 + 8 + 8 + 4 + 4 = 32 bytes. reserved0 rounds the tail to the 8-byte alignment.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetContextInfo
-    {
-        public uint structSize;
-        public int nativeResult;
-        public ulong contextToken;
-        public ulong localSteamId;
-        public int usesGameRuntime;
-        public int reserved0;
-    }
-
-    /// <summary>
-    /// As in the probe result, 22 four-byte fields fill 88 bytes so the ulong counters start
-    /// 8-aligned. reserved0 supplies the last 4 of those bytes.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetContextStatus
-    {
-        public uint structSize;
-        public int nativeResult;
-        public int runtimeInitialized;
-        public int contextOpen;
-        public int inCallback;
-        public int callbackDispatcherInstalled;
-        public int nativeEventQueueOpen;
-        public int nativeReceiveQueueOpen;
-        public int backendAttached;
-        public int hostSessionOpen;
-        public int connectedSessionOpen;
-        public int sessionEventCursorOpen;
-        public int localRoutingEnabled;
-        public int liveConnectionCount;
-        public int mirrorConnectionCount;
-        public int queuedEventCount;
-        public int queuedReceiveCount;
-        public int queuedReceiveBytes;
-        public int sendResourcesCached;
-        public int sendCacheCapacity;
-        public int eventLagDiagnosticUsec;
-        public int reserved0;
-        public ulong eventLagObservedUsec;
-        public ulong pollEvents;
-        public ulong droppedEvents;
-        public ulong sendBatches;
-        public ulong messagesSent;
-        public ulong sendFailures;
-        public ulong acknowledgedMessages;
-        public ulong failedAcknowledgedMessages;
-        public ulong sendCacheHits;
-        public ulong sendCacheMisses;
-        public ulong sendCacheInvalidations;
-        public ulong receiveBatches;
-        public ulong messagesReceived;
-        public ulong messagesReleased;
-        public ulong bytesCopied;
-        public ulong messagesDropped;
-        public ulong bytesDropped;
-    }
-
-    /// <summary>
     /// Every entry point is Cdecl, and each delegate must match its export exactly. Ref struct
     /// parameters are marshalled in and back out around the call.
     /// </summary>
@@ -394,37 +312,6 @@ namespace EtgMultiplayer
         ref EgmNetMessageCounters outCounters);
 
     /// <summary>
-    /// Two uints plus eight ints give 40 bytes with no padding.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetDtoLayout
-    {
-        public uint structSize;
-        public uint abiVersion;
-        public uint dtoStructSize;
-        public int typeCount;
-        public int bridgeSurface;
-        public int frameworkSurface;
-        public int managedTypesCrossAbi;
-        public int reserved0;
-        public int reserved1;
-        public int reserved2;
-    }
-
-    /// <summary>
-    /// The four 4-byte fields put layoutFingerprint at offset 16, for 24 bytes in total.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetAbiLayout
-    {
-        public uint structSize;
-        public uint abiVersion;
-        public int nativeResult;
-        public int fieldCount;
-        public ulong layoutFingerprint;
-    }
-
-    /// <summary>
     /// userData1 lands at 32, after reserved0 and reserved1. The lane arrays follow at 48 (8 ints)
     /// and 80 (8 ushorts), and reserved2 and reserved3 bring the total to 104.
     /// </summary>
@@ -472,35 +359,6 @@ namespace EtgMultiplayer
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetConnectRequest
-    {
-        public uint structSize;
-        public uint abiVersion;
-        public ulong contextToken;
-        public ulong remoteSteamId;
-        public int virtualPort;
-        public int minBytesPerSecond;
-        public int maxBytesPerSecond;
-        public long connectionTag;
-    }
-
-    /// <summary>
-    /// connection ends at offset 20, so 4 padding bytes come before remoteSteamId at 24. The struct
-    /// is 40 bytes in total.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetConnectResult
-    {
-        public uint structSize;
-        public int nativeResult;
-        public ulong contextToken;
-        public uint connection;
-        public ulong remoteSteamId;
-        public int lanesConfigured;
-        public int reserved0;
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
     internal struct EgmNetListenRequest
     {
         public uint structSize;
@@ -527,48 +385,6 @@ namespace EtgMultiplayer
     }
 
     /// <summary>
-    /// The uint connection at 16 is followed by 4 padding bytes, so expectedConnectionTag lands at
-    /// 24. The lane arrays start at 64, for 112 bytes in total.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetAcceptRequest
-    {
-        public uint structSize;
-        public uint abiVersion;
-        public ulong contextToken;
-        public uint connection;
-        public long expectedConnectionTag;
-        public ulong expectedSteamId;
-        public long connectionUserData;
-        public int lanesConfigured;
-        public int reserved0;
-        public int laneCount;
-        public int reserved1;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = EgmtConstants.EGMT_MAX_LANES)]
-        public int[] lanePriorities;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = EgmtConstants.EGMT_MAX_LANES)]
-        public ushort[] laneWeights;
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetAcceptResult
-    {
-        public uint structSize;
-        public int nativeResult;
-        public ulong contextToken;
-        public uint connection;
-        public ulong remoteSteamId;
-        public long userDataSet;
-        public long userDataRequested;
-        public int userDataApplied;
-        public int lanesResult;
-        public int failureStage;
-        public int reserved0;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = EgmtConstants.EGMT_MAX_TEXT)]
-        public byte[] detail;
-    }
-
-    /// <summary>
     /// Unlike the request structs, this one has no structSize or abiVersion header.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
@@ -580,19 +396,6 @@ namespace EtgMultiplayer
         public int[] lanePriorities;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = EgmtConstants.EGMT_MAX_LANES)]
         public ushort[] laneWeights;
-    }
-
-    /// <summary>
-    /// Four ints put queueTimeUsec at offset 16, for 24 bytes in total.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetLaneStats
-    {
-        public int pendingUnreliable;
-        public int pendingReliable;
-        public int sentUnackedReliable;
-        public int reserved0;
-        public long queueTimeUsec;
     }
 
     /// <summary>

@@ -3,9 +3,7 @@ using System.Net.Sockets;
 using System.Threading;
 using BepInEx;
 using Dungeonator;
-using Gungeon;
 using HarmonyLib;
-using MiniJSON;
 using UnityEngine;
 
 namespace EtgMultiplayer
@@ -233,11 +231,13 @@ namespace EtgMultiplayer
         public string guid;
     }
     /// <summary>
-    /// None is 0, so a default value names no actor.
+    /// Stored as one byte on the wire. None (also named Absent) is 0, so a default value names
+    /// no actor.
     /// </summary>
     public enum ProjectileReflectionActorKind : byte
     {
         None = 0,
+        Absent = 0,
         Player = 1,
         Enemy = 2
     }
@@ -309,15 +309,6 @@ namespace EtgMultiplayer
         Packet,
         Rejected,
         Fatal
-    }
-    public enum RetiringVisualReason
-    {
-        ClipDone,
-        Timeout,
-        MissingEntry,
-        TokenMismatch,
-        Reset,
-        Disconnect
     }
     /// <summary>
     /// Present is false in the default value. This keeps an empty footprint apart from a real one

@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using Dungeonator;
 using HarmonyLib;
-using RunBasedStats;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -628,18 +628,6 @@ namespace EtgMultiplayer
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 8)]
-    internal struct EgmNetLaneConfigRequest {
-        /// <summary>
-        /// Each array has exactly eight inline slots, so at most eight lanes can be described.
-        /// </summary>
-        public int requestedLanes;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 8)] public int[] laneIds;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 8)] public int[] weights;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 8)] public int[] priorities;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 8)] public int[] rates;
-    }
-
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 8)]
     internal struct EgmNetConnectRequest {
         public uint structSize, abiVersion;
         public ulong contextToken, remoteSteamId;

@@ -7,51 +7,34 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private bool replayingBlank;
-        private bool replayingTrap;
-        private bool localDowned;
 
         /// <summary>
         /// This also serves as the minimum gap in seconds between two goop requests of the same
         /// kind.
         /// </summary>
         private const float CompanionStateInterval = 0.12f;
-        private const float EnemyShardBurstForceUnits = 100f;
-        /// <summary>
-        /// Used as a squared distance, so the limit is 64 units.
-        /// </summary>
-        private const float MagnificenceItemCap = 4096f;
-        private const float CartStillStepSqr = 0.0001f;
 
         /// <summary>
         /// These reflected private fields can be null if not found. Every use checks for null and
         /// falls back to a default or to no owner.
         /// </summary>
-        private static readonly FieldInfo DirectionalIsDoingBarrageField = typeof(DirectionalAttackActiveItem).GetField("m_isDoingBarrage", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo DodgeRollSynergyItemField = typeof(DodgeRollSynergyProcessor).GetField("m_item", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo DodgeRollSynergyPlayerField = typeof(DodgeRollSynergyProcessor).GetField("m_player", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo GooperSynergyItemField = typeof(GooperSynergyProcessor).GetField("m_item", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo OrbitalLastExplosionTimeField = typeof(PlayerOrbital).GetField("m_lastExplosionTime", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo OrbitalDamageOnShotCooldownField = typeof(PlayerOrbital).GetField("m_damageOnShotCooldown", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo TempOrbitalPlayerField = typeof(MultiTemporaryOrbitalLayer).GetField("m_player", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo ComplexProjPlayerField = typeof(ComplexProjectileModifier).GetField("m_player", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo BehaviorBaseAiActorField = typeof(BehaviorBase).GetField("m_aiActor", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo DirectionalIsDoingBarrageField;
+        private static readonly FieldInfo DodgeRollSynergyItemField;
+        private static readonly FieldInfo DodgeRollSynergyPlayerField;
+        private static readonly FieldInfo GooperSynergyItemField;
+        private static readonly FieldInfo OrbitalLastExplosionTimeField;
+        private static readonly FieldInfo OrbitalDamageOnShotCooldownField;
+        private static readonly FieldInfo TempOrbitalPlayerField;
+        private static readonly FieldInfo ComplexProjPlayerField;
         /// <summary>
         /// This is static, so one resolved fire effect is shared by every plugin instance and
         /// session.
         /// </summary>
         private static GameActorFireEffect cachedCompanionIgniteFireEffect;
 
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
         private int myFloor;
-        private bool sessionStarted;
         private float clientDodgeRollSynergyGoopLastSentAt;
         private float clientGooperSynergyGoopLastSentAt;
-        private readonly System.Collections.Generic.Dictionary<uint, NetworkProjectile> hostProjectiles = new System.Collections.Generic.Dictionary<uint, NetworkProjectile>();
-        private readonly System.Collections.Generic.Dictionary<Projectile, uint> remoteProjectileIds = new System.Collections.Generic.Dictionary<Projectile, uint>();
-        private readonly System.Collections.Generic.Dictionary<int, Peer> remotePlayers = new System.Collections.Generic.Dictionary<int, Peer>();
 
         // Client: forward only the barrage intent and direction; the host replays the ribbon.
         private static void ClientDirectionalBarragePrefix(DirectionalAttackActiveItem __instance, PlayerController __0)

@@ -6,21 +6,16 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Gungeon;
 
 namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private int sessionSeedCache;
-        private bool sessionStarted;
         private long environmentFrozenIdHits;
         private long environmentFrozenIdPruned;
         private long environmentFrozenIdOverflows;
-        private bool replayingTrap;
         private uint sessionEpoch;
-        public static EtgMultiplayerPlugin Instance;
-        private FloorDescriptor currentFloorDescriptor;
 
         private readonly Dictionary<int, int> environmentTableIdByInstance = new Dictionary<int, int>();
         private readonly Dictionary<int, FrozenEnvironmentId> environmentFrozenIdByInstance = new Dictionary<int, FrozenEnvironmentId>();
@@ -31,8 +26,6 @@ namespace EtgMultiplayer
         private readonly Dictionary<int, int> invisibleBridgeGeneration = new Dictionary<int, int>();
         private readonly Dictionary<int, float> invisibleBridgeRequestAt = new Dictionary<int, float>();
         private readonly List<RewardPedestal> replicaPedestals = new List<RewardPedestal>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
         private readonly HashSet<int> convertedBossPedestals = new HashSet<int>();
 
         public static void BrazierCollisionPostfix(BrazierController __instance, bool __state)

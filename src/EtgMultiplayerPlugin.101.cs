@@ -11,43 +11,24 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
         private const uint Magic = 1296520261u;
-        private const uint SWP_SHOWWINDOW = 64u;
-        private const int RecoveryHandshakeSize = 124;
         /// <summary>
         /// Equals uint.MaxValue, the point where table revisions wrap to 1.
         /// </summary>
         private const uint ShrineRepeatTxn = 4294967295u;
-        private const int TickSlotExitGate = 19;
-        private const int TickSlotGoopRequest = 25;
         private const int TickSlotGoopBaselineOutbox = 27;
 
-        public static EtgMultiplayerPlugin Instance;
         private static float trapIndexRefreshAt;
 
         private PendingEnvironmentRequest resolvingEnvironmentTrap;
-        private int pendingHostEnvironmentCount;
-        private int pendingHostEnvironmentCursor;
         private long environmentRequestsDeferred;
         private long environmentRequestDuplicates;
         private long environmentAcksSent;
         private long environmentQueueRejects;
         private long environmentTerminalAtAdmission;
-        private long environmentRequestsStale;
         private long environmentFlipRejects;
         private long environmentFlipsApplied;
-        private bool replayingTableFlip;
-        private bool replayingEnvironment;
-        private bool hosting;
         private byte mySlot;
-        private int hostFloorCounter;
-        private bool sessionStarted;
-        private uint sessionEpoch;
-        private int environmentActorSlot;
-        private float environmentActorExpiresAt;
-        private readonly Dictionary<Peer, TransactionLedger> cursePotReportLedgers =
-            new Dictionary<Peer, TransactionLedger>();
         private readonly Dictionary<int, uint> tableRevisions = new Dictionary<int, uint>();
         private readonly Dictionary<int, byte> tableDirections = new Dictionary<int, byte>();
         private readonly Dictionary<int, UnityEngine.Vector2> tableFlipPositions =
@@ -63,15 +44,8 @@ namespace EtgMultiplayer
         /// </summary>
         private readonly Dictionary<int, byte[]> pendingTableFlips = new Dictionary<int, byte[]>();
         private readonly Dictionary<int, float> pendingTableFlipRetryAt = new Dictionary<int, float>();
-        private readonly List<HostEnvironmentQueue> pendingHostEnvironmentRequests =
-            new List<HostEnvironmentQueue>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds =
-            new Dictionary<Projectile, uint>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
         private readonly Dictionary<int, TableFlipOrigin> tableFlipOrigins =
             new Dictionary<int, TableFlipOrigin>();
-        private readonly Dictionary<int, SpeculativeRigidbody> remoteTargetBodies =
-            new Dictionary<int, SpeculativeRigidbody>();
 
         private void SendEnvironmentAck(PeerHandle source, byte status, uint txn, int id,
             float applied)

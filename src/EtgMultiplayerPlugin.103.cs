@@ -5,9 +5,6 @@ using System.Net.Sockets;
 using BepInEx;
 using BepInEx.Configuration;
 using Dungeonator;
-using EtgMultiplayer.Accel;
-using EtgMultiplayer.Simulation;
-using EtgMultiplayer.Transport;
 using HarmonyLib;
 using UnityEngine;
 

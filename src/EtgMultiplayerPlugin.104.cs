@@ -12,36 +12,22 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 0xFF;
-        private const uint Magic = 0x4D475445;
-        private const int TickSlotGoopRequest = 25;
-        private const int TickSlotGoopBaselineOutbox = 27;
 
-        private bool coopChestMode;
-        private IEnumerator chestRevival;
 
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        private bool replayingEnvironment;
         private static readonly FieldInfo TableNativeFlipper;
         private int pendingEnvironmentCursor;
-        private uint environmentRequestCounter;
         private float environmentSendTokens;
         private float environmentSendTokenAt;
         private long environmentSendsPaced;
         private long environmentRequestAcks;
         private long environmentRequestUnknown;
         private long environmentFlipRequests;
-        private readonly List<byte[]> pendingEnvironmentSends = new List<byte[]>();
         private readonly Dictionary<int, int> pendingTableFlipAttempts = new Dictionary<int, int>();
         private readonly Dictionary<int, float> pendingTableFlipFirstAt = new Dictionary<int, float>();
-        private readonly Dictionary<int, float> pendingTableFlipRetryAt = new Dictionary<int, float>();
         private readonly Dictionary<int, byte[]> pendingEnvironmentStates = new Dictionary<int, byte[]>();
         // Reused safe snapshot so draining pending state does not allocate while the dictionary changes.
         private readonly List<KeyValuePair<int, byte[]>> pendingEnvironmentScratch =
             new List<KeyValuePair<int, byte[]>>();
-        private readonly Dictionary<uint, ClientEnvironmentRequest> pendingEnvironmentRequests =
-            new Dictionary<uint, ClientEnvironmentRequest>();
         private readonly Dictionary<uint, ChestKeyEscrow> chestKeyEscrows =
             new Dictionary<uint, ChestKeyEscrow>();
         private bool TrySendQueuedEnvironmentRequest(byte[] packet)
@@ -91,12 +77,8 @@ namespace EtgMultiplayer
             chestKeyEscrows.Clear();
         }
         private PeerHandle manualPeer;
-        private bool HasManualPeer;
-        private byte mySlot;
         private readonly HashSet<int> completedMimicChestSources = new HashSet<int>();
         private readonly HashSet<int> completedMimicPedestalSources = new HashSet<int>();
-        private readonly Dictionary<int, EnvironmentState> environmentStates =
-            new Dictionary<int, EnvironmentState>();
 
         // Prefix on the chest open: the host opens natively, a client asks the host instead.
         public static bool ChestOpenPrefix(Chest __instance, PlayerController __0 = null)

@@ -14,42 +14,12 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int BossRewardChestPacketSize = 50;
-        private const float CompanionProxyGraceSeconds = 1.6f;
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 1296520261u;
-        private const int RecoveryHandshakeSize = 124;
-        private const int TickSlotGoopRequest = 25;
-        private const int TickSlotGoopBaselineOutbox = 27;
 
-        public static EtgMultiplayerPlugin Instance;
-        private int myFloor = -1;
-        private bool sessionStarted = false;
-        private System.Collections.Generic.Dictionary<int, uint> tableRevisions = new System.Collections.Generic.Dictionary<int, uint>();
-        private System.Collections.Generic.Dictionary<int, byte> tableDirections = new System.Collections.Generic.Dictionary<int, byte>();
-        private System.Collections.Generic.Dictionary<int, Vector2> tableFlipPositions = new System.Collections.Generic.Dictionary<int, Vector2>();
-        /// <summary>
-        /// Revision each client push report was based on, keyed by table id.
-        /// </summary>
-        private System.Collections.Generic.Dictionary<int, uint> tablePendingPushRevisions = new System.Collections.Generic.Dictionary<int, uint>();
-        private System.Collections.Generic.Dictionary<int, EnvironmentState> environmentStates = new System.Collections.Generic.Dictionary<int, EnvironmentState>();
-        private System.Collections.Generic.Dictionary<int, byte[]> pendingTableFlips = new System.Collections.Generic.Dictionary<int, byte[]>();
-        /// <summary>
-        /// Unscaled time before which an id is not replayed; kept after a give-up.
-        /// </summary>
-        private System.Collections.Generic.Dictionary<int, float> pendingTableFlipRetryAt = new System.Collections.Generic.Dictionary<int, float>();
         private System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, byte[]>> pendingTableFlipScratch = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, byte[]>>();
-        private System.Collections.Generic.Dictionary<uint, ClientEnvironmentRequest> pendingEnvironmentRequests = new System.Collections.Generic.Dictionary<uint, ClientEnvironmentRequest>();
-        private System.Collections.Generic.Dictionary<int, FrozenEnvironmentId> environmentFrozenIdByInstance = new System.Collections.Generic.Dictionary<int, FrozenEnvironmentId>();
-        private System.Collections.Generic.Dictionary<int, int> pendingTableFlipAttempts = new System.Collections.Generic.Dictionary<int, int>();
         private readonly List<int> environmentIdsDumpScratch = new List<int>();
         private readonly List<string> environmentProbeNameScratch = new List<string>();
         private readonly List<string> environmentProbeEntryScratch = new List<string>();
         private bool environmentIdsWarmPending;
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private PeerHandle manualPeer;
-        private bool HasManualPeer;
-        private bool replayingTableFlip;
         private float hostTablePushTimer;
         /// <summary>
         /// Position in pendingTableFlipScratch, carried across DrainPendingTableFlips calls.
@@ -116,7 +86,6 @@ namespace EtgMultiplayer
 
         private long environmentRequestRetries;
         private long environmentRequestExpired;
-        private IEnumerator chestRevival;
         private long tablePushReports;
         private long tableFlipsGaveUp;
         private int environmentTableFlipsGiveUpLogged;
@@ -553,7 +522,6 @@ namespace EtgMultiplayer
         private readonly List<BreakableObject> breakableList = new List<BreakableObject>();
         private readonly List<System.Collections.Generic.KeyValuePair<int, Vector2>> tablePushScratch =
             new List<System.Collections.Generic.KeyValuePair<int, Vector2>>();
-        private bool verboseLogs = false;
 
         public static void MajorDamagePostfix(MajorBreakable __instance)
         {

@@ -18,51 +18,25 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int BossRewardChestPacketSize = 50;
-        internal const int BlankCapabilitySlots = 255;
-        private const int TickSlotExitGate = 19;
         private const int TickSlotGoop = 23;
-        private const int TickSlotGoopRequest = 25;
-        private const int TickSlotGoopBaselineOutbox = 27;
-        /// <summary>
-        /// Null when the game type lacks the member. Trap replay then treats the phase as 0 and
-        /// skips the reset.
-        /// </summary>
-        private static readonly FieldInfo ChallengeTrapPhase = AccessTools.Field(typeof(BasicTrapController), "phase");
-        private static readonly MethodInfo ChallengeTrapSetState = AccessTools.Method(typeof(BasicTrapController), "SetState");
+        private static readonly MethodInfo ChallengeTrapSetState;
 
-        private bool replayingCoopChestBreak;
-        private IEnumerator chestRevival;
         private long environmentColumnRegressions;
         private int environmentResolveListLive;
         private bool environmentResolveIndexStale;
         private byte environmentResolveSource;
-        private bool environmentIdsDumped;
-        private byte environmentKindsRebuiltMask;
         private bool environmentResolveCacheExpired;
         private long environmentIndexHits;
         private long environmentIndexScans;
         private long environmentIndexMisses;
         private long environmentIndexStale;
         private long environmentIndexRebuilds;
-        private bool replayingTrap;
-        private bool replayingEnvironment;
-        private static float trapIndexRefreshAt;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        private readonly Dictionary<int, EnvironmentState> environmentStates = new Dictionary<int, EnvironmentState>();
-        private readonly Dictionary<int, byte[]> pendingEnvironmentStates = new Dictionary<int, byte[]>();
         private readonly Dictionary<int, Component> environmentIndex = new Dictionary<int, Component>();
         /// <summary>
         /// Maps an id to the time until which lookups return null without searching.
         /// </summary>
         private readonly Dictionary<int, float> environmentIndexMissingUntil = new Dictionary<int, float>();
-        private readonly HashSet<int> environmentFrozenIdLiveScratch = new HashSet<int>();
         private int environmentResolveNearestX1000;
-        private bool environmentIdsWarmPending;
-        private readonly List<MinorBreakable> minorList = new List<MinorBreakable>();
-        private readonly List<MajorBreakable> majorList = new List<MajorBreakable>();
-        private readonly List<BreakableObject> breakableList = new List<BreakableObject>();
         private readonly List<FlippableCover> tableList = new List<FlippableCover>();
         /// <summary>
         /// The union of the four lists below, used to deduplicate objects across them.
@@ -73,8 +47,6 @@ namespace EtgMultiplayer
         /// </summary>
         private readonly bool[] environmentKindWarm = new bool[5];
         private readonly float[] environmentKindNextRebuildAt = new float[5];
-        private readonly Dictionary<int, byte[]> pendingEnvironmentReplays = new Dictionary<int, byte[]>();
-        private bool verboseLogs;
 
         private void HandleEnvironmentState(byte[] packet)
         {

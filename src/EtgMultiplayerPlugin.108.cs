@@ -10,7 +10,6 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         /// <summary>
@@ -23,31 +22,17 @@ namespace EtgMultiplayer
         private Dungeon exitScanDungeon;
         private float exitScanTimer;
         private bool exitScanDiagnosed;
-        private static readonly List<FireplaceBinding> fireplaceBindings = new List<FireplaceBinding>();
-        private static readonly FieldInfo fireplaceFlippedField =
-            typeof(FireplaceController).GetField("isFlipped", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo fireplaceActionField =
-            typeof(FireplaceController).GetField("onExtinguish", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly MethodInfo fireplaceExtinguishMethod =
-            typeof(FireplaceController).GetMethod("Extinguish", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[0], null);
+        private static readonly List<FireplaceBinding> fireplaceBindings;
+        private static readonly FieldInfo fireplaceFlippedField;
+        private static readonly FieldInfo fireplaceActionField;
+        private static readonly MethodInfo fireplaceExtinguishMethod;
         private bool replayingFireplace;
-        private bool localDowned;
-        private ManualLogSource Log;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private bool settlementPending;
-        private bool settlementFinalized;
         private readonly List<ElevatorDepartureController> exitControllers = new List<ElevatorDepartureController>();
         private readonly Dictionary<int, string> exitGateLastVerdict = new Dictionary<int, string>();
         private readonly Dictionary<int, int> exitGateLastTickSig = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> exitGateClientSkipLogged = new Dictionary<int, bool>();
         private readonly Vector2[] exitObservedScratch = new Vector2[4];
         private readonly bool[] exitBlockingScratch = new bool[4];
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
         private void InstallExitGateHooks(Harmony harmony)
         {

@@ -11,25 +11,14 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
         private const string ResourcefulRatScene = "ss_resourcefulrat";
-        private const uint Magic = 1296520261u;
 
-        private readonly Dictionary<uint, ClientEnvironmentRequest> pendingEnvironmentRequests = new Dictionary<uint, ClientEnvironmentRequest>();
-        private readonly List<byte[]> pendingEnvironmentSends = new List<byte[]>();
-        private uint environmentRequestCounter;
-        private static readonly List<FireplaceBinding> fireplaceBindings = new List<FireplaceBinding>();
-        private static readonly MethodInfo fireplaceExtinguishMethod = AccessTools.Method(typeof(FireplaceController), "Extinguish");
         private readonly List<FireplaceTerminal> fireplaceTerminals = new List<FireplaceTerminal>();
-        private bool replayingFireplace;
         private float fireplaceClock;
         private float fireplacePublishAt;
         private int fireplaceCursor;
         private uint fireplaceSequence;
-        private FloorDescriptor currentFloorDescriptor;
-        private static readonly string[] PastSceneNames = {
-            "tt_guide_past", "tt_evil_guide_past", "tt_killerdog_past",
-            "tt_chamberlain_past", "tt_metal_gear_rat_past", "tt_playerclone_past" };
+        private static readonly string[] PastSceneNames;
         private long pastDoorRefusals;
         // Bounded queue for native floor-load requests rejected before the party follows the host.
         // Each request is deferred to deferredFloorRequest[kind]; a newer request of the same kind
@@ -43,18 +32,9 @@ namespace EtgMultiplayer
         private long deferredFloorCleared;
         private long deferredFloorLogs;
 
-        private float followLoadTimer;
-        private static readonly FieldInfo GuidePastDogField = AccessTools.Field(typeof(GuidePastController), "m_copyDog");
-        private bool HasManualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
+        private static readonly FieldInfo GuidePastDogField;
 
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         private bool pendingStartSeen;
-        private uint sessionEpoch;
 
         public static void FireplaceInteractPostfix(FireplaceController __instance)
         {

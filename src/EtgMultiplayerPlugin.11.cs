@@ -12,11 +12,8 @@ namespace EtgMultiplayer
 {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    internal const int BlankCapabilitySlots = 255;
-    private int authoredAudioPostsInFlight;
     private ulong authoredAudioNextStream, authoredAudioNextLease;
     private float authoredAudioLeasePruneAt;
-    private bool authoredAudioDeliveryNeedsBaseline;
     private int authoredAudioUplinkRoundRobin;
     private AuthoredAudioDeliverySender authoredAudioUplinkSender;
     private bool authoredAudioUplinkScopeSet;
@@ -24,21 +21,11 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private uint authoredAudioUplinkEpoch;
     private int authoredAudioUplinkFloor, authoredAudioUplinkSlot;
     private PeerHandle authoredAudioUplinkHost;
-    private Guid wireSessionId;
-    private PeerHandle manualPeer;
-    private bool hosting;
-    public static EtgMultiplayerPlugin Instance;
-    private int hostFloorCounter;
-    private int myFloor;
-    private bool sessionStarted;
-    private uint sessionEpoch;
-    private AuthoredAudioJournal<AuthoredAudioObservation> authoredAudioJournal;
     private readonly Dictionary<PeerHandle, AuthoredAudioPeerDelivery> authoredAudioPeers;
     private readonly Dictionary<object, AuthoredAudioLeaseIdentity> authoredAudioOwnerIds;
     private readonly Dictionary<AuthoredAudioEmitterKey, AuthoredAudioLeaseIdentity> authoredAudioEmitterIds;
     private readonly Dictionary<object, AuthoredAudioLeaseIdentity> authoredAudioGunOwnerIds;
     private readonly Dictionary<AuthoredAudioEmitterKey, AuthoredAudioLeaseIdentity> authoredAudioGunEmitterIds;
-    private readonly AuthoredAudioDeliveryInbox authoredAudioInbox;
     private object authoredAudioDeliveryLease;
     private readonly Dictionary<PeerHandle, AuthoredAudioUplinkEndpoint> authoredAudioUplinks;
     private readonly Dictionary<AuthoredAudioRelayKey, AuthoredAudioRelayIdentity> authoredAudioRelayLeases;
@@ -49,8 +36,6 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private readonly List<AuthoredAudioEmitterKey> authoredAudioExpiredEmitters;
     private readonly List<AuthoredAudioUplinkEndpoint> authoredAudioEndpoints;
     private readonly List<AuthoredAudioRelayKey> authoredAudioRetiredRelays;
-    private readonly Dictionary<PeerHandle, Peer> peers;
-    private readonly Dictionary<int, EnemyState> enemyStates;
 
     private bool TryMakeAuthoredAudioDelivery(AuthoredAudioObservation observation,
                                               out AuthoredAudioDeliveryWire.Frame frame)

@@ -14,38 +14,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private sealed class FloorDescriptor
-        {
-            public uint epoch;
-            public int generation;
-            public int seed;
-            public int nextIndex;
-            public string scene;
-            public string customFloorKey;
-            public byte bossRushMode;
-            public bool restart;
-            public bool resume;
-            public bool rainbow;
-            public byte[] ratSolution;
-            public byte lobbyMembers;
-            public byte cloneSlot;
-            public byte pastMode;
-            public byte arkReset;
-            public byte shortcutFloor;
-            public bool firstShortcutFloor;
-        }
-        private const int EnemyBeamHoldLogLineCap = 240;
-        private const string ResourcefulRatScene = "ss_resourcefulrat";
-        private const uint Magic = 0x4D475445;
-        private const int TrapOwnerFamily = 0xFFFF;
-        private const int TickSlotGoopRequest = 25;
-        private const int TickSlotGoopBaselineOutbox = 27;
-        private bool checkpointLoadBypass = false;
-        private byte teamCloneSlot = 0;
         private byte lobbyLoadMembers = 0;
-        private static readonly FieldInfo NativeNextFloor;
-        private FloorDescriptor currentFloorDescriptor;
-        private bool hostFloorLoading = false;
         private byte pendingArkReset = 0;
         /// <summary>
         /// Raised in the custom-level prefix and lowered in the finalizer.
@@ -66,21 +35,9 @@ namespace EtgMultiplayer
         private PeerHandle pendingRecoveryFloorPeer;
         byte lobbyMembers = 0;
         private HostCheckpoint continuingHostCheckpoint;
-        private bool hostContinuationPending = false;
-        private bool clientHostResumeRequired = false;
-        private Guid wireSessionId;
-        private PeerHandle manualPeer;
-        private bool hosting; private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostSeed, hostFloorCounter; private int myFloor;
         private int lastFollowedFloor;
-        private bool sessionStarted;
-        private bool clientRecoveryRequired;
-        private bool nextFloorRestartsRun;
         private PreArkLoadoutSnapshot preArkLoadoutSnapshot;
         private bool preArkLoadoutClearedByPriorPast;
-        private uint sessionEpoch = 0;
-        private bool followingHostLoad = false;
         private int earlyDescriptorFloor = 0;
         private float earlyDescriptorAt = 0f;
         private int earlyDescriptorSkipFloor = 0;
@@ -99,10 +56,6 @@ namespace EtgMultiplayer
         /// -1 means no starter gun has been captured yet.
         /// </summary>
         private int cachedParadoxInfiniteStarterGunId = -1;
-        private readonly Dictionary<Guid, Peer> participants = new Dictionary<Guid, Peer>();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private string linkError;
-        private bool recoveryRuntimeEnabled;
         /// <summary>
         /// Records once, for Eevee only, the id of an undroppable infinite-ammo gun. The live
         /// inventory is searched first, then the pre-ark snapshot.

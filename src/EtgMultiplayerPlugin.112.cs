@@ -15,24 +15,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Written to TargetSlot when a hammer has no target, and passed to the wire encoder and
-        /// reader.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        /// <summary>
-        /// Used both as the "no current clip" value in animation frames and as the owner family of
-        /// hammer projectiles.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
 
-        public static EtgMultiplayerPlugin Instance;
-        private bool hosting;
-        private byte mySlot;
-        private bool sessionStarted;
-        private readonly Dictionary<Projectile, uint> hostProjectileIds = new Dictionary<Projectile, uint>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
 
         // -------------------------------------------------------------
         // ForgeHammer: host-authoritative target/state presentation.
@@ -524,14 +507,9 @@ namespace EtgMultiplayer
         /// These reflect on private members and are null if a member is absent; the hooks that
         /// depend on them are then skipped.
         /// </summary>
-        private static readonly FieldInfo RushShortcuts = typeof(ShortcutElevatorController).GetField(
-            "m_currentShortcuts", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo RushRotateLeftMethod = typeof(ShortcutElevatorController).GetMethod(
-            "RotateLeft", BindingFlags.NonPublic | BindingFlags.Instance, null,
-            new[] { typeof(PressurePlate) }, null);
-        private static readonly MethodInfo RushRotateRightMethod = typeof(ShortcutElevatorController).GetMethod(
-            "RotateRight", BindingFlags.NonPublic | BindingFlags.Instance, null,
-            new[] { typeof(PressurePlate) }, null);
+        private static readonly FieldInfo RushShortcuts;
+        private static readonly MethodInfo RushRotateLeftMethod;
+        private static readonly MethodInfo RushRotateRightMethod;
         private bool lastHostShortcutDirRight;
 
         private void InstallFoyerBossRushHooks(Harmony harmony)

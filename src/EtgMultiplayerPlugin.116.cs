@@ -11,25 +11,10 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Used as the highest index stored in the byte-sized module, variant and component fields.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        private const int MaxDatagramsPerFrame = 200;
         private PlayerController bossRevivingPlayer;
-        private PlayerController chestRevivingPlayer;
         private static List<FreezeEffectSourceEntry> freezeEffectSources;
         private PlayerController cookieRevivingPlayer;
         private IEnumerator cookieRevival;
-        private byte localLifePhase, mySlot;
-        private float localRecoveryStart;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private bool sessionStarted;
-        /// <summary>
-        /// Used as the upper bound for pickup ids kept in the effect catalog.
-        /// </summary>
-        private const int TrapOwnerFamily = ushort.MaxValue;
         private static readonly FieldInfo FuselierTrapList;
 
         /// <summary>

@@ -16,24 +16,19 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private const string DungeonLayoutKey = "DL:1";
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 1296520261u;
-        private const int TrapOwnerFamily = 65535;
         private const string GenerationSpiceKey = "P:Spice";
         private bool generationRemoteClover;
         private byte[] hostDungeonLayout;
         private uint hostDungeonLayoutEpoch;
         private int hostDungeonLayoutSeed;
-        private FloorDescriptor currentFloorDescriptor;
         /// <summary>
         /// This list is static, so timings accumulate across every plugin instance until HookReset.
         /// </summary>
-        static readonly List<HookTiming> hookTimings = new List<HookTiming>();
+        static readonly List<HookTiming> hookTimings;
         private uint clientGenAuthorityEpoch;
         private long genAuthorityOverrides;
         private long genAuthorityMisses;
         private int genAuthorityMissLogged;
-        private bool generationAssemblyOpen;
         private Dungeon generationAssemblyDungeon;
         /// <summary>
         /// With the 56-byte header, a packet is at most 1156 bytes.
@@ -53,25 +48,17 @@ namespace EtgMultiplayer
         private uint clientGenAuthEpoch;
         private bool clientGenAuthComplete;
         private float clientGenAuthorityWaitStartAt;
-        private static bool genDiagOpen;
         private static int genDiagFloor;
-        private static readonly Dictionary<string, string> genDiagSeen = new Dictionary<string, string>();
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private bool sessionStarted;
+        private static readonly Dictionary<string, string> genDiagSeen;
         private bool pendingFoyerRestart;
-        private uint sessionEpoch;
         private byte generationSpiceStage;
         private int hostDungeonLayoutFloor;
         private readonly Dictionary<string, string> clientGenAuthority = new Dictionary<string, string>();
         private int clientGenAuthorityFloor;
-        private int hostAssemblyReadsFloor;
         private int hostGenAuthorityFloor;
         private int clientGenAuthFloor;
         private float clientGenAuthFirstChunkAt;
         private int clientGenAuthorityWaitStartFloor;
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
 
         /// <summary>
         /// Hook wrapper that attributes each Unity camera-completion run to the individual

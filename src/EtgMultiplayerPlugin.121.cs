@@ -10,19 +10,15 @@ using HarmonyLib;
 using UnityEngine;
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const int TrapOwnerFamily = 65535;
-        private const uint ShrineRepeatTxn = uint.MaxValue;
         private uint ghostShotSampleSequence;
         private float nextLocalGhostShotAt,ghostShotSendTimer;
         private long ghostShotHits,ghostShotBlocked;
         private int glitchBeholsterBodies,glitchBeholsterRooms,glitchBeholsterFailures,glitchBeholsterLogged;
         private long goopInvalidDrops,goopDefinitionMismatches,goopDefinitionResolveMisses,goopDefinitionResends;
-        private static readonly Dictionary<GoopDefinitionKey,GoopDefinition> GoopDefinitionCache=new Dictionary<GoopDefinitionKey,GoopDefinition>();
-        private static readonly Dictionary<string,List<GoopDefinition>> GoopNamedDefinitionCache=new Dictionary<string,List<GoopDefinition>>();
+        private static readonly Dictionary<GoopDefinitionKey,GoopDefinition> GoopDefinitionCache;
+        private static readonly Dictionary<string,List<GoopDefinition>> GoopNamedDefinitionCache;
         private static bool goopDefinitionCatalogLoaded;
         private static bool goopDefinitionCatalogRefreshPending;
         private static int goopDefinitionCatalogScene;
@@ -31,7 +27,7 @@ namespace EtgMultiplayer
         /// Keys are compared by instance, so two distinct definitions with equal name and content
         /// each get their own cached key.
         /// </summary>
-        private static readonly Dictionary<GoopDefinition,GoopDefinitionKey> GoopVerifiedDefinitions=new Dictionary<GoopDefinition,GoopDefinitionKey>(ReferenceEqualityComparer<GoopDefinition>.Instance);
+        private static readonly Dictionary<GoopDefinition,GoopDefinitionKey> GoopVerifiedDefinitions;
         private static int goopDefinitionVerifiedFrame;
         private CompatCustomGoopRegistry goopCustomRegistry;
         private bool goopDefinitionsDirty;
@@ -43,9 +39,6 @@ namespace EtgMultiplayer
         private long goopDefinitionTablesBuilt;
         private bool goopBaselineRequested,goopDefinitionTableNeed;
         private uint clientGoopBaselineId;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         private readonly Dictionary<uint,GhostShot> ghostShots=new Dictionary<uint,GhostShot>();
         private readonly Dictionary<SpeculativeRigidbody,GhostShot> ghostShotBodies=new Dictionary<SpeculativeRigidbody,GhostShot>();
         private readonly Dictionary<int,GhostShotEmitter> ghostShotEmitters=new Dictionary<int,GhostShotEmitter>();

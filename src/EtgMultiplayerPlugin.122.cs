@@ -12,7 +12,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float MinimapWorldScale = 0.125f;
 
         #region medium:Goop synchronization authority
         private long goopLocalAuthorRejects;
@@ -22,15 +21,10 @@ namespace EtgMultiplayer
         private bool goopIgniteCellPublishable;
         private long goopCellHookFailures;
         private bool goopCellCaptureUnsupported;
-        private static bool goopNativeAdapterReady;
         private bool goopNativeInstalling;
         private long goopNativeEffectsDuringInstall;
         private long goopNativeIgnitions;
         private long goopNativeIgnitionsDuringInstall;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
 
         private void InstallGoopHooks(Harmony harmony)
         {

@@ -11,22 +11,17 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private long goopLocalAuthorRejects;
         private uint goopHostTick;
-        private bool applyingNetworkGoop;
         private long goopStamps;
         private long goopExpiredReplayRejects;
         private long goopDefinitionOverflow;
         private long goopTransformUnknowns;
         private long goopSourceCauseZeroCaptured;
-        private int goopPrimitiveDepth;
-        private int goopTransformDepth;
         private int goopAddPointsDepth;
         private int goopAddPositionDepth;
         private int goopForceClearDepth;
         private static DeadlyDeadlyGoopManager goopTimedRectScope;
         private int goopCellReplayGuard;
-        private bool goopIgniteCellPublishable;
         private bool goopRemoveCellPublishable;
         private bool goopForceClearPublishable;
         private bool goopAddPointsAuthority;
@@ -51,10 +46,7 @@ namespace EtgMultiplayer
         /// <summary>
         /// The self test runs only when this environment variable is exactly "1".
         /// </summary>
-        private static readonly bool GoopCellSelfTestEnabled = string.Equals(
-            Environment.GetEnvironmentVariable("ETGMP_GOOP_CELL_SELFTEST"),
-            "1",
-            StringComparison.OrdinalIgnoreCase);
+        private static readonly bool GoopCellSelfTestEnabled;
         private bool goopCellSelfTestDone;
         private int goopCellSelfTestAttempts;
         private int goopCellSelfTestFloor;
@@ -69,11 +61,6 @@ namespace EtgMultiplayer
         private long goopNativeCellIgnites;
         private long goopNativeCellForceClears;
         private long goopNativeCellAddPointsCalls;
-        private bool goopNativeInstalling;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private bool sessionStarted;
         private readonly List<GoopOp> goopBatch = new List<GoopOp>();
         private readonly List<GoopOp> goopJournal = new List<GoopOp>();
         /// <summary>
@@ -84,10 +71,6 @@ namespace EtgMultiplayer
         /// A negative value means no batch is waiting to be flushed.
         /// </summary>
         private float goopFlushAt = -1f;
-        /// <summary>
-        /// Sentinel returned for a definition that has no index. Ops that get it are never sent.
-        /// </summary>
-        private const int TrapOwnerFamily = 0xFFFF;
         private readonly Dictionary<GoopCellRefreshKey, float> goopCellRefreshSentAt =
             new Dictionary<GoopCellRefreshKey, float>();
         private readonly Queue<KeyValuePair<GoopCellRefreshKey, float>> goopCellRefreshExpiry =

@@ -9,14 +9,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// BlankCapabilitySlots is the byte ceiling for definition indices and the neutral strength
-        /// value. TrapOwnerFamily is the ushort ceiling for saturated timers.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        private const int TrapOwnerFamily = 65535;
 
-        private int goopCellReplayGuard;
         /// <summary>
         /// A non-zero count means that capture class has succeeded. Nothing in this file resets
         /// these counts.
@@ -653,8 +646,7 @@ namespace EtgMultiplayer
 
         // Matching goop cells dominate every keyframe, comparison, resync and
         // goop trap, so use a dedicated IntVector2 comparer.
-        private static readonly IntVector2EqualityComparer GoopCellComparer =
-            new IntVector2EqualityComparer();
+        private static readonly IntVector2EqualityComparer GoopCellComparer;
 
         /// <summary>
         /// This flag is static, so every plugin instance shares it. Every entry point returns early
@@ -663,11 +655,6 @@ namespace EtgMultiplayer
         private static bool goopNativeAdapterReady;
         private long goopNativeInstalls;
         private long goopNativeInstallCells;
-        private long goopNativeCellAdds;
-        private long goopNativeCellRemoves;
-        private long goopNativeCellIgnites;
-        private long goopNativeCellForceClears;
-        private long goopNativeCellAddPointsCalls;
         private long goopNativeReads;
         private long goopNativeRestores;
         private long goopNativeRestoreFails;
@@ -677,10 +664,6 @@ namespace EtgMultiplayer
         private long goopNativeAgeBoxSkips;
         private float goopNativeInstallMsPeak;
         private double goopNativeInstallMsTotal;
-        private bool goopNativeInstalling;
-        private long goopNativeEffectsDuringInstall;
-        private long goopNativeIgnitions;
-        private long goopNativeIgnitionsDuringInstall;
 
         // Goop convergence digest: canonical state of every gooped grid cell.
         // Canonical = full grid position + goop definition name, with live

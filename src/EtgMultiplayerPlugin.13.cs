@@ -25,22 +25,14 @@ namespace EtgMultiplayer
         private int bashelliskDeathPackets;
         private int bashelliskDeathInvalid;
         private int bashelliskDeathFrames;
-        internal const int BlankCapabilitySlots = 255;
         internal static readonly bool backgroundInputGuard;
         private static bool backgroundGuardActive;
         private static bool backgroundGuardLogged;
         private static FieldInfo backgroundAimField;
-        public static EtgMultiplayerPlugin Instance;
-        private const int TrapOwnerFamily = 65535;
-        private bool hosting;
-        private int hostFloorCounter;
-        private bool sessionStarted;
         private readonly SceneAssetCache<GameObject, BabyDragunController> babyDragunPrefabChecks;
         private object bashelliskCaptureGeneration;
         private readonly Dictionary<int, BashelliskDeathCapture> bashelliskDeathCaptures;
         private readonly List<int> bashelliskExpiredCaptures;
-        private readonly Dictionary<ushort, BashelliskDeathStream> bashelliskDeathStreams;
-        private readonly Dictionary<int, EnemyState> enemyStates;
 
         /// <summary>
         /// The field is cleared before the destroy, so a re-entrant call finds no view and returns.

@@ -11,51 +11,10 @@ using UnityEngine;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        internal const int BlankCapabilitySlots = 255;
-        private static readonly FieldInfo GripMasterState = typeof(GripMasterBehavior).GetField("m_state", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo GripMasterSentBack = typeof(GripMasterBehavior).GetField("m_hasBeenSentBack", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo GripMasterForceAnimation = typeof(GripMasterBehavior).GetMethod("ForceAnimation", BindingFlags.Public | BindingFlags.Instance);
-        private static readonly MethodInfo GripMasterPreviousRoom = typeof(PlayerController).GetMethod("GetFallRigidbodyCheckRoom", BindingFlags.Public | BindingFlags.Instance);
-
-        /// <summary>
-        /// Client-side record of the banish targeting the local player, with the input and camera
-        /// state to restore.
-        /// </summary>
-        private sealed class OwnedGripMasterBanish {
-            public GripMasterBanishEvent Message;
-            public GripMasterBanishEvent Reply;
-            public PlayerController Player;
-            public RoomHandler Origin;
-            public RoomHandler Destination;
-            public PlayerInputState Input;
-            public bool Started;
-            public bool Finished;
-            public MainGameCameraController Camera;
-            public bool CameraManual;
-            public Vector2 CameraPosition;
-            public float CapturedAt;
-            public float SentAt;
-            public IEnumerator Routine;
-        }
-
-        /// <summary>
-        /// Host-side record of a banish awaiting the remote player, keyed by attempt, with the
-        /// actor state needed to undo the freeze.
-        /// </summary>
-        private sealed class RemoteGripMasterBanish {
-            public GripMasterBanishEvent Message;
-            public GripMasterBehavior Behavior;
-            public AIActor Actor;
-            public PeerHandle Peer;
-            public RoomHandler Origin;
-            public tk2dSpriteAnimator Shadow;
-            public float CapturedAt;
-            public float SentAt;
-            public bool SpriteEnabled;
-            public bool ShadowEnabled;
-            public float Elapsed;
-            public IEnumerator Animation;
-        }
+        private static readonly FieldInfo GripMasterState;
+        private static readonly FieldInfo GripMasterSentBack;
+        private static readonly MethodInfo GripMasterForceAnimation;
+        private static readonly MethodInfo GripMasterPreviousRoom;
 
         private OwnedGripMasterBanish ownedGripMasterBanish;
         private uint nextGripMasterBanish;
@@ -74,16 +33,7 @@ namespace EtgMultiplayer {
         private RoomHandler resettingGripMasterRoom;
         private bool unconditionalGripMasterRoomReset;
         private GunSoulResetPlan gunSoulReset;
-        private PeerHandle manualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         private readonly HashSet<RoomHandler> admittedCombatRooms = new HashSet<RoomHandler>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<int, SpeculativeRigidbody> remoteTargetBodies = new Dictionary<int, SpeculativeRigidbody>();
 
         private void InstallGripMasterBanishHooks(Harmony harmony) {
             Type type = typeof(EtgMultiplayerPlugin);

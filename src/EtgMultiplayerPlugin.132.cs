@@ -13,11 +13,7 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private const float CorpseRemovalTombstoneSeconds = 45f;
-        internal const int BlankCapabilitySlots = 255;
-        private const float CartStillStepSqr = 0.0001f;
-        private const int TrapOwnerFamily = 65535;
-        private static readonly FieldInfo GullCrowsField =
-            typeof(GatlingGullOutroDoer).GetField("crows", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo GullCrowsField;
         private uint gullOutroSequence;
         private float gullOutroAt;
         private int gullOutroErrors;
@@ -26,9 +22,6 @@ namespace EtgMultiplayer
         private long remoteGunChildIneligible;
         private long remoteGunChildFailures;
         private long remoteGunChildTicks;
-        private bool hosting;
-        private bool sessionStarted;
-        private readonly Dictionary<int, GameObject> corpseObjectByEntity = new Dictionary<int, GameObject>();
         private readonly Dictionary<int, GatlingGullOutroDoer> gullOutroWaiting = new Dictionary<int, GatlingGullOutroDoer>();
         private readonly Dictionary<int, GullOutroSource> gullOutroSources = new Dictionary<int, GullOutroSource>();
         private readonly Dictionary<int, GullOutroReplica> gullOutroReplicas = new Dictionary<int, GullOutroReplica>();

@@ -11,8 +11,6 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private const float GunonAuthoredFacingDirection = -90f;
-        private const float CartStillStepSqr = 0.0001f;
-        private const int TrapOwnerFamily = 65535;
 
         private int gunonReplayGeneration;
         private int gunonReplayMoveNextDepth;
@@ -25,20 +23,12 @@ namespace EtgMultiplayer
         private static readonly MethodInfo GunonDeathRoutine;
         private static readonly MethodInfo GunonEndingRoutine;
 
-        public static EtgMultiplayerPlugin Instance;
-
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private bool settlementPending;
-        private bool settlementFinalized;
         private readonly GunLightSource[] gunLightSources;
         private readonly GunLightView[,] gunLightViews;
         private readonly Dictionary<int, GunonReplayLease> gunonReplayLeases;
         private readonly List<GunonReplayLease> gunonReplayFinished;
         private readonly Dictionary<int, RemoteGunPresentation> remoteGunPresentations;
         private readonly Dictionary<int, float> remoteGunPresentationLogAt;
-        private bool verboseLogs;
         private readonly Dictionary<ushort, GunVisualResource> gunVisualResources;
 
         private void TickGunLight()

@@ -13,14 +13,7 @@ namespace EtgMultiplayer;
 
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    public static EtgMultiplayerPlugin Instance;
-    private int myFloor;
-    private bool sessionStarted;
     private bool coordinatedRestart;
-    private bool nextFloorRestartsRun;
-    private const int TrapOwnerFamily = 65535;
-    private uint sessionEpoch;
-    private bool hosting;
     private bool gunslingerRelayPending;
     private QuickRestartOptions gunslingerRelayOptions;
     private bool droppingGunSoulIntoPile;
@@ -90,8 +83,8 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         LogBoth("Gunslinger relay started a new team run through the native restart destination.");
     }
 
-    private static readonly FieldInfo GunSoulPilePickedUp = AccessTools.Field(typeof(PileOfDarkSoulsPickup), "m_pickedUp");
-    private static readonly FieldInfo GunSoulBonfiredRooms = AccessTools.Field(typeof(ExtraLifeItem), "ActivatedBonfireRooms");
+    private static readonly FieldInfo GunSoulPilePickedUp;
+    private static readonly FieldInfo GunSoulBonfiredRooms;
     private int nextGunSoulPileRecoveryId;
     private bool gunSoulRecoveryPickupActive;
     private GunSoulRecoveryRevival gunSoulRecoveryRevival;
@@ -101,7 +94,6 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private uint gunSoulCompletedSequence;
     private uint localBonfireSequence;
     private byte[] pendingGunSoulBonfire;
-    private bool localDowned;
 
     /// <summary>
     /// Marks a pickup in progress only for the primary player collecting their own pile that has

@@ -17,38 +17,18 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 0x4D475445;
-        PlayerController cookieRevivingPlayer;
-        static readonly FieldInfo GunSoulBonfiredRooms = AccessTools.Field(
-            typeof(ExtraLifeItem), "m_bonfiredRooms");
-        int nextGunSoulPileRecoveryId;
         PendingGunSoulRecoveryWorld pendingGunSoulRecoveryWorld;
-        GunSoulRecoveryRevival gunSoulRecoveryRevival;
-        GunSoulRecoveryRevival startingGunSoulRecoveryRevival;
-        bool localGunSoulWaiting;
-        int localGunSoulCursedMaximum;
         uint gunSoulSequence;
-        uint localBonfireSequence;
         GameObject observedGunSoulBonfire;
-        byte[] pendingGunSoulBonfire;
         float gunSoulSendAt;
         float gunSoulBonfireSendAt;
-        GunSoulResetPlan gunSoulReset;
         IEnumerator gunSoulRoutine;
         PlayerController coopProtectedPlayer;
         bool coopSavedCollisions;
         Color coopSavedColor;
         int coopProtectedPlayerId;
-        byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        int myFloor;
-        bool sessionStarted;
-        bool applyingRecovery;
-        uint sessionEpoch;
         ClientJournalRestore pendingTeleporterJournalPosition;
         readonly HashSet<uint> gunSoulWorldAppliedPlans = new HashSet<uint>();
-        readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
         /// <summary>
         /// An iterator method's body runs in its enumerator's MoveNext, so the coroutine transpiler
         /// targets that method.

@@ -11,31 +11,17 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Encode and TryRead must use the same slot value on host and guest.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        private const int TrapOwnerFamily = 65535;
-        private int bashelliskDeathPackets;
-        private int bashelliskDeathInvalid;
-        private int bashelliskDeathFrames;
         private readonly Dictionary<ushort, BashelliskDeathStream> bashelliskDeathStreams = new Dictionary<ushort, BashelliskDeathStream>();
         private readonly Dictionary<int, ChargeOwner> chargeOwners = new Dictionary<int, ChargeOwner>();
         private readonly Dictionary<int, ChargeView> chargeViews = new Dictionary<int, ChargeView>();
         private readonly HashSet<int> chargeCandidates = new HashSet<int>();
         private readonly List<int> chargeIds = new List<int>();
         private readonly BeholsterChargeWire.Replay chargeReplay = new BeholsterChargeWire.Replay();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         private uint chargeSequence;
         private float chargeTimer;
         private int chargeErrors;
         private int chargeResourceErrors;
         private ManualLogSource Log;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter = 0;
-        private int myFloor = 0;
-        private bool sessionStarted;
 
         private bool TryBeginBashelliskDeathView(int id, AIActor actor)
         {

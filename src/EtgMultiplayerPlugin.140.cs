@@ -9,14 +9,8 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Encode and TryRead both take this value, so host and client must agree on it for frames
-        /// to parse.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
 
         /// <summary>
         /// This is the sentinel that IsHeartStorageDrop requires as the first extra value.
@@ -26,20 +20,11 @@ namespace EtgMultiplayer
         private uint heartLastNativeWithdrawTxn;
         private HeartStorageDropOrigin heartStorageSpawning;
 
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private bool spawningSharedPickup;
-        private uint sessionEpoch;
-        private readonly RetiringVisualLedger retiringVisuals = new RetiringVisualLedger();
         private readonly Dictionary<int, HeartStorageDropOrigin> heartStorageDropSources = new Dictionary<int, HeartStorageDropOrigin>();
         private readonly HashSet<HeartStorageDropOrigin> pendingHeartStorageDropSpawns = new HashSet<HeartStorageDropOrigin>();
         private readonly Dictionary<int, HelicopterDeathCapture> helicopterCaptures = new Dictionary<int, HelicopterDeathCapture>();
         private readonly Dictionary<int, HelicopterDeathLease> helicopterDeaths = new Dictionary<int, HelicopterDeathLease>();
         private readonly List<HelicopterDeathLease> helicopterEnded = new List<HelicopterDeathLease>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
 
         private void InstallHeartStorageDropHooks(Harmony harmony)
         {
@@ -144,10 +129,10 @@ namespace EtgMultiplayer
         private long helicopterReplayed;
         private long helicopterRetired;
         private bool helicopterReplayHooksInstalled;
-        private static readonly MethodInfo HelicopterDeathRoutine = AccessTools.Method(typeof(HelicopterDeathController), "DelayedDeath", null, null);
-        private static readonly MethodInfo HelicopterLittleRoutine = AccessTools.Method(typeof(HelicopterDeathController), "DoDelayedLittleExplosion", null, null);
-        private static readonly MethodInfo HelicopterBigRoutine = AccessTools.Method(typeof(HelicopterDeathController), "DoBigExplosions", null, null);
-        private static readonly MethodInfo HelicopterSinkRoutine = AccessTools.Method(typeof(HelicopterDeathController), "DoSinkSequence", null, null);
+        private static readonly MethodInfo HelicopterDeathRoutine;
+        private static readonly MethodInfo HelicopterLittleRoutine;
+        private static readonly MethodInfo HelicopterBigRoutine;
+        private static readonly MethodInfo HelicopterSinkRoutine;
 
         private void InstallHelicopterDeathCapture(Harmony harmony)
         {

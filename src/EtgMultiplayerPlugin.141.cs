@@ -11,38 +11,18 @@ using UnityEngine.SceneManagement;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private long helicopterShows, helicopterFrames;
-        private long helicopterSent, helicopterInvalid, helicopterReceived;
-        private long helicopterReplayed, helicopterRetired;
-        private static readonly FieldInfo HelicopterSnowBoss = AccessTools.Field(typeof(HelicopterSnowController), "BossController");
-        [ThreadStatic] private static HelicopterDeathCapture helicopterCaptureScope;
-        private int helicopterCaptureGeneration;
+        private static readonly FieldInfo HelicopterSnowBoss;
 
-        /// <summary>
-        /// Static Harmony callbacks reach the plugin through this field. While it is null they run
-        /// the native code unchanged.
-        /// </summary>
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         private PlayerController recoveryProtectedPlayer;
         private float vitalsSendTimer;
-        private static Func<ClientSpecialPit> rx;
-        private readonly Dictionary<int, HelicopterDeathCapture> helicopterCaptures = new Dictionary<int, HelicopterDeathCapture>();
-        private readonly Dictionary<int, HelicopterDeathLease> helicopterDeaths = new Dictionary<int, HelicopterDeathLease>();
-        private readonly List<HelicopterDeathLease> helicopterEnded = new List<HelicopterDeathLease>();
         private readonly Dictionary<HelicopterSnowController, IEnumerator> helicopterSnowWaits = new Dictionary<HelicopterSnowController, IEnumerator>();
         /// <summary>
         /// -1 means no slot, and slot 0 is this machine's player.
         /// </summary>
         private int lastDownSlot;
         private int heroSacrificeSlot;
-        private readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
         private PlayerVitals localVitals;
 
         private void ReplayHelicopterEffect(HelicopterDeathLease lease, HelicopterDeathWire.Record record, AIActor actor)
@@ -202,8 +182,8 @@ namespace EtgMultiplayer
 
         #region hero sacrifice
 
-        private static readonly MethodInfo NativeHeroSacrifice = AccessTools.Method(typeof(PlayerController), "DoHeroSacrifice");
-        private static readonly MethodInfo NativeHeroPitRespawn = AccessTools.Method(typeof(PlayerController), "PitRespawn");
+        private static readonly MethodInfo NativeHeroSacrifice;
+        private static readonly MethodInfo NativeHeroPitRespawn;
         private bool localHeroEligible;
         private bool localHeroFinished;
         private bool heroSacrificePaused;
@@ -521,13 +501,8 @@ namespace EtgMultiplayer
         #endregion
         #region hidden floors
 
-        private static readonly FieldInfo HellEntryCryo = AccessTools.Field(
-            typeof(HellDragZoneController), "cryoActivation");
-        private byte localLifePhase;
-        private float localRecoveryStart;
+        private static readonly FieldInfo HellEntryCryo;
         private bool coopSavedPreventDamage;
-        private bool coopSavedCollisions;
-        private Color coopSavedColor;
 
         private void InstallHiddenFloorEntryHooks(Harmony harmony)
         {

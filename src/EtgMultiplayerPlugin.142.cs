@@ -16,7 +16,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
         /// <summary>
         /// Flags byte of the death presentation; the death count follows at 92.
         /// </summary>
@@ -36,14 +35,7 @@ namespace EtgMultiplayer
         [ThreadStatic]
         private static ClientSpecialPit clientSpecialPitScope;
 
-        private bool localDowned;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         private readonly List<NpcContribution> npcContributions = new List<NpcContribution>();
-        private readonly Dictionary<int, NetworkRoom> networkRooms = new Dictionary<int, NetworkRoom>();
-        private PlayerVitals localVitals;
 
         public static IEnumerable<CodeInstruction> ClientPitfallRouteTranspiler(IEnumerable<CodeInstruction> instructions, ILGenerator generator)
         {

@@ -14,48 +14,23 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const string ResourcefulRatScene = "ss_resourcefulrat";
-        private const int TrapOwnerFamily = ushort.MaxValue;
 
-        private FloorDescriptor currentFloorDescriptor;
         private FloorDescriptor clientLoadingFloor;
-        private static readonly FieldInfo NativeSessionStats =
-            typeof(GameStatsManager).GetField("m_sessionStats", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo NativeSavedStats =
-            typeof(GameStatsManager).GetField("m_savedStats", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo NativeSessionSynergies =
-            typeof(GameStatsManager).GetField("m_sessionSynergies", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly string[] layoutCategoryNames = Enum.GetNames(typeof(RoomCategory));
-        private static LayoutRoomText[] layoutRoomBuffers = new LayoutRoomText[0];
-        private static LayoutRoomText[] layoutRoomTexts = new LayoutRoomText[0];
-        private static byte[] layoutRoomBytes = new byte[0];
+        private static readonly FieldInfo NativeSessionStats;
+        private static readonly FieldInfo NativeSavedStats;
+        private static readonly FieldInfo NativeSessionSynergies;
+        private static readonly string[] layoutCategoryNames;
+        private static LayoutRoomText[] layoutRoomBuffers;
+        private static LayoutRoomText[] layoutRoomTexts;
+        private static byte[] layoutRoomBytes;
 
-        private HostCheckpoint continuingHostCheckpoint;
         private HostCheckpoint clientHostCheckpoint;
-        private bool hostContinuationPending;
-        private bool clientHostResumeRequired;
         private CheckpointNativeRestore activeCheckpointNativeRestore;
         private Guid participantId;
-        private Guid wireSessionId;
         private uint localOriginBinding;
         private Guid runId;
-        private bool localDowned;
-        private PeerHandle manualPeer;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostSeed;
-        private int hostFloorCounter;
-        private int myFloor;
-        private int lastFollowedFloor;
-        private bool sessionStarted;
-        private uint sessionEpoch;
         private readonly Dictionary<PlayerController, CheckpointNativeRestore> checkpointNativeRestores =
             new Dictionary<PlayerController, CheckpointNativeRestore>();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly List<NpcContribution> npcContributions = new List<NpcContribution>();
-        private bool recoveryRuntimeEnabled;
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private PlayerVitals localVitals;
 
         private CheckpointPlayer CaptureCheckpointPlayer(bool newRun)
         {

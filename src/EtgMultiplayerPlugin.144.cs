@@ -11,67 +11,35 @@ using UnityEngine.SceneManagement;
 
 namespace EtgMultiplayer {
   public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-    public static EtgMultiplayerPlugin Instance;
-    private const string ResourcefulRatScene = "ss_resourcefulrat";
     private const string RecoveryInput = "etgm-reconnect";
-    private int hostSeed;
-    private int hostFloorCounter;
-    private int myFloor;
-    private bool sessionStarted;
-    private bool pendingStartSeen;
     private string recoveryDirectory;
-    private PlayerController recoveryProtectedPlayer;
     private bool recoverySavedPreventDamage;
-    private uint sessionEpoch;
     private Guid runBranchId;
-    private uint statsRevision;
     private uint vitalsRevision = 0;
     private readonly Dictionary<int, PlayerRunStats> runStats = new Dictionary<int, PlayerRunStats>();
     private readonly HashSet<PlayerController> godModePlayers = new HashSet<PlayerController>();
     private readonly Dictionary<Guid, PlayerRunStats> participantHistory = new Dictionary<Guid, PlayerRunStats>();
-    private readonly IncomeLedger incomeLedger = new IncomeLedger();
-    private FloorDescriptor currentFloorDescriptor;
     private byte[] bufferedHostCheckpoint;
     private string hostCheckpointError = "";
     private string hostCheckpointPath;
     private HostCheckpoint availableHostCheckpoint;
     private HostCheckpoint pendingHostCheckpoint;
-    private HostCheckpoint continuingHostCheckpoint;
-    private HostCheckpoint clientHostCheckpoint;
     private CheckpointNativeContext checkpointGenerationContext;
-    private readonly Dictionary<PlayerController, CheckpointNativeRestore>
-        checkpointNativeRestores =
-            new Dictionary<PlayerController, CheckpointNativeRestore>();
     private CheckpointReceiver clientHostReceiver;
     private Guid clientHostTransfer;
-    private bool hostContinuationPending;
     private bool hostContinuationPrepared;
     private bool hostSelectingCharacter;
-    private bool clientHostResumeRequired;
     private bool clientHostResumePrepared;
     private float hostCheckpointNoticeUntil;
     private long hostContinuationRestores;
     private long clientHostResumeRestores;
-    private CheckpointNativeRestore activeCheckpointNativeRestore;
     private CheckpointNativeRestore hostCheckpointNativeRestore;
     private CheckpointNativeRestore clientCheckpointNativeRestore;
-    private readonly Dictionary<Guid, Peer> participants = new Dictionary<Guid, Peer>();
-    private Guid participantId;
     private CompatPickupWireMap pickupWireMap;
-    private readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
     private uint coopLifeRevision;
-    private bool localDowned;
-    private PlayerController coopProtectedPlayer;
-    private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-    private LinkState link = LinkState.Off;
     private string linkError = "";
-    private bool hosting;
-    private byte mySlot;
     private bool listenFailed;
-    private float startLoadTimer = -1f, followLoadTimer = -1f;
-    private bool recoveryRuntimeEnabled;
-    private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
-    private PlayerVitals localVitals;
+    private float startLoadTimer = -1f;
 
     /// <summary>
     /// Marks the restore as failed whatever happens and returns the message to report. A restore

@@ -14,8 +14,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int TrapOwnerFamily = 0xffff;
-        internal const int BlankCapabilitySlots = 255;
         /// <summary>
         /// An announcement stays current only while every link holds: its wire context is still
         /// live, it is still the stored cursor for its slot, its binding is above the slot's
@@ -450,20 +448,8 @@ namespace EtgMultiplayer
         uint instantSingleVisualSequence;
         long instantSlowInvalid;
 
-        PeerHandle manualPeer;
-        LinkState link = LinkState.Idle;
-        bool hosting;
-        byte mySlot;
 
-        public static EtgMultiplayerPlugin Instance;
-
-        int hostFloorCounter;
-
-        int myFloor;
-
-        bool sessionStarted;
         uint lastRosterRevision;
-        uint sessionEpoch;
         /// <summary>
         /// Indexed by slot 0–3.
         /// </summary>
@@ -472,20 +458,12 @@ namespace EtgMultiplayer
         /// Per slot, the highest retired binding. Cursors at or below it are stale.
         /// </summary>
         readonly uint[] retiredIdentityBindings = new uint[4];
-        uint currentEnvelopeBinding;
-        Guid participantId;
-        Guid wireSessionId = Guid.Empty;
-        uint localOriginBinding;
-        CompatPickupWireMap pickupWireMap;
         Guid identityAnnouncementWire;
         /// <summary>
         /// Per slot: the binding and the last accepted visual sequence under it.
         /// </summary>
         readonly Dictionary<int, KeyValuePair<uint, uint>> instantSingleVisualSeen = new Dictionary<int, KeyValuePair<uint, uint>>();
         readonly Dictionary<uint, InstantSlowPending> pendingInstantSlow = new Dictionary<uint, InstantSlowPending>();
-        readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        string linkError = "";
         float sinceLastRx = 0f;
-        readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
     }
 }

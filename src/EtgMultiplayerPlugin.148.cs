@@ -8,52 +8,25 @@ using Dungeonator;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private uint currentEnvelopeBinding;
-        private const float DropInfoPanelMaxWidth = 400f;
-        private const float DropInfoPanelTopOffset = 288f;
-        internal const int BlankCapabilitySlots = 255;
-        private const float HurtBlinkSeconds = 0.85f;
 
-        private GUIStyle dropInfoNameStyle;
-        private GUIStyle dropInfoHintStyle;
-        private GUIStyle dropInfoBadgeStyle;
-        private GUIStyle dropInfoSummaryStyle;
-        private GunSoulResetPlan gunSoulReset;
-        private Guid wireSessionId;
-        private Guid identityAnnouncementWire;
         private uint instantSlowSequence;
         private long instantSlowHostApplied;
         private long instantSlowClientApplied;
         private long instantSlowRelayed;
         private long instantSlowDuplicates;
-        private long instantSlowInvalid;
         private long instantSlowRejectedClient;
         private int interactableInfoLastId;
         private int interactableInfoLastState;
         private bool interactableInfoLastEnglish;
         private float interactableInfoScanAt;
-        private PeerHandle manualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private uint sessionEpoch;
-        private readonly IdentityAnnouncementCursor[] identityAnnouncements;
-        private readonly uint[] retiredIdentityBindings;
         private readonly Dictionary<ulong, uint> instantSlowHighest = new Dictionary<ulong, uint>();
-        private readonly Dictionary<uint, InstantSlowPending> pendingInstantSlow = new Dictionary<uint, InstantSlowPending>();
         private readonly List<InstantSlowDelivery> instantSlowDeliveries = new List<InstantSlowDelivery>();
         private readonly List<InstantSlowDeferred> deferredInstantSlow = new List<InstantSlowDeferred>();
         private string interactableInfoTitle;
         private string interactableInfoCategory;
         private string interactableInfoSummary;
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
 
         /// <summary>
         /// Runs three queues in turn: host deliveries waiting for a client, client frames waiting

@@ -11,7 +11,6 @@ using Object = UnityEngine.Object;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
     private void ResolveInteractableInfo(

@@ -12,30 +12,22 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private const string BeholsterChildHarmonyId = "etgm.beholster.children";
-        /// <summary>
-        /// ToWireGunId results equal to this value are rejected as unusable gun ids.
-        /// </summary>
-        private const int TrapOwnerFamily = 0xFFFF;
         private static Harmony beholsterChildHarmony;
         private static bool beholsterChildInstalled;
         private static bool beholsterChildFailed;
-        private static int beholsterChildCurrentId = -1;
+        private static int beholsterChildCurrentId;
         private static int beholsterChildGunLogs;
-        private static readonly Dictionary<int, BeholsterChildSet> beholsterChildSets = new Dictionary<int, BeholsterChildSet>();
-        private static readonly Dictionary<int, List<tk2dSprite>> beholsterClientGuns = new Dictionary<int, List<tk2dSprite>>();
+        private static readonly Dictionary<int, BeholsterChildSet> beholsterChildSets;
+        private static readonly Dictionary<int, List<tk2dSprite>> beholsterClientGuns;
         /// <summary>
         /// Shared scratch list. It is not safe for nested or concurrent use.
         /// </summary>
-        private static readonly List<int> beholsterChildScratch = new List<int>();
-        private static readonly List<tk2dBaseSprite> beholsterChildNoSources = new List<tk2dBaseSprite>();
+        private static readonly List<int> beholsterChildScratch;
+        private static readonly List<tk2dBaseSprite> beholsterChildNoSources;
         private int beholsterProjectileCaptureLogs;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         private readonly Dictionary<int, BeholsterProjectileSource> beholsterProjectileSources = new Dictionary<int, BeholsterProjectileSource>();
         private readonly Dictionary<Projectile, PlayerShot> localPlayerShots = new Dictionary<Projectile, PlayerShot>();
         private readonly Dictionary<Projectile, uint> hostProjectileIds = new Dictionary<Projectile, uint>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
 
         /// <summary>
         /// Idempotent. A failure is latched, so no retry happens until UninstallBeholsterChildHooks

@@ -8,7 +8,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using Dungeonator;
 using HarmonyLib;
-using SimpleJSON;
 using UnityEngine;
 
 namespace EtgMultiplayer

@@ -9,31 +9,20 @@ namespace EtgMultiplayer
 {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
- internal const int BlankCapabilitySlots = 255;
- static readonly Dictionary<int, KickableBinding> kickableBindings = new Dictionary<int, KickableBinding>();
- static readonly List<int> kickablePrune = new List<int>();
- uint environmentRequestCounter;
+ static readonly Dictionary<int, KickableBinding> kickableBindings;
+ static readonly List<int> kickablePrune;
  KeyboardBindingMenuOption multiplayerKeyPanelRow, multiplayerKeyShareRow, multiplayerKeyInviteRow, multiplayerKeyCycleRow, multiplayerKeyDropInfoRow;
- const uint Magic = 0x4D475445; // "ETGM"
- const int TickSlotGoopBaselineOutbox = (int)KeyCode.Escape;
 
  KickableObject requestedKickable;
  Vector2 requestedKickerPosition;
  int requestedKickSlot;
- bool localDowned;
  ConfigEntry<KeyCode> cfgToggleKey;
  ConfigEntry<KeyCode> cfgShareKey;
  ConfigEntry<KeyCode> cfgPickupCycleKey;
  ConfigEntry<KeyCode> cfgInviteKey;
- bool HasManualPeer;
- byte mySlot;
  FullOptionsMenuController multiplayerOptionsMenu;
  float nativeRebindArmedAt;
  bool multiplayerKeyRowsPending;
- public static EtgMultiplayerPlugin Instance;
- bool sessionStarted;
- readonly Dictionary<uint, ClientEnvironmentRequest> pendingEnvironmentRequests = new Dictionary<uint, ClientEnvironmentRequest>();
- readonly List<byte[]> pendingEnvironmentSends = new List<byte[]>();
  readonly string[] multiplayerKeyConflicts = new string[5];
  int nativeRebindTarget = -1;
  /// <summary>
@@ -223,8 +212,6 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
   if(multiplayerKeyCycleRow!=null){if(multiplayerKeyCycleRow.CommandLabel!=null)multiplayerKeyCycleRow.CommandLabel.Text=MultiplayerKeyRowLabel(3);if(multiplayerKeyCycleRow.KeyButton!=null)multiplayerKeyCycleRow.KeyButton.Text=cfgPickupCycleKey.Value.ToString();}
   if(multiplayerKeyDropInfoRow!=null){if(multiplayerKeyDropInfoRow.CommandLabel!=null)multiplayerKeyDropInfoRow.CommandLabel.Text=MultiplayerKeyRowLabel(4);if(multiplayerKeyDropInfoRow.KeyButton!=null)multiplayerKeyDropInfoRow.KeyButton.Text=DropInfoToggleKey.ToString();}
  }
- readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
- readonly Dictionary<int, SpeculativeRigidbody> remoteTargetBodies = new Dictionary<int, SpeculativeRigidbody>();
 
  void InstallKickableHooks(Harmony harmony)
  {

@@ -12,29 +12,13 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        private byte generationSpiceStage;
-        private bool generationRemoteClover;
-        private readonly Dictionary<int, EnemyState> hostBossCandidates = new Dictionary<int, EnemyState>();
-        private FloorDescriptor currentFloorDescriptor;
-        private FloorDescriptor clientLoadingFloor;
-        private bool hostFloorLoading;
-        private bool generationAssemblyOpen;
-        private Dungeon generationAssemblyDungeon;
-        private Dictionary<string, string> hostAssemblyReads;
         private int hostAssemblyReadsFloor = -1;
-        private HostCheckpoint continuingHostCheckpoint;
-        private bool hostContinuationPending;
         private uint localLayoutHash;
         private int localLayoutFloor = -1;
         private string layoutNoticeText;
         private float layoutNoticeUntil;
         private float layoutRestartAt = -1f;
         private int layoutMismatchFloor = -1;
-        private bool verboseLogs;
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         private void DrawLayoutNotice()
         {
             // Unscaled time keeps the notice on screen for its full span even while game time is
@@ -45,7 +29,6 @@ namespace EtgMultiplayer
                 UiSkin.BannerRect(Screen.width * 0.5f, Screen.height * 0.28f, Mathf.Min(620f, Screen.width - 32f), 54f),
                 layoutNoticeText, 15);
         }
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
         private void ResetLayoutForHostFloor()
         {
             layoutRestartAt = -1f;
@@ -66,10 +49,8 @@ namespace EtgMultiplayer
         // while a floor is produced, then log the trace. Presence-based (first value per key)
         // + ordered sequence hash; a recording failure cannot throw into the caller.
         private static bool genDiagOpen;
-        private static int genDiagFloor;
         private static float genDiagOpenedAt;
-        private static readonly Dictionary<string, string> genDiagSeen = new Dictionary<string, string>();
-        private static readonly List<string> genDiagOrder = new List<string>();
+        private static readonly List<string> genDiagOrder;
         private static uint genDiagSeqHash;
         private static int genDiagCalls;
         private static string genDiagFlow;

@@ -12,7 +12,7 @@ namespace EtgMultiplayer
 
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    private static readonly MethodInfo NativeCloneEffect = AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(PlayerController), "HandleCloneEffect"));
+    private static readonly MethodInfo NativeCloneEffect;
     private ConvictEndingReplayLease convictEndingReplay;
     /// <summary>
     /// Non-zero while a convict ending replay's MoveNext is on the stack.
@@ -20,33 +20,16 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private int convictEndingMoveNextDepth;
     private GuideEndingReplayLease guideEndingReplay;
     private int guideEndingMoveNextDepth;
-    private static readonly MethodInfo NativeHeroSacrifice = AccessTools.Method(AccessTools.Inner(typeof(HealthHaver), "<HandleDeath_CR>c__IteratorE"), "MoveNext");
-    private bool localHeroEligible;
-    private bool localHeroFinished;
-    private Guid participantId;
-    private bool localDowned;
     private bool coopInteractionHookInstalled;
-    private static readonly MethodInfo NativeCoopFinalizeDeath = AccessTools.Method(typeof(HealthHaver), "CoopFinalizeDeath");
+    private static readonly MethodInfo NativeCoopFinalizeDeath;
     private long coopWipeReleases;
     private bool gameOverRequested;
-    private bool hosting;
-    private byte mySlot;
-    public static EtgMultiplayerPlugin Instance;
-    private int hostFloorCounter;
-    private int myFloor;
-    private bool sessionStarted;
-    private bool coordinatedRestart;
-    private bool settlementPending;
-    private bool settlementFinalized;
     private bool clientVictoryPageOpening;
     /// <summary>
     /// Keyed by slot 0 to 3.
     /// </summary>
     private readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
     private string coopDeathVerdict;
-    private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-    private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-    private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
 
     private void InstallLifecycleHooks(Harmony harmony)
     {

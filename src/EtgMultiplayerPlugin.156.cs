@@ -25,71 +25,28 @@ namespace EtgMultiplayer
         /// Also serves as the byte offset of the revival kind within each slot record.
         /// </summary>
         private const int CoinGrantAckPacketSize = 51;
-        /// <summary>
-        /// 255 marks no target in rescue pulses and no rescuer in life packets.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 1296520261u;
-        /// <summary>
-        /// Upper bound for accepted host floors and revive floors.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
 
-        private PlayerController bossRevivingPlayer;
         private IEnumerator bossRevival;
-        private bool coopChestMode;
-        private PlayerController chestRevivingPlayer;
-        private IEnumerator chestRevival;
-        private uint statsRevision;
-        private float statsTimer;
-        private PlayerController cookieRevivingPlayer;
-        private IEnumerator cookieRevival;
-        private GunSoulResetPlan gunSoulReset;
-        private bool localHeroFinished;
-        private PlayerController heroSacrificePlayer;
-        private IEnumerator heroSacrificeRoutine;
-        private Guid participantId;
-        private uint coopLifeRevision;
         private uint receivedCoopLifeRevision;
         private bool hasCoopLifeRevision;
         private uint localRescueSequence;
         private float rescueSendTimer;
         private float coopLifeSendTimer;
-        private bool localDowned;
-        private byte localLifePhase;
-        private float localRecoveryStart;
         private long coopReviveCameraFeedback;
         private long coopReviveRetries;
         private long coopLifeStaleSlots;
-        private PlayerController coopProtectedPlayer;
-        private long coopWipeReleases;
         private long coopWipeStateReleases;
-        private bool gameOverRequested;
         private bool victorySettlementRequested;
         private float wipeHoldSeconds;
         private bool settlementVisibleTrace;
-        private PeerHandle manualPeer;
-        private bool hosting;
-        private byte mySlot;
-        private bool panelOpen;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private bool personalPauseActive;
-        private bool settlementPending;
-        private bool settlementFinalized;
         private bool settlementVisible;
         private bool nativeDeathPageOwnsSettlement;
         private byte[] finalSettlementPacket;
         private byte terminalSettlementPhase;
-        private readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
-        private readonly Dictionary<int, RescueChannel> rescueChannels = new Dictionary<int, RescueChannel>();
         private readonly Dictionary<int, uint> rescueSequences = new Dictionary<int, uint>();
         private int localRescueTarget;
         private string coopWipeVerdictSnapshot;
         private readonly ReconnectWait reconnectWait = new ReconnectWait();
-        private PlayerVitals localVitals;
 
         private void ApplyLocalCoopRevival()
         {

@@ -15,7 +15,6 @@ using UnityEngine.SceneManagement;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         // One floor transition runs this exact reset sequence before the next floor initializes.

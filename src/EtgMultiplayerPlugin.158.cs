@@ -8,13 +8,11 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const float HudClockLeftInset = 126f;
         /// Yardstick of the Steam room board: everything is laid out on this 1280x720 art canvas and
         /// scaled once.
         private const float PanelDesignWidth = 1280f;
         private const float PanelDesignHeight = 720f;
 
-        private const int MaxDatagramsPerFrame = 200;
         private dfButton browserPrevious;
         private dfButton browserNext;
         private dfButton browserJoinable;
@@ -62,12 +60,8 @@ namespace EtgMultiplayer
         private dfLabel networkSteamMembers;
         private dfButton networkSteamCopyButton;
         private SteamLobbySession steamLobby;
-        private SteamRoomVisibility steamRoomVisibility;
-        // LAN interface addresses on this machine.
-        private readonly List<string> foyerLanAddresses;
         private bool allowMidRunJoin;
         private int boundPort;
-        private string ipField;
         // ------------------------------------------------------------------
         // Steam board slot/row refresh: rewrites the seat cards, names, roles, sources and
         // reconnect status.

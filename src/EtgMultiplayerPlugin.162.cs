@@ -4,18 +4,12 @@ using System.Security.Cryptography;
 using System.Text;
 using BepInEx;
 using Dungeonator;
-using EtgMultiplayer.Client;
-using EtgMultiplayer.Client.Wire;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        internal const int BlankCapabilitySlots = 255;
-        public static EtgMultiplayerPlugin Instance;
-        private bool clientBossIntro;
-        private bool localDowned;
         private readonly StringBuilder mapTeleportDiagScratch;
         private long mapTeleportRequestsSent;
         private long mapTeleportRequestRetries;

@@ -10,15 +10,8 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Static Harmony hooks reach plugin state through this instance.
-        /// </summary>
-        public static EtgMultiplayerPlugin Instance;
 
         // === Mastery and per-player hidden floors ===
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         private readonly Dictionary<RoomHandler, BossFlawlessRoomState> bossFlawlessRooms = new Dictionary<RoomHandler, BossFlawlessRoomState>();
         private List<AIActor> bossFlawlessEnemiesScratch;
         private readonly Dictionary<RoomHandler, bool[]> bossFlawlessEligibilityByRoom = new Dictionary<RoomHandler, bool[]>();
@@ -42,9 +35,6 @@ namespace EtgMultiplayer
             if (target != null)
                 harmony.Patch(target, postfix: new HarmonyMethod(hooks, postfixName));
         }
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
-        private bool hosting;
 
         private int personalLootSequence;
         private long personalLootTemplateDrops;

@@ -12,12 +12,8 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float PlayerBurnBurstBaseMagnitude = 2.25f;
-        private const int TickSlotSettlement = 33;
 
         private static readonly List<DemonFaceWaterBinding> demonFaceWaterBindings;
-        private bool hostFloorLoading;
-        private Guid wireSessionId;
 
         private static readonly FieldInfo MasteryCrestOpenField;
         private static readonly FieldInfo MasteryCrestCryoField;
@@ -35,22 +31,7 @@ namespace EtgMultiplayer
         private static readonly MethodInfo MasteryTeleporterActivateMethod;
         private static readonly MethodInfo MasteryMinimapUpdateTeleporterIconMethod;
 
-        private bool masteryHiddenFloorTransitionTriggered;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         private bool applyingNetworkRoom;
-        private readonly HiddenFloorSceneCache hiddenFloorCache;
-        /// <summary>
-        /// Indexed by slot 1 to 3, so these arrays need at least four entries.
-        /// </summary>
-        private readonly float[] abbeyRemoteDwell;
-        private readonly float[] secretStairsRemoteDwell;
-        private readonly Dictionary<int, Peer> remotePlayers;
-        private readonly Dictionary<int, PlayerVitals> playerVitals;
 
         /// <summary>
         /// For each cached hidden-floor object, wakes its room when a living remote player stands

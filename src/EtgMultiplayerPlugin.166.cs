@@ -5,10 +5,8 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", PluginVersion)]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-    const string PluginVersion = "0.392.5";
 
     /// <summary>
     /// These are passed together to SetNextFlag when a secret bullet man progress packet is first

@@ -12,25 +12,14 @@ namespace EtgMultiplayer
         /// Besides its name, this value serves as the synergy flag bit in supply-drop trap IDs.
         /// </summary>
         private const int DropInfoTextMaxBytes = 64 * 1024;
-        internal const int BlankCapabilitySlots = 255;
         /// <summary>
         /// This is bit 17, outside both the 0xFFFF mask and the 65536 synergy bit. On the host it
         /// decodes to pickup 0 with no synergy, which takes the plain emergency-crate branch.
         /// </summary>
         private const int EmergencyCrateTrapSentinelId = 131072;
-        private const uint Magic = 0x4D475445;
-        /// <summary>
-        /// Masks a pickup ID to its low 16 bits when packing and unpacking supply-drop trap IDs.
-        /// </summary>
-        private const int TrapOwnerFamily = 0xFFFF;
         private const GungeonFlags BarrelFireplaceFlag = (GungeonFlags)125001;
-        private float challengeSnapshotTimer;
-        private bool replayingEnvironment;
-        private bool hosting;
 
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        private static readonly System.Reflection.FieldInfo GungeonEggBrokenField = typeof(GungeonEggItem).GetField("m_isBroken", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        private static readonly System.Reflection.FieldInfo GungeonEggBrokenField;
         private static void FindSleepingGungeonEggPostfix(int id, Vector2 position, ref GungeonEggItem __result)
         {
             // Runs only when the original lookup found nothing.
@@ -400,12 +389,10 @@ namespace EtgMultiplayer
         private readonly Dictionary<int, float> fireplaceExtinguishRequestAt = new Dictionary<int, float>();
         private readonly Dictionary<int, MineCartHandle> mineCartHandles = new Dictionary<int, MineCartHandle>();
         private readonly Dictionary<int, float> mineCartMissAt = new Dictionary<int, float>();
-        private bool replayingFireplace;
         private float clientEmergencyCrateNextSentAt;
 
-        private static readonly List<TorchBinding> torchBindings = new List<TorchBinding>();
+        private static readonly List<TorchBinding> torchBindings;
         private readonly HashSet<MirrorController> remoteClientMirrorShatters = new HashSet<MirrorController>();
         private readonly HashSet<MirrorController> localClientMirrorCursePending = new HashSet<MirrorController>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
     }
 }

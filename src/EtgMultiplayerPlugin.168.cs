@@ -11,17 +11,8 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private IEnumerator chestRevival;
-        private bool replayingTableFlip;
-        private bool replayingTrap;
-        private bool replayingEnvironment;
-        private static readonly FieldInfo ChestExtantFuseField = typeof(Chest).GetField("m_extantFuse", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo GungeonEggBrokenField = typeof(GungeonEggItem).GetField("m_isBroken", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo GungeonEggHatchMethod = typeof(GungeonEggItem).GetMethod("Hatch", BindingFlags.NonPublic | BindingFlags.Instance);
-        private bool replayingChestFuse;
-        private static readonly MethodInfo fireplaceExtinguishMethod = typeof(FireplaceController).GetMethod("ExtinguishFire", BindingFlags.NonPublic | BindingFlags.Instance);
-        private uint localOriginBinding;
+        private static readonly FieldInfo ChestExtantFuseField;
+        private static readonly MethodInfo GungeonEggHatchMethod;
         /// <summary>
         /// Harmony prefix on the host's trap-request handler. It returns true to let the original
         /// handler run for any request that is not a fireplace extinguish (direction code 254). It
@@ -97,13 +88,12 @@ namespace EtgMultiplayer
             __instance.SendEnvironmentAck(source, 1, txn, id, 0f);
             return false;
         }
-        private static readonly MethodInfo MasteryFlippableCheckPitMethod = typeof(FlippableCover).GetMethod("CheckForPitFall", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo MasteryGungeonEggPickedUpField = typeof(GungeonEggItem).GetField("m_isPickedUp", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo MasteryGungeonEggIsPointOnFireMethod = typeof(GungeonEggItem).GetMethod("IsPointOnFire", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo MasteryGungeonEggCreateRewardMethod = typeof(GungeonEggItem).GetMethod("CreateEggReward", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo MasteryGungeonEggDelayedShardsMethod = typeof(GungeonEggItem).GetMethod("DelayedShardsSpawn", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo MasteryChestSecretRainbowRevealedField = typeof(Chest).GetField("IsSecretRainbowRevealed", BindingFlags.Instance | BindingFlags.Public);
-        private bool hosting;
+        private static readonly MethodInfo MasteryFlippableCheckPitMethod;
+        private static readonly FieldInfo MasteryGungeonEggPickedUpField;
+        private static readonly MethodInfo MasteryGungeonEggIsPointOnFireMethod;
+        private static readonly MethodInfo MasteryGungeonEggCreateRewardMethod;
+        private static readonly MethodInfo MasteryGungeonEggDelayedShardsMethod;
+        private static readonly FieldInfo MasteryChestSecretRainbowRevealedField;
 
         /// <summary>
         /// Host-only prefix on an incoming firing packet. It wakes the shop's room before the
@@ -143,16 +133,9 @@ namespace EtgMultiplayer
                 return;
             }
         }
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         private readonly HashSet<uint> appliedEnemyKillProgress = new HashSet<uint>();
-        private readonly Dictionary<int, uint> tableRevisions = new Dictionary<int, uint>();
-        private readonly Dictionary<int, byte> tableDirections = new Dictionary<int, byte>();
-        private readonly Dictionary<int, EnvironmentState> environmentStates = new Dictionary<int, EnvironmentState>();
         private readonly HashSet<int> clientChestFuseTimedOut = new HashSet<int>();
         private readonly Dictionary<int, float> gungeonEggRequestAt = new Dictionary<int, float>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
         /// <summary>
         /// Prefix on the fuse time-out path. It records which chest timed out on this client, then
         /// lets the original run. Replayed fuses are skipped, so the host's own replay never

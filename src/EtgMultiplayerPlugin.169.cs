@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using BepInEx;
 using Dungeonator;
-using Gungeon;
 using HarmonyLib;
 using System.Reflection;
 using System.Collections;

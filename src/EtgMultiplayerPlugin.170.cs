@@ -24,20 +24,7 @@ namespace EtgMultiplayer
         /// </summary>
         public static EtgMultiplayerPlugin Instance;
 
-        private const int TickSlotGoopRequest = 25;
-
-        private bool replayingTrap;
-        private bool hosting;
-        private int hostFloorCounter;
-        private int myFloor = -1;
-        private bool sessionStarted;
         private const float MagnificenceItemCap = 4096f;
-        private readonly Dictionary<uint, PendingEnemyHit> pendingEnemyHits;
-        private readonly List<AIActor> clientItemReplicaTargets;
-        private readonly Dictionary<int, EnemyState> enemyStates;
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds;
-        private readonly Dictionary<Projectile, uint> preparedProjectileIds;
-        private readonly Dictionary<int, Peer> remotePlayers;
         private static readonly FieldInfo PlayerOnDealtDamageField;
         private static readonly FieldInfo PlayerOnDealtDamageContextField;
         private static readonly FieldInfo PlayerOnKilledEnemyField;

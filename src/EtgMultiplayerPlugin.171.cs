@@ -1,6 +1,5 @@
 using HarmonyLib;
 using BepInEx;
-using Gungeon;
 using Dungeonator;
 using System;
 using System.Collections;
@@ -13,31 +12,17 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int EnemyBeamHoldLogLineCap = 240;
-        private static readonly MethodInfo YellowChamberDelayedDestroyMethod = AccessTools.Method(typeof(YellowChamberItem), "DelayedDestroy");
-        private const float EnemyShardBurstForceUnits = 100f;
-        /// <summary>
-        /// Compared against squared distances, so the limit is 64 world units.
-        /// </summary>
-        private const float MagnificenceItemCap = 4096f;
-        private const float MinimapWorldScale = 0.125f;
-        private static readonly MethodInfo AuraGetRangeMultiplierMethod = AccessTools.Method(typeof(AuraItem), "GetRangeMultiplier");
-        private static readonly MethodInfo AuraGetDamageMultiplierMethod = AccessTools.Method(typeof(AuraItem), "GetDamageMultiplier");
+        private static readonly MethodInfo YellowChamberDelayedDestroyMethod;
+        private static readonly MethodInfo AuraGetRangeMultiplierMethod;
+        private static readonly MethodInfo AuraGetDamageMultiplierMethod;
         private static DamageEnemiesInRadiusItem cachedBracketKeyPrefab;
 
-        public static EtgMultiplayerPlugin Instance;
-        private bool hosting;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         private int remoteYellowChamberFloor;
         private readonly Dictionary<int, AIActor> remoteYellowChamberCharmed = new Dictionary<int, AIActor>();
         private readonly List<int> remoteYellowChamberSlotsScratch = new List<int>();
         private int clientAuraFloor;
         private readonly Dictionary<int, float> clientAuraPendingDamage = new Dictionary<int, float>();
         private readonly Dictionary<int, float> clientAuraLastFlushAt = new Dictionary<int, float>();
-        private readonly List<AIActor> clientItemReplicaTargets = new List<AIActor>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
         /// <summary>
         /// Harmony prefix on the host. Returning true lets the original handler run for requests

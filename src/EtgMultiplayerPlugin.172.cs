@@ -8,32 +8,18 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        private bool hosting;
 
-        int hostFloorCounter;
-        bool sessionStarted;
-
-        // ---- Attribution slot for host-remote-player actives ----
-        int applyingEffectAttributionSlot;
-        readonly List<AIActor> clientItemReplicaTargets = new List<AIActor>();
 
         float appliedRemoteGundromedaFactor;
         float appliedRemoteEnemyBulletSpeedFactor;
 
-        static readonly FieldInfo PlayerItemIsCurrentlyActiveField =
-            AccessTools.Field(typeof(PlayerItem), "m_isCurrentlyActive");
-        static readonly FieldInfo PlayerItemActiveDurationField =
-            AccessTools.Field(typeof(PlayerItem), "m_activeDuration");
-        static readonly FieldInfo PlayerItemActiveElapsedField =
-            AccessTools.Field(typeof(PlayerItem), "m_activeElapsed");
-        static readonly FieldInfo ActiveSummonExtantCompanionField =
-            AccessTools.Field(typeof(ActiveSummonItem), "m_extantCompanion");
-        static readonly MethodInfo ActiveSummonDestroyCompanionMethod =
-            AccessTools.Method(typeof(ActiveSummonItem), "DestroyCompanion");
+        static readonly FieldInfo PlayerItemIsCurrentlyActiveField;
+        static readonly FieldInfo PlayerItemActiveDurationField;
+        static readonly FieldInfo PlayerItemActiveElapsedField;
+        static readonly FieldInfo ActiveSummonExtantCompanionField;
+        static readonly MethodInfo ActiveSummonDestroyCompanionMethod;
 
         // Cached prefabs and passive ID lists for host-side remote-peer stat tracking.
         static RadialCharmItem cachedRadialCharmPrefab;
@@ -306,8 +292,6 @@ namespace EtgMultiplayer
             }
         }
 
-        readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
 
         /// <summary>
         /// Only replicas that are alive and not IgnoreForRoomClear count, which matches what would

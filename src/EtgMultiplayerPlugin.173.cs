@@ -12,30 +12,16 @@ namespace EtgMultiplayer
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
     private const int GhostShotGunId = 197;
-    private const float MagnificenceItemCap = 4096f;
-    private uint environmentRequestCounter;
-    private CompatPickupWireMap pickupWireMap;
-    public static EtgMultiplayerPlugin Instance;
-    private int applyingEffectAttributionSlot;
-    private readonly List<AIActor> clientItemReplicaTargets = new List<AIActor>();
     /// <summary>
     /// This starts far in the past so the first request is not throttled.
     /// </summary>
     private float clientCatThroneLastSentAt = -100f;
-    private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-    private int hostFloorCounter;
-    private bool hosting;
-    private int myFloor;
-    private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-    private bool sessionStarted;
     private const int StatsEquipmentCapacity = 232;
 
-    private bool HasManualPeer;
-
-    private static readonly FieldInfo BarrageSynergyGunField = AccessTools.Field(typeof(BarrageSynergyProcessor), "m_gun");
-    private static readonly MethodInfo BarrageModuleAcquireTargetsMethod = AccessTools.Method(typeof(BarrageModule), "AcquireTargets");
-    private static readonly FieldInfo DownwellCooldownField = AccessTools.Field(typeof(DownwellBootsItem), "m_cooldown");
-    private static readonly FieldInfo OrbitalSynergyUpgradeActiveField = AccessTools.Field(typeof(IounStoneOrbitalItem), "m_synergyUpgradeActive");
+    private static readonly FieldInfo BarrageSynergyGunField;
+    private static readonly MethodInfo BarrageModuleAcquireTargetsMethod;
+    private static readonly FieldInfo DownwellCooldownField;
+    private static readonly FieldInfo OrbitalSynergyUpgradeActiveField;
     /// <summary>
     /// This static cache maps each goop to the single spawn item that throws it.
     /// </summary>

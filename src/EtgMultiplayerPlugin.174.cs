@@ -12,24 +12,14 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int BossRewardChestPacketSize = 50;
-        private const float CompanionStateInterval = 0.12f;
-        private const float MagnificenceItemCap = 4096f;
-        private static readonly FieldInfo PassiveGooperCachedGoopField = typeof(PassiveGooperItem).GetField("m_cachedGoop", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo JetpackSpriteField = typeof(JetpackItem).GetField("m_jetpackSprite", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo RemoteMineExtantEffectField = typeof(RemoteMineItem).GetField("extantEffect", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo GrappleModuleLastUserField = typeof(GrappleModule).GetField("m_lastUser", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo TargetedAttackReticleField = typeof(TargetedAttackPlayerItem).GetField("m_spawnedReticle", BindingFlags.Instance | BindingFlags.NonPublic);
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter, myFloor;
-        private bool sessionStarted;
-        private int applyingEffectAttributionSlot;
+        private static readonly FieldInfo PassiveGooperCachedGoopField;
+        private static readonly FieldInfo JetpackSpriteField;
+        private static readonly FieldInfo RemoteMineExtantEffectField;
+        private static readonly FieldInfo GrappleModuleLastUserField;
+        private static readonly FieldInfo TargetedAttackReticleField;
         private float clientPassiveGooperLastSentAt;
         private float clientWingsGoopLastSentAt;
         private float clientJetpackIgniteLastSentAt;
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
         private static void ClientPassiveGooperDoGoopPostfix(PassiveGooperItem __instance)
         {

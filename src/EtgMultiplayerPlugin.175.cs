@@ -13,15 +13,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Compared only against squared distances, so 4096 means 64 world units.
-        /// </summary>
-        private const float MagnificenceItemCap = 4096f;
 
-        private bool replayingBlank;
-        private bool replayingTrap;
-        private bool replayingEnvironment;
-        private bool localDowned;
 
         /// <summary>
         /// These reflection fields may be null, and every use checks for that first.
@@ -30,12 +22,6 @@ namespace EtgMultiplayer
         private static readonly FieldInfo ChestIsMimicField;
         private static readonly FieldInfo ChestIsGlitchChestField;
         private static readonly FieldInfo OrbitalFollowerOwnerField;
-
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
 
         private readonly Dictionary<int, int> hostRelodestoneTokens = new Dictionary<int, int>();
         private readonly Dictionary<int, int> hostFortuneFavorTokens = new Dictionary<int, int>();
@@ -47,7 +33,6 @@ namespace EtgMultiplayer
         /// send.
         /// </summary>
         private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
         private static bool ApplyTargetedTransmogrifyTrapPrefix(
             EtgMultiplayerPlugin __instance, int id,int slot, uint txn, PeerHandle source, Vector2 position, byte direction)

@@ -4,7 +4,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using BepInEx.Configuration;
 using Dungeonator;
-using Dungeonator.SerializedPathfinding;
 using FullSerializer;
 using HutongGames.PlayMaker;
 using UnityEngine;

@@ -11,28 +11,14 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Compared against squared distances, so requests are accepted up to 64 units between the
-        /// sender's last known position and the target (64 * 64 = 4096).
-        /// </summary>
-        private const float MagnificenceItemCap = 4096f;
-        private const int MaxDatagramsPerFrame = 200;
 
-        private static readonly FieldInfo BloodthirstPlayerField = typeof(Bloodthirst).GetField("m_player", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo BoomerangThrowerField = typeof(BoomerangProjectile).GetField("m_thrower", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo SpawnOnReloadGunField = typeof(SpawnObjectOnReloadPressed).GetField("m_gun", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo BasicBeamBonesField = typeof(BasicBeamController).GetField("m_extantBones", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo BloodthirstPlayerField;
+        private static readonly FieldInfo BoomerangThrowerField;
+        private static readonly FieldInfo SpawnOnReloadGunField;
+        private static readonly FieldInfo BasicBeamBonesField;
         private static readonly FieldInfo BasicBeamDistanceField = typeof(BasicBeamController).GetField("m_distance", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly MethodInfo BasicBeamGetBonePosMethod = typeof(BasicBeamController).GetMethod("GetBonePos", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static GameActorFireEffect cachedCompanionIgniteFireEffect;
+        private static readonly MethodInfo BasicBeamGetBonePosMethod;
 
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private int applyingEffectAttributionSlot;
-        private readonly List<AIActor> clientItemReplicaTargets = new List<AIActor>();
         // Bloodthirst throttle: 1フレーム=1datagramのスパムを0.2秒バッチ(≤5 datagram/秒)に間引く。
         private int clientBloodthirstFloor;
         private readonly Dictionary<int, float> clientBloodthirstPendingDamage = new Dictionary<int, float>();
@@ -41,8 +27,6 @@ namespace EtgMultiplayer
         private int clientBeamGoopFloor;
         private readonly Dictionary<int, float> clientBeamGoopLastSentAt = new Dictionary<int, float>();
         private readonly List<Vector2> clientBeamGoopScratchBones = new List<Vector2>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
         /// <summary>
         /// Runs after the aura's movement update on the client. Only the primary player's own aura

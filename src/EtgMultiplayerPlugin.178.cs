@@ -13,29 +13,18 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int GhostShotGunId = 197;
-        /// <summary>
-        /// This is compared with squared distances, so it means a 64-unit radius (64 * 64 = 4096).
-        /// </summary>
-        private const float MagnificenceItemCap = 64f * 64f;
         /// <summary>
         /// These reflected members can be null if the game type lacks them, so every use checks for
         /// null first.
         /// </summary>
-        private static readonly FieldInfo KthuliberSoulEnemyField = typeof(KthuliberProjectileController).GetField("m_enemy", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo MicroCuccoOwnerField = typeof(MicroCuccoController).GetField("m_owner", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo MicroCuccoTargetField = typeof(MicroCuccoController).GetField("m_target", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo KiPulseActivatedField = typeof(KiPulseItem).GetField("m_activated", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly MethodInfo KiPulseActivateMethod = typeof(KiPulseItem).GetMethod("Activate", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo KthuliberSoulEnemyField;
+        private static readonly FieldInfo MicroCuccoOwnerField;
+        private static readonly FieldInfo MicroCuccoTargetField;
+        private static readonly FieldInfo KiPulseActivatedField;
+        private static readonly MethodInfo KiPulseActivateMethod;
         private static GameActorCharmEffect cachedStandardCharmEffect;
         private static GameActorSpeedEffect cachedStandardSlowEffect;
 
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private int applyingEffectAttributionSlot;
         /// <summary>
         /// Scratch buffer reused across calls to avoid allocating a new list each time.
         /// </summary>
@@ -44,10 +33,6 @@ namespace EtgMultiplayer
         private readonly HashSet<int> clientGoopDoerSentEnemies = new HashSet<int>();
         private int clientBlackRevolverFloor = -1;
         private readonly HashSet<uint> clientBlackRevolverRedirectedIds = new HashSet<uint>();
-        private readonly Dictionary<int,EnemyState> enemyStates = new Dictionary<int,EnemyState>();
-        private readonly Dictionary<uint,NetworkProjectile> hostProjectiles = new Dictionary<uint,NetworkProjectile>();
-        private readonly Dictionary<Projectile,uint> remoteProjectileIds = new Dictionary<Projectile,uint>();
-        private readonly Dictionary<int,Peer> remotePlayers = new Dictionary<int,Peer>();
 
         private static bool ApplyCheeseWheelEatEnemyTrapPrefix(EtgMultiplayerPlugin __instance,int id,int slot,uint txn,PeerHandle source,Vector2 position,byte direction)
         {

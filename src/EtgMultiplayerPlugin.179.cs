@@ -10,26 +10,15 @@ using UnityEngine;
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
         private const int GoopBaselineInstallCellsPerFrame = 192;
-        private const float MagnificenceItemCap = 4096f;
-        private const int MaxDatagramsPerFrame = 200;
-        private DevolverScope devolverScope;
         /// <summary>
         /// Thread-static marker naming the transmog item whose beam tick is running; zero means no
         /// tick, and the transmogrify prefix then reports nothing.
         /// </summary>
         [ThreadStatic] private static int clientBeamTransmogItemId;
-        private static GameActorCharmEffect cachedStandardCharmEffect;
-        private static GameActorSpeedEffect cachedStandardSlowEffect;
-        private static readonly Dictionary<int, GameActorSpeedEffect> cachedDynamicSlowEffects = new Dictionary<int, GameActorSpeedEffect>();
+        private static readonly Dictionary<int, GameActorSpeedEffect> cachedDynamicSlowEffects;
         private static GameActorBleedEffect cachedStandardBleedEffect;
         private static GameActorCheeseEffect cachedStandardCheeseEffect;
 
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private int applyingEffectAttributionSlot;
         private int clientStatusEffectFloor;
         private readonly Dictionary<int, float> clientCharmStatusLastSentAt = new Dictionary<int, float>();
         private readonly Dictionary<int, float> clientSpeedStatusLastSentAt = new Dictionary<int, float>();
@@ -37,11 +26,6 @@ namespace EtgMultiplayer {
         private readonly Dictionary<int, float> clientCheeseStatusLastSentAt = new Dictionary<int, float>();
         private int clientBeamTransmogFloor;
         private readonly HashSet<int> clientBeamTransmogSentEnemies = new HashSet<int>();
-        private int clientOnKillSynergyFloor;
-        private readonly Dictionary<int, int> clientOnKillSynergyGunByEnemy = new Dictionary<int, int>();
-        private readonly Dictionary<int, float> clientOnKillSynergyAtByEnemy = new Dictionary<int, float>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
         /// <summary>
         /// GameActor.ApplyEffect hook. Synced client: after a charm, slow, bleed or cheese effect

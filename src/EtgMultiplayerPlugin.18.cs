@@ -10,7 +10,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
 
         private const float EnemyShardBurstForceUnits = 100f;
 
@@ -18,24 +17,14 @@ namespace EtgMultiplayer
         /// Counts frames rejected for an out-of-range sprite id.
         /// </summary>
         private long bigShotgunInvalidSpriteId;
-        private static readonly FieldInfo blackHoleRadiusSquared =
-            AccessTools.Field(typeof(BlackHoleDoer), "m_cachedRadiusSquared");
-        private static readonly FieldInfo blackHolePlanetsEaten =
-            AccessTools.Field(typeof(BlackHoleDoer), "PlanetsEaten");
-        private static readonly FieldInfo blackHoleOuterLimits =
-            AccessTools.Field(typeof(BlackHoleDoer), "m_hasEnteredOuterLimits");
+        private static readonly FieldInfo blackHoleRadiusSquared;
+        private static readonly FieldInfo blackHolePlanetsEaten;
+        private static readonly FieldInfo blackHoleOuterLimits;
         private static Func<BlackHoleDoer, SpeculativeRigidbody, bool>
             blackHoleAdjustBody;
         private static Func<BlackHoleDoer, DebrisObject, bool>
             blackHoleAdjustDebris;
         private uint blackHoleSequence;
-        private uint currentEnvelopeBinding;
-        private PeerHandle manualPeer;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         private readonly Dictionary<Transform, LocalBigShotgunVisual>
             localBigShotgunVisuals =
             new Dictionary<Transform, LocalBigShotgunVisual>();
@@ -63,13 +52,8 @@ namespace EtgMultiplayer
         /// Slot credited with effects applied during the current call; the host's own slot is 0.
         /// </summary>
         private int applyingEffectAttributionSlot;
-        private readonly Dictionary<PeerHandle, Peer> peers =
-            new Dictionary<PeerHandle, Peer>();
         private readonly List<AIActor> playerProjectileTargets =
             new List<AIActor>();
-        private readonly
-            Dictionary<Projectile, uint> remoteProjectileIds =
-            new Dictionary<Projectile, uint>();
 
         /// <summary>
         /// A peer may only send frames for its own assigned slot, and only while its lease for that

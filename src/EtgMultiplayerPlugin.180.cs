@@ -21,26 +21,14 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     /// </summary>
     private static FieldInfo blinkBulletClearOwnerField;
     private static bool blinkBulletClearOwnerFieldSearched;
-    [ThreadStatic] private static EtgMultiplayerPlugin.PlayerExplosionSource pendingPlayerExplosionSource;
     private static int clientActiveShieldClearDepth;
     private static readonly FieldInfo OrbitalCurrentTargetField;
     private static readonly FieldInfo OrbitalRetargetTimerField;
 
-    // Generic projectile targeting uses only the local replica when it was
-    // originated by this client's PlayerController; every non-owner path still
-    // defers to vanilla.
-    [ThreadStatic] private static int clientReplicaHasActiveEnemiesDepth;
-    [ThreadStatic] private static int clientProjectileRoomTargetsDepth;
     /// <summary>
     /// Per iterator type cache of the Projectile field, including types that have none.
     /// </summary>
-    private static readonly Dictionary<Type, FieldInfo> iteratorProjectileOwnerFields = new Dictionary<Type, FieldInfo>();
-
-    private bool hosting;
-    public static EtgMultiplayerPlugin Instance;
-    private int hostFloorCounter;
-    private int myFloor;
-    private bool sessionStarted;
+    private static readonly Dictionary<Type, FieldInfo> iteratorProjectileOwnerFields;
 
     // RoomHandler allocates a fresh collection for ordinary targeting. A
     // reused buffer keeps the client path allocation-free.
@@ -60,11 +48,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     /// </summary>
     private readonly Dictionary<int, float> clientOnKillSynergyAtByEnemy  = new Dictionary<int, float>();
 
-    private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-    private readonly Dictionary<uint, NetworkProjectile> hostProjectiles = new Dictionary<uint, NetworkProjectile>();
-    private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
     private readonly Dictionary<ProjectileResourceKey, Projectile> enemyBulletTemplates = new Dictionary<ProjectileResourceKey, Projectile>();
-    private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
     private void TryTriggerClientOnKilledSynergy(PlayerController local, HealthHaver target, int enemyId) {
         if (local == null || enemyId <= 0 || clientOnKillSynergyFloor != myFloor) return;

@@ -9,15 +9,8 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// These lookups give null when a member is not found. Every use checks for null and skips
-        /// that step.
-        /// </summary>
-        private static readonly FieldInfo OrbitalFollowerOwnerField =
-            typeof(PlayerOrbitalFollower).GetField("m_owner", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        private static readonly FieldInfo BehaviorBaseAiActorField =
-            typeof(BehaviorBase).GetField("m_aiActor", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        private static readonly FieldInfo BehaviorBaseAiActorField;
 
         /// <summary>
         /// Per-thread nesting counter, not a flag. Each scoping prefix below adds one and sets its
@@ -28,44 +21,32 @@ namespace EtgMultiplayer
         [ThreadStatic]
         private static int clientProjectileRoomTargetsDepth;
 
-        private static readonly FieldInfo OrbitalFollowerCurrentTargetField =
-            typeof(PlayerOrbitalFollower).GetField("m_currentTarget", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo OrbitalFollowerCurrentTargetField;
 
-        private static readonly FieldInfo OrbitalFollowerRetargetTimerField =
-            typeof(PlayerOrbitalFollower).GetField("m_retargetTimer", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo OrbitalFollowerRetargetTimerField;
 
-        private static readonly FieldInfo HoveringGunOwnerField =
-            typeof(HoveringGunController).GetField("m_owner", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo HoveringGunOwnerField;
 
-        private static readonly FieldInfo ShootVolleyObjectPlayerField =
-            typeof(ShootVolleyFromObjectSynergyProcessor).GetField("m_player", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo ShootVolleyObjectPlayerField;
 
-        private static readonly FieldInfo AmbientSynergyGunField =
-            typeof(AmbientProjectileSynergyProcessor).GetField("m_gun", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo AmbientSynergyGunField;
 
-        private static readonly FieldInfo CompanionControllerOwnerField =
-            typeof(CompanionController).GetField("m_owner", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        private static readonly FieldInfo CompanionControllerOwnerField;
 
-        private static readonly FieldInfo MonsterBallContainsEnemyField =
-            typeof(MonsterBallItem).GetField("m_containsEnemy", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        private static readonly FieldInfo MonsterBallContainsEnemyField;
 
-        private static readonly FieldInfo MonsterBallStoredGuidField =
-            typeof(MonsterBallItem).GetField("m_storedEnemyGuid", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        private static readonly FieldInfo MonsterBallStoredGuidField;
 
-        private static readonly MethodInfo MonsterBallHandleTossedMethod =
-            typeof(MonsterBallItem).GetMethod("HandleTossed", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        private static readonly MethodInfo MonsterBallHandleTossedMethod;
 
-        private static readonly MethodInfo MonsterBallHandleActiveTossedMethod =
-            typeof(MonsterBallItem).GetMethod("HandleActiveTossed", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        private static readonly MethodInfo MonsterBallHandleActiveTossedMethod;
 
-        private static readonly PropertyInfo PlayerItemIsCurrentlyActiveProperty =
-            typeof(PlayerItem).GetProperty("IsCurrentlyActive", BindingFlags.Instance | BindingFlags.Public);
+        private static readonly PropertyInfo PlayerItemIsCurrentlyActiveProperty;
 
         /// <summary>
         /// Selects the ApplyCooldown overload that takes a single PlayerController.
         /// </summary>
-        private static readonly MethodInfo PlayerItemApplyCooldownMethod =
-            typeof(PlayerItem).GetMethod("ApplyCooldown", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new Type[] { typeof(PlayerController) }, null);
+        private static readonly MethodInfo PlayerItemApplyCooldownMethod;
 
         private static FieldInfo activeSummonLifespanOwnerField;
         private static bool activeSummonLifespanOwnerFieldSearched;
@@ -772,8 +753,6 @@ namespace EtgMultiplayer
             }
         }
 
-        public static EtgMultiplayerPlugin Instance;
-
         /// <summary>
         /// Keyed by the host's enemy id, the same id sent in capture requests.
         /// </summary>
@@ -782,15 +761,11 @@ namespace EtgMultiplayer
         /// Keyed by player slot, the slot given in trap requests.
         /// </summary>
         private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly List<AIActor> clientProjectileRoomTargetsScratch = new List<AIActor>();
 
-        private bool hosting;
         /// <summary>
         /// Host floor numbering. Peer and enemy floors are compared against it on the host, and
         /// myFloor is used on the client.
         /// </summary>
         private int hostFloorCounter;
-        private bool sessionStarted;
-        private int myFloor = 0;
     }
 }

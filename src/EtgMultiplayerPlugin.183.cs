@@ -11,12 +11,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const string AuthoredAudioSwitchGroup = "WPN_Guns";
-        private const string BulletBrosIntroClip = "intro";
-        private const string MeduziMuzzleGuid = "c367f00240a64d5d9f3c26484dc35833";
 
-        private int authoredAudioPostsInFlight;
-        private ulong authoredAudioSequence;
         /// <summary>
         /// Per thread and nonzero while replayed audio is playing natively; switch capture is
         /// skipped then so replayed sound is not captured again.
@@ -26,15 +21,10 @@ namespace EtgMultiplayer
         private bool clientMeduziIntroStarted;
         private AIActor clientMeduziIntroActor;
         private int clientMeduziIntroId;
-        private static readonly bool MeduziAnimationTraceEnabled =
-            Environment.GetEnvironmentVariable("ETGMP_MEDUZI_ANIMATION_TRACE") == "1";
         private int meduziAnimationReplayDepth;
         private int meduziPendingBodyCursor;
         [ThreadStatic]
         private static MeduziBodyBehaviorScope meduziBodyBehaviorScope;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private AuthoredAudioJournal<AuthoredAudioObservation> authoredAudioJournal;
         private readonly Dictionary<int, MeduziAnimationSample> meduziUnderwaterSamples;
         private readonly Dictionary<int, MeduziAnimationSample> meduziUnitySamples;
         private readonly Dictionary<int, MeduziBodyReplay> meduziBodyReplays;
@@ -105,7 +95,7 @@ namespace EtgMultiplayer
             {
                 ObserveAuthoredAudio(origin, state, emitter, bank, 4, 0u,
                     enemyOwner, emitterOwner, serial,
-                    AuthoredAudioObservationOperation.SwitchEvent);
+                    AuthoredAudioDeliveryWire.Switch);
             }
             finally
             {

@@ -8,18 +8,8 @@ using HarmonyLib;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        /// <summary>
-        /// Also written as a single byte at packet offset 7, so the value must stay within 0-255.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        private const string MeduziMuzzleGuid = "c367f00240a64d5d9f3c26484dc35833";
-        private const float MinimapWorldScale = 0.125f;
-        private const uint Magic = 1296520261u;
         private int meduziArcReplayDepth;
         private uint meduziSequence;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         private readonly Dictionary<MeduziDeathController, ushort> meduziCorpseOwners = new Dictionary<MeduziDeathController, ushort>();
         private readonly Queue<ushort> meduziCorpseOutbound = new Queue<ushort>();
         private readonly HashSet<ushort> meduziCorpseTerminals = new HashSet<ushort>();
@@ -32,8 +22,6 @@ namespace EtgMultiplayer {
         private readonly HashSet<uint> meduziArcLogs = new HashSet<uint>();
         private readonly HashSet<string> meduziProjectileLogs = new HashSet<string>();
         private readonly List<uint> meduziArcScratch = new List<uint>();
-        private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles = new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<Projectile, uint> hostProjectileIds = new Dictionary<Projectile, uint>();
 
         private void InstallMeduziCorpseHooks(Harmony harmony) {
             harmony.Patch(AccessTools.Method(typeof(MeduziDeathController), "OnBossDeath"),

@@ -11,14 +11,9 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
         private const string KeybulletBlendShader = "Brave/LitBlendUber";
-        private const string MeduziMuzzleGuid = "c367f00240a64d5d9f3c26484dc35833";
-        private const uint Magic = 1296520261u;
-        private const int TrapOwnerFamily = 65535;
         private static readonly bool MeduziAnimationTraceEnabled;
 
-        private uint meduziSequence;
         private static readonly FieldInfo MeduziStateField;
         private static readonly FieldInfo MeduziTransparencyField;
 
@@ -167,7 +162,6 @@ namespace EtgMultiplayer
             TraceMeduziVisualBody(id, actorForTrace(id));
         }
 
-        private readonly Dictionary<int, BossChildren> bossChildren = new Dictionary<int, BossChildren>();
         private readonly Dictionary<int, uint> meduziVisualSequences = new Dictionary<int, uint>();
         private readonly Dictionary<int, bool> meduziGunApplied = new Dictionary<int, bool>();
         private readonly Dictionary<int, byte> meduziLastCapturedFlags = new Dictionary<int, byte>();
@@ -182,9 +176,6 @@ namespace EtgMultiplayer
         private readonly List<ClientMeduziStoneWave> clientMeduziStoneWaves = new List<ClientMeduziStoneWave>();
         private readonly Dictionary<int, uint> meduziEventSeen = new Dictionary<int, uint>();
         private readonly Dictionary<int, MeduziPendingEvent> meduziPendingEvents = new Dictionary<int, MeduziPendingEvent>();
-private bool verboseLogs;
-public static EtgMultiplayerPlugin Instance;
-private bool hosting;
         private void EnsureMeduziShooterVisual(AIActor actor)
         {
             if (actor == null || actor.aiShooter == null) return;

@@ -12,35 +12,19 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float PanelDesignWidth = 1280f;
-        private const float PanelDesignHeight = 720f;
         // 通知对端离开会话
         private const byte MsgLeaveSession = 126;
         private Coroutine coopPastExitWaitRoutine;
         private float keyConflictScanAt;
         private MainMenuFoyerController networkMainMenu;
-        private dfPanel networkMenu;
         private NetworkMenuView networkMenuView = NetworkMenuView.Closed;
         private PauseMenuController configuredPauseMenu;
         private bool leavingSession;
         private static bool lastUiLanguageEn;
         private static bool uiLanguageInitialized;
         private bool reopenNetworkMenuAfterLeave;
-        private PeerHandle manualPeer;
-        private bool HasManualPeer;
-        private bool hosting;
-        private bool panelOpen;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         private SettlementViewModel settlementView;
         private float reopenNetworkMenuAt;
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private string linkError;
-        /// <summary>
-        /// Maps local projectiles to their remote ids. Removal from this map is what the blank
-        /// hooks treat as the projectile having been cleared.
-        /// </summary>
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
 
         private void InstallMeleeBlankHooks(Harmony harmony)
         {

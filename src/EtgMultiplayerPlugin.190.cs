@@ -16,23 +16,8 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const float EnemyShardBurstForceUnits = 100f;
-        private const int TickSlotGoopBaselineOutbox = 27;
-        private FloorDescriptor currentFloorDescriptor;
-        private FloorDescriptor clientLoadingFloor;
-        private byte lobbyMembers;
         private float localGhostSpeed;
-        private Guid participantId;
-        private float coopLifeSendTimer;
-        private bool localDowned;
         private Vector2 localDownAnchor;
-        private byte localLifePhase;
-        private float localRecoveryStart;
-        private dfPanel networkMenu;
-        private NetworkMenuView networkMenuView;
-
-        private bool allowMidRunJoin;
 
         private int lastPublishedInRunPeerCount = -1;
         private bool lastPublishedMidRunJoinAllowed;
@@ -40,22 +25,9 @@ namespace EtgMultiplayer
         private bool clientHotJoinWarpPending;
         private int clientHotJoinWarpFloor;
 
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private int lastFollowedFloor;
-        private bool sessionStarted;
-        private bool settlementPending;
-        private bool settlementFinalized;
-        private readonly HashSet<RoomHandler> ghostExploredRooms = new HashSet<RoomHandler>();
-        private readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
         private readonly HashSet<int> midRunGhostWaitSlots = new HashSet<int>();
         private readonly HashSet<int> midRunCatchUpPendingSlots = new HashSet<int>();
         private readonly Dictionary<Guid, int> midRunCatchUpGrantedFloorByParticipant = new Dictionary<Guid, int>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private PlayerVitals localVitals;
 
         private void ToggleAllowMidRunJoin()
         {

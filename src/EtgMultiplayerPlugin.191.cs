@@ -12,8 +12,6 @@ using LightType = UnityEngine.LightType;
 using DirectionType = DirectionalAnimation.DirectionType;
 using FlipType = DirectionalAnimation.FlipType;
 using Dungeonator;
-using FullInventory;
-using MiniUI;
 using UnityEngine.Rendering;
 
 namespace EtgMultiplayer

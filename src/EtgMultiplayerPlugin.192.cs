@@ -19,13 +19,7 @@ namespace EtgMultiplayer
         /// 131109, and 131109&amp;0xffff = 37.
         /// </summary>
         private const int TrapOwnerFamily=0xffff;
-        private const int TickSlotExitGate=19;
-        private const int TickSlotGoop=23;
-        private const int TickSlotGoopRequest=25;
-        private const int TickSlotGoopBaselineOutbox=27;
         private const int TickSlotGoopBaselineInstall=29;
-        private const int TickSlotSettlement=33;
-        private const int TickSlotFlipMonitor=34;
         private MimicBeamTemplate mimicBeamTemplate;
         private MimicBeamTemplate beholsterBeamTemplate;
         private MimicBeamTemplate metalGearRatBeamTemplate;
@@ -36,10 +30,7 @@ namespace EtgMultiplayer
             mimicBeamTxVisible,mimicBeamTxCease,mimicBeamRxVisible,mimicBeamRxCease,
             mimicBeamGeometryRejected;
         private float mimicBeamDiagAt;
-        private StatusLogSample mimicBeamStatusLog; private bool hosting;
-        private int myFloor; private bool sessionStarted;
-        /// <summary>
-        /// Host beams and client views are keyed by the packed beam id; candidates are keyed by
+        private StatusLogSample mimicBeamStatusLog;                 /// Host beams and client views are keyed by the packed beam id; candidates are keyed by
         /// enemy id only.
         /// </summary>
         private readonly HashSet<int> hostMimicBeamCandidates=new HashSet<int>();
@@ -57,7 +48,6 @@ namespace EtgMultiplayer
         private readonly List<int> mimicBeamOwnerRemoved=new List<int>();
         private MimicBeamWire.Replay mimicBeamReplay=new MimicBeamWire.Replay();
         private readonly Dictionary<string,MimicBeamTemplate> genericBeamTemplates=new Dictionary<string,MimicBeamTemplate>();
-        private readonly Dictionary<int,EnemyState> enemyStates=new Dictionary<int,EnemyState>();
         private MimicBeamTemplate GetBeholsterBeamTemplate()
         {
             // The template is cached after the first attempt even when no collection was found.

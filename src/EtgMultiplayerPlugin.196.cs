@@ -10,10 +10,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
         private const float EnemyStatusFastInterval = 0.033f;
-        private const int TrapOwnerFamily = 65535;
-        private const float OccDiagFullTarget = 0.99f;
         private const GungeonFlags PunchoutCompletedFlag = (GungeonFlags)171003;
         private const GungeonFlags PunchoutWonFlag = (GungeonFlags)20121;
 
@@ -28,32 +25,21 @@ namespace EtgMultiplayer
         private uint minigameSequence;
         private float minigameStateTimer;
         private bool minigameTerminalSent;
-        private MinigameOutcome minigamePendingOutcome;
         private byte minigameTerminalOutcome;
-        private byte minigameTerminalWinner;
         private byte minigameTerminalKeys;
         private int[] minigameTerminalRewards;
         private bool minigameHooksInstalled;
         private PunchoutController parallelPunchoutLocal;
-        private MinigameOutcome parallelPunchoutPendingOutcome;
         private byte parallelPunchoutActiveSessionId;
         private bool parallelPunchoutPitfallHeld;
         private bool parallelPunchoutSpawningOutcome;
         private bool parallelPunchoutClientFinished;
         private bool parallelPunchoutHasLastTerminal;
         private ParallelPunchoutTerminal parallelPunchoutLastTerminal;
-        private PeerHandle manualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        private readonly MinigameAuthorityState minigameAuthority = new MinigameAuthorityState();
         private readonly List<byte> minigameConnected = new List<byte>();
         private readonly bool[] minigamePressed = new bool[7];
         private bool parallelPunchoutMode;
         private readonly ParallelPunchoutState parallelPunchoutState = new ParallelPunchoutState();
-        private readonly float[] parallelPunchoutTerminalRetryAt = new float[4];
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
 
         private void InstallMinigameAuthorityHooks(Harmony harmony)
         {

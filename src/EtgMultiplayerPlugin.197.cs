@@ -7,15 +7,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float CompanionProxyGraceSeconds = 1.6f;
-        private const float EnemyShardBurstForceUnits = 100f;
         private const float ShrineInteractRangeSq = 25f;
-        private dfLabel minigameResultLabel;
-        private float minigameResultTimer;
-        private byte minigameTerminalOutcome;
-        private byte minigameTerminalWinner;
-        private byte minigameTerminalKeys;
-        private int[] minigameTerminalRewards;
         private PunchoutView minigameView;
         private float minigameCollectionRefresh;
         private bool minigameSourceCollected;
@@ -27,8 +19,6 @@ namespace EtgMultiplayer
         private readonly MinigameAuthorityState minigameAuthority = new MinigameAuthorityState();
         private readonly List<tk2dSpriteCollectionData> minigameCollections = new List<tk2dSpriteCollectionData>();
         private readonly Dictionary<uint, tk2dSpriteCollectionData> minigameCollectionMap = new Dictionary<uint, tk2dSpriteCollectionData>();
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
 
         private void ApplyPunchoutSnapshot(byte[] data)
         {

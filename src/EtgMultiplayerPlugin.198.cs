@@ -10,50 +10,20 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
         private const string MinigameInput = "etgm-minigame";
         private const float ParallelPunchoutMaxWaitAfterFirstSeconds = 135f;
 
-        public static EtgMultiplayerPlugin Instance;
-        PeerHandle manualPeer;
-        bool hosting;
-        bool localDowned;
-        int hostFloorCounter;
-        byte mySlot = 0;
-        MinigameAuthorityState minigameAuthority = new MinigameAuthorityState();
-        bool[] minigamePressed = new bool[5];
-        PunchoutController minigamePunchout;
-        PunchoutAIActor minigameOpponent;
-        dfLabel minigameResultLabel;
-        float minigameResultTimer;
-        byte minigameActionSlot, minigameActionRound;
-        uint minigameSequence;
-        float minigameStateTimer;
-        bool minigameTerminalSent;
         MinigameOutcome minigamePendingOutcome = MinigameOutcome.None;
-        PunchoutView minigameView;
-        readonly List<tk2dSpriteCollectionData> minigameCollections = new List<tk2dSpriteCollectionData>();
-        readonly Dictionary<uint, tk2dSpriteCollectionData> minigameCollectionMap = new Dictionary<uint, tk2dSpriteCollectionData>();
-        float minigameCollectionRefresh;
-        bool minigameSourceCollected;
-        GameObject minigameSourcePrefab;
-        readonly ParallelPunchoutState parallelPunchoutState = new ParallelPunchoutState();
-        PunchoutController parallelPunchoutLocal;
         MinigameOutcome parallelPunchoutPendingOutcome = MinigameOutcome.None;
         byte parallelPunchoutSessionCounter;
-        byte parallelPunchoutActiveSessionId;
         byte parallelPunchoutSettledSessionId;
         byte parallelPunchoutStartFlags;
         float parallelPunchoutStartResendTimer;
         float parallelPunchoutSyncTimer;
-        bool parallelPunchoutHasLastTerminal;
-        ParallelPunchoutTerminal parallelPunchoutLastTerminal;
         ParallelPunchoutStatus parallelPunchoutLastStatus;
         bool parallelPunchoutPostFightSpawned;
-        bool parallelPunchoutClientFinished;
         ParallelPunchoutReport parallelPunchoutClientFinalReport;
-        static readonly MethodInfo PunchoutTeardownMethod = typeof(PunchoutController).GetMethod(
-            "Teardown", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        static readonly MethodInfo PunchoutTeardownMethod;
         /// <summary>
         /// One terminal retry time per co-op slot 0..3.
         /// </summary>

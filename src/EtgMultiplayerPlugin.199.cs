@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using Dungeonator;
 using HarmonyLib;
-using MiniJSON;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,52 +15,17 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 0xff;
-        private const float EnemyShardBurstForceUnits = 100f;
 
-        private CompatPickupWireMap pickupWireMap;
-
-        private bool localDowned = false;
-
-        private dfLabel minigameResultLabel = null;
-        private float minigameResultTimer = 0f;
-        private uint minigameSequence = 0;
-        private byte minigameTerminalOutcome = 0;
         private byte minigameTerminalWinner = byte.MaxValue;
-        private byte minigameTerminalKeys = 0;
-        private int[] minigameTerminalRewards = null;
 
-        private PunchoutController parallelPunchoutLocal = null;
-        private MinigameOutcome parallelPunchoutPendingOutcome = MinigameOutcome.None;
-        private byte parallelPunchoutActiveSessionId = 0;
-        private byte parallelPunchoutStartFlags = 0;
-        private float parallelPunchoutStartResendTimer = 0f;
-        private float parallelPunchoutSyncTimer = 0f;
-        private bool parallelPunchoutPitfallHeld = false;
-        private bool parallelPunchoutSpawningOutcome = false;
-        private bool parallelPunchoutPostFightSpawned = false;
-        private bool parallelPunchoutClientFinished = false;
-        private ParallelPunchoutReport parallelPunchoutClientFinalReport = default(ParallelPunchoutReport);
-        private byte parallelPunchoutSettledSessionId = 0;
-        private bool parallelPunchoutHasLastTerminal = false;
-        private ParallelPunchoutTerminal parallelPunchoutLastTerminal = default(ParallelPunchoutTerminal);
-        private ParallelPunchoutStatus parallelPunchoutLastStatus = default(ParallelPunchoutStatus);
         private dfLabel parallelWaitingLabel = null;
-        private RoomHandler parallelPunchoutLastWakeRoom = null;
-        private bool hosting = false;
-        public static EtgMultiplayerPlugin Instance = null;
-        private bool sessionStarted = false;
         private bool applicationQuitting = false;
 
-        private bool parallelPunchoutMode = false;
-        private readonly ParallelPunchoutState parallelPunchoutState = new ParallelPunchoutState();
         /// <summary>
         /// Holds 14 drop positions: 6 key slots, then 8 reward slots, the same layout as the bits
         /// of deliveredMask.
         /// </summary>
         private readonly Vector2[] parallelPunchoutLootPositions = new Vector2[14];
-        private readonly DeferredRewardLedger parallelPunchoutRewardLedger = new DeferredRewardLedger();
-        private Action<string> parallelPunchoutLogDelegate;
 
         /// <summary>
         /// Materializes one mask-guarded deferred loot drop at absolute authored RatRoom grid cells.
@@ -987,6 +951,5 @@ namespace EtgMultiplayer
         }
 
         private const string MinimapMarkerPrefix = "etgm-minimap-slot";
-        private const float MinimapWorldScale = 0.125f;
     }
 }

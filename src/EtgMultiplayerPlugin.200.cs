@@ -10,31 +10,13 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        byte mySlot;
-        int hostFloorCounter;
 
-        int myFloor;
-        bool sessionStarted;
-        bool personalPauseActive;
-        bool settlementPending;
-        bool settlementFinalized;
-        readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
-        const float MinimapWorldScale = 0.125f;
         readonly Dictionary<int, GameObject> minimapMarkers = new Dictionary<int, GameObject>();
         readonly Dictionary<int, GameObject> ghostMinimapIcons = new Dictionary<int, GameObject>();
         readonly List<int> scratchMinimapLive = new List<int>();
-        readonly HashSet<RoomHandler> pendingPartyExploredMinimapRooms =
-            new HashSet<RoomHandler>(ReferenceEqualityComparer<RoomHandler>.Instance);
-        readonly List<RoomHandler> scratchPartyExploredRooms = new List<RoomHandler>();
         readonly List<int> scratchMinimapStale = new List<int>();
-        readonly Dictionary<int, GameObject> ghosts = new Dictionary<int, GameObject>();
-        readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        bool clientBossIntro;
         Minimap bossIntroMinimap;
         bool bossSavedPreventMinimap;
-        bool localDowned;
-        bool gameOverRequested;
         long minimapMarkersBuilt;
         long minimapMarkersReleased;
         long minimapMarkerFrames;

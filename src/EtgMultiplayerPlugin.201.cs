@@ -15,7 +15,6 @@ using InControl;
 
 namespace EtgMultiplayer
 {
-	[BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
 	public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 	{
 		const string MetalSkinShaderName = "Brave/ItemSpecific/MetalSkinShader";
@@ -45,22 +44,15 @@ namespace EtgMultiplayer
 		CompositeHostTransport hybridHostTransport;
 		ITransport boundReceiveTransport;
 		TransportKind activeTransportKind;
-		static SteamBackendKind requestedSteamBackend = SteamBackendKind.Sockets;
+		static SteamBackendKind requestedSteamBackend;
 
-		PeerHandle manualPeer;
-		bool HasManualPeer;
 		IPEndPoint pendingConnectEndpoint;
-		bool hosting;
-		bool listenFailed;
-		public static EtgMultiplayerPlugin Instance;
 
-		bool sessionStarted;
 		EnumWindowsProc windowLookupProc;
 		nint windowLookupUnity;
 		nint windowLookupResult;
 		nint windowLookupHiddenFallback;
 		System.Text.StringBuilder windowLookupClassBuf;
-		SteamLobbySession steamLobby;
 
 		[DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr lParam);
 		[DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
@@ -69,12 +61,9 @@ namespace EtgMultiplayer
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassName(IntPtr hWnd, System.Text.StringBuilder text, int maxCount);
 
 		readonly HashSet<MirrorController> mirrorShatters = new HashSet<MirrorController>();
-		readonly HashSet<MirrorController> remoteClientMirrorShatters = new HashSet<MirrorController>();
-		readonly HashSet<MirrorController> localClientMirrorCursePending = new HashSet<MirrorController>();
 
 		float linkSilenceLastFrame;
 		float lastDownlinkGapEndedAt;
-		float sinceLastRx;
 
 		void InstallMirrorShatterHooks(Harmony harmony)
 		{

@@ -29,17 +29,12 @@ namespace EtgMultiplayer
             replicaOutlineFailures, replicaOutlineExceptions;
         static readonly bool replicaStrictOff;
         int replicaStrictOffCount;
-        int myFloor;
-        bool sessionStarted;
         int replicaSpawnLogs;
         readonly Dictionary<int,List<BulletKingToadieWire.Record>> pendingToadieEvents=
             new Dictionary<int,List<BulletKingToadieWire.Record>>();
         readonly HashSet<int> pendingTransmogrifiedIds=new HashSet<int>();
         readonly HashSet<string> loggedDummyTypes=new HashSet<string>();
-        readonly Dictionary<int,EnemyDeathDescriptor> pendingDeathDescriptors=
-            new Dictionary<int,EnemyDeathDescriptor>();
         readonly List<PendingDeathResend> recentDeathDescriptors=new List<PendingDeathResend>();
-        readonly Dictionary<int,EnemyState> enemyStates = new Dictionary<int,EnemyState>();
         readonly PendingCreationQueue<int,byte[]> pendingEnemySpawns=
             new PendingCreationQueue<int,byte[]>();
         readonly List<MonoBehaviour> enemySpawnBehaviours=new List<MonoBehaviour>();
@@ -98,7 +93,7 @@ namespace EtgMultiplayer
                 workGovernor.NoteCreateDeferred();
                 return;
             }
-            workGovernor.Enter(WorkStage.STAGE_ENEMIES,
+            workGovernor.Enter(FrameWorkGovernor.PhaseCreate,
                 Stopwatch.GetTimestamp()*1000.0/Stopwatch.Frequency);
             bool handled=false;
             try
@@ -299,7 +294,7 @@ namespace EtgMultiplayer
 
         // Shadow and outline replay on the replica clone, mirroring AIActor.Start.
         // Every skip is counted; the failure paths log the first three occurrences.
-        static readonly MethodInfo GameActorBlobShadowBuilder=ResolveBlobShadowBuilder();
+        static readonly MethodInfo GameActorBlobShadowBuilder;
         /// <summary>
         /// Lookup order is AccessTools on GameActor, then plain reflection including non-public
         /// members, then AIActor. A null result sends callers to the manual fallback.

@@ -6,30 +6,18 @@ using System.Net.Sockets;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Dungeonator;
-using Gungeon;
 using HarmonyLib;
 using Pathfinding;
 using UnityEngine;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        /// <summary>
-        /// Also used as the interval for unknown-id warnings in HandleEnemySnap.
-        /// </summary>
-        private const int BossRewardChestPacketSize = 50;
-        /// <summary>
-        /// 255 is the per-chunk record limit, because the count fits in one byte. It also marks "no
-        /// frame" and "no shadow" in samples.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 1296520261u;
 
         // Profiling: worst-case gap between a corpse peel's terminal transition (IsGone
         // applied) and its collision being disabled — this window is where a ghost corpse can
         // shove a surviving player.
         private float terminalToCollisionOffMs = 0f;
         private float terminalToCollisionOffMaxMs = 0f;
-        private bool listenFailed = false;  // host: couldn't bind the socket
         private long bossesKilled = 0;
         private int unseenSnapWarnings = 0;
         private long snapRxCount = 0;
@@ -46,8 +34,6 @@ namespace EtgMultiplayer {
             deathPublishesErased = 0, deathPublishesCorpse = 0,
             deathPolicyEraseHits = 0, deathPolicyNoActor = 0, deathAnglesRecorded = 0, deathAnglesMissing = 0,
             enemyPoseRejects = 0, enemyStaleRejects = 0, enemyMissingClears = 0;
-        private static Func<ClientSpecialPit> rx;
-        private bool verboseLogs = false;
         private readonly List<EnemySample> enemySamplePool = new List<EnemySample>();
         // Raw killing-bullet angle per pre-death host actor. Consumed when the death
         // descriptor is assembled.
@@ -56,14 +42,11 @@ namespace EtgMultiplayer {
         // Consumed by AssembleHostDeath.
         private readonly Dictionary<int, int> hostDeathCauses = new Dictionary<int, int>();
         private readonly Dictionary<int, ErasedEnemy> erasedEntities = new Dictionary<int, ErasedEnemy>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly PendingCreationQueue<int, byte[]> pendingEnemySpawns = new PendingCreationQueue<int, byte[]>();
         /// <summary>
         /// Indexed by total packet size. Chunking stops adding records past 1164 bytes, so sizes
         /// index this array directly.
         /// </summary>
         private readonly byte[][] enemySnapshotBuffers = new byte[1165][];
-        private readonly HashSet<int> missingEnemyIds = new HashSet<int>();
         private readonly Dictionary<int, PendingEnemyPose> pendingEnemyPoses = new Dictionary<int, PendingEnemyPose>();
 
         /// <summary>

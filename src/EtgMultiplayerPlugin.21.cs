@@ -13,8 +13,6 @@ namespace EtgMultiplayer
         private const string BlobulordCrawlerGuid = "d1c9781fdac54d9e8498ed89210a0238";
         private const float BlobulordShadowHoldSeconds = 0.33f;
         private const float BlobulordShadowFadeSeconds = 0.66f;
-        internal const int BlankCapabilitySlots = 255;
-        private const float OccDiagFullTarget = 0.99f;
 
         private static Action<SilencerInstance, BlankModificationItem, Vector2, PlayerController> blankAdditionalEffects;
         private static SilencerInstance blankDamageSilencer;
@@ -34,8 +32,6 @@ namespace EtgMultiplayer
         private static HarmonyLib.Harmony blobulordPresentationHarmony;
 
         private bool clientBossIntro;
-        private ManualLogSource Log;
-        public static EtgMultiplayerPlugin Instance;
 
         private static Func<ClientSpecialPit> rx;
 
@@ -51,7 +47,6 @@ namespace EtgMultiplayer
         private readonly ReliableStreamRegistry blankStreams;
         private float blankRelayGapSince;
         private readonly List<BlankRelay> blankRelays = new List<BlankRelay>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         private readonly List<string> slowHandlerSamples = new List<string>();
 
         private void ExecuteClientBlankReplay(PendingBlankReplay pending)
@@ -443,17 +438,6 @@ namespace EtgMultiplayer
             }
             blobulordShadowActor = null;
             ClearBlobulordShadowCache();
-        }
-
-        /// <summary>
-        /// Per-boss enrage mirror. The host uses it to sample and sequence state, the client to
-        /// hold spawned body and face objects.
-        /// </summary>
-        private sealed class BossActorVisualState
-        {
-            public bool active, actorBound; public uint sequence; public BroController bro;
-            public GameObject body, overhead; public AIActor broActor; public GameObject sampledOverhead; public byte overheadPhase;
-            public float overheadElapsed, overheadClipTime, nextSendAt; public bool overheadPlayed, overheadOut, overheadDirty;
         }
 
         private readonly Dictionary<int, BossActorVisualState> bossActorVisuals = new Dictionary<int, BossActorVisualState>();

@@ -5,21 +5,13 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
         private tk2dSpriteAnimation pilotPoseLibrary;
-        /// <summary>
-        /// 255 marks "none", both for a peer's character identity and for a pose clip index.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        private const int TickSlotExitGate = 19;
 
         // Ghost animation frame-sync counters and rate limit.
         private long ghostFrameNudges;
         private long ghostFrameWouldRestart;
-        private readonly Dictionary<int, GameObject> ghostMinimapIcons = new Dictionary<int, GameObject>();
 
         private readonly HashSet<int> ghostShips = new HashSet<int>();
         private readonly Dictionary<int, Texture> shipPalettes = new Dictionary<int, Texture>();

@@ -11,12 +11,9 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private BepInEx.Logging.ManualLogSource Log;
 
-        private UdpTransport udpTransport;
         private SteamSocketsTransport steamSocketsTransport;
         private long packetsIn;
 
@@ -40,9 +37,9 @@ namespace EtgMultiplayer
         private long costumeSwaps;
         private long costumeMissing;
 
-        private static readonly int RemoteOverrideColorId = Shader.PropertyToID("_OverrideColor");
-        private static readonly int RemoteFlatColorId = Shader.PropertyToID("_FlatColor");
-        private static readonly int RemoteSpecialFlagsId = Shader.PropertyToID("_SpecialFlags");
+        private static readonly int RemoteOverrideColorId;
+        private static readonly int RemoteFlatColorId;
+        private static readonly int RemoteSpecialFlagsId;
         private static readonly Color GhostFormColor;
         private long remoteOverrideColorApplied;
         private long remoteOverrideColorMissing;
@@ -52,22 +49,18 @@ namespace EtgMultiplayer
         private long remoteFlatColorMissing;
         private long remoteFlatColorChanges;
 
-        private const int MaxDatagramsPerFrame = 200;
         /// <summary>
         /// 2 MiB of queued datagram bytes; the queue is also capped at 1024 entries.
         /// </summary>
         private const long DeferredQueueByteCapacity = 2097152L;
         private const int SettlementMissingOffset = 73;
         private const double SteamSocketsConnectTimeoutSeconds = 20d;
-        private const int TickSlotExitGate = 19;
-        private const int TickSlotGoopBaselineOutbox = 27;
         private long deferredQueueBytes;
 
         // pump = how each datagram was consumed, deferred = how the queue drained.
         private long pumpDeferred, pumpOverflow, pumpHardStop, pumpOverflowBytes, pumpUnattributed;
         private long deferredDrainedPackets, deferredDrainedBytes;
         private float slowPacketLogAt;
-        private const float HurtBlinkSeconds = 0.85f;
 
         private long goopChunkBacklogDrops;
         private long goopChunkPumpDeferred;
@@ -81,15 +74,7 @@ namespace EtgMultiplayer
         private long goopOpBacklogDrops;
         private bool pastSceneActive;
 
-        private readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, GameObject> ghosts = new Dictionary<int, GameObject>();
         private readonly Dictionary<int, byte> ghostIdentity = new Dictionary<int, byte>();
-        private readonly HashSet<int> ghostShips = new HashSet<int>();
-        private readonly Dictionary<int, Texture> shipPalettes = new Dictionary<int, Texture>();
-        private readonly Dictionary<int, Shader> shipShaders = new Dictionary<int, Shader>();
-        private readonly Dictionary<int, GhostCostume> ghostCostumes = new Dictionary<int, GhostCostume>();
-        private readonly List<string> slowHandlerSamples = new List<string>();
         private readonly Dictionary<int, double> lastFlashDamage = new Dictionary<int, double>();
         private readonly Dictionary<int, Shader> metalSkinOriginalShader = new Dictionary<int, Shader>();
         private readonly Dictionary<int, bool> metalSkinLast = new Dictionary<int, bool>();
@@ -231,8 +216,7 @@ namespace EtgMultiplayer
 
         [DllImport("user32.dll")]
         private static extern bool SetWindowPos(IntPtr hWnd, IntPtr after, int x, int y, int cx, int cy, uint flags);
-        [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr hWnd);
-        private static readonly IntPtr HWND_BOTTOM = new IntPtr(1);
+        private static readonly IntPtr HWND_BOTTOM;
 
         private void EnforceWindowArrangement() {
             if (!wantWindow) return;
@@ -312,7 +296,7 @@ namespace EtgMultiplayer
             if (opcode == 0xBF) return true;
             if (EtgMultiplayerTransportPolicy.ContainsRealtimeState(data, offset, count)) return true;
             TransportOpcodePolicy policy;
-            if (EtgMultiplayerTransportPolicy.TryGet(opcode, out policy) && policy.Channel == KnownTransportChannel.Realtime) return true;
+            if (EtgMultiplayerTransportPolicy.TryGet(opcode, out policy) && policy.Channel == ChannelId.State) return true;
             switch (opcode) {
                 case 0x01:
                 case 0x10:

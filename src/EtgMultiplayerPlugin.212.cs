@@ -13,33 +13,10 @@ namespace EtgMultiplayer
         /// The card spans bytes 152 through 267, since 152 plus 116 is 268.
         /// </summary>
         private const int StatsCardOffset = 152;
-        private const int CoinGrantAckPacketSize = 51;
-        /// <summary>
-        /// Upper slot bound passed to the grip master banish read.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        private const int EnemyBeamHoldLogLineCap = 240;
-        private const int GoopBaselineInstallCellsPerFrame = 192;
-        private const int MaxDatagramsPerFrame = 200;
-        /// <summary>
-        /// The nonce starts 108 bytes into a 124-byte handshake, which leaves 16 bytes from there
-        /// to the end.
-        /// </summary>
-        private const int RecoveryHandshakeNonceOffset = 108;
-        private const int RecoveryHandshakeSize = 124;
         /// <summary>
         /// The bosses field starts at 76 and the duration at 84, eight bytes apart.
         /// </summary>
         private const int SettlementBossesOffset = 76;
-        private const int SettlementDurationOffset = 84;
-        private const int TickSlotExitGate = 19;
-        private const int TickSlotGoop = 23;
-        private const int TickSlotGoopRequest = 25;
-        private const int TickSlotGoopBaselineOutbox = 27;
-        private const int TickSlotGoopBaselineInstall = 29;
-        private const int TickSlotSettlement = 33;
-        private const int TickSlotFlipMonitor = 34;
-        private const int TickSlotProcessTransportRecovery = 35;
         private const int TickAllocSlotSteamSocketsFlow = 39;
 
         /// <summary>
@@ -54,7 +31,6 @@ namespace EtgMultiplayer
 
         // Session identity.
         private bool hosting;
-        private byte mySlot;
 
         // Diagnostic counters retained with no network behavior.
         private int enemyRemoveArrivals;

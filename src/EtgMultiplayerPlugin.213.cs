@@ -7,20 +7,10 @@ namespace EtgMultiplayer
 {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    /// <summary>
-    /// Required length of a kind 68 packet, passed to IsCompleteCoinPacket.
-    /// </summary>
-    private const int CoinGrantAckPacketSize = 51;
-    private Guid participantId;
     private uint playerStateSendSeq;
     private uint playerStateSourceTick;
     private long envelopedPosePacketsOut;
     private long poseTx;
-    /// <summary>
-    /// Byte value that many packet kinds must carry at offset 7 (a few at offset 6). It also marks
-    /// an unset identity, clip index or seat in the send path.
-    /// </summary>
-    internal const int BlankCapabilitySlots = 255;
     /// <summary>
     /// Besides its name, this value serves as byte offset 33 in the 52-byte kind 32 check.
     /// </summary>
@@ -38,29 +28,17 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     /// </summary>
     private const int EnemyBeamHoldLogLineCap = 240;
     private BepInEx.Configuration.ConfigEntry<float> cfgSendRateHz;
-    private const uint Magic = 1296520261u;
     /// <summary>
     /// Exact length of kind 52 and kind 13 packets.
     /// </summary>
     private const int RecoveryHandshakeSize = 124;
-    /// <summary>
-    /// Also the fixed header length of a kind 221 packet, ahead of its 4-byte entries.
-    /// </summary>
-    private const int RecoveryHandshakeNonceOffset = 108;
     private bool localSessionLeftNatively;
-    private PeerHandle manualPeer;
-    private bool HasManualPeer;
-    private bool hosting;
     internal const int WeaponDescriptorSize = 58;
-    private byte mySlot;
     private float sendAccumulator;
     private const int RocketHeaderSize = 80;
     private long bodyHiddenSamples;
     private long bodyHiddenInvulnSamples;
     private bool lastLocalValid;
-    public static EtgMultiplayerPlugin Instance;
-    int hostFloorCounter;
-    int myFloor;
     tk2dBaseSprite localPoseSprite;
     tk2dSpriteAnimator localPoseAnimator;
     tk2dSpriteAnimationClip localPoseClip;

@@ -11,7 +11,8 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const float HudClockWidth = 120f;
+        public const string PluginGuid = "com.local.etg.multiplayer";
+        public const string PluginName = "EtG Multiplayer";
         public const string PluginVersion = "0.392.5";
 
         // ===================== 网络层 =====================
@@ -21,14 +22,10 @@ namespace EtgMultiplayer
         //   off 8..19  pos.xyz (3 × float)
         //   off 20     frameIdx  off 21 spriteX
         //   off 22-23  floor (uint16)
-        private const uint Magic = 0x4D475445u; // 'ETGM'
         private const int WindowId = 18253;
         private const float ScreenshotPanelMaxWidth = 418f;
-        private const int TrapOwnerFamily = 65535;
-        private const uint ShrineRepeatTxn = 0xFFFFFFFFu;
 
         private uint lobbyEpoch;
-        private byte lobbyMembers;
         private byte lobbyReady;
         private byte lobbyStage;
         private byte lobbyFoyerMask;
@@ -36,39 +33,22 @@ namespace EtgMultiplayer
         private bool lobbyReturning;
         private float teamVitalsBottom = 0f;
         private int pingVisibleMask;
-        private UdpTransport udpTransport;
-        private bool HasManualPeer;
-
-        public static EtgMultiplayerPlugin Instance;
 
         // ---------------------- 配置 ----------------------
         private ConfigEntry<float> cfgLogInterval;
-        private ConfigEntry<KeyCode> cfgToggleKey;
-        private ConfigEntry<KeyCode> cfgShareKey;
-        private ConfigEntry<KeyCode> cfgPickupCycleKey;
-        private ConfigEntry<KeyCode> cfgInviteKey;
         private ConfigEntry<KeyCode> cfgDropInfoToggleKey;
 
         // ---------------------- GUI/状态 ----------------------
         private Vector2 networkPanelScroll;
-        private const int TickSlotGoopBaselineOutbox = 27;
 
         // ---------------------- 多人状态 ----------------------
         private LinkState link = LinkState.Idle;
-        private bool hosting;
-        private byte mySlot = 0;
 
-        private bool panelOpen;
         private float logAccumulator;
         /// <summary>
         /// -1 matches no state, so the first check counts as a change.
         /// </summary>
         private LinkState lastLoggedLink = (LinkState)(-1);
-        private bool listenFailed;
-        private int hostFloorCounter;   // 主机当前楼层编号
-        private int myFloor;            // 本机所在楼层
-        private bool sessionStarted;    // 主机:是否已按下"开始";客户端:是否收到开始
-        private bool pendingStartSeen;
         private long heartbeatCountAbsent;
         private bool perfReportAlways;
         private readonly CoopCommsHud coopCommsHud = new CoopCommsHud();
@@ -77,24 +57,15 @@ namespace EtgMultiplayer
         private readonly StringBuilder datagramLossText = new StringBuilder(64);
 
         private string poseGate = "idle"; // 姿态发送门控诊断:loading/no-player/ok/exception 等（供日志区分）
-        private bool verboseLogs;
 
         // ---------------------- 调试 ----------------------
         private string tag = "";
 
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private int boundPort;
-        private string linkError;
-        private string ipField = "";
 
         /// <summary>
         /// -1 matches no count, so the first check counts as a change.
         /// </summary>
         private int lastLoggedPeerCount = -1;
-
-        private readonly ReconnectWait reconnectWait = new ReconnectWait();
-
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
         /// <summary>
         /// Writes only the fields shared by every packet type. Byte 20 is zeroed, byte 21 is left

@@ -9,32 +9,14 @@ using UnityEngine;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin {
-        internal const int BlankCapabilitySlots = 255;
-        private const int TrapOwnerFamily = 65535;
-        private uint environmentRequestCounter;
-        private FloorDescriptor currentFloorDescriptor;
-        private bool generationAssemblyOpen;
-        private bool HasManualPeer;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        /// <summary>
-        /// Each thread sees its own scope, so the static hooks read only the explosion being run on
-        /// their thread.
-        /// </summary>
-        [ThreadStatic] private static NativeExplosionScope nativeExplosionScope;
         private uint explosionSequence;
-        private long explosionObserved;
-        private long explosionWarningsObserved;
         private float npcBlocknerScanAt;
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         private readonly Dictionary<int, EnemyExplosionWire.Frame> nativeExplosionWarnings =
             new Dictionary<int, EnemyExplosionWire.Frame>();
         private readonly Dictionary<int, EnemyExplosionWire.Frame> nativeMechDeathEffects =
             new Dictionary<int, EnemyExplosionWire.Frame>();
         private readonly Dictionary<int, NpcBlocknerBinding> npcBlockners = new Dictionary<int, NpcBlocknerBinding>();
         private readonly Dictionary<int, NpcBlocknerFrame> npcBlocknerFrames = new Dictionary<int, NpcBlocknerFrame>();
-        private readonly List<NpcContribution> npcContributions = new List<NpcContribution>();
 
         private static void NativeExplosionIteratorPostfix(ExplosionData data, Vector2 sourceNormal,
                                                            ref IEnumerator __result) {

@@ -12,35 +12,13 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Besides its own use, this is the inclusive upper bound for contribution floors and
-        /// requested and reward pickup ids when they are serialized.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
-        private FloorDescriptor currentFloorDescriptor;
-        private Guid participantId;
-        private byte mySlot;
 
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         private bool npcContributionHooksReady;
-        private static readonly FieldInfo NpcConversationLowerOverride = AccessTools.Field(typeof(TalkDoerLite), "actorUIOverridingTalkingPlayerLock");
-        private static readonly FieldInfo NpcConversationCoreOverride = AccessTools.Field(typeof(TalkDoerLite), "UIOverrideForTalkingPlayer");
-        private static readonly FieldInfo NpcConversationInputOverride = AccessTools.Field(typeof(TalkDoerLite), "ForcedLockForTalkingPlayer");
-        /// <summary>
-        /// Thread-static, so each thread sees its own value. Cauldron reward routines are bound
-        /// only to the payment stored here.
-        /// </summary>
-        [ThreadStatic]
-        private static NpcGunPayment npcGunPayment;
         private bool npcHostJournalDirty;
         private float npcHostJournalRetry;
         private int npcHostJournalGeneration;
         private int npcRewardOriginGeneration;
-        private uint sessionEpoch;
-        private readonly List<NpcContribution> npcContributions = new List<NpcContribution>();
         private readonly Dictionary<object, NpcContributionBinding> npcContributionRoutines = new Dictionary<object, NpcContributionBinding>();
-        private bool recoveryRuntimeEnabled;
 
         /// <summary>
         /// All players are validated and copied before anything is replaced. If any player fails,

@@ -12,28 +12,19 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float CartStillStepSqr = 0.0001f;
         private bool applyingBossBoarding;
         private int localBossBoardingKey;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
         private int heliWalkInPendingId;
         private int heliWalkInPendingFrames;
-        private bool clientBossIntro;
         private bool bossCombatViewLeaseApplied;
-        private bool sessionStarted;
         /// <summary>
         /// Gates are keyed by the boss room's network room key, the same key used to look up
         /// network room state.
         /// </summary>
         private readonly Dictionary<int, BossAssembly> bossAssemblies =
             new Dictionary<int, BossAssembly>();
-        private readonly Dictionary<int, NetworkRoom> networkRooms =
-            new Dictionary<int, NetworkRoom>();
         private readonly HashSet<int> hostTriggeredBossIntros =
             new HashSet<int>();
-        private readonly Dictionary<int, Peer> remotePlayers =
-            new Dictionary<int, Peer>();
         private readonly Dictionary<int, PlayerVitals> playerVitals =
             new Dictionary<int, PlayerVitals>();
 

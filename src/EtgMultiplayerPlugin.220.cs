@@ -12,10 +12,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor = -1;
-        private bool sessionStarted;
         /// <summary>
         /// Per thread. A non-null value means a guarded begin or end is running, and nested begin
         /// or end actions are rejected while it does.
@@ -28,7 +24,6 @@ namespace EtgMultiplayer
         private static readonly FieldInfo NpcConversationLowerOverride;
         private static readonly FieldInfo NpcConversationCoreOverride;
         private static readonly FieldInfo NpcConversationInputOverride;
-        private uint sessionEpoch;
         /// <summary>
         /// One lease per NPC, capped at 256 live entries.
         /// </summary>

@@ -9,12 +9,8 @@ using HutongGames.PlayMaker;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private bool hosting;
-
-        public static EtgMultiplayerPlugin Instance;
 
         private void InstallNpcCoopFixesHooks(Harmony harmony)
         {
@@ -101,10 +97,9 @@ namespace EtgMultiplayer
         /// Synced room records keyed by NetworkRoomKey of the room's base position.
         /// </summary>
         private readonly Dictionary<int, NetworkRoom> networkRooms = new Dictionary<int, NetworkRoom>();
-        private bool sessionStarted;
 
-        private static readonly FieldInfo NpcFoyerFlagActiveField = AccessTools.Field(typeof(FoyerCharacterSelectFlag), "m_isActive");
-        private static readonly MethodInfo NpcFoyerToggleSelfMethod = AccessTools.Method(typeof(FoyerCharacterSelectFlag), "ToggleSelfOn");
+        private static readonly FieldInfo NpcFoyerFlagActiveField;
+        private static readonly MethodInfo NpcFoyerToggleSelfMethod;
 
         /// <summary>
         /// Returning false skips the flag's own Update for as long as the rule applies. The flag is
@@ -202,7 +197,7 @@ namespace EtgMultiplayer
             if (room != null && IsRoomExploredByParty(room)) { explored = true; }
         }
 
-        private static readonly FieldInfo NpcGunslingCheckTalkDoer = AccessTools.Field(typeof(HutongGames.PlayMaker.Actions.CheckTargetRoomComplete), "talkDoer");
+        private static readonly FieldInfo NpcGunslingCheckTalkDoer;
 
         /// <summary>
         /// The bool argument is forwarded as canFallback. If the talk doer, its room or the
@@ -274,7 +269,7 @@ namespace EtgMultiplayer
             return NpcCoopRules.ShouldAllowLocalShopForceSteal(plugin.sessionStarted, plugin.CanUseLocalNpc(__0));
         }
 
-        private static readonly FieldInfo NpcWinchesterCameraTriggeredField = AccessTools.Field(typeof(ArtfulDodgerCameraManipulator), "hasBeenTriggered");
+        private static readonly FieldInfo NpcWinchesterCameraTriggeredField;
 
         public static void NpcWinchesterCameraDestroyPrefix(ArtfulDodgerCameraManipulator __instance)
         {

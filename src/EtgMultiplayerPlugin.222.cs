@@ -14,22 +14,15 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private bool applyingBossBoarding;
-        private int localBossBoardingKey;
-        private long conversationBarGeneration;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         [ThreadStatic] private static LocalShrineConversationLease activeLocalShrineLease;
-        private static readonly FieldInfo NpcSmashTentHasSmashedField = typeof(SmashTentController)
-            .GetField("m_hasSmashed", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo NpcSmashTentHandleEventMethod = typeof(SmashTentController)
-            .GetMethod("HandleSmashEvent", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo NpcShrineUseCountField = typeof(ShrineController).GetField("useCount");
-        private static readonly FieldInfo NpcShrineParentRoomField = typeof(ShrineController).GetField("m_parentRoom");
-        private static readonly FieldInfo NpcChallengeShrineUseCountField = typeof(ChallengeShrineController).GetField("useCount");
-        private static readonly FieldInfo NpcChallengeShrineParentRoomField = typeof(ChallengeShrineController).GetField("m_parentRoom");
-        private static readonly FieldInfo NpcAdvancedShrineUseCountField = typeof(AdvancedShrineController).GetField("useCount");
-        private static readonly FieldInfo NpcBeholsterShrineUseCountField = typeof(BeholsterShrineController).GetField("useCount");
+        private static readonly FieldInfo NpcSmashTentHasSmashedField;
+        private static readonly MethodInfo NpcSmashTentHandleEventMethod;
+        private static readonly FieldInfo NpcShrineUseCountField;
+        private static readonly FieldInfo NpcShrineParentRoomField;
+        private static readonly FieldInfo NpcChallengeShrineUseCountField;
+        private static readonly FieldInfo NpcChallengeShrineParentRoomField;
+        private static readonly FieldInfo NpcAdvancedShrineUseCountField;
+        private static readonly FieldInfo NpcBeholsterShrineUseCountField;
 
         private DoctorLocalShow doctorLocalShow;
         private Dungeon doctorDungeon;

@@ -12,28 +12,10 @@ using UnityEngine;
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 0xFF;
-        uint currentEnvelopeBinding;
-        FloorDescriptor currentFloorDescriptor;
-        PeerHandle manualPeer;
-        byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        int hostFloorCounter;
-        int myFloor;
-        bool sessionStarted;
-        DoctorLocalShow doctorLocalShow;
-        Dungeon doctorDungeon;
         uint doctorSequence;
-        [ThreadStatic]
-        static NpcGunAction npcGunActionCall;
         bool npcGunActionsReady;
-        uint sessionEpoch;
-        readonly Dictionary<int, GameObject> ghosts = new Dictionary<int, GameObject>();
-        readonly List<DoctorTent> doctorTents = new List<DoctorTent>();
-        readonly List<DoctorRemoteShow> doctorRemoteShows = new List<DoctorRemoteShow>();
         readonly Dictionary<FsmStateAction, NpcGunAction> npcGunActions =
             new Dictionary<FsmStateAction, NpcGunAction>();
-        readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
     void PublishDoctorShow(bool immediate = false) {
         DoctorLocalShow show = doctorLocalShow;

@@ -15,7 +15,7 @@ using UnityEngine;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        private static readonly MethodInfo NpcGetOwnedGun = AccessTools.Method(typeof(GunInventory), "GetOwnedCopy", new Type[]{typeof(Gun)});
+        private static readonly MethodInfo NpcGetOwnedGun;
         private static NpcOwnedGun npcOwnedGun;
 
         /// <summary>
@@ -25,18 +25,11 @@ namespace EtgMultiplayer {
         /// </summary>
         [ThreadStatic] private static NpcGunPayment npcGunPayment;
         private bool npcGunPaymentReady;
-        private RoomHandler localNpcGunslingTarget;
-        private float challengeSnapshotTimer;
         private Dungeon gunslingNpcCacheDungeon;
         private TalkDoerLite[] gunslingNpcCache;
         private float gunslingNpcNextEmptyScanAt;
-        public static EtgMultiplayerPlugin Instance;
-        private uint sessionEpoch;
-        private int hostFloorCounter, myFloor;
-        private bool sessionStarted;
 
 #region NPC machines
-        private readonly Dictionary<FsmStateAction, NpcGunAction> npcGunActions = new Dictionary<FsmStateAction, NpcGunAction>();
         private readonly List<FsmStateAction> npcGunActionPruneScratch = new List<FsmStateAction>();
         private readonly List<WeakReference> retiredNpcGunActions = new List<WeakReference>();
         public static bool NpcMuncherActionUpdatePrefix(MunchCurrentGun __instance) {

@@ -17,22 +17,14 @@ namespace EtgMultiplayer
 {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    private const int MaxPickupStateBytes = 900;
-    private const int TrapOwnerFamily = 0xFFFF;
     private const int NpcGunslingSectionMagic = 1196641073;
 
-    public static EtgMultiplayerPlugin Instance;
-
-    private int myFloor;
-    private bool sessionStarted;
     private RoomHandler npcGunslingLastWakeRoom;
     private Func<DeferredRewardEntry, bool> npcGunslingDeliverDelegate;
     private Action<string> npcGunslingLogDelegate;
     [ThreadStatic] private static NpcGunslingTask npcGunslingRewardSpawning;
     private readonly DeferredRewardLedger npcGunslingRewardLedger =
         new DeferredRewardLedger(DeferredRewardSourceKind.GunslingGround);
-    private readonly List<NpcGunslingTask> npcGunslingTasks = new List<NpcGunslingTask>();
-    private readonly Dictionary<int, NetworkRoom> networkRooms = new Dictionary<int, NetworkRoom>();
 
     /// <summary>
     /// Rewrites every call to SetConsumableValue in the patched method into a call to
@@ -301,7 +293,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             writer.Write((byte)task.phase);
             writer.Write(task.kingMode);
             writer.Write(refs == null || task.gunPrefab == -1
-                ? task.gunPrefab : refs.WriteId(task.gunPrefab, RecoveryAssetRole.GunspeakChallengeGun));
+                ? task.gunPrefab : refs.WriteId(task.gunPrefab, EquipmentPickupKind.Gun));
             writer.Write(task.gunIndex);
             writer.Write(task.rewardSteps);
             // An absent ground reward is written as length 0, which the reader treats as none.
@@ -346,7 +338,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 rewardSteps = reader.ReadByte()
             };
             if (refs != null && task.gunPrefab != -1)
-                task.gunPrefab = refs.ReadId(task.gunPrefab, RecoveryAssetRole.GunspeakChallengeGun);
+                task.gunPrefab = refs.ReadId(task.gunPrefab, EquipmentPickupKind.Gun);
             int pickupBytes = reader.ReadInt32();
             // Caps the ground reward blob at MaxPickupStateBytes before reading it.
             RequireRecovery(pickupBytes >= 0 && pickupBytes <= MaxPickupStateBytes,

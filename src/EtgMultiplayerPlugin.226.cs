@@ -11,35 +11,13 @@ namespace EtgMultiplayer
 {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    public static EtgMultiplayerPlugin Instance;
 
-    private int hostFloorCounter;
-    private int myFloor;
-    private const int TrapOwnerFamily = 0xffff;
-    private FloorDescriptor currentFloorDescriptor;
-    private Guid participantId;
-    private bool localDowned;
-    private bool sessionStarted;
 
-    private Action<string> npcGunslingLogDelegate;
     private bool npcHostJournalWriting;
-    private bool npcHostJournalDirty;
-    private float npcHostJournalRetry;
-    private int npcHostJournalGeneration;
-    private static readonly FieldInfo NpcGiverPicked = typeof(BasicInteractItemGiver).GetField("m_isPicked", BindingFlags.NonPublic | BindingFlags.Instance);
-    private static readonly FieldInfo NpcGiverRoom = typeof(BasicInteractItemGiver).GetField("m_room", BindingFlags.NonPublic | BindingFlags.Instance);
+    private static readonly FieldInfo NpcGiverPicked;
+    private static readonly FieldInfo NpcGiverRoom;
     private int npcInteractionErrors;
 
-    [ThreadStatic]
-    private static PlayerController npcPersonalSpawnPlayer;
-    private bool spawningSharedPickup;
-    private string recoveryDirectory;
-    private bool settlementPending;
-    private bool settlementFinalized;
-    private uint sessionEpoch;
-    private readonly DeferredRewardLedger npcGunslingRewardLedger;
-    private readonly List<NpcGunslingTask> npcGunslingTasks;
-    private bool recoveryRuntimeEnabled;
 
     private void InstallNpcInteractionHooks(Harmony harmony)
     {

@@ -18,9 +18,7 @@ namespace EtgMultiplayer
         /// requires it to resolve to an NPCCellKeyItem and fails the restore otherwise.
         /// </summary>
         private const int NpcJailKeyId = 392;
-        private static readonly FieldInfo NpcGiverPicked = AccessTools.Field(typeof(BasicInteractItemGiver), "m_cachedHasBeenPickedUp");
-        private static readonly FieldInfo NpcGiverRoom = AccessTools.Field(typeof(BasicInteractItemGiver), "m_cachedRoom");
-        private static readonly FieldInfo NpcJailKeyPicked = AccessTools.Field(typeof(NPCCellKeyItem), "m_hasBeenPickedUp");
+        private static readonly FieldInfo NpcJailKeyPicked;
         private static readonly GungeonFlags[] NpcJailFlags = {
             GungeonFlags.GUNGEON_NPC_JAIL_OPENER_1, GungeonFlags.GUNGEON_NPC_JAIL_OPENER_2, GungeonFlags.GUNGEON_NPC_JAIL_OPENER_3,
             GungeonFlags.GUNGEON_NPC_JAIL_CELLS_ONE_OPEN, GungeonFlags.GUNGEON_NPC_JAIL_CELLS_TWO_OPEN, GungeonFlags.GUNGEON_NPC_JAIL_SPIKE_TRAPS_OFF,
@@ -53,11 +51,6 @@ namespace EtgMultiplayer
         /// Carries the lock from NpcJailInteractPrefix to its postfix within one Interact call.
         /// </summary>
         [ThreadStatic] private static InteractableLock npcJailPendingLock;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private uint sessionEpoch;
         private readonly Dictionary<BasicInteractItemGiver, NpcGiverReceipt> npcGiverReceipts = new Dictionary<BasicInteractItemGiver, NpcGiverReceipt>();
         private readonly List<PlayMakerFSM> npcJailFsms = new List<PlayMakerFSM>();
         private readonly List<GameObject> npcJailRoots = new List<GameObject>();

@@ -10,29 +10,15 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        private int myFloor;
-        private bool sessionStarted;
-        private static readonly System.Reflection.FieldInfo NativeSessionStats =
-            AccessTools.Field(typeof(GameStatsManager), "m_currentRunStats");
-        private static readonly System.Reflection.FieldInfo NpcGiverPicked =
-            AccessTools.Field(typeof(BasicInteractItemGiver), "m_hasBeenPickedUp");
-        private static readonly System.Reflection.FieldInfo NpcGiverRoom =
-            AccessTools.Field(typeof(BasicInteractItemGiver), "m_room");
         private static System.Reflection.FieldInfo npcMuncherRoutineOwner;
-        private static readonly System.Reflection.FieldInfo NpcMuncherFirst =
-            AccessTools.Field(typeof(GunberMuncherController), "m_firstSlotGun");
-        private static readonly System.Reflection.FieldInfo NpcMuncherSecond =
-            AccessTools.Field(typeof(GunberMuncherController), "m_secondSlotGun");
+        private static readonly System.Reflection.FieldInfo NpcMuncherFirst;
+        private static readonly System.Reflection.FieldInfo NpcMuncherSecond;
         private bool npcMuncherCyclesReady;
         private int npcMuncherCycleGeneration;
         private readonly Dictionary<GunberMuncherController, NpcMuncherCycle> npcMuncherCycles =
             new Dictionary<GunberMuncherController, NpcMuncherCycle>();
-        private static readonly System.Reflection.FieldInfo NpcOxArmPicked =
-            AccessTools.Field(typeof(RobotArmItem), "m_hasBeenPickedUp");
-        private static readonly System.Reflection.FieldInfo NpcOxBalloonsPicked =
-            AccessTools.Field(typeof(RobotArmBalloonsItem), "m_hasBeenPickedUp");
-        private const int GoopBaselineInstallCellsPerFrame = 192;
+        private static readonly System.Reflection.FieldInfo NpcOxArmPicked;
+        private static readonly System.Reflection.FieldInfo NpcOxBalloonsPicked;
         private NpcOxProgress npcOxLocal;
         private float npcOxSendTimer;
         private bool npcOxAwaitingSnapshot;

@@ -12,27 +12,12 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private uint currentEnvelopeBinding;
-        private Guid participantId = Guid.NewGuid();
-        private PeerHandle manualPeer;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
 
-        private static readonly FieldInfo NpcOxArmPicked =
-            typeof(RobotArmItem).GetField("m_pickedUp", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo NpcOxBalloonsPicked =
-            typeof(RobotArmBalloonsItem).GetField("m_pickedUp", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        private NpcOxProgress npcOxLocal;
         private bool npcOxAllocating;
         private PickupObject npcOxArmDrop, npcOxBalloonDrop;
         private BalloonAttachmentDoer npcOxCarrierBalloon;
         private AIActor npcOxShownCarrier;
-        private float npcOxSendTimer;
-        private bool npcOxAwaitingSnapshot;
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         private readonly Dictionary<Guid, NpcOxOwner> npcOxOwners = new Dictionary<Guid, NpcOxOwner>();
         private readonly Guid connectionProcessId = Guid.NewGuid();
 

@@ -13,21 +13,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Written at byte 7 of variant requests and required there by the validator.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        const uint Magic = 0x4D475445; // ETGM
-        uint environmentRequestCounter;
-        /// <summary>
-        /// Used as byte offsets 25 and 27 in variant requests.
-        /// </summary>
-        const int TickSlotGoopRequest = 25, TickSlotGoopBaselineOutbox = 27;
-        CompatPickupWireMap pickupWireMap;
-        bool HasManualPeer;
-        bool sessionStarted;
-        byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
 
         /// <summary>
         /// Ambient owner for whatever is spawned during a wrapped call. Each wrapper saves the
@@ -35,12 +20,8 @@ namespace EtgMultiplayer
         /// and an exception never leaves a stale owner set.
         /// </summary>
         [ThreadStatic] static PlayerController npcPersonalSpawnPlayer;
-        [ThreadStatic] static System.Guid npcPersonalSpawnOwner;
 
-        static readonly FieldInfo NpcPersonalUnopenable = typeof(Chest).GetField("m_isUnopenable", BindingFlags.Instance | BindingFlags.NonPublic);
-        static readonly FieldInfo PassivePickedThisRun = typeof(PassiveItem).GetField("PickedUpThisRun", BindingFlags.Instance | BindingFlags.Public);
-        static readonly FieldInfo ActivePickedThisRun = typeof(PlayerItem).GetField("PickedUpThisRun", BindingFlags.Instance | BindingFlags.Public);
-        readonly List<byte[]> pendingEnvironmentSends = new List<byte[]>();
+        static readonly FieldInfo NpcPersonalUnopenable;
         readonly List<NpcWinchesterGame> npcWinchesterGames = new List<NpcWinchesterGame>();
 
         void InstallNpcPersonalRewardHooks(Harmony harmony)

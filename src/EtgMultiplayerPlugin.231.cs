@@ -14,45 +14,28 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const uint SWP_SHOWWINDOW = 0x0040;
         private const string NpcPersonalChestTag = "|npc-personal";
-        public static EtgMultiplayerPlugin Instance;
 
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private bool crestConversationHooksReady;
-        private int pendingHostEnvironmentCount;
-        private bool hostContinuationPending;
-        private bool clientHostResumeRequired;
-        private const int TickSlotGoopBaselineOutbox = 27;
-        private Guid participantId;
-        private CompatPickupWireMap pickupWireMap;
         private static bool chestCarryAuthorityEnabled;
         /// <summary>
         /// Per-thread owner for items spawned inside NpcPersonalMimicDrop, and empty outside it.
         /// </summary>
         [ThreadStatic]
         private static Guid npcPersonalSpawnOwner;
-        private static readonly FieldInfo NpcPersonalCarrySpawning = AccessTools.Field(typeof(ChestTeleporterItem), "m_isSpawningNPCChests");
-        private static readonly MethodInfo NpcPersonalNativeOpen = AccessTools.Method(typeof(Chest), "Open", new Type[] { typeof(PlayerController) });
-        private static readonly MethodInfo NpcPersonalNativeMimic = AccessTools.Method(typeof(Chest), "Mimic", new Type[] { typeof(List<PickupObject>) });
-        private static readonly FieldInfo NpcPersonalNativeRoom = AccessTools.Field(typeof(Chest), "m_room");
-        private static readonly FieldInfo NpcPersonalNativeGlitch = AccessTools.Field(typeof(Chest), "IsGlitchChest");
+        private static readonly FieldInfo NpcPersonalCarrySpawning;
+        private static readonly MethodInfo NpcPersonalNativeOpen;
+        private static readonly MethodInfo NpcPersonalNativeMimic;
+        private static readonly FieldInfo NpcPersonalNativeRoom;
+        private static readonly FieldInfo NpcPersonalNativeGlitch;
 
-        private static readonly FieldInfo NpcResponseTalker =
-            AccessTools.Field(typeof(DialogueBox), "m_talkDoer");
-        private static readonly FieldInfo NpcResponseText =
-            AccessTools.Field(typeof(DialogueBox), "responses");
+        private static readonly FieldInfo NpcResponseTalker;
+        private static readonly FieldInfo NpcResponseText;
         /// <summary>
         /// Per-thread scope being opened, read by ObserveNpcResponseBarOpening.
         /// </summary>
         [ThreadStatic]
         private static NpcResponse openingNpcResponse;
         private long npcResponseId;
-        private bool clientRecoveryRequired;
-        private uint sessionEpoch;
-        private readonly Dictionary<int, EnvironmentState> environmentStates = new Dictionary<int, EnvironmentState>();
         private readonly Dictionary<DialogueBox, NpcResponse> npcResponses = new Dictionary<DialogueBox, NpcResponse>();
 
         /// <summary>

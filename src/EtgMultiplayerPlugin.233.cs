@@ -15,38 +15,23 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int SeedFloorStride = 7919;
-        private static readonly FieldInfo NpcShopRoom =
-            AccessTools.Field(typeof(BaseShopController), "m_room");
-        private static readonly FieldInfo NpcShopItems =
-            AccessTools.Field(typeof(BaseShopController), "m_itemControllers");
-        private static readonly FieldInfo NpcShopKeeper =
-            AccessTools.Field(typeof(BaseShopController), "m_shopkeepFSM");
-        private static readonly FieldInfo NpcShopStateField =
-            AccessTools.Field(typeof(BaseShopController), "m_state");
+        private static readonly FieldInfo NpcShopRoom;
+        private static readonly FieldInfo NpcShopItems;
+        private static readonly FieldInfo NpcShopKeeper;
+        private static readonly FieldInfo NpcShopStateField;
         private Dungeonator.Dungeon npcShopDungeon;
         private NpcShopRecovery npcShopRestored;
         private bool npcShopRebuilding;
         private bool npcShopRecoverySetup;
         private int npcShopPurchasing;
         private tk2dSpriteAnimator npcShopRestoringAnimator;
-        private static readonly FieldInfo BraveRandomGenField =
-            AccessTools.Field(typeof(UnityEngine.Random), "m_Gen");
+        private static readonly FieldInfo BraveRandomGenField;
         private UnityEngine.Random.State npcShopSavedRandomState;
         private System.Random npcShopSavedBraveRandom;
         private bool npcShopRandomSalted;
-        private bool clientHostResumeRequired;
-        private System.Guid participantId;
-        private byte mySlot;
 
-        public static EtgMultiplayerPlugin Instance;
-        private int myFloor;
-        private bool sessionStarted;
         private ClientRecoveryJournal pendingClientJournal;
-        private bool clientRecoveryRequired;
         private bool clientRecoveryApplied;
-        private readonly List<NpcContribution> npcContributions =
-            new List<NpcContribution>();
         private readonly Dictionary<BaseShopController, NpcShopRuntime> npcShopRuntimes =
             new Dictionary<BaseShopController, NpcShopRuntime>();
 

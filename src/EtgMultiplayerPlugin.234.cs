@@ -21,41 +21,27 @@ namespace EtgMultiplayer
         /// </summary>
         private const int SettlementDurationOffset = 84;
 
-        private static readonly FieldInfo NativeSessionStats = AccessTools.Field(typeof(GameStatsManager), "SessionStats");
+        private static readonly FieldInfo NpcShopPurchased;
 
-        public static EtgMultiplayerPlugin Instance;
+        private static readonly FieldInfo NpcShopEntered;
 
-        private int myFloor;
+        private static readonly FieldInfo NpcShopFirstTime;
 
-        private static readonly FieldInfo NpcShopKeeper = AccessTools.Field(typeof(BaseShopController), "m_shopkeepTdl");
+        private static readonly FieldInfo NpcShopFirstTypeCount;
 
-        private static readonly FieldInfo NpcShopPurchased = AccessTools.Field(typeof(BaseShopController), "m_numberPurchased");
+        private static readonly FieldInfo NpcShopHits;
 
-        private static readonly FieldInfo NpcShopEntered = AccessTools.Field(typeof(BaseShopController), "m_hasBeenEnteredOnce");
+        private static readonly FieldInfo NpcShopHitTimer;
 
-        private static readonly FieldInfo NpcShopFirstTime = AccessTools.Field(typeof(BaseShopController), "m_firstTime");
+        private static readonly FieldInfo NpcShopTeleportTimer;
 
-        private static readonly FieldInfo NpcShopFirstTypeCount = AccessTools.Field(typeof(BaseShopController), "m_firstTypeCount");
+        private static readonly FieldInfo NpcShopPreventTeleport;
 
-        private static readonly FieldInfo NpcShopStateField = AccessTools.Field(typeof(BaseShopController), "m_currentPlayerStolenState");
-
-        private static readonly FieldInfo NpcShopHits = AccessTools.Field(typeof(BaseShopController), "m_hitsToDestroyGun");
-
-        private static readonly FieldInfo NpcShopHitTimer = AccessTools.Field(typeof(BaseShopController), "m_gunDurabilityHitTimer");
-
-        private static readonly FieldInfo NpcShopTeleportTimer = AccessTools.Field(typeof(BaseShopController), "m_teleportTimer");
-
-        private static readonly FieldInfo NpcShopPreventTeleport = AccessTools.Field(typeof(BaseShopController), "m_preventTeleport");
-
-        private static readonly FieldInfo NpcShopInteractableTimer = AccessTools.Field(typeof(TalkDoerLite), "m_interactableTimer");
-
-        private NpcShopRecovery npcShopRestored;
+        private static readonly FieldInfo NpcShopInteractableTimer;
 
         private readonly Dictionary<BaseShopController, BelloBinding> belloBindings = new Dictionary<BaseShopController, BelloBinding>();
 
         private readonly Dictionary<int, BelloReactionFrame> belloReactions = new Dictionary<int, BelloReactionFrame>();
-
-        private readonly Dictionary<BaseShopController, NpcShopRuntime> npcShopRuntimes = new Dictionary<BaseShopController, NpcShopRuntime>();
 
         /// <summary>
         /// Stands in for Instantiate when a purchase object is spawned, and always returns the new

@@ -13,27 +13,11 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        private static readonly FieldInfo NpcShopRoom = AccessTools.Field(typeof(BaseShopController), "m_room");
-        private static readonly FieldInfo NpcShopItems = AccessTools.Field(typeof(BaseShopController), "m_items");
-        private static readonly FieldInfo NpcShopPrefabs = AccessTools.Field(typeof(BaseShopController), "m_itemPrefabs");
-        private static readonly FieldInfo NpcShopKeeper = AccessTools.Field(typeof(BaseShopController), "m_keeper");
-        private static readonly FieldInfo NpcShopPurchased = AccessTools.Field(typeof(BaseShopController), "m_purchasedAnything");
-        private static readonly FieldInfo NpcShopEntered = AccessTools.Field(typeof(BaseShopController), "m_hasBeenEntered");
-        private static readonly FieldInfo NpcShopFirstTime = AccessTools.Field(typeof(BaseShopController), "m_isFirstTime");
-        private static readonly FieldInfo NpcShopFirstTypeCount = AccessTools.Field(typeof(BaseShopController), "m_numPickupTypesFirstTime");
-        private static readonly FieldInfo NpcShopCaught = AccessTools.Field(typeof(BaseShopController), "m_caughtStealing");
-        private static readonly FieldInfo NpcShopStateField = AccessTools.Field(typeof(BaseShopController), "m_shopkeepState");
-        private static readonly FieldInfo NpcShopStealChance = AccessTools.Field(typeof(BaseShopController), "m_stealChance");
-        private static readonly FieldInfo NpcShopStolen = AccessTools.Field(typeof(BaseShopController), "m_numStolenFrom");
-        private static readonly FieldInfo NpcShopHits = AccessTools.Field(typeof(BaseShopController), "m_hitsReceived");
-        private static readonly FieldInfo NpcShopHitTimer = AccessTools.Field(typeof(BaseShopController), "m_hitTimer");
-        private static readonly FieldInfo NpcShopTeleportTimer = AccessTools.Field(typeof(BaseShopController), "m_TeleportTimer");
-        private static readonly FieldInfo NpcShopPreventTeleport = AccessTools.Field(typeof(BaseShopController), "m_PreventShopkeeperTeleport");
-        private static readonly FieldInfo NpcShopItemAcquired = AccessTools.Field(typeof(ShopItemController), "m_hasBeenAcquired");
-        private static readonly FieldInfo NpcShopInteractableTimer = AccessTools.Field(typeof(TalkDoerLite), "m_interactableTimer");
-        private bool npcShopRebuilding;
-        private tk2dSpriteAnimator npcShopRestoringAnimator;
+        private static readonly FieldInfo NpcShopPrefabs;
+        private static readonly FieldInfo NpcShopCaught;
+        private static readonly FieldInfo NpcShopStealChance;
+        private static readonly FieldInfo NpcShopStolen;
+        private static readonly FieldInfo NpcShopItemAcquired;
 
         /// <summary>
         /// Rebuilds a shop's stock, signs, zones, keeper and FSM from saved. New GameObjects are

@@ -18,15 +18,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        /// <summary>
-        /// 0xffff (65535) is also the upper bound for shelf pickup ids.
-        /// </summary>
-        private const int TrapOwnerFamily = 0xffff;
-        private Guid participantId;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         /// <summary>
         /// Admission state is per thread, so only calls on the same thread see it.
         /// </summary>
@@ -34,9 +25,7 @@ namespace EtgMultiplayer
         [ThreadStatic] private static bool releasingPreviousTalkPartner;
         private bool npcTalkAdmissionReady;
         private bool npcTradeHostInventoryMismatch;
-        private uint sessionEpoch;
         private readonly Dictionary<NpcGunAction, NpcTradeAction> npcTradeActions = new Dictionary<NpcGunAction, NpcTradeAction>();
-        private List<NpcTrade> npcTrades;
 
         private static NpcShopState ReadNpcShopState(BinaryReader reader, RecoveryPickupRefs refs)
         {

@@ -13,20 +13,14 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private Guid participantId = Guid.Empty;
 
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
         /// <summary>
         /// The gun action running on this thread. It is null outside such a call, which makes the
         /// payment hooks refuse.
         /// </summary>
         [ThreadStatic] private static NpcGunAction npcGunActionCall;
 
-        private static readonly FieldInfo NpcMuncherFirst = typeof(GunberMuncherController).GetField("consumedGun", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo NpcMuncherSecond = typeof(GunberMuncherController).GetField("consumedGun2", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo NpcMuncherGunsTossed = typeof(GunberMuncherController).GetField("gunsTossed", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo NpcMuncherGunsTossed;
 
         /// <summary>
         /// A one-shot marker for the action being re-entered by TickNpcTradeActions.
@@ -40,18 +34,11 @@ namespace EtgMultiplayer
         /// </summary>
         private int npcTradeGeneration;
 
-        [ThreadStatic] private static PickupAcquisition pickupAcquisition;
-        private bool spawningSharedPickup;
-        private uint sessionEpoch;
-
-        private readonly List<NpcContribution> npcContributions = new List<NpcContribution>();
         private readonly Dictionary<PickupObject, NpcRewardOrigin> npcRewardOrigins = new Dictionary<PickupObject, NpcRewardOrigin>();
-        private readonly Dictionary<NpcGunAction, NpcTradeAction> npcTradeActions = new Dictionary<NpcGunAction, NpcTradeAction>();
         private readonly Dictionary<Guid, NpcTradeReward> npcTradeRewards = new Dictionary<Guid, NpcTradeReward>();
         private readonly Dictionary<PickupObject, NpcTradeReward> npcTradeRewardObjects = new Dictionary<PickupObject, NpcTradeReward>();
         private readonly Dictionary<PickupObject, LocalDrop> npcTradeDeferredExports = new Dictionary<PickupObject, LocalDrop>();
 
-        private List<NpcTrade> npcTrades;
         private readonly HashSet<NpcGunPayment> npcTradeNativePayments = new HashSet<NpcGunPayment>();
 
         private void SubmitNpcTradeAction(NpcTradeAction pending, NpcTrade request)

@@ -10,38 +10,13 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Returned by the gun id mappings for a gun with no counterpart; receipts containing it
-        /// are refused.
-        /// </summary>
-        private const int TrapOwnerFamily = ushort.MaxValue;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter = 0;
-        private int myFloor = 0;
-        private Guid participantId;
-        private bool sessionStarted;
-        private CompatPickupWireMap pickupWireMap;
         private readonly Dictionary<PickupObject, NpcRewardDelivery> npcRewardDeliveries =
             new Dictionary<PickupObject, NpcRewardDelivery>();
-        private readonly Dictionary<PickupObject, NpcRewardOrigin> npcRewardOrigins =
-            new Dictionary<PickupObject, NpcRewardOrigin>();
-        private readonly Dictionary<NpcGunAction, NpcTradeAction> npcTradeActions =
-            new Dictionary<NpcGunAction, NpcTradeAction>();
-        private NpcTradeAction npcTradeResume;
-        private readonly Dictionary<Guid, NpcTradeReward> npcTradeRewards =
-            new Dictionary<Guid, NpcTradeReward>();
-        private readonly Dictionary<PickupObject, NpcTradeReward> npcTradeRewardObjects =
-            new Dictionary<PickupObject, NpcTradeReward>();
-        private readonly Dictionary<PickupObject, LocalDrop> npcTradeDeferredExports =
-            new Dictionary<PickupObject, LocalDrop>();
-        private NpcTradeReward npcTradeClaimInFlight;
-        private NpcTradeReward npcTradeMaterializing;
         private readonly NpcTradeInbox npcTradeInbox = new NpcTradeInbox();
         private readonly List<NpcTradeOutbound> npcTradeOutgoing =
             new List<NpcTradeOutbound>();
         private readonly Dictionary<string, float> npcTradeNextSend =
             new Dictionary<string, float>();
-        private List<NpcTrade> npcTrades;
         private float npcTradeMaintenanceAt;
         private int npcTradeTickCursor;
         private Func<byte[], bool, byte[]> npcTradeEquipmentProjection;
@@ -50,18 +25,9 @@ namespace EtgMultiplayer
         private CompatPickupWireMap npcTradeReceiptMap;
         private readonly HashSet<Guid> npcTradeRecoveredClaims =
             new HashSet<Guid>();
-        private int npcTradePersistedGeneration;
-        private bool npcTradeGrantActive;
-        private int npcTradeGeneration;
-        private uint sessionEpoch;
         private readonly Dictionary<PickupState, PickupAcquisition> pickupAcquisitions =
             new Dictionary<PickupState, PickupAcquisition>();
-        private readonly Dictionary<int, LocalDrop> pendingLocalDrops = new Dictionary<int, LocalDrop>();
 
-        // ---------- Per-remote state (host only) ----------
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
-        private PeerHandle manualPeer;
 
         /// <summary>
         /// Clears in-memory trade state only. npcTrades, the generation counters and recovered

@@ -6,43 +6,18 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        private PeerHandle manualPeer = PeerHandle.Invalid;
-        private bool hosting;
-        private Guid participantId = Guid.NewGuid();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private FloorDescriptor currentFloorDescriptor;
-        private string recoveryDirectory;
-        private uint sessionEpoch;
         private Guid incomeBranchAuthority = Guid.Empty;
-        private uint currentEnvelopeBinding;
-        private readonly RecoveryReadiness recoveryReadiness = new RecoveryReadiness();
 
-        private readonly List<NpcContribution> npcContributions = new List<NpcContribution>();
-        private readonly Dictionary<NpcGunAction, NpcTradeAction> npcTradeActions = new Dictionary<NpcGunAction, NpcTradeAction>();
-        private readonly NpcTradeInbox npcTradeInbox = new NpcTradeInbox();
-        private readonly Dictionary<string, float> npcTradeNextSend = new Dictionary<string, float>();
         private List<NpcTrade> npcTrades = new List<NpcTrade>();
-        private readonly HashSet<NpcGunPayment> npcTradeNativePayments = new HashSet<NpcGunPayment>();
-        private readonly HashSet<Guid> npcTradeRecoveredClaims = new HashSet<Guid>();
-        private NpcTradeReward npcTradeClaimInFlight;
         private List<NpcTrade> npcTradeHostCandidate;
         private Guid npcTradeLoadedBranch = Guid.Empty;
         private uint npcTradeLoadedEpoch;
         private bool npcTradeLoading;
         private bool npcTradeWriting;
-        private bool npcTradeGrantActive;
-        private int npcTradeGeneration;
         private int npcTradePersistedGeneration = -1;
-        private bool npcTradeHostInventoryMismatch;
         private int nextPickupNetId;
-        private bool recoveryRuntimeEnabled;
 
         /// <summary>
         /// Host arbiter for one trade command. Returns null to refuse, and the caller turns null

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx;
 using Dungeonator;
-using Gungeon;
 using HarmonyLib;
 using UnityEngine;
 
@@ -15,7 +14,6 @@ namespace EtgMultiplayer
         private const int SettlementBacklogOffset = 68;
         private readonly Dictionary<int, BossChildren> bossChildren = new Dictionary<int, BossChildren>();
         private readonly Dictionary<int, BossChildrenRetirement> bossChildrenRetirements = new Dictionary<int, BossChildrenRetirement>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         /// <summary>
         /// A retirement entry takes precedence over the live enemy state. While its lifetime runs,
         /// the retired actor is returned. Once the lifetime has finished, the result is false even

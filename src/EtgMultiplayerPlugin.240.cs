@@ -15,30 +15,13 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const int MaxPickupStateBytes = 900;
-        private const int TrapOwnerFamily = 65535;
-        private Guid participantId = Guid.NewGuid();
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        private static readonly FieldInfo NpcPersonalNativeRoom = typeof(Chest).GetField("m_naturalSpawnedInRoom", BindingFlags.Instance | BindingFlags.NonPublic);
-        private List<NpcTrade> npcTradeHostCandidate;
-        private Guid npcTradeLoadedBranch;
-        private uint npcTradeLoadedEpoch;
-        private bool npcTradeHostInventoryMismatch;
-        private int npcTradeGeneration;
         private uint npcTutorialSequence;
         private float npcTutorialScanAt;
         private static readonly FieldInfo NpcWinchesterSecretRevealed;
         private static readonly FieldInfo NpcWinchesterForceRainbowDrop;
-        private uint sessionEpoch;
-        private List<NpcTrade> npcTrades = new List<NpcTrade>();
-        private readonly HashSet<NpcGunPayment> npcTradeNativePayments = new HashSet<NpcGunPayment>();
-        private readonly HashSet<Guid> npcTradeRecoveredClaims = new HashSet<Guid>();
         private readonly Dictionary<int, NpcTutorialBinding> npcTutorialBindings = new Dictionary<int, NpcTutorialBinding>();
         private readonly Dictionary<int, NpcTutorialKill> npcTutorialPending = new Dictionary<int, NpcTutorialKill>();
         private readonly HashSet<int> npcTutorialFinalized = new HashSet<int>();
-        private int nextPickupNetId;
 
         private void RestoreHostNpcTrades(HostCheckpoint checkpoint)
         {

@@ -5,7 +5,6 @@ using System.Reflection.Emit;
 using BepInEx;
 using BepInEx.Logging;
 using Dungeonator;
-using Gungeon;
 using HarmonyLib;
 using HutongGames.PlayMaker;
 using UnityEngine;
@@ -16,19 +15,8 @@ namespace EtgMultiplayer
 {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    public static EtgMultiplayerPlugin Instance;
-    private bool sessionStarted;
-    [ThreadStatic] private static PlayerController npcPersonalSpawnPlayer;
-    [ThreadStatic] private static Guid npcPersonalSpawnOwner;
-    private static readonly FieldInfo NpcPersonalNativeRoom =
-        typeof(DungeonPlaceableBehaviour).GetField("m_cachedRoom", BindingFlags.Instance | BindingFlags.NonPublic);
     [ThreadStatic] private static NpcWinchesterChest npcWinchesterChestInitializing;
-    private static readonly FieldInfo NpcWinchesterForceRainbowDrop =
-        typeof(Chest).GetField("ForceRainbowDrop", BindingFlags.Instance | BindingFlags.NonPublic);
-    private static readonly FieldInfo NpcWinchesterRoomTargets =
-        typeof(ArtfulDodgerRoomController).GetField("roomTargets", BindingFlags.Instance | BindingFlags.NonPublic);
-    private bool spawningSharedPickup;
-    private readonly List<NpcWinchesterGame> npcWinchesterGames = new List<NpcWinchesterGame>();
+    private static readonly FieldInfo NpcWinchesterRoomTargets;
 
     // The native Chest constructor and Initialize use the same randomizer for
     // the visual variant. Only the selected synchronized instance may consume

@@ -16,23 +16,18 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        private int myFloor;
-        private bool sessionStarted;
         private bool npcWinchesterRewardAdvancing;
         /// <summary>
         /// Private room fields, resolved once and written during restore.
         /// </summary>
-        private static readonly FieldInfo NpcWinchesterRoomFsm = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_fsm");
+        private static readonly FieldInfo NpcWinchesterRoomFsm;
         private static readonly FieldInfo NpcWinchesterRoomActive = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_isActive");
         private static readonly FieldInfo NpcWinchesterRoomReward = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_hasGivenReward");
-        private static readonly FieldInfo NpcWinchesterRoomTargets = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_targets");
-        private static readonly FieldInfo NpcWinchesterRoomCameras = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_cameras");
+        private static readonly FieldInfo NpcWinchesterRoomCameras;
         /// <summary>
         /// WaitForSeconds keeps its length in a private field, which is read to count reward waits.
         /// </summary>
-        private static readonly FieldInfo NpcWinchesterRewardWait = AccessTools.Field(typeof(WaitForSeconds), "m_Seconds");
-        private readonly List<NpcWinchesterGame> npcWinchesterGames = new List<NpcWinchesterGame>();
+        private static readonly FieldInfo NpcWinchesterRewardWait;
 
         public static void NpcWinchesterWaiting(ArtfulDodgerGunController __instance,
             ref IEnumerator __result)

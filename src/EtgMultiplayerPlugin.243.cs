@@ -15,9 +15,6 @@ using UnityEngine;
 namespace EtgMultiplayer {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
 
-    // ===================================================== netcode =========
-    const uint Magic = 0x4D475445u;                  // "ETGM" little-endian
-
     const string OldKingGuid = "5729c8b5ffa7415bb3d01205663a33ef";
     const string OldKingCollectionName = "Boss_Old_Bullet_King_Collection";
     const string OldKingAnimationName = "Boss_Old_Bullet_King_Animation";
@@ -25,16 +22,8 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
 
     const CustomSynergyType NumberTwoSynergy = (CustomSynergyType)209;
 
-    // ================================================== instance ===========
-    public static EtgMultiplayerPlugin Instance;
-    private bool hosting;
-    private byte mySlot;
-    private bool sessionStarted;
     private PlayerController numberTwoPlayer;
     private bool numberTwoActive;
-    private readonly Dictionary<int, GhostCostume> ghostCostumes = new Dictionary<int, GhostCostume>();
-    private readonly List<NpcWinchesterGame> npcWinchesterGames = new List<NpcWinchesterGame>();
-    private readonly RetiringVisualLedger retiringVisuals = new RetiringVisualLedger();
 
     private static Harmony oldKingHarmony;
     private static int oldKingBindLogs;
@@ -185,7 +174,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
     }
 
     private static readonly FieldInfo NpcWinchesterShotDistance = typeof(Projectile).GetField("m_distance", BindingFlags.Instance | BindingFlags.NonPublic);
-    private static readonly FieldInfo NpcWinchesterLastProjectile = typeof(ArtfulDodgerGunController).GetField("LastProjectile", BindingFlags.Instance | BindingFlags.Public);
+    private static readonly FieldInfo NpcWinchesterLastProjectile;
 
     static void RecreateNpcWinchesterShots(NpcWinchesterGame game, ClientJournalRestore restore) {
         // Without a controller nothing is spawned, and the decoded records keep null projectiles.

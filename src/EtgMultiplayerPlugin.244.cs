@@ -12,17 +12,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        /// <summary>
-        /// Marker byte that several packet shapes must carry at a fixed position.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        private const int GoopBaselineInstallCellsPerFrame = 192;
-        /// <summary>
-        /// Exact byte length required for opcode 52.
-        /// </summary>
-        private const int RecoveryHandshakeSize = 124;
 
         /// <summary>
         /// Returns true when this method or a range validator recognises the opcode, with valid
@@ -273,8 +262,7 @@ namespace EtgMultiplayer
         /// <summary>
         /// One shared empty list stands in for the targets on clients.
         /// </summary>
-        private static readonly List<HealthHaver> NoPastDirectorTargets =
-            new List<HealthHaver>();
+        private static readonly List<HealthHaver> NoPastDirectorTargets;
 
         private static List<HealthHaver> PastDirectorTargets()
         {
@@ -323,7 +311,7 @@ namespace EtgMultiplayer
         }
 
         private static readonly Dictionary<Type, Dictionary<string, FieldInfo>>
-            PastSceneFields = new Dictionary<Type, Dictionary<string, FieldInfo>>();
+            PastSceneFields;
 
         /// <summary>
         /// Lookups are cached per type and per name. A field that is not found is cached as null,

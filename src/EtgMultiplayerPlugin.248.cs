@@ -6,14 +6,8 @@ using HarmonyLib;
 using Dungeonator;
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        const float CartStillStepSqr=0.0001f;
-        const int TickSlotExitGate=19;
-        const int TickSlotGoopRequest=25;
         const float HandOffsetScale=256f;
-        public static EtgMultiplayerPlugin Instance;
-        int myFloor;
-        static readonly SceneAssetCache<string,tk2dSpriteCollectionData> pastSceneCollections
-            =new SceneAssetCache<string,tk2dSpriteCollectionData>();
+        static readonly SceneAssetCache<string,tk2dSpriteCollectionData> pastSceneCollections;
         PastSceneWire.Frame pastScenePlayerFrame;
         ClockhairController hostPastClockhair;
         ArkController pastSceneArk;
@@ -23,14 +17,13 @@ namespace EtgMultiplayer {
         PastSceneWire.Frame pastSceneViewFrame;
         float pastSceneLastViewAt;
         PastSceneWire.ViewFlags pastSceneViewFlags;
-        bool pastSceneActive,pastSceneApplyingControl,pastSceneLocked;
+        bool pastSceneApplyingControl, pastSceneLocked;
         float pastSceneClientFogAt,pastSceneDiscoverAt;
         int pastSceneDiscoverStage;
         long pastSceneReceived;
         long pastBodyFramesClient,pastBodyBlocked,pastBodyEndsClient;
         long pastBodyEndsRenderer,pastBodyEndsSynthetic;
         string pastBodyEndFirst;
-        bool settlementPending,settlementFinalized;
         readonly Dictionary<string,Renderer> localPastSceneSources=new Dictionary<string,Renderer>();
         readonly Dictionary<string,Component> localPastSceneTargets=new Dictionary<string,Component>();
         readonly Dictionary<uint,PastSceneVisual> pastSceneViews=new Dictionary<uint,PastSceneVisual>();

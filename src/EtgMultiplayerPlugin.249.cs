@@ -9,17 +9,13 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
         /// <summary>
         /// One key is shared by input overrides, UI panels and gun and hand renderers, so each
         /// toggle must be released with this same string.
         /// </summary>
         private const string PastSceneInput = "etgm-host-past-scene";
-        private const int TickSlotExitGate = 19;
-        private const int TickSlotGoop = 23;
         private bool clientBossMusicPlaying;
         private GameObject pastSceneTunnelTemplate;
         private GameObject pastSceneTunnelContainer;
@@ -29,13 +25,9 @@ namespace EtgMultiplayer
         private EndTimesNebulaController arkSceneNebula;
         private bool arkSceneSavedNebulaActive;
         private Camera arkSceneSavedBackgroundCamera;
-        private PastSceneWire.Frame pastSceneWorldFrame;
         private Material pastClockDistortion;
         private Material pastClockDesaturation;
         private dfPanel clientPastTerminator;
-        private PastSceneWire.Frame pastSceneViewFrame;
-        private PastSceneWire.ViewFlags pastSceneViewFlags;
-        private bool pastSceneLocked;
         private bool pastSceneSavedManual;
         private bool pastSceneSavedPause;
         private bool pastSceneSavedVisible;
@@ -62,7 +54,6 @@ namespace EtgMultiplayer
         private PlayerController pastScenePlayer;
         private CameraController pastSceneCamera;
         private bool clientEndingAnthemPlayed;
-        private readonly Dictionary<int, Dictionary<uint, CompanionProxy>> companionProxies = new Dictionary<int, Dictionary<uint, CompanionProxy>>();
         /// <summary>
         /// Holds each player's visibility from the first ark frame.
         /// </summary>

@@ -16,20 +16,13 @@ namespace EtgMultiplayer
     {
         private const string BeholsterChildPathRoot = "$etgm-beholster/";
         private const string BulletKingDeathControllerName = "BulletKingDeathController";
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 0x4D475445u;
         private BossChildSample[] bossChildrenSampleScratch;
         private byte[] bossChildrenEncodeScratch;
         private uint bossChildrenSequence;
         private int bossChildrenRejectedLogs;
-        private bool hosting, sessionStarted;
-        private readonly Dictionary<int, BossChildren> bossChildren = new Dictionary<int, BossChildren>();
         private readonly Dictionary<int, BossChildrenFrame> bossChildrenFrames = new Dictionary<int, BossChildrenFrame>();
-        private readonly Dictionary<int, BossChildrenRetirement> bossChildrenRetirements = new Dictionary<int, BossChildrenRetirement>();
         private readonly List<int> bossChildrenExpired = new List<int>();
-        private readonly Dictionary<int, EnemyState> hostBossCandidates = new Dictionary<int, EnemyState>();
         private readonly RetiringVisualLedger retiringVisuals = new RetiringVisualLedger();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
 
         /// <summary>
         /// Host-side tick. Live bosses with mirrored children send their current frame. Retiring

@@ -12,48 +12,18 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Dungeonator;
-using Gungeon;
 
 // Multiplayer prototype for Enter the Gungeon local mods.
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        const int BossRewardChestPacketSize = 50;
-        const int CoinGrantAckPacketSize = 51;
-        const int TickSlotExitGate = 19;
-        const int TickSlotGoop = 23;
-        const int TickSlotGoopRequest = 25;
-        const int TickSlotGoopBaselineOutbox = 27;
-        const int TickSlotGoopBaselineInstall = 29;
-        const int TickSlotSettlement = 33;
-        const int TickSlotFlipMonitor = 34;
-        const int TickSlotProcessTransportRecovery = 35;
-        const int TickAllocSlotSteamSocketsFlow = 39;
-        internal const int WeaponDescriptorSize = 58;
-        private Guid participantId = Guid.NewGuid();
-        private bool localDowned;
-        private bool HasManualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int myFloor;
-        private bool sessionStarted;
         private float pedestalViewAt;
         private int pedestalViewCursor;
         private int pedestalRetireRoomMissing;
-        private bool personalPauseActive;
-        private bool settlementPending;
-        private bool settlementFinalized;
-        private readonly Dictionary<RewardPedestal, NetPickup> pedestalPickups = new Dictionary<RewardPedestal, NetPickup>();
-        private readonly List<RewardPedestal> replicaPedestals = new List<RewardPedestal>();
         private readonly List<tk2dBaseSprite> perfP2SpriteScratch = new List<tk2dBaseSprite>();
-        private readonly Dictionary<int, NetPickup> netPickupsById = new Dictionary<int, NetPickup>();
         private readonly Dictionary<TrailController, PlayerTrailSource> localPlayerTrails = new Dictionary<TrailController, PlayerTrailSource>();
         private readonly List<KeyValuePair<TrailController, PlayerTrailSource>> scratchTrailSnapshot = new List<KeyValuePair<TrailController, PlayerTrailSource>>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
         private readonly HashSet<RoomHandler> bossRewardRooms = new HashSet<RoomHandler>();
 
         // One diagnostic line describing whether a pedestal claim could be accepted for a slot.

@@ -2,10 +2,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BepInEx.BaseUnityPlugin
     {
-        private bool HasManualPeer;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
 
         /// <summary>
         /// Reflected members of AmmonomiconController. Any of them may be null, and every use
@@ -25,27 +21,11 @@ namespace EtgMultiplayer
 
         private bool personalLootDedupHooksInstalled;
 
-        private bool personalPauseActive;
-
-        /// <summary>
-        /// Unlock cards created while the personal pause may apply, paired with the book that
-        /// created them.
-        /// </summary>
-        private readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<AmmonomiconController, UnityEngine.GameObject>> personalBookCards;
-
         /// <summary>
         /// Gun-select time-scale sources whose slow-down was withheld, so their clear can be
         /// matched.
         /// </summary>
         private readonly System.Collections.Generic.HashSet<UnityEngine.GameObject> personalGunSelectSources;
-
-        private readonly System.Collections.Generic.Dictionary<int, EtgMultiplayerPlugin.PlayerVitals> playerVitals;
-
-        /// <summary>
-        /// Ids each slot has held this run, keyed by slot 0–3. Cleared by
-        /// ResetPersonalLootRunHistory.
-        /// </summary>
-        private readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.HashSet<int>> personalSlotSeenPickups;
 
         /// <summary>
         /// Force-closes the shared Ammonomicon at once for this player instead of letting it play

@@ -20,11 +20,6 @@ namespace EtgMultiplayer
         /// must use it so they match.
         /// </summary>
         const string PersonalPauseSource = "etgm_personal_pause";
-        bool hostFloorLoading;
-        bool HasManualPeer;
-        bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted;
         /// <summary>
         /// This flag is set only while a postfix repeats a roll with the original list. It stops
         /// the filter from running on that repeat.
@@ -32,11 +27,8 @@ namespace EtgMultiplayer
         static bool seededDedupBypass;
         static readonly FieldInfo ManifestBossGunIndexField;
         static readonly FieldInfo ManifestBossIndexField;
-        bool personalPauseActive;
         PlayerController personalPausePlayer;
         dfLabel personalPauseNotice;
-        readonly bool[] bossRushGunGivenBySlot;
-        readonly HashSet<UnityEngine.GameObject> personalGunSelectSources;
         /// <summary>
         /// A value of -1 means the menu is open and not closing. Otherwise it holds the frame on
         /// which the menu was hidden.

@@ -13,17 +13,6 @@ namespace EtgMultiplayer {
 // ---------------- Plugin ----------------
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    public static EtgMultiplayerPlugin Instance;
-    private BepInEx.Configuration.ConfigEntry<KeyCode> cfgPickupCycleKey;
-    private bool panelOpen;
-    private bool settlementPending;
-    private bool settlementFinalized;
-    private uint sessionEpoch;
-
-    private int hostFloorCounter;
-
-    private int myFloor;
-    private bool sessionStarted;
 
     /// <summary>
     /// One in-flight attempt per thread. The static hooks called from inside the patched game
@@ -33,20 +22,10 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     [ThreadStatic] private static PickupAcquisition pickupAcquisition;
     private uint pickupAcquisitionGeneration;
     private bool pickupAcquisitionReady;
-    private readonly Dictionary<PickupState, PickupAcquisition> pickupAcquisitions
-        = new Dictionary<PickupState, PickupAcquisition>();
-    private readonly Dictionary<int, LocalDrop> pendingLocalDrops
-        = new Dictionary<int, LocalDrop>();
 
-    private static readonly Comparison<PickupHighlightCandidate> PickupHighlightCandidateOrder
-        = ComparePickupHighlightCandidates;
-
-    private readonly List<PickupHighlightCandidate> pickupHighlightCandidates
-        = new List<PickupHighlightCandidate>();
+    private static readonly Comparison<PickupHighlightCandidate> PickupHighlightCandidateOrder;
 
     private PickupHighlightBinding pickupHighlight;
-    private bool pickupHighlightManual;
-    private int pickupHighlightSelection;
     private int pickupHighlightSelectedId;
     private long pickupHighlightMissing;
     private long pickupHighlightDisabled;

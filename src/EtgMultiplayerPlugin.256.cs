@@ -11,41 +11,12 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 1296520261u;
         /// <summary>
         /// Limit on encoded state including the 8-byte footer. It also keeps the ushort length
         /// field valid.
         /// </summary>
         private const int MaxPickupStateBytes = 900;
-        private const int TickSlotGoop = 23;
-        public static EtgMultiplayerPlugin Instance;
-        private Guid participantId = Guid.Empty;
-        private CompatPickupWireMap pickupWireMap;
-        private int hostFloorCounter;
-        private bool localDowned;
-        private PeerHandle manualPeer;
-        private bool hosting;
-        private byte mySlot;
-        private int myFloor;
-        private bool sessionStarted;
         private bool pickupOutcomeCapacityBlocked;
-        private bool applyingPickupGrant;
-        private bool settlementPending;
-        private bool settlementFinalized;
-        private readonly Dictionary<Guid, Peer> participants = new Dictionary<Guid, Peer>();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<PickupObject, NpcRewardOrigin> npcRewardOrigins = new Dictionary<PickupObject, NpcRewardOrigin>();
-        private readonly Dictionary<PickupState, PickupAcquisition> pickupAcquisitions = new Dictionary<PickupState, PickupAcquisition>();
-        private readonly Dictionary<int, NetPickup> netPickupsById = new Dictionary<int, NetPickup>();
-        private readonly Dictionary<int, NetPickup> netPickupsByObject = new Dictionary<int, NetPickup>();
-        private readonly Dictionary<int, LocalDrop> pendingLocalDrops = new Dictionary<int, LocalDrop>();
-        private readonly Dictionary<int, PendingDrop> pendingDrops = new Dictionary<int, PendingDrop>();
-        private readonly Dictionary<int, PickupOutcome> pickupOutcomes = new Dictionary<int, PickupOutcome>();
-        private readonly HashSet<int> retiredPickupObjects = new HashSet<int>();
-        private int nextPickupNetId;
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
         private void RegisterOwnedHostPickup(int pickupObjectId, PickupObject pickup, Guid owner,
                                              RainbowLootGroup rainbowGroup = null)
         {
@@ -438,10 +409,7 @@ namespace EtgMultiplayer
         private long pickupRetractTimeouts;
         private long groundPickupsDestroyed;
         private long groundDestroyLogCount;
-        private static readonly string[] GroundDestroyReasonNames = {
-            "unspecified", "grant", "reserve-abort", "player-forced", "unregister-private",
-            "enemy-bundle-tagged", "enemy-bundle-evicted", "world-cleanup"
-        };
+        private static readonly string[] GroundDestroyReasonNames;
         private readonly long[] groundDestroyByReason = new long[8];
         private void DestroyGroundPickup(PickupObject pickup) { DestroyGroundPickup(pickup, "unspecified"); }
         private void DestroyGroundPickup(PickupObject pickup, string reason)

@@ -15,23 +15,9 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float CorpseRemovalTombstoneSeconds = 45f;
-        internal const int BlankCapabilitySlots = 255;
-        private const float GunonAuthoredFacingDirection = -90f;
-        private const float CartStillStepSqr = 0.0001f;
-        private const int NpcJailKeyId = 392;
-        private const int MaxPickupStateBytes = 900;
         private const string RogueBeamFiringTag = "rogue-beam-firing";
-        private const int TrapOwnerFamily = 65535;
-        private PeerHandle manualPeer;
-        private byte mySlot;
 
-        public static EtgMultiplayerPlugin Instance;
-
-        private bool sessionStarted;
-        private bool pastSceneActive;
         private bool pastSceneIsPilot;
-        private bool pastSceneLocked;
         private static readonly FieldInfo PassivePickedThisRun;
         private static readonly FieldInfo ActivePickedThisRun;
         private bool applyingPickupState;
@@ -39,9 +25,6 @@ namespace EtgMultiplayer
         private IntVector2 clientPilotBoundsLowerLeft;
         private IntVector2 clientPilotBoundsUpperRight;
         private uint playerArmorDropSequence;
-        private readonly Dictionary<uint, PastSceneVisual> pastSceneViews =
-            new Dictionary<uint, PastSceneVisual>();
-        private readonly ReconnectWait reconnectWait = new ReconnectWait();
 
         private static byte[] EncodePickupStateCore(PickupState state,
             CompatPickupWireMap ground, Func<int, byte, int> recoveryId = null,

@@ -8,8 +8,7 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
-    public sealed class EtgMultiplayerPlugin : BaseUnityPlugin
+    public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private void ReplayBossDeathShow(EnemyState st)
         {

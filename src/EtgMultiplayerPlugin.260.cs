@@ -14,14 +14,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private uint playerArmorDropSequence;
         private uint playerArmorDropSeenSequence;
         private bool hasPlayerArmorDropSequence;
         private void HandlePlayerArmorDropUplink(byte[] packet, Peer connection)
@@ -80,8 +72,6 @@ namespace EtgMultiplayer
             debris.Trigger(Vector3.zero, value.Height, 0f);
             debris.angularVelocity = value.Spin;
         }
-        private uint currentEnvelopeBinding;
-        private GunSoulResetPlan gunSoulReset;
 
         // Battle Standard: the owner samples its displayed overhead sprite, remote
         // peers mirror it with their own tk2d resources on the owner's body.
@@ -289,7 +279,6 @@ namespace EtgMultiplayer
         /// Nonzero while PlayerBurnBurstReplay calls the vanilla burst.
         /// </summary>
         [ThreadStatic] private static int playerBurnBurstReplayDepth;
-        private const float PlayerBurnBurstBaseMagnitude = 2.25f;
         private static bool playerBurnBurstHooksReady;
         private void InstallPlayerBurnBurstHooks(Harmony harmony)
         {
@@ -592,23 +581,14 @@ namespace EtgMultiplayer
             }
             return instance;
         }
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, GameObject> ghosts = new Dictionary<int, GameObject>();
         private readonly BattleStandardView[] battleStandardViews = new BattleStandardView[BlankSinkCount];
-        private static readonly FieldInfo battleStandardRootField
-            = AccessTools.Field(typeof(BattleStandardItem), "m_instanceObject");
-        private static readonly FieldInfo battleStandardSpriteField
-            = AccessTools.Field(typeof(BattleStandardItem), "m_instanceSprite");
+        private static readonly FieldInfo battleStandardRootField;
+        private static readonly FieldInfo battleStandardSpriteField;
         private uint battleStandardSequence;
         private float battleStandardNextSample;
         private bool battleStandardWasPresent;
         private bool battleStandardSent;
         private tk2dSprite battleStandardTemplate;
         private readonly List<CardboardSource> cardboardSources = new List<CardboardSource>();
-        private Guid wireSessionId = Guid.Empty;
-        private PeerHandle manualPeer = default(PeerHandle);
-        private bool HasManualPeer;
-        private uint sessionEpoch;
     }
 }

@@ -12,19 +12,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const int TrapOwnerFamily = ushort.MaxValue;
-        private uint currentEnvelopeBinding;
-        private Guid wireSessionId;
-        private PeerHandle manualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         private uint cardboardSequence;
-        private float cardboardNextSample;
         private float cardboardEndUntil;
         private tk2dSpriteAnimator cardboardTemplate;
         private PlayerController cheeseOwner;
@@ -35,12 +23,7 @@ namespace EtgMultiplayer
         private uint cheeseSequence;
         private float cheeseNextSample;
         private float cheeseEndUntil;
-        private uint sessionEpoch;
-        private int applyingEffectAttributionSlot;
 
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, GameObject> ghosts = new Dictionary<int, GameObject>();
-        private readonly List<CardboardSource> cardboardSources = new List<CardboardSource>();
         /// <summary>
         /// 256 entries, so any byte slot indexes in range.
         /// </summary>

@@ -9,33 +9,20 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        private uint currentEnvelopeBinding;
-        private PeerHandle manualPeer;
-        private byte mySlot;
-        private int hostFloorCounter;
-        private bool sessionStarted;
-        internal const int BlankCapabilitySlots = 255;
 
-        private static readonly System.Reflection.FieldInfo downwellActiveField =
-            AccessTools.Field(typeof(AfterImageTrailController), "m_activeShadows");
-        private static readonly System.Reflection.FieldInfo downwellInactiveField =
-            AccessTools.Field(typeof(AfterImageTrailController), "m_inactiveShadows");
-        private static readonly System.Reflection.FieldInfo downwellTimerField =
-            AccessTools.Field(typeof(AfterImageTrailController), "m_remainingLifetime");
+        private static readonly System.Reflection.FieldInfo downwellActiveField;
+        private static readonly System.Reflection.FieldInfo downwellInactiveField;
+        private static readonly System.Reflection.FieldInfo downwellTimerField;
         private tk2dSpriteAnimation downwellMaskLibrary;
         private tk2dSpriteAnimation downwellKnightLibrary;
         private tk2dSpriteAnimation downwellRatLibrary;
         private PlayerController downwellObservedPlayer;
         private uint downwellSequence;
         private static GameActor playerDustOwner;
-        private static readonly List<PlayerDustCapture> playerDustCaptures =
-            new List<PlayerDustCapture>();
+        private static readonly List<PlayerDustCapture> playerDustCaptures;
         private uint playerDustSequence;
         private uint playerDustSeen;
         private bool hasPlayerDustSeen;
-        private readonly Dictionary<PeerHandle, Peer> peers =
-            new Dictionary<PeerHandle, Peer>();
         private readonly Dictionary<AfterImageTrailController, DownwellSource> downwellSources =
             new Dictionary<AfterImageTrailController, DownwellSource>();
         private readonly List<AfterImageTrailController> downwellRetiredSources =

@@ -13,38 +13,22 @@ namespace EtgMultiplayer
 {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    private Guid wireSessionId;
-    private PeerHandle manualPeer;
-    private bool hosting;
-    private byte mySlot;
-    public static EtgMultiplayerPlugin Instance;
-    private int hostFloorCounter;
-    private int myFloor;
-    private bool sessionStarted;
     /// <summary>
     /// The pending source hands a projectile's owner to the iterator postfix. The active source is
     /// what damage and freeze checks read while an explosion steps.
     /// </summary>
     [ThreadStatic]
     private static PlayerExplosionSource pendingPlayerExplosionSource;
-    [ThreadStatic]
-    private static PlayerExplosionSource activePlayerExplosionSource;
-    private static readonly Dictionary<int, KeyValuePair<string, FieldInfo>[]> playerItemPoofFields
-        = new Dictionary<int, KeyValuePair<string, FieldInfo>[]>();
-    private static readonly Dictionary<KeyValuePair<int, string>, GameObject> playerItemPoofPrefabs
-        = new Dictionary<KeyValuePair<int, string>, GameObject>();
-    private static readonly Dictionary<KeyValuePair<int, string>, string> playerItemPoofLookupFailure
-        = new Dictionary<KeyValuePair<int, string>, string>();
+    private static readonly Dictionary<int, KeyValuePair<string, FieldInfo>[]> playerItemPoofFields;
+    private static readonly Dictionary<KeyValuePair<int, string>, GameObject> playerItemPoofPrefabs;
+    private static readonly Dictionary<KeyValuePair<int, string>, string> playerItemPoofLookupFailure;
     private uint playerItemPoofNextSeq;
     private long playerItemPoofCaptured;
     private long playerItemPoofUnidentified;
     private long playerItemPoofQueueFull;
     private static bool playerItemPoofHooksReady;
     private static MethodInfo playerItemPoofEffectMethod;
-    private static readonly Dictionary<Type, string[]> playerItemPoofSources = new Dictionary<Type, string[]>();
-    private uint sessionEpoch;
-    private int applyingEffectAttributionSlot;
-    private int applyingFreezeHitSlot;
+    private static readonly Dictionary<Type, string[]> playerItemPoofSources;
     private readonly Queue<PlayerItemPoofWire.Record> playerItemPoofQueue = new Queue<PlayerItemPoofWire.Record>();
 
 private void InstallPlayerExplosionDamageHooks(Harmony harmony)

@@ -13,19 +13,6 @@ using tk2dRuntime.TileMap;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        private const int BossRewardChestPacketSize = 50;
-        private const int CoinGrantAckPacketSize = 51;
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 1296520261u;
-        private const int TickSlotExitGate = 19;
-        private const int TickSlotGoop = 23;
-        private const int TickSlotSettlement = 33;
-        private uint currentEnvelopeBinding;
-        private CompatPickupWireMap pickupWireMap;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
 
         private void DiscoverLocalPlayerMeshes()
         {
@@ -409,8 +396,6 @@ namespace EtgMultiplayer {
             = new System.Collections.Generic.Dictionary<ulong, uint>();
         private readonly System.Collections.Generic.Dictionary<MeshFilter, LocalPlayerMesh> localPlayerMeshes
             = new System.Collections.Generic.Dictionary<MeshFilter, LocalPlayerMesh>();
-        private readonly System.Collections.Generic.Dictionary<TrailController, PlayerTrailSource> localPlayerTrails
-            = new System.Collections.Generic.Dictionary<TrailController, PlayerTrailSource>();
         private readonly System.Collections.Generic.Dictionary<ulong, PlayerMeshFrame> pendingPlayerMeshes
             = new System.Collections.Generic.Dictionary<ulong, PlayerMeshFrame>();
         private readonly System.Collections.Generic.Dictionary<ulong, RemotePlayerMesh> teammateMeshes
@@ -419,8 +404,6 @@ namespace EtgMultiplayer {
             = new System.Collections.Generic.HashSet<ulong>();
         private readonly System.Collections.Generic.HashSet<string> unresolvedPlayerMeshes
             = new System.Collections.Generic.HashSet<string>();
-        private readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<TrailController, PlayerTrailSource>> scratchTrailSnapshot
-            = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<TrailController, PlayerTrailSource>>();
         private long pendingPlayerMeshBytes;
         private long supersededPlayerMeshBytes, supersededMeshCompletions, supersededMeshEvictions;
         private long meshConflictRejects, meshStaleCompletions;
@@ -433,12 +416,9 @@ namespace EtgMultiplayer {
         private readonly CompatBeamVertex[] genericBeamEncodeScratch = new CompatBeamVertex[72];
         private uint nextPlayerMeshId;
         private long playerMeshFramesReceived;
-        private static readonly System.Collections.Generic.List<Vector3> playerMeshVertices
-            = new System.Collections.Generic.List<Vector3>();
-        private static readonly System.Collections.Generic.List<Vector2> playerMeshUvs
-            = new System.Collections.Generic.List<Vector2>();
-        private static readonly System.Collections.Generic.List<Color32> playerMeshColors
-            = new System.Collections.Generic.List<Color32>();
+        private static readonly System.Collections.Generic.List<Vector3> playerMeshVertices;
+        private static readonly System.Collections.Generic.List<Vector2> playerMeshUvs;
+        private static readonly System.Collections.Generic.List<Color32> playerMeshColors;
         // A rejected mesh can never be consumed: release it immediately.
         private void ReleaseMeshSlot(ulong key, bool superseded)
         {

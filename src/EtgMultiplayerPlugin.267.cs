@@ -17,10 +17,8 @@ using BepInEx.Unity.Mono;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using InControl;
-using Gungeon;
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private void ApplyPlayerMeshVisual(RemotePlayerMesh remote)

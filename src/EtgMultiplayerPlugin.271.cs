@@ -6,7 +6,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using Dungeonator;
-using Gungeon;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {

@@ -13,7 +13,6 @@ using Debug = UnityEngine.Debug;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         // Finds an enabled plate collider whose trigger contacts include an enabled, overlapping

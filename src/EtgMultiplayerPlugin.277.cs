@@ -18,20 +18,10 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private Guid wireSessionId;
-        private bool hosting;
 
-        private long receivePhys, receiveStagedFrames;
-        private int receiveStaged;
 
-        public static EtgMultiplayerPlugin Instance;
 
-        private int hostFloorCounter;
-        private bool sessionStarted;
-
-        private long pumpOverflow, pumpHardStop, pumpOverflowBytes;
-        private int receiveBufferBytes, pumpLeftoverPeak;
+        private int receiveBufferBytes;
 
         private double profileFrameMaxMs;
         private int profileFrames;
@@ -80,8 +70,6 @@ namespace EtgMultiplayer
             new ProjectileDestroyAudioBurstLimiter();
         private readonly ProjectileDestroyAudioBurstLimiter projectileDestroyAudioSenderLimiter =
             new ProjectileDestroyAudioBurstLimiter();
-        internal static readonly bool visualOnlyReplicas = true;
-        private uint sessionEpoch;
         private readonly Dictionary<Projectile, List<MonoBehaviour>> pooledDisabledComponents =
             new Dictionary<Projectile, List<MonoBehaviour>>();
         private readonly Dictionary<Projectile, PooledCollisionIgnoreEntry> pooledCollisionIgnoreDeltas =
@@ -90,18 +78,8 @@ namespace EtgMultiplayer
             new Stack<RemoteProjectilePresentation>();
         private readonly Dictionary<Projectile, RemoteProjectilePresentation> remoteProjectilePresentation =
             new Dictionary<Projectile, RemoteProjectilePresentation>();
-        private readonly Dictionary<Projectile, uint> remoteProjectilePresentationIds =
-            new Dictionary<Projectile, uint>();
         private readonly List<ClientReflectionPending> clientReflectionPending =
             new List<ClientReflectionPending>();
-        private readonly Dictionary<uint, NetworkProjectile> hostProjectiles =
-            new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles =
-            new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<Projectile, uint> hostProjectileIds =
-            new Dictionary<Projectile, uint>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds =
-            new Dictionary<Projectile, uint>();
         private readonly List<Rigidbody2D> scratchProjectileRigidbodies = new List<Rigidbody2D>();
 
         private void Report(double window)

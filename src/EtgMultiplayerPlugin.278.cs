@@ -17,10 +17,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
         private readonly List<Projectile> scratchRemotePresentationClear = new List<Projectile>();
-        private readonly Dictionary<Projectile, RemoteProjectilePresentation>
-            remoteProjectilePresentation = new Dictionary<Projectile, RemoteProjectilePresentation>();
         /// <summary>
         /// Maps a locally shown projectile to its network id, used to find host state in
         /// remoteProjectiles or preparedProjectiles.
@@ -28,7 +25,6 @@ namespace EtgMultiplayer
         private readonly Dictionary<Projectile, uint> remoteProjectilePresentationIds =
             new Dictionary<Projectile, uint>();
 
-        private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles = new Dictionary<uint, NetworkProjectile>();
         private readonly Dictionary<uint, NetworkProjectile> preparedProjectiles = new Dictionary<uint, NetworkProjectile>();
         /// <summary>
         /// Replays the end of a remote projectile from the effects bits: 0 explosion, 1 midair, 2

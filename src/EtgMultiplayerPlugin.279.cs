@@ -16,24 +16,14 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private const int TrapOwnerFamily = 65535;
         private const CustomSynergyType AnyReflectSynergy = (CustomSynergyType)383;
         private const CustomSynergyType ShieldReflectSynergy = (CustomSynergyType)18;
         private const CustomSynergyType KnifeShieldReflectSynergy = (CustomSynergyType)203;
-        private Guid wireSessionId;
-        private bool hosting;
         private NativeReflectionCallerScope nativeReflectionCaller;
         private NativeReflectionDeferredCall clientReflectionReplaying;
         private bool clientReflectionTailSkipped;
-        private uint sessionEpoch;
         private bool reflectionLeasePrefetch;
         private object projectileReflectionLifetime;
-        private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles
-            = new Dictionary<uint, NetworkProjectile>();
 
         private static IEnumerable<CodeInstruction> ProjectileReflectionTailTranspiler(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod, ILGenerator generator)
         {

@@ -10,13 +10,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        const int TrapOwnerFamily = 0xFFFF;
-        Guid wireSessionId = Guid.Empty;
-        bool hosting;
-        int hostFloorCounter;
-        int myFloor;
-        bool sessionStarted;
-        NativeReflectionCallerScope nativeReflectionCaller;
         long clientReflectionForwarded;
         long clientReflectionRejected;
         string clientReflectionGrantRejection = "none";
@@ -24,33 +17,20 @@ namespace EtgMultiplayer
         ulong clientReflectionGrantLeaseVersion;
         ulong clientReflectionNextTransaction;
         int spawningRemoteProjectileReplica;
-        NativeReflectionDeferredCall clientReflectionReplaying;
         /// <summary>
         /// Static, so it is shared by every plugin instance.
         /// </summary>
         internal static bool clientReflectionReplayInProgress;
         long clientReflectionPruned;
-        uint sessionEpoch;
         readonly Dictionary<Projectile, HostProjectileReflection> hostProjectileReflections =
             new Dictionary<Projectile, HostProjectileReflection>();
         readonly List<NativeReflectionQuarantine> nativeReflectionQuarantines =
             new List<NativeReflectionQuarantine>();
-        object projectileReflectionLifetime;
-        readonly List<ClientReflectionPending> clientReflectionPending =
-            new List<ClientReflectionPending>();
         readonly Dictionary<Projectile, uint> clientReflectionSeenProjects =
             new Dictionary<Projectile, uint>();
         readonly List<Projectile> clientReflectionPruneScratch = new List<Projectile>();
         readonly Dictionary<PeerHandle, ReflectionTransportPeer> reflectionTransportPeers =
             new Dictionary<PeerHandle, ReflectionTransportPeer>();
-        readonly Dictionary<uint, NetworkProjectile> hostProjectiles =
-            new Dictionary<uint, NetworkProjectile>();
-        readonly Dictionary<uint, NetworkProjectile> remoteProjectiles =
-            new Dictionary<uint, NetworkProjectile>();
-        readonly Dictionary<Projectile, uint> hostProjectileIds =
-            new Dictionary<Projectile, uint>();
-        readonly Dictionary<Projectile, uint> remoteProjectileIds =
-            new Dictionary<Projectile, uint>();
         HashSet<uint> removedProjectileIds = new HashSet<uint>();
         readonly Dictionary<Projectile, uint> preparedProjectileIds =
             new Dictionary<Projectile, uint>();
@@ -267,7 +247,7 @@ namespace EtgMultiplayer
         {
             // Quarantine unless the handoff is Stable, the endpoint can simulate, and execution
             // has not completed.
-            if (entry.authority.Phase != ProjectileReflectionHandoffPhase.Stable
+            if (entry.authority.Phase != ProjectileReflectionPhase.Stable
                 || !entry.endpoint.CanSimulate
                 || entry.endpoint.ExecutionState == ProjectileReflectionExecutionState.Complete)
                 QuarantineNativeReflection(entry);

@@ -11,7 +11,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private bool hosting;
         private long clientReflectionApplied, clientReflectionIndeterminate;
         private long clientReflectionReported;
         private long clientReflectionConfirmed;
@@ -23,20 +22,8 @@ namespace EtgMultiplayer
         private long hostReflectionRequestDuplicate;
         private long hostReflectionRequestForeignOwner, hostReflectionReleaseRefused;
         private float clientReflectionReportSweepAt;
-        private NativeReflectionDeferredCall clientReflectionReplaying;
         private uint projectileSequence;
-        private uint sessionEpoch;
-        private readonly Dictionary<Projectile, HostProjectileReflection> hostProjectileReflections =
-            new Dictionary<Projectile, HostProjectileReflection>();
         private readonly List<string> clientReflectionResultTrace = new List<string>();
-        private readonly List<ClientReflectionPending> clientReflectionPending =
-            new List<ClientReflectionPending>();
-        private readonly Dictionary<uint, NetworkProjectile> hostProjectiles =
-            new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles =
-            new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds =
-            new Dictionary<Projectile, uint>();
         /// <summary>
         /// Runs the part of a deferred native reflection method that follows the reflection itself.
         /// Each known parent is matched by declaring type, name, static flag, return type and

@@ -12,20 +12,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Owner id stamped on every host-registered trap, statue-root and LotJ bullet. IsTrapOwner
-        /// uses it to tell these replicas apart from enemy-owned ones.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
-        private const int TickSlotExitGate = 19;
-        private const int TickSlotGoop = 23;
-        private const int TickSlotGoopRequest = 25;
 
-        public static EtgMultiplayerPlugin Instance;
-        private bool hosting;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
         private float trapBulletIndexNextScanAt;
         private float trapAuthoritySeenAt;
         private long trapBulletIndexScans;
@@ -44,13 +31,6 @@ namespace EtgMultiplayer
         private static FieldInfo cartTurretActiveField;
         private static FieldInfo cartTurretAwakeField;
         private readonly Dictionary<Projectile, int> firedShotSources = new Dictionary<Projectile, int>();
-        private bool verboseLogs;
-        private string tag;
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly Dictionary<Projectile, PlayerShot> localPlayerShots = new Dictionary<Projectile, PlayerShot>();
-        private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles = new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<Projectile, uint> hostProjectileIds = new Dictionary<Projectile, uint>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
         private readonly Dictionary<AIShooter, Action<Projectile>> projectileShooterHooks = new Dictionary<AIShooter, Action<Projectile>>();
         private readonly HashSet<string> unknownProjectileTemplates = new HashSet<string>();
         private readonly Dictionary<uint, Projectile> trapBulletTemplates = new Dictionary<uint, Projectile>();
@@ -61,8 +41,6 @@ namespace EtgMultiplayer
         private readonly List<uint> trapModuleShotHashes = new List<uint>();
         private readonly Dictionary<uint, byte> trapBulletKinds = new Dictionary<uint, byte>();
         private readonly Dictionary<int, float> cartTurretAimLogAt = new Dictionary<int, float>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
 
         /// <summary>
         /// Only a bank whose own BossStatuesController points back at it counts as the root bank.

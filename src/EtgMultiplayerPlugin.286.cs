@@ -12,20 +12,16 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float CartStillStepSqr = 0.0001f;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
         private uint nextProjectileId;
         private float projectileSendTimer;
         /// <summary>
         /// The flag is on only for the exact value "1". Any other value leaves birth grouping
         /// enabled.
         /// </summary>
-        private static readonly bool birthGroupOff = string.Equals(Env("ETG_MP_BIRTH_GROUP_OFF"), "1", StringComparison.Ordinal);
+        private static readonly bool birthGroupOff;
         private bool birthGroupScanCapture;
         private long birthGroupLateCaptures;
         private long birthGroupPrepareFailures;
-        internal static readonly bool legacyReplicaClock = string.Equals(Env("ETG_MP_REPLICA_LEGACY_CLOCK"), "1", StringComparison.Ordinal);
         private bool replicaStarveActive;
         private float replicaStarveSince;
         private float replicaStarveMaxAge;
@@ -34,14 +30,7 @@ namespace EtgMultiplayer
         private int replicaStarveCoalesced;
         private int replicaStarveLogs;
         private bool replicaClockLogged;
-        private readonly Dictionary<Projectile, HostProjectileReflection> hostProjectileReflections = new Dictionary<Projectile, HostProjectileReflection>();
-        private readonly Dictionary<PeerHandle, ReflectionTransportPeer> reflectionTransportPeers = new Dictionary<PeerHandle, ReflectionTransportPeer>();
-        private readonly Dictionary<uint, NetworkProjectile> hostProjectiles = new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles = new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<Projectile, uint> hostProjectileIds = new Dictionary<Projectile, uint>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
         private readonly Dictionary<uint, NetworkProjectile> pendingProjectiles = new Dictionary<uint, NetworkProjectile>();
-        private HashSet<uint> removedProjectileIds = new HashSet<uint>();
         private readonly HashSet<Projectile> watchedProjectiles = new HashSet<Projectile>();
         internal const int HostProjectileDensityHighThreshold = 140;
         internal const float HostProjectileBaseMinInterval = 0.0329f;
@@ -52,14 +41,11 @@ namespace EtgMultiplayer
         private readonly byte[] projectileRemovePacket = new byte[12];
         private readonly byte[] projectileImpactPacket = new byte[28];
         private readonly byte[] projectileExplosionPacket = new byte[44];
-        private readonly Dictionary<uint, NetworkProjectile> preparedProjectiles = new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<Projectile, uint> preparedProjectileIds = new Dictionary<Projectile, uint>();
         private readonly BirthGroupLedger birthGroupLedger = new BirthGroupLedger();
         private readonly List<uint> scratchPlainRemoveIds = new List<uint>();
         private float replicaPresentationTime;
         private readonly HashSet<uint> localProjectileContacts = new HashSet<uint>();
-        const uint Magic = 0x4D475445; const uint SWP_NOACTIVATE = 0x0010; const int TrapOwnerFamily = 0xffff;
-        private void RegisterHostProjectile(Projectile projectile, int owner, byte kind, ushort template, byte module, byte variant)
+        const uint SWP_NOACTIVATE = 0x0010;         private void RegisterHostProjectile(Projectile projectile, int owner, byte kind, ushort template, byte module, byte variant)
         {
             // Null, quarantined or already registered projectiles are ignored, so registering
             // twice is harmless.

@@ -10,13 +10,8 @@ namespace EtgMultiplayer
     {
         private const float CorpseMotionEpsilon = 0.02f;
 
-        internal const int BlankCapabilitySlots = 255;
-        private const float CartStillStepSqr = 0.0001f;
-        private const uint Magic = 1296520261u;
         private const float ReceiveSoftSeconds = 0.002f;
-        private const float PlayerBurnBurstBaseMagnitude = 2.25f;
 
-        private EtgMultiplayerPlugin.GunSoulResetPlan gunSoulReset;
         private long sourceClockNetGaps;
         private long sourceClockSourceStalls;
         private long sourceClockAnomalies;
@@ -26,38 +21,23 @@ namespace EtgMultiplayer
         private long projectileLateCreateRecovered;
         private bool remoteProjectileTickActive;
         private Comparison<uint> pendingProjectileOrder;
-        private uint projectileSequence;
         private long projectileSnapshotsReceived;
         private SourceOffsetEstimator projectileSourceOffset;
         private long projectileSnapshotShapeRejected;
-        private long trapBulletIndexMisses;
         internal static readonly bool legacyReplicaClock;
         internal static readonly bool replicaStarveDiag;
         internal static readonly bool replicaJumpCap;
-        private int replicaStarveCoalesced;
         private long ownerResourceIndexSize;
         private long pendingProjectileTemplateRetries;
         private long pendingProjectileTemplateDrops;
         private long pendingProjectileOverflowDrops;
         internal static readonly bool visualOnlyReplicas;
-        private readonly Dictionary<int, EnemyState> enemyStates;
-        private readonly Dictionary<uint, NetworkProjectile> hostProjectiles;
-        private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles;
-        private readonly Dictionary<uint, NetworkProjectile> pendingProjectiles;
-        private HashSet<uint> removedProjectileIds;
-        private readonly Dictionary<uint, float> lateCreateProjectileIds;
         private readonly List<uint> scratchPendingProjectileIds;
         private readonly List<uint> scratchExpiredProjectileIds;
         private readonly List<NetworkProjectile> scratchRemoteProjectileStates;
         private readonly byte[][] projectileChunks;
         private readonly byte[][] packedProjectileChunks;
-        private readonly Dictionary<uint, NetworkProjectile> preparedProjectiles;
-        private readonly BirthGroupLedger birthGroupLedger;
-        private float replicaPresentationTime;
-        private readonly Dictionary<ProjectileResourceKey, Projectile> enemyBulletTemplates;
-        private readonly Dictionary<int, ProjectileResourceKey> ownerResourceKeys;
         private readonly Dictionary<string, AIActor> enemyTemplateCache;
-        private readonly HashSet<int> missingEnemyIds;
 
         /// <summary>
         /// Runs once per frame for replica bullets. The pending queue is worked before live

@@ -16,78 +16,39 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float GenAuthorityWaitSeconds = 90f;
-        private const float GunonAuthoredFacingDirection = -90f;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int spawningRemoteProjectileReplica;
-        private long projectileTombstoneSkips;
         private long projectileCreateTombstoneSkips;
         private long projectileUnknownRemovals;
-        private long projectileLateCreateAttempted;
-        private long projectileLateCreateRecovered;
         private long projectileLateCreateExpired;
-        private float trapAuthoritySeenAt;
-        private long trapBulletIndexMisses;
-        private long clientTrapReplicas;
-        private long clientTrapModuleReplicas;
-        private long birthGroupPrepareFailures;
         private long deadOwnerBulletSpawns;
         private long enemyBulletTemplateEvictions;
         private long enemyBulletTemplatePinned;
         private long enemyBulletTemplateResources;
         private long enemyBulletTemplateLiveRefs;
         private long enemyBulletTemplatePendingRefs;
-        private long ownerResourceIndexSize;
         private long projectileCreationFailures;
         /// <summary>
-        /// Each audit switch is read once, when the type initialises, from whether its flag file
-        /// exists in the plugin folder.
+        /// Each audit switch is read once, when the type initialises, from its ETGM_REPLICA_*
+        /// environment variable (on only for the exact value "1").
         /// </summary>
-        private static readonly bool auditNoReplicaProjectile =
-            File.Exists(Path.Combine(Paths.PluginPath, "etg_audit_no_replica_projectile.flag"));
-        private static readonly bool auditNoReplicaAnimator =
-            File.Exists(Path.Combine(Paths.PluginPath, "etg_audit_no_replica_animator.flag"));
-        private static readonly bool auditNoReplicaRender =
-            File.Exists(Path.Combine(Paths.PluginPath, "etg_audit_no_replica_render.flag"));
-        private static readonly bool auditNoReplicaRigidbody =
-            File.Exists(Path.Combine(Paths.PluginPath, "etg_audit_no_replica_rigidbody.flag"));
-        private static readonly bool auditNoReplicaCreation =
-            File.Exists(Path.Combine(Paths.PluginPath, "etg_audit_no_replica_creation.flag"));
-        internal static readonly bool visualOnlyReplicas =
-            File.Exists(Path.Combine(Paths.PluginPath, "etg_visual_only_replicas.flag"));
+        private static readonly bool auditNoReplicaProjectile;
+        private static readonly bool auditNoReplicaAnimator;
+        private static readonly bool auditNoReplicaRender;
+        private static readonly bool auditNoReplicaRigidbody;
+        private static readonly bool auditNoReplicaCreation;
         private static bool auditLogged;
-        private static readonly Dictionary<Type, bool> customStartTypes =
-            new Dictionary<Type, bool>();
+        private static readonly Dictionary<Type, bool> customStartTypes;
         internal static long customStartTypeReflections;
         private bool birthGroupLastCreateDeferred;
 
-        // ---------------- networking ----------------
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        internal readonly FrameWorkGovernor workGovernor = new FrameWorkGovernor();
-        private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles = new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
-        private readonly Dictionary<uint, NetworkProjectile> pendingProjectiles = new Dictionary<uint, NetworkProjectile>();
-        private HashSet<uint> removedProjectileIds = new HashSet<uint>();
         /// <summary>
         /// The map and the queue make up the late-create mailbox. The queue can still hold ids the
         /// map has already dropped.
         /// </summary>
         private readonly Dictionary<uint, float> lateCreateProjectileIds = new Dictionary<uint, float>();
         private readonly Queue<uint> lateCreateProjectileOrder = new Queue<uint>();
-        private readonly List<Rigidbody2D> scratchProjectileRigidbodies = new List<Rigidbody2D>();
         private readonly List<MonoBehaviour> scratchProjectileBehaviours = new List<MonoBehaviour>();
         private readonly List<Renderer> scratchProjectileRenderers = new List<Renderer>();
         private readonly List<Collider> scratchProjectileColliders = new List<Collider>();
-        private readonly Dictionary<uint, NetworkProjectile> preparedProjectiles =
-            new Dictionary<uint, NetworkProjectile>();
-        private readonly Dictionary<Projectile, uint> preparedProjectileIds =
-            new Dictionary<Projectile, uint>();
-        private readonly BirthGroupLedger birthGroupLedger =
-            new BirthGroupLedger();
-        private float replicaPresentationTime;
-        private readonly Dictionary<ProjectileResourceKey, Projectile> enemyBulletTemplates =
-            new Dictionary<ProjectileResourceKey, Projectile>();
         private readonly Dictionary<int, ProjectileResourceKey> ownerResourceKeys =
             new Dictionary<int, ProjectileResourceKey>();
         private readonly Dictionary<ProjectileResourceKey, float> enemyBulletTemplateUse =
@@ -103,7 +64,6 @@ namespace EtgMultiplayer
             new List<float>();
         private readonly List<int> Enumerable_cachedRefs =
             new List<int>();
-        private readonly HashSet<int> missingEnemyIds = new HashSet<int>();
 
         private bool CreateRemoteProjectileCore(NetworkProjectile state, bool staged)
         {

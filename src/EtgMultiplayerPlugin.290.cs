@@ -10,7 +10,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Profiling;
 using Dungeonator;
-using Gungeon;
 using Object = UnityEngine.Object;
 
 namespace EtgMultiplayer

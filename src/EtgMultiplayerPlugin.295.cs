@@ -9,64 +9,22 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private uint activeItemUseOrdinal;
-        private bool localCloneWaiting;
-        private uint nextHitSequence;
         private bool incomeWalletRestored;
-        private bool incomeBaselineInstalled;
-        private float localGhostSpeed;
-        private bool localGunSoulWaiting;
         private uint gunSoulWorldOnlineStartSequence;
-        private HostCheckpoint clientHostCheckpoint;
-        private bool clientHostResumeRequired;
         private uint clientHostResumeCompletedEpoch;
-        private Guid participantId;
-        private uint localRescueSequence;
-        private bool localDowned;
-        private Vector2 localDownAnchor;
-        private byte localLifePhase;
-        private float localRecoveryStart;
-        private PlayerController coopProtectedPlayer;
-        private bool coopSavedPreventDamage;
-        private bool coopSavedCollisions;
-        private Color coopSavedColor;
-        private int coopProtectedPlayerId;
-        private bool suppressWipeDeathAnimation;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int myFloor;
-        private bool spawningSharedPickup;
-        private uint nextPlayerMeshId;
         private uint nextPlayerShotId;
-        private ClientRecoveryJournal pendingClientJournal;
-        private bool clientRecoveryRequired;
         private bool clientRecoveryInventoryPrepared;
         private bool clientRecoveryArkFactoryReset;
         private ClientInventoryPreparation clientInventoryPreparation;
         private uint clientRecoveryCompletedEpoch;
         private uint clientGunSoulRecoverySequence;
-        private const string RecoveryInput = "etgm-reconnect";
-        private PlayerController recoveryProtectedPlayer;
-        private bool recoverySavedPreventDamage;
         private ClientRecoveryHandshake clientRecoveryHandshake;
-        private bool clientJournalRestoreActive;
-        private bool settlementPending;
-        private bool settlementFinalized;
-        private uint sessionEpoch;
-        private ClientJournalRestore pendingTeleporterJournalPosition;
-        private float vitalsSendTimer;
-        private readonly HashSet<PlayerController> godModePlayers =
-            new HashSet<PlayerController>();
         private Guid incomeBaselineId;
-        private Guid incomeBranchAuthority;
-        private readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
-        private readonly Dictionary<int, PendingDrop> pendingDrops = new Dictionary<int, PendingDrop>();
-        private readonly HashSet<int> completedPickupGrants = new HashSet<int>();
         private int nextDropId;
         private readonly Dictionary<PlayerController, ClientJournalRestore> clientJournalRestores =
             new Dictionary<PlayerController, ClientJournalRestore>();
         private readonly Dictionary<PlayerController, ClientRecoveryCompletion> clientRecoveryCompletions =
             new Dictionary<PlayerController, ClientRecoveryCompletion>();
-        private PlayerVitals localVitals;
 
         private void StageClientRecoveryDrops(ClientJournalRestore restore)
         {

@@ -17,7 +17,6 @@ using UnityEngine.SceneManagement;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private void CompleteClientRecoveryHandshake(byte[] packet, PeerHandle source)

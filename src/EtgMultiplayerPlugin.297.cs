@@ -12,25 +12,12 @@ using HarmonyLib;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        private const int MaxPickupStateBytes = 900;
         private const uint RecoveryMagic = 1380406341u;
-        private Guid participantId;
-        private Guid wireSessionId;
-        private Guid runId;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool spawningSharedPickup;
-        private bool applyingPickupGrant;
-        private bool applyingPickupState;
         /// <summary>
         /// May be null if the field is not found; the restore checks this before use.
         /// </summary>
-        private static readonly FieldInfo RecoverySelectedItem = typeof(PlayerController).GetField("m_activeItemIdxToUse", BindingFlags.Instance | BindingFlags.NonPublic);
-        private bool applyingRecovery;
-        private static readonly RecoveryFileWriter recoveryFileWriter = new RecoveryFileWriter();
-        private uint sessionEpoch;
+        private static readonly FieldInfo RecoverySelectedItem;
+        private static readonly RecoveryFileWriter recoveryFileWriter;
         /// <summary>
         /// Players whose restore did not complete. The list is capped so it cannot grow without
         /// bound.

@@ -11,19 +11,10 @@ using Object = UnityEngine.Object;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        internal const int BlankCapabilitySlots = 255;
 
-        private const int JammedNoInstanceKey = unchecked((int)0x80000000);
-        private const uint Magic = 0x4D475445; // UInt32 value of bytes "ETGM", little-endian
-        private const int TickSlotGoopBaselineInstall = 29;
         private static readonly int ReplicaPlayerBodyIgnoreMask =
             CollisionMask.LayerToMask(CollisionLayer.PlayerBlocker, CollisionLayer.PlayerHitBox);
 
-        private PeerHandle manualPeer = PeerHandle.None;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private bool sessionStarted;
         private uint reinforcementSnapshotSequence;
         private IdleBroadcastCadence reinforcementBroadcast;
         private bool reinforcementAudioWake;
@@ -33,11 +24,7 @@ namespace EtgMultiplayer {
         private float reinforcementSnapshotAge;
         private float reinforcementSnapshotArrived;
         private uint bossPartsSequence; private long replicaDiscardFallbacks;
-        private readonly Dictionary<int, EnemyState> hostBossCandidates = new Dictionary<int, EnemyState>();
-        private readonly Queue<PendingEnemyDeathVisual> pendingEnemyDeathVisuals = new Queue<PendingEnemyDeathVisual>();
         private readonly Dictionary<int, EnemyDeathPlayback> activeEnemyDeaths = new Dictionary<int, EnemyDeathPlayback>();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         private readonly Dictionary<AIActor, ulong> reinforcementAudioCaptures =
             new Dictionary<AIActor, ulong>(ReferenceEqualityComparer.Instance);
         private readonly Dictionary<ulong, ReinforcementVfxSource> reinforcementSources =

@@ -11,37 +11,19 @@ namespace EtgMultiplayer
 {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
-    public static EtgMultiplayerPlugin Instance;
-    private bool sessionStarted, hosting, localDowned;
-    private bool victorySettlementRequested;
-    private byte mySlot, localLifePhase;
-    private int myFloor = 0;
-    internal const int BlankCapabilitySlots = 255;
-    private bool coordinatedRestart;
     private bool settlementCursorClipReleased;
     private int revivalTraversalSamples;
     private float revivalTraversalNextAt, revivalTraversalUntil;
-    private static readonly FieldInfo PersonalBookOpening = typeof(AmmonomiconController).GetField("m_isOpening",BindingFlags.Instance|BindingFlags.NonPublic);
-    private static readonly FieldInfo PersonalBookQueued = typeof(AmmonomiconController).GetField("m_queuedUnlocks",BindingFlags.Instance|BindingFlags.NonPublic);
-    private static readonly FieldInfo PersonalBookLeft = typeof(AmmonomiconController).GetField("m_currentLeftPageRenderer",BindingFlags.Instance|BindingFlags.NonPublic);
-    private static readonly FieldInfo PersonalBookRight = typeof(AmmonomiconController).GetField("m_currentRightPageRenderer",BindingFlags.Instance|BindingFlags.NonPublic);
-    private static readonly MethodInfo PersonalBookStopClosing = typeof(AmmonomiconController).GetMethod("StopClosing",BindingFlags.Instance|BindingFlags.NonPublic);
-    private static readonly MethodInfo PersonalBookClose = typeof(AmmonomiconController).GetMethod("CloseAmmonomiconInternal",BindingFlags.Instance|BindingFlags.NonPublic);
 
-    const uint Magic=0x4D475445U;
-    const int RocketHeaderSize=80, SettlementBacklogOffset=68, WeaponMuzzleOverrideOffset=70;
-    static readonly FieldInfo RocketNativeState = typeof(SkyRocket).GetField("m_state", BindingFlags.Instance|BindingFlags.NonPublic);
-    static readonly FieldInfo RocketNativeTimer = typeof(SkyRocket).GetField("m_timer", BindingFlags.Instance|BindingFlags.NonPublic);
+    static readonly FieldInfo RocketNativeState;
+    static readonly FieldInfo RocketNativeTimer;
     static readonly FieldInfo RocketNativeTarget = typeof(SkyRocket).GetField("m_target", BindingFlags.Instance|BindingFlags.NonPublic);
-    static readonly FieldInfo RocketNativeMarker = typeof(SkyRocket).GetField("m_instanceTargetSprite", BindingFlags.Instance|BindingFlags.NonPublic);
-    private bool nativeDeathPageOwnsSettlement; private string deathSummaryOpenReport; private byte settlementReason;
-    readonly Dictionary<int, BossAssembly> bossAssemblies = new Dictionary<int, BossAssembly>();
-    readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
+    static readonly FieldInfo RocketNativeMarker;
+    private byte settlementReason;
     readonly List<KeyValuePair<AmmonomiconController, GameObject>> personalBookCards = new List<KeyValuePair<AmmonomiconController, GameObject>>();
     readonly Dictionary<int, HostRocket> hostRockets = new Dictionary<int, HostRocket>();
     readonly Dictionary<int, RocketEnd> rocketEnds = new Dictionary<int, RocketEnd>();
     int nextRocketId;
-    readonly Dictionary<int, NetworkRoom> networkRooms = new Dictionary<int, NetworkRoom>();
 
     public static void CoordinatedRestartBookCleanupPrefix(GameManager __instance){
         EtgMultiplayerPlugin plugin=Instance;

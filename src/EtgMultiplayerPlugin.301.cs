@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Text;
 using Dungeonator;
 using BepInEx;
-using Gungeon;
 using HarmonyLib;
 using UnityEngine;
 using tk2dRuntime.TileMap;

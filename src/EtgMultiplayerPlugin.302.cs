@@ -11,29 +11,23 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using Dungeonator;
-using Gungeon;
 using UnityEngine;
 
 namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        static readonly FieldInfo NativeVisibilityRenderers = typeof(ObjectVisibilityManager).GetField("m_renderersInRoom", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly FieldInfo NativeVisibilityRenderers;
         static readonly FieldInfo NativeVisibilityOwner = typeof(ObjectVisibilityManager).GetField("m_owner", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly MethodInfo NativeRoomEntered;
         Dungeonator.RoomHandler pendingClientRoomEntry;
         NetworkRoom lastClientDoorState;
-        static bool remoteRoomEntryPhysicsReady;
         RemoteRoomEntryToken pendingRemoteRoomEntry;
         NativeRoomEntryScope activeNativeRoomEntry;
         uint roomLightingSequence;
         float roomLightingSendAt;
-        Dungeonator.RoomHandler lightingSuppressedRoom;
-        bool applyingNetworkRoom;
         int remoteRoomEntryDepth;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted, hosting, currentRoomSealed;
+        bool currentRoomSealed;
 
         /// <summary>
         /// Applies the host's door state to the client's own copy of the room. Seals only when the
@@ -105,8 +99,6 @@ namespace EtgMultiplayer
             }
         }
 
-        readonly HashSet<Dungeonator.RoomHandler> admittedCombatRooms =
-            new HashSet<Dungeonator.RoomHandler>();
         readonly HashSet<AIActor> deferredRoomEngagement = new HashSet<AIActor>();
         readonly List<AIActor> finishedRoomEngagement = new List<AIActor>();
         readonly Dictionary<Dungeonator.RoomHandler, RoomLightingObservation> observedRoomLighting =
@@ -115,7 +107,6 @@ namespace EtgMultiplayer
             new List<Dungeonator.RoomHandler>();
         readonly Dictionary<int, RoomLightingStream> roomLightingStreams =
             new Dictionary<int, RoomLightingStream>();
-        readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
         /// <summary>
         /// A room may engage once the local player or an eligible remote player stands in its

@@ -17,9 +17,6 @@ namespace EtgMultiplayer
         /// value count as dim.
         /// </summary>
         private const float OccDiagFullTarget = 0.99f;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         private Dungeon lightingDungeon;
         private Pixelator lightingPixelator;
         private RoomHandler lightingRoom;
@@ -45,13 +42,7 @@ namespace EtgMultiplayer
         private bool clientMusicBattle;
         private bool clientMusicErrorLogged;
         private static readonly bool roomDiagEnabled;
-        /// <summary>
-        /// Static fields initialize in declaration order, so this must stay above the two fields
-        /// below; otherwise their resolvers would see a null type and return null.
-        /// </summary>
-        private static readonly System.Type NativeWaterHelperType = ResolveNativeWaterHelperType();
-        private static readonly MethodInfo NativeWaterToggle = ResolveNativeWaterToggle();
-        private static readonly FieldInfo NativeWaterRoomField = ResolveNativeWaterField("m_parentRoom");
+        private static readonly FieldInfo NativeWaterRoomField;
         private float occDiagNextAt;
         private int occDiagStable;
         private long occDiagScans;
@@ -60,17 +51,11 @@ namespace EtgMultiplayer
         private long roomPresentationApplies;
         private long roomPresentationFailures;
         private bool roomPresentationMissingLogged;
-        private string tag;
-        private readonly Dictionary<RoomHandler, RoomLightingObservation> observedRoomLighting =
-            new Dictionary<RoomHandler, RoomLightingObservation>();
-        private readonly Dictionary<int, RoomLightingStream> roomLightingStreams =
-            new Dictionary<int, RoomLightingStream>();
         private string occDiagLast;
         private readonly Dictionary<RoomHandler, int> occDiagRoomBlack = new Dictionary<RoomHandler, int>();
         private readonly Dictionary<RoomHandler, int> occDiagRoomMapped = new Dictionary<RoomHandler, int>();
         private readonly List<OccDiagRoomStat> occDiagRooms = new List<OccDiagRoomStat>();
         private readonly Dictionary<int, RoomWater> roomWaterHelpers = new Dictionary<int, RoomWater>();
-        private readonly Dictionary<int, NetworkRoom> networkRooms = new Dictionary<int, NetworkRoom>();
 
         /// <summary>
         /// Mirrors one lighting packet onto the primary player's current room. The client takes it

@@ -10,33 +10,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int BossRewardChestPacketSize = 50;
-
-        private const int CoinGrantAckPacketSize = 51;
-
-        /// <summary>
-        /// Also the wrap limit for the byte-sized remote entry door revisions.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-
-        private const int TrapOwnerFamily = 0xFFFF;
-        private const int TickSlotExitGate = 19;
-        private const int TickSlotGoop = 23;
-        private const int TickSlotGoopRequest = 25;
-        private const int TickSlotGoopBaselineOutbox = 27;
-        private const int TickSlotGoopBaselineInstall = 29;
-        private const int TickSlotSettlement = 33;
-        private const int TickSlotFlipMonitor = 34;
-        private const int TickSlotProcessTransportRecovery = 35;
-        private const int TickAllocSlotSteamSocketsFlow = 39;
-
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter = 0;
-        private int myFloor = 0;
-        private bool sessionStarted = false;
-        private RoomHandler pendingClientRoomEntry;
-        private NetworkRoom lastClientDoorState;
 
         // Set once the OnEntered scope/physics patch is installed.
         private static bool remoteRoomEntryPhysicsReady;
@@ -47,11 +20,7 @@ namespace EtgMultiplayer
         private static readonly FieldInfo NativeWaterQuadField;
         private static readonly FieldInfo NativeWaterMaterialField;
         private float roomPresentationLogAt;
-        private long roomPresentationScans;
-        private long roomPresentationApplies;
-        private long roomPresentationFailures;
         private long roomPresentationSuppressed;
-        private bool applyingNetworkRoom;
         private long roomProbeNoPosition;
         private long roomProbeFloorMismatch;
         private long roomProbeStale;
@@ -62,21 +31,11 @@ namespace EtgMultiplayer
         private long roomVisSuppressedOnInvisible;
         private long roomVisSuppressedUnknownTarget;
         private long roomVisOccupancyForced;
-        private readonly HashSet<RoomHandler> ghostExploredRooms = new HashSet<RoomHandler>();
-        private string tag = "";
         private readonly HashSet<string> roomEventsLogged = new HashSet<string>();
-        private readonly Dictionary<int, NetworkRoom> networkRooms =
-            new Dictionary<int, NetworkRoom>();
-        private readonly Dictionary<RoomHandler, byte> remoteEntryDoorRevisions =
-            new Dictionary<RoomHandler, byte>();
         private readonly HashSet<RoomHandler> occupiedNetworkRooms =
             new HashSet<RoomHandler>();
         private readonly HashSet<RoomHandler> awakeNetworkRooms =
             new HashSet<RoomHandler>();
-        private readonly Dictionary<int, Peer> remotePlayers =
-            new Dictionary<int, Peer>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals =
-            new Dictionary<int, PlayerVitals>();
 
         private void LogRoomPresentation(RoomHandler room, bool bossRoom, bool reflections,
             RoomWater entry, bool applied)

@@ -8,10 +8,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const float CartStillStepSqr = 0.0001f;
         const float CoopPastDuelHitboxHalfHeight = 0.62f;
-        const uint Magic = 0x4D475445;
         /// <summary>
         /// Settlement header layout, in bytes: 0..3 magic, 7 reason, 8..11 revision, 12 connected
         /// mask, 14 integrity, 16..19 checksum, 20..23 freeze tick, 24..31 commit cut, 32..35
@@ -19,24 +16,10 @@ namespace EtgMultiplayer
         /// mask, 76..83 bosses, 84..87 duration.
         /// </summary>
         const int SettlementHeaderSize = 88;
-        const int SettlementBacklogOffset = 68;
-        const int SettlementBossesOffset = 76;
-        const int SettlementDurationOffset = 84;
-        const int SettlementMissingOffset = 73;
-        Guid runBranchId;
-        uint statsRevision;
         uint sessionTick;
         long appliedHitOrdinal;
-        int deferredHostHitCount;
-        Guid participantId;
-        byte mySlot;
-        bool panelOpen;
-        long bossesKilled;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted;
-        bool personalPauseActive;
         IdleBroadcastCadence scarfMeshBroadcast;
-        static readonly int[] scarfMeshTriangles = { 0, 1, 2, 1, 3, 2 };
+        static readonly int[] scarfMeshTriangles;
         Material scarfMeshMaterial;
         long scarfMeshMissingMaterial;
         long scarfMeshLogLines;
@@ -52,21 +35,11 @@ namespace EtgMultiplayer
         byte settlementUnconfirmedSlots;
         long settlementUnconfirmedFreezes;
         long settlementIncompleteFreezes;
-        bool settlementPending;
-        bool settlementFinalized;
-        bool settlementVisible;
-        bool nativeDeathPageOwnsSettlement;
-        byte settlementReason;
         byte settlementConnectedMask;
         uint settlementRevision;
         uint settlementChecksum;
-        byte[] finalSettlementPacket;
         bool nativeSkinResolved;
         readonly Dictionary<Peer, HitHistory> hitHistories = new Dictionary<Peer, HitHistory>();
-        readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
-        readonly Dictionary<int, RescueChannel> rescueChannels = new Dictionary<int, RescueChannel>();
-        readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        readonly Dictionary<int, GameObject> ghosts = new Dictionary<int, GameObject>();
         readonly Dictionary<int, ScarfMeshView> scarfMeshViews = new Dictionary<int, ScarfMeshView>();
         readonly Dictionary<int, uint> scarfMeshSeen = new Dictionary<int, uint>();
         float settlementDurationSeconds;
@@ -81,7 +54,6 @@ namespace EtgMultiplayer
         readonly Dictionary<int, SettlementPortrait> settlementPortraits = new Dictionary<int, SettlementPortrait>();
         int nativeFontSize;
         uint rosterRevision;
-        readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
 
         /// <summary>
         /// The result is null when no scarf material can be found. The renderer starts disabled; it

@@ -11,20 +11,10 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        const int JammedNoInstanceKey = unchecked((int)0x80000000);
-        const float CartStillStepSqr = 0.0001f;
-        HostCheckpointBarrier hostCheckpointBarrier;
-        Guid participantId = Guid.NewGuid();
-        bool hosting;
-        byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted; // becomes true once the agreed run has actually begun
-        SettlementViewModel settlementView;
         int settlementTab; // 0 overview, 1 progress path, 2 combat, 3 resources/items
         int settlementSort; // 0 slot order, otherwise the selected column in descending order
         bool settlementSortDescending;
         long statsCardRefreshUpdates;
-        readonly Dictionary<int, PlayerRunStats> runStats = new Dictionary<int, PlayerRunStats>();
         int settlementSelectedSlot;
         readonly StringBuilder cardRefreshDiag = new StringBuilder();
 
@@ -369,8 +359,6 @@ namespace EtgMultiplayer
         readonly Dictionary<int, SettlementIcon> settlementIcons = new Dictionary<int, SettlementIcon>();
         readonly Dictionary<int, SettlementIcon> settlementRuntimeWeaponIcons = new Dictionary<int, SettlementIcon>();
         readonly HashSet<int> settlementIconMissing = new HashSet<int>();
-        readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
         GameObject settlementIconStage;
         Camera settlementIconCamera;
         Material settlementIconDisplayMaterial;

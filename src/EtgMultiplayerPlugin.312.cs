@@ -11,60 +11,26 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const int GhostShotGunId = 197;
-        internal const float HudClockWidth = 120f;
-        private const float PanelDesignWidth = 1280f, PanelDesignHeight = 720f;
         internal const float VersionBadgeTop = 28f;
-        private uint blankTransactionCounter;
-        private byte lobbyLoadMembers;
         private bool lobbyGameplayBeginSeen;
         private bool lobbyGameplayBegun;
-        private FloorDescriptor currentFloorDescriptor;
         private uint clientReadyAdvertisedEpoch;
         private FloorDescriptor clientFloorWait;
         private Guid clientFloorWaitWire;
         private byte clientFloorWaitSlot;
-        private byte lobbyMembers;
-        private bool clientHostResumeRequired;
-        private uint clientHostResumeCompletedEpoch;
-        private Guid participantId;
-        private Guid wireSessionId;
-        private uint localOriginBinding;
-        private CompatPickupWireMap pickupWireMap;
         private long contentManifestRejections;
-        private bool clientHotJoinWarpPending;
-        private int clientHotJoinWarpFloor;
         private long poseNamespaceResets;
-        private long poseDropSlot, poseDropEnvelope, poseDropClientNotHost, poseDropClientOwnSlot,
-            poseDropClientIdentity, poseDropHostLink, poseDropHostBinding, poseDropHostIdentity;
-        private bool localSessionLeftNatively;
-        private PeerHandle manualPeer;
-        private LinkState link;
-        private bool hosting;
-        /// <summary>1..3 once assigned, 0 until then.</summary>
-        private byte mySlot;
-        private bool sessionStarted;
-        private double pendingDatagramQueueDelay;
-        private double currentDatagramQueueDelay;
         private long srcMismatch, srcMismatchChunk;
         private long unwrappedWorldDrops, unwrappedGoopChunkDrops,
             unwrappedGoopBeginDrops, unwrappedGoopEndDrops;
         private long playerItemPoofSendNotConnected;
-        private ClientRecoveryJournal pendingClientJournal;
-        private bool clientRecoveryRequired;
-        private uint clientRecoveryCompletedEpoch;
-        private bool settlementVisible;
         private bool hostSequentialPastTransitioning;
-        private PreArkLoadoutSnapshot preArkLoadoutSnapshot;
-        private bool preArkLoadoutClearedByPriorPast;
         private bool seqPastTransitionVisible;
         private float seqPastTransitionStartAt;
         private int seqPastTransitionRemaining;
         private PlayableCharacters seqPastTransitionNextChar;
         private long contentManifestRejectsReceived;
         private long sessionFullRejections;
-        private uint sessionEpoch;
         private long nativeLeaveIgnoredPackets;
         private bool clientTeamEntryGranted;
         private long envelopeRejects;
@@ -72,16 +38,8 @@ namespace EtgMultiplayer
         private long envelopedPosePacketsIn;
         private readonly CoopSignalState coopSignals;
         private int clientReadyAdvertisedFloor;
-        private int cachedParadoxInfiniteStarterGunId;
         private readonly Dictionary<int, uint> kickableKickAudioSeen;
-        private string poseGate;
         private readonly long[] poseRxBySlot;
-        private readonly Dictionary<PeerHandle, Peer> peers;
-        private string linkError;
-        private float sinceLastRx;
-        private byte lastSentIdentity;
-        private readonly StateFrameCoalesceWire.CoalescedSubPacket[] coalescedUnpackScratch;
-        private readonly Queue<PlayerItemPoofWire.Record> playerItemPoofQueue;
         private readonly Dictionary<int, uint> playerItemPoofSeen;
 
         private readonly List<SequentialPastEntry> hostSequentialPastQueue = new List<SequentialPastEntry>();
@@ -90,8 +48,6 @@ namespace EtgMultiplayer
         private int seqPastTransitionNextSlot;
         private string seqPastTransitionNextName;
         private string seqPastTransitionNextScene;
-        private readonly Dictionary<int, Peer> remotePlayers;
-        private uint rosterRevision;
         private readonly Dictionary<PeerHandle, double> pendingInboundHandshakeAt;
         private readonly PoseBufferSlot poseReceiveBuffer;
 

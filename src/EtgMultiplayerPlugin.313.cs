@@ -11,8 +11,6 @@ using System.Runtime.InteropServices;
 using System;
 using System.Text;
 using Dungeonator;
-using Shaders;
-using Boomlagoon.JSON;
 using Steamworks;
 
 namespace EtgMultiplayer {

@@ -15,17 +15,10 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        Guid participantId, wireSessionId;
-        dfPanel networkMenu; bool reopenNetworkMenuAfterLeave;
-        static readonly HashSet<PlayerController> shadowPlayerSet = new HashSet<PlayerController>();
-        static readonly HashSet<Projectile> shadowProjectiles = new HashSet<Projectile>();
-        static readonly HashSet<BeamController> shadowBeams = new HashSet<BeamController>();
-        static int shadowActionDepth, shadowEffectDepth;
+                static readonly HashSet<Projectile> shadowProjectiles;
+        static readonly HashSet<BeamController> shadowBeams;
         const string ShadowPlayerActorName = "EtgShadowPlayer";
-        PeerHandle manualPeer;
-        public static EtgMultiplayerPlugin Instance;
-        bool pickupOutcomeCapacityBlocked;
-        uint sessionEpoch; long peerSeatsReleased;
+        long peerSeatsReleased;
         void ReleaseDepartedSeat(Peer seat, string reason)
         {
             if (seat == null) return;
@@ -157,21 +150,12 @@ namespace EtgMultiplayer
             BeamController beam = p.GetComponent<BeamController>();
             if (beam != null) shadowBeams.Remove(beam);
         }
-        readonly Dictionary<Peer, HitHistory> hitHistories = new Dictionary<Peer, HitHistory>();
         readonly Dictionary<int, Guid> statsSlotOwners = new Dictionary<int, Guid>();
         readonly Dictionary<Guid, uint> statsLastSentRevision = new Dictionary<Guid, uint>();
-        readonly Dictionary<Guid, Peer> participants = new Dictionary<Guid, Peer>();
-        readonly Dictionary<int, CoopLife> coopLives = new Dictionary<int, CoopLife>();
-        readonly Dictionary<int, uint> rescueSequences = new Dictionary<int, uint>();
-        readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        string linkError;
-        readonly Dictionary<int, PickupOutcome> pickupOutcomes = new Dictionary<int, PickupOutcome>();
-        readonly Dictionary<int, uint> finalReadyVitals = new Dictionary<int, uint>();
         ConfigEntry<bool> cfgShadowPlayerGuns;
 
         // Player statistics kept host-side, keyed by the per-session player slot.
         readonly PlayerStatsTable statsTable;
-        readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
         readonly Dictionary<int, VitalsEquipmentWire.Assembly> vitalsEquipment =
             new Dictionary<int, VitalsEquipmentWire.Assembly>();
         readonly Dictionary<int, byte> curseBySlot = new Dictionary<int, byte>();

@@ -9,12 +9,11 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float CartStillStepSqr = 0.0001f;
         /// <summary>
         /// Players mirrored from the remote peer. Every filter and effect prefix checks membership
         /// here.
         /// </summary>
-        private static readonly HashSet<PlayerController> shadowPlayerSet = new HashSet<PlayerController>();
+        private static readonly HashSet<PlayerController> shadowPlayerSet;
         /// <summary>
         /// Set around shadow player creation, so the input hook already applies before the new
         /// player is added to shadowPlayerSet.

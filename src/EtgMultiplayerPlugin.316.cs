@@ -8,25 +8,14 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const string ShadowPlayerActorName = "EtgShadowPlayer";
 
-        private CompatPickupWireMap pickupWireMap;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
 
-        private static readonly HashSet<PlayerController> shadowPlayerSet = new HashSet<PlayerController>();
-        private static readonly HashSet<Projectile> shadowProjectiles = new HashSet<Projectile>();
-        private static readonly HashSet<BeamController> shadowBeams = new HashSet<BeamController>();
         private static int shadowProjectilesCreated;
         private static int shadowBeamsCreated;
-        private static readonly List<UnityEngine.Object> shadowEffectFrames = new List<UnityEngine.Object>();
-        private static bool creatingShadowPlayer;
-        private static int shadowActionDepth;
-        private static int shadowEffectDepth;
         private static readonly FieldInfo ShadowProjOnDestructionField;
         private static ExplosionData shadowSilentNoOpExplosion;
-        private static readonly List<TrailController> shadowDiscardTrailsScratch = new List<TrailController>();
-        private static readonly List<UnityEngine.Renderer> shadowDiscardRenderersScratch = new List<UnityEngine.Renderer>();
+        private static readonly List<TrailController> shadowDiscardTrailsScratch;
+        private static readonly List<UnityEngine.Renderer> shadowDiscardRenderersScratch;
         private static bool shadowDiscardActiveShot;
         private static readonly FieldInfo GunCachedHandednessField;
         private static readonly FieldInfo GunCarryPixelOffsetField;
@@ -34,8 +23,6 @@ namespace EtgMultiplayer
         private static readonly FieldInfo GunModuleDataField;
         private static readonly MethodInfo GunClearBeamsMethod;
 
-        private readonly Dictionary<Projectile, int> firedShotSources = new Dictionary<Projectile, int>();
-        private readonly Dictionary<Projectile, uint> hostProjectileIds = new Dictionary<Projectile, uint>();
         private readonly Dictionary<int, ShadowPeerRig> shadowPeers = new Dictionary<int, ShadowPeerRig>();
         private readonly Dictionary<int, int> transformedGunTargetIds = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> localTrickGunAlternate = new Dictionary<int, bool>();

@@ -9,48 +9,13 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float EnemyShardBurstForceUnits = 100f;
-        private const int TrapOwnerFamily = 65535;
-        private const int SettlementHeaderSize = 88;
-        private const int TickSlotGoop = 23;
 
-        private bool clientBossIntro;
-        private Guid participantId;
-        private bool localDowned;
-        private ConfigEntry<KeyCode> cfgShareKey;
 
-        private PeerHandle manualPeer;
-        private byte mySlot;
-        private bool panelOpen;
-
-        public static EtgMultiplayerPlugin Instance;
-
-        private bool sessionStarted;
-        private CompatPickupWireMap pickupWireMap;
-        private bool pickupHighlightManual;
-        private bool settlementPending;
-        private bool settlementFinalized;
-        private static readonly HashSet<PlayerController> shadowPlayerSet = new HashSet<PlayerController>();
-        private static readonly HashSet<Projectile> shadowProjectiles = new HashSet<Projectile>();
-        private static readonly HashSet<BeamController> shadowBeams = new HashSet<BeamController>();
-        private static readonly List<UnityEngine.Object> shadowEffectFrames = new List<UnityEngine.Object>();
-        private static int shadowActionDepth;
-        private static int shadowEffectDepth;
-        private static bool shadowDiscardActiveShot;
         private bool shareKeyConsumed;
         private ShadowShotPulse primaryShot;
         private ShadowShotPulse secondaryShot;
 
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<RewardPedestal, NetPickup> pedestalPickups = new Dictionary<RewardPedestal, NetPickup>();
-        private readonly Dictionary<int, NetPickup> netPickupsById = new Dictionary<int, NetPickup>();
-        private readonly Dictionary<int, NetPickup> netPickupsByObject = new Dictionary<int, NetPickup>();
-        private readonly Dictionary<int, ShadowPeerRig> shadowPeers = new Dictionary<int, ShadowPeerRig>();
         private readonly HashSet<int> shadowDriveErrorGunIds = new HashSet<int>();
-        private readonly Dictionary<int, int> transformedGunTargetIds = new Dictionary<int, int>();
-        private readonly Dictionary<int, bool> localTrickGunAlternate = new Dictionary<int, bool>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
-        private readonly Dictionary<int, RemoteGunVisual> remoteGunVisuals = new Dictionary<int, RemoteGunVisual>();
         private readonly Dictionary<int, RemoteGunVisual> remoteSecondaryGunVisuals = new Dictionary<int, RemoteGunVisual>();
         private readonly Dictionary<int, RemoteSecondarySample> remoteSecondarySamples = new Dictionary<int, RemoteSecondarySample>();
         /// <summary>

@@ -11,34 +11,19 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int CoinGrantAckPacketSize = 51;
 
-        internal const int BlankCapabilitySlots = 255;
-
-        private System.Guid participantId;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int myFloor;
-        private bool sessionStarted;
-        private bool settlementPending;
-        private bool settlementFinalized;
         private long pickupSharesCommitted;
 
         private bool authoringShrineChest;
         private byte authoredShrineChestPrefab;
         private ShrineChestResult initializingShrineChest;
-        private static readonly FieldInfo ShrineChestMimicField = AccessTools.Field(typeof(Chest), "m_mimicAwakened");
-        private static readonly MethodInfo ShrineChestMimicIdle = AccessTools.Method(typeof(Chest), "MimicIdleCR");
+        private static readonly FieldInfo ShrineChestMimicField;
+        private static readonly MethodInfo ShrineChestMimicIdle;
         public static bool ShrineAuthorityEnabled;
         private uint shrineRequestCounter;
         private long shrineRelaysSent;
         private int shrineDeliveryBudget;
 
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly Dictionary<int, NetPickup> netPickupsById = new Dictionary<int, NetPickup>();
-        private readonly Dictionary<int, PickupOutcome> pickupOutcomes = new Dictionary<int, PickupOutcome>();
         private readonly HashSet<int> publishedPickupIds = new HashSet<int>();
         private readonly ShooterContactCue shooterContactCue = new ShooterContactCue();
         private readonly Dictionary<ShrineTransactionKey, ShrineReplayEntry> replayedShrineOutcomes = new Dictionary<ShrineTransactionKey, ShrineReplayEntry>();
@@ -597,7 +582,7 @@ namespace EtgMultiplayer
                     // A failed or indirect send is retried after 0.35 s. A direct send waits 3 s
                     // before the next attempt.
                     target.due = now + 0.35f;
-                    if (TrySendWorldPacketToPeer(chest.outcome, target.handle) == EndpointSendRoute.Direct)
+                    if (TrySendWorldPacketToPeer(chest.outcome, target.handle) == SendResult.Sent)
                     {
                         target.due = now + 3f;
                         ++shrineRelaysSent;

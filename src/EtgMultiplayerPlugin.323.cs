@@ -8,12 +8,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float CorpseRemovalTombstoneSeconds = 45f;
-        /// <summary>
-        /// This is a squared threshold: 0.0001 is a step of 0.01 units.
-        /// </summary>
-        private const float CartStillStepSqr = 0.0001f;
-        public static EtgMultiplayerPlugin Instance;
 
         private void TrackClientBossPlayCandidate(EnemyState state)
         {
@@ -359,12 +353,9 @@ namespace EtgMultiplayer
                 && playerMinX <= wallMaxX;
         }
 
-        private bool clientBossIntro;
         private bool bossCameraLeaseApplied;
         private bool bossHostManualCamera;
         private bool bossHostSpotlight;
-        private int myFloor;
-        private bool sessionStarted;
         private AdditionalBraveLight clientDragunSpotlight;
         private GameObject clientDragunSpotlightSprite;
         private float clientDragunSpotlightElapsed;
@@ -383,13 +374,6 @@ namespace EtgMultiplayer
         private bool clientAgunimCameraApplied;
         private bool clientAgunimSavedPreventAimLook;
         private GameObject clientAgunimFocusPoint;
-        private readonly Dictionary<int, BossFrame> bossFrames = new Dictionary<int, BossFrame>();
-        private float bossReceivedAt;
-        private readonly Dictionary<int, EnemyBeamHold> enemyBeamHolds = new Dictionary<int, EnemyBeamHold>();
-        private readonly List<ClientMeduziStoneWave> clientMeduziStoneWaves = new List<ClientMeduziStoneWave>();
-        private readonly Dictionary<int, MimicBeamView> mimicBeamViews = new Dictionary<int, MimicBeamView>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly ReconnectWait reconnectWait = new ReconnectWait();
         private readonly Dictionary<int, ClientBossPlayCandidate> clientBossPlayCandidates
             = new Dictionary<int, ClientBossPlayCandidate>();
         private readonly Dictionary<int, EnemyState> clientGunjurerSpins = new Dictionary<int, EnemyState>();

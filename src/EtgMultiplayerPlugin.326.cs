@@ -10,9 +10,6 @@ namespace EtgMultiplayer
 {
   public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
   {
-    internal const int BlankCapabilitySlots = 255;
-    private int hostFloorCounter = 0, myFloor = 0;
-    bool sessionStarted = false;
 
     float statueEyeAt = 0f;
     int statueEyeDrawn = 0, statueEyeReceived = 0;
@@ -20,8 +17,6 @@ namespace EtgMultiplayer
     uint statueTrailSequence = 0;
     int statueTrailErrors = 0, statueTrailSent = 0, statueTrailDrawn = 0, statueTrailReceived = 0;
 
-    private readonly Dictionary<int, EnemyState> hostBossCandidates = new Dictionary<int, EnemyState>();
-    readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
     private readonly Dictionary<int, StatueEyeOwner> statueEyeOwners = new Dictionary<int, StatueEyeOwner>();
     private readonly Dictionary<int, StatueEyeView> statueEyeViews = new Dictionary<int, StatueEyeView>();
     private readonly List<int> statueEyeIds = new List<int>();

@@ -19,31 +19,14 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
 
-        private UdpTransport udpTransport;
-        private CompositeHostTransport hybridHostTransport;
-        private TransportKind activeTransportKind;
-        private bool hosting;
-        private bool listenFailed = false;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted = false;
-        private float statueTrailAt;
         private int statueTrailEpoch;
 
         private SteamP2PTransport steamTransport;
-        private SteamSocketsTransport steamSocketsTransport;
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly Dictionary<int, StatueTrailOwner> statueTrailOwners = new Dictionary<int, StatueTrailOwner>();
-        private readonly Dictionary<int, StatueTrailView> statueTrailViews = new Dictionary<int, StatueTrailView>();
-        private readonly List<int> statueTrailIds = new List<int>();
-        private readonly Dictionary<ushort, StatueTrailAssembler> statueTrailPending = new Dictionary<ushort, StatueTrailAssembler>();
-        private readonly Dictionary<ushort, StatueTrailWire.Replay.Entry> statueTrailReplay = new Dictionary<ushort, StatueTrailWire.Replay.Entry>();
         private readonly Dictionary<GameObject, StatusCrystalHost> statusCrystalHost = new Dictionary<GameObject, StatusCrystalHost>();
         private readonly Dictionary<uint, StatusCrystalClient> statusCrystalClient = new Dictionary<uint, StatusCrystalClient>();
         private readonly List<StatusCrystalsWire.Record> statusCrystalQueue = new List<StatusCrystalsWire.Record>();
         private readonly List<GameObject> statusCrystalGone = new List<GameObject>();
-        private string steamError;
         private string steamAvailabilityReason;
         private string steamSocketsFailure;
         private string steamSocketsDetail;

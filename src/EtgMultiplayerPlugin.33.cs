@@ -10,27 +10,17 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private const int SeedFloorStride = 7919;
-        private const int TrapOwnerFamily = 65535;
-        private static readonly MethodInfo NativeBossWallClear = typeof(BulletKingWallOpenDoer).GetMethod("TryOpenWalls", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        private static readonly List<BossWallBinding> bossWallBindings = new List<BossWallBinding>();
+        private static readonly MethodInfo NativeBossWallClear;
+        private static readonly List<BossWallBinding> bossWallBindings;
         private static BulletKingWallOpenDoer bossWallReplay;
         private int bossWallCursor;
         private byte teamCloneSlot;
         private bool hostFloorLoading;
-        private int nativeFloorLoadDepth;
-        public static EtgMultiplayerPlugin Instance;
-        private bool hosting;
         private int hostSeed;
-        private int hostFloorCounter;
-        private bool sessionStarted;
         private bool nextFloorRestartsRun;
-        private uint sessionEpoch;
         private bool followingHostLoad;
         private readonly bool[] bossRushGunGivenBySlot = new bool[4];
         private readonly Dictionary<int, HashSet<int>> hostCommittedGunsBySlot = new Dictionary<int, HashSet<int>>();
-        private readonly Dictionary<int, NetworkRoom> networkRooms = new Dictionary<int, NetworkRoom>();
-        private readonly Dictionary<string, Dictionary<int, int>> personalRewardRolls = new Dictionary<string, Dictionary<int, int>>();
-        private readonly Dictionary<int, HashSet<int>> personalSlotSeenPickups = new Dictionary<int, HashSet<int>>();
 
         internal int EstimateSlotGunCountModified(int slot)
         {

@@ -14,13 +14,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
 
-        private bool hosting;  // I am the listen server for this dungeon sitting
-
-        private byte mySlot;                       // 0 = host, 1..3 = client
-        private int hostFloorCounter;              // monotonic, handed to clients
-        private int myFloor;                       // which floor my world holds
 
         /// <summary>
         /// Binding of the envelope being handled. Receive paths accept only data from peers whose
@@ -28,23 +22,13 @@ namespace EtgMultiplayer
         /// </summary>
         private uint currentEnvelopeBinding;
 
-        private static readonly FieldInfo NativeBehaviorActor =
-            AccessTools.Field(typeof(AttackBehaviorBase), "m_aiActor");
-        private bool sessionStarted;
+        private static readonly FieldInfo NativeBehaviorActor;
         private bool teamRoomJoined;
         private float targetSelectionTimer;
-        private static readonly FieldInfo CubeChargePrimeTime =
-            AccessTools.Field(typeof(ZeldaChargeBehavior), "m_primeTime");
-        private static readonly FieldInfo CubeChargeDirection =
-            AccessTools.Field(typeof(ZeldaChargeBehavior), "m_chargeDirection");
-        private static readonly FieldInfo CubeChargeEveryFrame =
-            AccessTools.Field(typeof(ZeldaChargeBehavior), "m_spawnNextInEveryFrame");
-        private static readonly MethodInfo CubeChargeState =
-            AccessTools.Method(typeof(ZeldaChargeBehavior), "SetPrimaryState",
-                new Type[] { AccessTools.Inner(typeof(ZeldaChargeBehavior), "State") });
-        private readonly Dictionary<PeerHandle, Peer> peers;
-        private readonly Dictionary<int, EnemyState> enemyStates;
-        private readonly Dictionary<int, Peer> remotePlayers;
+        private static readonly FieldInfo CubeChargePrimeTime;
+        private static readonly FieldInfo CubeChargeDirection;
+        private static readonly FieldInfo CubeChargeEveryFrame;
+        private static readonly MethodInfo CubeChargeState;
 
         /// <summary>
         /// Per-gun state for local sampling, reset together with talkingGunSent and
@@ -54,11 +38,6 @@ namespace EtgMultiplayer
         private readonly TalkingGunView[,] talkingGunViews; // 0 is player one/host; 1..3 are remote players
         private readonly float[] talkingGunNextSample;
         private readonly bool[] talkingGunSent;
-        /// <summary>
-        /// One proxy body per remote slot, owned here and destroyed when its slot stops being
-        /// eligible.
-        /// </summary>
-        private readonly Dictionary<int, SpeculativeRigidbody> remoteTargetBodies;
         private readonly HashSet<int> remoteTargetScratchLive;
         private readonly List<int> remoteTargetScratchRetired;
         private readonly HashSet<RoomHandler> targetSelectionRooms;
@@ -68,7 +47,6 @@ namespace EtgMultiplayer
         /// </summary>
         private readonly Dictionary<AIActor, SpeculativeRigidbody> networkEnemyTargets;
         private readonly HashSet<AIActor> targetDropLogged; // bounded by 64 entries
-        private readonly Dictionary<int, PlayerVitals> playerVitals;
 
         /// <summary>
         /// Samples the local player's two hands, then refreshes the visuals of every received view.

@@ -8,66 +8,22 @@ using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
 using HarmonyLib;
-using GungeonMp.ChallengeGun;
-using GungeonMp.BabyDragun;
-using GungeonMp.Boss;
-using GungeonMp.DoorLord;
-using GungeonMp.Enemy;
-using GungeonMp.Gun;
-using GungeonMp.LichCosmic;
-using GungeonMp.Minigame;
-using GungeonMp.Pickup;
-using GungeonMp.Player;
-using GungeonMp.Portal;
-using GungeonMp.Projectile;
-using GungeonMp.Room;
-using GungeonMp.Shared;
-using GungeonMp.Session;
-using GungeonMp.Past;
-using GungeonMp.World;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BepInEx.BaseUnityPlugin {
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 0x4D475445;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted,HasManualPeer,hosting;
-        byte mySlot;
-        int profileFrames;
-        uint environmentRequestCounter;
-        readonly Stopwatch profileClock=new Stopwatch();
-        readonly Dictionary<string,double> profileTotals=new Dictionary<string,double>();
-        bool profileEnabled;
-        static readonly bool tickSectionAllocEnabled=string.Equals(Environment.GetEnvironmentVariable("ETGMP_PROFILE_TICK_SECTION_ALLOC"),"1",StringComparison.OrdinalIgnoreCase);
-        static readonly string[] preTickSectionNames={
-            "pre:TransportPoll","pre:ProcessReadyPlayer","pre:PlayerTransform","pre:EnemyTransform",
-            "pre:ProcessReadyAttempt","pre:PortalWalk","pre:TickPending"
-        };
-        static readonly string[] tickSectionNames={
-            "sess:MultiCoinCollection","sess:PlayerAdvance","sess:Transforms",
-            "enemy:EarlyIntent","enemy:BossAuthority","enemy:EarlyProxyIntent","enemy:ResponsibilityAudit",
-            "room:PassableGates","enemy:IntentDrain","pickup:Shadows","pickup:LockedChests",
-            "projectile:Shadows",
-            "sess:ClientRigidbodyActivation","sess:WarpFadeEnd","sess:ReinforcementState",
-            "player:ItemUseStates","player:PastDriverState","player:ChallengeFacilityPadCollisions",
-            "player:AuxiliaryRepresentation","sess:ResourcePickups","sess:DeferredPersistentDeaths",
-            "player:ShotgunState","sess:EnemyTheftVfx","tail:Chest","tail:Projectiles",
-            "tail:HoverEntities","tail:RoomState","tail:Furniture","tail:Portal","tail:SpecialObjects",
-            "tail:ObjectStates","tail:CurrencyReliable","tail:CurrencyState"
-        };
+        static readonly bool tickSectionAllocEnabled;
+        static readonly string[] preTickSectionNames;
+        static readonly string[] tickSectionNames;
         long[] tickSectionSamples,tickSectionTicks,tickSectionMaxTicks,tickSectionHistogram;
         long[] tickSectionHeapPositive,tickSectionHeapSigned,tickSectionHeapNegativeCalls;
         long tickSectionHeapStart,tickSectionHeapProbeTicks,tickSectionHeapReads;
         int tickSectionHeapFirstFrame=-1,tickSectionHeapLastFrame=-1;
         long tickSectionHeapFrames;
-        static readonly int tickSectionDetailLineBudget=
-            int.TryParse(Environment.GetEnvironmentVariable("ETGMP_PROFILE_TICK_LINE_BUDGET"),out int tickLineBudget)
-            ?Math.Max(0,tickLineBudget):20000;
+        static readonly int tickSectionDetailLineBudget;
         long tickSectionDetailLines;
         readonly StringBuilder tickSectionLine=new StringBuilder(192);
-        static readonly bool worldTickSectionEnabled=string.Equals(Environment.GetEnvironmentVariable("ETGMP_PROFILE_WORLD_TICK_SECTION"),"1",StringComparison.OrdinalIgnoreCase);
+        static readonly bool worldTickSectionEnabled;
         long[] worldTickSamples,worldTickTicks,worldTickMaxTicks,worldTickHistogram;
-        static readonly List<TorchBinding> torchBindings=new List<TorchBinding>();
         int torchResendCursor;
         static readonly FieldInfo torchLitField;
         static readonly MethodInfo torchCollision;

@@ -8,7 +8,6 @@ using System.Reflection.Emit;
 using System.Text;
 using BepInEx;
 using BepInEx.Logging;
-using Gungeon;
 using HarmonyLib;
 using UnityEngine;
 
@@ -16,17 +15,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Highest enemy id that TrackTreadnaught accepts. Ids above this, and negative ids, are
-        /// never tracked.
-        /// </summary>
-        private const int TrapOwnerFamily = 0xffff;
-        private const int TickSlotGoopRequest = 25;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private bool sessionStarted;
-        private static readonly FieldInfo torchLitField;
 
         private int treadnaughtMissing;
         /// <summary>
@@ -84,7 +72,6 @@ namespace EtgMultiplayer
             else if (!string.IsNullOrEmpty(torch.dousedAnim)) torch.flameAnimator.Play(torch.dousedAnim);
         }
 
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         private readonly Dictionary<int, TreadnaughtOwner> treadnaughtOwners = new Dictionary<int, TreadnaughtOwner>();
         private object treadnaughtGeneration;
 

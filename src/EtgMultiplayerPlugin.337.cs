@@ -9,37 +9,19 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        /// <summary>
-        /// Used here as the largest ushort value, the bound for sprite frames and replay ids.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
-        private uint environmentRequestCounter;
-        private bool HasManualPeer;
-        private bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        private int myFloor;
-        private bool sessionStarted;
         private static readonly FieldInfo TreadnaughtExhaust;
         private uint treadnaughtSequence;
         private float treadnaughtLogAt;
         private int treadnaughtTx;
         private int treadnaughtRx;
         private int treadnaughtApply;
-        private int treadnaughtMissing;
         private int treadnaughtStale;
         private int treadnaughtFlyer;
         private int treadnaughtPop;
         private int treadnaughtParticles;
-        private readonly Dictionary<int, EnemyState> hostBossCandidates = new Dictionary<int, EnemyState>();
-        private readonly Dictionary<int, EnvironmentState> environmentStates = new Dictionary<int, EnvironmentState>();
-        private bool verboseLogs;
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly Dictionary<int, TreadnaughtOwner> treadnaughtOwners = new Dictionary<int, TreadnaughtOwner>();
         private readonly Dictionary<int, TreadnaughtView> treadnaughtViews = new Dictionary<int, TreadnaughtView>();
         private readonly List<int> treadnaughtIds = new List<int>();
         private readonly TreadnaughtPresentationWire.Replay treadnaughtReplay = new TreadnaughtPresentationWire.Replay();
-        private object treadnaughtGeneration;
 
         private static bool TreadnaughtMapParticles(TankTreaderController controller, bool native, out List<TreadnaughtParticle> map)
         {

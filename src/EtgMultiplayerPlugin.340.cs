@@ -10,7 +10,6 @@ using Dungeonator;
 
 namespace EtgMultiplayer;
 
-[BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 {
     private bool RemoteGunShotSeen(int slot, float since)

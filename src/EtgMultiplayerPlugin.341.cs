@@ -11,11 +11,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const int TrapOwnerFamily = 0xFFFF;
 
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted;
         ushort localOperationId;
         uint gunVfxOverrideAddress;
         long gunVfxCaptured, gunVfxDropped, gunVfxOverCap;
@@ -25,13 +21,9 @@ namespace EtgMultiplayer
         long reloadScenePendingDropped, reloadSceneDropped, reloadSceneLogs;
         Action<int> remoteGunVfxReplay;
         Action<int> remoteGunVfxRetire;
-        static readonly FieldInfo RailgunChildLinesField = AccessTools.Field(
-            typeof(RailgunChargeEffectController),
-            "m_childLines");
+        static readonly FieldInfo RailgunChildLinesField;
 
         [ThreadStatic] static GunVfxSpawnScope gunVfxSpawnScope;
-        string poseGate;
-        readonly Dictionary<int, RemoteGunVisual> remoteGunVisuals = new Dictionary<int, RemoteGunVisual>();
         readonly Dictionary<int, RemoteGunOperation> remoteGunOperations = new Dictionary<int, RemoteGunOperation>();
         readonly Queue<GunVfxEvent> gunVfxEvents = new Queue<GunVfxEvent>();
         readonly Dictionary<int, RemoteGunVfxLease> remoteGunVfxLeases = new Dictionary<int, RemoteGunVfxLease>();

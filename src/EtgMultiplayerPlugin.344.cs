@@ -6,52 +6,15 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        const int BossRewardChestPacketSize = 50;
-        const int StatsCardSize = 116;
-        const int StatsCardOffset = 152;
-        const int CoinGrantAckPacketSize = 51;
-        const int EnemyBeamHoldLogLineCap = 240;
-        const int GoopBaselineInstallCellsPerFrame = 192;
-        const int DeathPresentationOffset = 91;
         const int EnemySnapshotChunkSize = 115;
-        const int MaxDatagramsPerFrame = 200;
-        internal const int HostProjectileDensityHighThreshold = 140;
-        const int RecoveryHandshakeNonceOffset = 108;
-        const int RecoveryHandshakeSize = 124;
-        const int RocketHeaderSize = 80;
-        const int SettlementHeaderSize = 88;
-        const int SettlementBacklogOffset = 68;
-        const int SettlementBossesOffset = 76;
-        const int SettlementDurationOffset = 84;
-        const int SettlementMissingOffset = 73;
-        const int StatsEquipmentCapacity = 232;
-        const int TickSlotExitGate = 19;
-        const int TickSlotGoop = 23;
-        const int TickSlotGoopRequest = 25;
-        const int TickSlotGoopBaselineOutbox = 27;
-        const int TickSlotGoopBaselineInstall = 29;
-        const int TickSlotSettlement = 33;
-        const int TickSlotFlipMonitor = 34;
-        const int TickSlotProcessTransportRecovery = 35;
-        const int TickAllocSlotSteamSocketsFlow = 39;
-        const int WeaponMuzzleOverrideOffset = 70;
 
         /// <summary>
         /// This is how long an id stays in removedEnemyIds after BuryEnemyId, in unscaled seconds.
         /// </summary>
         const float EnemyTombstoneSeconds = 600f;
-        uint currentEnvelopeBinding;
-        GunSoulResetPlan gunSoulReset;
-        Guid wireSessionId;
         long wireSessionRejects;
-        PeerHandle manualPeer;
-        bool hosting;
-        int hostFloorCounter;
-        int myFloor;
-        bool sessionStarted;
         long envSrcMismatch;
         long envSrcMismatchChunk;
         long envFloorRejectsChunk;
@@ -65,31 +28,22 @@ namespace EtgMultiplayer
         long envChunkFloorRejectsEver;
         long envBeginFloorRejectsEver;
         long envEndFloorRejectsEver;
-        uint sessionEpoch;
-        long envelopeRejects;
         long envDeathEpochRejectsEver;
         long envRemoveEpochRejectsEver;
         long envelopeSessionRejects;
         long envelopeFloorRejects;
         long envSessionGoopOpRejects;
         long envFloorGoopOpRejects;
-        long enemyPoseExpiries, enemyPoseRejects, enemySpawnEvictions, enemyTombstoneEvictions, enemyMissingClears;
+        long enemyPoseExpiries, enemySpawnEvictions, enemyTombstoneEvictions;
         float enemyCacheMaintainAt, enemyCacheLogAt;
         long lastEnemyCacheLogTotal;
         long enemyReplicasDiscarded, corpseGraceExpired;
         int evictedEnemyTombstoneCount;
         long deadEnemyGuidEvictions;
         long worldPacketsDroppedNoSession;
-        readonly Dictionary<int, List<BulletKingToadieWire.Record>> pendingToadieEvents = new Dictionary<int, List<BulletKingToadieWire.Record>>();
-        readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        readonly List<PeerHandle> sendTargets = new List<PeerHandle>();
-        readonly PendingCreationQueue<int, byte[]> pendingEnemySpawns = new PendingCreationQueue<int, byte[]>();
         readonly StateFrameCoalesceWire.CoalescedSubPacket[] coalescedUnpackScratch
             = new StateFrameCoalesceWire.CoalescedSubPacket[StateFrameCoalesceWire.MaxCount];
         readonly Dictionary<int, float> removedEnemyIds = new Dictionary<int, float>();
-        readonly HashSet<int> missingEnemyIds = new HashSet<int>();
-        readonly Dictionary<int, PendingEnemyPose> pendingEnemyPoses = new Dictionary<int, PendingEnemyPose>();
-        readonly Dictionary<int, float> pendingEnemySpawnAt = new Dictionary<int, float>();
         readonly List<int> scratchEnemyIds = new List<int>();
         readonly Dictionary<int, PendingCorpseGrace> corpseGraces = new Dictionary<int, PendingCorpseGrace>();
         readonly List<int> scratchGraceIds = new List<int>();

@@ -14,18 +14,10 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        const float CartStillStepSqr = 0.0001f;
-        static readonly Dictionary<Gun, NativeEnemyGun> NativeEnemyGuns = new Dictionary<Gun, NativeEnemyGun>();
-        bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted;
-        bool spawningSharedPickup;
-        static readonly FieldInfo HealthPickedUpField = AccessTools.Field(typeof(HealthPickup), "m_pickedUp");
-        static readonly FieldInfo ActivePickedThisRun = AccessTools.Field(typeof(PlayerItem), "m_pickedUpThisRun");
-        bool authoringShrineChest;
-        byte authoredShrineChestPrefab;
+        static readonly Dictionary<Gun, NativeEnemyGun> NativeEnemyGuns;
+        static readonly FieldInfo HealthPickedUpField;
         float clientSecretRoomSweepTimer;
-        static readonly FieldInfo KeyPickedUpField = AccessTools.Field(typeof(KeyBulletPickup), "m_pickedUp");
+        static readonly FieldInfo KeyPickedUpField;
         static int currencySpawnDepth;
         static int personalWalletCoinDepth;
         long coinsObservedInDepth;
@@ -293,8 +285,6 @@ namespace EtgMultiplayer
         long groundLootSweeps;
         long groundLootSweepAdopted;
         long groundLootSweepErrors;
-        public static string groundLootTracePath;
-        static long groundLootTraceLines;
         static long groundLootTracePickups;
 
         long metaCoinsAdopted;
@@ -520,15 +510,10 @@ namespace EtgMultiplayer
             int id = pickup.GetInstanceID();
             if (coinIdByObject.ContainsKey(id) || netPickupsByObject.ContainsKey(id) || pendingLocalDrops.ContainsKey(id) || ContainsAnnouncedCoin(id))
                 return "already-known";
-            if (!(pickup is CurrencyPickup) && EquipmentKind(pickup) == NetworkedEquipment.None) return "not-equipment";
+            if (!(pickup is CurrencyPickup) && EquipmentKind(pickup) == EquipmentPickupKind.None) return "not-equipment";
             return null;
         }
 
-        readonly Dictionary<int, uint> coinIdByObject = new Dictionary<int, uint>();
-        readonly Dictionary<int, NetPickup> netPickupsByObject = new Dictionary<int, NetPickup>();
-        readonly Dictionary<int, LocalDrop> pendingLocalDrops = new Dictionary<int, LocalDrop>();
-        readonly PlayerStatsTable statsTable;
-        readonly HashSet<RoomHandler> bossRewardRooms = new HashSet<RoomHandler>();
         readonly List<PickupObject> triggeredGroundLootCandidates = new List<PickupObject>();
         readonly HashSet<int> triggeredGroundLootSeen = new HashSet<int>();
         readonly HashSet<int> groundLootSweepDedup = new HashSet<int>();

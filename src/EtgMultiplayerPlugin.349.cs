@@ -29,9 +29,7 @@ namespace EtgMultiplayer
     // ========================================================================
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
         private readonly Dictionary<int, List<int>> cartRiders = new Dictionary<int, List<int>>();
-        private readonly Dictionary<int, EtgMultiplayerPlugin.MineCartHandle> mineCartHandles = new Dictionary<int, EtgMultiplayerPlugin.MineCartHandle>();
         private int cartSeatPairsSignature;
         /// <summary>
         /// These are per-room lists whose index i belongs to the same native cart in keys, starts

@@ -9,7 +9,6 @@ using UnityEngine;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         /// <summary>
@@ -239,7 +238,6 @@ namespace EtgMultiplayer
                 "bossPresentation",
                 "telegraphs",
             };
-            CompanionPetDirection = AccessTools.Field(typeof(PlayerController), "m_petDirection");
             CompanionPetQueuedAnimation = AccessTools.Field(typeof(PlayerController), "m_handlingQueuedAnimation");
             companionExtendedVariantWireEnabled = true;
             companionOrbitalInstanceField = typeof(PlayerOrbitalItem)
@@ -278,13 +276,6 @@ namespace EtgMultiplayer
             DuelBeamGetBonePositionMethod = AccessTools.Method(typeof(BasicBeamController), "GetBonePosition");
             DuelActiveEffectsField = AccessTools.Field(typeof(GameActor), "m_activeEffects");
             CorpseActiveEffects = AccessTools.Field(typeof(GameActor), "m_activeEffects");
-            // Clamps the per-frame corpse state budget to 1..60. A constant of 0 or below still
-            // sends one, and anything above 60 is cut to 60.
-            CorpseStateSendLimit = Math.Min(
-                Math.Max(1, GoopBaselineInstallCellsPerFrame), 60);
-            // Max(1, 578) is 578, and Min(578, 120) is 120, so this limit is 120.
-            CorpseRemovalSendLimit = Math.Min(
-                Math.Max(1, 578), 120);
             CrestTextBoxes = AccessTools.Field(typeof(TextBoxManager), "extantTextBoxMap");
             CrestOptionsVisible = AccessTools.Field(typeof(GameUIRoot),
                 "m_displayingPlayerConversationOptions");
@@ -322,7 +313,6 @@ namespace EtgMultiplayer
             DoorLordInstantiateInternal = AccessTools.Method(typeof(DungeonPlaceable), "InstantiateInternal",
                 new[] { typeof(DungeonPlaceableVariant), typeof(RoomHandler), typeof(IntVector2), typeof(bool) });
             DragunDeathBridge = AccessTools.Field(typeof(DraGunRoomPlaceable), "m_deathBridge");
-            DrillExpandRoom = AccessTools.Method(typeof(PaydayDrillItem), "ExpandRoom");
             DrillShrinkRoom = AccessTools.Method(typeof(PaydayDrillItem), "ShrinkRoom");
             DrillMoveObject = AccessTools.Method(typeof(PaydayDrillItem), "MoveObjectBetweenRooms");
             EnemyBeamHoldDisabled = Environment.GetEnvironmentVariable(
@@ -402,8 +392,6 @@ namespace EtgMultiplayer
             enemyVfxTraceMode = -1;
             NativeBehaviorActor = AccessTools.Field(typeof(BasicAttackBehavior), "m_aiActor");
             AiShooterHandsField = AccessTools.Field(typeof(AIShooter), "m_attachedHands");
-            ReplicaPlayerBodyIgnoreMask = CollisionMask.LayerToMask(
-                CollisionLayer.PlayerCollider, CollisionLayer.PlayerHitBox);
             // Shared zero-length arrays. A length-0 array has no element to write, so one instance
             // can go to any caller, and callers can loop over it without a null check.
             NoHeldWeaponClips = new string[0];
@@ -428,8 +416,6 @@ namespace EtgMultiplayer
             tablesBeforeFoldingEffect = new HashSet<FlippableCover>();
             NativeColumnState = AccessTools.Field(typeof(BreakableColumn), "m_state");
             NativeColumnSpawnFlakes = AccessTools.Method(typeof(BreakableColumn), "SpawnFlakes");
-            ElevatorArrivalState = typeof(ElevatorDepartureController).GetField("m_isArrived",
-                BindingFlags.Instance | BindingFlags.NonPublic);
             fireplaceBindings = new List<FireplaceBinding>();
             fireplaceFlippedField = AccessTools.Field(typeof(FireplaceController), "m_flipped");
             fireplaceActionField = AccessTools.Field(typeof(FireplaceController), "OnInteract");
@@ -827,7 +813,6 @@ namespace EtgMultiplayer
             BoomerangThrowerField = AccessTools.Field(typeof(BoomerangProjectile), "throwerPlayer");
             SpawnOnReloadGunField = AccessTools.Field(typeof(SpawnObjectOnReloadPressed), "m_gun");
             BasicBeamBonesField = AccessTools.Field(typeof(BasicBeamController), "m_bones");
-            BasicBeamDistanceField = AccessTools.Field(typeof(BasicBeamController), "m_currentBeamDistance");
             BasicBeamGetBonePosMethod = AccessTools.Method(typeof(BasicBeamController), "GetBonePosition");
             KthuliberSoulEnemyField = AccessTools.Field(typeof(KthuliberProjectileController), "m_soulEnemy");
             MicroCuccoOwnerField = AccessTools.Field(typeof(MicroCuccoController), "m_owner");
@@ -879,8 +864,6 @@ namespace EtgMultiplayer
             allocMethodStackIdx = new int[128];
             allocMethodStackTick = new long[128];
             PunchoutTeardownMethod = AccessTools.Method(typeof(PunchoutController), "TeardownPunchout");
-            PoseDropTokens = new[] { "slot", "foot", "fin", "env", "cHost", "cOwn",
-                "cId", "hLink", "hBind", "hId" };
             requestedSteamBackend = SteamBackendKind.Sockets;
             // Shifts by 500 units on x and y and leaves z unchanged.
             NativeEnemyExileOffset = new Vector3(500f, 500f, 0f);
@@ -932,25 +915,6 @@ namespace EtgMultiplayer
             NpcGiverRoom = AccessTools.Field(typeof(BasicInteractItemGiver), "m_room");
             NpcJailKeyPicked = typeof(NPCCellKeyItem).GetField("m_pickedUp",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            // An array, not a set. Order is kept, and a duplicate value would appear twice. As
-            // with the other flag tables, any number casts to GungeonFlags without error.
-            NpcJailFlags = new[] {
-                (GungeonFlags)35051,
-                (GungeonFlags)24501,
-                (GungeonFlags)45400,
-                (GungeonFlags)45602,
-                (GungeonFlags)40005,
-                (GungeonFlags)45300,
-                (GungeonFlags)27501,
-                (GungeonFlags)27505,
-                (GungeonFlags)45100,
-                (GungeonFlags)45200,
-                (GungeonFlags)28501,
-                (GungeonFlags)28505,
-                (GungeonFlags)28515,
-                (GungeonFlags)28525,
-                (GungeonFlags)59501,
-                (GungeonFlags)58001};
             NpcMuncherFirst = AccessTools.Field(typeof(GunberMuncherController), "m_first");
             NpcMuncherSecond = AccessTools.Field(typeof(GunberMuncherController), "m_second");
             NpcOxArmPicked = typeof(RobotArmItem).GetField("m_pickedUp",
@@ -996,14 +960,11 @@ namespace EtgMultiplayer
             NpcWinchesterSecretRevealed = AccessTools.Field(typeof(Chest), "m_secretRainbowRevealed");
             NpcWinchesterForceRainbowDrop = AccessTools.Field(typeof(Chest), "m_forceDropOkayForRainbowRun");
             NpcWinchesterRoomFsm = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_fsm");
-            NpcWinchesterRoomActive = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_hasActivated");
-            NpcWinchesterRoomReward = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_rewardHandled");
             NpcWinchesterRoomTargets = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_targets");
             NpcWinchesterRoomCameras = AccessTools.Field(typeof(ArtfulDodgerRoomController), "m_cameraZones");
             // WaitForSeconds keeps its duration in the internal m_Seconds field. Reading it from a
             // yielded WaitForSeconds gives that delay in seconds.
             NpcWinchesterRewardWait = AccessTools.Field(typeof(WaitForSeconds), "m_Seconds");
-            NpcWinchesterShotDistance = AccessTools.Field(typeof(Projectile), "m_distanceElapsed");
             NpcWinchesterLastProjectile = AccessTools.Field(typeof(ArtfulDodgerGunController), "m_lastProjectile");
             NoPastDirectorTargets = new List<HealthHaver>();
             PastSceneFields = new Dictionary<Type, Dictionary<string, FieldInfo>>();
@@ -1011,11 +972,6 @@ namespace EtgMultiplayer
             PastSceneDeathFields = new Dictionary<Type, FieldInfo[]>();
             pastSceneCollections = new SceneAssetCache<string, tk2dSpriteCollectionData>();
             EmptyPastComponents = new Component[0];
-            PastSceneDeathTypes = new[] {
-                "LichDeathController", "MegalichDeathController",
-                "InfinilichDeathController", "BossFinalRogueDeathController",
-                "BossFinalMarineDeathController", "BossFinalRobotDeathController",
-                "AgunimDeathController" };
             // Both perf switches go through ReadPerfSwitch rather than a direct comparison with
             // "1".
             PerfP2Requested = ReadPerfSwitch("ETGM_PERF_P2");
@@ -1150,7 +1106,6 @@ namespace EtgMultiplayer
             recoveryFileWriter = new RecoveryFileWriter(WriteRecoveryFileCore);
             RocketNativeState = AccessTools.Field(typeof(SkyRocket), "m_state");
             RocketNativeTimer = AccessTools.Field(typeof(SkyRocket), "m_timer");
-            RocketNativeTarget = AccessTools.Field(typeof(SkyRocket), "m_targetLandPosition");
             RocketNativeMarker = AccessTools.Field(typeof(SkyRocket), "m_landingTarget");
             // Open delegate over AIActor's private CheckTableRaycast. The actor is the first
             // argument, and the bool is the method's own result. A missing or re-typed method
@@ -1159,7 +1114,6 @@ namespace EtgMultiplayer
                 Delegate.CreateDelegate(typeof(Func<AIActor, SpeculativeRigidbody, SpeculativeRigidbody, bool>),
                     AccessTools.Method(typeof(AIActor), "CheckTableRaycast"));
             NativeVisibilityRenderers = AccessTools.Field(typeof(ObjectVisibilityManager), "m_renderers");
-            NativeVisibilityOwner = AccessTools.Field(typeof(ObjectVisibilityManager), "m_object");
             roomDiagEnabled = Environment.GetEnvironmentVariable("ETGM_ROOM_DIAG") == "1";
             NativeWaterHelperType = ResolveNativeWaterHelperType();
             NativeWaterToggle = ResolveNativeWaterToggle();

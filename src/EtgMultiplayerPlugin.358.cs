@@ -797,29 +797,6 @@ namespace EtgMultiplayer
             /// </summary>
             public List<NpcContribution> records;
         }
-        private sealed class NpcGiverReceipt
-        {
-            public PlayerController player;
-            public Dungeon dungeon;
-            public uint epoch;
-            public int floor;
-            public PickupObject item;
-            public Gun gun;
-            public bool busy, attempted, confirmed, picked, flag, deregistered, filterSeen, rejectedBeforeNative;
-        }
-        private sealed class NpcJailRecovery
-        {
-            public int held;
-            public readonly List<int> unlocked = new List<int>();
-            public readonly List<GungeonFlags> flags = new List<GungeonFlags>();
-            public readonly List<NpcJailFsmRecovery> npcs = new List<NpcJailFsmRecovery>();
-        }
-        private sealed class NpcJailFsmRecovery
-        {
-            public Vector2 position;
-            public string fsm, mode;
-            public bool talked, hasTalked;
-        }
         private sealed class NpcMuncherCycle
         {
             public EtgMultiplayerPlugin plugin;

@@ -9,12 +9,9 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const float EnemyShardBurstForceUnits = 100f;
         private static readonly Action<PoisonTrailChallengeModifier, Vector2> RoomChallengeDoPoisonGoop;
         private uint circleBurstWaveSequence;
 
-        public static EtgMultiplayerPlugin Instance;
         private readonly Dictionary<CircleBurstChallengeModifier, CircleBurstHostWave> circleBurstHostWaves = new Dictionary<CircleBurstChallengeModifier, CircleBurstHostWave>();
         private readonly Dictionary<int, CircleBurstClientWave> circleBurstClientWaves = new Dictionary<int, CircleBurstClientWave>();
         private readonly Dictionary<Projectile, ChainLightningModifier> circleBurstClientLinks = new Dictionary<Projectile, ChainLightningModifier>();
@@ -23,7 +20,6 @@ namespace EtgMultiplayer
         private readonly List<int> scratchCircleBurstClientDrops = new List<int>();
         private readonly Dictionary<int, ChallengeRoomGroup> challengeRoomGroups = new Dictionary<int, ChallengeRoomGroup>();
         private readonly Dictionary<uint, NetworkProjectile> remoteProjectiles = new Dictionary<uint, NetworkProjectile>();
-        private HashSet<uint> removedProjectileIds;
 
         private void TryPublishCircleBurstLinks(CircleBurstHostWave wave)
         {

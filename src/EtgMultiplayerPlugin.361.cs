@@ -4,16 +4,13 @@
 #pragma warning disable CS8604
 using BepInEx;
 using BepInEx.Configuration;
-using CharacterCustomization;
 using Dungeonator;
 using HarmonyLib;
-using Mono.Reflection;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Sockets;
-using Valve.VR;
 using UnityEngine;
 
 namespace EtgMultiplayer
@@ -637,14 +634,6 @@ namespace EtgMultiplayer
         {
             public Texture texture;
             public Rect uv;
-        }
-        private sealed class SettlementIcon
-        {
-            public Texture texture;
-            public RenderTexture renderedTexture;
-            public Rect uv;
-            public bool rotateClockwise;
-            public float aspect = 1f;
         }
         private sealed class SellPitDelivery
         {

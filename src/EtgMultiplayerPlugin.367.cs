@@ -3,11 +3,9 @@ using System.Threading;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection.Emit;
-using SimpleJSON;
 
 using UnityEngine;
 using BepInEx;
-using GameInit;
 using HarmonyLib;
 using Dungeonator;
 using FullInspector;

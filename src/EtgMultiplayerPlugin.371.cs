@@ -10,7 +10,6 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Logging;
 using Dungeonator;
-using Gungeon;
 using HarmonyLib;
 using Pathfinding;
 using UnityEngine;

@@ -8,7 +8,6 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using BepInEx;
 using Dungeonator;
-using Gungeon;
 using HarmonyLib;
 using UnityEngine;
 

@@ -8,18 +8,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BepInEx.BaseUnityPlugin
     {
-        /// <summary>
-        /// Passed as the capability-slot argument of every friendly-fire packet built here.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
         const float GenAuthorityWaitSeconds = 90f;
-        // "ETGM" in little-endian byte order
-        const uint Magic = 0x4D475445u;
-        PeerHandle manualPeer;
-        bool hosting;
-        byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted;
         /// <summary>
         /// Shots announced by an arm (kind 1), keyed by PlayerShotKey(owner slot, shot id).
         /// </summary>
@@ -49,9 +38,6 @@ namespace EtgMultiplayer
         /// </summary>
         readonly List<PeerHandle> challengeFriendlyFireDepartedRecipients = new List<PeerHandle>();
         readonly List<ulong> challengeFriendlyFireTickKeys = new List<ulong>();
-        readonly Dictionary<int, ChallengeRoomGroup> challengeRoomGroups
-            = new Dictionary<int, ChallengeRoomGroup>();
-        readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
         readonly Dictionary<int, GameObject> ghosts = new Dictionary<int, GameObject>();
         readonly Dictionary<ulong, PlayerShot> teammateShots = new Dictionary<ulong, PlayerShot>();
         readonly Dictionary<int, SpeculativeRigidbody> remoteTargetBodies

@@ -11,16 +11,13 @@ using UnityEngine;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        public static EtgMultiplayerPlugin Instance;
         private static readonly Type[] RoomChallengeTypes;
         private readonly Dictionary<RoomHandler, List<ChallengeParticipant>> challengeOccupied = new Dictionary<RoomHandler, List<ChallengeParticipant>>();
         private readonly Stack<List<ChallengeParticipant>> challengeOccupantLists = new Stack<List<ChallengeParticipant>>();
-        private readonly Dictionary<int, ChallengeRoomGroup> challengeRoomGroups = new Dictionary<int, ChallengeRoomGroup>();
         private readonly Dictionary<ChallengeModifier, ChallengeBinding> challengeModifierBindings = new Dictionary<ChallengeModifier, ChallengeBinding>();
         private readonly Dictionary<ChallengeManager, ChallengeRoomGroup> challengeManagerBindings = new Dictionary<ChallengeManager, ChallengeRoomGroup>();
         private readonly Dictionary<object, RoomHandler> challengeBossRooms = new Dictionary<object, RoomHandler>();
         private readonly TombstoneLedger silentRetiredEnemyIds = new TombstoneLedger();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         /// <summary>
         /// Runs last among the prefixes so it can see whether an earlier prefix already cancelled
         /// the original. Without a room group, the game's own OnDestroy runs. With one, only the

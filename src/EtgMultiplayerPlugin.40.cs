@@ -18,22 +18,10 @@ namespace EtgMultiplayer
         Dungeon challengeSnapshotDungeon;
         bool challengeSnapshotWasActive;
         uint challengeWorldEventSequence;
-        PeerHandle manualPeer;
-        byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted;
         RoomHandler localNpcGunslingTarget;
-        readonly Dictionary<RoomHandler, List<ChallengeParticipant>> challengeOccupied = new Dictionary<RoomHandler, List<ChallengeParticipant>>();
-        readonly Stack<List<ChallengeParticipant>> challengeOccupantLists = new Stack<List<ChallengeParticipant>>();
         readonly List<ChallengeRoomGroup> challengeGroupTick = new List<ChallengeRoomGroup>();
-        readonly Dictionary<int, ChallengeRoomGroup> challengeRoomGroups = new Dictionary<int, ChallengeRoomGroup>();
-        readonly Dictionary<ChallengeModifier, ChallengeBinding> challengeModifierBindings = new Dictionary<ChallengeModifier, ChallengeBinding>();
-        readonly Dictionary<ChallengeManager, ChallengeRoomGroup> challengeManagerBindings = new Dictionary<ChallengeManager, ChallengeRoomGroup>();
         readonly Dictionary<int, ChallengeParticipant> challengeOwnerProfiles = new Dictionary<int, ChallengeParticipant>();
-        readonly Dictionary<object, RoomHandler> challengeBossRooms = new Dictionary<object, RoomHandler>();
         readonly Dictionary<int, uint> challengeWaveSequences = new Dictionary<int, uint>();
-        readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        readonly Dictionary<int, SpeculativeRigidbody> remoteTargetBodies = new Dictionary<int, SpeculativeRigidbody>();
 
         ChallengeRoomGroup CreateRoomChallengeGroup(RoomHandler room, ChallengeManager template, uint generation)
         {

@@ -11,25 +11,14 @@ using UnityEngine;
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
         private const int CheckpointChunkBytes = 896;
-        internal const int BlankCapabilitySlots = 255;
-        private const int MaxCheckpointPlayerBytes = 1024*256;
         /// <summary>
         /// OR-ed into the total-length field to mark a packed payload; receivers mask it off with
         /// int.MaxValue.
         /// </summary>
         private const int JammedNoInstanceKey=unchecked((int)0x80000000);
-        private const uint Magic = 0x4D474545;
         private uint receivedChallengeSnapshot;
-        private uint challengeOwnerSequence;
-        private uint challengeWorldEventSequence;
         private long checkpointSenderPasses;
         private long checkpointSenderPassSuppressed;
-        private const int TrapOwnerFamily = ushort.MaxValue;
-        /// <summary>
-        /// Payload start in packed chunks: the 104-byte header plus the four-byte raw length.
-        /// </summary>
-        private const int RecoveryHandshakeNonceOffset = 96 + 12;
-        private const int SettlementBacklogOffset = 68;
 
         private HostCheckpointBarrier hostCheckpointBarrier;
         private ClientCheckpointBarrier clientCheckpointBarrier;
@@ -37,25 +26,15 @@ namespace EtgMultiplayer {
         private bool clonePreparationPending;
         private bool hostContinuationPending;
         private bool clientHostResumeRequired;
-        private Guid participantId = Guid.NewGuid();
-        private PeerHandle manualPeer;
-        public static EtgMultiplayerPlugin Instance;
-        private readonly Dictionary<int, ChallengeRoomGroup> challengeRoomGroups = new Dictionary<int, ChallengeRoomGroup>();
-        private readonly Dictionary<ChallengeModifier, ChallengeBinding> challengeModifierBindings = new Dictionary<ChallengeModifier, ChallengeBinding>();
-        private readonly Dictionary<int, ChallengeParticipant> challengeOwnerProfiles = new Dictionary<int, ChallengeParticipant>();
-        private readonly Dictionary<int,uint> challengeWaveSequences=new Dictionary<int,uint>();
         private readonly Dictionary<uint, PendingEnemyHit> pendingEnemyHits = new Dictionary<uint, PendingEnemyHit>();
         private readonly Dictionary<Guid, Peer> participants = new Dictionary<Guid, Peer>();
         private readonly Dictionary<int, RescueChannel> rescueChannels=new Dictionary<int,RescueChannel>();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
         private readonly Dictionary<int, NetPickup> netPickupsById = new Dictionary<int, NetPickup>();
         private readonly Dictionary<int, LocalDrop> pendingLocalDrops = new Dictionary<int, LocalDrop>();
         private readonly Dictionary<int, PendingDrop> pendingDrops=new Dictionary<int,PendingDrop>();
         private readonly Dictionary<int, PickupOutcome> pickupOutcomes = new Dictionary<int, PickupOutcome>();
         private readonly HashSet<int> completedPickupGrants = new HashSet<int>();
         private bool recoveryRuntimeEnabled;
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<uint, PendingProjectileContact> pendingProjectileContacts = new Dictionary<uint, PendingProjectileContact>();
         private void HandleRoomChallengePacket(byte[] packet) {
             if(packet[5]==5){HandleRoomChallengePlaceables(packet);return;}
             if(packet[5]==4){

@@ -8,7 +8,6 @@ using System.Reflection;
 using BepInEx;
 using Brave.BulletScript;
 using Dungeonator;
-using Gungeon;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;

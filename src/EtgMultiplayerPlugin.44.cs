@@ -7,21 +7,18 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Dungeonator;
-using Gungeon;
 using UnityEngine;
 
 namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
         internal const float HudClockLeftInset = 126f;
         internal const float HudClockWidth = 120f;
 
-        private const uint Magic = 0x4D47_5445; // ETGM little endian
-        private static readonly FieldInfo NativeCoopChestMode = AccessTools.Field(typeof(Chest), "m_CoopChestMode");
-        private static readonly MethodInfo NativeChestResurrection = AccessTools.Method(typeof(PlayerController), "CoopChestResurrection", new[] {typeof(Vector2)});
-        private static readonly MethodInfo NativeChestTransform = AccessTools.DeclaredMethod(typeof(Chest), "ChangeCoopChest", new[] {typeof(bool)});
+        private static readonly FieldInfo NativeCoopChestMode;
+        private static readonly MethodInfo NativeChestResurrection;
+        private static readonly MethodInfo NativeChestTransform;
         private bool coopChestMode;
         private bool replayingCoopChestBreak;
         private PlayerController chestRevivingPlayer;
@@ -39,20 +36,10 @@ namespace EtgMultiplayer
         internal float hudCornerShift;
         private byte localLifePhase;
         private float localRecoveryStart;
-        private PeerHandle manualPeer;
-        private LinkState link;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostSeed;
-        private int hostFloorCounter;
-        private bool sessionStarted;
-        private uint sessionEpoch;
         private readonly Dictionary<Chest, CoopChestTransform> coopChestTransforms = new Dictionary<Chest, CoopChestTransform>();
         private readonly char[] systemClockBuffer = "  00:00:00.000".ToCharArray();
         private long systemClockMillis;
         private readonly Dictionary<int, EnvironmentState> environmentStates = new Dictionary<int, EnvironmentState>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
 
         public static bool CoopChestTogglePrefix(bool __0)
         {
@@ -554,7 +541,6 @@ namespace EtgMultiplayer
             return false;
         }
 
-        private byte teamCloneSlot;
         private byte localCloneSlot;
         private IEnumerator clonePreparationRoutine;
         private int preparedCloneFloor;

@@ -13,14 +13,11 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const long ReplicaStackChangeLogCap = 64L;
-        private const float CartStillStepSqr = 0.0001f;
         private long coinAttractRedirects;
         private long coinAttractFreezes;
         private long coinAttractLocalKeeps;
         private long coinAttractSwitches;
-        private static readonly CoinAttractCandidate[] coinAttractScratch = new CoinAttractCandidate[3];
+        private static readonly CoinAttractCandidate[] coinAttractScratch;
         private long coinAttractRoomUnknown;
         private long coinAttractTargetClears;
         private long coinAttractErrors;
@@ -28,17 +25,8 @@ namespace EtgMultiplayer
         private ulong coinBaselineSequence;
         private bool coinSnapshotApplying;
         private uint coinSnapshotRevisionBoundary;
-        private const int TrapOwnerFamily = 65535;
         [ThreadStatic] private static NativeCombatOwner nativeCombatOwner;
         private bool incomeBaselineInstalled;
-        private Guid wireSessionId;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private uint sessionEpoch;
         private static int shadowActionDepth;
         private static int shadowEffectDepth;
         private readonly Dictionary<int, int> coinAttractMoverCoin = new Dictionary<int, int>();
@@ -54,12 +42,8 @@ namespace EtgMultiplayer
         private readonly Dictionary<uint, CoinRemoveResend> coinRemoveResends = new Dictionary<uint, CoinRemoveResend>();
         private readonly List<CoinFlight> coinFlights = new List<CoinFlight>();
         private readonly HashSet<uint> pendingCoinExpirations = new HashSet<uint>();
-        private readonly CoinTerminalLedger coinTerminals;
         private readonly CoinClaimRegistry coinClaims;
         private bool liveCoinsInstalled;
-        private readonly RecoveryReadiness recoveryReadiness;
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
         private void HandleCloverReport(byte[] packet, Peer peer)
         {
             uint sequence = BitConverter.ToUInt32(packet, 8);

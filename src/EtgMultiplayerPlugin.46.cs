@@ -15,14 +15,10 @@ using UnityEngine.SceneManagement;
 
 namespace EtgMultiplayer {
 public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-    private const uint Magic = 0x4D475445u;
-    private const int TrapOwnerFamily = 0xFFFF;
     private const string MineCartCrushSource = "Minecart Damage";
 
     private long pendingEnemyHitsDroppedNoSession;
     private uint nextHitSequence;
-    [ThreadStatic]
-    private static NativeCombatOwner nativeCombatOwner;
     private double hostAttributionTotal;
     private long damagePostfixCalls;
     private long damagePostfixNoState;
@@ -38,21 +34,10 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
     private int deferredHostHitCursor;
     private HealthHaver devolvingHealth;
     private int? healthEffectDamageSlot;
-    private Guid participantId;
-    private PeerHandle manualPeer;
-    private bool hosting;
-    private byte mySlot;
-    public static EtgMultiplayerPlugin Instance;
-    private int hostFloorCounter;
-    private int myFloor;
-    private bool sessionStarted;
     private PunchoutGunController punchoutDamageController;
     private bool settlementPending;
     private bool settlementFinalized;
-    private uint sessionEpoch;
-    private readonly Dictionary<uint, PendingEnemyHit> pendingEnemyHits = new Dictionary<uint, PendingEnemyHit>();
     private int applyingHitSlot;
-    private int applyingEffectAttributionSlot;
     private int hostAttributionSlot;
     private string hostAttributionLast;
     private string damagePostfixLastSeen;
@@ -62,7 +47,6 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
     private readonly List<DeferredHostHitQueue> deferredHostHitQueues = new List<DeferredHostHitQueue>();
     private int hostHitBudget;
     private readonly Dictionary<int, EnemyDeathDescriptor> pendingDeathDescriptors = new Dictionary<int, EnemyDeathDescriptor>();
-    private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
 
     private static void InstallNativeCombatOwnerHooks(Harmony harmony) {
         // Finalizers run even when the patched method throws, so the owner context set by the

@@ -11,9 +11,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
 
-        uint currentEnvelopeBinding;
         /// <summary>
         /// ThreadStatic, so each thread has its own context.
         /// </summary>
@@ -23,27 +21,17 @@ namespace EtgMultiplayer
         LocalCompanionPet localCompanionPet;
         uint companionPetSequence;
         static readonly FieldInfo CompanionPetDirection = typeof(PlayerController).GetField("m_facingDirection", BindingFlags.Instance | BindingFlags.NonPublic);
-        static readonly FieldInfo CompanionPetQueuedAnimation = typeof(PlayerController).GetField("m_queuedAnimation", BindingFlags.Instance | BindingFlags.NonPublic);
-        static readonly FieldInfo companionOrbitalInstanceField = typeof(PlayerOrbitalItem).GetField("m_instantiatedOrbital", BindingFlags.NonPublic | BindingFlags.Instance);
-        static readonly FieldInfo companionOrbitalUpgradeField = typeof(PlayerOrbitalItem).GetField("m_isUpgradeLoop", BindingFlags.NonPublic | BindingFlags.Instance);
-        PeerHandle manualPeer;
-        byte mySlot = NetworkTopology.UnassignedHostPlayer;
+        static readonly FieldInfo CompanionPetQueuedAnimation;
+        static readonly FieldInfo companionOrbitalInstanceField;
+        static readonly FieldInfo companionOrbitalUpgradeField;
         long companionReplicaRetired;
         long companionAdmissionSuppressed;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted;
-        readonly TombstoneLedger silentRetiredEnemyIds =
-            new TombstoneLedger();
         readonly Dictionary<int, OwnedCompanionPet> ownedCompanionPets =
             new Dictionary<int, OwnedCompanionPet>();
         readonly List<LocalCompanion> companionLocalLive = new List<LocalCompanion>();
         readonly Dictionary<int, Dictionary<uint, CompanionProxy>> companionProxies =
             new Dictionary<int, Dictionary<uint, CompanionProxy>>();
-        int hostFloorCounter;
-        int myFloor;
 
-        readonly Dictionary<int, Peer> remotePlayers =
-            new Dictionary<int, Peer>();
         /// <summary>
         /// Stands in for Object.Instantiate inside the companion creation methods. With no running
         /// session it is a plain instantiate. Otherwise it opens a per-thread context holding the
@@ -537,7 +525,7 @@ namespace EtgMultiplayer
             if (current != null) { EndOwnedCompanionPet(current); }
             CompanionController native = null;
             foreach (LocalCompanion local in companionLocalLive) {
-                if (local.key != frame.Companion || local.kind != CompanionKind.NativeAi) { continue; }
+                if (local.key != frame.Companion || local.kind != CompanionsWire.KindActor) { continue; }
                 AIActor actor = local.target as AIActor;
                 if (actor == null) { break; }
                 native = actor.GetComponent<CompanionController>(); break;
@@ -685,7 +673,7 @@ namespace EtgMultiplayer
         }
 
         static bool IsCompanionOrbital(byte kind) {
-            return kind == CompanionKind.Orbital || kind == CompanionKind.SilenceOrbital;
+            return kind == CompanionsWire.KindOrbital || kind == CompanionsWire.KindOrbitalUpgrade;
         }
 
         /// <summary>
@@ -706,15 +694,15 @@ namespace EtgMultiplayer
                 return local.kind;
             }
             if (item == null || itemId <= 0) {
-                return CompanionKind.Orbital;
+                return CompanionsWire.KindOrbital;
             }
             if (companionOrbitalInstanceField == null
                 || companionOrbitalUpgradeField == null) { return 0; }
             GameObject instantiated = companionOrbitalInstanceField.GetValue(item) as GameObject;
             if (instantiated != instance) { return 0; }
             return (bool)companionOrbitalUpgradeField.GetValue(item)
-                ? CompanionKind.SilenceOrbital
-                : CompanionKind.Orbital;
+                ? CompanionsWire.KindOrbitalUpgrade
+                : CompanionsWire.KindOrbital;
         }
     }
 }

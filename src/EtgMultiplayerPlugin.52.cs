@@ -17,13 +17,7 @@ namespace EtgMultiplayer
         /// file, so the sending and receiving sides always use the same value.
         /// </summary>
         internal const int BlankCapabilitySlots = 255;
-        /// <summary>
-        /// Wire gun id for impacts with no known source gun. It is the largest ushort, and
-        /// ResolveCompatImpactVfxPool maps it to no pool.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
 
-        private uint currentEnvelopeBinding = 0;
         private uint compatExploderVfxSequence = 0;
         private static int compatExploderReplayDepth;
         private int compatExplosionSoundCursor;
@@ -31,28 +25,15 @@ namespace EtgMultiplayer
         private CompatPersistentVisualController compatPersistentVisualController;
         private static int compatProjectileImpactReplayDepth;
 
-        private PeerHandle manualPeer = PeerHandle.Invalid;
-        private bool hosting;
-        private byte mySlot;
 
-        public static EtgMultiplayerPlugin Instance = null;
-
-        private int hostFloorCounter = 0;
-        private bool sessionStarted;
         /// <summary>
         /// These three are per thread. The explosion postfix reads them on the thread that runs the
         /// explosion, so scopes set on another thread are not seen.
         /// </summary>
         [ThreadStatic] private static NativeExplosionScope nativeExplosionScope;
-        [ThreadStatic] private static PlayerExplosionSource pendingPlayerExplosionSource;
         [ThreadStatic] private static PlayerExplosionSource activePlayerExplosionSource;
 
-        private bool settlementPending;
-        private bool settlementFinalized;
-        private static readonly List<UnityEngine.Object> shadowEffectFrames =
-            new List<UnityEngine.Object>();
-        private static int shadowActionDepth;
-        private static int shadowEffectDepth;
+        private static readonly List<UnityEngine.Object> shadowEffectFrames;
         private readonly CompatExploderVfxGate compatExploderVfxGate = new
             CompatExploderVfxGate();
         private readonly Dictionary<uint, GameObject> compatExploderEffectPrefabs =
@@ -62,7 +43,7 @@ namespace EtgMultiplayer
         private readonly List<CompatPersistentVisualRecord>
             compatPersistentVisualTickScratch =
             new List<CompatPersistentVisualRecord>(
-                CompatPersistentVisualState.ActiveCap);
+                CompatPersistentVisualWire.MaxSnapshotEntries);
         private readonly CompatProjectileImpactVfxSenderState
             compatProjectileImpactSender = new
                 CompatProjectileImpactVfxSenderState();
@@ -72,8 +53,6 @@ namespace EtgMultiplayer
         private readonly CompatProjectileImpactVfxBurstLimiter
             compatProjectileImpactSenderLimiter = new
                 CompatProjectileImpactVfxBurstLimiter();
-        private readonly Dictionary<PeerHandle, Peer> peers =
-            new Dictionary<PeerHandle, Peer>();
 
         public static void CompatExploderVfxPostfix(
             Vector3 position,
@@ -167,18 +146,17 @@ namespace EtgMultiplayer
             }
             byte flags = 0;
             if (data.playDefaultSFX) flags |= (byte)
-                CompatExploderVfxWire.Flag.PlayDefaultSfx;
+                CompatExploderVfxWire.FlagPlayDefaultSfx;
             if (data.rotateEffectToNormal) flags |= (byte)
-                CompatExploderVfxWire.Flag.RotateEffectToNormal;
+                CompatExploderVfxWire.FlagRotateToNormal;
             if (data.doScreenShake) flags |= (byte)
-                CompatExploderVfxWire.Flag.ShakeCamera;
+                CompatExploderVfxWire.FlagDoScreenShake;
             if (data.isFreezeExplosion ||
                 (damageTypes & CoreDamageTypes.Ice) != 0) flags |=
-                (byte)CompatExploderVfxWire.Flag.GeneratesIce;
+                (byte)CompatExploderVfxWire.FlagIsFreeze;
             if (data.useDefaultExplosion ||
                 (defaultData != null && ReferenceEquals(data, defaultData))) flags |=
-                (byte)CompatExploderVfxWire.Flag.
-                    SuppressDungeonDefaultDuplicate;
+                (byte)CompatExploderVfxWire.FlagUseDefaultExplosion;
             // An invalid radius drops the whole frame. NaN, infinity, a negative value or anything
             // above 64 all count as invalid. This check runs before the sequence bump, so dropped
             // frames use no sequence number.
@@ -291,8 +269,7 @@ namespace EtgMultiplayer
                     // The effect turns to the normal only when the flag is set and the normal is
                     // not zero. Otherwise it keeps identity rotation.
                     var rotation = (frame.Flags &
-                            (byte)CompatExploderVfxWire.Flag.
-                                RotateEffectToNormal) != 0 &&
+                            (byte)CompatExploderVfxWire.FlagRotateToNormal) != 0 &&
                         normal != Vector2.zero
                         ? Quaternion.Euler(0f, 0f, normal.ToAngle())
                         : Quaternion.identity;
@@ -320,7 +297,7 @@ namespace EtgMultiplayer
                     }
                 }
                 if ((frame.Flags &
-                    (byte)CompatExploderVfxWire.Flag.PlayDefaultSfx) != 0)
+                    (byte)CompatExploderVfxWire.FlagPlayDefaultSfx) != 0)
                 {
                     var emitter = RentCompatExplosionSoundEmitter(position);
                     if (emitter != null)
@@ -622,11 +599,10 @@ namespace EtgMultiplayer
             var plugin = Instance;
             if (plugin == null || __instance == null || lcr == null) return;
             byte flags = playProjectileDeathVfx
-                ? (byte)CompatProjectileImpactVfxWire.Flag.PlayDeathVfx
+                ? (byte)CompatProjectileImpactVfxRules.FlagPlayProjectileDeathVfx
                 : (byte)0;
             plugin.CaptureCompatProjectileImpactVfx(
-                __instance, (byte)CompatProjectileImpactVfxWire.
-                    ImpactKind.Enemy, flags, lcr.Contact, lcr.Normal);
+                __instance, (byte)CompatProjectileImpactVfxKind.Enemy, flags, lcr.Contact, lcr.Normal);
         }
 
         public static void CompatProjectileImpactObjectPostfix(
@@ -637,11 +613,10 @@ namespace EtgMultiplayer
             var plugin = Instance;
             if (plugin == null || __instance == null || lcr == null) return;
             byte flags = playProjectileDeathVfx
-                ? (byte)CompatProjectileImpactVfxWire.Flag.PlayDeathVfx
+                ? (byte)CompatProjectileImpactVfxRules.FlagPlayProjectileDeathVfx
                 : (byte)0;
             plugin.CaptureCompatProjectileImpactVfx(
-                __instance, (byte)CompatProjectileImpactVfxWire.
-                    ImpactKind.Object, flags, lcr.Contact, lcr.Normal);
+                __instance, (byte)CompatProjectileImpactVfxKind.Object, flags, lcr.Contact, lcr.Normal);
         }
 
         public static void CompatProjectileDieInAirPrefix(
@@ -661,18 +636,18 @@ namespace EtgMultiplayer
             if (!killedEarly &&
                 __instance.hitEffects.suppressMidairDeathVfx) return;
             var vfxKind = killedEarly
-                ? CompatProjectileImpactVfxWire.ImpactKind.MidairEarlyKill
-                : CompatProjectileImpactVfxWire.ImpactKind.MidairDeath;
+                ? CompatProjectileImpactVfxKind.DieInAirEarly
+                : CompatProjectileImpactVfxKind.DieInAir;
             byte flags = 0;
             if (__instance.hitEffects.midairInheritsRotation) flags |=
-                (byte)CompatProjectileImpactVfxWire.Flag.InheritRotation;
+                (byte)CompatProjectileImpactVfxRules.FlagMidairInheritsRotation;
             if (__instance.hitEffects.midairInheritsFlip &&
                 __instance.sprite != null)
             {
                 if (__instance.sprite.FlipX) flags |=
-                    (byte)CompatProjectileImpactVfxWire.Flag.InheritFlipX;
+                    (byte)CompatProjectileImpactVfxRules.FlagFlipX;
                 if (__instance.sprite.FlipY) flags |=
-                    (byte)CompatProjectileImpactVfxWire.Flag.InheritFlipY;
+                    (byte)CompatProjectileImpactVfxRules.FlagFlipY;
             }
             var transform = __instance.transform;
             // With no transform, the position falls back to the origin.
@@ -701,8 +676,7 @@ namespace EtgMultiplayer
                             __instance.transform.position.y)
                         : Vector2.zero;
             plugin.CaptureCompatProjectileImpactVfx(
-                __instance, (byte)CompatProjectileImpactVfxWire.
-                    ImpactKind.SelfDestruction, 0, center, Vector2.zero);
+                __instance, (byte)CompatProjectileImpactVfxKind.ProjectileDeath, 0, center, Vector2.zero);
         }
 
         private void CaptureCompatProjectileImpactVfx(

@@ -11,10 +11,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const float EnemyShardBurstForceUnits = 100f;
-        private const float CartStillStepSqr = 0.0001f;
-        private const uint Magic = 0x4D475445;
         private static readonly int CorpseStateSendLimit = NetworkResources.CorpseStateRecordsPerPacket((PlayerCapabilityState[])null);
         private static readonly int CorpseRemovalSendLimit = NetworkResources.RemovalIdsPerPacket((PlayerCapabilityState[])null);
         private long corpseClaimsBound, corpseSamplesSent, corpseRecordsSent, corpseRecordsReceived, corpseFollowersMoved,
@@ -27,32 +23,22 @@ namespace EtgMultiplayer
         /// The game's private members are looked up by name and are null when absent.
         /// InstallCrestConversationHooks refuses to patch in that case.
         /// </summary>
-        private static readonly System.Reflection.FieldInfo CrestTextBoxes = HarmonyLib.AccessTools.Field(typeof(TextBoxManager), "m_allTextBoxes");
-        private static readonly System.Reflection.FieldInfo CrestOptionsVisible = AccessTools.Field(typeof(GameUIRoot), "m_isShowingOptions");
-        private static readonly System.Reflection.FieldInfo CrestOptionSelected = AccessTools.Field(typeof(GameUIRoot), "m_currentOptionSelected");
-        private static readonly System.Reflection.FieldInfo CrestSelectedResponse = AccessTools.Field(typeof(GameUIRoot), "m_selectedConversationResponse");
-        private static readonly System.Reflection.FieldInfo CrestIsOpen = AccessTools.Field(typeof(CrestDoorController), "m_isOpen");
-        private static readonly System.Reflection.FieldInfo CrestCryo = AccessTools.Field(typeof(CrestDoorController), "m_chestRewardCryo");
-        private static readonly System.Reflection.PropertyInfo CrestCryoValue = AccessTools.Property(typeof(ChestRewardCryo), "AreRewardsDoneSpawning");
-        private static readonly System.Reflection.FieldInfo CrestTransitionTime = AccessTools.Field(typeof(CrestDoorController), "m_timeAtLastTransition");
-        private static readonly System.Reflection.FieldInfo CrestPreviousTransitionTime = AccessTools.Field(typeof(CrestDoorController), "m_timeAtPreviousTransition");
-        private static readonly System.Reflection.MethodInfo CrestOpen = AccessTools.Method(typeof(CrestDoorController), "OnOpenUIClosed", null, null);
+        private static readonly System.Reflection.FieldInfo CrestTextBoxes;
+        private static readonly System.Reflection.FieldInfo CrestOptionsVisible;
+        private static readonly System.Reflection.FieldInfo CrestOptionSelected;
+        private static readonly System.Reflection.FieldInfo CrestSelectedResponse;
+        private static readonly System.Reflection.FieldInfo CrestCryo;
+        private static readonly System.Reflection.PropertyInfo CrestCryoValue;
+        private static readonly System.Reflection.FieldInfo CrestTransitionTime;
+        private static readonly System.Reflection.FieldInfo CrestPreviousTransitionTime;
         private CrestConversation crestConversation;
         private long conversationBarGeneration;
         private int crestConversationErrors;
         private bool crestConversationHooksReady;
         private uint crestOfferingEpoch, environmentRequestCounter;
-        private FloorDescriptor currentFloorDescriptor;
-        private Guid participantId = Guid.NewGuid();
         private bool localDowned;
-        public static EtgMultiplayerPlugin Instance;
-        private PeerHandle manualPeer;
 
         private bool HasManualPeer;
-        private byte mySlot;
-        private int hostFloorCounter, myFloor;
-        private bool sessionStarted, settlementPending, settlementFinalized;
-        private uint sessionEpoch;
 
         private readonly byte[] corpseStateScratch = NewCorpseStatePacket();
         /// <summary>
@@ -73,7 +59,6 @@ namespace EtgMultiplayer
         private readonly Dictionary<int, float> corpseKickLastAppliedAt = new Dictionary<int, float>();
         private readonly Dictionary<Guid, CrestOfferingTransaction> crestOfferings = new Dictionary<Guid, CrestOfferingTransaction>();
         private Dictionary<Guid, PassiveItem> crestOfferingItems = new Dictionary<Guid, PassiveItem>();
-        private bool recoveryRuntimeEnabled;
 
         private int SendCorpseRemovalIds(List<ushort> ids)
         {
@@ -611,7 +596,7 @@ namespace EtgMultiplayer
                 token = CrestItemToken(item),
                 epoch = sessionEpoch,
                 floor = IsClient ? myFloor : hostFloorCounter,
-                door = EnvironmentId(RoomEnvironmentObjectKind.CathedralCrest, binding.door),
+                door = EnvironmentId(EnvironmentKind.Door, binding.door),
                 request = request,
                 slot = IsClient ? mySlot : (byte)0u,
                 x = door.x,

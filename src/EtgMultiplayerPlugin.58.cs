@@ -18,21 +18,10 @@ namespace EtgMultiplayer
         /// <summary>
         /// The same handle is used to patch CrestOpen and to start it.
         /// </summary>
-        private static readonly MethodInfo CrestOpen =
-            AccessTools.Method(typeof(CrestDoorController), "CrestOpen");
-        private uint crestOfferingEpoch;
-        private static readonly List<CrestDoorBinding> crestDoorBindings = new List<CrestDoorBinding>();
+        private static readonly MethodInfo CrestOpen;
         private static List<CrestDoorOffering> crestDoorOfferingScope;
 
-    private int pendingHostEnvironmentCount;
-    private FloorDescriptor currentFloorDescriptor;
     private bool generationAssemblyOpen;
-    private Guid participantId;
-    private PeerHandle manualPeer;
-    private bool hosting;
-    private byte mySlot;
-    public static EtgMultiplayerPlugin Instance;
-    private bool IsClient { get { return !hosting; } }
         private void ProcessReceivedCrestOffering(byte[] packet, PeerHandle source)
         {
             CrestOfferingFrame frame;
@@ -141,14 +130,7 @@ namespace EtgMultiplayer
             }
         }
 
-    private int hostFloorCounter, myFloor;
-    private bool sessionStarted, clientJournalRestoreActive, applyingRecovery;
-    private uint sessionEpoch;
-        private readonly Dictionary<Guid, CrestOfferingTransaction> crestOfferings =
-            new Dictionary<Guid, CrestOfferingTransaction>();
-        private Dictionary<Guid, PassiveItem> crestOfferingItems = new Dictionary<Guid, PassiveItem>();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
+    private bool clientJournalRestoreActive, applyingRecovery;
         private void BeginCrestOffering(CrestOfferingTransaction transaction, int slot)
         {
             CrestOfferingFrame frame = transaction.frame;

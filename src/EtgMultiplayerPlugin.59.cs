@@ -11,19 +11,16 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const uint Magic = 0x4D475445; // "ETGM"
         const float PlayerBurnBurstBaseMagnitude = 2.25f;
 		/// <summary>
-		/// Read and invoked by reflection because m_isOpen and OpenCrestDoor are private to
+		/// Read and invoked by reflection because m_isOpen and the Open coroutine are private to
 		/// CrestDoorController.
 		/// </summary>
-		static readonly FieldInfo CrestIsOpen = AccessTools.Field(typeof(CrestDoorController), "m_isOpen");
-		static readonly MethodInfo CrestOpen = AccessTools.Method(typeof(CrestDoorController), "OpenCrestDoor");
+		static readonly FieldInfo CrestIsOpen;
 		/// <summary>
 		/// Static and capped at 64 entries; stale entries are pruned whenever a new door registers.
 		/// </summary>
-		static readonly List<CrestDoorBinding> crestDoorBindings = new List<CrestDoorBinding>();
+		static readonly List<CrestDoorBinding> crestDoorBindings;
 		uint crestDoorSequence, crestDoorResetSerial;
 		float crestDoorClock, crestDoorPublishAt;
 		int crestDoorCursor;
@@ -31,9 +28,6 @@ namespace EtgMultiplayer
 		static FoyerCharacterSelectFlag cachedCultistFoyerFlag;
 		bool cultistOnlineFoyerApplied;
 		Foyer cultistOnlineFoyerInstance;
-		bool hosting;
-        public static EtgMultiplayerPlugin Instance;
-        bool sessionStarted;
         readonly List<CrestDoorTerminal> crestDoorTerminals = new List<CrestDoorTerminal>();
 
 		/// <summary>

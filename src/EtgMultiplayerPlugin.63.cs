@@ -5,15 +5,12 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Dungeonator;
 using HutongGames.PlayMaker;
-using SaveAPI;
 using UnityEngine;
 
 namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const long ReplicaStackChangeLogCap = 64;
-        private const int TickSlotFlipMonitor = 34;    // per-frame slot-1 poll
 
         /// <summary>
         /// 0 means no unadopted announce remains.
@@ -21,7 +18,6 @@ namespace EtgMultiplayer
         private uint minUnadoptedCoinToken;
         private float rejectedCoinPruneAt;
         private long personalCoinsRegistered;
-        private bool incomeBaselineInstalled;
         private long coinSourceMisses, coinAnnounceDuplicates, coinAnnounceConflicts, coinAnnounceAssetMisses,
             coinAnnounceValueMismatches;
 
@@ -30,8 +26,6 @@ namespace EtgMultiplayer
 
         private long metaCoinsRegistered, metaReplicasMade;
 
-        private readonly Dictionary<uint, WorldCoin> worldCoins = new Dictionary<uint, WorldCoin>();
-        private readonly Dictionary<int, uint> coinIdByObject = new Dictionary<int, uint>();
         /// <summary>
         /// Ids start at 1, because coin 0 means "no coin" in adopt replies.
         /// </summary>
@@ -49,25 +43,16 @@ namespace EtgMultiplayer
         private readonly List<RejectedCoinRef> rejectedCoinRefs = new List<RejectedCoinRef>();
         private float coinAnnounceBelowCutLogAt;
         private float coinAnnounceLastWakeAt;
-        private readonly Dictionary<Guid, AnnounceWindow> announceWindows = new Dictionary<Guid, AnnounceWindow>();
-        private readonly List<uint> announcePruneScratch = new List<uint>();
         private readonly List<Guid> announceBucketPruneScratch = new List<Guid>();
         public static string groundLootTracePath;
         private static long groundLootTraceLines;
         private readonly HashSet<uint> localCollectedMetaCoins = new HashSet<uint>();
         private bool spawningSharedPickup;
 
-        private readonly List<CoinFlight> coinFlights = new List<CoinFlight>();
         private readonly IncomeLedger incomeLedger = new IncomeLedger();
         private readonly CoinTerminalLedger coinTerminals = new CoinTerminalLedger();
-        private bool liveCoinsInstalled;
 
         private readonly RecoveryReadiness recoveryReadiness = new RecoveryReadiness();
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private Guid participantId;
-        private bool hosting;
-        private int hostFloorCounter;
-        private int myFloor;
         /// <summary>
         /// Only grounded coins (phase 1) with finite coordinates follow the wire. The record snaps
         /// once it is more than 0.25 units off (0.0625 squared); the visible pickup moves only

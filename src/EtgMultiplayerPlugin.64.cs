@@ -7,36 +7,24 @@ using System.Text;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using MiniJSON;
 
 namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const long ReplicaStackChangeLogCap = 64;
 
-        private const uint Magic = 0x4D475445;
-        private const int TickSlotFlipMonitor = 34;
         private const int WeaponMuzzleOverrideOffset = 70;
         private int coinAnnounceRetryCursor;
         
         // COIN STATE (adopted replicas keyed by host id; announced table keyed by
         // local token until the host assigns an id).
-        private uint minUnadoptedCoinToken;
-        private bool incomeBaselineInstalled;
         private long coinAnnounceStarved;
         private long coinAnnounceRetries;
         private long coinAnnouncePersonalExpired;
         private long coinAnnounceVanished;
         private long incomeStaleBranchRejects;
-        private PeerHandle manualPeer;
-        private readonly Dictionary<uint, WorldCoin> worldCoins = new Dictionary<uint, WorldCoin>();
-        private readonly Dictionary<uint, AnnouncedCoin> announcedCoins = new Dictionary<uint, AnnouncedCoin>();
         private readonly Queue<uint> pendingAnnounceSendQueue = new Queue<uint>();
         private readonly List<uint> coinAnnounceScratchKeys = new List<uint>();
-        private readonly List<uint> coinAnnounceDeadKeys = new List<uint>();
-        private readonly CoinTerminalLedger coinTerminals = new CoinTerminalLedger();
         private uint nextCoinAnnounceToken;
         private void TickClientAnnounces(float now)
         {

@@ -17,24 +17,13 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const int TrapOwnerFamily = 65535;
         private uint daggerSequence;
         private float daggerTimer;
         private int daggerObservationErrors, daggerResourceErrors, daggerBegins;
-        private static readonly FieldInfo CursePotPlayersField =
-            AccessTools.Field(typeof(CursePotController), "m_playersOnPot");
+        private static readonly FieldInfo CursePotPlayersField;
         // Vanilla dagger scripts retain these authored reticle lines only until
         // their own cleanup blanks them.
-        private static readonly Dictionary<Type, FieldInfo> DaggerLists =
-            new Dictionary<Type, FieldInfo>();
-        public static EtgMultiplayerPlugin Instance;
-        private uint environmentRequestCounter;
-        private const int TickSlotGoopRequest = 25;
-        private bool hosting;
-        private int hostFloorCounter, myFloor;
-        private bool sessionStarted;
-        private byte mySlot;
+        private static readonly Dictionary<Type, FieldInfo> DaggerLists;
         private readonly Dictionary<int, CursePotState> cursePotStates =
             new Dictionary<int, CursePotState>();
         private readonly Dictionary<Peer, TransactionLedger> cursePotReportLedgers =
@@ -48,8 +37,6 @@ namespace EtgMultiplayer
         private readonly Queue<PendingEnemyDeathVisual> pendingEnemyDeathVisuals =
             new Queue<PendingEnemyDeathVisual>();
         private readonly List<byte[]> pendingEnvironmentSends = new List<byte[]>();
-        private readonly Dictionary<int, EnemyState> enemyStates =
-            new Dictionary<int, EnemyState>();
         // Host: local pot-pad residency is one bit in canonical slot order. A client sends
         // only its own occupancy edge.
         public static void CursePotUpdatePostfix(CursePotController __instance)

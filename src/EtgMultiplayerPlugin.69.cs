@@ -18,8 +18,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const int TrapOwnerFamily = 65535;
         private AmmonomiconDeathPageController deathSummaryPage;
         private AmmonomiconDeathPageController deathSummaryLeftPage;
         private AmmonomiconDeathPageController deathSummaryRightPage;
@@ -33,8 +31,7 @@ namespace EtgMultiplayer
         private GameManager.GameType deathSummarySavedGameType;
         private bool deathSummarySavedGameTypeSet;
         private bool deathSummarySecondarySet;
-        private static readonly FieldInfo NativeSecondaryPlayer =
-            AccessTools.Field(typeof(GameManager), "m_secondaryPlayer");
+        private static readonly FieldInfo NativeSecondaryPlayer;
         private bool deathSummaryLifecycleHooked;
         private bool deathSummaryDiscoverySeeded;
         private Coroutine demonWallCaptureRoutine;
@@ -43,18 +40,7 @@ namespace EtgMultiplayer
         private int demonWallCaptureErrors;
         private uint demonWallCaptureEpoch;
         private Guid demonWallCaptureSession;
-        private uint environmentRequestCounter;
-        private Guid participantId;
-        private Guid wireSessionId;
-        private bool localDowned;
         private bool suppressWipeDeathAnimation;
-        private bool HasManualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private bool sessionStarted;
-        private uint sessionEpoch;
         private readonly List<tk2dBaseSprite> deathSummaryRightSprites = new List<tk2dBaseSprite>();
         private string deathSummaryReport;
         private string deathSummaryBoundPage;
@@ -66,13 +52,8 @@ namespace EtgMultiplayer
             new Dictionary<int, DemonWallDeathCapture>();
         private object demonWallCaptureGeneration;
         private float demonWallCaptureClock;
-        private readonly Dictionary<int, EnvironmentState> environmentStates =
-            new Dictionary<int, EnvironmentState>();
         private readonly Dictionary<uint, ClientEnvironmentRequest> pendingEnvironmentRequests =
             new Dictionary<uint, ClientEnvironmentRequest>();
-        private readonly List<byte[]> pendingEnvironmentSends = new List<byte[]>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
 
         /// <summary>
         /// At most one append happens per call: the first slot from 0 to 3 that the settlement
@@ -374,14 +355,8 @@ namespace EtgMultiplayer
             return __exception;
         }
 
-        private static readonly List<DemonFaceWaterBinding> demonFaceWaterBindings =
-            new List<DemonFaceWaterBinding>();
-        private static readonly MethodInfo demonFaceWaterHit = AccessTools.Method(
-            typeof(DemonFaceController),
-            "BecomeWaterShootableAndDestroyIfWaterShotAtIt",
-            new[] { typeof(Projectile) });
-        private static readonly FieldInfo demonFaceWaterDrunk =
-            AccessTools.Field(typeof(DemonFaceController), "hasDrunk");
+        private static readonly MethodInfo demonFaceWaterHit;
+        private static readonly FieldInfo demonFaceWaterDrunk;
 
         private void InstallDemonFaceWaterHooks(Harmony harmony)
         {

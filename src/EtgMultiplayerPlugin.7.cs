@@ -27,14 +27,10 @@ namespace EtgMultiplayer
         internal int aaHookCalls;
         private const string AuthoredAudioSwitchGroup = "WPN_Guns";
         /// <summary>
-        /// Used as the upper bound for gun ids; it equals ushort.MaxValue.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
-        /// <summary>
         /// Matches only the (string, GameObject) overload; the transpiler compares call operands
         /// against this exact method.
         /// </summary>
-        private static readonly MethodInfo AuthoredAudioNativePost = AccessTools.Method(typeof(AkSoundEngine), "PostEvent", new Type[] { typeof(string), typeof(GameObject) });
+        private static readonly MethodInfo AuthoredAudioNativePost;
         private AuthoredAudioObservation[] authoredAudioObservations;
         private int authoredAudioObservationHead;
         private int authoredAudioObservationCount;
@@ -45,7 +41,6 @@ namespace EtgMultiplayer
         private long authoredAudioRefused;
         private uint authoredAudioCaptureEpoch;
         private int authoredAudioCaptureFloor;
-        private Guid authoredAudioCaptureWire;
         private bool authoredAudioCaptureReady;
         private long authoredAudioGunTenureCounter;
         private AuthoredAudioGunTenure authoredAudioDuckLowerTenure;
@@ -53,19 +48,9 @@ namespace EtgMultiplayer
         private static bool authoredAudioGunEventReady;
         private static bool authoredAudioGunSwitchReady;
         private static bool authoredAudioDuckReady;
-        [ThreadStatic]
-        private static int authoredAudioNativePlaybackDepth;
-        private static readonly Dictionary<short, OpCode> AuthoredAudioOpcodes = AuthoredAudioBuildOpcodes();
-        private Guid wireSessionId;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
+        private static readonly Dictionary<short, OpCode> AuthoredAudioOpcodes;
         private bool sessionStarted;
-        private uint sessionEpoch;
         private AuthoredAudioJournal<AuthoredAudioObservation> authoredAudioJournal;
-        private object authoredAudioCaptureLease;
         private readonly Dictionary<UnityEngine.Object, AuthoredAudioGunTenure> authoredAudioGunTenures = new Dictionary<UnityEngine.Object, AuthoredAudioGunTenure>();
 
         /// <summary>

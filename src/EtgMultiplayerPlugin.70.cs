@@ -17,9 +17,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 0xFF;
         private const int MaxDatagramsPerFrame = 200;
-        private const int TrapOwnerFamily = 0xFFFF;
 
         private uint demonWallSendFrame;
         private bool demonWallSentFrame;
@@ -35,23 +33,7 @@ namespace EtgMultiplayer
         private float demonWallDeathClock;
 
         private DevolverScope devolverScope;
-        private HealthHaver devolvingHealth;
-        private Guid wireSessionId;
-        private PeerHandle manualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int myFloor;
-        private bool sessionStarted;
-        private bool settlementPending;
-        private bool settlementFinalized;
-        private uint sessionEpoch;
-        private int applyingEffectAttributionSlot;
 
-        internal readonly FrameWorkGovernor workGovernor = new FrameWorkGovernor(16.0, 3.0, 5.0, 0.25, 1.0, 2.0);
-
-        private readonly Dictionary<int, DemonWallDeathCapture> demonWallDeathCaptures =
-            new Dictionary<int, DemonWallDeathCapture>();
         /// <summary>
         /// Index slot - 1 for peer slots 1 to 3.
         /// </summary>
@@ -64,8 +46,6 @@ namespace EtgMultiplayer
             new Dictionary<ushort, DemonWallDeathStream>();
         private readonly DemonWallDeathReplay demonWallDeathReplay = new DemonWallDeathReplay();
 
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
 
         private void TickDemonWallDeathSender()
         {

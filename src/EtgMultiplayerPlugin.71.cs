@@ -24,15 +24,6 @@ namespace EtgMultiplayer {
         private long doorLockDuplicates;
         private long doorLockQueueDrops;
         private static bool doorLockSyncEnabled;
-        private uint environmentRequestCounter;
-        private PeerHandle manualPeer;
-        private bool HasManualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private bool sessionStarted;
-        private uint sessionEpoch;
         private int ratLairSpecialKeyItemId;
         private readonly List<PendingDoorLockRequest> pendingDoorRequests = new List<PendingDoorLockRequest>();
         private readonly Dictionary<uint, PendingDoorLockRequest> pendingDoorRequestsByTxn = new Dictionary<uint, PendingDoorLockRequest>();
@@ -47,10 +38,6 @@ namespace EtgMultiplayer {
         private readonly Dictionary<int, object> doorObjectById = new Dictionary<int, object>();
         private readonly List<PendingDoorLockApply> pendingDoorApplies = new List<PendingDoorLockApply>();
         private bool verboseLogs;
-        private readonly Dictionary<PeerHandle, Peer> peers = new Dictionary<PeerHandle, Peer>();
-        const float CompanionProxyGraceSeconds = 1.6f;
-        internal const int BlankCapabilitySlots = 255;
-        const int TickSlotGoopRequest = 25;
         private void InstallDoorLockHooks(Harmony harmony) {
             InstallPressureDoorBindingHooks(harmony);
             InstallPressureDoorStateHooks(harmony);

@@ -13,36 +13,16 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
 
-        /// <summary>
-        /// Upper bound for the enemy ids a scene can be tracked under.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
-
-        private long doorLockRequests;
-        private long doorLockRequestRetries;
-        private long doorLockRequestExpired;
-        private long doorLockRejects;
-        private long doorLockUnlocksApplied;
-        private long doorLockBustedApplied;
         private long doorLockRelocks;
-        private long doorLockStatesSent;
         private long doorLockStatesReceived;
-        private long doorLockStateDuplicates;
         private long doorLockSnapshots;
-        private long doorLockLookupMisses;
         private long doorLockKeysCharged;
         private long doorLockKeyRefunds;
         private long doorLockRatRefunds;
-        private long doorLockQueueDrops;
         private long doorLockLogSuppressed;
-        private static bool doorLockSyncEnabled;
-        private static readonly FieldInfo DoorLordBossDoor =
-            typeof(BossDoorMimicIntroDoer).GetField("m_bossDoor", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly MethodInfo DoorLordInstantiateInternal =
-            typeof(DungeonPlaceable).GetMethod("InstantiateInternal",
-                BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo DoorLordBossDoor;
+        private static readonly MethodInfo DoorLordInstantiateInternal;
         /// <summary>
         /// doorLordSequence is shared by all scenes and increases with every frame sent, removals
         /// included. The per-scene ordinal counts only that scene's frames.
@@ -84,14 +64,7 @@ namespace EtgMultiplayer
                 }
             }
         }
-        public static EtgMultiplayerPlugin Instance;
-        private int hostFloorCounter;
-        private int myFloor;
-        private bool sessionStarted;
-        private readonly Dictionary<int, PendingDoorLockState> pendingDoorStates =
-            new Dictionary<int, PendingDoorLockState>();
         private readonly Dictionary<string, float> doorLockLogLast = new Dictionary<string, float>();
-        private bool hosting;
         private readonly Dictionary<int, DoorLordScene> doorLordScenes = new Dictionary<int, DoorLordScene>();
 
         private void TickDoorLock(float dt)
@@ -112,7 +85,6 @@ namespace EtgMultiplayer
             }
         }
 
-        private bool verboseLogs;
         private void DoorLog(string channel, string message)
         {
             float now;

@@ -12,7 +12,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float MinimapWorldScale = 0.125f;
         /// <summary>
         /// Set only while StartRequestedDrill invokes the transition method, so
         /// DrillTransitionPostfix can tell a peer-requested run from the host's own use.
@@ -23,13 +22,8 @@ namespace EtgMultiplayer
         /// The type list picks the RoomHandler overload of ExpandRoom.
         /// </summary>
         private static readonly MethodInfo DrillExpandRoom = AccessTools.Method(typeof(PaydayDrillItem), "ExpandRoom", new Type[]{typeof(RoomHandler)});
-        private static readonly MethodInfo DrillShrinkRoom = AccessTools.Method(typeof(PaydayDrillItem), "ShrinkRoom");
+        private static readonly MethodInfo DrillShrinkRoom;
         private DrillTransitionContext activeDrillTransition;
-        private Guid participantId;
-        private bool localDowned;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         /// <summary>
         /// Top-level wrappers created by DrillTransitionPostfix, one per started sequence.
         /// </summary>
@@ -40,7 +34,6 @@ namespace EtgMultiplayer
         /// </summary>
         private readonly Dictionary<RoomHandler, DrillTransitionContext> drillHostRooms = new Dictionary<RoomHandler, DrillTransitionContext>();
         private readonly List<DrillTransitionContext> drillRoomStates = new List<DrillTransitionContext>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
         /// <summary>
         /// Runs a drill sequence for a peer's request on a hidden copy of the item, so the host's
         /// own item is never used for it.
@@ -419,7 +412,7 @@ namespace EtgMultiplayer
             {
                 Item = __instance, Source = __0, Chest = __1, Dungeon = GameManager.Instance.Dungeon,
                 RemoteRequested = __instance == plugin.pendingRemoteDrillItem,
-                ChestId = EnvironmentId(EnvObject.Chest, __1), OriginalChestParent = __1.transform.parent, OriginalChestPosition = __1.transform.position,
+                ChestId = EnvironmentId(EnvironmentKind.Chest, __1), OriginalChestParent = __1.transform.parent, OriginalChestPosition = __1.transform.position,
                 Operation = __originalMethod.Name == "HandleSeamlessTransitionToCombatRoom" ? DrillRoomOperation.Duplicate : DrillRoomOperation.Fallback
             };
             GameManager manager = GameManager.Instance;

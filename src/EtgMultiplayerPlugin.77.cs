@@ -16,7 +16,6 @@ namespace EtgMultiplayer
         private const float DropInfoPanelMaxWidth = 400f;
         private const float DropInfoPanelMaxHeight = 560f;
         private const float DropInfoPanelTopOffset = 288f;
-        private const float GenAuthorityWaitSeconds = 90f;
         private const float GoopCutStarvationMs = 150f;
         private const float HurtBlinkSeconds = 0.85f;
 
@@ -38,11 +37,8 @@ namespace EtgMultiplayer
         private long dropInfoAppearLogs;
         private long dropInfoDisappearLogs;
         private bool panelOpen;
-        public static EtgMultiplayerPlugin Instance;
         private bool personalPauseActive;
         private bool pickupHighlightManual;
-        private bool settlementPending;
-        private bool settlementFinalized;
         private readonly List<DropInfoHeaderBadgeRect> dropInfoHeaderBadges = new List<DropInfoHeaderBadgeRect>();
         private string dropInfoHeaderDisplayName;
         private readonly List<PickupHighlightCandidate> pickupHighlightCandidates = new List<PickupHighlightCandidate>();

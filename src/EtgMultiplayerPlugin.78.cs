@@ -12,19 +12,8 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private const float HurtFlashSeconds = 0.14f;
-        private const float HurtBlinkSeconds = 0.85f;
 
-        private EtgMultiplayerPlugin.DropInfoRow dropInfoRow;
-        private DropInfoVisualModel dropInfoVisual;
-        private EtgMultiplayerPlugin.DropInfoVisualLayout dropInfoVisualLayout;
         private EtgMultiplayerPlugin.DropInfoVisualLayout dropInfoPreviousLayout;
-        private float dropInfoHeaderNameHeight;
-        private float dropInfoHeaderBadgesHeight;
-        private Vector2 dropInfoScroll;
-        private GUIStyle dropInfoNameStyle;
-        private GUIStyle dropInfoSubStyle;
-        private GUIStyle dropInfoHintStyle;
-        private GUIStyle dropInfoBadgeStyle;
         private GUIStyle dropInfoSectionStyle;
         private GUIStyle dropInfoSummaryStyle;
         private GUIStyle dropInfoStatLabelStyle;
@@ -36,14 +25,11 @@ namespace EtgMultiplayer
         private GUIStyle dropInfoSynergyActiveNeedsStyle;
         private GUIStyle dropInfoOwnerNoteStyle;
         private GUIStyle dropInfoScrollTrackStyle;
-        private readonly List<EtgMultiplayerPlugin.DropInfoHeaderBadgeRect> dropInfoHeaderBadges = new List<EtgMultiplayerPlugin.DropInfoHeaderBadgeRect>();
         private float dropInfoHeaderWidth;
         private float dropInfoHeaderScale;
         private float dropInfoHeaderNameWidth;
-        private string dropInfoHeaderDisplayName;
 
         private readonly Dictionary<RewardPedestal, EtgMultiplayerPlugin.NetPickup> pedestalPickups = new Dictionary<RewardPedestal, EtgMultiplayerPlugin.NetPickup>();
-        private readonly List<EtgMultiplayerPlugin.PickupHighlightCandidate> pickupHighlightCandidates = new List<EtgMultiplayerPlugin.PickupHighlightCandidate>();
         private int pickupHighlightSelection;
 
         private void SyncDropInfoHeader(float badgeMaxWidth, float nameWidth, float scale)

@@ -8,23 +8,9 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const string AuthoredAudioSwitchGroup = "WPN_Guns";
 
-        public static EtgMultiplayerPlugin Instance;
-
-        private EtgMultiplayerPlugin.AuthoredAudioObservation[] authoredAudioObservations;
-        private int authoredAudioObservationHead, authoredAudioObservationCount;
-        private int authoredAudioPostsInFlight;
-        private long authoredAudioObserved, authoredAudioReplaced, authoredAudioRefused;
-        private uint authoredAudioCaptureEpoch;
-        private int authoredAudioCaptureFloor;
         private Guid authoredAudioCaptureWire = Guid.Empty;
-        private bool authoredAudioCaptureReady;
-        private AuthoredAudioJournal<AuthoredAudioObservation> authoredAudioJournal;
         private object authoredAudioCaptureLease = new object();
-        private EtgMultiplayerPlugin.AuthoredAudioGunTenure authoredAudioDuckLowerTenure;
-        private static bool authoredAudioGunEventReady, authoredAudioGunSwitchReady, authoredAudioDuckReady;
-        private readonly Dictionary<UnityEngine.Object, EtgMultiplayerPlugin.AuthoredAudioGunTenure> authoredAudioGunTenures = new Dictionary<UnityEngine.Object, EtgMultiplayerPlugin.AuthoredAudioGunTenure>();
         private readonly Dictionary<ulong, EtgMultiplayerPlugin.AuthoredAudioPlaybackEmitter> authoredAudioPlaybackEmitters = new Dictionary<ulong, EtgMultiplayerPlugin.AuthoredAudioPlaybackEmitter>();
         private readonly List<EtgMultiplayerPlugin.AuthoredAudioPlaybackEmitter> authoredAudioPlaybackCleanup = new List<EtgMultiplayerPlugin.AuthoredAudioPlaybackEmitter>();
         private readonly Stack<GameObject> authoredAudioPlaybackIdle = new Stack<GameObject>();
@@ -45,7 +31,7 @@ namespace EtgMultiplayer
         /// <summary>
         /// Minus one means the trace variable has not been read yet.
         /// </summary>
-        private static int authoredAudioTraceMode = -1;
+        private static int authoredAudioTraceMode;
         private int authoredAudioTraceLines;
         private int authoredAudioPlaybackHeld;
         private ulong authoredAudioPlaybackRetrySequence;
@@ -53,18 +39,9 @@ namespace EtgMultiplayer
         private bool authoredAudioDeliveryNeedsBaseline;
         private const float MinimapWorldScale = 0.125f;
         private Guid wireSessionId = Guid.Empty;
-        private bool hosting;
-        private int hostFloorCounter = 0, myFloor = 0;
-        private bool sessionStarted = false;
-        private uint sessionEpoch = 0;
         private static Comparison<ArtfulDodgerTargetController> tc;
 
         private readonly AuthoredAudioDeliveryInbox authoredAudioInbox = new AuthoredAudioDeliveryInbox();
-        private readonly Dictionary<int, EtgMultiplayerPlugin.EnemyState> enemyStates = new Dictionary<int, EtgMultiplayerPlugin.EnemyState>();
-        /// <summary>
-        /// Highest roster id accepted as an audio owner.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
 
         /// <summary>
         /// Empty, inactive or unleased emitters, and any exception, give the default owner with a

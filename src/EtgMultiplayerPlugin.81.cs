@@ -16,9 +16,7 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
 
-        internal const int BlankCapabilitySlots = 255;
         /// <summary>
         /// 25 / 60 = 0.41666666 s.
         /// </summary>
@@ -40,19 +38,13 @@ namespace EtgMultiplayer
         /// <summary>
         /// Only the exact value "1" disables holds.
         /// </summary>
-        private static readonly bool EnemyBeamHoldDisabled =
-            Environment.GetEnvironmentVariable("EMP_ENEMY_BEAM_HOLD_DISABLE") == "1";
+        private static readonly bool EnemyBeamHoldDisabled;
         private float enemyBeamHoldEnrollTimer;
         private int enemyBeamHoldInstantiateFail;
-
-        private bool sessionStarted;
-
-        private FloorDescriptor currentFloorDescriptor;
 
         private readonly Dictionary<int, EnemyBeamHold> enemyBeamHolds =
             new Dictionary<int, EnemyBeamHold>();
         private readonly List<int> enemyBeamHoldExpired = new List<int>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
 
         private void InstallDungeonLayoutHooks(Harmony harmony)
         {

@@ -13,8 +13,6 @@ using System.Security.Cryptography;
 using InControl;
 using Dungeonator;
 using Pathfinding;
-using BraveDynamicTilemap;
-using PlayMaker.Actions;
 using UnityEngine;
 using Object = UnityEngine.Object;
 namespace EtgMultiplayer {

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using BepInEx;
 using Dungeonator;
-using Gungeon;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -13,13 +12,11 @@ using tk2dRuntime.TileMap;
 
 namespace EtgMultiplayer
 {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
 
-        private static readonly int EnemyChildEmissivePowerId = Shader.PropertyToID("_EmissivePower");
-        private static readonly string[] EnemyChildDedicatedGuids = { "f7d6a8f1af7b46eb83253ca963b424dd", "4d2d52b02d4349e797b7a218c301aa33" };
+        private static readonly int EnemyChildEmissivePowerId;
+        private static readonly string[] EnemyChildDedicatedGuids;
         private static bool enemyChildHooksReady;
         private int enemyChildQueued;
         private uint enemyChildSeq;
@@ -27,9 +24,6 @@ namespace EtgMultiplayer
         private long enemyChildDyingSent, enemyChildBindFailed, enemyChildTablesBuilt;
         private long enemyChildSlotsTotal, enemyChildReceived, enemyChildRejected;
 
-        private bool hosting;
-        private int hostFloorCounter;
-        private bool sessionStarted;
         private readonly HashSet<tk2dSpriteAnimator> enemyChildReplicaAnimators = new HashSet<tk2dSpriteAnimator>();
         private readonly HashSet<tk2dBaseSprite> enemyChildPresentedSprites = new HashSet<tk2dBaseSprite>();
         private readonly Dictionary<string, EnemyChildSlotTable> enemyChildTables = new Dictionary<string, EnemyChildSlotTable>();
@@ -40,16 +34,7 @@ namespace EtgMultiplayer
         private readonly EnemyChildSlot[] enemyChildBatchSlots = new EnemyChildSlot[26];
         private readonly bool[] enemyChildBatchKey = new bool[26];
         private readonly string[] enemyChildBatchClip = new string[26];
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
 
-        /// <summary>
-        /// This value caps the sent frame index and is passed to the wire Build and Valid calls.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        /// <summary>
-        /// This value is the ushort ceiling for the clip index.
-        /// </summary>
-        private const int TrapOwnerFamily = UInt16.MaxValue;
 
         // Resolve once per enemy GUID; an empty table is cached too, so excluded enemies
         // cost one lookup ever. The small cap bounds a walk per unique enemy, never per echo.

@@ -11,15 +11,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// The same value is passed to every build, encode, validate and read call in this file, on
-        /// both the host and client paths.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
-        private bool hosting;
-        private bool verboseLogs;
         private int deathDropCaptureDepth;
         private long deathDropCaptured;
         private long deathDropSent;
@@ -74,7 +65,6 @@ namespace EtgMultiplayer
             new PendingCreationQueue<uint, PendingExplosionVisual>();
         private readonly Dictionary<int, ExplosionPrefabSafety> explosionPrefabSafety =
             new Dictionary<int, ExplosionPrefabSafety>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
 
         /// <summary>
         /// Host and client must build this list the same way, because record.index points into it.

@@ -11,14 +11,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Passed to both Build and Validate, so host and client must use the same value.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
-        /// <summary>
-        /// Used here as the upper clamp for sprite ids written into the 16-bit wire field.
-        /// </summary>
-        private const int TrapOwnerFamily = 65535;
         private long enemyStatusSent;
         private long enemyStatusReceived;
         private long enemyStatusApplied;
@@ -52,8 +44,6 @@ namespace EtgMultiplayer
         private long toadieSceptersSent;
         private long toadieSceptersStopped;
         private long enemySubPartsLogLines;
-        private int hostFloorCounter;
-        private bool sessionStarted;
         private readonly Dictionary<int, PendingEnemyStatus> enemyStatusPending = new Dictionary<int, PendingEnemyStatus>();
         private readonly Dictionary<int, SubPartView> enemySubPartViews = new Dictionary<int, SubPartView>();
         private readonly Dictionary<long, PendingSubPart> enemySubPartsPending = new Dictionary<long, PendingSubPart>();
@@ -66,7 +56,6 @@ namespace EtgMultiplayer
         private readonly List<int> enemySubPartsScratchIds = new List<int>();
         private readonly List<long> enemySubPartsScratchKeys = new List<long>();
         private readonly List<int> enemySubPartsScratchKeysToadie = new List<int>();
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
         private string DescribeEnemyStatus()
         {
             return "enemyStatus[" +

@@ -9,11 +9,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Used both as the "no shadow sprite id" value and as the mask for the low eight bits of a
-        /// gun-hand slot.
-        /// </summary>
-        internal const int BlankCapabilitySlots = 255;
 
         private const string BulletBrosIntroClip = "intro";
 
@@ -28,11 +23,11 @@ namespace EtgMultiplayer
         /// Zero-length shared arrays stand in for null, so callers can loop without null checks.
         /// Having no elements, they hold nothing that one view could leak to another.
         /// </summary>
-        private static readonly string[] NoHeldWeaponClips = new string[0];
+        private static readonly string[] NoHeldWeaponClips;
 
-        private static readonly ReplicaHand[] NoHands = new ReplicaHand[0];
+        private static readonly ReplicaHand[] NoHands;
 
-        private static readonly tk2dSprite[] NoOutlineSprites = new tk2dSprite[0];
+        private static readonly tk2dSprite[] NoOutlineSprites;
 
         private float replicaStackPruneTimer;
         private long replicaBrosUnregistered;
@@ -44,18 +39,15 @@ namespace EtgMultiplayer
         private long replicaShadowSidApplied;
         private long replicaShadowSidFailed;
 
-        private static readonly GunHandController[] NoGunHands = new GunHandController[0];
+        private static readonly GunHandController[] NoGunHands;
 
         private int replicaGunHandLogs;
         private long replicaGunHandFailures;
 
         private readonly Dictionary<int, BossFrame> bossFrames = new Dictionary<int, BossFrame>();
         private float bossReceivedAt;
-        private readonly HashSet<tk2dBaseSprite> enemyChildPresentedSprites = new HashSet<tk2dBaseSprite>();
         private readonly Dictionary<int, ReplicaStackView> replicaStackViews = new Dictionary<int, ReplicaStackView>();
         private readonly List<int> scratchReplicaStackIds = new List<int>();
-        private bool verboseLogs;
-        private readonly Dictionary<int, EnemyState> enemyStates = new Dictionary<int, EnemyState>();
 
         private void ApplyReplicaShadowSprite(ReplicaStackView view, EnemyState st)
         {

@@ -14,14 +14,12 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        public static EtgMultiplayerPlugin Instance;
         private const int TickSlotExitGate = 19;
         /// <summary>
         /// Used below as a byte offset into request packets. TickSlotExitGate is compared as a
         /// value read at that offset.
         /// </summary>
         private const int TickSlotGoopRequest = 25;
-        private const int TickSlotGoopBaselineOutbox = 27;
         private long environmentReplaysGaveUp; // replays abandoned after their patience ran out
         private int environmentReplaysGiveUpLogged; // throttled give-up logging
         private long environmentLogSuppressed; // throttled log lines elided since last emission
@@ -31,7 +29,6 @@ namespace EtgMultiplayer
         /// </summary>
         private int pendingHostEnvironmentCount;
         private int pendingHostEnvironmentCursor;
-        private int hostFloorCounter;
         private long environmentRequestsStale;
         private int environmentScansThisFrame;
         private long environmentScanBudgetHits;
@@ -42,17 +39,9 @@ namespace EtgMultiplayer
         private float pathingTrapVisAt;
         private Dungeon pathingTrapVisDungeon;
         private PathingTrapController[] pathingTrapVisCache;
-        private int myFloor;
-        private bool sessionStarted;
         private bool clientRecoveryRequired;
         private bool gunSoulWorldRecovering;
         private bool gunSoulWorldRecoveryReady;
-        private bool clientHostResumeRequired;
-        private uint sessionEpoch = 1;
-        private Guid participantId = Guid.NewGuid();
-        private readonly Dictionary<Guid, CrestOfferingTransaction> crestOfferings =
-            new Dictionary<Guid, CrestOfferingTransaction>();
-        private readonly Dictionary<int, EnvironmentState> environmentStates = new Dictionary<int, EnvironmentState>();
         private readonly Dictionary<int, int> pendingEnvironmentReplayAttempts = new Dictionary<int, int>();
         private readonly Dictionary<int, float> pendingEnvironmentReplayFirstAt = new Dictionary<int, float>();
         private readonly Dictionary<string, float> environmentLogLast = new Dictionary<string, float>();
@@ -63,9 +52,6 @@ namespace EtgMultiplayer
         private readonly Dictionary<int, uint> pendingEnvironmentReplayEpoch = new Dictionary<int, uint>();
         private readonly Dictionary<int, int> pendingEnvironmentReplayFloor = new Dictionary<int, int>();
         private readonly Dictionary<int, float> pendingEnvironmentReplayDeferredAt = new Dictionary<int, float>();
-        private bool verboseLogs;
-        private string tag;
-        private readonly Stopwatch profileClock;
 
         /// <summary>
         /// Walks backwards so that RemoveAt does not shift unvisited entries. It removes bros whose
@@ -272,7 +258,7 @@ namespace EtgMultiplayer
                 }
                 else if (pending.packet[TickSlotGoopRequest] == TickSlotExitGate)
                 {
-                    RatTrapdoorOpen trap = RatTrapdoorWire.Read(pending.packet);
+                    RatTrapdoorMessage trap = RatTrapdoorWire.Read(pending.packet);
                     byte status = ApplyRatTrapdoorRequest(trap);
                     if (status == 4)
                     {

@@ -14,25 +14,16 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Squared step length at or below which a segment counts as a single point. 0.0001 is a
-        /// length of 0.01 units.
-        /// </summary>
-        private const float CartStillStepSqr = 0.0001f;
-        /// <summary>
         /// Reflected private fields. Each may be null, and every use checks for that.
         /// </summary>
-        private static readonly FieldInfo ChallengeTrapPhase = AccessTools.Field(typeof(BasicTrapController), "m_phase");
-        private static readonly FieldInfo ChallengeTrapTriggerTimer = AccessTools.Field(typeof(BasicTrapController), "m_triggerTimer");
-        private static readonly FieldInfo ChallengeTrapDisabledTimer = AccessTools.Field(typeof(BasicTrapController), "m_disabledTimer");
+        private static readonly FieldInfo ChallengeTrapPhase;
+        private static readonly FieldInfo ChallengeTrapTriggerTimer;
+        private static readonly FieldInfo ChallengeTrapDisabledTimer;
         private bool replayingTableFlip;
         private FlippableCover playerTableFlipSource;
         private bool replayingTrap;
         private bool replayingChestFuse;
 
-        public static EtgMultiplayerPlugin Instance;
-
-        private int hostFloorCounter;
-        private bool sessionStarted;
         private readonly Dictionary<BasicTrapController, ChallengePlaceable> challengeFlameTraps = new Dictionary<BasicTrapController, ChallengePlaceable>();
         /// <summary>
         /// Keyed by Unity instance id. Each entry holds the unscaled time of the last request sent
@@ -40,9 +31,6 @@ namespace EtgMultiplayer
         /// </summary>
         private readonly Dictionary<int, float> mineCartSwitchRequestAt = new Dictionary<int, float>();
         private readonly Dictionary<int, float> flamePipeRequestAt = new Dictionary<int, float>();
-        private readonly Dictionary<Projectile, uint> remoteProjectileIds = new Dictionary<Projectile, uint>();
-        private readonly Dictionary<int, Peer> remotePlayers = new Dictionary<int, Peer>();
-        private readonly Dictionary<int, PlayerVitals> playerVitals = new Dictionary<int, PlayerVitals>();
 
         public static void TablePlayerFlipPrefix(FlippableCover __instance, SpeculativeRigidbody flipperRigidbody, out FlippableCover __state)
         {

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using BepInEx;
 using BepInEx.Logging;
 using Dungeonator;
-using Dungeonator.TileSystem;
 using HarmonyLib;
 using PathologicalGames;
 using System.Globalization;
@@ -15,7 +14,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace EtgMultiplayer {
-    [BepInPlugin("com.local.etg.multiplayer", "EtG Multiplayer", "0.392.5")]
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
         private void LogEnemyVfxSummary() {
             if (Time.unscaledTime < enemyVfxSummaryAt) {

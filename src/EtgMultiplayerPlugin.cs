@@ -13,10 +13,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        internal const int BlankCapabilitySlots = 255;
-        private const int DeathPresentationOffset = 91;
-        private const float CartStillStepSqr = 0.0001f;
-        private const uint Magic = 1296520261u;
         private long activeItemUseSent;
         private long activeItemUseInvalid;
         private long activeItemAnswerConfirmed;
@@ -26,18 +22,9 @@ namespace EtgMultiplayer
         private long activeItemStrikeSuppressed;
         private long activeItemHealApplied;
         private float activeItemHealAmountLast;
-        private uint activeItemUseOrdinal;
         private byte[] lastActiveItemRequestPacket;
-        private CompatPickupWireMap pickupWireMap;
-        private PeerHandle manualPeer;
-        private bool HasManualPeer;
-        private bool hosting;
-        private byte mySlot;
-        public static EtgMultiplayerPlugin Instance;
-        private bool sessionStarted;
         private readonly List<ulong> activeItemHealAppliedKeys = new List<ulong>();
         private string activeItemUseLast = "";
-        private const uint ShrineRepeatTxn = 0xFFFFFFFFu;
         /// <summary>
         /// Indexed by profile number. Profiles 16 and above are never stored.
         /// </summary>
@@ -49,10 +36,8 @@ namespace EtgMultiplayer
         /// activeItemAckPackets.
         /// </summary>
         private readonly Dictionary<int, Queue<uint>> activeItemAckOrder = new Dictionary<int, Queue<uint>>();
-        private const int TickSlotGoopRequest = 25;
         private readonly List<PendingActiveItemRequest> activeItemPending = new List<PendingActiveItemRequest>();
         private readonly Dictionary<ActiveShieldItem, uint> activeItemLocalShields = new Dictionary<ActiveShieldItem, uint>();
-        private bool recoveryRuntimeEnabled;
         private readonly Dictionary<uint, TeleporterUse> teleporterUses = new Dictionary<uint, TeleporterUse>();
 
         public static bool ActiveItemRadialControlPrefix(

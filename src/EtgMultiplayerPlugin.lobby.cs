@@ -8,7 +8,6 @@ using HarmonyLib;
 using InControl;
 using Pathfinding;
 using UnityEngine;
-using uiShared;
 using System.Net.Sockets;
 
 namespace EtgMultiplayer

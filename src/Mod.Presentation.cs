@@ -19,9 +19,6 @@ namespace EtgMultiplayer
         /// entry kept. Past 15 s the entry itself is removed.
         /// </summary>
         private const float CompanionProxyGraceSeconds = 1.6f;
-        // Segment step below which the chain link is laid out to the left
-        // instead of along a degenerate direction.
-        private const float CartStillStepSqr = 0.0001f;
 
         // Ticks a hover proxy could not be drawn because there was no anchor.
         private long companionHoverProxyAwaitingAnchor;
@@ -30,19 +27,8 @@ namespace EtgMultiplayer
         private long companionDestroyed;
         private int companionProxiesLive;
 
-        private LinkState link;
-        private bool spawningDummy;
-
-        public static EtgMultiplayerPlugin Instance;
-
-        private int hostFloorCounter;
-
-        private int myFloor;
-
         private readonly Dictionary<int, CompanionCursor> companionCursors;
-        private readonly List<LocalCompanion> companionLocalLive;
         private readonly List<uint> companionRemovedKeys;
-        private readonly Dictionary<int, Dictionary<uint, CompanionProxy>> companionProxies;
         /// <summary>
         /// Reused instead of allocating a collection copy every tick solely so the
         /// dictionary being enumerated can be mutated.
@@ -53,9 +39,6 @@ namespace EtgMultiplayer
         private readonly HashSet<string> companionPrefabMissing;
         private string companionLastEvent;
 
-        private readonly Dictionary<int, GameObject> ghosts;
-        private readonly Dictionary<int, Peer> remotePlayers;
-        private readonly Dictionary<int, PlayerVitals> playerVitals;
 
         /// <summary>
         /// Returns null when the item lookup throws, the item or its processors are missing, the

@@ -3,15 +3,6 @@ using System.IO;
 
 namespace EtgMultiplayer
 {
-    /// <summary>
-    /// Stored as one byte on the wire.
-    /// </summary>
-    public enum ProjectileReflectionActorKind : byte
-    {
-        Absent = 0,
-        Player = 1,
-        Enemy = 2
-    }
     // Logical projectile owners are transport participants or enemy ids, not
     // live actor references.
     public struct ProjectileReflectionActor : IEquatable<ProjectileReflectionActor>

@@ -5,11 +5,15 @@ namespace EtgMultiplayer
     public enum RetiringVisualReason : byte
     {
         Completed = 0,
-        Object = 1,
-        BodyDiscard = 2,
-        Authority = 3,
-        Room = 4,
+        ClipDone = 1,
+        Timeout = 2,
+        MissingEntry = 3,
+        MissingVisual = 4,
         TokenMismatch = 5,
+        Reset = 6,
+        Cancelled = 7,
+        Failed = 8,
+        Transition = 9,
     }
 
     // Local lifetime accounting for clones hidden instead of destroyed. It
@@ -20,7 +24,7 @@ namespace EtgMultiplayer
         /// <summary>
         /// Indexed by the enum value, so the length must cover every RetiringVisualReason.
         /// </summary>
-        private readonly long[] byReason = new long[6];
+        private readonly long[] byReason = new long[10];
         private long begun, disposed, reclaimed, mismatches;
         private float lastLatencyMs, maxLatencyMs;
         public int Active { get { return startedAt.Count; } }

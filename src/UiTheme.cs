@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 namespace EtgMultiplayer {
-    internal enum UiButtonKind { Primary, Secondary, Danger }
-
     /// <summary>
     /// Immediate-mode drawing helpers plus a lazily built panel skin. Everything here must run
     /// inside OnGUI, where GUI.skin and GUI.color are valid.

@@ -1,0 +1,11 @@
+namespace EtgMultiplayer
+{
+    /// <summary>NetworkProjectile.kind: how the receiver finds the projectile's prefab.</summary>
+    internal static class NetworkProjectileKind
+    {
+        /// <summary>A gun's module projectile (also the forge hammer's under the trap owner).</summary>
+        internal const byte Gun = 3;
+        /// <summary>A room challenge bullet under the trap owner.</summary>
+        internal const byte RoomChallenge = 4;
+    }
+}

@@ -1,0 +1,447 @@
+// Stand-in for the game's assembly (Assembly-CSharp): enemy AI: animators, shooters, behaviours. Plain types holding state; no game logic.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class AIAnimator : BraveBehaviour
+{
+    public class NamedVFXPool
+    {
+        public string name;
+        public VFXPool vfxPool;
+
+        public Transform anchorTransform;
+    }
+
+    public class NamedDirectionalAnimation
+    {
+        public DirectionalAnimation anim;
+        public string name;
+    }
+
+    public float CurrentClipProgress;
+    public AIAnimator ChildAnimator;
+    public List<AIAnimator.NamedVFXPool> OtherVFX;
+    public bool LockFacingDirection;
+    public float FacingDirection;
+    public void EndAnimationIf(string logicalName) { }
+    public bool IsPlaying(string name) { return default(bool); }
+    public bool HasDirectionalAnimation(string arg0) { return default(bool); }
+    public bool IsIdle() { return default(bool); }
+    public List<AIAnimator.NamedDirectionalAnimation> OtherAnimations;
+    public string OverrideIdleAnimation;
+    public string OverrideMoveAnimation;
+    public void PlayVfx(string vfx, Vector2? normal = default(Vector2?), Vector2? velocity = default(Vector2?), Vector2? position = default(Vector2?)) { }
+    public void StopVfx(string vfx) { }
+    public void EndAnimation() { }
+    public float CurrentClipLength;
+    public bool ForceKillVfxOnPreDeath;
+
+    public class NamedScreenShake
+    {
+        public string name;
+    }
+    public float PlayUntilFinished(string name, bool suppressHitStates = false, string overrideHitState = null, float warpClipDuration = -1f, bool skipChildAnimators = false) { return 0f; }
+    public List<NamedScreenShake> OtherScreenShake = new List<NamedScreenShake>();
+    public bool PlayUntilCancelled(string name, bool suppressHitStates = false, string overrideHitState = null, float warpClipDuration = -1f, bool skipChildAnimators = false) { return true; }
+
+    public tk2dBaseSprite Sprite;
+    public bool IsBodySprite;
+}
+
+public class AIShooter : BraveBehaviour
+{
+    public Gun CurrentGun;
+    public event Action<Projectile> PostProcessProjectile;
+    public int equippedGunId;
+    public void Initialize() { }
+    public void ToggleGunAndHandRenderers(bool gunHand, string arg1) { }
+
+    public Transform gunAttachPoint;
+    public Gun EquippedGun;
+    public PlayerHandController handObject;
+    public GunInventory Inventory;
+}
+
+public class AIBulletBank : BraveBehaviour
+{
+    public class Entry
+    {
+        public GameObject BulletObject;
+        public string Name;
+        public bool PlayAudio;
+        public string AudioEvent;
+
+        public string AudioSwitch;
+    }
+
+    public List<AIBulletBank.Entry> Bullets;
+    public SpeculativeRigidbody FixedPlayerRigidbody;
+    public Animation GetUnityAnimation() { return default(Animation); }
+    public event Action<Projectile> OnProjectileCreated;
+    public event Action<Brave.BulletScript.Bullet, Projectile> OnBulletSpawned;
+    public bool PlayAudio;
+
+    public Entry GetBullet(string bulletName = "") { return null; }
+    public bool FixedPlayerPosition;
+
+
+
+    public GameObject CreateProjectileFromBank(Vector2 position, float direction, string bulletName, string spawnTransform = null, bool suppressVfx = false, bool firstBulletOfAttack = true, bool forceBlackBullet = false) { return null; }
+}
+
+public class AIBeamShooter : BraveBehaviour
+{
+    public BeamController LaserBeam;
+    public Vector2 LaserFiringCenter;
+    public float firingEllipseA;
+    public float firingEllipseB;
+    public float eyeballFudgeAngle;
+    public bool IsFiringLaser;
+    public bool PreventBeamContinuation;
+    public float northAngleTolerance;
+
+    public Projectile beamProjectile;
+    public ProjectileModule beamModule;
+    public float heightOffset;
+    public float otherRampHeight;
+    public float northRampHeight;
+}
+
+public class BehaviorSpeculator : BraveBehaviour
+{
+    public bool IsStunned;
+    public void UpdateStun(float stunSeconds) { }
+    public List<BehaviorBase> OverrideBehaviors;
+    public List<BehaviorBase> TargetBehaviors;
+    public List<BehaviorBase> MovementBehaviors;
+    public List<AttackBehaviorBase> AttackBehaviors = new List<AttackBehaviorBase>();
+    public List<BehaviorBase> OtherBehaviors;
+    public void Interrupt() { }
+    public void RefreshBehaviors() { }
+    public void InterruptAndDisable() { }
+    public BehaviorBase ActiveContinuousAttackBehavior;
+
+    public GameObject m_extantStunVFX;
+    public void Stun(float duration, bool createVFX = true) { }
+}
+
+public class BehaviorBase
+{
+}
+
+public class AttackBehaviorBase : BehaviorBase
+{
+}
+
+public class BasicAttackBehavior : AttackBehaviorBase
+{
+}
+
+public class AttackBehaviorGroup : AttackBehaviorBase, IAttackBehaviorGroup
+{
+    public int Count { get { return AttackBehaviors.Count; } }
+
+    public AttackBehaviorBase GetAttackBehavior(int index) { return AttackBehaviors[index].Behavior; }
+
+    public class AttackGroupItem
+    {
+        public float Probability;
+
+        public AttackBehaviorBase Behavior;
+    }
+
+    public List<AttackGroupItem> AttackBehaviors = new List<AttackGroupItem>();
+
+    public AttackBehaviorBase CurrentBehavior;
+}
+
+public class GripMasterBehavior : BasicAttackBehavior
+{
+    public void ForceBlank(float arg0, float arg1) { }
+
+    public enum State
+    {
+        Grip,
+        Attack,
+    }
+
+    public int RoomsToSendBackward;
+    public string MissAnim;
+}
+
+public class HelicopterSeekTargetBehavior : BehaviorBase
+{
+    public float m_deltaTime;
+    public float m_timer;
+    public float MaxSpeed;
+    public bool m_isMoving;
+
+    public Vector2 period;
+    public Vector2 minPoint;
+    public Vector2 maxPoint;
+}
+
+public class HighPriestMergoBehavior : BasicAttackBehavior
+{
+    public float Cooldown;
+}
+
+public class MeduziStoneEyesBehavior : BasicAttackBehavior
+{
+    public float distortionIntensity;
+    public float distortionThickness;
+    public float distortionMaxRadius;
+    public float distortionDuration;
+
+    public Transform shootPoint;
+}
+
+public class MetalGearRatBeamsBehavior : BasicAttackBehavior
+{
+    public float firingTime;
+
+
+
+    public List<AIBeamShooter> specificBeamShooters = new List<AIBeamShooter>();
+}
+
+public class SackKnightAttackBehavior : BasicAttackBehavior
+{
+    public float SquireAttackDamage;
+    public float HedgeKnightAttackDamage;
+    public float KnightAttackDamage;
+    public float KnightLieutenantAttackDamage;
+    public float KnightCommanderAttackDamage;
+    public float HolyKnightAttackDamage;
+    public float MechAttackDamage;
+
+    public GameActorHealthEffect PoisonEffectForTrashSynergy;
+}
+
+public class SackKnightShieldBehavior : BasicAttackBehavior
+{
+    public float BlankRadius;
+}
+
+public class ShieldPlayerBehavior : BehaviorBase
+{
+    public float BlankRadius;
+}
+
+public class SpectreTeleportBehavior : BasicAttackBehavior
+{
+    public float HauntDistance;
+
+
+
+    public List<AIAnimator> HauntCopies;
+    public ShadowSupport shadowSupport;
+    public enum ShadowSupport
+    {
+        None,
+        FadeShadow,
+    }
+}
+
+public class StunEnemiesBehavior : BasicAttackBehavior
+{
+}
+
+public class ZeldaChargeBehavior : BasicAttackBehavior
+{
+    public float leadAmount;
+    public float chargeRange;
+}
+
+public class OnDeathBehavior : BraveBehaviour
+{
+    public enum DeathType
+    {
+        Death,
+    }
+}
+
+public class ExplodeOnDeath : OnDeathBehavior
+{
+    public GameObject ChainTargetSprite;
+    public string LinearChainExplosion;
+    public ExplosionData LinearChainExplosionData;
+    public bool immuneToIBombApp;
+
+    public OnDeathBehavior.DeathType deathType;
+    public ExplosionData explosionData;
+}
+
+public class SpawnShardsOnDeath : BraveBehaviour
+{
+
+
+
+    public ShardCluster[] shardClusters;
+}
+
+public class BalloonAttachmentDoer : BraveBehaviour
+{
+    public GameActor AttachTarget;
+    public void Initialize(GameActor parentActor) { }
+}
+
+public class SimpleTurretController : BraveBehaviour
+{
+    public Dungeonator.RoomHandler m_parentRoom;
+    public bool m_active;
+
+    public float m_awakeTimer;
+    public float m_fireTimer;
+    public Transform BarrelTransform;
+    public void FireBullet(Transform shootPoint, Vector2 dirVec, string bulletType) { }
+    public Vector2 ShootDirection;
+    public float TimeBetweenShots;
+}
+
+public class MicroCuccoController : BraveBehaviour
+{
+    public float Damage;
+}
+
+public class EphemeralObject : BraveBehaviour
+{
+    public enum EphemeralPriority
+    {
+        Critical,
+    }
+
+    public EphemeralPriority Priority;
+}
+
+public class DebrisObject : EphemeralObject
+{
+    public void Trigger(Vector3 force, float height, float angularVelocityModifier) { }
+    public bool IsCorpse;
+    public bool IsPickupObject;
+    public float additionalHeightBoost;
+    public bool Static;
+    public bool HasBeenTriggered;
+    public Action<DebrisObject> OnGrounded;
+    public bool collisionStopsBullets;
+    public GameObject optionalBounceVFX;
+    public bool shouldUseSRBMotion;
+    public int angularVelocity;
+    public bool canRotate;
+    public bool PreventFallingInPits;
+    public Vector3 m_currentPosition;
+    public void ClearVelocity() { }
+    public void ApplyVelocity(Vector2 v) { }
+    public void FadeToOverrideColor(Color arg0, float arg1, float arg2) { }
+    public void AssignFinalWorldDepth(float arg0) { }
+    public void ForceReinitializePosition() { }
+    public float inertialMass;
+
+    public static List<SpeculativeRigidbody> SRB_Pits = new List<SpeculativeRigidbody>();
+    public Vector3 UnadjustedDebrisPosition;
+
+
+
+
+}
+
+public class WizardSpinShootBehavior : BasicAttackBehavior
+{
+    public float BulletCircleRadius;
+
+    public Transform ShootPoint;
+}
+
+public class KeybulletFleeBehavior : BehaviorBase
+{
+}
+
+public class TeleportBehavior : BasicAttackBehavior
+{
+    public bool AllowCrossRoomTeleportation;
+    public float MinDistanceFromPlayer;
+    public float MaxDistanceFromPlayer;
+}
+
+public class TransformBehavior : BasicAttackBehavior
+{
+}
+
+public class TargetPlayerBehavior : BehaviorBase
+{
+    public bool ObjectPermanence;
+}
+
+public class SummonEnemyBehavior : BasicAttackBehavior
+{
+}
+
+public class SpawnReinforcementsBehavior : BasicAttackBehavior
+{
+    public bool HideGun;
+    public string DirectionalAnimation;
+}
+
+public class DazedBehavior : BehaviorBase
+{
+    public float PointReachedPauseTime;
+    public float PathInterval;
+}
+
+public class BulletBroRepositionBehavior : BasicAttackBehavior
+{
+    public bool HideGun;
+    public string primeAnim;
+    public string chargeAnim;
+    public string hitAnim;
+}
+
+public class TargetEnemiesBehavior : BehaviorBase
+{
+}
+
+public class SequentialAttackBehaviorGroup : AttackBehaviorBase, IAttackBehaviorGroup
+{
+    public int Count { get { return AttackBehaviors.Count; } }
+
+    public AttackBehaviorBase GetAttackBehavior(int index) { return AttackBehaviors[index]; }
+
+
+    public List<AttackBehaviorBase> AttackBehaviors = new List<AttackBehaviorBase>();
+}
+
+public class RemoteShootBehavior : BasicAttackBehavior
+{
+}
+
+public class DashBehavior : BasicAttackBehavior
+{
+}
+
+public class ShootProjectileOnGunfireDoer : BraveBehaviour
+{
+    public string inAnimation;
+    public string idleAnimation;
+}
+
+public class BodyPartController : BraveBehaviour
+{
+}
+
+public class CorpseSpawnController : BraveBehaviour
+{
+    public void Init(AIActor actor) { }
+}
+
+public class SpawnEnemyOnDeath : BraveBehaviour
+{
+}
+
+public class ShardCluster
+{
+
+    public DebrisObject[] clusterObjects;
+    public float rotationMultiplier;
+}

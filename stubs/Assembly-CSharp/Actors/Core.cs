@@ -1,0 +1,679 @@
+// Stand-in for the game's assembly (Assembly-CSharp): the behaviour base and the actors (players, enemies,
+// health, bodies, knockback). Plain types holding state; no game logic.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class BraveBehaviour : MonoBehaviour
+{
+    private T Find<T>(ref T cache) where T : class
+    {
+        if ((cache as UnityEngine.Object) == null) cache = GetComponent<T>();
+        return cache;
+    }
+    private tk2dBaseSprite m_sprite;
+    public tk2dBaseSprite sprite { get { return Find(ref m_sprite); } set { m_sprite = value; } }
+    private tk2dSpriteAnimator m_spriteAnimator;
+    public tk2dSpriteAnimator spriteAnimator { get { return Find(ref m_spriteAnimator); } set { m_spriteAnimator = value; } }
+    private SpeculativeRigidbody m_specRigidbody;
+    public SpeculativeRigidbody specRigidbody { get { return Find(ref m_specRigidbody); } set { m_specRigidbody = value; } }
+    private HealthHaver m_healthHaver;
+    public HealthHaver healthHaver { get { return Find(ref m_healthHaver); } set { m_healthHaver = value; } }
+    private AIActor m_aiActor;
+    public AIActor aiActor { get { return Find(ref m_aiActor); } set { m_aiActor = value; } }
+    private GameActor m_gameActor;
+    public GameActor gameActor { get { return Find(ref m_gameActor); } set { m_gameActor = value; } }
+    private KnockbackDoer m_knockbackDoer;
+    public KnockbackDoer knockbackDoer { get { return Find(ref m_knockbackDoer); } set { m_knockbackDoer = value; } }
+    private AIAnimator m_aiAnimator;
+    public AIAnimator aiAnimator { get { return Find(ref m_aiAnimator); } set { m_aiAnimator = value; } }
+    private AIShooter m_aiShooter;
+    public AIShooter aiShooter { get { return Find(ref m_aiShooter); } set { m_aiShooter = value; } }
+    private BehaviorSpeculator m_behaviorSpeculator;
+    public BehaviorSpeculator behaviorSpeculator { get { return Find(ref m_behaviorSpeculator); } set { m_behaviorSpeculator = value; } }
+    private AIBulletBank m_bulletBank;
+    public AIBulletBank bulletBank { get { return Find(ref m_bulletBank); } set { m_bulletBank = value; } }
+    private MajorBreakable m_majorBreakable;
+    public MajorBreakable majorBreakable { get { return Find(ref m_majorBreakable); } set { m_majorBreakable = value; } }
+    private MinorBreakable m_minorBreakable;
+    public MinorBreakable minorBreakable { get { return Find(ref m_minorBreakable); } set { m_minorBreakable = value; } }
+    private DebrisObject m_debris;
+    public DebrisObject debris { get { return Find(ref m_debris); } set { m_debris = value; } }
+    private EncounterTrackable m_encounterTrackable;
+    public EncounterTrackable encounterTrackable { get { return Find(ref m_encounterTrackable); } set { m_encounterTrackable = value; } }
+    private Projectile m_projectile;
+    public Projectile projectile { get { return Find(ref m_projectile); } set { m_projectile = value; } }
+    private TalkDoerLite m_talkDoer;
+    public TalkDoerLite talkDoer { get { return Find(ref m_talkDoer); } set { m_talkDoer = value; } }
+    private UltraFortunesFavor m_ultraFortunesFavor;
+    public UltraFortunesFavor ultraFortunesFavor { get { return Find(ref m_ultraFortunesFavor); } set { m_ultraFortunesFavor = value; } }
+    private Renderer m_renderer;
+    public Renderer renderer { get { return Find(ref m_renderer); } set { m_renderer = value; } }
+
+
+
+
+
+    private ParticleSystem m_particleSystem;
+    public ParticleSystem particleSystem { get { return Find(ref m_particleSystem); } set { m_particleSystem = value; } }
+}
+
+public abstract class GameActor : BraveBehaviour
+{
+    public GameObject PlayFairyEffectOnActor(GameObject prefab, Vector3 offset, float duration, bool alreadyMiddleCenter) { return default(GameObject); }
+    public Vector2 CenterPosition;
+    public bool IsGone;
+    public GameObject ShadowObject;
+    public Gun CurrentGun;
+    public bool IsFlying;
+    public GameObject PlayEffectOnActor(GameObject effect, Vector3 offset, bool attached = true, bool alreadyMiddleCenter = false, bool useHitbox = false) { return default(GameObject); }
+    public List<MovingPlatform> SupportingPlatforms;
+    public float FacingDirection;
+    public bool StealthDeath;
+    public void ApplyEffect(GameActorEffect effect, float sourcePartialAmount = 1f, Projectile sourceProjectile = null) { }
+
+    public bool IsFrozen;
+    public bool IsCheezen;
+}
+
+public class PlayerController : GameActor
+{
+    public bool IsThief;
+    public bool HasPickupID(int id) { return default(bool); }
+    public PlayerConsumables carriedConsumables;
+    public bool UseArmorlessAnim;
+    public bool IsGhost;
+    public Dungeonator.RoomHandler CurrentRoom;
+    public PlayerInputState CurrentInputState;
+    public bool IsFalling;
+    public DodgeRollState CurrentRollState;
+    public bool HasActiveBonusSynergy(CustomSynergyType numberTwoSynergy, bool arg1 = default(bool)) { return default(bool); }
+    public List<PassiveItem> passiveItems;
+    public List<PlayerItem> activeItems;
+    public Gun CurrentSecondaryGun;
+    public GunInventory inventory;
+    public PlayableCharacters characterIdentity;
+    public TalkDoerLite TalkPartner;
+    public bool IsTalking;
+    public tk2dSpriteAnimation AlternateCostumeLibrary;
+    public GameObject CustomDodgeRollEffect;
+    public void ProcessHandAttachment() { }
+    public void ClearOverrideShader() { }
+    public List<AIActor> companions;
+    public void ClearInputOverride(string recoveryInput) { }
+    public bool usingForcedInput;
+    public bool DodgeRollIsBlink;
+    public bool IsDodgeRolling;
+    public PlayerStats stats;
+    public int MasteryTokensCollectedThisRun;
+    public bool CharacterUsesRandomGuns;
+    public bool IsStealthed;
+    public bool IsPrimaryPlayer;
+    public Vector2 unadjustedAimPoint;
+    public float RealtimeEnteredCurrentRoom;
+    public void SetInputOverride(string recoveryInput) { }
+    public bool HealthAndArmorSwapped;
+    public List<PickupObject> additionalItems;
+    public int PlayerIDX;
+    public bool IsInputOverridden;
+    public void DidUnstealthyAction() { }
+    public void DoInitialFallSpawn(float delay) { }
+    public bool IsDarkSoulsHollow;
+    public void Reinitialize() { }
+    public void ForceChangeRoom(Dungeonator.RoomHandler room) { }
+    public bool IsInCombat;
+    public void ToggleGunRenderers(bool arg0, string pastSceneInput) { }
+    public void ToggleHandRenderers(bool arg0, string pastSceneInput) { }
+    public bool IsOnFire;
+    public float CurrentFireMeterValue;
+    public float CurrentPoisonMeterValue;
+    public float CurrentCurseMeterValue;
+    public float CurrentDrainMeterValue;
+    public void DropPileOfSouls() { }
+    public void HandleDarkSoulsHollowTransition(bool hollow) { }
+    public void ChangeSpecialShaderFlag(int arg0, float arg1) { }
+    public bool IsGunLocked;
+    public bool IsEthereal;
+    public void WarpToPoint(Vector2 position, bool poof, bool followers) { }
+    public void ReuniteWithOtherPlayer(PlayerController local, bool arg1) { }
+    public void RemovePassiveItem(int pickupObjectId) { }
+    public GameObject minimapIconPrefab;
+    public DebrisObject DropPassiveItem(PassiveItem item) { return default(DebrisObject); }
+    public PlayerHandController primaryHand;
+    public PlayerHandController secondaryHand;
+    public bool IsVisible;
+    public bool LastFollowerVisibilityState;
+    public void DoSpinfallSpawn(float arg0) { }
+    public bool InExitCell;
+    public void TeleportToPoint(Vector2 landing, bool arg1) { }
+    public int DeathsThisRun;
+    public bool ForceZeroHealthState;
+    public bool CanBeGrabbed;
+    public Transform gunAttachPoint;
+    public bool IsTemporaryEeveeForUnlock;
+    public void AcquirePuzzleItem(PickupObject key) { }
+    public bool HasFiredNonStartingGun;
+    public void OnAnyEnemyReceivedDamage(float appliedDamage, bool killed, HealthHaver target) { }
+    public void ChangeToRandomGun() { }
+    public void UsePuzzleItem(PickupObject item) { }
+    public void WarpFollowersToPlayer(bool excludeCompanions) { }
+    public Color CurrentOverrideColor;
+    public GameObject lostAllArmorAltVfx;
+    public void ToggleShadowVisiblity(bool arg0) { }
+    public bool AcceptingNonMotionInput;
+    public bool SuppressThisClick;
+    public void RemoveEffect(GameActorEffect e) { }
+    public int Blanks;
+    public bool IsUsingAlternateCostume;
+    public bool IsPetting;
+    public List<StatModifier> ownerlessStatModifiers;
+    public MineCartController currentMineCart;
+    public bool ZeroVelocityThisFrame;
+    public bool FallingProhibited;
+    public void AttemptTeleportToRoom(Dungeonator.RoomHandler target, bool arg1, bool arg2) { }
+    public List<int> ActiveExtraSynergies;
+    public void ClearDeadFlags() { }
+    public void ApplyRollDamage(AIActor actor) { }
+
+    public bool ForceRefreshInteractable;
+    public bool IsCurrentlyCoopReviving;
+    public void ResetToFactorySettings(bool arg0, bool arg1, bool arg2) { }
+    public void ClearAllInputOverrides() { }
+    public bool IsFiring;
+    public Texture portalEeveeTex;
+    public void ForceStopDodgeRoll() { }
+    public Vector2 knockbackComponent;
+    public Vector2 immutableKnockbackComponent;
+    public Vector2 ImpartedVelocity;
+    public void ChangeFlatColorOverride(Color ghostFormColor) { }
+    public bool FlatColorOverridden;
+    public void OnOverrideColorsChanged() { }
+    public void RecoverFromFall() { }
+    public float CurrentStoneGunTimer;
+    public float FreezeAmount;
+    public void WarpCompanionsToPlayer(bool roomSealWarp) { }
+    public string ActorName;
+    public bool IsInMinecart;
+    public int spiceCount;
+    public bool m_usesRandomStartingEquipment;
+    public void OnRoomCleared() { }
+    public List<PlayerOrbitalFollower> trailOrbitals;
+    public void ToggleFollowerRenderers(bool arg0) { }
+    public void WarpToPointAndBringCoopPartner(Vector2 destination, bool poof, bool followers) { }
+    public bool HasTakenDamageThisRun;
+    public void RemoveAllPassiveItems() { }
+    public void RemoveAllActiveItems() { }
+    public void RemoveBrokenInteractable(IPlayerInteractable arg0) { }
+    public bool PastAccessible;
+    public bool SecondaryGunPivot;
+    public Dungeonator.RoomHandler m_currentRoom;
+
+    public GoopDefinition CurrentGoop;
+    public Vector3 SpriteBottomCenter;
+    public AIActor m_pettingTarget;
+    public object CurrentExitCell;
+    public void EscapeRoom(EscapeSealedRoomStyle escapeStyle, bool resetCurrentRoom, Dungeonator.RoomHandler targetRoom = null) { }
+    public enum EscapeSealedRoomStyle
+    {
+        TELEPORTER,
+        ESCAPE_SPIN,
+        GRIPMASTER_BANISH,
+        GRIP_MASTER,
+        GRATE,
+    }
+    public enum DodgeRollState
+    {
+        None,
+        InAir,
+    }
+    public void AcquirePassiveItem(PassiveItem item) { }
+    public void BloopItemAboveHead(tk2dBaseSprite targetSprite, string overrideSpriteName = "") { }
+    public GameObject lostAllArmorVFX;
+    public GameObject RegisterAttachedObject(GameObject prefab, string attachPoint, float depth = 0f) { return prefab; }
+    public Action<PlayerController, Chest> OnChestBroken;
+    public Color outlineColor;
+    public Color baseFlatColorOverride;
+    public MineCartController previousMineCart;
+    public PlayerItem CurrentItem;
+    public void SwapToAlternateCostume(tk2dSpriteAnimation overrideTargetLibrary = null) { }
+
+    public void RespawnInPreviousRoom(bool arg0, PlayerController.EscapeSealedRoomStyle gRIPMASTER_BANISH, bool arg2, Dungeonator.RoomHandler destination) { }
+    public void ToggleRenderer(bool arg0, string arg1) { }
+    public List<IPlayerOrbital> orbitals;
+
+    public void HandlePlayerInput() { }
+    public void Update() { }
+    public void Die(Vector2 finalDamageDirection) { }
+}
+
+public class AIActor : GameActor
+{
+    public Dungeonator.RoomHandler ParentRoom;
+    public Vector2 OverridePathVelocity;
+    public bool IsBlackPhantom;
+    public Color CurrentOverrideColor;
+    public List<string> m_overrideColorSources;
+    public List<GameActorEffect> m_activeEffects;
+    public List<RuntimeGameActorEffectData> m_activeEffectData;
+    public bool OverrideColorOverridden;
+    public bool HasBeenEngaged;
+    public string EnemyGuid;
+    public void EraseFromExistence(bool suppressDeathSounds) { }
+    public Texture optionalPalette;
+    public GameObject CorpseObject;
+    public bool IsFalling;
+    public GoopDefinition CurrentGoop;
+    public bool IsNormalEnemy;
+    public bool IsHarmlessEnemy;
+    public PlayerController CompanionOwner;
+    public bool CanBeBloodthirsted;
+    public GungeonFlags FlagToSetOnDeath;
+    public string GetActorName() { return ActorName; }
+    public void SetOutlines(bool hasOutline) { }
+    public bool IgnoreForRoomClear;
+    public void ClearPath() { }
+    public void UnbecomeBlackPhantom() { }
+    public void BecomeBlackPhantom() { }
+    public SpeculativeRigidbody TargetRigidbody;
+    public static float HealthModifier;
+    public float LocalTimeScale;
+    public bool IsMimicEnemy;
+    public bool HasOverrideDodgeRollDeath;
+    public string OverrideDodgeRollDeath;
+    public bool PreventBlackPhantom;
+    public bool ForceBlackPhantom;
+    public static float BaseLevelHealthModifier;
+    public Dungeonator.RoomHandler GetAbsoluteParentRoom() { return default(Dungeonator.RoomHandler); }
+    public bool CanTargetPlayers;
+    public bool CanTargetEnemies;
+    public SpeculativeRigidbody OverrideTarget;
+    public bool SuppressTargetSwitch;
+    public bool HasLineOfSightToRigidbody(SpeculativeRigidbody body) { return default(bool); }
+    public bool IsTransmogrified;
+    public void Transmogrify(AIActor target, GameObject effect) { }
+    public Shader OverrideBlackPhantomShader;
+    public void MoveToSafeSpot(float arg0) { }
+    public bool IsSignatureEnemy;
+    public Dungeonator.CellTypes PathableTiles;
+    public void HandleReinforcementFallIntoRoom(float arg0) { }
+    public Vector2 EnemyScale;
+    public float LocalDeltaTime;
+    public string OverrideSpawnReticleAudio;
+    public string OverrideSpawnAppearAudio;
+    public bool IsInReinforcementLayer;
+    public bool ManualKnockbackHandling;
+    public bool procedurallyOutlined;
+    public string EnemySwitchState;
+    public bool CorpseShadow;
+    public bool TransferShadowToCorpse;
+    public bool HasShadow;
+    public GameObject ShadowPrefab;
+    public float CollisionDamage;
+    public float CollisionKnockbackStrength;
+    public void EraseFromExistenceWithRewards(bool arg0) { }
+    public bool IsWorthShootingAt;
+    public bool forceUsesTrimmedBounds;
+    public string ActorName;
+    public bool PreventAutoKillOnBossDeath;
+    public float ShadowHeightOffGround;
+    public Transform ShadowParent;
+
+    public bool HasSourcedOverrideColor(string source) { return false; }
+    public GameActorEffect GetEffect(string effectIdentifier) { return null; }
+    public ActorState State;
+    public enum ActorState
+    {
+        Normal,
+    }
+    public GameActor PlayerTarget;
+    public GameObject LosPoint;
+    public IntVector2 Clearance;
+    public enum AwakenAnimationType
+    {
+        Default,
+    }
+    public List<PickupObject> AdditionalSimpleItemDrops = new List<PickupObject>();
+    public ReinforceType reinforceType;
+    public enum ReinforceType
+    {
+        FullVfx,
+    }
+    public VFXPool OnCorpseVFX;
+    public float BeamStatusAmount;
+    public List<PickupObject> AdditionalSafeItemDrops = new List<PickupObject>();
+    public void RegisterOverrideColor(Color overrideColor, string source) { }
+    public void DeregisterOverrideColor(string source) { }
+    public float shadowHeightOffset;
+    public BlackPhantomProperties BlackPhantomProperties;
+    public static AIActor Spawn(AIActor prefabActor, IntVector2 position, Dungeonator.RoomHandler source, bool correctForWalls = false, AwakenAnimationType awakenAnimType = AwakenAnimationType.Default, bool autoEngage = true) { return null; }
+
+    public Vector2 WorldCenter;
+}
+
+public class AIActorDummy : AIActor
+{
+    public GameObject realPrefab;
+}
+
+public class HealthHaver : BraveBehaviour
+{
+    public float GetCurrentHealth() { return default(float); }
+    public bool quantizeHealth;
+    public float minimumHealth;
+    public float GetMaxHealth() { return default(float); }
+    public float GetCurrentHealthPercentage() { return default(float); }
+    public bool ManualDeathHandling;
+    public bool IsDead;
+    public bool IsAlive;
+    public bool IsBoss;
+    public void ForceSetCurrentHealth(float health) { }
+    public List<tk2dBaseSprite> bodySprites;
+    public bool persistsOnDeath;
+    public event Action<Vector2> OnPreDeath;
+    public void ApplyDamage(float damage, Vector2 direction, string sourceName, CoreDamageTypes damageTypes, DamageCategory damageCategory, bool ignoreInvulnerabilityFrames, PixelCollider hitPixelCollider = default(PixelCollider), bool ignoreDamageCaps = default(bool)) { }
+    public bool IsVulnerable;
+    public string overrideBossName;
+    public bool UsesVerticalBossBar;
+    public bool UsesSecondaryBossBar;
+    public string bossHealthBar;
+    public bool HasHealthBar;
+    public bool PreventAllDamage;
+    public float Armor;
+    public float CursedMaximum;
+    public Vector2 lastIncurredDamageDirection;
+    public bool spawnBulletScript;
+    public string overrideDeathAnimBulletScript;
+    public string overrideDeathAnimation;
+    public tk2dSpriteAnimationClip GetDeathClip(float arg0) { return default(tk2dSpriteAnimationClip); }
+    public bool PreventCooldownGainFromDamage;
+    public void TriggerInvulnerabilityPeriod(float arg0) { }
+    public void FullHeal() { }
+    public event Action<Vector2> OnDeath;
+    public bool HasCrest;
+    public void ApplyHealing(float amount) { }
+    public void RegisterBodySprite(tk2dSprite handSprite, bool arg1, int arg2) { }
+    public bool IsSubboss;
+
+    public float quantizedIncrement;
+    public float AllDamageMultiplier = 1f;
+    public GameObject deathEffect;
+    public void SetHealthMaximum(float targetValue, float? amountOfHealthToGain = null, bool keepHealthPercentage = false) { }
+}
+
+public class SpeculativeRigidbody : BraveBehaviour
+{
+    public List<PixelCollider> PixelColliders;
+    public Vector2 UnitBottomLeft;
+    public Vector2 UnitTopRight;
+    public Vector2 UnitCenter;
+    public PixelCollider PrimaryPixelCollider;
+    public bool CollideWithTileMap;
+    public IntVector2 ImpartedPixelsToMove;
+    public PixelCollider HitboxPixelCollider;
+    public bool CollideWithOthers;
+    public void Reinitialize() { }
+    public Vector2 Velocity;
+    public Vector2 UnitBottomCenter;
+    public Vector2 UnitTopLeft;
+    public bool m_initialized;
+    public void Initialize() { }
+    public void RegisterGhostCollisionException(SpeculativeRigidbody body) { }
+    public tk2dBaseSprite TK2DSprite;
+    public bool CanPush;
+    public bool CanBePushed;
+    public bool UpdateCollidersOnRotation;
+    public bool UpdateCollidersOnScale;
+    public void RegisterSpecificCollisionException(SpeculativeRigidbody specRigidbody) { }
+    public void AddCollisionLayerIgnoreOverride(int replicaPlayerBodyIgnoreMask) { }
+    public bool CanBeCarried;
+    public void RemoveCollisionLayerIgnoreOverride(int replicaPlayerBodyIgnoreMask) { }
+    public void DeregisterCarriedRigidbody(SpeculativeRigidbody body) { }
+    public bool ForceAlwaysUpdate;
+    public Vector2 UnitDimensions;
+    public void DeregisterSpecificCollisionException(SpeculativeRigidbody specRigidbody) { }
+    public void UpdateColliderPositions() { }
+    public void OnPostRigidbodyMovement(SpeculativeRigidbody specRigidbody, Vector2 zero, IntVector2 zero2) { }
+
+    public delegate void OnPreRigidbodyCollisionDelegate(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider);
+    public delegate void OnPreTileCollisionDelegate(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, object tile, PixelCollider tilePixelCollider);
+    public delegate void OnTriggerDelegate(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData);
+    public delegate void MovementRestrictorDelegate(SpeculativeRigidbody specRigidbody, IntVector2 prevPixelOffset, IntVector2 pixelOffset, ref bool validLocation);
+    public Vector2 GetUnitCenter(ColliderType type) { return UnitCenter; }
+    public PixelCollider GetPixelCollider(ColliderType type) { return PrimaryPixelCollider; }
+    public void ForceRegenerate(bool? allowRotation = null, float? rotation = null) { }
+    public OnTriggerDelegate OnEnterTrigger;
+    public OnPreRigidbodyCollisionDelegate OnPreRigidbodyCollision;
+    public OnPreTileCollisionDelegate OnPreTileCollision;
+    public Action<CollisionData> OnRigidbodyCollision;
+    public Action<CollisionData> OnTileCollision;
+    public Action<CollisionData> OnCollision;
+    public OnTriggerDelegate OnTriggerCollision;
+    public bool CanCarry;
+    public MovementRestrictorDelegate MovementRestrictor;
+    public Position m_position;
+    public Position Position { get { return m_position; } set { m_position = value; } }
+
+    public void RegisterTemporaryCollisionException(SpeculativeRigidbody otherRigidbody, float arg1) { }
+    public bool ReflectProjectiles;
+}
+
+public class PixelCollider
+{
+    public bool this[int x, int y] { get { return false; } }
+
+    public IntVector2 LowerLeft;
+    public IntVector2 UpperRight;
+    public bool Enabled;
+    public Vector2 UnitBottomLeft;
+    public Vector2 UnitTopRight;
+    public int ManualWidth;
+    public int ManualHeight;
+    public int ManualOffsetX;
+    public int ManualOffsetY;
+    public bool IsTrigger;
+    public CollisionLayer CollisionLayer;
+    public bool CanCollideWith(PixelCollider playerCollider, bool arg1) { return default(bool); }
+    public bool Overlaps(PixelCollider playerCollider) { return default(bool); }
+    public int CollisionLayerIgnoreOverride;
+    public tk2dSprite Sprite;
+    public void Regenerate(Transform transform, bool updateCollidersOnRotation, bool updateCollidersOnScale) { }
+    public Vector2 UnitCenter;
+    public int Width;
+    public int Height;
+    public int MinX;
+    public int MinY;
+    public int MaxY;
+    public int MaxX;
+    public float UnitTop;
+    public float UnitLeft;
+    public float UnitRight;
+    public float UnitBottom;
+    public Vector2 UnitDimensions;
+
+    public enum PixelColliderGeneration
+    {
+        Manual,
+    }
+    public bool CollisionLayerCollidableOverride;
+    public PixelColliderGeneration ColliderGenerationMode;
+    public bool BagleUseFirstFrameOnly;
+    public string SpecifyBagelFrame;
+    public int BagelColliderNumber;
+    public int ManualDiameter;
+    public int ManualLeftX;
+    public int ManualLeftY;
+    public int ManualRightX;
+    public int ManualRightY;
+    public List<TriggerCollisionData> TriggerCollisions = new List<TriggerCollisionData>();
+
+    public Vector3 UnitTopCenter;
+
+    public Vector2 UnitBottomCenter;
+}
+
+public class LinearCastResult
+{
+}
+
+public class CollisionData : LinearCastResult
+{
+    public Vector2 Contact;
+    public SpeculativeRigidbody OtherRigidbody;
+    public SpeculativeRigidbody MyRigidbody;
+    public Vector2 Normal;
+    public PixelCollider OtherPixelCollider;
+    public PixelCollider MyPixelCollider;
+
+    public static ObjectPool<CollisionData> Pool = new ObjectPool<CollisionData>();
+    public IntVector2 NewPixelsToMove;
+}
+
+public class KnockbackDoer : BraveBehaviour
+{
+    public void ApplyKnockback(Vector2 direction, float knockbackForcePlayers, bool arg2) { }
+    public void SetImmobile(bool arg0, string coopDownInput) { }
+    public void ApplySourcedKnockback(Vector2 arg0, float strength, GameObject gameObject, bool arg3) { }
+    public float deathMultiplier;
+    public float weight;
+
+    public void TriggerTemporaryKnockbackInvulnerability(float arg0) { }
+}
+
+public class ActiveKnockbackData
+{
+}
+
+public class PlayerStats : BraveBehaviour
+{
+    public static int GetTotalCurse() { return default(int); }
+    public List<float> StatValues;
+
+    public enum StatType
+    {
+        Health,
+        Curse,
+        DamageToBosses,
+        AdditionalBlanksPerFloor,
+    }
+    public float GetStatValue(StatType stat) { return 0f; }
+    public static float GetTotalEnemyProjectileSpeedMultiplier() { return 1f; }
+    public List<float> BaseStatValues = new List<float>();
+
+    public void RecalculateStats(PlayerController player, bool arg1, bool arg2) { }
+    public float MovementSpeed;
+
+    public int NumBlanksPerFloorCoop;
+    public int NumBlanksPerFloor;
+}
+
+public class StatModifier
+{
+    public float amount;
+    public ModifyMethod modifyType;
+    public PlayerStats.StatType statToBoost;
+    public bool isMeatBunBuff;
+    public bool ignoredForSaveData;
+
+    public enum ModifyMethod
+    {
+        ADDITIVE,
+        MULTIPLICATIVE,
+    }
+}
+
+public class PlayerHandController : BraveBehaviour
+{
+    public float handHeightFromGun;
+
+    public Transform attachPoint;
+}
+
+public enum PlayerInputState
+{
+    AllInput,
+    OnlyMovement,
+    NoMovement,
+    NoInput,
+}
+
+[Flags]
+public enum CoreDamageTypes
+{
+    None = 0,
+    Void = 1,
+    Fire = 2,
+    Poison = 4,
+    Water = 8,
+    Ice = 16,
+    Electric = 32,
+}
+
+public enum DamageCategory
+{
+    Normal,
+    Environment,
+    BossStomp,
+    BlackBullet,
+    Unstoppable,
+}
+
+public interface IPlayerInteractable
+{
+    float GetOverrideMaxDistance();
+    float GetDistanceToPoint(Vector2 position);
+}
+
+public struct Position
+{
+    public Vector2 UnitPosition;
+
+    public Position(Vector2 unitPosition)
+    {
+        UnitPosition = unitPosition;
+    }
+
+    public float UnitX { get { return UnitPosition.x; } set { UnitPosition.x = value; } }
+    public float UnitY { get { return UnitPosition.y; } set { UnitPosition.y = value; } }
+}
+
+public enum CollisionLayer
+{
+    PlayerCollider,
+    EnemyHitBox,
+    PlayerHitBox,
+    HighObstacle,
+    LowObstacle,
+    EnemyCollider,
+    BulletBlocker,
+    Trap,
+    PlayerBlocker,
+}
+
+public interface IAttackBehaviorGroup
+{
+    int Count { get; }
+    AttackBehaviorBase GetAttackBehavior(int index);
+}
+
+public class ObjectPool<T> where T : class, new()
+{
+    private readonly Stack<T> m_free = new Stack<T>();
+
+    public T Allocate()
+    {
+        return m_free.Count > 0 ? m_free.Pop() : new T();
+    }
+
+    public void Free(ref T item)
+    {
+        if (item != null) m_free.Push(item);
+        item = null;
+    }
+}
+
+public enum ColliderType
+{
+    None,
+    HitBox,
+    Ground,
+}

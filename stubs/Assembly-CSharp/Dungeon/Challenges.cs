@@ -1,0 +1,133 @@
+// Stand-in for the game's assembly (Assembly-CSharp): challenge mode (the manager and its modifiers).
+// Plain state holders; no game logic.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Dungeonator;
+using UnityEngine;
+
+public class ChallengeModifier : BraveBehaviour
+{
+    public dfSprite IconSprite;
+    public dfLabel IconLabel;
+    public bool IconShattered;
+
+    public void ShatterIcon(GameObject burstClip) { IconShattered = true; }
+}
+
+public enum ChallengeModeType { None, ChallengeMode, ChallengeMegaMode, GunslingKingTemporary }
+
+public class ChallengeDataEntry
+{
+    public ChallengeModifier challenge;
+}
+
+public class BossChallengeData
+{
+    public string[] BossGuids = new string[0];
+    public List<ChallengeModifier> Modifiers = new List<ChallengeModifier>();
+}
+
+public class ChallengeFloorData
+{
+    public GlobalDungeonData.ValidTilesets floorID;
+    public int minChallenges;
+    public int maxChallenges;
+}
+
+public class ChallengeManager : BraveBehaviour
+{
+    private static ChallengeManager m_instance;
+    private static ChallengeModeType m_challengeModeType;
+
+    public static ChallengeManager Instance
+    {
+        get { return m_instance; }
+    }
+
+    public static ChallengeModeType ChallengeModeType
+    {
+        get { return m_challengeModeType; }
+        set { m_challengeModeType = value; }
+    }
+
+    public static bool CHALLENGE_MODE_ACTIVE { get { return m_challengeModeType != ChallengeModeType.None; } }
+
+    public ChallengeModeType ChallengeMode;
+    public List<ChallengeModifier> ActiveChallenges = new List<ChallengeModifier>();
+    public List<ChallengeDataEntry> PossibleChallenges = new List<ChallengeDataEntry>();
+    public List<BossChallengeData> BossChallenges = new List<BossChallengeData>();
+    public List<ChallengeFloorData> FloorData = new List<ChallengeFloorData>();
+    public RoomHandler GunslingTargetRoom;
+    public GameObject ChallengeBurstClip;
+    public string ChallengeInSFX;
+
+    public bool SuppressChallengeStart { get; set; }
+
+    private void Start() { m_instance = this; }
+
+    private void Update() { }
+
+    private void OnDestroy() { if (m_instance == this) m_instance = null; }
+
+    private void EnteredCombat() { }
+
+    private void CleanupChallenges(RoomHandler room) { ActiveChallenges.Clear(); }
+
+    public void ForceStop() { ActiveChallenges.Clear(); }
+
+    private void TriggerNewChallenges(RoomHandler room) { }
+
+    private IEnumerator HandleNewChallengeAnnouncements()
+    {
+        yield return null;
+    }
+}
+
+public class ChainLightningModifier : BraveBehaviour
+{
+    public GameObject LinkVFXPrefab;
+    public Projectile ForcedLinkProjectile;
+    public Projectile BackLinkProjectile;
+    public bool DamagesPlayers;
+
+    private void ApplyLinearDamage(Vector2 p1, Vector2 p2) { }
+
+    private void ClearLink() { }
+
+    private void UpdateLinkToProjectile(Projectile targetProjectile) { }
+}
+
+public class CircleBurstChallengeModifier : ChallengeModifier
+{
+    public GameObject tellVFX;
+    public GameObject ChainLightningVFX;
+    private List<ChainLightningModifier> m_clms = new List<ChainLightningModifier>();
+
+    private IntVector2? GetAppropriateSpawnPointForChallengeBurst(RoomHandler room, float tooCloseRadius, float tooFarRadius)
+    {
+        return room != null ? (IntVector2?)room.GetCenterCell() : null;
+    }
+
+    private void OnBulletCreated(Projectile obj) { }
+}
+
+public class CursePotChallengeModifier : ChallengeModifier
+{
+    public DungeonPlaceable CursePot;
+    public int RoughAreaPerCursePot = 50;
+
+    private void Start() { }
+}
+
+public class DodgeRollGameSpeedChallengeModifier : ChallengeModifier
+{
+    public float SpeedGain = 0.05f;
+    public float SpeedMax = 1.5f;
+    public float BossSpeedGain = 0.025f;
+    public float BossSpeedMax = 1.25f;
+
+    private void OnDodgeRoll(PlayerController player, Vector2 dodgeDir) { }
+
+    private void OnDestroy() { }
+}

@@ -1,0 +1,292 @@
+// Stand-in for the game's assembly (Assembly-CSharp): placeable environment pieces (lights, mushrooms, arcade room,
+// traps, statues, braziers, columns). Plain state holders; no game logic.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Dungeonator;
+using HutongGames.PlayMaker;
+using UnityEngine;
+
+public class DungeonPlaceableBehaviour : BraveBehaviour
+{
+    public int placeableWidth = 1;
+    public int placeableHeight = 1;
+    private RoomHandler m_parentRoom;
+
+    private IntVector2? m_placedPosition;
+
+    public IntVector2 PlacedPosition
+    {
+        get { return m_placedPosition ?? new IntVector2(Mathf.FloorToInt(transform.position.x), Mathf.FloorToInt(transform.position.y)); }
+        set { m_placedPosition = value; }
+    }
+
+    public float GetOverrideMaxDistance() { return -1f; }
+
+    public virtual float GetDistanceToPoint(Vector2 point)
+    {
+        return Vector2.Distance(point, (Vector2)transform.position);
+    }
+
+    public GameObject InstantiateObject(RoomHandler targetRoom, IntVector2 loc, bool deferConfiguration = false)
+    {
+        GameObject result = UnityEngine.Object.Instantiate(gameObject);
+        result.transform.position = loc.ToVector3();
+        return result;
+    }
+
+    public GameObject InstantiateObjectOnlyActors(RoomHandler targetRoom, IntVector2 loc, bool deferConfiguration = false)
+    {
+        return InstantiateObject(targetRoom, loc, deferConfiguration);
+    }
+
+    public RoomHandler GetAbsoluteParentRoom()
+    {
+        if (m_parentRoom == null && GameManager.HasInstance && GameManager.Instance.Dungeon != null && GameManager.Instance.Dungeon.data != null)
+            m_parentRoom = GameManager.Instance.Dungeon.data.GetAbsoluteRoomFromPosition(PlacedPosition);
+        return m_parentRoom;
+    }
+}
+
+public class AdditionalBraveLight : BraveBehaviour
+{
+    public Color32 LightColor = new Color32(255, 255, 255, 255);
+    public float LightIntensity = 1f;
+    public float LightRadius = 1f;
+    public bool UsesCustomMaterial;
+    public Material CustomLightMaterial;
+
+    public void Initialize() { }
+}
+
+public class AlarmMushroom : DungeonPlaceableBehaviour
+{
+    public GameObject TriggerVFX;
+    public bool m_triggered;
+
+    public IEnumerator Trigger()
+    {
+        m_triggered = true;
+        yield break;
+    }
+
+    public void DestroyMushroom() { }
+}
+
+public class AppliesGoopDoerModifier : BraveBehaviour
+{
+    public GoopDefinition goopDefinitionToUse;
+    public float goopRadius = 1f;
+    public bool IsSynergyContingent;
+    public CustomSynergyType SynergyToCheck;
+
+    private void HandleHitEnemy(Projectile obj, SpeculativeRigidbody enemy, bool killedEnemy) { }
+}
+
+public class ArkController : BraveBehaviour
+{
+    public static bool IsResettingPlayers;
+
+    public GameObject GunPrefab;
+    public tk2dSpriteAnimator LidAnimator;
+    public List<Transform> ParallaxTransforms = new List<Transform>();
+    public GameObject m_heldPastGun;
+
+    public void Interact(PlayerController interactor) { }
+
+    public void OnEnteredRange(PlayerController interactor) { }
+
+    private void ResetPlayers(bool isGunslingerPast = false) { }
+}
+
+public class ArtfulDodgerGunController : BraveBehaviour
+{
+    private Projectile m_lastProjectile;
+    private RoomHandler m_startRoom;
+
+    private void Start() { }
+
+    private void Update() { }
+
+    private IEnumerator HandleDelayedReward()
+    {
+        yield return null;
+    }
+}
+
+public class ArtfulDodgerRoomController : DungeonPlaceableBehaviour
+{
+    public PlayerController gamePlayingPlayer;
+    public int NumberShots = 3;
+    public int NumberBounces = 1;
+    private bool m_isActive;
+    private bool m_hasGivenReward;
+    private PlayMakerFSM m_fsm;
+    private List<ArtfulDodgerTargetController> m_targets = new List<ArtfulDodgerTargetController>();
+    private List<ArtfulDodgerCameraManipulator> m_cameraZones = new List<ArtfulDodgerCameraManipulator>();
+
+    public bool Completed { get { return m_hasGivenReward; } }
+
+    public void Activate(Fsm sourceFsm) { m_isActive = true; }
+
+    public IEnumerator HandleReward()
+    {
+        m_hasGivenReward = true;
+        yield break;
+    }
+
+    public void DoHandleReward() { StartCoroutine(HandleReward()); }
+
+    private void LateUpdate() { }
+
+    private void HandleArcadeMusicEvents(PlayerController p) { }
+}
+
+public class ArtfulDodgerTargetController : DungeonPlaceableBehaviour
+{
+    public bool IsBroken;
+    public Renderer ShadowRenderer;
+    public GameObject Sparkles;
+}
+
+public class BasicTrapController : DungeonPlaceableBehaviour
+{
+    public enum TriggerMethod { SpecRigidbody, PlaceableFootprint, Timer, Script }
+    public enum DamageMethod { SpecRigidbody, PlaceableFootprint, OnTrigger }
+    public enum State { Ready, Triggered, Active, Resetting }
+
+    public TriggerMethod triggerMethod;
+    public DamageMethod damageMethod;
+    public bool damagesFlyingPlayers;
+    public State m_state;
+    private float m_stateTimer;
+    private float m_triggerTimer;
+    private float m_disabledTimer;
+
+    protected State state
+    {
+        get { return m_state; }
+        set { m_state = value; }
+    }
+
+    private void Awake() { }
+
+    private void Start() { }
+
+    private void Update() { }
+
+    public void Trigger() { TriggerTrap(null); }
+
+    public void TemporarilyDisableTrap(float duration) { m_disabledTimer = duration; }
+
+    protected void TriggerTrap(SpeculativeRigidbody target) { state = State.Triggered; }
+
+    protected SpeculativeRigidbody GetPlayerRigidbodyInFootprint() { return null; }
+
+    protected void Damage(SpeculativeRigidbody rigidbody) { }
+}
+
+public class BossLightHelper : BraveBehaviour
+{
+    private HealthHaver m_bossHealth;
+    private Light m_light;
+    private AdditionalBraveLight m_lightHelper;
+    private Quaternion m_startRotation;
+    private float m_startIntensity;
+
+    private void Start() { }
+}
+
+public class BossStatueController : DungeonPlaceableBehaviour
+{
+    public GameObject landVfx;
+    public GameObject attackVfx;
+}
+
+public class BossStatueDeathController : BraveBehaviour
+{
+    private void OnDestroy() { }
+}
+
+public class BossStatuesIntroDoer : BraveBehaviour
+{
+    public List<GameObject> eyeVfx = new List<GameObject>();
+    public bool IsIntroFinished;
+}
+
+public class BossTriggerZone : BraveBehaviour
+{
+    public bool HasTriggered;
+    public RoomHandler ParentRoom;
+}
+
+public class BrazierController : DungeonPlaceableBehaviour, IPlayerInteractable
+{
+    public DirectionalAnimation directionalAnimationInfo;
+    public DirectionalAnimation directionalBreakAnims;
+    public string BreakAnimName;
+    public GoopDefinition goop;
+    public float goopLength = 5f;
+    public float goopWidth = 2f;
+    public float goopTime = 1f;
+    public Vector2 m_cachedFlipVector;
+    public float m_flipTime;
+    public bool m_flipped;
+}
+
+public class BreakableColumn : DungeonPlaceableBehaviour
+{
+    public enum State { Default, Damaged, Destroyed }
+
+    public string damagedSprite;
+    public string destroyedSprite;
+    private State m_state;
+
+    private void SpawnFlakes() { }
+}
+
+public class BreakableObject : BraveBehaviour
+{
+    public void Break() { }
+}
+
+public class BlobulinAmmoChallengeModifier : ChallengeModifier
+{
+    public string SpawnTargetGuid;
+    public float SafeRadius = 3f;
+    public float CooldownBetweenSpawns = 1f;
+
+    private void HandleProjectileDeath(Projectile obj) { }
+
+    private void Update() { }
+}
+
+public class BooRoomChallengeModifier : ChallengeModifier
+{
+    public float ConeAngle = 45f;
+
+    private void Update() { }
+}
+
+public class BreakableProjectileChallengeModifier : ChallengeModifier
+{
+    public bool AimAtPlayer;
+
+    private void Start() { }
+
+    private void OnDestroy() { }
+
+    private void HandleBroken(MinorBreakable mb) { }
+
+    private void FireBullet(Vector2 position) { }
+}
+
+public class BoomerangProjectile : Projectile
+{
+    public float StunDuration = 1f;
+    private PlayerController throwerPlayer;
+
+    private void GatherTargetEnemies() { }
+
+    protected void HandleRigidbodyCollision(CollisionData rigidbodyCollision) { }
+}

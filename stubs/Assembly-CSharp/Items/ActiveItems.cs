@@ -1,0 +1,481 @@
+// Stand-in for the game's assembly (Assembly-CSharp): active items and the objects they throw or spawn.
+// Plain types holding state; no game logic. Members are written from their callers in the plug-in.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using Dungeonator;
+
+public class ActiveShieldItem : PlayerItem
+{
+    public float MaxShieldTime;
+
+    private void PreventBulletCollisions(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider)
+    {
+    }
+}
+
+public class ActiveSummonItem : PlayerItem
+{
+    public float Lifespan;
+    private GameObject m_extantCompanion;
+
+    public override bool CanBeUsed(PlayerController user)
+    {
+        return true;
+    }
+
+    private IEnumerator HandleLifespan(GameObject summonedObject, PlayerController owner)
+    {
+        yield return null;
+    }
+}
+
+public class AffectEnemiesInRadiusItem : PlayerItem
+{
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class RadialCharmItem : AffectEnemiesInRadiusItem
+{
+    public bool DoCharm;
+    public GameActorCharmEffect CharmEffect;
+    public float EffectRadius;
+    public GameObject OnTargetEffectVFX;
+    public bool HasProjectileSynergy;
+    public CustomSynergyType ProjectileSynergyRequired;
+    public ProjectileVolleyData SynergyVolley;
+}
+
+public class AffectEnemiesInRoomItem : PlayerItem
+{
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class ShrinkEnemiesInRoomItem : AffectEnemiesInRoomItem
+{
+    public bool AffectsBosses;
+    public bool DepixelatesTargets;
+    public float DamageMultiplier;
+    public Vector2 TargetScale;
+    public float ShrinkTime;
+    public float HoldTime;
+    public float RegrowTime;
+}
+
+public class BombCompanionAppItem : PlayerItem
+{
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class CardboardBoxItem : PlayerItem
+{
+    public GameObject prefabToAttachToPlayer;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+
+    private bool CanAnyBossSee(PlayerController user)
+    {
+        return false;
+    }
+}
+
+public class ChestTeleporterItem : PlayerItem
+{
+    public GameObject TeleportVFX;
+    private List<CachedChestData> m_chestos = new List<CachedChestData>();
+    private bool m_isSpawning;
+
+    public static RoomHandler FindBossFoyer()
+    {
+        return null;
+    }
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+
+    private void HandleNewFloorLoaded(PlayerController player)
+    {
+    }
+
+    private IEnumerator LaunchChestSpawns()
+    {
+        yield return null;
+    }
+
+    public override void MidGameDeserialize(List<object> data)
+    {
+    }
+}
+
+public class ConsumableStealthItem : PlayerItem
+{
+}
+
+public class CorpseExplodeActiveItem : PlayerItem
+{
+    public ExplosionData CorpseExplosionData;
+    public GameObject ShieldForCrisisStoneSynergy;
+}
+
+public class DamageEnemiesInRadiusItem : PlayerItem
+{
+    public float EffectRadius;
+    public float Damage;
+    public bool PreventsReinforcements;
+    public GameObject OnTargetEffectVFX;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class DirectionalAttackActiveItem : PlayerItem
+{
+    public bool doesBarrage;
+    public int BarrageColumns;
+    public float barrageRadius;
+    public float delayBetweenStrikes;
+    public float startDistance;
+    public float attackLength;
+    public float initialWidth;
+    public float finalWidth;
+    public ExplosionData barrageExplosionData;
+    public bool doesGoop;
+    public GoopDefinition goopDefinition;
+    private bool m_isDoingBarrage;
+
+    private void DoActiveEffect(PlayerController user)
+    {
+    }
+}
+
+public class EmptyBottleItem : PlayerItem
+{
+    public enum EmptyBottleContents
+    {
+        SOULS,
+    }
+
+    public EmptyBottleContents Contents;
+    public float SoulDamage;
+    public GameObject OnBurstDamageVFX;
+
+    public override bool CanBeUsed(PlayerController user)
+    {
+        return true;
+    }
+
+    private bool BottleFullCanBeConsumed(PlayerController user)
+    {
+        return false;
+    }
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class EscapeRopeItem : PlayerItem
+{
+}
+
+public class FoldingTableItem : PlayerItem
+{
+    public FlippableCover TableToSpawn;
+}
+
+public class FortuneFavorItem : PlayerItem
+{
+    public float duration;
+    public float pushRadius;
+    public float secondRadius;
+    public float finalRadius;
+    public float pushStrength;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class GrapplingHookItem : PlayerItem
+{
+    public float DamageToEnemies;
+    public float EnemyKnockbackForce;
+}
+
+public class HealPlayerItem : PlayerItem
+{
+    public float healingAmount;
+    public bool HealsBothPlayers;
+    public bool DoesRevive;
+    public bool HasHealingSynergy;
+    public bool ProvidesTemporaryDamageBuff;
+    public bool IsOrange;
+}
+
+public class IronCoinItem : PlayerItem
+{
+    public GameObject OnUsedVFX;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+
+    private IEnumerator SlaughterRoom(RoomHandler room)
+    {
+        yield return null;
+    }
+}
+
+public class JetpackItem : PlayerItem
+{
+    private GameObject instanceJetpack;
+
+    private void Update()
+    {
+    }
+
+    private void DoActiveEffect(PlayerController user)
+    {
+    }
+}
+
+public class MagazineRackItem : PlayerItem
+{
+    public GameObject MagazineRackPrefab;
+    private GameObject m_instanceRack;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class MonsterBallItem : PlayerItem
+{
+    public GameActorCharmEffect CharmEffect;
+}
+
+public class PaydayDrillItem : PlayerItem
+{
+    public GameObject DrillVFXPrefab;
+    public VFXPool DisappearDrillPoof;
+    public IntVector2 GenericFallbackCombatRoom;
+    private static readonly string[] c_rewardRoomObjects = new string[0];
+    private bool m_inEffect;
+    private Vector3 m_baseChestOffset;
+    private Vector3 m_largeChestOffset;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+
+    public override bool CanBeUsed(PlayerController user)
+    {
+        return true;
+    }
+
+    private IEnumerator HandleSeamlessTransitionToCombatRoom(RoomHandler sourceRoom, Chest sourceChest)
+    {
+        yield return null;
+    }
+
+    private IEnumerator HandleTransitionToFallbackCombatRoom(RoomHandler sourceRoom, Chest sourceChest)
+    {
+        yield return null;
+    }
+
+    private void ExpandRoom(RoomHandler room)
+    {
+    }
+
+    private void ShrinkRoom(RoomHandler room)
+    {
+    }
+
+    private void MoveObjectBetweenRooms(Transform foundObject, RoomHandler fromRoom, RoomHandler toRoom)
+    {
+    }
+}
+
+public class ReflectShieldPlayerItem : PlayerItem
+{
+    private void OnPreCollision(SpeculativeRigidbody myRigidbody, PixelCollider myCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherCollider)
+    {
+    }
+}
+
+public class RelodestoneItem : PlayerItem
+{
+    public float duration;
+    public float EffectRadius;
+    public float GravitationalForce;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+
+    private void OnItemSwitched(PlayerController user)
+    {
+    }
+
+    private void OnPreDrop(PlayerController user)
+    {
+    }
+}
+
+public class RemoteMineItem : PlayerItem
+{
+    public GameObject objectToSpawn;
+
+    private void DoActiveEffect(PlayerController user)
+    {
+    }
+}
+
+public class SenseOfDirectionItem : PlayerItem
+{
+    public GameObject arrowVFX;
+
+    public static List<RoomHandler> FindPathBetweenNodes(RoomHandler origin, RoomHandler target, List<RoomHandler> allRooms)
+    {
+        return new List<RoomHandler>();
+    }
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class SpawnObjectPlayerItem : PlayerItem
+{
+    public GameObject objectToSpawn;
+    public GameObject SynergyObjectToSpawn;
+    public GameObject spawnedPlayerObject;
+    public string enemyGuidToSpawn;
+    public float tossForce;
+    public bool IsCigarettes;
+    public bool IsKageBunshinItem;
+    public bool SpawnRadialCopies;
+    public bool HasOverrideSynergyItem;
+    public bool RequireEnemiesInRoom;
+
+    public override bool CanBeUsed(PlayerController user)
+    {
+        return true;
+    }
+
+    protected void DoSpawn(PlayerController user, float angleFromAim)
+    {
+    }
+}
+
+public class SpiceItem : PlayerItem
+{
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class SupplyDropItem : PlayerItem
+{
+    public GenericLootTable itemTableToUse;
+    public CustomSynergyType improvementSynergy;
+    public GenericLootTable synergyItemTableToUse01;
+    public GenericLootTable synergyItemTableToUse02;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+}
+
+public class TargetedAttackPlayerItem : PlayerItem
+{
+    public ExplosionData strikeExplosionData;
+    public float maxDistance;
+    public bool doesGoop;
+    public GoopDefinition goopDefinition;
+    public float goopRadius;
+    public bool TransmogrifySurvivors;
+    public float TransmogrifyChance;
+    public float TransmogrifyRadius;
+    public string TransmogrifyTargetGuid;
+
+    private void DoActiveEffect(PlayerController user)
+    {
+    }
+}
+
+public class TeleporterPrototypeItem : PlayerItem
+{
+    public float ChanceToGoToNextFloor;
+    public float ChanceToGoToEyeballRoom;
+    public float ChanceToGoToSpecialRoom;
+    public float ChanceToGoToBossFoyer;
+    public float ChanceToGoToSecretFloor;
+
+    private void PlayTeleporterEffect(PlayerController p)
+    {
+    }
+
+    private void TelefragRandomEnemy(RoomHandler room)
+    {
+    }
+
+    private void TelefragRoom(RoomHandler room)
+    {
+    }
+}
+
+public class CigaretteItem : BraveBehaviour
+{
+    public GameObject smokeSystem;
+
+    private void OnBounced(DebrisObject obj)
+    {
+    }
+}
+
+public class ThrownGoopItem : BraveBehaviour
+{
+    public GoopDefinition goop;
+
+    private void OnBounced(DebrisObject obj)
+    {
+    }
+}
+
+public class StunEnemiesInRoomItem : BraveBehaviour
+{
+    public float StunDuration;
+    public bool DoChaffParticles;
+    public bool AllowStealing;
+
+    private void OnHitGround(DebrisObject obj)
+    {
+    }
+}
+
+public class EmergencyCrateController : BraveBehaviour
+{
+}
+
+public class InputGuidedProjectile : Projectile
+{
+    public float dumbfireTime;
+    public float m_dumbfireTimer;
+    public float trackingSpeed;
+
+    protected void Move()
+    {
+    }
+}

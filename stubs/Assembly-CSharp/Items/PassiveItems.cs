@@ -1,0 +1,538 @@
+// Stand-in for the game's assembly (Assembly-CSharp): passive items.
+// Plain types holding state; no game logic. Members are written from their callers in the plug-in.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using Dungeonator;
+
+public class AmazingChestAheadItem : PassiveItem
+{
+    public override void Pickup(PlayerController player)
+    {
+        base.Pickup(player);
+    }
+
+    public override DebrisObject Drop(PlayerController player)
+    {
+        return base.Drop(player);
+    }
+
+    private void OnDestroy()
+    {
+    }
+}
+
+public class BankBagItem : PassiveItem
+{
+    public static float cachedCoinLifespan;
+
+    public override void Pickup(PlayerController player)
+    {
+        base.Pickup(player);
+    }
+
+    public override DebrisObject Drop(PlayerController player)
+    {
+        return base.Drop(player);
+    }
+
+    private void OnDestroy()
+    {
+    }
+}
+
+public class BankMaskItem : PassiveItem
+{
+}
+
+public class BattleStandardItem : PassiveItem
+{
+    public static float BattleStandardCompanionDamageMultiplier = 1f;
+    public GameObject OverheadVFXSprite;
+}
+
+public class BilliardsStickItem : PassiveItem
+{
+    private void HandleHitEnemyHitEnemy(SpeculativeRigidbody enemyRigidbody)
+    {
+    }
+}
+
+public class BlankModificationItem : PassiveItem
+{
+    public bool MakeBlankDealDamage;
+    public float BlankDamage;
+    public float BlankDamageRadius;
+    public float BlankForceMultiplier;
+    public float BlankStunTime;
+    public bool BlankReflectsEnemyBullets;
+    public float RegainAmmoFraction;
+}
+
+public class BlinkPassiveItem : PassiveItem
+{
+}
+
+public class BulletArmorItem : PassiveItem
+{
+}
+
+public class BulletStatusEffectItem : PassiveItem
+{
+    public bool AppliesCharm;
+    public bool AppliesDamageOverTime;
+    public bool AppliesFire;
+    public bool AppliesFreeze;
+    public bool AppliesSpeedModifier;
+    public bool AppliesTransmog;
+    public GameActorCharmEffect CharmModifierEffect;
+    public GameActorFireEffect FireModifierEffect;
+    public GameActorFreezeEffect FreezeModifierEffect;
+    public GameActorHealthEffect HealthModifierEffect;
+    public GameActorSpeedEffect SpeedModifierEffect;
+    public string TransmogTargetGuid;
+
+    private void PostProcessBeamTick(BeamController beam, SpeculativeRigidbody hitRigidbody, float tickRate)
+    {
+    }
+}
+
+public class CathedralCrestItem : PassiveItem
+{
+}
+
+public class ChaosBulletsItem : PassiveItem
+{
+    public float FreezeModifierWeight;
+    public float PoisonModifierWeight;
+    public float BurnModifierWeight;
+    public float TransmogrifyModifierWeight;
+    public GameActorCharmEffect CharmModifierEffect;
+    public GameActorFireEffect FireModifierEffect;
+    public GameActorFreezeEffect FreezeModifierEffect;
+    public GameActorHealthEffect HealthModifierEffect;
+    public GameActorSpeedEffect SpeedModifierEffect;
+    public string TransmogTargetGuid;
+
+    private void PostProcessBeamTick(BeamController beam, SpeculativeRigidbody hitRigidbody, float tickRate)
+    {
+    }
+}
+
+public class CheeseWheelItem : PassiveItem
+{
+    public float BossContactDamage;
+    public GameObject TransformationVFX;
+
+    private IEnumerator HandleDuration()
+    {
+        yield return null;
+    }
+
+    private void HandleRigidbodyCollision(CollisionData rigidbodyCollision)
+    {
+    }
+}
+
+public class ChestBrokenImprovementItem : PassiveItem
+{
+}
+
+public class CompanionItem : PassiveItem
+{
+    public string CompanionGuid;
+    public string DisplayName;
+    public GameObject ExtantCompanion;
+    public PlayerOrbitalItem OverridePlayerOrbitalItem;
+    public bool BabyGoodMimicOrbitalOverridden;
+}
+
+public class ContentTeaserItem : PassiveItem
+{
+}
+
+public class CoopPassiveItem : PassiveItem
+{
+}
+
+public class DownwellBootsItem : PassiveItem
+{
+    public ExplosionData BlastBootsExplosion;
+    public GameObject downwellAfterimage;
+    private float m_cooldown;
+
+    public override void Pickup(PlayerController player)
+    {
+        base.Pickup(player);
+    }
+
+    private void OnRollStarted(PlayerController player, Vector2 direction)
+    {
+    }
+}
+
+public class EnemyBulletSpeedItem : PassiveItem
+{
+    public float percentageSpeedReduction;
+}
+
+public class ExtraLifeItem : PassiveItem
+{
+    public enum ExtraLifeMode
+    {
+        DARK_SOULS,
+    }
+
+    public static GameObject LastActivatedBonfire;
+    public ExtraLifeMode extraLifeMode;
+    public GameObject BonfireSynergyBonfire;
+
+    private void Update()
+    {
+    }
+}
+
+public class GundromedaStrain : PassiveItem
+{
+    public float percentageHealthReduction;
+}
+
+public class GungeonEggItem : PassiveItem
+{
+    public string GudetamaGuid;
+    public bool m_isBroken;
+    public int m_numberElapsedFloors;
+
+    public void HatchToDragun()
+    {
+    }
+
+    private void CreateRewardItem()
+    {
+    }
+
+    private void HandleTriggerCollision(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData)
+    {
+    }
+}
+
+public class KiPulseItem : PassiveItem
+{
+    public float DetectionRadius;
+    public bool IsOnCooldown;
+
+    private void HandleRollFrame(PlayerController player)
+    {
+    }
+}
+
+public class KnifeShieldItem : PassiveItem
+{
+}
+
+public class MachoBraceItem : PassiveItem
+{
+}
+
+public class MetronomeItem : PassiveItem
+{
+}
+
+public class MimicRingItem : PassiveItem
+{
+}
+
+public class MimicToothNecklaceItem : PassiveItem
+{
+}
+
+public class MulticompanionItem : PassiveItem
+{
+}
+
+public class OnDamagedPassiveItem : PassiveItem
+{
+    public bool DoesDamageToEnemiesInRoom;
+    public float DamageToEnemiesInRoom;
+    public bool DoesEffectOnArmorLoss;
+
+    private void PlayerTookDamage(float resultValue, float maxValue, CoreDamageTypes damageTypes, DamageCategory damageCategory, Vector2 damageDirection)
+    {
+    }
+}
+
+public class PassiveGooperItem : PassiveItem
+{
+    public enum Condition
+    {
+        OnDodgeRoll,
+    }
+
+    public class GooperSynergy
+    {
+        public GoopDefinition overrideGoopType;
+    }
+
+    public Condition condition;
+    public bool IsDegooperator;
+    public float goopRadius;
+    public GoopDefinition goopType;
+    public GooperSynergy[] Synergies;
+
+    private void DoGoop()
+    {
+    }
+}
+
+public class PassiveReflectItem : PassiveItem
+{
+    public static void ReflectBullet(Projectile p, bool retargetReflectedBullet, GameActor newOwner, float minReflectedBulletSpeed, float scaleModifier, float damageModifier, float spread)
+    {
+    }
+
+    public static int ReflectBulletsInRange(Vector2 centerPoint, float radius, bool retargetReflectedBullet, GameActor newOwner, float minReflectedBulletSpeed, float scaleModifier, float damageModifier, bool doPostProcessing)
+    {
+        return 0;
+    }
+
+    private void OnPreCollision(SpeculativeRigidbody myRigidbody, PixelCollider myCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherCollider)
+    {
+    }
+}
+
+public class PuzzleBoxItem : PassiveItem
+{
+    public bool ShouldUseRitualEveryUse;
+    public float DemonicRitualChance;
+    public string DevilEnemyGuid;
+    public string[] AdditionalEnemyGuids;
+    public float MaxEnemiesToSpawn;
+
+    private void CheckRitual(PlayerController player, bool isRitualUse)
+    {
+    }
+}
+
+public class RadialSlowItem : PassiveItem
+{
+    public float EffectRadius;
+    public float EffectTime;
+    public float InTime;
+    public float HoldTime;
+    public float OutTime;
+    public float MaxTimeModifier;
+}
+
+public class RagePassiveItem : PassiveItem
+{
+    public GameObject instanceVFX;
+    private PlayerController m_player;
+    private bool m_isRaged;
+
+    private IEnumerator HandleRage()
+    {
+        yield return null;
+    }
+
+    private void HandleReceivedDamage(PlayerController player)
+    {
+    }
+}
+
+public class RatBootsItem : PassiveItem
+{
+}
+
+public class RatPackItem : PassiveItem
+{
+    private void EatBullet(Projectile p)
+    {
+    }
+}
+
+public class RingOfResourcefulRatItem : PassiveItem
+{
+}
+
+public class RobotArmItem : PassiveItem
+{
+    public override void Pickup(PlayerController player)
+    {
+        base.Pickup(player);
+    }
+}
+
+public class RobotArmBalloonsItem : PassiveItem
+{
+    public GameObject BalloonAttachPrefab;
+
+    public override void Pickup(PlayerController player)
+    {
+        base.Pickup(player);
+    }
+
+    public void AttachBalloonToGameActor(GameActor target)
+    {
+    }
+}
+
+public class RobotUnlockTelevisionItem : PassiveItem
+{
+}
+
+public class SevenLeafCloverItem : PassiveItem
+{
+    public override void Pickup(PlayerController player)
+    {
+        base.Pickup(player);
+    }
+
+    public override DebrisObject Drop(PlayerController player)
+    {
+        return base.Drop(player);
+    }
+
+    private void OnDestroy()
+    {
+    }
+}
+
+public class SilencerItem : PlayerItem
+{
+}
+
+public class SpecialKeyItem : PassiveItem
+{
+    public enum SpecialKeyType
+    {
+        BOSS_KEY,
+        RESOURCEFUL_RAT_LAIR,
+    }
+
+    public SpecialKeyType keyType;
+}
+
+public class SpikedArmorItem : PassiveItem
+{
+    public bool HasIgniteSynergy;
+    public CustomSynergyType RequiredSynergy;
+    public GameActorFireEffect IgniteEffect;
+
+    private void HandleRigidbodyCollision(CollisionData rigidbodyCollision)
+    {
+    }
+}
+
+public class SunglassesItem : PassiveItem
+{
+    private void Update()
+    {
+    }
+}
+
+public class SuperhotItem : PassiveItem
+{
+    private void Update()
+    {
+    }
+}
+
+public class TableFlipItem : PassiveItem
+{
+    public bool TableStunsEnemies;
+    public float ChanceToStun;
+    public float StunDuration;
+    public float StunRadius;
+    public bool StunsAllEnemiesInRoom;
+    public bool TableHeat;
+    public float TableHeatDuration;
+    public float TableHeatRadius;
+    public float TableHeatSynergyRadius;
+    public GameActorEffect TableHeatEffect;
+    public GameActorEffect TableHeatSynergyEffect;
+
+    private void DoEffect(FlippableCover obj)
+    {
+    }
+
+    private IEnumerator HandleTimeSlowDuration()
+    {
+        yield return null;
+    }
+
+    private void HandleStunEffect()
+    {
+    }
+
+    private void HandleHeatEffects(FlippableCover table)
+    {
+    }
+
+    private void HandleRageEffect()
+    {
+    }
+
+    private void InternalForceBlank()
+    {
+    }
+}
+
+public class WingsItem : PassiveItem
+{
+    public bool IsCatThrone;
+    public GameActorEffect CatCharmEffect;
+    public List<string> CatThroneCharmGuids = new List<string>();
+    public GoopDefinition RollGoop;
+    public float RollGoopRadius;
+
+    private void Update()
+    {
+    }
+
+    private void DoGoop()
+    {
+    }
+}
+
+public class YellowChamberItem : PassiveItem
+{
+    public float ChanceToHappen;
+    public GameActorEffect CharmEffect;
+    public GameObject EraseVFX;
+    private PlayerController m_player;
+
+    private void OnEnteredCombat()
+    {
+    }
+}
+
+public class Bloodthirst : BraveBehaviour
+{
+    private int m_currentNumKills;
+    private int m_currentNumKillsRequired;
+
+    private void HandlePostRigidbodyMovement(SpeculativeRigidbody inRigidbody, Vector2 unitDelta, IntVector2 pixelDelta)
+    {
+    }
+}
+
+public class BloodthirstSettings
+{
+    public int NumKillsAddedPerHealthGained;
+    public float NumKillsRequiredCap;
+    public float Radius;
+    public float DamagePerSecond;
+}
+
+public class AuraItem : PassiveItem
+{
+    public float AuraRadius;
+    public float DamagePerSecond;
+    public bool DamageFallsOffInRadius;
+    public CoreDamageTypes damageTypes;
+
+    private void DoAura()
+    {
+    }
+}

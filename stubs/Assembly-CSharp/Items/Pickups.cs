@@ -1,0 +1,139 @@
+// Stand-in for the game's assembly (Assembly-CSharp): pickups on the floor (health, ammo, keys, soul piles) and their movers.
+// Plain types holding state; no game logic. Members are written from their callers in the plug-in.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using Dungeonator;
+
+public class HealthPickup : PickupObject
+{
+    public float healAmount;
+    public int armorAmount;
+    public GameObject healVFX;
+    public GameObject armorVFX;
+    private bool m_pickedUp;
+
+    public override void Pickup(PlayerController player)
+    {
+        m_pickedUp = true;
+    }
+
+    public void PrePickupLogic(SpeculativeRigidbody otherRigidbody)
+    {
+    }
+
+    public void OnTrigger(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData)
+    {
+    }
+
+    public void Interact(PlayerController interactor)
+    {
+    }
+}
+
+public class AmmoPickup : PickupObject
+{
+    public enum AmmoPickupMode
+    {
+    }
+
+    public AmmoPickupMode mode;
+    public bool pickedUp;
+    public GameObject pickupVFX;
+
+    public override void Pickup(PlayerController player)
+    {
+        pickedUp = true;
+    }
+}
+
+public class KeyBulletPickup : PickupObject
+{
+    public int numberKeyBullets = 1;
+    public bool IsRatKey;
+    private bool m_hasBeenPickedUp;
+
+    public override void Pickup(PlayerController player)
+    {
+        m_hasBeenPickedUp = true;
+    }
+}
+
+public class PileOfDarkSoulsPickup : PickupObject, IPlayerInteractable
+{
+    public float GetOverrideMaxDistance()
+    {
+        return -1f;
+    }
+
+    public float GetDistanceToPoint(Vector2 point)
+    {
+        return Vector2.Distance(point, (Vector2)transform.position);
+    }
+
+    public int TargetPlayerID = -1;
+    public int containedCurrency;
+    public List<PassiveItem> passiveItems = new List<PassiveItem>();
+    private bool m_pickedUp;
+
+    private void Start()
+    {
+    }
+
+    public override void Pickup(PlayerController player)
+    {
+        m_pickedUp = true;
+    }
+
+    public void ToggleItems(bool on)
+    {
+    }
+
+    private void OnDestroy()
+    {
+    }
+}
+
+public class NPCCellKeyItem : PickupObject
+{
+    public bool IsBeingDestroyed;
+    public bool RespawnsIfPitfall;
+    private bool m_pickedUp;
+
+    public override void Pickup(PlayerController player)
+    {
+        m_pickedUp = true;
+    }
+
+    public void DropLogic()
+    {
+    }
+
+    public void GetRidOfMinimapIcon()
+    {
+    }
+}
+
+public class PickupMover : BraveBehaviour
+{
+    private void Update()
+    {
+    }
+}
+
+public class GungeonMapItem : PassiveItem
+{
+    public override void Pickup(PlayerController player)
+    {
+        base.Pickup(player);
+    }
+}
+
+public class ItemBlueprintItem : PassiveItem
+{
+    public override void Pickup(PlayerController player)
+    {
+        base.Pickup(player);
+    }
+}

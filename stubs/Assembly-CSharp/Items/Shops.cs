@@ -1,0 +1,202 @@
+// Stand-in for the game's assembly (Assembly-CSharp): shops and their items.
+// Plain types holding state; no game logic. Members are written from their callers in the plug-in.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using Dungeonator;
+
+public class MidGameStaticShopData
+{
+    public float MainShopkeepStealChance;
+    public int MainShopkeepItemsStolen;
+    public bool EmptyFutureShops;
+    public bool HasDroppedSerJunkan;
+}
+
+public class BaseShopController : BraveBehaviour
+{
+    public enum AdditionalShopType
+    {
+        NONE,
+        GOOP,
+        BLANK,
+        KEY,
+        CURSE,
+        TRUCK,
+        FOYER_META,
+        BLACKSMITH,
+        RESRAT_SHORTCUT,
+    }
+
+    public enum ShopState
+    {
+    }
+
+    private static bool s_emptyFutureShops;
+
+    public AdditionalShopType baseShopType;
+    public bool IsBeetleMerchant;
+    public GameObject cat;
+    public PlayMakerFSM shopkeepFSM;
+    public Transform[] spawnPositions = new Transform[0];
+    public List<GameObject> shopItemsGroup2;
+    public Transform[] spawnPositionsGroup2 = new Transform[0];
+    public int ItemsStolen;
+    public bool WasCaughtStealing;
+    private RoomHandler m_room;
+    private ShopState m_state;
+    private float m_stealChance;
+    private bool m_capableOfBeingStolenFrom;
+
+    public ShopState State
+    {
+        get { return m_state; }
+        set { m_state = value; }
+    }
+
+    public float StealChance
+    {
+        get { return m_stealChance; }
+        set { m_stealChance = value; }
+    }
+
+    public Vector2 CenterPosition
+    {
+        get { return (Vector2)transform.position; }
+    }
+
+    public static MidGameStaticShopData GetStaticShopDataForMidGameSave()
+    {
+        return new MidGameStaticShopData { EmptyFutureShops = s_emptyFutureShops };
+    }
+
+    public static void LoadFromMidGameSave(MidGameStaticShopData data)
+    {
+        s_emptyFutureShops = data.EmptyFutureShops;
+    }
+
+    public RoomHandler GetAbsoluteParentRoom()
+    {
+        return m_room;
+    }
+
+    public void SetCapableOfBeingStolenFrom(bool value, string reason, float? duration = null)
+    {
+        m_capableOfBeingStolenFrom = value;
+    }
+
+    protected void Start()
+    {
+    }
+
+    private void Update()
+    {
+    }
+
+    protected void DoSetup()
+    {
+    }
+
+    public void PurchaseItem(ShopItemController item, bool allowSign = true)
+    {
+    }
+
+    private void HandleEnter(PlayerController player)
+    {
+    }
+
+    private void BeginState(ShopState newState)
+    {
+        m_state = newState;
+    }
+
+    public void NotifyStealFailed()
+    {
+    }
+
+    private void PlayerFired()
+    {
+    }
+
+    private void LockItems()
+    {
+    }
+
+    private void OnProjectileCreated(Projectile projectile)
+    {
+    }
+}
+
+public class ShopController : BaseShopController
+{
+    protected void OnRoomEnter(PlayerController p)
+    {
+    }
+
+    protected void OnRoomExit()
+    {
+    }
+}
+
+public class MetaShopController : BraveBehaviour
+{
+    protected void OnRoomEnter(PlayerController p)
+    {
+    }
+}
+
+public class ShopItemController : BraveBehaviour, IPlayerInteractable
+{
+    public float GetOverrideMaxDistance()
+    {
+        return -1f;
+    }
+
+    public float GetDistanceToPoint(Vector2 point)
+    {
+        return Vector2.Distance(point, (Vector2)transform.position);
+    }
+
+    public enum ShopCurrencyType
+    {
+    }
+
+    public PickupObject item;
+    public ShopCurrencyType CurrencyType;
+    public int CurrentPrice;
+    public int ModifiedPrice;
+    public int? OverridePrice;
+    public bool PrecludeAllDiscounts;
+    public bool Locked;
+    public bool Acquired;
+    public bool SetsFlagOnSteal;
+    public GungeonFlags FlagToSetOnSteal;
+    public DungeonData.Direction itemFacing;
+
+    public void Initialize(PickupObject i, BaseShopController parent)
+    {
+        item = i;
+    }
+
+    public void Interact(PlayerController player)
+    {
+    }
+
+    public void ForceSteal(PlayerController player)
+    {
+    }
+
+    public void ForceOutOfStock()
+    {
+    }
+}
+
+public class ShopSubsidiaryZone : BraveBehaviour
+{
+    public Transform[] spawnPositions = new Transform[0];
+
+    public void HandleSetup(BaseShopController controller, RoomHandler room, List<GameObject> shopItemObjects, List<ShopItemController> shopItemControllers)
+    {
+    }
+}

@@ -1,0 +1,176 @@
+// The start (stands in for the game's executable with BepInEx): sets BepInEx's paths under the working
+// folder, loads the plug-in assembly beside this program, adds its [BepInPlugin] class to a GameObject
+// (Awake runs), sets up the least game state a run needs, then runs frames about 60 times a second
+// through the Unity stand-in's EngineLoop. Its whole command line stays visible to the plug-in.
+//
+// Own arguments:  --frames N   stop after N frames      --seconds S   stop after S seconds
+// Typed lines:    key K | keydown K | keyup K   press / hold / release a KeyCode (F9, Return, Mouse0, ...)
+//                 click LABEL    click the drawn control with this label      labels   list the drawn labels
+//                 steam-join FRIEND   the overlay's "Join Game" on a friend (id or name)
+//                 quit           OnApplicationQuit and OnDestroy, then exit
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace EtgmGameHost
+{
+    internal static class Program
+    {
+        private const string PluginFile = "EtgMultiplayer.dll";
+        private const double FrameSeconds = 1.0 / 60.0;
+
+        private static readonly ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
+        private static readonly List<KeyCode> pressed = new List<KeyCode>();
+        private static volatile bool quitRequested;
+
+        private static int Main(string[] args)
+        {
+            long frameLimit = -1;
+            double secondsLimit = -1;
+            for (int i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "--frames") frameLimit = long.Parse(args[i + 1], CultureInfo.InvariantCulture);
+                else if (args[i] == "--seconds") secondsLimit = double.Parse(args[i + 1], CultureInfo.InvariantCulture);
+            }
+
+            Paths.SetGameRoot(Environment.CurrentDirectory);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+            Say("pid " + Process.GetCurrentProcess().Id + ", game root " + Paths.GameRootPath);
+
+            string pluginPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PluginFile);
+            Type pluginType = FindPluginType(pluginPath);
+            if (pluginType == null)
+            {
+                Console.Error.WriteLine("[GameHost] no [BepInPlugin] class in " + pluginPath);
+                return 2;
+            }
+
+            GameObject holder = new GameObject(pluginType.Name);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            BaseUnityPlugin plugin = (BaseUnityPlugin)holder.AddComponent(pluginType);
+            Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+            Say("loaded " + plugin.Info.Metadata.Name + " " + plugin.Info.Metadata.Version + " (" + pluginType.FullName + ")");
+
+            GameSetup.Create();
+
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; quitRequested = true; };
+            Thread reader = new Thread(ReadTyped) { IsBackground = true, Name = "stdin" };
+            reader.Start();
+
+            Stopwatch clock = Stopwatch.StartNew();
+            double last = 0;
+            long frames = 0;
+            while (!quitRequested && !Application.QuitRequested)
+            {
+                if (frameLimit >= 0 && frames >= frameLimit) break;
+                if (secondsLimit >= 0 && clock.Elapsed.TotalSeconds >= secondsLimit) break;
+                RunTyped();
+                if (quitRequested) break;
+                double now = clock.Elapsed.TotalSeconds;
+                EngineLoop.RunFrame((float)Math.Min(Math.Max(now - last, 0.0), 1.0 / 3.0));
+                last = now;
+                frames++;
+                ReleasePressed();
+                double wait = (frames * FrameSeconds) - clock.Elapsed.TotalSeconds;
+                if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+            }
+
+            Say("quitting after " + frames + " frames");
+            EngineLoop.Quit();
+            return 0;
+        }
+
+        private static Type FindPluginType(string path)
+        {
+            if (!File.Exists(path)) return null;
+            Type[] types;
+            try { types = Assembly.LoadFrom(path).GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types; }
+            foreach (Type type in types)
+            {
+                if (type != null && !type.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(type)
+                    && Attribute.IsDefined(type, typeof(BepInPlugin)))
+                    return type;
+            }
+            return null;
+        }
+
+        private static void ReadTyped()
+        {
+            string line;
+            while ((line = Console.In.ReadLine()) != null) typed.Enqueue(line);
+        }
+
+        private static void RunTyped()
+        {
+            string line;
+            while (typed.TryDequeue(out line))
+            {
+                line = line.Trim();
+                int space = line.IndexOf(' ');
+                string verb = space < 0 ? line : line.Substring(0, space);
+                string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+                switch (verb)
+                {
+                    case "":
+                        break;
+                    case "quit":
+                        quitRequested = true;
+                        return;
+                    case "key":
+                    case "keydown":
+                    case "keyup":
+                        KeyCode key;
+                        if (!TryKey(rest, out key)) { Say("unknown key '" + rest + "'"); break; }
+                        if (verb == "keyup") Input.SimulateKeyUp(key);
+                        else Input.SimulateKeyDown(key);
+                        if (verb == "key") pressed.Add(key);
+                        break;
+                    case "click":
+                        GUI.QueueClick(rest);
+                        break;
+                    case "labels":
+                        Say("drawn: " + string.Join(" | ", GUI.DrawnLabels.ToArray()));
+                        break;
+                    case "steam-join":
+                        Say(Steamworks.SteamOverlayStandIn.JoinFriendGame(rest));
+                        break;
+                    default:
+                        Say("unknown command '" + line + "' (key, keydown, keyup, click, labels, steam-join, quit)");
+                        break;
+                }
+            }
+        }
+
+        // A "key" press lasts one frame: down in the frame after it was typed, up in the next.
+        private static void ReleasePressed()
+        {
+            foreach (KeyCode key in pressed) Input.SimulateKeyUp(key);
+            pressed.Clear();
+        }
+
+        private static bool TryKey(string name, out KeyCode key)
+        {
+            key = KeyCode.None;
+            if (name.Length == 1 && char.IsLetterOrDigit(name[0]))
+                name = char.IsDigit(name[0]) ? "Alpha" + name : name.ToUpperInvariant();
+            try
+            {
+                key = (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+                return Enum.IsDefined(typeof(KeyCode), key);
+            }
+            catch (ArgumentException) { return false; }
+        }
+
+        private static void Say(string text) { Console.Out.WriteLine("[GameHost] " + text); }
+    }
+}

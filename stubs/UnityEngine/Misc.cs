@@ -1,0 +1,124 @@
+// Stand-in for Unity: small engine types (layers, resources, cursor, colliders, bodies, attributes).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public struct LayerMask
+    {
+        private static readonly List<string> s_names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+
+        private int m_Mask;
+
+        public int value
+        {
+            get { return m_Mask; }
+            set { m_Mask = value; }
+        }
+
+        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
+        public static implicit operator LayerMask(int intVal) { return new LayerMask { m_Mask = intVal }; }
+
+        // Layer names the code asks for get the next free layer index (up to 31).
+        public static int NameToLayer(string layerName)
+        {
+            if (string.IsNullOrEmpty(layerName)) return -1;
+            int index = s_names.IndexOf(layerName);
+            if (index >= 0) return index;
+            if (s_names.Count >= 32) return -1;
+            s_names.Add(layerName);
+            return s_names.Count - 1;
+        }
+
+        public static string LayerToName(int layer) { return layer >= 0 && layer < s_names.Count ? s_names[layer] : string.Empty; }
+    }
+
+    public static class Resources
+    {
+        // Scene objects of the type, inactive ones included.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            List<T> list = new List<T>();
+            foreach (Object o in Object.EnumerateLive(typeof(T), true)) list.Add((T)o);
+            return list.ToArray();
+        }
+
+        public static Object[] FindObjectsOfTypeAll(Type type)
+        {
+            return new List<Object>(Object.EnumerateLive(type, true)).ToArray();
+        }
+
+        public static T Load<T>(string path) where T : Object { return null; }
+        public static Object Load(string path) { return null; }
+    }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    public enum CursorLockMode
+    {
+        None = 0
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+    }
+
+    public sealed class Rigidbody2D : Component
+    {
+        public bool isKinematic { get; set; }
+        public bool simulated { get; set; } = true;
+    }
+
+    public sealed class AnimationClip : Object
+    {
+        // Poses nothing: the stand-in keeps no animation curves.
+        public void SampleAnimation(GameObject go, float time) { }
+    }
+
+    public sealed class AnimationState
+    {
+        public AnimationClip clip { get; set; }
+    }
+
+    public sealed class Animation : Behaviour
+    {
+        private readonly Dictionary<string, AnimationState> m_states = new Dictionary<string, AnimationState>();
+
+        public AnimationState this[string name]
+        {
+            get
+            {
+                AnimationState state;
+                return m_states.TryGetValue(name, out state) ? state : null;
+            }
+        }
+    }
+
+    // A loaded asset bundle. The stand-in loads none from disk, so a bundle holds no assets.
+    public sealed class AssetBundle : Object
+    {
+        public bool isStreamedSceneAssetBundle { get; set; }
+
+        public string[] GetAllAssetNames() { return new string[0]; }
+
+        public T LoadAsset<T>(string name) where T : Object { return null; }
+    }
+
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
+    public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
+    {
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
+        public RuntimeInitializeLoadType loadType { get; set; }
+    }
+
+    public enum RuntimeInitializeLoadType
+    {
+        AfterSceneLoad = 0,
+        BeforeSceneLoad = 1
+    }
+}
