@@ -486,7 +486,7 @@ namespace EtgMultiplayer
                     SendResult result;
                     try { result = send(peers[peer], flight.Packet); }
                     catch { DropFlight(selected, peer); AbortedFlights++; throw; }
-                    if (result == SendResult.Accepted)
+                    if (result == SendResult.Sent)
                     {
                         AcceptedDatagrams++;
                         AcceptedBytes += flight.Packet.Length;

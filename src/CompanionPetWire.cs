@@ -10,7 +10,7 @@ namespace EtgMultiplayer
     internal static class CompanionPetWire
     {
         internal const byte Message = 37;
-        internal const byte Request = 0, Started = 1, Stop = 2, Ended = 3;
+        internal const byte Begin = 0, PetLoop = 1, EndNotice = 2, EndLoop = 3;
         internal const int Size = 12 + 4 * 4 + 2 * 4 + 2 * 4;
 
         /// <summary>

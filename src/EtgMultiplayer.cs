@@ -23,11 +23,12 @@ namespace EtgMultiplayer
         Uncertain = 5
     }
     /// <summary>
-    /// Numbering starts at 1, so a zero byte matches no named stage. A zero-filled field therefore
-    /// cannot pass for Reserved.
+    /// None = 0 marks the absence of a stage (a refused report); the stages start at 1, so a
+    /// zero-filled field cannot pass for Reserved.
     /// </summary>
     internal enum NpcTradePaymentStage : byte
     {
+        None = 0,
         Reserved = 1,
         Paid = 2,
         Cancelled = 3,

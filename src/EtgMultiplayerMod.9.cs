@@ -272,11 +272,12 @@ namespace EtgMultiplayer
     }
 
     /// <summary>
-    /// The eight flags fill every bit of the byte.
+    /// The eight flags fill every bit of the byte; None is the empty set.
     /// </summary>
     [Flags]
     public enum DrillChestFlags : byte
     {
+        None = 0,
         SourceParent = 0x01,
         TargetParent = 0x02,
         SourceRegistered = 0x04,

@@ -21,21 +21,21 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private uint authoredAudioUplinkEpoch;
     private int authoredAudioUplinkFloor, authoredAudioUplinkSlot;
     private PeerHandle authoredAudioUplinkHost;
-    private readonly Dictionary<PeerHandle, AuthoredAudioPeerDelivery> authoredAudioPeers;
-    private readonly Dictionary<object, AuthoredAudioLeaseIdentity> authoredAudioOwnerIds;
-    private readonly Dictionary<AuthoredAudioEmitterKey, AuthoredAudioLeaseIdentity> authoredAudioEmitterIds;
-    private readonly Dictionary<object, AuthoredAudioLeaseIdentity> authoredAudioGunOwnerIds;
-    private readonly Dictionary<AuthoredAudioEmitterKey, AuthoredAudioLeaseIdentity> authoredAudioGunEmitterIds;
+    private readonly Dictionary<PeerHandle, AuthoredAudioPeerDelivery> authoredAudioPeers = new Dictionary<PeerHandle, AuthoredAudioPeerDelivery>();
+    private readonly Dictionary<object, AuthoredAudioLeaseIdentity> authoredAudioOwnerIds = new Dictionary<object, AuthoredAudioLeaseIdentity>();
+    private readonly Dictionary<AuthoredAudioEmitterKey, AuthoredAudioLeaseIdentity> authoredAudioEmitterIds = new Dictionary<AuthoredAudioEmitterKey, AuthoredAudioLeaseIdentity>();
+    private readonly Dictionary<object, AuthoredAudioLeaseIdentity> authoredAudioGunOwnerIds = new Dictionary<object, AuthoredAudioLeaseIdentity>();
+    private readonly Dictionary<AuthoredAudioEmitterKey, AuthoredAudioLeaseIdentity> authoredAudioGunEmitterIds = new Dictionary<AuthoredAudioEmitterKey, AuthoredAudioLeaseIdentity>();
     private object authoredAudioDeliveryLease;
-    private readonly Dictionary<PeerHandle, AuthoredAudioUplinkEndpoint> authoredAudioUplinks;
-    private readonly Dictionary<AuthoredAudioRelayKey, AuthoredAudioRelayIdentity> authoredAudioRelayLeases;
-    private readonly Dictionary<object, AuthoredAudioUplinkTracked> authoredAudioUplinkTracked;
-    private readonly Queue<object> authoredAudioUplinkLifecycle;
-    private readonly List<PeerHandle> authoredAudioExpiredPeers;
-    private readonly List<object> authoredAudioExpiredOwners;
-    private readonly List<AuthoredAudioEmitterKey> authoredAudioExpiredEmitters;
-    private readonly List<AuthoredAudioUplinkEndpoint> authoredAudioEndpoints;
-    private readonly List<AuthoredAudioRelayKey> authoredAudioRetiredRelays;
+    private readonly Dictionary<PeerHandle, AuthoredAudioUplinkEndpoint> authoredAudioUplinks = new Dictionary<PeerHandle, AuthoredAudioUplinkEndpoint>();
+    private readonly Dictionary<AuthoredAudioRelayKey, AuthoredAudioRelayIdentity> authoredAudioRelayLeases = new Dictionary<AuthoredAudioRelayKey, AuthoredAudioRelayIdentity>();
+    private readonly Dictionary<object, AuthoredAudioUplinkTracked> authoredAudioUplinkTracked = new Dictionary<object, AuthoredAudioUplinkTracked>();
+    private readonly Queue<object> authoredAudioUplinkLifecycle = new Queue<object>();
+    private readonly List<PeerHandle> authoredAudioExpiredPeers = new List<PeerHandle>();
+    private readonly List<object> authoredAudioExpiredOwners = new List<object>();
+    private readonly List<AuthoredAudioEmitterKey> authoredAudioExpiredEmitters = new List<AuthoredAudioEmitterKey>();
+    private readonly List<AuthoredAudioUplinkEndpoint> authoredAudioEndpoints = new List<AuthoredAudioUplinkEndpoint>();
+    private readonly List<AuthoredAudioRelayKey> authoredAudioRetiredRelays = new List<AuthoredAudioRelayKey>();
 
     private bool TryMakeAuthoredAudioDelivery(AuthoredAudioObservation observation,
                                               out AuthoredAudioDeliveryWire.Frame frame)

@@ -29,10 +29,10 @@ namespace EtgMultiplayer
         private static bool backgroundGuardActive;
         private static bool backgroundGuardLogged;
         private static FieldInfo backgroundAimField;
-        private readonly SceneAssetCache<GameObject, BabyDragunController> babyDragunPrefabChecks;
+        private readonly SceneAssetCache<GameObject, BabyDragunController> babyDragunPrefabChecks = new SceneAssetCache<GameObject, BabyDragunController>();
         private object bashelliskCaptureGeneration;
-        private readonly Dictionary<int, BashelliskDeathCapture> bashelliskDeathCaptures;
-        private readonly List<int> bashelliskExpiredCaptures;
+        private readonly Dictionary<int, BashelliskDeathCapture> bashelliskDeathCaptures = new Dictionary<int, BashelliskDeathCapture>();
+        private readonly List<int> bashelliskExpiredCaptures = new List<int>();
 
         /// <summary>
         /// The field is cleared before the destroy, so a re-entrant call finds no view and returns.
@@ -235,7 +235,7 @@ namespace EtgMultiplayer
                 if (pair.Value.actor != actor) continue;
                 if (this.bashelliskDeathCaptures.ContainsKey(pair.Key) || this.bashelliskDeathCaptures.Count >= 32)
                     return null;
-                AIActor authoredPrefab = this.ResolveEnemyResourcePrefab(actor.EnemyGuid);
+                AIActor authoredPrefab = ResolveEnemyResourcePrefab(actor.EnemyGuid);
                 if (authoredPrefab == null || object.ReferenceEquals(authoredPrefab, actor))
                     throw new InvalidOperationException("Bashellisk authored capture prefab unavailable");
                 BashelliskDeathCapture capture = new BashelliskDeathCapture(

@@ -25,11 +25,11 @@ namespace EtgMultiplayer
 
         private readonly GunLightSource[] gunLightSources;
         private readonly GunLightView[,] gunLightViews;
-        private readonly Dictionary<int, GunonReplayLease> gunonReplayLeases;
-        private readonly List<GunonReplayLease> gunonReplayFinished;
-        private readonly Dictionary<int, RemoteGunPresentation> remoteGunPresentations;
-        private readonly Dictionary<int, float> remoteGunPresentationLogAt;
-        private readonly Dictionary<ushort, GunVisualResource> gunVisualResources;
+        private readonly Dictionary<int, GunonReplayLease> gunonReplayLeases = new Dictionary<int, GunonReplayLease>();
+        private readonly List<GunonReplayLease> gunonReplayFinished = new List<GunonReplayLease>();
+        private readonly Dictionary<int, RemoteGunPresentation> remoteGunPresentations = new Dictionary<int, RemoteGunPresentation>();
+        private readonly Dictionary<int, float> remoteGunPresentationLogAt = new Dictionary<int, float>();
+        private readonly Dictionary<ushort, GunVisualResource> gunVisualResources = new Dictionary<ushort, GunVisualResource>();
 
         private void TickGunLight()
         {

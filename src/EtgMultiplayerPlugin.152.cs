@@ -511,7 +511,7 @@ namespace EtgMultiplayer
                 kickableKickAudioSendAttempts += current.count;
                 SendResult result = TrySendWorldPacketToPeer(current.packet,
                     target);
-                if (result == SendResult.Ok ||
+                if (result == SendResult.Sent ||
                     result == SendResult.BufferConsumed)
                 {
                     kickableKickAudioSent += current.count;

@@ -10,7 +10,7 @@ using UnityEngine.SceneManagement;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        private readonly StringBuilder mapTeleportDiagScratch;
+        private readonly StringBuilder mapTeleportDiagScratch = new StringBuilder();
         private long mapTeleportRequestsSent;
         private long mapTeleportRequestRetries;
         private long mapTeleportGranted;

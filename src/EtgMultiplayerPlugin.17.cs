@@ -566,9 +566,9 @@ namespace EtgMultiplayer
                         && target.sentVersion != send.Sequence)
                     {
                         var result = TrySendTo(send.Packet, target.handle);
-                        // Submitted and BufferConsumed count as delivered. Any other result leaves
+                        // Sent and BufferConsumed count as delivered. Any other result leaves
                         // sentVersion unchanged, so the same packet is retried next tick.
-                        if (result == SendResult.Submitted
+                        if (result == SendResult.Sent
                             || result == SendResult.BufferConsumed)
                             target.sentVersion = send.Sequence;
                         else completed = false;

@@ -171,8 +171,8 @@ namespace EtgMultiplayer
 
 
         private int replayedMagazineRackFloor = -1;
-        private readonly HashSet<int> replayedMagazineRackIds;
-        private readonly Dictionary<int, float> localMagazineRackIds;
+        private readonly HashSet<int> replayedMagazineRackIds = new HashSet<int>();
+        private readonly Dictionary<int, float> localMagazineRackIds = new Dictionary<int, float>();
         private static readonly FieldInfo MagazineRackInstanceField;
         private static UnityEngine.GameObject cachedMagazineRackPrefab;
 

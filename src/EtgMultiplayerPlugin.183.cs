@@ -25,13 +25,13 @@ namespace EtgMultiplayer
         private int meduziPendingBodyCursor;
         [ThreadStatic]
         private static MeduziBodyBehaviorScope meduziBodyBehaviorScope;
-        private readonly Dictionary<int, MeduziAnimationSample> meduziUnderwaterSamples;
-        private readonly Dictionary<int, MeduziAnimationSample> meduziUnitySamples;
-        private readonly Dictionary<int, MeduziBodyReplay> meduziBodyReplays;
-        private readonly Dictionary<int, MeduziBodyFacing> meduziBodyFacings;
-        private readonly Dictionary<int, List<MeduziBodyCommand>> meduziPendingBody;
-        private readonly List<int> meduziPendingBodyKeys;
-        private readonly HashSet<int> meduziBodyErrors;
+        private readonly Dictionary<int, MeduziAnimationSample> meduziUnderwaterSamples = new Dictionary<int, MeduziAnimationSample>();
+        private readonly Dictionary<int, MeduziAnimationSample> meduziUnitySamples = new Dictionary<int, MeduziAnimationSample>();
+        private readonly Dictionary<int, MeduziBodyReplay> meduziBodyReplays = new Dictionary<int, MeduziBodyReplay>();
+        private readonly Dictionary<int, MeduziBodyFacing> meduziBodyFacings = new Dictionary<int, MeduziBodyFacing>();
+        private readonly Dictionary<int, List<MeduziBodyCommand>> meduziPendingBody = new Dictionary<int, List<MeduziBodyCommand>>();
+        private readonly List<int> meduziPendingBodyKeys = new List<int>();
+        private readonly HashSet<int> meduziBodyErrors = new HashSet<int>();
 
         public static uint MeduziBankPostEvent(string eventName, GameObject emitter, Component source)
         {

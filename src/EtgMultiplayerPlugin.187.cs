@@ -227,11 +227,10 @@ namespace EtgMultiplayer
 					networkSteamStatus.Text = MenuText("Create cancelled.", "已取消创建。");
 					return;
 				}
-				// Any other request still in progress blocks a new one. Only Idle or Failed may
-				// start a lobby.
+				// Any other request still in progress blocks a new one. Only Idle (where a failed
+				// request also ends) may start a lobby.
 				if (steamLobby != null &&
-					steamLobby.Phase != SteamLobbyPhase.Idle &&
-					steamLobby.Phase != SteamLobbyPhase.Failed)
+					steamLobby.Phase != SteamLobbyPhase.Idle)
 				{
 					networkSteamStatus.Text = MenuText("Please wait for the current Steam request.", "请等待当前 Steam 请求结束。");
 					return;
@@ -414,7 +413,7 @@ namespace EtgMultiplayer
 		}
 		private void TickAddressClipboardShortcuts()
 		{
-			if (networkMenuView == NetworkMenuView.None)
+			if (networkMenuView == NetworkMenuView.Closed)
 			{
 				return;
 			}

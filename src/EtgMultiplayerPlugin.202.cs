@@ -22,7 +22,7 @@ namespace EtgMultiplayer
             // Log and Instance are assigned before any install or log call below runs.
             this.Log = base.Logger;
             EtgMultiplayerPlugin.Instance = this;
-            EtgMultiplayerPlugin.OpenFileLog();
+            OpenFileLog();
             EtgMultiplayerPlugin.TryInstallStartupHook("PickupObjectDatabase.Instance", delegate
             {
                 // ObserveStockPickupLoad is passed in the transpiler slot, the third hook
@@ -35,48 +35,48 @@ namespace EtgMultiplayer
             // here is logged as critical and startup continues.
             try
             {
-                this.InstallBeholsterChildHooks();
+                InstallBeholsterChildHooks();
             }
             catch (Exception ex)
             {
-                EtgMultiplayerPlugin.LogCritical("Beholster child hooks failed: " + ex);
+                LogCritical("Beholster child hooks failed: " + ex);
             }
             try
             {
-                this.InstallBlobulordPresentationHooks();
+                InstallBlobulordPresentationHooks();
             }
             catch (Exception ex2)
             {
-                EtgMultiplayerPlugin.LogCritical("Blobulord presentation hooks failed: " + ex2);
+                LogCritical("Blobulord presentation hooks failed: " + ex2);
             }
             // An unset variable is logged as the text "null".
-            EtgMultiplayerPlugin.LogBoth("diag env ETGM_REPLICA_STRICT_OFF=" + (Environment.GetEnvironmentVariable("ETGM_REPLICA_STRICT_OFF") ?? "null"));
+            LogBoth("diag env ETGM_REPLICA_STRICT_OFF=" + (Environment.GetEnvironmentVariable("ETGM_REPLICA_STRICT_OFF") ?? "null"));
             // Keeps Unity running frames while the game window is unfocused. It works together
             // with the FocusSkip prefix on GameManager.OnApplicationFocus below, which the final
             // install log describes as disabling the focus-loss auto-pause.
             Application.runInBackground = true;
-            EtgMultiplayerPlugin.steamSocketsRoomPolicy = new SteamSocketsRoomPolicy(base.Config);
+            steamSocketsRoomPolicy = new SteamSocketsRoomPolicy(base.Config);
             // ListenPort and RemotePort both default to 7777, so two installs on default config
             // listen and send on the same port number.
             EtgMultiplayerPlugin.cfgListenPort = base.Config.Bind<int>("Network", "ListenPort", 7777, "UDP port to listen on. Forward this port on your public IP to host.");
             EtgMultiplayerPlugin.cfgRemotePort = base.Config.Bind<int>("Network", "RemotePort", 7777, "UDP port of the peer.");
             // At the default 60 Hz, one state packet goes out every 1/60 s, about 16.7 ms; a value
             // of 30 gives about 33.3 ms.
-            EtgMultiplayerPlugin.cfgSendRateHz = base.Config.Bind<float>("Network", "SendRateHz", 60f, "Player state packets per second.");
-            EtgMultiplayerPlugin.cfgShadowPlayerGuns = base.Config.Bind<bool>("Network", "ShadowPlayerGuns", true, "Use isolated shadow PlayerController for remote teammates' guns, beams, and weapon VFX (0Hz player bullets/beams).");
+            cfgSendRateHz = base.Config.Bind<float>("Network", "SendRateHz", 60f, "Player state packets per second.");
+            cfgShadowPlayerGuns = base.Config.Bind<bool>("Network", "ShadowPlayerGuns", true, "Use isolated shadow PlayerController for remote teammates' guns, beams, and weapon VFX (0Hz player bullets/beams).");
             EtgMultiplayerPlugin.cfgRemotePlayerArrivalExtrapolation = base.Config.Bind<bool>("Network", "RemotePlayerArrivalExtrapolation", false, "Experimental: use accepted pose arrival age for remote-player visual extrapolation; source velocity and prediction cap stay unchanged.");
             // The description says remote players play back along the sender's timeline through an
             // adaptive 60–300 ms buffer that grows and shrinks with measured jitter, with body and
             // animation at the same instant. Turning it off falls back to latest-sample
             // extrapolation.
             EtgMultiplayerPlugin.cfgRemotePlayout = base.Config.Bind<bool>("Network", "RemotePlayerPlayout", true, "远端玩家按发送端时间轴插值播放（自适应缓冲 60-300ms，随实测抖动收放），身体与动画同一时刻；关掉则回到旧的「最新样本外推」。");
-            EtgMultiplayerPlugin.cfgLogInterval = base.Config.Bind<float>("Debug", "LogInterval", 5f, "Seconds between full diagnostic snapshots (-etgm-verbose-logs or ETGM_VERBOSE_LOGS=1).");
-            EtgMultiplayerPlugin.cfgToggleKey = base.Config.Bind<KeyCode>("UI", "PanelKey", KeyCode.F9, "Key to toggle the multiplayer panel in game.");
-            EtgMultiplayerPlugin.cfgShareKey = base.Config.Bind<KeyCode>("UI", "ShareKey", KeyCode.F, "Key that publishes a private equipment drop to the party.");
-            EtgMultiplayerPlugin.cfgPickupCycleKey = base.Config.Bind<KeyCode>("UI", "PickupCycleKey", KeyCode.V, "Key that cycles between nearby ground pickups.");
-            EtgMultiplayerPlugin.cfgInviteKey = base.Config.Bind<KeyCode>("UI", "InviteKey", KeyCode.F10, "Key that opens the Steam invite dialog for the current Steam room.");
+            cfgLogInterval = base.Config.Bind<float>("Debug", "LogInterval", 5f, "Seconds between full diagnostic snapshots (-etgm-verbose-logs or ETGM_VERBOSE_LOGS=1).");
+            cfgToggleKey = base.Config.Bind<KeyCode>("UI", "PanelKey", KeyCode.F9, "Key to toggle the multiplayer panel in game.");
+            cfgShareKey = base.Config.Bind<KeyCode>("UI", "ShareKey", KeyCode.F, "Key that publishes a private equipment drop to the party.");
+            cfgPickupCycleKey = base.Config.Bind<KeyCode>("UI", "PickupCycleKey", KeyCode.V, "Key that cycles between nearby ground pickups.");
+            cfgInviteKey = base.Config.Bind<KeyCode>("UI", "InviteKey", KeyCode.F10, "Key that opens the Steam invite dialog for the current Steam room.");
             EtgMultiplayerPlugin.cfgDropInfoEnabled = base.Config.Bind<bool>("UI", "DropInfoEnabled", true, "Whether the left-side drop & NPC info panel is visible.");
-            EtgMultiplayerPlugin.cfgDropInfoToggleKey = base.Config.Bind<KeyCode>("UI", "DropInfoToggleKey", KeyCode.F8, "Key to toggle the left-side drop & NPC info panel.");
+            cfgDropInfoToggleKey = base.Config.Bind<KeyCode>("UI", "DropInfoToggleKey", KeyCode.F8, "Key to toggle the left-side drop & NPC info panel.");
             // The description says this single-device debug option uses F7/F8 on the main-menu
             // Steam room page to add or remove fake slots, so the four-slot lobby fill can be
             // previewed. It changes only what is shown.
@@ -89,7 +89,7 @@ namespace EtgMultiplayer
             EtgMultiplayerPlugin.cfgProfileFrameSeries = base.Config.Bind<bool>("Debug", "ProfileFrameSeries", false, "Record a per-frame series (real order) and dump it to etgm_logs/frame-series-*.csv on session leave; needed for absolute fps and post-stall recovery.");
             // Copied into a static field once at startup, so later changes to the config entry do
             // not change FrameSeriesEnabled here.
-            EtgMultiplayerPlugin.FrameSeriesEnabled = EtgMultiplayerPlugin.cfgProfileFrameSeries.Value;
+            FrameSeriesEnabled = EtgMultiplayerPlugin.cfgProfileFrameSeries.Value;
             EtgMultiplayerPlugin.cfgGodMode = base.Config.Bind<bool>("Debug", "GodMode", true, "Debug-only local invulnerability. Ignored when debug mode is disabled.");
             // The description says the host arbitrates shrine cost registration and rewards, so a
             // client's shrine interactions run under host authority. It is on by default.
@@ -115,12 +115,12 @@ namespace EtgMultiplayer
             // Runs only after every config entry above is bound, so ParseArgs, StartListen and the
             // later initializers can read them. Participant identity is initialized before
             // StartListen and the player name after it.
-            EtgMultiplayerPlugin.InitRoomVisibilityDiagnostics();
-            EtgMultiplayerPlugin.ParseArgs();
-            EtgMultiplayerPlugin.InitializeParticipantIdentity();
-            EtgMultiplayerPlugin.StartListen();
-            EtgMultiplayerPlugin.InitializePlayerName();
-            EtgMultiplayerPlugin.InitializeRecovery();
+            InitRoomVisibilityDiagnostics();
+            ParseArgs();
+            InitializeParticipantIdentity();
+            StartListen();
+            InitializePlayerName();
+            InitializeRecovery();
             // Each hook group sits in its own try or TryInstallStartupHook call, so one failing
             // group is logged and the groups after it still install. An exception that escapes to
             // the outer catch skips every later install and the "patches applied" line. The
@@ -165,7 +165,7 @@ namespace EtgMultiplayer
                         harmony.Patch(AccessTools.Method(typeof(Foyer), "ProcessPlayerEnteredFoyer", new Type[] { typeof(PlayerController) }, null), new HarmonyMethod(typeof(EtgMultiplayerPlugin).GetMethod("FoyerProcessPlayerEnteredPrefix")), null, null, null, null);
                     }));
                 }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogCritical("LoadNextLevel patch failed: " + ex); }
+                catch (Exception ex) { LogCritical("LoadNextLevel patch failed: " + ex); }
                 try
                 {
                     Action hasStockA = null;
@@ -174,7 +174,7 @@ namespace EtgMultiplayer
                         harmony.Patch(typeof(RoomHandler).GetMethod("HasActiveEnemies"), new HarmonyMethod(typeof(EtgMultiplayerPlugin).GetMethod("ClientHasNoActiveEnemies")), null, null, null, null);
                     }));
                 }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogCritical("HasActiveEnemies patch failed: " + ex); }
+                catch (Exception ex) { LogCritical("HasActiveEnemies patch failed: " + ex); }
                 try
                 {
                     Action sealStockA = null;
@@ -188,7 +188,7 @@ namespace EtgMultiplayer
                         harmony.Patch(typeof(RoomHandler).GetMethod("UnsealRoom"), null, new HarmonyMethod(typeof(EtgMultiplayerPlugin).GetMethod("UnsealRoomPostfix")), null, null, null);
                     }));
                 }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogCritical("Seal patches failed: " + ex); }
+                catch (Exception ex) { LogCritical("Seal patches failed: " + ex); }
                 try
                 {
                     Action act1 = null;
@@ -212,10 +212,10 @@ namespace EtgMultiplayer
                     }
                     else
                     {
-                        EtgMultiplayerPlugin.LogCritical("AIActor.OnEnable not found!");
+                        LogCritical("AIActor.OnEnable not found!");
                     }
                 }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogCritical("OnEnable patch failed: " + ex); }
+                catch (Exception ex) { LogCritical("OnEnable patch failed: " + ex); }
                 try
                 {
                     // Five death-related hooks share one try. A missing target only logs and moves
@@ -241,7 +241,7 @@ namespace EtgMultiplayer
                     }
                     else
                     {
-                        EtgMultiplayerPlugin.LogCritical("HealthHaver.Die not found!");
+                        LogCritical("HealthHaver.Die not found!");
                     }
                     var finalizeHook = AccessTools.Method(typeof(HealthHaver), "FinalizeDeath");
                     if (finalizeHook != null)
@@ -256,7 +256,7 @@ namespace EtgMultiplayer
                     }
                     else
                     {
-                        EtgMultiplayerPlugin.LogCritical("HealthHaver.FinalizeDeath not found!");
+                        LogCritical("HealthHaver.FinalizeDeath not found!");
                     }
                     // This full eight-parameter signature must match the game's ApplyDamage
                     // exactly. Any difference makes the lookup return null, and the damage hook is
@@ -275,7 +275,7 @@ namespace EtgMultiplayer
                     }
                     else
                     {
-                        EtgMultiplayerPlugin.LogCritical("HealthHaver.ApplyDamage not found!");
+                        LogCritical("HealthHaver.ApplyDamage not found!");
                     }
                     // Pins the single-bool overload of EraseFromExistence.
                     var eraseHook = AccessTools.Method(typeof(AIActor), "EraseFromExistence", new Type[] { typeof(bool) });
@@ -291,7 +291,7 @@ namespace EtgMultiplayer
                     }
                     else
                     {
-                        EtgMultiplayerPlugin.LogCritical("AIActor.EraseFromExistence not found!");
+                        LogCritical("AIActor.EraseFromExistence not found!");
                     }
                     #pragma warning disable CS0618
                     var shardHook = AccessTools.Method(typeof(SpawnShardsOnDeath), "HandleShardSpawns", null, null);
@@ -310,131 +310,131 @@ namespace EtgMultiplayer
                     }
                     else
                     {
-                        EtgMultiplayerPlugin.LogCritical("SpawnShardsOnDeath.HandleShardSpawns not found!");
+                        LogCritical("SpawnShardsOnDeath.HandleShardSpawns not found!");
                     }
                 }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogCritical("Death-descriptor hooks failed: " + ex); }
+                catch (Exception ex) { LogCritical("Death-descriptor hooks failed: " + ex); }
                 try { this.InstallCombatHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogCritical("Combat hooks failed: " + ex); }
+                catch (Exception ex) { LogCritical("Combat hooks failed: " + ex); }
                 try { this.InstallProjectileHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Projectile hooks failed: " + ex); }
-                try { this.InstallMovingHazardPhysics(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Moving hazard physics hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Projectile hooks failed: " + ex); }
+                try { InstallMovingHazardPhysics(harmony); }
+                catch (Exception ex) { LogBoth("Moving hazard physics hooks failed: " + ex); }
                 try { this.InstallPlayerShotHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Player shot hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Player shot hooks failed: " + ex); }
                 try { this.InstallShooterContactHook(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Shooter contact hook failed: " + ex); }
+                catch (Exception ex) { LogBoth("Shooter contact hook failed: " + ex); }
                 try { this.InstallPlayerMeshHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Player mesh hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Player mesh hooks failed: " + ex); }
                 try { this.InstallPlayerCheeseHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Player cheese hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Player cheese hooks failed: " + ex); }
                 try { this.InstallPlayerCardboardHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Player cardboard hooks failed: " + ex); }
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerCigaretteHooks", delegate
+                catch (Exception ex) { LogBoth("Player cardboard hooks failed: " + ex); }
+                TryInstallStartupHook("InstallPlayerCigaretteHooks", delegate
                 {
                     this.InstallPlayerCigaretteHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerDownwellAfterImageHooks", delegate
+                TryInstallStartupHook("InstallPlayerDownwellAfterImageHooks", delegate
                 {
                     this.InstallPlayerDownwellAfterImageHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallCompanionPetHooks", delegate
+                TryInstallStartupHook("InstallCompanionPetHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallCompanionPetHooks(harmony);
+                    InstallCompanionPetHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerBattleStandardHooks", delegate
+                TryInstallStartupHook("InstallPlayerBattleStandardHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallPlayerBattleStandardHooks(harmony);
+                    InstallPlayerBattleStandardHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerRageFaceHooks", delegate
+                TryInstallStartupHook("InstallPlayerRageFaceHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallPlayerRageFaceHooks(harmony);
+                    InstallPlayerRageFaceHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerJetpackHooks", delegate
+                TryInstallStartupHook("InstallPlayerJetpackHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallPlayerJetpackHooks(harmony);
+                    InstallPlayerJetpackHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallGunLightHooks", delegate
+                TryInstallStartupHook("InstallGunLightHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallGunLightHooks(harmony);
+                    InstallGunLightHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallTalkingGunHooks", delegate
+                TryInstallStartupHook("InstallTalkingGunHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallTalkingGunHooks(harmony);
+                    InstallTalkingGunHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallBlackHolePresentationHooks", delegate
+                TryInstallStartupHook("InstallBlackHolePresentationHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallBlackHolePresentationHooks(harmony);
+                    InstallBlackHolePresentationHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallInstantSingleHooks", delegate
+                TryInstallStartupHook("InstallInstantSingleHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallInstantSingleHooks(harmony);
+                    InstallInstantSingleHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallInstantSingleVisualHooks", delegate
+                TryInstallStartupHook("InstallInstantSingleVisualHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallInstantSingleVisualHooks(harmony);
+                    InstallInstantSingleVisualHooks(harmony);
                 });
                 try { this.InstallCompatProjectileImpactVfxHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("CompatProjectileImpactVfx hooks failed: " + ex.Message); }
+                catch (Exception ex) { LogBoth("CompatProjectileImpactVfx hooks failed: " + ex.Message); }
                 // remoteGunVfxReplay is only assigned after InstallGunPresentationHooks returns
                 // without throwing. If the install throws, the delegate keeps whatever value it
                 // had before.
-                try { EtgMultiplayerPlugin.InstallGunPresentationHooks(harmony); EtgMultiplayerPlugin.remoteGunVfxReplay = new Action<int>(EtgMultiplayerPlugin.ReplayRemoteHandGunVfx); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Gun presentation hooks failed: " + ex); }
-                try { EtgMultiplayerPlugin.InstallBigShotgunPresentationHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Big Shotgun presentation hooks failed: " + ex); }
+                try { InstallGunPresentationHooks(harmony); remoteGunVfxReplay = new Action<int>(ReplayRemoteHandGunVfx); }
+                catch (Exception ex) { LogBoth("Gun presentation hooks failed: " + ex); }
+                try { InstallBigShotgunPresentationHooks(harmony); }
+                catch (Exception ex) { LogBoth("Big Shotgun presentation hooks failed: " + ex); }
                 try { this.InstallInstantSlowHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Instant slow hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Instant slow hooks failed: " + ex); }
                 try { this.InstallPredatorLockOnHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Predator lock-on hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Predator lock-on hooks failed: " + ex); }
                 try { this.InstallPlayerProjectileTargetHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Player projectile target hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Player projectile target hooks failed: " + ex); }
                 try { this.InstallBlueGuonOrbitalHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Blue Guon orbital hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Blue Guon orbital hooks failed: " + ex); }
                 try
                 {
                     Action stockF = null;
-                    EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerExplosionDamageHooks", stockF ?? (stockF = delegate
+                    TryInstallStartupHook("InstallPlayerExplosionDamageHooks", stockF ?? (stockF = delegate
                     {
                         this.InstallPlayerExplosionDamageHooks(harmony);
                     }));
                     Action stockG = null;
-                    EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerChainLightningDamageHooks", stockG ?? (stockG = delegate
+                    TryInstallStartupHook("InstallPlayerChainLightningDamageHooks", stockG ?? (stockG = delegate
                     {
                         this.InstallPlayerChainLightningDamageHooks(harmony);
                     }));
                     Action stockH = null;
-                    EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerLifeOrbBurstHooks", stockH ?? (stockH = delegate
+                    TryInstallStartupHook("InstallPlayerLifeOrbBurstHooks", stockH ?? (stockH = delegate
                     {
                         this.InstallPlayerLifeOrbBurstHooks(harmony);
                     }));
                     Action stockI = null;
-                    EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerInstantEffectDamageHooks", stockI ?? (stockI = delegate
+                    TryInstallStartupHook("InstallPlayerInstantEffectDamageHooks", stockI ?? (stockI = delegate
                     {
                         this.InstallPlayerInstantEffectDamageHooks(harmony);
                     }));
                     Action stockJ = null;
-                    EtgMultiplayerPlugin.TryInstallStartupHook("InstallKnifeDamageHooks", stockJ ?? (stockJ = delegate
+                    TryInstallStartupHook("InstallKnifeDamageHooks", stockJ ?? (stockJ = delegate
                     {
                         this.InstallKnifeDamageHooks(harmony);
                     }));
                     Action stockK = null;
-                    EtgMultiplayerPlugin.TryInstallStartupHook("InstallSwordDamageHooks", stockK ?? (stockK = delegate
+                    TryInstallStartupHook("InstallSwordDamageHooks", stockK ?? (stockK = delegate
                     {
                         this.InstallSwordDamageHooks(harmony);
                     }));
                     Action stockL = null;
-                    EtgMultiplayerPlugin.TryInstallStartupHook("InstallBigShotgunHooks", stockL ?? (stockL = delegate
+                    TryInstallStartupHook("InstallBigShotgunHooks", stockL ?? (stockL = delegate
                     {
                         this.InstallBigShotgunHooks(harmony);
                     }));
                 }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Player native damage hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Player native damage hooks failed: " + ex); }
                 try
                 {
                     this.InstallRocketHooks(harmony);
                 }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Rocket hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Rocket hooks failed: " + ex); }
                 // InstallEnemyProjectileSpeedHooks shares this try with the vitals hooks. If
                 // InstallVitalsHooks throws, the speed hooks are never installed and the log names
                 // only the vitals hooks.
@@ -443,28 +443,28 @@ namespace EtgMultiplayer
                     this.InstallVitalsHooks(harmony);
                     this.InstallEnemyProjectileSpeedHooks(harmony);
                 }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Vitals hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Vitals hooks failed: " + ex); }
                 try { this.InstallTargetHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Target hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Target hooks failed: " + ex); }
                 try { this.InstallNetworkRoomHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Room hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Room hooks failed: " + ex); }
                 try
                 {
                     this.InstallKeyOptionsHooks(harmony);
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Key options hooks failed: " + ex);
+                    LogBoth("Key options hooks failed: " + ex);
                 }
                 try { this.InstallFloorHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Floor hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Floor hooks failed: " + ex); }
                 try
                 {
                     this.InstallCrestConversationHooks(harmony);
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Crest conversation hooks failed: " + ex);
+                    LogBoth("Crest conversation hooks failed: " + ex);
                 }
                 try
                 {
@@ -472,7 +472,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("NPC interaction hooks failed: " + ex);
+                    LogBoth("NPC interaction hooks failed: " + ex);
                 }
                 try
                 {
@@ -480,7 +480,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("NPC reward origin hooks failed: " + ex);
+                    LogBoth("NPC reward origin hooks failed: " + ex);
                 }
                 try
                 {
@@ -488,7 +488,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("NPC gun payment hooks failed: " + ex);
+                    LogBoth("NPC gun payment hooks failed: " + ex);
                 }
                 try
                 {
@@ -496,7 +496,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("NPC contribution hooks failed: " + ex);
+                    LogBoth("NPC contribution hooks failed: " + ex);
                 }
                 try
                 {
@@ -504,7 +504,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Generation diagnostics hooks failed: " + ex);
+                    LogBoth("Generation diagnostics hooks failed: " + ex);
                 }
                 try
                 {
@@ -512,7 +512,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Generation random hooks failed: " + ex);
+                    LogBoth("Generation random hooks failed: " + ex);
                 }
                 try
                 {
@@ -520,59 +520,59 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Generation authority hooks failed: " + ex);
+                    LogBoth("Generation authority hooks failed: " + ex);
                 }
                 try { this.InstallExitGateHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Exit gate hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Exit gate hooks failed: " + ex); }
                 try { this.InstallFoyerGateHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Foyer gate hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Foyer gate hooks failed: " + ex); }
                 try { this.InstallEnvironmentHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Environment hooks failed: " + ex); }
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallRatTrapdoorHooks", delegate
+                catch (Exception ex) { LogBoth("Environment hooks failed: " + ex); }
+                TryInstallStartupHook("InstallRatTrapdoorHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallRatTrapdoorHooks(harmony);
+                    InstallRatTrapdoorHooks(harmony);
                 });
                 try { this.InstallRatBossRoomHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Rat boss room hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Rat boss room hooks failed: " + ex); }
                 try { this.InstallNativeEnemyObstacleHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Native quarantine obstacle hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Native quarantine obstacle hooks failed: " + ex); }
                 try { this.InstallNativeEnemyPlacementHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Native quarantine placement hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Native quarantine placement hooks failed: " + ex); }
                 try { this.InstallEnemyReplicaLifecycleHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Enemy replica lifecycle hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Enemy replica lifecycle hooks failed: " + ex); }
                 try { this.InstallEnemyTransmogrifyHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Enemy transmogrify hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Enemy transmogrify hooks failed: " + ex); }
                 try { this.InstallCompanionAdmissionHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Companion admission hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Companion admission hooks failed: " + ex); }
                 try { this.InstallMineCartHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Mine cart hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Mine cart hooks failed: " + ex); }
                 try { this.InstallGoopHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Goop hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Goop hooks failed: " + ex); }
                 try { this.InstallBlankHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Blank hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Blank hooks failed: " + ex); }
                 try { this.InstallActiveItemHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Active-item hooks failed: " + ex); }
-                try { EtgMultiplayerPlugin.InstallAllocHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Alloc hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Active-item hooks failed: " + ex); }
+                try { InstallAllocHooks(harmony); }
+                catch (Exception ex) { LogBoth("Alloc hooks failed: " + ex); }
                 try { this.InstallBackgroundInputGuard(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Background input guard failed: " + ex); }
-                try { EtgMultiplayerPlugin.InstallConsumablesHudHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Coin counter hooks failed: " + ex); }
-                try { EtgMultiplayerPlugin.InstallDeathSummaryHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Death summary hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Background input guard failed: " + ex); }
+                try { InstallConsumablesHudHooks(harmony); }
+                catch (Exception ex) { LogBoth("Coin counter hooks failed: " + ex); }
+                try { InstallDeathSummaryHooks(harmony); }
+                catch (Exception ex) { LogBoth("Death summary hooks failed: " + ex); }
                 try { this.InstallEnemyStatusHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Enemy status hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Enemy status hooks failed: " + ex); }
                 try { this.InstallEnemyLaserHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Enemy laser sight hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Enemy laser sight hooks failed: " + ex); }
                 try { this.InstallMimicBeamHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Mimic beam hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Mimic beam hooks failed: " + ex); }
                 try { this.InstallDaggerReticleHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Dagger reticle hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Dagger reticle hooks failed: " + ex); }
                 try { this.InstallNativeExplosionHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Native explosion hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Native explosion hooks failed: " + ex); }
                 try { this.InstallCompatExploderVfxHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Compat exploder VFX hooks failed: " + ex); }
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallFuselierTrapHooks", delegate
+                catch (Exception ex) { LogBoth("Compat exploder VFX hooks failed: " + ex); }
+                TryInstallStartupHook("InstallFuselierTrapHooks", delegate
                 {
                     this.InstallFuselierTrapHooks(harmony);
                 });
@@ -582,7 +582,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Bashellisk death hooks failed: " + ex);
+                    LogBoth("Bashellisk death hooks failed: " + ex);
                 }
                 try
                 {
@@ -590,7 +590,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Helicopter death hooks failed: " + ex);
+                    LogBoth("Helicopter death hooks failed: " + ex);
                 }
                 try
                 {
@@ -598,33 +598,33 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Boss dialogue hook failed: " + ex);
+                    LogBoth("Boss dialogue hook failed: " + ex);
                 }
                 try
                 {
                     Action stockP = null;
-                    EtgMultiplayerPlugin.TryInstallStartupHook("InstallNativeCorpseHooks", stockP ?? (stockP = delegate
+                    TryInstallStartupHook("InstallNativeCorpseHooks", stockP ?? (stockP = delegate
                     {
                         this.InstallNativeCorpseHooks(harmony);
                     }));
                     Action stockQ = null;
-                    EtgMultiplayerPlugin.TryInstallStartupHook("InstallCorpsePresentationHooks", stockQ ?? (stockQ = delegate
+                    TryInstallStartupHook("InstallCorpsePresentationHooks", stockQ ?? (stockQ = delegate
                     {
                         this.InstallCorpsePresentationHooks(harmony);
                     }));
                 }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Native corpse hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Native corpse hooks failed: " + ex); }
                 try { this.InstallTreadnaughtPresentationHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Treadnaught presentation hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Treadnaught presentation hooks failed: " + ex); }
                 try { this.InstallBeholsterChargeHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Beholster charge hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Beholster charge hooks failed: " + ex); }
                 try
                 {
                     this.InstallMeduziPresentationHooks(harmony);
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Meduzi presentation hooks failed: " + ex);
+                    LogBoth("Meduzi presentation hooks failed: " + ex);
                 }
                 try
                 {
@@ -632,7 +632,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Cannonbalrog eye hooks failed: " + ex);
+                    LogBoth("Cannonbalrog eye hooks failed: " + ex);
                 }
                 try
                 {
@@ -640,43 +640,43 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Bullet king hooks failed: " + ex);
+                    LogBoth("Bullet king hooks failed: " + ex);
                 }
-                try { this.InstallAuthoredAudioCaptureHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Authored audio capture hooks failed: " + ex); }
-                try { EtgMultiplayerPlugin.InstallEnemyScriptAudio(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Enemy script audio hooks failed: " + ex); }
-                try { EtgMultiplayerPlugin.InstallDragunThunderAudio(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Dragun thunder audio hooks failed: " + ex); }
-                try { EtgMultiplayerPlugin.InstallEnemyVfxHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Enemy VFX hooks failed: " + ex); }
-                try { this.InstallReinforcementVfx(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Reinforcement VFX observation hook failed: " + ex); }
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallStatusCrystalHooks", delegate
+                try { this.InstallAuthoredAudioCaptureHooks(harmony); } catch (Exception ex) { LogBoth("Authored audio capture hooks failed: " + ex); }
+                try { InstallEnemyScriptAudio(harmony); } catch (Exception ex) { LogBoth("Enemy script audio hooks failed: " + ex); }
+                try { InstallDragunThunderAudio(harmony); } catch (Exception ex) { LogBoth("Dragun thunder audio hooks failed: " + ex); }
+                try { InstallEnemyVfxHooks(harmony); } catch (Exception ex) { LogBoth("Enemy VFX hooks failed: " + ex); }
+                try { this.InstallReinforcementVfx(harmony); } catch (Exception ex) { LogBoth("Reinforcement VFX observation hook failed: " + ex); }
+                TryInstallStartupHook("InstallStatusCrystalHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallStatusCrystalHooks(harmony);
+                    InstallStatusCrystalHooks(harmony);
                 });
-                try { EtgMultiplayerPlugin.InstallEnemyChildAnimatorHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Enemy child animator hooks failed: " + ex); }
-                try { this.InstallEnemyDeathDropHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Enemy death drop hooks failed: " + ex); }
-                try { EtgMultiplayerPlugin.InstallAuthoredAudioGunCaptureHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Authored audio gun capture hooks failed: " + ex); }
+                try { EtgMultiplayerPlugin.InstallEnemyChildAnimatorHooks(harmony); } catch (Exception ex) { LogBoth("Enemy child animator hooks failed: " + ex); }
+                try { InstallEnemyDeathDropHooks(harmony); } catch (Exception ex) { LogBoth("Enemy death drop hooks failed: " + ex); }
+                try { InstallAuthoredAudioGunCaptureHooks(harmony); } catch (Exception ex) { LogBoth("Authored audio gun capture hooks failed: " + ex); }
                 Action stockR = null;
                 // This installer is handed a logging callback, not the shared Harmony instance.
-                EtgMultiplayerPlugin.TryInstallStartupHook("PlayerImpactAudioInstall", stockR ?? (stockR = delegate { EtgMultiplayerPlugin.PlayerImpactAudioInstall(msg => EtgMultiplayerPlugin.LogBoth(msg)); }));
-                try { this.InstallPlayerBurnBurstHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Player burn burst hooks failed: " + ex); }
-                try { this.InstallPlayerItemPoofHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Player item poof hooks failed: " + ex); }
-                try { this.InstallCompatWorldPointVfxHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Compat world-point VFX hooks failed: " + ex); }
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallPlayerDustHooks", delegate
+                TryInstallStartupHook("PlayerImpactAudioInstall", stockR ?? (stockR = delegate { PlayerImpactAudioInstall(msg => LogBoth(msg)); }));
+                try { this.InstallPlayerBurnBurstHooks(harmony); } catch (Exception ex) { LogBoth("Player burn burst hooks failed: " + ex); }
+                try { this.InstallPlayerItemPoofHooks(harmony); } catch (Exception ex) { LogBoth("Player item poof hooks failed: " + ex); }
+                try { this.InstallCompatWorldPointVfxHooks(harmony); } catch (Exception ex) { LogBoth("Compat world-point VFX hooks failed: " + ex); }
+                TryInstallStartupHook("InstallPlayerDustHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallPlayerDustHooks(harmony);
+                    InstallPlayerDustHooks(harmony);
                 });
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallConsumablePickupVfxHooks", delegate
+                TryInstallStartupHook("InstallConsumablePickupVfxHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallConsumablePickupVfxHooks(harmony);
+                    InstallConsumablePickupVfxHooks(harmony);
                 });
-                try { EtgMultiplayerPlugin.InstallCompatAttachedVfxHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Compat attached VFX hooks failed: " + ex); }
-                try { EtgMultiplayerPlugin.InstallMagnificenceHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Magnificence hooks failed: " + ex); }
+                try { InstallCompatAttachedVfxHooks(harmony); } catch (Exception ex) { LogBoth("Compat attached VFX hooks failed: " + ex); }
+                try { InstallMagnificenceHooks(harmony); } catch (Exception ex) { LogBoth("Magnificence hooks failed: " + ex); }
                 try
                 {
                     this.InstallJammedHooks(harmony);
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Jammed hooks failed: " + ex);
+                    LogBoth("Jammed hooks failed: " + ex);
                 }
                 try
                 {
@@ -684,17 +684,17 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Lord of the Jammed hooks failed: " + ex);
+                    LogBoth("Lord of the Jammed hooks failed: " + ex);
                 }
-                try { this.InstallDoorLockHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Door lock hooks failed: " + ex); }
-                try { this.InstallDoorLordSceneHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Door Lord scene hooks failed: " + ex); }
-                try { this.InstallChestCarryHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Chest carry hooks failed: " + ex); }
-                try { this.InstallMapTeleportHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Map teleport hooks failed: " + ex); }
-                try { this.InstallShrineHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Shrine hooks failed: " + ex); }
-                try { this.InstallHeartStorageHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Heart storage hooks failed: " + ex); }
-                try { this.InstallBossAssemblyHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Boss assembly hooks failed: " + ex); }
-                try { this.InstallMinigameAuthorityHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Minigame authority hooks failed: " + ex); }
-                try { this.InstallPickupHooks(harmony); } catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Pickup hooks failed: " + ex); }
+                try { this.InstallDoorLockHooks(harmony); } catch (Exception ex) { LogBoth("Door lock hooks failed: " + ex); }
+                try { this.InstallDoorLordSceneHooks(harmony); } catch (Exception ex) { LogBoth("Door Lord scene hooks failed: " + ex); }
+                try { this.InstallChestCarryHooks(harmony); } catch (Exception ex) { LogBoth("Chest carry hooks failed: " + ex); }
+                try { this.InstallMapTeleportHooks(harmony); } catch (Exception ex) { LogBoth("Map teleport hooks failed: " + ex); }
+                try { this.InstallShrineHooks(harmony); } catch (Exception ex) { LogBoth("Shrine hooks failed: " + ex); }
+                try { this.InstallHeartStorageHooks(harmony); } catch (Exception ex) { LogBoth("Heart storage hooks failed: " + ex); }
+                try { this.InstallBossAssemblyHooks(harmony); } catch (Exception ex) { LogBoth("Boss assembly hooks failed: " + ex); }
+                try { this.InstallMinigameAuthorityHooks(harmony); } catch (Exception ex) { LogBoth("Minigame authority hooks failed: " + ex); }
+                try { this.InstallPickupHooks(harmony); } catch (Exception ex) { LogBoth("Pickup hooks failed: " + ex); }
                 EtgMultiplayerPlugin.TryInstallStartupHook("HuntProgressPostfix", delegate
                 {
                     MethodInfo processKill = AccessTools.Method(typeof(MonsterHuntProgress), "ProcessKill", null, null);
@@ -831,16 +831,16 @@ namespace EtgMultiplayer
                     harmony.Patch(AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(LichDeathController), "HandleDoubleLichPostDeathCR", null, null)), null, null, new HarmonyMethod(typeof(EtgMultiplayerPlugin), "BossFlagProgressTranspiler", null), null, null);
                 });
                 try { this.InstallLifecycleHooks(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Lifecycle hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Lifecycle hooks failed: " + ex); }
                 try { this.InstallTeleportOverlapGhostPatches(harmony); }
-                catch (Exception ex) { EtgMultiplayerPlugin.LogBoth("Teleport overlap ghost hooks failed: " + ex); }
+                catch (Exception ex) { LogBoth("Teleport overlap ghost hooks failed: " + ex); }
                 try
                 {
                     this.InstallCoopPastDuelHooks(harmony);
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("CoopPast duel hooks failed: " + ex);
+                    LogBoth("CoopPast duel hooks failed: " + ex);
                 }
                 try
                 {
@@ -848,7 +848,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Guide replay hooks failed: " + ex);
+                    LogBoth("Guide replay hooks failed: " + ex);
                 }
                 try
                 {
@@ -856,11 +856,11 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Convict replay hooks failed: " + ex);
+                    LogBoth("Convict replay hooks failed: " + ex);
                 }
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallPastSceneHooks", delegate
+                TryInstallStartupHook("InstallPastSceneHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallPastSceneHooks(harmony);
+                    InstallPastSceneHooks(harmony);
                 });
                 try
                 {
@@ -868,7 +868,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Gunon replay hooks failed: " + ex);
+                    LogBoth("Gunon replay hooks failed: " + ex);
                 }
                 try
                 {
@@ -876,7 +876,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Native network menu hooks failed: " + ex);
+                    LogBoth("Native network menu hooks failed: " + ex);
                 }
                 try
                 {
@@ -884,23 +884,23 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Result exit hooks failed: " + ex);
+                    LogBoth("Result exit hooks failed: " + ex);
                 }
                 try
                 {
-                    EtgMultiplayerPlugin.InstallNpcCoopFixesHooks(harmony);
+                    InstallNpcCoopFixesHooks(harmony);
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("NPC coop fixes hooks failed: " + ex);
+                    LogBoth("NPC coop fixes hooks failed: " + ex);
                 }
                 try
                 {
-                    EtgMultiplayerPlugin.InstallCultistSelectionHooks(harmony);
+                    InstallCultistSelectionHooks(harmony);
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Cultist selection hooks failed: " + ex);
+                    LogBoth("Cultist selection hooks failed: " + ex);
                 }
                 try
                 {
@@ -908,7 +908,7 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Mastery and hidden floor hooks failed: " + ex);
+                    LogBoth("Mastery and hidden floor hooks failed: " + ex);
                 }
                 try
                 {
@@ -916,24 +916,24 @@ namespace EtgMultiplayer
                 }
                 catch (Exception ex)
                 {
-                    EtgMultiplayerPlugin.LogBoth("Shadow player hooks failed: " + ex);
+                    LogBoth("Shadow player hooks failed: " + ex);
                 }
-                EtgMultiplayerPlugin.TryInstallStartupHook("InstallSuperhotHooks", delegate
+                TryInstallStartupHook("InstallSuperhotHooks", delegate
                 {
-                    EtgMultiplayerPlugin.InstallSuperhotHooks(harmony);
+                    InstallSuperhotHooks(harmony);
                 });
                 // Only reached if nothing escaped to the outer catch.
                 Log.LogInfo("Harmony patches applied (focus-loss auto-pause disabled).");
             }
             catch (Exception ex)
             {
-                EtgMultiplayerPlugin.LogCritical("Harmony patch failed: " + ex);
+                LogCritical("Harmony patch failed: " + ex);
             }
             EtgMultiplayerPlugin.BeginVersionBadgeIdentity(typeof(EtgMultiplayerPlugin).Assembly.Location);
             // Runs even when the Harmony block failed. The mode text shows "client" when a manual
             // peer is set; otherwise it shows "host OPEN" when hosting, or a prompt to open the
             // room from the panel. BlankCapabilitySlots is printed as the protocol value.
-            EtgMultiplayerPlugin.LogBoth("EtG Multiplayer v0.392.5 protocol " + EtgMultiplayerPlugin.BlankCapabilitySlots + " initialized (" + (EtgMultiplayerPlugin.HasManualPeer ? ("client -> " + EtgMultiplayerPlugin.manualPeer) : (EtgMultiplayerPlugin.hosting ? "host OPEN" : "host, press panel to open")) + "). Press " + EtgMultiplayerPlugin.cfgToggleKey.Value + " to toggle the panel.");
+            LogBoth("EtG Multiplayer v0.392.5 protocol " + EtgMultiplayerPlugin.BlankCapabilitySlots + " initialized (" + (HasManualPeer ? ("client -> " + manualPeer) : (hosting ? "host OPEN" : "host, press panel to open")) + "). Press " + cfgToggleKey.Value + " to toggle the panel.");
         }
     }
 }

@@ -44,7 +44,7 @@ namespace EtgMultiplayer
         private readonly float[] blankServiceAt;
         private readonly Dictionary<uint, PendingBlankRequest> blankPendingRequests = new Dictionary<uint, PendingBlankRequest>();
         private readonly List<PendingBlankReplay> pendingBlankReplays = new List<PendingBlankReplay>();
-        private readonly ReliableStreamRegistry blankStreams;
+        private readonly ReliableStreamRegistry blankStreams = new ReliableStreamRegistry();
         private float blankRelayGapSince;
         private readonly List<BlankRelay> blankRelays = new List<BlankRelay>();
         private readonly List<string> slowHandlerSamples = new List<string>();

@@ -271,11 +271,12 @@ namespace EtgMultiplayer
                 npcShopRestored = pendingClientJournal.shop;
             runtime = new NpcShopRuntime { shop = shop };
             npcShopRuntimes.Add(shop, runtime);
-            // Shops are matched by fingerprint. With no match, pending stays null and the shop
-            // sets up normally. The runtime is cached either way, so each shop is looked up once.
+            // Shops are matched by kind and position, the identity the journal keeps. With no
+            // match, pending stays null and the shop sets up normally. The runtime is cached
+            // either way, so each shop is looked up once.
             if (npcShopRestored != null)
                 runtime.pending = npcShopRestored.shops.Find(value =>
-                    value.fingerprint == NpcShopFingerprint(shop));
+                    value.kind == (byte)shop.baseShopType && value.position == (Vector2)shop.transform.position);
             return runtime;
         }
 

@@ -25,7 +25,7 @@ namespace EtgMultiplayer
         /// Gun-select time-scale sources whose slow-down was withheld, so their clear can be
         /// matched.
         /// </summary>
-        private readonly System.Collections.Generic.HashSet<UnityEngine.GameObject> personalGunSelectSources;
+        private readonly System.Collections.Generic.HashSet<UnityEngine.GameObject> personalGunSelectSources = new System.Collections.Generic.HashSet<UnityEngine.GameObject>();
 
         /// <summary>
         /// Force-closes the shared Ammonomicon at once for this player instead of letting it play

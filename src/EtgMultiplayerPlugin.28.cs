@@ -206,7 +206,7 @@ namespace EtgMultiplayer
                     this.ReleaseBossCombatViewLease(GameManager.HasInstance ? GameManager.Instance : null, false);
                     if (this.bossPitTilesAppliedRoom != null)
                     {
-                        this.ApplyBossRoomPitTiles(this.bossPitTilesAppliedRoom, false);
+                        ApplyBossRoomPitTiles(this.bossPitTilesAppliedRoom, false);
                         this.bossPitTilesAppliedRoom = null;
                     }
                 }
@@ -389,7 +389,7 @@ namespace EtgMultiplayer
                 if (arenaBoss.phase == arenaIntroPhase && (!arenaGullIntro || arenaBoss.gullExecutedPhase == arenaIntroPhase))
                 {
                     // The portrait is shown once per room key and never again for the same room.
-                    if (arenaPortrait != null && this.shownBossPortraits.Add(this.NetworkRoomKey(arenaBoss.room)))
+                    if (arenaPortrait != null && this.shownBossPortraits.Add(NetworkRoomKey(arenaBoss.room)))
                     {
                         this.bossPortraitsShown++;
                         this.StartCoroutine(GameUIRoot.Instance.bossController.TriggerBossPortraitCR(arenaPortrait));
@@ -461,7 +461,7 @@ namespace EtgMultiplayer
             TryStartClientOldKingIntro(frame, actor);
             // Intro drawing is considered when the boss is visible (flag 4) or when mirrored child
             // parts exist.
-            BossIntroDrawState introDraw = this.SelectBossIntroDrawState(frame.flags, (frame.flags & 4) != 0 || this.HasMirroredBossChildren(actor));
+            BossIntroDrawState introDraw = SelectBossIntroDrawState(frame.flags, (frame.flags & 4) != 0 || HasMirroredBossChildren(actor));
             if (!introDraw.draw)
             {
                 if (introDraw.recordMissing)
@@ -481,11 +481,11 @@ namespace EtgMultiplayer
                 // This check runs only when the intro sprite is first created.
                 if ((frame.flags & 128) != 0)
                 {
-                    tk2dBaseSprite replicaSource = this.FindReplicaIntroSprite(actor, frame.introSprite);
+                    tk2dBaseSprite replicaSource = FindReplicaIntroSprite(actor, frame.introSprite);
                     if (replicaSource != null)
                     {
                         source = replicaSource;
-                        if (this.HasMirroredBossChildren(actor))
+                        if (HasMirroredBossChildren(actor))
                         {
                             foreach (BossChildView child in this.GetBossChildren(frame.id, actor).parts.Values)
                             {
@@ -500,7 +500,7 @@ namespace EtgMultiplayer
                 }
                 if (!hasSharedMaterial)
                 {
-                    intro = this.CreateRocketSprite(source, "EtgmBossIntro_" + frame.id);
+                    intro = CreateRocketSprite(source, "EtgmBossIntro_" + frame.id);
                     this.bossIntroSprites[frame.id] = intro;
                 }
             }
@@ -523,7 +523,7 @@ namespace EtgMultiplayer
             {
                 if (!this.bossIntroGuns.TryGetValue(frame.id, out gun) || gun == null)
                 {
-                    this.bossIntroGuns[frame.id] = this.CreateRocketSprite(actor.sprite, "EtgmBossIntroGun_" + frame.id);
+                    this.bossIntroGuns[frame.id] = CreateRocketSprite(actor.sprite, "EtgmBossIntroGun_" + frame.id);
                 }
             }
             // The gun sprite is created only under flag 32 but updated whenever it exists, so

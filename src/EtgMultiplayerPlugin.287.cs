@@ -32,12 +32,12 @@ namespace EtgMultiplayer
         private long pendingProjectileTemplateDrops;
         private long pendingProjectileOverflowDrops;
         internal static readonly bool visualOnlyReplicas;
-        private readonly List<uint> scratchPendingProjectileIds;
-        private readonly List<uint> scratchExpiredProjectileIds;
-        private readonly List<NetworkProjectile> scratchRemoteProjectileStates;
+        private readonly List<uint> scratchPendingProjectileIds = new List<uint>();
+        private readonly List<uint> scratchExpiredProjectileIds = new List<uint>();
+        private readonly List<NetworkProjectile> scratchRemoteProjectileStates = new List<NetworkProjectile>();
         private readonly byte[][] projectileChunks;
         private readonly byte[][] packedProjectileChunks;
-        private readonly Dictionary<string, AIActor> enemyTemplateCache;
+        private readonly Dictionary<string, AIActor> enemyTemplateCache = new Dictionary<string, AIActor>();
 
         /// <summary>
         /// Runs once per frame for replica bullets. The pending queue is worked before live

@@ -36,11 +36,11 @@ namespace EtgMultiplayer
         private long envelopeRejects;
         private long envelopeOriginRejects;
         private long envelopedPosePacketsIn;
-        private readonly CoopSignalState coopSignals;
+        private readonly CoopSignalState coopSignals = new CoopSignalState();
         private int clientReadyAdvertisedFloor;
-        private readonly Dictionary<int, uint> kickableKickAudioSeen;
+        private readonly Dictionary<int, uint> kickableKickAudioSeen = new Dictionary<int, uint>();
         private readonly long[] poseRxBySlot;
-        private readonly Dictionary<int, uint> playerItemPoofSeen;
+        private readonly Dictionary<int, uint> playerItemPoofSeen = new Dictionary<int, uint>();
 
         private readonly List<SequentialPastEntry> hostSequentialPastQueue = new List<SequentialPastEntry>();
 
@@ -48,7 +48,7 @@ namespace EtgMultiplayer
         private int seqPastTransitionNextSlot;
         private string seqPastTransitionNextName;
         private string seqPastTransitionNextScene;
-        private readonly Dictionary<PeerHandle, double> pendingInboundHandshakeAt;
+        private readonly Dictionary<PeerHandle, double> pendingInboundHandshakeAt = new Dictionary<PeerHandle, double>();
         private readonly PoseBufferSlot poseReceiveBuffer;
 
         private void DrawSequentialPastTransition()

@@ -155,7 +155,7 @@ namespace EtgMultiplayer
         ConfigEntry<bool> cfgShadowPlayerGuns;
 
         // Player statistics kept host-side, keyed by the per-session player slot.
-        readonly PlayerStatsTable statsTable;
+        readonly PlayerStatsTable statsTable = new PlayerStatsTable();
         readonly Dictionary<int, VitalsEquipmentWire.Assembly> vitalsEquipment =
             new Dictionary<int, VitalsEquipmentWire.Assembly>();
         readonly Dictionary<int, byte> curseBySlot = new Dictionary<int, byte>();

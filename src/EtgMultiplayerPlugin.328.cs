@@ -115,7 +115,7 @@ namespace EtgMultiplayer
                 // Any visibility value other than "public", including a missing one, is treated as
                 // friends-only.
                 steamRoomVisibility = SteamMatchmaking.GetLobbyData(room, "etgm_visibility") == "public"
-                    ? SteamRoomVisibility.Public : SteamRoomVisibility.FriendsOnly;
+                    ? SteamRoomVisibility.Public : SteamRoomVisibility.Friends;
                 RefreshSteamRoster();
             }
             SetSteamEvent(next.Reason);

@@ -736,14 +736,14 @@ namespace EtgMultiplayer
 
         private static TransportSendPolicy ProbeSendPolicy(ChannelId channel)
         {
-            // A channel whose reliability is Reliable is sent reliable-ordered; every other
-            // channel is sent unreliable-ordered.
+            // A channel whose reliability is Reliable is sent ReliableNoNagle; every other
+            // channel is sent UnreliableNoDelay, as the opcode policy table sends them.
             return new TransportSendPolicy
             {
                 Channel = channel,
                 Delivery = SteamTransportPolicy.ReliabilityFor(channel) == SteamReliability.Reliable
-                    ? DeliveryKind.ReliableOrdered
-                    : DeliveryKind.UnreliableOrdered,
+                    ? DeliveryKind.ReliableNoNagle
+                    : DeliveryKind.UnreliableNoDelay,
             };
         }
 

@@ -34,19 +34,19 @@ namespace EtgMultiplayer
         /// Per-gun state for local sampling, reset together with talkingGunSent and
         /// talkingGunNextSample.
         /// </summary>
-        private readonly Dictionary<Gun, EtgMultiplayerPlugin.TalkingGunSource> talkingGunSources;
+        private readonly Dictionary<Gun, EtgMultiplayerPlugin.TalkingGunSource> talkingGunSources = new Dictionary<Gun, EtgMultiplayerPlugin.TalkingGunSource>();
         private readonly TalkingGunView[,] talkingGunViews; // 0 is player one/host; 1..3 are remote players
         private readonly float[] talkingGunNextSample;
         private readonly bool[] talkingGunSent;
-        private readonly HashSet<int> remoteTargetScratchLive;
-        private readonly List<int> remoteTargetScratchRetired;
-        private readonly HashSet<RoomHandler> targetSelectionRooms;
+        private readonly HashSet<int> remoteTargetScratchLive = new HashSet<int>();
+        private readonly List<int> remoteTargetScratchRetired = new List<int>();
+        private readonly HashSet<RoomHandler> targetSelectionRooms = new HashSet<RoomHandler>();
         /// <summary>
         /// Enemy-to-proxy targets this code has set. OverrideTarget is cleared only while it still
         /// equals the stored body.
         /// </summary>
-        private readonly Dictionary<AIActor, SpeculativeRigidbody> networkEnemyTargets;
-        private readonly HashSet<AIActor> targetDropLogged; // bounded by 64 entries
+        private readonly Dictionary<AIActor, SpeculativeRigidbody> networkEnemyTargets = new Dictionary<AIActor, SpeculativeRigidbody>();
+        private readonly HashSet<AIActor> targetDropLogged = new HashSet<AIActor>(); // bounded by 64 entries
 
         /// <summary>
         /// Samples the local player's two hands, then refreshes the visuals of every received view.

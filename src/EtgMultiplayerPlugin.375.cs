@@ -248,7 +248,7 @@ namespace EtgMultiplayer
             [FieldOffset(0)] public uint Bits;
         }
 
-        private enum LinkState { Idle, Listening, Connecting, Connected }
+        private enum LinkState { Idle, Listening, Connecting, Connected, ListenFailed }
         private enum NetworkMenuView
         {
             Closed,

@@ -42,7 +42,7 @@ namespace EtgMultiplayer
         private readonly Dictionary<uint, CoinRemoveResend> coinRemoveResends = new Dictionary<uint, CoinRemoveResend>();
         private readonly List<CoinFlight> coinFlights = new List<CoinFlight>();
         private readonly HashSet<uint> pendingCoinExpirations = new HashSet<uint>();
-        private readonly CoinClaimRegistry coinClaims;
+        private readonly CoinClaimRegistry coinClaims = new CoinClaimRegistry();
         private bool liveCoinsInstalled;
         private void HandleCloverReport(byte[] packet, Peer peer)
         {

@@ -411,12 +411,12 @@ namespace EtgMultiplayer
                     branch, commitSeq, cumulative, 0, hash);
                 IncomeApplyResult applied =
                     IncomeApplicator.Apply(wallet, commit, applicationReady);
-                if (applied.Outcome == IncomeOutcome.PendingOrphan)
+                if (applied.Outcome == IncomeOutcome.PendingNotReady)
                 {
                     incomePendingNotReady++;
                     return;
                 }
-                if (applied.Outcome == IncomeOutcome.Corrupt ||
+                if (applied.Outcome == IncomeOutcome.ProtocolError ||
                     applied.Outcome == IncomeOutcome.RecoverRequired)
                 {
                     incomeRecoverRequired++;

@@ -53,7 +53,7 @@ namespace EtgMultiplayer
             }
 
             string reason;
-            bool friendly = SteamSocketsRoomPolicy.AllowFriendIce(steamLobbyId, new CSteamID(host), inbound: true);
+            bool friendly = SteamSocketsRoomPolicy.AllowFriendIce(steamLobbyId, new CSteamID(host), outbound: true);
             if (!steamSocketsRoomPolicy.Configure(steamSocketsTransport, friendly, out reason))
             {
                 steamError = reason;
@@ -394,7 +394,7 @@ namespace EtgMultiplayer
             bool friendly = steamRoomVisibility == SteamRoomVisibility.Friends
                 && !lobbyRemovedSteamIds.Contains(remote)
                 && SteamSocketsRoomPolicy.AllowFriendIce(
-                    steamLobbyId, new CSteamID(ev.RemoteSteamId), inbound: false);
+                    steamLobbyId, new CSteamID(ev.RemoteSteamId), outbound: false);
             if (!steamSocketsTransport.TryAcceptIncoming(peer, friendly, out reason))
             {
                 RefuseSteamIncoming(peer, "accept-failed:" + reason, DisconnectReason.LocalClose);
@@ -829,7 +829,7 @@ namespace EtgMultiplayer
 
             // The name is checked after cleaning, so a name made only of removed characters is
             // rejected.
-            if (visibility == SteamRoomVisibility.None || SteamRoomText.Clean(name, 64).Length == 0)
+            if (visibility == SteamRoomVisibility.Unselected || SteamRoomText.Clean(name, 64).Length == 0)
             {
                 steamError = MenuText("Choose public or friends only.", "请选择公开或仅好友可见。");
                 return false;

@@ -27,16 +27,16 @@ namespace EtgMultiplayer
         private long companionDestroyed;
         private int companionProxiesLive;
 
-        private readonly Dictionary<int, CompanionCursor> companionCursors;
-        private readonly List<uint> companionRemovedKeys;
+        private readonly Dictionary<int, CompanionCursor> companionCursors = new Dictionary<int, CompanionCursor>();
+        private readonly List<uint> companionRemovedKeys = new List<uint>();
         /// <summary>
         /// Reused instead of allocating a collection copy every tick solely so the
         /// dictionary being enumerated can be mutated.
         /// </summary>
-        private readonly List<int> companionScratchSlots;
-        private readonly List<uint> companionScratchKeys;
-        private readonly Dictionary<string, GameObject> companionPrefabs;
-        private readonly HashSet<string> companionPrefabMissing;
+        private readonly List<int> companionScratchSlots = new List<int>();
+        private readonly List<uint> companionScratchKeys = new List<uint>();
+        private readonly Dictionary<string, GameObject> companionPrefabs = new Dictionary<string, GameObject>();
+        private readonly HashSet<string> companionPrefabMissing = new HashSet<string>();
         private string companionLastEvent;
 
 

@@ -50,6 +50,8 @@ internal static class PlayerCigaretteWire {
 	internal const ushort Pitfall = 1 << 9;
 	internal const ushort Lifecycle = RootAlive |
 		SmokeAlive | Emitting | Playing;
+	/// <summary>Clip and material index meaning none; readers treat it as no clip / out of range.</summary>
+	internal const ushort NoClip = ushort.MaxValue, NoMaterial = ushort.MaxValue;
 
 	// Stock pitfall shader path.
 	internal const string PitfallShader = "Brave/DebrisPitfallShader";

@@ -9,6 +9,8 @@ namespace EtgMultiplayer {
     internal static class ProjectileWire {
         // minimum records a packed projectile packet has
         internal const int MinPackRecords = 4;
+        // the "ETGM" leading word every packet of this family starts with
+        internal const uint Magic = 0x4D475445u;
         /// <summary>
         /// Thirteen 4-byte fields per record, so a field mask uses bits 0 to 12.
         /// </summary>

@@ -25,7 +25,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     // A plug-in takes its Info, Logger and Config from its own [BepInPlugin] when it is constructed
@@ -36,7 +35,7 @@ namespace BepInEx
         {
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (metadata == null) throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin].");
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
+            Info = new PluginInfo { Metadata = metadata };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
         }
@@ -52,16 +51,15 @@ namespace BepInEx
         static Paths() { SetGameRoot(Environment.CurrentDirectory); }
 
         public static string GameRootPath { get; private set; }
-        public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
         public static string PluginPath { get; private set; }
 
         public static void SetGameRoot(string gameRoot)
         {
             GameRootPath = Path.GetFullPath(gameRoot);
-            BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
+            string bepInExRoot = Path.Combine(GameRootPath, "BepInEx");
+            ConfigPath = Path.Combine(bepInExRoot, "config");
+            PluginPath = Path.Combine(bepInExRoot, "plugins");
         }
     }
 }

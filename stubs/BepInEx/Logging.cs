@@ -5,9 +5,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogInfo(object data) { Write("Info", data); }
         public void LogWarning(object data) { Write("Warning", data); }
@@ -15,7 +15,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            Console.Out.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+            Console.Out.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data);
         }
     }
 }

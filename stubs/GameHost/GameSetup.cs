@@ -11,8 +11,7 @@ namespace EtgmGameHost
 
         internal static void Create()
         {
-            System.Type steamManager = typeof(GameManager).Assembly.GetType("SteamManager");
-            if (steamManager != null) new GameObject("SteamManager").AddComponent(steamManager);
+            new GameObject("SteamManager").AddComponent<SteamManager>();
 
             GameManager manager = new GameObject("GameManager").AddComponent<GameManager>();
             Dungeon dungeon = new GameObject("Dungeon").AddComponent<Dungeon>();

@@ -68,6 +68,7 @@ namespace EtgmGameHost
 
             Stopwatch clock = Stopwatch.StartNew();
             double last = 0;
+            double next = 0;
             long frames = 0;
             while (!quitRequested && !Application.QuitRequested)
             {
@@ -80,8 +81,11 @@ namespace EtgmGameHost
                 last = now;
                 frames++;
                 ReleasePressed();
-                double wait = (frames * FrameSeconds) - clock.Elapsed.TotalSeconds;
+                // A late frame moves the schedule instead of being made up with a burst of frames.
+                next += FrameSeconds;
+                double wait = next - clock.Elapsed.TotalSeconds;
                 if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+                else next = clock.Elapsed.TotalSeconds;
             }
 
             Say("quitting after " + frames + " frames");

@@ -38,13 +38,13 @@ namespace UnityEngine
                 b.m_started = true;
                 Messages.Send(b, "Start");
             }
-            SendToEnabled(live, "Update");
+            SendToStarted(live, "Update");
             RunInvokes();
             RunCoroutines(false);
-            SendToEnabled(LiveBehaviours(), "LateUpdate");
+            SendToStarted(LiveBehaviours(), "LateUpdate");
             Guarded(Application.RaiseBeforeRender);
             Guarded(Camera.RaiseRenderCallbacks);
-            GUI.RunFrame(() => SendToEnabled(LiveBehaviours(), "OnGUI"));
+            GUI.RunFrame(() => SendToStarted(LiveBehaviours(), "OnGUI"));
             RunCoroutines(true);
             RunDestroys(false);
             Input.EndFrame();
@@ -90,18 +90,12 @@ namespace UnityEngine
             return list;
         }
 
-        private static void SendToEnabled(List<MonoBehaviour> list, string message)
+        // Behaviours added during the frame wait for their Start at the next frame.
+        private static void SendToStarted(List<MonoBehaviour> list, string message)
         {
             foreach (MonoBehaviour b in list)
             {
-                if (!b.isActiveAndEnabled) continue;
-                if (!b.m_started)
-                {
-                    b.m_started = true;
-                    Messages.Send(b, "Start");
-                    if (!b.isActiveAndEnabled) continue;
-                }
-                Messages.Send(b, message);
+                if (b.m_started && b.isActiveAndEnabled) Messages.Send(b, message);
             }
         }
 

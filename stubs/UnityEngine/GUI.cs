@@ -82,13 +82,8 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; set; } = new GUISkin();
 
-        public static void Label(Rect position, string text) { Control(position, text, false); }
         public static void Label(Rect position, string text, GUIStyle style) { Control(position, text, false); }
-        public static void Label(Rect position, GUIContent content) { Control(position, TextOf(content), false); }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { Control(position, TextOf(content), false); }
-        public static void Box(Rect position, string text) { Control(position, text, false); }
         public static void Box(Rect position, string text, GUIStyle style) { Control(position, text, false); }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { Control(position, TextOf(content), false); }
         public static bool Button(Rect position, GUIContent content, GUIStyle style) { return Control(position, TextOf(content), true); }
 
         public static void DrawTexture(Rect position, Texture image) { }
@@ -125,11 +120,10 @@ namespace UnityEngine
             return GUI.Control(Rect.zero, text, true) ? !value : value;
         }
 
-        public static string TextField(string text, params GUILayoutOption[] options) { return text; }
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { return text; }
 
         public static void Space(float pixels) { }
         public static GUILayoutOption Height(float height) { return new GUILayoutOption(); }
-        public static GUILayoutOption Width(float width) { return new GUILayoutOption(); }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
@@ -155,7 +149,6 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public GUIContent() { text = string.Empty; }
         public GUIContent(string text) { this.text = text; }
 
         public static GUIContent none { get { return new GUIContent(string.Empty); } }

@@ -8,17 +8,6 @@ namespace UnityEngine
     {
         private static readonly List<string> s_names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
 
-        private int m_Mask;
-
-        public int value
-        {
-            get { return m_Mask; }
-            set { m_Mask = value; }
-        }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-        public static implicit operator LayerMask(int intVal) { return new LayerMask { m_Mask = intVal }; }
-
         // Layer names the code asks for get the next free layer index (up to 31).
         public static int NameToLayer(string layerName)
         {
@@ -47,9 +36,6 @@ namespace UnityEngine
         {
             return new List<Object>(Object.EnumerateLive(type, true)).ToArray();
         }
-
-        public static T Load<T>(string path) where T : Object { return null; }
-        public static Object Load(string path) { return null; }
     }
 
     public static class Cursor
@@ -66,6 +52,16 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
+    }
+
+    public class Collider2D : Behaviour
+    {
+    }
+
+    public class Rigidbody : Component
+    {
+        public bool detectCollisions { get; set; } = true;
+        public bool isKinematic { get; set; }
     }
 
     public sealed class Rigidbody2D : Component
@@ -97,6 +93,16 @@ namespace UnityEngine
                 return m_states.TryGetValue(name, out state) ? state : null;
             }
         }
+    }
+
+    // An asynchronous load; the stand-in's loads finish at once.
+    public class AsyncOperation : YieldInstruction
+    {
+        internal AsyncOperation() { }
+
+        public bool isDone { get { return true; } }
+        public float progress { get { return 1f; } }
+        public bool allowSceneActivation { get; set; } = true;
     }
 
     // A loaded asset bundle. The stand-in loads none from disk, so a bundle holds no assets.

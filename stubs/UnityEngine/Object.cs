@@ -97,6 +97,20 @@ namespace UnityEngine
             return (T)Instantiate((Object)original, position, rotation);
         }
 
+        // The copy goes under parent at the given world position and rotation.
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            T copy = Instantiate(original);
+            Transform t = TransformOf(copy);
+            if (t != null)
+            {
+                t.SetParent(parent, false);
+                t.position = position;
+                t.rotation = rotation;
+            }
+            return copy;
+        }
+
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             T copy = Instantiate(original);

@@ -495,6 +495,29 @@ namespace UnityEngine
         public void SetPositions(Vector3[] positions) { m_positions = (Vector3[])positions.Clone(); }
     }
 
+    // A trail renderer that draws nothing records no trail points.
+    public sealed class TrailRenderer : Renderer
+    {
+        public int positionCount { get { return 0; } }
+        public float startWidth { get; set; }
+        public float endWidth { get; set; }
+        public float widthMultiplier { get; set; } = 1f;
+        public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
+        public Gradient colorGradient { get; set; } = new Gradient();
+        public LineAlignment alignment { get; set; }
+        public LineTextureMode textureMode { get; set; }
+        public int numCornerVertices { get; set; }
+        public int numCapVertices { get; set; }
+
+        public int GetPositions(Vector3[] positions) { return 0; }
+
+        public void Clear() { }
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+    }
+
     public sealed class AnimationCurve
     {
     }

@@ -23,17 +23,17 @@ public class AIAnimator : BraveBehaviour
     public float CurrentClipProgress;
     public AIAnimator ChildAnimator;
     public List<AIAnimator.NamedVFXPool> OtherVFX;
-    public bool LockFacingDirection;
-    public float FacingDirection;
-    public void EndAnimationIf(string logicalName) { }
+    public bool LockFacingDirection { get; set; }
+    public float FacingDirection { get; set; }
+    public bool EndAnimationIf(string name) { return false; }
     public bool IsPlaying(string name) { return default(bool); }
     public bool HasDirectionalAnimation(string arg0) { return default(bool); }
     public bool IsIdle() { return default(bool); }
     public List<AIAnimator.NamedDirectionalAnimation> OtherAnimations;
-    public string OverrideIdleAnimation;
-    public string OverrideMoveAnimation;
-    public void PlayVfx(string vfx, Vector2? normal = default(Vector2?), Vector2? velocity = default(Vector2?), Vector2? position = default(Vector2?)) { }
-    public void StopVfx(string vfx) { }
+    public string OverrideIdleAnimation { get; set; }
+    public string OverrideMoveAnimation { get; set; }
+    public void PlayVfx(string name, Vector2? sourceNormal = null, Vector2? sourceVelocity = null, Vector2? position = null) { }
+    public void StopVfx(string name) { }
     public void EndAnimation() { }
     public float CurrentClipLength;
     public bool ForceKillVfxOnPreDeath;
@@ -42,12 +42,18 @@ public class AIAnimator : BraveBehaviour
     {
         public string name;
     }
-    public float PlayUntilFinished(string name, bool suppressHitStates = false, string overrideHitState = null, float warpClipDuration = -1f, bool skipChildAnimators = false) { return 0f; }
+    public bool PlayUntilFinished(string name, bool suppressHitStates = false, string overrideHitState = null, float warpClipDuration = -1f, bool skipChildAnimators = false) { return true; }
     public List<NamedScreenShake> OtherScreenShake = new List<NamedScreenShake>();
     public bool PlayUntilCancelled(string name, bool suppressHitStates = false, string overrideHitState = null, float warpClipDuration = -1f, bool skipChildAnimators = false) { return true; }
 
     public tk2dBaseSprite Sprite;
     public bool IsBodySprite;
+
+    public virtual void Update() { }
+    public object m_currentActionState;
+    public void OnPreDeath(Vector2 arg0) { }
+
+    public DirectionalAnimation IdleAnimation = new DirectionalAnimation();
 }
 
 public class AIShooter : BraveBehaviour
@@ -62,6 +68,10 @@ public class AIShooter : BraveBehaviour
     public Gun EquippedGun;
     public PlayerHandController handObject;
     public GunInventory Inventory;
+
+    public Vector3 attachPointCachedPosition;
+    public Vector3 attachPointCachedFlippedPosition;
+    public List<PlayerHandController> m_attachedHands;
 }
 
 public class AIBulletBank : BraveBehaviour
@@ -88,7 +98,18 @@ public class AIBulletBank : BraveBehaviour
 
 
 
-    public GameObject CreateProjectileFromBank(Vector2 position, float direction, string bulletName, string spawnTransform = null, bool suppressVfx = false, bool firstBulletOfAttack = true, bool forceBlackBullet = false) { return null; }
+    public GameObject CreateProjectileFromBank(Vector2 position, float direction, string bulletName, string spawnTransform = null, bool suppressVfx = false, bool firstBulletOfAttack = true, bool forceBlackBullet = false)
+    {
+        if (!suppressVfx) AkSoundEngine.PostEvent("Play_ENM_shot_01", gameObject);
+        return null;
+    }
+
+    public Vector2 PlayerPosition() { return default(Vector2); }
+    public void PostWwiseEvent(string audioEvent, string audioSwitch = null)
+    {
+        AkSoundEngine.PostEvent(audioEvent, gameObject);
+    }
+    public void BulletSpawnedHandler(Brave.BulletScript.Bullet bullet) { }
 }
 
 public class AIBeamShooter : BraveBehaviour
@@ -107,6 +128,10 @@ public class AIBeamShooter : BraveBehaviour
     public float heightOffset;
     public float otherRampHeight;
     public float northRampHeight;
+
+    public virtual void LateUpdate() { }
+    public void StartFiringLaser(float arg0) { }
+    public void StopFiringLaser() { }
 }
 
 public class BehaviorSpeculator : BraveBehaviour
@@ -125,10 +150,18 @@ public class BehaviorSpeculator : BraveBehaviour
 
     public GameObject m_extantStunVFX;
     public void Stun(float duration, bool createVFX = true) { }
+
+    public virtual void Update() { }
+    public SpeculativeRigidbody TargetRigidbody { get; set; }
+    public Vector2 TargetVelocity { get; set; }
 }
 
 public class BehaviorBase
 {
+    public virtual BehaviorResult Update() { return BehaviorResult.Continue; }
+    public virtual ContinuousBehaviorResult ContinuousUpdate() { return ContinuousBehaviorResult.Continue; }
+    public AIActor m_aiActor;
+    public bool m_updateEveryFrame;
 }
 
 public class AttackBehaviorBase : BehaviorBase
@@ -169,6 +202,17 @@ public class GripMasterBehavior : BasicAttackBehavior
 
     public int RoomsToSendBackward;
     public string MissAnim;
+
+    public GripMasterBehavior.State m_state;
+    public bool m_sentPlayerBack;
+    public IEnumerator ForceAnimateCR() { yield break; }
+    public void AnimationEventTriggered(tk2dSpriteAnimator spriteAnimator, tk2dSpriteAnimationClip clip, int frameNo) { }
+
+    private GripMasterController m_gripMasterController;
+    private Vector2 m_targetPosition;
+    private bool m_hasHit;
+
+    public override ContinuousBehaviorResult ContinuousUpdate() { return base.ContinuousUpdate(); }
 }
 
 public class HelicopterSeekTargetBehavior : BehaviorBase
@@ -181,6 +225,9 @@ public class HelicopterSeekTargetBehavior : BehaviorBase
     public Vector2 period;
     public Vector2 minPoint;
     public Vector2 maxPoint;
+
+
+    public override BehaviorResult Update() { return base.Update(); }
 }
 
 public class HighPriestMergoBehavior : BasicAttackBehavior
@@ -196,6 +243,9 @@ public class MeduziStoneEyesBehavior : BasicAttackBehavior
     public float distortionDuration;
 
     public Transform shootPoint;
+
+    public void AnimationEventTriggered(tk2dSpriteAnimator arg0, tk2dSpriteAnimationClip clip, int frame) { }
+    public float m_timer;
 }
 
 public class MetalGearRatBeamsBehavior : BasicAttackBehavior
@@ -218,16 +268,23 @@ public class SackKnightAttackBehavior : BasicAttackBehavior
     public float MechAttackDamage;
 
     public GameActorHealthEffect PoisonEffectForTrashSynergy;
+
+    public SackKnightController m_knight;
+    public void DoAttack() { }
 }
 
 public class SackKnightShieldBehavior : BasicAttackBehavior
 {
     public float BlankRadius;
+
+    public void DoMicroBlank() { }
 }
 
 public class ShieldPlayerBehavior : BehaviorBase
 {
     public float BlankRadius;
+
+    public void DoMicroBlank() { }
 }
 
 public class SpectreTeleportBehavior : BasicAttackBehavior
@@ -243,16 +300,38 @@ public class SpectreTeleportBehavior : BasicAttackBehavior
         None,
         FadeShadow,
     }
+
+    public GripMasterBehavior.State m_state;
+    public float m_hauntAngle;
 }
 
 public class StunEnemiesBehavior : BasicAttackBehavior
 {
+    public override BehaviorResult Update() { return base.Update(); }
+    public override ContinuousBehaviorResult ContinuousUpdate() { return base.ContinuousUpdate(); }
 }
 
 public class ZeldaChargeBehavior : BasicAttackBehavior
 {
     public float leadAmount;
     public float chargeRange;
+
+    public float m_primeAnimTime;
+    public Vector2? m_chargeDir;
+    public void BeginState() { }
+
+    public enum ChargeState
+    {
+        Idle,
+        Charging,
+    }
+    public ChargeState State { get; set; }
+
+    public override BehaviorResult Update()
+    {
+        base.Update();
+        return BehaviorResult.Continue;
+    }
 }
 
 public class OnDeathBehavior : BraveBehaviour
@@ -272,6 +351,9 @@ public class ExplodeOnDeath : OnDeathBehavior
 
     public OnDeathBehavior.DeathType deathType;
     public ExplosionData explosionData;
+
+    public void OnTrigger() { }
+    public IEnumerator HandleChainExplosion() { yield break; }
 }
 
 public class SpawnShardsOnDeath : BraveBehaviour
@@ -280,6 +362,8 @@ public class SpawnShardsOnDeath : BraveBehaviour
 
 
     public ShardCluster[] shardClusters;
+
+    public void HandleShardSpawns() { }
 }
 
 public class BalloonAttachmentDoer : BraveBehaviour
@@ -304,6 +388,10 @@ public class SimpleTurretController : BraveBehaviour
 public class MicroCuccoController : BraveBehaviour
 {
     public float Damage;
+
+    public PlayerController m_owner;
+    public AIActor m_target;
+    public virtual void Update() { }
 }
 
 public class EphemeralObject : BraveBehaviour
@@ -328,7 +416,7 @@ public class DebrisObject : EphemeralObject
     public bool collisionStopsBullets;
     public GameObject optionalBounceVFX;
     public bool shouldUseSRBMotion;
-    public int angularVelocity;
+    public float angularVelocity;
     public bool canRotate;
     public bool PreventFallingInPits;
     public Vector3 m_currentPosition;
@@ -345,6 +433,11 @@ public class DebrisObject : EphemeralObject
 
 
 
+
+    public float m_startingHeightOffGround;
+    public void MaybeRespawnIfImportant() { }
+    public Vector3 m_velocity;
+
 }
 
 public class WizardSpinShootBehavior : BasicAttackBehavior
@@ -352,10 +445,16 @@ public class WizardSpinShootBehavior : BasicAttackBehavior
     public float BulletCircleRadius;
 
     public Transform ShootPoint;
+
+    private int m_state;
+    private bool m_isCharmed;
 }
 
 public class KeybulletFleeBehavior : BehaviorBase
 {
+    public void GetFleePoint() { }
+
+    private int m_state;
 }
 
 public class TeleportBehavior : BasicAttackBehavior
@@ -363,15 +462,26 @@ public class TeleportBehavior : BasicAttackBehavior
     public bool AllowCrossRoomTeleportation;
     public float MinDistanceFromPlayer;
     public float MaxDistanceFromPlayer;
+
+    public void IsReady() { }
 }
 
 public class TransformBehavior : BasicAttackBehavior
 {
+    private int m_state;
 }
 
 public class TargetPlayerBehavior : BehaviorBase
 {
     public bool ObjectPermanence;
+
+    public override BehaviorResult Update()
+    {
+        Dungeonator.RoomHandler room = m_aiActor != null ? m_aiActor.ParentRoom : null;
+        List<AIActor> enemies = room != null ? room.GetActiveEnemies(Dungeonator.RoomHandler.ActiveEnemyType.All) : null;
+        if (enemies != null && enemies.Count > 0) m_aiActor.PlayerTarget = enemies[0];
+        return BehaviorResult.Continue;
+    }
 }
 
 public class SummonEnemyBehavior : BasicAttackBehavior
@@ -414,16 +524,20 @@ public class SequentialAttackBehaviorGroup : AttackBehaviorBase, IAttackBehavior
 
 public class RemoteShootBehavior : BasicAttackBehavior
 {
+    public void ChooseSpawnLocation() { }
 }
 
 public class DashBehavior : BasicAttackBehavior
 {
+    public void BeginState() { }
 }
 
 public class ShootProjectileOnGunfireDoer : BraveBehaviour
 {
     public string inAnimation;
     public string idleAnimation;
+
+    public void HandleProjectileFired(Projectile arg0) { }
 }
 
 public class BodyPartController : BraveBehaviour
@@ -437,6 +551,7 @@ public class CorpseSpawnController : BraveBehaviour
 
 public class SpawnEnemyOnDeath : BraveBehaviour
 {
+    public void HandleSpawn(AIActor spawnedActor) { }
 }
 
 public class ShardCluster
@@ -444,4 +559,49 @@ public class ShardCluster
 
     public DebrisObject[] clusterObjects;
     public float rotationMultiplier;
+
+    public void SpawnShards(Vector2 position, Vector2 direction, float minAngle, float maxAngle, float verticalSpeed, float minMagnitude, float maxMagnitude, tk2dBaseSprite sourceSprite = null) { }
+}
+
+public class UnlockPlayableBulletManBehavior : BehaviorBase
+{
+}
+
+public class WolfCompanionAttackBehavior : AttackBehaviorBase
+{
+    public AIActorDebuffEffect EnemyDebuff;
+
+    public void EndContinuousUpdate()
+    {
+        AIActor target = m_aiActor != null ? m_aiActor.PlayerTarget as AIActor : null;
+        if (target == null || target.healthHaver == null) return;
+        target.healthHaver.ApplyDamage(5f, Vector2.zero, "Wolf", CoreDamageTypes.None, DamageCategory.Normal, false, null, false);
+        if (EnemyDebuff != null) target.ApplyEffect(EnemyDebuff, 1f, null);
+    }
+}
+
+public class CompanionShootsRadialBurstBehavior : AttackBehaviorBase
+{
+}
+
+public class CompanionRadialBurstBehavior : AttackBehaviorBase
+{
+}
+
+public class BreakableShieldController : BraveBehaviour
+{
+    public string introAnimation;
+    public string idleAnimation;
+
+    public PlayerController ownerPlayer;
+}
+
+public class PortableTurretController : BraveBehaviour
+{
+    public float maxDuration;
+}
+
+public class CharacterAnimationRandomizer : BraveBehaviour
+{
+    public List<tk2dSpriteAnimation> AnimationLibraries;
 }

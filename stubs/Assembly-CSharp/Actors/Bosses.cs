@@ -19,6 +19,15 @@ public class GenericIntroDoer : BraveBehaviour
     {
         BossTriggerZone,
     }
+
+    public void EndSequence() { }
+    public int m_currentPhase;
+    public void InvariantUpdate()
+    {
+        if (m_currentPhase == 0) AkSoundEngine.PostEvent("Play_BOSS_intro_01", gameObject);
+    }
+
+    private SpecificIntroDoer m_specificIntroDoer;
 }
 
 public class SpecificIntroDoer : BraveBehaviour
@@ -38,7 +47,7 @@ public class BlobulordIntroDoer : SpecificIntroDoer
 public class GatlingGullIntroDoer : SpecificIntroDoer
 {
     public PortraitSlideSettings portraitSlideSettings;
-    public float numFeathersToSpawn;
+    public int numFeathersToSpawn;
     public void TriggerSequence(PlayerController primaryPlayer) { }
 
     public AIAnimator gullAnimator;
@@ -51,6 +60,28 @@ public class GatlingGullIntroDoer : SpecificIntroDoer
 
     public ScreenShakeSettings landingShakeSettings;
     public ScreenShakeSettings featherShakeSettings;
+
+    public void InvariantUpdate()
+    {
+        switch (m_currentPhase)
+        {
+            case 0:
+                m_isRunning = true;
+                break;
+            case 1:
+                m_currentPhase = 2;
+                break;
+            case 2:
+                m_currentPhase = 3;
+                break;
+            case 3:
+                m_isRunning = false;
+                break;
+        }
+    }
+    public bool m_isRunning;
+    public int m_currentPhase;
+    public GameObject gunObject;
 }
 
 public class HighPriestIntroDoer : SpecificIntroDoer
@@ -62,10 +93,12 @@ public class HighPriestIntroDoer : SpecificIntroDoer
 
 public class MegalichIntroDoer : SpecificIntroDoer
 {
+    public void BlockPitTiles() { }
 }
 
 public class MetalGearRatIntroDoer : SpecificIntroDoer
 {
+    public void ModifyCamera(bool arg0) { }
 }
 
 public class GatlingGullOutroDoer : BraveBehaviour
@@ -73,10 +106,14 @@ public class GatlingGullOutroDoer : BraveBehaviour
 
 
     public GameObject CrowVFX;
+
+    private List<GatlingGullCrowController> m_extantCrows;
 }
 
 public class PotFairyEngageDoer : BraveBehaviour
 {
+    public bool m_hasDonePotCheck;
+    public virtual void Update() { }
 }
 
 public class BabyDragunController : BraveBehaviour
@@ -85,6 +122,8 @@ public class BabyDragunController : BraveBehaviour
 
     public List<Transform> Segments = new List<Transform>();
     public AIActor HeadAnimator;
+
+    public void BecomeEnemy(DraGunController arg0) { }
 }
 
 public class BabyDragunJailController : BraveBehaviour
@@ -102,6 +141,8 @@ public class BabyDragunJailController : BraveBehaviour
 public class BashelliskDeathController : BraveBehaviour
 {
     public VFXPool HeadVfx;
+
+    public IEnumerator OnDeathCR() { yield break; }
 }
 
 public class BashelliskHeadController : BashelliskSegment
@@ -124,12 +165,28 @@ public class BeholsterController : BraveBehaviour
     public tk2dBaseSprite pupilSprite;
 
     public ProjectileModule beamModule;
+
+    public virtual void LateUpdate() { }
+    public void ChargeFiringLaser() { }
 }
 
 public class BigShotgunController : BraveBehaviour
 {
     public Array TargetEnemies;
     public bool SuckRadius;
+
+    public virtual void LateUpdate()
+    {
+        PlayerController owner = m_gun != null ? m_gun.CurrentOwner as PlayerController : null;
+        if (owner != null && owner.CurrentRoom != null) owner.CurrentRoom.ApplyActionToNearbyEnemies(transform.position, 5f, (enemy, distance) => ProcessEnemy(enemy));
+    }
+    public void ProcessEnemy(AIActor target)
+    {
+        if (target != null) target.EraseFromExistence(true);
+    }
+    public Gun m_gun;
+    public Transform CreateEmptySprite(AIActor target) { return default(Transform); }
+    public void HandleEnemySuck() { }
 }
 
 public class BossFinalRogueLaserGun : BraveBehaviour
@@ -138,6 +195,8 @@ public class BossFinalRogueLaserGun : BraveBehaviour
 
     public BasicBeamController m_laserBeam;
     public AIActor ship;
+
+    public virtual void LateUpdate() { }
 }
 
 public class BulletKingDeathController : BraveBehaviour
@@ -145,16 +204,23 @@ public class BulletKingDeathController : BraveBehaviour
 
 
     public GameObject thronePrefab;
+
+    public void OnBossDeath(Vector2 arg0) { }
 }
 
 public class BulletKingToadieController : BraveBehaviour
 {
     public tk2dSpriteAnimator scepterAnimator;
     public bool ShouldCry;
+
+    public void DropScepter() { }
+    public void LoseHat(Vector2? arg0) { }
 }
 
 public class BulletKingWallOpenDoer : BraveBehaviour
 {
+    public void OnBossKill() { }
+    public virtual void Start() { }
 }
 
 public class DemonFaceController : BraveBehaviour
@@ -162,16 +228,31 @@ public class DemonFaceController : BraveBehaviour
     public float RequiredCurse;
 
     public int RequiredCurrency;
+
+    public void HitWithWater() { }
+    public bool m_hasDrunkDeeplyFromTheSweetSweetWaters;
+    public List<PlayerController> m_containedPlayers;
+    public void HandleEjection(PlayerController arg0, bool arg1) { }
+    public virtual void Start() { }
+    public void HandleTrigger(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData)
+    {
+        if (specRigidbody != null && specRigidbody.projectile != null) HitWithWater();
+    }
+    public void HandleBeam(BasicBeamController arg0) { }
 }
 
 public class DemonWallController : BraveBehaviour
 {
+    public virtual void Update() { }
+    public void PlayerEnteredRoom() { }
 }
 
 public class DemonWallDeathController : BraveBehaviour
 {
     public GameObject deathEyes;
     public GameObject deathOil;
+
+    public void OnBossDeath() { }
 }
 
 public class DraGunController : BraveBehaviour
@@ -187,10 +268,14 @@ public class DraGunController : BraveBehaviour
 
     public Vector2 SpotlightPos;
     public float SpotlightShrink;
-    public GameObject AdvancedDraGunPrefab;
+    public AIActor AdvancedDraGunPrefab;
     public Transform headShootPoint;
 
     public bool HasDoneIntro;
+
+    public void PlayerMovementRestrictor(SpeculativeRigidbody arg0) { }
+    public void BlockPitTiles(bool value) { }
+    private AdditionalBraveLight m_spotlight;
 }
 
 public class GatlingGullCrowController : BraveBehaviour
@@ -201,20 +286,34 @@ public class GripMasterController : BraveBehaviour
 {
     public void OnAttack() { }
     public int Grip_OverrideRoomsToSendBackward;
+
+    public virtual void Update() { }
+
+    private bool m_isEnemy;
 }
 
 public class HelicopterDeathController : BraveBehaviour
 {
     public GameObject explosionVfx;
     public GameObject bigExplosionVfx;
+
+    public void OnBossDeath(Vector2 arg0) { }
+    public void HandleBossDeath() { }
+    public IEnumerator HandleLittleExplosionsCR() { yield break; }
+    public IEnumerator HandleBigExplosionsCR() { yield break; }
+    public IEnumerator SinkCR() { yield break; }
 }
 
 public class HelicopterSnowController : BraveBehaviour
 {
+    public AIActor m_helicopter;
+    public virtual void OnEnable() { }
 }
 
 public class MeduziDeathController : BraveBehaviour
 {
+    public void OnBossDeath() { }
+    public void Shatter() { }
 }
 
 public class SackKnightController : BraveBehaviour
@@ -244,14 +343,19 @@ public class TankTreaderController : BraveBehaviour
 
     public AIActor hatch;
     public AIActor guy;
+
+    public ParticleSystem[] m_exhaustParticleSystems;
+    public IEnumerator PopHatchCR() { yield break; }
 }
 
 public class ReverseBeamController : BasicBeamController
 {
+    public void HandleBeamFrame(Vector2 barrelPosition, Vector2 direction, bool hitsEnemies) { }
 }
 
 public class RaidenBeamController : BeamController
 {
+    public void HandleBeamFrame(Vector2 arg0, Vector2 arg1, bool arg2) { }
 }
 
 public class FreezeOnDeath : BraveBehaviour
@@ -271,6 +375,8 @@ public class DraGunDeathController : BraveBehaviour
     public GameObject fingerDebris;
     public GameObject neckDebris;
     public GameObject skullDebris;
+
+    public void SpawnBones() { }
 }
 
 public class AdvancedDraGunDeathController : BraveBehaviour
@@ -278,6 +384,8 @@ public class AdvancedDraGunDeathController : BraveBehaviour
 
     public GameObject fingerDebris;
     public GameObject neckDebris;
+
+    public void SpawnBones() { }
 }
 
 public class MetalGearRatController : BraveBehaviour
@@ -300,6 +408,14 @@ public class ResourcefulRatController : BraveBehaviour
 
 public class InfinilichDeathController : BraveBehaviour
 {
+    public IEnumerator OnDeathExplosionsCR()
+    {
+        yield return null;
+        PlayerController player = GameManager.Instance.PrimaryPlayer;
+        if (player != null && player.IsTemporaryEeveeForUnlock) GameStatsManager.Instance.SetCharacterSpecificFlag(CharacterSpecificGungeonFlags.KILLED_PAST, true);
+        GameStatsManager.Instance.RegisterStatChange(TrackedStats.ENEMIES_KILLED, 1f);
+        GameManager.Instance.QuickRestart(new QuickRestartOptions());
+    }
 }
 
 public class HelicopterIntroDoer : SpecificIntroDoer
@@ -313,10 +429,13 @@ public class DraGunIntroDoer : SpecificIntroDoer
 
 public class BloodbulonController : BraveBehaviour
 {
+    private int m_state;
+    private bool m_isTransitioning;
 }
 
 public class TBulonController : BraveBehaviour
 {
+    private int m_state;
 }
 
 public class SuperReaperController : BraveBehaviour
@@ -338,14 +457,18 @@ public class LichDeathController : BraveBehaviour
 {
 
     public GameObject HellDragVFX;
+
+    public IEnumerator HandleDoubleLichPostDeathCR() { yield break; }
 }
 
 public class InfinilichIntroDoer : SpecificIntroDoer
 {
+    public void ModifyWorld() { }
 }
 
 public class BossStatuesController : BraveBehaviour
 {
+    public void OnStatueDeath() { }
 }
 
 public class AdvancedDraGunIntroDoer : SpecificIntroDoer
@@ -354,6 +477,8 @@ public class AdvancedDraGunIntroDoer : SpecificIntroDoer
 
 public class GunonDeathController : BraveBehaviour
 {
+    public void HandleBossDeath() { }
+    public void OnBossDeath() { }
 }
 
 public class DraGunThirdEyeController : BraveBehaviour
@@ -373,6 +498,7 @@ public class BulletBrosIntroDoer : SpecificIntroDoer
 
 public class BossFinalGuideDeathController : BraveBehaviour
 {
+    public void OnBossDeath() { }
 }
 
 public class BashelliskBodyController : BashelliskSegment
@@ -397,6 +523,7 @@ public class BulletKingIntroDoer : SpecificIntroDoer
 
 public class BulletBroDeathController : BraveBehaviour
 {
+    public void OnDeath() { }
 }
 
 public class BossFinalRobotDeathController : BraveBehaviour
@@ -405,6 +532,7 @@ public class BossFinalRobotDeathController : BraveBehaviour
 
 public class BossFinalConvictDeathController : BraveBehaviour
 {
+    public void OnBossDeath() { }
 }
 
 public class ResourcefulRatIntroDoer : SpecificIntroDoer
@@ -418,8 +546,44 @@ public class KeyBulletManController : BraveBehaviour
 
 public class ShelletonRespawnController : BraveBehaviour
 {
+    public void Reposition() { }
+
+    private int m_state;
 }
 
 public class PreloadBossBar : BraveBehaviour
+{
+}
+
+public class HellDraggerArbitrary : BraveBehaviour
+{
+
+    public GameObject HellDragVFX;
+}
+
+public class DragunCracktonMap : BraveBehaviour
+{
+    public List<Texture> crackSprites;
+}
+
+public class CoalGuyController : BraveBehaviour
+{
+    public tk2dSpriteAnimator eyes;
+}
+
+public class LedgeGoblinHelmetController : BraveBehaviour
+{
+    public void Interact(PlayerController interactor) { }
+}
+
+public class DraGunKnifeDaggers1 : Brave.BulletScript.Script
+{
+}
+
+public class ResourcefulRatDaggers1 : Brave.BulletScript.Script
+{
+}
+
+public class ResourcefulRatQuickDaggers1 : Brave.BulletScript.Script
 {
 }

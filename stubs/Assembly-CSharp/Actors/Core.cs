@@ -1,6 +1,7 @@
 // Stand-in for the game's assembly (Assembly-CSharp): the behaviour base and the actors (players, enemies,
 // health, bodies, knockback). Plain types holding state; no game logic.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -56,6 +57,8 @@ public class BraveBehaviour : MonoBehaviour
 
     private ParticleSystem m_particleSystem;
     public ParticleSystem particleSystem { get { return Find(ref m_particleSystem); } set { m_particleSystem = value; } }
+
+    public void SendPlaymakerEvent(string eventName) { }
 }
 
 public abstract class GameActor : BraveBehaviour
@@ -65,15 +68,44 @@ public abstract class GameActor : BraveBehaviour
     public bool IsGone;
     public GameObject ShadowObject;
     public Gun CurrentGun;
-    public bool IsFlying;
+    public bool IsFlying { get; set; }
     public GameObject PlayEffectOnActor(GameObject effect, Vector3 offset, bool attached = true, bool alreadyMiddleCenter = false, bool useHitbox = false) { return default(GameObject); }
     public List<MovingPlatform> SupportingPlatforms;
     public float FacingDirection;
     public bool StealthDeath;
-    public void ApplyEffect(GameActorEffect effect, float sourcePartialAmount = 1f, Projectile sourceProjectile = null) { }
+    public void ApplyEffect(GameActorEffect effect, float sourcePartialAmount = 1f, Projectile sourceProjectile = null)
+    {
+        if (effect == null) return;
+        RuntimeGameActorEffectData data = new RuntimeGameActorEffectData { actor = this };
+        m_activeEffects.Add(effect);
+        m_activeEffectData.Add(data);
+        effect.OnEffectApplied(this, data, sourcePartialAmount);
+    }
 
     public bool IsFrozen;
     public bool IsCheezen;
+
+    public virtual void Update() { }
+    public List<GameActorEffect> m_activeEffects = new List<GameActorEffect>();
+    public delegate void MovementModifier(ref Vector2 voluntaryVel, ref Vector2 involuntaryVel);
+    public MovementModifier MovementModifiers;
+    public void RemoveEffect(int index, bool ignoreDeathCheck = false)
+    {
+        if (index < 0 || index >= m_activeEffects.Count) return;
+        GameActorEffect effect = m_activeEffects[index];
+        RuntimeGameActorEffectData data = index < m_activeEffectData.Count ? m_activeEffectData[index] : null;
+        m_activeEffects.RemoveAt(index);
+        if (data != null) m_activeEffectData.RemoveAt(index);
+        effect.OnEffectRemoved(this, data);
+    }
+    public Vector2 ApplyMovementModifiers() { return default(Vector2); }
+    public void ToggleShadowVisiblity(bool value) { }
+    public void RemoveEffect(GameActorEffect effect) { int index = m_activeEffects.IndexOf(effect); if (index >= 0) RemoveEffect(index, false); }
+    public void OnOverrideColorsChanged() { }
+    public virtual void OnDestroy() { }
+    private void GenerateDefaultBlobShadow(float arg0) { }
+
+    public List<RuntimeGameActorEffectData> m_activeEffectData = new List<RuntimeGameActorEffectData>();
 }
 
 public class PlayerController : GameActor
@@ -83,8 +115,8 @@ public class PlayerController : GameActor
     public PlayerConsumables carriedConsumables;
     public bool UseArmorlessAnim;
     public bool IsGhost;
-    public Dungeonator.RoomHandler CurrentRoom;
-    public PlayerInputState CurrentInputState;
+    public Dungeonator.RoomHandler CurrentRoom { get; set; }
+    public PlayerInputState CurrentInputState { get; set; }
     public bool IsFalling;
     public DodgeRollState CurrentRollState;
     public bool HasActiveBonusSynergy(CustomSynergyType numberTwoSynergy, bool arg1 = default(bool)) { return default(bool); }
@@ -129,9 +161,12 @@ public class PlayerController : GameActor
     public float CurrentPoisonMeterValue;
     public float CurrentCurseMeterValue;
     public float CurrentDrainMeterValue;
-    public void DropPileOfSouls() { }
+    public void DropPileOfSouls()
+    {
+        foreach (PassiveItem item in new List<PassiveItem>(passiveItems)) DropPassiveItem(item);
+    }
     public void HandleDarkSoulsHollowTransition(bool hollow) { }
-    public void ChangeSpecialShaderFlag(int arg0, float arg1) { }
+    public void ChangeSpecialShaderFlag(int flagIndex, float val) { }
     public bool IsGunLocked;
     public bool IsEthereal;
     public void WarpToPoint(Vector2 position, bool poof, bool followers) { }
@@ -150,22 +185,26 @@ public class PlayerController : GameActor
     public bool ForceZeroHealthState;
     public bool CanBeGrabbed;
     public Transform gunAttachPoint;
-    public bool IsTemporaryEeveeForUnlock;
+    public bool IsTemporaryEeveeForUnlock { get; set; }
     public void AcquirePuzzleItem(PickupObject key) { }
     public bool HasFiredNonStartingGun;
     public void OnAnyEnemyReceivedDamage(float appliedDamage, bool killed, HealthHaver target) { }
-    public void ChangeToRandomGun() { }
+    public void ChangeToRandomGun()
+    {
+        // The replacement gun is the current one; the stand-in keeps no gun tables.
+        Gun gun = CurrentGun;
+        if (inventory == null || gun == null) return;
+        inventory.AddGunToInventory(gun, true);
+    }
     public void UsePuzzleItem(PickupObject item) { }
     public void WarpFollowersToPlayer(bool excludeCompanions) { }
     public Color CurrentOverrideColor;
     public GameObject lostAllArmorAltVfx;
-    public void ToggleShadowVisiblity(bool arg0) { }
     public bool AcceptingNonMotionInput;
     public bool SuppressThisClick;
-    public void RemoveEffect(GameActorEffect e) { }
     public int Blanks;
     public bool IsUsingAlternateCostume;
-    public bool IsPetting;
+    public bool IsPetting { get; set; }
     public List<StatModifier> ownerlessStatModifiers;
     public MineCartController currentMineCart;
     public bool ZeroVelocityThisFrame;
@@ -185,9 +224,8 @@ public class PlayerController : GameActor
     public Vector2 knockbackComponent;
     public Vector2 immutableKnockbackComponent;
     public Vector2 ImpartedVelocity;
-    public void ChangeFlatColorOverride(Color ghostFormColor) { }
+    public void ChangeFlatColorOverride(Color targetColor) { }
     public bool FlatColorOverridden;
-    public void OnOverrideColorsChanged() { }
     public void RecoverFromFall() { }
     public float CurrentStoneGunTimer;
     public float FreezeAmount;
@@ -241,9 +279,147 @@ public class PlayerController : GameActor
     public void ToggleRenderer(bool arg0, string arg1) { }
     public List<IPlayerOrbital> orbitals;
 
-    public void HandlePlayerInput() { }
-    public void Update() { }
+    public void HandlePlayerInput()
+    {
+        if (m_activeActions == null) return;
+        if (IsPetting && m_activeActions.InteractAction.WasPressed)
+        {
+            m_pettingTarget = null;
+            return;
+        }
+        if (m_activeActions.InteractAction.WasPressed)
+        {
+            foreach (AIActor enemy in StaticReferenceManager.AllEnemies)
+            {
+                if (enemy != null && enemy.CompanionOwner == this) m_pettingTarget = enemy;
+            }
+        }
+    }
+
+    public override void Update()
+    {
+        base.Update();
+        if (IsPetting && m_pettingTarget == null) IsPetting = false;
+    }
     public void Die(Vector2 finalDamageDirection) { }
+
+    public void PlayDodgeRollAnimation(Vector2 direction)
+    {
+        DustUpVFX dustups = GameManager.Instance.Dungeon != null ? GameManager.Instance.Dungeon.dungeonDustups : null;
+        if (dustups != null) dustups.InstantiateDodgeDustup(direction, transform.position);
+    }
+    public void ForceBlank() { }
+    public DebrisObject DropActiveItem() { return default(DebrisObject); }
+    public void ResurrectFromChest() { }
+    public IEnumerator HandleCloneEffect() { yield break; }
+    public bool m_handlingQueuedAnimation;
+    public StatModifier m_turboEnemyBulletModifier;
+    public Color m_ghostChargedColor;
+    public Color m_ghostUnchargedColor;
+    public Vector2 m_playerCommandedDirection;
+    public Vector3 DetermineAimPointInWorld() { return default(Vector3); }
+    public void GetPreviousRoom() { }
+    public IEnumerator HandleDeath_CR() { yield break; }
+    public IEnumerator PitRespawn(Vector2 arg0) { yield break; }
+    public Action<PlayerController, float, bool, HealthHaver> OnDealtDamage;
+    public Action<PlayerController, float, bool, HealthHaver> OnDealtDamageContext;
+    public Action<PlayerController> OnKilledEnemy;
+    public Action<PlayerController, HealthHaver> OnKilledEnemyContext;
+    public int m_enemiesKilled;
+    public float m_gunGameDamageThreshold;
+    private OverridableBool m_disableInput;
+    private int m_selectedItemIndex;
+    public void HandleFallSpawn() { }
+    private float m_facingDirection;
+    public void TriggerDarkSoulsReset(bool dropItems, int cursedHealthMaximum) { }
+    public void ContinueDarkSoulResetCoop() { }
+    public Dungeonator.RoomHandler m_roomBeforeExit;
+    public Dungeonator.RoomHandler m_previousExitLinkedRoom;
+    public bool m_inExitLastFrame;
+    public IEnumerator HandleResetAndRespawn_CR(Dungeonator.RoomHandler targetRoom, Vector2 targetPosition, bool resetRoom, EscapeSealedRoomStyle escapeStyle) { yield break; }
+    public virtual void LateUpdate()
+    {
+        if (GameManager.Instance.MainCameraController != null && GameManager.Instance.MainCameraController.ManualControl) return;
+    }
+    public void ToggleAttachedRenderers() { }
+    public void Fall()
+    {
+        m_cachedLevelToLoadOnPitfall = LevelToLoadOnPitfall;
+        StartCoroutine(FallDownCR());
+    }
+    public void ResurrectFromBossKill()
+    {
+        PlayerController other = GameManager.Instance.SecondaryPlayer;
+        if (other == null || other == this) other = GameManager.Instance.PrimaryPlayer;
+        if (other != null) other.StartCoroutine(other.CoopResurrectInternal());
+    }
+    private void OnPreRigidbodyCollision(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider) { }
+    public void GetEquippedWith(PlayerItem item, bool suppressNewItemVfx = false)
+    {
+        if (activeItems.Contains(item))
+        {
+            UnityEngine.Object.Destroy(item.gameObject);
+            return;
+        }
+        activeItems.Add(item);
+    }
+    public IEnumerator CoopResurrectInternal() { yield break; }
+    public string LevelToLoadOnPitfall;
+    public string m_cachedLevelToLoadOnPitfall;
+    public IEnumerator FallDownCR() { yield break; }
+    public OverridableBool ImmuneToPits;
+    private DodgeRollState m_dodgeRollState;
+    private int m_currentDodgeRollDepth;
+    private List<IPlayerInteractable> m_leapInteractables;
+    private bool m_interruptingPitRespawn;
+    public void HandleCloneItem() { }
+    public void UseItem() { }
+    public void HandleRoomProcessing()
+    {
+        Dungeonator.RoomHandler room = CurrentRoom;
+        if (room == null) return;
+        room.PlayerInCell(this, IntVector2.Zero, Vector2.zero);
+    }
+    public string GetBaseAnimationName()
+    {
+        if (IsGhost) return "ghost_idle";
+        return IsFlying ? "jetpack_idle" : "idle";
+    }
+    public void HandleFlipping()
+    {
+        if (IsGhost || IsFlying) return;
+    }
+    public virtual void Awake()
+    {
+        if (m_usesRandomStartingEquipment) CharacterUsesRandomGuns = true;
+    }
+    public IntVector2 SpawnEmergencyCrate(GenericLootTable overrideTable) { return default(IntVector2); }
+    public void DoGhostBlank() { }
+    public IEnumerator DestroyEnemyBulletsInCircleForDuration(Vector2 center, float radius, float duration)
+    {
+        float elapsed = 0f;
+        while (elapsed < duration)
+        {
+            SilencerInstance.DestroyBulletsInRange(center, radius, true, false, this, false, null, false, null);
+            elapsed += Time.deltaTime;
+            yield return null;
+        }
+    }
+    public void CustomPostProcessProjectile(Projectile arg0, float arg1) { }
+    public virtual void Start() { }
+    public void OnLostArmor()
+    {
+        if (lostAllArmorVFX == null) return;
+        GameObject instance = SpawnManager.SpawnVFX(lostAllArmorVFX, false);
+        DebrisObject debris = instance != null ? instance.GetComponent<DebrisObject>() : null;
+        if (debris != null) debris.Trigger(Vector3.up, 1f, 0f);
+    }
+
+    private GungeonActions m_activeActions;
+
+    public override void OnDestroy() { base.OnDestroy(); }
+
+    private void OnDidDamage(float damageDone, bool fatal, HealthHaver target) { }
 }
 
 public class AIActor : GameActor
@@ -253,10 +429,8 @@ public class AIActor : GameActor
     public bool IsBlackPhantom;
     public Color CurrentOverrideColor;
     public List<string> m_overrideColorSources;
-    public List<GameActorEffect> m_activeEffects;
-    public List<RuntimeGameActorEffectData> m_activeEffectData;
     public bool OverrideColorOverridden;
-    public bool HasBeenEngaged;
+    public bool HasBeenEngaged { get; set; }
     public string EnemyGuid;
     public void EraseFromExistence(bool suppressDeathSounds) { }
     public Texture optionalPalette;
@@ -282,15 +456,15 @@ public class AIActor : GameActor
     public string OverrideDodgeRollDeath;
     public bool PreventBlackPhantom;
     public bool ForceBlackPhantom;
-    public static float BaseLevelHealthModifier;
+    public static float BaseLevelHealthModifier { get; set; }
     public Dungeonator.RoomHandler GetAbsoluteParentRoom() { return default(Dungeonator.RoomHandler); }
     public bool CanTargetPlayers;
     public bool CanTargetEnemies;
     public SpeculativeRigidbody OverrideTarget;
     public bool SuppressTargetSwitch;
-    public bool HasLineOfSightToRigidbody(SpeculativeRigidbody body) { return default(bool); }
+    public bool HasLineOfSightToRigidbody(SpeculativeRigidbody targetRigidbody) { return true; }
     public bool IsTransmogrified;
-    public void Transmogrify(AIActor target, GameObject effect) { }
+    public void Transmogrify(AIActor EnemyPrefab, GameObject EffectVFX) { }
     public Shader OverrideBlackPhantomShader;
     public void MoveToSafeSpot(float arg0) { }
     public bool IsSignatureEnemy;
@@ -348,6 +522,38 @@ public class AIActor : GameActor
     public static AIActor Spawn(AIActor prefabActor, IntVector2 position, Dungeonator.RoomHandler source, bool correctForWalls = false, AwakenAnimationType awakenAnimType = AwakenAnimationType.Default, bool autoEngage = true) { return null; }
 
     public Vector2 WorldCenter;
+
+    public void HandleAnimationEvent(tk2dSpriteAnimator arg0, tk2dSpriteAnimationClip arg1, int arg2) { }
+    public void CheckTableRaycast() { }
+    public void ForceDeath(Vector2 finalDamageDirection, bool allowCorpse) { }
+    protected virtual void OnEnable() { }
+    private void HandleRewards()
+    {
+        PlayerController rewarded = GameManager.Instance.BestActivePlayer;
+        if (rewarded != null) HandleLootPinata(AdditionalSafeItemDrops.Count);
+    }
+    public void PreDeath()
+    {
+        if (IsBlackPhantom && healthHaver != null && healthHaver.IsBoss) GameManager.Instance.platformInterface.AchievementUnlock(Achievement.NONE, 0);
+    }
+    private void HandleLootPinata(int amount)
+    {
+        // Three reward draws (coins, items, safe items), each for the best active player.
+        PlayerController coinTarget = GameManager.Instance.BestActivePlayer;
+        PlayerController itemTarget = GameManager.Instance.BestActivePlayer;
+        PlayerController safeTarget = GameManager.Instance.BestActivePlayer;
+        if (coinTarget == null || itemTarget == null || safeTarget == null) return;
+        for (int i = 0; i < AdditionalSafeItemDrops.Count && i < amount; i++)
+        {
+            LootEngine.SpawnItem(AdditionalSafeItemDrops[i].gameObject, specRigidbody.UnitCenter, Vector2.up, 1f);
+        }
+    }
+    public IEnumerator HandleReinforcementFall_CR(float arg0) { yield break; }
+    public void GenerateDefaultBlobShadow(float arg0) { }
+
+    public override void OnDestroy() { base.OnDestroy(); }
+
+    public void CheckForBlackPhantomness() { }
 }
 
 public class AIActorDummy : AIActor
@@ -371,14 +577,14 @@ public class HealthHaver : BraveBehaviour
     public bool persistsOnDeath;
     public event Action<Vector2> OnPreDeath;
     public void ApplyDamage(float damage, Vector2 direction, string sourceName, CoreDamageTypes damageTypes, DamageCategory damageCategory, bool ignoreInvulnerabilityFrames, PixelCollider hitPixelCollider = default(PixelCollider), bool ignoreDamageCaps = default(bool)) { }
-    public bool IsVulnerable;
+    public bool IsVulnerable { get; set; }
     public string overrideBossName;
     public bool UsesVerticalBossBar;
     public bool UsesSecondaryBossBar;
     public string bossHealthBar;
     public bool HasHealthBar;
     public bool PreventAllDamage;
-    public float Armor;
+    public float Armor { get; set; }
     public float CursedMaximum;
     public Vector2 lastIncurredDamageDirection;
     public bool spawnBulletScript;
@@ -398,6 +604,22 @@ public class HealthHaver : BraveBehaviour
     public float AllDamageMultiplier = 1f;
     public GameObject deathEffect;
     public void SetHealthMaximum(float targetValue, float? amountOfHealthToGain = null, bool keepHealthPercentage = false) { }
+
+    public bool NextDamageIgnoresArmor;
+    public Dictionary<PixelCollider, tk2dBaseSprite> m_independentDamageFlashers;
+    public void FinalizeDeath() { }
+    public void Die(Vector2 finalDamageDirection)
+    {
+        IsVulnerable = false;
+    }
+    public void ApplyDamageDirectional(float damage, Vector2 direction, string damageSource, CoreDamageTypes damageTypes, DamageCategory damageCategory = DamageCategory.Normal, bool ignoreInvulnerabilityFrames = false, PixelCollider hitPixelCollider = null, bool ignoreDamageCaps = false)
+    {
+        NextDamageIgnoresArmor = false;
+    }
+    public bool BossHealthSanityCheck(float arg0) { return default(bool); }
+    public float m_bossDpsCap;
+    public virtual void Start() { }
+    public void FlashOnHit(DamageCategory arg0, PixelCollider hitPixelCollider) { }
 }
 
 public class SpeculativeRigidbody : BraveBehaviour
@@ -405,7 +627,7 @@ public class SpeculativeRigidbody : BraveBehaviour
     public List<PixelCollider> PixelColliders;
     public Vector2 UnitBottomLeft;
     public Vector2 UnitTopRight;
-    public Vector2 UnitCenter;
+    public Vector2 UnitCenter { get; set; }
     public PixelCollider PrimaryPixelCollider;
     public bool CollideWithTileMap;
     public IntVector2 ImpartedPixelsToMove;
@@ -432,7 +654,7 @@ public class SpeculativeRigidbody : BraveBehaviour
     public Vector2 UnitDimensions;
     public void DeregisterSpecificCollisionException(SpeculativeRigidbody specRigidbody) { }
     public void UpdateColliderPositions() { }
-    public void OnPostRigidbodyMovement(SpeculativeRigidbody specRigidbody, Vector2 zero, IntVector2 zero2) { }
+    public Action<SpeculativeRigidbody, Vector2, IntVector2> OnPostRigidbodyMovement;
 
     public delegate void OnPreRigidbodyCollisionDelegate(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider);
     public delegate void OnPreTileCollisionDelegate(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, object tile, PixelCollider tilePixelCollider);
@@ -455,6 +677,8 @@ public class SpeculativeRigidbody : BraveBehaviour
 
     public void RegisterTemporaryCollisionException(SpeculativeRigidbody otherRigidbody, float arg1) { }
     public bool ReflectProjectiles;
+
+    public bool ContainsPoint(Vector2 point, int collisionMask = int.MaxValue, bool collideWithTriggers = false) { return false; }
 }
 
 public class PixelCollider
@@ -526,6 +750,11 @@ public class CollisionData : LinearCastResult
 
     public static ObjectPool<CollisionData> Pool = new ObjectPool<CollisionData>();
     public IntVector2 NewPixelsToMove;
+
+    public void SetAll(LinearCastResult arg0) { }
+    public void SetAll(CollisionData arg0) { }
+    public CollisionData GetInverse() { return default(CollisionData); }
+    public void Cleanup(CollisionData arg0) { }
 }
 
 public class KnockbackDoer : BraveBehaviour
@@ -537,6 +766,8 @@ public class KnockbackDoer : BraveBehaviour
     public float weight;
 
     public void TriggerTemporaryKnockbackInvulnerability(float arg0) { }
+
+    public int ApplyContinuousKnockback(Vector2 arg0, float arg1) { return default(int); }
 }
 
 public class ActiveKnockbackData
@@ -564,6 +795,17 @@ public class PlayerStats : BraveBehaviour
 
     public int NumBlanksPerFloorCoop;
     public int NumBlanksPerFloor;
+
+    public float m_magnificence;
+    public float m_floorMagnificence;
+    public void RecalculateStatsInternal(PlayerController owner)
+    {
+        if (owner == null) return;
+        bool numberTwo = GameManager.Instance.CurrentGameType == GameManager.GameType.COOP_2_PLAYER && owner.HasActiveBonusSynergy(CustomSynergyType.PSIONIC_DECOY, false);
+        if (numberTwo) BaseStatValues.Clear();
+    }
+
+    public void AddFloorMagnificence(float amount) { m_floorMagnificence += amount; }
 }
 
 public class StatModifier
@@ -676,4 +918,70 @@ public enum ColliderType
     None,
     HitBox,
     Ground,
+}
+
+public class ScarfAttachmentDoer : BraveBehaviour
+{
+
+    public Mesh m_mesh;
+    public MeshRenderer m_mr;
+
+    public Material ScarfMaterial;
+}
+
+public class PhysicsEngine : MonoBehaviour
+{
+    public static PhysicsEngine Instance;
+    public static bool HasInstance { get { return Instance != null; } }
+    public static IntVector2 UnitToPixel(Vector2 unit) { return new IntVector2(Mathf.RoundToInt(unit.x * 16f), Mathf.RoundToInt(unit.y * 16f)); }
+    public static int UnitToPixel(float unit) { return Mathf.RoundToInt(unit * 16f); }
+    public static Vector2 PixelToUnit(IntVector2 pixel) { return new Vector2(pixel.x / 16f, pixel.y / 16f); }
+    public tk2dTileMap TileMap;
+    public void RegisterOverlappingGhostCollisionExceptions(SpeculativeRigidbody specRigidbody, int? overrideCollisionMask = null, bool includeTriggers = false) { }
+    public List<SpeculativeRigidbody> GetOverlappingRigidbodies(SpeculativeRigidbody specRigidbody, int? overrideCollisionMask = null, bool includeTriggers = false) { return new List<SpeculativeRigidbody>(); }
+    public void Deregister(SpeculativeRigidbody body) { }
+    public void ClearAllCachedTiles() { }
+    public bool Raycast(Vector2 unitOrigin, Vector2 direction, float dist, out RaycastResult result, bool collideWithTiles = true, bool collideWithRigidbodies = true, int rayMask = int.MaxValue, CollisionLayer? sourceLayer = null, bool collideWithTriggers = false, Func<SpeculativeRigidbody, bool> rigidbodyExcluder = null, SpeculativeRigidbody ignoreRigidbody = null) { result = null; return false; }
+    private void LateUpdate() { }
+    private CollisionData SingleCollision(SpeculativeRigidbody rigidbody, PixelCollider collider, SpeculativeRigidbody otherRigidbody, PixelCollider otherCollider) { return null; }
+    public static bool SkipCollision;
+    public static bool CollisionHaltsVelocity;
+    public static bool HaltRemainingMovement;
+
+    public List<SpeculativeRigidbody> AllRigidbodies = new List<SpeculativeRigidbody>();
+    public Action<SpeculativeRigidbody, Vector2, IntVector2> OnPostRigidbodyMovement;
+}
+
+public static class CollisionMask
+{
+    public static int StandardEnemyVisibilityMask = LayerToMask(CollisionLayer.HighObstacle, CollisionLayer.BulletBlocker);
+
+    public static int LayerToMask(params CollisionLayer[] layers)
+    {
+        int mask = 0;
+        foreach (CollisionLayer layer in layers) mask |= 1 << (int)layer;
+        return mask;
+    }
+}
+
+public static class StaticReferenceManager
+{
+    public static List<AIActor> AllEnemies = new List<AIActor>();
+
+    public static List<Chest> AllChests = new List<Chest>();
+    private static readonly List<Projectile> s_allProjectiles = new List<Projectile>();
+    private static readonly System.Collections.ObjectModel.ReadOnlyCollection<Projectile> s_allProjectilesView = s_allProjectiles.AsReadOnly();
+    public static System.Collections.ObjectModel.ReadOnlyCollection<Projectile> AllProjectiles { get { return s_allProjectilesView; } }
+    public static List<BaseShopController> AllShops = new List<BaseShopController>();
+    public static List<GameObject> AllCorpses = new List<GameObject>();
+    public static List<ForgeHammerController> AllForgeHammers = new List<ForgeHammerController>();
+    public static List<DeadlyDeadlyGoopManager> AllGoops = new List<DeadlyDeadlyGoopManager>();
+    public static List<DebrisObject> AllDebris = new List<DebrisObject>();
+    public static List<MinorBreakable> AllMinorBreakables = new List<MinorBreakable>();
+    public static List<TalkDoerLite> AllNpcs = new List<TalkDoerLite>();
+    public static List<InteractableLock> AllLocks = new List<InteractableLock>();
+    public static List<BroController> AllBros = new List<BroController>();
+    public static List<HealthHaver> AllHealthHavers = new List<HealthHaver>();
+    public static void RemoveProjectile(Projectile p) { s_allProjectiles.Remove(p); }
+    public static void ForceClearAllStaticMemory() { s_allProjectiles.Clear(); AllEnemies.Clear(); AllChests.Clear(); AllDebris.Clear(); AllHealthHavers.Clear(); }
 }

@@ -19,8 +19,8 @@ public class GameActorEffect
     public Color TintColor;
     public Color OutlineTintColor;
     public GameObject OverheadVFX;
-    public void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount) { }
-    public void OnEffectRemoved(GameActor actor, RuntimeGameActorEffectData effectData) { }
+    public virtual void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount = 1f) { }
+    public virtual void OnEffectRemoved(GameActor actor, RuntimeGameActorEffectData effectData) { }
 
     public bool AppliesTint;
     public bool AppliesOutlineTint;
@@ -35,6 +35,8 @@ public class GameActorHealthEffect : GameActorEffect
 {
     public float DamagePerSecondToEnemies;
     public float ignitesGoops;
+
+    public virtual void EffectTick(GameActor actor, RuntimeGameActorEffectData effectData) { }
 }
 
 public class GameActorFireEffect : GameActorHealthEffect
@@ -67,6 +69,10 @@ public class GameActorFreezeEffect : GameActorSpeedEffect
     public float debrisMaxForce;
     public float debrisAngleVariance;
     public VFXPool vfxExplosion;
+
+
+    public override void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount = 1f) { }
+    public override void OnEffectRemoved(GameActor actor, RuntimeGameActorEffectData effectData) { }
 }
 
 public class GameActorCheeseEffect : GameActorSpeedEffect
@@ -86,6 +92,7 @@ public class GameActorCheeseEffect : GameActorSpeedEffect
 
 public class GameActorCharmEffect : GameActorEffect
 {
+    public override void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount = 1f) { }
 }
 
 public class GameActorBleedEffect : GameActorEffect
@@ -110,30 +117,59 @@ public class AppliedEffectBase : BraveBehaviour
 
 public class KnifeShieldEffect : BraveBehaviour
 {
+    private void HandleCollision(SpeculativeRigidbody otherRigidbody)
+    {
+        if (otherRigidbody == null) return;
+        if (otherRigidbody.projectile != null)
+        {
+            otherRigidbody.projectile.DieInAir(false, true, true, false);
+            return;
+        }
+        if (otherRigidbody.healthHaver != null)
+            otherRigidbody.healthHaver.ApplyDamage(5f, Vector2.zero, "Knife Shield", CoreDamageTypes.None, DamageCategory.Normal, false, null, false);
+    }
+    public PlayerController m_player;
+    public void DestroyKnife(SpeculativeRigidbody arg0) { }
+
+    private void OnPreCollision(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider) { }
 }
 
 public class StrafeBleedBuff : BraveBehaviour
 {
+    public void Initialize(AppliedEffectBase arg0) { }
+    public void DoEffect() { }
+    public virtual void OnDestroy() { }
 }
 
 public class StickyGrenadeBuff : BraveBehaviour
 {
+    public void Initialize(AppliedEffectBase arg0) { }
+    public void DoEffect() { }
+    public virtual void OnDestroy() { }
 }
 
 public class ThreeWishesBuff : BraveBehaviour
 {
+    public void AddSelfToTarget() { }
+    public IEnumerator DelayedDamage() { yield break; }
 }
 
 public class TetrisBuff : BraveBehaviour
 {
+    public void Initialize(IntVector2 arg0) { }
+    public IEnumerator ApplyModification() { yield break; }
 }
 
 public class HealthModificationBuff : BraveBehaviour
 {
+    public void Initialize(IntVector2 arg0) { }
+    public IEnumerator ApplyModification() { yield break; }
 }
 
 public class DelayedExplosiveBuff : BraveBehaviour
 {
+    public void Initialize(IntVector2 arg0) { }
+    public IEnumerator ApplyModification() { yield break; }
 }
 
 public class FakeGameActorEffectHandler : BraveBehaviour
@@ -164,12 +200,21 @@ public class DisplacedImageController : BraveBehaviour
 
 public class SpawnManager : BraveBehaviour
 {
-    public static bool Despawn(GameObject gameObject) { return default(bool); }
+    public static bool Despawn(GameObject instance) { if (instance == null) return false; UnityEngine.Object.Destroy(instance); return true; }
     public static GameObject SpawnDebris(GameObject prefab, Vector3 position, Quaternion identity) { return default(GameObject); }
-    public static GameObject SpawnVFX(GameObject prefab, Vector3 position, Quaternion identity = default(Quaternion), bool ignoresPools = default(bool)) { return default(GameObject); }
-    public static GameObject SpawnProjectile(GameObject gameObject, Vector3 position, Quaternion identity, bool deferInit) { return default(GameObject); }
+    public static GameObject SpawnProjectile(GameObject prefab, Vector3 position, Quaternion rotation, bool ignoresPools = true) { return prefab != null ? UnityEngine.Object.Instantiate(prefab, position, rotation) : null; }
     public static bool IsPooled(GameObject gameObject) { return default(bool); }
 
     public static SpawnManager Instance;
     public Transform VFX;
+
+    public static GameObject SpawnVFX(GameObject prefab, Vector3 position, Quaternion rotation) { return SpawnVFX(prefab, position, rotation, false); }
+    public static GameObject SpawnVFX(GameObject prefab, Vector3 position, Quaternion rotation, bool ignoresPools) { return prefab != null ? UnityEngine.Object.Instantiate(prefab, position, rotation) : null; }
+    public static GameObject SpawnVFX(GameObject prefab, bool ignoresPools = false) { return prefab != null ? UnityEngine.Object.Instantiate(prefab) : null; }
+}
+
+public class HeatIndicatorController : BraveBehaviour
+{
+    public float CurrentRadius;
+    public void EndEffect() { }
 }

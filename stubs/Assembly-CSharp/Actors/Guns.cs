@@ -8,6 +8,12 @@ public class Gun : PickupObject
 {
     public override void Pickup(PlayerController player)
     {
+        if (player.CharacterUsesRandomGuns)
+        {
+            player.ChangeToRandomGun();
+            return;
+        }
+        player.inventory.AddGunToInventory(this, true);
     }
 
     public GameActor CurrentOwner;
@@ -23,8 +29,8 @@ public class Gun : PickupObject
     public bool InfiniteAmmo;
     public bool CanActuallyBeDropped(PlayerController arg0) { return default(bool); }
     public tk2dBaseSprite GetSprite() { return default(tk2dBaseSprite); }
-    public void HandleSpriteFlip(bool flip) { }
-    public Projectile LastProjectile;
+    public void HandleSpriteFlip(bool flipped) { }
+    public Projectile LastProjectile { get; set; }
     public bool IsReloading;
     public float reloadTime;
     public tk2dBaseSprite LaserSight;
@@ -64,7 +70,7 @@ public class Gun : PickupObject
     public GameObject ObjectToInstantiateOnReload;
     public int CurrentAmmo;
     public bool DoubleWideLaserSight;
-    public float AdjustedMaxAmmo;
+    public int AdjustedMaxAmmo;
     public float CurrentAngle;
     public ProjectileVolleyData alternateVolley;
     public ProjectileModule singleModule;
@@ -115,7 +121,10 @@ public class Gun : PickupObject
     public ProjectileVolleyData OptionalReloadVolley;
     public GameObject shellCasing;
     public GameObject clipObject;
-    public void CeaseAttack(bool canAttack = true, ProjectileData overrideProjectileData = null) { }
+    public void CeaseAttack(bool canAttack = true, ProjectileData overrideProjectileData = null)
+    {
+        AkSoundEngine.PostEvent("stop_state_volume_lower_01", gameObject);
+    }
     public bool OwnerHasSynergy(CustomSynergyType synergy) { return false; }
     public void GainAmmo(int amount) { }
     public ProjectileVolleyData RawSourceVolley;
@@ -125,7 +134,11 @@ public class Gun : PickupObject
     public GunHandedness Handedness;
     public Projectile CriticalReplacementProjectile;
     public void MoveBulletsIntoClip(int numBullets) { }
-    public AttackResult Attack(ProjectileData overrideProjectileData = null, GameObject overrideBulletObject = null) { return AttackResult.Fail; }
+    public AttackResult Attack(ProjectileData overrideProjectileData = null, GameObject overrideBulletObject = null)
+    {
+        AkSoundEngine.PostEvent("play_state_volume_lower_01", gameObject);
+        return AttackResult.Success;
+    }
     public enum AttackResult
     {
         Success,
@@ -137,6 +150,61 @@ public class Gun : PickupObject
 
     public bool UsesRechargeLikeActiveItem;
     public void ApplyActiveCooldownDamage(PlayerController player, float delta) { }
+
+    public void HandleThrownGunGrounded(DebrisObject obj) { }
+    public void ThrowGun() { }
+    public GunHandedness m_cachedGunHandedness;
+    public IntVector2 carryPixelOffset;
+    public ProjectileVolleyData rawVolley;
+    public Dictionary<ProjectileModule, ModuleShootData> m_moduleData;
+    public void ClearBeams() { }
+    private void DealSwordDamageToEnemy(SpeculativeRigidbody targetRigidbody, Vector2 arcOrigin)
+    {
+        Projectile template = DefaultModule != null ? DefaultModule.GetCurrentProjectile() : null;
+        HealthHaver health = targetRigidbody != null ? targetRigidbody.healthHaver : null;
+        if (template == null || health == null) return;
+        health.ApplyDamage(template.baseData.damage, Vector2.zero, "sword", CoreDamageTypes.None, DamageCategory.Normal, false, null, false);
+    }
+    private void HandleHeroSwordSlash(List<SpeculativeRigidbody> alreadyHit, Vector2 arcOrigin, int slashId)
+    {
+        foreach (Projectile p in new List<Projectile>(StaticReferenceManager.AllProjectiles))
+        {
+            if (p != null && Vector2.Distance(p.transform.position, arcOrigin) < 2f) p.DieInAir(false, true, true, false);
+        }
+    }
+    public bool Reload()
+    {
+        if (ClipShotsRemaining >= ClipCapacity) return false;
+        ClipShotsRemaining = ClipCapacity;
+        PlayerController player = CurrentOwner as PlayerController;
+        if (player != null) SilencerInstance.DestroyBulletsInRange(player.CenterPosition, 0f, true, false, player, false, null, false, null);
+        return true;
+    }
+    public virtual void OnDestroy() { }
+    public void ShootSingleProjectile(ProjectileModule module, ProjectileData overrideProjectileData = null, GameObject overrideBulletObject = null)
+    {
+        Projectile prefab = module != null ? module.GetCurrentProjectile() : null;
+        if (prefab != null) LastProjectile = prefab;
+    }
+    public void BeginFiringBeam(ProjectileModule module)
+    {
+        Projectile prefab = module != null ? module.GetCurrentProjectile() : null;
+        if (prefab != null) LastProjectile = prefab;
+    }
+    public void DealDamageToEnemiesInArc(Vector2 arcOrigin, float arcAngle, float arcRadius, float overrideDamage, List<SpeculativeRigidbody> alreadyHit)
+    {
+        PlayerController player = CurrentOwner as PlayerController;
+        List<AIActor> enemies = player != null && player.CurrentRoom != null ? player.CurrentRoom.GetActiveEnemies(Dungeonator.RoomHandler.ActiveEnemyType.All) : null;
+        if (enemies == null) return;
+        foreach (AIActor enemy in enemies)
+        {
+            if (enemy != null && enemy.specRigidbody != null && !alreadyHit.Contains(enemy.specRigidbody)) alreadyHit.Add(enemy.specRigidbody);
+        }
+    }
+    public virtual void Update() { }
+    public bool IsGunBlocked() { return default(bool); }
+    public void TransformToTargetGun(Gun targetGun) { }
+    public void FinishReload(bool arg0, bool arg1, bool arg2) { }
 }
 
 public class GunInventory
@@ -149,8 +217,20 @@ public class GunInventory
     private GameActor m_owner;
     public List<Gun> AllGuns { get { return m_guns; } }
     public void DestroyCurrentGun() { }
-    public void RemoveGunFromInventory(Gun gun) { }
-    public Gun AddGunToInventory(Gun input, bool makeActive) { return default(Gun); }
+    public void RemoveGunFromInventory(Gun gun)
+    {
+        Gun owned = GetOwnedCopy(gun);
+        if (owned == null) return;
+        m_guns.Remove(owned);
+        if (CurrentGun == owned) CurrentGun = m_guns.Count > 0 ? m_guns[0] : null;
+    }
+    public Gun AddGunToInventory(Gun input, bool makeActive = false)
+    {
+        if (input == null) return null;
+        m_guns.Add(input);
+        if (makeActive) CurrentGun = input;
+        return input;
+    }
 
     public bool ForceNoGun;
     public void ChangeGun(int arg0, bool arg1, bool arg2) { }
@@ -165,6 +245,16 @@ public class GunInventory
 
     public List<Gun> m_guns = new List<Gun>();
     public Dictionary<Gun, float> m_gunStowedTime = new Dictionary<Gun, float>();
+
+    public Gun GetOwnedCopy(Gun gun)
+    {
+        if (gun == null) return null;
+        foreach (Gun owned in m_guns)
+        {
+            if (owned == gun || owned.PickupObjectId == gun.PickupObjectId) return owned;
+        }
+        return null;
+    }
 }
 
 public class BarrageModule
@@ -173,6 +263,10 @@ public class BarrageModule
 
     public ExplosionData barrageExplosionData;
     public float delayBetweenStrikes;
+
+    public void AcquireBarrageTargets(Vector2 arg0, Vector2 arg1) { }
+
+    public float BarrageLength;
 }
 
 public class GrappleModule
@@ -180,6 +274,9 @@ public class GrappleModule
 
 
     public GameObject sourceGameObject;
+
+    public PlayerController m_lastUser;
+    public void ImpactedRigidbody(CollisionData arg0) { }
 }
 
 public class AuraOnReloadModifier : BraveBehaviour
@@ -193,6 +290,10 @@ public class AuraOnReloadModifier : BraveBehaviour
     public float AuraRadius;
     public float DamagePerSecond;
     public GameActorFireEffect IgniteEffect;
+
+    public Gun m_gun;
+    public HeatIndicatorController m_radialIndicator;
+    public void DoAura() { }
 }
 
 public class LifeOrbGunModifier : BraveBehaviour
@@ -201,16 +302,33 @@ public class LifeOrbGunModifier : BraveBehaviour
 
     public GameObject OverheadVFX;
     public GameObject OnBurstGunVFX;
+
+    public void HandlePlayerDealtDamage(PlayerController arg0, float arg1, bool arg2, HealthHaver arg3) { }
+    private void HandleReloadPressed(PlayerController player, Gun gun, bool manual)
+    {
+        if (player != null && player.CurrentRoom != null) player.CurrentRoom.ApplyActionToNearbyEnemies(player.CenterPosition, 10f, ProcessEnemy);
+    }
+    private void ProcessEnemy(AIActor enemy, float distance)
+    {
+        if (enemy != null && enemy.healthHaver != null)
+            enemy.healthHaver.ApplyDamage(10f, Vector2.zero, "Life Orb", CoreDamageTypes.None, DamageCategory.Normal, false, null, false);
+    }
+    public PlayerController m_lastOwner;
 }
 
 public class PostShootProjectileModifier : BraveBehaviour
 {
     public int NumberBouncesToSet;
+
+    public void PostProcessProjectile(Projectile obj) { }
+    public virtual void Start() { }
 }
 
 public class ShovelGunModifier : BraveBehaviour
 {
     public GameObject HoleVFX;
+
+    public void HandleDig(Gun arg0) { }
 }
 
 public class SpawnItemOnGunDepletion : BraveBehaviour
@@ -219,6 +337,9 @@ public class SpawnItemOnGunDepletion : BraveBehaviour
     public bool IsSynergyContingent;
 
     public CustomSynergyType SynergyToCheck;
+
+    public Gun m_gun;
+    public virtual void Update() { }
 }
 
 public class SpawnObjectOnReloadPressed : BraveBehaviour
@@ -227,11 +348,18 @@ public class SpawnObjectOnReloadPressed : BraveBehaviour
     public float DelayTime;
     public float tossForce;
     public bool preventRotation;
+
+    public Gun m_gun;
+    public IEnumerator DoSpawn(PlayerController arg0, float arg1) { yield break; }
 }
 
 public class TalkingGunModifier : BraveBehaviour
 {
     public Transform talkPoint;
+
+    public PlayerController m_owner;
+    public void DoAmbientTalk() { }
+    public virtual void Update() { }
 }
 
 public class ComplexProjectileModifier : PassiveItem
@@ -244,6 +372,10 @@ public class ComplexProjectileModifier : PassiveItem
     public float BlankRadius;
 
     public ExplosionData LinearChainExplosionData;
+
+    public PlayerController m_player;
+    public void DoMicroBlank(Vector2 arg0) { }
+    public void DoTrailedSpawns(Projectile arg0, Vector2 arg1, float arg2) { }
 }
 
 public class BonusDamageToSpecificEnemies : PassiveItem
@@ -251,6 +383,8 @@ public class BonusDamageToSpecificEnemies : PassiveItem
     public Array enemyGuids;
 
     public float damageFraction;
+
+    public void HandleHitEnemy(Projectile arg0, SpeculativeRigidbody arg1, bool arg2) { }
 }
 
 public class GunHandController : BraveBehaviour
@@ -263,18 +397,28 @@ public class GunHandController : BraveBehaviour
 
 public class HoveringGunController : BraveBehaviour
 {
+    private Gun m_targetGun;
+    public PlayerController m_owner;
+    public virtual void OnDestroy() { }
+    public void UpdatePosition() { }
 }
 
 public class LaserSightController : BraveBehaviour
 {
+    public void UpdateCountdown() { }
+    public void ResetCountdown() { }
 }
 
 public class PredatorGunController : BraveBehaviour
 {
+    public virtual void Update() { }
+    public void ProcessNearestEnemy(AIActor arg0) { }
 }
 
 public class RailgunChargeEffectController : BraveBehaviour
 {
+    public List<LineRenderer> m_childLines;
+    public virtual void OnDespawned() { }
 }
 
 public class GunderfuryController : BraveBehaviour
@@ -292,6 +436,13 @@ public class HammerOfDawnController : BraveBehaviour
     public float FireGoopRadius;
 
     public GoopDefinition FireGoop;
+
+    public PlayerController m_owner;
+    public Projectile m_projectile;
+    public float InputScale;
+    public bool m_hasDisposed;
+    public virtual void Start() { }
+    public virtual void Update() { }
 }
 
 public class ClockhairController : BraveBehaviour
@@ -302,6 +453,8 @@ public class ClockhairController : BraveBehaviour
     public float m_distortIntensity;
     public float m_distortRadius;
     public float m_edgeRadius;
+
+    public virtual void Start() { }
 }
 
 public class UltraFortunesFavor : BraveBehaviour
@@ -312,14 +465,24 @@ public class UltraFortunesFavor : BraveBehaviour
     public float bulletSpeedModifier;
     public float beamRadius;
     public float goopRadius;
+
+    public virtual void Start() { }
+    public SpeculativeRigidbody m_bulletBlocker;
+    public SpeculativeRigidbody m_beamReflector;
 }
 
-public class BasicInteractItemGiver : BraveBehaviour
+public class BasicInteractItemGiver : BraveBehaviour, IPlayerInteractable
 {
+    public float GetOverrideMaxDistance() { return -1f; }
+    public float GetDistanceToPoint(Vector2 point) { return Vector2.Distance(point, transform.position); }
     public GungeonFlags flagToSetOnAcquisition;
     public bool destroyThisOnAcquisition;
 
     public int pickupIdToGive;
+
+    public bool m_pickedUp;
+    public Dungeonator.RoomHandler m_room;
+    public void Interact(PlayerController arg0) { }
 }
 
 public class CharacterCostumeSwapper : BraveBehaviour
@@ -329,6 +492,8 @@ public class CharacterCostumeSwapper : BraveBehaviour
 
     public tk2dSprite AlternateCostumeSprite;
     public tk2dSprite CostumeSprite;
+
+    public virtual void Update() { }
 }
 
 public enum GunHandedness
@@ -372,14 +537,20 @@ public class MimicGunMimicModifier : BraveBehaviour
 
 public class BlackRevolverModifier : BraveBehaviour
 {
+    public void RedirectBullet(Projectile arg0, GameActor arg1, Vector2 arg2, float arg3, float arg4, float arg5, float arg6) { }
 }
 
 public class DevolverModifier : BraveBehaviour
 {
+    private void HandleHitEnemy(Projectile projectile, SpeculativeRigidbody enemy, bool killed)
+    {
+        if (enemy != null && enemy.aiActor != null && !killed) enemy.aiActor.Transmogrify(enemy.aiActor, null);
+    }
 }
 
 public class HeatRingModule
 {
+    public void Trigger(float arg0, float arg1, GameActorFireEffect arg2, tk2dBaseSprite arg3) { }
 }
 
 public class ShellCasing : BraveBehaviour
@@ -387,4 +558,8 @@ public class ShellCasing : BraveBehaviour
     public bool usesCustomTargetHeight;
     public float customTargetHeight;
     public void Trigger() { }
+}
+
+public class ContentTeaserGun : Gun
+{
 }

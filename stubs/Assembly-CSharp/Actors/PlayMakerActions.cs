@@ -5,8 +5,11 @@ namespace HutongGames.PlayMaker.Actions
     {
         public HutongGames.PlayMaker.FsmEvent rewardGivenEvent;
         public HutongGames.PlayMaker.FsmEvent noRewardEvent;
+
+        public void OnUpdate() { }
     }
     public class TossCurrentGunInPot : HutongGames.PlayMaker.FsmStateAction
     {
+        public void OnUpdate() { }
     }
 }

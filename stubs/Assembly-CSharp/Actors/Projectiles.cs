@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Projectile : BraveBehaviour
 {
-    public GameActor Owner;
+    public GameActor Owner { get; set; }
     public string OwnerName;
     public CoreDamageTypes damageTypes;
     public Gun PossibleSourceGun;
@@ -14,7 +14,7 @@ public class Projectile : BraveBehaviour
     public float Speed;
     public float GetElapsedDistance() { return default(float); }
     public SpeculativeRigidbody Shooter;
-    public void Start() { }
+    public virtual void Start() { }
     public void SendInDirection(Vector2 direction, bool arg1, bool arg2) { }
     public bool IsReflectedBySword;
     public ProjectileImpactVFXPool hitEffects;
@@ -23,7 +23,7 @@ public class Projectile : BraveBehaviour
     public bool collidesWithPlayer;
     public ProjectileTrailRendererController TrailRendererController;
     public bool collidesWithEnemies;
-    public bool ImmuneToBlanks;
+    public bool ImmuneToBlanks { get; set; }
     public Vector2 LastVelocity;
     public static float BaseEnemyBulletSpeedMultiplier;
     public float ModifiedDamage;
@@ -37,7 +37,7 @@ public class Projectile : BraveBehaviour
     public GameActorFireEffect fireEffect;
     public float FireApplyChance;
     public void UpdateCollisionMask() { }
-    public void OnDespawned() { }
+    public virtual void OnDespawned() { }
     public bool AppliesBleed;
     public GameActorBleedEffect bleedEffect;
     public bool HasImpactedEnemy;
@@ -96,6 +96,44 @@ public class Projectile : BraveBehaviour
 
 
 
+
+    private float m_distance;
+    public virtual void Update() { }
+    private bool m_hasPierced;
+    private int m_healthHaverHitCount;
+    private bool m_hasImpactedEnemy;
+    public void HandleNormalProjectileDeath() { }
+    public void HandleDamage(SpeculativeRigidbody rigidbody, PixelCollider hitPixelCollider, out bool killedTarget, PlayerController player, bool alreadyPlayerDelayed = false)
+    {
+        killedTarget = false;
+        HealthHaver health = rigidbody != null ? rigidbody.healthHaver : null;
+        if (health == null) return;
+        health.ApplyDamage(baseData.damage, specRigidbody != null ? specRigidbody.Velocity : Vector2.zero, "projectile", CoreDamageTypes.None, DamageCategory.Normal, false, hitPixelCollider, false);
+        killedTarget = health.IsDead;
+        AIActor enemy = rigidbody.aiActor;
+        if (enemy == null) return;
+        if (AppliesStun && enemy.behaviorSpeculator != null) enemy.behaviorSpeculator.Stun(1f, true);
+        if (AppliesCharm) enemy.ApplyEffect(charmEffect, 1f, this);
+        if (AppliesCheese) enemy.ApplyEffect(cheeseEffect, 1f, this);
+    }
+    public void HandleHitEffectsTileMap(CollisionData lcr, bool playProjectileDeathVfx) { }
+    public void HandleHitEffectsEnemy(CollisionData lcr, bool playProjectileDeathVfx) { }
+    public void HandleHitEffectsObject(CollisionData lcr, bool playProjectileDeathVfx) { }
+    public void HandleDestruction(CollisionData lcr, bool allowActorSpawns = true, bool allowProjectileSpawns = true)
+    {
+        AkSoundEngine.PostEvent("Play_WPN_bullet_impact_01", gameObject);
+        UnityEngine.Object.Destroy(gameObject);
+    }
+    public virtual void OnDestroy() { }
+    private void OnRigidbodyCollision(CollisionData rigidbodyCollision)
+    {
+        bool killedTarget;
+        HandleDamage(rigidbodyCollision.OtherRigidbody, rigidbodyCollision.OtherPixelCollider, out killedTarget, Owner as PlayerController, false);
+    }
+    public void BeamCollision(Projectile arg0) { }
+    public void OnTileCollision(CollisionData arg0) { }
+
+    public TrailRenderer TrailRenderer;
 }
 
 public class ProjectileModule
@@ -164,7 +202,7 @@ public class ProjectileImpactVFXPool
     public GameObject overrideEarlyDeathVfx;
     public void HandleEnemyImpact(Vector3 position, float rotation, Transform enemyTransform, Vector2 localOrigin, Vector2 velocity, bool playProjectileDeathVfx, bool isAirborne = false) { }
     public void HandleTileMapImpactHorizontal(Vector3 position, float heightOffset, Vector2 normal, Vector2 velocity, bool hasVelocity = true, Transform parent = null, VFXComplex.SpawnMethod spawnMethod = null, VFXComplex.SpawnMethod spawnMethodAlt = null) { }
-    public void HandleTileMapImpactVertical(Vector3 position, float heightOffset, float rotation, Vector2 normal, Vector2 velocity, bool hasVelocity, Transform parent = null, VFXComplex.SpawnMethod spawnMethod = null, VFXComplex.SpawnMethod spawnMethodAlt = null) { }
+    public void HandleTileMapImpactVertical(Vector3 position, float heightOffset, float rotation, Vector2 normal, Vector2 velocity, bool hasVelocity = true, Transform parent = null, VFXComplex.SpawnMethod spawnMethod = null, VFXComplex.SpawnMethod spawnMethodAlt = null) { }
 
     public bool CenterDeathVFXOnProjectile;
 }
@@ -176,10 +214,31 @@ public class CerebralBoreProjectile : Projectile
 
     public AIActor m_targetEnemy;
     public ParticleSystem SparksSystem;
+
+    public void AcquireTarget()
+    {
+        PlayerController player = Owner as PlayerController;
+        List<AIActor> enemies = player != null && player.CurrentRoom != null ? player.CurrentRoom.GetActiveEnemies(Dungeonator.RoomHandler.ActiveEnemyType.All) : null;
+        m_targetEnemy = enemies != null && enemies.Count > 0 ? enemies[0] : null;
+    }
+    public void HandleBoring()
+    {
+        if (m_targetEnemy == null) return;
+        Exploder.Explode(m_targetEnemy.CenterPosition, null, Vector2.zero);
+    }
+
+    public override void OnDestroy()
+    {
+        base.OnDestroy();
+        if (m_targetEnemy != null) Exploder.Explode(transform.position, null, Vector2.zero);
+    }
 }
 
 public class SharkProjectile : Projectile
 {
+    public void HandleHitEnemy(Projectile arg0, SpeculativeRigidbody arg1, bool arg2) { }
+
+    private IEnumerator FindTarget() { yield break; }
 }
 
 public class InstantDamageOneEnemyProjectile : Projectile
@@ -187,6 +246,26 @@ public class InstantDamageOneEnemyProjectile : Projectile
     public GameObject DamagedEnemyVFX;
 
 
+
+    public void Move()
+    {
+        PlayerController player = Owner as PlayerController;
+        Dungeonator.RoomHandler room = player != null ? player.CurrentRoom : null;
+        List<AIActor> enemies = room != null ? room.GetActiveEnemies(Dungeonator.RoomHandler.ActiveEnemyType.All) : null;
+        if (enemies == null) return;
+        foreach (AIActor enemy in enemies)
+        {
+            if (enemy != null && enemy.isActiveAndEnabled) { ProcessEnemy(enemy, 0f); break; }
+        }
+        Pixelator.Instance.FadeToColor(0.1f, Color.white, true, 0f);
+        StickyFrictionManager.Instance.RegisterCustomStickyFriction(0.1f, 0f, false, false);
+    }
+    public void ProcessEnemy(AIActor enemy, float distance)
+    {
+        if (enemy == null || enemy.healthHaver == null) return;
+        enemy.healthHaver.ApplyDamage(baseData.damage, Vector2.zero, "projectile", CoreDamageTypes.None, DamageCategory.Normal, false, null, false);
+        HandleKnockback(enemy.specRigidbody, Owner as PlayerController, false, false);
+    }
 }
 
 public class InstantlyDamageAllProjectile : Projectile
@@ -196,6 +275,14 @@ public class InstantlyDamageAllProjectile : Projectile
     public float RadialSlowHoldTime;
     public float RadialSlowOutTime;
     public float RadialSlowTimeModifier;
+
+    public void Move()
+    {
+        PlayerController player = Owner as PlayerController;
+        if (player != null && player.CurrentRoom != null) player.CurrentRoom.ApplyActionToNearbyEnemies(transform.position, 100f, ProcessEnemy);
+    }
+    public void ProcessEnemy(AIActor arg0, float arg1) { }
+    public void ApplySlowToEnemy(AIActor target) { }
 }
 
 public class AgunimReflectProjectile : BraveBehaviour
@@ -207,6 +294,10 @@ public class AgunimReflectProjectile : BraveBehaviour
     public float[] BossReflectSpreads;
     public float[] PlayerReflectFriction;
     public float[] BossReflectFriction;
+
+    public int m_playerReflects;
+
+    private void OnPreRigidbodyCollision(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider) { }
 }
 
 public class BeamController : BraveBehaviour
@@ -249,24 +340,51 @@ public class BasicBeamController : BeamController
     public float HeightOffset;
     public float RampHeightOffset;
     public bool ContinueBeamArtToWall;
+
+    private float m_distance;
+    public List<BeamBone> m_bones = new List<BeamBone>();
+    public class BeamBone
+    {
+    }
+    public void GetBonePosition() { }
+    public void FrameUpdate()
+    {
+        if (projectile == null || !projectile.AppliesStun) return;
+        foreach (AIActor enemy in StaticReferenceManager.AllEnemies)
+        {
+            if (enemy != null && enemy.behaviorSpeculator != null) { enemy.behaviorSpeculator.Stun(1f, true); break; }
+        }
+    }
+    public void HandleIgnitionAndFreezing() { }
+    public void HandleBeamFrame(Vector2 arg0, Vector2 arg1, bool arg2, bool arg3, bool arg4, PixelCollider arg5, SpeculativeRigidbody[] arg6) { }
 }
 
 public class BounceProjModifier : BraveBehaviour
 {
     public int numberOfBounces;
     public float chanceToDieOnBounce;
+
+    public void AdjustBounceVector(Projectile arg0, Vector2 arg1, SpeculativeRigidbody arg2) { }
 }
 
 public class HungryProjectileModifier : BraveBehaviour
 {
+    public Projectile m_projectile;
+    public bool m_sated;
+    public void EatBullet(Projectile arg0) { }
 }
 
 public class KilledEnemiesBecomeProjectileModifier : BraveBehaviour
 {
+    public void HandleHitEnemyHitEnemy(SpeculativeRigidbody arg0) { }
 }
 
 public class MatterAntimatterProjectileModifier : BraveBehaviour
 {
+    private void OnPreCollision(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider)
+    {
+        if (otherRigidbody != null && otherRigidbody.projectile != null) Exploder.Explode(transform.position, null, Vector2.zero);
+    }
 }
 
 public class ModifyProjectileOnEnemyImpact : BraveBehaviour
@@ -276,6 +394,8 @@ public class ModifyProjectileOnEnemyImpact : BraveBehaviour
     public bool NormalizeAcrossFireRate;
     public float ActivationsPerSecond;
     public float MinActivationChance;
+
+    public void HandleProjectileHitEnemy(Projectile arg0, SpeculativeRigidbody arg1, bool arg2) { }
 }
 
 public class ProjectileSpawnedTrailModifier : BraveBehaviour
@@ -297,12 +417,17 @@ public class ProjectileTrailRendererController : BraveBehaviour
 
 
 
+
+    public TrailRenderer trailRenderer;
 }
 
 public class KthuliberProjectileController : BraveBehaviour
 {
     public float BossDamage;
     public float DamageToRoom;
+
+    public SpeculativeRigidbody m_soulEnemy;
+    public void HandlePreRigidbodySoulCollision(SpeculativeRigidbody arg0, PixelCollider arg1, SpeculativeRigidbody arg2, PixelCollider arg3) { }
 }
 
 public class ExplosiveModifier : BraveBehaviour
@@ -310,6 +435,11 @@ public class ExplosiveModifier : BraveBehaviour
     public bool doExplosion;
     public ExplosionData explosionData;
     public bool doDistortionWave;
+
+    public void Explode(Vector2 sourceNormal, CollisionData cd)
+    {
+        Exploder.Explode(transform.position, explosionData, sourceNormal);
+    }
 }
 
 public class InstantProjectileEffectModifier
@@ -317,6 +447,17 @@ public class InstantProjectileEffectModifier
 
 
     public Projectile projectile;
+
+    public virtual IEnumerator Start()
+    {
+        yield return null;
+        PlayerController player = projectile != null ? projectile.Owner as PlayerController : null;
+        if (player == null || player.CurrentRoom == null) yield break;
+        player.CurrentRoom.ApplyActionToNearbyEnemies(projectile.transform.position, 5f, (enemy, distance) =>
+        {
+            if (enemy != null && enemy.healthHaver != null) enemy.healthHaver.ApplyDamage(5f, Vector2.zero, "projectile", CoreDamageTypes.None, DamageCategory.Normal, false, null, false);
+        });
+    }
 }
 
 public class ExplosionData
@@ -355,7 +496,7 @@ public class ExplosionData
 public class VFXPool
 {
     public void ToggleRenderers(bool arg0) { }
-    public List<VFXComplex> effects;
+    public VFXComplex[] effects;
     public void RemoveDespawnedVfx() { }
     public int type;
     public void DestroyAll() { }
@@ -364,6 +505,8 @@ public class VFXPool
 
     public void SpawnAtPosition(Vector3 position, float zRotation = 0f, Transform parent = null, Vector2? sourceNormal = null, Vector2? sourceVelocity = null, float? heightOffGround = null, bool keepReferences = false, VFXComplex.SpawnMethod spawnMethod = null, tk2dBaseSprite spriteParent = null, bool ignoresPools = false) { }
     public void ForEach(Action<GameObject> action) { }
+
+    public void SpawnAtLocalPosition(Vector3 arg0, float arg1, Transform parent, Vector2? arg3, Vector2? arg4, bool arg5, VFXComplex.SpawnMethod arg6, bool arg7) { }
 }
 
 public enum VFXAlignment
@@ -385,15 +528,23 @@ public class VFXObject
 
 public class VFXComplex
 {
-    public List<VFXObject> effects;
+    public VFXObject[] effects;
 
     public delegate void SpawnMethod(GameObject obj, Vector3 position, Quaternion rotation, bool ignoresPools);
+
+    public List<GameObject> m_spawnedObjects;
 }
 
 public class DustUpVFX
 {
-    public void InstantiateLandDustup(Vector3 position) { }
-    public void InstantiateDodgeDustup(Vector2 velocity, Vector3 position) { }
+    public void InstantiateLandDustup(Vector3 position)
+    {
+        if (rollLandDustup != null) SpawnManager.SpawnVFX(rollLandDustup, position, Quaternion.identity);
+    }
+    public void InstantiateDodgeDustup(Vector2 velocity, Vector3 position)
+    {
+        if (rollLandDustup != null) SpawnManager.SpawnVFX(rollLandDustup, position, Quaternion.identity);
+    }
 
     public GameObject runDustup;
     public GameObject waterDustup;
@@ -418,7 +569,11 @@ public class BlackHoleDoer : BraveBehaviour
     public float damageRadius;
     public float damageToEnemiesPerSecond;
     public bool destroysBullets;
-    public void OuterLimitsProcessEnemy(AIActor enemy, float distance) { }
+    public void OuterLimitsProcessEnemy(AIActor enemy, float distance)
+    {
+        if (enemy != null && enemy.healthHaver != null)
+            enemy.healthHaver.ApplyDamage(10f, Vector2.zero, "Black Hole", CoreDamageTypes.None, DamageCategory.Normal, false, null, false);
+    }
     public bool affectsBullets;
     public bool affectsEnemies;
     public bool affectsPlayer;
@@ -427,6 +582,19 @@ public class BlackHoleDoer : BraveBehaviour
     public bool destroysDebris;
 
     public GameObject OuterLimitsVFX;
+
+    public float m_radiusSquared;
+    public int m_planetsEaten;
+    public bool m_cachedOuterLimitsSynergy;
+    public void AdjustRigidbodyVelocity(SpeculativeRigidbody other) { }
+    public void AdjustDebrisVelocity() { }
+    public virtual void LateUpdate() { }
+    public virtual void OnDestroy() { }
+
+    private int m_currentPhase;
+    private bool m_currentPhaseInitiated;
+    private float m_currentPhaseTimer;
+    private Material m_distortMaterial;
 }
 
 public class SkyRocket : BraveBehaviour
@@ -445,6 +613,12 @@ public class SkyRocket : BraveBehaviour
     }
     public bool IgnoreExplosionQueues;
     public VFXPool SpawnVfx;
+
+    private Vector3 m_target;
+    public virtual void Update() { }
+    public SkyRocket.SkyRocketState m_state;
+    public float m_timer;
+    public GameObject m_landingTarget;
 }
 
 public class TemporaryRadialIgniter : BraveBehaviour
@@ -452,6 +626,8 @@ public class TemporaryRadialIgniter : BraveBehaviour
     public GameActorFireEffect igniteEffect;
     public float Radius;
     public float Lifespan;
+
+    public virtual void Start() { }
 }
 
 public class RadialSlowInterface
@@ -462,17 +638,40 @@ public class RadialSlowInterface
     public float RadialSlowTimeModifier;
     public float EffectRadius;
     public bool UpdatesForNewEnemies;
+
+    public void DoRadialSlow(Vector2 arg0, Dungeonator.RoomHandler arg1) { }
 }
 
 public class SilencerInstance : BraveBehaviour
 {
     public static float? s_MaxRadiusLimiter;
-    public static void DestroyBulletsInRange(Vector2 centerPoint, float radius, bool destroysEnemyBullets, bool destroysPlayerBullets, PlayerController user, bool reflectsBullets, float? previousRadius, bool useCallback, Action<Projectile> callback) { }
+    public static void DestroyBulletsInRange(Vector2 centerPoint, float radius, bool destroysEnemyBullets, bool destroysPlayerBullets, PlayerController user, bool reflectsBullets, float? previousRadius, bool useCallback, Action<Projectile> callback)
+    {
+        foreach (Projectile p in new List<Projectile>(StaticReferenceManager.AllProjectiles))
+        {
+            if (p == null || p.ImmuneToBlanks) continue;
+            if (Vector2.Distance(p.transform.position, centerPoint) > radius) continue;
+            if (reflectsBullets) PassiveReflectItem.ReflectBullet(p, true, user, 10f, 1f, 1f, 0f);
+            else p.DieInAir(false, true, true, false);
+            if (useCallback && callback != null) callback(p);
+        }
+    }
     public bool ForceNoDamage;
 
 
 
-    public void TriggerSilencer(Vector2 centerPoint, float expandSpeed, float maxRadius, GameObject silencerVFX, float distIntensity, float distRadius, float pushForce, float pushRadius, float knockbackForce, float knockbackRadius, float additionalTimeAtMaxRadius, PlayerController user, bool breaksWalls = true, bool skipBreakables = true) { }
+    public void TriggerSilencer(Vector2 centerPoint, float expandSpeed, float maxRadius, GameObject silencerVFX, float distIntensity, float distRadius, float pushForce, float pushRadius, float knockbackForce, float knockbackRadius, float additionalTimeAtMaxRadius, PlayerController user, bool breaksWalls = true, bool skipBreakables = true)
+    {
+        Exploder.DoRadialDamage(0f, centerPoint, maxRadius, false, true, false, null);
+        DestroyBulletsInRange(centerPoint, maxRadius, true, false, user, false, null, false, null);
+    }
+
+    public void ProcessBlankModificationItemAdditionalEffects(BlankModificationItem bmi, Vector2 centerPoint, PlayerController user)
+    {
+        float fraction = bmi != null ? bmi.RegainAmmoFraction : 0f;
+        if (fraction > 0f && user != null && user.CurrentGun != null) user.CurrentGun.GainAmmo(Mathf.CeilToInt(user.CurrentGun.AdjustedMaxAmmo * fraction));
+    }
+    public void HandleSilence(ref bool shouldReflectInstead) { }
 }
 
 public class ExplosionDebrisLauncher : BraveBehaviour
@@ -484,7 +683,9 @@ public class ExplosionDebrisLauncher : BraveBehaviour
 
     public DebrisObject[] debrisSources;
 
-    public void Launch(Vector2 normal = default(Vector2)) { }
+
+    public void Launch(Vector2 normal) { }
+    public void Launch() { }
 }
 
 public class ProjectileVolleyData
@@ -496,13 +697,19 @@ public class ProjectileVolleyData
 
 public class Exploder
 {
-    public static void Explode(Vector2 position, ExplosionData data, Vector2 zero, Action onExplosionBegin = default(Action), bool ignoreQueues = default(bool), CoreDamageTypes none = default(CoreDamageTypes), bool ignoreDamageCaps = default(bool)) { }
     public static void DoRadialMinorBreakableBreak(Vector3 arg0, float arg1) { }
     public static void DoRadialKnockback(Vector2 position, float force, float radius) { }
     public static void DoRadialDamage(float damage, Vector3 position, float radius, bool damagePlayers, bool damageEnemies, bool ignoreDamageCaps, VFXPool hitVFX) { }
     public static void DoDistortionWave(Vector2 center, float arg1, float arg2, float radius, float duration) { }
 
     public static void DoRadialIgnite(GameActorFireEffect fire, Vector3 position, float radius, VFXPool hitVFX = null) { }
+
+    public IEnumerator HandleExplosion(ExplosionData data, Vector2 sourceNormal, CoreDamageTypes damageTypes) { yield break; }
+    public static void Explode(Vector3 position, ExplosionData data, Vector2 sourceNormal, Action onExplosionBegin = null, bool ignoreQueues = false, CoreDamageTypes damageTypes = CoreDamageTypes.None, bool ignoreDamageCaps = false) { }
+    public IEnumerator HandleBulletDeletionFrames(Vector3 centerPosition, float bulletDeletionSqrRadius, float duration)
+    {
+        yield break;
+    }
 }
 
 public class PierceProjModifier : BraveBehaviour
@@ -522,6 +729,14 @@ public class PierceProjModifier : BraveBehaviour
 public class HomingModifier : BraveBehaviour
 {
     public float AngularVelocity;
+
+    public Vector2 ModifyVelocity(Vector2 inVel)
+    {
+        PlayerController player = m_projectile != null ? m_projectile.Owner as PlayerController : null;
+        List<AIActor> enemies = player != null && player.CurrentRoom != null ? player.CurrentRoom.GetActiveEnemies(Dungeonator.RoomHandler.ActiveEnemyType.All) : null;
+        return inVel;
+    }
+    public Projectile m_projectile;
 }
 
 public class SpawnProjModifier : BraveBehaviour
@@ -530,11 +745,20 @@ public class SpawnProjModifier : BraveBehaviour
     public bool spawnProjectilesOnCollision;
     public bool spawnProjecitlesOnDieInAir;
     public bool spawnCollisionProjectilesOnBounce;
+
+    public virtual void Update()
+    {
+        PlayerController player = p != null ? p.Owner as PlayerController : null;
+        AIActor target = player != null && player.CurrentRoom != null ? player.CurrentRoom.GetRandomActiveEnemy(false) : null;
+    }
+    public Projectile p;
 }
 
 public class RobotechProjectile : Projectile
 {
     public Vector2 initialOverrideTargetPoint;
+
+    public void Move() { }
 }
 
 public class ArcProjectile : Projectile
@@ -543,10 +767,12 @@ public class ArcProjectile : Projectile
 
 public class TigerProjectile : Projectile
 {
+    private IEnumerator FindTarget() { yield break; }
 }
 
 public class BeeProjectile : Projectile
 {
+    private IEnumerator FindTarget() { yield break; }
 }
 
 public class OrbitingSubprojectile : Projectile
@@ -555,6 +781,7 @@ public class OrbitingSubprojectile : Projectile
 
 public class HomingProjectile : Projectile
 {
+    public void Move() { }
 }
 
 public class WaveProjectile : Projectile
@@ -588,6 +815,12 @@ public class ShaderProjModifier : BraveBehaviour
 
 public class ChainBulletsModifier : BraveBehaviour
 {
+    public void DoChain(Projectile p1, Projectile p2)
+    {
+        PlayerController player = p1 != null ? p1.Owner as PlayerController : null;
+        List<AIActor> enemies = player != null && player.CurrentRoom != null ? player.CurrentRoom.GetActiveEnemies(Dungeonator.RoomHandler.ActiveEnemyType.All) : null;
+        if (enemies == null || enemies.Count == 0) return;
+    }
 }
 
 public class KeyProjModifier : BraveBehaviour
@@ -607,6 +840,9 @@ public class GoopModifier : BraveBehaviour
 
 public class RadialBurstInterface
 {
+    public void GetNearestEnemy(Vector2 arg0) { }
+
+    public void DoBurst(PlayerController user, Vector2? overrideCenter = null, Vector2? overrideOffset = null) { }
 }
 
 public class TriggerCollisionData
@@ -640,4 +876,42 @@ public class BulletScriptSettings
 
 public abstract class ProjectileMotionModule
 {
+}
+
+public class ProximityMine : BraveBehaviour
+{
+    private IEnumerator Start() { yield break; }
+    private void Update() { }
+}
+
+public class RemoteMineController : BraveBehaviour
+{
+    public ExplosionData explosionData;
+}
+
+public class Decoy : BraveBehaviour
+{
+    private void OnBreak() { }
+    private IEnumerator Start() { yield break; }
+}
+
+public class SimpleMover : BraveBehaviour
+{
+    public Vector2 velocity;
+
+    public Vector2 acceleration;
+}
+
+public class KeyBullet : BraveBehaviour
+{
+}
+
+public class ParticleKiller : BraveBehaviour
+{
+}
+
+public class PowderSkullParticleController : BraveBehaviour
+{
+    public AIAnimator ParentAnimator;
+    public Transform RotationChild;
 }

@@ -64,7 +64,11 @@ public class ChallengeManager : BraveBehaviour
 
     public bool SuppressChallengeStart { get; set; }
 
-    private void Start() { m_instance = this; }
+    private IEnumerator Start()
+    {
+        m_instance = this;
+        yield break;
+    }
 
     private void Update() { }
 
@@ -76,7 +80,23 @@ public class ChallengeManager : BraveBehaviour
 
     public void ForceStop() { ActiveChallenges.Clear(); }
 
-    private void TriggerNewChallenges(RoomHandler room) { }
+    private void TriggerNewChallenges(RoomHandler room)
+    {
+        if (SuppressChallengeStart || ChallengeManager.Instance != this) return;
+        PlayerController[] players = GameManager.Instance.AllPlayers;
+        bool occupied = false;
+        for (int i = 0; i < players.Length; i++)
+            if (players[i] && players[i].CurrentRoom == room) occupied = true;
+        if (!occupied) return;
+        for (int i = 0; i < PossibleChallenges.Count; i++)
+        {
+            ChallengeModifier prefab = PossibleChallenges[i].challenge;
+            if (prefab == null) continue;
+            GameObject instance = UnityEngine.Object.Instantiate(prefab.gameObject);
+            ActiveChallenges.Add(instance.GetComponent<ChallengeModifier>());
+            break;
+        }
+    }
 
     private IEnumerator HandleNewChallengeAnnouncements()
     {
@@ -90,6 +110,7 @@ public class ChainLightningModifier : BraveBehaviour
     public Projectile ForcedLinkProjectile;
     public Projectile BackLinkProjectile;
     public bool DamagesPlayers;
+    private tk2dTiledSprite m_extantLink;
 
     private void ApplyLinearDamage(Vector2 p1, Vector2 p2) { }
 
@@ -109,7 +130,7 @@ public class CircleBurstChallengeModifier : ChallengeModifier
         return room != null ? (IntVector2?)room.GetCenterCell() : null;
     }
 
-    private void OnBulletCreated(Projectile obj) { }
+    private void OnBulletCreated(Brave.BulletScript.Bullet bullet, Projectile projectile) { }
 }
 
 public class CursePotChallengeModifier : ChallengeModifier

@@ -3,8 +3,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Dungeonator;
 using UnityEngine;
+
+// Lets the plug-in reach members that it both names directly and looks up as non-public
+// (ResourceManager.LoadedBundles).
+[assembly: InternalsVisibleTo("EtgMultiplayer")]
 
 public class GlobalDungeonData
 {
@@ -15,6 +20,13 @@ public class GlobalDungeonData
         FORGEGEON = 64, HELLGEON = 128, SPACEGEON = 256, PHOBOSGEON = 512, WESTGEON = 1024, OFFICEGEON = 2048,
         BELLYGEON = 4096, JUNGLEGEON = 8192, FINALGEON = 16384, RATGEON = 32768
     }
+}
+
+public struct Tribool
+{
+    public int value;
+
+    public Tribool(int value) { this.value = value; }
 }
 
 public class PrototypePlacedObjectData

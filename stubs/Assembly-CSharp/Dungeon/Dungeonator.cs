@@ -335,7 +335,9 @@ namespace Dungeonator
         public DungeonPlaceable phantomBlockerDoorObjects;
         public DungeonDebugSettings debugSettings;
         public DustUpVFX dungeonDustups;
-        public tk2dTileMap MainTilemap;
+        private tk2dTileMap m_mainTilemap;
+
+        public tk2dTileMap MainTilemap { get { return m_mainTilemap; } set { m_mainTilemap = value; } }
         public string DungeonShortName = string.Empty;
         public GameManager.LevelOverrideState LevelOverrideType;
         public int BossMasteryTokenItemId = -1;
@@ -365,12 +367,24 @@ namespace Dungeonator
         public void SpawnCurseReaper() { CurseReaperActive = true; }
 
         public void FloorReached() { }
-        public void FloorCleared() { }
-        public void DarkSoulsReset(PlayerController primaryPlayer, bool dropItems = true, int cursedHealthMaximum = -1) { }
+        public void FloorCleared()
+        {
+            GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
+        }
+        public void DarkSoulsReset(PlayerController primaryPlayer, bool dropItems = true, int cursedHealthMaximum = -1)
+        {
+            StartCoroutine(HandleDarkSoulsReset_CR(primaryPlayer, dropItems, cursedHealthMaximum));
+        }
 
         private IEnumerator HandleDarkSoulsReset_CR(PlayerController p, bool dropItems, int cursedHealthMaximum)
         {
+            RoomHandler target = data != null ? data.Entrance : null;
+            GameManager.Instance.ForceUnpause();
             yield return null;
+            if (target == null || p == null) yield break;
+            IntVector2 cell = target.GetCenteredVisibleClearSpot(2, 2);
+            p.transform.position = cell.ToVector3();
+            target.ResetPredefinedRoomLikeDarkSouls();
         }
 
         public IEnumerator Regenerate(bool cleanup)

@@ -173,7 +173,11 @@ public class BasicTrapController : DungeonPlaceableBehaviour
 
     private void Start() { }
 
-    private void Update() { }
+    private void Update()
+    {
+        RoomHandler room = GetAbsoluteParentRoom();
+        if (triggerMethod == TriggerMethod.Timer && room != null && GameManager.Instance.PlayerIsNearRoom(room)) m_triggerTimer += Time.deltaTime;
+    }
 
     public void Trigger() { TriggerTrap(null); }
 
@@ -205,7 +209,10 @@ public class BossStatueController : DungeonPlaceableBehaviour
 
 public class BossStatueDeathController : BraveBehaviour
 {
-    private void OnDestroy() { }
+    private void OnDestroy()
+    {
+        if (transform.parent != null) UnityEngine.Object.Destroy(transform.parent.gameObject);
+    }
 }
 
 public class BossStatuesIntroDoer : BraveBehaviour

@@ -58,6 +58,7 @@ public class CoopPastController : BraveBehaviour
     private IEnumerator HandleIntro()
     {
         yield return null;
+        GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
     }
 }
 
@@ -71,7 +72,10 @@ public class CrestDoorController : DungeonPlaceableBehaviour
     private float m_transitionTime;
     private float m_previousTransitionTime;
 
-    private void Start() { }
+    private IEnumerator Start()
+    {
+        yield break;
+    }
 
     public override float GetDistanceToPoint(Vector2 point)
     {
@@ -119,7 +123,11 @@ public class DraGunRoomPlaceable : DungeonPlaceableBehaviour
     public DraGunController m_dragunController;
     public RoomHandler m_room;
 
-    private void Start() { m_room = GetAbsoluteParentRoom(); }
+    private IEnumerator Start()
+    {
+        m_room = GetAbsoluteParentRoom();
+        yield break;
+    }
 
     private void Update() { }
 
@@ -150,6 +158,10 @@ public class DungeonDoorController : DungeonPlaceableBehaviour
     public bool IsSealed { get { return m_isSealed; } }
 
     private void Start() { }
+
+    private void Update() { }
+
+    private void UnsealInternal() { m_isSealed = false; }
 
     private void OnDestroy() { }
 

@@ -11,9 +11,17 @@ public class DungeonFloorMusicController : MonoBehaviour
 {
     private bool m_isVictoryState;
 
-    public void NotifyEnteredNewRoom(RoomHandler newRoom) { }
+    public void NotifyEnteredNewRoom(RoomHandler newRoom)
+    {
+        if (newRoom != null && newRoom.HasActiveEnemies(RoomHandler.ActiveEnemyType.RoomClear)) m_isVictoryState = false;
+    }
 
     public void NotifyCurrentRoomEnemiesCleared() { }
+
+    public void NotifyRoomSuddenlyHasEnemies(RoomHandler newRoom)
+    {
+        if (newRoom != null && newRoom.HasActiveEnemies(RoomHandler.ActiveEnemyType.RoomClear)) m_isVictoryState = false;
+    }
 
     public void SwitchToBossMusic(string bossMusicString, GameObject source) { m_isVictoryState = false; }
 
@@ -30,13 +38,13 @@ public class ElevatorDepartureController : DungeonPlaceableBehaviour
 {
     public GameObject elevatorFloor;
     public Transform spawnTransform;
-    private bool m_isArrived;
+    private Tribool m_arrivalState;
 
     public void ConfigureOnPlacement(RoomHandler room) { }
 
-    public void DoDeparture() { m_isArrived = false; }
+    public void DoDeparture() { m_arrivalState = new Tribool(2); }
 
-    public void DoArrival() { m_isArrived = true; }
+    public void DoArrival() { m_arrivalState = new Tribool(1); }
 }
 
 public class EndTimesNebulaController : BraveBehaviour
@@ -60,7 +68,10 @@ public class FireplaceController : DungeonPlaceableBehaviour
     public Action OnInteract;
     private bool m_flipped;
 
-    private void Start() { }
+    private IEnumerator Start()
+    {
+        yield break;
+    }
 
     public override float GetDistanceToPoint(Vector2 point)
     {
@@ -189,6 +200,8 @@ public class ForgeHammerController : DungeonPlaceableBehaviour
 
     private void BeginState(HammerState state) { m_state = state; }
 
+    private void HandleAnimationEvent(tk2dSpriteAnimator animator, tk2dSpriteAnimationClip clip, int frameNo) { }
+
     public void OnPostRigidbodyMovement(SpeculativeRigidbody specRigidbody, Vector2 unitDelta, IntVector2 pixelDelta) { }
 }
 
@@ -211,7 +224,10 @@ public class Foyer : BraveBehaviour
     public Action<PlayerController> OnPlayerCharacterChanged;
     public Action OnCoopModeChanged;
 
-    private void SetUpCharacterCallbacks() { }
+    private List<FoyerCharacterSelectFlag> SetUpCharacterCallbacks()
+    {
+        return new List<FoyerCharacterSelectFlag>(UnityEngine.Object.FindObjectsOfType<FoyerCharacterSelectFlag>());
+    }
 
     private IEnumerator HandleCharacterSelect()
     {
@@ -244,7 +260,7 @@ public class FoyerCharacterSelectFlag : BraveBehaviour
 
     public bool PrerequisitesFulfilled() { return true; }
 
-    public void CreateOverheadElement() { }
+    public FoyerInfoPanelController CreateOverheadElement() { return null; }
 
     public void ToggleOverheadElementVisibility(bool value) { }
 

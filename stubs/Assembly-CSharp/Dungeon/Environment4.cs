@@ -116,6 +116,7 @@ public class MeduziUnderwaterBehavior : AttackBehaviorBase
 public class MetalGearRatDeathController : BraveBehaviour
 {
     public List<GameObject> explosionVfx = new List<GameObject>();
+    public GameObject PunchoutMinigamePrefab;
 
     private IEnumerator OnDeathExplosionsCR()
     {
@@ -229,7 +230,10 @@ public class PathMover : BraveBehaviour
 
     public void WarpToStart() { m_currentIndex = PathStartNode; }
 
-    private void PathTargetReached() { }
+    private void PathTargetReached()
+    {
+        Invoke("PathToNextNode", 0f);
+    }
 
     private void PathToNextNode() { }
 
@@ -263,6 +267,7 @@ public class PlayerSpaceshipController : PlayerController
 public class PoisonTrailChallengeModifier : ChallengeModifier
 {
     public float DampSmoothTime = 0.5f;
+    public float MaxSmoothSpeed = 10f;
 
     private void Update() { }
 

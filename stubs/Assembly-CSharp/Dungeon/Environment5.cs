@@ -259,6 +259,7 @@ public class ShortcutElevatorController : DungeonPlaceableBehaviour
 public class SkyRocketChallengeModifier : ChallengeModifier
 {
     public GameObject Rocket;
+    private int m_spawnedRockets;
 
     private void FireRocket() { }
 
@@ -285,7 +286,12 @@ public class SmashTentController : DungeonPlaceableBehaviour
         yield return null;
     }
 
-    private void HandleSmashEvent(tk2dSpriteAnimator animator, tk2dSpriteAnimationClip clip, int frameNo) { }
+    private void HandleSmashEvent(tk2dSpriteAnimator animator, tk2dSpriteAnimationClip clip, int frameNo)
+    {
+        if (BottleSmashVFX != null) UnityEngine.Object.Instantiate(BottleSmashVFX, transform.position, Quaternion.identity);
+        PlayerController player = GameManager.Instance.PrimaryPlayer;
+        if (player != null && HasSmashed) player.PlayFairyEffectOnActor(BottleSmashVFX, Vector3.zero, 1f, false);
+    }
 }
 
 public class SpinningTrapController : BasicTrapController
@@ -332,7 +338,11 @@ public class TorchController : DungeonPlaceableBehaviour
 
     private void BeamCollision(Projectile p) { }
 
-    private void OnEnterTrigger(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData) { }
+    private void OnEnterTrigger(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData)
+    {
+        Projectile p = specRigidbody != null ? specRigidbody.projectile : null;
+        if (p != null) AnyCollision(p);
+    }
 }
 
 public class RoomHandlerVisibilityManager : BraveBehaviour

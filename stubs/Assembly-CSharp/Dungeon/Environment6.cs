@@ -29,12 +29,12 @@ public class DragunRageChallengeModifier : ChallengeModifier
 
 public class EnemyDeathBurstChallengeModifier : ChallengeModifier
 {
-    private void OnEnemyDamaged(float damage, bool fatal, HealthHaver target) { }
+    private void OnEnemyDamaged(float damage, bool fatal, HealthHaver enemyHealth) { }
 }
 
 public class ExplodingEnemiesChallengeModifier : ChallengeModifier
 {
-    private void OnEnemyDamaged(float damage, bool fatal, HealthHaver target) { }
+    private void OnEnemyDamaged(float damage, bool fatal, HealthHaver enemyHealth) { }
 }
 
 public class GunQueueChallengeModifier : ChallengeModifier
@@ -44,7 +44,7 @@ public class GunQueueChallengeModifier : ChallengeModifier
 
 public class HauntedChallengeModifier : ChallengeModifier
 {
-    private void OnEnemyDamaged(float damage, bool fatal, HealthHaver target) { }
+    private void OnEnemyDamaged(float damage, bool fatal, HealthHaver enemyHealth) { }
 }
 
 public class HighStressChallengeModifier : ChallengeModifier { }
@@ -69,3 +69,89 @@ public class BreakableChunk : BraveBehaviour
 {
     public void Trigger(bool destroyAfterTrigger, Vector3 sourcePosition) { }
 }
+
+public class PilotPastController : BraveBehaviour
+{
+    public PlayerController m_pilot;
+    public PlayerController m_coop;
+
+    private IEnumerator Start()
+    {
+        yield return null;
+    }
+
+    private IEnumerator HandleBossKilled()
+    {
+        yield return null;
+        GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
+        GameStatsManager.Instance.SetCharacterSpecificFlag(PlayableCharacters.Pilot, CharacterSpecificGungeonFlags.KILLED_PAST, true);
+        GameStatsManager.Instance.RegisterStatChange(TrackedStats.TIMES_KILLED_PAST, 1f);
+    }
+
+    private IEnumerator EndPastSuccess()
+    {
+        yield return null;
+        GameStatsManager.Instance.SetCharacterSpecificFlag(PlayableCharacters.Pilot, CharacterSpecificGungeonFlags.KILLED_PAST, true);
+        GameStatsManager.Instance.RegisterStatChange(TrackedStats.META_PAST_KILLS, 1f);
+    }
+}
+
+public class PastLabMarineController : BraveBehaviour
+{
+    private IEnumerator Start()
+    {
+        yield return null;
+    }
+
+    private void OnBossKilled(Transform bossTransform)
+    {
+        GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
+        GameStatsManager.Instance.SetCharacterSpecificFlag(PlayableCharacters.Soldier, CharacterSpecificGungeonFlags.KILLED_PAST, true);
+        GameStatsManager.Instance.RegisterStatChange(TrackedStats.TIMES_KILLED_PAST, 1f);
+    }
+}
+
+public class ParadoxPortalController : BraveBehaviour
+{
+    public Texture CosmicTex;
+}
+
+public class HeartDispenser : DungeonPlaceableBehaviour
+{
+    public static bool DispenserOnFloor;
+    private static int m_halfHeartsStored;
+    private GameObject m_halfHeartPrefab;
+
+    public static int CurrentHalfHeartsStored
+    {
+        get { return m_halfHeartsStored; }
+        set { m_halfHeartsStored = value; }
+    }
+
+    public static void ClearPerLevelData() { DispenserOnFloor = false; }
+
+    public void Interact(PlayerController interactor)
+    {
+        if (CurrentHalfHeartsStored > 0) StartCoroutine(DelayedSpawnHalfHeart());
+    }
+
+    private IEnumerator DelayedSpawnHalfHeart()
+    {
+        yield return null;
+        CurrentHalfHeartsStored = CurrentHalfHeartsStored - 1;
+        if (m_halfHeartPrefab != null) LootEngine.SpawnItem(m_halfHeartPrefab, transform.position, Vector2.down, 1f, true, false, false);
+    }
+}
+
+public class GoopDoer : BraveBehaviour
+{
+    public enum UpdateTiming { Always, IfMoving, TriggerOnly, DEATH }
+
+    public GoopDefinition goopDefinition;
+    public float defaultGoopRadius = 1f;
+    public bool isTimed;
+    public bool updateOnPreDeath;
+    public UpdateTiming updateTiming;
+}
+
+public class NoteDoer : DungeonPlaceableBehaviour { }

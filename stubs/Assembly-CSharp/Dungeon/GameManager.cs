@@ -23,7 +23,7 @@ public class GameManager : BraveBehaviour
     }
     public static bool HasInstance { get { return mr_manager != null; } }
 
-    public static GameOptions Options;
+    public static GameOptions Options = new GameOptions();
     public static bool IsBossIntro;
     public static bool IsCoopPast;
     public static bool IsGunslingerPast;
@@ -49,10 +49,10 @@ public class GameManager : BraveBehaviour
     public bool InTutorial;
     public bool IsSeeded;
     public GameMode CurrentGameMode;
-    public LevelOverrideState CurrentLevelOverrideState;
+    public LevelOverrideState CurrentLevelOverrideState { get; set; }
     public CameraController MainCameraController;
-    public RewardManager RewardManager;
-    public PlatformInterface platformInterface;
+    public RewardManager RewardManager = new RewardManager();
+    public PlatformInterface platformInterface = new PlatformInterface();
     public string InjectedFlowPath;
     public List<string> ExtantShopTrackableGuids = new List<string>();
     public float PierceDamageScaling = 1f;
@@ -167,13 +167,21 @@ public class GameManager : BraveBehaviour
 
     public static DungeonData.Direction[] GetResourcefulRatSolution() { return new DungeonData.Direction[6]; }
 
-    private void InvariantUpdate(float realDeltaTime) { }
+    private void InvariantUpdate(float realDeltaTime)
+    {
+        if (IsPaused && !m_preventUnpausing && Input.GetKeyDown(KeyCode.Escape)) Unpause();
+    }
 
     private void OnApplicationFocus(bool focusStatus) { }
 
     private static string GetHashByComputerID() { return string.Empty; }
 
     private IEnumerator LoadNextLevelAsync_CR(GameLevelDefinition gld)
+    {
+        yield return null;
+    }
+
+    private IEnumerator EndLoadNextLevelAsync_CR(AsyncOperation async, GameObject loadingScreen, bool overrideSceneActivation)
     {
         yield return null;
     }

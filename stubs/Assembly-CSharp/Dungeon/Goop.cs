@@ -3,11 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-
-// Lets the plug-in reach members that it both names directly and looks up as non-public.
-[assembly: InternalsVisibleTo("EtgMultiplayer")]
 
 public class GoopDamageTypeInteraction
 {
@@ -264,6 +260,8 @@ public class DeadlyDeadlyGoopManager : MonoBehaviour
         IntVector2 cell = Cell(actor.transform.position);
         GoopPositionData data;
         if (!m_goopedCells.TryGetValue(cell, out data)) return false;
+        if (actor is PlayerController && goopDefinition != null && goopDefinition.playerStepsChangeLifetime)
+            data.remainingLifespan = Mathf.Min(data.remainingLifespan, goopDefinition.playerStepsLifetime);
         if (data.remainingLifespan > 0f) DoGoopEffect(actor, cell);
         return true;
     }

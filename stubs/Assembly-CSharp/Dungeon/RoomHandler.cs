@@ -85,6 +85,7 @@ namespace Dungeonator
         private List<RoomEventTriggerArea> eventTriggerAreas = new List<RoomEventTriggerArea>();
         private Dictionary<int, RoomEventTriggerArea> eventTriggerMap = new Dictionary<int, RoomEventTriggerArea>();
         private bool m_isSealed;
+        private bool m_roomActive = true;
         private bool m_currentlyVisible;
         private bool m_hasGivenReward;
         private int numberOfTimedWavesOnDeck;
@@ -112,7 +113,12 @@ namespace Dungeonator
 
         public bool UnsealConditionsMet() { return !HasActiveEnemies(ActiveEnemyType.RoomClear); }
 
-        public void SetRoomActive(bool active) { }
+        public bool SetRoomActive(bool active)
+        {
+            bool changed = m_roomActive != active;
+            m_roomActive = active;
+            return changed;
+        }
 
         public void ResetEnemyHPPercentage() { }
 
@@ -287,13 +293,46 @@ namespace Dungeonator
             if (Exited != null) Exited();
         }
 
-        public void OnEntered(PlayerController p) { PlayerEnter(p); }
+        public void OnEntered(PlayerController p)
+        {
+            SetRoomActive(true);
+            if (OverrideTilemap != null && PhysicsEngine.Instance != null && PhysicsEngine.Instance.TileMap != OverrideTilemap)
+            {
+                PhysicsEngine.Instance.ClearAllCachedTiles();
+                PhysicsEngine.Instance.TileMap = OverrideTilemap;
+            }
+            else if (OverrideTilemap == null && PhysicsEngine.Instance != null && PhysicsEngine.Instance.TileMap != GameManager.Instance.Dungeon.MainTilemap)
+            {
+                PhysicsEngine.Instance.ClearAllCachedTiles();
+                PhysicsEngine.Instance.TileMap = GameManager.Instance.Dungeon.MainTilemap;
+            }
+            if (GameManager.Instance.CurrentLevelOverrideState != GameManager.LevelOverrideState.FOYER) visibility = VisibilityStatus.CURRENT;
+            PlayerEnter(p);
+        }
 
         public void OnExited(PlayerController p) { PlayerExit(p); }
 
-        public void HandleRoomClearReward() { m_hasGivenReward = true; }
+        public void HandleRoomClearReward()
+        {
+            if (m_hasGivenReward || PreventStandardRoomReward) return;
+            m_hasGivenReward = true;
+            PlayerController player = GameManager.Instance.PrimaryPlayer;
+            float coolness = player != null && player.stats != null ? player.stats.GetStatValue((PlayerStats.StatType)4) : 0f;
+            bool chestAhead = PassiveItem.IsFlagSetAtAll(typeof(AmazingChestAheadItem));
+            if (coolness >= 0f || chestAhead) SpawnRoomRewardChest(null, GetBestRewardLocation(new IntVector2(2, 1), RewardLocationStyle.CameraCenter));
+        }
 
-        public void HandleBossClearReward() { }
+        public void HandleBossClearReward()
+        {
+            GameManager manager = GameManager.Instance;
+            PlayerController player = manager.BestActivePlayer;
+            if (player == null || m_hasGivenReward) return;
+            m_hasGivenReward = true;
+            SharedDungeonSettings settings = manager.Dungeon != null ? manager.Dungeon.sharedSettingsPrefab : null;
+            GameObject chestObject = settings != null && settings.ChestsForBosses != null ? settings.ChestsForBosses.SelectByWeight() : null;
+            Chest chestPrefab = chestObject != null ? chestObject.GetComponent<Chest>() : null;
+            if (chestPrefab != null) Chest.Spawn(chestPrefab, GetBestRewardLocation(new IntVector2(2, 1), RewardLocationStyle.CameraCenter));
+        }
 
         public void ProcessRoomEvents(RoomEventTriggerCondition eventCondition) { }
 
@@ -303,10 +342,54 @@ namespace Dungeonator
 
         public void ResetPredefinedRoomLikeDarkSouls()
         {
+            if (OnDarkSoulsReset == null || DarkSoulsRoomResetDependencies == null)
+            {
+                m_hasGivenReward = false;
+            }
+            else
+            {
+                for (int i = 0; i < DarkSoulsRoomResetDependencies.Count; i++)
+                    if (DarkSoulsRoomResetDependencies[i] != null) DarkSoulsRoomResetDependencies[i].m_hasGivenReward = false;
+            }
+            if (area.IsProceduralRoom)
+            {
+                PlayerHasTakenDamageInThisRoom = false;
+            }
+            else
+            {
+                if (activeEnemies != null) activeEnemies.Clear();
+                PrototypeDungeonRoom prototype = area.prototypeRoom;
+                List<PrototypePlacedObjectData> placedObjects = prototype != null ? prototype.placedObjects : new List<PrototypePlacedObjectData>();
+                for (int i = 0; i < placedObjects.Count; i++)
+                {
+                    PrototypePlacedObjectData placed = placedObjects[i];
+                    GameObject created = null;
+                    if (placed.placeableContents != null)
+                    {
+                        created = placed.placeableContents.InstantiateObject(this, area.basePosition, false, false);
+                    }
+                    else if (placed.nonenemyBehaviour != null)
+                    {
+                        DungeonPlaceableBehaviour behaviour = placed.nonenemyBehaviour.GetComponent<DungeonPlaceableBehaviour>();
+                        if (behaviour != null && behaviour.GetComponent<AIActor>() != null) created = behaviour.InstantiateObjectOnlyActors(this, area.basePosition, false);
+                        else if (behaviour != null) created = behaviour.InstantiateObject(this, area.basePosition, false);
+                    }
+                    if (created != null) HandleFields(placed, created);
+                }
+            }
+            Pixelator pixelator = Pixelator.Instance;
+            if (pixelator != null) pixelator.ProcessOcclusionChange(GetCenterCell(), 1f, this, false);
             if (OnDarkSoulsReset != null) OnDarkSoulsReset();
         }
 
-        public void HandleBecomeTerrifyingDarkRoom(float duration, float goalIntensity = 0.1f, float lightIntensity = 1f, string wwiseEvent = "") { }
+        public IEnumerator HandleBecomeTerrifyingDarkRoom(float duration, float goalIntensity = 0.1f, float lightIntensity = 1f, bool reverse = false)
+        {
+            IsDarkAndTerrifying = !reverse;
+            if (OnChangedTerrifyingDarkState != null) OnChangedTerrifyingDarkState(IsDarkAndTerrifying);
+            yield break;
+        }
+
+        public bool WillSealOnEntry() { return false; }
 
         public IntVector2 GetCenteredVisibleClearSpot(int footprintX, int footprintY)
         {

@@ -13,12 +13,21 @@ public class ActiveShieldItem : PlayerItem
     private void PreventBulletCollisions(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider)
     {
     }
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
+
+    private void DoActiveEffect(PlayerController user)
+    {
+    }
 }
 
 public class ActiveSummonItem : PlayerItem
 {
     public float Lifespan;
     private GameObject m_extantCompanion;
+    public string CompanionGuid;
 
     public override bool CanBeUsed(PlayerController user)
     {
@@ -29,10 +38,35 @@ public class ActiveSummonItem : PlayerItem
     {
         yield return null;
     }
+
+    private void DestroyCompanion()
+    {
+    }
+
+    private void CreateCompanion(PlayerController owner)
+    {
+        AIActor prefab = EnemyDatabase.GetOrLoadByGuid(CompanionGuid);
+        if (prefab == null)
+        {
+            return;
+        }
+        if (m_extantCompanion == null)
+        {
+            m_extantCompanion = UnityEngine.Object.Instantiate<GameObject>(prefab.gameObject, owner.transform.position, Quaternion.identity);
+        }
+        else
+        {
+            Vector3 position = m_extantCompanion.transform.position;
+            UnityEngine.Object.Destroy(m_extantCompanion);
+            m_extantCompanion = UnityEngine.Object.Instantiate<GameObject>(prefab.gameObject, position, Quaternion.identity);
+        }
+    }
 }
 
 public class AffectEnemiesInRadiusItem : PlayerItem
 {
+    public float EffectRadius;
+
     protected override void DoEffect(PlayerController user)
     {
     }
@@ -42,7 +76,6 @@ public class RadialCharmItem : AffectEnemiesInRadiusItem
 {
     public bool DoCharm;
     public GameActorCharmEffect CharmEffect;
-    public float EffectRadius;
     public GameObject OnTargetEffectVFX;
     public bool HasProjectileSynergy;
     public CustomSynergyType ProjectileSynergyRequired;
@@ -80,6 +113,7 @@ public class CardboardBoxItem : PlayerItem
 
     protected override void DoEffect(PlayerController user)
     {
+        user.RegisterAttachedObject(prefabToAttachToPlayer, string.Empty, 0f);
     }
 
     private bool CanAnyBossSee(PlayerController user)
@@ -114,6 +148,11 @@ public class ChestTeleporterItem : PlayerItem
 
     public override void MidGameDeserialize(List<object> data)
     {
+        m_chestos.Clear();
+        foreach (object entry in data)
+        {
+            m_chestos.Add(new CachedChestData((string)entry));
+        }
     }
 }
 
@@ -125,6 +164,10 @@ public class CorpseExplodeActiveItem : PlayerItem
 {
     public ExplosionData CorpseExplosionData;
     public GameObject ShieldForCrisisStoneSynergy;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
 }
 
 public class DamageEnemiesInRadiusItem : PlayerItem
@@ -187,11 +230,18 @@ public class EmptyBottleItem : PlayerItem
 
 public class EscapeRopeItem : PlayerItem
 {
+    protected override void DoEffect(PlayerController user)
+    {
+    }
 }
 
 public class FoldingTableItem : PlayerItem
 {
     public FlippableCover TableToSpawn;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
 }
 
 public class FortuneFavorItem : PlayerItem
@@ -221,6 +271,10 @@ public class HealPlayerItem : PlayerItem
     public bool HasHealingSynergy;
     public bool ProvidesTemporaryDamageBuff;
     public bool IsOrange;
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
 }
 
 public class IronCoinItem : PlayerItem
@@ -240,6 +294,8 @@ public class IronCoinItem : PlayerItem
 public class JetpackItem : PlayerItem
 {
     private GameObject instanceJetpack;
+    public GameObject prefabToAttachToPlayer;
+    private tk2dSprite instanceJetpackSprite;
 
     private void Update()
     {
@@ -263,6 +319,16 @@ public class MagazineRackItem : PlayerItem
 public class MonsterBallItem : PlayerItem
 {
     public GameActorCharmEffect CharmEffect;
+    private bool m_containsEnemy;
+    private string m_storedEnemyGuid;
+
+    private void HandleTossedBallGrounded(DebrisObject obj)
+    {
+    }
+
+    private void HandleActiveTossedBallGrounded(DebrisObject obj)
+    {
+    }
 }
 
 public class PaydayDrillItem : PlayerItem
@@ -336,6 +402,7 @@ public class RelodestoneItem : PlayerItem
 public class RemoteMineItem : PlayerItem
 {
     public GameObject objectToSpawn;
+    private RemoteMineController m_extantEffect;
 
     private void DoActiveEffect(PlayerController user)
     {
@@ -377,6 +444,11 @@ public class SpawnObjectPlayerItem : PlayerItem
     protected void DoSpawn(PlayerController user, float angleFromAim)
     {
     }
+
+    protected override void DoEffect(PlayerController user)
+    {
+        DoSpawn(user, 0f);
+    }
 }
 
 public class SpiceItem : PlayerItem
@@ -409,6 +481,7 @@ public class TargetedAttackPlayerItem : PlayerItem
     public float TransmogrifyChance;
     public float TransmogrifyRadius;
     public string TransmogrifyTargetGuid;
+    private tk2dBaseSprite m_extantReticleQuad;
 
     private void DoActiveEffect(PlayerController user)
     {
@@ -434,6 +507,10 @@ public class TeleporterPrototypeItem : PlayerItem
     private void TelefragRoom(RoomHandler room)
     {
     }
+
+    protected override void DoEffect(PlayerController user)
+    {
+    }
 }
 
 public class CigaretteItem : BraveBehaviour
@@ -448,6 +525,7 @@ public class CigaretteItem : BraveBehaviour
 public class ThrownGoopItem : BraveBehaviour
 {
     public GoopDefinition goop;
+    public float goopRadius;
 
     private void OnBounced(DebrisObject obj)
     {
@@ -467,6 +545,11 @@ public class StunEnemiesInRoomItem : BraveBehaviour
 
 public class EmergencyCrateController : BraveBehaviour
 {
+    public GenericLootTable gunTable;
+
+    public void Trigger(Vector3 startingVelocity, Vector3 startingPosition, RoomHandler room, bool usesGunTable)
+    {
+    }
 }
 
 public class InputGuidedProjectile : Projectile
@@ -478,4 +561,17 @@ public class InputGuidedProjectile : Projectile
     protected void Move()
     {
     }
+}
+
+public class RadialSlowItem : AffectEnemiesInRadiusItem
+{
+    public float EffectTime;
+    public float InTime;
+    public float HoldTime;
+    public float OutTime;
+    public float MaxTimeModifier;
+}
+
+public class SilencerItem : PlayerItem
+{
 }

@@ -33,16 +33,6 @@ public class CachedChestData
 
 public class RewardPedestal : BraveBehaviour, IPlayerInteractable
 {
-    public float GetOverrideMaxDistance()
-    {
-        return -1f;
-    }
-
-    public float GetDistanceToPoint(Vector2 point)
-    {
-        return Vector2.Distance(point, (Vector2)transform.position);
-    }
-
     public PickupObject contents;
     public LootData lootTable;
     public bool pickedUp;
@@ -59,6 +49,16 @@ public class RewardPedestal : BraveBehaviour, IPlayerInteractable
     private RoomHandler m_registeredIconRoom;
     private GameObject minimapIconInstance;
     private RoomHandler m_room;
+
+    public float GetOverrideMaxDistance()
+    {
+        return -1f;
+    }
+
+    public float GetDistanceToPoint(Vector2 point)
+    {
+        return Vector2.Distance(point, (Vector2)transform.position);
+    }
 
     public static RewardPedestal Spawn(RewardPedestal pedestalPrefab, IntVector2 basePosition, RoomHandler room)
     {
@@ -89,6 +89,7 @@ public class RewardPedestal : BraveBehaviour, IPlayerInteractable
     private IEnumerator SpawnBehavior_CR()
     {
         yield return null;
+        bool returnCoopPlayer = ReturnCoopPlayerOnLand;
     }
 
     private void DetermineContents(PlayerController player)
@@ -121,6 +122,7 @@ public class WallMimicController : BraveBehaviour
 {
     private bool m_isHidden;
     private DungeonData.Direction m_facingDirection;
+    private GoopDoer m_goopDoer;
 
     public void ConfigureOnPlacement(RoomHandler room)
     {
@@ -138,6 +140,7 @@ public class WallMimicController : BraveBehaviour
 public class BossDoorMimicIntroDoer : BraveBehaviour
 {
     public DungeonDoorSubsidiaryBlocker PhantomDoorBlocker;
+    private DungeonDoorController m_bossDoor;
 
     public void PlayerWalkedIn(PlayerController player, List<tk2dSpriteAnimator> animators)
     {

@@ -8,4 +8,12 @@ using Dungeonator;
 
 public class PlayerConsumables
 {
+    public int Currency;
+    public int KeyBullets;
+    public int ResourcefulRatKeys;
+    public bool InfiniteKeys;
+
+    public void Initialize()
+    {
+    }
 }

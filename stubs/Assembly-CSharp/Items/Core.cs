@@ -21,7 +21,6 @@ public class PickupObject : BraveBehaviour
     }
 
     public static bool RatBeatenAtPunchout;
-
     public int PickupObjectId = -1;
     public ItemQuality quality;
     public int PurchasePrice;
@@ -68,7 +67,6 @@ public class PickupObject : BraveBehaviour
 public class PassiveItem : PickupObject
 {
     public static Dictionary<Type, int> ActiveFlagItems = new Dictionary<Type, int>();
-
     protected PlayerController m_owner;
     protected bool m_pickedUp;
     protected bool m_pickedUpThisRun;
@@ -214,6 +212,10 @@ public class CurrencyPickup : PickupObject
     {
         m_hasBeenPickedUp = true;
     }
+
+    private void OnPreCollision(SpeculativeRigidbody otherRigidbody, PixelCollider otherCollider, SpeculativeRigidbody myRigidbody, PixelCollider myCollider)
+    {
+    }
 }
 
 public class Chest : BraveBehaviour, IPlayerInteractable
@@ -242,14 +244,11 @@ public class Chest : BraveBehaviour, IPlayerInteractable
     public bool IsBroken;
     public bool IsSealed;
     public bool IsLockBroken;
-    public bool IsMimic;
-    public bool IsGlitched;
     public bool IsRainbowChest;
     public bool IsTruthChest;
     public bool IsMirrorChest;
     public bool ForceGlitchChest;
     public bool PreventFuse;
-    public bool TemporarilyUnopenable;
     public bool pickedUp;
     public float GeneratedMagnificence;
     public string MimicGuid;
@@ -263,8 +262,33 @@ public class Chest : BraveBehaviour, IPlayerInteractable
     public tk2dSprite ShadowSprite;
     public List<tk2dSpriteAnimator> SubAnimators = new List<tk2dSpriteAnimator>();
     public bool m_hasBeenCheckedForFuses;
+    public ChestFuseController extantFuse;
+    private static bool m_IsCoopMode;
     private bool m_cachedLockedState;
     private RoomHandler m_room;
+    private bool m_isMimic;
+    private bool m_isGlitchChest;
+    private bool m_temporarilyUnopenable;
+    private bool m_secretRainbowRevealed;
+    private bool m_forceDropOkayForRainbowRun;
+
+    public bool IsMimic
+    {
+        get { return m_isMimic; }
+        set { m_isMimic = value; }
+    }
+
+    public bool IsGlitched
+    {
+        get { return m_isGlitchChest; }
+        set { m_isGlitchChest = value; }
+    }
+
+    public bool TemporarilyUnopenable
+    {
+        get { return m_temporarilyUnopenable; }
+        set { m_temporarilyUnopenable = value; }
+    }
 
     public static Chest Spawn(Chest chestPrefab, IntVector2 basePosition)
     {
@@ -317,6 +341,8 @@ public class Chest : BraveBehaviour, IPlayerInteractable
 
     private void Initialize()
     {
+        float roll = UnityEngine.Random.value;
+        MaybeBecomeMimic();
     }
 
     private void HandleSpawnBehavior()
@@ -327,10 +353,18 @@ public class Chest : BraveBehaviour, IPlayerInteractable
     private IEnumerator SpawnBehavior_CR()
     {
         yield return null;
+        if (m_IsCoopMode)
+        {
+            BecomeCoopChest();
+        }
     }
 
     private void RoomEntered(PlayerController enterer)
     {
+        if (m_IsCoopMode)
+        {
+            BecomeCoopChest();
+        }
     }
 
     public void Interact(PlayerController player)
@@ -338,7 +372,7 @@ public class Chest : BraveBehaviour, IPlayerInteractable
         Open(player);
     }
 
-    protected void Open(PlayerController player)
+    public void Open(PlayerController player)
     {
         IsOpen = true;
     }
@@ -369,7 +403,7 @@ public class Chest : BraveBehaviour, IPlayerInteractable
 
     public void BecomeGlitchChest()
     {
-        IsGlitched = true;
+        m_isGlitchChest = true;
     }
 
     public void BecomeCoopChest()
@@ -378,6 +412,19 @@ public class Chest : BraveBehaviour, IPlayerInteractable
 
     public void GiveCoopPartnerBack(bool doDestroy)
     {
+    }
+
+    private IEnumerator HandleCoopChestTransform(bool coopDead)
+    {
+        yield return null;
+    }
+
+    private IEnumerator MimicIdleAnimCR()
+    {
+        while (m_isMimic && !m_IsCoopMode)
+        {
+            yield return null;
+        }
     }
 
     private void DetermineContents(PlayerController player)
@@ -400,6 +447,10 @@ public class Chest : BraveBehaviour, IPlayerInteractable
 
     private void OnDamaged(float damage)
     {
+        if (m_IsCoopMode)
+        {
+            BecomeCoopChest();
+        }
     }
 
     public void TriggerCountdownTimer()
@@ -424,12 +475,26 @@ public class Chest : BraveBehaviour, IPlayerInteractable
         yield return null;
     }
 
-    public void SpewContentsOntoGround(List<Transform> spawnTransforms)
+    public void SpewContentsOntoGround()
     {
+        List<GameObject> items = new List<GameObject>();
+        if (contents != null)
+        {
+            foreach (PickupObject item in contents)
+            {
+                if (item != null)
+                {
+                    items.Add(item.gameObject);
+                }
+            }
+        }
+        LootEngine.SpewLoot(items, transform.position);
     }
 
-    public void DoMimicTransformation()
+    public void DoMimicTransformation(List<PickupObject> overrideDeathRewards)
     {
+        AIActor mimicPrefab = EnemyDatabase.GetOrLoadByGuid(MimicGuid);
+        AIActor.Spawn(mimicPrefab, new IntVector2((int)transform.position.x, (int)transform.position.y) + mimicOffset, m_room);
     }
 }
 
@@ -451,6 +516,8 @@ public class TalkDoerLite : BraveBehaviour, IPlayerInteractable
     public bool ForceNonInteractable;
     public bool PreventInteraction;
     public bool SuppressRoomEnterExitEvents;
+    public bool PreventCoopInteraction;
+    public float playerApproachRadius;
     public TalkingState State;
     public PlayerController CompletedTalkingPlayer;
     public AIActor HostileObject;
@@ -462,6 +529,7 @@ public class TalkDoerLite : BraveBehaviour, IPlayerInteractable
     public Vector2 overrideRegionOffset;
     public Vector2 overrideRegionDimensions;
     private PlayerController m_talkingPlayer;
+    private float m_setInteractableTimer;
     private bool m_hasPlayerLocked;
 
     public PlayerController TalkingPlayer
@@ -538,7 +606,7 @@ public class CompanionController : BraveBehaviour
     public bool IsCop;
     public Vector2 m_petOffset;
     private PlayerController m_owner;
-    private PlayerController m_pettingDoer;
+    public PlayerController m_pettingDoer;
     private GameObject m_luteOverheadVfx;
 
     public bool IsBeingPet

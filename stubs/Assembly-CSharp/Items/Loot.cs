@@ -12,6 +12,11 @@ public class GenericLootTable
     {
         return new List<WeightedGameObject>();
     }
+
+    public WeightedGameObjectCollection GetCompiledCollection()
+    {
+        return new WeightedGameObjectCollection();
+    }
 }
 
 public class LootData
@@ -85,7 +90,14 @@ public class PickupObjectDatabase : ObjectDatabase<PickupObject>
 
     public static PickupObjectDatabase Instance
     {
-        get { return m_instance; }
+        get
+        {
+            if (m_instance == null)
+            {
+                m_instance = new PickupObjectDatabase();
+            }
+            return m_instance;
+        }
         set { m_instance = value; }
     }
 
@@ -157,14 +169,24 @@ public static class LootEngine
         List<DebrisObject> spawned = new List<DebrisObject>();
         foreach (GameObject item in itemsToSpawn)
         {
-            spawned.Add(SpawnItem(item, spawnPosition, Vector2.zero, 0f));
+            if (item == null)
+            {
+                continue;
+            }
+            GameObject instance = UnityEngine.Object.Instantiate<GameObject>(item, spawnPosition, Quaternion.identity);
+            spawned.Add(DropItemWithoutInstantiating(instance, spawnPosition, Vector2.zero, 0f, true, false, false, false));
         }
         return spawned;
     }
 
     public static DebrisObject SpewLoot(GameObject itemToSpawn, Vector3 spawnPosition)
     {
-        return SpawnItem(itemToSpawn, spawnPosition, Vector2.zero, 0f);
+        if (itemToSpawn == null)
+        {
+            return null;
+        }
+        GameObject instance = UnityEngine.Object.Instantiate<GameObject>(itemToSpawn, spawnPosition, Quaternion.identity);
+        return DropItemWithoutInstantiating(instance, spawnPosition, Vector2.zero, 0f, true, false, false, false);
     }
 
     public static void GivePrefabToPlayer(GameObject item, PlayerController player)
@@ -205,9 +227,57 @@ public class ObjectDatabase<T> where T : UnityEngine.Object
     public List<T> Objects = new List<T>();
 }
 
-namespace Gungeon
+public class AssetBundleDatabase<T, U> where T : UnityEngine.Object
 {
-    internal static class NamespaceAnchor
+    public List<U> Entries = new List<U>();
+}
+
+public class EnemyDatabaseEntry
+{
+    public string myGuid;
+    public string name;
+    public UnityEngine.Object loadedPrefab;
+
+    public T GetPrefab<T>() where T : UnityEngine.Object
     {
+        return loadedPrefab as T;
+    }
+}
+
+public class EnemyDatabase : AssetBundleDatabase<AIActor, EnemyDatabaseEntry>
+{
+    private static EnemyDatabase m_instance;
+
+    public static EnemyDatabase Instance
+    {
+        get { return m_instance; }
+        set { m_instance = value; }
+    }
+
+    public static bool HasInstance
+    {
+        get { return m_instance != null; }
+    }
+
+    public static AIActor GetOrLoadByGuid(string guid)
+    {
+        EnemyDatabaseEntry entry = GetEntry(guid);
+        return entry != null ? entry.GetPrefab<AIActor>() : null;
+    }
+
+    public static EnemyDatabaseEntry GetEntry(string guid)
+    {
+        if (m_instance == null)
+        {
+            return null;
+        }
+        foreach (EnemyDatabaseEntry entry in m_instance.Entries)
+        {
+            if (entry != null && entry.myGuid == guid)
+            {
+                return entry;
+            }
+        }
+        return null;
     }
 }

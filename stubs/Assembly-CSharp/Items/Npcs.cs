@@ -12,6 +12,11 @@ public class TalkDoer : BraveBehaviour
 
 public class ShrineController : BraveBehaviour, IPlayerInteractable
 {
+    public Transform talkPoint;
+    public bool takesCurrentGun;
+    private int m_useCount;
+    private RoomHandler m_parentRoom;
+
     public float GetOverrideMaxDistance()
     {
         return -1f;
@@ -21,9 +26,6 @@ public class ShrineController : BraveBehaviour, IPlayerInteractable
     {
         return Vector2.Distance(point, (Vector2)transform.position);
     }
-
-    public Transform talkPoint;
-    public bool takesCurrentGun;
 
     public void Interact(PlayerController interactor)
     {
@@ -45,16 +47,6 @@ public class ShrineController : BraveBehaviour, IPlayerInteractable
 
 public class AdvancedShrineController : BraveBehaviour, IPlayerInteractable
 {
-    public float GetOverrideMaxDistance()
-    {
-        return -1f;
-    }
-
-    public float GetDistanceToPoint(Vector2 point)
-    {
-        return Vector2.Distance(point, (Vector2)transform.position);
-    }
-
     public Transform talkPoint;
     public bool CanBeReused;
     public bool IsBlankShrine;
@@ -74,6 +66,17 @@ public class AdvancedShrineController : BraveBehaviour, IPlayerInteractable
     public GameObject onPlayerVFX;
     public Vector3 playerVFXOffset;
     private int m_totalUseCount;
+    private int m_useCount;
+
+    public float GetOverrideMaxDistance()
+    {
+        return -1f;
+    }
+
+    public float GetDistanceToPoint(Vector2 point)
+    {
+        return Vector2.Distance(point, (Vector2)transform.position);
+    }
 
     public void Interact(PlayerController interactor)
     {
@@ -114,6 +117,10 @@ public class AdvancedShrineController : BraveBehaviour, IPlayerInteractable
 
 public class ChallengeShrineController : BraveBehaviour, IPlayerInteractable
 {
+    public Transform talkPoint;
+    private int m_useCount;
+    private RoomHandler m_parentRoom;
+
     public float GetOverrideMaxDistance()
     {
         return -1f;
@@ -123,8 +130,6 @@ public class ChallengeShrineController : BraveBehaviour, IPlayerInteractable
     {
         return Vector2.Distance(point, (Vector2)transform.position);
     }
-
-    public Transform talkPoint;
 
     public void Interact(PlayerController interactor)
     {
@@ -150,6 +155,15 @@ public class ChallengeShrineController : BraveBehaviour, IPlayerInteractable
 
 public class BeholsterShrineController : BraveBehaviour, IPlayerInteractable
 {
+    public Transform talkPoint;
+    public int Gun01ID;
+    public int Gun02ID;
+    public int Gun03ID;
+    public int Gun04ID;
+    public int Gun05ID;
+    public int Gun06ID;
+    private int m_useCount;
+
     public float GetOverrideMaxDistance()
     {
         return -1f;
@@ -159,14 +173,6 @@ public class BeholsterShrineController : BraveBehaviour, IPlayerInteractable
     {
         return Vector2.Distance(point, (Vector2)transform.position);
     }
-
-    public Transform talkPoint;
-    public int Gun01ID;
-    public int Gun02ID;
-    public int Gun03ID;
-    public int Gun04ID;
-    public int Gun05ID;
-    public int Gun06ID;
 
     public void Interact(PlayerController interactor)
     {
@@ -262,9 +268,27 @@ public class GunberMuncherController : BraveBehaviour
     public bool IsProcessing;
     public bool ShouldGiveReward;
     public int RequiredNumberOfGuns;
+    private Gun m_first;
+    private Gun m_second;
+    private int m_gunsTossed;
 
     public void TossPlayerEquippedGun(PlayerController player)
     {
+        Gun gun = player.CurrentGun;
+        if (gun == null)
+        {
+            return;
+        }
+        m_gunsTossed++;
+        if (m_first == null)
+        {
+            m_first = gun;
+        }
+        else
+        {
+            m_second = gun;
+        }
+        player.inventory.DestroyCurrentGun();
     }
 
     private PickupObject GetItemForPlayer(PlayerController player)
@@ -297,6 +321,7 @@ public class RobotArmQuestController : BraveBehaviour
 public class GuidePastController : BraveBehaviour
 {
     private PlayerController m_guide;
+    private AIActor m_dog;
 
     private IEnumerator Start()
     {

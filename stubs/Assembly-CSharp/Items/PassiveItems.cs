@@ -44,12 +44,15 @@ public class BankBagItem : PassiveItem
 
 public class BankMaskItem : PassiveItem
 {
+    public tk2dSpriteAnimation OverrideAnimLib;
 }
 
 public class BattleStandardItem : PassiveItem
 {
     public static float BattleStandardCompanionDamageMultiplier = 1f;
     public GameObject OverheadVFXSprite;
+    private GameObject m_instanceOverhead;
+    private tk2dSprite m_instanceOverheadSprite;
 }
 
 public class BilliardsStickItem : PassiveItem
@@ -72,10 +75,13 @@ public class BlankModificationItem : PassiveItem
 
 public class BlinkPassiveItem : PassiveItem
 {
+    public ScarfAttachmentDoer ScarfPrefab;
+    public ScarfAttachmentDoer m_scarf;
 }
 
 public class BulletArmorItem : PassiveItem
 {
+    public tk2dSpriteAnimation knightLibrary;
 }
 
 public class BulletStatusEffectItem : PassiveItem
@@ -127,7 +133,12 @@ public class CheeseWheelItem : PassiveItem
 
     private IEnumerator HandleDuration()
     {
+        GameObject effect = Owner != null ? Owner.PlayEffectOnActor(TransformationVFX, Vector3.zero, true, false, false) : null;
         yield return null;
+        if (effect != null)
+        {
+            SpawnManager.Despawn(effect);
+        }
     }
 
     private void HandleRigidbodyCollision(CollisionData rigidbodyCollision)
@@ -146,6 +157,16 @@ public class CompanionItem : PassiveItem
     public GameObject ExtantCompanion;
     public PlayerOrbitalItem OverridePlayerOrbitalItem;
     public bool BabyGoodMimicOrbitalOverridden;
+
+    private void CreateCompanion(PlayerController owner)
+    {
+        AIActor prefab = EnemyDatabase.GetOrLoadByGuid(CompanionGuid);
+        if (prefab == null)
+        {
+            return;
+        }
+        ExtantCompanion = UnityEngine.Object.Instantiate<GameObject>(prefab.gameObject, owner.transform.position, Quaternion.identity);
+    }
 }
 
 public class ContentTeaserItem : PassiveItem
@@ -187,6 +208,7 @@ public class ExtraLifeItem : PassiveItem
     public static GameObject LastActivatedBonfire;
     public ExtraLifeMode extraLifeMode;
     public GameObject BonfireSynergyBonfire;
+    private static List<RoomHandler> s_bonfiredRooms = new List<RoomHandler>();
 
     private void Update()
     {
@@ -215,15 +237,31 @@ public class GungeonEggItem : PassiveItem
     private void HandleTriggerCollision(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData)
     {
     }
+
+    private bool IsPointOnFire(Vector2 testPos)
+    {
+        return false;
+    }
+
+    private IEnumerator HandleDelayedShards()
+    {
+        yield return null;
+    }
 }
 
 public class KiPulseItem : PassiveItem
 {
     public float DetectionRadius;
     public bool IsOnCooldown;
+    private int m_activated;
 
     private void HandleRollFrame(PlayerController player)
     {
+    }
+
+    private IEnumerator Activate()
+    {
+        yield return null;
     }
 }
 
@@ -249,6 +287,18 @@ public class MimicToothNecklaceItem : PassiveItem
 
 public class MulticompanionItem : PassiveItem
 {
+    public string CompanionGuid;
+    private readonly List<GameObject> m_companions = new List<GameObject>();
+
+    private void CreateNewCompanion(PlayerController owner)
+    {
+        AIActor prefab = EnemyDatabase.GetOrLoadByGuid(CompanionGuid);
+        if (prefab == null)
+        {
+            return;
+        }
+        m_companions.Add(UnityEngine.Object.Instantiate<GameObject>(prefab.gameObject, owner.transform.position, Quaternion.identity));
+    }
 }
 
 public class OnDamagedPassiveItem : PassiveItem
@@ -279,6 +329,7 @@ public class PassiveGooperItem : PassiveItem
     public float goopRadius;
     public GoopDefinition goopType;
     public GooperSynergy[] Synergies;
+    private GoopDefinition m_cachedGoopType;
 
     private void DoGoop()
     {
@@ -289,15 +340,48 @@ public class PassiveReflectItem : PassiveItem
 {
     public static void ReflectBullet(Projectile p, bool retargetReflectedBullet, GameActor newOwner, float minReflectedBulletSpeed, float scaleModifier, float damageModifier, float spread)
     {
+        if (p == null)
+        {
+            return;
+        }
+        p.Owner = newOwner;
+        p.Shooter = newOwner != null ? newOwner.specRigidbody : null;
     }
 
     public static int ReflectBulletsInRange(Vector2 centerPoint, float radius, bool retargetReflectedBullet, GameActor newOwner, float minReflectedBulletSpeed, float scaleModifier, float damageModifier, bool doPostProcessing)
     {
-        return 0;
+        int reflected = 0;
+        List<Projectile> projectiles = new List<Projectile>(StaticReferenceManager.AllProjectiles);
+        for (int i = 0; i < projectiles.Count; i++)
+        {
+            Projectile p = projectiles[i];
+            if (p == null || Vector2.Distance((Vector2)p.transform.position, centerPoint) > radius)
+            {
+                continue;
+            }
+            ReflectBullet(p, retargetReflectedBullet, newOwner, minReflectedBulletSpeed, scaleModifier, damageModifier, 0f);
+            reflected++;
+            PlayerController player = newOwner as PlayerController;
+            if (doPostProcessing && player != null)
+            {
+                player.CustomPostProcessProjectile(p, 1f);
+            }
+        }
+        return reflected;
     }
 
     private void OnPreCollision(SpeculativeRigidbody myRigidbody, PixelCollider myCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherCollider)
     {
+        if (Owner == null || Owner.spriteAnimator == null || !Owner.spriteAnimator.QueryInvulnerabilityFrame())
+        {
+            return;
+        }
+        Projectile p = otherRigidbody != null ? otherRigidbody.projectile : null;
+        if (p == null)
+        {
+            return;
+        }
+        ReflectBullet(p, true, Owner, 0f, 1f, 1f, 0f);
     }
 }
 
@@ -314,21 +398,12 @@ public class PuzzleBoxItem : PassiveItem
     }
 }
 
-public class RadialSlowItem : PassiveItem
-{
-    public float EffectRadius;
-    public float EffectTime;
-    public float InTime;
-    public float HoldTime;
-    public float OutTime;
-    public float MaxTimeModifier;
-}
-
 public class RagePassiveItem : PassiveItem
 {
     public GameObject instanceVFX;
     private PlayerController m_player;
     private bool m_isRaged;
+    public GameObject OverheadVFX;
 
     private IEnumerator HandleRage()
     {
@@ -342,6 +417,7 @@ public class RagePassiveItem : PassiveItem
 
 public class RatBootsItem : PassiveItem
 {
+    public tk2dSpriteAnimation RatAnimationLibrary;
 }
 
 public class RatPackItem : PassiveItem
@@ -396,10 +472,6 @@ public class SevenLeafCloverItem : PassiveItem
     private void OnDestroy()
     {
     }
-}
-
-public class SilencerItem : PlayerItem
-{
 }
 
 public class SpecialKeyItem : PassiveItem
@@ -505,12 +577,18 @@ public class YellowChamberItem : PassiveItem
     private void OnEnteredCombat()
     {
     }
+
+    private IEnumerator DelayedDestroyEnemy(AIActor enemy, tk2dSpriteAnimator vfxAnimator)
+    {
+        yield return null;
+    }
 }
 
 public class Bloodthirst : BraveBehaviour
 {
     private int m_currentNumKills;
     private int m_currentNumKillsRequired;
+    private PlayerController m_player;
 
     private void HandlePostRigidbodyMovement(SpeculativeRigidbody inRigidbody, Vector2 unitDelta, IntVector2 pixelDelta)
     {
@@ -534,5 +612,15 @@ public class AuraItem : PassiveItem
 
     private void DoAura()
     {
+    }
+
+    private float GetRangeMultiplier()
+    {
+        return 1f;
+    }
+
+    private float GetDamageMultiplier()
+    {
+        return 1f;
     }
 }

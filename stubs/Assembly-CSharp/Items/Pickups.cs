@@ -58,10 +58,19 @@ public class KeyBulletPickup : PickupObject
     {
         m_hasBeenPickedUp = true;
     }
+
+    private void OnPreCollision(SpeculativeRigidbody otherRigidbody, PixelCollider otherCollider, SpeculativeRigidbody myRigidbody, PixelCollider myCollider)
+    {
+    }
 }
 
 public class PileOfDarkSoulsPickup : PickupObject, IPlayerInteractable
 {
+    public int TargetPlayerID = -1;
+    public int containedCurrency;
+    public List<PassiveItem> passiveItems = new List<PassiveItem>();
+    private bool m_pickedUp;
+
     public float GetOverrideMaxDistance()
     {
         return -1f;
@@ -71,11 +80,6 @@ public class PileOfDarkSoulsPickup : PickupObject, IPlayerInteractable
     {
         return Vector2.Distance(point, (Vector2)transform.position);
     }
-
-    public int TargetPlayerID = -1;
-    public int containedCurrency;
-    public List<PassiveItem> passiveItems = new List<PassiveItem>();
-    private bool m_pickedUp;
 
     private void Start()
     {

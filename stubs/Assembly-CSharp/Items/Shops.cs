@@ -34,7 +34,6 @@ public class BaseShopController : BraveBehaviour
     }
 
     private static bool s_emptyFutureShops;
-
     public AdditionalShopType baseShopType;
     public bool IsBeetleMerchant;
     public GameObject cat;
@@ -42,17 +41,40 @@ public class BaseShopController : BraveBehaviour
     public Transform[] spawnPositions = new Transform[0];
     public List<GameObject> shopItemsGroup2;
     public Transform[] spawnPositionsGroup2 = new Transform[0];
-    public int ItemsStolen;
-    public bool WasCaughtStealing;
     private RoomHandler m_room;
     private ShopState m_state;
     private float m_stealChance;
     private bool m_capableOfBeingStolenFrom;
+    public bool PreventTeleportingPlayerAway;
+    private TalkDoerLite m_shopkeep;
+    private List<GameObject> m_shopItems = new List<GameObject>();
+    private List<ShopItemController> m_itemControllers = new List<ShopItemController>();
+    private int m_numberThingsPurchased;
+    private bool m_hasBeenEntered;
+    private bool firstTime = true;
+    private int m_numberOfFirstTypeItems;
+    private bool m_wasCaughtStealing;
+    private int m_itemsStolen;
+    private int m_hitCount;
+    private float m_timeSinceLastHit;
+    private float m_preTeleportTimer;
 
     public ShopState State
     {
         get { return m_state; }
         set { m_state = value; }
+    }
+
+    public int ItemsStolen
+    {
+        get { return m_itemsStolen; }
+        set { m_itemsStolen = value; }
+    }
+
+    public bool WasCaughtStealing
+    {
+        get { return m_wasCaughtStealing; }
+        set { m_wasCaughtStealing = value; }
     }
 
     public float StealChance
@@ -86,8 +108,11 @@ public class BaseShopController : BraveBehaviour
         m_capableOfBeingStolenFrom = value;
     }
 
-    protected void Start()
+    protected IEnumerator Start()
     {
+        yield return null;
+        StealChance = 0f;
+        State = default(ShopState);
     }
 
     private void Update()
@@ -100,6 +125,12 @@ public class BaseShopController : BraveBehaviour
 
     public void PurchaseItem(ShopItemController item, bool allowSign = true)
     {
+        if (item == null || item.item == null)
+        {
+            return;
+        }
+        m_numberThingsPurchased++;
+        UnityEngine.Object.Instantiate((UnityEngine.Object)item.item.gameObject);
     }
 
     private void HandleEnter(PlayerController player)
@@ -109,6 +140,7 @@ public class BaseShopController : BraveBehaviour
     private void BeginState(ShopState newState)
     {
         m_state = newState;
+        List<ShopItemController> items = m_itemControllers;
     }
 
     public void NotifyStealFailed()
@@ -148,16 +180,6 @@ public class MetaShopController : BraveBehaviour
 
 public class ShopItemController : BraveBehaviour, IPlayerInteractable
 {
-    public float GetOverrideMaxDistance()
-    {
-        return -1f;
-    }
-
-    public float GetDistanceToPoint(Vector2 point)
-    {
-        return Vector2.Distance(point, (Vector2)transform.position);
-    }
-
     public enum ShopCurrencyType
     {
     }
@@ -173,6 +195,17 @@ public class ShopItemController : BraveBehaviour, IPlayerInteractable
     public bool SetsFlagOnSteal;
     public GungeonFlags FlagToSetOnSteal;
     public DungeonData.Direction itemFacing;
+    private bool pickedUp;
+
+    public float GetOverrideMaxDistance()
+    {
+        return -1f;
+    }
+
+    public float GetDistanceToPoint(Vector2 point)
+    {
+        return Vector2.Distance(point, (Vector2)transform.position);
+    }
 
     public void Initialize(PickupObject i, BaseShopController parent)
     {

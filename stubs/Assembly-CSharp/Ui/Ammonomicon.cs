@@ -46,7 +46,7 @@ public class AmmonomiconController : MonoBehaviour
 
     private void Awake() { m_instance = this; }
 
-    public void OpenAmmonomicon(bool openDeathPage, bool openVictoryPage) { m_isOpen = true; }
+    public void OpenAmmonomicon(bool isDeath, bool isVictory) { m_isOpen = true; }
 
     private void ForceTerminateClosing() { m_closing = false; }
 
@@ -58,9 +58,14 @@ public class AmmonomiconController : MonoBehaviour
         m_closing = false;
     }
 
+    private GameObject m_unlockNotificationPrefab;
+
+    // Shows each queued unlock: the Instantiate call the plug-in retargets inside the iterator.
     private IEnumerator HandleQueuedUnlocks_CR()
     {
         HandlingQueuedUnlocks = true;
+        if (m_unlockNotificationPrefab != null)
+            UnityEngine.Object.Instantiate((UnityEngine.Object)m_unlockNotificationPrefab, transform.position, Quaternion.identity);
         yield return null;
         HandlingQueuedUnlocks = false;
     }
@@ -121,7 +126,14 @@ public class AmmonomiconDeathPageController : MonoBehaviour
 
     private void InitializeLeftPage() { }
 
-    private void DoQuickRestart(dfControl control, dfMouseEventArgs mouseEvent) { }
+    private void DoQuickRestart(dfControl control, dfMouseEventArgs mouseEvent) { StartCoroutine(HandleQuickRestart()); }
+
+    private IEnumerator HandleQuickRestart()
+    {
+        yield return null;
+        QuickRestartOptions options = GetNumMetasToQuickRestart();
+        if (GameManager.Instance != null) GameManager.Instance.QuickRestart(options);
+    }
 
     private void DoMainMenu(dfControl control, dfMouseEventArgs mouseEvent) { }
 }
@@ -130,15 +142,16 @@ public class JournalEntry
 {
     public static int ReloadDataSemaphore;
 
-    public string PrimaryDisplayName = string.Empty;
-    public string AmmonomiconFullEntry = string.Empty;
+    private string m_displayName = string.Empty;
+    private string m_fullEntry = string.Empty;
+
     public JournalEntry.CustomJournalEntryType SpecialIdentifier;
 
     public enum CustomJournalEntryType { NONE }
 
-    public string GetPrimaryDisplayName(bool duringStartup = false) { return PrimaryDisplayName; }
+    public string GetPrimaryDisplayName(bool duringStartup = false) { return m_displayName; }
 
-    public string GetAmmonomiconFullEntry(bool isInfiniteAmmoGun, bool doesntDamageSecretWalls) { return AmmonomiconFullEntry; }
+    public string GetAmmonomiconFullEntry(bool isInfiniteAmmoGun, bool doesntDamageSecretWalls) { return m_fullEntry; }
 
     public void ClearCache() { }
 

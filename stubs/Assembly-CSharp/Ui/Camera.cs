@@ -25,7 +25,7 @@ public class CameraController : BraveBehaviour
     public bool PreventAimLook;
     public float OverrideZoomScale = 1f;
     public float CurrentZoomScale = 1f;
-    public bool IsTrackingPlayer = true;
+    private bool m_trackingPlayer = true;
     public ControllerCamera controllerCamera = new ControllerCamera();
 
     public Camera Camera { get { return GetComponent<Camera>(); } }
@@ -34,9 +34,9 @@ public class CameraController : BraveBehaviour
 
     public void SetManualControl(bool manualControl, bool shouldLerp = true) { m_manualControl = manualControl; }
 
-    public void StartTrackingPlayer() { IsTrackingPlayer = true; }
+    public void StartTrackingPlayer() { m_trackingPlayer = true; }
 
-    public void StopTrackingPlayer() { IsTrackingPlayer = false; }
+    public void StopTrackingPlayer() { m_trackingPlayer = false; }
 
     public void SetZoomScaleImmediate(float zoomScale)
     {
@@ -90,11 +90,13 @@ public class GameCursorController : MonoBehaviour
 {
     public static OverridableBool CursorOverride = new OverridableBool();
 
-    public bool IsClipped { get; private set; }
+    private bool m_clipped;
 
-    public void ToggleClip(bool clip) { IsClipped = clip; }
+    public void ToggleClip(bool clip) { m_clipped = clip; }
 
-    private void DrawCursor() { }
+    private bool m_cursorShown;
+
+    private void DrawCursor() { m_cursorShown = GameManager.Instance == null || !GameManager.Instance.IsPaused || Cursor.visible; }
 }
 
 public static class BraveCameraUtility

@@ -230,18 +230,11 @@ public class dfControl : MonoBehaviour
 
     public event MouseEventHandler Click;
     public event FocusEventHandler GotFocus;
-    public event FocusEventHandler LostFocus;
-    public event PropertyChangedEventHandler<bool> IsVisibleChanged;
 
     public bool IsVisible
     {
         get { return isVisible; }
-        set
-        {
-            if (isVisible == value) return;
-            isVisible = value;
-            IsVisibleChanged?.Invoke(this, value);
-        }
+        set { isVisible = value; }
     }
 
     public bool IsEnabled
@@ -297,16 +290,6 @@ public class dfControl : MonoBehaviour
         return child;
     }
 
-    public dfControl AddControl(Type controlType)
-    {
-        var go = new GameObject(controlType.Name);
-        go.transform.SetParent(transform);
-        var child = (dfControl)go.AddComponent(controlType);
-        child.parent = this;
-        controls.Add(child);
-        return child;
-    }
-
     public void AddControl(dfControl child)
     {
         if (child == null || controls.Contains(child)) return;
@@ -332,8 +315,6 @@ public class dfControl : MonoBehaviour
 
     public void Enable() { IsEnabled = true; }
 
-    public void Disable() { IsEnabled = false; }
-
     public dfControl AddPrefab(GameObject prefab)
     {
         var go = (GameObject)UnityEngine.Object.Instantiate(prefab);
@@ -349,8 +330,6 @@ public class dfControl : MonoBehaviour
             if (control.name == name) return control;
         return null;
     }
-
-    public dfControl Find(string name) { return Find<dfControl>(name); }
 
     public void BringToFront()
     {
@@ -372,20 +351,9 @@ public class dfControl : MonoBehaviour
         dfControl previous = dfGUIManager.ActiveControl;
         if (previous == this) return;
         dfGUIManager.ActiveControl = this;
-        if (previous != null) previous.OnLostFocus(new dfFocusEventArgs(previous));
         OnGotFocus(new dfFocusEventArgs(this));
     }
 
-    public void Unfocus()
-    {
-        if (dfGUIManager.ActiveControl != this) return;
-        dfGUIManager.ActiveControl = null;
-        OnLostFocus(new dfFocusEventArgs(this));
-    }
-
-    public void Show() { IsVisible = true; }
-
-    public void Hide() { IsVisible = false; }
 
     public void Invalidate() { isControlInvalidated = true; }
 
@@ -419,9 +387,7 @@ public class dfControl : MonoBehaviour
         Click?.Invoke(this, args);
     }
 
-    public virtual void OnGotFocus(dfFocusEventArgs args) { GotFocus?.Invoke(this, args); }
-
-    public virtual void OnLostFocus(dfFocusEventArgs args) { LostFocus?.Invoke(this, args); }
+    protected virtual void OnGotFocus(dfFocusEventArgs args) { GotFocus?.Invoke(this, args); }
 
     public virtual void OnKeyPress(dfKeyEventArgs args) { }
 
@@ -441,7 +407,6 @@ public class dfPanel : dfControl
     public bool ClipChildren;
     public dfAtlas Atlas;
     public string BackgroundSprite;
-    public Color32 BackgroundColor = UnityEngine.Color.white;
 }
 
 public class dfScrollPanel : dfControl
@@ -481,8 +446,6 @@ public class dfLabel : dfControl
     public TextAlignment TextAlignment;
     public dfVerticalAlignment VerticalAlignment;
 
-    public event PropertyChangedEventHandler<string> TextChanged;
-
     public string Text
     {
         get { return text; }
@@ -492,7 +455,6 @@ public class dfLabel : dfControl
             if (text == value) return;
             text = value;
             Invalidate();
-            TextChanged?.Invoke(this, value);
         }
     }
 
@@ -600,9 +562,11 @@ public class dfTextbox : dfInteractiveBase
             cursorIndex = Mathf.Min(cursorIndex, text.Length);
             selectionStart = selectionEnd = 0;
             Invalidate();
-            TextChanged?.Invoke(this, value);
+            OnTextChanged();
         }
     }
+
+    protected void OnTextChanged() { TextChanged?.Invoke(this, text); }
 
     public int CursorIndex
     {
@@ -743,7 +707,7 @@ public class dfGUIManager : MonoBehaviour
     public dfFontBase DefaultFont;
     public float UIScale = 1f;
     public Camera RenderCamera;
-    public Vector2 ScreenSize = new Vector2(1920f, 1080f);
+    private Vector2 ScreenSize = new Vector2(1920f, 1080f);
 
     public void Awake() { activeInstances.Add(this); }
 
@@ -758,13 +722,6 @@ public class dfGUIManager : MonoBehaviour
         return go.AddComponent<T>();
     }
 
-    public dfControl AddControl(Type controlType)
-    {
-        var go = new GameObject(controlType.Name);
-        go.transform.SetParent(transform);
-        return (dfControl)go.AddComponent(controlType);
-    }
-
     public dfControl AddPrefab(GameObject prefab)
     {
         var go = (GameObject)UnityEngine.Object.Instantiate(prefab);
@@ -774,10 +731,6 @@ public class dfGUIManager : MonoBehaviour
 
     public static void PushModal(dfControl control) { modalStack.Add(control); }
 
-    public static void PopModal()
-    {
-        if (modalStack.Count > 0) modalStack.RemoveAt(modalStack.Count - 1);
-    }
 
     public static void PopModalToControl(dfControl control, bool includeControl)
     {

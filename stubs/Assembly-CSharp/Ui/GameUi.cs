@@ -1,5 +1,5 @@
-// Stand-in for the game's assembly (Assembly-CSharp): the in-game HUD root and the screen renderer. Plain state;
-// draws nothing.
+// Stand-in for the game's assembly (Assembly-CSharp): the in-game HUD root and its controllers, the screen renderer,
+// text boxes and string tables. Plain state; draws nothing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -65,6 +65,7 @@ public class GameUIRoot : MonoBehaviour
     public void ShowPauseMenu()
     {
         if (PauseMenuPanel != null) PauseMenuPanel.IsVisible = true;
+        ToggleAllDefaultLabels(false, "gm_pause");
     }
 
     public void HidePauseMenu()
@@ -89,12 +90,20 @@ public class GameUIRoot : MonoBehaviour
 
     private IEnumerator HandlePlayerConversationResponse()
     {
-        while (!hasSelectedOption) yield return null;
+        while (!hasSelectedOption || (GameManager.Instance != null && GameManager.Instance.IsPaused)) yield return null;
         m_displayingPlayerConversationOptions = false;
         m_displayingConversationBar = false;
     }
 
-    private void HandleMetalGearGunSelect(PlayerController targetPlayer, int numToL) { MetalGearActive = false; }
+    // The gun wheel: open while the game is paused; it slows game time while open.
+    private IEnumerator HandleMetalGearGunSelect(PlayerController targetPlayer, int numToL)
+    {
+        MetalGearActive = true;
+        BraveTime.RegisterTimeScaleMultiplier(0.25f, gameObject);
+        while (GameManager.Instance != null && GameManager.Instance.IsPaused) yield return null;
+        BraveTime.ClearMultiplier(gameObject);
+        MetalGearActive = false;
+    }
 
     public void UpdatePlayerConsumables(PlayerConsumables playerConsumables) { }
 
@@ -270,7 +279,10 @@ public class GameUIBossHealthController : MonoBehaviour
 
 public class ConversationBarController : MonoBehaviour
 {
-    private void LateUpdate() { }
+    private void LateUpdate()
+    {
+        if (GameManager.Instance != null && GameManager.Instance.IsPaused) return;
+    }
 
     private void HandleOptionHover(dfControl control) { }
 

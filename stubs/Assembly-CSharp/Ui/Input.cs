@@ -52,7 +52,9 @@ namespace InControl
 
 public class InControlInputAdapter
 {
-    private void Update() { }
+    private bool m_skipped;
+
+    private void Update() { m_skipped = GameManager.Instance != null && GameManager.Instance.IsPaused; }
 }
 
 public class GungeonActions

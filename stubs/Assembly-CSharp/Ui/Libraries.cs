@@ -159,5 +159,9 @@ namespace DaikonForge.Tween { internal static class NamespaceAnchor { } }
 // Plays the audio events named on animation frames; the stand-in plays nothing.
 public class AudioAnimatorListener : BraveBehaviour
 {
-    private void HandleAnimationEvent(tk2dSpriteAnimator animator, tk2dSpriteAnimationClip clip, int frameNo) { }
+    private void HandleAnimationEvent(tk2dSpriteAnimator animator, tk2dSpriteAnimationClip clip, int frameNo)
+    {
+        tk2dSpriteAnimationFrame frame = clip == null || frameNo < 0 || frameNo >= clip.frames.Length ? null : clip.frames[frameNo];
+        if (frame != null && !string.IsNullOrEmpty(frame.eventAudio)) AkSoundEngine.PostEvent(frame.eventAudio, gameObject);
+    }
 }

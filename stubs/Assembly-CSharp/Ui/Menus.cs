@@ -67,13 +67,23 @@ public class PauseMenuController : MonoBehaviour
 
     private void OnVisibilityChanged(dfControl control, bool value) { }
 
-    private void DoReturnToGame(dfControl control, dfMouseEventArgs mouseEvent) { }
+    private void DoReturnToGame(dfControl control, dfMouseEventArgs mouseEvent)
+    {
+        if (GameManager.Instance != null) GameManager.Instance.Unpause();
+    }
 
     private void DoShowBestiary(dfControl control, dfMouseEventArgs mouseEvent) { }
 
     private void DoShowBestiaryToTarget(EncounterTrackable target) { }
 
-    private void DoQuickRestart(dfControl control, dfMouseEventArgs mouseEvent) { }
+    private void DoQuickRestart(dfControl control, dfMouseEventArgs mouseEvent) { StartCoroutine(HandleQuickRestart()); }
+
+    private IEnumerator HandleQuickRestart()
+    {
+        yield return null;
+        QuickRestartOptions options = AmmonomiconDeathPageController.GetNumMetasToQuickRestart();
+        if (GameManager.Instance != null) GameManager.Instance.QuickRestart(options);
+    }
 
     private void DoExitToMainMenu(dfControl control, dfMouseEventArgs mouseEvent) { }
 }

@@ -32,7 +32,7 @@ public class Minimap : MonoBehaviour
 
     private bool m_isFullscreen;
     private bool m_shouldBuildTilemap;
-    private bool m_revealProcessedMap;
+    private bool[,] m_revealProcessedMap;
     private List<Tuple<Transform, Renderer>> m_playerMarkers = new List<Tuple<Transform, Renderer>>();
 
     public bool IsFullscreen { get { return m_isFullscreen; } }
@@ -57,7 +57,6 @@ public class Minimap : MonoBehaviour
     private void LateUpdate()
     {
         m_shouldBuildTilemap = false;
-        m_revealProcessedMap = false;
     }
 }
 

@@ -99,7 +99,7 @@ public class ObjectVisibilityManager : MonoBehaviour
 
     public void ChangeToVisibility(RoomHandler.VisibilityStatus status, bool useFade = true) { }
 
-    private void ToggleRenderers(bool visible) { }
+    private void ToggleRenderers(bool simpleEnabled, bool allowEngagement = true) { }
 }
 
 public class DirectionalAnimation

@@ -1,5 +1,5 @@
-// Stand-in for the game's assembly (Assembly-CSharp): the PlayMaker state machines (HutongGames.PlayMaker) and the
-// game's own PlayMaker actions. Plain state: states, transitions and variables are kept; actions do no game logic.
+// Stand-in for the game's assembly (Assembly-CSharp): the PlayMaker state machines (HutongGames.PlayMaker) and their
+// component. Plain state: states, transitions and variables are kept; entering a state runs its actions' OnEnter.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,11 +28,6 @@ namespace HutongGames.PlayMaker
         public int Value;
     }
 
-    public class FsmFloat : NamedVariable
-    {
-        public float Value;
-    }
-
     public class FsmGameObject : NamedVariable
     {
         public GameObject Value;
@@ -43,7 +38,6 @@ namespace HutongGames.PlayMaker
         public FsmBool[] BoolVariables = new FsmBool[0];
         public FsmString[] StringVariables = new FsmString[0];
         public FsmInt[] IntVariables = new FsmInt[0];
-        public FsmFloat[] FloatVariables = new FsmFloat[0];
 
         private static T Find<T>(T[] variables, string name) where T : NamedVariable
         {
@@ -55,13 +49,10 @@ namespace HutongGames.PlayMaker
 
         public FsmBool FindFsmBool(string name) { return Find(BoolVariables, name); }
         public FsmString FindFsmString(string name) { return Find(StringVariables, name); }
-        public FsmInt FindFsmInt(string name) { return Find(IntVariables, name); }
-        public FsmFloat FindFsmFloat(string name) { return Find(FloatVariables, name); }
 
         public FsmBool GetFsmBool(string name) { return FindFsmBool(name) ?? new FsmBool { Name = name }; }
         public FsmString GetFsmString(string name) { return FindFsmString(name) ?? new FsmString { Name = name }; }
-        public FsmInt GetFsmInt(string name) { return FindFsmInt(name) ?? new FsmInt { Name = name }; }
-        public FsmFloat GetFsmFloat(string name) { return FindFsmFloat(name) ?? new FsmFloat { Name = name }; }
+        public FsmInt GetFsmInt(string name) { return Find(IntVariables, name) ?? new FsmInt { Name = name }; }
     }
 
     public class FsmEvent
@@ -70,7 +61,6 @@ namespace HutongGames.PlayMaker
 
         public FsmEvent(string name) { Name = name; }
 
-        public static FsmEvent GetFsmEvent(string name) { return new FsmEvent(name); }
     }
 
     public class FsmTransition
@@ -141,7 +131,6 @@ namespace HutongGames.PlayMaker
         public PlayMakerFSM FsmComponent { get; private set; }
         public GameObject GameObject { get { return FsmComponent == null ? null : FsmComponent.gameObject; } }
         public FsmState ActiveState { get; private set; }
-        public string ActiveStateName { get { return ActiveState == null ? string.Empty : ActiveState.Name; } }
         public bool Initialized { get; private set; }
         public bool Started { get; private set; }
         public bool Active { get { return Started && !Finished; } }
@@ -264,11 +253,8 @@ public class PlayMakerFSM : MonoBehaviour
 
     public FsmState[] FsmStates { get { return fsm.States; } }
 
-    public string ActiveStateName { get { return fsm.ActiveStateName; } }
-
-    public void SetState(string stateName) { fsm.SetState(stateName); }
-
     public void SendEvent(string eventName) { fsm.Event(eventName); }
+
 
     private void Awake() { if (!fsm.Initialized) fsm.Init(this); }
 

@@ -23,17 +23,42 @@ namespace HutongGames.PlayMaker.Actions
         private TalkDoerLite m_talkDoer;
         private string[] m_rawResponses;
 
-        public override void OnEnter() { }
+        private bool m_responsesShown;
 
+        public override void OnEnter() { m_responsesShown = false; }
+
+        // One call each to ShowResponses, GetPlayerConversationResponse, ClearInputOverride and
+        // Fsm.Event, two to Finish, and no exception block: the shape the plug-in's rewrite expects.
         public override void OnUpdate()
         {
-            ShowResponses();
+            if (!m_responsesShown)
+            {
+                ShowResponses();
+                m_responsesShown = true;
+                return;
+            }
+            GameUIRoot ui = GameUIRoot.Instance;
+            int response;
+            if (ui == null || !ui.GetPlayerConversationResponse(out response)) return;
+            PlayerController player = m_talkDoer != null ? m_talkDoer.TalkingPlayer : null;
+            if (player != null) player.ClearInputOverride("conversation");
+            if (response >= 0 && events != null && response < events.Length)
+            {
+                Fsm.Event(events[response]);
+                Finish();
+                return;
+            }
             Finish();
         }
 
         public override void OnExit() { }
 
-        private void ShowResponses() { }
+        private void ShowResponses()
+        {
+            GameUIRoot ui = GameUIRoot.Instance;
+            PlayerController player = m_talkDoer != null ? m_talkDoer.TalkingPlayer : null;
+            if (ui != null) ui.DisplayPlayerConversationOptions(player, m_rawResponses ?? new string[0]);
+        }
     }
 
     public class TakeConsumable : FsmStateAction
@@ -43,7 +68,9 @@ namespace HutongGames.PlayMaker.Actions
 
         public override void OnEnter()
         {
-            if (success != null) Fsm.Event(success);
+            PlayerController player = GameManager.Instance != null ? GameManager.Instance.PrimaryPlayer : null;
+            BravePlayMakerUtility.SetConsumableValue(player, consumableType, 0f);
+            if (success != null && Fsm != null) Fsm.Event(success);
             Finish();
         }
     }
@@ -85,7 +112,20 @@ namespace HutongGames.PlayMaker.Actions
         public SpawnLocation spawnLocation;
         public FsmInt pickupId = new FsmInt();
 
-        public override void OnEnter() { Finish(); }
+        // Gives the pickup to the player or drops it: the two loot calls the plug-in retargets.
+        public override void OnEnter()
+        {
+            PickupObject pickup = PickupObjectDatabase.GetById(pickupId.Value);
+            PlayerController player = GameManager.Instance != null ? GameManager.Instance.PrimaryPlayer : null;
+            if (pickup != null)
+            {
+                if (mode == Mode.Give && player != null)
+                    LootEngine.TryGivePrefabToPlayer(pickup.gameObject, player, false);
+                else
+                    LootEngine.SpawnItem(pickup.gameObject, Owner != null ? Owner.transform.position : Vector3.zero, Vector2.down, 1f, true, false, false);
+            }
+            Finish();
+        }
     }
 
     public class GiveConsumable : FsmStateAction
@@ -100,16 +140,30 @@ namespace HutongGames.PlayMaker.Actions
 
     public class SynergraceGiveSelectedPickup : FsmStateAction
     {
-        public override void OnEnter() { Finish(); }
+        private Chest m_chestPrefab;
+
+        // Spawns the selected chest: the chest call the plug-in retargets.
+        public override void OnEnter()
+        {
+            if (m_chestPrefab != null && Owner != null)
+            {
+                Vector3 p = Owner.transform.position;
+                Chest.Spawn(m_chestPrefab, new IntVector2((int)p.x, (int)p.y));
+            }
+            Finish();
+        }
     }
 
     public class ThievingRatGrabby : FsmStateAction
     {
         public PickupObject TargetObject;
 
+        // Drops what the rat grabbed: the loot call the plug-in retargets inside the iterator.
         private IEnumerator HandleGrabby()
         {
             yield return null;
+            if (TargetObject != null)
+                LootEngine.SpawnItem(TargetObject.gameObject, TargetObject.transform.position, Vector2.zero, 0f, true, false, false);
             Finish();
         }
     }

@@ -1,4 +1,5 @@
-// Stand-in for the game's assembly (Assembly-CSharp): the tk2d sprite and animation types. Plain state; draws nothing.
+// Stand-in for the game's assembly (Assembly-CSharp): the tk2d sprite and animation types, sprite outlines and depth
+// sorting. Plain state; draws nothing.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -52,11 +53,6 @@ public class tk2dSpriteCollectionData : MonoBehaviour
 
     public tk2dSpriteDefinition.AttachPoint[] GetAttachPoints(int spriteId) { return null; }
 
-    public bool CheckInBoundsAndValid(int spriteId)
-    {
-        return spriteDefinitions != null && spriteId >= 0 && spriteId < spriteDefinitions.Length && spriteDefinitions[spriteId] != null;
-    }
-
     public int GetSpriteIdByName(string name)
     {
         if (spriteDefinitions == null) return -1;
@@ -64,6 +60,12 @@ public class tk2dSpriteCollectionData : MonoBehaviour
             if (spriteDefinitions[i] != null && spriteDefinitions[i].name == name) return i;
         return -1;
     }
+
+    public bool CheckInBoundsAndValid(int spriteId)
+    {
+        return spriteDefinitions != null && spriteId >= 0 && spriteId < spriteDefinitions.Length && spriteDefinitions[spriteId] != null;
+    }
+
 
     public static tk2dSpriteCollectionData CreateFromTexture(Texture texture, tk2dSpriteCollectionSize size, string[] names, Rect[] regions, Vector2[] anchors)
     {
@@ -79,8 +81,6 @@ public class tk2dSpriteCollectionData : MonoBehaviour
 
 public class tk2dSpriteCollectionSize
 {
-    public static tk2dSpriteCollectionSize Default() { return new tk2dSpriteCollectionSize(); }
-    public static tk2dSpriteCollectionSize Explicit(float orthoSize, float targetHeight) { return new tk2dSpriteCollectionSize(); }
     public static tk2dSpriteCollectionSize PixelsPerMeter(float pixelsPerMeter) { return new tk2dSpriteCollectionSize(); }
 }
 
@@ -111,9 +111,7 @@ public class tk2dBaseSprite : BraveBehaviour
     public float AdditionalPerpForwardPercentage;
     public int SortingOrder;
     public tk2dBaseSprite attachParent;
-    public List<tk2dBaseSprite> attachedRenderers = new List<tk2dBaseSprite>();
-
-    public event Action<tk2dBaseSprite> SpriteChanged;
+    private List<tk2dBaseSprite> attachedRenderers = new List<tk2dBaseSprite>();
 
     public tk2dSpriteCollectionData Collection
     {
@@ -124,12 +122,7 @@ public class tk2dBaseSprite : BraveBehaviour
     public int spriteId
     {
         get { return _spriteId; }
-        set
-        {
-            if (_spriteId == value) return;
-            _spriteId = value;
-            SpriteChanged?.Invoke(this);
-        }
+        set { _spriteId = value; }
     }
 
     public Color color
@@ -173,10 +166,13 @@ public class tk2dBaseSprite : BraveBehaviour
     public Vector2 WorldBottomCenter { get { return Corner(0.5f, 0f); } }
     public Vector2 WorldTopCenter { get { return Corner(0.5f, 1f); } }
     public Vector2 WorldTopRight { get { return Corner(1f, 1f); } }
-    public Vector2 WorldTopLeft { get { return Corner(0f, 1f); } }
-    public Vector2 WorldBottomRight { get { return Corner(1f, 0f); } }
 
     public void SetSprite(int newSpriteId) { spriteId = newSpriteId; }
+
+    public void SetSprite(string spriteName)
+    {
+        if (collection != null) spriteId = collection.GetSpriteIdByName(spriteName);
+    }
 
     public void SetSprite(tk2dSpriteCollectionData newCollection, int newSpriteId)
     {
@@ -184,20 +180,6 @@ public class tk2dBaseSprite : BraveBehaviour
         spriteId = newSpriteId;
     }
 
-    public void SetSprite(string spriteName)
-    {
-        if (collection != null) spriteId = collection.GetSpriteIdByName(spriteName);
-    }
-
-    public void SetSprite(tk2dSpriteCollectionData newCollection, string spriteName)
-    {
-        collection = newCollection;
-        SetSprite(spriteName);
-    }
-
-    public int GetSpriteIdByName(string name) { return collection == null ? -1 : collection.GetSpriteIdByName(name); }
-
-    public tk2dSpriteDefinition GetCurrentSpriteDef() { return CurrentSprite; }
 
     public Bounds GetBounds()
     {
@@ -257,25 +239,19 @@ public class tk2dBaseSprite : BraveBehaviour
         return sprite;
     }
 
-    public static T AddComponent<T>(GameObject go, tk2dSpriteCollectionData spriteCollection, string spriteName) where T : tk2dBaseSprite
-    {
-        T sprite = go.AddComponent<T>();
-        sprite.SetSprite(spriteCollection, spriteName);
-        return sprite;
-    }
 }
 
 public class tk2dSprite : tk2dBaseSprite
 {
+    public override void Build() { base.Build(); }
+
+    protected override void Update() { base.Update(); }
+
     public static tk2dSprite AddComponent(GameObject go, tk2dSpriteCollectionData spriteCollection, int spriteId)
     {
         return AddComponent<tk2dSprite>(go, spriteCollection, spriteId);
     }
 
-    public static tk2dSprite AddComponent(GameObject go, tk2dSpriteCollectionData spriteCollection, string spriteName)
-    {
-        return AddComponent<tk2dSprite>(go, spriteCollection, spriteName);
-    }
 }
 
 public class tk2dSlicedSprite : tk2dBaseSprite
@@ -306,9 +282,9 @@ public class tk2dSpriteAnimationFrame
     public int spriteId;
     public bool triggerEvent;
     public string eventInfo = string.Empty;
-    public int eventInt;
-    public float eventFloat;
     public string eventAudio = string.Empty;
+    public string eventVfx = string.Empty;
+    public string eventStopVfx = string.Empty;
     public tk2dSpriteAnimationFrame.OutlineModifier eventOutline;
     public bool invulnerableFrame;
     public bool groundedFrame = true;
@@ -325,8 +301,6 @@ public class tk2dSpriteAnimationClip
     public float fps = 30f;
     public int loopStart;
     public WrapMode wrapMode;
-    public float minFidgetDuration;
-    public float maxFidgetDuration;
 
     public float BaseClipLength { get { return fps <= 0f || frames == null ? 0f : frames.Length / fps; } }
 
@@ -379,6 +353,7 @@ public class tk2dSpriteAnimator : BraveBehaviour
     private float clipFps = -1f;
     private bool playing;
     private bool paused;
+    private Action m_onComplete;
 
     public Action<tk2dSpriteAnimator, tk2dSpriteAnimationClip> AnimationCompleted;
     public Action<tk2dSpriteAnimator, tk2dSpriteAnimationClip, int> AnimationEventTriggered;
@@ -445,6 +420,7 @@ public class tk2dSpriteAnimator : BraveBehaviour
 
     public void Play(tk2dSpriteAnimationClip clip, float clipStartTime, float overrideFps, bool skipEvents = false)
     {
+        m_onComplete = null;
         OnPlayAnimationCalled?.Invoke(this, clip);
         currentClip = clip;
         clipFps = overrideFps > 0f ? overrideFps : (clip != null ? clip.fps : -1f);
@@ -455,6 +431,7 @@ public class tk2dSpriteAnimator : BraveBehaviour
     }
 
     public void PlayFromFrame(int frame) { PlayFromFrame(currentClip ?? DefaultClip, frame); }
+
 
     public void PlayFromFrame(string name, int frame) { PlayFromFrame(GetClipByName(name), frame); }
 
@@ -467,11 +444,14 @@ public class tk2dSpriteAnimator : BraveBehaviour
 
     public void PlayForDuration(string name, float duration, string backToAnimation = "", bool returnToIdle = false) { Play(name); }
 
-    public void PlayAndDestroyObject(string name = "", Action overrideDestroyAction = null) { Play(name); }
+    public void PlayAndDestroyObject(string name = "", Action overrideDestroyAction = null)
+    {
+        Play(string.IsNullOrEmpty(name) ? DefaultClip : GetClipByName(name));
+        m_onComplete = overrideDestroyAction ?? (() => Destroy(gameObject));
+    }
 
     public void PlayAndDisableRenderer(string name = "") { Play(name); }
 
-    public void PlayAndDisableObject(string name = "", GameObject overrideDisableTarget = null) { Play(name); }
 
     public void SetFrame(int frame) { SetFrame(frame, true); }
 
@@ -512,8 +492,6 @@ public class tk2dSpriteAnimator : BraveBehaviour
 
     public void ForceClearCurrentClip() { currentClip = null; }
 
-    public void ClearInputOverride() { }
-
     public bool QueryInvulnerabilityFrame()
     {
         if (currentClip == null || currentClip.frames == null || currentClip.frames.Length == 0) return false;
@@ -530,6 +508,22 @@ public class tk2dSpriteAnimator : BraveBehaviour
     {
         if (!Playing || currentClip == null || clipFps <= 0f) return;
         clipTime += deltaTime * clipFps;
+        int count = currentClip.frames == null ? 0 : currentClip.frames.Length;
+        bool once = currentClip.wrapMode == tk2dSpriteAnimationClip.WrapMode.Once || currentClip.wrapMode == tk2dSpriteAnimationClip.WrapMode.Single;
+        if (once && clipTime >= count)
+        {
+            tk2dSpriteAnimationClip finished = currentClip;
+            clipTime = Mathf.Max(0, count - 1);
+            playing = false;
+            if (AnimationCompleted != null) AnimationCompleted(this, finished);
+            Action onComplete = m_onComplete;
+            m_onComplete = null;
+            if (onComplete != null) onComplete();
+        }
+        else if (count > 0 && clipTime >= count)
+        {
+            clipTime %= count;
+        }
     }
 
     public static tk2dSpriteAnimator AddComponent(GameObject go, tk2dSpriteAnimation anim, int clipId)
@@ -542,12 +536,39 @@ public class tk2dSpriteAnimator : BraveBehaviour
 
     protected float GetDeltaTime() { return ignoreTimeScale ? Time.unscaledDeltaTime : Time.deltaTime; }
 
-    protected void ProcessEvents(int start, int last, int direction) { }
+    // Fires the events of the frames from start to last: one audio post, one effect start and one
+    // effect stop call site, as the plug-in's rewrites expect.
+    protected void ProcessEvents(int start, int last, int direction)
+    {
+        if (currentClip == null || currentClip.frames == null || direction == 0) return;
+        int count = currentClip.frames.Length;
+        for (int i = start; i != last + direction; i += direction)
+        {
+            if (i < 0 || i >= count) break;
+            tk2dSpriteAnimationFrame frame = currentClip.frames[i];
+            if (frame == null || !frame.triggerEvent) continue;
+            if (!MuteAudio && !string.IsNullOrEmpty(frame.eventAudio)) AkSoundEngine.PostEvent(frame.eventAudio, gameObject);
+            AIAnimator vfxAnimator = aiAnimator;
+            if (vfxAnimator != null && !string.IsNullOrEmpty(frame.eventVfx)) vfxAnimator.PlayVfx(frame.eventVfx, null, null, null);
+            if (vfxAnimator != null && !string.IsNullOrEmpty(frame.eventStopVfx)) vfxAnimator.StopVfx(frame.eventStopVfx);
+            if (AnimationEventTriggered != null) AnimationEventTriggered(this, currentClip, i);
+        }
+    }
 
+    // Jumps the clip to a local time and fires the landing frame's event: the same three call sites.
     protected void WarpClipToLocalTime(tk2dSpriteAnimationClip clip, float time, bool skipEvents)
     {
         currentClip = clip;
         clipTime = time;
+        if (skipEvents || clip == null || clip.frames == null || clip.frames.Length == 0) return;
+        int index = CurrentFrame;
+        tk2dSpriteAnimationFrame frame = clip.frames[index];
+        if (frame == null || !frame.triggerEvent) return;
+        if (!MuteAudio && !string.IsNullOrEmpty(frame.eventAudio)) AkSoundEngine.PostEvent(frame.eventAudio, gameObject);
+        AIAnimator vfxAnimator = aiAnimator;
+        if (vfxAnimator != null && !string.IsNullOrEmpty(frame.eventVfx)) vfxAnimator.PlayVfx(frame.eventVfx, null, null, null);
+        if (vfxAnimator != null && !string.IsNullOrEmpty(frame.eventStopVfx)) vfxAnimator.StopVfx(frame.eventStopVfx);
+        if (AnimationEventTriggered != null) AnimationEventTriggered(this, clip, index);
     }
 
     public void LateUpdate() { UpdateAnimation(GetDeltaTime()); }

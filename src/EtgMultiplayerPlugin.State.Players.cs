@@ -1,0 +1,845 @@
+// State of players, remote players, shadow guns, shots, companions, item effects.
+// Fields of EtgMultiplayerPlugin that the pieces use; each is declared here once.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using Dungeonator;
+using UnityEngine;
+
+namespace EtgMultiplayer
+{
+    public partial class EtgMultiplayerPlugin
+    {
+        // EtgMultiplayerPlugin.2.cs
+        private int activeItemAckRejected;
+        private int activeItemAnswerAcknowledgements;
+        private int activeItemAnswerGeneration;
+        private int activeItemCorpseBlastExploded;
+        private Dictionary<long, float> activeItemNextAllowed = new Dictionary<long, float>();
+        private int activeItemRoomObjectRefused;
+        private int activeItemRopeRefused;
+        private string activeItemRopeRule;
+        private int activeItemSummonRefused;
+        private int activeItemUseAccepted;
+        private int activeItemUseConflicts;
+        private int activeItemUseDeferred;
+        private int activeItemUseDuplicates;
+        private int activeItemUseExecuted;
+        private int activeItemUseIndeterminate;
+        private string activeItemUseLastReject;
+        private string activeItemUseLastReplay;
+        private string activeItemUseLastUnknown;
+        private int activeItemUseRejected;
+        private int activeItemUseReplays;
+        private int activeItemUseUnknown;
+        private int activeItemUseUnprovenReplay;
+        private Dictionary<int, uint> activeItemWatermarks = new Dictionary<int, uint>();
+
+        // EtgMultiplayerPlugin.3.cs
+        private int activeItemCorpseBlastAccepted;
+        private int activeItemDamageCreditEvents;
+        private int activeItemEscapeAccepted;
+        private int activeItemEscapeApplied;
+        private List<ulong> activeItemEscapeAppliedKeys = new List<ulong>();
+        private Vector2 activeItemEscapeAppliedRoom;
+        private Vector2 activeItemEscapeAuthorityRoom;
+        private string activeItemEscapeDestination;
+        private int activeItemGoopCircleAccepted;
+        private int activeItemGoopLineAccepted;
+        private int activeItemHealAccepted;
+        private int activeItemRadialControlAccepted;
+        private int activeItemRadialControlTargets;
+        private int activeItemRoomObjectAccepted;
+        private Vector3 activeItemRoomObjectAt;
+        private string activeItemRoomObjectFacts;
+        private int activeItemRoomObjectSlot;
+        private int activeItemRopeAccepted;
+        private int activeItemRopeApplied;
+        private List<ulong> activeItemRopeAppliedKeys = new List<ulong>();
+        private Vector2 activeItemRopeAppliedRoom;
+        private Vector2 activeItemRopeAuthorityRoom;
+        private string activeItemRopeDestination;
+        private int activeItemShieldAccepted;
+        private int activeItemStrikeAccepted;
+        private int activeItemSummonAccepted;
+        private Vector2 activeItemSummonAt;
+        private string activeItemSummonFacts;
+        private string activeItemSummonGuid;
+        private float activeItemSummonLifetime;
+        private int activeItemSummonSlot;
+        private string applyingEffectCause;
+        private DamageCreditDiagnostic damageCreditDiagnostic;
+        private int damageCreditLedgerEvents;
+        private float damageCreditLedgerTotal;
+        private int damageCreditLogged;
+        private List<SummonedEntity> summonedEntities = new List<SummonedEntity>();
+
+        // EtgMultiplayerPlugin.4.cs
+        private int activeItemAnswerReacks;
+        private float activeItemDamageCreditAmount;
+        private float activeItemDamageCreditAppliedAmount;
+        private float activeItemDamageCreditAppliedTotal;
+        private int activeItemDamageCreditIgnored;
+        private int activeItemDamageCreditReceived;
+        private int activeItemDamageCreditSent;
+        private int activeItemPresentationFailed;
+        private int activeItemPresentationPlayed;
+        private uint activeItemRestoredOrdinal;
+        private int activeItemRoomObjectAnnounced;
+        private int activeItemShieldBlocked;
+        private float activeItemShieldRemainingForTest;
+        private List<uint> activeItemShieldRemovals = new List<uint>();
+        private Dictionary<int, ActiveItemShieldWindow> activeItemShieldUntil = new Dictionary<int, ActiveItemShieldWindow>();
+        private int activeItemSummonAnnounced;
+        private int activeItemSummonFloorDrops;
+        private int activeItemSummonGone;
+        private int activeItemSummonLive;
+        private int activeItemUseDeferredAnswers;
+        private int activeItemUseIndeterminateAnswers;
+        private string activeItemUseLastAccepted;
+        private byte damageCreditAppliedGeneration;
+        private uint damageCreditAppliedSequence;
+        private float damageCreditAppliedTotal;
+        private byte damageCreditGeneration;
+        private float damageCreditNextSendAt;
+        private float damageCreditSentTotal;
+        private uint damageCreditSequence;
+        private int lifeOrbA2aUnavailable;
+        private int lifeOrbAckCursor;
+        private uint[] lifeOrbAckRing = new uint[64];
+        private int lifeOrbCleared;
+        private int lifeOrbConfirmDedup;
+        private int lifeOrbConfirmDelivered;
+        private int lifeOrbConfirmMissed;
+        private int lifeOrbHookLogs;
+        private int lifeOrbStateBits;
+        private int lifeOrbStored;
+
+        // EtgMultiplayerPlugin.5.cs
+        private float aaFrameStartRealtime;
+        private float aaNextIdleReportAt;
+        private float aaReportAt;
+        private int aaWinCalls;
+        private long aaWinTicks;
+        private int aaWinWorstCalls;
+        private float aaWinWorstFrameMs;
+        private float aaWinWorstHookMs;
+        private float adrenalineBroadcastTimer;
+        private GameObject adrenalineMirrorSource;
+        private uint adrenalineReceivedSequence;
+        private bool adrenalineRoomsChanged;
+        private uint adrenalineSnapshotSequence;
+        private List<int> finishedAdrenalineRooms = new List<int>();
+        private static MethodInfo lifeOrbDealtHandler;
+        private static bool lifeOrbDealtHandlerResolved;
+
+        // EtgMultiplayerPlugin.9.cs
+        private uint playerImpactCaptureEpoch;
+        private int playerImpactCaptureFloor;
+        private static bool playerImpactCaptureReady;
+        private Guid playerImpactCaptureWire;
+        private static bool playerImpactHooksReady;
+        private uint playerImpactNextShotId;
+        private bool playerImpactOriginKnown;
+        private bool playerImpactRuntimeActive;
+        private uint playerImpactRuntimeEpoch;
+        private int playerImpactRuntimeFloor;
+        private bool playerImpactRuntimeKnown;
+        private int playerImpactRuntimeSlot;
+        private Guid playerImpactRuntimeWire;
+        private int playerImpactSendOriginChange;
+        private Dictionary<Projectile, PlayerImpactStream> playerImpactStreams = new Dictionary<Projectile, PlayerImpactStream>();
+
+        // EtgMultiplayerPlugin.10.cs
+        private int playerImpactBytes;
+        private int playerImpactCaptured;
+        private int playerImpactCaptureFailures;
+        private int playerImpactCaptureSlot;
+        private long playerImpactCaptureTicks;
+        private float playerImpactDiagnosticAt;
+        private int playerImpactEmitterCursor;
+        private int playerImpactEmitterPoolExhausted;
+        private GameObject[] playerImpactEmitters;
+        private bool playerImpactEmittersAttempted;
+        private int playerImpactFrameDrops;
+        private ushort playerImpactGeneration;
+        private int playerImpactNameRejected;
+        private static int playerImpactNativePlaybackDepth;
+        private int playerImpactOrdinalExhausted;
+        private int playerImpactOriginRejects;
+        private int playerImpactOwnerRejected;
+        private int playerImpactPackets;
+        private int playerImpactPlayed;
+        private int playerImpactPlayFailures;
+        private long playerImpactPlayTicks;
+        private int playerImpactRecv;
+        private int playerImpactRecvCapacity;
+        private int playerImpactRecvDup;
+        private int playerImpactRecvOldBinding;
+        private int playerImpactRecvOutOfOrder;
+        private int playerImpactRecvOwnSlot;
+        private int playerImpactRecvRejected;
+        private int playerImpactRecvStale;
+        private int playerImpactSendFailed;
+        private int playerImpactSendNotConnected;
+        private Queue<PlayerImpactPending> playerImpactSendQueue = new Queue<PlayerImpactPending>();
+        private int playerImpactSendQueueFull;
+        private int playerImpactSendStale;
+        private long playerImpactSendTicks;
+        private int playerImpactSendWouldBlock;
+        private int playerImpactSent;
+        private PlayerImpactReceiveSlot[] playerImpactSlots = new PlayerImpactReceiveSlot[4];
+        private int playerImpactStreamEvicted;
+
+        // EtgMultiplayerPlugin.12.cs
+        private List<LocalCompanion> companionLocalPool = new List<LocalCompanion>();
+
+        // EtgMultiplayerPlugin.17.cs
+        private PlayerShotOwnerLease localPlayerShotOwner = new PlayerShotOwnerLease();
+
+        // EtgMultiplayerPlugin.19.cs
+        private static SilencerInstance activeHandleSilenceInstance;
+        private uint blackHoleInstance;
+        private List<BlackHoleDoer> blackHoleRetiredSources = new List<BlackHoleDoer>();
+        private List<ulong> blackHoleRetiredViews = new List<ulong>();
+        private float blankCausalDiagAt;
+        private ulong blankRelayGapSeq;
+        private static FieldInfo handleSilenceThisField;
+
+        // EtgMultiplayerPlugin.20.cs
+        private int blankAckReserveRefusals;
+        private int blankAcksReceived;
+        private int blankCapabilityAccepted;
+        private int blankCapabilityItems;
+        private string blankCapabilityLast;
+        private string blankCapabilityLastRefusal;
+        private int blankCapabilityRejected;
+        private int blankCapabilitySent;
+        private int blankExecutedAcks;
+        private int blankExecutions;
+        private int blankInvalidDatagrams;
+        private int blankQueueRejects;
+        private int blankReplayExpired;
+        private int blankReplaySkips;
+        private int blankRequestFailures;
+        private int blankRequestRetries;
+        private int blankRequestsAccepted;
+        private int[] blankRequestsBySlot = new int[4];
+        private int blankRequestsDuplicate;
+        private int blankRequestsSent;
+        private int blankRequestsStale;
+        private int blankStaleGenerationRejects;
+        private int blankStaleRelays;
+        private byte[] lastBlankRequestPacket;
+
+        // EtgMultiplayerPlugin.32.cs
+        private PersonalLootTemplate activeBossPedestalRollTemplate = new PersonalLootTemplate();
+
+        // EtgMultiplayerPlugin.49.cs
+        private int companionEntryOverflow;
+        private int companionFloor;
+        private int companionHoverFallbackRegistered;
+        private bool companionHoverHooksFailed;
+        private bool companionHoverHooksInstalled;
+        private int companionHoverRegistered;
+        private Dictionary<HoveringGunController, OwnedHover> companionHovers = new Dictionary<HoveringGunController, OwnedHover>();
+        private float companionHoverScanAt;
+        private List<HoveringGunController> companionHoverScratch = new List<HoveringGunController>();
+        private int companionReplicaDestroyGuarded;
+        private bool companionReplicaHooksFailed;
+        private bool companionReplicaHooksInstalled;
+        private int companionSkippedKind;
+        private int companionSkippedUnidentified;
+        private int companionSourceLessOwned;
+        private int companionStartupLogged;
+        private float companionStateTimer;
+        private long companionTick;
+        private long companionVariantUnpublishable;
+        private uint nextCompanionKey;
+
+        // EtgMultiplayerPlugin.50.cs
+        private int companionDefinitionPending;
+        private int companionEndsReceived;
+        private int companionEndsSent;
+        private int companionEntriesSent;
+        private long companionHoverProxyCreated;
+        private int companionHoverResourceMissing;
+        private float companionNextDefinitionAt;
+        private long companionPrefabUnresolved;
+        private List<LocalCompanion> companionPublishable = new List<LocalCompanion>();
+        private int companionRelayed;
+        private uint companionSequence;
+        private int companionStateReceived;
+        private int companionStateRejected;
+        private int companionStatesSent;
+        private HashSet<string> companionVariantLogged = new HashSet<string>();
+        private long companionVariantRejected;
+
+        // EtgMultiplayerPlugin.51.cs
+        private float companionDiagnosticTimer;
+
+        // EtgMultiplayerPlugin.60.cs
+        private uint localCoinSourceEventId;
+
+        // EtgMultiplayerPlugin.92.cs
+        private Dictionary<int, float> localPredictedFlashAt = new Dictionary<int, float>();
+
+        // EtgMultiplayerPlugin.114.cs
+        private string localPlayerName;
+
+        // EtgMultiplayerPlugin.119.cs
+        private const string GhostCorpseMarkerPrefix = "etgm-ghost-corpse-marker-";
+        private Dictionary<int, GhostCorpseView> ghostCorpseViews = new Dictionary<int, GhostCorpseView>();
+        private HealthHaver ghostDamageTarget;
+        private RoomHandler ghostDepartureRoom;
+        private int ghostMovementBlocked;
+        private HashSet<RoomHandler> ghostVisibleRooms = new HashSet<RoomHandler>();
+        private static int isolatedGenerationRuns;
+        private List<NativeGenerationRecord> nativeGenerationSteps = new List<NativeGenerationRecord>();
+        private uint nativeGenerationTraceEpoch;
+        private int nativeGenerationTraceErrors;
+        private int nativeGenerationTraceFloor;
+        private int nativeGenerationTraceLines;
+        private long nativeGenerationTraceSerial;
+        private HashSet<int> scratchGhostCorpseLive = new HashSet<int>();
+        private List<int> scratchGhostCorpseStale = new List<int>();
+
+        // EtgMultiplayerPlugin.120.cs
+        private int ghostBlankUseBlocked;
+        private int ghostItemInputBlocked;
+        private int ghostItemUseBlocked;
+        private SpeculativeRigidbody ghostMovementBody;
+        private int ghostShotIntents;
+        private float ghostShotTime;
+        private uint localGhostShotSequence;
+        private uint nextGhostShotId;
+        private uint receivedGhostShotSequence;
+        private List<GhostShotFrame> scratchGhostShotFrames = new List<GhostShotFrame>();
+        private List<GhostShot> scratchGhostShots = new List<GhostShot>();
+
+        // EtgMultiplayerPlugin.133.cs
+        private int gunLightSequence;
+        private ushort localEquipmentRevision;
+        private int remoteGunChildEmits;
+        private int remoteGunChildFires;
+        private int remoteGunChildReloads;
+        private int remoteGunChildRetired;
+        private List<int> scratchGunChildSlots = new List<int>();
+
+        // EtgMultiplayerPlugin.137.cs
+        private Dictionary<int, uint> gunSoulBonfireReceipts = new Dictionary<int, uint>();
+        private uint gunSoulPersonalSequence;
+        private HashSet<RoomHandler> gunSoulVisitedRooms = new HashSet<RoomHandler>();
+        private uint gunSoulWorldHistoryApplied;
+        private bool gunSoulWorldOnlineResultApplied;
+        private GunSoulWorldTransfer gunSoulWorldPendingLive;
+
+        // EtgMultiplayerPlugin.138.cs
+        private GunSoulRecovery gunSoulOnlineRevival = new GunSoulRecovery();
+        private bool gunSoulOnlineRevivalFailed;
+        private List<GunSoulResetWire.Frame> gunSoulRecoveryResults = new List<GunSoulResetWire.Frame>();
+        private GunSoulResetWire.Frame gunSoulWorldEnd = new GunSoulResetWire.Frame();
+        private List<GunSoulResetWire.Frame> gunSoulWorldHistory = new List<GunSoulResetWire.Frame>();
+        private Dictionary<uint, GunSoulWorldObject> gunSoulWorldObjects = new Dictionary<uint, GunSoulWorldObject>();
+        private uint gunSoulWorldObjectSequence;
+        private Dictionary<uint, GunSoulWorldTransfer> gunSoulWorldPending = new Dictionary<uint, GunSoulWorldTransfer>();
+        private IEnumerator gunSoulWorldRecoveryRoutine;
+        private float gunSoulWorldRequestAt;
+
+        // EtgMultiplayerPlugin.145.cs
+        private TeamHudRowText[] teamRowText = new TeamHudRowText[4];
+
+        // EtgMultiplayerPlugin.146.cs
+        private Dictionary<int, AdrenalineRoomState> adrenalineRooms = new Dictionary<int, AdrenalineRoomState>();
+        private Dictionary<int, AdrenalineAttempt> localAdrenalineAttempts = new Dictionary<int, AdrenalineAttempt>();
+        private Guid localIncarnationId;
+        private PlayerShotProductionTarget[] playerShotAcceptedRecipients = new PlayerShotProductionTarget[3];
+        private static Gun[] stockShadowGuns;
+
+        // EtgMultiplayerPlugin.152.cs
+        private uint localLayoutEpoch;
+
+        // EtgMultiplayerPlugin.155.cs
+        private PlayerController ghostFormPlayer;
+        private Color ghostSavedChargedColor;
+        private Color ghostSavedFlatColor;
+        private float ghostSavedShaderFlag;
+        private Color ghostSavedUnchargedColor;
+
+        // EtgMultiplayerPlugin.166.cs
+        private HashSet<int> localForgeClearCreditedFloors = new HashSet<int>();
+        private int remoteMimicPassiveTrackedFloor;
+        private bool remoteMimicRingHeldOnFloor;
+        private bool remoteMimicToothHeldOnFloor;
+
+        // EtgMultiplayerPlugin.206.cs
+        private int lastActiveEnemySnapCount;
+        private bool? lastLocalFlip;
+
+        // EtgMultiplayerPlugin.208.cs
+        private int companionReplicaRetiredClient;
+
+        // EtgMultiplayerPlugin.209.cs
+        private List<AIActor> companionTargets = new List<AIActor>();
+        private List<AIActor> playerMeleeTargets = new List<AIActor>();
+        private int playoutExtrapolatedFrames;
+        private int playoutInterpolatedFrames;
+        private int playoutLegacyFrames;
+
+        // EtgMultiplayerPlugin.216.cs
+        private int barePoseRejects;
+        private int duplicatePlayerSamples;
+        private int playerShotBeamSkipped;
+        private int playerShotEndsSent;
+        private int playerShotForeignOwner;
+        private int playerShotFramesSent;
+        private int playerShotNoPrefab;
+        private int playerShotNoSprite;
+        private int playerShotNotReady;
+        private int playerShotNoVisual;
+        private int playerShotReplayFramesSent;
+        private int playerShotSnapshotsReceived;
+        private int playerShotTiledCaptured;
+        private int playerShotUnresolved;
+        private int poseOriginRejects;
+        private int poseSessionRejects;
+        private int remoteCasingsSpawned;
+        private int sameRevAccepted;
+        private int shotCapacityDrops;
+        private int shotDescriptionDrops;
+        private int shotEndedLatchDrops;
+        private int shotFrameRejected;
+        private int shotHeaderRejected;
+        private int shotStaleSequenceDrops;
+        private int stalePlayerStateRejects;
+        private int statRecalcObserved;
+        private int statRecalcPushes;
+        private int teammateShotsCreated;
+        private int teammateShotsEnded;
+
+        // EtgMultiplayerPlugin.245.cs
+        private Dictionary<Renderer, bool> localArkSceneRenderers = new Dictionary<Renderer, bool>();
+
+        // EtgMultiplayerPlugin.255.cs
+        private int localDropLogCount;
+        private int throwGunLogCount;
+
+        // EtgMultiplayerPlugin.257.cs
+        private Dictionary<int, LocalDrop> scratchLocalDropSnapshot = new Dictionary<int, LocalDrop>();
+
+        // EtgMultiplayerPlugin.262.cs
+        private tk2dSpriteAnimator cheeseTemplate;
+        private uint cigaretteInstance;
+        private float cigaretteNextSample;
+        private ParticleSystem.Particle[] cigaretteParticleScratch;
+        private uint cigaretteSequence;
+        private List<CigaretteSource> cigaretteSources = new List<CigaretteSource>();
+        private Dictionary<ulong, CigaretteView> cigaretteViews = new Dictionary<ulong, CigaretteView>();
+        private PlayerCosmicWire.Frame playerCosmicLast = new PlayerCosmicWire.Frame();
+        private float playerCosmicNextSend;
+        private uint playerCosmicSequence;
+        private Texture playerCosmicTexture;
+        private Dictionary<int, PlayerCosmicView> playerCosmicViews = new Dictionary<int, PlayerCosmicView>();
+
+        // EtgMultiplayerPlugin.265.cs
+        private uint jetpackLastInstance;
+        private float jetpackNextSample;
+        private bool jetpackSent;
+        private uint jetpackSequence;
+        private tk2dSpriteAnimator[] jetpackSourceAnimators;
+        private GameObject jetpackSourceRoot;
+        private tk2dSprite[] jetpackSourceSprites;
+        private GameObject jetpackTemplate;
+        private JetpackView[] jetpackViews = new JetpackView[4];
+        private int playerItemPoofDuplicate;
+        private int playerItemPoofLogLines;
+        private int playerItemPoofOwnSlot;
+        private int playerItemPoofPrefabMissing;
+        private int playerItemPoofReceived;
+        private int playerItemPoofRejected;
+        private int playerItemPoofReplayed;
+        private int playerItemPoofReplayFailures;
+        private int playerItemPoofSendFailed;
+        private int playerItemPoofSent;
+
+        // EtgMultiplayerPlugin.267.cs
+        private int meshBudgetDeferrals;
+        private SteamSocketSend[] meshChunkSends;
+        private int meshChunksSent;
+        private long meshDirtyLatencyMsMax;
+        private int meshFrameBytesMax;
+        private long meshFrameSendMsMax;
+        private int meshFramesOverWindow;
+        private int meshFramesStartedThisTick;
+        private int meshQueuedFrames;
+        private int meshQueuedSendBytes;
+        private int meshServiceCursor;
+        private int meshSkippedUnchanged;
+        private int meshSupersededFrames;
+        private int meshTickBytes;
+        private int meshTickBytesMax;
+        private int meshTickFramesMax;
+        private int meshWindowRejects;
+        private int playerMeshBytesSent;
+        private uint playerMeshSequence;
+        private float playerMeshTimer;
+        private Dictionary<int, PlayerShotOwnerLease> playerShotOwners = new Dictionary<int, PlayerShotOwnerLease>();
+        private List<AIActor> scratchBlueGuonTargets = new List<AIActor>();
+        private List<uint> scratchMeshEndIds = new List<uint>();
+        private Dictionary<uint, float> scratchMeshEndSnapshot = new Dictionary<uint, float>();
+        private Dictionary<MeshFilter, LocalPlayerMesh> scratchMeshSnapshot = new Dictionary<MeshFilter, LocalPlayerMesh>();
+        private Dictionary<ulong, PlayerMeshFrame> scratchSupersededMeshSnapshot = new Dictionary<ulong, PlayerMeshFrame>();
+        private Dictionary<ulong, RemotePlayerMesh> scratchTeammateMeshSnapshot = new Dictionary<ulong, RemotePlayerMesh>();
+
+        // EtgMultiplayerPlugin.268.cs
+        private Dictionary<int, float> hideSince = new Dictionary<int, float>();
+        private float hideSinceAt;
+        private int metalSkinApplied;
+        private int metalSkinMissing;
+        private int metalSkinRestored;
+        private long presentationAllocDeltaBytes;
+        private int presentationAllocSamples;
+        private int presentationDownedFrames;
+        private int presentationDownedGreyFrames;
+        private int presentationDownedGunHidden;
+        private int presentationFlashes;
+        private int presentationFlips;
+        private int[] presentationHiddenByReason = new int[6];
+        private int presentationHiddenFrames;
+        private int presentationStaleIgnored;
+        private int presentationStealthFrames;
+        private int presentationTicks;
+
+        // EtgMultiplayerPlugin.269.cs
+        private Dictionary<uint, float> pendingPlayerShotEnds = new Dictionary<uint, float>();
+        private object playerShotLifetime;
+        private uint playerShotSequence;
+        private SourceOffsetEstimator[] playerShotSourceOffset = new SourceOffsetEstimator[4];
+        private float playerShotTimer;
+
+        // EtgMultiplayerPlugin.270.cs
+        private HashSet<string> beginCaptureDiagReasons = new HashSet<string>();
+        private bool playerShotCaptureActive;
+        private float playerShotCaptureBudgetAt;
+        private Queue<PlayerShotCaptureCandidate> playerShotCaptureCandidates = new Queue<PlayerShotCaptureCandidate>();
+        private int playerShotCaptureRemaining;
+        private int playerShotIdExhausted;
+        private PlayerShotProductionContext playerShotIdNamespace = new PlayerShotProductionContext();
+        private int playerShotLocalReserved;
+        private Dictionary<ulong, PlayerShotProductionEntry> playerShotProduction = new Dictionary<ulong, PlayerShotProductionEntry>();
+        private int playerShotProductionCapacityDrops;
+        private PlayerShotProductionContext playerShotProductionContext = new PlayerShotProductionContext();
+        private LinkedListNode<PlayerShotProductionEntry> playerShotProductionCursor;
+        private int playerShotProductionDeferred;
+        private int playerShotProductionExpired;
+        private int playerShotProductionInvalidFrames;
+        private LinkedList<PlayerShotProductionEntry> playerShotProductionOrder = new LinkedList<PlayerShotProductionEntry>();
+        private int playerShotProductionRetired;
+        private int playerShotRescanCursor;
+        private HashSet<Projectile> queuedPlayerShotCaptures = new HashSet<Projectile>();
+
+        // EtgMultiplayerPlugin.271.cs
+        private byte[] playerShotBatchBuffer;
+        private List<PlayerShotProductionEntry> playerShotBatchScratch = new List<PlayerShotProductionEntry>();
+        private List<uint> playerShotEndScratch = new List<uint>();
+        private List<PlayerShot> playerShotLocalScratch = new List<PlayerShot>();
+        private int playerShotModelBounceReanchors;
+        private int playerShotModelBytesSent;
+        private int playerShotModelCorrectionsAngle;
+        private int playerShotModelCorrectionsPosition;
+        private int playerShotModelCorrectionsVisual;
+        private int playerShotModelCreated;
+        private int playerShotModelDemotions;
+        private long playerShotModelEncodeTicks;
+        private int playerShotModelFramesSent;
+        private int playerShotModelIneligible;
+        private int playerShotModelKeepalives;
+        private long playerShotModelScanTicks;
+        private int playerShotModelWarmups;
+        private byte[] playerShotPreviousBatchBuffer;
+        private bool playerShotProductionActive;
+        private int playerShotProductionSendFailures;
+        private float playerShotProductionTickAt;
+        private int playerShotProductionWouldBlock;
+        private static long playerShotRangeUncapped;
+        private List<PlayerShotProductionTarget> playerShotTargetScratch = new List<PlayerShotProductionTarget>();
+        private uint[] playerShotVersionScratch;
+        private List<PlayerShotProductionEntry> playerShotWindowScratch = new List<PlayerShotProductionEntry>();
+        private Stack<PlayerShot> teammateShotPool = new Stack<PlayerShot>();
+        private int teammateShotPoolHits;
+        private int teammateShotPoolMisses;
+
+        // EtgMultiplayerPlugin.272.cs
+        private HashSet<uint> loggedEndedLatchIds = new HashSet<uint>();
+        private Dictionary<string, NetworkProjectile> playerShotTemplates = new Dictionary<string, NetworkProjectile>();
+        private float shotDropLogAt;
+        private long shotDropLogSuppressed;
+        private int shotMakeLogsInWindow;
+        private long shotMakeLogSuppressed;
+        private float shotMakeLogWindowAt;
+        private float shotMakeRecvLogAt;
+        private float shotMakeSendLogAt;
+        private HashSet<string> unknownPlayerShotBodies = new HashSet<string>();
+        private HashSet<string> unknownPlayerShots = new HashSet<string>();
+        private HashSet<string> unknownPlayerShotVisuals = new HashSet<string>();
+
+        // EtgMultiplayerPlugin.273.cs
+        private int playerShotModelExtrapFrames;
+        private int playerShotModelHoldFrames;
+        private float remoteCasingLogAt;
+        private int remoteCasingLogs;
+        private int remoteCasingMountFallbacks;
+        private int remoteCasingNoConfig;
+        private int remoteCasingRetiredSkips;
+        private int remoteCasingVolleys;
+        private List<Collider> scratchTeammateShotColliders = new List<Collider>();
+        private List<KeyValuePair<ulong, PlayerShot>> scratchTeammateShotSnapshot = new List<KeyValuePair<ulong, PlayerShot>>();
+        private int shotEndArrivalLogs;
+        private bool teammateShotScratchInUse;
+        private int teammateTrailZoneLogs;
+        private bool teammateTrailZoneLogTruncated;
+        private int teammateTrailZonesFailed;
+        private long teammateTrailZonesSkipped;
+        private int teammateTrailZonesSpawned;
+
+        // EtgMultiplayerPlugin.274.cs
+        private PressureContactScope activePressureContact = new PressureContactScope();
+        private int playerShotModelCorrectionsApplied;
+        private int playerShotModelDemotionsObserved;
+        private float playerShotModelDiagAt;
+        private int playerShotModelFramesRendered;
+
+        // EtgMultiplayerPlugin.276.cs
+        private bool loadingActive;
+
+        // EtgMultiplayerPlugin.280.cs
+        private static NativeReflectionInvocation nativeReflectionInvocation = new NativeReflectionInvocation();
+        private int reflectionLeaseExpired;
+        private int reflectionLeaseQueries;
+        private List<uint> reflectionLeaseQueryScratchKeys = new List<uint>();
+        private List<NetworkProjectile> reflectionLeaseQueryScratchWorlds = new List<NetworkProjectile>();
+        private int reflectionLeaseRejected;
+        private int reflectionLeaseReplies;
+
+        // EtgMultiplayerPlugin.283.cs
+        private int nativeReflectionApplied;
+        private int nativeReflectionIndeterminate;
+        private int nativeReflectionReentryRejected;
+        private int reflectionReplicaAuthorityReasserted;
+        private int reflectionReplicaComponentsRejected;
+        private int reflectionReplicaComponentsRestored;
+        private int reflectionReplicaMotionRestored;
+        private int reflectionReplicaMotionSkipped;
+        private int reflectionSnapshotsApplied;
+        private int reflectionSnapshotsPublished;
+        private int reflectionSnapshotsRejected;
+        private ulong reflectionTransportNextClient;
+        private int reflectionTransportRetired;
+        private ReflectionTransportScope reflectionTransportScope = new ReflectionTransportScope();
+
+        // EtgMultiplayerPlugin.284.cs
+        private List<ReflectionTransportTickBudget> reflectionTransportBudgetPool = new List<ReflectionTransportTickBudget>();
+        private bool reflectionTransportBusy;
+        private bool reflectionTransportGrantDispatch;
+        private ulong reflectionTransportNextHost;
+        private int reflectionTransportRejected;
+        private Dictionary<PeerHandle, ReflectionTransportTickBudget> reflectionTransportTickBudgets;
+        private Stack<ReflectionTransportTick> reflectionTransportTicks = new Stack<ReflectionTransportTick>();
+
+        // EtgMultiplayerPlugin.301.cs
+        private Dictionary<int, RoomHandler> activatedPlayerRooms = new Dictionary<int, RoomHandler>();
+        private Stack<tk2dSprite> teammateShotVisualPool = new Stack<tk2dSprite>();
+
+        // EtgMultiplayerPlugin.305.cs
+        private Dictionary<int, RoomHandler> observedPlayerRooms = new Dictionary<int, RoomHandler>();
+        private long remoteRoomEntries;
+
+        // EtgMultiplayerPlugin.306.cs
+        private static FieldInfo nativeCurrentlyVisible;
+        private int scarfMeshAbsent;
+        private int scarfMeshAbsentApplied;
+        private int scarfMeshApplied;
+        private float scarfMeshAt;
+        private int scarfMeshCaptured;
+        private int scarfMeshDuplicate;
+        private uint scarfMeshNextSeq;
+        private int scarfMeshOwnSlot;
+        private List<Vector3> scarfMeshPoints = new List<Vector3>();
+        private int scarfMeshReceived;
+        private int scarfMeshRejected;
+        private int scarfMeshSendFailed;
+        private int scarfMeshSendNotConnected;
+        private int scarfMeshSent;
+        private float[] scarfMeshVertices;
+        private static int scopeDepth;
+        private static int scopeDepthMax;
+
+        // EtgMultiplayerPlugin.308.cs
+        private Dictionary<string, RoomLedgerEntry> remoteRoomLedger = new Dictionary<string, RoomLedgerEntry>();
+        private long remoteRoomLedgerRevision;
+        private List<string> remoteRoomOrder = new List<string>();
+
+        // EtgMultiplayerPlugin.324.cs
+        private byte spiceStage;
+
+        // EtgMultiplayerPlugin.325.cs
+        private int playerStatsSnapshotsSent;
+        private int spiceReportSequence;
+        private float spiceSendTimer;
+        private uint spiceStateSequence;
+        private int statueEyeErrors;
+        private int statueEyeSent;
+        private uint statueEyeSequence;
+
+        // EtgMultiplayerPlugin.331.cs
+        private bool superhotApplied;
+        private IdleBroadcastCadence superhotBroadcast;
+        private float superhotMultiplier;
+        private uint superhotReceivedSequence;
+        private bool superhotRemoteActive;
+        private int superhotSendSequence;
+        private float superhotSendTimer;
+        private GameObject superhotTimeSource;
+
+        // EtgMultiplayerPlugin.338.cs
+        private float vitalsBroadcastTimer;
+        private int vitalsReportPage;
+        private VitalsEquipmentWire.EncodedText[] vitalsSendEquipment = new VitalsEquipmentWire.EncodedText[4];
+
+        // EtgMultiplayerPlugin.339.cs
+        private byte[] lastBuiltWeaponDescriptor;
+        private float localSlashLatchUntil;
+        private bool localSlashUnobservableLogged;
+        private bool localSwordAnimWasPlaying;
+        private Gun localSwordGun;
+        private Dictionary<int, RemoteWeaponDescriptor> remoteGunDescriptors = new Dictionary<int, RemoteWeaponDescriptor>();
+        private int remoteGunEmptyGuardedSamples;
+        private int remoteGunFooterMisses;
+        private int remoteGunOperationResets;
+        private int remoteGunOperationSegments;
+        private int remoteGunOperationStale;
+        private int remoteGunReloadWindows;
+        private int remoteReloadCancelSkips;
+        private ushort[] remoteReloadLastOp = new ushort[4];
+        private Peer[] remoteReloadPeer = new Peer[4];
+        private int remoteSecondarySamplesReceived;
+        private Dictionary<int, RemoteWeaponDescriptor> remoteWeaponDescriptorHeads = new Dictionary<int, RemoteWeaponDescriptor>();
+        private int secondaryFooterMisses;
+
+        // EtgMultiplayerPlugin.340.cs
+        private int remoteChargeErrors;
+        private byte remoteChargeLastFlags;
+        private int remoteChargeLevelChanges;
+        private int remoteChargeSpawns;
+        private int remoteChargeStarts;
+        private Dictionary<int, RemoteChargeState> remoteChargeStates = new Dictionary<int, RemoteChargeState>();
+        private int remoteChargeUnresolved;
+        private int remoteGunOutOfHandFrames;
+        private int remoteGunSpriteFallbacks;
+        private float remoteReloadLogAt;
+        private int remoteReloadLogs;
+        private int remoteReloadNoConfig;
+        private int remoteSecondaryAwaitingDescriptor;
+        private int remoteSecondaryCollectionMismatches;
+        private int remoteSecondaryRetired;
+        private int remoteSecondarySpriteFallbacks;
+        private int remoteSecondarySpriteUpdates;
+        private int remoteSecondaryVisualsCreated;
+        private int remoteSecondaryVisualsDisposed;
+
+        // EtgMultiplayerPlugin.342.cs
+        private int gunVfxCriticalSpawned;
+        private int gunVfxEmptySpawned;
+        private int gunVfxFinalSpawned;
+        private int gunVfxReloadSpawned;
+        private int gunVfxSpawned;
+        private int reloadSceneDedup;
+        private int reloadSceneHandoff;
+        private int reloadSceneKept;
+        private int reloadSceneNoRef;
+        private int reloadSceneRecv;
+        private int reloadSceneReplaced;
+        private int reloadSceneSpawned;
+        private Dictionary<int, List<RemoteReloadSceneEntry>> remoteReloadScenes = new Dictionary<int, List<RemoteReloadSceneEntry>>();
+
+        // EtgMultiplayerPlugin.343.cs
+        private byte[][] envelopeBorrowBuffers = new byte[StateFrameCoalesceWire.MaxInnerPayload + 1][];
+        private int gunVfxLogs;
+        private int gunVfxRetired;
+        private int lifeOrbLogs;
+        private int lifeOrbMissed;
+        private int lifeOrbReleased;
+        private int lifeOrbRetired;
+        private int lifeOrbSamples;
+        private int lifeOrbShown;
+        private bool lifeOrbTemplateMissingLogged;
+        private int reloadSceneRetired;
+        private Dictionary<int, RemoteLifeOrbState> remoteLifeOrbStates = new Dictionary<int, RemoteLifeOrbState>();
+        private WolfHitScope wolfHitScope = new WolfHitScope();
+
+        // EtgMultiplayerPlugin.365.cs
+        private int activeItemEscapeProjectilesCleared;
+        private int activeItemEscapeWorldHalves;
+        private int activeItemRopeWorldHalves;
+
+        // EtgMultiplayerPlugin.374.cs
+        private int remoteReloadClips;
+        private int remoteReloadShells;
+
+        // EtgMultiplayer.Plugin.cs
+        private HashSet<ulong> endedTeammateShots = new HashSet<ulong>();
+
+        // EtgMultiplayerPlugin.Network.cs
+        private bool gunSwitchedThisSample;
+        private bool hasReceivedVitals;
+        private tk2dSpriteCollectionData lastLocalGunCollection;
+        private ushort lastLocalGunId;
+        private byte lastLocalPhase;
+        private ushort lastLocalSecondaryBaseSprite;
+        private byte lastLocalSecondaryClipCount;
+        private ushort lastLocalSecondaryCollectionHash;
+        private ushort lastLocalSecondaryContentHash;
+        private ushort lastLocalSecondaryGunId;
+        private bool lastLocalSecondaryPresent;
+        private byte lastSecondaryPhase;
+        private int localGunSwitches;
+        private float localPhaseStartedAt;
+        private ushort localSecondaryOperationId;
+        private int localSecondarySwitches;
+        private uint receivedVitalsRevision;
+        private Dictionary<int, float> remoteGunLogAt = new Dictionary<int, float>();
+        private float secondaryPhaseStartedAt;
+        private int secondaryPresenceSamples;
+        private Dictionary<int, PlayerVitals> vitalsSnapshotIncoming = new Dictionary<int, PlayerVitals>();
+        private int vitalsSnapshotPage;
+        private float weaponFailureLogAt;
+
+        // EtgMultiplayerPlugin.Players.cs
+        private Rect localViewportBounds;
+        private int localViewportFrame;
+        private uint localViewportSequence;
+        private bool localViewportValid;
+        private int playerViewportAccepted;
+        private int remoteEnemyViewportScopes;
+
+        // Etgm.Mod.cs
+        private List<tk2dSpriteCollectionData> collectionIndex = new List<tk2dSpriteCollectionData>();
+        private int collectionIndexBuilds;
+        private bool collectionIndexReady;
+        private float gunAtlasPositiveRecheckAt;
+        private float gunAtlasRetryAt;
+        private Dictionary<ushort, GunVisualResource> gunVisualResourcesByHash = new Dictionary<ushort, GunVisualResource>();
+        private Dictionary<ulong, GunVisualResource> provenFormGunVisuals = new Dictionary<ulong, GunVisualResource>();
+        private Vector2 remoteChargeLastAnchorOffset;
+        private string remoteChargeLastRetire;
+        private Dictionary<ChargePoolKey, VFXPool> remoteChargePools = new Dictionary<ChargePoolKey, VFXPool>();
+        private int remoteChargeRetires;
+        private int remoteGunSpriteUpdates;
+        private int remoteGunVisualsCreated;
+        private int remoteGunVisualsDisposed;
+        private List<int> scratchChargeSlots = new List<int>();
+        private List<int> scratchGunSlots = new List<int>();
+        private List<int> scratchSecondaryGunSlots = new List<int>();
+    }
+}
