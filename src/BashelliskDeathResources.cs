@@ -55,7 +55,7 @@ namespace EtgMultiplayer
             AddPool(death.HeadVfx);
             if (head.segmentPrefabs != null)
             {
-                for (int i = 0; i < head.segmentPrefabs.Length; i++)
+                for (int i = 0; i < head.segmentPrefabs.Count; i++)
                 {
                     BashelliskSegment segment = head.segmentPrefabs[i];
                     if (segment == null) continue;

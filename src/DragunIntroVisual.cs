@@ -37,7 +37,7 @@ namespace EtgMultiplayer
             if (frame.Enemy != enemy) throw new InvalidOperationException("Dragun frame enemy mismatch");
             if (!BossChildrenWire.IsNewer(frame.Sequence, sequence)) throw new InvalidOperationException("Dragun frame is not newer");
             // Assembled frames skip the encode check.
-            if (!assembled && DragunIntroWire.Encode(frame) == null) throw new InvalidOperationException("Dragun frame not representable");
+            if (!assembled && DragunIntroWire.Encode(frame, 255) == null) throw new InvalidOperationException("Dragun frame not representable");
             int count = frame.Parts.Length;
             // Scratch arrays are reused across frames; when large enough, only the first count
             // slots are cleared so stale entries never leak in.

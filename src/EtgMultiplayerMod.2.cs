@@ -173,7 +173,8 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         public GameManager manager;
         public PlayerController player;
-        public object inventory, consumables, health, dungeon, data, descriptor, loading;
+        public object inventory, consumables, dungeon, data, descriptor, loading;
+        public HealthHaver health;
         public HostCheckpoint checkpoint;
         public CheckpointPlayer saved;
         public Guid wire, run, participant, host, checkpointId, transportParticipant;

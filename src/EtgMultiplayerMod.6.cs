@@ -196,7 +196,7 @@ private readonly T scope;
 private readonly Func<T> get;
 private readonly Action<T> set;
 private readonly Action<T> after;
-public ScopedNativeIterator(System.Collections.IEnumerator inner,T scope,Func<T> get,Action<T> set,Action<T> after){
+public ScopedNativeIterator(System.Collections.IEnumerator inner,T scope,Func<T> get,Action<T> set,Action<T> after=null){
 if(inner==null||get==null||set==null)throw new ArgumentNullException();
 this.inner=inner;this.scope=scope;this.get=get;this.set=set;this.after=after;}
 public object Current{get{return inner.Current;}}

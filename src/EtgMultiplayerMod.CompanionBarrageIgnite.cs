@@ -108,7 +108,7 @@ namespace EtgMultiplayer
             // point is more than 64 units from the peer's last network position (4096 is a squared
             // distance).
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                (peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
+                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -233,7 +233,7 @@ namespace EtgMultiplayer
 
             Peer peer; GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                (peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
+                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -298,7 +298,7 @@ namespace EtgMultiplayer
 
             Peer peer; GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                (peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
+                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -377,7 +377,7 @@ namespace EtgMultiplayer
 
             Peer peer; GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                (peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null)
+                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -430,7 +430,7 @@ namespace EtgMultiplayer
                     __instance.Owner.CurrentRoom,
                     __instance.Owner.CenterPosition,
                     EnemyShardBurstForceUnits,
-                    __instance.DamageToEnemiesOnShot);
+                    __instance.DamageToEnemiesOnShot, CoreDamageTypes.None, false, null);
             }
         }
 
@@ -509,7 +509,7 @@ namespace EtgMultiplayer
             {
                 // The host's bullet must be within 8 units (squared 64) of the peer's network
                 // position.
-                if ((peer.netPos - record.projectile.transform.position.XY()).sqrMagnitude <= 64f)
+                if (((Vector2)peer.netPos - record.projectile.transform.position.XY()).sqrMagnitude <= 64f)
                 {
                     record.projectile.DieInAir(false, true);
                 }
@@ -587,7 +587,7 @@ namespace EtgMultiplayer
 
             Peer peer; GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                (peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null)
+                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;

@@ -63,7 +63,7 @@ namespace EtgMultiplayer
             // maxDist is squared so it can be compared to sqrMagnitude without a square root. Mine
             // switches, flame pipes and bridges allow 40 units (1600). Everything else allows 8
             // units (64). A slot with no known position is rejected as well.
-            if (!remotePlayers.TryGetValue(slot, out Peer remote) || !remote.hasPos || (remote.netPos - (Vector2)go.transform.position).sqrMagnitude > maxDist)
+            if (!remotePlayers.TryGetValue(slot, out Peer remote) || !remote.hasPos || ((Vector2)remote.netPos - (Vector2)go.transform.position).sqrMagnitude > maxDist)
             {
                 SendEnvironmentAck(source, 3, txn, id, 0f);
                 return;
@@ -538,7 +538,7 @@ namespace EtgMultiplayer
                 RebuildTrapLookupCaches(dungeon, Time.unscaledTime);
             }
 
-            T match = targets.FindExact(id, position, hiddenOnly: true);
+            T match = targets.FindExact(id, position, active: true);
             if (match != null)
             {
                 return match;
@@ -549,30 +549,30 @@ namespace EtgMultiplayer
             if (now >= trapIndexRefreshAt)
             {
                 RebuildTrapLookupCaches(dungeon, now);
-                match = targets.FindExact(id, position, hiddenOnly: true);
+                match = targets.FindExact(id, position, active: true);
                 if (match != null)
                 {
                     return match;
                 }
             }
-            // Non-hidden candidates are considered only when the caller allows waking sleeping
+            // Inactive candidates are considered only when the caller allows waking sleeping
             // targets.
             if (wakeSleeping)
             {
-                match = targets.FindExact(id, position, hiddenOnly: false);
+                match = targets.FindExact(id, position, active: false);
             }
             // If the id is indexed, a nearby id means nothing. Never promote a different-ID
             // candidate and use it just because the requested one is far away or sleeping.
             if (match == null && lookupRefreshAt != trapIndexRefreshAt && !IsFloorTrapIdIndexed(id))
             {
-                match = targets.FindNearest(position, hiddenOnly: true);
+                match = targets.FindNearest(position, active: true);
                 if (match != null)
                 {
                     return match;
                 }
                 if (wakeSleeping)
                 {
-                    match = targets.FindNearest(position, hiddenOnly: false);
+                    match = targets.FindNearest(position, active: false);
                 }
             }
             // Any match, exact or nearest, wakes the hidden-floor room it belongs to before it is
@@ -768,7 +768,7 @@ namespace EtgMultiplayer
             {
                 return null;
             }
-            return FindExtraTrapInCache(cachedBabyDragunJails, id, position, 4f, hiddenOnly: false);
+            return FindExtraTrapInCache(cachedBabyDragunJails, id, position, 4f, includeInactiveValidScene: false);
         }
 
         private static bool ApplyBabyDragunJailState(BabyDragunJailController jail, int itemsEaten, bool released)
@@ -808,7 +808,7 @@ namespace EtgMultiplayer
             {
                 return null;
             }
-            return FindExtraTrapInCache(cachedSimpleSecretSwitches, id, position, 4f, hiddenOnly: false);
+            return FindExtraTrapInCache(cachedSimpleSecretSwitches, id, position, 4f, includeInactiveValidScene: false);
         }
 
         private static bool ApplySimpleSecretSwitch(SimpleSecretRoomTrigger sw)
@@ -878,7 +878,7 @@ namespace EtgMultiplayer
             }
             // Doors are searched among hidden targets only, while secret switches and jails
             // include non-hidden ones.
-            return FindExtraTrapInCache(cachedInteractableDoors, id, position, 4f, hiddenOnly: true);
+            return FindExtraTrapInCache(cachedInteractableDoors, id, position, 4f, includeInactiveValidScene: true);
         }
     }
 }

@@ -447,7 +447,7 @@ namespace EtgMultiplayer
             // Searches from the newest hit so the latest hit on this enemy receives the effect.
             for (int i = plugin.devolverScope.hits.Count - 1; i >= 0; i--) if (plugin.devolverScope.hits[i].id == networkId) { hit = plugin.devolverScope.hits[i]; break; }
             // If QueueEnemyHit added nothing, the effect is dropped rather than applied locally.
-            if (hit == null) { int before = plugin.devolverScope.hits.Count; plugin.QueueEnemyHit(networkId, state, 0f, Vector2.zero, CoreDamageTypes.None, DamageCategory.Normal, false); if (plugin.devolverScope.hits.Count == before) return false; hit = plugin.devolverScope.hits[before]; }
+            if (hit == null) { int before = plugin.devolverScope.hits.Count; plugin.QueueEnemyHit(networkId, state, 0f, Vector2.zero, CoreDamageTypes.None, DamageCategory.Normal, false, null, false, 40); if (plugin.devolverScope.hits.Count == before) return false; hit = plugin.devolverScope.hits[before]; }
             // Existing targets become kind-0 records, so targets and effects travel together in
             // one record list.
             if (hit.effects == null) { hit.effects = new List<FreezeHitAction>(); if (hit.targets != null) { foreach (Guid targetId in hit.targets) hit.effects.Add(new FreezeHitAction { target = targetId }); hit.targets = null; } }

@@ -596,7 +596,7 @@ namespace EtgMultiplayer
                 plugin.goopAddObservation.created = true;
         }
 
-        public static void GoopObserveAddRefresh(
+        internal static void GoopObserveAddRefresh(
             DeadlyDeadlyGoopManager.GoopPositionData cell)
         {
             EtgMultiplayerPlugin plugin = Instance;

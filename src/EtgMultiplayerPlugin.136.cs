@@ -257,7 +257,7 @@ namespace EtgMultiplayer
                     bool savedExpectation = coopProtectedPlayer == player
                         && coopProtectedPlayerId == player.GetInstanceID();
                     RestoreCoopPlayerNative(player, false, savedExpectation,
-                        true, coopSavedCollisions, coopSavedColor);
+                        true, coopSavedCollisions, coopSavedColor, null);
                     RestoreCoopStatusLayer(player);
                     // The hooks read these fields during the reflected native call. They are
                     // restored in finally so an exception or a nested revival keeps the outer

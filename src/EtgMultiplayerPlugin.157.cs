@@ -683,12 +683,12 @@ namespace EtgMultiplayer
                 // Without a lobby, the mid-run join button takes the leftmost slot at x 36.
                 float x = SteamHasLobby ? 448f : 36f;
                 LobbyPlace(networkMidRunJoinButton, x, 112f, 236f, 48f, layoutScale);
-                LobbyButtonIcon(networkMidRunJoinButton, allowMidRunJoin ? "browser_check_on" : "browser_check_off", true);
+                LobbyButtonIcon(networkMidRunJoinButton, allowMidRunJoin ? "browser_check_on" : "browser_check_off", true, false);
             }
             if (usableLan && networkLanSwitchButton != null && networkLanSwitchButton.IsVisible)
             {
                 LobbyPlace(networkLanSwitchButton, 696f, 112f, 180f, 48f, layoutScale);
-                LobbyButtonIcon(networkLanSwitchButton, "icon_ip");
+                LobbyButtonIcon(networkLanSwitchButton, "icon_ip", false, false);
             }
             // With usable LAN the bottom row holds three narrower buttons. Otherwise it holds two
             // wider ones.
@@ -697,7 +697,7 @@ namespace EtgMultiplayer
                 LobbyPlace(networkSteamCopyButton, 36f, designHeight - 66f, 184f, 48f, layoutScale);
                 LobbyPlace(networkLanCopyButton, 232f, designHeight - 66f, 208f, 48f, layoutScale);
                 LobbyPlace(networkSteamHostButton, 452f, designHeight - 66f, 180f, 48f, layoutScale);
-                LobbyButtonIcon(networkLanCopyButton, "icon_ip");
+                LobbyButtonIcon(networkLanCopyButton, "icon_ip", false, false);
             }
             else
             {
@@ -716,17 +716,17 @@ namespace EtgMultiplayer
             LobbyLabelStyle(teamRoomNotice, 16f);
             teamRoomNotice.WordWrap = true;
             teamRoomNotice.Color = LobbyCoral;
-            LobbyButtonIcon(networkSteamCopyButton, "icon_copy");
-            LobbyButtonIcon(networkSteamHostButton, SteamHasLobby ? "icon_invite" : "icon_ip");
-            LobbyButtonIcon(networkSteamJoinButton, "icon_exit");
+            LobbyButtonIcon(networkSteamCopyButton, "icon_copy", false, false);
+            LobbyButtonIcon(networkSteamHostButton, SteamHasLobby ? "icon_invite" : "icon_ip", false, false);
+            LobbyButtonIcon(networkSteamJoinButton, "icon_exit", false, false);
             // Here the check state is carried by the icons below, so the text has no bracket
             // marker, unlike the text TickSteamBoardPage assigns.
             networkSteamPublicButton.Text = MenuText("PUBLIC", "公开");
             networkSteamFriendsButton.Text = MenuText("FRIENDS ONLY", "仅好友可见");
             LobbyButtonIcon(networkSteamPublicButton, steamRoomVisibility == SteamRoomVisibility.Public
-                ? "browser_check_on" : "browser_check_off", true);
+                ? "browser_check_on" : "browser_check_off", true, false);
             LobbyButtonIcon(networkSteamFriendsButton, steamRoomVisibility == SteamRoomVisibility.Friends
-                ? "browser_check_on" : "browser_check_off", true);
+                ? "browser_check_on" : "browser_check_off", true, false);
             LobbyPlace(menuGate, rightWidth / 2f - 144f, 200f, DropInfoPanelTopOffset, DropInfoPanelTopOffset, layoutScale);
             LobbyPlace(menuGateCaption, rightWidth / 2f - 184f, 490f, 368f, 38f, layoutScale);
             // The divider runs from y 112 down to 112 units above the bottom edge.

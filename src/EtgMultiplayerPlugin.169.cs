@@ -60,7 +60,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
         // 3, and the chest is left unchanged.
         if (__instance.IsCoopDown(slot)
             || !__instance.remotePlayers.TryGetValue(slot, out actor) || !actor.hasPos
-            || (actor.netPos - (Vector2)c.transform.position).sqrMagnitude > maxDistance * maxDistance) {
+            || ((Vector2)actor.netPos - (Vector2)c.transform.position).sqrMagnitude > maxDistance * maxDistance) {
             __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
             return false;
         }
@@ -394,7 +394,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
             bool remoteSlotActive = peer != null && peer.hasPos && peer.floor == floor
                 && !p.IsRemoteSlotDownForRatTheft(slot);
             if (!remoteSlotActive) continue;
-            float distanceSq = (peer.netPos - __0).sqrMagnitude;
+            float distanceSq = ((Vector2)peer.netPos - __0).sqrMagnitude;
             RoomHandler remoteRoom = RemoteRoomAt(peer, gm.Dungeon);
             bool sameRoom = dropRoom != null && remoteRoom == dropRoom;
             bool connectedRoom = dropRoom != null && remoteRoom != null

@@ -18,7 +18,7 @@ namespace EtgMultiplayer
         /// with this gives back the enemy id; for example, slot 2 of enemy 37 is (2&lt;&lt;16)|37 =
         /// 131109, and 131109&amp;0xffff = 37.
         /// </summary>
-        private const int TrapOwnerFamily=0xffff;
+        private const ushort TrapOwnerFamily=0xffff;
         private const int TickSlotGoopBaselineInstall=29;
         private MimicBeamTemplate mimicBeamTemplate;
         private MimicBeamTemplate beholsterBeamTemplate;

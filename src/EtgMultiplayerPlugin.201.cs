@@ -470,7 +470,7 @@ namespace EtgMultiplayer
 			return true;
 		}
 
-		bool TryInstallStartupHook(string name, Action install)
+		static bool TryInstallStartupHook(string name, Action install)
 		{
 			try
 			{
@@ -480,7 +480,7 @@ namespace EtgMultiplayer
 			}
 			catch (Exception e)
 			{
-				LogCritical("Harmony hook " + name + " failed: " + e);
+				Instance.LogCritical("Harmony hook " + name + " failed: " + e);
 				return false;
 			}
 		}

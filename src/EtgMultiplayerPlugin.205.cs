@@ -88,9 +88,9 @@ namespace EtgMultiplayer
             if(pendingEnemySpawns.Count==0)return;
             // At most one enemy is created per call. When the governor refuses, the spawn stays
             // queued and only the deferral is counted.
-            if(!workGovernor.TryConsumeCreate())
+            if(!workGovernor.TryConsumeCreate(FrameWorkGovernor.CreateClassEnemy))
             {
-                workGovernor.NoteCreateDeferred();
+                workGovernor.NoteCreateDeferred(FrameWorkGovernor.CreateClassEnemy);
                 return;
             }
             workGovernor.Enter(FrameWorkGovernor.PhaseCreate,

@@ -340,7 +340,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             return;
         floorFingerprintRoomCount = d.rooms.Count;
         nextFloorFingerprintCheck = now + 2f;
-        long ledgerBegin;
+        long ledgerBegin = 0;
         long ledgerMark = tickSectionAllocEnabled
             ? TickSectionBegin(out ledgerBegin)
             : 0L;

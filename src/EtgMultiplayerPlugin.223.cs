@@ -185,26 +185,21 @@ namespace EtgMultiplayer {
             bool inRoom = GameManager.Instance.PrimaryPlayer != null &&
                 GameManager.Instance.PrimaryPlayer.CurrentRoom ==
                     tent.Position.GetAbsoluteRoom();
-            DoctorRemoteShow claim = doctorRemoteShows.Find(tent.Claims);
+            // The show that holds the tent is the one at this tent for the displayed slot.
+            DoctorRemoteShow claim = doctorRemoteShows.Find(value => value.Tent == tent &&
+                value.Frame.Slot == tent.DisplaySlot);
             if (localClosed || !inRoom) ReleaseDoctorMask(tent);
             else if (claim == null) {
                 ReleaseDoctorMask(tent);
                 // Slots are tried from lowest to highest, so the lowest qualifying slot wins the
-                // tent.
+                // tent. A show qualifies while its owner is a remote player whose ghost is here
+                // (remotePlayers and ghosts are keyed by slot).
                 for (int slot = 0; slot <= 3; slot++) {
                     int candidate = slot;
-                    claim = doctorRemoteShows.Find(value => value.Frame.Slot == candidate &&
-                        remotePlayers.ContainsValue(value.Player) &&
-                        ghosts.ContainsKey(value.Player.originBinding) &&
-                        value.Player.spawnEpoch == value.Frame.Sequence);
+                    claim = doctorRemoteShows.Find(value => value.Tent == tent &&
+                        value.Frame.Slot == candidate && remotePlayers.ContainsKey(candidate) &&
+                        ghosts.TryGetValue(candidate, out GameObject shell) && shell != null);
                     if (claim != null) { tent.DisplaySlot = candidate; break; }
-                }
-                if (claim == null && !tent.LocalUsed) {
-                    claim = doctorRemoteShows.Find(value =>
-                        value.Frame.Slot == mySlot && value.Visible &&
-                        manualPeer != null && value.Player == manualPeer.peer &&
-                        EnsureGhostPairing(value.Player));
-                    if (claim != null) tent.DisplaySlot = claim.Frame.Slot;
                 }
             }
             if (!localClosed) {

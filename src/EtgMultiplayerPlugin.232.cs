@@ -30,19 +30,19 @@ namespace EtgMultiplayer
             response = -1;
             EtgMultiplayerPlugin plugin = Instance;
             if (plugin == null) {
-                return ui.GetPlayerConversationResponse(ref response);
+                return ui.GetPlayerConversationResponse(out response);
             }
             NpcResponse scope;
             if (!plugin.npcResponses.TryGetValue(action, out scope)) {
                 // In a session, answers from dialogue boxes without a scope are swallowed; outside
                 // one, native behaviour is kept.
-                return !plugin.sessionStarted && ui.GetPlayerConversationResponse(ref response);
+                return !plugin.sessionStarted && ui.GetPlayerConversationResponse(out response);
             }
             if (!plugin.NpcResponseCurrent(scope) || scope.generation != plugin.conversationBarGeneration || !object.ReferenceEquals(scope.ui, ui)) {
                 plugin.CloseNpcResponse(scope);
                 return false;
             }
-            if (!ui.GetPlayerConversationResponse(ref response)) {
+            if (!ui.GetPlayerConversationResponse(out response)) {
                 return false;
             }
             // The chosen index must still point to the same FsmEvent object recorded when the

@@ -27,7 +27,7 @@ namespace EtgMultiplayer
                 return false;
             plugin.pastSceneActive = true;
             var actor = __instance.GetComponent<AIActor>();
-            int actorId;
+            int actorId = 0;
             bool tracked = actor != null && plugin.TryFindEnemyActor(actor, out actorId);
             plugin.LogBoth("PAST-DEATH-PREFIX type=" + __instance.GetType().Name
                 + " actor=" + (actor != null ? 1 : 0)

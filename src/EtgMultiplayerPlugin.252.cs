@@ -1,3 +1,4 @@
+using HarmonyLib;
 namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BepInEx.BaseUnityPlugin

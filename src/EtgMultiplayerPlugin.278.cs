@@ -222,7 +222,7 @@ namespace EtgMultiplayer
             foreach (Projectile projectile in remoteProjectilePresentation.Keys)
                 scratchRemotePresentationClear.Add(projectile);
             for (int index = 0; index < scratchRemotePresentationClear.Count; index++)
-                StopRemoteProjectilePresentation(scratchRemotePresentationClear[index], false);
+                StopRemoteProjectilePresentation(scratchRemotePresentationClear[index], false, 0);
             scratchRemotePresentationClear.Clear();
             remoteProjectilePresentation.Clear();
             remoteProjectilePresentationIds.Clear();

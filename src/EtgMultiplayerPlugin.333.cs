@@ -322,13 +322,13 @@ namespace EtgMultiplayer {
                 (coopPastDuelWinner >= 0 ? MenuText("WINNER P", "冠军 P") + (coopPastDuelWinner + 1) : MenuText("NO WINNER", "无冠军")) :
                 MenuText("ENTER THE GUNGEON  ·  CO-OP SUMMARY", "ENTER THE GUNGEON  ·  四人联机结算");
             UiTheme.Label(SettlementRect(origin, scale, 58f, 70f, 620f, 22f), outcome,
-                SettlementPx(13f, scale), UiTheme.Muted, TextAnchor.MiddleLeft);
+                SettlementPx(13f, scale), UiTheme.Muted, TextAnchor.MiddleLeft, false);
             DrawSettlementSummary(SettlementRect(origin, scale, 790f, 26f, 140f, 62f), MenuText("Team Damage", "团队伤害"), view.summaryDamage, scale);
             DrawSettlementSummary(SettlementRect(origin, scale, 942f, 26f, 140f, 62f), MenuText("Time", "用时"), view.summaryDuration, scale);
             DrawSettlementSummary(SettlementRect(origin, scale, 1094f, 26f, 140f, 62f), MenuText("Bosses", "击败首领"), view.summaryBosses, scale);
             if (!String.IsNullOrEmpty(view.detailLine))
                 UiTheme.Label(SettlementRect(origin, scale, 64f, 94f, 644f, 18f), view.detailLine,
-                    SettlementPx(12f, scale), UiTheme.Faint, TextAnchor.MiddleRight);
+                    SettlementPx(12f, scale), UiTheme.Faint, TextAnchor.MiddleRight, false);
             int participants = 0;
             for (int i = 0; i < view.rows.Count; i++) if (TeamSettlementParticipant(view.rows[i])) participants++;
             // Clamped to 1 so the card width below never divides by zero.
@@ -355,7 +355,7 @@ namespace EtgMultiplayer {
             Color32 statusColor = !settlementFinalized ? UiTheme.Sky : (IsClient ? UiTheme.Brass : UiTheme.Mint);
             UiTheme.Fill(SettlementRect(origin, scale, 38f, 670f, 10f, 10f), statusColor);
             UiTheme.Label(SettlementRect(origin, scale, 58f, 656f, 660f, 38f), status,
-                SettlementPx(15f, scale), UiTheme.Muted, TextAnchor.MiddleLeft);
+                SettlementPx(15f, scale), UiTheme.Muted, TextAnchor.MiddleLeft, false);
             if (IsClient) {
                 if (UiTheme.Button(SettlementRect(origin, scale, 1004f, 650f, 240f, 50f),
                     MenuText("Leave Room", "退出房间"), SettlementPx(17f, scale), true, UiButtonKind.Secondary))
@@ -376,7 +376,7 @@ namespace EtgMultiplayer {
         private static void DrawSettlementSummary(Rect rect, string caption, string value, float s) {
             UiTheme.Panel(rect, UiTheme.SurfaceRaised, UiTheme.Border, s);
             UiTheme.Label(new Rect(rect.x, rect.y + 7f * s, rect.width, 16f * s), caption,
-                SettlementPx(12f, s), UiTheme.Muted, TextAnchor.MiddleCenter);
+                SettlementPx(12f, s), UiTheme.Muted, TextAnchor.MiddleCenter, false);
             UiTheme.Label(new Rect(rect.x, rect.y + 24f * s, rect.width, 30f * s), value,
                 SettlementPx(22f, s), UiTheme.Ink, TextAnchor.MiddleCenter, true);
         }
@@ -427,7 +427,7 @@ namespace EtgMultiplayer {
             // Character 255 means none, and the sub-tag falls back to the badge alone.
             string charShort = cardStats != null && cardStats.character != 255 ? ShortNameOf(cardStats.character) : "";
             UiTheme.Label(SettlementRect(o, s, x + 12f, y + 164f, w - 24f, 18f),
-                charShort.Length > 0 ? charShort + "  ·  " + row.badge : row.badge, SettlementPx(13f, s), UiTheme.Muted, TextAnchor.MiddleCenter);
+                charShort.Length > 0 ? charShort + "  ·  " + row.badge : row.badge, SettlementPx(13f, s), UiTheme.Muted, TextAnchor.MiddleCenter, false);
             UiTheme.Fill(SettlementRect(o, s, x + 16f, y + 188f, w - 32f, 1f), UiTheme.Line);
             float colW = w - 36f;
             // At most 6 stats fit. statValues must have an entry for every label shown.
@@ -438,7 +438,7 @@ namespace EtgMultiplayer {
                 bool best = i < row.statNumbers.Count && !Double.IsNaN(settlementBest[i])
                     && !Double.IsNaN(row.statNumbers[i]) && row.statNumbers[i] >= settlementBest[i];
                 if (best) UiTheme.Fill(SettlementRect(o, s, x + 8f, rowY + 7f, 3f, 16f), UiTheme.Brass);
-                UiTheme.Label(SettlementRect(o, s, x + 18f, rowY, colW * 0.60f, 30f), row.statLabels[i], SettlementPx(13f, s), UiTheme.Muted, TextAnchor.MiddleLeft);
+                UiTheme.Label(SettlementRect(o, s, x + 18f, rowY, colW * 0.60f, 30f), row.statLabels[i], SettlementPx(13f, s), UiTheme.Muted, TextAnchor.MiddleLeft, false);
                 // The value column starts at 40% of the width and is right-aligned, overlapping
                 // the label column's space.
                 UiTheme.Label(SettlementRect(o, s, x + 18f + colW * 0.40f, rowY, colW * 0.60f, 30f), row.statValues[i], SettlementPx(17f, s),
@@ -455,7 +455,7 @@ namespace EtgMultiplayer {
                 if (row.blanksLine.Length > 0) footer += MenuText("Blanks ", "空白弹 ") + row.blanksLine;
             } else footer = MenuText("Active ", "参战 ") + row.participation;
             UiTheme.Label(SettlementRect(o, s, x + 12f, y + h - 30f, w - 24f, 22f),
-                footer.Trim(), SettlementPx(12f, s), UiTheme.Faint, TextAnchor.MiddleCenter);
+                footer.Trim(), SettlementPx(12f, s), UiTheme.Faint, TextAnchor.MiddleCenter, false);
         }
         // Recorded items as a compact icon row; overflow collapses into a "+N" chip.
         private void DrawSettlementCardItems(SettlementViewRow row, float x, float y, float w, float h, float s, Vector2 o) {
@@ -464,7 +464,7 @@ namespace EtgMultiplayer {
             UiTheme.Frame(panel, UiTheme.Line, Mathf.Max(1f, Mathf.Round(s)));
             if (row == null || row.items == null || row.items.Count == 0) {
                 UiTheme.Label(panel, MenuText("No gear recorded", "无装备记录"),
-                    SettlementPx(11f, s), UiTheme.Faint, TextAnchor.MiddleCenter);
+                    SettlementPx(11f, s), UiTheme.Faint, TextAnchor.MiddleCenter, false);
                 return;
             }
             // Icons sit on a 32 px pitch. A 287-wide card gives w = 263, so (263 − 8) / 32 = 7.97,

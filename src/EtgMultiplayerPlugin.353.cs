@@ -264,6 +264,15 @@ namespace EtgMultiplayer
             }
 
             /// <summary>
+            /// Deflated (when asked and smaller, up to maximum raw bytes) or plain, as P.144 does for
+            /// the host's resume checkpoint.
+            /// </summary>
+            public CheckpointSender(byte[] payload, bool deflate, int maximum)
+                : this(payload, deflate ? (CheckpointDeflate.TryCompress(payload, maximum) ?? payload) : payload, PlaintextDigest(payload))
+            {
+            }
+
+            /// <summary>
             /// rawLength is 0 when the stored array is the payload itself and there was no separate
             /// encoding. Otherwise it keeps the payload length, so a receiver can size the decoded
             /// result. digest is the hash of the payload, not of the stored bytes.

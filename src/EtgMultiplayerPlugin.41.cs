@@ -217,7 +217,7 @@ namespace EtgMultiplayer {
         // the last packet holds 208 bytes.
         return totalField>0&&totalField<=limit&&backlog>=0&&backlog<totalField&&backlog%CheckpointChunkBytes==0&&packet.Length==offset+Math.Min(CheckpointChunkBytes,totalField-backlog);
         }
-        private static byte[] BuildCheckpointPacket(byte kind, byte slot, uint epoch, int floor, Guid id, Guid host, Guid process, CheckpointSender sender, int offset, byte cloneSlot = 0) {
+        private static byte[] BuildCheckpointPacket(byte kind, byte slot, uint epoch, int floor, Guid id, Guid host, Guid process, CheckpointSender sender = null, int offset = 0, byte cloneSlot = 0) {
             int chunk=sender==null?0:Math.Min(CheckpointChunkBytes,sender.bytes.Length-offset);
             bool jammedNoInstance=sender!=null&&sender.rawLength!=0;
             int metadata=jammedNoInstance?RecoveryHandshakeNonceOffset:96+8;

@@ -52,7 +52,7 @@ namespace EtgMultiplayer
                 CompatProjectileImpactVfxReceiverState();
         private readonly CompatProjectileImpactVfxBurstLimiter
             compatProjectileImpactSenderLimiter = new
-                CompatProjectileImpactVfxBurstLimiter();
+                CompatProjectileImpactVfxBurstLimiter(6);
 
         public static void CompatExploderVfxPostfix(
             Vector3 position,

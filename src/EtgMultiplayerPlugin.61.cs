@@ -940,7 +940,7 @@ namespace EtgMultiplayer
         {
             for (int i = 0; i < pending.deliveries.Count; i++)
             {
-                byte state = pending.deliveries[i].State;
+                int state = pending.deliveries[i].State;
                 // A delivery in state 0 or 1 keeps the whole commit pending. For example, states
                 // 3, 3 and 1 leave it registered.
                 if (state == 0 || state == 1)

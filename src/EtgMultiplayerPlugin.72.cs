@@ -499,7 +499,7 @@ namespace EtgMultiplayer
             // Dormant resourceful-rat locks are not published.
             if (doorClass == 1 && DoorLockWire.IsRatLockMode(lockMode) && state == 0) return;
             // An unlocker is sent only for open doors, taken from the last known unlocker.
-            byte unlocked = state == 1 ? (doorUnlockerById.ContainsKey(id) ? doorUnlockerById[id] : BlankCapabilitySlots) : BlankCapabilitySlots;
+            byte unlocked = (byte)(state == 1 ? (doorUnlockerById.ContainsKey(id) ? doorUnlockerById[id] : BlankCapabilitySlots) : BlankCapabilitySlots);
             PublishDoorState(doorClass, lockMode, state, id, position, unlocked, 0, LocalDoorSlot);
             doorLockSnapshots++;
         }

@@ -240,7 +240,8 @@ namespace EtgMultiplayer
             if (restoring)
             {
                 bool participating = (value.ParticipantState & DrillParticipantState.InTarget) != 0;
-                bool runningEffect = participating && (value.ChestFlags & ChestFlags.Fused) != 0;
+                // StartRequestedDrill blocks the chest's fuse while the drill sequence runs.
+                bool runningEffect = participating && (value.ChestFlags & DrillChestFlags.PreventFuse) != 0;
                 if (!context.LocalParticipating) { if (runningEffect && manager != null) AkSoundEngine.PostEvent("Play_OBJ_paydaydrill_loop_01", manager.gameObject); }
                 if (player != null) { player.WarpToPoint(new Vector2(value.PlayerX, value.PlayerY), false, false); player.WarpFollowersToPlayer(false); player.WarpCompanionsToPlayer(false); }
                 context.LocalParticipating = participating;

@@ -279,16 +279,24 @@ namespace EtgMultiplayer
         /// skipped, so one item cannot stop the others.</summary>
         private int PatchActiveItemMethod(Harmony harmony, Type type, string method, string patch, bool prefix)
         {
-            MethodInfo target = AccessTools.DeclaredMethod(type, method);
-            if (target == null)
+            try
             {
-                LogBoth("Active-item hook skipped: " + type.Name + "." + method + " not found");
+                MethodInfo target = AccessTools.DeclaredMethod(type, method);
+                if (target == null)
+                {
+                    LogBoth("Active-item hook skipped: " + type.Name + "." + method + " not found");
+                    return 0;
+                }
+                HarmonyMethod hook = new HarmonyMethod(typeof(EtgMultiplayerPlugin), patch);
+                if (prefix) harmony.Patch(target, prefix: hook);
+                else harmony.Patch(target, postfix: hook);
+                return 1;
+            }
+            catch (Exception ex)
+            {
+                LogBoth("Active-item hook failed: " + type.Name + "." + method + ": " + ex.Message);
                 return 0;
             }
-            HarmonyMethod hook = new HarmonyMethod(typeof(EtgMultiplayerPlugin), patch);
-            if (prefix) harmony.Patch(target, prefix: hook);
-            else harmony.Patch(target, postfix: hook);
-            return 1;
         }
     }
 }

@@ -123,6 +123,8 @@ namespace EtgMultiplayer
 
         private void LogEnvironmentResolveMiss(int id, byte kind, Vector2 position)
         {
+            // Each id is logged once per floor (ClearEnvironmentState empties the set).
+            if (!environmentMissLoggedIds.Add(id)) return;
             EnvironmentLogThrottled("resolve-miss-" + kind, "Environment object not found: id=" + id + " kind=" + kind +
                 " pos=" + position + " source=" + environmentResolveSource + " live=" + environmentResolveListLive +
                 " nearest=" + (environmentResolveNearestX1000 < 0 ? "-" : (environmentResolveNearestX1000 / 1000f).ToString("0.000")) +
@@ -210,39 +212,8 @@ namespace EtgMultiplayer
             return table;
         }
 
-        /// <summary>Roll damage reaches the enemy only when no flipped table stands on the line
-        /// from the rolling player to it.</summary>
-        private static bool RollCheckTableRaycast(AIActor actor, SpeculativeRigidbody enemyBody, SpeculativeRigidbody playerBody)
-        {
-            EtgMultiplayerPlugin plugin = Instance;
-            if (plugin == null || actor == null || enemyBody == null || playerBody == null) return true;
-            Vector2 from = playerBody.UnitCenter, to = enemyBody.UnitCenter;
-            foreach (FlippableCover table in plugin.tableList)
-            {
-                if (table == null || !table.IsFlipped || table.IsBroken || table.specRigidbody == null) continue;
-                Vector2 min = table.specRigidbody.UnitBottomLeft;
-                Vector2 max = min + table.specRigidbody.UnitDimensions;
-                if (SegmentHitsBox(from, to, min, max)) return false;
-            }
-            return true;
-        }
-
-        private static bool SegmentHitsBox(Vector2 from, Vector2 to, Vector2 min, Vector2 max)
-        {
-            float enter = 0f, exit = 1f;
-            Vector2 d = to - from;
-            for (int axis = 0; axis < 2; axis++)
-            {
-                float start = axis == 0 ? from.x : from.y, delta = axis == 0 ? d.x : d.y;
-                float lo = axis == 0 ? min.x : min.y, hi = axis == 0 ? max.x : max.y;
-                if (Mathf.Abs(delta) < 1e-6f) { if (start < lo || start > hi) return false; continue; }
-                float t0 = (lo - start) / delta, t1 = (hi - start) / delta;
-                if (t0 > t1) { float swap = t0; t0 = t1; t1 = swap; }
-                enter = Mathf.Max(enter, t0);
-                exit = Mathf.Min(exit, t1);
-                if (enter > exit) return false;
-            }
-            return true;
-        }
+        // Open delegate over AIActor's own table-line check (bound in the static constructor, P.351):
+        // roll damage reaches an enemy only when no table stands between it and the player.
+        private static readonly Func<AIActor, SpeculativeRigidbody, SpeculativeRigidbody, bool> RollCheckTableRaycast;
     }
 }

@@ -183,7 +183,7 @@ namespace EtgMultiplayer
         /// <summary>The native game stands on the descriptor's floor: no load or generation runs,
         /// the dungeon and the player exist and the last loaded level is the descriptor's
         /// scene.</summary>
-        private bool NativeFloorReady(FloorDescriptor floor)
+        private static bool NativeFloorReady(FloorDescriptor floor)
         {
             if (floor == null || !GameManager.HasInstance) return false;
             GameManager gm = GameManager.Instance;

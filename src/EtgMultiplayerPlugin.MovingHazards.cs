@@ -167,5 +167,12 @@ namespace EtgMultiplayer
             movingHazardScanAt = 0f;
             movingHazardScanFloor = -1;
         }
+
+        /// <summary>A destroyed mover leaves no node wait behind (patched on PathMover.OnDestroy by
+        /// InstallMovingHazardPhysics).</summary>
+        private static void MovingHazardPathDestroyedPrefix(PathMover __instance)
+        {
+            if (Instance != null) Instance.movingHazardNodeWaits.Remove(__instance);
+        }
     }
 }

@@ -17,23 +17,22 @@ namespace EtgMultiplayer
         private float playerNameSendTimer;
 
         /// <summary>Called once in Awake after StartListen: the Steam persona name when Steam
-        /// answers, else the system user name, else "Player".</summary>
+        /// answers. Without one no name is sent, and every side shows "Host" or "Player N" for
+        /// this slot.</summary>
         private void InitializePlayerName()
         {
-            string name = "";
+            localPlayerName = SteamPersonaName();
+            LogBoth(localPlayerName.Length > 0 ? "Player name: " + localPlayerName : "Player name: none (no Steam persona yet)");
+        }
+
+        private string SteamPersonaName()
+        {
             try
             {
                 ulong own = OwnSteamIdValue();
-                if (own != 0) name = SteamRoomText.Clean(SteamFriends.GetFriendPersonaName(new CSteamID(own)), PlayerNameMaxBytes);
+                return own != 0 ? SteamRoomText.Clean(SteamFriends.GetFriendPersonaName(new CSteamID(own)), PlayerNameMaxBytes) : "";
             }
-            catch (Exception) { name = ""; }
-            if (name.Length == 0)
-            {
-                try { name = SteamRoomText.Clean(Environment.UserName, PlayerNameMaxBytes); }
-                catch (Exception) { name = ""; }
-            }
-            localPlayerName = name.Length > 0 ? name : "Player";
-            LogBoth("Player name: " + localPlayerName);
+            catch (Exception) { return ""; }
         }
 
         private static byte[] BuildPlayerNamePacket(int slot, string name)
@@ -94,6 +93,12 @@ namespace EtgMultiplayer
             playerNameSendTimer -= dt;
             if (playerNameSendTimer > 0f || !sessionStarted || !TransportReady) return;
             playerNameSendTimer = 2f;
+            // Steam may come up after Awake; the persona name is looked for again until found.
+            if (string.IsNullOrEmpty(localPlayerName))
+            {
+                localPlayerName = SteamPersonaName();
+                if (localPlayerName.Length > 0) LogBoth("Player name: " + localPlayerName);
+            }
             if (IsClient)
             {
                 if (mySlot <= 0 || !HasManualPeer || string.IsNullOrEmpty(localPlayerName)) return;

@@ -183,7 +183,7 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.31.cs
         private Dungeon bossLightDungeon;
-        private Dictionary<RoomHandler, BossLightHelper> bossLightHelpers = new Dictionary<RoomHandler, BossLightHelper>();
+        private List<KeyValuePair<RoomHandler, BossLightHelper>> bossLightHelpers = new List<KeyValuePair<RoomHandler, BossLightHelper>>();
         private uint bossMusicAppliedSequence;
         private bool bossMusicApplying;
         private bool bossMusicClientPending;
@@ -229,7 +229,7 @@ namespace EtgMultiplayer
         private List<PeerHandle> cannonbalrogSmokePeers = new List<PeerHandle>();
         private bool cannonbalrogSmokePumped;
         private uint cannonbalrogSmokePumpFrame;
-        private DemonWallDeathReplay cannonbalrogSmokeReplay = new DemonWallDeathReplay();
+        private CannonbalrogSmokeReplay cannonbalrogSmokeReplay = new CannonbalrogSmokeReplay();
         private Coroutine cannonbalrogSmokeRoutine;
         private Func<PeerHandle, byte[], SendResult> cannonbalrogSmokeSend;
         private CannonbalrogSmokeSender cannonbalrogSmokeSender = new CannonbalrogSmokeSender();
@@ -363,7 +363,7 @@ namespace EtgMultiplayer
         private string ResourcefulRatBossGuid;
 
         // EtgMultiplayerPlugin.291.cs
-        private Dictionary<byte, RatMazeInput> ratMazeInputs = new Dictionary<byte, RatMazeInput>();
+        private Dictionary<int, RatMazeInput> ratMazeInputs = new Dictionary<int, RatMazeInput>();
         private float ratMazeInputTimer;
         private float ratMazePublishTimer;
         private Dictionary<JournalEntry, FloorDescriptor> ratNoteContexts = new Dictionary<JournalEntry, FloorDescriptor>();

@@ -130,11 +130,11 @@ namespace EtgMultiplayer
         private static Dictionary<MethodBase, int> allocTimedIndex;
 
         // EtgMultiplayerPlugin.203.cs
-        private bool debugModeOverride;
+        private bool? debugModeOverride;
         private StreamWriter fileLog;
         private bool fileLogDirty;
         private float fileLogFlushIn;
-        private bool godModeOverride;
+        private bool? godModeOverride;
         private float godModeTimer;
         private string readyFilePath;
         private int requestedListenPort;

@@ -486,7 +486,7 @@ namespace EtgMultiplayer
         private Dictionary<int, float> enemyChildAnimLogAt = new Dictionary<int, float>();
         private long enemyChildAnimLogLines;
         private int enemyChildAnimMissingActor;
-        private Dictionary<ushort, PendingEnemyChildAnim> enemyChildAnimPending = new Dictionary<ushort, PendingEnemyChildAnim>();
+        private Dictionary<int, PendingEnemyChildAnim> enemyChildAnimPending = new Dictionary<int, PendingEnemyChildAnim>();
         private float enemyChildAnimPendingTimer;
         private int enemyChildAnimReceived;
         private int enemyChildAnimRejected;
@@ -611,7 +611,7 @@ namespace EtgMultiplayer
         private int nativeCorpseCaptureErrors;
         private int nativeCorpseGeneration;
         private bool nativeCorpseHooksInstalled;
-        private Dictionary<ushort, NativeCorpseOwner> nativeCorpseOwners = new Dictionary<ushort, NativeCorpseOwner>();
+        private Dictionary<int, NativeCorpseOwner> nativeCorpseOwners = new Dictionary<int, NativeCorpseOwner>();
         private List<int> nativeCorpseOwnerScratch = new List<int>();
         private int nativeCorpsesCaptured;
         private static NativeCorpseScope nativeCorpseScope = new NativeCorpseScope();

@@ -205,11 +205,11 @@ namespace EtgMultiplayer
         private float goopBaselineLastAt;
         private List<byte[]> goopBaselineLastDatagrams = new List<byte[]>();
         private int goopBaselineLastFloor;
-        private int goopBaselineLastId;
+        private uint goopBaselineLastId;
         private uint goopBaselineLastSequence;
         private int goopBaselineRequestServed;
         private int goopBaselineReserves;
-        private int goopBaselineRoomFallbackLoggedCut;
+        private uint goopBaselineRoomFallbackLoggedCut;
         private int goopBaselineRoomFallbacks;
         private float goopBaselineServedAt;
         private int goopBaselinesSent;
@@ -229,7 +229,7 @@ namespace EtgMultiplayer
         private int goopCutFrames;
         private bool goopCutFresh;
         private List<GoopChunkHash> goopCutHashes = new List<GoopChunkHash>();
-        private int goopCutId;
+        private uint goopCutId;
         private int goopCutJobs;
         private List<List<GoopCellRecord>> goopCutManagerCells = new List<List<GoopCellRecord>>();
         private List<List<long>> goopCutManagerChunkKeys = new List<List<long>>();

@@ -60,7 +60,7 @@ namespace EtgMultiplayer
         private Dictionary<Chest, int> hostChestReconnectIdByInstance = new Dictionary<Chest, int>();
 
         // EtgMultiplayerPlugin.53.cs
-        private CompatProjectileImpactVfxBurstLimiter compatProjectileImpactReceiverLimiter = new CompatProjectileImpactVfxBurstLimiter();
+        private CompatProjectileImpactVfxBurstLimiter compatProjectileImpactReceiverLimiter = new CompatProjectileImpactVfxBurstLimiter(6);
         private int compatWorldPointVfxCaptured;
         private bool compatWorldPointVfxDefaultRegistered;
         private int compatWorldPointVfxDuplicate;

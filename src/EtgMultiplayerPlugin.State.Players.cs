@@ -149,7 +149,7 @@ namespace EtgMultiplayer
         private int playerImpactRuntimeSlot;
         private Guid playerImpactRuntimeWire;
         private int playerImpactSendOriginChange;
-        private Dictionary<Projectile, PlayerImpactStream> playerImpactStreams = new Dictionary<Projectile, PlayerImpactStream>();
+        private Dictionary<UnityEngine.Object, PlayerImpactStream> playerImpactStreams = new Dictionary<UnityEngine.Object, PlayerImpactStream>();
 
         // EtgMultiplayerPlugin.10.cs
         private int playerImpactBytes;
@@ -319,7 +319,7 @@ namespace EtgMultiplayer
         private List<GhostShot> scratchGhostShots = new List<GhostShot>();
 
         // EtgMultiplayerPlugin.133.cs
-        private int gunLightSequence;
+        private uint gunLightSequence;
         private ushort localEquipmentRevision;
         private int remoteGunChildEmits;
         private int remoteGunChildFires;
@@ -426,7 +426,7 @@ namespace EtgMultiplayer
         private int throwGunLogCount;
 
         // EtgMultiplayerPlugin.257.cs
-        private Dictionary<int, LocalDrop> scratchLocalDropSnapshot = new Dictionary<int, LocalDrop>();
+        private List<KeyValuePair<int, LocalDrop>> scratchLocalDropSnapshot = new List<KeyValuePair<int, LocalDrop>>();
 
         // EtgMultiplayerPlugin.262.cs
         private tk2dSpriteAnimator cheeseTemplate;
@@ -487,10 +487,10 @@ namespace EtgMultiplayer
         private Dictionary<int, PlayerShotOwnerLease> playerShotOwners = new Dictionary<int, PlayerShotOwnerLease>();
         private List<AIActor> scratchBlueGuonTargets = new List<AIActor>();
         private List<uint> scratchMeshEndIds = new List<uint>();
-        private Dictionary<uint, float> scratchMeshEndSnapshot = new Dictionary<uint, float>();
-        private Dictionary<MeshFilter, LocalPlayerMesh> scratchMeshSnapshot = new Dictionary<MeshFilter, LocalPlayerMesh>();
-        private Dictionary<ulong, PlayerMeshFrame> scratchSupersededMeshSnapshot = new Dictionary<ulong, PlayerMeshFrame>();
-        private Dictionary<ulong, RemotePlayerMesh> scratchTeammateMeshSnapshot = new Dictionary<ulong, RemotePlayerMesh>();
+        private List<KeyValuePair<uint, float>> scratchMeshEndSnapshot = new List<KeyValuePair<uint, float>>();
+        private List<KeyValuePair<MeshFilter, LocalPlayerMesh>> scratchMeshSnapshot = new List<KeyValuePair<MeshFilter, LocalPlayerMesh>>();
+        private List<KeyValuePair<ulong, PlayerMeshFrame>> scratchSupersededMeshSnapshot = new List<KeyValuePair<ulong, PlayerMeshFrame>>();
+        private List<KeyValuePair<ulong, RemotePlayerMesh>> scratchTeammateMeshSnapshot = new List<KeyValuePair<ulong, RemotePlayerMesh>>();
 
         // EtgMultiplayerPlugin.268.cs
         private Dictionary<int, float> hideSince = new Dictionary<int, float>();
@@ -685,7 +685,7 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.325.cs
         private int playerStatsSnapshotsSent;
-        private int spiceReportSequence;
+        private uint spiceReportSequence;
         private float spiceSendTimer;
         private uint spiceStateSequence;
         private int statueEyeErrors;

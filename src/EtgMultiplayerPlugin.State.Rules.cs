@@ -110,7 +110,7 @@ namespace EtgMultiplayer
         private int deathStreamDuplicates;
         private float deathStreamGapSince;
         private int deathStreamHeld;
-        private Dictionary<uint, byte[]> deathStreamHold = new Dictionary<uint, byte[]>();
+        private Dictionary<ulong, byte[]> deathStreamHold = new Dictionary<ulong, byte[]>();
         private ulong deathStreamMinObservedSeq;
         private int deathStreamRedeliveries;
         private int deathStreamRedeliverPasses;
@@ -420,11 +420,11 @@ namespace EtgMultiplayer
         private List<ChallengeFriendlyFireArmedShot> challengeFriendlyFireBlankCapture = new List<ChallengeFriendlyFireArmedShot>();
         private Dictionary<uint, ChallengePlaceable> challengePlaceables = new Dictionary<uint, ChallengePlaceable>();
         private List<ChallengePlaceableWire.Record> challengePlaceableSendScratch = new List<ChallengePlaceableWire.Record>();
-        private int challengePlaceableSequence;
+        private uint challengePlaceableSequence;
         private Dictionary<GameActorFireEffect, GoopDefinition> friendlyFireGoops = new Dictionary<GameActorFireEffect, GoopDefinition>();
         private float friendlyFireGoopScanAt;
         private Dictionary<GameActorFireEffect, float> friendlyFireUnresolved = new Dictionary<GameActorFireEffect, float>();
         private Queue<GameActorFireEffect> friendlyFireUnresolvedOrder = new Queue<GameActorFireEffect>();
-        private int nextChallengePlaceable;
+        private uint nextChallengePlaceable;
     }
 }

@@ -142,7 +142,7 @@ namespace EtgMultiplayer
         private List<uint> clientGoopBaselineVerifiedIds = new List<uint>();
 
         // EtgMultiplayerPlugin.126.cs
-        private int hostGoopBaselineId;
+        private uint hostGoopBaselineId;
 
         // EtgMultiplayerPlugin.127.cs
         private uint clientGoopBaselineDecodedCells;
@@ -308,7 +308,7 @@ namespace EtgMultiplayer
         // EtgMultiplayerPlugin.257.cs
         private Dictionary<int, byte[]> pendingPickupSpawns = new Dictionary<int, byte[]>();
         private HashSet<int> pendingRecoveryPickupAcks = new HashSet<int>();
-        private Dictionary<int, PendingDrop> scratchPendingRetracts = new Dictionary<int, PendingDrop>();
+        private List<KeyValuePair<int, PendingDrop>> scratchPendingRetracts = new List<KeyValuePair<int, PendingDrop>>();
 
         // EtgMultiplayerPlugin.258.cs
         private int pendingDropCursor;
@@ -316,7 +316,7 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.267.cs
         private Dictionary<uint, float> pendingPlayerMeshEnds = new Dictionary<uint, float>();
-        private Dictionary<ulong, PlayerMeshFrame> scratchPendingMeshSnapshot = new Dictionary<ulong, PlayerMeshFrame>();
+        private List<KeyValuePair<ulong, PlayerMeshFrame>> scratchPendingMeshSnapshot = new List<KeyValuePair<ulong, PlayerMeshFrame>>();
 
         // EtgMultiplayerPlugin.269.cs
         private List<PlayerShot> pendingPlayerShotReplays = new List<PlayerShot>();

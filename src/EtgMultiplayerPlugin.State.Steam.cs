@@ -159,7 +159,7 @@ namespace EtgMultiplayer
         private PeerHandle steamSocketsBoundPeer;
 
         // EtgMultiplayerPlugin.299.cs
-        private int appliedFoyerRestartSequence;
+        private byte appliedFoyerRestartSequence;
         private bool enteringFoyerRestart;
         private byte foyerRecoveryCharacter;
         private Guid foyerRecoveryHost;
@@ -167,7 +167,7 @@ namespace EtgMultiplayer
         private byte[] foyerRestartPacket;
         private int foyerRestartRemaining;
         private float foyerRestartRetryAt;
-        private int foyerRestartSequence;
+        private byte foyerRestartSequence;
         private bool recoveringIntoFoyer;
 
         // EtgMultiplayerPlugin.305.cs
@@ -250,7 +250,7 @@ namespace EtgMultiplayer
         private int steamMetadataPublished;
         private int steamPacketsAccepted;
         private long steamPacketsRefusedOversize;
-        private HashSet<string> steamParticipantBindings = new HashSet<string>();
+        private SteamParticipantBindings steamParticipantBindings = new SteamParticipantBindings();
         private bool steamProbeDone;
         private List<string> steamProbeLines = new List<string>();
         private string steamProbeLobby;

@@ -211,7 +211,7 @@ namespace EtgMultiplayer
         private uint mineFlayerTrailPumpFrame;
         private List<uint> mineFlayerTrailQueued = new List<uint>();
         private List<uint> mineFlayerTrailRemoved = new List<uint>();
-        private HashSet<uint> mineFlayerTrailReplay = new HashSet<uint>();
+        private MineFlayerTrailReplay mineFlayerTrailReplay = new MineFlayerTrailReplay();
         private Coroutine mineFlayerTrailRoutine;
         private Func<PeerHandle, byte[], SendResult> mineFlayerTrailSend;
         private MineFlayerTrailSender mineFlayerTrailSender = new MineFlayerTrailSender();

@@ -114,7 +114,7 @@ namespace EtgMultiplayer
             public int deaths;
             public uint topologyCut;
             public ushort parts = 1;
-            public readonly List<Step> steps = new List<Step>();
+            public List<Step> steps = new List<Step>();
         }
 
         internal static byte[] Encode(Frame frame, byte revision)

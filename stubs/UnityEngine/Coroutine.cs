@@ -63,7 +63,7 @@ namespace UnityEngine
         internal bool IsDue(bool endOfFrame)
         {
             if (Done) return false;
-            if (m_lastStepFrame == Time.frameCount) return false;
+            if (!endOfFrame && m_lastStepFrame == Time.frameCount) return false;
             if (m_owner.m_destroyed || m_owner.gameObject == null || !m_owner.gameObject.activeInHierarchy)
             {
                 Stop();

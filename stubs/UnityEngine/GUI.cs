@@ -87,7 +87,6 @@ namespace UnityEngine
         public static bool Button(Rect position, GUIContent content, GUIStyle style) { return Control(position, TextOf(content), true); }
 
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 

@@ -1,7 +1,6 @@
 // Stand-in for Unity: textures, shaders, materials, meshes and renderers. They hold what is set on them and
 // render nothing.
 using System.Collections.Generic;
-using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -531,13 +530,6 @@ namespace UnityEngine
     }
 
     public enum LineTextureMode
-    {
-    }
-}
-
-namespace UnityEngine.Rendering
-{
-    public enum ShadowCastingMode
     {
     }
 }

@@ -160,7 +160,7 @@ public class BehaviorBase
 {
     public virtual BehaviorResult Update() { return BehaviorResult.Continue; }
     public virtual ContinuousBehaviorResult ContinuousUpdate() { return ContinuousBehaviorResult.Continue; }
-    public AIActor m_aiActor;
+    internal AIActor m_aiActor;
     public bool m_updateEveryFrame;
 }
 
@@ -303,6 +303,7 @@ public class SpectreTeleportBehavior : BasicAttackBehavior
 
     public GripMasterBehavior.State m_state;
     public float m_hauntAngle;
+    public void DoTeleport() { }
 }
 
 public class StunEnemiesBehavior : BasicAttackBehavior
@@ -453,6 +454,7 @@ public class WizardSpinShootBehavior : BasicAttackBehavior
 public class KeybulletFleeBehavior : BehaviorBase
 {
     public void GetFleePoint() { }
+    public void Flee() { }
 
     private int m_state;
 }
@@ -464,6 +466,7 @@ public class TeleportBehavior : BasicAttackBehavior
     public float MaxDistanceFromPlayer;
 
     public void IsReady() { }
+    public void DoTeleport() { }
 }
 
 public class TransformBehavior : BasicAttackBehavior
@@ -486,6 +489,7 @@ public class TargetPlayerBehavior : BehaviorBase
 
 public class SummonEnemyBehavior : BasicAttackBehavior
 {
+    public void PrepareSpawn() { }
 }
 
 public class SpawnReinforcementsBehavior : BasicAttackBehavior

@@ -12,6 +12,7 @@ public class GenericIntroDoer : BraveBehaviour
     public bool SkipBossCard;
     public void SkipWalkIn() { }
     public void TriggerSequence(PlayerController targetPlayer) { }
+    public void HandlePlayerWalkIn(PlayerController player) { m_hasTriggeredWalkIn = true; }
 
     public PortraitSlideSettings portraitSlideSettings;
     public TriggerType triggerType;
@@ -49,6 +50,7 @@ public class GatlingGullIntroDoer : SpecificIntroDoer
     public PortraitSlideSettings portraitSlideSettings;
     public int numFeathersToSpawn;
     public void TriggerSequence(PlayerController primaryPlayer) { }
+    public void HandlePlayerWalkIn(PlayerController player) { }
 
     public AIAnimator gullAnimator;
     public GameObject feathersVFX;
@@ -94,11 +96,15 @@ public class HighPriestIntroDoer : SpecificIntroDoer
 public class MegalichIntroDoer : SpecificIntroDoer
 {
     public void BlockPitTiles() { }
+    private bool m_isFinished;
+    public void EndIntro() { m_isFinished = true; }
 }
 
 public class MetalGearRatIntroDoer : SpecificIntroDoer
 {
     public void ModifyCamera(bool arg0) { }
+    private bool m_isFinished;
+    public void EndIntro() { m_isFinished = true; }
 }
 
 public class GatlingGullOutroDoer : BraveBehaviour
@@ -377,6 +383,11 @@ public class DraGunDeathController : BraveBehaviour
     public GameObject skullDebris;
 
     public void SpawnBones() { }
+    private IEnumerator OnDeathExplosionsCR()
+    {
+        yield return null;
+        GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
+    }
 }
 
 public class AdvancedDraGunDeathController : BraveBehaviour
@@ -386,6 +397,11 @@ public class AdvancedDraGunDeathController : BraveBehaviour
     public GameObject neckDebris;
 
     public void SpawnBones() { }
+    private IEnumerator OnDeathExplosionsCR()
+    {
+        yield return null;
+        GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
+    }
 }
 
 public class MetalGearRatController : BraveBehaviour
@@ -413,6 +429,7 @@ public class InfinilichDeathController : BraveBehaviour
         yield return null;
         PlayerController player = GameManager.Instance.PrimaryPlayer;
         if (player != null && player.IsTemporaryEeveeForUnlock) GameStatsManager.Instance.SetCharacterSpecificFlag(CharacterSpecificGungeonFlags.KILLED_PAST, true);
+        GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
         GameStatsManager.Instance.RegisterStatChange(TrackedStats.ENEMIES_KILLED, 1f);
         GameManager.Instance.QuickRestart(new QuickRestartOptions());
     }
@@ -458,17 +475,26 @@ public class LichDeathController : BraveBehaviour
 
     public GameObject HellDragVFX;
 
-    public IEnumerator HandleDoubleLichPostDeathCR() { yield break; }
+    public IEnumerator HandleDoubleLichPostDeathCR()
+    {
+        yield return null;
+        GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
+    }
 }
 
 public class InfinilichIntroDoer : SpecificIntroDoer
 {
     public void ModifyWorld() { }
+    private bool m_isFinished;
+    public void EndIntro() { m_isFinished = true; }
 }
 
 public class BossStatuesController : BraveBehaviour
 {
-    public void OnStatueDeath() { }
+    public void OnStatueDeath()
+    {
+        GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
+    }
 }
 
 public class AdvancedDraGunIntroDoer : SpecificIntroDoer
@@ -523,7 +549,10 @@ public class BulletKingIntroDoer : SpecificIntroDoer
 
 public class BulletBroDeathController : BraveBehaviour
 {
-    public void OnDeath() { }
+    public void OnDeath()
+    {
+        GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
+    }
 }
 
 public class BossFinalRobotDeathController : BraveBehaviour
@@ -551,10 +580,6 @@ public class ShelletonRespawnController : BraveBehaviour
     private int m_state;
 }
 
-public class PreloadBossBar : BraveBehaviour
-{
-}
-
 public class HellDraggerArbitrary : BraveBehaviour
 {
 
@@ -578,12 +603,21 @@ public class LedgeGoblinHelmetController : BraveBehaviour
 
 public class DraGunKnifeDaggers1 : Brave.BulletScript.Script
 {
+    private List<GameObject> m_reticles = new List<GameObject>();
+    public IEnumerator Top() { yield break; }
+    private void CleanupReticles() { m_reticles.Clear(); }
 }
 
 public class ResourcefulRatDaggers1 : Brave.BulletScript.Script
 {
+    private List<GameObject> m_reticles = new List<GameObject>();
+    public IEnumerator Top() { yield break; }
+    private void CleanupReticles() { m_reticles.Clear(); }
 }
 
 public class ResourcefulRatQuickDaggers1 : Brave.BulletScript.Script
 {
+    private List<GameObject> m_reticles = new List<GameObject>();
+    public IEnumerator Top() { yield break; }
+    private void CleanupReticles() { m_reticles.Clear(); }
 }

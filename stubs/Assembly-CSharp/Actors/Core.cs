@@ -85,7 +85,18 @@ public abstract class GameActor : BraveBehaviour
     public bool IsFrozen;
     public bool IsCheezen;
 
-    public virtual void Update() { }
+    private float m_runDustTimer;
+    public virtual void Update()
+    {
+        // Run dust while moving on foot, at most every 0.25 s.
+        m_runDustTimer -= BraveTime.DeltaTime;
+        if (IsFlying || specRigidbody == null || specRigidbody.Velocity == Vector2.zero || m_runDustTimer > 0f) return;
+        GameManager manager = GameManager.Instance;
+        DustUpVFX dustups = manager != null && manager.Dungeon != null ? manager.Dungeon.dungeonDustups : null;
+        if (dustups == null || dustups.runDustup == null) return;
+        m_runDustTimer = 0.25f;
+        SpawnManager.SpawnVFX(dustups.runDustup, transform.position, Quaternion.identity);
+    }
     public List<GameActorEffect> m_activeEffects = new List<GameActorEffect>();
     public delegate void MovementModifier(ref Vector2 voluntaryVel, ref Vector2 involuntaryVel);
     public MovementModifier MovementModifiers;
@@ -141,7 +152,7 @@ public class PlayerController : GameActor
     public bool CharacterUsesRandomGuns;
     public bool IsStealthed;
     public bool IsPrimaryPlayer;
-    public Vector2 unadjustedAimPoint;
+    public Vector3 unadjustedAimPoint;
     public float RealtimeEnteredCurrentRoom;
     public void SetInputOverride(string recoveryInput) { }
     public bool HealthAndArmorSwapped;
@@ -154,8 +165,16 @@ public class PlayerController : GameActor
     public void Reinitialize() { }
     public void ForceChangeRoom(Dungeonator.RoomHandler room) { }
     public bool IsInCombat;
-    public void ToggleGunRenderers(bool arg0, string pastSceneInput) { }
-    public void ToggleHandRenderers(bool arg0, string pastSceneInput) { }
+    private OverridableBool m_hideGunRenderers = new OverridableBool();
+    private OverridableBool m_hideHandRenderers = new OverridableBool();
+    public void ToggleGunRenderers(bool arg0, string pastSceneInput)
+    {
+        if (arg0) m_hideGunRenderers.RemoveOverride(pastSceneInput); else m_hideGunRenderers.AddOverride(pastSceneInput);
+    }
+    public void ToggleHandRenderers(bool arg0, string pastSceneInput)
+    {
+        if (arg0) m_hideHandRenderers.RemoveOverride(pastSceneInput); else m_hideHandRenderers.AddOverride(pastSceneInput);
+    }
     public bool IsOnFire;
     public float CurrentFireMeterValue;
     public float CurrentPoisonMeterValue;
@@ -174,6 +193,7 @@ public class PlayerController : GameActor
     public void RemovePassiveItem(int pickupObjectId) { }
     public GameObject minimapIconPrefab;
     public DebrisObject DropPassiveItem(PassiveItem item) { return default(DebrisObject); }
+    public void ForceDropGun(Gun gun) { }
     public PlayerHandController primaryHand;
     public PlayerHandController secondaryHand;
     public bool IsVisible;
@@ -243,7 +263,7 @@ public class PlayerController : GameActor
     public void RemoveAllActiveItems() { }
     public void RemoveBrokenInteractable(IPlayerInteractable arg0) { }
     public bool PastAccessible;
-    public bool SecondaryGunPivot;
+    public Transform SecondaryGunPivot;
     public Dungeonator.RoomHandler m_currentRoom;
 
     public GoopDefinition CurrentGoop;
@@ -296,12 +316,21 @@ public class PlayerController : GameActor
         }
     }
 
+    private bool m_wasDodgeRolling;
     public override void Update()
     {
         base.Update();
         if (IsPetting && m_pettingTarget == null) IsPetting = false;
+        // Land dust when a dodge roll ends.
+        if (m_wasDodgeRolling && !IsDodgeRolling)
+        {
+            GameManager manager = GameManager.Instance;
+            DustUpVFX dustups = manager != null && manager.Dungeon != null ? manager.Dungeon.dungeonDustups : null;
+            if (dustups != null) dustups.InstantiateLandDustup(transform.position);
+        }
+        m_wasDodgeRolling = IsDodgeRolling;
     }
-    public void Die(Vector2 finalDamageDirection) { }
+    internal void Die(Vector2 finalDamageDirection) { }
 
     public void PlayDodgeRollAnimation(Vector2 direction)
     {
@@ -311,16 +340,42 @@ public class PlayerController : GameActor
     public void ForceBlank() { }
     public DebrisObject DropActiveItem() { return default(DebrisObject); }
     public void ResurrectFromChest() { }
-    public IEnumerator HandleCloneEffect() { yield break; }
+    public IEnumerator HandleCloneEffect()
+    {
+        yield return null;
+        // The clone item's id is not kept by the stand-in; -1 names no item.
+        RemovePassiveItem(-1);
+        if (GameManager.Instance.CurrentGameMode == GameManager.GameMode.BOSSRUSH)
+        {
+            GameManager.Instance.DelayedLoadBossrushFloor(0.5f);
+        }
+        else
+        {
+            GameManager.Instance.SetNextLevelIndex(1);
+            GameManager.Instance.DelayedLoadNextLevel(0.5f);
+        }
+    }
     public bool m_handlingQueuedAnimation;
-    public StatModifier m_turboEnemyBulletModifier;
     public Color m_ghostChargedColor;
     public Color m_ghostUnchargedColor;
     public Vector2 m_playerCommandedDirection;
     public Vector3 DetermineAimPointInWorld() { return default(Vector3); }
     public void GetPreviousRoom() { }
-    public IEnumerator HandleDeath_CR() { yield break; }
-    public IEnumerator PitRespawn(Vector2 arg0) { yield break; }
+    public IEnumerator HandleDeath_CR()
+    {
+        GameManager.Instance.PreventPausing = true;
+        yield return null;
+        GameManager.Instance.ForceUnpause();
+        GameManager.Instance.PreventPausing = false;
+        BraveTime.ClearMultiplier(gameObject);
+        healthHaver.FullHeal();
+        Exploder.DoRadialKnockback(CenterPosition, 50f, 5f);
+    }
+    public IEnumerator PitRespawn(Vector2 splashPoint)
+    {
+        yield return null;
+        healthHaver.ApplyDamage(0.5f, Vector2.zero, "pit", CoreDamageTypes.None, DamageCategory.Environment, true, null, false);
+    }
     public Action<PlayerController, float, bool, HealthHaver> OnDealtDamage;
     public Action<PlayerController, float, bool, HealthHaver> OnDealtDamageContext;
     public Action<PlayerController> OnKilledEnemy;
@@ -336,10 +391,16 @@ public class PlayerController : GameActor
     public Dungeonator.RoomHandler m_roomBeforeExit;
     public Dungeonator.RoomHandler m_previousExitLinkedRoom;
     public bool m_inExitLastFrame;
-    public IEnumerator HandleResetAndRespawn_CR(Dungeonator.RoomHandler targetRoom, Vector2 targetPosition, bool resetRoom, EscapeSealedRoomStyle escapeStyle) { yield break; }
+    public IEnumerator HandleResetAndRespawn_CR(Dungeonator.RoomHandler targetRoom, Vector2 targetPosition, bool resetRoom, EscapeSealedRoomStyle escapeStyle)
+    {
+        yield return null;
+        if (GameManager.Instance.CurrentGameType == GameManager.GameType.COOP_2_PLAYER) ReuniteWithOtherPlayer(this, false);
+        WarpToPoint(targetPosition, false, false);
+    }
     public virtual void LateUpdate()
     {
-        if (GameManager.Instance.MainCameraController != null && GameManager.Instance.MainCameraController.ManualControl) return;
+        GameManager manager = GameManager.Instance;
+        if (manager != null && manager.MainCameraController != null && manager.MainCameraController.ManualControl) return;
     }
     public void ToggleAttachedRenderers() { }
     public void Fall()
@@ -395,6 +456,7 @@ public class PlayerController : GameActor
     }
     public IntVector2 SpawnEmergencyCrate(GenericLootTable overrideTable) { return default(IntVector2); }
     public void DoGhostBlank() { }
+    public void DoConsumableBlank() { }
     public IEnumerator DestroyEnemyBulletsInCircleForDuration(Vector2 center, float radius, float duration)
     {
         float elapsed = 0f;
@@ -405,7 +467,11 @@ public class PlayerController : GameActor
             yield return null;
         }
     }
-    public void CustomPostProcessProjectile(Projectile arg0, float arg1) { }
+    public void CustomPostProcessProjectile(Projectile p, float arg1) { }
+    public void DoPostProcessProjectile(Projectile p) { }
+    private StatModifier m_turboSpeedModifier;
+    private StatModifier m_turboRollSpeedModifier;
+    private StatModifier m_turboEnemyBulletModifier;
     public virtual void Start() { }
     public void OnLostArmor()
     {
@@ -531,6 +597,7 @@ public class AIActor : GameActor
     {
         PlayerController rewarded = GameManager.Instance.BestActivePlayer;
         if (rewarded != null) HandleLootPinata(AdditionalSafeItemDrops.Count);
+        if (healthHaver != null && healthHaver.IsBoss) GameStatsManager.Instance.SetFlag(GungeonFlags.NONE, true);
     }
     public void PreDeath()
     {
@@ -543,6 +610,7 @@ public class AIActor : GameActor
         PlayerController itemTarget = GameManager.Instance.BestActivePlayer;
         PlayerController safeTarget = GameManager.Instance.BestActivePlayer;
         if (coinTarget == null || itemTarget == null || safeTarget == null) return;
+        if (PassiveItem.IsFlagSetAtAll(typeof(BankBagItem))) amount++;
         for (int i = 0; i < AdditionalSafeItemDrops.Count && i < amount; i++)
         {
             LootEngine.SpawnItem(AdditionalSafeItemDrops[i].gameObject, specRigidbody.UnitCenter, Vector2.up, 1f);
@@ -730,7 +798,7 @@ public class PixelCollider
     public int ManualRightY;
     public List<TriggerCollisionData> TriggerCollisions = new List<TriggerCollisionData>();
 
-    public Vector3 UnitTopCenter;
+    public Vector2 UnitTopCenter;
 
     public Vector2 UnitBottomCenter;
 }
@@ -923,8 +991,8 @@ public enum ColliderType
 public class ScarfAttachmentDoer : BraveBehaviour
 {
 
-    public Mesh m_mesh;
-    public MeshRenderer m_mr;
+    internal Mesh m_mesh;
+    internal MeshRenderer m_mr;
 
     public Material ScarfMaterial;
 }

@@ -21,6 +21,15 @@ public class GameActorEffect
     public GameObject OverheadVFX;
     public virtual void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount = 1f) { }
     public virtual void OnEffectRemoved(GameActor actor, RuntimeGameActorEffectData effectData) { }
+    public virtual void EffectTick(GameActor actor, RuntimeGameActorEffectData effectData) { }
+
+    protected void DestroyCrystalObjects(RuntimeGameActorEffectData effectData)
+    {
+        if (effectData == null || effectData.vfxObjects == null) return;
+        foreach (Tuple<GameObject, float> vfx in effectData.vfxObjects)
+            if (vfx.First != null) UnityEngine.Object.Destroy(vfx.First);
+        effectData.vfxObjects = null;
+    }
 
     public bool AppliesTint;
     public bool AppliesOutlineTint;
@@ -36,7 +45,7 @@ public class GameActorHealthEffect : GameActorEffect
     public float DamagePerSecondToEnemies;
     public float ignitesGoops;
 
-    public virtual void EffectTick(GameActor actor, RuntimeGameActorEffectData effectData) { }
+    public override void EffectTick(GameActor actor, RuntimeGameActorEffectData effectData) { }
 }
 
 public class GameActorFireEffect : GameActorHealthEffect
@@ -73,6 +82,18 @@ public class GameActorFreezeEffect : GameActorSpeedEffect
 
     public override void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount = 1f) { }
     public override void OnEffectRemoved(GameActor actor, RuntimeGameActorEffectData effectData) { }
+    // Crystals are spawned once per effect data (one SpawnVFX call) and kept in effectData.vfxObjects.
+    public override void EffectTick(GameActor actor, RuntimeGameActorEffectData effectData)
+    {
+        if (actor == null || effectData == null || effectData.vfxObjects != null || FreezeCrystals.Count == 0) return;
+        effectData.vfxObjects = new List<Tuple<GameObject, float>>();
+        for (int i = 0; i < crystalNum; i++)
+        {
+            GameObject crystal = SpawnManager.SpawnVFX(FreezeCrystals[i % FreezeCrystals.Count], actor.transform.position, Quaternion.identity, true);
+            effectData.vfxObjects.Add(new Tuple<GameObject, float>(crystal, 0f));
+        }
+    }
+    public void DestroyCrystals(RuntimeGameActorEffectData effectData) { DestroyCrystalObjects(effectData); }
 }
 
 public class GameActorCheeseEffect : GameActorSpeedEffect
@@ -88,6 +109,19 @@ public class GameActorCheeseEffect : GameActorSpeedEffect
     public float debrisMaxForce;
     public float debrisAngleVariance;
     public VFXPool vfxExplosion;
+
+    // Crystals are spawned once per effect data (one SpawnVFX call) and kept in effectData.vfxObjects.
+    public override void EffectTick(GameActor actor, RuntimeGameActorEffectData effectData)
+    {
+        if (actor == null || effectData == null || effectData.vfxObjects != null || CheeseCrystals.Count == 0) return;
+        effectData.vfxObjects = new List<Tuple<GameObject, float>>();
+        for (int i = 0; i < crystalNum; i++)
+        {
+            GameObject crystal = SpawnManager.SpawnVFX(CheeseCrystals[i % CheeseCrystals.Count], actor.transform.position, Quaternion.identity, true);
+            effectData.vfxObjects.Add(new Tuple<GameObject, float>(crystal, 0f));
+        }
+    }
+    public void DestroyCrystals(RuntimeGameActorEffectData effectData) { DestroyCrystalObjects(effectData); }
 }
 
 public class GameActorCharmEffect : GameActorEffect
@@ -201,6 +235,7 @@ public class DisplacedImageController : BraveBehaviour
 public class SpawnManager : BraveBehaviour
 {
     public static bool Despawn(GameObject instance) { if (instance == null) return false; UnityEngine.Object.Destroy(instance); return true; }
+    public static bool Despawn(GameObject instance, PathologicalGames.PrefabPool pool) { if (instance == null) return false; UnityEngine.Object.Destroy(instance); return true; }
     public static GameObject SpawnDebris(GameObject prefab, Vector3 position, Quaternion identity) { return default(GameObject); }
     public static GameObject SpawnProjectile(GameObject prefab, Vector3 position, Quaternion rotation, bool ignoresPools = true) { return prefab != null ? UnityEngine.Object.Instantiate(prefab, position, rotation) : null; }
     public static bool IsPooled(GameObject gameObject) { return default(bool); }

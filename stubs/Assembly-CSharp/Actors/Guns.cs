@@ -114,7 +114,7 @@ public class Gun : PickupObject
     public bool LocalInfiniteAmmo;
     public void HandleAimRotation(Vector3 aimFromActive) { }
     public bool RequiresFundsToShoot;
-    public float CurrencyCostPerShot;
+    public int CurrencyCostPerShot;
     public void ContinueAttack() { }
 
     public ProjectileVolleyData Volley;
@@ -277,6 +277,18 @@ public class GrappleModule
 
     public PlayerController m_lastUser;
     public void ImpactedRigidbody(CollisionData arg0) { }
+    public float DamageToEnemies;
+    public float EnemyKnockbackForce;
+}
+
+public class TrackInputDirectionalPad : BraveBehaviour
+{
+    public GrappleModule grappleModule;
+}
+
+public static class VolleyUtility
+{
+    public static void FireVolley(ProjectileVolleyData volley, Vector2 sourcePosition, Vector2 direction, GameActor owner, bool skipsModuleProcessing) { }
 }
 
 public class AuraOnReloadModifier : BraveBehaviour
@@ -360,6 +372,9 @@ public class TalkingGunModifier : BraveBehaviour
     public PlayerController m_owner;
     public void DoAmbientTalk() { }
     public virtual void Update() { }
+    private void OnDisable() { }
+    private void HandleDropped() { }
+    private void OnDestroy() { }
 }
 
 public class ComplexProjectileModifier : PassiveItem
@@ -375,7 +390,7 @@ public class ComplexProjectileModifier : PassiveItem
 
     public PlayerController m_player;
     public void DoMicroBlank(Vector2 arg0) { }
-    public void DoTrailedSpawns(Projectile arg0, Vector2 arg1, float arg2) { }
+    public void DoTrailedSpawns(Projectile arg0, ref Vector2 arg1, ref float arg2) { }
 }
 
 public class BonusDamageToSpecificEnemies : PassiveItem

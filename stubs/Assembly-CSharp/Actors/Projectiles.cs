@@ -129,6 +129,8 @@ public class Projectile : BraveBehaviour
     {
         bool killedTarget;
         HandleDamage(rigidbodyCollision.OtherRigidbody, rigidbodyCollision.OtherPixelCollider, out killedTarget, Owner as PlayerController, false);
+        AIActor hitActor = rigidbodyCollision.OtherRigidbody != null ? rigidbodyCollision.OtherRigidbody.aiActor : null;
+        if (CanTransmogrify && !killedTarget && hitActor != null) hitActor.Transmogrify(hitActor, null);
     }
     public void BeamCollision(Projectile arg0) { }
     public void OnTileCollision(CollisionData arg0) { }
@@ -287,7 +289,7 @@ public class InstantlyDamageAllProjectile : Projectile
 
 public class AgunimReflectProjectile : BraveBehaviour
 {
-    public List<int> NumBounces;
+    public int[] NumBounces;
 
     public float[] SpeedIncreases;
     public float[] AnimSpeedMultipliers;
@@ -356,7 +358,7 @@ public class BasicBeamController : BeamController
         }
     }
     public void HandleIgnitionAndFreezing() { }
-    public void HandleBeamFrame(Vector2 arg0, Vector2 arg1, bool arg2, bool arg3, bool arg4, PixelCollider arg5, SpeculativeRigidbody[] arg6) { }
+    public void HandleBeamFrame(Vector2 arg0, Vector2 arg1, bool arg2, bool arg3, bool arg4, ref PixelCollider arg5, SpeculativeRigidbody[] arg6) { }
 }
 
 public class BounceProjModifier : BraveBehaviour
@@ -498,7 +500,7 @@ public class VFXPool
     public void ToggleRenderers(bool arg0) { }
     public VFXComplex[] effects;
     public void RemoveDespawnedVfx() { }
-    public int type;
+    public VFXPoolType type;
     public void DestroyAll() { }
 
 
@@ -507,6 +509,11 @@ public class VFXPool
     public void ForEach(Action<GameObject> action) { }
 
     public void SpawnAtLocalPosition(Vector3 arg0, float arg1, Transform parent, Vector2? arg3, Vector2? arg4, bool arg5, VFXComplex.SpawnMethod arg6, bool arg7) { }
+}
+
+public enum VFXPoolType
+{
+    None,
 }
 
 public enum VFXAlignment
@@ -586,8 +593,20 @@ public class BlackHoleDoer : BraveBehaviour
     public float m_radiusSquared;
     public int m_planetsEaten;
     public bool m_cachedOuterLimitsSynergy;
-    public void AdjustRigidbodyVelocity(SpeculativeRigidbody other) { }
-    public void AdjustDebrisVelocity() { }
+    private Vector2 GetFrameAccelerationForRigidbody(SpeculativeRigidbody other)
+    {
+        return (specRigidbody.UnitCenter - other.UnitCenter).normalized * gravitationalForce;
+    }
+    private bool AdjustRigidbodyVelocity(SpeculativeRigidbody other)
+    {
+        if (other == null || specRigidbody == null || other == specRigidbody) return false;
+        other.Velocity += GetFrameAccelerationForRigidbody(other) * BraveTime.DeltaTime;
+        return true;
+    }
+    private bool AdjustDebrisVelocity(DebrisObject debris)
+    {
+        return debris != null && affectsDebris;
+    }
     public virtual void LateUpdate() { }
     public virtual void OnDestroy() { }
 
@@ -704,7 +723,17 @@ public class Exploder
 
     public static void DoRadialIgnite(GameActorFireEffect fire, Vector3 position, float radius, VFXPool hitVFX = null) { }
 
-    public IEnumerator HandleExplosion(ExplosionData data, Vector2 sourceNormal, CoreDamageTypes damageTypes) { yield break; }
+    public IEnumerator HandleExplosion(ExplosionData data, Vector2 sourceNormal, CoreDamageTypes damageTypes)
+    {
+        yield return null;
+        if (data == null) yield break;
+        foreach (AIActor enemy in new List<AIActor>(StaticReferenceManager.AllEnemies))
+        {
+            if (enemy == null || !enemy.HasBeenEngaged || enemy.healthHaver == null) continue;
+            enemy.healthHaver.ApplyDamage(data.damage, sourceNormal, "Explosion", damageTypes, DamageCategory.Normal, false, null, false);
+            if (data.freezeEffect != null) enemy.ApplyEffect(data.freezeEffect, 1f, null);
+        }
+    }
     public static void Explode(Vector3 position, ExplosionData data, Vector2 sourceNormal, Action onExplosionBegin = null, bool ignoreQueues = false, CoreDamageTypes damageTypes = CoreDamageTypes.None, bool ignoreDamageCaps = false) { }
     public IEnumerator HandleBulletDeletionFrames(Vector3 centerPosition, float bulletDeletionSqrRadius, float duration)
     {
@@ -756,7 +785,7 @@ public class SpawnProjModifier : BraveBehaviour
 
 public class RobotechProjectile : Projectile
 {
-    public Vector2 initialOverrideTargetPoint;
+    public Vector2? initialOverrideTargetPoint;
 
     public void Move() { }
 }

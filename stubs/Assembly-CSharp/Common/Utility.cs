@@ -120,3 +120,16 @@ public static class GameObjectExtensions
         for (int i = 0; i < transform.childCount; i++) transform.GetChild(i).gameObject.SetLayerRecursively(layer);
     }
 }
+
+// The game's own pair type (fields First and Second), used in its lists of paired objects.
+public class Tuple<T1, T2>
+{
+    public T1 First;
+    public T2 Second;
+
+    public Tuple(T1 first, T2 second)
+    {
+        First = first;
+        Second = second;
+    }
+}

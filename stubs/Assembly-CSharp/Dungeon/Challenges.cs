@@ -98,9 +98,12 @@ public class ChallengeManager : BraveBehaviour
         }
     }
 
+    // The announcement holds a time-scale multiplier while it shows; the stand-in's factor leaves time unchanged.
     private IEnumerator HandleNewChallengeAnnouncements()
     {
+        BraveTime.RegisterTimeScaleMultiplier(1f, gameObject);
         yield return null;
+        BraveTime.ClearMultiplier(gameObject);
     }
 }
 
@@ -110,6 +113,14 @@ public class ChainLightningModifier : BraveBehaviour
     public Projectile ForcedLinkProjectile;
     public Projectile BackLinkProjectile;
     public bool DamagesPlayers;
+    public bool DamagesEnemies = true;
+    public bool RequiresSameProjectileClass;
+    public bool UseForcedLinkProjectile;
+    public bool UsesDispersalParticles = true;
+    public float damageCooldown = 1f;
+    public float damagePerHit = 5f;
+    public CoreDamageTypes damageTypes;
+    public float maximumLinkDistance = 20f;
     private tk2dTiledSprite m_extantLink;
 
     private void ApplyLinearDamage(Vector2 p1, Vector2 p2) { }
@@ -150,5 +161,5 @@ public class DodgeRollGameSpeedChallengeModifier : ChallengeModifier
 
     private void OnDodgeRoll(PlayerController player, Vector2 dodgeDir) { }
 
-    private void OnDestroy() { }
+    private void OnDestroy() { BraveTime.ClearMultiplier(gameObject); }
 }

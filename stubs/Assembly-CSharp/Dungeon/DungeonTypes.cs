@@ -3,13 +3,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using Dungeonator;
 using UnityEngine;
-
-// Lets the plug-in reach members that it both names directly and looks up as non-public
-// (ResourceManager.LoadedBundles).
-[assembly: InternalsVisibleTo("EtgMultiplayer")]
 
 public class GlobalDungeonData
 {
@@ -32,7 +27,7 @@ public struct Tribool
 public class PrototypePlacedObjectData
 {
     public DungeonPlaceable placeableContents;
-    public GameObject nonenemyBehaviour;
+    public DungeonPlaceableBehaviour nonenemyBehaviour;
     public List<int> linkedTriggerAreaIDs = new List<int>();
     public int assignedPathIDx = -1;
     public int assignedPathStartNode;
@@ -237,4 +232,59 @@ public class MonsterHuntProgress
     public void ProcessKill(AIActor target) { }
 
     public void ProcessStatuesKill() { }
+}
+
+public static class DungeonPlaceableUtility
+{
+    public static GameObject InstantiateDungeonPlaceable(GameObject objectToInstantiate, RoomHandler targetRoom, IntVector2 location, bool deferConfiguration = false, AIActor.AwakenAnimationType awakenAnimType = AIActor.AwakenAnimationType.Default, bool autoEngage = false)
+    {
+        if (objectToInstantiate == null) return null;
+        GameObject result = UnityEngine.Object.Instantiate(objectToInstantiate);
+        result.transform.position = (targetRoom != null ? targetRoom.area.basePosition + location : location).ToVector3();
+        return result;
+    }
+
+    public static GameObject InstantiateDungeonPlaceableOnlyActors(GameObject objectToInstantiate, RoomHandler targetRoom, IntVector2 location, bool deferConfiguration)
+    {
+        return objectToInstantiate != null && objectToInstantiate.GetComponent<AIActor>() != null
+            ? InstantiateDungeonPlaceable(objectToInstantiate, targetRoom, location, deferConfiguration)
+            : null;
+    }
+}
+
+public static class FloodFillUtility
+{
+    private static readonly HashSet<IntVector2> s_filled = new HashSet<IntVector2>();
+
+    public static void PreprocessContiguousCells(RoomHandler room, IntVector2 startPosition, int wallTolerance = 0)
+    {
+        s_filled.Clear();
+        if (room == null) return;
+        for (int x = 0; x < room.area.dimensions.x; x++)
+            for (int y = 0; y < room.area.dimensions.y; y++)
+                s_filled.Add(room.area.basePosition + new IntVector2(x, y));
+    }
+
+    public static bool WasFilled(IntVector2 cell) { return s_filled.Contains(cell); }
+}
+
+// Builds the floor's tilemap; the stand-in has none to build.
+public class TK2DDungeonAssembler
+{
+    public IEnumerator ConstructTK2DDungeon(Dungeon d, tk2dTileMap map)
+    {
+        yield break;
+    }
+}
+
+// The mine-cart prefab source; the stand-in holds no prefabs.
+public static class RobotDave
+{
+    public static DungeonPlaceableBehaviour GetMineCartPrefab() { return null; }
+}
+
+// Marks a rigidbody's cells as blocked for pathfinding; the stand-in keeps no pathfinding grid.
+public static class PathBlocker
+{
+    public static void BlockRigidbody(SpeculativeRigidbody rigidbody, bool value) { }
 }

@@ -196,18 +196,15 @@ namespace Dungeonator
         public List<RoomHandler> rooms = new List<RoomHandler>();
         public RoomHandler Entrance;
         public RoomHandler Exit;
-        private int m_width;
-        private int m_height;
 
         public DungeonData(CellData[][] data)
         {
             cellData = data;
-            m_width = data.Length;
-            m_height = data.Length > 0 ? data[0].Length : 0;
         }
 
-        public int Width { get { return m_width; } }
-        public int Height { get { return m_height; } }
+        // The grid's size follows cellData, which runtime rooms resize.
+        public int Width { get { return cellData != null ? cellData.Length : 0; } }
+        public int Height { get { return cellData != null && cellData.Length > 0 && cellData[0] != null ? cellData[0].Length : 0; } }
 
         public CellData this[IntVector2 key]
         {
@@ -242,7 +239,7 @@ namespace Dungeonator
         }
 
         public bool CheckInBounds(IntVector2 pos) { return CheckInBounds(pos.x, pos.y); }
-        public bool CheckInBounds(int x, int y) { return x >= 0 && y >= 0 && x < m_width && y < m_height; }
+        public bool CheckInBounds(int x, int y) { return x >= 0 && y >= 0 && x < Width && y < Height; }
         public bool CheckInBoundsAndValid(IntVector2 pos) { return CheckInBoundsAndValid(pos.x, pos.y); }
         public bool CheckInBoundsAndValid(int x, int y) { return CheckInBounds(x, y) && cellData[x][y] != null; }
 
@@ -272,7 +269,10 @@ namespace Dungeonator
         public bool isFaceWallLower(int x, int y) { return false; }
         public bool isFaceWallHigher(int x, int y) { return false; }
 
-        public void Apply(TileIndices indices, TilemapDecoSettings decoSettings, tk2dTileMap tilemapRef) { }
+        public IEnumerator Apply(TileIndices indices, TilemapDecoSettings decoSettings, tk2dTileMap tilemapRef)
+        {
+            yield break;
+        }
 
         public void DistributeComplexSecretPuzzleItems(List<PickupObject> requiredObjects, RoomHandler puzzleRoom, bool preferSignatureEnemies = false, float chanceToSpawnInNormalRoom = 0f) { }
     }
@@ -304,7 +304,7 @@ namespace Dungeonator
             return InstantiateObject(targetRoom, location, out variant);
         }
 
-        public GameObject InstantiateObject(RoomHandler targetRoom, IntVector2 location, out int variantIndex, int forceVariant = -1, bool deferConfiguration = false)
+        public GameObject InstantiateObject(RoomHandler targetRoom, IntVector2 location, out int variantIndex, int forceVariant = -1, bool onlyInstantiateAIActors = false, bool deferConfiguration = false)
         {
             variantIndex = forceVariant >= 0 ? forceVariant : 0;
             if (variantIndex >= variantTiers.Count) return null;
@@ -392,26 +392,70 @@ namespace Dungeonator
             yield return null;
         }
 
-        private void PostDungeonGenerationCleanup() { }
+        private IEnumerator PostDungeonGenerationCleanup()
+        {
+            yield break;
+        }
 
+        // Runtime rooms: each new room is placed to the right of the current grid, which grows to hold it; the
+        // room is added to data.rooms and returned.
         public RoomHandler AddRuntimeRoom(IntVector2 dimensions, GameObject roomPrefab)
         {
-            return null;
+            IntVector2 basePosition = new IntVector2(data.Width, 0);
+            data.cellData = BraveUtility.MultidimensionalArrayResize(data.cellData, data.Width, data.Height,
+                Math.Max(data.Width, basePosition.x + dimensions.x), Math.Max(data.Height, basePosition.y + dimensions.y));
+            return AddRoom(new CellArea(basePosition, dimensions));
         }
 
         public RoomHandler AddRuntimeRoom(PrototypeDungeonRoom prototype, Action<RoomHandler> postProcessCellData = null, DungeonData.LightGenerationStyle lightStyle = DungeonData.LightGenerationStyle.STANDARD)
         {
-            return null;
+            if (prototype == null) return null;
+            IntVector2 dimensions = new IntVector2(prototype.Width, prototype.Height);
+            IntVector2 basePosition = new IntVector2(data.Width, 0);
+            data.cellData = BraveUtility.MultidimensionalArrayResize(data.cellData, data.Width, data.Height,
+                Math.Max(data.Width, basePosition.x + dimensions.x), Math.Max(data.Height, basePosition.y + dimensions.y));
+            RoomHandler room = AddRoom(new CellArea(basePosition, dimensions) { prototypeRoom = prototype });
+            if (postProcessCellData != null) postProcessCellData(room);
+            return room;
         }
 
+        // basePositions are relative to the cluster's origin, the grid's current width.
         public List<RoomHandler> AddRuntimeRoomCluster(List<PrototypeDungeonRoom> prototypes, List<IntVector2> basePositions, Action<List<RoomHandler>> postProcessCellData = null, DungeonData.LightGenerationStyle lightStyle = DungeonData.LightGenerationStyle.STANDARD)
         {
-            return new List<RoomHandler>();
+            int originX = data.Width;
+            int extentX = 0, extentY = 0;
+            for (int i = 0; i < prototypes.Count; i++)
+            {
+                extentX = Math.Max(extentX, basePositions[i].x + prototypes[i].Width);
+                extentY = Math.Max(extentY, basePositions[i].y + prototypes[i].Height);
+            }
+            data.cellData = BraveUtility.MultidimensionalArrayResize(data.cellData, data.Width, data.Height,
+                data.Width + extentX, Math.Max(data.Height, extentY));
+            List<RoomHandler> result = new List<RoomHandler>();
+            for (int i = 0; i < prototypes.Count; i++)
+            {
+                CellArea area = new CellArea(new IntVector2(originX + basePositions[i].x, basePositions[i].y),
+                    new IntVector2(prototypes[i].Width, prototypes[i].Height));
+                area.prototypeRoom = prototypes[i];
+                result.Add(AddRoom(area));
+            }
+            if (postProcessCellData != null) postProcessCellData(result);
+            return result;
         }
 
         public RoomHandler RuntimeDuplicateChunk(IntVector2 basePosition, IntVector2 dimensions, int tilemapExpansion, RoomHandler sourceRoom = null, bool ignoreOtherRoomCells = false)
         {
-            return null;
+            IntVector2 newBasePosition = new IntVector2(data.Width, 0);
+            data.cellData = BraveUtility.MultidimensionalArrayResize(data.cellData, data.Width, data.Height,
+                Math.Max(data.Width, newBasePosition.x + dimensions.x), Math.Max(data.Height, newBasePosition.y + dimensions.y));
+            return AddRoom(new CellArea(newBasePosition, dimensions));
+        }
+
+        private RoomHandler AddRoom(CellArea area)
+        {
+            RoomHandler room = new RoomHandler(area);
+            data.rooms.Add(room);
+            return room;
         }
     }
 

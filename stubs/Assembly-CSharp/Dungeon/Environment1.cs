@@ -159,9 +159,9 @@ public class BasicTrapController : DungeonPlaceableBehaviour
     public DamageMethod damageMethod;
     public bool damagesFlyingPlayers;
     public State m_state;
-    private float m_stateTimer;
-    private float m_triggerTimer;
-    private float m_disabledTimer;
+    public float m_stateTimer;
+    public float m_triggerTimer;
+    public float m_disabledTimer;
 
     protected State state
     {
@@ -203,8 +203,8 @@ public class BossLightHelper : BraveBehaviour
 
 public class BossStatueController : DungeonPlaceableBehaviour
 {
-    public GameObject landVfx;
-    public GameObject attackVfx;
+    public tk2dSpriteAnimator landVfx;
+    public tk2dSpriteAnimator attackVfx;
 }
 
 public class BossStatueDeathController : BraveBehaviour
@@ -217,7 +217,7 @@ public class BossStatueDeathController : BraveBehaviour
 
 public class BossStatuesIntroDoer : BraveBehaviour
 {
-    public List<GameObject> eyeVfx = new List<GameObject>();
+    public VFXPool eyeVfx;
     public bool IsIntroFinished;
 }
 

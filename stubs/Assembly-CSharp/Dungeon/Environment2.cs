@@ -53,6 +53,9 @@ public class ComplexSecretRoomTrigger : DungeonPlaceableBehaviour, IPlayerIntera
 
 public class CoopPastController : BraveBehaviour
 {
+    public Vector2 startingP1Position;
+    public Vector2 startingP2Position;
+
     private void Start() { }
 
     private IEnumerator HandleIntro()

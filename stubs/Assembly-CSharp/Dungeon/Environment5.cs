@@ -245,6 +245,12 @@ public class ShortcutElevatorController : DungeonPlaceableBehaviour
 
     private void CheckPlayerPositions() { }
 
+    public IEnumerator TriggerShortcut()
+    {
+        m_isDeparting = true;
+        yield return null;
+    }
+
     private void SetSherpaText(string key) { }
 
     public void UpdateFloorSprite(ShortcutDefinition currentShortcut) { }
@@ -272,7 +278,7 @@ public class SmashTentController : DungeonPlaceableBehaviour
     public TalkDoerLite DrSmash;
     public GameObject BottleSmashVFX;
     public Transform PlayerStandPoint;
-    public GameObject TableBottleSprite;
+    public tk2dBaseSprite TableBottleSprite;
     public bool IsProcessing;
     public bool HasSmashed;
 

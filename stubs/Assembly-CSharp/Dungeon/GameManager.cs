@@ -55,7 +55,7 @@ public class GameManager : BraveBehaviour
     public PlatformInterface platformInterface = new PlatformInterface();
     public string InjectedFlowPath;
     public List<string> ExtantShopTrackableGuids = new List<string>();
-    public float PierceDamageScaling = 1f;
+    public float[] PierceDamageScaling = new float[] { 1f };
     public Dungeon BestGenerationDungeonPrefab;
     public GameObject PlayerPrefabForNewGame { get; set; }
     public float COOP_ENEMY_HEALTH_MULTIPLIER = 1.4f;

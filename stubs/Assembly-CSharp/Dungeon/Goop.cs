@@ -65,7 +65,7 @@ public class GoopDefinition : UnityEngine.Object
 
 public class DeadlyDeadlyGoopManager : MonoBehaviour
 {
-    public class GoopPositionData
+    internal class GoopPositionData
     {
         public IntVector2 goopPosition;
         public bool IsOnFire;
@@ -77,7 +77,7 @@ public class DeadlyDeadlyGoopManager : MonoBehaviour
         public bool HasPlayedFireIntro;
         public bool HasPlayedFireOutro;
         public bool unfrozeLastFrame;
-        public bool hasBeenFrozen;
+        public int hasBeenFrozen;
         public float remainingLifespan;
         public float remainingFireTimer;
         public float remainingFreezeTimer;
@@ -98,7 +98,7 @@ public class DeadlyDeadlyGoopManager : MonoBehaviour
     private static readonly List<DeadlyDeadlyGoopManager> m_registeredManagers = new List<DeadlyDeadlyGoopManager>();
 
     public GoopDefinition goopDefinition;
-    public Dictionary<IntVector2, GoopPositionData> m_goopedCells = new Dictionary<IntVector2, GoopPositionData>();
+    internal Dictionary<IntVector2, GoopPositionData> m_goopedCells = new Dictionary<IntVector2, GoopPositionData>();
 
     public static DeadlyDeadlyGoopManager GetGoopManagerForGoopType(GoopDefinition goopDef)
     {

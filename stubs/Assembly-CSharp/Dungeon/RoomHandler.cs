@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using UnityEngine;
 
 namespace Dungeonator
@@ -41,8 +42,8 @@ namespace Dungeonator
         public bool RevealedOnMap;
         public bool WasEverSecretRoom;
         public bool IsShop;
-        public bool OverrideBossPedestalLocation;
-        public Chest ExtantEmergencyCrate;
+        public IntVector2? OverrideBossPedestalLocation;
+        public GameObject ExtantEmergencyCrate;
         public NPCSealState npcSealState;
         public bool IsLoopMember;
         public bool LoopIsUnidirectional;
@@ -122,6 +123,12 @@ namespace Dungeonator
 
         public void ResetEnemyHPPercentage() { }
 
+        public void AddDarkSoulsRoomResetDependency(RoomHandler room)
+        {
+            if (DarkSoulsRoomResetDependencies == null) DarkSoulsRoomResetDependencies = new List<RoomHandler>();
+            if (!DarkSoulsRoomResetDependencies.Contains(room)) DarkSoulsRoomResetDependencies.Add(room);
+        }
+
         public IPlayerInteractable GetNearestInteractable(Vector2 position, float maxDistance, PlayerController player)
         {
             return interactableObjects.Count > 0 ? interactableObjects[0] : null;
@@ -182,10 +189,7 @@ namespace Dungeonator
 
         public AIActor GetNearestEnemyInDirection(Vector2 position, Vector2 direction, float angleTolerance, ref float nearestDistance)
         {
-            float d;
-            AIActor result = GetNearestEnemy(position, out d);
-            nearestDistance = d;
-            return result;
+            return GetNearestEnemy(position, ref nearestDistance);
         }
 
         public bool ContainsPosition(IntVector2 pos)
@@ -239,7 +243,7 @@ namespace Dungeonator
             return activeEnemies != null && activeEnemies.Count > 0 ? activeEnemies[0] : null;
         }
 
-        public AIActor GetNearestEnemy(Vector2 position, out float nearestDistance, bool includeBosses = true, bool excludeDying = false)
+        public AIActor GetNearestEnemy(Vector2 position, ref float nearestDistance, bool includeBosses = true, bool excludeDying = false)
         {
             nearestDistance = float.MaxValue;
             AIActor best = null;
@@ -278,7 +282,7 @@ namespace Dungeonator
 
         public bool IsRegistered(IPlayerInteractable interactable) { return interactableObjects.Contains(interactable); }
 
-        public List<IPlayerInteractable> GetRoomInteractables() { return interactableObjects; }
+        public ReadOnlyCollection<IPlayerInteractable> GetRoomInteractables() { return interactableObjects.AsReadOnly(); }
 
         public void SealRoom() { m_isSealed = true; }
         public void UnsealRoom() { m_isSealed = false; }
@@ -370,7 +374,7 @@ namespace Dungeonator
                     }
                     else if (placed.nonenemyBehaviour != null)
                     {
-                        DungeonPlaceableBehaviour behaviour = placed.nonenemyBehaviour.GetComponent<DungeonPlaceableBehaviour>();
+                        DungeonPlaceableBehaviour behaviour = placed.nonenemyBehaviour;
                         if (behaviour != null && behaviour.GetComponent<AIActor>() != null) created = behaviour.InstantiateObjectOnlyActors(this, area.basePosition, false);
                         else if (behaviour != null) created = behaviour.InstantiateObject(this, area.basePosition, false);
                     }
@@ -393,6 +397,12 @@ namespace Dungeonator
 
         public IntVector2 GetCenteredVisibleClearSpot(int footprintX, int footprintY)
         {
+            return GetCenterCell();
+        }
+
+        public IntVector2 GetCenteredVisibleClearSpot(int footprintX, int footprintY, ref bool success, bool excludeWalls = false)
+        {
+            success = true;
             return GetCenterCell();
         }
 

@@ -66,7 +66,7 @@ public class PickupObject : BraveBehaviour
 
 public class PassiveItem : PickupObject
 {
-    public static Dictionary<Type, int> ActiveFlagItems = new Dictionary<Type, int>();
+    public static Dictionary<PlayerController, Dictionary<Type, int>> ActiveFlagItems = new Dictionary<PlayerController, Dictionary<Type, int>>();
     protected PlayerController m_owner;
     protected bool m_pickedUp;
     protected bool m_pickedUpThisRun;
@@ -83,13 +83,25 @@ public class PassiveItem : PickupObject
 
     public static bool IsFlagSetAtAll(Type flagType)
     {
-        int count;
-        return ActiveFlagItems.TryGetValue(flagType, out count) && count > 0;
+        if (ActiveFlagItems == null)
+        {
+            return false;
+        }
+        foreach (PlayerController player in ActiveFlagItems.Keys)
+        {
+            if (IsFlagSetForCharacter(player, flagType))
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     public static bool IsFlagSetForCharacter(PlayerController player, Type flagType)
     {
-        return IsFlagSetAtAll(flagType);
+        Dictionary<Type, int> flags;
+        int count;
+        return ActiveFlagItems != null && player != null && ActiveFlagItems.TryGetValue(player, out flags) && flags != null && flags.TryGetValue(flagType, out count) && count > 0;
     }
 
     public override void Pickup(PlayerController player)

@@ -507,6 +507,10 @@ public class SuperhotItem : PassiveItem
 {
     private void Update()
     {
+        if (m_pickedUp)
+        {
+            BraveTime.SetTimeScaleMultiplier(1f, gameObject);
+        }
     }
 }
 
@@ -546,6 +550,10 @@ public class TableFlipItem : PassiveItem
     }
 
     private void InternalForceBlank()
+    {
+    }
+
+    private void HandleTableFlocking(FlippableCover table)
     {
     }
 }
@@ -598,7 +606,7 @@ public class Bloodthirst : BraveBehaviour
 public class BloodthirstSettings
 {
     public int NumKillsAddedPerHealthGained;
-    public float NumKillsRequiredCap;
+    public int NumKillsRequiredCap;
     public float Radius;
     public float DamagePerSecond;
 }

@@ -141,3 +141,7 @@ public class ItemBlueprintItem : PassiveItem
         base.Pickup(player);
     }
 }
+
+public class BulletThatCanKillThePast : PickupObject
+{
+}

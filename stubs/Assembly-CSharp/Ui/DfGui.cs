@@ -345,7 +345,7 @@ public class dfControl : MonoBehaviour
         parent.controls.Insert(0, this);
     }
 
-    public void Focus()
+    public void Focus(bool allowScrolling = false)
     {
         if (!CanFocus) return;
         dfControl previous = dfGUIManager.ActiveControl;
@@ -596,6 +596,13 @@ public class dfTextbox : dfInteractiveBase
         selectionStart = selectionEnd = 0;
         cursorIndex = start;
         Invalidate();
+    }
+
+    public void SelectAll()
+    {
+        selectionStart = 0;
+        selectionEnd = text.Length;
+        cursorIndex = text.Length;
     }
 
     public void DeletePreviousChar()

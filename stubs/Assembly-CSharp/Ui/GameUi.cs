@@ -73,13 +73,14 @@ public class GameUIRoot : MonoBehaviour
         if (PauseMenuPanel != null) PauseMenuPanel.IsVisible = false;
     }
 
-    public void DisplayPlayerConversationOptions(PlayerController interactingPlayer, string[] responses)
+    public bool DisplayPlayerConversationOptions(PlayerController interactingPlayer, string[] responses)
     {
         m_displayingConversationBar = true;
         m_displayingPlayerConversationOptions = true;
         hasSelectedOption = false;
         selectedResponse = -1;
         StartCoroutine(HandlePlayerConversationResponse());
+        return true;
     }
 
     public bool GetPlayerConversationResponse(out int responseIndex)
@@ -192,6 +193,15 @@ public class UINotificationController : MonoBehaviour
     public enum NotificationColor { SILVER }
 
     public void DoCustomNotification(string header, string description, tk2dSpriteCollectionData collection, int spriteId, NotificationColor notifyColor = NotificationColor.SILVER, bool allowQueueing = false, bool forceSingleLine = false) { }
+
+    private int m_spiceCount;
+
+    // Reads the player's spice count (the read the plug-in rewrites).
+    private void SetupTexts()
+    {
+        PlayerController player = GameManager.Instance != null ? GameManager.Instance.PrimaryPlayer : null;
+        m_spiceCount = player != null ? player.spiceCount : 0;
+    }
 }
 
 public class GameUIItemController : MonoBehaviour

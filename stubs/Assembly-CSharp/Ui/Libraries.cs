@@ -155,6 +155,7 @@ namespace FullInspector { internal static class NamespaceAnchor { } }
 namespace FullSerializer { internal static class NamespaceAnchor { } }
 namespace tk2dRuntime.TileMap { internal static class NamespaceAnchor { } }
 namespace DaikonForge.Tween { internal static class NamespaceAnchor { } }
+namespace HutongGames.PlayMaker.Events { internal static class NamespaceAnchor { } }
 
 // Plays the audio events named on animation frames; the stand-in plays nothing.
 public class AudioAnimatorListener : BraveBehaviour

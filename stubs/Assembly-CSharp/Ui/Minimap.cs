@@ -41,9 +41,9 @@ public class Minimap : MonoBehaviour
 
     public void ToggleMinimap(bool fullscreen, bool fromSelectButton = false) { m_isFullscreen = fullscreen; }
 
-    public void RevealMinimapRoom(RoomHandler room, bool force = false, bool doBuild = true, bool isCurrentRoom = true)
+    public void RevealMinimapRoom(RoomHandler room, bool saveThisReveal = false, bool processForMinimap = true, bool drawLines = true)
     {
-        m_shouldBuildTilemap = doBuild;
+        m_shouldBuildTilemap = processForMinimap;
     }
 
     public void UpdateTeleporterIconForRoom(RoomHandler room) { }

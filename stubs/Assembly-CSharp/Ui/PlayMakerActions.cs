@@ -270,4 +270,21 @@ namespace HutongGames.PlayMaker.Actions
     {
         public override void OnEnter() { Finish(); }
     }
+
+    public class Teleport : FsmStateAction
+    {
+        public override void OnEnter() { Finish(); }
+    }
+
+    public class SetNpcVisibility : FsmStateAction
+    {
+        // Shows or hides the NPC's renderers.
+        public static void SetVisible(TalkDoerLite talkDoer, bool visible)
+        {
+            if (talkDoer == null) return;
+            foreach (Renderer renderer in talkDoer.GetComponentsInChildren<Renderer>(true)) renderer.enabled = visible;
+        }
+
+        public override void OnEnter() { Finish(); }
+    }
 }

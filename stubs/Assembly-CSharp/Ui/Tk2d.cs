@@ -344,7 +344,7 @@ public class tk2dSpriteAnimator : BraveBehaviour
     public bool alwaysUpdateOffscreen;
     public bool ignoreTimeScale;
     public float OverrideTimeScale = -1f;
-    public float maximumDeltaOneFrame;
+    public bool maximumDeltaOneFrame;
     public bool deferNextStartClip;
     public tk2dSpriteAnimator ChildAnimator;
 
@@ -643,9 +643,12 @@ public static class SpriteOutlineManager
         foreach (tk2dSprite outline in GetOutlineSprites(sprite)) outline.enabled = value;
     }
 
-    public static void ChangeOutlineLayer(tk2dBaseSprite sprite, int targetLayer)
+    public static int ChangeOutlineLayer(tk2dBaseSprite sprite, int targetLayer)
     {
-        foreach (tk2dSprite outline in GetOutlineSprites(sprite)) outline.gameObject.layer = targetLayer;
+        tk2dSprite[] outlines = GetOutlineSprites(sprite);
+        int previous = outlines.Length == 0 ? targetLayer : outlines[0].gameObject.layer;
+        foreach (tk2dSprite outline in outlines) outline.gameObject.layer = targetLayer;
+        return previous;
     }
 
     public static Material GetOutlineMaterial(tk2dBaseSprite sprite)
