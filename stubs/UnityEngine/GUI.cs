@@ -102,9 +102,11 @@ namespace UnityEngine
         public static void DragWindow() { }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { return scrollPosition; }
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) { return scrollPosition; }
         public static void EndScrollView() { }
 
         public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue) { return value; }
+        public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue, GUIStyle style) { return value; }
     }
 
     public static class GUILayout

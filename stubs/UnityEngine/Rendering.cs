@@ -62,6 +62,7 @@ namespace UnityEngine
         }
 
         public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         internal void StoreImage(byte[] data) { ImageData = data; }
     }
@@ -69,7 +70,7 @@ namespace UnityEngine
     public static class ImageConversion
     {
         // Keeps the encoded bytes; nothing is decoded.
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false)
         {
             if (tex == null || data == null) return false;
             tex.StoreImage(data);
@@ -130,6 +131,12 @@ namespace UnityEngine
                 s_ids[name] = id;
             }
             return id;
+        }
+
+        internal static string NameOfID(int id)
+        {
+            foreach (KeyValuePair<string, int> pair in s_ids) if (pair.Value == id) return pair.Key;
+            return "#" + id;
         }
 
         private static readonly Dictionary<string, object> s_globals = new Dictionary<string, object>();
@@ -233,6 +240,15 @@ namespace UnityEngine
         public Texture GetTexture(string propertyName) { return Get<Texture>(propertyName, null); }
         public void SetVector(string propertyName, Vector4 value) { m_values[propertyName] = value; }
         public Vector4 GetVector(string propertyName) { return Get(propertyName, Vector4.zero); }
+
+        // The id forms act on the property whose name Shader.PropertyToID gave that id.
+        public bool HasProperty(int nameID) { return HasProperty(Shader.NameOfID(nameID)); }
+        public void SetColor(int nameID, Color value) { SetColor(Shader.NameOfID(nameID), value); }
+        public Color GetColor(int nameID) { return GetColor(Shader.NameOfID(nameID)); }
+        public void SetFloat(int nameID, float value) { SetFloat(Shader.NameOfID(nameID), value); }
+        public float GetFloat(int nameID) { return GetFloat(Shader.NameOfID(nameID)); }
+        public void SetVector(int nameID, Vector4 value) { SetVector(Shader.NameOfID(nameID), value); }
+        public Vector4 GetVector(int nameID) { return GetVector(Shader.NameOfID(nameID)); }
 
         private T Get<T>(string propertyName, T fallback)
         {

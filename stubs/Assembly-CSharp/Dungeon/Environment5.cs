@@ -413,5 +413,5 @@ public class ZoneControlChallengeModifier : ChallengeModifier
 
     private void HandleBoxPop() { }
 
-    private void UpdateAnimation() { }
+    private void UpdateAnimation(tk2dSpriteAnimator animator, bool active) { }
 }

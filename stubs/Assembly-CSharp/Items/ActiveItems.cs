@@ -335,7 +335,7 @@ public class PaydayDrillItem : PlayerItem
 {
     public GameObject DrillVFXPrefab;
     public VFXPool DisappearDrillPoof;
-    public IntVector2 GenericFallbackCombatRoom;
+    public PrototypeDungeonRoom GenericFallbackCombatRoom;
     private static readonly string[] c_rewardRoomObjects = new string[0];
     private bool m_inEffect;
     private Vector3 m_baseChestOffset;
