@@ -23,7 +23,7 @@ namespace EtgMultiplayer
         // Bounded queue for native floor-load requests rejected before the party follows the host.
         // Each request is deferred to deferredFloorRequest[kind]; a newer request of the same kind
         // supersedes the older one and never grows the queue.
-        private readonly DeferredFloorRequest[] deferredFloorRequest;
+        private readonly DeferredFloorRequest[] deferredFloorRequest = new DeferredFloorRequest[3];
         // Queue accounting (see ConsumeDeferredFloorRequests / ClearDeferredFloorRequests).
         private long deferredFloorEnqueued;
         private long deferredFloorSuperseded;

@@ -23,8 +23,8 @@ namespace EtgMultiplayer
         private static readonly MethodInfo GunonDeathRoutine;
         private static readonly MethodInfo GunonEndingRoutine;
 
-        private readonly GunLightSource[] gunLightSources;
-        private readonly GunLightView[,] gunLightViews;
+        private readonly GunLightSource[] gunLightSources = { new GunLightSource(), new GunLightSource() };
+        private readonly GunLightView[,] gunLightViews = new GunLightView[4, 2];
         private readonly Dictionary<int, GunonReplayLease> gunonReplayLeases = new Dictionary<int, GunonReplayLease>();
         private readonly List<GunonReplayLease> gunonReplayFinished = new List<GunonReplayLease>();
         private readonly Dictionary<int, RemoteGunPresentation> remoteGunPresentations = new Dictionary<int, RemoteGunPresentation>();

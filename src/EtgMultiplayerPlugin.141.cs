@@ -23,7 +23,7 @@ namespace EtgMultiplayer
         /// </summary>
         private int lastDownSlot;
         private int heroSacrificeSlot;
-        private PlayerVitals localVitals;
+        private PlayerVitals localVitals = new PlayerVitals();
 
         private void ReplayHelicopterEffect(HelicopterDeathLease lease, HelicopterDeathWire.Record record, AIActor actor)
         {

@@ -41,7 +41,7 @@ namespace EtgMultiplayer
 
         private readonly Dictionary<uint, long> blankExecutionCounts = new Dictionary<uint, long>();
         private readonly List<uint> blankExecutionOrder = new List<uint>();
-        private readonly float[] blankServiceAt;
+        private readonly float[] blankServiceAt = new float[4];
         private readonly Dictionary<uint, PendingBlankRequest> blankPendingRequests = new Dictionary<uint, PendingBlankRequest>();
         private readonly List<PendingBlankReplay> pendingBlankReplays = new List<PendingBlankReplay>();
         private readonly ReliableStreamRegistry blankStreams = new ReliableStreamRegistry();

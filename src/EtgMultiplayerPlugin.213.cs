@@ -59,7 +59,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     /// </summary>
     byte lastSentIdentity = 255;
     Vector3 lastLocalPos = Vector3.zero;
-    readonly byte[] localPoseScratch = new byte[256];
+    readonly byte[] localPoseScratch = new byte[96];
 
 
     /// <summary>

@@ -35,8 +35,8 @@ namespace EtgMultiplayer
         private readonly List<uint> scratchPendingProjectileIds = new List<uint>();
         private readonly List<uint> scratchExpiredProjectileIds = new List<uint>();
         private readonly List<NetworkProjectile> scratchRemoteProjectileStates = new List<NetworkProjectile>();
-        private readonly byte[][] projectileChunks;
-        private readonly byte[][] packedProjectileChunks;
+        private readonly byte[][] projectileChunks = new byte[23][];
+        private readonly byte[][] packedProjectileChunks = new byte[(16 + 22 * 52) / 4 + 1][];
         private readonly Dictionary<string, AIActor> enemyTemplateCache = new Dictionary<string, AIActor>();
 
         /// <summary>

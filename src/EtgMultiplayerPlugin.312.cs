@@ -39,7 +39,7 @@ namespace EtgMultiplayer
         private readonly CoopSignalState coopSignals = new CoopSignalState();
         private int clientReadyAdvertisedFloor;
         private readonly Dictionary<int, uint> kickableKickAudioSeen = new Dictionary<int, uint>();
-        private readonly long[] poseRxBySlot;
+        private readonly long[] poseRxBySlot = new long[4];
         private readonly Dictionary<int, uint> playerItemPoofSeen = new Dictionary<int, uint>();
 
         private readonly List<SequentialPastEntry> hostSequentialPastQueue = new List<SequentialPastEntry>();
@@ -49,7 +49,7 @@ namespace EtgMultiplayer
         private string seqPastTransitionNextName;
         private string seqPastTransitionNextScene;
         private readonly Dictionary<PeerHandle, double> pendingInboundHandshakeAt = new Dictionary<PeerHandle, double>();
-        private readonly PoseBufferSlot poseReceiveBuffer;
+        private readonly PoseBufferSlot poseReceiveBuffer = new PoseBufferSlot(96);
 
         private void DrawSequentialPastTransition()
         {

@@ -35,9 +35,9 @@ namespace EtgMultiplayer
         /// talkingGunNextSample.
         /// </summary>
         private readonly Dictionary<Gun, EtgMultiplayerPlugin.TalkingGunSource> talkingGunSources = new Dictionary<Gun, EtgMultiplayerPlugin.TalkingGunSource>();
-        private readonly TalkingGunView[,] talkingGunViews; // 0 is player one/host; 1..3 are remote players
-        private readonly float[] talkingGunNextSample;
-        private readonly bool[] talkingGunSent;
+        private readonly TalkingGunView[,] talkingGunViews = new TalkingGunView[4, 2]; // 0 is player one/host; 1..3 are remote players
+        private readonly float[] talkingGunNextSample = new float[2];
+        private readonly bool[] talkingGunSent = new bool[2];
         private readonly HashSet<int> remoteTargetScratchLive = new HashSet<int>();
         private readonly List<int> remoteTargetScratchRetired = new List<int>();
         private readonly HashSet<RoomHandler> targetSelectionRooms = new HashSet<RoomHandler>();

@@ -49,7 +49,7 @@ namespace EtgMultiplayer
         readonly List<int> scratchGraceIds = new List<int>();
         readonly TombstoneLedger exactDeadEnemyIds = new TombstoneLedger();
         readonly Dictionary<int, string> deadEnemyGuids = new Dictionary<int, string>();
-        readonly PoseBufferSlot poseSendBuffer;
+        readonly PoseBufferSlot poseSendBuffer = new PoseBufferSlot(36 + 96);
 
         /// <summary>
         /// This destroys held actors outright, without queuing death visuals, and leaves both

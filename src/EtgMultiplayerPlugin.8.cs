@@ -292,7 +292,7 @@ namespace EtgMultiplayer
         /// </summary>
         private void ClearAuthoredAudioCapture()
         {
-            authoredAudioJournal.Invalidate();
+            if (authoredAudioJournal != null) authoredAudioJournal.Invalidate();
             authoredAudioJournal = new AuthoredAudioJournal<AuthoredAudioObservation>();
             if (authoredAudioObservations != null) System.Array.Clear(authoredAudioObservations, 0, authoredAudioObservations.Length);
             authoredAudioObservationHead = authoredAudioObservationCount = 0;

@@ -171,7 +171,7 @@ namespace EtgMultiplayer
         private Dictionary<HealthHaver, GameUIBossHealthController> bossBarHealth = new Dictionary<HealthHaver, GameUIBossHealthController>();
         private int bossBarRegisters;
         private RoomHandler bossBarRoom;
-        private string bossBarSignature;
+        private string bossBarSignature = "";
         private int bossBarUpdates;
         private bool bossCombatViewAppliedLockToRoom;
         private float bossCombatViewAppliedZoom;

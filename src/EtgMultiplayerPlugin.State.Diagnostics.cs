@@ -208,9 +208,9 @@ namespace EtgMultiplayer
         private double perfAppliedMaxMs;
         private int perfAppliedSamples;
         private double perfAppliedWindowMaxMs;
-        private string perfAppliedWindowWorstPhase;
+        private string perfAppliedWindowWorstPhase = "";
         private double perfAppliedWorstMs;
-        private string perfAppliedWorstPhase;
+        private string perfAppliedWorstPhase = "";
         private float perfBurstLogAt;
         private bool perfCpuBaselineValid;
         private long[] perfDangerSpawnHistogram = new long[96];
@@ -271,14 +271,14 @@ namespace EtgMultiplayer
         private Dictionary<Guid, StatsEquipmentTransfer> statsEquipment = new Dictionary<Guid, StatsEquipmentTransfer>();
         private Dictionary<Guid, int> statsEquipmentPages = new Dictionary<Guid, int>();
         private int statsFloor;
-        private float[] statsLastSent;
+        private float[] statsLastSent = new float[21];
         private List<int> statsMirrorScratch = new List<int>();
         private int statsNonFinite;
         private long statsRejected;
         private Dictionary<int, Peer> statsReportOwners = new Dictionary<int, Peer>();
         private int statsReportsSent;
         private int statsResendsQueued;
-        private float[] statsScratch;
+        private float[] statsScratch = new float[21];
         private int statsSelfDrift;
         private int statsSendSkipped;
         private float statsSendTimer;

@@ -617,7 +617,7 @@ namespace EtgMultiplayer
         private static NativeCorpseScope nativeCorpseScope = new NativeCorpseScope();
 
         // EtgMultiplayerPlugin.Players.cs
-        private ScopeRect[] enemyScopeViewports;
+        private ScopeRect[] enemyScopeViewports = new ScopeRect[4];
         private string enemyVfxLastSummary;
         private float enemyVfxSummaryAt;
         private static EnemyViewportScope enemyViewportScope = new EnemyViewportScope();

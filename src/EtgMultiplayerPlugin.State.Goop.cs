@@ -281,7 +281,7 @@ namespace EtgMultiplayer
         private int goopBaselineTransfersSuspended;
         private int goopBaselineUnknownLogged;
         private int goopChunkDuplicateParts;
-        private string goopChunkGuardSample;
+        private string goopChunkGuardSample = "";
         private int goopChunkHandlerSeen;
         private int goopChunkPartCountMismatch;
         private int goopChunkPartIndexReject;
@@ -296,7 +296,7 @@ namespace EtgMultiplayer
         private long goopBaselineClaimDefinitionTables;
         private bool[] goopBaselineClaimDefinitionValid;
         private float goopBaselineClaimFirstWriteAt;
-        private string goopBaselineClaimHoleSample;
+        private string goopBaselineClaimHoleSample = "";
         private int goopBaselineClaimHolesLogged;
         private uint goopBaselineClaimId;
         private float goopBaselineClaimLastWriteAt;
@@ -325,7 +325,7 @@ namespace EtgMultiplayer
         private int goopBaselineCoverReads;
         private long goopBaselineFinalCells;
         private long goopBaselineFinalEmpty;
-        private string goopBaselineFinalSample;
+        private string goopBaselineFinalSample = "";
         private int goopBaselineInstallDrainPeak;
         private int goopBaselineInstalledCells;
         private int goopBaselineInstalls;
@@ -356,7 +356,7 @@ namespace EtgMultiplayer
         private int goopBaselineTickDrainCells;
         private int goopBaselineVerifyCells;
         private int goopBaselineVerifyEmptyBatches;
-        private string goopBaselineVerifySample;
+        private string goopBaselineVerifySample = "";
         private bool goopBaselineWarmupAttempted;
         private bool goopBaselineWarmupConversionsDone;
         private bool goopBaselineWarmupDone;

@@ -382,7 +382,7 @@ namespace EtgMultiplayer
         private float incomePersistAt;
         private int incomePersistAttempts;
         private bool incomePersistPending;
-        private RecoveryFileWriter.Write incomeRecoveryWrite = new RecoveryFileWriter.Write();
+        private RecoveryFileWriter.Write incomeRecoveryWrite;
 
         // EtgMultiplayerPlugin.310.cs
         private Dictionary<int, SellPickupPresentation> sellPickupPresentations = new Dictionary<int, SellPickupPresentation>();

@@ -160,7 +160,7 @@ namespace EtgMultiplayer
         private float playerImpactDiagnosticAt;
         private int playerImpactEmitterCursor;
         private int playerImpactEmitterPoolExhausted;
-        private GameObject[] playerImpactEmitters;
+        private GameObject[] playerImpactEmitters = new GameObject[8];
         private bool playerImpactEmittersAttempted;
         private int playerImpactFrameDrops;
         private ushort playerImpactGeneration;
@@ -465,7 +465,7 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.267.cs
         private int meshBudgetDeferrals;
-        private SteamSocketSend[] meshChunkSends;
+        private SteamSocketSend[] meshChunkSends = new SteamSocketSend[CompatBeamMeshWire.MaxChunks];
         private int meshChunksSent;
         private long meshDirtyLatencyMsMax;
         private int meshFrameBytesMax;
@@ -540,7 +540,7 @@ namespace EtgMultiplayer
         private HashSet<Projectile> queuedPlayerShotCaptures = new HashSet<Projectile>();
 
         // EtgMultiplayerPlugin.271.cs
-        private byte[] playerShotBatchBuffer;
+        private byte[] playerShotBatchBuffer = new byte[24 + 20 * 52];
         private List<PlayerShotProductionEntry> playerShotBatchScratch = new List<PlayerShotProductionEntry>();
         private List<uint> playerShotEndScratch = new List<uint>();
         private List<PlayerShot> playerShotLocalScratch = new List<PlayerShot>();
@@ -557,14 +557,14 @@ namespace EtgMultiplayer
         private int playerShotModelKeepalives;
         private long playerShotModelScanTicks;
         private int playerShotModelWarmups;
-        private byte[] playerShotPreviousBatchBuffer;
+        private byte[] playerShotPreviousBatchBuffer = new byte[24 + 20 * 52];
         private bool playerShotProductionActive;
         private int playerShotProductionSendFailures;
         private float playerShotProductionTickAt;
         private int playerShotProductionWouldBlock;
         private static long playerShotRangeUncapped;
         private List<PlayerShotProductionTarget> playerShotTargetScratch = new List<PlayerShotProductionTarget>();
-        private uint[] playerShotVersionScratch;
+        private uint[] playerShotVersionScratch = new uint[EnemyBeamHoldLogLineCap];
         private List<PlayerShotProductionEntry> playerShotWindowScratch = new List<PlayerShotProductionEntry>();
         private Stack<PlayerShot> teammateShotPool = new Stack<PlayerShot>();
         private int teammateShotPoolHits;
@@ -671,7 +671,7 @@ namespace EtgMultiplayer
         private int scarfMeshSendFailed;
         private int scarfMeshSendNotConnected;
         private int scarfMeshSent;
-        private float[] scarfMeshVertices;
+        private float[] scarfMeshVertices = new float[60];
         private static int scopeDepth;
         private static int scopeDepthMax;
 

@@ -258,7 +258,7 @@ namespace EtgMultiplayer
         // EtgMultiplayerPlugin.214.cs
         private int broadcastPeerSends;
         private int broadcastPeerSkips;
-        private SteamSocketSend[] broadcastSends;
+        private SteamSocketSend[] broadcastSends = new SteamSocketSend[4];
         private bool broadcastSkipLogged;
         private StateFrameCoalescer.BatchCompletionCallback cachedCoalesceBatchComplete;
         private StateFrameCoalescer.SliceSendCallback cachedCoalesceSingleSend;
@@ -377,7 +377,7 @@ namespace EtgMultiplayer
         // EtgMultiplayerPlugin.293.cs
         private bool clientRecoveryDirty;
         private int clientRecoveryRestores;
-        private RecoveryFileWriter.Write clientRecoveryWrite = new RecoveryFileWriter.Write();
+        private RecoveryFileWriter.Write clientRecoveryWrite;
         private int clientRecoveryWrites;
         private byte[] pendingRecoveryHandshakePacket;
         private PeerHandle pendingRecoveryHandshakePeer;

@@ -205,7 +205,7 @@ namespace EtgMultiplayer
         private float steamAvailabilityRetryAt;
         private bool steamBridgeInstalled;
         private float steamClientEnterAt;
-        private string steamColdStartLobby;
+        private string steamColdStartLobby = "";
         private bool steamColdStartQueued;
         private string steamContentHash;
         private int steamEnterResults;
@@ -219,7 +219,7 @@ namespace EtgMultiplayer
         private float steamMembershipRefreshAt;
         private Dictionary<ulong, string> steamMembershipSnapshot = new Dictionary<ulong, string>();
         private float steamNextStatusAt;
-        private string steamNotice;
+        private string steamNotice = "";
         private string steamNoticeShownFor;
         private float steamNoticeUntil;
         private int steamOperation;
@@ -253,7 +253,7 @@ namespace EtgMultiplayer
         private SteamParticipantBindings steamParticipantBindings = new SteamParticipantBindings();
         private bool steamProbeDone;
         private List<string> steamProbeLines = new List<string>();
-        private string steamProbeLobby;
+        private string steamProbeLobby = "";
         private string steamProbeStage;
         private int steamProbeStep;
         private float steamProbeTimer;
@@ -274,14 +274,14 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.330.cs
         private float directoryCompletedAt;
-        private string directoryCompletedClock;
+        private string directoryCompletedClock = "";
         private Callback<LobbyDataUpdate_t> directoryDataUpdate;
         private float directoryDeadline;
         private int directoryFailureCount;
         private int directoryGeneration;
         private List<SteamRoomListing> directoryIncoming = new List<SteamRoomListing>();
         private float directoryJoinDeadline;
-        private string directoryJoinTarget;
+        private string directoryJoinTarget = "";
         private SteamDirectoryLocations directoryLocations = new SteamDirectoryLocations();
         private float directoryMarkerAt;
         private bool directoryNearby;

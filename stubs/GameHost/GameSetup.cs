@@ -1,5 +1,6 @@
 // The start: the least game state a run needs (a GameManager whose dungeon has one room, one local
-// PlayerController in that room, and the game's SteamManager), made from the game stand-in's types.
+// PlayerController in that room, the game's SteamManager, and content databases holding one enemy and
+// one gun), made from the game stand-in's types.
 using Dungeonator;
 using UnityEngine;
 
@@ -27,10 +28,18 @@ namespace EtgmGameHost
             body.transform.position = new Vector3(RoomCells / 2f, RoomCells / 2f, 0f);
             body.AddComponent<HealthHaver>();
             PlayerController player = body.AddComponent<PlayerController>();
+            player.stats = body.AddComponent<PlayerStats>();
             player.PlayerIDX = 0;
             player.IsPrimaryPlayer = true;
             player.CurrentRoom = room;
             manager.PrimaryPlayer = player;
+
+            EnemyDatabase enemies = new EnemyDatabase();
+            enemies.Entries.Add(new EnemyDatabaseEntry { myGuid = "00000000000000000000000000000001", name = "Enemy" });
+            EnemyDatabase.Instance = enemies;
+            Gun gun = new GameObject("Gun").AddComponent<Gun>();
+            gun.PickupObjectId = 0;
+            PickupObjectDatabase.Instance.Objects.Add(gun);
         }
     }
 }

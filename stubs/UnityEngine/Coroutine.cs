@@ -10,9 +10,9 @@ namespace UnityEngine
 
     public sealed class WaitForSeconds : YieldInstruction
     {
-        internal readonly float m_seconds;
+        internal readonly float m_Seconds;
 
-        public WaitForSeconds(float seconds) { m_seconds = seconds; }
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction
@@ -107,7 +107,7 @@ namespace UnityEngine
                     m_stack.Push(nested);
                     continue;
                 }
-                if (current is WaitForSeconds wait) m_waitUntil = Time.time + wait.m_seconds;
+                if (current is WaitForSeconds wait) m_waitUntil = Time.time + wait.m_Seconds;
                 else if (current is WaitForEndOfFrame) m_waitEndOfFrame = true;
                 else if (current is Coroutine other && !other.Done) m_waitFor = other;
                 return;

@@ -22,14 +22,14 @@ public class AIAnimator : BraveBehaviour
 
     public float CurrentClipProgress;
     public AIAnimator ChildAnimator;
-    public List<AIAnimator.NamedVFXPool> OtherVFX;
+    public List<AIAnimator.NamedVFXPool> OtherVFX = new List<AIAnimator.NamedVFXPool>();
     public bool LockFacingDirection { get; set; }
     public float FacingDirection { get; set; }
     public bool EndAnimationIf(string name) { return false; }
     public bool IsPlaying(string name) { return default(bool); }
     public bool HasDirectionalAnimation(string arg0) { return default(bool); }
     public bool IsIdle() { return default(bool); }
-    public List<AIAnimator.NamedDirectionalAnimation> OtherAnimations;
+    public List<AIAnimator.NamedDirectionalAnimation> OtherAnimations = new List<AIAnimator.NamedDirectionalAnimation>();
     public string OverrideIdleAnimation { get; set; }
     public string OverrideMoveAnimation { get; set; }
     public void PlayVfx(string name, Vector2? sourceNormal = null, Vector2? sourceVelocity = null, Vector2? position = null) { }
@@ -71,7 +71,7 @@ public class AIShooter : BraveBehaviour
 
     public Vector3 attachPointCachedPosition;
     public Vector3 attachPointCachedFlippedPosition;
-    public List<PlayerHandController> m_attachedHands;
+    public List<PlayerHandController> m_attachedHands = new List<PlayerHandController>();
 }
 
 public class AIBulletBank : BraveBehaviour
@@ -86,7 +86,7 @@ public class AIBulletBank : BraveBehaviour
         public string AudioSwitch;
     }
 
-    public List<AIBulletBank.Entry> Bullets;
+    public List<AIBulletBank.Entry> Bullets = new List<AIBulletBank.Entry>();
     public SpeculativeRigidbody FixedPlayerRigidbody;
     public Animation GetUnityAnimation() { return default(Animation); }
     public event Action<Projectile> OnProjectileCreated;
@@ -138,11 +138,11 @@ public class BehaviorSpeculator : BraveBehaviour
 {
     public bool IsStunned;
     public void UpdateStun(float stunSeconds) { }
-    public List<BehaviorBase> OverrideBehaviors;
-    public List<BehaviorBase> TargetBehaviors;
-    public List<BehaviorBase> MovementBehaviors;
+    public List<BehaviorBase> OverrideBehaviors = new List<BehaviorBase>();
+    public List<BehaviorBase> TargetBehaviors = new List<BehaviorBase>();
+    public List<BehaviorBase> MovementBehaviors = new List<BehaviorBase>();
     public List<AttackBehaviorBase> AttackBehaviors = new List<AttackBehaviorBase>();
-    public List<BehaviorBase> OtherBehaviors;
+    public List<BehaviorBase> OtherBehaviors = new List<BehaviorBase>();
     public void Interrupt() { }
     public void RefreshBehaviors() { }
     public void InterruptAndDisable() { }
@@ -293,7 +293,7 @@ public class SpectreTeleportBehavior : BasicAttackBehavior
 
 
 
-    public List<AIAnimator> HauntCopies;
+    public List<AIAnimator> HauntCopies = new List<AIAnimator>();
     public ShadowSupport shadowSupport;
     public enum ShadowSupport
     {
@@ -319,7 +319,7 @@ public class ZeldaChargeBehavior : BasicAttackBehavior
 
     public float m_primeAnimTime;
     public Vector2? m_chargeDir;
-    public void BeginState() { }
+    public void BeginState(ChargeState state) { State = state; }
 
     public enum ChargeState
     {
@@ -375,6 +375,7 @@ public class BalloonAttachmentDoer : BraveBehaviour
 
 public class SimpleTurretController : BraveBehaviour
 {
+    private void Update() { }
     public Dungeonator.RoomHandler m_parentRoom;
     public bool m_active;
 
@@ -514,6 +515,7 @@ public class BulletBroRepositionBehavior : BasicAttackBehavior
 
 public class TargetEnemiesBehavior : BehaviorBase
 {
+    public override BehaviorResult Update() { return base.Update(); }
 }
 
 public class SequentialAttackBehaviorGroup : AttackBehaviorBase, IAttackBehaviorGroup
@@ -569,6 +571,7 @@ public class ShardCluster
 
 public class UnlockPlayableBulletManBehavior : BehaviorBase
 {
+    public override BehaviorResult Update() { return base.Update(); }
 }
 
 public class WolfCompanionAttackBehavior : AttackBehaviorBase
@@ -586,10 +589,12 @@ public class WolfCompanionAttackBehavior : AttackBehaviorBase
 
 public class CompanionShootsRadialBurstBehavior : AttackBehaviorBase
 {
+    public override BehaviorResult Update() { return base.Update(); }
 }
 
 public class CompanionRadialBurstBehavior : AttackBehaviorBase
 {
+    public override BehaviorResult Update() { return base.Update(); }
 }
 
 public class BreakableShieldController : BraveBehaviour
@@ -607,5 +612,5 @@ public class PortableTurretController : BraveBehaviour
 
 public class CharacterAnimationRandomizer : BraveBehaviour
 {
-    public List<tk2dSpriteAnimation> AnimationLibraries;
+    public List<tk2dSpriteAnimation> AnimationLibraries = new List<tk2dSpriteAnimation>();
 }

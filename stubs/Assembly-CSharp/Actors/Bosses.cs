@@ -95,7 +95,7 @@ public class HighPriestIntroDoer : SpecificIntroDoer
 
 public class MegalichIntroDoer : SpecificIntroDoer
 {
-    public void BlockPitTiles() { }
+    public void BlockPitTiles(bool value) { }
     private bool m_isFinished;
     public void EndIntro() { m_isFinished = true; }
 }
@@ -113,7 +113,7 @@ public class GatlingGullOutroDoer : BraveBehaviour
 
     public GameObject CrowVFX;
 
-    private List<GatlingGullCrowController> m_extantCrows;
+    private List<GatlingGullCrowController> m_extantCrows = new List<GatlingGullCrowController>();
 }
 
 public class PotFairyEngageDoer : BraveBehaviour
@@ -153,7 +153,7 @@ public class BashelliskDeathController : BraveBehaviour
 
 public class BashelliskHeadController : BashelliskSegment
 {
-    public List<BashelliskSegment> Body;
+    public List<BashelliskSegment> Body = new List<BashelliskSegment>();
 
     public List<BashelliskBodyController> segmentPrefabs = new List<BashelliskBodyController>();
 }
@@ -237,7 +237,7 @@ public class DemonFaceController : BraveBehaviour
 
     public void HitWithWater() { }
     public bool m_hasDrunkDeeplyFromTheSweetSweetWaters;
-    public List<PlayerController> m_containedPlayers;
+    public List<PlayerController> m_containedPlayers = new List<PlayerController>();
     public void HandleEjection(PlayerController arg0, bool arg1) { }
     public virtual void Start() { }
     public void HandleTrigger(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData)
@@ -304,7 +304,7 @@ public class HelicopterDeathController : BraveBehaviour
     public GameObject bigExplosionVfx;
 
     public void OnBossDeath(Vector2 arg0) { }
-    public void HandleBossDeath() { }
+    public IEnumerator HandleBossDeath() { yield break; }
     public IEnumerator HandleLittleExplosionsCR() { yield break; }
     public IEnumerator HandleBigExplosionsCR() { yield break; }
     public IEnumerator SinkCR() { yield break; }
@@ -484,7 +484,7 @@ public class LichDeathController : BraveBehaviour
 
 public class InfinilichIntroDoer : SpecificIntroDoer
 {
-    public void ModifyWorld() { }
+    public void ModifyWorld(bool value) { }
     private bool m_isFinished;
     public void EndIntro() { m_isFinished = true; }
 }
@@ -503,13 +503,13 @@ public class AdvancedDraGunIntroDoer : SpecificIntroDoer
 
 public class GunonDeathController : BraveBehaviour
 {
-    public void HandleBossDeath() { }
+    public IEnumerator HandleBossDeath() { yield break; }
     public void OnBossDeath() { }
 }
 
 public class DraGunThirdEyeController : BraveBehaviour
 {
-    public List<ParticleSystem> particleSystems;
+    public List<ParticleSystem> particleSystems = new List<ParticleSystem>();
 }
 
 public class DraGunKnifeController : BraveBehaviour
@@ -588,7 +588,7 @@ public class HellDraggerArbitrary : BraveBehaviour
 
 public class DragunCracktonMap : BraveBehaviour
 {
-    public List<Texture> crackSprites;
+    public List<Texture> crackSprites = new List<Texture>();
 }
 
 public class CoalGuyController : BraveBehaviour

@@ -7,6 +7,9 @@ using UnityEngine;
 
 public class BraveBehaviour : MonoBehaviour
 {
+    // The game's own transform accessor (the replica statue transpiler matches BraveBehaviour.get_transform).
+    public new Transform transform { get { return base.transform; } }
+
     private T Find<T>(ref T cache) where T : class
     {
         if ((cache as UnityEngine.Object) == null) cache = GetComponent<T>();
@@ -70,7 +73,7 @@ public abstract class GameActor : BraveBehaviour
     public Gun CurrentGun;
     public bool IsFlying { get; set; }
     public GameObject PlayEffectOnActor(GameObject effect, Vector3 offset, bool attached = true, bool alreadyMiddleCenter = false, bool useHitbox = false) { return default(GameObject); }
-    public List<MovingPlatform> SupportingPlatforms;
+    public List<MovingPlatform> SupportingPlatforms = new List<MovingPlatform>();
     public float FacingDirection;
     public bool StealthDeath;
     public void ApplyEffect(GameActorEffect effect, float sourcePartialAmount = 1f, Projectile sourceProjectile = null)
@@ -131,8 +134,8 @@ public class PlayerController : GameActor
     public bool IsFalling;
     public DodgeRollState CurrentRollState;
     public bool HasActiveBonusSynergy(CustomSynergyType numberTwoSynergy, bool arg1 = default(bool)) { return default(bool); }
-    public List<PassiveItem> passiveItems;
-    public List<PlayerItem> activeItems;
+    public List<PassiveItem> passiveItems = new List<PassiveItem>();
+    public List<PlayerItem> activeItems = new List<PlayerItem>();
     public Gun CurrentSecondaryGun;
     public GunInventory inventory;
     public PlayableCharacters characterIdentity;
@@ -142,7 +145,7 @@ public class PlayerController : GameActor
     public GameObject CustomDodgeRollEffect;
     public void ProcessHandAttachment() { }
     public void ClearOverrideShader() { }
-    public List<AIActor> companions;
+    public List<AIActor> companions = new List<AIActor>();
     public void ClearInputOverride(string recoveryInput) { }
     public bool usingForcedInput;
     public bool DodgeRollIsBlink;
@@ -156,7 +159,7 @@ public class PlayerController : GameActor
     public float RealtimeEnteredCurrentRoom;
     public void SetInputOverride(string recoveryInput) { }
     public bool HealthAndArmorSwapped;
-    public List<PickupObject> additionalItems;
+    public List<PickupObject> additionalItems = new List<PickupObject>();
     public int PlayerIDX;
     public bool IsInputOverridden;
     public void DidUnstealthyAction() { }
@@ -198,7 +201,7 @@ public class PlayerController : GameActor
     public PlayerHandController secondaryHand;
     public bool IsVisible;
     public bool LastFollowerVisibilityState;
-    public void DoSpinfallSpawn(float arg0) { }
+    public void DoSpinfallSpawn(float invisibleDelay) { }
     public bool InExitCell;
     public void TeleportToPoint(Vector2 landing, bool arg1) { }
     public int DeathsThisRun;
@@ -225,12 +228,12 @@ public class PlayerController : GameActor
     public int Blanks;
     public bool IsUsingAlternateCostume;
     public bool IsPetting { get; set; }
-    public List<StatModifier> ownerlessStatModifiers;
+    public List<StatModifier> ownerlessStatModifiers = new List<StatModifier>();
     public MineCartController currentMineCart;
     public bool ZeroVelocityThisFrame;
     public bool FallingProhibited;
     public void AttemptTeleportToRoom(Dungeonator.RoomHandler target, bool arg1, bool arg2) { }
-    public List<int> ActiveExtraSynergies;
+    public List<int> ActiveExtraSynergies = new List<int>();
     public void ClearDeadFlags() { }
     public void ApplyRollDamage(AIActor actor) { }
 
@@ -255,7 +258,7 @@ public class PlayerController : GameActor
     public int spiceCount;
     public bool m_usesRandomStartingEquipment;
     public void OnRoomCleared() { }
-    public List<PlayerOrbitalFollower> trailOrbitals;
+    public List<PlayerOrbitalFollower> trailOrbitals = new List<PlayerOrbitalFollower>();
     public void ToggleFollowerRenderers(bool arg0) { }
     public void WarpToPointAndBringCoopPartner(Vector2 destination, bool poof, bool followers) { }
     public bool HasTakenDamageThisRun;
@@ -297,7 +300,7 @@ public class PlayerController : GameActor
 
     public void RespawnInPreviousRoom(bool arg0, PlayerController.EscapeSealedRoomStyle gRIPMASTER_BANISH, bool arg2, Dungeonator.RoomHandler destination) { }
     public void ToggleRenderer(bool arg0, string arg1) { }
-    public List<IPlayerOrbital> orbitals;
+    public List<IPlayerOrbital> orbitals = new List<IPlayerOrbital>();
 
     public void HandlePlayerInput()
     {
@@ -338,7 +341,7 @@ public class PlayerController : GameActor
         if (dustups != null) dustups.InstantiateDodgeDustup(direction, transform.position);
     }
     public void ForceBlank() { }
-    public DebrisObject DropActiveItem() { return default(DebrisObject); }
+    public DebrisObject DropActiveItem(PlayerItem item) { return default(DebrisObject); }
     public void ResurrectFromChest() { }
     public IEnumerator HandleCloneEffect()
     {
@@ -431,7 +434,7 @@ public class PlayerController : GameActor
     public OverridableBool ImmuneToPits;
     private DodgeRollState m_dodgeRollState;
     private int m_currentDodgeRollDepth;
-    private List<IPlayerInteractable> m_leapInteractables;
+    private List<IPlayerInteractable> m_leapInteractables = new List<IPlayerInteractable>();
     private bool m_interruptingPitRespawn;
     public void HandleCloneItem() { }
     public void UseItem() { }
@@ -494,7 +497,7 @@ public class AIActor : GameActor
     public Vector2 OverridePathVelocity;
     public bool IsBlackPhantom;
     public Color CurrentOverrideColor;
-    public List<string> m_overrideColorSources;
+    public List<string> m_overrideColorSources = new List<string>();
     public bool OverrideColorOverridden;
     public bool HasBeenEngaged { get; set; }
     public string EnemyGuid;
@@ -589,8 +592,13 @@ public class AIActor : GameActor
 
     public Vector2 WorldCenter;
 
-    public void HandleAnimationEvent(tk2dSpriteAnimator arg0, tk2dSpriteAnimationClip arg1, int arg2) { }
-    public void CheckTableRaycast() { }
+    public void HandleAnimationEvent(tk2dSpriteAnimator arg0, tk2dSpriteAnimationClip arg1, int arg2)
+    {
+        // The frame's audio event: the one PostEvent call site the plug-in's authored-audio rewrite finds.
+        tk2dSpriteAnimationFrame frame = arg1 == null || arg1.frames == null || arg2 < 0 || arg2 >= arg1.frames.Length ? null : arg1.frames[arg2];
+        if (frame != null && !string.IsNullOrEmpty(frame.eventAudio)) AkSoundEngine.PostEvent(frame.eventAudio, gameObject);
+    }
+    private bool CheckTableRaycast(SpeculativeRigidbody myRigidbody, SpeculativeRigidbody otherRigidbody) { return false; }
     public void ForceDeath(Vector2 finalDamageDirection, bool allowCorpse) { }
     protected virtual void OnEnable() { }
     private void HandleRewards()
@@ -641,7 +649,7 @@ public class HealthHaver : BraveBehaviour
     public bool IsAlive;
     public bool IsBoss;
     public void ForceSetCurrentHealth(float health) { }
-    public List<tk2dBaseSprite> bodySprites;
+    public List<tk2dBaseSprite> bodySprites = new List<tk2dBaseSprite>();
     public bool persistsOnDeath;
     public event Action<Vector2> OnPreDeath;
     public void ApplyDamage(float damage, Vector2 direction, string sourceName, CoreDamageTypes damageTypes, DamageCategory damageCategory, bool ignoreInvulnerabilityFrames, PixelCollider hitPixelCollider = default(PixelCollider), bool ignoreDamageCaps = default(bool)) { }
@@ -674,7 +682,7 @@ public class HealthHaver : BraveBehaviour
     public void SetHealthMaximum(float targetValue, float? amountOfHealthToGain = null, bool keepHealthPercentage = false) { }
 
     public bool NextDamageIgnoresArmor;
-    public Dictionary<PixelCollider, tk2dBaseSprite> m_independentDamageFlashers;
+    public Dictionary<PixelCollider, tk2dBaseSprite> m_independentDamageFlashers = new Dictionary<PixelCollider, tk2dBaseSprite>();
     public void FinalizeDeath() { }
     public void Die(Vector2 finalDamageDirection)
     {
@@ -692,7 +700,7 @@ public class HealthHaver : BraveBehaviour
 
 public class SpeculativeRigidbody : BraveBehaviour
 {
-    public List<PixelCollider> PixelColliders;
+    public List<PixelCollider> PixelColliders = new List<PixelCollider>();
     public Vector2 UnitBottomLeft;
     public Vector2 UnitTopRight;
     public Vector2 UnitCenter { get; set; }
@@ -845,7 +853,7 @@ public class ActiveKnockbackData
 public class PlayerStats : BraveBehaviour
 {
     public static int GetTotalCurse() { return default(int); }
-    public List<float> StatValues;
+    public List<float> StatValues = new List<float>();
 
     public enum StatType
     {
@@ -999,7 +1007,7 @@ public class ScarfAttachmentDoer : BraveBehaviour
 
 public class PhysicsEngine : MonoBehaviour
 {
-    public static PhysicsEngine Instance;
+    public static PhysicsEngine Instance { get; set; }
     public static bool HasInstance { get { return Instance != null; } }
     public static IntVector2 UnitToPixel(Vector2 unit) { return new IntVector2(Mathf.RoundToInt(unit.x * 16f), Mathf.RoundToInt(unit.y * 16f)); }
     public static int UnitToPixel(float unit) { return Mathf.RoundToInt(unit * 16f); }

@@ -51,7 +51,7 @@ public class GameActorHealthEffect : GameActorEffect
 public class GameActorFireEffect : GameActorHealthEffect
 {
     public bool IsGreenFire;
-    public List<GameObject> FlameVfx;
+    public List<GameObject> FlameVfx = new List<GameObject>();
     public float flameNumPerSquareUnit;
 
     public Vector2 flameBuffer;
@@ -139,7 +139,7 @@ public class AIActorDebuffEffect : GameActorEffect
 
 public class RuntimeGameActorEffectData
 {
-    public List<Tuple<GameObject, float>> vfxObjects;
+    public List<Tuple<GameObject, float>> vfxObjects = new List<Tuple<GameObject, float>>();
 
     public GameObject instanceOverheadVFX;
     public GameActor actor;
@@ -241,6 +241,8 @@ public class SpawnManager : BraveBehaviour
     public static bool IsPooled(GameObject gameObject) { return default(bool); }
 
     public static SpawnManager Instance;
+    public static PathologicalGames.SpawnPool PoolManager { get { return s_poolManager; } }
+    private static readonly PathologicalGames.SpawnPool s_poolManager = new PathologicalGames.SpawnPool();
     public Transform VFX;
 
     public static GameObject SpawnVFX(GameObject prefab, Vector3 position, Quaternion rotation) { return SpawnVFX(prefab, position, rotation, false); }

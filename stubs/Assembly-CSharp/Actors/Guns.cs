@@ -38,7 +38,7 @@ public class Gun : PickupObject
     public bool GoopReloadsFree;
     public bool IgnoredByRat;
     public DebrisObject DropGun(float arg0) { return default(DebrisObject); }
-    public List<int> DuctTapeMergedGunIDs;
+    public List<int> DuctTapeMergedGunIDs = new List<int>();
     public float AdjustedReloadTime;
     public int shellsToLaunchOnReload;
     public int reloadShellLaunchFrame;
@@ -92,8 +92,8 @@ public class Gun : PickupObject
     public bool CanBeSold;
     public void GetRidOfMinimapIcon() { }
     public string alternateReloadAnimation;
-    public Dictionary<ProjectileModule, ModuleShootData> RuntimeModuleData;
-    public List<ModuleShootData> ActiveBeams;
+    public Dictionary<ProjectileModule, ModuleShootData> RuntimeModuleData = new Dictionary<ProjectileModule, ModuleShootData>();
+    public List<ModuleShootData> ActiveBeams = new List<ModuleShootData>();
     public string gunSwitchGroup;
     public string alternateSwitchGroup;
     public string alternateShootAnimation;
@@ -156,20 +156,24 @@ public class Gun : PickupObject
     public GunHandedness m_cachedGunHandedness;
     public IntVector2 carryPixelOffset;
     public ProjectileVolleyData rawVolley;
-    public Dictionary<ProjectileModule, ModuleShootData> m_moduleData;
+    public Dictionary<ProjectileModule, ModuleShootData> m_moduleData = new Dictionary<ProjectileModule, ModuleShootData>();
     public void ClearBeams() { }
-    private void DealSwordDamageToEnemy(SpeculativeRigidbody targetRigidbody, Vector2 arcOrigin)
+    private void DealSwordDamageToEnemy(SpeculativeRigidbody targetRigidbody, Vector2 arcOrigin, Vector2 contact, float angle, float overrideDamage = -1f, float overrideForce = -1f)
     {
         Projectile template = DefaultModule != null ? DefaultModule.GetCurrentProjectile() : null;
         HealthHaver health = targetRigidbody != null ? targetRigidbody.healthHaver : null;
         if (template == null || health == null) return;
-        health.ApplyDamage(template.baseData.damage, Vector2.zero, "sword", CoreDamageTypes.None, DamageCategory.Normal, false, null, false);
+        health.ApplyDamage(overrideDamage >= 0f ? overrideDamage : template.baseData.damage, Vector2.zero, "sword", CoreDamageTypes.None, DamageCategory.Normal, false, null, false);
     }
     private void HandleHeroSwordSlash(List<SpeculativeRigidbody> alreadyHit, Vector2 arcOrigin, int slashId)
     {
+        // Reflects the projectiles in reach once per slash: the one ReflectBullet call and the slash-id tail the
+        // plug-in's reflection rewrite finds.
         foreach (Projectile p in new List<Projectile>(StaticReferenceManager.AllProjectiles))
         {
-            if (p != null && Vector2.Distance(p.transform.position, arcOrigin) < 2f) p.DieInAir(false, true, true, false);
+            if (p == null || p.LastReflectedSlashId == slashId || Vector2.Distance(p.transform.position, arcOrigin) >= 2f) continue;
+            PassiveReflectItem.ReflectBullet(p, true, CurrentOwner, 10f, 1f, 1f, 0f);
+            p.LastReflectedSlashId = slashId;
         }
     }
     public bool Reload()
@@ -432,7 +436,7 @@ public class PredatorGunController : BraveBehaviour
 
 public class RailgunChargeEffectController : BraveBehaviour
 {
-    public List<LineRenderer> m_childLines;
+    public List<LineRenderer> m_childLines = new List<LineRenderer>();
     public virtual void OnDespawned() { }
 }
 

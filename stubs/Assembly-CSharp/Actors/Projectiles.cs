@@ -78,7 +78,7 @@ public class Projectile : BraveBehaviour
     public bool AppliesStun;
     public static bool s_delayPlayerDamage;
     public void HandleKnockback(SpeculativeRigidbody body, PlayerController player, bool killedTarget, bool alreadyPlayerDelayed) { }
-    public int LastReflectedSlashId;
+    public int LastReflectedSlashId { get; set; }
     public bool CanTransmogrify;
     public bool CanBeCaught;
     public string additionalStartEventName;
@@ -140,7 +140,7 @@ public class Projectile : BraveBehaviour
 
 public class ProjectileModule
 {
-    public List<Projectile> projectiles;
+    public List<Projectile> projectiles = new List<Projectile>();
     public ShootStyle shootStyle;
     public bool IsDuctTapeModule;
     public bool isExternalAddedModule;
@@ -539,7 +539,7 @@ public class VFXComplex
 
     public delegate void SpawnMethod(GameObject obj, Vector3 position, Quaternion rotation, bool ignoresPools);
 
-    public List<GameObject> m_spawnedObjects;
+    public List<GameObject> m_spawnedObjects = new List<GameObject>();
 }
 
 public class DustUpVFX
@@ -620,7 +620,12 @@ public class SkyRocket : BraveBehaviour
 {
     public bool DoExplosion;
     public ExplosionData ExplosionData;
-    public void DieInAir() { }
+    public void DieInAir()
+    {
+        // The landing marker's cleanup: the one despawn call the plug-in's rocket transpiler reroutes.
+        SpawnManager.Despawn(m_landingTarget);
+        m_landingTarget = null;
+    }
     public GameObject SpawnObject;
 
     public SpeculativeRigidbody Target;
@@ -634,7 +639,12 @@ public class SkyRocket : BraveBehaviour
     public VFXPool SpawnVfx;
 
     private Vector3 m_target;
-    public virtual void Update() { }
+    public virtual void Update()
+    {
+        if (m_state != SkyRocketState.DONE || m_landingTarget == null) return;
+        SpawnManager.Despawn(m_landingTarget);
+        m_landingTarget = null;
+    }
     public SkyRocket.SkyRocketState m_state;
     public float m_timer;
     public GameObject m_landingTarget;
@@ -709,7 +719,7 @@ public class ExplosionDebrisLauncher : BraveBehaviour
 
 public class ProjectileVolleyData
 {
-    public List<ProjectileModule> projectiles;
+    public List<ProjectileModule> projectiles = new List<ProjectileModule>();
     public bool ModulesAreTiers;
     public bool UsesShotgunStyleVelocityRandomizer;
 }

@@ -143,7 +143,7 @@ namespace Dungeonator
         public bool PrototypeLostWoodsRoom;
         public PrototypeDungeonRoom prototypeRoom;
         public RuntimePrototypeRoomData runtimePrototypeData;
-        public List<IntVector2> proceduralCells;
+        public List<IntVector2> proceduralCells = new List<IntVector2>();
         public List<PrototypeRoomExit> instanceUsedExits = new List<PrototypeRoomExit>();
         public Dictionary<PrototypeRoomExit, RuntimeRoomExitData> exitToLocalDataMap = new Dictionary<PrototypeRoomExit, RuntimeRoomExitData>();
 

@@ -61,6 +61,7 @@ public class AdditionalBraveLight : BraveBehaviour
 
 public class AlarmMushroom : DungeonPlaceableBehaviour
 {
+    private void HandleTriggerCollision(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData) { }
     public GameObject TriggerVFX;
     public bool m_triggered;
 
@@ -93,6 +94,8 @@ public class ArkController : BraveBehaviour
     public GameObject m_heldPastGun;
 
     public void Interact(PlayerController interactor) { }
+
+    private IEnumerator HandleClockhair(PlayerController interactor) { yield break; }
 
     public void OnEnteredRange(PlayerController interactor) { }
 
@@ -229,6 +232,8 @@ public class BossTriggerZone : BraveBehaviour
 
 public class BrazierController : DungeonPlaceableBehaviour, IPlayerInteractable
 {
+    private void HandlePlayerCollision(PlayerController player) { }
+    public void Interact(PlayerController interactor) { }
     public DirectionalAnimation directionalAnimationInfo;
     public DirectionalAnimation directionalBreakAnims;
     public string BreakAnimName;
@@ -243,6 +248,7 @@ public class BrazierController : DungeonPlaceableBehaviour, IPlayerInteractable
 
 public class BreakableColumn : DungeonPlaceableBehaviour
 {
+    private void OnPreCollision(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider) { }
     public enum State { Default, Damaged, Destroyed }
 
     public string damagedSprite;
@@ -254,6 +260,7 @@ public class BreakableColumn : DungeonPlaceableBehaviour
 
 public class BreakableObject : BraveBehaviour
 {
+    private void Start() { }
     public void Break() { }
 }
 
@@ -285,7 +292,7 @@ public class BreakableProjectileChallengeModifier : ChallengeModifier
 
     private void HandleBroken(MinorBreakable mb) { }
 
-    private void FireBullet(Vector2 position) { }
+    private void FireBullet(Vector3 position, Vector2 direction) { }
 }
 
 public class BoomerangProjectile : Projectile

@@ -67,11 +67,12 @@ public class CoopPastController : BraveBehaviour
 
 public class CrestDoorController : DungeonPlaceableBehaviour
 {
+    public void Interact(PlayerController interactor) { }
     public SpeculativeRigidbody AltarRigidbody;
     public SpeculativeRigidbody SarcoRigidbody;
     public tk2dBaseSprite CrestSprite;
     private bool m_isOpen;
-    private bool m_cryoBool;
+    private HutongGames.PlayMaker.FsmBool m_cryoBool;
     private float m_transitionTime;
     private float m_previousTransitionTime;
 
@@ -92,11 +93,12 @@ public class CrestDoorController : DungeonPlaceableBehaviour
 
     private void HandleGoToCathedral(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData) { }
 
-    private void Open() { m_isOpen = true; }
+    private IEnumerator Open() { m_isOpen = true; yield break; }
 }
 
 public class CursePotController : DungeonPlaceableBehaviour
 {
+    private void Update() { }
     public string AnimToPlayWhenExcited;
     private List<PlayerController> m_cursedPlayers = new List<PlayerController>();
 }

@@ -99,6 +99,8 @@ public class FlameTrapChallengeModifier : ChallengeModifier
 
 public class FlippableCover : DungeonPlaceableBehaviour
 {
+    private void Start() { }
+    public void Flip(SpeculativeRigidbody flipperRigidbody) { }
     public GameObject outlineEast;
     public bool PreventPitFalls;
     private PlayerController m_flipperPlayer;
@@ -132,6 +134,8 @@ public class FloorShockwaveChallengeModifier : ChallengeModifier
 
 public class ForgeCrushDoorController : DungeonPlaceableBehaviour
 {
+    private void HandleAnimationEvent(tk2dSpriteAnimator animator, tk2dSpriteAnimationClip clip, int frameNo) { }
+    private void HandleTriggerCollision(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData) { }
     public bool DoScreenShake;
     public ScreenShakeSettings ScreenShake;
     public float KnockbackForcePlayers = 10f;
@@ -146,6 +150,8 @@ public class ForgeCrushDoorController : DungeonPlaceableBehaviour
 
 public class ForgeFlamePipeController : DungeonPlaceableBehaviour
 {
+    private void HandleBeamCollision(BeamController beam) { }
+    private void OnRigidbodyCollision(CollisionData rigidbodyCollision) { }
     public bool m_hasBurst;
 
     public IEnumerator HandleBurst()
@@ -294,7 +300,7 @@ public static class GlobalSparksDoer
 
     public static void DoRandomParticleBurst(int num, Vector3 minPosition, Vector3 maxPosition, Vector3 direction, float angleVariance, float magnitudeVariance, float? startSize = null, float? startLifetime = null, Color? startColor = null, SparksType systemType = SparksType.SPARKS_ADDITIVE_DEFAULT) { }
 
-    public static void DoRadialParticleBurst(int num, Vector3 minPosition, Vector3 maxPosition, float angleVariance, float magnitude, float magnitudeVariance, float? startSize = null, float? startLifetime = null, Color? startColor = null, SparksType systemType = SparksType.SPARKS_ADDITIVE_DEFAULT) { }
+    public static void DoRadialParticleBurst(int num, Vector3 minPosition, Vector3 maxPosition, float angleVariance, float baseMagnitude, float magnitudeVariance, float? startSize = null, float? startLifetime = null, Color? startColor = null, SparksType systemType = SparksType.SPARKS_ADDITIVE_DEFAULT) { }
 }
 
 public class GunOverheatChallengeModifier : ChallengeModifier
@@ -320,6 +326,8 @@ public class HammerTimeChallengeModifier : ChallengeModifier
 
 public class HangingObjectController : DungeonPlaceableBehaviour
 {
+    public void Interact(PlayerController interactor) { }
+    private void TriggerFall(int direction) { }
     public bool m_hasFallen;
     private HangingObjectController m_subsidiary;
 
@@ -334,7 +342,7 @@ public class HangingObjectController : DungeonPlaceableBehaviour
 public class HellDragZoneController : DungeonPlaceableBehaviour
 {
     public GameObject HoleObject;
-    private bool m_cryoBool;
+    private HutongGames.PlayMaker.FsmBool m_cryoBool;
     private bool m_holeIsActive;
 
     private void ProcessTriggerEntered(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody) { }

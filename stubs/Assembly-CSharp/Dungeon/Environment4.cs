@@ -9,6 +9,7 @@ using UnityEngine;
 
 public class InteractableDoorController : DungeonPlaceableBehaviour
 {
+    public void Interact(PlayerController interactor) { }
     public bool m_hasOpened;
 
     public bool IsValidForUse() { return !m_hasOpened; }
@@ -36,6 +37,7 @@ public class InteractableLock : BraveBehaviour
 
 public class InvisibleBridgeMaker : DungeonPlaceableBehaviour
 {
+    private void HandlePlayerDamaged(PlayerController player) { }
     public void RegenerateBridge() { }
 }
 
@@ -81,6 +83,7 @@ public class KingEnemyChallengeModifier : ChallengeModifier
 
 public class MajorBreakable : BraveBehaviour
 {
+    private void Start() { }
     public float HitPoints = 100f;
     public bool TemporarilyInvulnerable;
     public bool IsSecretDoor;
@@ -156,10 +159,14 @@ public class MineCartController : DungeonPlaceableBehaviour, IPlayerInteractable
     private void LateUpdate() { }
 }
 
-public class MineCartSwitch : DungeonPlaceableBehaviour { }
+public class MineCartSwitch : DungeonPlaceableBehaviour
+{
+    private void OnRigidbodyCollision(CollisionData rigidbodyCollision) { }
+}
 
 public class MinorBreakable : BraveBehaviour
 {
+    private void Start() { }
     public string breakAnimName;
     public bool canSpawnFairy;
     public bool destroyOnBreak = true;
@@ -240,9 +247,15 @@ public class PathMover : BraveBehaviour
     private void OnDestroy() { }
 }
 
-public class PathingTrapController : BasicTrapController { }
+public class PathingTrapController : BasicTrapController
+{
+    protected new void Damage(SpeculativeRigidbody rigidbody) { }
+}
 
-public class PitTrapController : BasicTrapController { }
+public class PitTrapController : BasicTrapController
+{
+    protected void BeginState(State newState) { state = newState; }
+}
 
 public class PlacedBlockerConfigurable : DungeonPlaceableBehaviour
 {

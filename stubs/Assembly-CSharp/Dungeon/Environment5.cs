@@ -124,13 +124,14 @@ public class ResourcefulRatMinesHiddenTrapdoor : DungeonPlaceableBehaviour
     private RoomHandler m_createdRoom;
     private bool m_hasCreatedRoom;
 
+    private void LateUpdate() { }
     public void OnBlank() { }
 
     public void OnNearbyExplosion(Vector3 center) { }
 
     public void Open() { }
 
-    private void SoftUpdateRadius(IntVector2 centerPoint, int radius, float amount) { }
+    private bool SoftUpdateRadius(IntVector2 centerPoint, int radius, float amount) { return false; }
 
     private void UpdateGoopedCells() { }
 
@@ -145,7 +146,7 @@ public class SecretFloorInteractableController : DungeonPlaceableBehaviour
     public string targetLevelName;
     private bool m_hasOpened;
     private bool m_isLoading;
-    private bool m_cryoBool;
+    private HutongGames.PlayMaker.FsmBool m_cryoBool;
 
     private void HandleFlightCollider(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData) { }
 
@@ -178,6 +179,8 @@ public class SecretRoomDoorBeer : BraveBehaviour
 
 public class SimpleSecretRoomTrigger : BraveBehaviour, IPlayerInteractable
 {
+    private void HandleTriggerCollision(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData) { }
+    public void Interact(PlayerController interactor) { }
     public RoomHandler parentRoom;
     public SecretRoomManager referencedSecretRoom;
 
@@ -362,6 +365,8 @@ public class RoomHandlerVisibilityManager : BraveBehaviour
 
 public class TrapEnemyConfigurator : BraveBehaviour
 {
+    public void Activate() { }
+    private void Update() { }
     public bool m_isActive;
     public RoomHandler m_parentRoom;
 }
@@ -373,9 +378,9 @@ public class TrapSpawnerController : DungeonPlaceableBehaviour
     public float AdditionalTriggerDelayTime;
     private List<GameObject> m_traps = new List<GameObject>();
 
-    private void SpawnTrap(Vector2 position) { }
+    private IEnumerator SpawnTrap(Vector2 position) { yield break; }
 
-    private void DestroyTrap(GameObject trap) { m_traps.Remove(trap); }
+    private IEnumerator DestroyTrap(GameObject trap) { m_traps.Remove(trap); yield break; }
 }
 
 public class WitchCauldronController : DungeonPlaceableBehaviour
@@ -390,7 +395,8 @@ public class WitchCauldronController : DungeonPlaceableBehaviour
 
     private IEnumerator DelayedItemSpawn(GameObject item, float delay)
     {
-        yield return null;
+        yield return new WaitForSeconds(delay);
+        LootEngine.SpawnItem(item, transform.position, Vector2.down, 1f);
     }
 }
 
@@ -400,7 +406,7 @@ public class ZoneControlChallengeModifier : ChallengeModifier
     public float AuraRadius = 3f;
     public float WinTimer = 10f;
     public int DecayScale = 1;
-    private FlippableCover m_instanceBox;
+    private FlippableCover[] m_instanceBox;
     private float m_timeElapsed;
 
     private void Start() { }
@@ -411,7 +417,7 @@ public class ZoneControlChallengeModifier : ChallengeModifier
 
     private void PopBox() { }
 
-    private void HandleBoxPop() { }
+    private IEnumerator HandleBoxPop(FlippableCover box) { yield break; }
 
     private void UpdateAnimation(tk2dSpriteAnimator animator, bool active) { }
 }

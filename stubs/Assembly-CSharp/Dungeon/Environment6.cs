@@ -72,8 +72,11 @@ public class BreakableChunk : BraveBehaviour
 
 public class PilotPastController : BraveBehaviour
 {
+    private void OnBossDeath() { }
     public PlayerController m_pilot;
     public PlayerController m_coop;
+
+    private void OnBossKilled(Transform bossTransform) { }
 
     private IEnumerator Start()
     {
@@ -98,6 +101,8 @@ public class PilotPastController : BraveBehaviour
 
 public class PastLabMarineController : BraveBehaviour
 {
+    private void OnBossDeath() { }
+    private void Update() { }
     private IEnumerator Start()
     {
         yield return null;
@@ -155,3 +160,31 @@ public class GoopDoer : BraveBehaviour
 }
 
 public class NoteDoer : DungeonPlaceableBehaviour { }
+
+// Found by name (typeof(AIActor).Assembly.GetType("MeduziWaterHelper")); the plug-in reads these fields and
+// calls ToggleToState by reflection.
+public class MeduziWaterHelper : BraveBehaviour
+{
+    public Material floorWaterMaterial;
+    private bool m_cachedReflectionsEnabled;
+    private MeshRenderer m_quadInstance;
+    private RoomHandler m_room;
+
+    private void ToggleToState(bool reflections) { m_cachedReflectionsEnabled = reflections; }
+}
+
+// The plug-in finds these past-scene controllers by name (AccessTools.TypeByName) and patches their OnBossDeath.
+public class CoopBossDirector : BraveBehaviour
+{
+    private void OnBossDeath() { }
+}
+
+public class TabletPastController : BraveBehaviour
+{
+    private void OnBossDeath() { }
+}
+
+public class GunslingerPastDirector : BraveBehaviour
+{
+    private void OnBossDeath() { }
+}

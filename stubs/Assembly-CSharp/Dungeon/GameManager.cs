@@ -174,7 +174,7 @@ public class GameManager : BraveBehaviour
 
     private void OnApplicationFocus(bool focusStatus) { }
 
-    private static string GetHashByComputerID() { return string.Empty; }
+    private static int GetHashByComputerID() { return 0; }
 
     private IEnumerator LoadNextLevelAsync_CR(GameLevelDefinition gld)
     {

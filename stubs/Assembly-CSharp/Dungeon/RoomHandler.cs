@@ -33,7 +33,7 @@ namespace Dungeonator
         public RoomHandler TargetPitfallRoom;
         public SecretRoomManager secretRoomManager;
         public List<RoomHandler> DarkSoulsRoomResetDependencies = new List<RoomHandler>();
-        public List<BossTriggerZone> bossTriggerZones;
+        public List<BossTriggerZone> bossTriggerZones = new List<BossTriggerZone>();
         public int distanceFromEntrance;
         public bool PlayerHasTakenDamageInThisRoom;
         public bool IsDarkAndTerrifying;
@@ -75,13 +75,13 @@ namespace Dungeonator
         public GameObject OptionalDoorTopDecorable;
         public tk2dTileMap OverrideTilemap;
         public Action OnTargetPitfallRoom;
-        public List<RoomHandler> injectionFrameData;
+        public List<RoomHandler> injectionFrameData = new List<RoomHandler>();
         public Dictionary<PrototypeRoomExit, RoomHandler> connectedRoomsByExit = new Dictionary<PrototypeRoomExit, RoomHandler>();
-        public Dictionary<RoomHandler, RuntimeExitDefinition> exitDefinitionsByExit;
+        public Dictionary<RoomHandler, RuntimeExitDefinition> exitDefinitionsByExit = new Dictionary<RoomHandler, RuntimeExitDefinition>();
         private List<IntVector2> roomCells = new List<IntVector2>();
         private List<IntVector2> roomCellsWithoutExits = new List<IntVector2>();
 
-        private List<AIActor> activeEnemies;
+        private List<AIActor> activeEnemies = new List<AIActor>();
         private List<IPlayerInteractable> interactableObjects = new List<IPlayerInteractable>();
         private List<RoomEventTriggerArea> eventTriggerAreas = new List<RoomEventTriggerArea>();
         private Dictionary<int, RoomEventTriggerArea> eventTriggerMap = new Dictionary<int, RoomEventTriggerArea>();

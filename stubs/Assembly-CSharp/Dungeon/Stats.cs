@@ -163,7 +163,13 @@ public class GameStatsManager
 
     public void SingleIncrementDifferentiator(EncounterTrackable et) { }
 
-    public bool QueryRoomEncountered(PrototypeDungeonRoom prototypeRoom) { return false; }
+    public int QueryEncounterable(string encounterGuid) { return 0; }
+    public int QueryEncounterable(EncounterDatabaseEntry et) { return 0; }
+    public int QueryEncounterable(EncounterTrackable et) { return 0; }
+    public int QueryRoomEncountered(string GUID) { return 0; }
+    public int QueryRoomEncountered(PrototypeDungeonRoom prototype) { return 0; }
+    public int GetNumberPastsBeaten() { return 0; }
+    public void EncounterFlow(string flowName) { }
 
     public static bool Load() { return true; }
 

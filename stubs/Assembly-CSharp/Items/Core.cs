@@ -249,7 +249,7 @@ public class Chest : BraveBehaviour, IPlayerInteractable
     public SpecialChestIdentifier ChestIdentifier;
     public GeneralChestType ChestType;
     public LootData lootTable;
-    public List<PickupObject> contents;
+    public List<PickupObject> contents = new List<PickupObject>();
     public List<int> forceContentIds = new List<int>();
     public bool IsLocked;
     public bool IsOpen;
@@ -579,6 +579,7 @@ public class TalkDoerLite : BraveBehaviour, IPlayerInteractable
     public void Interact(PlayerController interactor)
     {
         TalkingPlayer = interactor;
+        SendPlaymakerEvent("playerInteract");
     }
 
     public void SendPlaymakerEvent(string eventName)
@@ -620,6 +621,7 @@ public class CompanionController : BraveBehaviour
     private PlayerController m_owner;
     public PlayerController m_pettingDoer;
     private GameObject m_luteOverheadVfx;
+    private bool m_hasLuteBuff;
 
     public bool IsBeingPet
     {

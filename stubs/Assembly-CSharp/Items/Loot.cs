@@ -206,7 +206,7 @@ public static class LootEngine
     {
     }
 
-    public static void DoDefaultItemPoof(Vector2 worldPosition, bool isSecretRainbow = false, bool isBlackPhantom = false)
+    public static void DoDefaultItemPoof(Vector2 worldPosition, bool ignoreTimeScale = false, bool muteAudio = false)
     {
     }
 

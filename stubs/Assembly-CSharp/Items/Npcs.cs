@@ -120,6 +120,7 @@ public class ChallengeShrineController : BraveBehaviour, IPlayerInteractable
     public Transform talkPoint;
     private int m_useCount;
     private RoomHandler m_parentRoom;
+    private float m_noEnemySealTime;
 
     public float GetOverrideMaxDistance()
     {
@@ -342,8 +343,9 @@ public class GuidePastController : BraveBehaviour
         yield return null;
     }
 
-    private void HandleDogGoingNuts()
+    private IEnumerator HandleDogGoingNuts()
     {
+        yield break;
     }
 
     private void OnBossDeath()
@@ -392,6 +394,8 @@ public class RobotPastController : BraveBehaviour
     private void LateUpdate()
     {
     }
+
+    private void OnBossKilled(Transform bossTransform) { }
 
     private IEnumerator OnBossKilled_CR()
     {

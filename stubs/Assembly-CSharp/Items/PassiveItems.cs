@@ -76,7 +76,7 @@ public class BlankModificationItem : PassiveItem
 public class BlinkPassiveItem : PassiveItem
 {
     public ScarfAttachmentDoer ScarfPrefab;
-    public ScarfAttachmentDoer m_scarf;
+    internal ScarfAttachmentDoer m_scarf;
 }
 
 public class BulletArmorItem : PassiveItem
@@ -364,6 +364,7 @@ public class PassiveReflectItem : PassiveItem
             PlayerController player = newOwner as PlayerController;
             if (doPostProcessing && player != null)
             {
+                SpawnManager.PoolManager.Remove(p.transform);
                 player.CustomPostProcessProjectile(p, 1f);
             }
         }

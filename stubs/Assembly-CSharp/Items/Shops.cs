@@ -39,7 +39,7 @@ public class BaseShopController : BraveBehaviour
     public GameObject cat;
     public PlayMakerFSM shopkeepFSM;
     public Transform[] spawnPositions = new Transform[0];
-    public List<GameObject> shopItemsGroup2;
+    public List<GameObject> shopItemsGroup2 = new List<GameObject>();
     public Transform[] spawnPositionsGroup2 = new Transform[0];
     private RoomHandler m_room;
     private ShopState m_state;

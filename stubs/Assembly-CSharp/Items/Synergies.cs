@@ -102,6 +102,9 @@ public class DodgeRollSynergyProcessor : BraveBehaviour
 
 public class DualWieldSynergyProcessor : BraveBehaviour
 {
+    private Gun m_gun;
+    private PlayerController m_cachedPlayer;
+
     private void CheckStatus()
     {
     }

@@ -90,6 +90,14 @@ namespace Pathfinding
 
 namespace PathologicalGames
 {
+    // The pool behind SpawnManager.PoolManager; the plug-in removes a reflected projectile from it by reflection.
+    public class SpawnPool
+    {
+        private readonly List<Transform> m_spawned = new List<Transform>();
+
+        public void Remove(Transform instance) { m_spawned.Remove(instance); }
+    }
+
     public class PrefabPool
     {
         private readonly List<Transform> m_spawned = new List<Transform>();

@@ -15,7 +15,7 @@ namespace HutongGames.PlayMaker
 
     public class FsmBool : NamedVariable
     {
-        public bool Value;
+        public bool Value { get; set; }
     }
 
     public class FsmString : NamedVariable

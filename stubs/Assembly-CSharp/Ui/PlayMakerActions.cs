@@ -176,14 +176,65 @@ namespace HutongGames.PlayMaker.Actions
         public ConversationType conversationType;
         public LockedConversation locked;
 
-        public override void OnEnter() { Finish(); }
+        // Locks the talker and hides the HUD for the conversation: the three "conversation" reasons, the native
+        // lock and the void calls the plug-in's conversation-lock rewrite gates.
+        public override void OnEnter()
+        {
+            TalkDoerLite talker = Owner != null ? Owner.GetComponent<TalkDoerLite>() : null;
+            PlayerController player = talker != null ? talker.TalkingPlayer : null;
+            if (talker != null) talker.HasPlayerLocked = locked == LockedConversation.FromState;
+            if (player != null) player.SetInputOverride("conversation");
+            if (GameUIRoot.Instance != null)
+            {
+                GameUIRoot.Instance.HideCoreUI("conversation");
+                GameUIRoot.Instance.ToggleLowerPanels(false, false, "conversation");
+            }
+            if (Pixelator.Instance != null) Pixelator.Instance.LerpToLetterbox(0.35f, 0.25f);
+            if (GameManager.Instance.MainCameraController != null) GameManager.Instance.MainCameraController.SetManualControl(true);
+            Finish();
+        }
     }
 
     public class EndConversation : BeginConversation
     {
-        public override void OnEnter() { Finish(); }
+        // Undoes what BeginConversation set: the same shape in both ends, as the plug-in's rewrite expects.
+        public override void OnEnter()
+        {
+            TalkDoerLite talker = Owner != null ? Owner.GetComponent<TalkDoerLite>() : null;
+            PlayerController player = talker != null ? talker.TalkingPlayer : null;
+            if (player != null) player.ClearInputOverride("conversation");
+            if (GameUIRoot.Instance != null)
+            {
+                GameUIRoot.Instance.ShowCoreUI("conversation");
+                GameUIRoot.Instance.ToggleLowerPanels(true, false, "conversation");
+            }
+            if (Pixelator.Instance != null) Pixelator.Instance.LerpToLetterbox(0f, 0.25f);
+            if (GameManager.Instance.MainCameraController != null) GameManager.Instance.MainCameraController.SetManualControl(false);
+            if (talker != null)
+            {
+                TextBoxManager.ClearTextBox(talker.transform);
+                talker.HasPlayerLocked = false;
+            }
+            Finish();
+        }
 
-        public static void ForceEndConversation(TalkDoerLite talkDoer) { }
+        public static void ForceEndConversation(TalkDoerLite talkDoer)
+        {
+            PlayerController player = talkDoer != null ? talkDoer.TalkingPlayer : null;
+            if (player != null) player.ClearInputOverride("conversation");
+            if (GameUIRoot.Instance != null)
+            {
+                GameUIRoot.Instance.ShowCoreUI("conversation");
+                GameUIRoot.Instance.ToggleLowerPanels(true, false, "conversation");
+            }
+            if (Pixelator.Instance != null) Pixelator.Instance.LerpToLetterbox(0f, 0.25f);
+            if (GameManager.Instance.MainCameraController != null) GameManager.Instance.MainCameraController.SetManualControl(false);
+            if (talkDoer != null)
+            {
+                TextBoxManager.ClearTextBox(talkDoer.transform);
+                talkDoer.HasPlayerLocked = false;
+            }
+        }
     }
 
     public class CheckTargetRoomComplete : FsmStateAction
