@@ -454,6 +454,7 @@ public class WizardSpinShootBehavior : BasicAttackBehavior
 
 public class KeybulletFleeBehavior : BehaviorBase
 {
+    public override BehaviorResult Update() { return base.Update(); }
     public void GetFleePoint() { }
     public void Flee() { }
 
