@@ -133,17 +133,17 @@ namespace EtgMultiplayer
             }
             return separators > 0 && separators < length - 1;
         }
+    }
 
-        private sealed class ReferenceEqualityComparer : IEqualityComparer<object>
-        {
-            internal static readonly ReferenceEqualityComparer Instance = new ReferenceEqualityComparer();
-            public bool Equals(object x, object y) { return object.ReferenceEquals(x, y); }
-            /// <summary>
-            /// RuntimeHelpers.GetHashCode gives the identity hash, which matches the
-            /// ReferenceEquals in Equals.
-            /// </summary>
-            public int GetHashCode(object obj) { return obj == null ? 0 : System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj); }
-        }
+    internal sealed class ReferenceEqualityComparer : IEqualityComparer<object>
+    {
+        internal static readonly ReferenceEqualityComparer Instance = new ReferenceEqualityComparer();
+        public bool Equals(object x, object y) { return object.ReferenceEquals(x, y); }
+        /// <summary>
+        /// RuntimeHelpers.GetHashCode gives the identity hash, which matches the
+        /// ReferenceEquals in Equals.
+        /// </summary>
+        public int GetHashCode(object obj) { return obj == null ? 0 : System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj); }
     }
 
     /// <summary>
