@@ -13,7 +13,7 @@ namespace EtgMultiplayer
 
         // === Mastery and per-player hidden floors ===
         private readonly Dictionary<RoomHandler, BossFlawlessRoomState> bossFlawlessRooms = new Dictionary<RoomHandler, BossFlawlessRoomState>();
-        private List<AIActor> bossFlawlessEnemiesScratch;
+        private List<AIActor> bossFlawlessEnemiesScratch = new List<AIActor>();
         private readonly Dictionary<RoomHandler, bool[]> bossFlawlessEligibilityByRoom = new Dictionary<RoomHandler, bool[]>();
         private readonly Dictionary<string, bool[]> masteryTemplateEligibility = new Dictionary<string, bool[]>(StringComparer.Ordinal);
         private readonly HashSet<string> masteryTemplateTokens = new HashSet<string>(StringComparer.Ordinal);

@@ -17,7 +17,7 @@ namespace EtgMultiplayer
         private bool npcTradeLoading;
         private bool npcTradeWriting;
         private int npcTradePersistedGeneration = -1;
-        private int nextPickupNetId;
+        private int nextPickupNetId = 1;
 
         /// <summary>
         /// Host arbiter for one trade command. Returns null to refuse, and the caller turns null

@@ -20,7 +20,7 @@ namespace EtgMultiplayer
         private uint clientGunSoulRecoverySequence;
         private ClientRecoveryHandshake clientRecoveryHandshake;
         private Guid incomeBaselineId;
-        private int nextDropId;
+        private int nextDropId = 1;
         private readonly Dictionary<PlayerController, ClientJournalRestore> clientJournalRestores =
             new Dictionary<PlayerController, ClientJournalRestore>();
         private readonly Dictionary<PlayerController, ClientRecoveryCompletion> clientRecoveryCompletions =

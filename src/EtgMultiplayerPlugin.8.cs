@@ -307,8 +307,8 @@ namespace EtgMultiplayer
         private string AuthoredAudioCaptureDiagnostics()
         {
             return ":authAudioCapture=" + (authoredAudioCaptureReady ? "ready" : "unready") + "/" + authoredAudioObservationCount + "/" + authoredAudioObserved + "/" + authoredAudioReplaced + "/" + authoredAudioRefused
-                + ":authAudioJournal=" + authoredAudioJournal.Count + "/" + authoredAudioJournal.CapacityRefusals + "/" + authoredAudioJournal.NeedsBaseline + "/" + authoredAudioJournal.FirstMissingSequence
-                + "/" + authoredAudioJournal.SequenceExhausted
+                + (authoredAudioJournal == null ? ":authAudioJournal=none" : ":authAudioJournal=" + authoredAudioJournal.Count + "/" + authoredAudioJournal.CapacityRefusals + "/" + authoredAudioJournal.NeedsBaseline + "/" + authoredAudioJournal.FirstMissingSequence
+                + "/" + authoredAudioJournal.SequenceExhausted)
                 + ":audioCaps=gun" + (authoredAudioGunEventReady ? 1 : 0) + "switch" + (authoredAudioGunSwitchReady ? 1 : 0) + "duck" + (authoredAudioDuckReady ? 1 : 0);
         }
 

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
 using Dungeonator;
+using HarmonyLib;
 using UnityEngine;
 
 namespace EtgMultiplayer
@@ -97,6 +100,50 @@ namespace EtgMultiplayer
             } finally {
                 scope.redirecting = false;
             }
+            return false;
+        }
+
+        // Keybullet's flee point and Shelleton's reposition measure from a player's CenterPosition,
+        // which knows no remote player. Inside a scope with a remote viewport (the target is then a
+        // remote player's body), each such read in their bodies gives that body's centre instead.
+        public static IEnumerable<CodeInstruction> EnemyTeleportBodyTranspiler(
+            IEnumerable<CodeInstruction> instructions)
+        {
+            foreach (CodeInstruction instruction in instructions) {
+                MemberInfo member = instruction.operand as MemberInfo;
+                if (member != null && member.DeclaringType == typeof(GameActor)
+                        && (instruction.opcode == OpCodes.Ldfld && member.Name == "CenterPosition"
+                            || instruction.opcode != OpCodes.Ldfld && member.Name == "get_CenterPosition")) {
+                    instruction.opcode = OpCodes.Call;
+                    instruction.operand = typeof(EtgMultiplayerPlugin).GetMethod(nameof(EnemyTeleportBodyCenter));
+                }
+                yield return instruction;
+            }
+        }
+
+        public static Vector2 EnemyTeleportBodyCenter(GameActor actor)
+        {
+            EnemyViewportScope scope = enemyViewportScope;
+            return scope != null && scope.hasViewport && scope.target != null && actor is PlayerController
+                ? scope.target.UnitCenter : actor.CenterPosition;
+        }
+
+        // On the host, a teleport aimed at a remote player's body is not ready until that player's
+        // screen is known: without it EnemyViewportPrefix publishes no scope and the teleport would
+        // follow the host's camera and room. Every other case keeps the native answer.
+        public static bool RemoteTeleportReadyPrefix(TeleportBehavior __instance, ref bool __result)
+        {
+            EtgMultiplayerPlugin plugin = Instance;
+            if (plugin == null || plugin.IsClient || !plugin.LocalVitalsReady()) {
+                return true;
+            }
+            AIActor actor = NativeBehaviorActor.GetValue(__instance) as AIActor;
+            SpeculativeRigidbody target = actor == null ? null : actor.TargetRigidbody;
+            Rect bounds;
+            if (!plugin.IsRemoteTargetBody(target) || plugin.TryRemoteViewport(target, out bounds)) {
+                return true;
+            }
+            __result = false;
             return false;
         }
     }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
 using Dungeonator;
+using HarmonyLib;
 using UnityEngine;
 
 namespace EtgMultiplayer
@@ -13,6 +16,8 @@ namespace EtgMultiplayer
         private const byte MovingPathHazardKind = 1;
         private readonly Dictionary<int, MovingPathHazardEntry> movingPathHazards = new Dictionary<int, MovingPathHazardEntry>();
         private readonly Dictionary<int, MovingHazardCorrection> movingHazardCorrections = new Dictionary<int, MovingHazardCorrection>();
+        // Client: the last host record applied to each hazard's rigidbody, read by the physics step.
+        private readonly Dictionary<SpeculativeRigidbody, MovingHazardCorrection> movingHazardBodies = new Dictionary<SpeculativeRigidbody, MovingHazardCorrection>();
         private uint movingHazardSequence;
         private uint movingHazardReceivedSequence;
         private float movingHazardSendTimer;
@@ -42,7 +47,7 @@ namespace EtgMultiplayer
             if (floor == movingHazardScanFloor && Time.unscaledTime < movingHazardScanAt) return;
             if (!EnvironmentScanAllowed()) return;
             movingHazardScanAt = Time.unscaledTime + 2f;
-            if (floor != movingHazardScanFloor) movingPathHazards.Clear();
+            if (floor != movingHazardScanFloor) { movingPathHazards.Clear(); movingHazardBodies.Clear(); }
             movingHazardScanFloor = floor;
             List<int> gone = new List<int>();
             foreach (KeyValuePair<int, MovingPathHazardEntry> pair in movingPathHazards)
@@ -150,7 +155,10 @@ namespace EtgMultiplayer
                     if (correction.entry.body != null) correction.entry.body.Reinitialize();
                 }
                 if (correction.entry.body != null)
+                {
                     correction.entry.body.Velocity = new Vector2(record.VelocityX, record.VelocityY);
+                    movingHazardBodies[correction.entry.body] = correction;
+                }
                 done.Add(pair.Key);
             }
             foreach (int id in done) movingHazardCorrections.Remove(id);
@@ -160,12 +168,41 @@ namespace EtgMultiplayer
         {
             movingPathHazards.Clear();
             movingHazardCorrections.Clear();
+            movingHazardBodies.Clear();
             movingHazardNodeWaits.Clear();
             movingHazardSequence = 0;
             movingHazardReceivedSequence = 0;
             movingHazardSendTimer = 0f;
             movingHazardScanAt = 0f;
             movingHazardScanFloor = -1;
+        }
+
+        /// <summary>
+        /// Patched on PhysicsEngine.LateUpdate: each read of a rigidbody's Velocity becomes a call to
+        /// MovingHazardPhysicsVelocity, which takes the same rigidbody from the stack, so the physics step
+        /// moves a hazard the host moves at the host's velocity rather than the one its local PathMover set.
+        /// </summary>
+        private static IEnumerable<CodeInstruction> MovingHazardPhysicsTranspiler(IEnumerable<CodeInstruction> instructions)
+        {
+            FieldInfo velocity = AccessTools.Field(typeof(SpeculativeRigidbody), "Velocity");
+            MethodInfo hook = AccessTools.Method(typeof(EtgMultiplayerPlugin), "MovingHazardPhysicsVelocity");
+            foreach (CodeInstruction original in instructions)
+            {
+                if (original.opcode != OpCodes.Ldfld || !object.Equals(original.operand, velocity)) { yield return original; continue; }
+                // A copy keeps the labels and exception blocks of the instruction it replaces.
+                yield return new CodeInstruction(original) { opcode = OpCodes.Call, operand = hook };
+            }
+        }
+
+        /// <summary>Client: a hazard the host moves gets the host's last velocity, or stands still when the
+        /// host's hazard stands still; any other body keeps its own.</summary>
+        private static Vector2 MovingHazardPhysicsVelocity(SpeculativeRigidbody body)
+        {
+            EtgMultiplayerPlugin p = Instance;
+            MovingHazardCorrection correction;
+            if (p == null || body == null || !p.IsClient || !p.movingHazardBodies.TryGetValue(body, out correction)) return body.Velocity;
+            if (!correction.movingPixels) return Vector2.zero;
+            return new Vector2(correction.record.VelocityX, correction.record.VelocityY);
         }
 
         /// <summary>A destroyed mover leaves no node wait behind (patched on PathMover.OnDestroy by

@@ -293,7 +293,7 @@ namespace EtgMultiplayer
         private int directoryRevision;
         private List<SteamRoomListing> directoryRooms = new List<SteamRoomListing>();
         private bool directoryStale;
-        private SteamLobbyCalls<LobbyEnter_t>.Slot steamMembershipRecovery = new SteamLobbyCalls<LobbyEnter_t>.Slot();
+        private SteamLobbyCalls<LobbyEnter_t>.Slot steamMembershipRecovery;
         private float steamMembershipRecoveryDeadline;
 
         // EtgMultiplayerPlugin.362.cs

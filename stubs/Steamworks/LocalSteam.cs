@@ -2,7 +2,8 @@
 // Each process is one user (ETGM_STEAM_ID / ETGM_STEAM_NAME, defaults from the process id), every user
 // is every other's friend and plays this app. Users, lobbies and invites are files in one folder
 // (ETGM_STEAM_DIR, default ./steam under the working folder); legacy P2P packets go over UDP on
-// 127.0.0.1, each user's port published in its user file. ETGM_STEAM_OFF=1 plays "Steam is not running".
+// 127.0.0.1, each user's port published in its user file. A user is online while its user file exists
+// (SteamAPI.Shutdown removes it and leaves the user's lobbies).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -29,7 +30,6 @@ namespace Steamworks
     internal sealed class UserRecord
     {
         internal ulong Id;
-        internal int Pid;
         internal string Name = "";
         internal int Port;
         internal ulong Lobby;
@@ -42,11 +42,11 @@ namespace Steamworks
         private const ulong UserIdBase = 76561190000000000UL;
         private const ulong LobbyIdBase = 109770000000000000UL;
         private const int PollMilliseconds = 100;
-        private const int LivenessMilliseconds = 1000;
 
         internal static readonly object Sync = new object();
         internal static bool Initialized;
         internal static UserRecord Self;
+        private static int pid;
         internal static readonly AppId_t App = new AppId_t(1);
 
         private static string folder;
@@ -54,12 +54,9 @@ namespace Steamworks
         private static readonly byte[] receiveBuffer = new byte[65536];
         private static readonly Stopwatch clock = Stopwatch.StartNew();
         private static long lastPoll = -PollMilliseconds;
-        private static long lastLiveness;
         private static int nextLobby;
 
         private static readonly Dictionary<ulong, List<ulong>> joined = new Dictionary<ulong, List<ulong>>();
-        private static readonly Dictionary<ulong, string> seenData = new Dictionary<ulong, string>();
-        private static readonly Dictionary<ulong, KeyValuePair<long, bool>> alive = new Dictionary<ulong, KeyValuePair<long, bool>>();
 
         // Lobby list request: filters gathered before RequestLobbyList, results read by GetLobbyByIndex.
         internal static readonly List<KeyValuePair<string, string>> ListEqualFilters = new List<KeyValuePair<string, string>>();
@@ -78,21 +75,18 @@ namespace Steamworks
         private static readonly Dictionary<ulong, Session> sessions = new Dictionary<ulong, Session>();
         private static readonly Dictionary<int, Queue<KeyValuePair<ulong, byte[]>>> channels = new Dictionary<int, Queue<KeyValuePair<ulong, byte[]>>>();
 
-        internal static bool SteamOff { get { return Environment.GetEnvironmentVariable("ETGM_STEAM_OFF") == "1"; } }
-
         internal static bool Init()
         {
             lock (Sync)
             {
                 if (Initialized) return true;
-                if (SteamOff) return false;
-                int pid = Process.GetCurrentProcess().Id;
+                pid = Process.GetCurrentProcess().Id;
                 ulong id;
                 string idText = Environment.GetEnvironmentVariable("ETGM_STEAM_ID");
                 if (string.IsNullOrEmpty(idText) || !ulong.TryParse(idText, NumberStyles.None, CultureInfo.InvariantCulture, out id))
                     id = UserIdBase + (ulong)pid;
                 string name = Environment.GetEnvironmentVariable("ETGM_STEAM_NAME");
-                Self = new UserRecord { Id = id, Pid = pid, Name = string.IsNullOrEmpty(name) ? "Player" + pid : name };
+                Self = new UserRecord { Id = id, Name = string.IsNullOrEmpty(name) ? "Player" + pid : name };
                 folder = Environment.GetEnvironmentVariable("ETGM_STEAM_DIR");
                 if (string.IsNullOrEmpty(folder)) folder = Path.Combine(Environment.CurrentDirectory, "steam");
                 folder = Path.GetFullPath(folder);
@@ -134,9 +128,7 @@ namespace Steamworks
             {
                 if (!Initialized || clock.ElapsedMilliseconds - lastPoll < PollMilliseconds) return;
                 lastPoll = clock.ElapsedMilliseconds;
-                bool checkLiveness = lastPoll - lastLiveness >= LivenessMilliseconds;
-                if (checkLiveness) lastLiveness = lastPoll;
-                foreach (ulong lobby in new List<ulong>(joined.Keys)) PollLobby(lobby, checkLiveness);
+                foreach (ulong lobby in new List<ulong>(joined.Keys)) PollLobby(lobby);
                 foreach (string path in Directory.GetFiles(folder, "invite-" + Self.Id + "-*.txt"))
                 {
                     ulong lobby;
@@ -146,46 +138,24 @@ namespace Steamworks
                     try { File.Delete(path); } catch (Exception) { }
                 }
                 Drain();
-                if (checkLiveness)
-                {
-                    foreach (KeyValuePair<ulong, Session> session in new List<KeyValuePair<ulong, Session>>(sessions))
-                    {
-                        if (IsAlive(session.Key)) continue;
-                        sessions.Remove(session.Key);
-                        CallbackQueue.Raise(new P2PSessionConnectFail_t { m_steamIDRemote = new CSteamID(session.Key), m_eP2PSessionError = 1 });
-                    }
-                }
             }
         }
 
-        private static void PollLobby(ulong id, bool checkLiveness)
+        // Members that entered or left since the last poll raise LobbyChatUpdate_t.
+        private static void PollLobby(ulong id)
         {
             LobbyRecord lobby = ReadLobby(id);
-            if (lobby != null && checkLiveness && lobby.Members.Exists(member => !IsAlive(member)))
-            {
-                ModifyLobby(id, record => { record.Members.RemoveAll(member => !IsAlive(member)); return true; });
-                lobby = ReadLobby(id);
-            }
             if (lobby == null || !lobby.Members.Contains(Self.Id))
             {
                 joined.Remove(id);
-                seenData.Remove(id);
                 return;
             }
             List<ulong> before = joined[id];
             foreach (ulong member in lobby.Members)
                 if (!before.Contains(member)) RaiseChatUpdate(id, member, EChatMemberStateChange.k_EChatMemberStateChangeEntered);
             foreach (ulong member in before)
-                if (!lobby.Members.Contains(member))
-                    RaiseChatUpdate(id, member, IsAlive(member) ? EChatMemberStateChange.k_EChatMemberStateChangeLeft : EChatMemberStateChange.k_EChatMemberStateChangeDisconnected);
+                if (!lobby.Members.Contains(member)) RaiseChatUpdate(id, member, EChatMemberStateChange.k_EChatMemberStateChangeLeft);
             joined[id] = lobby.Members;
-            string data = LobbyText(lobby);
-            string seen;
-            if (!seenData.TryGetValue(id, out seen) || seen != data)
-            {
-                seenData[id] = data;
-                CallbackQueue.Raise(new LobbyDataUpdate_t { m_ulSteamIDLobby = id, m_bSuccess = 1 });
-            }
         }
 
         private static void RaiseChatUpdate(ulong lobby, ulong member, EChatMemberStateChange change)
@@ -200,7 +170,6 @@ namespace Steamworks
         internal static void WriteUser()
         {
             StringBuilder text = new StringBuilder();
-            text.Append("pid=").Append(Self.Pid.ToString(CultureInfo.InvariantCulture)).Append('\n');
             text.Append("name=").Append(Escape(Self.Name)).Append('\n');
             text.Append("port=").Append(Self.Port.ToString(CultureInfo.InvariantCulture)).Append('\n');
             text.Append("lobby=").Append(Self.Lobby.ToString(CultureInfo.InvariantCulture)).Append('\n');
@@ -217,31 +186,12 @@ namespace Steamworks
             UserRecord user = new UserRecord { Id = id };
             foreach (KeyValuePair<string, string> pair in values)
             {
-                if (pair.Key == "pid") int.TryParse(pair.Value, NumberStyles.None, CultureInfo.InvariantCulture, out user.Pid);
-                else if (pair.Key == "name") user.Name = pair.Value;
+                if (pair.Key == "name") user.Name = pair.Value;
                 else if (pair.Key == "port") int.TryParse(pair.Value, NumberStyles.None, CultureInfo.InvariantCulture, out user.Port);
                 else if (pair.Key == "lobby") ulong.TryParse(pair.Value, NumberStyles.None, CultureInfo.InvariantCulture, out user.Lobby);
                 else if (pair.Key.StartsWith("rp.", StringComparison.Ordinal)) user.RichPresence[pair.Key.Substring(3)] = pair.Value;
             }
             return user;
-        }
-
-        // A user is online while its user file exists and its process runs (checked at most once a second).
-        internal static bool IsAlive(ulong id)
-        {
-            if (Self != null && id == Self.Id) return true;
-            KeyValuePair<long, bool> known;
-            long now = clock.ElapsedMilliseconds;
-            if (alive.TryGetValue(id, out known) && now - known.Key < LivenessMilliseconds) return known.Value;
-            UserRecord user = ReadUser(id);
-            bool running = false;
-            if (user != null && user.Pid > 0)
-            {
-                try { running = !Process.GetProcessById(user.Pid).HasExited; }
-                catch (Exception) { running = false; }
-            }
-            alive[id] = new KeyValuePair<long, bool>(now, running);
-            return running;
         }
 
         internal static List<UserRecord> Friends()
@@ -253,7 +203,7 @@ namespace Steamworks
                 string name = Path.GetFileNameWithoutExtension(path);
                 if (!ulong.TryParse(name.Substring(5), NumberStyles.None, CultureInfo.InvariantCulture, out id) || id == Self.Id) continue;
                 UserRecord user = ReadUser(id);
-                if (user != null && IsAlive(id)) friends.Add(user);
+                if (user != null) friends.Add(user);
             }
             friends.Sort((a, b) => a.Id.CompareTo(b.Id));
             return friends;
@@ -282,20 +232,7 @@ namespace Steamworks
             return ids;
         }
 
-        // A lobby whose members have all gone is removed, as Steam removes an empty lobby.
         internal static LobbyRecord ReadLobby(ulong id)
-        {
-            LobbyRecord lobby = ReadLobbyFile(id);
-            if (lobby == null || lobby.Members.Exists(IsAlive)) return lobby;
-            WithLock(LobbyPath(id), () =>
-            {
-                LobbyRecord current = ReadLobbyFile(id);
-                if (current != null && !current.Members.Exists(IsAlive)) File.Delete(LobbyPath(id));
-            });
-            return null;
-        }
-
-        private static LobbyRecord ReadLobbyFile(ulong id)
         {
             if (id == 0) return null;
             Dictionary<string, string> values = ReadValues(LobbyPath(id));
@@ -320,7 +257,7 @@ namespace Steamworks
         internal static ulong CreateLobby(ELobbyType type, int limit)
         {
             ulong id;
-            do id = LobbyIdBase + ((ulong)Self.Pid << 20) + (ulong)Interlocked.Increment(ref nextLobby);
+            do id = LobbyIdBase + ((ulong)pid << 20) + (ulong)Interlocked.Increment(ref nextLobby);
             while (File.Exists(LobbyPath(id)));
             LobbyRecord lobby = new LobbyRecord { Id = id, Owner = Self.Id, Type = type, Limit = limit, Joinable = true };
             lobby.Members.Add(Self.Id);
@@ -335,7 +272,6 @@ namespace Steamworks
             List<ulong> members = null;
             ModifyLobby(id, lobby =>
             {
-                lobby.Members.RemoveAll(member => !IsAlive(member));
                 members = lobby.Members;
                 if (lobby.Members.Contains(Self.Id)) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
                 else if (!lobby.Joinable) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseNotAllowed;
@@ -370,7 +306,6 @@ namespace Steamworks
                 return true;
             });
             joined.Remove(id);
-            seenData.Remove(id);
             if (Self.Lobby == id)
             {
                 Self.Lobby = 0;
@@ -386,13 +321,8 @@ namespace Steamworks
             bool found = false;
             WithLock(LobbyPath(id), () =>
             {
-                LobbyRecord lobby = ReadLobbyFile(id);
+                LobbyRecord lobby = ReadLobby(id);
                 if (lobby == null) return;
-                if (!lobby.Members.Exists(IsAlive))
-                {
-                    File.Delete(LobbyPath(id));
-                    return;
-                }
                 found = true;
                 if (!change(lobby)) return;
                 if (lobby.Members.Count == 0) File.Delete(LobbyPath(id));
@@ -439,7 +369,7 @@ namespace Steamworks
             session.Accepted = true;
             if (session.Port == 0)
             {
-                UserRecord user = IsAlive(remote) ? ReadUser(remote) : null;
+                UserRecord user = ReadUser(remote);
                 if (user == null || user.Port == 0)
                 {
                     sessions.Remove(remote);
@@ -565,7 +495,7 @@ namespace Steamworks
         // Readers never see half a file: it is written beside and renamed over the old one.
         private static void WriteAtomic(string path, string text)
         {
-            string temporary = path + "." + Self.Pid.ToString(CultureInfo.InvariantCulture) + ".tmp";
+            string temporary = path + "." + pid.ToString(CultureInfo.InvariantCulture) + ".tmp";
             File.WriteAllText(temporary, text, new UTF8Encoding(false));
             if (File.Exists(path)) File.Replace(temporary, path, null);
             else File.Move(temporary, path);

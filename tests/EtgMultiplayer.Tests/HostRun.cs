@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -22,6 +23,7 @@ namespace EtgMultiplayer.Tests {
         }
 
         internal string Folder { get; }
+        internal Dictionary<string, string> Env { get; } = new Dictionary<string, string>(); // set over the defaults in Start
         internal int Pid => process.Id;
         internal string Output { get { lock (output) { return output.ToString(); } } }
         internal string LogsFolder => Path.Combine(Folder, "BepInEx", "plugins", "etgm_logs");
@@ -47,6 +49,7 @@ namespace EtgMultiplayer.Tests {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             };
             info.EnvironmentVariables["ETGM_STEAM_DIR"] = Path.Combine(Folder, "steam");
+            foreach (var pair in Env) info.EnvironmentVariables[pair.Key] = pair.Value;
             process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };

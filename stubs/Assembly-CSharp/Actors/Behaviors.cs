@@ -455,7 +455,7 @@ public class WizardSpinShootBehavior : BasicAttackBehavior
 public class KeybulletFleeBehavior : BehaviorBase
 {
     public override BehaviorResult Update() { return base.Update(); }
-    public void GetFleePoint() { }
+    public void GetFleePoint() { Vector2 from = GameManager.Instance.BestActivePlayer.CenterPosition; }
     public void Flee() { }
 
     private int m_state;
@@ -467,7 +467,7 @@ public class TeleportBehavior : BasicAttackBehavior
     public float MinDistanceFromPlayer;
     public float MaxDistanceFromPlayer;
 
-    public void IsReady() { }
+    public bool IsReady() { return true; }
     public void DoTeleport() { }
 }
 

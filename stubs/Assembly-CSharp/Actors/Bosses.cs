@@ -575,7 +575,7 @@ public class KeyBulletManController : BraveBehaviour
 
 public class ShelletonRespawnController : BraveBehaviour
 {
-    public void Reposition() { }
+    public void Reposition() { Vector2 from = GameManager.Instance.BestActivePlayer.CenterPosition; }
 
     private int m_state;
 }

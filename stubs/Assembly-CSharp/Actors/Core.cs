@@ -376,8 +376,37 @@ public class PlayerController : GameActor
     }
     public IEnumerator PitRespawn(Vector2 splashPoint)
     {
-        yield return null;
-        healthHaver.ApplyDamage(0.5f, Vector2.zero, "pit", CoreDamageTypes.None, DamageCategory.Environment, true, null, false);
+        return new PitRespawnIterator { owner = this };
+    }
+    // The old compiler's iterator of PitRespawn (CompilerName.cs): after one frame the pit damages a player
+    // that is not immune to pits.
+    [CompilerName("<PitRespawn>c__Iterator13")]
+    private sealed class PitRespawnIterator : IEnumerator, IDisposable
+    {
+        [CompilerName("$this")] internal PlayerController owner;
+        [CompilerName("$current")] internal object current;
+        [CompilerName("$PC")] internal int pc;
+
+        public object Current { get { return current; } }
+
+        public bool MoveNext()
+        {
+            int state = pc;
+            pc = -1;
+            if (state == 0)
+            {
+                current = null;
+                pc = 1;
+                return true;
+            }
+            if (state == 1 && !owner.ImmuneToPits.Value)
+                owner.healthHaver.ApplyDamage(0.5f, Vector2.zero, "pit", CoreDamageTypes.None, DamageCategory.Environment, true, null, false);
+            return false;
+        }
+
+        public void Dispose() { pc = -1; }
+
+        public void Reset() { throw new NotSupportedException(); }
     }
     public Action<PlayerController, float, bool, HealthHaver> OnDealtDamage;
     public Action<PlayerController, float, bool, HealthHaver> OnDealtDamageContext;
@@ -431,7 +460,7 @@ public class PlayerController : GameActor
     public string LevelToLoadOnPitfall;
     public string m_cachedLevelToLoadOnPitfall;
     public IEnumerator FallDownCR() { yield break; }
-    public OverridableBool ImmuneToPits;
+    public OverridableBool ImmuneToPits = new OverridableBool();
     private DodgeRollState m_dodgeRollState;
     private int m_currentDodgeRollDepth;
     private List<IPlayerInteractable> m_leapInteractables = new List<IPlayerInteractable>();
@@ -538,7 +567,7 @@ public class AIActor : GameActor
     public void MoveToSafeSpot(float arg0) { }
     public bool IsSignatureEnemy;
     public Dungeonator.CellTypes PathableTiles;
-    public void HandleReinforcementFallIntoRoom(float arg0) { }
+    public void HandleReinforcementFallIntoRoom(float arg0) { StartCoroutine(HandleReinforcementFall_CR(arg0)); }
     public Vector2 EnemyScale;
     public float LocalDeltaTime;
     public string OverrideSpawnReticleAudio;
@@ -624,7 +653,47 @@ public class AIActor : GameActor
             LootEngine.SpawnItem(AdditionalSafeItemDrops[i].gameObject, specRigidbody.UnitCenter, Vector2.up, 1f);
         }
     }
-    public IEnumerator HandleReinforcementFall_CR(float arg0) { yield break; }
+    public IEnumerator HandleReinforcementFall_CR(float arg0)
+    {
+        return new ReinforcementFallIterator { owner = this };
+    }
+    // The old compiler's iterator of HandleReinforcementFall_CR (CompilerName.cs): the spawn reticle, then
+    // one frame later the appearance, each with its sound and a depth update of the actor's sprite.
+    [CompilerName("<HandleReinforcementFall_CR>c__Iterator1")]
+    private sealed class ReinforcementFallIterator : IEnumerator, IDisposable
+    {
+        [CompilerName("$this")] internal AIActor owner;
+        [CompilerName("$current")] internal object current;
+        [CompilerName("$PC")] internal int pc;
+
+        public object Current { get { return current; } }
+
+        public bool MoveNext()
+        {
+            int state = pc;
+            tk2dBaseSprite sprite = owner.GetComponent<tk2dBaseSprite>();
+            pc = -1;
+            if (sprite == null) return false;
+            if (state == 0)
+            {
+                AkSoundEngine.PostEvent(string.IsNullOrEmpty(owner.OverrideSpawnReticleAudio) ? "Play_ENM_spawn_reticle_01" : owner.OverrideSpawnReticleAudio, owner.gameObject);
+                sprite.UpdateZDepth();
+                current = null;
+                pc = 1;
+                return true;
+            }
+            if (state == 1)
+            {
+                AkSoundEngine.PostEvent(string.IsNullOrEmpty(owner.OverrideSpawnAppearAudio) ? "Play_ENM_spawn_appear_01" : owner.OverrideSpawnAppearAudio, owner.gameObject);
+                sprite.UpdateZDepth();
+            }
+            return false;
+        }
+
+        public void Dispose() { pc = -1; }
+
+        public void Reset() { throw new NotSupportedException(); }
+    }
     public void GenerateDefaultBlobShadow(float arg0) { }
 
     public override void OnDestroy() { base.OnDestroy(); }
@@ -639,7 +708,8 @@ public class AIActorDummy : AIActor
 
 public class HealthHaver : BraveBehaviour
 {
-    public float GetCurrentHealth() { return default(float); }
+    private float m_currentHealth;
+    public float GetCurrentHealth() { return m_currentHealth; }
     public bool quantizeHealth;
     public float minimumHealth;
     public float GetMaxHealth() { return default(float); }
@@ -648,11 +718,11 @@ public class HealthHaver : BraveBehaviour
     public bool IsDead;
     public bool IsAlive;
     public bool IsBoss;
-    public void ForceSetCurrentHealth(float health) { }
+    public void ForceSetCurrentHealth(float health) { m_currentHealth = health; }
     public List<tk2dBaseSprite> bodySprites = new List<tk2dBaseSprite>();
     public bool persistsOnDeath;
     public event Action<Vector2> OnPreDeath;
-    public void ApplyDamage(float damage, Vector2 direction, string sourceName, CoreDamageTypes damageTypes, DamageCategory damageCategory, bool ignoreInvulnerabilityFrames, PixelCollider hitPixelCollider = default(PixelCollider), bool ignoreDamageCaps = default(bool)) { }
+    public void ApplyDamage(float damage, Vector2 direction, string sourceName, CoreDamageTypes damageTypes, DamageCategory damageCategory, bool ignoreInvulnerabilityFrames, PixelCollider hitPixelCollider = default(PixelCollider), bool ignoreDamageCaps = default(bool)) { m_currentHealth = Mathf.Max(0f, m_currentHealth - damage); }
     public bool IsVulnerable { get; set; }
     public string overrideBossName;
     public bool UsesVerticalBossBar;
@@ -1018,7 +1088,12 @@ public class PhysicsEngine : MonoBehaviour
     public void Deregister(SpeculativeRigidbody body) { }
     public void ClearAllCachedTiles() { }
     public bool Raycast(Vector2 unitOrigin, Vector2 direction, float dist, out RaycastResult result, bool collideWithTiles = true, bool collideWithRigidbodies = true, int rayMask = int.MaxValue, CollisionLayer? sourceLayer = null, bool collideWithTriggers = false, Func<SpeculativeRigidbody, bool> rigidbodyExcluder = null, SpeculativeRigidbody ignoreRigidbody = null) { result = null; return false; }
-    private void LateUpdate() { }
+    // Moves each registered body by its velocity for the frame (read by the plug-in's physics transpiler).
+    private void LateUpdate()
+    {
+        foreach (SpeculativeRigidbody body in AllRigidbodies)
+            if (body != null) body.transform.position += (Vector3)(body.Velocity * Time.deltaTime);
+    }
     private CollisionData SingleCollision(SpeculativeRigidbody rigidbody, PixelCollider collider, SpeculativeRigidbody otherRigidbody, PixelCollider otherCollider) { return null; }
     public static bool SkipCollision;
     public static bool CollisionHaltsVelocity;

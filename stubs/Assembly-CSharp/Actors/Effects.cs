@@ -80,7 +80,24 @@ public class GameActorFreezeEffect : GameActorSpeedEffect
     public VFXPool vfxExplosion;
 
 
-    public override void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount = 1f) { }
+    // A frozen actor that dies plays the shatter sound (the closure below).
+    public override void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount = 1f)
+    {
+        OnEffectAppliedClosure closure = new OnEffectAppliedClosure { actor = actor };
+        if (actor != null && actor.healthHaver != null) actor.healthHaver.OnPreDeath += closure.OnPreDeath;
+    }
+    // The old compiler's closure class of OnEffectApplied (CompilerName.cs).
+    [CompilerName("<OnEffectApplied>c__AnonStorey0")]
+    private sealed class OnEffectAppliedClosure
+    {
+        internal GameActor actor;
+
+        [CompilerName("<>m__1")]
+        internal void OnPreDeath(Vector2 finalDirection)
+        {
+            AkSoundEngine.PostEvent("Play_freeze_shatter", actor.gameObject);
+        }
+    }
     public override void OnEffectRemoved(GameActor actor, RuntimeGameActorEffectData effectData) { }
     // Crystals are spawned once per effect data (one SpawnVFX call) and kept in effectData.vfxObjects.
     public override void EffectTick(GameActor actor, RuntimeGameActorEffectData effectData)

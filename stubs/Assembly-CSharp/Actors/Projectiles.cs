@@ -692,7 +692,7 @@ public class SilencerInstance : BraveBehaviour
     public void TriggerSilencer(Vector2 centerPoint, float expandSpeed, float maxRadius, GameObject silencerVFX, float distIntensity, float distRadius, float pushForce, float pushRadius, float knockbackForce, float knockbackRadius, float additionalTimeAtMaxRadius, PlayerController user, bool breaksWalls = true, bool skipBreakables = true)
     {
         Exploder.DoRadialDamage(0f, centerPoint, maxRadius, false, true, false, null);
-        DestroyBulletsInRange(centerPoint, maxRadius, true, false, user, false, null, false, null);
+        StartCoroutine(HandleSilence(centerPoint, maxRadius, user, false));
     }
 
     public void ProcessBlankModificationItemAdditionalEffects(BlankModificationItem bmi, Vector2 centerPoint, PlayerController user)
@@ -700,7 +700,37 @@ public class SilencerInstance : BraveBehaviour
         float fraction = bmi != null ? bmi.RegainAmmoFraction : 0f;
         if (fraction > 0f && user != null && user.CurrentGun != null) user.CurrentGun.GainAmmo(Mathf.CeilToInt(user.CurrentGun.AdjustedMaxAmmo * fraction));
     }
-    public void HandleSilence(ref bool shouldReflectInstead) { }
+    public IEnumerator HandleSilence(Vector2 centerPoint, float maxRadius, PlayerController user, bool shouldReflectInstead)
+    {
+        return new HandleSilenceIterator { centerPoint = centerPoint, maxRadius = maxRadius, user = user, shouldReflectInstead = shouldReflectInstead, owner = this };
+    }
+    // The old compiler's iterator of HandleSilence (CompilerName.cs): clears the bullets in range at once.
+    [CompilerName("<HandleSilence>c__Iterator0")]
+    private sealed class HandleSilenceIterator : IEnumerator, IDisposable
+    {
+        internal Vector2 centerPoint;
+        internal float maxRadius;
+        internal PlayerController user;
+        internal bool shouldReflectInstead;
+        [CompilerName("$this")] internal SilencerInstance owner;
+        [CompilerName("$current")] internal object current;
+        [CompilerName("$PC")] internal int pc;
+
+        public object Current { get { return current; } }
+
+        public bool MoveNext()
+        {
+            int state = pc;
+            pc = -1;
+            if (state == 0)
+                DestroyBulletsInRange(centerPoint, maxRadius, true, false, user, shouldReflectInstead, null, false, null);
+            return false;
+        }
+
+        public void Dispose() { pc = -1; }
+
+        public void Reset() { throw new NotSupportedException(); }
+    }
 }
 
 public class ExplosionDebrisLauncher : BraveBehaviour

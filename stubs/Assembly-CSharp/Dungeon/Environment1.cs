@@ -113,7 +113,35 @@ public class ArtfulDodgerGunController : BraveBehaviour
 
     private IEnumerator HandleDelayedReward()
     {
-        yield return null;
+        return new HandleDelayedRewardIterator();
+    }
+    // The old compiler's iterator of HandleDelayedReward (CompilerName.cs): waits a second, counted in
+    // its elapsed local.
+    [CompilerName("<HandleDelayedReward>c__Iterator0")]
+    private sealed class HandleDelayedRewardIterator : IEnumerator, IDisposable
+    {
+        [CompilerName("<elapsed>__0")] internal float elapsed;
+        [CompilerName("$current")] internal object current;
+        [CompilerName("$PC")] internal int pc;
+
+        public object Current { get { return current; } }
+
+        public bool MoveNext()
+        {
+            if (pc != 0) return false;
+            if (elapsed < 1f)
+            {
+                elapsed += Time.deltaTime;
+                current = null;
+                return true;
+            }
+            pc = -1;
+            return false;
+        }
+
+        public void Dispose() { pc = -1; }
+
+        public void Reset() { throw new NotSupportedException(); }
     }
 }
 
@@ -134,8 +162,42 @@ public class ArtfulDodgerRoomController : DungeonPlaceableBehaviour
 
     public IEnumerator HandleReward()
     {
-        m_hasGivenReward = true;
-        yield break;
+        return new HandleRewardIterator { owner = this };
+    }
+    // The old compiler's iterator of HandleReward (CompilerName.cs): counts the broken targets, waits a
+    // second, then spawns a chest when every target was broken.
+    [CompilerName("<HandleReward>c__Iterator0")]
+    private sealed class HandleRewardIterator : IEnumerator, IDisposable
+    {
+        [CompilerName("<numBroken>__0")] internal int numBroken;
+        [CompilerName("$this")] internal ArtfulDodgerRoomController owner;
+        [CompilerName("$current")] internal object current;
+        [CompilerName("$PC")] internal int pc;
+
+        public object Current { get { return current; } }
+
+        public bool MoveNext()
+        {
+            int state = pc;
+            pc = -1;
+            if (state == 0)
+            {
+                owner.m_hasGivenReward = true;
+                numBroken = 0;
+                foreach (ArtfulDodgerTargetController target in owner.m_targets)
+                    if (target != null && target.IsBroken) numBroken++;
+                current = new WaitForSeconds(1f);
+                pc = 1;
+                return true;
+            }
+            if (state == 1 && numBroken > 0 && numBroken == owner.m_targets.Count)
+                Chest.Spawn(GameManager.Instance.RewardManager.D_Chest, owner.transform.position.IntXY(), owner.GetAbsoluteParentRoom(), true);
+            return false;
+        }
+
+        public void Dispose() { pc = -1; }
+
+        public void Reset() { throw new NotSupportedException(); }
     }
 
     public void DoHandleReward() { StartCoroutine(HandleReward()); }

@@ -152,12 +152,8 @@ public class DeadlyDeadlyGoopManager : MonoBehaviour
 
     public void AddGoopedPosition(IntVector2 pos, float radiusFraction = 0f, bool suppressSplashes = false, int sourceId = -1, int sourceFrameCount = -1)
     {
-        GoopPositionData data;
-        if (!m_goopedCells.TryGetValue(pos, out data))
-        {
-            data = new GoopPositionData(pos);
-            m_goopedCells.Add(pos, data);
-        }
+        if (!m_goopedCells.ContainsKey(pos)) m_goopedCells.Add(pos, new GoopPositionData(pos));
+        GoopPositionData data = m_goopedCells[pos];
         data.remainingLifespan = goopDefinition != null ? goopDefinition.lifespan : 0f;
         data.lastSourceID = sourceId;
         data.frameGooped = sourceFrameCount;

@@ -1,0 +1,115 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+namespace EtgMultiplayer.Tests {
+    [CollectionDefinition("InProcessGame", DisableParallelization = true)]
+    public class InProcessGameCollection : ICollectionFixture<InProcessGame> { }
+
+    /// <summary>
+    /// The start, in this test process: the plug-in is loaded as stubs/GameHost loads it (BepInEx's paths under a
+    /// folder of its own, the [BepInPlugin] class added to a GameObject so Awake installs its hooks, then the host
+    /// program's game state), and frames run when a test asks. The hooks land on the game stand-in's methods here,
+    /// so a test calls those methods as the game would. One plug-in a process: every test class that uses it is in
+    /// the "InProcessGame" collection.
+    /// </summary>
+    public sealed class InProcessGame : IDisposable {
+        internal const string StartHostLabel = "Start Host (Wait for Players)";
+        private HostRun client;
+
+        public InProcessGame() {
+            Folder = Path.Combine(Path.GetTempPath(), "etgm-tests", "in-process-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Paths.SetGameRoot(Folder);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+            ListenPort = HostRun.FreeUdpPort();
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.local.etg.multiplayer.cfg"), "[Network]\nListenPort = " + ListenPort + "\n");
+            var holder = new GameObject(nameof(EtgMultiplayerPlugin));
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            Plugin = holder.AddComponent<EtgMultiplayerPlugin>();
+            Chainloader.PluginInfos[Plugin.Info.Metadata.GUID] = Plugin.Info;
+            EtgmGameHost.GameSetup.Create();
+            RunFrames(2);
+        }
+
+        internal string Folder { get; }
+        internal int ListenPort { get; }
+        internal EtgMultiplayerPlugin Plugin { get; }
+        internal PlayerController Player => GameManager.Instance.PrimaryPlayer;
+        internal HostRun Client => client;
+
+        internal string LogText {
+            get {
+                string path = Path.Combine(Paths.PluginPath, "etgm_logs", "etgm_pid" + Process.GetCurrentProcess().Id + ".log");
+                if (!File.Exists(path)) return "";
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var reader = new StreamReader(stream)) return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>Runs frames at about 60 a second, as the host program does.</summary>
+        internal void RunFrames(int count) {
+            for (int i = 0; i < count; i++) {
+                EngineLoop.RunFrame(1f / 60f);
+                Thread.Sleep(16);
+            }
+        }
+
+        /// <summary>Runs frames until the condition holds or the time is up; answers the condition.</summary>
+        internal bool RunUntil(Func<bool> condition, int milliseconds) {
+            var clock = Stopwatch.StartNew();
+            while (!condition()) {
+                if (clock.ElapsedMilliseconds > milliseconds) return condition();
+                RunFrames(1);
+            }
+            return true;
+        }
+
+        internal bool RunUntilLog(int milliseconds, params string[] parts) =>
+            RunUntil(() => LogText.Split('\n').Any(line => parts.All(line.Contains)), milliseconds);
+
+        /// <summary>A key pressed for one frame, as the host program's typed "key" line does.</summary>
+        internal void PressKey(KeyCode key) {
+            Input.SimulateKeyDown(key);
+            RunFrames(1);
+            Input.SimulateKeyUp(key);
+            RunFrames(1);
+        }
+
+        /// <summary>Clicks the drawn control with this label (it must be drawn in the next frame).</summary>
+        internal void Click(string label) {
+            GUI.QueueClick(label);
+            RunFrames(2);
+        }
+
+        /// <summary>
+        /// Hosts from the F9 panel and, once, lets a client host program join from its own process; answers that
+        /// client, admitted to slot 1.
+        /// </summary>
+        internal HostRun HostWithClient() {
+            if (client != null) return client;
+            PressKey(KeyCode.F9);
+            Click(StartHostLabel);
+            PressKey(KeyCode.F9);
+            client = new HostRun("in-process-client");
+            client.Start("-etgm-connect", "127.0.0.1:" + ListenPort, "-etgm-listen", HostRun.FreeUdpPort().ToString());
+            Assert.True(RunUntilLog(90000, "Participant attached:", "slot=1"), LogText + client.Output);
+            Assert.True(RunUntil(() => client.LogText.Contains("Host assigned us slot 1"), 30000), client.LogText);
+            return client;
+        }
+
+        public void Dispose() {
+            if (client != null) {
+                try { client.Send("quit"); client.WaitForExit(20000); } catch (Exception) { }
+                client.Dispose();
+            }
+            EngineLoop.Quit();
+        }
+    }
+}
