@@ -339,6 +339,7 @@ namespace EtgMultiplayer
             string[] args = Environment.GetCommandLineArgs();
             for (int i = 0; i + 1 < args.Length; i++) if (args[i] == "-etgm-recovery-dir") recoveryDirectory = args[i + 1];
             recoveryDirectory = Path.GetFullPath(recoveryDirectory);
+            recoveryRuntimeEnabled = true;
             if (GameStatsManager.HasInstance) RefreshRecoverySaveSlot();
         }
 

@@ -14,7 +14,7 @@ namespace EtgMultiplayer
     {
         // EtgMultiplayerPlugin.12.cs
         private int babyDragunBuildRejected;
-        private BabyDragunHost babyDragunHost = new BabyDragunHost();
+        private BabyDragunHost babyDragunHost;
         private int babyDragunMissingIdentity;
         private uint babyDragunNextInstance;
 
@@ -354,7 +354,7 @@ namespace EtgMultiplayer
         private uint ratBossRoomSequence;
         private uint ratMazeAppliedSequence;
         private ResourcefulRatMazeSystemController ratMazeController;
-        private RatMazeInput ratMazeDecision = new RatMazeInput();
+        private RatMazeInput ratMazeDecision;
         private int ratMazeDriver;
         private RatMazeFrame? ratMazeFrame;
         private bool ratMazeNativeOcclusion;
@@ -371,7 +371,7 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.292.cs
         private Dictionary<int, RatTrapdoorMirror> ratTrapdoorMirrors = new Dictionary<int, RatTrapdoorMirror>();
-        private RatTrapdoorMessage ratTrapdoorReplay = new RatTrapdoorMessage();
+        private RatTrapdoorMessage ratTrapdoorReplay;
 
         // EtgMultiplayerPlugin.319.cs
         private bool beholsterVisualsDirty;

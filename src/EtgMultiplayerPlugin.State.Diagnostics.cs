@@ -287,9 +287,9 @@ namespace EtgMultiplayer
         private uint statsSnapshotRevision;
         private Dictionary<int, float[]> statsSnapshotRows = new Dictionary<int, float[]>();
         private int statsSnapshotsApplied;
-        private int[] statsSnapshotSlots;
+        private int[] statsSnapshotSlots = new int[0];
         private float statsSnapshotTimer;
-        private float[][] statsSnapshotValues;
+        private float[][] statsSnapshotValues = new float[0][];
 
         // EtgMultiplayerPlugin.334.cs
         private long worldTickDetailLines;

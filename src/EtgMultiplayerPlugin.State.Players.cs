@@ -604,7 +604,7 @@ namespace EtgMultiplayer
         private int teammateTrailZonesSpawned;
 
         // EtgMultiplayerPlugin.274.cs
-        private PressureContactScope activePressureContact = new PressureContactScope();
+        private PressureContactScope activePressureContact;
         private int playerShotModelCorrectionsApplied;
         private int playerShotModelDemotionsObserved;
         private float playerShotModelDiagAt;
@@ -776,7 +776,7 @@ namespace EtgMultiplayer
         private bool lifeOrbTemplateMissingLogged;
         private int reloadSceneRetired;
         private Dictionary<int, RemoteLifeOrbState> remoteLifeOrbStates = new Dictionary<int, RemoteLifeOrbState>();
-        private WolfHitScope wolfHitScope = new WolfHitScope();
+        private WolfHitScope wolfHitScope;
 
         // EtgMultiplayerPlugin.365.cs
         private int activeItemEscapeProjectilesCleared;

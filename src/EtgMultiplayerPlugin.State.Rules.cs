@@ -324,7 +324,7 @@ namespace EtgMultiplayer
         private bool shrineHostTickActive;
         private Dictionary<int, Component> shrineIndex = new Dictionary<int, Component>();
         private ShrineUseLedger shrineLedger = new ShrineUseLedger();
-        private ShrineNativeInvocation shrineNativeInvocation = new ShrineNativeInvocation();
+        private ShrineNativeInvocation shrineNativeInvocation;
         private bool shrineReplayActive;
         private int shrineReplaysDropped;
         private int shrineRequestsDropped;
@@ -356,7 +356,7 @@ namespace EtgMultiplayer
         private Dictionary<int, ShrineAcceptedState> appliedSpentShrineStates = new Dictionary<int, ShrineAcceptedState>();
         private bool replayingShrine;
         private List<ShrineAcceptedState> retainedShrineReplayStates = new List<ShrineAcceptedState>();
-        private ShrineConversationStep shrineConversationStep = new ShrineConversationStep();
+        private ShrineConversationStep shrineConversationStep;
         private int shrineDeliveryCursor;
         private List<ShrineDelivery> shrineDeliveryOrder = new List<ShrineDelivery>();
         private int shrineFloorResets;

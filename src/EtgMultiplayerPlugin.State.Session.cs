@@ -371,7 +371,8 @@ namespace EtgMultiplayer
         private byte[] lastClientJournalBytes;
         private int recoveryCeaseFailures;
         private int recoveryCeaseSkipped;
-        private SaveManager.SaveSlot recoverySaveSlot;
+        // Null until the first save slot is read, so the first refresh reads that slot's files.
+        private SaveManager.SaveSlot? recoverySaveSlot;
         private bool recoverySelectingCharacter;
 
         // EtgMultiplayerPlugin.293.cs

@@ -254,7 +254,7 @@ namespace EtgMultiplayer
         private bool steamProbeDone;
         private List<string> steamProbeLines = new List<string>();
         private string steamProbeLobby = "";
-        private string steamProbeStage;
+        private string steamProbeStage = "idle";
         private int steamProbeStep;
         private float steamProbeTimer;
         private SteamP2PTransport steamProbeTransport;

@@ -1,6 +1,9 @@
-// The start: the least game state a run needs (a GameManager whose dungeon has one room, one local
-// PlayerController in that room, the game's SteamManager, and content databases holding one enemy and
-// one gun), made from the game stand-in's types.
+// The start: the least game state a run needs, made from the game stand-in's types: the player is in the
+// Foyer (the title screen left behind), its main gate in the room's top wall; a GameManager whose dungeon has
+// one room and whose floor list names the Foyer and two floors; one local PlayerController (with its body) in
+// that room; the game's SteamManager; content databases holding one enemy and one gun. The player walks
+// with the held arrow keys inside its room while in the Foyer, so users (and tests) can take it to the gate.
+// With --title, the game's title screen (its menu, CreateTitleMenu) stands over that Foyer until a new game starts.
 using Dungeonator;
 using UnityEngine;
 
@@ -23,16 +26,27 @@ namespace EtgmGameHost
             dungeon.data.rooms.Add(room);
             dungeon.data.Entrance = room;
             manager.Dungeon = dungeon;
+            manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_foyer", dungeonPrefabPath = "Base_Foyer" });
+            manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_castle", dungeonPrefabPath = "Base_Castle" });
+            manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt5", dungeonPrefabPath = "Base_Gungeon" });
+
+            // The Foyer: past the title screen, with the main gate (the door the party departs by) in the top wall.
+            Foyer.DoMainMenu = false;
+            manager.IsFoyer = true;
+            new GameObject("FoyerGungeonDoor").AddComponent<FoyerGungeonDoor>().transform.position = new Vector3(RoomCells / 2f, RoomCells, 0f);
 
             GameObject body = new GameObject("PlayerController");
             body.transform.position = new Vector3(RoomCells / 2f, RoomCells / 2f, 0f);
             body.AddComponent<HealthHaver>();
+            body.AddComponent<SpeculativeRigidbody>().HitboxPixelCollider = new PixelCollider();
             PlayerController player = body.AddComponent<PlayerController>();
             player.stats = body.AddComponent<PlayerStats>();
+            player.inventory = new GunInventory(player);
             player.PlayerIDX = 0;
             player.IsPrimaryPlayer = true;
             player.CurrentRoom = room;
             manager.PrimaryPlayer = player;
+            body.AddComponent<FoyerWalk>();
 
             EnemyDatabase enemies = new EnemyDatabase();
             enemies.Entries.Add(new EnemyDatabaseEntry { myGuid = "00000000000000000000000000000001", name = "Enemy" });
@@ -40,6 +54,93 @@ namespace EtgmGameHost
             Gun gun = new GameObject("Gun").AddComponent<Gun>();
             gun.PickupObjectId = 0;
             PickupObjectDatabase.Instance.Objects.Add(gun);
+            GameStatsManager.Load(); // the save loads at boot, as the game's does
+        }
+
+        // The title screen over the Foyer, as the game starts: the camera's Pixelator and the GUI (a dfGUIManager
+        // with its render camera) holding the title menu's five buttons, which share one atlas and one font.
+        internal static void CreateTitleMenu()
+        {
+            Foyer.DoMainMenu = true;
+            // No character is chosen on the title: the player waits for the new game's character selection.
+            GameManager manager = GameManager.Instance;
+            PlayerController player = manager.PrimaryPlayer;
+            manager.PrimaryPlayer = null;
+            player.gameObject.SetActive(false);
+            new GameObject("CharacterSelect").AddComponent<CharacterSelect>().Player = player;
+            if (Pixelator.Instance == null) Pixelator.Instance = new GameObject("Pixelator").AddComponent<Pixelator>();
+            GameObject root = new GameObject("GUI Root");
+            dfGUIManager gui = root.AddComponent<dfGUIManager>();
+            gui.RenderCamera = root.AddComponent<Camera>();
+            dfAtlas atlas = root.AddComponent<dfAtlas>();
+            atlas.Material = new Material((Shader)null);
+            dfFont font = root.AddComponent<dfFont>();
+            font.Material = atlas.Material;
+            font.Atlas = atlas;
+            font.FontSize = 32;
+            gui.DefaultAtlas = atlas;
+            gui.DefaultFont = font;
+
+            MainMenuFoyerController menu = new GameObject("MainMenu").AddComponent<MainMenuFoyerController>();
+            menu.ContinueGameButton = TitleButton(gui, "ContinueGameButton", "CONTINUE");
+            menu.NewGameButton = TitleButton(gui, "NewGameButton", "NEW GAME");
+            menu.XboxLiveButton = TitleButton(gui, "XboxLiveButton", "SIGN IN");
+            menu.ControlsButton = TitleButton(gui, "ControlsButton", "OPTIONS");
+            menu.QuitGameButton = TitleButton(gui, "QuitGameButton", "QUIT");
+            menu.ContinueGameButton.IsEnabled = false;
+            menu.QuitGameButton.RelativePosition = new Vector3(0f, 400f, 0f);
+        }
+
+        private static dfButton TitleButton(dfGUIManager gui, string name, string text)
+        {
+            dfButton button = gui.AddControl<dfButton>();
+            button.name = name;
+            button.Atlas = gui.DefaultAtlas;
+            button.Font = gui.DefaultFont;
+            button.Text = text;
+            button.CanFocus = true;
+            button.Size = new Vector2(300f, 48f);
+            return button;
+        }
+    }
+
+    /// <summary>The Foyer's character selection after the title: with one character to choose, the player made at the
+    /// start is chosen once the Foyer has taken over from the title.</summary>
+    internal sealed class CharacterSelect : MonoBehaviour
+    {
+        internal PlayerController Player;
+
+        private void Update()
+        {
+            GameManager manager = GameManager.Instance;
+            if (Foyer.DoMainMenu || manager == null || manager.IsLoadingLevel || manager.PrimaryPlayer != null) return;
+            Player.gameObject.SetActive(true);
+            manager.PrimaryPlayer = Player;
+            Destroy(gameObject);
+        }
+    }
+
+    /// <summary>The player walking in the Foyer: held arrow keys move it, and its room's walls stop it.</summary>
+    internal sealed class FoyerWalk : MonoBehaviour
+    {
+        private const float Speed = 8f;
+
+        private void Update()
+        {
+            GameManager manager = GameManager.Instance;
+            PlayerController player = GetComponent<PlayerController>();
+            if (manager == null || !manager.IsFoyer || Foyer.DoMainMenu || manager.IsLoadingLevel || player == null || player.CurrentRoom == null) return;
+            Vector2 step = Vector2.zero;
+            if (Input.GetKey(KeyCode.UpArrow)) step.y += 1f;
+            if (Input.GetKey(KeyCode.DownArrow)) step.y -= 1f;
+            if (Input.GetKey(KeyCode.RightArrow)) step.x += 1f;
+            if (Input.GetKey(KeyCode.LeftArrow)) step.x -= 1f;
+            if (step == Vector2.zero) return;
+            CellArea area = player.CurrentRoom.area;
+            Vector3 position = transform.position + (Vector3)(step * Speed * Time.deltaTime);
+            position.x = Mathf.Clamp(position.x, area.basePosition.x + 0.5f, area.basePosition.x + area.dimensions.x - 0.5f);
+            position.y = Mathf.Clamp(position.y, area.basePosition.y + 0.5f, area.basePosition.y + area.dimensions.y - 0.5f);
+            transform.position = position;
         }
     }
 }

@@ -4,8 +4,10 @@
 // through the Unity stand-in's EngineLoop. Its whole command line stays visible to the plug-in.
 //
 // Own arguments:  --frames N   stop after N frames      --seconds S   stop after S seconds
+//                 --title       start on the game's title screen (its menu) instead of in the Foyer
 // Typed lines:    key K | keydown K | keyup K   press / hold / release a KeyCode (F9, Return, Mouse0, ...)
 //                 click LABEL    click the drawn control with this label      labels   list the drawn labels
+//                 dfclick NAME   click the shown df control with this GameObject name or text   dflabels   list them
 //                 steam-join FRIEND   the overlay's "Join Game" on a friend (id or name)
 //                 quit           OnApplicationQuit and OnDestroy, then exit
 using System;
@@ -35,6 +37,7 @@ namespace EtgmGameHost
         {
             long frameLimit = -1;
             double secondsLimit = -1;
+            bool title = Array.IndexOf(args, "--title") >= 0;
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--frames") frameLimit = long.Parse(args[i + 1], CultureInfo.InvariantCulture);
@@ -61,6 +64,7 @@ namespace EtgmGameHost
             Say("loaded " + plugin.Info.Metadata.Name + " " + plugin.Info.Metadata.Version + " (" + pluginType.FullName + ")");
 
             GameSetup.Create();
+            if (title) GameSetup.CreateTitleMenu();
 
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; quitRequested = true; };
             Thread reader = new Thread(ReadTyped) { IsBackground = true, Name = "stdin" };
@@ -145,14 +149,65 @@ namespace EtgmGameHost
                     case "labels":
                         Say("drawn: " + string.Join(" | ", GUI.DrawnLabels.ToArray()));
                         break;
+                    case "dfclick":
+                        Say(DfClick(rest));
+                        return; // one click a frame: the lines after it wait for the next frame
+                    case "dflabels":
+                        Say("shown: " + string.Join(" | ", ShownDfControls().ConvertAll(DfLabel).ToArray()));
+                        break;
                     case "steam-join":
                         Say(Steamworks.SteamOverlayStandIn.JoinFriendGame(rest));
                         break;
                     default:
-                        Say("unknown command '" + line + "' (key, keydown, keyup, click, labels, steam-join, quit)");
+                        Say("unknown command '" + line + "' (key, keydown, keyup, click, labels, dfclick, dflabels, steam-join, quit)");
                         break;
                 }
             }
+        }
+
+        // A user clicks a df control that is shown (it and the controls holding it are visible), enabled and, while a
+        // modal control is up, inside that one; the click focuses it first. Found by GameObject name, else by text.
+        private static string DfClick(string name)
+        {
+            List<dfControl> shown = ShownDfControls();
+            dfControl target = shown.Find(c => c.name == name) ?? shown.Find(c => DfText(c) == name);
+            if (target == null) return "no shown df control '" + name + "'";
+            if (!target.IsEnabled) return "df control '" + name + "' is disabled";
+            dfControl modal = dfGUIManager.GetModalControl();
+            if (modal != null && !target.transform.IsChildOf(modal.transform)) return "df control '" + name + "' is behind " + modal.name;
+            if (target.CanFocus) target.Focus();
+            target.OnClick(new dfMouseEventArgs(target));
+            return "clicked " + target.name;
+        }
+
+        private static List<dfControl> ShownDfControls()
+        {
+            List<dfControl> shown = new List<dfControl>();
+            foreach (dfControl control in UnityEngine.Object.FindObjectsOfType<dfControl>())
+            {
+                bool visible = true;
+                for (Transform t = control.transform; t != null && visible; t = t.parent)
+                {
+                    dfControl holder = t.GetComponent<dfControl>();
+                    visible = holder == null || holder.IsVisible;
+                }
+                if (visible && (control is dfButton || control is dfLabel || control is dfTextbox)) shown.Add(control);
+            }
+            return shown;
+        }
+
+        private static string DfText(dfControl control)
+        {
+            if (control is dfButton) return ((dfButton)control).Text;
+            if (control is dfLabel) return ((dfLabel)control).Text;
+            if (control is dfTextbox) return ((dfTextbox)control).Text;
+            return "";
+        }
+
+        private static string DfLabel(dfControl control)
+        {
+            string text = DfText(control).Replace("\n", " / ");
+            return control.name + (text.Length == 0 ? "" : "=" + text) + (control.IsEnabled ? "" : " (disabled)");
         }
 
         // A "key" press lasts one frame: down in the frame after it was typed, up in the next.

@@ -364,7 +364,7 @@ namespace Steamworks
 
         internal static bool Send(ulong remote, byte[] data, uint size, int channel)
         {
-            if (data == null || size > data.Length || size > MaxPacketBytes || remote == 0 || remote == Self.Id) return false;
+            if (data == null || size > data.Length || size > MaxPacketBytes || remote == 0) return false;
             Session session = SessionWith(remote);
             session.Accepted = true;
             if (session.Port == 0)

@@ -20,6 +20,8 @@ namespace UnityEngine
         V = 118,
         X = 120,
         Delete = 127,
+        UpArrow = 273,
+        DownArrow = 274,
         RightArrow = 275,
         LeftArrow = 276,
         Insert = 277,

@@ -21,6 +21,8 @@ namespace EtgMultiplayer.Tests {
     /// </summary>
     public sealed class InProcessGame : IDisposable {
         internal const string StartHostLabel = "Start Host (Wait for Players)";
+        internal const string LaunchLabel = "Launch When All Ready";
+        private bool runStarted;
         private HostRun client;
 
         public InProcessGame() {
@@ -102,6 +104,33 @@ namespace EtgMultiplayer.Tests {
             Assert.True(RunUntilLog(90000, "Participant attached:", "slot=1"), LogText + client.Output);
             Assert.True(RunUntil(() => client.LogText.Contains("Host assigned us slot 1"), 30000), client.LogText);
             return client;
+        }
+
+        /// <summary>
+        /// Once, after HostWithClient: the run starts as users start it. Both players walk up to the Foyer's gate
+        /// (held arrow keys: the host program's player walks in the Foyer, the gate is in the room's top wall, the
+        /// wall stops them at the gate), the host opens its F9 panel and launches (the gate has usually begun the
+        /// departure by itself by then: its button reads "Cancel Launch" and is left alone), the party departs
+        /// (prepare, acks, countdown), the host's session starts and loads the first floor, the client follows it,
+        /// and gameplay begins on both ends (the host's "LOBBY-LOAD-BEGIN members=", the client's "LOBBY-LOAD-BEGIN
+        /// received slot=1"). Later calls return at once.
+        /// </summary>
+        internal void StartRun() {
+            if (runStarted) return;
+            HostRun c = HostWithClient();
+            c.Send("keydown UpArrow");
+            Input.SimulateKeyDown(KeyCode.UpArrow);
+            RunFrames(150);
+            Input.SimulateKeyUp(KeyCode.UpArrow);
+            PressKey(KeyCode.F9);
+            if (GUI.DrawnLabels.Contains(LaunchLabel)) Click(LaunchLabel);
+            bool started = RunUntilLog(30000, "Session START.");
+            c.Send("keyup UpArrow");
+            PressKey(KeyCode.F9);
+            Assert.True(started, LogText + c.LogText);
+            Assert.True(RunUntil(() => c.LogText.Contains("LOBBY-LOAD-BEGIN received slot=1"), 40000), LogText + c.LogText);
+            Assert.True(RunUntilLog(10000, "LOBBY-LOAD-BEGIN members="), LogText);
+            runStarted = true;
         }
 
         public void Dispose() {

@@ -93,7 +93,14 @@ public class AIBulletBank : BraveBehaviour
     public event Action<Brave.BulletScript.Bullet, Projectile> OnBulletSpawned;
     public bool PlayAudio;
 
-    public Entry GetBullet(string bulletName = "") { return null; }
+    public Entry GetBullet(string bulletName = "")
+    {
+        foreach (Entry entry in Bullets)
+        {
+            if (entry.Name == bulletName) return entry;
+        }
+        return null;
+    }
     public bool FixedPlayerPosition;
 
 
@@ -101,7 +108,18 @@ public class AIBulletBank : BraveBehaviour
     public GameObject CreateProjectileFromBank(Vector2 position, float direction, string bulletName, string spawnTransform = null, bool suppressVfx = false, bool firstBulletOfAttack = true, bool forceBlackBullet = false)
     {
         if (!suppressVfx) AkSoundEngine.PostEvent("Play_ENM_shot_01", gameObject);
-        return null;
+        // A copy of the named entry's bullet at the given place, turned to the given angle and owned by this bank's actor.
+        Entry entry = GetBullet(bulletName);
+        if (entry == null || entry.BulletObject == null) return null;
+        GameObject created = UnityEngine.Object.Instantiate(entry.BulletObject, position, Quaternion.Euler(0f, 0f, direction));
+        Projectile projectile = created.GetComponent<Projectile>();
+        if (projectile != null)
+        {
+            projectile.Owner = gameActor;
+            projectile.Shooter = specRigidbody;
+            projectile.Direction = BraveMathCollege.DegreesToVector(direction);
+        }
+        return created;
     }
 
     public Vector2 PlayerPosition() { return default(Vector2); }

@@ -373,6 +373,8 @@ public class PlayerController : GameActor
         BraveTime.ClearMultiplier(gameObject);
         healthHaver.FullHeal();
         Exploder.DoRadialKnockback(CenterPosition, 50f, 5f);
+        // A player who died falling comes back out of the pit.
+        if (IsFalling) yield return StartCoroutine(PitRespawn(CenterPosition));
     }
     public IEnumerator PitRespawn(Vector2 splashPoint)
     {
@@ -709,13 +711,14 @@ public class AIActorDummy : AIActor
 public class HealthHaver : BraveBehaviour
 {
     private float m_currentHealth;
+    private float m_maxHealth;
     public float GetCurrentHealth() { return m_currentHealth; }
     public bool quantizeHealth;
     public float minimumHealth;
-    public float GetMaxHealth() { return default(float); }
+    public float GetMaxHealth() { return m_maxHealth; }
     public float GetCurrentHealthPercentage() { return default(float); }
     public bool ManualDeathHandling;
-    public bool IsDead;
+    public bool IsDead { get; set; }
     public bool IsAlive;
     public bool IsBoss;
     public void ForceSetCurrentHealth(float health) { m_currentHealth = health; }
@@ -749,7 +752,7 @@ public class HealthHaver : BraveBehaviour
     public float quantizedIncrement;
     public float AllDamageMultiplier = 1f;
     public GameObject deathEffect;
-    public void SetHealthMaximum(float targetValue, float? amountOfHealthToGain = null, bool keepHealthPercentage = false) { }
+    public void SetHealthMaximum(float targetValue, float? amountOfHealthToGain = null, bool keepHealthPercentage = false) { m_maxHealth = targetValue; }
 
     public bool NextDamageIgnoresArmor;
     public Dictionary<PixelCollider, tk2dBaseSprite> m_independentDamageFlashers = new Dictionary<PixelCollider, tk2dBaseSprite>();
@@ -757,6 +760,7 @@ public class HealthHaver : BraveBehaviour
     public void Die(Vector2 finalDamageDirection)
     {
         IsVulnerable = false;
+        IsDead = true;
     }
     public void ApplyDamageDirectional(float damage, Vector2 direction, string damageSource, CoreDamageTypes damageTypes, DamageCategory damageCategory = DamageCategory.Normal, bool ignoreInvulnerabilityFrames = false, PixelCollider hitPixelCollider = null, bool ignoreDamageCaps = false)
     {

@@ -143,7 +143,11 @@ public class GameActorCheeseEffect : GameActorSpeedEffect
 
 public class GameActorCharmEffect : GameActorEffect
 {
-    public override void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount = 1f) { }
+    // The charmed actor plays the charm sound (the sound call the plug-in's audio rewrite finds).
+    public override void OnEffectApplied(GameActor actor, RuntimeGameActorEffectData effectData, float partialAmount = 1f)
+    {
+        AkSoundEngine.PostEvent("Play_charm", actor.gameObject);
+    }
 }
 
 public class GameActorBleedEffect : GameActorEffect

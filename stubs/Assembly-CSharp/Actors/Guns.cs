@@ -168,10 +168,15 @@ public class Gun : PickupObject
     private void HandleHeroSwordSlash(List<SpeculativeRigidbody> alreadyHit, Vector2 arcOrigin, int slashId)
     {
         // Reflects the projectiles in reach once per slash: the one ReflectBullet call and the slash-id tail the
-        // plug-in's reflection rewrite finds.
+        // plug-in's reflection rewrite finds. A projectile that the sword does not reflect dies in the air.
         foreach (Projectile p in new List<Projectile>(StaticReferenceManager.AllProjectiles))
         {
             if (p == null || p.LastReflectedSlashId == slashId || Vector2.Distance(p.transform.position, arcOrigin) >= 2f) continue;
+            if (!p.IsReflectedBySword)
+            {
+                p.DieInAir(false, true, true, false);
+                continue;
+            }
             PassiveReflectItem.ReflectBullet(p, true, CurrentOwner, 10f, 1f, 1f, 0f);
             p.LastReflectedSlashId = slashId;
         }

@@ -600,12 +600,14 @@ public class BlackHoleDoer : BraveBehaviour
     private bool AdjustRigidbodyVelocity(SpeculativeRigidbody other)
     {
         if (other == null || specRigidbody == null || other == specRigidbody) return false;
+        if ((specRigidbody.UnitCenter - other.UnitCenter).sqrMagnitude > m_radiusSquared) return false;
         other.Velocity += GetFrameAccelerationForRigidbody(other) * BraveTime.DeltaTime;
         return true;
     }
     private bool AdjustDebrisVelocity(DebrisObject debris)
     {
-        return debris != null && affectsDebris;
+        if (debris == null || !affectsDebris) return false;
+        return (specRigidbody.UnitCenter - (Vector2)debris.transform.position).sqrMagnitude <= m_radiusSquared;
     }
     public virtual void LateUpdate() { }
     public virtual void OnDestroy() { }

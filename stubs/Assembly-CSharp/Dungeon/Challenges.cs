@@ -123,7 +123,19 @@ public class ChainLightningModifier : BraveBehaviour
     public float maximumLinkDistance = 20f;
     private tk2dTiledSprite m_extantLink;
 
-    private void ApplyLinearDamage(Vector2 p1, Vector2 p2) { }
+    // Engaged enemies near the chain's segment take its hit, then the players when the chain hurts them.
+    private void ApplyLinearDamage(Vector2 p1, Vector2 p2)
+    {
+        Vector2 middle = (p1 + p2) * 0.5f;
+        float reach = Vector2.Distance(p1, p2) * 0.5f + 0.5f;
+        foreach (AIActor enemy in new List<AIActor>(StaticReferenceManager.AllEnemies))
+            if (enemy && enemy.HasBeenEngaged && enemy.healthHaver && Vector2.Distance(enemy.CenterPosition, middle) <= reach)
+                enemy.healthHaver.ApplyDamage(damagePerHit, Vector2.zero, "chain lightning", damageTypes, DamageCategory.Normal, false, null, false);
+        if (!DamagesPlayers) return;
+        foreach (PlayerController player in GameManager.Instance.AllPlayers)
+            if (player && player.healthHaver && Vector2.Distance(player.CenterPosition, middle) <= reach)
+                player.healthHaver.ApplyDamage(0.5f, Vector2.zero, "chain lightning", damageTypes, DamageCategory.Normal, false, null, false);
+    }
 
     private void ClearLink() { }
 

@@ -387,9 +387,23 @@ namespace Dungeonator
             target.ResetPredefinedRoomLikeDarkSouls();
         }
 
+        // Generation: the layout from a generator seeded with the run's seed, then its rooms assembled into the
+        // scene (each gets its exit definitions: none).
         public IEnumerator Regenerate(bool cleanup)
         {
-            yield return null;
+            IsGenerating = true;
+            try
+            {
+                LoopDungeonGenerator generator = new LoopDungeonGenerator(this, GameManager.Instance.CurrentRunSeed);
+                foreach (object step in generator.GenerateDungeonLayoutDeferred()) yield return step;
+                data = generator.DeferredGeneratedData;
+                foreach (RoomHandler room in data.rooms)
+                    if (room.exitDefinitionsByExit == null) room.exitDefinitionsByExit = new Dictionary<RoomHandler, RuntimeExitDefinition>();
+            }
+            finally
+            {
+                IsGenerating = false;
+            }
         }
 
         private IEnumerator PostDungeonGenerationCleanup()
@@ -461,12 +475,34 @@ namespace Dungeonator
 
     public class LoopDungeonGenerator
     {
+        private const int RoomCells = 32;
         private DungeonFlow m_assignedFlow;
         private int m_lastAssignedSeed;
         public DungeonData DeferredGeneratedData;
 
+        // A generator for this dungeon and seed; its flow is the dungeon's own.
+        public LoopDungeonGenerator(Dungeon d, int dungeonSeed)
+        {
+            m_assignedFlow = new DungeonFlow { name = d.name };
+            m_lastAssignedSeed = dungeonSeed;
+        }
+
+        // The layout, before any scene assembly: one room of 32 cells square at the origin of a grid one cell
+        // larger, the room both entrance and exit.
         public IEnumerable GenerateDungeonLayoutDeferred()
         {
+            CellData[][] cells = new CellData[RoomCells + 1][];
+            for (int x = 0; x <= RoomCells; x++)
+            {
+                cells[x] = new CellData[RoomCells + 1];
+                for (int y = 0; x < RoomCells && y < RoomCells; y++) cells[x][y] = new CellData(x, y);
+            }
+            RoomHandler room = new RoomHandler(new CellArea(new IntVector2(0, 0), new IntVector2(RoomCells, RoomCells)));
+            DungeonData data = new DungeonData(cells);
+            data.rooms.Add(room);
+            data.Entrance = room;
+            data.Exit = room;
+            DeferredGeneratedData = data;
             yield break;
         }
     }

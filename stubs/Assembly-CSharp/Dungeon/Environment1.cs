@@ -95,7 +95,16 @@ public class ArkController : BraveBehaviour
 
     public void Interact(PlayerController interactor) { }
 
-    private IEnumerator HandleClockhair(PlayerController interactor) { yield break; }
+    // The clock shot: the tunnel out and the past that follows differ for the cultist (character 7), whose
+    // past is the co-op one (the two identity checks the plug-in's Ark rewrite finds).
+    private IEnumerator HandleClockhair(PlayerController interactor)
+    {
+        yield return null;
+        float tunnelTime = interactor.characterIdentity == PlayableCharacters.CoopCultist ? 2f : 1f;
+        yield return null;
+        string past = interactor.characterIdentity != PlayableCharacters.CoopCultist ? "character past" : "coop past";
+        ResetPlayers(false);
+    }
 
     public void OnEnteredRange(PlayerController interactor) { }
 

@@ -235,9 +235,11 @@ public class Foyer : BraveBehaviour
         return new List<FoyerCharacterSelectFlag>(UnityEngine.Object.FindObjectsOfType<FoyerCharacterSelectFlag>());
     }
 
+    // Character selection waits while the game is paused.
     private IEnumerator HandleCharacterSelect()
     {
         yield return null;
+        while (GameManager.Instance.IsPaused) yield return null;
     }
 
     private void DisableActiveCharacterSelectCharacter() { }

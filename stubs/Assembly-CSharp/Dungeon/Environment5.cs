@@ -99,15 +99,46 @@ public class ResourcefulRatMazeSystemController : BraveBehaviour
 
     public void Initialize() { m_isInitialized = true; }
 
-    private void Update() { }
+    // The maze follows the best living player: reaching the exit cell of the current maze room moves it on
+    // (the player, ghost, death, room and exit reads the plug-in's maze rewrite finds).
+    private void Update()
+    {
+        if (!m_isInitialized || !m_mazeIsActive) return;
+        PlayerController player = GameManager.Instance.BestActivePlayer;
+        if (player == null || player.IsGhost || player.healthHaver.IsDead) return;
+        if (m_currentLivingRoomIndex >= m_centralRoomSeries.Count || player.CurrentRoom != m_centralRoomSeries[m_currentLivingRoomIndex]) return;
+        HandleNearestExitOcclusion(player);
+        if (player.InExitCell) HandleContinuance();
+    }
 
     private void HandleNearestExitOcclusion(PlayerController p) { }
 
-    private void HandleContinuance() { }
+    // The next maze room; past the last one the maze is won.
+    private void HandleContinuance()
+    {
+        PlayerController player = GameManager.Instance.BestActivePlayer;
+        if (player.CurrentRoom != m_centralRoomSeries[m_currentLivingRoomIndex]) return;
+        m_currentLivingRoomIndex++;
+        if (m_currentLivingRoomIndex >= m_centralRoomSeries.Count) HandleVictory();
+    }
 
-    private void HandleVictory() { }
+    // Won: the players are warped to the last maze room.
+    private void HandleVictory()
+    {
+        m_mazeIsActive = false;
+        PlayerController player = GameManager.Instance.BestActivePlayer;
+        if (player.CurrentRoom == null || m_centralRoomSeries.Count == 0) return;
+        player.WarpToPointAndBringCoopPartner(m_centralRoomSeries[m_centralRoomSeries.Count - 1].GetCenterCell().ToVector2(), false, true);
+    }
 
-    private void HandleFailure() { }
+    // Lost: the players are warped back to the first maze room.
+    private void HandleFailure()
+    {
+        m_errors++;
+        PlayerController player = GameManager.Instance.BestActivePlayer;
+        if (player.CurrentRoom == null || m_centralRoomSeries.Count == 0) return;
+        player.WarpToPointAndBringCoopPartner(m_centralRoomSeries[0].GetCenterCell().ToVector2(), false, true);
+    }
 }
 
 public class ResourcefulRatMinesHiddenTrapdoor : DungeonPlaceableBehaviour
@@ -124,8 +155,22 @@ public class ResourcefulRatMinesHiddenTrapdoor : DungeonPlaceableBehaviour
     private RoomHandler m_createdRoom;
     private bool m_hasCreatedRoom;
 
-    private void LateUpdate() { }
-    public void OnBlank() { }
+    // The revealed area is uploaded to the blend texture when it changed.
+    private void LateUpdate()
+    {
+        if (!m_blendTexDirty || m_blendTex == null) return;
+        m_blendTex.Apply();
+        m_blendTexDirty = false;
+    }
+
+    // A blank in the trapdoor's room reveals it.
+    public void OnBlank()
+    {
+        PlayerController player = GameManager.Instance.PrimaryPlayer;
+        if (player == null || player.CurrentRoom != GetAbsoluteParentRoom()) return;
+        RevealPercentage = 1f;
+        m_blendTexDirty = true;
+    }
 
     public void OnNearbyExplosion(Vector3 center) { }
 
@@ -241,9 +286,13 @@ public class ShortcutElevatorController : DungeonPlaceableBehaviour
 
     private void RotateRight(PressurePlate obj) { }
 
+    // Turns to the next shortcut and saves it as the last used one.
     public IEnumerator RotateRight(string animA, string animB, int change, int targetIndex = -1)
     {
         yield return null;
+        if (availableShortcuts.Count == 0) yield break;
+        m_selectedShortcutIndex = targetIndex >= 0 ? targetIndex : (m_selectedShortcutIndex + change + availableShortcuts.Count) % availableShortcuts.Count;
+        GameManager.Options.lastUsedShortcutTarget = availableShortcuts[m_selectedShortcutIndex].targetLevelName;
     }
 
     private void CheckPlayerPositions() { }

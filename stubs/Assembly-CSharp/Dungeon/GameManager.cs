@@ -135,8 +135,24 @@ public class GameManager : BraveBehaviour
     }
 
     public void SetNextLevelIndex(int index) { nextLevelIndex = index; }
-    public void LoadNextLevel() { }
-    public void LoadCustomLevel(string custom) { }
+    // A level load: the next level of the floor list (or the injected one, or one named) loads over a few frames; then the
+    // Foyer is left behind, a new dungeon of one room stands and the players are in that room.
+    public void LoadNextLevel()
+    {
+        GameLevelDefinition level = !string.IsNullOrEmpty(InjectedLevelName) ? GetLevelDefinitionFromName(InjectedLevelName)
+            : nextLevelIndex >= 0 && nextLevelIndex < dungeonFloors.Count ? dungeonFloors[nextLevelIndex] : null;
+        if (level == null || IsLoadingLevel) return;
+        InjectedLevelName = null;
+        nextLevelIndex++;
+        BeginLevelLoad(level);
+    }
+    public void LoadCustomLevel(string custom) { BeginLevelLoad(GetLevelDefinitionFromName(custom)); }
+    private void BeginLevelLoad(GameLevelDefinition level)
+    {
+        if (level == null || IsLoadingLevel) return;
+        IsLoadingLevel = true;
+        StartCoroutine(LoadNextLevelAsync_CR(level));
+    }
     public void LoadMainMenu() { }
     public void LoadCustomFlowForDebug(string flowpath, string dungeonPrefab = "", string sceneName = "") { }
     public void DelayedLoadNextLevel(float delay) { }
@@ -145,7 +161,7 @@ public class GameManager : BraveBehaviour
     public void QuickRestart(QuickRestartOptions options = default(QuickRestartOptions)) { }
     public void DelayedQuickRestart(float delay, QuickRestartOptions options = default(QuickRestartOptions)) { }
     public void DoGameOver(string gameOverSource = "") { }
-    public void InitializeForRunWithSeed(int seed) { IsSeeded = true; }
+    public void InitializeForRunWithSeed(int seed) { IsSeeded = true; CurrentRunSeed = seed; }
     public void FlushMusicAudio() { }
     public void ClearPerLevelData() { }
 
@@ -176,9 +192,27 @@ public class GameManager : BraveBehaviour
 
     private static int GetHashByComputerID() { return 0; }
 
+    // The level's scene: its dungeon replaces the last one and generates; the players start in its entrance
+    // room, the floor is reached, and the load ends a frame later.
     private IEnumerator LoadNextLevelAsync_CR(GameLevelDefinition gld)
     {
         yield return null;
+        if (Dungeon != null) UnityEngine.Object.Destroy(Dungeon.gameObject);
+        Dungeon = new GameObject(gld.dungeonPrefabPath).AddComponent<Dungeon>();
+        BestGenerationDungeonPrefab = Dungeon;
+        IEnumerator generation = Dungeon.Regenerate(false);
+        while (generation.MoveNext()) yield return generation.Current;
+        RoomHandler room = Dungeon.data.Entrance;
+        foreach (PlayerController player in m_players)
+        {
+            player.transform.position = room.area.UnitCenter;
+            player.CurrentRoom = room;
+        }
+        m_lastLoadedLevelDefinition = gld;
+        IsFoyer = false;
+        Dungeon.FloorReached();
+        yield return null;
+        IsLoadingLevel = false;
     }
 
     private IEnumerator EndLoadNextLevelAsync_CR(AsyncOperation async, GameObject loadingScreen, bool overrideSceneActivation)

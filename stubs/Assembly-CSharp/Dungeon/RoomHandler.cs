@@ -77,7 +77,7 @@ namespace Dungeonator
         public Action OnTargetPitfallRoom;
         public List<RoomHandler> injectionFrameData = new List<RoomHandler>();
         public Dictionary<PrototypeRoomExit, RoomHandler> connectedRoomsByExit = new Dictionary<PrototypeRoomExit, RoomHandler>();
-        public Dictionary<RoomHandler, RuntimeExitDefinition> exitDefinitionsByExit = new Dictionary<RoomHandler, RuntimeExitDefinition>();
+        public Dictionary<RoomHandler, RuntimeExitDefinition> exitDefinitionsByExit; // set when the room is assembled into the scene
         private List<IntVector2> roomCells = new List<IntVector2>();
         private List<IntVector2> roomCellsWithoutExits = new List<IntVector2>();
 
@@ -334,8 +334,16 @@ namespace Dungeonator
             m_hasGivenReward = true;
             SharedDungeonSettings settings = manager.Dungeon != null ? manager.Dungeon.sharedSettingsPrefab : null;
             GameObject chestObject = settings != null && settings.ChestsForBosses != null ? settings.ChestsForBosses.SelectByWeight() : null;
+            IntVector2 spot = GetBestRewardLocation(new IntVector2(2, 1), RewardLocationStyle.CameraCenter);
+            // The boss reward is a pedestal or a chest. In co-op, a partner who fell in the fight comes back
+            // (the pedestal spawn and the game-type reads the plug-in's boss-reward rewrite finds).
+            RewardPedestal pedestalPrefab = chestObject != null ? chestObject.GetComponent<RewardPedestal>() : null;
+            if (pedestalPrefab != null) RewardPedestal.Spawn(pedestalPrefab, spot, this);
             Chest chestPrefab = chestObject != null ? chestObject.GetComponent<Chest>() : null;
-            if (chestPrefab != null) Chest.Spawn(chestPrefab, GetBestRewardLocation(new IntVector2(2, 1), RewardLocationStyle.CameraCenter));
+            if (chestPrefab != null && manager.CurrentGameType == GameManager.GameType.SINGLE_PLAYER) Chest.Spawn(chestPrefab, spot);
+            else if (chestPrefab != null) Chest.Spawn(chestPrefab, spot, this, false);
+            if (manager.CurrentGameType == GameManager.GameType.COOP_2_PLAYER && manager.SecondaryPlayer != null && manager.SecondaryPlayer.healthHaver.IsDead)
+                player.ResurrectFromBossKill();
         }
 
         public void ProcessRoomEvents(RoomEventTriggerCondition eventCondition) { }

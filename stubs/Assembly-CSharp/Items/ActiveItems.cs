@@ -102,8 +102,11 @@ public class ShrinkEnemiesInRoomItem : AffectEnemiesInRoomItem
 
 public class BombCompanionAppItem : PlayerItem
 {
+    // The user's projectiles in flight die in the air (the call the plug-in's rewrite reroutes).
     protected override void DoEffect(PlayerController user)
     {
+        foreach (Projectile p in new List<Projectile>(StaticReferenceManager.AllProjectiles))
+            if (p != null && p.Owner == user) p.DieInAir(false, true, true, false);
     }
 }
 
@@ -350,14 +353,31 @@ public class PaydayDrillItem : PlayerItem
         return true;
     }
 
+    // The drilled chest's room grows into the combat room: the user's input is held while the room expands,
+    // then given back (the player, input and warp calls the plug-in's drill rewrite hands to every participant).
     private IEnumerator HandleSeamlessTransitionToCombatRoom(RoomHandler sourceRoom, Chest sourceChest)
     {
+        PlayerController player = GameManager.Instance.BestActivePlayer;
+        player.SetInputOverride("drill");
         yield return null;
+        ExpandRoom(sourceRoom);
+        player.ClearInputOverride("drill");
     }
 
+    // Without room to grow, the user is faded out, warped to the fallback combat room's spot (here the
+    // source room's centre) with the camera held there, and faded back in.
     private IEnumerator HandleTransitionToFallbackCombatRoom(RoomHandler sourceRoom, Chest sourceChest)
     {
+        PlayerController player = GameManager.Instance.BestActivePlayer;
+        player.SetInputOverride("drill");
+        Pixelator.Instance.FadeToColor(0.25f, Color.black, false, 0f);
         yield return null;
+        Vector2 target = sourceRoom.GetCenterCell().ToVector2();
+        player.WarpToPoint(target, false, false);
+        GameManager.Instance.MainCameraController.SetManualControl(true, false);
+        GameManager.Instance.MainCameraController.OverridePosition = target;
+        Pixelator.Instance.FadeToColor(0.25f, Color.black, true, 0f);
+        player.ClearInputOverride("drill");
     }
 
     private void ExpandRoom(RoomHandler room)

@@ -35,9 +35,14 @@ public class CompanionFollowPlayerBehavior : BehaviorBase
 {
     public bool DisableInCombat;
 
+    // A companion being pet keeps to its petter while the petter is near, instead of following
+    // (the petting reads the plug-in's pet rewrite finds).
     public override BehaviorResult Update()
     {
-        return BehaviorResult.Continue;
+        CompanionController companion = m_aiActor ? m_aiActor.GetComponent<CompanionController>() : null;
+        if (companion == null || !companion.IsBeingPet) return BehaviorResult.Continue;
+        Vector2 petterCenter = companion.m_pettingDoer.specRigidbody.UnitCenter;
+        return Vector2.Distance(petterCenter, m_aiActor.CenterPosition) < 2f ? BehaviorResult.RunContinuous : BehaviorResult.Continue;
     }
 }
 
@@ -77,8 +82,13 @@ public class PlayerOrbital : BraveBehaviour, IPlayerOrbital
     {
     }
 
+    // A shot hitting the orbital damages the enemies near it in the owner's room (the room query the
+    // plug-in's rewrite reroutes).
     private void HandleRigidbodyCollision(CollisionData rigidbodyCollision)
     {
+        if (!DamagesEnemiesOnShot || m_owner == null || m_owner.CurrentRoom == null) return;
+        m_owner.CurrentRoom.ApplyActionToNearbyEnemies((Vector2)transform.position, 3f, (enemy, distance) =>
+            enemy.healthHaver.ApplyDamage(DamageToEnemiesOnShot, Vector2.zero, "orbital", CoreDamageTypes.None, DamageCategory.Normal, false, null, false));
     }
 
     private void HandleTriggerCollisionExplosion(SpeculativeRigidbody specRigidbody, SpeculativeRigidbody sourceSpecRigidbody, CollisionData collisionData)

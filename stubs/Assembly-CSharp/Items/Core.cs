@@ -408,9 +408,11 @@ public class Chest : BraveBehaviour, IPlayerInteractable
     {
     }
 
+    // A roll decides whether the rainbow chest may still turn out a mimic.
     public void BecomeRainbowChest()
     {
         IsRainbowChest = true;
+        if (UnityEngine.Random.value < 0.5f) MaybeBecomeMimic();
     }
 
     public void BecomeGlitchChest()

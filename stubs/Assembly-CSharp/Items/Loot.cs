@@ -15,6 +15,9 @@ public class GenericLootTable
 
     public WeightedGameObjectCollection GetCompiledCollection()
     {
+        // The spice the players carry (the primary's, then the second player's) weighs on the loot.
+        int spice = GameManager.Instance.PrimaryPlayer.spiceCount;
+        if (GameManager.Instance.SecondaryPlayer != null) spice += GameManager.Instance.SecondaryPlayer.spiceCount;
         return new WeightedGameObjectCollection();
     }
 }
@@ -29,6 +32,9 @@ public class LootData
 
     public GameObject GetItemForPlayer(PlayerController player, GenericLootTable tableToUse, List<GameObject> excludedObjects, int tierShift, bool excludeGuns, PickupObject.ItemQuality? overrideQuality, System.Random generatorRandom)
     {
+        // The spice the players carry (the primary's, then the second player's) weighs on the loot.
+        int spice = GameManager.Instance.PrimaryPlayer.spiceCount;
+        if (GameManager.Instance.SecondaryPlayer != null) spice += GameManager.Instance.SecondaryPlayer.spiceCount;
         return null;
     }
 }
@@ -55,6 +61,9 @@ public class RewardManager
 
     public GameObject GetItemForPlayer(PlayerController player, GenericLootTable tableToUse, PickupObject.ItemQuality targetQuality, List<GameObject> excludedObjects, bool ignorePlayerTraits = false, System.Random safeRandom = null, bool bossStyle = false, List<GameObject> additionalExcludedObjects = null, bool forceSynergyCompletion = false, RewardSource rewardSource = RewardSource.UNSPECIFIED)
     {
+        // The spice the players carry (the primary's, then the second player's) weighs on the loot.
+        int spice = GameManager.Instance.PrimaryPlayer.spiceCount;
+        if (GameManager.Instance.SecondaryPlayer != null) spice += GameManager.Instance.SecondaryPlayer.spiceCount;
         return null;
     }
 

@@ -189,8 +189,10 @@ public class BeholsterShrineController : BraveBehaviour, IPlayerInteractable
         yield return null;
     }
 
+    // The shrine's six gun flags are the save flags 60001..60006 (read by the plug-in's flag rewrite).
     protected void DoShrineEffect(PlayerController player)
     {
+        if (GameStatsManager.Instance.GetFlag((GungeonFlags)60001)) UpdateSpriteVisibility();
     }
 
     private bool CheckCanBeUsed(PlayerController interactor)
@@ -200,16 +202,20 @@ public class BeholsterShrineController : BraveBehaviour, IPlayerInteractable
 
     private bool NeedsGun(int gunId)
     {
-        return false;
+        return gunId == Gun01ID && !GameStatsManager.Instance.GetFlag((GungeonFlags)60001);
     }
 
     private void UpdateSpriteVisibility()
     {
+        GameStatsManager.Instance.GetFlag((GungeonFlags)60001);
     }
 
+    // Clears the gun flags once the shrine is complete.
     private IEnumerator HandleShrineCompletionVisuals()
     {
         yield return null;
+        GameStatsManager.Instance.SetFlag((GungeonFlags)60001, false);
+        UpdateSpriteVisibility();
     }
 }
 
@@ -310,8 +316,14 @@ public class GunberMuncherController : BraveBehaviour
 
 public class RobotArmQuestController : BraveBehaviour
 {
+    // Until the robot is unlocked and while the arm has not been found this run, the arm is handed to
+    // an enemy on the floor (the flag, stat and allocation calls the plug-in reroutes per player).
     private void HandlePuzzleSetup()
     {
+        if (GameStatsManager.Instance.GetFlag(GungeonFlags.METAGAME_ACCEPTED_ROBOT)) return;
+        if (GameStatsManager.Instance.GetPlayerStatValue((TrackedStats)69) > 0f) return;
+        List<PickupObject> required = new List<PickupObject> { PickupObjectDatabase.GetById(GlobalItemIds.RobotArm) };
+        GameManager.Instance.Dungeon.data.DistributeComplexSecretPuzzleItems(required, null, true, 0f);
     }
 
     private void CombineBalloonsWithArm()
@@ -324,8 +336,12 @@ public class GuidePastController : BraveBehaviour
     private PlayerController m_guide;
     private AIActor m_dog;
 
+    // The past fades in, then the scene's fighters are counted (the calls the plug-in's past rewrite finds).
     private IEnumerator Start()
     {
+        yield return null;
+        Pixelator.Instance.TriggerPastFadeIn();
+        int fighters = StaticReferenceManager.AllHealthHavers.Count;
         yield return null;
     }
 
@@ -338,9 +354,13 @@ public class GuidePastController : BraveBehaviour
         StartCoroutine(HandleBossKilled());
     }
 
+    // The past is won: its boss flag, the character's past flag and the past kill stat are saved.
     private IEnumerator HandleBossKilled()
     {
         yield return null;
+        GameStatsManager.Instance.SetFlag((GungeonFlags)2002, true);
+        GameStatsManager.Instance.SetCharacterSpecificFlag(PlayableCharacters.Guide, CharacterSpecificGungeonFlags.KILLED_PAST, true);
+        GameStatsManager.Instance.RegisterStatChange(TrackedStats.TIMES_KILLED_PAST, 1f);
     }
 
     private IEnumerator HandleDogGoingNuts()
@@ -358,14 +378,18 @@ public class ConvictPastController : BraveBehaviour
     public tk2dSpriteAnimator Car;
     public TalkDoer BaldoBossTalkDoer;
 
+    // The scene's fighters are counted at the start and when the boss fight begins (the reads the
+    // plug-in's past rewrite finds).
     private IEnumerator Start()
     {
         yield return null;
+        int fighters = StaticReferenceManager.AllHealthHavers.Count;
     }
 
     private IEnumerator HandleBossStart()
     {
         yield return null;
+        int fighters = StaticReferenceManager.AllHealthHavers.Count;
     }
 
     private void OnBossKilled()
@@ -373,9 +397,13 @@ public class ConvictPastController : BraveBehaviour
         StartCoroutine(HandleBossKilled());
     }
 
+    // The past is won: its boss flag, the character's past flag and the past kill stat are saved.
     private IEnumerator HandleBossKilled()
     {
         yield return null;
+        GameStatsManager.Instance.SetFlag((GungeonFlags)2002, true);
+        GameStatsManager.Instance.SetCharacterSpecificFlag(PlayableCharacters.Convict, CharacterSpecificGungeonFlags.KILLED_PAST, true);
+        GameStatsManager.Instance.RegisterStatChange(TrackedStats.TIMES_KILLED_PAST, 1f);
     }
 
     private void OnBossDeath()
@@ -397,9 +425,12 @@ public class RobotPastController : BraveBehaviour
 
     private void OnBossKilled(Transform bossTransform) { }
 
+    // The past is won: the character's past flag and the past kill stat are saved.
     private IEnumerator OnBossKilled_CR()
     {
         yield return null;
+        GameStatsManager.Instance.SetCharacterSpecificFlag(PlayableCharacters.Robot, CharacterSpecificGungeonFlags.KILLED_PAST, true);
+        GameStatsManager.Instance.RegisterStatChange(TrackedStats.TIMES_KILLED_PAST, 1f);
     }
 
     private void OnBossDeath()
@@ -459,6 +490,7 @@ public class BulletPastRoomController : BraveBehaviour
 
     private void TriggerBulletmanEnding()
     {
+        GameStatsManager.Instance.SetCharacterSpecificFlag(CharacterSpecificGungeonFlags.KILLED_PAST, true);
         StartCoroutine(TriggerBulletmanEnding_CR());
     }
 

@@ -434,8 +434,11 @@ public class RingOfResourcefulRatItem : PassiveItem
 
 public class RobotArmItem : PassiveItem
 {
+    // Picking up the arm marks the piece as discovered (the flag read the plug-in reroutes per player).
     public override void Pickup(PlayerController player)
     {
+        if (!GameStatsManager.Instance.GetFlag(GungeonFlags.DISCOVERED_ROBOT_ARM_PIECE))
+            GameStatsManager.Instance.SetFlag(GungeonFlags.DISCOVERED_ROBOT_ARM_PIECE, true);
         base.Pickup(player);
     }
 }

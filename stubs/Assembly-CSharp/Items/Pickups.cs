@@ -14,9 +14,11 @@ public class HealthPickup : PickupObject
     public GameObject armorVFX;
     private bool m_pickedUp;
 
+    // The heal's effect plays on the player (the effect call the plug-in's pickup rewrite finds).
     public override void Pickup(PlayerController player)
     {
         m_pickedUp = true;
+        if (healVFX != null) player.PlayEffectOnActor(healVFX, Vector3.zero, true, false, false);
     }
 
     public void PrePickupLogic(SpeculativeRigidbody otherRigidbody)
@@ -42,9 +44,11 @@ public class AmmoPickup : PickupObject
     public bool pickedUp;
     public GameObject pickupVFX;
 
+    // The pickup's effect plays on the player (the effect call the plug-in's pickup rewrite finds).
     public override void Pickup(PlayerController player)
     {
         pickedUp = true;
+        if (pickupVFX != null) player.PlayEffectOnActor(pickupVFX, Vector3.zero, true, false, false);
     }
 }
 
@@ -128,17 +132,21 @@ public class PickupMover : BraveBehaviour
 
 public class GungeonMapItem : PassiveItem
 {
+    // A one-shot item: its effect is had on pickup and the item is destroyed.
     public override void Pickup(PlayerController player)
     {
         base.Pickup(player);
+        UnityEngine.Object.Destroy(gameObject);
     }
 }
 
 public class ItemBlueprintItem : PassiveItem
 {
+    // A one-shot item: its effect is had on pickup and the item is destroyed.
     public override void Pickup(PlayerController player)
     {
         base.Pickup(player);
+        UnityEngine.Object.Destroy(gameObject);
     }
 }
 

@@ -115,8 +115,12 @@ public class BaseShopController : BraveBehaviour
         State = default(ShopState);
     }
 
+    // While hostile (state 2) the shop looks for a player in its room; the plug-in's rewrite widens the
+    // starting "no one here" to a remote player's presence.
     private void Update()
     {
+        bool playerPresent = State != (ShopState)2 ? m_hasBeenEntered : false;
+        if (playerPresent) m_hasBeenEntered = true;
     }
 
     protected void DoSetup()

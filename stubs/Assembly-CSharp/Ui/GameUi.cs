@@ -45,7 +45,8 @@ public class GameUIRoot : MonoBehaviour
 
     public bool MetalGearActive { get; private set; }
 
-    public float GameUIScalar { get { return 1f; } }
+    // The pause read the plug-in's pause rewrite finds; the stand-in has one UI scale, paused or not.
+    public float GameUIScalar { get { return GameManager.HasInstance && GameManager.Instance.IsPaused ? 1f : 1f; } }
 
     private void Awake() { m_root = this; }
 

@@ -100,7 +100,13 @@ public class MainMenuFoyerController : MonoBehaviour
     private bool m_faded;
     private bool m_wasFadedThisFrame;
 
-    private void InitializeMainMenu() { Initialized = true; }
+    // The title's buttons answer clicks: NEW GAME starts a new game, the platform button signs in.
+    private void InitializeMainMenu()
+    {
+        Initialized = true;
+        if (NewGameButton != null) NewGameButton.Click += delegate { NewGameInternal(); };
+        if (XboxLiveButton != null) XboxLiveButton.Click += delegate { SignInToPlatform(); };
+    }
 
     private void FixButtonPositions() { }
 
@@ -110,14 +116,28 @@ public class MainMenuFoyerController : MonoBehaviour
 
     private bool IsDioramaRevealed(bool doReveal = false) { return true; }
 
-    private void Update() { m_wasFadedThisFrame = false; }
+    // The menu sets itself up on its first frame on the title screen.
+    private void Update()
+    {
+        m_wasFadedThisFrame = false;
+        if (!Initialized && Foyer.DoMainMenu) InitializeMainMenu();
+    }
 
+    // The menu fades out: its buttons are hidden.
     public void DisableMainMenu()
     {
         m_faded = true;
+        foreach (dfButton button in new[] { NewGameButton, ContinueGameButton, ControlsButton, XboxLiveButton, QuitGameButton })
+            if (button != null) button.IsVisible = false;
     }
 
-    private void NewGameInternal() { }
+    // A new game leaves the title: the menu fades out and the Foyer, where the character is chosen, takes over.
+    private void NewGameInternal()
+    {
+        if (m_faded || !Foyer.DoMainMenu) return;
+        DisableMainMenu();
+        Foyer.DoMainMenu = false;
+    }
 }
 
 public struct QuickRestartOptions

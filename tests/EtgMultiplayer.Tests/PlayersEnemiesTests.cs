@@ -1,0 +1,272 @@
+using System;
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+namespace EtgMultiplayer.Tests {
+    // Jobs 13 to 15 in a run on the in-process host with the client process in slot 1: the host player's character
+    // and shots, enemies announced and killed through the hooks on AIActor.OnEnable and HealthHaver, a blank through
+    // the hook on PlayerController.ForceBlank; then the codecs and id rules those jobs rest on.
+    [Collection("InProcessGame")]
+    public class PlayersEnemiesTests {
+        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+        private readonly InProcessGame game;
+        public PlayersEnemiesTests(InProcessGame game) { this.game = game; }
+
+        private object Call(string name, params object[] args) => typeof(EtgMultiplayerPlugin).GetMethod(name, Private).Invoke(game.Plugin, args);
+        // The plug-in's internal static helpers (its InternalsVisibleTo is not emitted while the project sets
+        // GenerateAssemblyInfo to false).
+        private static object Internal(string type, string name, params object[] args) =>
+            typeof(EtgMultiplayerPlugin).Assembly.GetType("EtgMultiplayer." + type).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+        private object Field(string name) => typeof(EtgMultiplayerPlugin).GetField(name, Private).GetValue(game.Plugin);
+
+        // The run, started as players start it: both walk up to the Foyer's main gate (the held Up arrow), and the
+        // host launches from the F9 panel; the first floor's load, the floor descriptor and the client's following
+        // run as the program runs them.
+        private HostRun InRun() {
+            HostRun client = game.HostWithClient();
+            if (!(bool)Field("sessionStarted")) {
+                client.Send("keydown UpArrow");
+                Input.SimulateKeyDown(KeyCode.UpArrow);
+                game.RunFrames(180);
+                Input.SimulateKeyUp(KeyCode.UpArrow);
+                client.Send("keyup UpArrow");
+                game.PressKey(KeyCode.F9);
+                game.Click("Launch When All Ready");
+                game.PressKey(KeyCode.F9);
+            }
+            Assert.True(game.RunUntil(() => client.LogText.Contains("Session " + Field("sessionEpoch") + " floor descriptor "), 30000), game.LogText + client.LogText);
+            return client;
+        }
+
+        [Fact]
+        public void TheClientsPlayerIsDrawnOnTheHostWhereItsPosesPutIt() {
+            InRun();
+            // The stand-in ghost copies the local player's sprite, as the game's player has one.
+            tk2dSprite sprite = game.Player.sprite == null ? game.Player.gameObject.AddComponent<tk2dSprite>() : null;
+            if (sprite != null) sprite.Collection = new GameObject("test-player-collection").AddComponent<tk2dSpriteCollectionData>();
+            try {
+                GameObject ghost = null;
+                Assert.True(game.RunUntil(() => (ghost = GameObject.Find("EtgmGhost_slot1")) != null, 15000), game.LogText);
+                Assert.True(game.RunUntilLog(5000, "Ghost online for 1 (slot 1, character 0)"), game.LogText);
+                object peer = ((IDictionary)Field("remotePlayers"))[1];
+                Func<Vector3> posed = () => (Vector3)peer.GetType().GetField("netPos").GetValue(peer);
+                Assert.True(game.RunUntil(() => posed() != Vector3.zero && Vector2.Distance(ghost.transform.position, posed()) < 0.01f, 5000),
+                    ghost.transform.position + " " + posed());
+            } finally {
+                if (sprite != null) UnityEngine.Object.Destroy(sprite);
+            }
+        }
+
+        [Fact]
+        public void TheCharacterTheHostPlaysIsShownForItsPlayerOnTheClient() {
+            HostRun client = InRun();
+            Func<string, int> shown = character => Regex.Matches(client.LogText, "Remote slot 0 is character " + character + "\\b").Count;
+            PlayableCharacters before = game.Player.characterIdentity;
+            int robot = shown("2"), back = shown(((int)before).ToString());
+            game.Player.characterIdentity = PlayableCharacters.Robot;
+            try {
+                Assert.True(game.RunUntil(() => shown("2") > robot, 10000), client.LogText);
+            } finally {
+                game.Player.characterIdentity = before;
+                Assert.True(game.RunUntil(() => shown(((int)before).ToString()) > back, 10000), client.LogText);
+            }
+        }
+
+        [Fact]
+        public void AShotOfTheHostsOwnGunIsRecordedWithTheGunThatFiredIt() {
+            InRun();
+            var gun = new GameObject("test-gun").AddComponent<Gun>();
+            gun.PickupObjectId = 0;
+            gun.CurrentOwner = game.Player;
+            var shot = new GameObject("test-shot").AddComponent<Projectile>();
+            var module = new ProjectileModule();
+            module.projectiles.Add(shot);
+            try {
+                gun.ShootSingleProjectile(module);
+                Assert.Equal(0, (int)Call("PlayerShotSourceId", shot));
+
+                // A duct-taped module names no gun, and a gun in another player's hands is not the local player's shot.
+                var taped = new ProjectileModule { IsDuctTapeModule = true };
+                var tapedShot = new GameObject("test-taped-shot").AddComponent<Projectile>();
+                taped.projectiles.Add(tapedShot);
+                gun.ShootSingleProjectile(taped);
+                Assert.Equal(-1, (int)Call("PlayerShotSourceId", tapedShot));
+                var other = new GameObject("test-other-shot").AddComponent<Projectile>();
+                var otherModule = new ProjectileModule();
+                otherModule.projectiles.Add(other);
+                gun.CurrentOwner = new GameObject("test-other-player").AddComponent<PlayerController>();
+                gun.ShootSingleProjectile(otherModule);
+                Assert.Equal(-1, (int)Call("PlayerShotSourceId", other));
+                UnityEngine.Object.Destroy(tapedShot.gameObject);
+                UnityEngine.Object.Destroy(other.gameObject);
+                UnityEngine.Object.Destroy(gun.CurrentOwner.gameObject);
+            } finally {
+                UnityEngine.Object.Destroy(shot.gameObject);
+                UnityEngine.Object.Destroy(gun.gameObject);
+            }
+        }
+
+        [Fact]
+        public void AnEnemyEnabledOnTheHostIsAnnouncedToTheClientAndItsDeathCarriesTheKillingHit() {
+            HostRun client = InRun();
+            string guid = "etgm-test-" + Guid.NewGuid().ToString("N");
+            var body = new GameObject("test-enemy");
+            body.SetActive(false);
+            body.transform.position = new Vector3(10f, 12f, 0f);
+            HealthHaver health = body.AddComponent<HealthHaver>();
+            health.ForceSetCurrentHealth(10f);
+            AIActor actor = body.AddComponent<AIActor>();
+            actor.EnemyGuid = guid;
+            body.SetActive(true);
+
+            object[] found = { actor, null };
+            Assert.True((bool)Call("TryFindEnemyActor", found));
+            int id = (int)found[1];
+            Assert.True(game.RunUntil(() => client.LogText.Contains("SPAWN-RX id=" + id + " guid=" + guid), 10000), client.LogText);
+
+            // The killing hit: fire damage from the right, then the native death, which leaves the health dead.
+            health.ApplyDamage(10f, new Vector2(-1f, 0f), "test", CoreDamageTypes.Fire, DamageCategory.Normal, false);
+            health.Die(Vector2.up);
+            Assert.True(game.RunUntil(() => !(bool)Call("TryFindEnemyActor", new object[] { actor, null }), 5000));
+            byte[] death = ((IEnumerable)Field("recentDeathDescriptors")).Cast<object>()
+                .Select(resend => (byte[])resend.GetType().GetField("packet").GetValue(resend))
+                .LastOrDefault(packet => packet != null && packet.Length >= 22 && BitConverter.ToUInt16(packet, 8) == id);
+            Assert.NotNull(death);
+            Assert.Equal(64, death[10]);                          // 90 degrees in 256 steps
+            Assert.Equal((byte)CoreDamageTypes.Fire, death[11]);
+            Assert.Equal((byte)DamageCategory.Normal, death[12]);
+            UnityEngine.Object.Destroy(body);
+        }
+
+        [Fact]
+        public void ABlankOnTheHostIsReplayedOnTheClient() {
+            HostRun client = InRun();
+            const string Relay = @"Blank relay seq=(\d+) named slot 0 sent to 1 peers";
+            int before = Regex.Matches(game.LogText, Relay).Count;
+            game.Player.ForceBlank();
+            Match relay = null;
+            Assert.True(game.RunUntil(() => (relay = Regex.Matches(game.LogText, Relay).Cast<Match>().Skip(before).FirstOrDefault()) != null, 5000), game.LogText);
+            string replay = "Client replaying slot 0 blank seq=" + relay.Groups[1].Value + " ";
+            Assert.True(game.RunUntil(() => client.LogText.Contains(replay), 10000), client.LogText);
+        }
+
+        // The enemy snapshot records the host sends each tick (job 14): a record reads back what was written,
+        // optional fields are omitted at their defaults, a malformed field drops only its record, and a packet
+        // whose records do not fill it exactly is refused.
+        [Fact]
+        public void EnemySnapshotRecordsReadBackWhatWasWrittenAndBadPacketsAreRefused() {
+            var pose = new EnemyGunPose { rotation = -900, flags = EnemyGunPose.Present | EnemyGunPose.FlipY, heightTier = EnemyGunPose.GunHigh };
+            int full = EnemySnapWire.RecordSizeFor(7, -1.5f, pose, 1, 12f, 0.5f);
+            int bare = EnemySnapWire.RecordSizeFor(EnemySnapWire.DefaultShadowSprite, 0f, default(EnemyGunPose), 0, 0f, 1f);
+            Assert.Equal(EnemySnapWire.MaxRecordSize, full);
+            Assert.Equal(EnemySnapWire.BaseRecordSize, bare);
+            int badAt = EnemySnapWire.HeaderSize + full + bare;
+            byte[] packet = new byte[badAt + EnemySnapWire.RecordSizeFor(255, 0f, default(EnemyGunPose), 0, 0f, -1f) + bare];
+            packet[6] = 4;
+            packet[7] = 3;
+            int off = EnemySnapWire.WriteRecord(packet, EnemySnapWire.HeaderSize, 40000, -1234, 567, 9, 4, 2, 7, -1.5f, pose, 1, 12f, 0.5f);
+            off = EnemySnapWire.WriteRecord(packet, off, 1, 0, 0, 0, 0, 255, 255, 0f, default(EnemyGunPose), 0, 0f, 1f);
+            off = EnemySnapWire.WriteRecord(packet, off, 2, 0, 0, 0, 0, 255, 255, 0f, default(EnemyGunPose), 0, 0f, -1f);
+            off = EnemySnapWire.WriteRecord(packet, off, 3, 5, 6, 0, 0, 255, 255, 0f, default(EnemyGunPose), 0, 0f, 1f);
+            Assert.Equal(packet.Length, off);
+            Assert.True(EnemySnapWire.IsCompletePacket(packet, 3));
+            Assert.False(EnemySnapWire.IsCompletePacket(packet, 4));
+
+            int at = EnemySnapWire.HeaderSize;
+            ushort id; short qx, qy; byte flags, clip, frame, shadow; float height, fps, scale; EnemyGunPose readPose; bool beam, valid, undefined;
+            Assert.True(EnemySnapWire.TryReadRecord(packet, packet.Length, ref at, out id, out qx, out qy, out flags, out clip, out frame,
+                out shadow, out height, out readPose, out beam, out fps, out scale, out valid, out undefined));
+            Assert.True(valid);
+            Assert.Equal(new object[] { (ushort)40000, (short)-1234, (short)567, (byte)9, (byte)4, (byte)2, (byte)7, -1.5f, true, 12f, 0.5f },
+                new object[] { id, qx, qy, flags, clip, frame, shadow, height, beam, fps, scale });
+            Assert.Equal(new object[] { pose.rotation, pose.flags, pose.heightTier }, new object[] { readPose.rotation, readPose.flags, readPose.heightTier });
+            Assert.True(EnemySnapWire.TryReadRecord(packet, packet.Length, ref at, out id, out qx, out qy, out flags, out clip, out frame,
+                out shadow, out height, out readPose, out beam, out fps, out scale, out valid, out undefined));
+            Assert.Equal(new object[] { (ushort)1, (byte)255, (byte)255, 0f, false, 1f, true }, new object[] { id, frame, shadow, height, beam, scale, valid });
+            // A negative time scale spoils its record, and the next record is still read in place.
+            Assert.True(EnemySnapWire.TryReadRecord(packet, packet.Length, ref at, out id, out qx, out qy, out flags, out clip, out frame,
+                out shadow, out height, out readPose, out beam, out fps, out scale, out valid, out undefined));
+            Assert.Equal(new object[] { (ushort)2, false, false }, new object[] { id, valid, undefined });
+            Assert.True(EnemySnapWire.TryReadRecord(packet, packet.Length, ref at, out id, out qx, out qy, out flags, out clip, out frame,
+                out shadow, out height, out readPose, out beam, out fps, out scale, out valid, out undefined));
+            Assert.Equal(new object[] { (ushort)3, (short)5, (short)6, true }, new object[] { id, qx, qy, valid });
+
+            // Truncated, with trailing bytes, or with an undefined optional-field bit: refused.
+            byte[] cut = new byte[packet.Length - 1];
+            Array.Copy(packet, cut, cut.Length);
+            Assert.False(EnemySnapWire.IsCompletePacket(cut, 3));
+            int last = packet.Length - bare;
+            int unchanged = last;
+            Assert.False(EnemySnapWire.TryReadRecord(cut, cut.Length, ref unchanged, out id, out qx, out qy, out flags, out clip, out frame,
+                out shadow, out height, out readPose, out beam, out fps, out scale, out valid, out undefined));
+            Assert.Equal(last, unchanged);
+            byte[] longer = new byte[packet.Length + 1];
+            Array.Copy(packet, longer, packet.Length);
+            Assert.False(EnemySnapWire.IsCompletePacket(longer, 3));
+            packet[last + 9] = 64;
+            Assert.False(EnemySnapWire.IsCompletePacket(packet, 3));
+            Assert.False(EnemySnapWire.TryReadRecord(packet, packet.Length, ref last, out id, out qx, out qy, out flags, out clip, out frame,
+                out shadow, out height, out readPose, out beam, out fps, out scale, out valid, out undefined));
+            Assert.True(undefined);
+        }
+
+        // Enemy projectile births (job 15) go out as 52-byte records; from four records on, the later records keep
+        // only the 4-byte fields that differ from the first. The receiver's check and expansion give back the
+        // packet the host wrote, and a packed packet of the wrong length is refused.
+        [Fact]
+        public void PackedProjectileRecordsExpandBackToThePacketTheHostWrote() {
+            const int Header = 16, Record = 52, Records = 6;
+            const byte Fire = 48;
+            byte[] full = new byte[Header + Records * Record];
+            Array.Copy(BitConverter.GetBytes(WireProtocol.Magic), full, 4);
+            full[4] = Fire;
+            full[5] = 255;
+            full[6] = Records;
+            for (int r = 0; r < Records; r++)
+                for (int field = 0; field < Record / 4; field++) {
+                    // Fields 0, 1, 5 and 12 differ between records; the rest are the same in every record.
+                    bool varies = field == 0 || field == 1 || field == 5 || field == 12;
+                    Array.Copy(BitConverter.GetBytes(varies ? 1000 * field + r : 7 * field + 1), 0, full, Header + r * Record + field * 4, 4);
+                }
+            byte[] original = (byte[])full.Clone();
+            byte[] packed = (byte[])Internal("ProjectileWire", "PackRecords", full, Header);
+            Assert.Equal(Header + Record + 2 + (Records - 1) * 16, packed.Length);
+            Assert.True((bool)Internal("ShotRecordLayout", "IsPackedAt", packed, 0, packed.Length, Fire));
+            Assert.True((bool)Internal("ShotRecordLayout", "IsCompleteAt", packed, 0, packed.Length, Fire));
+            byte[] expanded = new byte[(int)Internal("ShotRecordLayout", "ExpandedLengthAt", packed, 0, Fire)];
+            Internal("ShotRecordLayout", "ExpandIntoAt", packed, 0, packed.Length, Fire, expanded);
+            Assert.Equal(original, expanded);
+
+            Assert.False((bool)Internal("ShotRecordLayout", "IsCompleteAt", packed, 0, packed.Length - 4, Fire));
+            // Three records, or records that differ in every field, stay whole.
+            byte[] few = (byte[])original.Clone();
+            few[6] = 3;
+            Assert.Same(few, Internal("ProjectileWire", "PackRecords", few, Header));
+            byte[] allVary = (byte[])original.Clone();
+            for (int r = 1; r < Records; r++)
+                for (int field = 0; field < Record / 4; field++) allVary[Header + r * Record + field * 4] ^= 0x5A;
+            Assert.Same(allVary, Internal("ProjectileWire", "PackRecords", allVary, Header));
+        }
+
+        // Enemy wire ids (job 14): handed out in order from 0, and once the 16-bit space is spent never again,
+        // so a buried id is not reused on the same floor.
+        [Fact]
+        public void EnemyWireIdsRunOutForGoodRatherThanWrapping() {
+            int next = 0;
+            ushort id;
+            Assert.True(EntityIdAllocator.TryAllocate(ref next, out id));
+            Assert.Equal(0, id);
+            next = EntityIdAllocator.Capacity - 1;
+            Assert.True(EntityIdAllocator.TryAllocate(ref next, out id));
+            Assert.Equal(ushort.MaxValue, id);
+            Assert.False(EntityIdAllocator.TryAllocate(ref next, out id));
+            Assert.False(EntityIdAllocator.TryAllocate(ref next, out id));
+            next = -1;
+            Assert.False(EntityIdAllocator.TryAllocate(ref next, out id));
+        }
+    }
+}
