@@ -117,6 +117,8 @@ namespace EtgMultiplayer
             // StartListen and the player name after it.
             InitRoomVisibilityDiagnostics();
             ParseArgs();
+            profileClock.Start();
+            profileEnabled = perfReportAlways || FrameSeriesEnabled;
             InitializeParticipantIdentity();
             StartListen();
             InitializePlayerName();

@@ -14,8 +14,8 @@ namespace EtgMultiplayer {
         static readonly bool tickSectionAllocEnabled;
         static readonly string[] preTickSectionNames;
         static readonly string[] tickSectionNames;
-        long[] tickSectionSamples,tickSectionTicks,tickSectionMaxTicks,tickSectionHistogram;
-        long[] tickSectionHeapPositive,tickSectionHeapSigned,tickSectionHeapNegativeCalls;
+        long[] tickSectionSamples=new long[44],tickSectionTicks=new long[44],tickSectionMaxTicks=new long[44],tickSectionHistogram=new long[44*96];
+        long[] tickSectionHeapPositive=new long[44],tickSectionHeapSigned=new long[44],tickSectionHeapNegativeCalls=new long[44];
         long tickSectionHeapStart,tickSectionHeapProbeTicks,tickSectionHeapReads;
         int tickSectionHeapFirstFrame=-1,tickSectionHeapLastFrame=-1;
         long tickSectionHeapFrames;
@@ -23,7 +23,7 @@ namespace EtgMultiplayer {
         long tickSectionDetailLines;
         readonly StringBuilder tickSectionLine=new StringBuilder(192);
         static readonly bool worldTickSectionEnabled;
-        long[] worldTickSamples,worldTickTicks,worldTickMaxTicks,worldTickHistogram;
+        long[] worldTickSamples=new long[18],worldTickTicks=new long[18],worldTickMaxTicks=new long[18],worldTickHistogram=new long[18*96];
         int torchResendCursor;
         static readonly FieldInfo torchLitField;
         static readonly MethodInfo torchCollision;

@@ -6,12 +6,13 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin
     {
-        /// <summary>Starts the down/revive/lives and vitals state of a session afresh (session
+        /// <summary>Starts the down/revive/lives, vitals and pickup state of a session afresh (session
         /// start, epoch change, host continuation, leave).</summary>
         private void ResetCombatSession()
         {
             ResetCoopSession();
             ResetVitalsSession();
+            ResetPickupSession();
         }
 
         /// <summary>Session HUD overlays (notices, rescue hints, contact cues) draw only in a

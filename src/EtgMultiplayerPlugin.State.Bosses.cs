@@ -289,7 +289,7 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.117.cs
         private Dictionary<int, FuselierTrapBinding> fuselierTrapBindings = new Dictionary<int, FuselierTrapBinding>();
-        private static FuselierTrapCapture fuselierTrapCapture = new FuselierTrapCapture();
+        private static FuselierTrapCapture fuselierTrapCapture;
         private int fuselierTrapClientFloor;
         private int fuselierTrapHostFloor;
         private Dictionary<int, FuselierTrapOwner> fuselierTrapOwners = new Dictionary<int, FuselierTrapOwner>();
@@ -355,7 +355,7 @@ namespace EtgMultiplayer
         private uint ratMazeAppliedSequence;
         private ResourcefulRatMazeSystemController ratMazeController;
         private RatMazeInput ratMazeDecision;
-        private int ratMazeDriver;
+        private int ratMazeDriver = -1;
         private RatMazeFrame? ratMazeFrame;
         private bool ratMazeNativeOcclusion;
         private bool ratMazeNativeWarped;

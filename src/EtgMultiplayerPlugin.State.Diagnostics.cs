@@ -26,10 +26,10 @@ namespace EtgMultiplayer
         private long allocMarkA;
         private long allocMarkB;
         private long allocMarkC;
-        private long allocMarkD;
-        private long allocMarkLate;
-        private long allocMarkPostRender;
-        private long allocMarkPreRender;
+        private long allocMarkD = -1;
+        private long allocMarkLate = -1;
+        private long allocMarkPostRender = -1;
+        private long allocMarkPreRender = -1;
         private long allocMidSum;
         private long allocModSum;
         private int allocNegativeFrames;
@@ -37,7 +37,7 @@ namespace EtgMultiplayer
         private long allocPostRenderSum;
         private long allocPreRenderSum;
         private long allocPreSum;
-        private long allocPrevD;
+        private long allocPrevD = -1;
         private long allocProbeNs;
         private Camera allocRenderCamera;
         private long allocRenderSum;
@@ -51,8 +51,8 @@ namespace EtgMultiplayer
         private float allocTDprev;
         private float allocTLate;
         private float allocTPost;
-        private float allocTPostFirst;
-        private float allocTPostLast;
+        private float allocTPostFirst = -1f;
+        private float allocTPostLast = -1f;
         private float allocTPre;
         private static int hookAnimatorCalls;
         private static long hookAnimatorSum;
@@ -199,7 +199,7 @@ namespace EtgMultiplayer
         private double perfSingleItemMaxMs;
         private int perfStallsAttributed;
         private int perfStallsOther;
-        private double perfWindowStart;
+        private double perfWindowStart = -1;
         private bool profileFramePending;
 
         // EtgMultiplayerPlugin.276.cs
@@ -234,7 +234,7 @@ namespace EtgMultiplayer
         private double perfLastFrameCpuMs;
         private bool perfLastFrameCpuValid;
         private int perfLastFrameGc0;
-        private Process perfProcess = new Process();
+        private Process perfProcess;
         private int perfSpawnPeakPerFrame;
         private float perfStallLogAt;
         private bool profileFrameLoading;
@@ -244,7 +244,7 @@ namespace EtgMultiplayer
         private long profileMarkTicks;
         private double profilePendingSeconds;
         private double profileRealFrameMs;
-        private double profileWindowStart;
+        private double profileWindowStart = -1;
 
         // EtgMultiplayerPlugin.277.cs
         private const int MAX_COMBAT_GHOSTS = 5;

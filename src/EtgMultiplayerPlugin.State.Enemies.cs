@@ -243,7 +243,7 @@ namespace EtgMultiplayer
         private int enemyStatusVfxRemoved;
         private List<int> enemyStatusVfxScratch = new List<int>();
         private int enemyStatusVfxSpawned;
-        private static AIActorDebuffEffect wolfDebuffVisualEffect = new AIActorDebuffEffect();
+        private static AIActorDebuffEffect wolfDebuffVisualEffect;
 
         // EtgMultiplayerPlugin.95.cs
         private EnemyTransmogrifyTracker enemyTransmogrifyTracker = new EnemyTransmogrifyTracker();
@@ -614,13 +614,13 @@ namespace EtgMultiplayer
         private Dictionary<int, NativeCorpseOwner> nativeCorpseOwners = new Dictionary<int, NativeCorpseOwner>();
         private List<int> nativeCorpseOwnerScratch = new List<int>();
         private int nativeCorpsesCaptured;
-        private static NativeCorpseScope nativeCorpseScope = new NativeCorpseScope();
+        private static NativeCorpseScope nativeCorpseScope;
 
         // EtgMultiplayerPlugin.Players.cs
         private ScopeRect[] enemyScopeViewports = new ScopeRect[4];
         private string enemyVfxLastSummary;
         private float enemyVfxSummaryAt;
-        private static EnemyViewportScope enemyViewportScope = new EnemyViewportScope();
+        private static EnemyViewportScope enemyViewportScope;
 
         // ModCore.Corpse.cs
         private Dictionary<ushort, Vector2> corpseDyingLastSample = new Dictionary<ushort, Vector2>();

@@ -68,7 +68,7 @@ namespace EtgMultiplayer
         private ushort goopReplayJobFloor;
         private Guid goopReplayJobIncarnation;
         private int goopReplayJobIndex;
-        private Peer goopReplayJobPeer = new Peer();
+        private Peer goopReplayJobPeer;
         private int goopReplayJobs;
         private int goopReplayJobSlot;
         private List<GoopOp> goopReplayJobValid = new List<GoopOp>();
@@ -81,7 +81,7 @@ namespace EtgMultiplayer
         private ulong goopSettleJobFirst;
         private Guid goopSettleJobIncarnation;
         private ulong goopSettleJobJournalFirst;
-        private Peer goopSettleJobPeer = new Peer();
+        private Peer goopSettleJobPeer;
         private int goopSettleJobs;
         private int goopSettleJobSent;
         private int goopSettleJobSlot;
@@ -248,7 +248,7 @@ namespace EtgMultiplayer
         private int goopCutOrderIndex;
         private int goopCutReads;
         private Guid goopCutRequesterIncarnation;
-        private Peer goopCutRequesterPeer = new Peer();
+        private Peer goopCutRequesterPeer;
         private int goopCutRequesterSlot;
         private const int GoopCutStageCollect = 1;
         private const int GoopCutStageEncode = 3;

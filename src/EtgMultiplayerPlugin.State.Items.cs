@@ -159,7 +159,7 @@ namespace EtgMultiplayer
         private ulong writingIncomeCommit;
         private long writingIncomeCumulative;
         private byte[] writingIncomePayload;
-        private WalletApplication writingIncomeWallet = new WalletApplication();
+        private WalletApplication writingIncomeWallet;
 
         // EtgMultiplayerPlugin.65.cs
         private int coinClaimRetries;
@@ -175,14 +175,14 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.79.cs
         private int dropInfoBuilds;
-        private SettlementIcon dropInfoCurrentIcon = new SettlementIcon();
+        private SettlementIcon dropInfoCurrentIcon;
         private tk2dSpriteCollectionData dropInfoIconCollection;
-        private GUIStyle dropInfoIconFallbackStyle = new GUIStyle();
+        private GUIStyle dropInfoIconFallbackStyle;
         private int dropInfoIconMissing;
         private bool dropInfoIconResolved;
         private int dropInfoIconSpriteId;
         private float dropInfoLayoutScale;
-        private GUIStyle dropInfoQualityStyle = new GUIStyle();
+        private GUIStyle dropInfoQualityStyle;
         private int dropInfoRectH;
         private float dropInfoRectScale;
         private int dropInfoRectW;
@@ -197,9 +197,9 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.80.cs
         private float dropInfoLogAt;
-        private DropInfoTextDocument dropInfoTextActive = new DropInfoTextDocument();
-        private static DropInfoTextDocument dropInfoTextBuiltin = new DropInfoTextDocument();
-        private static DropInfoTextDocument dropInfoTextBuiltinEn = new DropInfoTextDocument();
+        private DropInfoTextDocument dropInfoTextActive;
+        private static DropInfoTextDocument dropInfoTextBuiltin;
+        private static DropInfoTextDocument dropInfoTextBuiltinEn;
         private Dictionary<string, string> dropInfoTextClassText = new Dictionary<string, string>();
         private Dictionary<string, string> dropInfoTextCurrencyText = new Dictionary<string, string>();
         private KeyCode dropInfoTextCycleHintKey;
@@ -333,9 +333,9 @@ namespace EtgMultiplayer
         private int npcRewardOriginLogs;
         private bool npcRewardOriginReady;
         private int npcRewardOriginSequence;
-        private static NpcSpawnFrame npcSpawnFrame = new NpcSpawnFrame();
+        private static NpcSpawnFrame npcSpawnFrame;
         private static NpcSpawnInternal npcSpawnInternal;
-        private static NpcRewardOrigin npcSpawnPending = new NpcRewardOrigin();
+        private static NpcRewardOrigin npcSpawnPending;
         private bool tickingNpcResponses;
 
         // EtgMultiplayerPlugin.255.cs

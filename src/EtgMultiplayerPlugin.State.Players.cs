@@ -196,7 +196,7 @@ namespace EtgMultiplayer
         private List<LocalCompanion> companionLocalPool = new List<LocalCompanion>();
 
         // EtgMultiplayerPlugin.17.cs
-        private PlayerShotOwnerLease localPlayerShotOwner = new PlayerShotOwnerLease();
+        private PlayerShotOwnerLease localPlayerShotOwner;
 
         // EtgMultiplayerPlugin.19.cs
         private static SilencerInstance activeHandleSilenceInstance;
@@ -234,7 +234,7 @@ namespace EtgMultiplayer
         private byte[] lastBlankRequestPacket;
 
         // EtgMultiplayerPlugin.32.cs
-        private PersonalLootTemplate activeBossPedestalRollTemplate = new PersonalLootTemplate();
+        private PersonalLootTemplate activeBossPedestalRollTemplate;
 
         // EtgMultiplayerPlugin.49.cs
         private int companionEntryOverflow;
@@ -336,10 +336,10 @@ namespace EtgMultiplayer
         private GunSoulWorldTransfer gunSoulWorldPendingLive;
 
         // EtgMultiplayerPlugin.138.cs
-        private GunSoulRecovery gunSoulOnlineRevival = new GunSoulRecovery();
+        private GunSoulRecovery gunSoulOnlineRevival;
         private bool gunSoulOnlineRevivalFailed;
         private List<GunSoulResetWire.Frame> gunSoulRecoveryResults = new List<GunSoulResetWire.Frame>();
-        private GunSoulResetWire.Frame gunSoulWorldEnd = new GunSoulResetWire.Frame();
+        private GunSoulResetWire.Frame gunSoulWorldEnd;
         private List<GunSoulResetWire.Frame> gunSoulWorldHistory = new List<GunSoulResetWire.Frame>();
         private Dictionary<uint, GunSoulWorldObject> gunSoulWorldObjects = new Dictionary<uint, GunSoulWorldObject>();
         private uint gunSoulWorldObjectSequence;
@@ -436,7 +436,7 @@ namespace EtgMultiplayer
         private uint cigaretteSequence;
         private List<CigaretteSource> cigaretteSources = new List<CigaretteSource>();
         private Dictionary<ulong, CigaretteView> cigaretteViews = new Dictionary<ulong, CigaretteView>();
-        private PlayerCosmicWire.Frame playerCosmicLast = new PlayerCosmicWire.Frame();
+        private PlayerCosmicWire.Frame playerCosmicLast;
         private float playerCosmicNextSend;
         private uint playerCosmicSequence;
         private Texture playerCosmicTexture;
@@ -525,11 +525,11 @@ namespace EtgMultiplayer
         private Queue<PlayerShotCaptureCandidate> playerShotCaptureCandidates = new Queue<PlayerShotCaptureCandidate>();
         private int playerShotCaptureRemaining;
         private int playerShotIdExhausted;
-        private PlayerShotProductionContext playerShotIdNamespace = new PlayerShotProductionContext();
+        private PlayerShotProductionContext playerShotIdNamespace;
         private int playerShotLocalReserved;
         private Dictionary<ulong, PlayerShotProductionEntry> playerShotProduction = new Dictionary<ulong, PlayerShotProductionEntry>();
         private int playerShotProductionCapacityDrops;
-        private PlayerShotProductionContext playerShotProductionContext = new PlayerShotProductionContext();
+        private PlayerShotProductionContext playerShotProductionContext;
         private LinkedListNode<PlayerShotProductionEntry> playerShotProductionCursor;
         private int playerShotProductionDeferred;
         private int playerShotProductionExpired;
@@ -614,7 +614,7 @@ namespace EtgMultiplayer
         private bool loadingActive;
 
         // EtgMultiplayerPlugin.280.cs
-        private static NativeReflectionInvocation nativeReflectionInvocation = new NativeReflectionInvocation();
+        private static NativeReflectionInvocation nativeReflectionInvocation;
         private int reflectionLeaseExpired;
         private int reflectionLeaseQueries;
         private List<uint> reflectionLeaseQueryScratchKeys = new List<uint>();
@@ -636,7 +636,7 @@ namespace EtgMultiplayer
         private int reflectionSnapshotsRejected;
         private ulong reflectionTransportNextClient;
         private int reflectionTransportRetired;
-        private ReflectionTransportScope reflectionTransportScope = new ReflectionTransportScope();
+        private ReflectionTransportScope reflectionTransportScope;
 
         // EtgMultiplayerPlugin.284.cs
         private List<ReflectionTransportTickBudget> reflectionTransportBudgetPool = new List<ReflectionTransportTickBudget>();

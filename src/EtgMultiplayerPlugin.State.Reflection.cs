@@ -178,7 +178,7 @@ namespace EtgMultiplayer
         private static FieldInfo AuraOnReloadIndicatorField;
         private static FieldInfo BloodthirstKillsField;
         private static FieldInfo BloodthirstRequiredField;
-        private static GameActorHealthEffect cachedSackKnightPoisonEffect = new GameActorHealthEffect();
+        private static GameActorHealthEffect cachedSackKnightPoisonEffect;
         private static FieldInfo HammerHasDisposedField;
         private static FieldInfo HammerInputScaleField;
         private static FieldInfo HammerOwnerField;

@@ -298,10 +298,10 @@ namespace EtgMultiplayer
 
         // EtgMultiplayerPlugin.310.cs
         private Dictionary<int, GUIStyle> settlementCardCellStyles;
-        private GUIStyle settlementCellStyle = new GUIStyle();
-        private GUIStyle settlementHeadStyle = new GUIStyle();
+        private GUIStyle settlementCellStyle;
+        private GUIStyle settlementHeadStyle;
         private HashSet<int> settlementIconDiagLogged = new HashSet<int>();
-        private GUIStyle settlementNameStyle = new GUIStyle();
+        private GUIStyle settlementNameStyle;
         private float settlementPanelScale;
         private bool settlementPanelTextWrapFree;
         private GUIStyle settlementPickupNameStyle;
@@ -338,8 +338,8 @@ namespace EtgMultiplayer
         private Dictionary<ShrineTransactionKey, ShrineAuthorityTransaction> shrineTransactions = new Dictionary<ShrineTransactionKey, ShrineAuthorityTransaction>();
 
         // EtgMultiplayerPlugin.320.cs
-        private CheckpointNativeContext shrineAppliedContext = new CheckpointNativeContext();
-        private ShrineLease shrineContext = new ShrineLease();
+        private CheckpointNativeContext shrineAppliedContext;
+        private ShrineLease shrineContext;
         private bool shrineDeferredActive;
         private int shrineDonationsMirrored;
         private int shrineEffectsSkipped;

@@ -384,10 +384,10 @@ namespace EtgMultiplayer
         private PeerHandle pendingRecoveryHandshakePeer;
         private float recoveryFlagSearchAt;
         private Foyer recoveryFlagSearchFoyer;
-        private ClientRecoveryJournal recoveryFlagSearchJournal = new ClientRecoveryJournal();
+        private ClientRecoveryJournal recoveryFlagSearchJournal;
         private int recoveryInvalidEscrow;
         private int walletPersistAfterLocalChange;
-        private ClientRecoveryJournal writingClientJournal = new ClientRecoveryJournal();
+        private ClientRecoveryJournal writingClientJournal;
         private byte[] writingClientJournalBytes;
 
         // EtgMultiplayerPlugin.294.cs
@@ -447,7 +447,7 @@ namespace EtgMultiplayer
         private List<int> selfEquipIds = new List<int>();
         private List<int> selfEquipScratch = new List<int>();
         private static string versionBadgeDllTag;
-        private GUIStyle versionBadgeLeftStyle = new GUIStyle();
+        private GUIStyle versionBadgeLeftStyle;
         private GUIStyle versionBadgeStyle;
         private string versionBadgeText;
         private bool versionBadgeTextEn;

@@ -79,9 +79,9 @@ namespace EtgMultiplayer
         private float lobbyPrepareAt;
 
         // EtgMultiplayerPlugin.145.cs
-        private GUIStyle teamLatencyStyle = new GUIStyle();
+        private GUIStyle teamLatencyStyle;
         private GUIStyle teamNameStyle;
-        private GUIStyle teamValueStyle = new GUIStyle();
+        private GUIStyle teamValueStyle;
 
         // EtgMultiplayerPlugin.157.cs
         private float lanCopyFeedbackUntil;
@@ -100,12 +100,12 @@ namespace EtgMultiplayer
         private dfTextureSprite menuBackdrop;
         private dfTextureSprite menuBottomBand;
         private dfTextureSprite menuBottomRule;
-        private LobbyFrame menuDetailFrame = new LobbyFrame();
+        private LobbyFrame menuDetailFrame;
         private dfLabel menuFacts;
         private dfLabel menuFieldTitle;
-        private LobbyFrame menuGateFrame = new LobbyFrame();
+        private LobbyFrame menuGateFrame;
         private dfTextureSprite menuHeaderRule;
-        private LobbyFrame menuListFrame = new LobbyFrame();
+        private LobbyFrame menuListFrame;
         private dfTextureSprite menuRoomNameRing;
         private dfTextureSprite menuSearchRing;
         private dfLabel menuSubtitle;

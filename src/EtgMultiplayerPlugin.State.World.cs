@@ -11,7 +11,7 @@ namespace EtgMultiplayer
     public partial class EtgMultiplayerPlugin
     {
         // EtgMultiplayerPlugin.3.cs
-        private TeleporterUse teleporterApplyingUse = new TeleporterUse();
+        private TeleporterUse teleporterApplyingUse;
 
         // EtgMultiplayerPlugin.4.cs
         private Dictionary<int, DrillTransitionContext> drillClientRooms = new Dictionary<int, DrillTransitionContext>();
@@ -109,7 +109,7 @@ namespace EtgMultiplayer
         private int kickableKickAudioMissingEmitter;
         private uint kickableKickAudioNextSeq;
         private int kickableKickAudioNoBinding;
-        private KickableKickAudioPending kickableKickAudioPending = new KickableKickAudioPending();
+        private KickableKickAudioPending kickableKickAudioPending;
         private Queue<KickableKickAudioWire.Record> kickableKickAudioQueue = new Queue<KickableKickAudioWire.Record>();
         private int kickableKickAudioQueueFull;
         private int kickableKickAudioReceived;

@@ -1,9 +1,11 @@
 // The start: the least game state a run needs, made from the game stand-in's types: the player is in the
 // Foyer (the title screen left behind), its main gate in the room's top wall; a GameManager whose dungeon has
-// one room and whose floor list names the Foyer and two floors; one local PlayerController (with its body) in
-// that room; the game's SteamManager; content databases holding one enemy and one gun. The player walks
-// with the held arrow keys inside its room while in the Foyer, so users (and tests) can take it to the gate.
-// With --title, the game's title screen (its menu, CreateTitleMenu) stands over that Foyer until a new game starts.
+// one room (its cells naming it) and the floor's music controller, and whose floor list names the Foyer and two
+// floors; one local PlayerController (with its body: a collider at its feet and a hitbox) in that room; the
+// game's SteamManager; content databases holding one enemy, one gun, one coin and one passive item. The player
+// walks with the held arrow keys inside its room while in the Foyer, so users (and tests) can take it to the gate.
+// With --title, the game's title screen (its menu, CreateTitleMenu) stands over that Foyer until a new game
+// starts; the player is chosen (CharacterSelect) only then.
 using Dungeonator;
 using UnityEngine;
 
@@ -20,12 +22,17 @@ namespace EtgmGameHost
             GameManager manager = new GameObject("GameManager").AddComponent<GameManager>();
             Dungeon dungeon = new GameObject("Dungeon").AddComponent<Dungeon>();
             CellData[][] cells = new CellData[RoomCells][];
-            for (int x = 0; x < RoomCells; x++) cells[x] = new CellData[RoomCells];
-            dungeon.data = new DungeonData(cells);
             RoomHandler room = new RoomHandler(new CellArea(new IntVector2(0, 0), new IntVector2(RoomCells, RoomCells)));
+            for (int x = 0; x < RoomCells; x++)
+            {
+                cells[x] = new CellData[RoomCells];
+                for (int y = 0; y < RoomCells; y++) cells[x][y] = new CellData(x, y) { parentRoom = room };
+            }
+            dungeon.data = new DungeonData(cells);
             dungeon.data.rooms.Add(room);
             dungeon.data.Entrance = room;
             manager.Dungeon = dungeon;
+            manager.DungeonMusicController = dungeon.gameObject.AddComponent<DungeonFloorMusicController>();
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_foyer", dungeonPrefabPath = "Base_Foyer" });
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_castle", dungeonPrefabPath = "Base_Castle" });
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt5", dungeonPrefabPath = "Base_Gungeon" });
@@ -38,7 +45,9 @@ namespace EtgmGameHost
             GameObject body = new GameObject("PlayerController");
             body.transform.position = new Vector3(RoomCells / 2f, RoomCells / 2f, 0f);
             body.AddComponent<HealthHaver>();
-            body.AddComponent<SpeculativeRigidbody>().HitboxPixelCollider = new PixelCollider();
+            SpeculativeRigidbody rigidbody = body.AddComponent<SpeculativeRigidbody>();
+            rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.PlayerCollider, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
+            rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.PlayerHitBox, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
             PlayerController player = body.AddComponent<PlayerController>();
             player.stats = body.AddComponent<PlayerStats>();
             player.inventory = new GunInventory(player);
@@ -54,6 +63,12 @@ namespace EtgmGameHost
             Gun gun = new GameObject("Gun").AddComponent<Gun>();
             gun.PickupObjectId = 0;
             PickupObjectDatabase.Instance.Objects.Add(gun);
+            CurrencyPickup coin = new GameObject("Coin").AddComponent<CurrencyPickup>();
+            coin.PickupObjectId = 1;
+            PickupObjectDatabase.Instance.Objects.Add(coin);
+            PassiveItem item = new GameObject("Item").AddComponent<PassiveItem>();
+            item.PickupObjectId = 2;
+            PickupObjectDatabase.Instance.Objects.Add(item);
             GameStatsManager.Load(); // the save loads at boot, as the game's does
         }
 

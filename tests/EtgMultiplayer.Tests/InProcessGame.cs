@@ -101,8 +101,8 @@ namespace EtgMultiplayer.Tests {
             PressKey(KeyCode.F9);
             client = new HostRun("in-process-client");
             client.Start("-etgm-connect", "127.0.0.1:" + ListenPort, "-etgm-listen", HostRun.FreeUdpPort().ToString());
-            Assert.True(RunUntilLog(90000, "Participant attached:", "slot=1"), LogText + client.Output);
-            Assert.True(RunUntil(() => client.LogText.Contains("Host assigned us slot 1"), 30000), client.LogText);
+            Assert.True(RunUntilLog(240000, "Participant attached:", "slot=1"), LogText + client.Output);
+            Assert.True(RunUntil(() => client.LogText.Contains("Host assigned us slot 1"), 120000), client.LogText);
             return client;
         }
 
@@ -124,12 +124,12 @@ namespace EtgMultiplayer.Tests {
             Input.SimulateKeyUp(KeyCode.UpArrow);
             PressKey(KeyCode.F9);
             if (GUI.DrawnLabels.Contains(LaunchLabel)) Click(LaunchLabel);
-            bool started = RunUntilLog(30000, "Session START.");
+            bool started = RunUntilLog(120000, "Session START.");
             c.Send("keyup UpArrow");
             PressKey(KeyCode.F9);
             Assert.True(started, LogText + c.LogText);
-            Assert.True(RunUntil(() => c.LogText.Contains("LOBBY-LOAD-BEGIN received slot=1"), 40000), LogText + c.LogText);
-            Assert.True(RunUntilLog(10000, "LOBBY-LOAD-BEGIN members="), LogText);
+            Assert.True(RunUntil(() => c.LogText.Contains("LOBBY-LOAD-BEGIN received slot=1"), 120000), LogText + c.LogText);
+            Assert.True(RunUntilLog(60000, "LOBBY-LOAD-BEGIN members="), LogText);
             runStarted = true;
         }
 

@@ -8,8 +8,9 @@ using Xunit;
 
 namespace EtgMultiplayer.Tests {
     // Jobs 13 to 15 in a run on the in-process host with the client process in slot 1: the host player's character
-    // and shots, enemies announced and killed through the hooks on AIActor.OnEnable and HealthHaver, a blank through
-    // the hook on PlayerController.ForceBlank; then the codecs and id rules those jobs rest on.
+    // and shots, enemies announced and killed through the hooks on AIActor.OnEnable and HealthHaver, an enemy bullet and
+    // its reflection through the hooks on AIBulletBank.CreateProjectileFromBank and PassiveReflectItem.ReflectBullet, a
+    // blank through the hook on PlayerController.ForceBlank; then the codecs and id rules those jobs rest on.
     [Collection("InProcessGame")]
     public class PlayersEnemiesTests {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
@@ -17,10 +18,6 @@ namespace EtgMultiplayer.Tests {
         public PlayersEnemiesTests(InProcessGame game) { this.game = game; }
 
         private object Call(string name, params object[] args) => typeof(EtgMultiplayerPlugin).GetMethod(name, Private).Invoke(game.Plugin, args);
-        // The plug-in's internal static helpers (its InternalsVisibleTo is not emitted while the project sets
-        // GenerateAssemblyInfo to false).
-        private static object Internal(string type, string name, params object[] args) =>
-            typeof(EtgMultiplayerPlugin).Assembly.GetType("EtgMultiplayer." + type).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
         private object Field(string name) => typeof(EtgMultiplayerPlugin).GetField(name, Private).GetValue(game.Plugin);
 
         // The run, started as players start it: both walk up to the Foyer's main gate (the held Up arrow), and the
@@ -154,6 +151,58 @@ namespace EtgMultiplayer.Tests {
             Assert.True(game.RunUntil(() => client.LogText.Contains(replay), 10000), client.LogText);
         }
 
+        // Job 15: an enemy's bullet bank firing on the host is caught by the hook on
+        // AIBulletBank.CreateProjectileFromBank in the same call (the per-tick scan would find it only on a later frame):
+        // its record names the enemy's wire id and the bank entry, at the muzzle and angle it was fired with, and the next
+        // frame sends it to the client in a birth group. A player's reflection of that bullet is then published too.
+        [Fact]
+        public void AnEnemyBulletFromItsBankIsSentToTheClientAndSoIsItsReflection() {
+            InRun();
+            var body = new GameObject("test-gunner");
+            body.SetActive(false);
+            body.transform.position = new Vector3(8f, 9f, 0f);
+            body.AddComponent<HealthHaver>().ForceSetCurrentHealth(10f);
+            AIActor actor = body.AddComponent<AIActor>();
+            actor.EnemyGuid = "etgm-test-" + Guid.NewGuid().ToString("N");
+            AIBulletBank bank = body.AddComponent<AIBulletBank>();
+            var template = new GameObject("test-enemy-bullet");
+            template.AddComponent<SpeculativeRigidbody>();
+            template.AddComponent<Projectile>();
+            bank.Bullets.Add(new AIBulletBank.Entry { Name = "big" });
+            bank.Bullets.Add(new AIBulletBank.Entry { Name = "default", BulletObject = template });
+            body.SetActive(true);
+            GameObject shot = null;
+            try {
+                object[] found = { actor, null };
+                Assert.True((bool)Call("TryFindEnemyActor", found));
+                int sentBefore = (int)Field("birthGroupMembersSent");
+
+                shot = bank.CreateProjectileFromBank(new Vector2(8.5f, 9f), 90f, "default");
+                var ids = (System.Collections.Generic.Dictionary<Projectile, uint>)Field("hostProjectileIds");
+                uint id;
+                Assert.True(ids.TryGetValue(shot.GetComponent<Projectile>(), out id));
+                byte[] record = ((IEnumerable)Field("birthBatchMembers")).Cast<object>()
+                    .Where(member => (uint)member.GetType().GetField("id").GetValue(member) == id)
+                    .Select(member => (byte[])member.GetType().GetField("record").GetValue(member)).Single();
+                Assert.Equal(new object[] { id, (ushort)(int)found[1], (byte)0, (ushort)1, 8.5f, 9f, (ushort)16383 },
+                    new object[] { BitConverter.ToUInt32(record, 0), BitConverter.ToUInt16(record, 4), record[6], BitConverter.ToUInt16(record, 8),
+                        BitConverter.ToSingle(record, 12), BitConverter.ToSingle(record, 16), BitConverter.ToUInt16(record, 38) });
+                Assert.True(game.RunUntil(() => (int)Field("birthGroupMembersSent") > sentBefore, 5000));
+
+                // The host player's item reflects it (PassiveReflectItem.ReflectBullet, hooked): the host grants and
+                // applies the reflection itself and publishes the reflected state to the client.
+                int applied = (int)Field("nativeReflectionApplied"), published = (int)Field("reflectionSnapshotsPublished");
+                PassiveReflectItem.ReflectBullet(shot.GetComponent<Projectile>(), true, game.Player, 10f, 1f, 1f, 0f);
+                Assert.Equal(applied + 1, (int)Field("nativeReflectionApplied"));
+                Assert.True(game.RunUntil(() => (int)Field("reflectionSnapshotsPublished") > published, 5000), game.LogText);
+            } finally {
+                if (shot != null) UnityEngine.Object.Destroy(shot);
+                UnityEngine.Object.Destroy(body);
+                UnityEngine.Object.Destroy(template);
+                game.RunFrames(2);
+            }
+        }
+
         // The enemy snapshot records the host sends each tick (job 14): a record reads back what was written,
         // optional fields are omitted at their defaults, a malformed field drops only its record, and a packet
         // whose records do not fill it exactly is refused.
@@ -233,23 +282,23 @@ namespace EtgMultiplayer.Tests {
                     Array.Copy(BitConverter.GetBytes(varies ? 1000 * field + r : 7 * field + 1), 0, full, Header + r * Record + field * 4, 4);
                 }
             byte[] original = (byte[])full.Clone();
-            byte[] packed = (byte[])Internal("ProjectileWire", "PackRecords", full, Header);
+            byte[] packed = ProjectileWire.PackRecords(full, Header);
             Assert.Equal(Header + Record + 2 + (Records - 1) * 16, packed.Length);
-            Assert.True((bool)Internal("ShotRecordLayout", "IsPackedAt", packed, 0, packed.Length, Fire));
-            Assert.True((bool)Internal("ShotRecordLayout", "IsCompleteAt", packed, 0, packed.Length, Fire));
-            byte[] expanded = new byte[(int)Internal("ShotRecordLayout", "ExpandedLengthAt", packed, 0, Fire)];
-            Internal("ShotRecordLayout", "ExpandIntoAt", packed, 0, packed.Length, Fire, expanded);
+            Assert.True(ShotRecordLayout.IsPackedAt(packed, 0, packed.Length, Fire));
+            Assert.True(ShotRecordLayout.IsCompleteAt(packed, 0, packed.Length, Fire));
+            byte[] expanded = new byte[ShotRecordLayout.ExpandedLengthAt(packed, 0, Fire)];
+            ShotRecordLayout.ExpandIntoAt(packed, 0, packed.Length, Fire, expanded);
             Assert.Equal(original, expanded);
 
-            Assert.False((bool)Internal("ShotRecordLayout", "IsCompleteAt", packed, 0, packed.Length - 4, Fire));
+            Assert.False(ShotRecordLayout.IsCompleteAt(packed, 0, packed.Length - 4, Fire));
             // Three records, or records that differ in every field, stay whole.
             byte[] few = (byte[])original.Clone();
             few[6] = 3;
-            Assert.Same(few, Internal("ProjectileWire", "PackRecords", few, Header));
+            Assert.Same(few, ProjectileWire.PackRecords(few, Header));
             byte[] allVary = (byte[])original.Clone();
             for (int r = 1; r < Records; r++)
                 for (int field = 0; field < Record / 4; field++) allVary[Header + r * Record + field * 4] ^= 0x5A;
-            Assert.Same(allVary, Internal("ProjectileWire", "PackRecords", allVary, Header));
+            Assert.Same(allVary, ProjectileWire.PackRecords(allVary, Header));
         }
 
         // Enemy wire ids (job 14): handed out in order from 0, and once the 16-bit space is spent never again,

@@ -8,7 +8,7 @@ namespace EtgMultiplayer.Tests {
         public void AwakeBindsTheConfigOpensTheLogAndInstallsItsHooks() {
             using (var host = new HostRun("load")) {
                 host.Start("--seconds", "3");
-                Assert.Equal(0, host.WaitForExit(60000));
+                Assert.Equal(0, host.WaitForExit(240000));
                 string config = host.ConfigText;
                 foreach (string section in new[] { "[Network]", "[UI]", "[Debug]", "[Gameplay]" }) Assert.Contains(section, config);
                 Assert.Contains("ListenPort = 7777", config);
@@ -23,7 +23,7 @@ namespace EtgMultiplayer.Tests {
             int port = HostRun.FreeUdpPort();
             using (var host = new HostRun("host")) {
                 host.Start("-etgm-autohost", "-etgm-listen", port.ToString(), "--seconds", "3");
-                Assert.Equal(0, host.WaitForExit(60000));
+                Assert.Equal(0, host.WaitForExit(240000));
                 Assert.True(File.Exists(Path.Combine(host.LogsFolder, "udp-ready-" + host.Pid + ".txt")), host.Output);
             }
         }

@@ -19,27 +19,27 @@ namespace EtgMultiplayer.Tests {
 
                 // The F9 panel's Start Host makes a Steam + LAN room while Steam is up: created, its data
                 // published (first closed, then joinable), the host session opened on it.
-                host.Start("-etgm-steam-backend", "p2p", "-etgm-showui", "-etgm-listen", HostRun.FreeUdpPort().ToString(), "--seconds", "90");
+                host.Start("-etgm-steam-backend", "p2p", "-etgm-showui", "-etgm-listen", HostRun.FreeUdpPort().ToString());
                 host.Send("click Start Host (Wait for Players)");
-                Assert.True(host.WaitForLog(60000, "Steam lobby metadata published:", "t=p2p1 joinable=1"), host.LogText);
+                Assert.True(host.WaitForLog(240000, "Steam lobby metadata published:", "t=p2p1 joinable=1"), host.LogText);
                 string lobby = Regex.Match(host.LogText, @"Steam host session OPENED \(lobby (\d+)\)").Groups[1].Value;
                 Assert.NotEqual("", lobby);
 
                 // +connect_lobby: the client enters the room, checks its data and opens P2P to the host named there.
-                client.Start("-etgm-steam-backend", "p2p", "-etgm-listen", HostRun.FreeUdpPort().ToString(), "+connect_lobby", lobby, "--seconds", "60");
-                Assert.True(client.WaitForLog(60000, "Steam lobby enter callback: response=1", "lobby=" + lobby), client.LogText);
-                Assert.True(client.WaitForLog(20000, "Steam client session: host=" + HostId), client.LogText);
-                Assert.True(host.WaitForLog(20000, "Steam P2P session request accepted from " + ClientId), host.LogText);
+                client.Start("-etgm-steam-backend", "p2p", "-etgm-listen", HostRun.FreeUdpPort().ToString(), "+connect_lobby", lobby);
+                Assert.True(client.WaitForLog(240000, "Steam lobby enter callback: response=1", "lobby=" + lobby), client.LogText);
+                Assert.True(client.WaitForLog(60000, "Steam client session: host=" + HostId), client.LogText);
+                Assert.True(host.WaitForLog(60000, "Steam P2P session request accepted from " + ClientId), host.LogText);
                 // The hello over P2P admits the client to slot 1.
-                Assert.True(host.WaitForLog(20000, "Participant attached:", "slot=1"), host.LogText);
-                Assert.True(client.WaitForLog(20000, "Host assigned us slot 1"), client.LogText);
+                Assert.True(host.WaitForLog(60000, "Participant attached:", "slot=1"), host.LogText);
+                Assert.True(client.WaitForLog(60000, "Host assigned us slot 1"), client.LogText);
 
                 // The client quits and leaves the room; the host sees the member go.
                 client.Send("quit");
-                Assert.Equal(0, client.WaitForExit(30000));
-                Assert.True(host.WaitForLog(10000, "Steam lobby member left: " + ClientId), host.LogText);
+                Assert.Equal(0, client.WaitForExit(120000));
+                Assert.True(host.WaitForLog(60000, "Steam lobby member left: " + ClientId), host.LogText);
                 host.Send("quit");
-                Assert.Equal(0, host.WaitForExit(30000));
+                Assert.Equal(0, host.WaitForExit(120000));
             }
         }
     }

@@ -554,7 +554,8 @@ public class RemoteShootBehavior : BasicAttackBehavior
 
 public class DashBehavior : BasicAttackBehavior
 {
-    public void BeginState() { }
+    // The dash's sound (its name a placeholder), the call that the plug-in's enemy dash audio hook rewrites.
+    public void BeginState() { if (m_aiActor != null) AkSoundEngine.PostEvent("Play_ENM_dash", m_aiActor.gameObject); }
 }
 
 public class ShootProjectileOnGunfireDoer : BraveBehaviour

@@ -126,7 +126,7 @@ public class PlayerController : GameActor
 {
     public bool IsThief;
     public bool HasPickupID(int id) { return default(bool); }
-    public PlayerConsumables carriedConsumables;
+    public PlayerConsumables carriedConsumables = new PlayerConsumables(); // every player carries its money and keys
     public bool UseArmorlessAnim;
     public bool IsGhost;
     public Dungeonator.RoomHandler CurrentRoom { get; set; }
@@ -202,7 +202,7 @@ public class PlayerController : GameActor
     public bool IsVisible;
     public bool LastFollowerVisibilityState;
     public void DoSpinfallSpawn(float invisibleDelay) { }
-    public bool InExitCell;
+    public bool InExitCell { get; set; }
     public void TeleportToPoint(Vector2 landing, bool arg1) { }
     public int DeathsThisRun;
     public bool ForceZeroHealthState;
@@ -469,11 +469,24 @@ public class PlayerController : GameActor
     private bool m_interruptingPitRespawn;
     public void HandleCloneItem() { }
     public void UseItem() { }
+    // A player whose cell lies in another room leaves the current one and enters that one; then the room
+    // is told the player's cell.
     public void HandleRoomProcessing()
     {
         Dungeonator.RoomHandler room = CurrentRoom;
         if (room == null) return;
-        room.PlayerInCell(this, IntVector2.Zero, Vector2.zero);
+        IntVector2 cell = CenterPosition.ToIntVector2();
+        Dungeonator.Dungeon dungeon = GameManager.Instance.Dungeon;
+        Dungeonator.RoomHandler cellRoom = dungeon != null && dungeon.data != null ? dungeon.data.GetAbsoluteRoomFromPosition(cell) : null;
+        if (cellRoom != null && cellRoom != room)
+        {
+            room.PlayerExit(this);
+            room.OnBecameInvisible(this);
+            CurrentRoom = room = cellRoom;
+            room.PlayerEnter(this);
+            room.OnBecameVisible(this);
+        }
+        room.PlayerInCell(this, cell, Vector2.zero);
     }
     public string GetBaseAnimationName()
     {
@@ -506,7 +519,7 @@ public class PlayerController : GameActor
     private StatModifier m_turboSpeedModifier;
     private StatModifier m_turboRollSpeedModifier;
     private StatModifier m_turboEnemyBulletModifier;
-    public virtual void Start() { }
+    public virtual void Start() { if (healthHaver != null) healthHaver.OnDeath += Die; } // the player dies when its health does
     public void OnLostArmor()
     {
         if (lostAllArmorVFX == null) return;
@@ -756,7 +769,12 @@ public class HealthHaver : BraveBehaviour
 
     public bool NextDamageIgnoresArmor;
     public Dictionary<PixelCollider, tk2dBaseSprite> m_independentDamageFlashers = new Dictionary<PixelCollider, tk2dBaseSprite>();
-    public void FinalizeDeath() { }
+    // The death concludes: the actor is dead and its death listeners (a player's Die) are told.
+    public void FinalizeDeath()
+    {
+        IsDead = true;
+        if (OnDeath != null) OnDeath(lastIncurredDamageDirection);
+    }
     public void Die(Vector2 finalDamageDirection)
     {
         IsVulnerable = false;
@@ -774,21 +792,35 @@ public class HealthHaver : BraveBehaviour
 
 public class SpeculativeRigidbody : BraveBehaviour
 {
+    // The body's colliders, each where its transform and the collider's manual offset and size (in pixels, 16 a
+    // unit) put it, placed again whenever the body or a collider of it is asked for. The first is the primary
+    // collider, the one on a hitbox layer the hitbox. The body's box is its primary collider's (a point at its
+    // transform without one).
     public List<PixelCollider> PixelColliders = new List<PixelCollider>();
-    public Vector2 UnitBottomLeft;
-    public Vector2 UnitTopRight;
-    public Vector2 UnitCenter { get; set; }
-    public PixelCollider PrimaryPixelCollider;
+    public Vector2 UnitBottomLeft { get { PixelCollider c = PrimaryPixelCollider; return c != null ? c.UnitBottomLeft : (Vector2)transform.position; } }
+    public Vector2 UnitTopRight { get { PixelCollider c = PrimaryPixelCollider; return c != null ? c.UnitTopRight : (Vector2)transform.position; } }
+    public Vector2 UnitCenter { get { PixelCollider c = PrimaryPixelCollider; return c != null ? c.UnitCenter : (Vector2)transform.position; } }
+    public PixelCollider PrimaryPixelCollider { get { return PixelColliders != null && PixelColliders.Count > 0 ? Place(PixelColliders[0]) : null; } }
     public bool CollideWithTileMap;
     public IntVector2 ImpartedPixelsToMove;
-    public PixelCollider HitboxPixelCollider;
+    public PixelCollider HitboxPixelCollider
+    {
+        get
+        {
+            if (PixelColliders == null) return null;
+            foreach (PixelCollider c in PixelColliders)
+                if (c != null && (c.CollisionLayer == CollisionLayer.PlayerHitBox || c.CollisionLayer == CollisionLayer.EnemyHitBox)) return Place(c);
+            return null;
+        }
+    }
     public bool CollideWithOthers;
-    public void Reinitialize() { }
+    // After its body is moved: its colliders are placed on it again.
+    public void Reinitialize() { PlaceColliders(); }
     public Vector2 Velocity;
-    public Vector2 UnitBottomCenter;
-    public Vector2 UnitTopLeft;
+    public Vector2 UnitBottomCenter { get { return new Vector2((UnitBottomLeft.x + UnitTopRight.x) / 2f, UnitBottomLeft.y); } }
+    public Vector2 UnitTopLeft { get { return new Vector2(UnitBottomLeft.x, UnitTopRight.y); } }
     public bool m_initialized;
-    public void Initialize() { }
+    public void Initialize() { PlaceColliders(); m_initialized = true; }
     public void RegisterGhostCollisionException(SpeculativeRigidbody body) { }
     public tk2dBaseSprite TK2DSprite;
     public bool CanPush;
@@ -801,9 +833,9 @@ public class SpeculativeRigidbody : BraveBehaviour
     public void RemoveCollisionLayerIgnoreOverride(int replicaPlayerBodyIgnoreMask) { }
     public void DeregisterCarriedRigidbody(SpeculativeRigidbody body) { }
     public bool ForceAlwaysUpdate;
-    public Vector2 UnitDimensions;
+    public Vector2 UnitDimensions { get { PixelCollider c = PrimaryPixelCollider; return c != null ? c.UnitDimensions : Vector2.zero; } }
     public void DeregisterSpecificCollisionException(SpeculativeRigidbody specRigidbody) { }
-    public void UpdateColliderPositions() { }
+    public void UpdateColliderPositions() { PlaceColliders(); }
     public Action<SpeculativeRigidbody, Vector2, IntVector2> OnPostRigidbodyMovement;
 
     public delegate void OnPreRigidbodyCollisionDelegate(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider);
@@ -812,7 +844,32 @@ public class SpeculativeRigidbody : BraveBehaviour
     public delegate void MovementRestrictorDelegate(SpeculativeRigidbody specRigidbody, IntVector2 prevPixelOffset, IntVector2 pixelOffset, ref bool validLocation);
     public Vector2 GetUnitCenter(ColliderType type) { return UnitCenter; }
     public PixelCollider GetPixelCollider(ColliderType type) { return PrimaryPixelCollider; }
-    public void ForceRegenerate(bool? allowRotation = null, float? rotation = null) { }
+    public void ForceRegenerate(bool? allowRotation = null, float? rotation = null) { PlaceColliders(); }
+
+    private void PlaceColliders()
+    {
+        if (PixelColliders != null) foreach (PixelCollider c in PixelColliders) if (c != null) Place(c);
+    }
+
+    private PixelCollider Place(PixelCollider c)
+    {
+        IntVector2 origin = PhysicsEngine.UnitToPixel((Vector2)transform.position);
+        c.Width = c.ManualWidth;
+        c.Height = c.ManualHeight;
+        c.LowerLeft = new IntVector2(origin.x + c.ManualOffsetX, origin.y + c.ManualOffsetY);
+        c.UpperRight = new IntVector2(c.LowerLeft.x + c.Width - 1, c.LowerLeft.y + c.Height - 1);
+        c.UnitBottomLeft = PhysicsEngine.PixelToUnit(c.LowerLeft);
+        c.UnitDimensions = new Vector2(c.Width / 16f, c.Height / 16f);
+        c.UnitTopRight = c.UnitBottomLeft + c.UnitDimensions;
+        c.UnitCenter = c.UnitBottomLeft + c.UnitDimensions / 2f;
+        c.UnitLeft = c.UnitBottomLeft.x;
+        c.UnitBottom = c.UnitBottomLeft.y;
+        c.UnitRight = c.UnitTopRight.x;
+        c.UnitTop = c.UnitTopRight.y;
+        c.UnitTopCenter = new Vector2(c.UnitCenter.x, c.UnitTop);
+        c.UnitBottomCenter = new Vector2(c.UnitCenter.x, c.UnitBottom);
+        return c;
+    }
     public OnTriggerDelegate OnEnterTrigger;
     public OnPreRigidbodyCollisionDelegate OnPreRigidbodyCollision;
     public OnPreTileCollisionDelegate OnPreTileCollision;

@@ -260,6 +260,7 @@ public class InstantDamageOneEnemyProjectile : Projectile
             if (enemy != null && enemy.isActiveAndEnabled) { ProcessEnemy(enemy, 0f); break; }
         }
         Pixelator.Instance.FadeToColor(0.1f, Color.white, true, 0f);
+        Pixelator.Instance.TimedFreezeFrame(0.1f, 0.05f);
         StickyFrictionManager.Instance.RegisterCustomStickyFriction(0.1f, 0f, false, false);
     }
     public void ProcessEnemy(AIActor enemy, float distance)
@@ -601,6 +602,17 @@ public class BlackHoleDoer : BraveBehaviour
     {
         if (other == null || specRigidbody == null || other == specRigidbody) return false;
         if ((specRigidbody.UnitCenter - other.UnitCenter).sqrMagnitude > m_radiusSquared) return false;
+        // With the outer-limits synergy, a projectile pulled into the core is eaten; past two eaten, the hole
+        // bursts (the "more than 2" check the plug-in's rewrite replaces).
+        if (m_cachedOuterLimitsSynergy && other.projectile != null && Vector2.Distance(specRigidbody.UnitCenter, other.UnitCenter) < damageRadius)
+        {
+            m_planetsEaten++;
+            if (m_planetsEaten > 2)
+            {
+                m_planetsEaten = 0;
+                if (OuterLimitsVFX != null) UnityEngine.Object.Instantiate(OuterLimitsVFX, transform.position, Quaternion.identity);
+            }
+        }
         other.Velocity += GetFrameAccelerationForRigidbody(other) * BraveTime.DeltaTime;
         return true;
     }

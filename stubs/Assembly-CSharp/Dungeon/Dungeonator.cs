@@ -376,15 +376,25 @@ namespace Dungeonator
             StartCoroutine(HandleDarkSoulsReset_CR(primaryPlayer, dropItems, cursedHealthMaximum));
         }
 
+        // The screen fades out, the player is held and put back at the last lit bonfire (else the entrance),
+        // the room is reset, the player's armor cleared, and the player falls back in as the screen fades in
+        // (the calls the plug-in's reset rewrite reroutes).
         private IEnumerator HandleDarkSoulsReset_CR(PlayerController p, bool dropItems, int cursedHealthMaximum)
         {
             RoomHandler target = data != null ? data.Entrance : null;
+            Pixelator.Instance.FadeToBlack(0.5f, false, 0f);
             GameManager.Instance.ForceUnpause();
             yield return null;
             if (target == null || p == null) yield break;
+            p.CurrentInputState = PlayerInputState.NoInput;
+            GameObject bonfire = ExtraLifeItem.LastActivatedBonfire;
             IntVector2 cell = target.GetCenteredVisibleClearSpot(2, 2);
-            p.transform.position = cell.ToVector3();
+            p.transform.position = bonfire != null ? bonfire.transform.position : cell.ToVector3();
             target.ResetPredefinedRoomLikeDarkSouls();
+            p.healthHaver.Armor = 0f;
+            p.DoInitialFallSpawn(0.5f);
+            p.CurrentInputState = PlayerInputState.AllInput;
+            Pixelator.Instance.FadeToBlack(0.5f, true, 0f);
         }
 
         // Generation: the layout from a generator seeded with the run's seed, then its rooms assembled into the

@@ -76,7 +76,20 @@ public class KickableObject : DungeonPlaceableBehaviour, IPlayerInteractable
 
 public class KingEnemyChallengeModifier : ChallengeModifier
 {
+    public GameObject CrownVFX;
     private HealthHaver m_king;
+
+    // One enemy of the player's room is crowned king and its death is watched (the room read and the
+    // crown effect the plug-in's challenge rewrite finds).
+    private void Start()
+    {
+        RoomHandler room = GameManager.Instance.PrimaryPlayer.CurrentRoom;
+        List<AIActor> enemies = room != null ? room.GetActiveEnemies(RoomHandler.ActiveEnemyType.All) : null;
+        if (enemies == null || enemies.Count == 0 || enemies[0].healthHaver == null) return;
+        m_king = enemies[0].healthHaver;
+        enemies[0].PlayEffectOnActor(CrownVFX, new Vector3(0f, 1f, 0f), true, false, false);
+        m_king.OnDeath += OnKingDeath;
+    }
 
     private void OnKingDeath(Vector2 obj) { }
 }

@@ -117,7 +117,7 @@ public class ResourcefulRatMazeSystemController : BraveBehaviour
     private void HandleContinuance()
     {
         PlayerController player = GameManager.Instance.BestActivePlayer;
-        if (player.CurrentRoom != m_centralRoomSeries[m_currentLivingRoomIndex]) return;
+        if (m_currentLivingRoomIndex >= m_centralRoomSeries.Count || player.CurrentRoom != m_centralRoomSeries[m_currentLivingRoomIndex]) return;
         m_currentLivingRoomIndex++;
         if (m_currentLivingRoomIndex >= m_centralRoomSeries.Count) HandleVictory();
     }

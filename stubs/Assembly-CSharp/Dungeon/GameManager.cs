@@ -192,8 +192,9 @@ public class GameManager : BraveBehaviour
 
     private static int GetHashByComputerID() { return 0; }
 
-    // The level's scene: its dungeon replaces the last one and generates; the players start in its entrance
-    // room, the floor is reached, and the load ends a frame later.
+    // The level's scene: its dungeon replaces the last one and generates (each room's cells naming it), with the
+    // floor's music controller; the players start in its entrance room, the floor is reached, and the load ends a
+    // frame later.
     private IEnumerator LoadNextLevelAsync_CR(GameLevelDefinition gld)
     {
         yield return null;
@@ -202,6 +203,14 @@ public class GameManager : BraveBehaviour
         BestGenerationDungeonPrefab = Dungeon;
         IEnumerator generation = Dungeon.Regenerate(false);
         while (generation.MoveNext()) yield return generation.Current;
+        foreach (RoomHandler built in Dungeon.data.rooms)
+            for (int x = built.area.basePosition.x; x < built.area.basePosition.x + built.area.dimensions.x; x++)
+                for (int y = built.area.basePosition.y; y < built.area.basePosition.y + built.area.dimensions.y; y++)
+                {
+                    CellData cell = Dungeon.data.GetCellSafe(new IntVector2(x, y));
+                    if (cell != null) cell.parentRoom = built;
+                }
+        DungeonMusicController = Dungeon.gameObject.AddComponent<DungeonFloorMusicController>();
         RoomHandler room = Dungeon.data.Entrance;
         foreach (PlayerController player in m_players)
         {

@@ -130,7 +130,7 @@ public class GameStatsManager
     public Dictionary<PlayableCharacters, GameStats> m_characterStats = new Dictionary<PlayableCharacters, GameStats>();
     private GameStats m_sessionStats = new GameStats();
     private GameStats m_savedSessionStats;
-    private List<int> m_sessionSynergies = new List<int>();
+    private HashSet<int> m_sessionSynergies = new HashSet<int>();
     public PlayableCharacters m_sessionCharacter;
     public bool isTurboMode;
     public bool rainbowRunToggled;
