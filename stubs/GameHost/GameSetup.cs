@@ -1,8 +1,9 @@
 // The start: the least game state a run needs, made from the game stand-in's types: the player is in the
 // Foyer (the title screen left behind), its main gate in the room's top wall; a GameManager whose dungeon has
 // one room (its cells naming it) and the floor's music controller, and whose floor list names the Foyer and two
-// floors; one local PlayerController (with its body: a collider at its feet and a hitbox) in that room; the
-// game's SteamManager; content databases holding one enemy, one gun, one coin and one passive item. The player
+// floors; one local PlayerController (with its body: a collider at its feet and a hitbox; its sprite, renderer and
+// animator; its input, whose interact reads the E key) in that room; the game's PhysicsEngine and SteamManager;
+// content databases holding one enemy, one gun, one coin and one passive item. The player
 // walks with the held arrow keys inside its room while in the Foyer, so users (and tests) can take it to the gate.
 // With --title, the game's title screen (its menu, CreateTitleMenu) stands over that Foyer until a new game
 // starts; the player is chosen (CharacterSelect) only then.
@@ -18,6 +19,8 @@ namespace EtgmGameHost
         internal static void Create()
         {
             new GameObject("SteamManager").AddComponent<SteamManager>();
+            // The game's physics engine, on its own object: level loads replace the dungeon, not it.
+            PhysicsEngine.Instance = new GameObject("PhysicsEngine").AddComponent<PhysicsEngine>();
 
             GameManager manager = new GameObject("GameManager").AddComponent<GameManager>();
             Dungeon dungeon = new GameObject("Dungeon").AddComponent<Dungeon>();
@@ -48,6 +51,12 @@ namespace EtgmGameHost
             SpeculativeRigidbody rigidbody = body.AddComponent<SpeculativeRigidbody>();
             rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.PlayerCollider, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
             rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.PlayerHitBox, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
+            // Its look: the sprite from its collection (drawn by its mesh renderer with a material) and the sprite's animator.
+            body.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+            body.AddComponent<tk2dSprite>().Collection = new GameObject("PlayerCollection").AddComponent<tk2dSpriteCollectionData>();
+            body.AddComponent<tk2dSpriteAnimator>();
+            // Its input: player 0's actions, read from the keyboard.
+            body.AddComponent<BraveInput>().PlayerIndex = 0;
             PlayerController player = body.AddComponent<PlayerController>();
             player.stats = body.AddComponent<PlayerStats>();
             player.inventory = new GunInventory(player);
@@ -63,6 +72,11 @@ namespace EtgmGameHost
             Gun gun = new GameObject("Gun").AddComponent<Gun>();
             gun.PickupObjectId = 0;
             PickupObjectDatabase.Instance.Objects.Add(gun);
+            // The gun's look (a sprite from its collection); the player holds a copy of it, as the game gives a character its starting gun.
+            tk2dSpriteCollectionData gunCollection = new GameObject("GunCollection").AddComponent<tk2dSpriteCollectionData>();
+            gunCollection.spriteDefinitions = new[] { new tk2dSpriteDefinition() };
+            gun.gameObject.AddComponent<tk2dSprite>().Collection = gunCollection;
+            player.CurrentGun = player.inventory.AddGunToInventory(Object.Instantiate(gun, body.transform), true);
             CurrencyPickup coin = new GameObject("Coin").AddComponent<CurrencyPickup>();
             coin.PickupObjectId = 1;
             PickupObjectDatabase.Instance.Objects.Add(coin);

@@ -42,20 +42,13 @@ namespace EtgMultiplayer.Tests {
         [Fact]
         public void TheClientsPlayerIsDrawnOnTheHostWhereItsPosesPutIt() {
             InRun();
-            // The stand-in ghost copies the local player's sprite, as the game's player has one.
-            tk2dSprite sprite = game.Player.sprite == null ? game.Player.gameObject.AddComponent<tk2dSprite>() : null;
-            if (sprite != null) sprite.Collection = new GameObject("test-player-collection").AddComponent<tk2dSpriteCollectionData>();
-            try {
-                GameObject ghost = null;
-                Assert.True(game.RunUntil(() => (ghost = GameObject.Find("EtgmGhost_slot1")) != null, 15000), game.LogText);
-                Assert.True(game.RunUntilLog(5000, "Ghost online for 1 (slot 1, character 0)"), game.LogText);
-                object peer = ((IDictionary)Field("remotePlayers"))[1];
-                Func<Vector3> posed = () => (Vector3)peer.GetType().GetField("netPos").GetValue(peer);
-                Assert.True(game.RunUntil(() => posed() != Vector3.zero && Vector2.Distance(ghost.transform.position, posed()) < 0.01f, 5000),
-                    ghost.transform.position + " " + posed());
-            } finally {
-                if (sprite != null) UnityEngine.Object.Destroy(sprite);
-            }
+            GameObject ghost = null;
+            Assert.True(game.RunUntil(() => (ghost = GameObject.Find("EtgmGhost_slot1")) != null, 15000), game.LogText);
+            Assert.True(game.RunUntilLog(5000, "Ghost online for 1 (slot 1, character 0)"), game.LogText);
+            object peer = ((IDictionary)Field("remotePlayers"))[1];
+            Func<Vector3> posed = () => (Vector3)peer.GetType().GetField("netPos").GetValue(peer);
+            Assert.True(game.RunUntil(() => posed() != Vector3.zero && Vector2.Distance(ghost.transform.position, posed()) < 0.01f, 5000),
+                ghost.transform.position + " " + posed());
         }
 
         [Fact]

@@ -28,7 +28,7 @@ public class Gun : PickupObject
     public Transform barrelOffset;
     public bool InfiniteAmmo;
     public bool CanActuallyBeDropped(PlayerController arg0) { return default(bool); }
-    public tk2dBaseSprite GetSprite() { return default(tk2dBaseSprite); }
+    public tk2dBaseSprite GetSprite() { return sprite; }
     public void HandleSpriteFlip(bool flipped) { }
     public Projectile LastProjectile { get; set; }
     public bool IsReloading;
@@ -247,7 +247,11 @@ public class GunInventory
     public Gun CurrentGun;
     public Gun CurrentSecondaryGun;
     public int maxGuns;
-    public void DestroyAllGuns() { }
+    public void DestroyAllGuns()
+    {
+        m_guns.Clear();
+        CurrentGun = null;
+    }
     public Gun GetTargetGunWithChange(int arg0) { return default(Gun); }
     public Gun m_currentSecondaryGun;
     public Gun m_currentGun;

@@ -1,17 +1,20 @@
 // Stand-in for the game's assembly (Assembly-CSharp): input (the InControl actions and bindings, BraveInput and the
-// game's action set) and the game options. Plain state; input is fed by whoever sets it.
+// game's action set) and the game options. Plain state; an action reads the keyboard (UnityEngine.Input) through its
+// key bindings; the buttons are fed by whoever sets them.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace InControl
 {
-    public enum Key { None, Shift, Alt, Command, Control, Backquote }
+    public enum Key { None, Shift, Alt, Command, Control, Backquote, E }
 
     public class KeyCombo
     {
         private readonly List<Key> includes = new List<Key>();
         private readonly List<Key> excludes = new List<Key>();
+
+        public KeyCombo(params Key[] keys) { includes.AddRange(keys); }
 
         public int IncludeCount { get { return includes.Count; } }
         public int ExcludeCount { get { return excludes.Count; } }
@@ -29,12 +32,41 @@ namespace InControl
         public KeyCombo Control { get; protected set; }
 
         public KeyBindingSource(KeyCombo keyCombo) { Control = keyCombo; }
+
+        // Read from the keyboard (UnityEngine.Input): held while every key of the combo is held; pressed in the
+        // frame one of them went down with the rest held.
+        internal bool Read(bool pressedThisFrame)
+        {
+            if (Control.IncludeCount == 0) return false;
+            bool down = false;
+            for (int i = 0; i < Control.IncludeCount; i++)
+            {
+                KeyCode left, right;
+                Codes(Control.GetInclude(i), out left, out right);
+                if (!Input.GetKey(left) && !Input.GetKey(right)) return false;
+                down |= Input.GetKeyDown(left) || Input.GetKeyDown(right);
+            }
+            return !pressedThisFrame || down;
+        }
+
+        private static void Codes(Key key, out KeyCode left, out KeyCode right)
+        {
+            left = right = KeyCode.None;
+            if (key == Key.Shift) { left = KeyCode.LeftShift; right = KeyCode.RightShift; }
+            else if (key == Key.Alt) { left = KeyCode.LeftAlt; right = KeyCode.RightAlt; }
+            else if (key == Key.Control) { left = KeyCode.LeftControl; right = KeyCode.RightControl; }
+            else if (key == Key.Command) { left = KeyCode.LeftCommand; right = KeyCode.RightCommand; }
+            else if (key == Key.Backquote) left = right = KeyCode.BackQuote;
+            else if (key == Key.E) left = right = KeyCode.E;
+        }
     }
 
     public class OneAxisInputControl
     {
-        public bool WasPressed { get; protected set; }
-        public bool IsPressed { get; protected set; }
+        public bool WasPressed { get { return Read(true); } }
+        public bool IsPressed { get { return Read(false); } }
+
+        protected virtual bool Read(bool pressedThisFrame) { return false; }
     }
 
     public class PlayerAction : OneAxisInputControl
@@ -46,6 +78,19 @@ namespace InControl
         public IEnumerable<BindingSource> Bindings { get { return bindings; } }
 
         public PlayerAction(string name) { Name = name; }
+
+        public void AddDefaultBinding(params Key[] keys) { bindings.Add(new KeyBindingSource(new KeyCombo(keys))); }
+
+        // The action as its key bindings read the keyboard.
+        protected override bool Read(bool pressedThisFrame)
+        {
+            foreach (BindingSource source in bindings)
+            {
+                KeyBindingSource key = source as KeyBindingSource;
+                if (key != null && key.Read(pressedThisFrame)) return true;
+            }
+            return false;
+        }
     }
 
 }
@@ -75,6 +120,9 @@ public class GungeonActions
     public InControl.PlayerAction PunchoutPunchLeft = new InControl.PlayerAction("Punchout Punch Left");
     public InControl.PlayerAction PunchoutPunchRight = new InControl.PlayerAction("Punchout Punch Right");
     public InControl.PlayerAction PunchoutSuper = new InControl.PlayerAction("Punchout Super");
+
+    // The keyboard's default binding for interact: E (a placeholder; the plug-in names no key for it).
+    public GungeonActions() { InteractAction.AddDefaultBinding(InControl.Key.E); }
 
     public InControl.PlayerAction GetActionFromType(GungeonActionType type)
     {

@@ -94,6 +94,8 @@ public class tk2dBaseSprite : BraveBehaviour
     protected Color _color = Color.white;
     protected Vector3 _scale = Vector3.one;
 
+    // The sprite is drawn by the mesh renderer it requires on its object.
+    private void Awake() { if (GetComponent<Renderer>() == null) gameObject.AddComponent<MeshRenderer>(); }
     public float HeightOffGround;
     public bool usesOverrideMaterial;
     public SpriteMaterialOverrideMode OverrideMaterialMode;
