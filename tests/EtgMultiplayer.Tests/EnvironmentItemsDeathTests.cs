@@ -19,10 +19,8 @@ namespace EtgMultiplayer.Tests {
         private readonly InProcessGame game;
         public EnvironmentItemsDeathTests(InProcessGame game) { this.game = game; }
 
-        private object Call(string name, params object[] args) => typeof(EtgMultiplayerPlugin).GetMethod(name, Private).Invoke(game.Plugin, args);
         private static object CallStatic(string name, params object[] args) =>
             typeof(EtgMultiplayerPlugin).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
-        private object Field(string name) => typeof(EtgMultiplayerPlugin).GetField(name, Private).GetValue(game.Plugin);
         private static object Get(object target, string name) => target.GetType().GetField(name).GetValue(target);
         private static void Set(object target, string name, object value) => target.GetType().GetField(name).SetValue(target, value);
 
@@ -30,12 +28,12 @@ namespace EtgMultiplayer.Tests {
         // following it onto the first floor.
         private HostRun InRun() {
             HostRun client = game.HostWithClient();
-            if (!(bool)Field("sessionStarted")) {
+            if (!(bool)game.Field("sessionStarted")) {
                 if (GameManager.Instance.dungeonFloors.Count == 0) {
                     GameManager.Instance.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_foyer", dungeonPrefabPath = "Base_Foyer" });
                     GameManager.Instance.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_castle", dungeonPrefabPath = "Base_Castle" });
                 }
-                Call("StartSession", false);
+                game.Call("StartSession", false);
             }
             Assert.True(game.RunUntil(() => client.LogText.Contains("floor descriptor 1 destination=tt_castle"), 20000), game.LogText + client.LogText);
             return client;
@@ -50,7 +48,7 @@ namespace EtgMultiplayer.Tests {
             MajorBreakable barrel = body.AddComponent<MajorBreakable>();
             barrel.HitPoints = 10f;
             int id = (int)CallStatic("EnvironmentId", (byte)2, barrel);
-            var states = (IDictionary)Field("environmentStates");
+            var states = (IDictionary)game.Field("environmentStates");
             try {
                 barrel.ApplyDamage(4f, Vector2.right, false);
                 object state = states[id];
@@ -105,7 +103,7 @@ namespace EtgMultiplayer.Tests {
             body.transform.position = new Vector3(8.5f, 9f, 0f);
             ShrineController shrine = body.AddComponent<ShrineController>();
             int id = (int)CallStatic("ShrineIdOf", shrine);
-            var ledger = (ShrineUseLedger)Field("shrineLedger");
+            var ledger = (ShrineUseLedger)game.Field("shrineLedger");
             MethodInfo effect = typeof(ShrineController).GetMethod("DoShrineEffect", Private);
             try {
                 long grants = ledger.Grants, spends = ledger.Spends;
@@ -114,7 +112,7 @@ namespace EtgMultiplayer.Tests {
                 Assert.True(ledger.IsSpent(id));
                 Assert.Equal(0, ledger.OwnerOf(id));
                 Assert.Equal(1, ledger.UseCountOf(id));
-                Assert.Null(Field("shrineNativeInvocation"));
+                Assert.Null(game.Field("shrineNativeInvocation"));
 
                 effect.Invoke(shrine, new object[] { game.Player });
                 Assert.Equal(spends + 1, ledger.Spends);
@@ -127,8 +125,8 @@ namespace EtgMultiplayer.Tests {
         [Fact]
         public void TheHostFallingWhileTheClientStandsIsNoWipe() {
             InRun();
-            Assert.True(game.RunUntil(() => ((string)Call("CoopSlotSummary")).StartsWith("0:upalive,1:upalive,"), 5000), (string)Call("CoopSlotSummary"));
-            Assert.False((bool)Call("CoopTeamWiped", 0));
+            Assert.True(game.RunUntil(() => ((string)game.Call("CoopSlotSummary")).StartsWith("0:upalive,1:upalive,"), 5000), (string)game.Call("CoopSlotSummary"));
+            Assert.False((bool)game.Call("CoopTeamWiped", 0));
         }
 
         // The hooks on Dungeon.AddRuntimeRoomCluster move a cluster only while a rat trapdoor replay places the
@@ -289,7 +287,7 @@ namespace EtgMultiplayer.Tests {
             ((List<int>)Get(stats, "cardItems")).AddRange(new[] { 73, 0, 88 });
 
             byte[] record = new byte[268];
-            Call("WriteRunStatsRecord", record, 0, 2, stats, false, null, null);
+            game.Call("WriteRunStatsRecord", record, 0, 2, stats, false, null, null);
             object read = CallStatic("ReadRunStatsRecord", record, 0, false);
             Assert.NotNull(read);
             Assert.Equal((2, 123.5, 2.0, 17, 2, 1, 9u, participant, true, false, 1, 0.75f, (byte)3, "12 shells"),

@@ -9,30 +9,27 @@ namespace EtgMultiplayer.Tests {
         private readonly InProcessGame game;
         public GoopTests(InProcessGame game) { this.game = game; }
 
-        private object Call(string name, params object[] args) =>
-            typeof(EtgMultiplayerPlugin).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(game.Plugin, args);
-
         private bool Apply(ushort definition, ulong opId, byte kind) =>
-            (bool)Call("ApplyGoopOp", new GoopOpWire { opId = opId, kind = kind, definitionIndex = definition,
+            (bool)game.Call("ApplyGoopOp", new GoopOpWire { opId = opId, kind = kind, definitionIndex = definition,
                 remainingTicks = uint.MaxValue, ax = 3, ay = 4 }, false, false, 0f);
 
         [Fact]
         public void AnOlderOpAppliedLateLeavesTheCellANewerOpCreatedUntilTheLevelIsCleared() {
             var definition = new GoopDefinition { name = "goop-test" };
-            ushort index = (ushort)Call("GoopDefinitionIndexFor", definition);
+            ushort index = (ushort)game.Call("GoopDefinitionIndexFor", definition);
             var cell = new IntVector2(3, 4);
             var manager = DeadlyDeadlyGoopManager.GetGoopManagerForGoopType(definition);
             Assert.True(Apply(index, 200, 11));
             Assert.True(Apply(index, 190, 12));
-            Assert.True((bool)Call("GoopNativeCellExists", manager, cell));
+            Assert.True((bool)game.Call("GoopNativeCellExists", manager, cell));
             Assert.True(Apply(index, 210, 12));
-            Assert.False((bool)Call("GoopNativeCellExists", manager, cell));
+            Assert.False((bool)game.Call("GoopNativeCellExists", manager, cell));
 
             Assert.True(Apply(index, 220, 11));
             DeadlyDeadlyGoopManager.ClearPerLevelData();
             var next = DeadlyDeadlyGoopManager.GetGoopManagerForGoopType(definition);
             Assert.True(Apply(index, 215, 11));
-            Assert.True((bool)Call("GoopNativeCellExists", next, cell));
+            Assert.True((bool)game.Call("GoopNativeCellExists", next, cell));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -54,6 +55,13 @@ namespace EtgMultiplayer.Tests {
                 using (var reader = new StreamReader(stream)) return reader.ReadToEnd();
             }
         }
+
+        /// <summary>The plug-in's private methods and fields, for the state that its jobs read.</summary>
+        internal object Call(string name, params object[] args) =>
+            typeof(EtgMultiplayerPlugin).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Plugin, args);
+
+        internal object Field(string name) =>
+            typeof(EtgMultiplayerPlugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin);
 
         /// <summary>Runs frames at about 60 a second, as the host program does.</summary>
         internal void RunFrames(int count) {

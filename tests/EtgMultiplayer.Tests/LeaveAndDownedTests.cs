@@ -62,25 +62,22 @@ namespace EtgMultiplayer.Tests {
     // host, whose tick commits the rescue after 3 s, healed.
     [Collection("InProcessGame")]
     public class LeaveAndDownedTestsInRun {
-        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
         private readonly InProcessGame game;
         public LeaveAndDownedTestsInRun(InProcessGame game) { this.game = game; }
 
-        private object Call(string name, params object[] args) => typeof(EtgMultiplayerPlugin).GetMethod(name, Private).Invoke(game.Plugin, args);
-        private object Field(string name) => typeof(EtgMultiplayerPlugin).GetField(name, Private).GetValue(game.Plugin);
 
         [Fact]
         public void TheHostsPlayerKilledWhileTheClientStandsIsDownedThenRescuedByTheClient() {
             game.StartRun();
             PlayerController player = game.Player;
             HealthHaver health = player.healthHaver;
-            Assert.True(game.RunUntil(() => ((string)Call("CoopSlotSummary")).StartsWith("0:upalive,1:upalive,"), 10000), (string)Call("CoopSlotSummary"));
+            Assert.True(game.RunUntil(() => ((string)game.Call("CoopSlotSummary")).StartsWith("0:upalive,1:upalive,"), 10000), (string)game.Call("CoopSlotSummary"));
             bool preventDamage = health.PreventAllDamage, vulnerable = health.IsVulnerable;
             float maxHealth = health.GetMaxHealth(), current = health.GetCurrentHealth();
             int deaths = player.DeathsThisRun;
             // The host's player falls where the client stands (players walk only in the Foyer), so the client can reach it.
             Vector3 position = player.transform.position;
-            object peer = ((IDictionary)Field("remotePlayers"))[1];
+            object peer = ((IDictionary)game.Field("remotePlayers"))[1];
             player.transform.position = (Vector3)peer.GetType().GetField("netPos").GetValue(peer);
             try {
                 health.SetHealthMaximum(3f);
@@ -90,21 +87,21 @@ namespace EtgMultiplayer.Tests {
                 health.Die(Vector2.down);
 
                 // Downed, not dead and over: a ghost that takes no damage, its death counted, no wipe.
-                Assert.True((bool)Field("localDowned"), game.LogText);
+                Assert.True((bool)game.Field("localDowned"), game.LogText);
                 Assert.True(player.IsGhost);
                 Assert.True(health.PreventAllDamage);
                 Assert.Equal(deaths + 1, player.DeathsThisRun);
                 // The verdict is taken as the host falls: the client stands, so it is no wipe; after it, slot 0 is down.
-                Assert.StartsWith("wiped=0 slots=0:upalive,1:upalive,", (string)Field("coopDeathVerdict"));
-                Assert.StartsWith("0:updown,1:upalive,", (string)Call("CoopSlotSummary"));
-                Assert.False((bool)Field("gameOverRequested"));
+                Assert.StartsWith("wiped=0 slots=0:upalive,1:upalive,", (string)game.Field("coopDeathVerdict"));
+                Assert.StartsWith("0:updown,1:upalive,", (string)game.Call("CoopSlotSummary"));
+                Assert.False((bool)game.Field("gameOverRequested"));
                 Assert.True(game.RunUntilLog(5000, "Player DOWN slot=0 death="), game.LogText);
                 Assert.DoesNotContain("Team wipe entered multiplayer settlement.", game.LogText);
 
                 // The client, standing by, holds interact: its pulses (message 97) come every 0.1 s and the host's
                 // tick commits the rescue after 3 s of them.
                 game.Client.Send("keydown E");
-                Assert.True(game.RunUntil(() => !(bool)Field("localDowned"), 15000), game.LogText + game.Client.LogText);
+                Assert.True(game.RunUntil(() => !(bool)game.Field("localDowned"), 15000), game.LogText + game.Client.LogText);
                 Assert.True(game.RunUntilLog(5000, "Rescue committed target=0 death=", " rescuer=1"), game.LogText);
                 Assert.False(player.IsGhost);
                 Assert.Equal(preventDamage, health.PreventAllDamage);
@@ -112,7 +109,7 @@ namespace EtgMultiplayer.Tests {
                 Assert.True(health.IsVulnerable);
             } finally {
                 game.Client.Send("keyup E");
-                if ((bool)Field("localDowned")) Call("RestoreCoopPlayer", true);
+                if ((bool)game.Field("localDowned")) game.Call("RestoreCoopPlayer", true);
                 // The stand-in's IsDead is a plain flag (the game's follows the health): put the player back as found.
                 health.IsDead = false;
                 health.IsVulnerable = vulnerable;

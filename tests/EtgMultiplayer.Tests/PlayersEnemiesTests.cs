@@ -13,19 +13,16 @@ namespace EtgMultiplayer.Tests {
     // blank through the hook on PlayerController.ForceBlank; then the codecs and id rules those jobs rest on.
     [Collection("InProcessGame")]
     public class PlayersEnemiesTests {
-        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
         private readonly InProcessGame game;
         public PlayersEnemiesTests(InProcessGame game) { this.game = game; }
 
-        private object Call(string name, params object[] args) => typeof(EtgMultiplayerPlugin).GetMethod(name, Private).Invoke(game.Plugin, args);
-        private object Field(string name) => typeof(EtgMultiplayerPlugin).GetField(name, Private).GetValue(game.Plugin);
 
         // The run, started as players start it: both walk up to the Foyer's main gate (the held Up arrow), and the
         // host launches from the F9 panel; the first floor's load, the floor descriptor and the client's following
         // run as the program runs them.
         private HostRun InRun() {
             HostRun client = game.HostWithClient();
-            if (!(bool)Field("sessionStarted")) {
+            if (!(bool)game.Field("sessionStarted")) {
                 client.Send("keydown UpArrow");
                 Input.SimulateKeyDown(KeyCode.UpArrow);
                 game.RunFrames(180);
@@ -35,7 +32,7 @@ namespace EtgMultiplayer.Tests {
                 game.Click("Launch When All Ready");
                 game.PressKey(KeyCode.F9);
             }
-            Assert.True(game.RunUntil(() => client.LogText.Contains("Session " + Field("sessionEpoch") + " floor descriptor "), 30000), game.LogText + client.LogText);
+            Assert.True(game.RunUntil(() => client.LogText.Contains("Session " + game.Field("sessionEpoch") + " floor descriptor "), 30000), game.LogText + client.LogText);
             return client;
         }
 
@@ -45,7 +42,7 @@ namespace EtgMultiplayer.Tests {
             GameObject ghost = null;
             Assert.True(game.RunUntil(() => (ghost = GameObject.Find("EtgmGhost_slot1")) != null, 15000), game.LogText);
             Assert.True(game.RunUntilLog(5000, "Ghost online for 1 (slot 1, character 0)"), game.LogText);
-            object peer = ((IDictionary)Field("remotePlayers"))[1];
+            object peer = ((IDictionary)game.Field("remotePlayers"))[1];
             Func<Vector3> posed = () => (Vector3)peer.GetType().GetField("netPos").GetValue(peer);
             Assert.True(game.RunUntil(() => posed() != Vector3.zero && Vector2.Distance(ghost.transform.position, posed()) < 0.01f, 5000),
                 ghost.transform.position + " " + posed());
@@ -77,20 +74,20 @@ namespace EtgMultiplayer.Tests {
             module.projectiles.Add(shot);
             try {
                 gun.ShootSingleProjectile(module);
-                Assert.Equal(0, (int)Call("PlayerShotSourceId", shot));
+                Assert.Equal(0, (int)game.Call("PlayerShotSourceId", shot));
 
                 // A duct-taped module names no gun, and a gun in another player's hands is not the local player's shot.
                 var taped = new ProjectileModule { IsDuctTapeModule = true };
                 var tapedShot = new GameObject("test-taped-shot").AddComponent<Projectile>();
                 taped.projectiles.Add(tapedShot);
                 gun.ShootSingleProjectile(taped);
-                Assert.Equal(-1, (int)Call("PlayerShotSourceId", tapedShot));
+                Assert.Equal(-1, (int)game.Call("PlayerShotSourceId", tapedShot));
                 var other = new GameObject("test-other-shot").AddComponent<Projectile>();
                 var otherModule = new ProjectileModule();
                 otherModule.projectiles.Add(other);
                 gun.CurrentOwner = new GameObject("test-other-player").AddComponent<PlayerController>();
                 gun.ShootSingleProjectile(otherModule);
-                Assert.Equal(-1, (int)Call("PlayerShotSourceId", other));
+                Assert.Equal(-1, (int)game.Call("PlayerShotSourceId", other));
                 UnityEngine.Object.Destroy(tapedShot.gameObject);
                 UnityEngine.Object.Destroy(other.gameObject);
                 UnityEngine.Object.Destroy(gun.CurrentOwner.gameObject);
@@ -114,15 +111,15 @@ namespace EtgMultiplayer.Tests {
             body.SetActive(true);
 
             object[] found = { actor, null };
-            Assert.True((bool)Call("TryFindEnemyActor", found));
+            Assert.True((bool)game.Call("TryFindEnemyActor", found));
             int id = (int)found[1];
             Assert.True(game.RunUntil(() => client.LogText.Contains("SPAWN-RX id=" + id + " guid=" + guid), 10000), client.LogText);
 
             // The killing hit: fire damage from the right, then the native death, which leaves the health dead.
             health.ApplyDamage(10f, new Vector2(-1f, 0f), "test", CoreDamageTypes.Fire, DamageCategory.Normal, false);
             health.Die(Vector2.up);
-            Assert.True(game.RunUntil(() => !(bool)Call("TryFindEnemyActor", new object[] { actor, null }), 5000));
-            byte[] death = ((IEnumerable)Field("recentDeathDescriptors")).Cast<object>()
+            Assert.True(game.RunUntil(() => !(bool)game.Call("TryFindEnemyActor", new object[] { actor, null }), 5000));
+            byte[] death = ((IEnumerable)game.Field("recentDeathDescriptors")).Cast<object>()
                 .Select(resend => (byte[])resend.GetType().GetField("packet").GetValue(resend))
                 .LastOrDefault(packet => packet != null && packet.Length >= 22 && BitConverter.ToUInt16(packet, 8) == id);
             Assert.NotNull(death);
@@ -167,27 +164,27 @@ namespace EtgMultiplayer.Tests {
             GameObject shot = null;
             try {
                 object[] found = { actor, null };
-                Assert.True((bool)Call("TryFindEnemyActor", found));
-                int sentBefore = (int)Field("birthGroupMembersSent");
+                Assert.True((bool)game.Call("TryFindEnemyActor", found));
+                int sentBefore = (int)game.Field("birthGroupMembersSent");
 
                 shot = bank.CreateProjectileFromBank(new Vector2(8.5f, 9f), 90f, "default");
-                var ids = (System.Collections.Generic.Dictionary<Projectile, uint>)Field("hostProjectileIds");
+                var ids = (System.Collections.Generic.Dictionary<Projectile, uint>)game.Field("hostProjectileIds");
                 uint id;
                 Assert.True(ids.TryGetValue(shot.GetComponent<Projectile>(), out id));
-                byte[] record = ((IEnumerable)Field("birthBatchMembers")).Cast<object>()
+                byte[] record = ((IEnumerable)game.Field("birthBatchMembers")).Cast<object>()
                     .Where(member => (uint)member.GetType().GetField("id").GetValue(member) == id)
                     .Select(member => (byte[])member.GetType().GetField("record").GetValue(member)).Single();
                 Assert.Equal(new object[] { id, (ushort)(int)found[1], (byte)0, (ushort)1, 8.5f, 9f, (ushort)16383 },
                     new object[] { BitConverter.ToUInt32(record, 0), BitConverter.ToUInt16(record, 4), record[6], BitConverter.ToUInt16(record, 8),
                         BitConverter.ToSingle(record, 12), BitConverter.ToSingle(record, 16), BitConverter.ToUInt16(record, 38) });
-                Assert.True(game.RunUntil(() => (int)Field("birthGroupMembersSent") > sentBefore, 5000));
+                Assert.True(game.RunUntil(() => (int)game.Field("birthGroupMembersSent") > sentBefore, 5000));
 
                 // The host player's item reflects it (PassiveReflectItem.ReflectBullet, hooked): the host grants and
                 // applies the reflection itself and publishes the reflected state to the client.
-                int applied = (int)Field("nativeReflectionApplied"), published = (int)Field("reflectionSnapshotsPublished");
+                int applied = (int)game.Field("nativeReflectionApplied"), published = (int)game.Field("reflectionSnapshotsPublished");
                 PassiveReflectItem.ReflectBullet(shot.GetComponent<Projectile>(), true, game.Player, 10f, 1f, 1f, 0f);
-                Assert.Equal(applied + 1, (int)Field("nativeReflectionApplied"));
-                Assert.True(game.RunUntil(() => (int)Field("reflectionSnapshotsPublished") > published, 5000), game.LogText);
+                Assert.Equal(applied + 1, (int)game.Field("nativeReflectionApplied"));
+                Assert.True(game.RunUntil(() => (int)game.Field("reflectionSnapshotsPublished") > published, 5000), game.LogText);
             } finally {
                 if (shot != null) UnityEngine.Object.Destroy(shot);
                 UnityEngine.Object.Destroy(body);

@@ -16,9 +16,6 @@ namespace EtgMultiplayer.Tests {
             StartRun();
         }
 
-        private object Field(string name) =>
-            typeof(EtgMultiplayerPlugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game.Plugin);
-
         // The run started once a process (the fixture's StartRun: a client in slot 1, the party launched from the
         // Foyer's gate), and the host standing on its first floor.
         private void StartRun() {
@@ -43,15 +40,15 @@ namespace EtgMultiplayer.Tests {
             int clears = Count(game.Client.LogText, clear), seals = Count(game.Client.LogText, seal);
             try {
                 room.RegisterEnemy(enemy);
-                uint sequence = (uint)Field("roomStateSequence");
+                uint sequence = (uint)game.Field("roomStateSequence");
                 room.SealRoom();
-                Assert.Equal(sequence + 1, (uint)Field("roomStateSequence"));
+                Assert.Equal(sequence + 1, (uint)game.Field("roomStateSequence"));
                 Assert.True(game.RunUntil(() => Count(game.Client.LogText, seal) > seals, 10000), game.Client.LogText);
 
                 room.DeregisterEnemy(enemy, true);
-                sequence = (uint)Field("roomStateSequence");
+                sequence = (uint)game.Field("roomStateSequence");
                 room.UnsealRoom();
-                Assert.Equal(sequence + 1, (uint)Field("roomStateSequence"));
+                Assert.Equal(sequence + 1, (uint)game.Field("roomStateSequence"));
                 Assert.True(game.RunUntil(() => Count(game.Client.LogText, clear) > clears, 10000), game.Client.LogText);
             } finally {
                 room.DeregisterEnemy(enemy, true);
@@ -72,20 +69,20 @@ namespace EtgMultiplayer.Tests {
             int stops = Count(game.Client.LogText, "boss music client stopped by host state");
             try {
                 music.SwitchToBossMusic(track, null);
-                Assert.True((bool)Field("bossMusicPlaying"));
-                uint sequence = (uint)Field("bossMusicSequence");
-                Assert.True(game.RunUntil(() => (uint)Field("bossMusicSequence") >= sequence + 2, 5000));
+                Assert.True((bool)game.Field("bossMusicPlaying"));
+                uint sequence = (uint)game.Field("bossMusicSequence");
+                Assert.True(game.RunUntil(() => (uint)game.Field("bossMusicSequence") >= sequence + 2, 5000));
                 Assert.True(game.RunUntilLog(2000, "boss music host selected track=" + track), game.LogText);
                 Assert.True(game.RunUntil(() => Count(game.Client.LogText, "boss music client apply track=" + track) > applies, 10000),
                     game.Client.LogText);
 
                 music.EndBossMusic();
-                Assert.False((bool)Field("bossMusicPlaying"));
+                Assert.False((bool)game.Field("bossMusicPlaying"));
                 Assert.True(game.RunUntilLog(2000, "boss music host ended"), game.LogText);
                 Assert.True(game.RunUntil(() => Count(game.Client.LogText, "boss music client stopped by host state") > stops, 10000),
                     game.Client.LogText);
             } finally {
-                if ((bool)Field("bossMusicPlaying")) music.EndBossMusic();
+                if ((bool)game.Field("bossMusicPlaying")) music.EndBossMusic();
                 game.RunFrames(2);
             }
         }
@@ -103,7 +100,7 @@ namespace EtgMultiplayer.Tests {
             var boss = body.AddComponent<AIActor>();
             boss.ParentRoom = room;
             room.RegisterEnemy(boss);
-            var rooms = (IDictionary)Field("bossFlawlessRooms");
+            var rooms = (IDictionary)game.Field("bossFlawlessRooms");
             try {
                 room.SealRoom();
                 Assert.True(game.RunUntil(() => rooms.Contains(room), 2000), game.LogText);

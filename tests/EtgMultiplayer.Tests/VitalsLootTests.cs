@@ -16,7 +16,6 @@ namespace EtgMultiplayer.Tests {
         private readonly InProcessGame game;
         public VitalsLootTests(InProcessGame game) { this.game = game; }
 
-        private object Field(string name) => typeof(EtgMultiplayerPlugin).GetField(name, Private).GetValue(game.Plugin);
         private static object Member(object target, string name) => target.GetType().GetField(name, Private | BindingFlags.Public).GetValue(target);
 
         /// <summary>
@@ -39,7 +38,7 @@ namespace EtgMultiplayer.Tests {
             try {
                 // The host's own record (slot 0) is what its 5 Hz vitals snapshot carries to the client; the client's
                 // reports fill slot 1.
-                var vitals = (IDictionary)Field("playerVitals");
+                var vitals = (IDictionary)game.Field("playerVitals");
                 Assert.True(game.RunUntil(() => vitals.Contains(1), 10000),
                     "the client's vitals never reached the host");
                 Func<float> recorded = () => vitals.Contains(0) ? (float)Member(vitals[0], "health") : -1f;
@@ -98,7 +97,7 @@ namespace EtgMultiplayer.Tests {
             InRun();
             var template = (CurrencyPickup)PickupObjectDatabase.GetById(1);
             var coin = UnityEngine.Object.Instantiate(template, game.Player.transform.position - Vector3.right, Quaternion.identity);
-            var coins = (IDictionary)Field("coinIdByObject");
+            var coins = (IDictionary)game.Field("coinIdByObject");
             try {
                 // Its Start (hooked) registers it as a world coin that the host announces to the client.
                 Assert.True(game.RunUntil(() => coins.Contains(coin.GetInstanceID()), 5000), game.LogText);
@@ -107,7 +106,7 @@ namespace EtgMultiplayer.Tests {
                 coin.Pickup(game.Player);
 
                 Assert.True(game.RunUntilLog(5000, "Income commit ", ": +1 (collector=slot0"), game.LogText);
-                Assert.True(((CoinTerminalLedger)Field("coinTerminals")).IsTerminal(coinId), "the collected coin stayed live");
+                Assert.True(((CoinTerminalLedger)game.Field("coinTerminals")).IsTerminal(coinId), "the collected coin stayed live");
             } finally {
                 if (coin != null) UnityEngine.Object.Destroy(coin.gameObject);
                 game.RunFrames(2);
