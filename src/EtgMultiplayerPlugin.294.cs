@@ -130,8 +130,9 @@ namespace EtgMultiplayer
             if (peer.recoveryRequired)
             {
                 // This returns with no reply until the peer's world recovery is ready. The
-                // recovery flag stays set, so a later handshake takes this path again.
-                if (!GunSoulPeerWorldRecoveryReady(peer))
+                // recovery flag stays set, so a later handshake takes this path again. A host-resume
+                // peer is exempt: its client never runs the world recovery that makes the receipt.
+                if (!peer.hostResumeRequired && !GunSoulPeerWorldRecoveryReady(peer))
                     return;
                 peer.recoveryRequired = false;
                 // Every pickup outcome now counts as unacknowledged by this participant again.

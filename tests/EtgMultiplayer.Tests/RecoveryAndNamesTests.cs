@@ -138,6 +138,8 @@ namespace EtgMultiplayer.Tests {
                 Assert.True(host.WaitForLog(60000, "Participant attached: " + clientId, "slot=1"), host.LogText);
                 Assert.True(client.WaitForLog(30000, "Received authoritative host checkpoint: slot=1"), client.LogText);
                 Assert.True(client.WaitForLog(30000, "Host checkpoint inventory prepared before native loading"), client.LogText);
+                Assert.True(host.WaitForLog(60000, "Host acknowledged recovery handshake: slot=1"), host.LogText + client.LogText);
+                Assert.True(client.WaitForLog(30000, "Client recovery acknowledged; original slot 1 is playable."), client.LogText);
             }
             Directory.Delete(recovery, true);
         }
