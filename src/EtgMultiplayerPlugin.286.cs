@@ -45,7 +45,8 @@ namespace EtgMultiplayer
         private readonly List<uint> scratchPlainRemoveIds = new List<uint>();
         private float replicaPresentationTime;
         private readonly HashSet<uint> localProjectileContacts = new HashSet<uint>();
-        const uint SWP_NOACTIVATE = 0x0010;         private void RegisterHostProjectile(Projectile projectile, int owner, byte kind, ushort template, byte module, byte variant)
+        const uint SWP_NOACTIVATE = 0x0010;
+        private void RegisterHostProjectile(Projectile projectile, int owner, byte kind, ushort template, byte module, byte variant)
         {
             // Null, quarantined or already registered projectiles are ignored, so registering
             // twice is harmless.

@@ -264,7 +264,7 @@ namespace EtgMultiplayer
             }
 
             /// <summary>
-            /// Deflated (when asked and smaller, up to maximum raw bytes) or plain, as P.144 does for
+            /// Deflated (when asked and smaller, up to maximum raw bytes) or plain, as TickHostRestoreTransfers does for
             /// the host's resume checkpoint.
             /// </summary>
             public CheckpointSender(byte[] payload, bool deflate, int maximum)

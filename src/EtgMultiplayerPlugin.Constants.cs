@@ -1,7 +1,7 @@
 // Constants of EtgMultiplayerPlugin that the pieces use; each is declared here once.
 // Where the code fixes a value (a wire cap, a ring size, a flag bit, a figure in a comment or log line) that value is
-// used. Where it does not, a numeric tuning gets a value in line with its siblings (marked "tuning"), and a game
-// identifier gets a placeholder (marked "game id"), since the game's data is not part of this project.
+// used. Where it does not, a numeric tuning gets a value in line with its siblings (marked "Tuning"), and a game
+// identifier gets a placeholder (under "Game identifiers"), since the game's data is not part of this project.
 using System;
 
 namespace EtgMultiplayer
@@ -10,43 +10,47 @@ namespace EtgMultiplayer
     {
         // ---- Session, transport and diagnostics ----
 
-        // Local reliable drops counted per peer before it is queued for transport recovery (P.214 escalates at the
-        // 32nd). P.296 keeps a saved active-item ordinal that is more than this ahead; P.250 starts past-scene ids here.
+        // Local reliable drops counted per peer before it is queued for transport recovery (NoteUntoleratedDrop
+        // escalates at the 32nd). CaptureActiveItemOrdinalReservation keeps a saved active-item ordinal that is more
+        // than this ahead; ClearPastScene starts past-scene ids here.
         private const int UntoleratedDropLimit = 32;
-        // Age in ms after which an outstanding heartbeat stamp is replaced and a late echo is not graded (P.214).
-        // Tuning: below the 8 s peer timeout and well above a normal round trip.
+        // Age in ms after which an outstanding heartbeat stamp is replaced (SendHeartbeatTo) and a late echo is not
+        // graded (NoteHeartbeatPing). Tuning: below the 8 s peer timeout and well above a normal round trip.
         private const float RttStaleMs = 5000f;
-        // Frames in the per-frame series ring; DumpFrameSeries (P.275) caps a dump at 32768 rows and starts at the
-        // write index past that count. (P.3 also compares a tileset id with it.)
+        // Frames in the per-frame series ring; DumpFrameSeries caps a dump at 32768 rows and starts at the
+        // write index past that count. (RopeRefusalReason also compares a tileset id with it.)
         private const int FrameSeriesCapacity = 32768;
-        // Seconds between PERF window reports in always-on mode (P.276). Tuning: the 15 s cadence of the run-frame
+        // Seconds between PERF window reports in always-on mode (PerfFrame). Tuning: the 15 s cadence of the run-frame
         // summary and the periodic frame-series dump.
         private const float PerfReportSeconds = 15f;
-        // Seconds before TickContentPrewarm (P.146) tries the content manifest again. Tuning, like the 2 s
+        // Seconds before TickContentPrewarm tries the content manifest again. Tuning, like the 2 s
         // refresh of the lookup caches.
         private const float ContentPrewarmRetrySeconds = 2f;
-        // The capability string behind ClientGaugeCapabilities (P.29): the code's one client gauge token.
+        // The capability string behind ClientGaugeCapabilities: the code's one client gauge token.
         private const string ClientGaugeCapabilityString = ClientGaugeTokens.N1FieldsRetargeted;
-        // Drop info text file (F8 panel, P.80): BepInEx/config/<directory>/<file>, JSON written by JsonUtility;
-        // `-etgm-dropinfo-file` overrides it. Mod-owned names in the style of EtgMultiplayerRecovery.
+        // Drop info text file (F8 panel, ResolveDropInfoTextPath): BepInEx/config/<directory>/<file>, JSON written by
+        // JsonUtility; `-etgm-dropinfo-file` overrides it. Mod-owned names in the style of EtgMultiplayerRecovery.
         private const string DropInfoTextDirectoryName = "EtgMultiplayerDropInfo";
         private const string DropInfoTextFileName = "dropinfo-text.json";
 
         // ---- Pickups, coins and recovery ----
 
-        // Completed pickup grants the client journal holds (P.257 stops accepting past it; P.296 validates and reads
-        // the recovery file against it). Tuning: above the 1024 pending outcomes P.257 allows besides it.
-        // (P.54 and P.351 also cast it to a GungeonFlags value.)
+        // Completed pickup grants the client journal holds (HandlePickupRemove stops accepting past it;
+        // ValidateClientJournal and DecodeClientJournal validate and read the recovery file against it). Tuning: above
+        // the 1024 pending outcomes HandlePickupRemove allows besides it. (WriteLocalCoopPastArrivalFlags and the
+        // static constructor also cast it to a GungeonFlags value.)
         private const int PickupGrantJournalCapacity = 16384;
-        // Coin announce tokens run 1..16777214: P.60 hands out the counter and wraps it to 1 on reaching 16777215.
+        // Coin announce tokens run 1..16777214: ObserveWorldCoin hands out the counter and wraps it to 1 on reaching
+        // 16777215.
         private const uint CoinTokenRingMod = 16777214u;
         // "Before" means less than half the ring ahead (IsCoinTokenBefore).
         private const uint CoinTokenRingHalf = CoinTokenRingMod / 2u;
-        // Seconds a coin removal is rebroadcast every 0.6 s (P.60, P.65); P.374 also uses it as the duration of the
-        // sequential past overlay, which the host holds for 2 s before the scene load (clients clamp it to 1.2-5 s).
+        // Seconds a coin removal is rebroadcast every 0.6 s (HostAnnounceCoinRemoval, TickCurrency);
+        // AdvanceToNextQueuedPastCR also uses it as the duration of the sequential past overlay, which the host holds
+        // for 2 s before the scene load (clients clamp it to 1.2-5 s).
         private const float CoinRemoveResendSeconds = 2f;
 
-        // ---- Remote guns (operation flags byte of the pose packet, P.341 DrainGunVfxEvents) ----
+        // ---- Remote guns (operation flags byte of the pose packet, DrainGunVfxEvents) ----
 
         // GunPhase (Network.cs): 1 firing, 2 reloading.
         private const int RemoteGunPhaseFire = 1;
@@ -57,64 +61,67 @@ namespace EtgMultiplayer
         private const int RemoteFireModeNormal = 8;
         private const int RemoteFireCritical = 16;
         private const int RemoteReloadEmptyFlag = 32;
-        // Marks a secondary lease whose gun uses continuous muzzle flashes (P.342); any non-zero value works, and
-        // this is the fire bit.
+        // Marks a secondary lease whose gun uses continuous muzzle flashes (ReplayRemoteSecondaryGunVfx); any non-zero
+        // value works, and this is the fire bit.
         private const byte RemoteGunLeaseFireFlagsContinuous = RemoteFireModeSustained;
-        // Squared radius (units) of a casing volley (P.273) and of an active shield's projectile block (P.4).
-        // Tuning: 1.5 units.
+        // Squared radius (units) of a casing volley (SpawnRemoteFireCasing) and of an active shield's projectile block
+        // (TickActiveItemShieldBlock). Tuning: 1.5 units.
         private const float RemoteCasingVolleyRadiusSqr = 2.25f;
-        // Minimum seconds between two bounce re-anchors of one player shot model (P.271, P.274); the -10 seed
-        // passes it. Tuning: about one shot sample.
+        // Minimum seconds between two bounce re-anchors of one player shot model (UpdatePlayerShotModelDecision,
+        // UpdateTeammateShotModel); the -10 seed passes it. Tuning: about one shot sample.
         private const float PlayerShotModelMinBounceReanchorInterval = 0.05f;
-        // Battle standard views, one per slot 0..3 (P.260).
+        // Battle standard views, one per slot 0..3 (battleStandardViews).
         private const int BlankSinkCount = 4;
 
         // ---- Players and enemies ----
 
-        // Seconds of the red tint after a remote player is hurt (P.268). Tuning: the 0.18 s re-trigger window, so one
-        // burst of damage reports gives one continuous tint (the white flash is HurtFlashSeconds 0.14, the blink 0.85).
+        // Seconds of the red tint after a remote player is hurt (TriggerRemoteHurtPresentation). Tuning: the 0.18 s
+        // re-trigger window, so one burst of damage reports gives one continuous tint (the white flash is
+        // HurtFlashSeconds 0.14, the blink 0.85).
         private const float flashSeconds = 0.18f;
-        // Interval for the plain enemy tween when no sample history is usable (P.208, the local named "third"):
-        // the slowest enemy snapshot rate, 30 Hz.
+        // Interval for the plain enemy tween when no sample history is usable (TickEnemyGhosts, the local named
+        // "third"): the slowest enemy snapshot rate, 30 Hz.
         private const float EnemySnapInterval = EnemySnapRatePolicy.Interval30Hz;
-        // Per-axis distance (units) at which a replica body is reinitialised to its shown position (P.208) and within
-        // which a chest matches a reported position (P.166). Tuning: a quarter tile.
+        // Per-axis distance (units) at which a replica body is reinitialised to its shown position (TickEnemyGhosts)
+        // and within which a chest matches a reported position (FindSleepingChestCarrySourcePostfix). Tuning: a
+        // quarter tile.
         private const float ReplicaBodyResyncEpsilon = 0.25f;
-        // Seconds a death-replay corpse fades and sinks (P.67). Tuning.
+        // Seconds a death-replay corpse fades and sinks (FadeDeathFxCorpse). Tuning.
         private const float DeathFxLifetime = 1.5f;
-        // Half width of a player's hitbox in the co-op past duel (P.56): "Radius 2 with a half-width of 0.5 gives
-        // 6.25". (The lobby browser also uses it as a column ratio.)
+        // Half width of a player's hitbox in the co-op past duel (EtgMultiplayerPlugin.56.cs): "Radius 2 with a
+        // half-width of 0.5 gives 6.25". (The lobby browser also uses it as a column ratio.)
         private const float CoopPastDuelHitboxHalfWidth = 0.5f;
-        // Damage source string of the host-routed ghost damage (P.119, P.120); mod-owned.
+        // Damage source string of the host-routed ghost damage (GhostShotCollision, IsGhostDamage); mod-owned.
         private const string GhostDamageSource = "etgm-ghost-damage";
 
         // ---- Player meshes, audio ----
 
-        // Bytes of player mesh frames started per mesh tick (P.267). Tuning: one full frame of 29 chunks of
+        // Bytes of player mesh frames started per mesh tick (TickPlayerMeshes). Tuning: one full frame of 29 chunks of
         // 1072 bytes (31088) fits.
         private const int MeshSendBytesPerTick = 32768;
-        // Audio emitter tracker (P.352): position updates at most every PliPositionQueryInterval seconds; the
-        // playing query repeats every PliPlaybackQueryInterval once a second has passed without activity.
+        // Audio emitter tracker (AuthoredAudioPositionTracker): position updates at most every PliPositionQueryInterval
+        // seconds; the playing query repeats every PliPlaybackQueryInterval once a second has passed without activity.
         // Tuning: the 0.05 s sample interval of the other presentation streams, and that one second.
         private const float PliPositionQueryInterval = 0.05f;
         private const float PliPlaybackQueryInterval = 1f;
 
         // ---- Goop baseline ----
 
-        // Cells a baseline may hold (P.126): the receiver's cap on total decoded cells, 64 parts x 4096 (GoopWire).
+        // Cells a baseline may hold (EtgMultiplayerPlugin.126.cs): the receiver's cap on total decoded cells, 64 parts
+        // x 4096 (GoopWire).
         private const int GoopBaselineMaxCells = 262144;
-        // Payload bytes of one chunk part (P.127): a chunk datagram (header, payload, hash) must fit the inner
-        // payload of a world envelope.
+        // Payload bytes of one chunk part (EncodeCellParts): a chunk datagram (header, payload, hash) must fit the
+        // inner payload of a world envelope.
         private const int GoopBaselinePartPayload =
             WireProtocol.MaxInnerPayload - GoopWire.ChunkHeaderSize - GoopWire.ChunkHashSize;
-        // Hard per-tick budget (ms) of the client baseline install (P.128); the soft budget is 3 ms. Tuning: twice
-        // the soft one, as FrameWorkGovernor's 2 ms soft / 4 ms burst.
+        // Hard per-tick budget (ms) of the client baseline install (TickGoopBaselineInstall); the soft budget is 3 ms.
+        // Tuning: twice the soft one, as FrameWorkGovernor's 2 ms soft / 4 ms burst.
         private const float GoopBaselineInstallHardBudgetMs = 6f;
 
         // ---- Environment ----
 
-        // Height off ground of a destroyed column's sprite (P.107). Tuning: the value P.103 gives a broken brazier,
-        // which is laid flat the same way.
+        // Height off ground of a destroyed column's sprite (ReplayColumnDestroyed). Tuning: the value ApplyBrazierBreak
+        // gives a broken brazier, which is laid flat the same way.
         private const float ColumnDestroyedHeightOffGround = -1.25f;
 
         // ---- Game identifiers (placeholders; the game's own values are game data) ----
@@ -145,7 +152,7 @@ namespace EtgMultiplayer
         // The game's audio event of the Dragun death thunder, and the audio tag of a boss text box.
         private const string DragunThunderEvent = "Play_Placeholder_DragunThunder";
         private const string BossDialogueAudioTag = "placeholder-boss-dialogue";
-        // The game's music events. The Dragun second phase is named by P.31's own log line.
+        // The game's music events. The Dragun second phase is named by BossMusicDragunTwoPostfix's own log line.
         private const string DragunTwoTrack = "Play_MUS_Boss_Theme_Dragun_02";
         private const string EndTimesTrack = "Play_Placeholder_EndTimes";
         private const string LichTransitionTrack = "Play_Placeholder_LichTransition";

@@ -13,7 +13,7 @@ namespace EtgMultiplayer
         internal static Action RoomVisibilityRecordFault;
 
         // Projectile-reflection inbound handlers and retries, bound by
-        // BindProjectileReflectionInboundHandlers (P.280) and called per transport peer (P.284).
+        // BindProjectileReflectionInboundHandlers and called per transport peer (EtgMultiplayerPlugin.284.cs).
         private Func<ReflectionTransportPeer, ProjectileReflectionMessage, bool> inboundProjectileReflectionAuthority;
         private Func<ReflectionTransportPeer, ProjectileReflectionMessage, bool> inboundProjectileReflectionGrant;
         private Action<ReflectionTransportPeer, float> retryProjectileReflectionReports;
@@ -54,8 +54,8 @@ namespace EtgMultiplayer
             catch (Exception) { }
         }
 
-        // Replay protection for relayed world-point VFX records (P.53): per owner slot, the newest
-        // event sequence and a 64-wide window below it.
+        // Replay protection for relayed world-point VFX records (ReplayCompatWorldPointVfxBatch): per owner slot,
+        // the newest event sequence and a 64-wide window below it.
         private readonly WorldPointVfxDedup compatWorldPointVfxDedup = new WorldPointVfxDedup();
 
         private sealed class WorldPointVfxDedup

@@ -1,4 +1,4 @@
-// State of static handles (mostly reflection lookups) that the static constructor (P.351) assigns.
+// State of static handles (mostly reflection lookups) that the static constructor (EtgMultiplayerPlugin.351.cs) assigns.
 // Fields of EtgMultiplayerPlugin that the pieces use; each is declared here once.
 using System;
 using System.Collections;

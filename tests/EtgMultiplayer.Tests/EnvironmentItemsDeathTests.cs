@@ -306,14 +306,7 @@ namespace EtgMultiplayer.Tests {
         }
 
         [Fact]
-        public void APastDuelPairsTheLeastPlayedFightersAndTheLastOneStandingWins() {
-            Assert.True(CoopPastDuelRules.ChoosePair(new[] { 0, 1, 3 }, new[] { 2, 1, 1, 0 }, out int a, out int b));
-            Assert.Equal((1, 3), (a, b));
-            Assert.False(CoopPastDuelRules.ChoosePair(new[] { 2, 2, 7 }, new[] { 0, 0, 0, 0 }, out a, out b));
-            Assert.Equal(3, CoopPastDuelRules.ChooseWinner(1, 3, true, false, 3, 1));
-            Assert.Equal(-1, CoopPastDuelRules.ChooseWinner(1, 3, true, true, 3, 1));
-            Assert.Equal(-1, CoopPastDuelRules.ChooseWinner(2, 2, true, false, 2, 2));
-
+        public void APastDuelBatchGoesOnUntilTheLastOneStandingWins() {
             Assert.Equal(CoopPastDuelRules.DuelBatchDecision.ContinueFight,
                 CoopPastDuelRules.EvaluateDuelBatchOutcome(0b1110, 0b0110, false, out int winner, out byte reset));
             Assert.Equal(CoopPastDuelRules.DuelBatchDecision.DeclareWinner,

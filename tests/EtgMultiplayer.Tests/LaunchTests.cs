@@ -2,9 +2,10 @@ using System.Reflection;
 using Xunit;
 
 namespace EtgMultiplayer.Tests {
-    // The run's start from the Foyer (F9 panel's launch, P.115 lobby stages, StartSession, the load barrier): host
-    // and client gather at the gate, the party departs, both ends start the session, the host loads the first floor
-    // and publishes its layout, the client loads the same floor, and gameplay begins on both ends.
+    // The run's start from the Foyer (F9 panel's launch, the lobby stages of EtgMultiplayerPlugin.115.cs,
+    // StartSession, the load barrier): host and client gather at the gate, the party departs, both ends start the
+    // session, the host loads the first floor and publishes its layout, the client loads the same floor, and
+    // gameplay begins on both ends.
     [Collection("InProcessGame")]
     public class LaunchTests {
         private readonly InProcessGame game;

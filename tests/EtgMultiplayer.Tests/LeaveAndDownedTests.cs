@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EtgMultiplayer.Tests {
     // Job 5, from the start: a host with a client in its session presses F9 → "Stop Host (Disconnect All)"
-    // (LeaveNetworkSession, P.333); the client gets the leave (type 126, HandleRemoteLeave/TickRemoteLeave, P.314)
+    // (LeaveNetworkSession); the client gets the leave (type 126, HandleRemoteLeave/TickRemoteLeave)
     // and retires its session at once, without waiting for the 8 s peer timeout.
     public class LeaveAndDownedTests {
         [Fact]

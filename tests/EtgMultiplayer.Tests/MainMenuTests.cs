@@ -5,8 +5,9 @@ using System.Threading;
 using Xunit;
 
 namespace EtgMultiplayer.Tests {
-    // Jobs 6 and 9 on the title screen (`--title`): the plug-in's MULTIPLAYER panel (P.186-189, P.lobby, P.328-330),
-    // clicked as a user clicks its df controls, from creating a Steam room to START GAME taking the team to the Foyer.
+    // Jobs 6 and 9 on the title screen (`--title`): the plug-in's MULTIPLAYER panel (EtgMultiplayerPlugin.186.cs to
+    // .189.cs, .lobby.cs, .328.cs to .330.cs), clicked as a user clicks its df controls, from creating a Steam room
+    // to START GAME taking the team to the Foyer.
     public class MainMenuTests {
         [Fact]
         public void FromTheTitleARoomIsMadeJoinedFromTheBrowserAndByIpAndStartGameTakesTheTeamToTheFoyer() {

@@ -331,6 +331,7 @@ namespace EtgMultiplayer.Tests {
         // seat changes nothing.
         [Fact]
         public void HostTakesNamesOnlyForConnectedClientSlots() {
+            game.HostWithClient();
             var names = (System.Collections.Generic.Dictionary<int, string>)typeof(EtgMultiplayerPlugin)
                 .GetField("playerNames", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game.Plugin);
             MethodInfo handle = typeof(EtgMultiplayerPlugin).GetMethod("HandlePlayerNamePacket", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -339,6 +340,8 @@ namespace EtgMultiplayer.Tests {
             handle.Invoke(game.Plugin, new[] { build.Invoke(null, new object[] { 3, "Ghost" }) });
             Assert.False(names.ContainsKey(0));
             Assert.False(names.ContainsKey(3));
+            handle.Invoke(game.Plugin, new[] { build.Invoke(null, new object[] { 1, "Alice" }) });
+            Assert.Equal("Alice", names[1]);
         }
 
         // Job 8: once the run starts, the host learns the client's Steam name for slot 1 and the client the host's

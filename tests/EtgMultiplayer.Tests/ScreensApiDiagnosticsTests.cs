@@ -115,14 +115,11 @@ namespace EtgMultiplayer.Tests {
         [InlineData("light", false, "light", "env", false)]
         [InlineData("fast", false, "light", "env", true)]
         public void RecorderModeFallsBackToLightAndFlagsUnknownValues(string raw, bool heavy, string mode, string source, bool unknown) {
-            // AllocRecorderMode is internal and the plug-in's build carries no InternalsVisibleTo: reflection.
-            Type type = typeof(EtgMultiplayerPlugin).Assembly.GetType("EtgMultiplayer.AllocRecorderMode", true);
-            object parsed = type.GetMethod("ParseValue", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { raw });
-            Func<string, object> field = name => parsed.GetType().GetField(name).GetValue(parsed);
-            Assert.Equal(heavy, field("Heavy"));
-            Assert.Equal(mode, field("ModeName"));
-            Assert.Equal(source, field("Source"));
-            Assert.Equal(unknown, field("UnknownValue"));
+            AllocRecorderMode.Parsed parsed = AllocRecorderMode.ParseValue(raw);
+            Assert.Equal(heavy, parsed.Heavy);
+            Assert.Equal(mode, parsed.ModeName);
+            Assert.Equal(source, parsed.Source);
+            Assert.Equal(unknown, parsed.UnknownValue);
         }
     }
 
@@ -308,10 +305,16 @@ namespace EtgMultiplayer.Tests {
         }
 
         // Once the plug-in has built its content manifest the pickup table is frozen: a late registration is
-        // refused, so both ends keep hashing the same table.
+        // refused, so both ends keep hashing the same table; a mapping made before the freeze is still confirmed.
         [Fact]
         public void PickupRegistrationIsFrozenAfterTheContentManifest() {
             Assert.True(game.RunUntilLog(10000, "Content manifest ready"), game.LogText);
+            // Before the manifest installs its table (as a mod registering from its own Awake), a registration is taken.
+            CompatPickupCatalog installed = CompatApi.InstalledPickups;
+            CompatApi.InstalledPickups = null;
+            try { Assert.True(CompatApi.RegisterPickup("testmod:early.gun", 4320)); }
+            finally { CompatApi.InstalledPickups = installed; }
+            Assert.True(CompatApi.RegisterPickup("testmod:early.gun", 4320));
             Assert.False(CompatApi.RegisterPickup("testmod:late.gun", 4321));
             Assert.False(CompatApi.RegisterShadowSafeGun("testmod:late.gun", 4321));
             Assert.False(CompatApi.TryGetPickupKey(4321, out _));
@@ -460,12 +463,9 @@ namespace EtgMultiplayer.Tests {
 
     // Job 11's rules that need no game objects: key shapes and the attached-VFX index.
     public class ScreensApiDiagnosticsTestsKeys {
-        // The catalog is internal and the plug-in's build carries no InternalsVisibleTo: its two key checks by reflection.
-        private static readonly Type Catalog = typeof(EtgMultiplayerPlugin).Assembly.GetType("EtgMultiplayer.CompatCustomChestVisualCatalog", true);
-        private static readonly Func<string, bool> IsValidKey = (Func<string, bool>)Delegate.CreateDelegate(
-            typeof(Func<string, bool>), Catalog.GetMethod("IsValidKey", BindingFlags.NonPublic | BindingFlags.Static));
-        private static readonly Func<byte[], int, int, bool> IsValidKeyBytes = (Func<byte[], int, int, bool>)Delegate.CreateDelegate(
-            typeof(Func<byte[], int, int, bool>), Catalog.GetMethod("IsValidKeyBytes", BindingFlags.NonPublic | BindingFlags.Static));
+        // The catalog's two key checks.
+        private static readonly Func<string, bool> IsValidKey = CompatCustomChestVisualCatalog.IsValidKey;
+        private static readonly Func<byte[], int, int, bool> IsValidKeyBytes = CompatCustomChestVisualCatalog.IsValidKeyBytes;
 
         [Theory]
         [InlineData("mod:chest", true)]
