@@ -35,6 +35,7 @@ namespace EtgMultiplayer
             DeadlyDeadlyGoopManager.GoopPositionData data;
             if (cells == null || !cells.TryGetValue(position, out data) || data == null) return false;
             cell.occupied = true;
+            goopNativeReads++;
             cell.isOnFire = data.IsOnFire; cell.isElectrified = data.IsElectrified; cell.isFrozen = data.IsFrozen;
             cell.eternal = data.eternal; cell.selfIgnites = data.selfIgnites;
             cell.hasFireIntro = data.HasPlayedFireIntro; cell.hasPlayedFireOutro = data.HasPlayedFireOutro;

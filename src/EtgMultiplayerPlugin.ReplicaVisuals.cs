@@ -68,6 +68,12 @@ namespace EtgMultiplayer
                 view.shadowSprite = shadow.GetComponent<tk2dBaseSprite>();
                 view.hasShadow = view.shadow != null;
             }
+            Transform introDummy = actor.transform.Find("IntroDummy");
+            if (introDummy != null)
+            {
+                view.introShadowDummy = introDummy.GetComponent<Renderer>();
+                view.hasIntroShadowDummy = view.introShadowDummy != null;
+            }
             view.primed = true;
             replicaStackViews[id] = view;
             return view;

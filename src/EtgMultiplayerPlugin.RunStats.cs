@@ -195,6 +195,12 @@ namespace EtgMultiplayer
                 rows.Add(GetRunStats(slot));
             }
             if (rows.Count == 0) return;
+            int changed = 0;
+            foreach (PlayerRunStats stats in rows)
+            {
+                PlayerRunStats mirrored;
+                if (!participantHistory.TryGetValue(stats.participantId, out mirrored) || mirrored.revision != stats.revision) changed++;
+            }
             MirrorParticipantHistory();
             byte[] packet = new byte[12 + rows.Count * RunStatsRecordSize];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
@@ -204,6 +210,10 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(statsRevision), 0, packet, 8, 4);
             for (int i = 0; i < rows.Count; i++) WriteRunStatsNetworkRecord(packet, 12 + i * RunStatsRecordSize, rows[i].slot, rows[i]);
             BroadcastWorldPacket(packet);
+            statsBroadcasts++;
+            statsRecordsSent += rows.Count;
+            statsChangedRecordsLast = changed;
+            statsChangedRecordsMax = Math.Max(statsChangedRecordsMax, changed);
             foreach (PlayerRunStats stats in rows)
                 if (stats.participantId != Guid.Empty)
                     SendStatsEquipment(stats, Guid.Empty, stats.equipmentRevision, delegate(byte[] page) { BroadcastWorldPacket(page); });
@@ -215,9 +225,12 @@ namespace EtgMultiplayer
         {
             if (data == null || data.Length < 12) return;
             if (data[5] == 128) { HandleStatsEquipment(data); return; }
+            runStatsPacketsReceived++;
+            if (settlementFinalized) runStatsPacketsAfterFinal++;
             if (!IsClient || data[6] > 4 || data.Length != 12 + data[6] * RunStatsRecordSize) return;
+            statsApplyAttempts++;
             uint revision = BitConverter.ToUInt32(data, 8);
-            if (runStatsReceivedRevision != 0 && (int)(revision - runStatsReceivedRevision) < 0) return;
+            if (runStatsReceivedRevision != 0 && (int)(revision - runStatsReceivedRevision) < 0) { statsApplyStale++; return; }
             List<PlayerRunStats> rows = new List<PlayerRunStats>();
             for (int i = 0; i < data[6]; i++)
             {
@@ -226,10 +239,12 @@ namespace EtgMultiplayer
                 rows.Add(stats);
             }
             runStatsReceivedRevision = revision;
+            statsApplyLast = revision;
             foreach (PlayerRunStats stats in rows)
             {
                 PreservePendingStatsEquipment(stats);
                 runStats[stats.slot] = stats;
+                statsIdentitiesApplied++;
                 if (stats.participantId != Guid.Empty) participantHistory[stats.participantId] = CloneRunStats(stats);
             }
         }

@@ -98,9 +98,12 @@ namespace EtgMultiplayer
         private long allocRecPrevUsed;
         private int allocRecStopwatchInstalled;
         private bool allocRecSwAnimReady;
-        private bool allocRecSwBaseSpriteReady;
+        // No tk2d sprite stopwatch is installed (InstallAllocRecorderProbes installs the animator and projectile
+        // ones; tk2dSprite and tk2dBaseSprite are timed by name among the method timers, InstallAllocMethodTimers),
+        // so the recorder prints its sprite fields n/a.
+        private readonly bool allocRecSwBaseSpriteReady = false;
         private bool allocRecSwProjReady;
-        private bool allocRecSwSpriteReady;
+        private readonly bool allocRecSwSpriteReady = false;
         private AllocRec[] allocRecTop = new AllocRec[20];
         private int allocSpriteCalls;
         private long allocSpriteTicks;
@@ -143,7 +146,7 @@ namespace EtgMultiplayer
         private bool eraseHookLogged;
 
         // EtgMultiplayerPlugin.216.cs
-        private int statsApplyLast;
+        private uint statsApplyLast;
         private int statsApplyStale;
         private int statsChangedRecordsLast;
         private int statsChangedRecordsMax;

@@ -87,6 +87,31 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
+        // Job 19: a replica boss whose intro draws on its child IntroDummy (P.27) takes that child as its intro
+        // silhouette, shown while the intro runs and hidden after it, the other way round from its shadow.
+        [Fact]
+        public void AReplicaBossShowsItsIntroDummyWhileItsIntroRuns() {
+            var body = new GameObject("intro-boss");
+            var actor = body.AddComponent<AIActor>();
+            var dummy = new GameObject("IntroDummy");
+            dummy.transform.SetParent(body.transform);
+            var renderer = dummy.AddComponent<MeshRenderer>();
+            System.Type stateType = typeof(EtgMultiplayerPlugin).GetNestedType("EnemyState", BindingFlags.NonPublic);
+            object state = System.Activator.CreateInstance(stateType, true);
+            stateType.GetField("actor").SetValue(state, actor);
+            try {
+                object view = game.Call("ReplicaStackViewFor", 9901, state);
+                Assert.Same(renderer, view.GetType().GetField("introShadowDummy").GetValue(view));
+                game.Call("ApplyReplicaSilhouette", view, false, true, "intro");
+                Assert.True(renderer.enabled);
+                game.Call("ApplyReplicaSilhouette", view, true, false, "idle");
+                Assert.False(renderer.enabled);
+            } finally {
+                ((IDictionary)game.Field("replicaStackViews")).Remove(9901);
+                Object.Destroy(body);
+            }
+        }
+
         // The host's boss-flawless watch (mastery, hidden floors) takes each player's baseline in a sealed room with a
         // living boss. (It threw every frame while its enemy scratch list was null, which also stopped the host's
         // hidden-floor tick behind it.)

@@ -107,6 +107,50 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
+        // Job 12, from the start: in a started run the snapshot rows count the run stats the host broadcasts once a
+        // second (records sent, records changed since the last one) and those its client receives and applies.
+        [Fact]
+        public void RunStatsCountersShowTheHostsBroadcastsAndTheClientsReceipts() {
+            int hostPort = HostRun.FreeUdpPort(), clientPort = HostRun.FreeUdpPort();
+            using (var host = new HostRun("diagnostics-host"))
+            using (var client = new HostRun("diagnostics-client")) {
+                foreach (HostRun run in new[] { host, client }) {
+                    Directory.CreateDirectory(Path.Combine(run.Folder, "BepInEx", "config"));
+                    File.WriteAllText(Path.Combine(run.Folder, "BepInEx", "config", "com.local.etg.multiplayer.cfg"), "[Debug]\nLogInterval = 1\n");
+                }
+                host.Start("-etgm-autohost", "-etgm-listen", hostPort.ToString(), "-etgm-verbose-logs");
+                Assert.True(host.WaitForLog(240000, "UDP_READY"), host.Output);
+                client.Start("-etgm-connect", "127.0.0.1:" + hostPort, "-etgm-listen", clientPort.ToString(), "-etgm-verbose-logs");
+                Assert.True(client.WaitForLog(240000, "Host assigned us slot 1"), client.LogText);
+                // Both players walk up to the Foyer's gate, which starts the run.
+                host.Send("keydown UpArrow");
+                client.Send("keydown UpArrow");
+                Assert.True(host.WaitForLog(240000, "Session START."), host.LogText);
+                host.Send("keyup UpArrow");
+                client.Send("keyup UpArrow");
+
+                // rs=pkt:after:hwp:disp app=try:stale:ok last[revision] st=bc:chg last/max:sent
+                var counters = new System.Text.RegularExpressions.Regex(@"rs=pkt(\d+):after(\d+):hwp(\d+):disp\d+ app=try(\d+):stale(\d+):ok(\d+) last\[(\d+)\] st=bc(\d+):chg\d+/(\d+):sent(\d+)");
+                Func<HostRun, int[]> last = run => {
+                    var found = counters.Matches(run.LogText).Cast<System.Text.RegularExpressions.Match>().LastOrDefault();
+                    return found == null ? null : Enumerable.Range(1, 10).Select(i => int.Parse(found.Groups[i].Value)).ToArray();
+                };
+                int[] got = null;
+                for (int waited = 0; waited < 60000 && (got == null || got[0] < 3); waited += 200) { Thread.Sleep(200); got = last(client); }
+                // Each records packet (two players) is counted once, applied, and followed by one equipment page a player.
+                Assert.True(got != null && got[0] >= 3, client.LogText);
+                Assert.Equal(new[] { 0, got[0], 0, 2 * got[0] }, new[] { got[1], got[3], got[4], got[5] });
+                Assert.True(got[2] >= got[0] && got[6] > 0, string.Join(",", got));
+                int[] sent = last(host);
+                Assert.True(sent != null && sent[7] >= 3 && sent[9] == 2 * sent[7] && sent[8] >= 1 && sent[8] <= 2, host.LogText);
+
+                client.Send("quit");
+                Assert.Equal(0, client.WaitForExit(120000));
+                host.Send("quit");
+                Assert.Equal(0, host.WaitForExit(120000));
+            }
+        }
+
         // ETGM_RECORDER_MODE picks the allocation recorder's mode; its receipt line names mode and source.
         [Theory]
         [InlineData(null, false, "light", "default", false)]
