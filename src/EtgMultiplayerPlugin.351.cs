@@ -276,6 +276,13 @@ namespace EtgMultiplayer
             DuelBeamGetBonePositionMethod = AccessTools.Method(typeof(BasicBeamController), "GetBonePosition");
             DuelActiveEffectsField = AccessTools.Field(typeof(GameActor), "m_activeEffects");
             CorpseActiveEffects = AccessTools.Field(typeof(GameActor), "m_activeEffects");
+            // Clamps the per-frame corpse state budget to 1..60. A constant of 0 or below still
+            // sends one, and anything above 60 is cut to 60.
+            CorpseStateSendLimit = Math.Min(
+                Math.Max(1, GoopBaselineInstallCellsPerFrame), 60);
+            // Max(1, 578) is 578, and Min(578, 120) is 120, so this limit is 120.
+            CorpseRemovalSendLimit = Math.Min(
+                Math.Max(1, 578), 120);
             CrestTextBoxes = AccessTools.Field(typeof(TextBoxManager), "extantTextBoxMap");
             CrestOptionsVisible = AccessTools.Field(typeof(GameUIRoot),
                 "m_displayingPlayerConversationOptions");
