@@ -271,13 +271,33 @@ namespace EtgMultiplayer
                 npcShopRestored = pendingClientJournal.shop;
             runtime = new NpcShopRuntime { shop = shop };
             npcShopRuntimes.Add(shop, runtime);
-            // Shops are matched by kind and position, the identity the journal keeps. With no
-            // match, pending stays null and the shop sets up normally. The runtime is cached
-            // either way, so each shop is looked up once.
+            // Shops are matched by fingerprint. With no match, pending stays null and the shop
+            // sets up normally. The runtime is cached either way, so each shop is looked up once.
             if (npcShopRestored != null)
                 runtime.pending = npcShopRestored.shops.Find(value =>
-                    value.kind == (byte)shop.baseShopType && value.position == (Vector2)shop.transform.position);
+                    value.fingerprint == NpcShopFingerprint(shop));
             return runtime;
+        }
+
+        /// <summary>
+        /// A live shop's fingerprint: its kind and position, the identity the journal keeps for
+        /// each saved shop (NpcShopState.fingerprint).
+        /// </summary>
+        private static uint NpcShopFingerprint(BaseShopController shop)
+        {
+            return NpcShopFingerprint((byte)shop.baseShopType, shop.transform.position);
+        }
+
+        /// <summary>
+        /// FNV-1a (offset basis 2166136261, prime 16777619) over the kind byte and the bytes of
+        /// the two position coordinates.
+        /// </summary>
+        private static uint NpcShopFingerprint(byte kind, Vector2 position)
+        {
+            uint hash = (2166136261 ^ kind) * 16777619;
+            foreach (byte value in BitConverter.GetBytes(position.x)) hash = (hash ^ value) * 16777619;
+            foreach (byte value in BitConverter.GetBytes(position.y)) hash = (hash ^ value) * 16777619;
+            return hash;
         }
 
         private static void ReadNpcShopItem(NpcShopSlotRuntime slot)

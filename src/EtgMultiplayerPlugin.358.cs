@@ -656,6 +656,11 @@ namespace EtgMultiplayer
             public NpcShopBelloState bello;
             public readonly System.Collections.Generic.List<EtgMultiplayerPlugin.NpcShopSlot> slots =
                 new System.Collections.Generic.List<EtgMultiplayerPlugin.NpcShopSlot>();
+            /// <summary>
+            /// The saved shop's identity, its kind and position, as NpcShopFingerprint gives it for
+            /// the live shop it is restored to.
+            /// </summary>
+            public uint fingerprint { get { return NpcShopFingerprint(kind, position); } }
         }
         private sealed class NpcShopSlot
         {

@@ -113,6 +113,52 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
+        // ---- Job 17: a resumed client's shop journal; each saved shop goes back to the shop standing where it stood ----
+
+        [Fact]
+        public void AShopSavedInTheJournalIsMatchedToTheShopThatStandsWhereItStood() {
+            InRun();
+            Type plugin = typeof(EtgMultiplayerPlugin);
+            Func<string, object> create = name => Activator.CreateInstance(plugin.GetNestedType(name, BindingFlags.NonPublic), true);
+            var saved = new GameObject("journal-shop").AddComponent<ShopController>();
+            var other = new GameObject("other-shop").AddComponent<ShopController>();
+            saved.transform.position = game.Player.transform.position + new Vector3(3.5f, 2f, 0f);
+            other.transform.position = game.Player.transform.position + new Vector3(-6f, 2f, 0f);
+            FieldInfo restored = plugin.GetField("npcShopRestored", Private);
+            var runtimes = (IDictionary)game.Field("npcShopRuntimes");
+            try {
+                // The journal as a resumed client reads it back: the first shop's state, written and read through the
+                // journal's own codec.
+                object state = create("NpcShopState");
+                state.GetType().GetField("position").SetValue(state, (Vector2)saved.transform.position);
+                state.GetType().GetField("kind").SetValue(state, (byte)saved.baseShopType);
+                state.GetType().GetField("purchased").SetValue(state, 2);
+                object journal = create("NpcShopRecovery");
+                journal.GetType().GetField("personal").SetValue(journal, create("NpcShopPersonal"));
+                foreach (string list in new[] { "shops", "initial" }) ((IList)Member(journal, list)).Add(state);
+                var bytes = new MemoryStream();
+                plugin.GetMethod("WriteNpcShopRecovery", BindingFlags.Static | BindingFlags.NonPublic)
+                    .Invoke(null, new[] { new BinaryWriter(bytes), journal, null });
+                bytes.Position = 0;
+                // Adopted for the current dungeon, as the client's restore does.
+                game.Call("RefreshNpcShopDungeon");
+                restored.SetValue(game.Plugin, plugin.GetMethod("ReadNpcShopRecovery", BindingFlags.Static | BindingFlags.NonPublic)
+                    .Invoke(null, new object[] { new BinaryReader(bytes), null }));
+
+                object pending = Member(game.Call("BindNpcShop", saved), "pending");
+                Assert.NotNull(pending);
+                Assert.Equal(2, (int)Member(pending, "purchased"));
+                // A shop of the same kind elsewhere sets up normally.
+                Assert.Null(Member(game.Call("BindNpcShop", other), "pending"));
+            } finally {
+                runtimes.Remove(saved);
+                runtimes.Remove(other);
+                restored.SetValue(game.Plugin, null);
+                UnityEngine.Object.Destroy(saved.gameObject);
+                UnityEngine.Object.Destroy(other.gameObject);
+            }
+        }
+
         // ---- Rules: economy ----
 
         private static IncomeCommit Commit(Guid branch, ulong seq, long cumulative) =>
