@@ -106,6 +106,13 @@ namespace EtgMultiplayer {
         show.BottleObserved |= currentBottle;
         show.Frame = frame;
         show.Sequence = frame.Sequence;
+        // The owner is the remote player in the frame's slot, and its latest frame marks this
+        // show as its current one. The show is visible while a visual is non-blank.
+        Peer owner;
+        remotePlayers.TryGetValue(frame.Slot, out owner);
+        show.Player = owner;
+        if (owner != null) owner.spawnEpoch = frame.Sequence;
+        show.Visible = Array.Exists(frame.Visuals, visual => (visual.Flags & 1) != 0);
         // Every accepted frame is checked again against local templates on the next tick.
         show.Validated = false;
         return true;
@@ -185,21 +192,26 @@ namespace EtgMultiplayer {
             bool inRoom = GameManager.Instance.PrimaryPlayer != null &&
                 GameManager.Instance.PrimaryPlayer.CurrentRoom ==
                     tent.Position.GetAbsoluteRoom();
-            // The show that holds the tent is the one at this tent for the displayed slot.
-            DoctorRemoteShow claim = doctorRemoteShows.Find(value => value.Tent == tent &&
-                value.Frame.Slot == tent.DisplaySlot);
+            DoctorRemoteShow claim = doctorRemoteShows.Find(tent.Claims);
             if (localClosed || !inRoom) ReleaseDoctorMask(tent);
             else if (claim == null) {
                 ReleaseDoctorMask(tent);
                 // Slots are tried from lowest to highest, so the lowest qualifying slot wins the
-                // tent. A show qualifies while its owner is a remote player whose ghost is here
-                // (remotePlayers and ghosts are keyed by slot).
+                // tent.
                 for (int slot = 0; slot <= 3; slot++) {
                     int candidate = slot;
-                    claim = doctorRemoteShows.Find(value => value.Tent == tent &&
-                        value.Frame.Slot == candidate && remotePlayers.ContainsKey(candidate) &&
-                        ghosts.TryGetValue(candidate, out GameObject shell) && shell != null);
+                    claim = doctorRemoteShows.Find(value => value.Frame.Slot == candidate &&
+                        remotePlayers.ContainsValue(value.Player) &&
+                        ghosts.ContainsKey(value.Player.assignedSlot) &&
+                        value.Player.spawnEpoch == value.Frame.Sequence);
                     if (claim != null) { tent.DisplaySlot = candidate; break; }
+                }
+                if (claim == null && !tent.LocalUsed) {
+                    claim = doctorRemoteShows.Find(value =>
+                        value.Frame.Slot == mySlot && value.Visible &&
+                        manualPeer.IsValid && value.Player != null && value.Player.handle.Equals(manualPeer) &&
+                        EnsureGhostPairing(value.Player));
+                    if (claim != null) tent.DisplaySlot = claim.Frame.Slot;
                 }
             }
             if (!localClosed) {

@@ -86,6 +86,11 @@ namespace EtgMultiplayer
             /// This pairs with remoteCorpseDeaths. Both start at -1 together.
             /// </summary>
             public int remoteCorpseFloor = -1;
+            /// <summary>
+            /// Sequence of the latest doctor frame accepted from this player. The show holding that
+            /// frame is the player's current one.
+            /// </summary>
+            public uint spawnEpoch;
         }
         private sealed class EnemyState
         {
@@ -508,6 +513,11 @@ namespace EtgMultiplayer
             internal bool Masked, LocalUsed;
             internal NpcDoctorFrame LocalFrame;
             internal int DisplaySlot = -1;
+            /// <summary>The show that holds the tent: the one at this tent for the displayed slot.</summary>
+            internal bool Claims(DoctorRemoteShow show)
+            {
+                return show.Tent == this && show.Frame.Slot == DisplaySlot;
+            }
         }
         private sealed class DoctorLocalShow
         {
@@ -525,6 +535,10 @@ namespace EtgMultiplayer
             internal bool Validated, BottleObserved, BottleSoundPending;
             internal tk2dSpriteAnimator[] IdleAnimators;
             internal uint Sequence;
+            /// <summary>The remote player in the frame's slot when the frame was accepted.</summary>
+            internal Peer Player;
+            /// <summary>The last accepted frame has a non-blank visual.</summary>
+            internal bool Visible;
         }
         // Receipt-gated, non-captured dialogue result. Which response was chosen is not command
         // identity; any selected completion makes every process present the proven culmination.

@@ -46,6 +46,13 @@ namespace EtgMultiplayer
             return true;
         }
 
+        /// <summary>The remote player has its ghost shell on this side.</summary>
+        private bool EnsureGhostPairing(Peer player)
+        {
+            GameObject shell;
+            return player != null && player.assignedSlot > 0 && ghosts.TryGetValue(player.assignedSlot, out shell) && shell != null;
+        }
+
         /// <summary>A replica enemy's body takes hits but deals no native contact damage; the host
         /// decides contact.</summary>
         private void NeutralizeReplicaTouchDamage(EnemyState state)
