@@ -25,6 +25,9 @@ namespace EtgMultiplayer
       internal ushort Template; internal byte Module,Variant,Kind,Effects,FireSource,Flip;
       internal float Force,VelocityX,VelocityY,KnockbackX,KnockbackY,Angle,SpeedChance,FireChance,MotionX,MotionY;
       internal string FireGoop;
+      // A shot variant's profile and its four values. The layout above has no room for them, so a
+      // shot read from a packet has them 0 and names a variant by the top bits of its Kind alone.
+      internal byte VariantProfile,VariantA,VariantB,VariantC,VariantD;
     }
     internal static byte[] Build(uint magic,byte revision,Event value)
     {

@@ -117,6 +117,27 @@ namespace EtgMultiplayer
             if (!TryGunShotModule(gun, description.module, out module) || module == null) return null;
             return GunShotProjectileAt(module, description.kind, description.variant);
         }
+        /// <summary>
+        /// The variant these values name among the variants this process knows, or null. None is
+        /// known until one is added to playerShotVariants; a shot that names none (profile,
+        /// projectile and basis 0) then matches none either.
+        /// </summary>
+        private PlayerShotVariantDefinition ResolvePlayerShotVariant(byte profile, byte a, byte b, byte c, byte d,
+            int projectile, int basis)
+        {
+            return playerShotVariants.Find(value => value.profile == profile && value.a == a && value.b == b &&
+                value.c == c && value.d == d && value.projectile == projectile && value.basis == basis);
+        }
+        /// <summary>
+        /// A known variant's hit effects on the player it hit, each one that affects players.
+        /// direction is the shot's direction of travel.
+        /// </summary>
+        private static void ApplyPlayerShotHitEffectsToPlayer(PlayerController player,
+            PlayerShotVariantDefinition variant, Vector2 direction)
+        {
+            foreach (GameActorEffect effect in variant.hitEffects)
+                if (effect != null && effect.AffectsPlayers) player.ApplyEffect(effect);
+        }
         private NetworkProjectile DescribePlayerShot(Projectile projectile)
         {
             // Source gun fallback order: the recorded source id, the beam's gun,

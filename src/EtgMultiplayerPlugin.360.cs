@@ -138,6 +138,18 @@ namespace EtgMultiplayer
             public float queuedAt;
         }
 
+        /// <summary>
+        /// A player shot variant this process knows: the profile and four values of the shot's
+        /// ShotData and the projectile and basis that the top bits of its Kind select, with the
+        /// effects a hit of it applies to a player in place of the prefab's effect fields.
+        /// </summary>
+        private sealed class PlayerShotVariantDefinition
+        {
+            public byte profile, a, b, c, d;
+            public int projectile, basis;
+            public readonly List<GameActorEffect> hitEffects = new List<GameActorEffect>();
+        }
+
         private sealed class PlayerShot
         {
             public PlayerShotOwnerLease ownerLease;
@@ -747,6 +759,8 @@ namespace EtgMultiplayer
             public int clockCalibration;
             public float silence;
             public bool relocateFrame;
+            /// <summary>The known variant of a teammate's shot, when it names one.</summary>
+            public PlayerShotVariantDefinition variantDefinition;
             public ProjectileReflectionReplicaState reflection;
             public ProjectileReflectionObservation reflectionObservation;
             public ProjectileReflectionAgunimState reflectionAgunim;

@@ -620,12 +620,21 @@ namespace EtgMultiplayer
                 // A repeated result reuses the first copy, which owns damage and sound.
                 value = hitState.Value;
             }
+            // The top bits of Source.Kind select the derived fields. For example, Kind 69 (69 >> 6
+            // == 1) gives projectile 69 & 63 = 5 and basis 0, and Kind 19 (19 >> 4 == 1) gives
+            // basis 19 & 15 = 3 and projectile 0.
+            int derivedProjectile = (value.Source.Kind >> 6) == 1 ? (value.Source.Kind & 63) : 0;
+            int derivedBasis = (value.Source.Kind >> 4) == 1 ? (value.Source.Kind & 15) : 0;
+            PlayerShotVariantDefinition knownVariant = ResolvePlayerShotVariant(
+                value.Source.VariantProfile, value.Source.VariantA, value.Source.VariantB, value.Source.VariantC,
+                value.Source.VariantD, derivedProjectile, derivedBasis);
             Projectile prefab = ResolvePlayerShotPrefab(new NetworkProjectile
             {
                 template = value.Source.Template,
                 @module = value.Source.Module,
                 variant = value.Source.Variant,
-                kind = value.Source.Kind
+                kind = value.Source.Kind,
+                variantDefinition = knownVariant
             });
             Vector2 velocity = new Vector2(value.Source.VelocityX, value.Source.VelocityY);
             // Damage, effects and knockback are applied only on the victim's own machine, once per
@@ -657,9 +666,14 @@ namespace EtgMultiplayer
                         false, local.specRigidbody.HitboxPixelCollider,
                         (value.Flags & 2) != 0);
                     bool lethal = local.healthHaver.IsDead;
-                    // Effects are skipped when the hit was lethal. They come from the prefab's
-                    // effect fields.
-                    if (!lethal && prefab != null)
+                    // Effects are skipped when the hit was lethal. A known variant takes
+                    // precedence over the prefab's effect fields.
+                    if (!lethal && knownVariant != null)
+                    {
+                        ApplyPlayerShotHitEffectsToPlayer(
+                            local, knownVariant, velocity.normalized);
+                    }
+                    else if (!lethal && prefab != null)
                     {
                         if ((value.Source.Effects & 1) != 0)
                         {

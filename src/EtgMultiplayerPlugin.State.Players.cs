@@ -573,6 +573,7 @@ namespace EtgMultiplayer
         // EtgMultiplayerPlugin.272.cs
         private HashSet<uint> loggedEndedLatchIds = new HashSet<uint>();
         private Dictionary<string, NetworkProjectile> playerShotTemplates = new Dictionary<string, NetworkProjectile>();
+        private readonly List<PlayerShotVariantDefinition> playerShotVariants = new List<PlayerShotVariantDefinition>();
         private float shotDropLogAt;
         private long shotDropLogSuppressed;
         private int shotMakeLogsInWindow;
