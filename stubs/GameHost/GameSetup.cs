@@ -1,8 +1,9 @@
 // The start: the least game state a run needs, made from the game stand-in's types: the player is in the
 // Foyer (the title screen left behind), its main gate in the room's top wall; a GameManager whose dungeon has
-// one room (its cells naming it) and the floor's music controller, and whose floor list names the Foyer and two
+// one room (its cells naming it), the floor's music controller and camera, and whose floor list names the Foyer and two
 // floors; one local PlayerController (with its body: a collider at its feet and a hitbox; its sprite, renderer and
-// animator; its input, whose interact reads the E key) in that room; the game's PhysicsEngine and SteamManager;
+// animator; its gun's attach point; its input, whose interact reads the E key) in that room; the game's PhysicsEngine
+// and SteamManager;
 // content databases holding one enemy, one gun, one coin and one passive item. The player
 // walks with the held arrow keys inside its room while in the Foyer, so users (and tests) can take it to the gate.
 // With --title, the game's title screen (its menu, CreateTitleMenu) stands over that Foyer until a new game
@@ -36,6 +37,12 @@ namespace EtgmGameHost
             dungeon.data.Entrance = room;
             manager.Dungeon = dungeon;
             manager.DungeonMusicController = dungeon.gameObject.AddComponent<DungeonFloorMusicController>();
+            // The game's camera, over the room's middle and looking into it.
+            GameObject view = new GameObject("Main Camera");
+            view.tag = "MainCamera";
+            view.transform.position = new Vector3(RoomCells / 2f, RoomCells / 2f, -10f);
+            view.AddComponent<Camera>();
+            manager.MainCameraController = view.AddComponent<CameraController>();
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_foyer", dungeonPrefabPath = "Base_Foyer" });
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_castle", dungeonPrefabPath = "Base_Castle" });
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt5", dungeonPrefabPath = "Base_Gungeon" });
@@ -61,6 +68,9 @@ namespace EtgmGameHost
             player.stats = body.AddComponent<PlayerStats>();
             player.inventory = new GunInventory(player);
             player.PlayerIDX = 0;
+            // Where it holds its gun: at its middle.
+            player.gunAttachPoint = new GameObject("GunAttachPoint").transform;
+            player.gunAttachPoint.SetParent(body.transform, false);
             player.IsPrimaryPlayer = true;
             player.CurrentRoom = room;
             manager.PrimaryPlayer = player;

@@ -8,6 +8,9 @@
 // Typed lines:    key K | keydown K | keyup K   press / hold / release a KeyCode (F9, Return, Mouse0, ...)
 //                 click LABEL    click the drawn control with this label      labels   list the drawn labels
 //                 dfclick NAME   click the shown df control with this GameObject name or text   dflabels   list them
+//                 type TEXT      type these characters (into the focused df control and the GUI's focused text field)
+//                 mouse X Y | mouse LABEL   move the mouse to pixel X, Y (from the screen's top-left, as the GUI
+//                                counts) or onto the centre of the control drawn with this label
 //                 steam-join FRIEND   the overlay's "Join Game" on a friend (id or name)
 //                 quit           OnApplicationQuit and OnDestroy, then exit
 using System;
@@ -152,6 +155,12 @@ namespace EtgmGameHost
                     case "dfclick":
                         Say(DfClick(rest));
                         return; // one click a frame: the lines after it wait for the next frame
+                    case "type":
+                        Say(TypeText(rest));
+                        break;
+                    case "mouse":
+                        Say(MoveMouse(rest));
+                        break;
                     case "dflabels":
                         Say("shown: " + string.Join(" | ", ShownDfControls().ConvertAll(DfLabel).ToArray()));
                         break;
@@ -159,7 +168,7 @@ namespace EtgmGameHost
                         Say(Steamworks.SteamOverlayStandIn.JoinFriendGame(rest));
                         break;
                     default:
-                        Say("unknown command '" + line + "' (key, keydown, keyup, click, labels, dfclick, dflabels, steam-join, quit)");
+                        Say("unknown command '" + line + "' (key, keydown, keyup, click, labels, dfclick, dflabels, type, mouse, steam-join, quit)");
                         break;
                 }
             }
@@ -178,6 +187,36 @@ namespace EtgmGameHost
             if (target.CanFocus) target.Focus();
             target.OnClick(new dfMouseEventArgs(target));
             return "clicked " + target.name;
+        }
+
+        // Typed characters go where a keyboard sends them: as key presses to the focused df control, and to the GUI,
+        // whose text field that has the keyboard takes them in the next frame.
+        private static string TypeText(string text)
+        {
+            GUI.QueueText(text);
+            dfControl focused = dfGUIManager.ActiveControl;
+            if (focused == null) return "typed '" + text + "'";
+            foreach (char character in text)
+                focused.OnKeyPress(new dfKeyEventArgs(focused, KeyCode.None, false, false, false) { Character = character });
+            return "typed '" + text + "' into " + focused.name;
+        }
+
+        // The mouse moves to a pixel counted from the screen's top-left, as the GUI places its controls, or onto the
+        // centre of the control drawn with the label in the last frame.
+        private static string MoveMouse(string where)
+        {
+            string[] parts = where.Split(' ');
+            float x, y;
+            Rect drawn;
+            if (parts.Length != 2 || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
+                || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y))
+            {
+                if (!GUI.TryGetDrawnRect(where, out drawn)) return "no drawn control '" + where + "'";
+                x = drawn.center.x;
+                y = drawn.center.y;
+            }
+            Input.SimulateMouseMove(new Vector3(x, Screen.height - y, 0f));
+            return "mouse at " + x.ToString(CultureInfo.InvariantCulture) + ", " + y.ToString(CultureInfo.InvariantCulture);
         }
 
         private static List<dfControl> ShownDfControls()

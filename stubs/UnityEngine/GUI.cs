@@ -1,5 +1,8 @@
-// Stand-in for Unity: immediate-mode GUI. Nothing is drawn; each control records its label for the frame
-// (GUI.DrawnLabels) and a control whose label the host program queued with GUI.QueueClick reports a click.
+// Stand-in for Unity: immediate-mode GUI. Nothing is drawn; each control records its label and place for the frame
+// (GUI.DrawnLabels). A click that the host program queued with GUI.QueueClick presses the mouse on the centre of the
+// control drawn with that label: the first button whose rect holds that point reports the click (a layout control,
+// which has no place here, reports it by its label). A press on a text field gives it the keyboard, its text
+// selected; characters queued with GUI.QueueText go into the text field that has the keyboard.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -10,16 +13,26 @@ namespace UnityEngine
         private static readonly Dictionary<string, Rect> s_lastRects = new Dictionary<string, Rect>();
         private static readonly Dictionary<string, Rect> s_rects = new Dictionary<string, Rect>();
         private static string s_clicking;
+        private static string s_pendingText = string.Empty;
+        private static int s_fields;
+        private static int s_keyboardField = -1;
+        private static bool s_fieldSelected;
 
         // Host program: the labels of the controls drawn in the last frame.
         public static List<string> DrawnLabels { get; } = new List<string>();
 
         // Host program: clicks the control drawn with this label, once it has been drawn: in the frame after, the
-        // GUI gets a mouse press and release at its place, and a button with this label reports the click.
+        // mouse moves to its centre and the GUI gets a mouse press and release there.
         public static void QueueClick(string label) { s_pendingClicks.Add(label ?? string.Empty); }
 
-        // The GUI phase of a frame: a mouse-down and a mouse-up pass when a queued click's control is known,
-        // then the repaint pass; onGui runs the OnGUI methods once per pass.
+        // Host program: characters typed on the keyboard, given to the GUI in the next frame.
+        public static void QueueText(string text) { s_pendingText += text ?? string.Empty; }
+
+        // Host program: where the control with this label was drawn in the last frame.
+        public static bool TryGetDrawnRect(string label, out Rect rect) { return s_lastRects.TryGetValue(label ?? string.Empty, out rect); }
+
+        // The GUI phase of a frame: a mouse-down and a mouse-up pass when a queued click's control is known, a
+        // key-down pass for each typed character, then the repaint pass; onGui runs the OnGUI methods once per pass.
         internal static void RunFrame(System.Action onGui)
         {
             string click = null;
@@ -35,22 +48,29 @@ namespace UnityEngine
             {
                 s_pendingClicks.Remove(click);
                 Vector2 at = s_lastRects[click].center;
+                Input.SimulateMouseMove(new Vector3(at.x, Screen.height - at.y, 0f));
                 s_clicking = click;
-                RunPass(onGui, EventType.MouseDown, at);
-                RunPass(onGui, EventType.MouseUp, at);
+                s_keyboardField = -1;
+                RunPass(onGui, EventType.MouseDown, '\0');
+                RunPass(onGui, EventType.MouseUp, '\0');
                 s_clicking = null;
             }
+            string typed = s_pendingText;
+            s_pendingText = string.Empty;
+            foreach (char character in typed) RunPass(onGui, EventType.KeyDown, character);
             DrawnLabels.Clear();
             s_rects.Clear();
-            RunPass(onGui, EventType.Repaint, click != null ? s_lastRects[click].center : new Vector2(-1f, -1f));
+            RunPass(onGui, EventType.Repaint, '\0');
             s_lastRects.Clear();
             foreach (KeyValuePair<string, Rect> pair in s_rects) s_lastRects[pair.Key] = pair.Value;
             Event.current = null;
         }
 
-        private static void RunPass(System.Action onGui, EventType type, Vector2 mouse)
+        private static void RunPass(System.Action onGui, EventType type, char character)
         {
-            Event.current = new Event { type = type, mousePosition = mouse };
+            Vector3 mouse = Input.mousePosition;
+            Event.current = new Event { type = type, mousePosition = new Vector2(mouse.x, Screen.height - mouse.y), character = character };
+            s_fields = 0;
             color = Color.white;
             contentColor = Color.white;
             backgroundColor = Color.white;
@@ -59,7 +79,8 @@ namespace UnityEngine
             onGui();
         }
 
-        // Records a drawn control (in the repaint pass) and answers whether it is the clicked button.
+        // Records a drawn control (in the repaint pass) and answers whether it is the clicked button; the first
+        // one takes the click.
         internal static bool Control(Rect position, string label, bool clickable)
         {
             string text = label ?? string.Empty;
@@ -69,7 +90,42 @@ namespace UnityEngine
                 DrawnLabels.Add(text);
                 if (!s_rects.ContainsKey(text)) s_rects[text] = position;
             }
-            return clickable && enabled && e != null && e.type == EventType.MouseUp && s_clicking == text;
+            if (!clickable || !enabled || e == null || e.type != EventType.MouseUp || !Pressed(position, text)) return false;
+            e.Use();
+            return true;
+        }
+
+        // A text field, drawn with its text as its label: a press on it gives it the keyboard with its text
+        // selected, and a typed character then replaces the selection or is added at the end, up to maxLength.
+        internal static string TextField(Rect position, string text, int maxLength)
+        {
+            string value = text ?? string.Empty;
+            int field = s_fields++;
+            Event e = Event.current;
+            Control(position, value, false);
+            if (e == null || !enabled) return value;
+            if (e.type == EventType.MouseDown && Pressed(position, value))
+            {
+                s_keyboardField = field;
+                s_fieldSelected = true;
+                e.Use();
+            }
+            else if (e.type == EventType.KeyDown && s_keyboardField == field && !char.IsControl(e.character))
+            {
+                if (s_fieldSelected) value = string.Empty;
+                s_fieldSelected = false;
+                if (value.Length < maxLength) value += e.character;
+                e.Use();
+            }
+            return value;
+        }
+
+        // Whether the mouse is pressed on this control: its rect holds the mouse; a layout control has no rect here
+        // and is pressed when it has the clicked label.
+        private static bool Pressed(Rect position, string text)
+        {
+            if (position.width > 0f || position.height > 0f) return position.Contains(Event.current.mousePosition);
+            return s_clicking == text;
         }
 
         internal static string TextOf(GUIContent content) { return content == null ? string.Empty : content.text; }
@@ -121,7 +177,7 @@ namespace UnityEngine
             return GUI.Control(Rect.zero, text, true) ? !value : value;
         }
 
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { return text; }
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { return GUI.TextField(Rect.zero, text, maxLength); }
 
         public static void Space(float pixels) { }
         public static GUILayoutOption Height(float height) { return new GUILayoutOption(); }
@@ -302,6 +358,7 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
+        KeyDown = 4,
         ScrollWheel = 6,
         Repaint = 7,
         Used = 12
@@ -316,6 +373,7 @@ namespace UnityEngine
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
+        public char character { get; set; }
 
         public void Use() { type = EventType.Used; }
     }

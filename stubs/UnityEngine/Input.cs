@@ -1,4 +1,5 @@
-// Stand-in for Unity: Input, answering from the keys and mouse buttons the host program presses.
+// Stand-in for Unity: Input, answering from the keys and mouse buttons the host program presses and the place it
+// moves the mouse to.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -10,6 +11,7 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> s_pendingUp = new HashSet<KeyCode>();
         private static HashSet<KeyCode> s_down = new HashSet<KeyCode>();
         private static HashSet<KeyCode> s_up = new HashSet<KeyCode>();
+        private static Vector3 s_mouse;
 
         // Host program: the key goes down at the next frame and stays held until SimulateKeyUp.
         public static void SimulateKeyDown(KeyCode key)
@@ -24,6 +26,9 @@ namespace UnityEngine
             s_held.Remove(key);
             s_pendingUp.Add(key);
         }
+
+        // Host program: the mouse moves to this point of the screen (pixels from its bottom-left, as mousePosition).
+        public static void SimulateMouseMove(Vector3 position) { s_mouse = position; }
 
         internal static void BeginFrame()
         {
@@ -49,6 +54,6 @@ namespace UnityEngine
 
         public static bool anyKeyDown { get { return s_down.Count > 0; } }
         public static string inputString { get { return string.Empty; } }
-        public static Vector3 mousePosition { get { return Vector3.zero; } }
+        public static Vector3 mousePosition { get { return s_mouse; } }
     }
 }

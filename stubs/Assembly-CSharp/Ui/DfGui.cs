@@ -588,6 +588,12 @@ public class dfTextbox : dfInteractiveBase
 
     public int SelectionLength { get { return selectionEnd - selectionStart; } }
 
+    protected override void OnGotFocus(dfFocusEventArgs args)
+    {
+        if (SelectOnFocus) SelectAll();
+        base.OnGotFocus(args);
+    }
+
     public void DeleteSelection()
     {
         if (SelectionLength <= 0) return;
