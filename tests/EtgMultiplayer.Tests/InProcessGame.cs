@@ -121,23 +121,25 @@ namespace EtgMultiplayer.Tests {
         /// departure by itself by then: its button reads "Cancel Launch" and is left alone), the party departs
         /// (prepare, acks, countdown), the host's session starts and loads the first floor, the client follows it,
         /// and gameplay begins on both ends (the host's "LOBBY-LOAD-BEGIN members=", the client's "LOBBY-LOAD-BEGIN
-        /// received slot=1"). Later calls return at once.
+        /// received slot=1"). Later calls return at once while the run goes on; after a return to the Foyer they start
+        /// the next run.
         /// </summary>
         internal void StartRun() {
-            if (runStarted) return;
+            if (runStarted && !GameManager.Instance.IsFoyer) return;
             HostRun c = HostWithClient();
+            int hostMark = LogText.Length, clientMark = c.LogText.Length; // a later run's lines come after these
             c.Send("keydown UpArrow");
             Input.SimulateKeyDown(KeyCode.UpArrow);
             RunFrames(150);
             Input.SimulateKeyUp(KeyCode.UpArrow);
             PressKey(KeyCode.F9);
             if (GUI.DrawnLabels.Contains(LaunchLabel)) Click(LaunchLabel);
-            bool started = RunUntilLog(120000, "Session START.");
+            bool started = RunUntil(() => LogText.Substring(hostMark).Contains("Session START."), 120000);
             c.Send("keyup UpArrow");
             PressKey(KeyCode.F9);
             Assert.True(started, LogText + c.LogText);
-            Assert.True(RunUntil(() => c.LogText.Contains("LOBBY-LOAD-BEGIN received slot=1"), 120000), LogText + c.LogText);
-            Assert.True(RunUntilLog(60000, "LOBBY-LOAD-BEGIN members="), LogText);
+            Assert.True(RunUntil(() => c.LogText.Substring(clientMark).Contains("LOBBY-LOAD-BEGIN received slot=1"), 120000), LogText + c.LogText);
+            Assert.True(RunUntil(() => LogText.Substring(hostMark).Contains("LOBBY-LOAD-BEGIN members="), 60000), LogText);
             runStarted = true;
         }
 

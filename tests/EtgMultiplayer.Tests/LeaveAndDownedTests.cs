@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -44,7 +45,7 @@ namespace EtgMultiplayer.Tests {
         }
 
         /// <summary>Asks for the drawn labels until a listing holds the text; answers that listing.</summary>
-        private static string WaitForDrawn(HostRun run, string text) {
+        internal static string WaitForDrawn(HostRun run, string text) {
             for (int i = 0; i < 120; i++) {
                 run.Send("labels");
                 Thread.Sleep(250);
@@ -116,6 +117,46 @@ namespace EtgMultiplayer.Tests {
                 health.SetHealthMaximum(maxHealth);
                 health.ForceSetCurrentHealth(current);
                 player.transform.position = position;
+            }
+        }
+
+
+        // Job 22, the settlement screen (P.333) after a team wipe: the client's link stalls (its process stopped) past
+        // the 8 s that the host waits, so the host's player is the only one connected when it dies: a wipe. The host's
+        // settlement screen draws Return to Foyer as a label under an unlabeled button (UiTheme.Button); clicked where
+        // the label is, RestartToFoyer tells the client (message 131) and both ends go back to the Foyer.
+        [Fact]
+        public void ReturnToFoyerOnTheSettlementScreenAfterATeamWipeTakesBothPlayersToTheFoyer() {
+            game.StartRun();
+            HealthHaver health = game.Player.healthHaver;
+            bool vulnerable = health.IsVulnerable;
+            float current = health.GetCurrentHealth();
+            Assert.True(game.RunUntil(() => ((string)game.Call("CoopSlotSummary")).StartsWith("0:upalive,1:upalive,"), 10000), (string)game.Call("CoopSlotSummary"));
+            try {
+                Process.Start("kill", "-STOP " + game.Client.Pid).WaitForExit();
+                try {
+                    Assert.True(game.RunUntil(() => ((string)game.Call("CoopSlotSummary")).StartsWith("0:upalive,1:-"), 15000), (string)game.Call("CoopSlotSummary"));
+                    health.ForceSetCurrentHealth(0f);
+                    health.Die(Vector2.down);
+                    Assert.True(game.RunUntilLog(5000, "Team wipe entered multiplayer settlement."), game.LogText);
+                } finally {
+                    Process.Start("kill", "-CONT " + game.Client.Pid).WaitForExit();
+                }
+                // The client comes back into the settlement; once it is final the host can return.
+                Assert.True(game.RunUntil(() => game.Client.LogText.Contains("Final settlement received"), 30000), game.Client.LogText);
+                Assert.True(game.RunUntil(() => (bool)game.Field("settlementFinalized") && GUI.DrawnLabels.Contains("Return to Foyer"), 10000), string.Join(" | ", GUI.DrawnLabels));
+                int mark = game.LogText.Length;
+                game.Click("Return to Foyer");
+                Assert.True(game.RunUntilLog(5000, "Host requested a coordinated return to the foyer."), game.LogText);
+                Assert.True(game.RunUntil(() => GameManager.Instance.IsFoyer, 10000));
+                Assert.True(game.RunUntil(() => game.Client.LogText.Contains("Returned to the foyer after the run; the session stays connected."), 10000), game.Client.LogText);
+                // Both are in the Foyer, in the same session, for the host's gate.
+                Assert.True(game.RunUntil(() => game.LogText.Substring(mark).Split('\n').Any(line => line.Contains("Foyer gate refused:") && line.Contains("foyer=3 members=3")), 10000), game.LogText.Substring(mark));
+            } finally {
+                // The next run's player is whole again (the stand-in's IsDead is a plain flag).
+                health.IsDead = false;
+                health.IsVulnerable = vulnerable;
+                health.ForceSetCurrentHealth(current);
             }
         }
     }

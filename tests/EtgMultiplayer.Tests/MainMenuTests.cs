@@ -19,9 +19,6 @@ namespace EtgMultiplayer.Tests {
                 client.Env["ETGM_STEAM_DIR"] = Path.Combine(host.Folder, "steam");
                 client.Env["ETGM_STEAM_ID"] = "76561190000000002";
                 client.Env["ETGM_STEAM_NAME"] = "Bob";
-                // The third player has no Steam room to browse: its address box reaches the host on the configured port.
-                Directory.CreateDirectory(Path.Combine(lan.Folder, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(lan.Folder, "BepInEx", "config", "com.local.etg.multiplayer.cfg"), "[Network]\nRemotePort = " + hostPort + "\n");
                 host.Start("--title", "-etgm-steam-backend", "p2p", "-etgm-listen", hostPort.ToString(), "--seconds", "150");
                 client.Start("--title", "-etgm-steam-backend", "p2p", "-etgm-listen", HostRun.FreeUdpPort().ToString(), "--seconds", "150");
                 lan.Start("--title", "-etgm-listen", HostRun.FreeUdpPort().ToString(), "--seconds", "150");
@@ -46,11 +43,15 @@ namespace EtgMultiplayer.Tests {
                 client.Send("dfclick EtgmBrowserJoin");
                 Assert.True(client.WaitForLog(30000, "Host assigned us slot 1"), client.LogText);
 
-                // The third joins by IP from the panel's JOIN BY ID / IP page.
+                // The third has no Steam room to browse: it types the host's address and port into the address box of
+                // the panel's JOIN BY ID / IP page (the click selects the box's text, the typing replaces it).
                 Assert.True(Shows(lan, 60000, "XboxLiveButton=MULTIPLAYER"), lan.Output);
                 lan.Send("dfclick MULTIPLAYER");
                 lan.Send("dfclick JOIN BY ID / IP");
                 Assert.True(Shows(lan, 20000, "EtgmHostAddress=127.0.0.1", "EtgmConnect=CONNECT"), lan.Output);
+                lan.Send("dfclick EtgmHostAddress");
+                lan.Send("type 127.0.0.1:" + hostPort);
+                Assert.True(Shows(lan, 20000, "EtgmHostAddress=127.0.0.1:" + hostPort + " |"), lan.Output);
                 lan.Send("dfclick EtgmConnect");
                 Assert.True(lan.WaitForLog(30000, "Connecting to 127.0.0.1:" + hostPort + " over udp"), lan.LogText);
                 Assert.True(lan.WaitForLog(30000, "Host assigned us slot 2"), lan.LogText);

@@ -343,6 +343,30 @@ namespace EtgMultiplayer.Tests {
         }
     }
 
+    // Job 9, the T phrase wheel (P.354) in a run, typed on the client host program as a user does: holding T opens the
+    // wheel, the mouse moved onto a phrase selects it, releasing T sends it; the host shows the client's phrase.
+    [Collection("InProcessGame")]
+    public class ScreensApiDiagnosticsTestsPhraseWheel {
+        private readonly InProcessGame game;
+
+        public ScreensApiDiagnosticsTestsPhraseWheel(InProcessGame game) { this.game = game; }
+
+        [Fact]
+        public void AClientHoldingTPointsAtAPhraseAndTheHostShowsIt() {
+            game.StartRun();
+            HostRun client = game.Client;
+            Assert.DoesNotContain("Need a key", GUI.DrawnLabels);
+            client.Send("keydown T");
+            try {
+                LeaveAndDownedTests.WaitForDrawn(client, "Need a key");
+                client.Send("mouse Need a key");
+            } finally {
+                client.Send("keyup T");
+            }
+            Assert.True(game.RunUntil(() => GUI.DrawnLabels.Contains("Need a key"), 10000), string.Join(" | ", GUI.DrawnLabels));
+        }
+    }
+
     // Job 9: Options -> Controls. The native options menu's keyboard tab gets the mod's five key rows; a click on
     // the panel row arms a rebind and the next key becomes the panel key.
     [Collection("InProcessGame")]

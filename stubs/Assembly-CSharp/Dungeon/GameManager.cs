@@ -158,7 +158,13 @@ public class GameManager : BraveBehaviour
     public void DelayedLoadNextLevel(float delay) { }
     public void DelayedLoadCustomLevel(float delay, string customLevel) { }
     public void DelayedLoadBossrushFloor(float delay) { }
-    public void QuickRestart(QuickRestartOptions options = default(QuickRestartOptions)) { }
+    // A quick restart: the floor list's TargetQuickRestartLevel (0, its first, is the Foyer; none set, the first floor
+    // after it) loads as a level load does.
+    public void QuickRestart(QuickRestartOptions options = default(QuickRestartOptions))
+    {
+        nextLevelIndex = TargetQuickRestartLevel >= 0 ? TargetQuickRestartLevel : 1;
+        LoadNextLevel();
+    }
     public void DelayedQuickRestart(float delay, QuickRestartOptions options = default(QuickRestartOptions)) { }
     public void DoGameOver(string gameOverSource = "") { }
     public void InitializeForRunWithSeed(int seed) { IsSeeded = true; CurrentRunSeed = seed; }
@@ -193,8 +199,8 @@ public class GameManager : BraveBehaviour
     private static int GetHashByComputerID() { return 0; }
 
     // The level's scene: its dungeon replaces the last one and generates (each room's cells naming it), with the
-    // floor's music controller; the players start in its entrance room, the floor is reached, and the load ends a
-    // frame later.
+    // floor's music controller; the players start in its entrance room, the floor is reached (the Foyer, when it is
+    // the floor list's first), and the load ends a frame later.
     private IEnumerator LoadNextLevelAsync_CR(GameLevelDefinition gld)
     {
         yield return null;
@@ -218,7 +224,7 @@ public class GameManager : BraveBehaviour
             player.CurrentRoom = room;
         }
         m_lastLoadedLevelDefinition = gld;
-        IsFoyer = false;
+        IsFoyer = gld == dungeonFloors[0];
         Dungeon.FloorReached();
         yield return null;
         IsLoadingLevel = false;
