@@ -486,7 +486,7 @@ namespace EtgMultiplayer
                     SendResult result;
                     try { result = send(peers[peer], flight.Packet); }
                     catch { DropFlight(selected, peer); AbortedFlights++; throw; }
-                    if (result == SendResult.Sent)
+                    if (result == SendResult.Accepted)
                     {
                         AcceptedDatagrams++;
                         AcceptedBytes += flight.Packet.Length;

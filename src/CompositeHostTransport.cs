@@ -200,7 +200,7 @@ namespace EtgMultiplayer
                     entries[i].Result = IsBackendAlive(udpBackend)
                         ? udpBackend.TrySend(peer, entries[i].Policy, entries[i].Buffer,
                             entries[i].Offset, entries[i].Count)
-                        : SendResult.Failed;
+                        : SendResult.Fatal;
                 }
                 else if (origin == PeerTransportOrigin.Steam)
                 {

@@ -20,5 +20,5 @@ namespace EtgMultiplayer
     /// None = 0 is what a default-initialized field holds.
     /// </summary>
     internal enum NpcTradeClaim : byte { None = 0, Committed = 1, Acknowledged = 2 }
-    internal enum NpcTradeLocalClaim : byte { None = 0, Prepared = 1, Applied = 2 }
+    internal enum NpcTradeLocalClaim : byte { None = 0, Prepared = 1, Applied = 2, Acknowledged = 3 }
 }

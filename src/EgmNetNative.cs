@@ -24,7 +24,8 @@ namespace EtgMultiplayer
         EGMT_ERR_CONTEXT_NOT_OPEN = -12,
         EGMT_ERR_IDENTITY_MISMATCH = -13,
         EGMT_ERR_CONNECTION_MISMATCH = -14,
-        EGMT_ERR_TOKEN_EXHAUSTED = -15
+        EGMT_ERR_TOKEN_EXHAUSTED = -15,
+        OK = EGMT_OK
     }
 
     /// <summary>

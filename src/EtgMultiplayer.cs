@@ -20,7 +20,9 @@ namespace EtgMultiplayer
         Executing = 2,
         Paid = 3,
         Cancelled = 4,
-        Uncertain = 5
+        Uncertain = 5,
+        Rejected = 6,
+        None = Waiting
     }
     /// <summary>
     /// None = 0 marks the absence of a stage (a refused report); the stages start at 1, so a
@@ -273,7 +275,8 @@ namespace EtgMultiplayer
         AwaitingRelease,
         AwaitingApplication,
         Indeterminate,
-        Retired
+        Retired,
+        Current = Stable
     }
     internal struct RatBossRoomFrame
     {
@@ -336,7 +339,13 @@ namespace EtgMultiplayer
         WouldBlock,
         NotConnected,
         InvalidPacket,
-        NotAttempted
+        NotAttempted,
+        // Other names the callers give the same results.
+        Accepted = Sent,
+        Ok = Sent,
+        Submitted = Sent,
+        Fatal = Failed,
+        PeerMissing = NotConnected
     }
     /// <summary>
     /// Members have implicit values taken from declaration order, with Money = 0. Inserting or
@@ -355,7 +364,12 @@ namespace EtgMultiplayer
         SpawnChest,
         SpecificItem,
         Companion,
-        Bloodthirst
+        Bloodthirst,
+        Item,
+        Shrine,
+        AmmoPercent = AmmoPercentage,
+        ReduceCurse = CleanseCurse,
+        Keys = Key
     }
     /// <summary>
     /// Values are implicit and follow declaration order, as in ShrineBenefitKind. Append new
@@ -424,7 +438,8 @@ namespace EtgMultiplayer
         Challenge,
         FallenAngel,
         AlternateGun,
-        Beholster
+        Beholster,
+        Unsupported
     }
     public struct ShrineMarkers
     {
@@ -496,7 +511,12 @@ namespace EtgMultiplayer
         OutcomeRequest,
         OutcomeRelay,
         Cancel,
-        Failure
+        Failure,
+        Request = Consumption,
+        Reservation = Consumption,
+        SettleSuccess = OutcomeRequest,
+        SettleShortfall = Cancel,
+        SettleFailure = Failure
     }
     public struct ShrineUseRequest
     {
@@ -527,7 +547,8 @@ namespace EtgMultiplayer
         Rejected,
         Reserved,
         Failed,
-        Recipe
+        Recipe,
+        Accepted = Granted
     }
     internal struct SourceClockTraceRow
     {
@@ -613,7 +634,9 @@ namespace EtgMultiplayer
         Playing,
         Suspended,
         Reconnecting,
-        Leaving
+        Leaving,
+        Failed,
+        None = Unavailable
     }
     internal struct SteamPeerEvent
     {
@@ -643,7 +666,11 @@ namespace EtgMultiplayer
     {
         Unselected,
         Public,
-        Friends
+        Friends,
+        Unset = Unselected,
+        None = Unselected,
+        Unknown = Unselected,
+        FriendsOnly = Friends
     }
     public struct SteamRosterMember
     {
@@ -768,7 +795,8 @@ namespace EtgMultiplayer
         Listening,
         Connected,
         Failed,
-        Connecting
+        Connecting,
+        Inactive = Closed
     }
     internal enum UiButtonKind
     {

@@ -216,8 +216,8 @@ namespace EtgMultiplayer
         public uint Sequence;
     }
 
-    public enum DisconnectReason { LocalClose, RemoteClose, Timeout, ProtocolError }
-    public enum DeliveryKind { Unreliable, UnreliableNoDelay, Reliable, ReliableNoNagle }
+    public enum DisconnectReason { LocalClose, RemoteClose, Timeout, ProtocolError, TransportRecovery, Left = RemoteClose, Disconnected = LocalClose }
+    public enum DeliveryKind { Unreliable, UnreliableNoDelay, Reliable, ReliableNoNagle, Ordered = Reliable, Realtime = UnreliableNoDelay, ReliableOrdered = Reliable, UnreliableOrdered = Unreliable }
 
     internal enum CompatCustomFloorRejectReason : byte {
         None = 0, MalformedPacket = 1, InvalidFlagsOrRoute = 2,
@@ -268,7 +268,10 @@ namespace EtgMultiplayer
         ParticipantFade = 13,
         ParticipantRestore = 14,
         Acknowledgement = 15,
-        CreepyEye = 16
+        CreepyEye = 16,
+        Progress = ChestState,
+        ParticipantPosition = ChestState,
+        ChestCollectionStateCapped = ParticipantRestore
     }
 
     /// <summary>
@@ -285,7 +288,8 @@ namespace EtgMultiplayer
         Locked = 0x10,
         PreventFuse = 0x20,
         Invulnerable = 0x40,
-        InTarget = 0x80
+        InTarget = 0x80,
+        Present = InTarget
     }
 
     [Flags]
@@ -295,7 +299,12 @@ namespace EtgMultiplayer
         InTarget = 0x01,
         Shrink = 0x02,
         CameraHeld = 0x04,
-        Entered = 0x08
+        Entered = 0x08,
+        EnteredTarget = Entered,
+        Established = Entered,
+        LocalOccupied = InTarget,
+        Body = InTarget,
+        Shrinking = Shrink
     }
 
     public struct DrillRoomEvent
@@ -376,7 +385,8 @@ namespace EtgMultiplayer
 
     internal enum BelloShopState : byte
     {
-        Default, GunDrawn, Hostile, PreTeleportAway, TeleportAway, Gone, RefuseService
+        Default, GunDrawn, Hostile, PreTeleportAway, TeleportAway, Gone, RefuseService,
+        Idle = Default, FinalStealPause = PreTeleportAway
     }
 
     internal struct BelloFiringFact

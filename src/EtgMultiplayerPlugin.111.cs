@@ -577,10 +577,10 @@ namespace EtgMultiplayer
             StringBuilder sb = new StringBuilder("rxCumulative=[dispatch=")
                 .Append(floorTransitionGates[(int)FloorPacketTraceGate.Dispatch])
                 .Append(",poseRoute=").Append(floorTransitionGates[(int)FloorPacketTraceGate.PoseRoute])
-                .Append(",rejectEpoch=").Append(floorTransitionGates[(int)FloorPacketTraceGate.Epoch])
-                .Append(",rejectWire=").Append(floorTransitionGates[(int)FloorPacketTraceGate.Wire])
-                .Append(",rejectFloor=").Append(floorTransitionGates[(int)FloorPacketTraceGate.Floor])
-                .Append(",rejectSource=").Append(floorTransitionGates[(int)FloorPacketTraceGate.Source])
+                .Append(",rejectEpoch=").Append(floorTransitionGates[(int)FloorPacketTraceGate.RejectEpoch])
+                .Append(",rejectWire=").Append(floorTransitionGates[(int)FloorPacketTraceGate.RejectWire])
+                .Append(",rejectFloor=").Append(floorTransitionGates[(int)FloorPacketTraceGate.RejectFloor])
+                .Append(",rejectSource=").Append(floorTransitionGates[(int)FloorPacketTraceGate.RejectSource])
                 .Append("] dispatchTypes=[");
             int emittedTypes = 0;
             int omittedTypes = 0;

@@ -511,7 +511,7 @@ namespace EtgMultiplayer
                 kickableKickAudioSendAttempts += current.count;
                 SendResult result = TrySendWorldPacketToPeer(current.packet,
                     target);
-                if (result == SendResult.Sent ||
+                if (result == SendResult.Ok ||
                     result == SendResult.BufferConsumed)
                 {
                     kickableKickAudioSent += current.count;

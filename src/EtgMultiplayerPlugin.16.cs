@@ -117,7 +117,7 @@ namespace EtgMultiplayer
             if (p == null || !p.sessionStarted || !p.hosting || p.IsClient) return;
             BelloBinding b = p.BindBello(__instance); if (b == null) return;
             BelloShopState state = ReadBelloState(__instance);
-            if (state == BelloShopState.Default || state == BelloShopState.GunDrawn)
+            if (state == BelloShopState.Idle || state == BelloShopState.GunDrawn)
             {
                 foreach (var entry in p.remotePlayers)
                 {
@@ -207,8 +207,8 @@ namespace EtgMultiplayer
                 if (b == null || b.Id != fact.Shop) continue;
                 BelloShopState state = ReadBelloState(s);
                 // Stops at the matching shop whether or not it fires. A reaction starts only from
-                // Default or GunDrawn.
-                if (!IsRemoteTargetEligible(connection.assignedSlot, connection) || (state != BelloShopState.Default && state != BelloShopState.GunDrawn)) return;
+                // Idle or GunDrawn.
+                if (!IsRemoteTargetEligible(connection.assignedSlot, connection) || (state != BelloShopState.Idle && state != BelloShopState.GunDrawn)) return;
                 belloPlayerFiredMethod.Invoke(s, null); return;
             }
         }
@@ -327,7 +327,7 @@ namespace EtgMultiplayer
             // AppliedSequence is recorded before the early return, so a skipped frame is not
             // retried on every tick.
             BaseShopController shop = binding.Shop; BelloShopState state = ReadBelloState(shop); binding.AppliedSequence=frame.Sequence;
-            if (!binding.PresentationOwned && state>=BelloShopState.PreTeleportAway && frame.State<=state) return; // old absorption frame
+            if (!binding.PresentationOwned && state>=BelloShopState.FinalStealPause && frame.State<=state) return; // old absorption frame
             int oldHit = (int)belloHitCountField.GetValue(shop);
             if (frame.HitCount>=1 && oldHit<1) shop.shopkeepFSM.SendEvent("betrayalWarning");
             if (frame.HitCount>=2 && oldHit<2) shop.shopkeepFSM.SendEvent("betrayal");

@@ -566,9 +566,9 @@ namespace EtgMultiplayer
                         && target.sentVersion != send.Sequence)
                     {
                         var result = TrySendTo(send.Packet, target.handle);
-                        // Sent and BufferConsumed count as delivered. Any other result leaves
+                        // Submitted and BufferConsumed count as delivered. Any other result leaves
                         // sentVersion unchanged, so the same packet is retried next tick.
-                        if (result == SendResult.Sent
+                        if (result == SendResult.Submitted
                             || result == SendResult.BufferConsumed)
                             target.sentVersion = send.Sequence;
                         else completed = false;

@@ -227,10 +227,11 @@ namespace EtgMultiplayer
 					networkSteamStatus.Text = MenuText("Create cancelled.", "已取消创建。");
 					return;
 				}
-				// Any other request still in progress blocks a new one. Only Idle (where a failed
-				// request also ends) may start a lobby.
+				// Any other request still in progress blocks a new one. Only Idle or Failed may
+				// start a lobby.
 				if (steamLobby != null &&
-					steamLobby.Phase != SteamLobbyPhase.Idle)
+					steamLobby.Phase != SteamLobbyPhase.Idle &&
+					steamLobby.Phase != SteamLobbyPhase.Failed)
 				{
 					networkSteamStatus.Text = MenuText("Please wait for the current Steam request.", "请等待当前 Steam 请求结束。");
 					return;
@@ -413,7 +414,7 @@ namespace EtgMultiplayer
 		}
 		private void TickAddressClipboardShortcuts()
 		{
-			if (networkMenuView == NetworkMenuView.Closed)
+			if (networkMenuView == NetworkMenuView.None)
 			{
 				return;
 			}

@@ -269,7 +269,7 @@ namespace EtgMultiplayer
             if (networkMenuView != NetworkMenuView.SteamCreate || networkSteamCreateButton == null)
                 return;
             bool creating = steamLobby != null && steamLobby.Phase == SteamLobbyPhase.CreatingLobby;
-            networkSteamCreateButton.IsEnabled = !creating && steamRoomVisibility != SteamRoomVisibility.Unselected && SteamRoomText.Clean(networkSteamRoomNameInput.Text, 64).Length > 0;
+            networkSteamCreateButton.IsEnabled = !creating && steamRoomVisibility != SteamRoomVisibility.Unset && SteamRoomText.Clean(networkSteamRoomNameInput.Text, 64).Length > 0;
             networkSteamCreateButton.Text = creating ? MenuText("CREATING", "创建中...") : MenuText("CREATE ROOM", "创建房间");
             if (creating) networkSteamStatus.Text = MenuText("CREATING ROOM...", "正在创建房间…");
             else if (steamLobby != null && !steamLobby.SteamEntryAvailable) networkSteamStatus.Text = SteamAvailabilityDetail();
@@ -356,7 +356,7 @@ namespace EtgMultiplayer
             if (steamLobby != null && steamLobby.SteamEntryAvailable && steamLobby.Phase == SteamLobbyPhase.Idle && !string.IsNullOrEmpty(OwnSteamId()) && LocalContentFingerprint() != 0u)
             {
                 // An unset visibility defaults to friends-only.
-                SteamRoomVisibility visibility = steamRoomVisibility == SteamRoomVisibility.Unselected ? SteamRoomVisibility.Friends : steamRoomVisibility;
+                SteamRoomVisibility visibility = steamRoomVisibility == SteamRoomVisibility.Unset ? SteamRoomVisibility.Friends : steamRoomVisibility;
                 string title = networkSteamRoomNameInput != null && SteamRoomText.Clean(networkSteamRoomNameInput.Text, 64).Length > 0 ? networkSteamRoomNameInput.Text : MenuText("My Room", "我的联机房间");
                 if (BeginSteamHostLobby(title, visibility)) { if (networkMenuStatus != null) networkMenuStatus.Text = MenuText("Opening Steam + LAN room...", "正在创建 Steam + 局域网房间..."); return; }
             }

@@ -289,9 +289,9 @@ namespace EtgMultiplayer
 		bool UseUdpTransport()
 		{
 			if (udpTransport == null) return false;
-			// UDP is refused while a Steam lobby is in any phase other than Idle or Unavailable.
+			// UDP is refused while a Steam lobby is in any phase other than Idle or None.
 			if (steamLobby != null && steamLobby.Phase != SteamLobbyPhase.Idle
-				&& steamLobby.Phase != SteamLobbyPhase.Unavailable) return false;
+				&& steamLobby.Phase != SteamLobbyPhase.None) return false;
 			if (activeTransportKind == TransportKind.Udp && (object)activeTransport == (object)udpTransport) return true;
 			if (sessionStarted || hosting || HasManualPeer)
 			{

@@ -404,7 +404,7 @@ namespace EtgMultiplayer
                     if (lastSocketPacket != null) { lastSocketPacket.Release(); lastSocketPacket = null; }
                     double now = profileClock.Elapsed.TotalSeconds;
                     if (now > pumpHardDeadline) { CountReceiveHardStop(); break; }
-                    bool canReceive = !socketQueueDrained && activeTransport != null && (activeTransport.State != TransportState.Closed && activeTransport.State != TransportState.Failed);
+                    bool canReceive = !socketQueueDrained && activeTransport != null && (activeTransport.State != TransportState.Inactive && activeTransport.State != TransportState.Failed);
                     int receiveSize = canReceive ? activeTransport.MaxDatagramBytes : 0;
                     // Fresh reads need room for a maximum-size datagram, not just the next one. If
                     // MaxDatagramBytes were 1200, reads stop once more than 2,095,952 of the

@@ -494,7 +494,7 @@ namespace EtgMultiplayer
             policy.Channel = ChannelIdOf(pkt);
             // Delivery follows the Steam reliability of the channel.
             policy.Delivery = SteamTransportPolicy.ReliabilityFor(policy.Channel) ==
-                              SteamReliability.Reliable ? DeliveryKind.ReliableNoNagle : DeliveryKind.UnreliableNoDelay;
+                              SteamReliability.Reliable ? DeliveryKind.Ordered : DeliveryKind.Realtime;
             return policy;
         }
 

@@ -59,12 +59,12 @@ namespace EtgMultiplayer
 
         /// <summary>
         /// A recipient-side trade may exist without a host reservation only if it has no result, no
-        /// proposed result, no claim, and every payment is Waiting or Cancelled.
+        /// proposed result, no claim, and every payment is None or Cancelled.
         /// </summary>
         private static bool HarmlessUnreservedNpcTrade(NpcTrade trade) {
             if (trade.result != null || trade.proposedResult != null || trade.claim != NpcTradeClaim.None) return false;
             foreach (NpcTradePayment payment in trade.payments)
-                if (payment.local != NpcTradeLocalPayment.Waiting && payment.local != NpcTradeLocalPayment.Cancelled) return false;
+                if (payment.local != NpcTradeLocalPayment.None && payment.local != NpcTradeLocalPayment.Cancelled) return false;
             return true;
         }
 
@@ -85,9 +85,9 @@ namespace EtgMultiplayer
                     foreach (NpcTradePayment localPayment in local.payments) {
                         NpcTradePayment hostPayment = hostTrade.Payment(localPayment.id);
                         // The payment must agree with the host when the host knows it, when it is
-                        // locally authorized, or when its local state is neither Waiting nor
+                        // locally authorized, or when its local state is neither None nor
                         // Cancelled. The && groups tighter than ||.
-                        if (hostPayment != null || localPayment.authorized || localPayment.local != NpcTradeLocalPayment.Waiting &&
+                        if (hostPayment != null || localPayment.authorized || localPayment.local != NpcTradeLocalPayment.None &&
                             localPayment.local != NpcTradeLocalPayment.Cancelled)
                             RequireRecovery(hostPayment != null && hostPayment.inventoryIndex == localPayment.inventoryIndex &&
                                 NpcTradeCodec.Same(hostPayment.equipment, localPayment.equipment),
@@ -264,11 +264,11 @@ namespace EtgMultiplayer
             List<NpcContribution> records = new List<NpcContribution>();
             foreach (NpcContribution original in npcContributions) {
                 NpcContribution copy = CopyNpcContribution(original);
-                // Only unbound (Prepared) records carry an inventory index, re-derived from the live
+                // Only unbound (Absent) records carry an inventory index, re-derived from the live
                 // inventory. If it no longer points at the same gun, the record becomes Uncertain
                 // with index -1. This matches the rule checked by
                 // ValidateNpcContributionInventory.
-                if (copy.debit == NpcDebitEvidence.Prepared && original.payment != null) {
+                if (copy.debit == NpcDebitEvidence.Absent && original.payment != null) {
                     NpcGunPayment payment = original.payment;
                     copy.inventoryIndex = payment.inventory.AllGuns.IndexOf(payment.gun);
                     if (!NpcGunPaymentCurrent(payment) || copy.inventoryIndex < 0 || copy.inventoryIndex >= inventory.guns.Count ||
@@ -398,9 +398,9 @@ namespace EtgMultiplayer
             using (MemoryStream ignored = new MemoryStream()) WriteNpcContributions(new BinaryWriter(ignored), records);
             foreach (NpcContribution record in records) {
                 RequireRecovery(record.participant == identity, "NPC contribution belongs to another participant.");
-                // Only Prepared records reference the saved inventory, and the referenced gun must
+                // Only Absent records reference the saved inventory, and the referenced gun must
                 // match byte for byte. All others must have index -1.
-                if (record.debit == NpcDebitEvidence.Prepared) {
+                if (record.debit == NpcDebitEvidence.Absent) {
                     RequireRecovery(record.inventoryIndex >= 0 && record.inventoryIndex < inventory.guns.Count &&
                         SameNpcEquipment(record.equipment, inventory.guns[record.inventoryIndex]),
                         "Prepared NPC contribution does not match the saved inventory.");
@@ -419,14 +419,14 @@ namespace EtgMultiplayer
         }
 
         /// <summary>
-        /// After a restore, a debit that was still Prepared cannot be confirmed, so it becomes
+        /// After a restore, a debit that was still Absent cannot be confirmed, so it becomes
         /// Uncertain and no record keeps an inventory index.
         /// </summary>
         private static List<NpcContribution> PrepareNpcContributionRecords(List<NpcContribution> records) {
             List<NpcContribution> restored = new List<NpcContribution>();
             foreach (NpcContribution original in records) {
                 NpcContribution copy = CopyNpcContribution(original);
-                if (copy.debit == NpcDebitEvidence.Prepared) copy.debit = NpcDebitEvidence.Uncertain;
+                if (copy.debit == NpcDebitEvidence.Absent) copy.debit = NpcDebitEvidence.Uncertain;
                 copy.inventoryIndex = -1;
                 restored.Add(copy);
             }

@@ -376,10 +376,10 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 }
             }
         }
-        // Reward evidence only moves forward. None may become anything, Uncertain stays
+        // Reward evidence only moves forward. Unknown may become anything, Uncertain stays
         // Uncertain, and Returned may only stay Returned or become Uncertain. A rewardId of zero
-        // or more locks both rewardId and requestedId. Once debit is not Prepared, the successor
-        // may not go back to Prepared.
+        // or more locks both rewardId and requestedId. Once debit is not Unknown, the successor
+        // may not go back to Prepared (Unknown).
         foreach (NpcContribution existing in previous.records)
         {
             NpcContribution updated = next.records.Find(item => item.id == existing.id);
@@ -389,10 +389,10 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 (existing.operation == Guid.Empty || updated.operation == existing.operation) &&
                 (existing.rewardId < 0 || updated.rewardId == existing.rewardId && updated.requestedId == existing.requestedId) &&
                 (existing.rewardEquipment == null || updated.rewardEquipment != null && SameNpcEquipment(updated.rewardEquipment, existing.rewardEquipment)) &&
-                (existing.rewardEvidence == NpcRewardEvidence.None || updated.rewardEvidence != NpcRewardEvidence.None) &&
+                (existing.rewardEvidence == NpcRewardEvidence.Unknown || updated.rewardEvidence != NpcRewardEvidence.Unknown) &&
                 (existing.rewardEvidence != NpcRewardEvidence.Uncertain || updated.rewardEvidence == NpcRewardEvidence.Uncertain) &&
                 (existing.rewardEvidence != NpcRewardEvidence.Returned || updated.rewardEvidence == NpcRewardEvidence.Returned || updated.rewardEvidence == NpcRewardEvidence.Uncertain) &&
-                (existing.debit == NpcDebitEvidence.Prepared || updated.debit != NpcDebitEvidence.Prepared),
+                (existing.debit == NpcDebitEvidence.Unknown || updated.debit != NpcDebitEvidence.Prepared),
                 "NPC host journal would lose existing evidence; preserved.");
         }
     }

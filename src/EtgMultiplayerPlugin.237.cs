@@ -378,7 +378,7 @@ namespace EtgMultiplayer
             // Cancelling cannot show whether the gun was actually taken.
             foreach (var record in npcContributions)
             {
-                if (record.id == persisted.id && record.debit == NpcDebitEvidence.Prepared)
+                if (record.id == persisted.id && record.debit == NpcDebitEvidence.None)
                 {
                     record.debit = NpcDebitEvidence.Uncertain;
                 }

@@ -129,9 +129,9 @@ namespace EtgMultiplayer {
                     SendResult result = pending.Wrapped
                         ? TrySendTo(pending.Packet, target.Handle)
                         : TrySendWorldPacketToPeer(pending.Packet, target.Handle);
-                    // Sent and BufferConsumed both count as done. Any other result retries
+                    // Sent, BufferConsumed and PeerMissing count as done. Any other result retries
                     // after 0.15 s and blocks this peer for the rest of the tick.
-                    if (result == SendResult.Sent || result == SendResult.BufferConsumed)
+                    if (result == SendResult.Sent || result == SendResult.BufferConsumed || result == SendResult.PeerMissing)
                         target.Accepted = true;
                     else { rageFaceBlockedPeers.Add(target.Handle); pending.NextAttempt = Time.unscaledTime + 0.15f; complete = false; }
                 }

@@ -556,7 +556,7 @@ namespace EtgMultiplayer
             // A repeat of the in-flight request (same lease, requester and delivery sequence) with
             // identical key and payload hash re-sends the pending grant instead of arbitrating
             // again. If key or payload differ, it falls through to the checks below.
-            if (entry.inProgress != null && entry.authority.Phase != ProjectileReflectionPhase.Stable &&
+            if (entry.inProgress != null && entry.authority.Phase != ProjectileReflectionPhase.Current &&
                 entry.inProgress.ExpectedLease.Equals(request.ExpectedLease) &&
                 entry.inProgress.Requester.Equals(request.Requester) &&
                 entry.inProgress.DeliverySequence == request.DeliverySequence)
@@ -569,7 +569,7 @@ namespace EtgMultiplayer
             if (entry.authority.CurrentLease.Version != request.ExpectedLease.Version ||
                 entry.epoch != sessionEpoch || entry.binding != LocalOriginBinding())
             { hostReflectionRequestStale++; return false; }
-            if (entry.authority.Phase != ProjectileReflectionPhase.Stable) { hostReflectionRequestDuplicate++; return false; }
+            if (entry.authority.Phase != ProjectileReflectionPhase.Current) { hostReflectionRequestDuplicate++; return false; }
             ProjectileReflectionInvocation invocation;
             // The invocation must name the requesting peer's own player as new owner, so a client
             // can only ask for a reflection to itself.

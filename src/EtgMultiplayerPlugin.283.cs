@@ -98,9 +98,9 @@ namespace EtgMultiplayer
                 uint lease;
                 ClientReflectionProjection classification =
                     ClassifyClientReflectionProjection(p, out lease);
-                // A projectile never seen as a replica reflects natively outside replay. During
-                // replay its tail is skipped.
-                if (classification == ClientReflectionProjection.NotProjection)
+                // An observed projectile reflects natively outside replay. During replay its tail
+                // is skipped.
+                if (classification == ClientReflectionProjection.Observed)
                 {
                     if (clientReflectionReplaying == null)
                         return true;

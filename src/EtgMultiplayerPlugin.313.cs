@@ -564,9 +564,9 @@ namespace EtgMultiplayer {
 		}
 		private void CloseHostPeer(PeerHandle handle, string reason) {
 			if (activeTransport == null) return;
-			DisconnectReason disposal = reason == "left" ? DisconnectReason.RemoteClose
-				: reason == "reliable-overflow" ? DisconnectReason.ProtocolError
-				: DisconnectReason.LocalClose;
+			DisconnectReason disposal = reason == "left" ? DisconnectReason.Left
+				: reason == "reliable-overflow" ? DisconnectReason.TransportRecovery
+				: DisconnectReason.Disconnected;
 			activeTransport.Close(handle, disposal);
 		}
 		// MSG_LEAVE is an explicit departure from the transport-agnostic connection, not a signed

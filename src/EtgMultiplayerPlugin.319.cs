@@ -577,7 +577,7 @@ namespace EtgMultiplayer
           if (!ShrineLeaseCurrent(pending.lease) ||
                   !ShrineRules.ReadUse(pending.packet, BlankCapabilitySlots, out use)) return;
           ShrineUseKind adapterKind =
-              use.decision == 1u ? ShrineUseKind.Consumption :
+              use.decision == 1u ? ShrineUseKind.Reservation :
                   use.decision == 2u ? ShrineUseKind.OutcomeRequest :
                   use.decision == 16u ? ShrineUseKind.Cancel :
                   ShrineUseKind.Failure;
@@ -600,8 +600,8 @@ namespace EtgMultiplayer
           // Only a new reservation looks the shrine up by id. Every other request reuses the
           // shrine stored with the transaction, or none.
           Component shrine = existing ? authority.shrine :
-              (adapterKind == ShrineUseKind.Consumption ? FindShrine(use.shrineId) : null);
-          ShrineKind resolved = shrine != null ? ShrineRules.Classify(ShrineMarkersOf(shrine)) : ShrineKind.Unknown;
+              (adapterKind == ShrineUseKind.Reservation ? FindShrine(use.shrineId) : null);
+          ShrineKind resolved = shrine != null ? ShrineRules.Classify(ShrineMarkersOf(shrine)) : ShrineKind.Unsupported;
           ShrineRule rule = ShrineRules.RuleOf(resolved);
           bool repeatRoll = (use.flags & 16) != 0;
           ShrineUseRequest request = MakeShrineReservation(shrine, resolved, use.shrineId,
@@ -634,7 +634,7 @@ namespace EtgMultiplayer
                   return;
           }
           // Only a reservation or a cancel may open a new transaction.
-          if (!existing && adapterKind != ShrineUseKind.Consumption && adapterKind != ShrineUseKind.Cancel)
+          if (!existing && adapterKind != ShrineUseKind.Reservation && adapterKind != ShrineUseKind.Cancel)
               return;
           // New transactions stop at 4096. Only reserved ones are stored, so rejections do not
           // fill the table.
@@ -650,7 +650,7 @@ namespace EtgMultiplayer
               if (decision.verdict == ShrineVerdict.Reserved)
                   shrineTransactions.Add(transactionKey, authority);
           }
-          if (decision.verdict == ShrineVerdict.Reserved && adapterKind == ShrineUseKind.Consumption &&
+          if (decision.verdict == ShrineVerdict.Reserved && adapterKind == ShrineUseKind.Reservation &&
               !decision.duplicate)
           {
               // The native effect runs only for a fresh, non-duplicate reservation that the host

@@ -131,11 +131,11 @@ namespace EtgMultiplayer
 			if (!ShrineLeaseCurrent(lease)) return;
 			var request = transaction.request;
 			var state = ShrineRules.BuildState(BlankCapabilitySlots, 0, request.shrineId, decision.verdict, request.txn, (byte)request.requesterSlot, decision.stateFlags, request.requesterBinding, decision.donationMask, decision.donationRevision, decision.donationCompletedRevision);
-			if (request.donationSlot != 0 && (byte)decision.verdict == (byte)ShrineVerdict.Granted) beholsterVisualsDirty = true;
+			if (request.donationSlot != 0 && (byte)decision.verdict == (byte)ShrineVerdict.Accepted) beholsterVisualsDirty = true;
 			shrineRequestsAnswered++;
 			// A rejection goes only to the requester and is never retained or repeated. During a
 			// shrine tick it costs one budget unit and is dropped when none is left.
-			if ((byte)decision.verdict != (byte)ShrineVerdict.Granted)
+			if ((byte)decision.verdict != (byte)ShrineVerdict.Accepted)
 			{
 				if (source.IsValid)
 				{
@@ -297,22 +297,22 @@ namespace EtgMultiplayer
 			// A failed state is marked attempted, so it is not retried.
 			if (!state.stateDone) { entry.attempted = true; return false; }
 			var glass = state.shrine as AdvancedShrineController;
-			bool glassFeedback = glass != null && glass.IsGlassShrine && state.verdict == ShrineVerdict.Granted && entry.key.slot != entry.lease.localSlot;
+			bool glassFeedback = glass != null && glass.IsGlassShrine && state.verdict == ShrineVerdict.Accepted && entry.key.slot != entry.lease.localSlot;
 			if (!state.stateFeedbackAttempted)
 			{
 				state.stateFeedbackAttempted = true;
 				if (state.stateDone && ((entry.stateFlags & 128) != 0) && glass != null && glass.IsGlassShrine && glass.ShattersOnUse)
 				{
 					glass.ShatterSpriteDisable.renderer.enabled = false;
-					if (state.verdict == ShrineVerdict.Granted && !glass.ShatterSystem.activeSelf) { glass.ShatterSystem.SetActive(true); glass.ShatterSystem.GetComponent<ParticleSystem>().Play(); }
+					if (state.verdict == ShrineVerdict.Accepted && !glass.ShatterSystem.activeSelf) { glass.ShatterSystem.SetActive(true); glass.ShatterSystem.GetComponent<ParticleSystem>().Play(); }
 				}
 				if (glassFeedback) { AkSoundEngine.PostEvent("Play_OBJ_mirror_shatter_01", glass.gameObject); AkSoundEngine.PostEvent("Play_OBJ_crystal_shatter_01", glass.gameObject); AkSoundEngine.PostEvent("Play_OBJ_shrine_accept_01", glass.gameObject); }
 			}
-			bool ammoFeedback = glass != null && ShrineRules.Classify(ShrineMarkersOf(glass)) == ShrineKind.Ammo && state.verdict == ShrineVerdict.Granted && entry.key.slot != entry.lease.localSlot;
+			bool ammoFeedback = glass != null && ShrineRules.Classify(ShrineMarkersOf(glass)) == ShrineKind.Ammo && state.verdict == ShrineVerdict.Accepted && entry.key.slot != entry.lease.localSlot;
 			if (ammoFeedback && !state.ammoAcceptAttempted) { entry.attempted = state.ammoAcceptAttempted = true; AkSoundEngine.PostEvent("Play_OBJ_shrine_accept_01", glass.gameObject); entry.attempted = false; }
-			ShrineKind reusableFeedbackKind = ShrineRules.Classify(ShrineMarkersOf(glass)); bool reusableShrineFeedback = glass != null && (reusableFeedbackKind == ShrineKind.Peace || reusableFeedbackKind == ShrineKind.YV) && state.verdict == ShrineVerdict.Granted && entry.key.slot != entry.lease.localSlot;
+			ShrineKind reusableFeedbackKind = ShrineRules.Classify(ShrineMarkersOf(glass)); bool reusableShrineFeedback = glass != null && (reusableFeedbackKind == ShrineKind.Peace || reusableFeedbackKind == ShrineKind.YV) && state.verdict == ShrineVerdict.Accepted && entry.key.slot != entry.lease.localSlot;
 			if (reusableShrineFeedback && !state.reusableShrineAcceptAttempted) { entry.attempted = state.reusableShrineAcceptAttempted = true; AkSoundEngine.PostEvent("Play_OBJ_shrine_accept_01", glass.gameObject); entry.attempted = false; }
-			bool standardShrineFeedback = glass != null && (reusableFeedbackKind == ShrineKind.Blood || reusableFeedbackKind == ShrineKind.Cleanse || reusableFeedbackKind == ShrineKind.Junk || reusableFeedbackKind == ShrineKind.FallenAngel) && state.verdict == ShrineVerdict.Granted && entry.key.slot != entry.lease.localSlot;
+			bool standardShrineFeedback = glass != null && (reusableFeedbackKind == ShrineKind.Blood || reusableFeedbackKind == ShrineKind.Cleanse || reusableFeedbackKind == ShrineKind.Junk || reusableFeedbackKind == ShrineKind.FallenAngel) && state.verdict == ShrineVerdict.Accepted && entry.key.slot != entry.lease.localSlot;
 			if (standardShrineFeedback && !state.standardShrineAcceptAttempted) { entry.attempted = state.standardShrineAcceptAttempted = true; AkSoundEngine.PostEvent("Play_OBJ_shrine_accept_01", glass.gameObject); entry.attempted = false; }
 			if ((glassFeedback || ammoFeedback || reusableShrineFeedback || standardShrineFeedback) && glass.onPlayerVFX != null)
 			{

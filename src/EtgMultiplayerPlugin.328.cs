@@ -115,7 +115,7 @@ namespace EtgMultiplayer
                 // Any visibility value other than "public", including a missing one, is treated as
                 // friends-only.
                 steamRoomVisibility = SteamMatchmaking.GetLobbyData(room, "etgm_visibility") == "public"
-                    ? SteamRoomVisibility.Public : SteamRoomVisibility.Friends;
+                    ? SteamRoomVisibility.Public : SteamRoomVisibility.FriendsOnly;
                 RefreshSteamRoster();
             }
             SetSteamEvent(next.Reason);

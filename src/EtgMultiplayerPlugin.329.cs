@@ -736,14 +736,14 @@ namespace EtgMultiplayer
 
         private static TransportSendPolicy ProbeSendPolicy(ChannelId channel)
         {
-            // A channel whose reliability is Reliable is sent ReliableNoNagle; every other
-            // channel is sent UnreliableNoDelay, as the opcode policy table sends them.
+            // A channel whose reliability is Reliable is sent reliable-ordered; every other
+            // channel is sent unreliable-ordered.
             return new TransportSendPolicy
             {
                 Channel = channel,
                 Delivery = SteamTransportPolicy.ReliabilityFor(channel) == SteamReliability.Reliable
-                    ? DeliveryKind.ReliableNoNagle
-                    : DeliveryKind.UnreliableNoDelay,
+                    ? DeliveryKind.ReliableOrdered
+                    : DeliveryKind.UnreliableOrdered,
             };
         }
 

@@ -114,7 +114,7 @@ namespace EtgMultiplayer
 
         private bool ChangeSteamVisibility(SteamRoomVisibility next)
         {
-            if (!SteamIsHostSide() || sessionStarted || next == SteamRoomVisibility.Unselected || !SteamVisibilityChangeAvailable()
+            if (!SteamIsHostSide() || sessionStarted || next == SteamRoomVisibility.Unknown || !SteamVisibilityChangeAvailable()
                 || lobbyStage != 0 || lobbyReturning) return false;
             if (next == SteamRoomVisibility.Public && SelectedSteamBackendKind() == SteamBackendKind.LegacyP2P)
             {

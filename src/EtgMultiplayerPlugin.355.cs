@@ -509,10 +509,10 @@ namespace EtgMultiplayer
                 plugin.activeDrillTransition = context.Detached ? null : context;
                 try {
                     bool more = inner.MoveNext();
-                    // Progress (a chest-state event) is published after every root step while the context is attached
+                    // Progress is published after every root step while the context is attached
                     // and has a target room, including the final step.
                     if (root && !context.Detached && context.Target != null)
-                        plugin.PublishDrillRoomEvent(DrillRoomOperation.ChestState, context, 0,
+                        plugin.PublishDrillRoomEvent(DrillRoomOperation.Progress, context, 0,
                             default(Guid), default(Vector2));
                     // Disposal on completion happens inside the try block, so the finally still
                     // restores the previous context.

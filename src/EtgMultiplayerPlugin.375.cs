@@ -257,7 +257,8 @@ namespace EtgMultiplayer
             SteamCreate,
             SteamBrowser,
             Join,
-            Connecting
+            Connecting,
+            None = Closed
         }
         private enum PlayerShotSendDecision : byte { None, Warmup, Correction, Keepalive, Full }
         private struct PlayerShotSendState
@@ -364,7 +365,7 @@ namespace EtgMultiplayer
             Failed,
             Durable
         }
-        private enum ClientReflectionProjection { NotProjection, Live, Unavailable }
+        private enum ClientReflectionProjection { NotProjection, Live, Unavailable, Observed = NotProjection }
         private struct AuthoredAudioEnemyOwner
         {
             public UnityEngine.Object source;
@@ -448,14 +449,19 @@ namespace EtgMultiplayer
         {
             Prepared,
             Removed,
-            Uncertain
+            Uncertain,
+            // The debit not yet seen, by the names its callers give it.
+            Absent = Prepared,
+            None = Prepared,
+            Unknown = Prepared
         }
         private enum NpcRewardEvidence : byte
         {
             None,
             Observed,
             Returned,
-            Uncertain
+            Uncertain,
+            Unknown = None
         }
         private enum NpcWinchesterPhase : byte
         {
@@ -762,7 +768,11 @@ namespace EtgMultiplayer
             Epoch,
             Wire,
             Floor,
-            Source
+            Source,
+            RejectEpoch = Epoch,
+            RejectWire = Wire,
+            RejectFloor = Floor,
+            RejectSource = Source
         }
         private struct LinkTraceEntry
         {

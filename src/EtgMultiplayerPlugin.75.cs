@@ -148,8 +148,8 @@ namespace EtgMultiplayer
             DrillTransitionContext context = plugin.activeDrillTransition;
             if (context == null) { player.WarpToPoint(position, poof, followers); return; }
             DrillRoomOperation operation = context.ParticipantsInTarget ? DrillRoomOperation.ParticipantReturn : DrillRoomOperation.ParticipantEnter;
-            // A chest-state event (position snapshot) goes out before any per-slot move.
-            plugin.PublishDrillRoomEvent(DrillRoomOperation.ChestState, context, 0, Guid.Empty, Vector2.zero);
+            // The position event goes out before any per-slot move.
+            plugin.PublishDrillRoomEvent(DrillRoomOperation.ParticipantPosition, context, 0, Guid.Empty, Vector2.zero);
             plugin.PublishDrillParticipants(operation, context);
             context.ParticipantsInTarget = !context.ParticipantsInTarget;
         }
@@ -169,7 +169,7 @@ namespace EtgMultiplayer
                 bool connected = CoopSlotConnected(pair.Key) && ParticipantForSlot(pair.Key) == participant.Identity;
                 if (operation == DrillRoomOperation.ParticipantEnter && (!connected || IsCoopDown(pair.Key))) continue;
                 // Only participants that actually entered are sent back.
-                if (operation == DrillRoomOperation.ParticipantReturn && (participant.State & DrillParticipantState.Entered) == 0) continue;
+                if (operation == DrillRoomOperation.ParticipantReturn && (participant.State & DrillParticipantState.EnteredTarget) == 0) continue;
                 Vector2 position = participant.Position;
                 // Duplicate example: source base (10,20), target base (110,20) and original
                 // (15,25) give (115,25).
@@ -180,17 +180,17 @@ namespace EtgMultiplayer
                     position = context.Operation == DrillRoomOperation.Duplicate
                         ? context.Target.area.basePosition.ToVector2() + participant.OriginalPosition - context.Source.area.basePosition.ToVector2()
                         : context.Target.Epicenter.ToVector2() + new Vector2(0f, -3f);
-                    participant.State |= DrillParticipantState.Entered | DrillParticipantState.InTarget;
+                    participant.State |= DrillParticipantState.EnteredTarget | DrillParticipantState.LocalOccupied;
                 }
                 if (operation == DrillRoomOperation.ParticipantReturn)
                 {
                     position = participant.OriginalPosition;
-                    participant.State &= ~DrillParticipantState.InTarget;
+                    participant.State &= ~DrillParticipantState.LocalOccupied;
                     // A participant that cannot be told to return stays marked as pending.
                     participant.ReturnPending = !connected;
                 }
-                if (operation == DrillRoomOperation.ParticipantShrink) participant.State |= DrillParticipantState.Shrink;
-                if (operation == DrillRoomOperation.ParticipantRelease) participant.State &= ~DrillParticipantState.Shrink;
+                if (operation == DrillRoomOperation.ParticipantShrink) participant.State |= DrillParticipantState.Shrinking;
+                if (operation == DrillRoomOperation.ParticipantRelease) participant.State &= ~DrillParticipantState.Shrinking;
                 if (operation == DrillRoomOperation.ParticipantCameraHold) participant.State |= DrillParticipantState.CameraHeld;
                 if (operation == DrillRoomOperation.ParticipantCameraRelease) participant.State &= ~DrillParticipantState.CameraHeld;
                 participant.Position = position;
@@ -214,8 +214,8 @@ namespace EtgMultiplayer
             foreach (DrillTransitionContext context in drillRoomStates)
             {
                 DrillParticipant participant;
-                if (!context.Participants.TryGetValue(peer.assignedSlot, out participant) || participant.Identity != peer.participantId || (participant.State & DrillParticipantState.Entered) == 0) continue;
-                if ((participant.State & DrillParticipantState.InTarget) != 0)
+                if (!context.Participants.TryGetValue(peer.assignedSlot, out participant) || participant.Identity != peer.participantId || (participant.State & DrillParticipantState.EnteredTarget) == 0) continue;
+                if ((participant.State & DrillParticipantState.LocalOccupied) != 0)
                 {
                     // A returned peer leaves the occupied state before the source
                     // walking-in hook wakes. Mark only the real target room here;
@@ -239,7 +239,7 @@ namespace EtgMultiplayer
             bool restoring = value.Operation == DrillRoomOperation.ParticipantRestore;
             if (restoring)
             {
-                bool participating = (value.ParticipantState & DrillParticipantState.InTarget) != 0;
+                bool participating = (value.ParticipantState & DrillParticipantState.LocalOccupied) != 0;
                 // StartRequestedDrill blocks the chest's fuse while the drill sequence runs.
                 bool runningEffect = participating && (value.ChestFlags & DrillChestFlags.PreventFuse) != 0;
                 if (!context.LocalParticipating) { if (runningEffect && manager != null) AkSoundEngine.PostEvent("Play_OBJ_paydaydrill_loop_01", manager.gameObject); }
@@ -266,8 +266,8 @@ namespace EtgMultiplayer
             // Every lock and unlock uses the same "shrinkage" key, whatever reason the sequence
             // passed. LocalShrink records whether this side locked input, so a restore clears only
             // a lock it set.
-            if (value.Operation == DrillRoomOperation.ParticipantShrink || restoring && (value.ParticipantState & DrillParticipantState.Shrink) != 0) { context.LocalShrink = true; if (player != null) player.SetInputOverride("shrinkage"); }
-            if (value.Operation == DrillRoomOperation.ParticipantRelease || (restoring && (value.ParticipantState & DrillParticipantState.Shrink) == 0 && context.LocalShrink)) { context.LocalShrink = false; if (player != null) player.ClearInputOverride("shrinkage"); }
+            if (value.Operation == DrillRoomOperation.ParticipantShrink || restoring && (value.ParticipantState & DrillParticipantState.Shrinking) != 0) { context.LocalShrink = true; if (player != null) player.SetInputOverride("shrinkage"); }
+            if (value.Operation == DrillRoomOperation.ParticipantRelease || (restoring && (value.ParticipantState & DrillParticipantState.Shrinking) == 0 && context.LocalShrink)) { context.LocalShrink = false; if (player != null) player.ClearInputOverride("shrinkage"); }
             // The camera is pinned to the receiver's own player centre, because
             // DrillSetCameraPosition drops the position the sequence sets.
             if (value.Operation == DrillRoomOperation.ParticipantCameraHold || (restoring && (value.ParticipantState & DrillParticipantState.CameraHeld) != 0)) { context.LocalCameraHeld = true; if (camera != null) { camera.SetManualControl(true, true); if (player != null) camera.OverridePosition = (Vector3)player.CenterPosition; } }
@@ -292,7 +292,7 @@ namespace EtgMultiplayer
                 if (!plugin.CoopSlotConnected(pair.Key) || plugin.IsCoopDown(pair.Key) || plugin.ParticipantForSlot(pair.Key) != pair.Value.Identity) continue;
                 if (context.ParticipantsInTarget)
                 {
-                    if ((pair.Value.State & DrillParticipantState.InTarget) == 0) continue;
+                    if ((pair.Value.State & DrillParticipantState.LocalOccupied) == 0) continue;
                     Peer remote;
                     // For remote slots inside the target, a resolved room other than the target
                     // drops the slot; an unknown room (null) still counts.

@@ -39,7 +39,7 @@ namespace EtgMultiplayer
             if (chest.majorBreakable.TemporarilyInvulnerable)
                 flags |= DrillChestFlags.Invulnerable;
             if (Vector3Extensions.GetAbsoluteRoom(position) == target)
-                flags |= DrillChestFlags.InTarget;
+                flags |= DrillChestFlags.Present;
             DrillRoomEvent roomEvent = new DrillRoomEvent
             {
                 Operation = operation,
@@ -69,7 +69,7 @@ namespace EtgMultiplayer
             roomEvent.Sequence = ++drillRoomSentSequence;
             context.LastChestState = roomEvent;
             if (roomEvent.Operation == DrillRoomOperation.ChestState &&
-                (flags & DrillChestFlags.InTarget) == 0 && (flags & DrillChestFlags.SourceRegistered) != 0)
+                (flags & DrillChestFlags.Present) == 0 && (flags & DrillChestFlags.SourceRegistered) != 0)
                 context.Completed = true;
             drillRoomHistory.Add(roomEvent);
         }
@@ -156,9 +156,9 @@ namespace EtgMultiplayer
                 DrillParticipant participant;
                 if (!state.Participants.TryGetValue(peer.assignedSlot, out participant) ||
                     participant.Identity != peer.participantId ||
-                    (participant.State & DrillParticipantState.Entered) == 0)
+                    (participant.State & DrillParticipantState.Established) == 0)
                     continue;
-                if ((participant.State & DrillParticipantState.InTarget) != 0 || participant.ReturnPending)
+                if ((participant.State & DrillParticipantState.Body) != 0 || participant.ReturnPending)
                 {
                     DrillRoomEvent restore = state.LastChestState.Value;
                     restore.Operation = DrillRoomOperation.ParticipantRestore;
@@ -216,7 +216,7 @@ namespace EtgMultiplayer
                         DrillRoomEvent roomEvent = drillRoomHistory[peer.drillRoomReplayCursor];
                         if ((recoveryReplay || roomEvent.Sequence <= peer.drillRoomReplayCut) &&
                             roomEvent.Operation >= DrillRoomOperation.ChestState &&
-                            roomEvent.Operation <= DrillRoomOperation.ParticipantRestore)
+                            roomEvent.Operation <= DrillRoomOperation.ChestCollectionStateCapped)
                         {
                             roomEvent.Operation = DrillRoomOperation.ChestState;
                             roomEvent.ParticipantState = DrillParticipantState.None;
@@ -233,7 +233,7 @@ namespace EtgMultiplayer
                 return;
             if (gunSoulWorldRecovering &&
                 next.Operation >= DrillRoomOperation.ChestState &&
-                next.Operation <= DrillRoomOperation.ParticipantRestore)
+                next.Operation <= DrillRoomOperation.ChestCollectionStateCapped)
                 return;
             if (next.Operation == DrillRoomOperation.CreepyEye)
             {
@@ -321,8 +321,8 @@ namespace EtgMultiplayer
             }
             Chest chest = context.Chest;
             DrillChestFlags flags = next.ChestFlags;
-            bool present = (flags & DrillChestFlags.InTarget) != 0;
-            bool previousPresent = context.LastChestState.HasValue && (context.LastChestState.Value.ChestFlags & DrillChestFlags.InTarget) != 0;
+            bool present = (flags & DrillChestFlags.Present) != 0;
+            bool previousPresent = context.LastChestState.HasValue && (context.LastChestState.Value.ChestFlags & DrillChestFlags.Present) != 0;
             if (present != previousPresent)
             {
                 foreach (Transform child in context.MovedObjects)

@@ -829,7 +829,7 @@ namespace EtgMultiplayer
 
             // The name is checked after cleaning, so a name made only of removed characters is
             // rejected.
-            if (visibility == SteamRoomVisibility.Unselected || SteamRoomText.Clean(name, 64).Length == 0)
+            if (visibility == SteamRoomVisibility.None || SteamRoomText.Clean(name, 64).Length == 0)
             {
                 steamError = MenuText("Choose public or friends only.", "请选择公开或仅好友可见。");
                 return false;

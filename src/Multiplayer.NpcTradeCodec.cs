@@ -52,11 +52,11 @@ namespace EtgMultiplayer
                     Require(payment.inventoryIndex >= 0 && payment.inventoryIndex < 128 && payment.equipment != null &&
                         payment.equipment.Length > 0 && payment.equipment.Length <= MaxEquipment, "payment equipment");
                     Require(payment.stage >= NpcTradePaymentStage.Reserved && payment.stage <= NpcTradePaymentStage.Cancelled &&
-                        payment.local >= 0 && payment.local <= NpcTradeLocalPayment.Uncertain, "payment state");
+                        payment.local >= 0 && payment.local <= NpcTradeLocalPayment.Rejected, "payment state");
                     // A payment without a host reservation may only be Reserved or Cancelled, with
-                    // local evidence Waiting or Cancelled.
+                    // local evidence None or Cancelled.
                     Require(payment.authorized || ((payment.stage == NpcTradePaymentStage.Reserved ||
-                        payment.stage == NpcTradePaymentStage.Cancelled) && (payment.local == NpcTradeLocalPayment.Waiting ||
+                        payment.stage == NpcTradePaymentStage.Cancelled) && (payment.local == NpcTradeLocalPayment.None ||
                         payment.local == NpcTradeLocalPayment.Cancelled)), "native payment lacks a host reservation");
                     // Each payment takes 24 fixed bytes (identity 16, four single-byte fields,
                     // length prefix 4) plus its equipment.
@@ -70,7 +70,7 @@ namespace EtgMultiplayer
                     !float.IsNaN(trade.rewardY) && !float.IsInfinity(trade.rewardY) && (trade.proposedResult == null ||
                     (trade.proposedResult.Length > 0 && trade.proposedResult.Length <= MaxEquipment)), "proposed result");
                 Require(trade.claim >= NpcTradeClaim.None && trade.claim <= NpcTradeClaim.Acknowledged &&
-                    trade.localClaim >= NpcTradeLocalClaim.None && trade.localClaim <= NpcTradeLocalClaim.Applied, "claim state");
+                    trade.localClaim >= NpcTradeLocalClaim.None && trade.localClaim <= NpcTradeLocalClaim.Acknowledged, "claim state");
                 // The 120 bytes per trade are the fixed trade fields as Encode writes them: five
                 // identities (80), epoch 4, floor 2, kind 1, reusable 1, x and y 8, pickup 4, two
                 // claims 2, reward 8, two length prefixes 8 and the payment count 2.
@@ -359,11 +359,11 @@ namespace EtgMultiplayer
         public static bool LocalPaymentSuccessor(NpcTradeLocalPayment before, NpcTradeLocalPayment after)
         {
             // Paid, Cancelled and Uncertain evidence is final. Other values may only move to an
-            // equal or later value, up to Uncertain.
+            // equal or later value, up to Rejected.
             if (before == after) return true;
             if (before == NpcTradeLocalPayment.Paid || before == NpcTradeLocalPayment.Cancelled ||
                 before == NpcTradeLocalPayment.Uncertain) return false;
-            return after >= before && after <= NpcTradeLocalPayment.Uncertain;
+            return after >= before && after <= NpcTradeLocalPayment.Rejected;
         }
 
         public static void WriteGuid(BinaryWriter writer, Guid id) { writer.Write(id.ToByteArray()); }

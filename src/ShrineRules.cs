@@ -78,25 +78,25 @@ namespace EtgMultiplayer
         public const int YvShrineCostStep = 10;
         public const int HeroShrineMaxCurse = 9;
 
-        static readonly int[] AmmoBenefits = { (int)ShrineBenefitKind.AmmoPercentage };
+        static readonly int[] AmmoBenefits = { (int)ShrineBenefitKind.AmmoPercent };
         static readonly int[] BloodBenefits = { (int)ShrineBenefitKind.Health };
-        static readonly int[] CleanseBenefits = { (int)ShrineBenefitKind.CleanseCurse };
+        static readonly int[] CleanseBenefits = { (int)ShrineBenefitKind.ReduceCurse };
         static readonly int[] DiceBenefits = {
             (int)ShrineBenefitKind.Money, (int)ShrineBenefitKind.Health, (int)ShrineBenefitKind.Armor, (int)ShrineBenefitKind.Blank,
-            (int)ShrineBenefitKind.Key, (int)ShrineBenefitKind.AmmoPercentage, (int)ShrineBenefitKind.Stats,
-            (int)ShrineBenefitKind.SpawnChest, (int)ShrineBenefitKind.SpecificItem
+            (int)ShrineBenefitKind.Keys, (int)ShrineBenefitKind.AmmoPercent, (int)ShrineBenefitKind.Stats,
+            (int)ShrineBenefitKind.Item, (int)ShrineBenefitKind.Shrine
         };
         static readonly int[] YvBenefits = { (int)ShrineBenefitKind.Stats };
         static readonly int[] PeaceBenefits = { (int)ShrineBenefitKind.Health };
         static readonly int[] JunkBenefits = { (int)ShrineBenefitKind.Armor };
         static readonly int[] CompanionBenefits = { (int)ShrineBenefitKind.Companion };
-        static readonly int[] ChestBenefits = { (int)ShrineBenefitKind.SpawnChest };
+        static readonly int[] ChestBenefits = { (int)ShrineBenefitKind.Item };
         static readonly int[] HeroBenefits = { (int)ShrineBenefitKind.Stats };
         static readonly int[] FallenAngelBenefits = { (int)ShrineBenefitKind.Stats, (int)ShrineBenefitKind.Stats };
-        static readonly int[] BeholsterBenefits = { (int)ShrineBenefitKind.SpecificItem };
+        static readonly int[] BeholsterBenefits = { (int)ShrineBenefitKind.Shrine };
         static readonly int[] SimpleBenefits = {
             (int)ShrineBenefitKind.Money, (int)ShrineBenefitKind.Health, (int)ShrineBenefitKind.Armor,
-            (int)ShrineBenefitKind.AmmoPercentage, (int)ShrineBenefitKind.Stats, (int)ShrineBenefitKind.CleanseCurse
+            (int)ShrineBenefitKind.AmmoPercent, (int)ShrineBenefitKind.Stats, (int)ShrineBenefitKind.ReduceCurse
         };
 
         /// <summary>

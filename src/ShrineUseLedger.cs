@@ -112,7 +112,7 @@ public sealed class ShrineUseLedger {
         // A known transaction can only replay or advance its own verdict. A repeated Request whose
         // gate, roll or donation slot differs is rejected rather than reported as a duplicate.
         if (verdicts.TryGetValue(transactionKey, out cached)) {
-            if (request.kind == ShrineUseKind.Consumption) {
+            if (request.kind == ShrineUseKind.Request) {
                 return request.gateFailed != cached.request.gateFailed
                     || request.hostRoll != cached.request.hostRoll
                     || request.donationSlot != cached.request.donationSlot
@@ -193,11 +193,11 @@ public sealed class ShrineUseLedger {
         // as Rejected.
         if (verdicts.Count >= MaxVerdicts
             || (uses.Count >= MaxVerdicts && !uses.ContainsKey(request.shrineId))
-            || (request.kind != ShrineUseKind.Consumption && request.kind != ShrineUseKind.Cancel))
+            || (request.kind != ShrineUseKind.Request && request.kind != ShrineUseKind.Cancel))
             return rejected;
 
         ShrineDecision decision = rejected;
-        if (request.kind == ShrineUseKind.Consumption && request.known && request.inRange && !request.gateFailed
+        if (request.kind == ShrineUseKind.Request && request.known && request.inRange && !request.gateFailed
             && request.donationSlot >= 0 && request.donationSlot <= 6) {
             // A donation slot that has already offered this round cannot offer again.
             bool heldByRequester = request.donationSlot != 0

@@ -305,9 +305,9 @@ internal sealed class StateFrameCoalescer {
     }
 
     private void RecordFlushOutcome(PeerSlot slot, int subCount, int datagramLen, SendResult result) {
-        // Sent and BufferConsumed count as sent. Any result other than these, Dropped and
+        // Accepted and BufferConsumed count as sent. Any result other than these, Dropped and
         // WouldBlock, including Failed, changes no counter.
-        if (result == SendResult.Sent || result == SendResult.BufferConsumed) {
+        if (result == SendResult.Accepted || result == SendResult.BufferConsumed) {
             if (!slot.HasRealtimeState) {
                 slot.UnreliableSentThisFrame++;
             }

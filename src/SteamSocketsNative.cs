@@ -214,7 +214,7 @@ namespace EtgMultiplayer
                 // structSize carries the managed size of the structure, so the bridge sees how
                 // large a buffer the caller declared.
                 int pinningBeforeBind = exports.EgmNet_GetAbiLayout(ref layoutBeforeBind);
-                if (pinningBeforeBind != (int)EgmNetResult.EGMT_OK)
+                if (pinningBeforeBind != (int)EgmNetResult.OK)
                 {
                     failure = SteamSocketsNativeFailure.NativeFailure;
                     error = "EgmNet_GetAbiLayout returned " + DescribeResult(pinningBeforeBind);
@@ -366,7 +366,7 @@ namespace EtgMultiplayer
             };
 
             int pinning = Exports.EgmNet_GetDtoLayout(ref bridge);
-            if (pinning != (int)EgmNetResult.EGMT_OK)
+            if (pinning != (int)EgmNetResult.OK)
             {
                 detail = string.Format("dto {0} ({1}): EgmNet_GetDtoLayout returned {2}", dtoId, type.Name, DescribeResult(pinning));
                 return false;

@@ -63,6 +63,32 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
+        /// <summary>
+        /// A rage-face event (the host player's item 353) is queued for the client and retried until the send is
+        /// done: a send the transport took is done, and so is one to a peer the transport no longer reaches (its
+        /// transport recovery pending), which is not retried.
+        /// </summary>
+        [Fact]
+        public void ARageFaceEventIsDoneOnceSentAndIsNotRetriedToAPeerTheTransportNoLongerReaches() {
+            InRun();
+            var sends = (IList)game.Field("rageFaceSends");
+            byte[] packet = PlayerRageFaceWire.Encode(new PlayerRageFaceWire.Frame { Instance = 1, Sequence = 1 }, 255, true);
+            game.Call("QueuePlayerRageFaceEvent", packet, null);
+            Assert.Equal(1, sends.Count);
+            game.Call("TickPlayerRageFaceSends");
+            Assert.Equal(0, sends.Count);
+            object peer = ((IDictionary)game.Field("peers")).Values.Cast<object>().Single();
+            FieldInfo recovery = peer.GetType().GetField("transportRecoveryPending");
+            recovery.SetValue(peer, true);
+            try {
+                game.Call("QueuePlayerRageFaceEvent", packet, null);
+                game.Call("TickPlayerRageFaceSends");
+                Assert.Equal(0, sends.Count);
+            } finally {
+                recovery.SetValue(peer, false);
+            }
+        }
+
         [Fact]
         public void AShotOfTheHostsOwnGunIsRecordedWithTheGunThatFiredIt() {
             InRun();

@@ -261,6 +261,46 @@ namespace EtgMultiplayer.Tests {
             Assert.Throws<InvalidDataException>(() => NpcTradeCodec.Decode(longer));
         }
 
+        /// <summary>
+        /// The host's NPC journal (the contribution ledger) is written again on every change to a contribution: a debit
+        /// seen removed is written again as removed, and a journal that would forget it (back to the debit not yet
+        /// seen) is refused.
+        /// </summary>
+        [Fact]
+        public void TheHostNpcJournalKeepsARemovedDebitAndRefusesToForgetIt() {
+            InRun();
+            Type plugin = typeof(EtgMultiplayerPlugin);
+            Type recordType = plugin.GetNestedType("NpcContribution", BindingFlags.NonPublic);
+            Func<string, MethodInfo> method = name => plugin.GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic);
+            // The contribution's gun as the journal saves the host's inventory, the first of its guns.
+            object inventory = method("CaptureRecoveryInventory").Invoke(null, new object[] { game.Player });
+            object record = Activator.CreateInstance(recordType);
+            uint epoch = (uint)game.Field("sessionEpoch");
+            foreach (var field in new Dictionary<string, object> {
+                { "id", Guid.NewGuid() }, { "participant", game.Field("participantId") }, { "epoch", epoch }, { "originEpoch", epoch },
+                { "floor", game.Field("hostFloorCounter") }, { "service", (byte)NpcService.Curse }, { "inventoryIndex", -1 },
+                { "debit", Enum.Parse(plugin.GetNestedType("NpcDebitEvidence", BindingFlags.NonPublic), "Removed") },
+                { "equipment", ((IList)Member(inventory, "guns"))[0] } })
+                recordType.GetField(field.Key).SetValue(record, field.Value);
+            var records = (IList)game.Field("npcContributions");
+            string path = (string)game.Call("NpcHostJournalPath", game.Field("participantId"), game.Call("CurrentBranchId"), epoch);
+            records.Add(record);
+            try {
+                Assert.True((bool)game.Call("PersistNpcContributionState"), game.LogText);
+                Assert.True((bool)game.Call("PersistNpcContributionState"), game.LogText);
+                byte[] written = (byte[])method("ReadRecoveryFile").Invoke(null, new object[] { path, (byte)4 });
+                Func<object> read = () => method("DecodeNpcHostJournal").Invoke(null, new object[] { written });
+                object forgetting = read();
+                object forgotten = ((IList)Member(forgetting, "records"))[0];
+                recordType.GetField("debit").SetValue(forgotten, Enum.Parse(recordType.GetField("debit").FieldType, "Prepared"));
+                var refused = Assert.Throws<TargetInvocationException>(() => method("ValidateNpcHostSuccessor").Invoke(null, new[] { read(), forgetting }));
+                Assert.Equal("NPC host journal would lose existing evidence; preserved.", refused.InnerException.Message);
+            } finally {
+                records.Remove(record);
+                File.Delete(path);
+            }
+        }
+
         // ---- Rules: vitals and stats codecs ----
 
         [Fact]
