@@ -78,20 +78,21 @@ namespace EtgMultiplayer
                     data.ReadInt32(36) == 0)
                     return false;
             }
-            // Names beginning with "journal/" are refused. The prefix test needs at least 8 bytes
+            // Names beginning with "journal:" are refused. The prefix test needs at least 8 bytes
             // of name.
             if (sprite >= 8 && data[payload] == (byte)'j' &&
                 data[payload + 1] == (byte)'o' && data[payload + 2] == (byte)'u' &&
                 data[payload + 3] == (byte)'r' && data[payload + 4] == (byte)'n' &&
                 data[payload + 5] == (byte)'a' && data[payload + 6] == (byte)'l' &&
-                data[payload + 7] == (byte)'/') return false;
-            // The name must contain exactly one '/', neither first nor last. A second '/' fails
-            // the character test. "a/b" passes, while "/ab", "ab/" and "ab" fail.
+                data[payload + 7] == (byte)':') return false;
+            // The name must contain exactly one ':', neither first nor last, as the mod API's chest
+            // keys do. A second ':' fails the character test. "a:b" passes, while ":ab", "ab:" and
+            // "ab" fail.
             int sep = -1;
             for (int i = 0; i < sprite; i++)
             {
                 byte c = data[payload + i];
-                if (c == (byte)'/' && sep < 0) { sep = i; continue; }
+                if (c == (byte)':' && sep < 0) { sep = i; continue; }
                 if (!((c >= (byte)'a' && c <= (byte)'z') ||
                       (c >= (byte)'A' && c <= (byte)'Z') ||
                       (c >= (byte)'0' && c <= (byte)'9') ||

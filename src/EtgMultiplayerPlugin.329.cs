@@ -865,6 +865,7 @@ namespace EtgMultiplayer
             try
             {
                 string path = Path.Combine(recoveryDirectory, "steam-probe.tsv");
+                Directory.CreateDirectory(recoveryDirectory);
                 StringBuilder sb = new StringBuilder();
                 sb.Append("key\tvalue\n");
                 foreach (string line in steamProbeLines)

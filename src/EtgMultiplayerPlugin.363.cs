@@ -430,7 +430,11 @@ namespace EtgMultiplayer
                     int port = basePort + i;
                     try
                     {
-                        client = new UdpClient(port);
+                        // Mono's UdpClient(port) sets SO_REUSEADDR, which lets a second bind to a
+                        // port in use succeed; the socket is bound without it, so that bind fails.
+                        client = new UdpClient(AddressFamily.InterNetwork);
+                        client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                        client.Client.Bind(new IPEndPoint(IPAddress.Any, port));
                         client.Client.ReceiveBufferSize = 4 * 1024 * 1024;
                         client.Client.SendBufferSize = 1024 * 1024;
                         state = TransportState.Listening;

@@ -125,6 +125,8 @@ namespace EtgMultiplayer
         private const string StatueDatabaseGuid = "0000000000000000000000000000e002";
         // The game's enemy GUID of the Gull boss.
         private const string GullEnemyGuid = "0000000000000000000000000000e003";
+        // The game's enemy GUID of the Resourceful Rat boss, whose controller holds the mouse traps.
+        private const string ResourcefulRatBossGuid = "0000000000000000000000000000e004";
         // The game's pickup id of the Blue Guon Stone.
         private const int BlueGuonStonePickupId = 900001;
         // The game's item id of the rat lair special key, used when no loaded special key item is found.

@@ -360,7 +360,6 @@ namespace EtgMultiplayer
         private bool ratMazeNativeOcclusion;
         private bool ratMazeNativeWarped;
         private RoomHandler ratMazeTerminalRoom;
-        private string ResourcefulRatBossGuid;
 
         // EtgMultiplayerPlugin.291.cs
         private Dictionary<int, RatMazeInput> ratMazeInputs = new Dictionary<int, RatMazeInput>();

@@ -634,6 +634,8 @@ namespace EtgMultiplayer
             {
                 return;
             }
+            // Steam is up now: the persona name that Awake ran too early for is taken here.
+            if (string.IsNullOrEmpty(plugin.localPlayerName)) plugin.InitializePlayerName();
 
             if (!plugin.steamBridgeInstalled
                 || (plugin.steamLobby != null

@@ -64,10 +64,12 @@ namespace Steamworks
         internal static int ListCountFilter = 50;
         internal static List<ulong> ListResult = new List<ulong>();
 
+        private const long RequestRepeatMilliseconds = 1000;
+
         private sealed class Session
         {
             internal bool Accepted;
-            internal bool RequestRaised;
+            internal long RequestRaisedAt = -RequestRepeatMilliseconds;
             internal int Port;
             internal readonly List<KeyValuePair<int, byte[]>> Held = new List<KeyValuePair<int, byte[]>>();
         }
@@ -420,9 +422,10 @@ namespace Steamworks
                     continue;
                 }
                 session.Held.Add(new KeyValuePair<int, byte[]>(channel, payload));
-                if (!session.RequestRaised)
+                // As in Steam, the request is posted again (at most once a second) while the sender keeps sending.
+                if (clock.ElapsedMilliseconds - session.RequestRaisedAt >= RequestRepeatMilliseconds)
                 {
-                    session.RequestRaised = true;
+                    session.RequestRaisedAt = clock.ElapsedMilliseconds;
                     CallbackQueue.Raise(new P2PSessionRequest_t { m_steamIDRemote = new CSteamID(sender) });
                 }
             }

@@ -19,6 +19,7 @@ namespace EtgMultiplayer.Tests {
                 client.Env["ETGM_STEAM_DIR"] = Path.Combine(host.Folder, "steam");
                 client.Env["ETGM_STEAM_ID"] = "76561190000000002";
                 client.Env["ETGM_STEAM_NAME"] = "Bob";
+                lan.Env["ETGM_STEAM_NAME"] = "Carol";
                 // The third player has no Steam room to browse: its address box reaches the host on the configured port.
                 Directory.CreateDirectory(Path.Combine(lan.Folder, "BepInEx", "config"));
                 File.WriteAllText(Path.Combine(lan.Folder, "BepInEx", "config", "com.local.etg.multiplayer.cfg"), "[Network]\nRemotePort = " + hostPort + "\n");
@@ -57,7 +58,8 @@ namespace EtgMultiplayer.Tests {
 
                 // All three wait in the team room, until the host presses START GAME.
                 Assert.True(Shows(client, 20000, "EtgmMenuTitle=TEAM ROOM", "3/4", "EtgmSteamStart=WAITING FOR THE HOST TO START (disabled)"), client.Output);
-                Assert.True(Shows(lan, 20000, "EtgmMenuTitle=TEAM ROOM", "3/4"), lan.Output);
+                // Each one's own seat card carries its Steam persona name.
+                Assert.True(Shows(lan, 20000, "EtgmMenuTitle=TEAM ROOM", "3/4", "EtgmBoardSlotName2=Carol |"), lan.Output);
                 Assert.True(Shows(host, 20000, "3/4", "EtgmSteamStart=START GAME |"), host.Output);
                 Assert.DoesNotContain("Announced identity", host.LogText + client.LogText + lan.LogText);
                 host.Send("dfclick EtgmSteamStart");

@@ -87,7 +87,7 @@ namespace EtgMultiplayer.Tests {
     }
 
     // Job 12, from the start: -etgm-verbose-logs turns on the full diagnostic snapshot rows in the log, at the
-    // config's [Debug] LogInterval, under the -etgm-tag name.
+    // config's [Debug] LogInterval, under the -etgm-tag name; -etgm-steam-probe writes steam-probe.tsv.
     public class ScreensApiDiagnosticsTestsRecorders {
         [Fact]
         public void VerboseLogsFlagWritesDiagnosticSnapshotsAtTheConfiguredInterval() {
@@ -95,8 +95,13 @@ namespace EtgMultiplayer.Tests {
             using (var host = new HostRun("diagnostics")) {
                 Directory.CreateDirectory(Path.Combine(host.Folder, "BepInEx", "config"));
                 File.WriteAllText(Path.Combine(host.Folder, "BepInEx", "config", "com.local.etg.multiplayer.cfg"), "[Debug]\nLogInterval = 1\n");
-                host.Start("-etgm-listen", port.ToString(), "-etgm-verbose-logs", "-etgm-tag", "diagrun", "--seconds", "8");
+                // On the title screen the Steam probe runs too, and writes its evidence into a recovery folder
+                // that does not exist yet.
+                string recovery = Path.Combine(host.Folder, "new-recovery");
+                host.Start("-etgm-listen", port.ToString(), "-etgm-verbose-logs", "-etgm-tag", "diagrun", "--title", "-etgm-steam-probe",
+                    "-etgm-recovery-dir", recovery, "--seconds", "8");
                 Assert.Equal(0, host.WaitForExit(300000));
+                Assert.StartsWith("key\tvalue\n", File.ReadAllText(Path.Combine(recovery, "steam-probe.tsv")));
                 string[] lines = host.LogText.Split('\n');
                 // One snapshot a second for 8 s; the default interval (5 s) would give at most two.
                 int snapshots = lines.Count(line => line.Contains("[diag] tag=diagrun, link=Listening, listen=" + port + ","));
@@ -155,6 +160,13 @@ namespace EtgMultiplayer.Tests {
                 Assert.True(CompatApi.SetCustomChestOpenState(chest, true));
                 Assert.False(CompatApi.SetCustomChestOpenState(other, true));
                 Assert.False(CompatApi.TryGetCustomChestVisualKey(other, out _));
+                // The world packet the host sends for it passes the check that a client makes of every packet before
+                // its handlers see it.
+                object chestId = ((System.Collections.IDictionary)game.Field("hostCustomChestIdByInstance"))[chest];
+                object binding = ((System.Collections.IDictionary)game.Field("hostCustomChestBindings"))[chestId];
+                object sent = binding.GetType().GetField("CachedPacket").GetValue(binding);
+                Assert.True((bool)typeof(EtgMultiplayerPlugin).GetMethod("IsCompletePacket", BindingFlags.NonPublic | BindingFlags.Static,
+                    null, new[] { typeof(byte[]) }, null).Invoke(null, new[] { sent }));
             } finally {
                 UnityEngine.Object.Destroy(prefab.gameObject);
                 UnityEngine.Object.Destroy(chest.gameObject);

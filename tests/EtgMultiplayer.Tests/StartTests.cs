@@ -1,4 +1,6 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace EtgMultiplayer.Tests {
@@ -25,6 +27,15 @@ namespace EtgMultiplayer.Tests {
                 host.Start("-etgm-autohost", "-etgm-listen", port.ToString(), "--seconds", "3");
                 Assert.Equal(0, host.WaitForExit(240000));
                 Assert.True(File.Exists(Path.Combine(host.LogsFolder, "udp-ready-" + host.Pid + ".txt")), host.Output);
+            }
+            // A port in use is noticed: with the configured ListenPort taken, the host binds the next one.
+            using (var taken = new UdpClient(new IPEndPoint(IPAddress.Any, port)))
+            using (var host = new HostRun("host-port-taken")) {
+                Directory.CreateDirectory(Path.Combine(host.Folder, "BepInEx", "config"));
+                File.WriteAllText(Path.Combine(host.Folder, "BepInEx", "config", "com.local.etg.multiplayer.cfg"), "[Network]\nListenPort = " + port + "\n");
+                host.Start("-etgm-autohost", "--seconds", "3");
+                Assert.Equal(0, host.WaitForExit(240000));
+                Assert.Contains("UDP_READY requested=" + port + " bound=" + (port + 1) + " ", host.LogText);
             }
         }
     }

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -24,6 +26,18 @@ namespace EtgMultiplayer.Tests {
                 Assert.True(host.WaitForLog(240000, "Steam lobby metadata published:", "t=p2p1 joinable=1"), host.LogText);
                 string lobby = Regex.Match(host.LogText, @"Steam host session OPENED \(lobby (\d+)\)").Groups[1].Value;
                 Assert.NotEqual("", lobby);
+
+                // A joiner's first P2P packet can reach the host before the host sees it enter the room (here an
+                // empty packet on the bulk channel, in the Steam stand-in's datagram, sent early): the session
+                // request is refused then, and comes again while the joiner keeps sending.
+                string hostUser = File.ReadAllText(Path.Combine(host.Folder, "steam", "user-" + HostId + ".txt"));
+                using (var early = new UdpClient()) {
+                    byte[] datagram = new byte[12];
+                    BitConverter.GetBytes(ulong.Parse(ClientId)).CopyTo(datagram, 0);
+                    BitConverter.GetBytes(3).CopyTo(datagram, 8);
+                    early.Send(datagram, datagram.Length, "127.0.0.1", int.Parse(Regex.Match(hostUser, @"port=(\d+)").Groups[1].Value));
+                }
+                Assert.True(host.WaitForLog(60000, "Steam P2P session request REFUSED from " + ClientId), host.LogText);
 
                 // +connect_lobby: the client enters the room, checks its data and opens P2P to the host named there.
                 client.Start("-etgm-steam-backend", "p2p", "-etgm-listen", HostRun.FreeUdpPort().ToString(), "+connect_lobby", lobby);
