@@ -16,8 +16,8 @@ namespace EtgMultiplayer
         private readonly Dictionary<int, string> playerNames = new Dictionary<int, string>();
         private float playerNameSendTimer;
 
-        /// <summary>Called once in Awake after StartListen: the Steam persona name when Steam
-        /// answers. Without one no name is sent, and every side shows "Host" or "Player N" for
+        /// <summary>Called in Awake after StartListen, and again when SteamManager comes up if no
+        /// name was found then: the Steam persona name when Steam answers. Without one no name is sent, and every side shows "Host" or "Player N" for
         /// this slot.</summary>
         private void InitializePlayerName()
         {
