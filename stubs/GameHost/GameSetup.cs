@@ -71,7 +71,8 @@ namespace EtgmGameHost
             EnemyDatabase.Instance = enemies;
             Gun gun = new GameObject("Gun").AddComponent<Gun>();
             gun.PickupObjectId = 0;
-            PickupObjectDatabase.Instance.Objects.Add(gun);
+            PickupObjectDatabase pickups = new PickupObjectDatabase();
+            pickups.Objects.Add(gun);
             // The gun's look (a sprite from its collection); the player holds a copy of it, as the game gives a character its starting gun.
             tk2dSpriteCollectionData gunCollection = new GameObject("GunCollection").AddComponent<tk2dSpriteCollectionData>();
             gunCollection.spriteDefinitions = new[] { new tk2dSpriteDefinition() };
@@ -79,11 +80,23 @@ namespace EtgmGameHost
             player.CurrentGun = player.inventory.AddGunToInventory(Object.Instantiate(gun, body.transform), true);
             CurrencyPickup coin = new GameObject("Coin").AddComponent<CurrencyPickup>();
             coin.PickupObjectId = 1;
-            PickupObjectDatabase.Instance.Objects.Add(coin);
+            pickups.Objects.Add(coin);
             PassiveItem item = new GameObject("Item").AddComponent<PassiveItem>();
             item.PickupObjectId = 2;
-            PickupObjectDatabase.Instance.Objects.Add(item);
+            pickups.Objects.Add(item);
             GameStatsManager.Load(); // the save loads at boot, as the game's does
+
+            // The game's resources hold the pickup database with every pickup in it (PickupObjectDatabase.Instance
+            // loads it when first asked) and a goop's definition; the dungeons hold the shared settings (the default
+            // explosion); the player starts with its health (three hearts); and leaving a run for the main menu brings
+            // the title screen back over the Foyer.
+            BraveResources.Add("PickupObjectDatabase", ".asset", pickups);
+            dungeon.sharedSettingsPrefab = new GameObject("SharedDungeonSettings").AddComponent<SharedDungeonSettings>();
+            dungeon.sharedSettingsPrefab.DefaultExplosionData = new ExplosionData();
+            new GoopDefinition { name = "water goop" };
+            player.healthHaver.SetHealthMaximum(3f);
+            player.healthHaver.ForceSetCurrentHealth(3f);
+            new GameObject("TitleReturn").AddComponent<TitleReturn>();
         }
 
         // The title screen over the Foyer, as the game starts: the camera's Pixelator and the GUI (a dfGUIManager
@@ -146,6 +159,25 @@ namespace EtgmGameHost
             Player.gameObject.SetActive(true);
             manager.PrimaryPlayer = Player;
             Destroy(gameObject);
+        }
+    }
+
+    /// <summary>The main menu loaded again (GameManager.LoadMainMenu): once the Foyer stands, the title screen stands
+    /// over it as at the start, in place of a title that a new game had faded.</summary>
+    internal sealed class TitleReturn : MonoBehaviour
+    {
+        private void Update()
+        {
+            GameManager manager = GameManager.Instance;
+            if (!Foyer.DoMainMenu || manager == null || manager.IsLoadingLevel || manager.PrimaryPlayer == null) return;
+            MainMenuFoyerController title = FindObjectOfType<MainMenuFoyerController>();
+            if (title != null && title.NewGameButton != null && title.NewGameButton.IsVisible) return;
+            if (title != null)
+            {
+                if (title.NewGameButton != null && title.NewGameButton.GUIManager != null) Destroy(title.NewGameButton.GUIManager.gameObject);
+                Destroy(title.gameObject);
+            }
+            GameSetup.CreateTitleMenu();
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity: small engine types (layers, resources, cursor, colliders, bodies, attributes).
+// Stand-in for Unity: small engine types (layers, resources, assets, cursor, colliders, bodies, attributes).
 using System;
 using System.Collections.Generic;
 
@@ -24,17 +24,38 @@ namespace UnityEngine
 
     public static class Resources
     {
-        // Scene objects of the type, inactive ones included.
+        // Scene objects of the type, inactive ones included, then the loaded assets (ScriptableObjects) of the type.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
             List<T> list = new List<T>();
             foreach (Object o in Object.EnumerateLive(typeof(T), true)) list.Add((T)o);
+            foreach (ScriptableObject asset in ScriptableObject.Loaded()) if (asset is T) list.Add((T)(Object)asset);
             return list.ToArray();
         }
 
         public static Object[] FindObjectsOfTypeAll(Type type)
         {
-            return new List<Object>(Object.EnumerateLive(type, true)).ToArray();
+            List<Object> list = new List<Object>(Object.EnumerateLive(type, true));
+            foreach (ScriptableObject asset in ScriptableObject.Loaded()) if (type.IsInstanceOfType(asset)) list.Add(asset);
+            return list.ToArray();
+        }
+    }
+
+    // An asset object that lives outside the scene: loaded (made) once, it stays until it is destroyed.
+    public class ScriptableObject : Object
+    {
+        private static readonly List<ScriptableObject> s_loaded = new List<ScriptableObject>();
+
+        public ScriptableObject()
+        {
+            s_loaded.Add(this);
+        }
+
+        // The loaded assets, less the destroyed ones.
+        internal static List<ScriptableObject> Loaded()
+        {
+            s_loaded.RemoveAll(asset => !asset);
+            return new List<ScriptableObject>(s_loaded);
         }
     }
 

@@ -10,7 +10,8 @@ using Xunit;
 namespace EtgMultiplayer.Tests {
     // Jobs 20 to 22 on the in-process host with the client process in slot 1: a breakable damaged and broken
     // (hooks on MajorBreakable.ApplyDamage and Break), a companion the host's player gains (the per-frame companion
-    // channel) and a shrine used by the host (hook on ShrineController.DoShrineEffect); then the rules those jobs
+    // channel), the host player's gun sound and a shrine used by the host (hook on ShrineController.DoShrineEffect);
+    // then the rules those jobs
     // rest on: the shrine ledger, the shrine, heart-storage and companion codecs, the run-stats record and the
     // past duel.
     [Collection("InProcessGame")]
@@ -93,6 +94,21 @@ namespace EtgMultiplayer.Tests {
                 game.Player.companions.Remove(pet);
                 UnityEngine.Object.Destroy(body);
             }
+        }
+
+        // Job 21: a sound of the gun the host's player holds (the hook on AkSoundEngine.PostEvent) is played on the
+        // client.
+        [Fact]
+        public void TheHostPlayersGunSoundIsPlayedOnTheClient() {
+            HostRun client = InRun();
+            Gun gun = game.Player.CurrentGun;
+            Assert.Same(game.Player, gun.CurrentOwner);
+            string played = "[audio] client post name=Play_WPN_etgm_test_01 ";
+            Assert.True(game.RunUntil(() => {
+                AkSoundEngine.PostEvent("Play_WPN_etgm_test_01", gun.gameObject);
+                game.RunFrames(30);
+                return client.LogText.Contains(played);
+            }, 30000), game.LogText + client.LogText);
         }
 
         // Job 22.

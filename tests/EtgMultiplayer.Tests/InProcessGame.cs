@@ -108,7 +108,9 @@ namespace EtgMultiplayer.Tests {
             Click(StartHostLabel);
             PressKey(KeyCode.F9);
             client = new HostRun("in-process-client");
-            client.Start("-etgm-connect", "127.0.0.1:" + ListenPort, "-etgm-listen", HostRun.FreeUdpPort().ToString());
+            // Its diagnostics show what it holds: the full snapshot ([diag], every 5 s) and the sounds it plays.
+            client.Env["ETGM_AUDIO_TRACE"] = "1";
+            client.Start("-etgm-connect", "127.0.0.1:" + ListenPort, "-etgm-listen", HostRun.FreeUdpPort().ToString(), "-etgm-verbose-logs");
             Assert.True(RunUntilLog(240000, "Participant attached:", "slot=1"), LogText + client.Output);
             Assert.True(RunUntil(() => client.LogText.Contains("Host assigned us slot 1"), 120000), client.LogText);
             return client;

@@ -8,8 +8,9 @@ using Xunit;
 
 namespace EtgMultiplayer.Tests {
     // Jobs 13 to 15 in a run on the in-process host with the client process in slot 1: the host player's character
-    // and shots, enemies announced and killed through the hooks on AIActor.OnEnable and HealthHaver, an enemy bullet and
-    // its reflection through the hooks on AIBulletBank.CreateProjectileFromBank and PassiveReflectItem.ReflectBullet, a
+    // and shots, enemies announced and killed through the hooks on AIActor.OnEnable and HealthHaver (and a death
+    // explosion through the hooks on ExplodeOnDeath.OnTrigger and Exploder.HandleExplosion), an enemy bullet and its
+    // reflection through the hooks on AIBulletBank.CreateProjectileFromBank and PassiveReflectItem.ReflectBullet, a
     // blank through the hook on PlayerController.ForceBlank; then the codecs and id rules those jobs rest on.
     [Collection("InProcessGame")]
     public class PlayersEnemiesTests {
@@ -98,9 +99,9 @@ namespace EtgMultiplayer.Tests {
         }
 
         [Fact]
-        public void AnEnemyEnabledOnTheHostIsAnnouncedToTheClientAndItsDeathCarriesTheKillingHit() {
+        public void AnEnemyEnabledOnTheHostIsAnnouncedToTheClientAndItsDeathCarriesTheKillingHitAndExplosion() {
             HostRun client = InRun();
-            string guid = "etgm-test-" + Guid.NewGuid().ToString("N");
+            string guid = Guid.NewGuid().ToString("N");
             var body = new GameObject("test-enemy");
             body.SetActive(false);
             body.transform.position = new Vector3(10f, 12f, 0f);
@@ -108,6 +109,12 @@ namespace EtgMultiplayer.Tests {
             health.ForceSetCurrentHealth(10f);
             AIActor actor = body.AddComponent<AIActor>();
             actor.EnemyGuid = guid;
+            actor.ParentRoom = game.Player.CurrentRoom;
+            // It explodes as it dies: its death explosion shows an effect.
+            var effect = new GameObject("test-explosion-effect");
+            effect.SetActive(false);
+            ExplodeOnDeath explodes = body.AddComponent<ExplodeOnDeath>();
+            explodes.explosionData = new ExplosionData { effect = effect };
             body.SetActive(true);
 
             object[] found = { actor, null };
@@ -126,18 +133,34 @@ namespace EtgMultiplayer.Tests {
             Assert.Equal(64, death[10]);                          // 90 degrees in 256 steps
             Assert.Equal((byte)CoreDamageTypes.Fire, death[11]);
             Assert.Equal((byte)DamageCategory.Normal, death[12]);
+
+            // The death explosion, seen on the host, reaches the client.
+            explodes.OnTrigger();
+            Assert.True(game.RunUntilLog(5000, "Native explosion trigger guid=" + new Guid(guid)), game.LogText);
+            Assert.True(game.RunUntil(() => Regex.IsMatch(client.LogText, @"Native explosion sync observed=\d+ warnings=\d+ rx=[1-9]"), 30000), client.LogText);
             UnityEngine.Object.Destroy(body);
+            UnityEngine.Object.Destroy(effect);
         }
 
+        // The blank clears a bullet by the host's player, and the client replays it where that player stands.
         [Fact]
         public void ABlankOnTheHostIsReplayedOnTheClient() {
             HostRun client = InRun();
             const string Relay = @"Blank relay seq=(\d+) named slot 0 sent to 1 peers";
             int before = Regex.Matches(game.LogText, Relay).Count;
+            var bullet = new GameObject("test-bullet").AddComponent<Projectile>();
+            bullet.transform.position = game.Player.transform.position + Vector3.right;
+            game.RunFrames(1);
+            Assert.Contains(bullet, StaticReferenceManager.AllProjectiles);
+            Vector2 center = game.Player.CenterPosition;
+
             game.Player.ForceBlank();
+
             Match relay = null;
             Assert.True(game.RunUntil(() => (relay = Regex.Matches(game.LogText, Relay).Cast<Match>().Skip(before).FirstOrDefault()) != null, 5000), game.LogText);
-            string replay = "Client replaying slot 0 blank seq=" + relay.Groups[1].Value + " ";
+            Assert.True(bullet == null, "the blank left the bullet");
+            Assert.DoesNotContain(bullet, StaticReferenceManager.AllProjectiles);
+            string replay = "Client replaying slot 0 blank seq=" + relay.Groups[1].Value + " at " + center + " ";
             Assert.True(game.RunUntil(() => client.LogText.Contains(replay), 10000), client.LogText);
         }
 

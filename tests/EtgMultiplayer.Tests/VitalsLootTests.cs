@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -27,20 +28,25 @@ namespace EtgMultiplayer.Tests {
             Assert.True(game.RunUntil(() => !GameManager.Instance.IsFoyer && !GameManager.Instance.IsLoadingLevel, 30000), game.LogText);
         }
 
-        // ---- Job 16: the host player's damage, seen by the damage hook, in the vitals the host sends; the client's
-        // own vitals reach the host ----
+        // ---- Job 16: the host player's damage and curse, seen by the damage hook and read from its stats, in the vitals
+        // the host sends; the client's own vitals (its player's health) reach the host ----
 
         [Fact]
         public void DamageToTheHostPlayerIsCountedInTheVitalsTheHostSends() {
             InRun();
             HealthHaver health = game.Player.healthHaver;
             float before = health.GetCurrentHealth(), maximum = health.GetMaxHealth();
+            List<float> stats = game.Player.stats.StatValues;
+            var statsBefore = new List<float>(stats);
             try {
                 // The host's own record (slot 0) is what its 5 Hz vitals snapshot carries to the client; the client's
                 // reports fill slot 1.
                 var vitals = (IDictionary)game.Field("playerVitals");
                 Assert.True(game.RunUntil(() => vitals.Contains(1), 10000),
                     "the client's vitals never reached the host");
+                // The client's player, as the host program starts it, has three hearts of three.
+                Assert.True(game.RunUntil(() => (float)Member(vitals[1], "health") == 3f && (float)Member(vitals[1], "maximum") == 3f, 10000),
+                    Member(vitals[1], "health") + "/" + Member(vitals[1], "maximum"));
                 Func<float> recorded = () => vitals.Contains(0) ? (float)Member(vitals[0], "health") : -1f;
                 health.SetHealthMaximum(6f);
                 health.ForceSetCurrentHealth(3f);
@@ -51,9 +57,16 @@ namespace EtgMultiplayer.Tests {
 
                 Assert.True(game.RunUntil(() => recorded() == 2f, 5000), "the hit never reached the host's vitals record");
                 Assert.Equal(taken + 1d, (double)Member(vitals[0], "damageTaken"));
+
+                // The host player's curse, as its stats hold it, goes in the same record.
+                while (stats.Count <= (int)PlayerStats.StatType.Curse) stats.Add(0f);
+                stats[(int)PlayerStats.StatType.Curse] = 2f;
+                Assert.True(game.RunUntil(() => (byte)Member(vitals[0], "curse") == 2, 5000), "the curse never reached the host's vitals record");
             } finally {
                 health.ForceSetCurrentHealth(before);
                 health.SetHealthMaximum(maximum);
+                stats.Clear();
+                stats.AddRange(statsBefore);
             }
         }
 
@@ -89,8 +102,8 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
-        // ---- Job 17: a coin dropped on the host becomes a tracked world coin; the host player's pickup commits it as
-        // shared income ----
+        // ---- Job 17: a coin dropped on the host becomes a tracked world coin, copied on the client; the host player's
+        // pickup commits it as shared income and the client's copy goes ----
 
         [Fact]
         public void ACoinDroppedOnTheHostIsTrackedAndItsPickupIsCommittedAsIncome() {
@@ -98,15 +111,21 @@ namespace EtgMultiplayer.Tests {
             var template = (CurrencyPickup)PickupObjectDatabase.GetById(1);
             var coin = UnityEngine.Object.Instantiate(template, game.Player.transform.position - Vector3.right, Quaternion.identity);
             var coins = (IDictionary)game.Field("coinIdByObject");
+            // The client's live coins, from its latest diagnostics snapshot.
+            Func<string> clientCoins = () => Regex.Matches(game.Client.LogText, @"terminals=\d+ (live=\d+)").Cast<Match>().Select(match => match.Groups[1].Value).LastOrDefault();
             try {
-                // Its Start (hooked) registers it as a world coin that the host announces to the client.
+                // Its Start (hooked) registers it as a world coin that the host announces to the client, which makes its
+                // own copy of it.
                 Assert.True(game.RunUntil(() => coins.Contains(coin.GetInstanceID()), 5000), game.LogText);
                 uint coinId = (uint)coins[coin.GetInstanceID()];
+                Assert.True(game.RunUntil(() => clientCoins() == "live=1", 20000), clientCoins() + game.Client.LogText);
 
                 coin.Pickup(game.Player);
 
                 Assert.True(game.RunUntilLog(5000, "Income commit ", ": +1 (collector=slot0"), game.LogText);
                 Assert.True(((CoinTerminalLedger)game.Field("coinTerminals")).IsTerminal(coinId), "the collected coin stayed live");
+                // On the client the coin the host took is gone.
+                Assert.True(game.RunUntil(() => clientCoins() == "live=0", 20000), clientCoins() + game.Client.LogText);
             } finally {
                 if (coin != null) UnityEngine.Object.Destroy(coin.gameObject);
                 game.RunFrames(2);

@@ -371,7 +371,8 @@ public class ExplodeOnDeath : OnDeathBehavior
     public OnDeathBehavior.DeathType deathType;
     public ExplosionData explosionData;
 
-    public void OnTrigger() { }
+    // The death explosion, at the dying actor.
+    public void OnTrigger() { Exploder.Explode(aiActor != null ? (Vector3)aiActor.CenterPosition : transform.position, explosionData, Vector2.zero); }
     public IEnumerator HandleChainExplosion() { yield break; }
 }
 

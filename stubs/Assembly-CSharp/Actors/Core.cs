@@ -67,7 +67,8 @@ public class BraveBehaviour : MonoBehaviour
 public abstract class GameActor : BraveBehaviour
 {
     public GameObject PlayFairyEffectOnActor(GameObject prefab, Vector3 offset, float duration, bool alreadyMiddleCenter) { return default(GameObject); }
-    public Vector2 CenterPosition;
+    // The centre of its body (its transform's position without one), wherever the body now is.
+    public Vector2 CenterPosition { get { return specRigidbody != null ? specRigidbody.UnitCenter : (Vector2)transform.position; } }
     public bool IsGone;
     public GameObject ShadowObject;
     public Gun CurrentGun;
@@ -340,7 +341,11 @@ public class PlayerController : GameActor
         DustUpVFX dustups = GameManager.Instance.Dungeon != null ? GameManager.Instance.Dungeon.dungeonDustups : null;
         if (dustups != null) dustups.InstantiateDodgeDustup(direction, transform.position);
     }
-    public void ForceBlank() { }
+    // A blank at the player: a silencer clears the bullets around it.
+    public void ForceBlank()
+    {
+        new GameObject("silencer").AddComponent<SilencerInstance>().TriggerSilencer(CenterPosition, 50f, 25f, null, 0.15f, 0.2f, 50f, 10f, 140f, 15f, 0.5f, this);
+    }
     public DebrisObject DropActiveItem(PlayerItem item) { return default(DebrisObject); }
     public void ResurrectFromChest() { }
     public IEnumerator HandleCloneEffect()
@@ -983,7 +988,15 @@ public class ActiveKnockbackData
 
 public class PlayerStats : BraveBehaviour
 {
-    public static int GetTotalCurse() { return default(int); }
+    // The curse of every player, as their stats hold it.
+    public static int GetTotalCurse()
+    {
+        int total = 0;
+        if (GameManager.Instance == null) return total;
+        foreach (PlayerController player in GameManager.Instance.AllPlayers)
+            if (player != null && player.stats != null) total += Mathf.FloorToInt(player.stats.GetStatValue(StatType.Curse));
+        return total;
+    }
     public List<float> StatValues = new List<float>();
 
     public enum StatType
@@ -993,7 +1006,7 @@ public class PlayerStats : BraveBehaviour
         DamageToBosses,
         AdditionalBlanksPerFloor,
     }
-    public float GetStatValue(StatType stat) { return 0f; }
+    public float GetStatValue(StatType stat) { return (int)stat < StatValues.Count ? StatValues[(int)stat] : 0f; }
     public static float GetTotalEnemyProjectileSpeedMultiplier() { return 1f; }
     public List<float> BaseStatValues = new List<float>();
 
@@ -1194,6 +1207,7 @@ public static class StaticReferenceManager
     public static List<InteractableLock> AllLocks = new List<InteractableLock>();
     public static List<BroController> AllBros = new List<BroController>();
     public static List<HealthHaver> AllHealthHavers = new List<HealthHaver>();
+    public static void AddProjectile(Projectile p) { if (!s_allProjectiles.Contains(p)) s_allProjectiles.Add(p); }
     public static void RemoveProjectile(Projectile p) { s_allProjectiles.Remove(p); }
     public static void ForceClearAllStaticMemory() { s_allProjectiles.Clear(); AllEnemies.Clear(); AllChests.Clear(); AllDebris.Clear(); AllHealthHavers.Clear(); }
 }

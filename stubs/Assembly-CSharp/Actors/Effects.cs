@@ -257,7 +257,7 @@ public class SpawnManager : BraveBehaviour
 {
     public static bool Despawn(GameObject instance) { if (instance == null) return false; UnityEngine.Object.Destroy(instance); return true; }
     public static bool Despawn(GameObject instance, PathologicalGames.PrefabPool pool) { if (instance == null) return false; UnityEngine.Object.Destroy(instance); return true; }
-    public static GameObject SpawnDebris(GameObject prefab, Vector3 position, Quaternion identity) { return default(GameObject); }
+    public static GameObject SpawnDebris(GameObject prefab, Vector3 position, Quaternion identity) { return prefab != null ? UnityEngine.Object.Instantiate(prefab, position, identity) : null; }
     public static GameObject SpawnProjectile(GameObject prefab, Vector3 position, Quaternion rotation, bool ignoresPools = true) { return prefab != null ? UnityEngine.Object.Instantiate(prefab, position, rotation) : null; }
     public static bool IsPooled(GameObject gameObject) { return default(bool); }
 

@@ -231,11 +231,14 @@ public class GunInventory
         Gun owned = GetOwnedCopy(gun);
         if (owned == null) return;
         m_guns.Remove(owned);
+        owned.CurrentOwner = null;
         if (CurrentGun == owned) CurrentGun = m_guns.Count > 0 ? m_guns[0] : null;
     }
     public Gun AddGunToInventory(Gun input, bool makeActive = false)
     {
         if (input == null) return null;
+        // The gun is held: its owner is the inventory's.
+        input.CurrentOwner = m_owner;
         m_guns.Add(input);
         if (makeActive) CurrentGun = input;
         return input;

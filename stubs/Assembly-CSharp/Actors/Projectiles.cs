@@ -14,11 +14,13 @@ public class Projectile : BraveBehaviour
     public float Speed;
     public float GetElapsedDistance() { return default(float); }
     public SpeculativeRigidbody Shooter;
-    public virtual void Start() { }
+    // A live bullet is among all projectiles (a blank finds it there) until it is destroyed.
+    public virtual void Start() { StaticReferenceManager.AddProjectile(this); }
     public void SendInDirection(Vector2 direction, bool arg1, bool arg2) { }
     public bool IsReflectedBySword;
     public ProjectileImpactVFXPool hitEffects;
-    public void DieInAir(bool suppressInAirEffects, bool allowActorSpawns, bool allowProjectileSpawns = default(bool), bool killedEarly = default(bool)) { }
+    // It dies where it flies: gone.
+    public void DieInAir(bool suppressInAirEffects, bool allowActorSpawns, bool allowProjectileSpawns = default(bool), bool killedEarly = default(bool)) { UnityEngine.Object.Destroy(gameObject); }
     public bool IsBlackBullet;
     public bool collidesWithPlayer;
     public ProjectileTrailRendererController TrailRendererController;
@@ -124,7 +126,7 @@ public class Projectile : BraveBehaviour
         AkSoundEngine.PostEvent("Play_WPN_bullet_impact_01", gameObject);
         UnityEngine.Object.Destroy(gameObject);
     }
-    public virtual void OnDestroy() { }
+    public virtual void OnDestroy() { StaticReferenceManager.RemoveProjectile(this); }
     private void OnRigidbodyCollision(CollisionData rigidbodyCollision)
     {
         bool killedTarget;
@@ -737,7 +739,11 @@ public class SilencerInstance : BraveBehaviour
             int state = pc;
             pc = -1;
             if (state == 0)
+            {
                 DestroyBulletsInRange(centerPoint, maxRadius, true, false, user, shouldReflectInstead, null, false, null);
+                // The blank is over: the silencer goes.
+                UnityEngine.Object.Destroy(owner.gameObject);
+            }
             return false;
         }
 
@@ -768,7 +774,7 @@ public class ProjectileVolleyData
     public bool UsesShotgunStyleVelocityRandomizer;
 }
 
-public class Exploder
+public class Exploder : BraveBehaviour
 {
     public static void DoRadialMinorBreakableBreak(Vector3 arg0, float arg1) { }
     public static void DoRadialKnockback(Vector2 position, float force, float radius) { }
@@ -781,6 +787,7 @@ public class Exploder
     {
         yield return null;
         if (data == null) yield break;
+        if (data.effect != null) SpawnManager.SpawnVFX(data.effect, transform.position, Quaternion.identity);
         foreach (AIActor enemy in new List<AIActor>(StaticReferenceManager.AllEnemies))
         {
             if (enemy == null || !enemy.HasBeenEngaged || enemy.healthHaver == null) continue;
@@ -788,7 +795,15 @@ public class Exploder
             if (data.freezeEffect != null) enemy.ApplyEffect(data.freezeEffect, 1f, null);
         }
     }
-    public static void Explode(Vector3 position, ExplosionData data, Vector2 sourceNormal, Action onExplosionBegin = null, bool ignoreQueues = false, CoreDamageTypes damageTypes = CoreDamageTypes.None, bool ignoreDamageCaps = false) { }
+    // An explosion: its own object at the position, whose effect and damage come on the next frame.
+    public static void Explode(Vector3 position, ExplosionData data, Vector2 sourceNormal, Action onExplosionBegin = null, bool ignoreQueues = false, CoreDamageTypes damageTypes = CoreDamageTypes.None, bool ignoreDamageCaps = false)
+    {
+        if (data == null) return;
+        Exploder exploder = new GameObject("Explosion").AddComponent<Exploder>();
+        exploder.transform.position = position;
+        exploder.StartCoroutine(exploder.HandleExplosion(data, sourceNormal, damageTypes));
+        UnityEngine.Object.Destroy(exploder.gameObject, 1f);
+    }
     public IEnumerator HandleBulletDeletionFrames(Vector3 centerPosition, float bulletDeletionSqrRadius, float duration)
     {
         yield break;

@@ -1,18 +1,28 @@
 // Stand-in for the game's assembly (Assembly-CSharp): the game's resource loaders and caches, its global item
-// ids and the character prefab paths. Plain: the stand-in ships no resources, so every load finds nothing.
+// ids and the character prefab paths. Plain: the stand-in ships no resources; a load finds only what the host
+// program has put among them (Add), and nothing else.
 using System.Collections.Generic;
 using UnityEngine;
 
 public static class BraveResources
 {
+    private static readonly Dictionary<string, Object> s_resources = new Dictionary<string, Object>();
+
     public static Object Load(string path, string extension = ".prefab")
     {
-        return null;
+        Object resource;
+        return s_resources.TryGetValue(path + extension, out resource) ? resource : null;
     }
 
     public static T Load<T>(string path, string extension = ".prefab") where T : Object
     {
-        return null;
+        return Load(path, extension) as T;
+    }
+
+    // The host program's resources, by path and extension.
+    public static void Add(string path, string extension, Object resource)
+    {
+        s_resources[path + extension] = resource;
     }
 }
 

@@ -136,7 +136,8 @@ public class GameManager : BraveBehaviour
 
     public void SetNextLevelIndex(int index) { nextLevelIndex = index; }
     // A level load: the next level of the floor list (or the injected one, or one named) loads over a few frames; then the
-    // Foyer is left behind, a new dungeon of one room stands and the players are in that room.
+    // Foyer is left behind (the first level of the list is the Foyer itself), a new dungeon of one room stands and the
+    // players are in that room.
     public void LoadNextLevel()
     {
         GameLevelDefinition level = !string.IsNullOrEmpty(InjectedLevelName) ? GetLevelDefinitionFromName(InjectedLevelName)
@@ -153,7 +154,14 @@ public class GameManager : BraveBehaviour
         IsLoadingLevel = true;
         StartCoroutine(LoadNextLevelAsync_CR(level));
     }
-    public void LoadMainMenu() { }
+    // The title screen over the Foyer: the run is left, the Foyer (the first level of the list) loads under the
+    // title, and the floors count from the first after it again.
+    public void LoadMainMenu()
+    {
+        Foyer.DoMainMenu = true;
+        nextLevelIndex = 1;
+        if (dungeonFloors.Count > 0) BeginLevelLoad(dungeonFloors[0]);
+    }
     public void LoadCustomFlowForDebug(string flowpath, string dungeonPrefab = "", string sceneName = "") { }
     public void DelayedLoadNextLevel(float delay) { }
     public void DelayedLoadCustomLevel(float delay, string customLevel) { }
@@ -198,8 +206,11 @@ public class GameManager : BraveBehaviour
     private IEnumerator LoadNextLevelAsync_CR(GameLevelDefinition gld)
     {
         yield return null;
+        // Every floor's dungeon holds the same shared settings.
+        SharedDungeonSettings sharedSettings = Dungeon != null ? Dungeon.sharedSettingsPrefab : null;
         if (Dungeon != null) UnityEngine.Object.Destroy(Dungeon.gameObject);
         Dungeon = new GameObject(gld.dungeonPrefabPath).AddComponent<Dungeon>();
+        Dungeon.sharedSettingsPrefab = sharedSettings;
         BestGenerationDungeonPrefab = Dungeon;
         IEnumerator generation = Dungeon.Regenerate(false);
         while (generation.MoveNext()) yield return generation.Current;
@@ -218,7 +229,7 @@ public class GameManager : BraveBehaviour
             player.CurrentRoom = room;
         }
         m_lastLoadedLevelDefinition = gld;
-        IsFoyer = false;
+        IsFoyer = dungeonFloors.IndexOf(gld) == 0;
         Dungeon.FloorReached();
         yield return null;
         IsLoadingLevel = false;

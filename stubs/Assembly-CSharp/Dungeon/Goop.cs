@@ -15,7 +15,7 @@ public class GoopDamageTypeInteraction
     public bool freezesGoop;
 }
 
-public class GoopDefinition : UnityEngine.Object
+public class GoopDefinition : UnityEngine.ScriptableObject
 {
     public bool usesLifespan = true;
     public float lifespan = 10f;

@@ -103,7 +103,8 @@ public class PickupObjectDatabase : ObjectDatabase<PickupObject>
         {
             if (m_instance == null)
             {
-                m_instance = new PickupObjectDatabase();
+                // The database the game's resources hold, with every pickup already in it.
+                m_instance = BraveResources.Load<PickupObjectDatabase>("PickupObjectDatabase", ".asset") ?? new PickupObjectDatabase();
             }
             return m_instance;
         }
@@ -231,7 +232,7 @@ public static class MagnificenceConstants
         return targetQuality;
     }
 }
-public class ObjectDatabase<T> where T : UnityEngine.Object
+public class ObjectDatabase<T> : UnityEngine.ScriptableObject where T : UnityEngine.Object
 {
     public List<T> Objects = new List<T>();
 }
