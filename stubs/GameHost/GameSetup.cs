@@ -162,16 +162,20 @@ namespace EtgmGameHost
         }
     }
 
-    /// <summary>The main menu loaded again (GameManager.LoadMainMenu): once the Foyer stands, the title screen stands
-    /// over it as at the start, in place of a title that a new game had faded.</summary>
+    /// <summary>The main menu loaded again (GameManager.LoadMainMenu): once the Foyer's level has loaded under the title,
+    /// the title screen stands over it as at the start, in place of the title of the last start.</summary>
     internal sealed class TitleReturn : MonoBehaviour
     {
+        private bool loading;
+
         private void Update()
         {
             GameManager manager = GameManager.Instance;
-            if (!Foyer.DoMainMenu || manager == null || manager.IsLoadingLevel || manager.PrimaryPlayer == null) return;
+            if (manager == null) return;
+            bool loaded = loading && !manager.IsLoadingLevel;
+            loading = manager.IsLoadingLevel;
+            if (!loaded || !Foyer.DoMainMenu || !manager.IsFoyer || manager.PrimaryPlayer == null) return;
             MainMenuFoyerController title = FindObjectOfType<MainMenuFoyerController>();
-            if (title != null && title.NewGameButton != null && title.NewGameButton.IsVisible) return;
             if (title != null)
             {
                 if (title.NewGameButton != null && title.NewGameButton.GUIManager != null) Destroy(title.NewGameButton.GUIManager.gameObject);

@@ -9,7 +9,7 @@ using Xunit;
 namespace EtgMultiplayer.Tests {
     // Job 5, from the start: a host with a client in its session presses F9 → "Stop Host (Disconnect All)"
     // (LeaveNetworkSession, P.333); the client gets the leave (type 126, HandleRemoteLeave/TickRemoteLeave, P.314)
-    // and retires its session at once, without waiting for the 8 s peer timeout.
+    // and retires its session at once, without waiting for the 8 s peer timeout, and returns to the main menu.
     public class LeaveAndDownedTests {
         [Fact]
         public void StopHostTellsTheClientWhichLeavesTheSessionAtOnce() {
@@ -31,6 +31,8 @@ namespace EtgMultiplayer.Tests {
                 // The leave arrives well inside the peer timeout: the client ends its session on the host's word.
                 Assert.True(client.WaitForLog(6000, "Host requested cooperative leave."), client.LogText);
                 Assert.DoesNotContain("Host timed out", client.LogText);
+                // It is back at the main menu, with the multiplayer menu open again.
+                Assert.True(client.WaitForLog(30000, "Returned to the multiplayer menu after leaving the session."), client.LogText);
                 // Its F9 panel says why, and with the session gone it offers hosting again.
                 client.Send("key F9");
                 string drawn = WaitForDrawn(client, "Error: Host left the multiplayer session.");
