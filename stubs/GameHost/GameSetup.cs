@@ -87,12 +87,11 @@ namespace EtgmGameHost
             GameStatsManager.Load(); // the save loads at boot, as the game's does
 
             // The game's resources hold the pickup database with every pickup in it (PickupObjectDatabase.Instance
-            // loads it when first asked) and a goop's definition; the dungeons hold the shared settings (the default
-            // explosion); the player starts with its health (three hearts); and leaving a run for the main menu brings
-            // the title screen back over the Foyer.
+            // loads it when first asked) and a goop's definition; the dungeons hold the shared settings; the player
+            // starts with its health (three hearts); and leaving a run for the main menu brings the title screen back
+            // over the Foyer.
             BraveResources.Add("PickupObjectDatabase", ".asset", pickups);
             dungeon.sharedSettingsPrefab = new GameObject("SharedDungeonSettings").AddComponent<SharedDungeonSettings>();
-            dungeon.sharedSettingsPrefab.DefaultExplosionData = new ExplosionData();
             new GoopDefinition { name = "water goop" };
             player.healthHaver.SetHealthMaximum(3f);
             player.healthHaver.ForceSetCurrentHealth(3f);

@@ -231,7 +231,6 @@ public class GunInventory
         Gun owned = GetOwnedCopy(gun);
         if (owned == null) return;
         m_guns.Remove(owned);
-        owned.CurrentOwner = null;
         if (CurrentGun == owned) CurrentGun = m_guns.Count > 0 ? m_guns[0] : null;
     }
     public Gun AddGunToInventory(Gun input, bool makeActive = false)
