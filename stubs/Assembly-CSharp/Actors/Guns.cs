@@ -236,6 +236,8 @@ public class GunInventory
     public Gun AddGunToInventory(Gun input, bool makeActive = false)
     {
         if (input == null) return null;
+        // The gun is held: its owner is the inventory's.
+        input.CurrentOwner = m_owner;
         m_guns.Add(input);
         if (makeActive) CurrentGun = input;
         return input;
