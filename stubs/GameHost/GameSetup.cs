@@ -1,9 +1,10 @@
 // The start: the least game state a run needs, made from the game stand-in's types: the player is in the
 // Foyer (the title screen left behind), its main gate in the room's top wall; a GameManager whose dungeon has
 // one room (its cells naming it) and the floor's music controller, and whose floor list names the Foyer and two
-// floors; one local PlayerController (with its body: a collider at its feet and a hitbox; its sprite, renderer and
-// animator; its input, whose interact reads the E key) in that room; the game's PhysicsEngine and SteamManager;
-// content databases holding one enemy, one gun, one coin and one passive item. The player
+// floors; the main camera and the game's UI root; one local PlayerController (with its body: a collider at its
+// feet and a hitbox; its sprite, renderer and animator; its input, whose interact reads the E key) in that room;
+// the game's PhysicsEngine and SteamManager; content databases holding one enemy (its entry's prefab), one gun,
+// one coin and one passive item. The player
 // walks with the held arrow keys inside its room while in the Foyer, so users (and tests) can take it to the gate.
 // With --title, the game's title screen (its menu, CreateTitleMenu) stands over that Foyer until a new game
 // starts; the player is chosen (CharacterSelect) only then.
@@ -40,6 +41,24 @@ namespace EtgmGameHost
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_castle", dungeonPrefabPath = "Base_Castle" });
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt5", dungeonPrefabPath = "Base_Gungeon" });
 
+            // The main camera (its controller the game's camera) and the game's UI root: its GUI manager (drawn by a camera
+            // of its own), the notification banner, the three boss health bars and the pause menu's panel.
+            GameObject view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.AddComponent<Camera>();
+            manager.MainCameraController = view.AddComponent<CameraController>();
+            GameObject uiRoot = new GameObject("GameUIRoot");
+            dfGUIManager uiManager = uiRoot.AddComponent<dfGUIManager>();
+            uiManager.RenderCamera = uiRoot.AddComponent<Camera>();
+            GameUIRoot ui = uiRoot.AddComponent<GameUIRoot>();
+            ui.Manager = uiManager;
+            ui.notificationController = uiRoot.AddComponent<UINotificationController>();
+            ui.bossController = new GameObject("BossHealthBar").AddComponent<GameUIBossHealthController>();
+            ui.bossController2 = new GameObject("BossHealthBar2").AddComponent<GameUIBossHealthController>();
+            ui.bossControllerSide = new GameObject("BossHealthBarSide").AddComponent<GameUIBossHealthController>();
+            ui.PauseMenuPanel = uiManager.AddControl<dfPanel>();
+            ui.PauseMenuPanel.name = "PauseMenu";
+            ui.PauseMenuPanel.IsVisible = false;
+
             // The Foyer: past the title screen, with the main gate (the door the party departs by) in the top wall.
             Foyer.DoMainMenu = false;
             manager.IsFoyer = true;
@@ -67,7 +86,7 @@ namespace EtgmGameHost
             body.AddComponent<FoyerWalk>();
 
             EnemyDatabase enemies = new EnemyDatabase();
-            enemies.Entries.Add(new EnemyDatabaseEntry { myGuid = "00000000000000000000000000000001", name = "Enemy" });
+            enemies.Entries.Add(new EnemyDatabaseEntry { myGuid = "00000000000000000000000000000001", name = "Enemy", loadedPrefab = EnemyPrefab("00000000000000000000000000000001", "Enemy") });
             EnemyDatabase.Instance = enemies;
             Gun gun = new GameObject("Gun").AddComponent<Gun>();
             gun.PickupObjectId = 0;
@@ -84,6 +103,39 @@ namespace EtgmGameHost
             item.PickupObjectId = 2;
             PickupObjectDatabase.Instance.Objects.Add(item);
             GameStatsManager.Load(); // the save loads at boot, as the game's does
+        }
+
+        // An enemy's prefab, as its database entry loads it: an inactive body (copies of it are spawned and activated) with
+        // its health, its body (a collider at its feet and a hitbox), its sprite (drawn by its mesh renderer with a
+        // material) and the sprite's animator, its AI actor, and the bullet bank it fires from, whose one bullet is a
+        // projectile prefab of its own. Loaded prefabs are kept out of the live scene under an inactive holder, so that
+        // the bullet's copies come out active, as copies of the game's projectile prefabs do.
+        private static AIActor EnemyPrefab(string guid, string name)
+        {
+            GameObject loaded = new GameObject("LoadedPrefabs");
+            loaded.SetActive(false);
+            GameObject prefab = new GameObject(name);
+            prefab.SetActive(false);
+            prefab.transform.SetParent(loaded.transform);
+            prefab.AddComponent<HealthHaver>();
+            SpeculativeRigidbody rigidbody = prefab.AddComponent<SpeculativeRigidbody>();
+            rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.EnemyCollider, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
+            rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.EnemyHitBox, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 16 });
+            prefab.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Brave/LitTk2dCustomFalloffTiltedCutout"));
+            tk2dSpriteCollectionData collection = new GameObject(name + "Collection").AddComponent<tk2dSpriteCollectionData>();
+            collection.spriteDefinitions = new[] { new tk2dSpriteDefinition() };
+            prefab.AddComponent<tk2dSprite>().Collection = collection;
+            prefab.AddComponent<tk2dSpriteAnimator>();
+            AIActor actor = prefab.AddComponent<AIActor>();
+            actor.EnemyGuid = guid;
+            actor.ActorName = name;
+            actor.IsNormalEnemy = true;
+            GameObject bullet = new GameObject(name + "Bullet");
+            bullet.transform.SetParent(loaded.transform);
+            bullet.AddComponent<SpeculativeRigidbody>();
+            bullet.AddComponent<Projectile>();
+            prefab.AddComponent<AIBulletBank>().Bullets.Add(new AIBulletBank.Entry { Name = "default", BulletObject = bullet });
+            return actor;
         }
 
         // The title screen over the Foyer, as the game starts: the camera's Pixelator and the GUI (a dfGUIManager

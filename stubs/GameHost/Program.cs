@@ -8,6 +8,7 @@
 // Typed lines:    key K | keydown K | keyup K   press / hold / release a KeyCode (F9, Return, Mouse0, ...)
 //                 click LABEL    click the drawn control with this label      labels   list the drawn labels
 //                 dfclick NAME   click the shown df control with this GameObject name or text   dflabels   list them
+//                 find NAME      where the live objects of this name are (and their health)
 //                 steam-join FRIEND   the overlay's "Join Game" on a friend (id or name)
 //                 quit           OnApplicationQuit and OnDestroy, then exit
 using System;
@@ -155,14 +156,32 @@ namespace EtgmGameHost
                     case "dflabels":
                         Say("shown: " + string.Join(" | ", ShownDfControls().ConvertAll(DfLabel).ToArray()));
                         break;
+                    case "find":
+                        Say(Find(rest));
+                        break;
                     case "steam-join":
                         Say(Steamworks.SteamOverlayStandIn.JoinFriendGame(rest));
                         break;
                     default:
-                        Say("unknown command '" + line + "' (key, keydown, keyup, click, labels, dfclick, dflabels, steam-join, quit)");
+                        Say("unknown command '" + line + "' (key, keydown, keyup, click, labels, dfclick, dflabels, find, steam-join, quit)");
                         break;
                 }
             }
+        }
+
+        // Where the live objects of this name are, with their health where they have one.
+        private static string Find(string name)
+        {
+            List<string> found = new List<string>();
+            foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
+            {
+                if (go.name != name) continue;
+                Vector3 p = go.transform.position;
+                HealthHaver health = go.GetComponent<HealthHaver>();
+                found.Add(string.Format(CultureInfo.InvariantCulture, "{0} at ({1:F2}, {2:F2})", name, p.x, p.y)
+                    + (health == null ? "" : string.Format(CultureInfo.InvariantCulture, " health {0:0.##}/{1:0.##}", health.GetCurrentHealth(), health.GetMaxHealth())));
+            }
+            return found.Count == 0 ? "no object '" + name + "'" : string.Join(" | ", found.ToArray());
         }
 
         // A user clicks a df control that is shown (it and the controls holding it are visible), enabled and, while a

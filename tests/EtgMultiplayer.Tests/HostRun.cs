@@ -81,6 +81,16 @@ namespace EtgMultiplayer.Tests {
             return LogText.Split('\n').Any(line => parts.All(line.Contains));
         }
 
+        /// <summary>Asks the program where the live objects of this name are (its typed "find" line); answers its reply.</summary>
+        internal string Find(string name) {
+            Func<string[]> replies = () => Output.Split('\n').Where(line => line.StartsWith("[GameHost] " + name + " at ") || line.StartsWith("[GameHost] no object '" + name + "'")).ToArray();
+            int before = replies().Length;
+            Send("find " + name);
+            var clock = Stopwatch.StartNew();
+            while (replies().Length == before && clock.ElapsedMilliseconds < 5000 && !process.HasExited) Thread.Sleep(10);
+            return replies().Skip(before).LastOrDefault() ?? "";
+        }
+
         public void Dispose() {
             try { if (process != null && !process.HasExited) process.Kill(); } catch (InvalidOperationException) { }
         }

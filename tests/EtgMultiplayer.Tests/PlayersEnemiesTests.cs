@@ -97,36 +97,45 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
+        // Job 14: an enemy the host's game spawns from its database entry is made on the client from the same entry,
+        // stands and moves where the host's does, takes the host's damage, and is gone from the client once it dies.
         [Fact]
-        public void AnEnemyEnabledOnTheHostIsAnnouncedToTheClientAndItsDeathCarriesTheKillingHit() {
+        public void AnEnemySpawnedOnTheHostLivesMovesIsHurtAndDiesOnTheClientAndItsDeathCarriesTheKillingHit() {
             HostRun client = InRun();
-            string guid = "etgm-test-" + Guid.NewGuid().ToString("N");
-            var body = new GameObject("test-enemy");
-            body.SetActive(false);
-            body.transform.position = new Vector3(10f, 12f, 0f);
-            HealthHaver health = body.AddComponent<HealthHaver>();
+            const string guid = "00000000000000000000000000000001";
+            GameObject body = UnityEngine.Object.Instantiate(EnemyDatabase.GetOrLoadByGuid(guid).gameObject, new Vector3(10f, 12f, 0f), Quaternion.identity);
+            HealthHaver health = body.GetComponent<HealthHaver>();
+            health.SetHealthMaximum(10f);
             health.ForceSetCurrentHealth(10f);
-            AIActor actor = body.AddComponent<AIActor>();
-            actor.EnemyGuid = guid;
+            AIActor actor = body.GetComponent<AIActor>();
             body.SetActive(true);
+            try {
+                object[] found = { actor, null };
+                Assert.True((bool)game.Call("TryFindEnemyActor", found));
+                int id = (int)found[1];
+                string replica = "EtgmEnemy_" + id;
+                Assert.True(game.RunUntil(() => client.Find(replica).Contains(" at (10.00, 12.00) health 10/10"), 15000), client.Find(replica) + client.LogText);
+                body.transform.position = new Vector3(14f, 12f, 0f);
+                Assert.True(game.RunUntil(() => client.Find(replica).Contains(" at (14.00, 12.00)"), 10000), client.Find(replica));
+                health.ApplyDamage(4f, new Vector2(-1f, 0f), "test", CoreDamageTypes.Fire, DamageCategory.Normal, false);
+                Assert.True(game.RunUntil(() => client.Find(replica).Contains(" health 6/10"), 10000), client.Find(replica));
 
-            object[] found = { actor, null };
-            Assert.True((bool)game.Call("TryFindEnemyActor", found));
-            int id = (int)found[1];
-            Assert.True(game.RunUntil(() => client.LogText.Contains("SPAWN-RX id=" + id + " guid=" + guid), 10000), client.LogText);
-
-            // The killing hit: fire damage from the right, then the native death, which leaves the health dead.
-            health.ApplyDamage(10f, new Vector2(-1f, 0f), "test", CoreDamageTypes.Fire, DamageCategory.Normal, false);
-            health.Die(Vector2.up);
-            Assert.True(game.RunUntil(() => !(bool)game.Call("TryFindEnemyActor", new object[] { actor, null }), 5000));
-            byte[] death = ((IEnumerable)game.Field("recentDeathDescriptors")).Cast<object>()
-                .Select(resend => (byte[])resend.GetType().GetField("packet").GetValue(resend))
-                .LastOrDefault(packet => packet != null && packet.Length >= 22 && BitConverter.ToUInt16(packet, 8) == id);
-            Assert.NotNull(death);
-            Assert.Equal(64, death[10]);                          // 90 degrees in 256 steps
-            Assert.Equal((byte)CoreDamageTypes.Fire, death[11]);
-            Assert.Equal((byte)DamageCategory.Normal, death[12]);
-            UnityEngine.Object.Destroy(body);
+                // The killing hit: fire damage from the right, then the native death, which leaves the health dead.
+                health.ApplyDamage(6f, new Vector2(-1f, 0f), "test", CoreDamageTypes.Fire, DamageCategory.Normal, false);
+                health.Die(Vector2.up);
+                Assert.True(game.RunUntil(() => !(bool)game.Call("TryFindEnemyActor", new object[] { actor, null }), 5000));
+                byte[] death = ((IEnumerable)game.Field("recentDeathDescriptors")).Cast<object>()
+                    .Select(resend => (byte[])resend.GetType().GetField("packet").GetValue(resend))
+                    .LastOrDefault(packet => packet != null && packet.Length >= 22 && BitConverter.ToUInt16(packet, 8) == id);
+                Assert.NotNull(death);
+                Assert.Equal(64, death[10]);                          // 90 degrees in 256 steps
+                Assert.Equal((byte)CoreDamageTypes.Fire, death[11]);
+                Assert.Equal((byte)DamageCategory.Normal, death[12]);
+                Assert.True(game.RunUntil(() => client.Find(replica).StartsWith("[GameHost] no object"), 10000), client.Find(replica) + client.LogText);
+            } finally {
+                UnityEngine.Object.Destroy(body);
+                game.RunFrames(2);
+            }
         }
 
         [Fact]
@@ -144,27 +153,21 @@ namespace EtgMultiplayer.Tests {
         // Job 15: an enemy's bullet bank firing on the host is caught by the hook on
         // AIBulletBank.CreateProjectileFromBank in the same call (the per-tick scan would find it only on a later frame):
         // its record names the enemy's wire id and the bank entry, at the muzzle and angle it was fired with, and the next
-        // frame sends it to the client in a birth group. A player's reflection of that bullet is then published too.
+        // frame sends it to the client in a birth group, where the bullet appears. A player's reflection of that bullet
+        // is then published too.
         [Fact]
         public void AnEnemyBulletFromItsBankIsSentToTheClientAndSoIsItsReflection() {
-            InRun();
-            var body = new GameObject("test-gunner");
-            body.SetActive(false);
-            body.transform.position = new Vector3(8f, 9f, 0f);
-            body.AddComponent<HealthHaver>().ForceSetCurrentHealth(10f);
-            AIActor actor = body.AddComponent<AIActor>();
-            actor.EnemyGuid = "etgm-test-" + Guid.NewGuid().ToString("N");
-            AIBulletBank bank = body.AddComponent<AIBulletBank>();
-            var template = new GameObject("test-enemy-bullet");
-            template.AddComponent<SpeculativeRigidbody>();
-            template.AddComponent<Projectile>();
-            bank.Bullets.Add(new AIBulletBank.Entry { Name = "big" });
-            bank.Bullets.Add(new AIBulletBank.Entry { Name = "default", BulletObject = template });
+            HostRun client = InRun();
+            GameObject body = UnityEngine.Object.Instantiate(EnemyDatabase.GetOrLoadByGuid("00000000000000000000000000000001").gameObject, new Vector3(8f, 9f, 0f), Quaternion.identity);
+            body.GetComponent<HealthHaver>().ForceSetCurrentHealth(10f);
+            AIActor actor = body.GetComponent<AIActor>();
+            AIBulletBank bank = body.GetComponent<AIBulletBank>();
             body.SetActive(true);
             GameObject shot = null;
             try {
                 object[] found = { actor, null };
                 Assert.True((bool)game.Call("TryFindEnemyActor", found));
+                Assert.True(game.RunUntil(() => client.Find("EtgmEnemy_" + found[1]).Contains(" at "), 15000), client.LogText);
                 int sentBefore = (int)game.Field("birthGroupMembersSent");
 
                 shot = bank.CreateProjectileFromBank(new Vector2(8.5f, 9f), 90f, "default");
@@ -174,10 +177,11 @@ namespace EtgMultiplayer.Tests {
                 byte[] record = ((IEnumerable)game.Field("birthBatchMembers")).Cast<object>()
                     .Where(member => (uint)member.GetType().GetField("id").GetValue(member) == id)
                     .Select(member => (byte[])member.GetType().GetField("record").GetValue(member)).Single();
-                Assert.Equal(new object[] { id, (ushort)(int)found[1], (byte)0, (ushort)1, 8.5f, 9f, (ushort)16383 },
+                Assert.Equal(new object[] { id, (ushort)(int)found[1], (byte)0, (ushort)0, 8.5f, 9f, (ushort)16383 },
                     new object[] { BitConverter.ToUInt32(record, 0), BitConverter.ToUInt16(record, 4), record[6], BitConverter.ToUInt16(record, 8),
                         BitConverter.ToSingle(record, 12), BitConverter.ToSingle(record, 16), BitConverter.ToUInt16(record, 38) });
                 Assert.True(game.RunUntil(() => (int)game.Field("birthGroupMembersSent") > sentBefore, 5000));
+                Assert.True(game.RunUntil(() => client.Find("EnemyBullet(Clone)").Contains(" at (8.50, 9.00)"), 10000), client.Find("EnemyBullet(Clone)") + client.LogText);
 
                 // The host player's item reflects it (PassiveReflectItem.ReflectBullet, hooked): the host grants and
                 // applies the reflection itself and publishes the reflected state to the client.
@@ -188,7 +192,6 @@ namespace EtgMultiplayer.Tests {
             } finally {
                 if (shot != null) UnityEngine.Object.Destroy(shot);
                 UnityEngine.Object.Destroy(body);
-                UnityEngine.Object.Destroy(template);
                 game.RunFrames(2);
             }
         }

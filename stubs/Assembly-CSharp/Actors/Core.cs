@@ -559,8 +559,8 @@ public class AIActor : GameActor
     public void SetOutlines(bool hasOutline) { }
     public bool IgnoreForRoomClear;
     public void ClearPath() { }
-    public void UnbecomeBlackPhantom() { }
-    public void BecomeBlackPhantom() { }
+    public void UnbecomeBlackPhantom() { IsBlackPhantom = false; }
+    public void BecomeBlackPhantom() { IsBlackPhantom = true; }
     public SpeculativeRigidbody TargetRigidbody;
     public static float HealthModifier;
     public float LocalTimeScale;
@@ -631,7 +631,7 @@ public class AIActor : GameActor
     public void RegisterOverrideColor(Color overrideColor, string source) { }
     public void DeregisterOverrideColor(string source) { }
     public float shadowHeightOffset;
-    public BlackPhantomProperties BlackPhantomProperties;
+    public BlackPhantomProperties BlackPhantomProperties = new BlackPhantomProperties();
     public static AIActor Spawn(AIActor prefabActor, IntVector2 position, Dungeonator.RoomHandler source, bool correctForWalls = false, AwakenAnimationType awakenAnimType = AwakenAnimationType.Default, bool autoEngage = true) { return null; }
 
     public Vector2 WorldCenter;
