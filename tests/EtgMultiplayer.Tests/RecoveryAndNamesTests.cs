@@ -120,9 +120,19 @@ namespace EtgMultiplayer.Tests {
                 while (!File.Exists(journal) && clock.ElapsedMilliseconds < 30000) System.Threading.Thread.Sleep(200);
                 Assert.True(File.Exists(journal), client.LogText);
                 Assert.True(File.Exists(checkpoint), host.LogText);
-                client.Send("quit");
+
+                // The client is killed mid-run; started again on the title screen, its REJOIN LAST RUN restores its
+                // journal and is seated in its old slot on the running host, playable.
+                client.Dispose();
+                using (var restarted = new HostRun("recovery-client-restarted")) {
+                    restarted.Start(new[] { "--title" }.Concat(clientArgs).ToArray());
+                    ClickOnResumePage(restarted, "EtgmRejoin");
+                    Assert.True(restarted.WaitForLog(90000, "Client recovery acknowledged; original slot 1 is playable."), restarted.LogText + host.LogText);
+                    Assert.DoesNotContain("Client restore failed", restarted.LogText);
+                    restarted.Send("quit");
+                    Assert.Equal(0, restarted.WaitForExit(30000));
+                }
                 host.Send("quit");
-                Assert.Equal(0, client.WaitForExit(30000));
                 Assert.Equal(0, host.WaitForExit(30000));
             }
 

@@ -57,6 +57,28 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
+        // ---- Job 16: an enemy the host's game makes Jammed (AIActor.CheckForBlackPhantomness, hooked: the host decides)
+        // is Jammed on the client too ----
+
+        [Fact]
+        public void AnEnemyTheHostJamsIsJammedOnTheClient() {
+            InRun();
+            GameObject body = UnityEngine.Object.Instantiate(EnemyDatabase.GetOrLoadByGuid("00000000000000000000000000000001").gameObject, new Vector3(12f, 12f, 0f), Quaternion.identity);
+            AIActor actor = body.GetComponent<AIActor>();
+            actor.ForceBlackPhantom = true;
+            body.SetActive(true);
+            try {
+                object[] found = { actor, null };
+                Assert.True((bool)game.Call("TryFindEnemyActor", found));
+                actor.CheckForBlackPhantomness();
+                Assert.True(actor.IsBlackPhantom);
+                Assert.True(game.RunUntil(() => game.Client.LogText.Contains("JAMMED-REPLAY: key=" + found[1] + " slot=1 jammed=1 boss=0 forced=1"), 15000), game.LogText + game.Client.LogText);
+            } finally {
+                UnityEngine.Object.Destroy(body);
+                game.RunFrames(2);
+            }
+        }
+
         // ---- Job 17: a gun thrown on the host becomes tracked ground loot; picking it up commits it to the host ----
 
         [Fact]
