@@ -87,6 +87,58 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
+        // Job 19: a boss the host's game spawns (its copy made on the client from the same database entry) runs its intro
+        // (GenericIntroDoer running, the game's boss intro on), then fights under its health bar (registered with the UI
+        // root's boss bar as the intro ends) and dies. The host sends its boss frames (with its camera), and the client
+        // runs the intro, shows the bar, and drops bar and copy at the death.
+        [Fact]
+        public void ABossIntroBarAndDeathOnTheHostRunOnTheClient() {
+            var room = game.Player.CurrentRoom;
+            GameObject body = Object.Instantiate(EnemyDatabase.GetOrLoadByGuid("00000000000000000000000000000001").gameObject, new Vector3(16f, 20f, 0f), Quaternion.identity);
+            HealthHaver health = body.GetComponent<HealthHaver>();
+            health.IsBoss = true;
+            health.HasHealthBar = true;
+            health.IsAlive = true;
+            health.SetHealthMaximum(100f);
+            health.ForceSetCurrentHealth(100f);
+            AIActor boss = body.GetComponent<AIActor>();
+            boss.ParentRoom = room;
+            GenericIntroDoer intro = body.AddComponent<GenericIntroDoer>();
+            body.SetActive(true);
+            room.RegisterEnemy(boss);
+            string log = game.Client.LogText;
+            int begins = Count(log, "BOSS-CLIENT-INTRO-BEGIN"), ends = Count(log, "BOSS-CLIENT-INTRO-END");
+            int shown = Count(log, "BOSS-BAR rebuild visible=1"), dropped = Count(log, "BOSS-BAR prune visible=0");
+            try {
+                object[] found = { boss, null };
+                Assert.True((bool)game.Call("TryFindEnemyActor", found));
+                string copy = "EtgmEnemy_" + found[1];
+                Assert.True(game.RunUntil(() => game.Client.Find(copy).Contains(" at "), 15000), game.Client.LogText);
+                room.SealRoom();
+                intro.m_isRunning = true;
+                GameManager.IsBossIntro = true;
+                Assert.True(game.RunUntil(() => Count(game.Client.LogText, "BOSS-CLIENT-INTRO-BEGIN") > begins, 10000), game.Client.LogText);
+                intro.m_isRunning = false;
+                GameManager.IsBossIntro = false;
+                GameUIRoot.Instance.bossController.RegisterBossHealthHaver(health);
+                Assert.True(game.RunUntil(() => Count(game.Client.LogText, "BOSS-BAR rebuild visible=1") > shown, 10000), game.Client.LogText);
+                Assert.True(game.RunUntil(() => Count(game.Client.LogText, "BOSS-CLIENT-INTRO-END") > ends, 10000), game.Client.LogText);
+
+                health.ApplyDamage(100f, Vector2.up, "test", CoreDamageTypes.None, DamageCategory.Normal, false);
+                health.Die(Vector2.up);
+                Assert.True(game.RunUntil(() => Count(game.Client.LogText, "BOSS-BAR prune visible=0") > dropped, 10000), game.Client.LogText);
+                Assert.True(game.RunUntil(() => game.Client.Find(copy).StartsWith("[GameHost] no object"), 10000), game.Client.Find(copy));
+                Assert.DoesNotContain("NullReferenceException", game.LogText);
+            } finally {
+                GameManager.IsBossIntro = false;
+                GameUIRoot.Instance.bossController.DeregisterBossHealthHaver(health);
+                room.DeregisterEnemy(boss, true);
+                if (room.IsSealed) room.UnsealRoom();
+                Object.Destroy(body);
+                game.RunFrames(2);
+            }
+        }
+
         // The host's boss-flawless watch (mastery, hidden floors) takes each player's baseline in a sealed room with a
         // living boss. (It threw every frame while its enemy scratch list was null, which also stopped the host's
         // hidden-floor tick behind it.)
