@@ -105,19 +105,20 @@ namespace EtgmGameHost
             GameStatsManager.Load(); // the save loads at boot, as the game's does
         }
 
-        // An enemy's prefab, as its database entry loads it: an inactive body (copies of it are spawned and activated) with
-        // its health, its body (a collider at its feet and a hitbox), its sprite (drawn by its mesh renderer with a
-        // material) and the sprite's animator, its AI actor, and the bullet bank it fires from, whose one bullet is a
-        // projectile prefab of its own. Loaded prefabs are kept out of the live scene under an inactive holder, so that
-        // the bullet's copies come out active, as copies of the game's projectile prefabs do.
+        // An enemy's prefab, as its database entry loads it: a body with its health, its body (a collider at its feet and a
+        // hitbox), its sprite (drawn by its mesh renderer with a material) and the sprite's animator, its AI actor, and
+        // the bullet bank it fires from, whose one bullet is a projectile prefab of its own. Loaded prefabs are kept out
+        // of the live scene under an inactive holder (inactive there, they run nothing), and copies of them come out
+        // active, as copies of the game's prefabs do.
         private static AIActor EnemyPrefab(string guid, string name)
         {
             GameObject loaded = new GameObject("LoadedPrefabs");
             loaded.SetActive(false);
             GameObject prefab = new GameObject(name);
-            prefab.SetActive(false);
             prefab.transform.SetParent(loaded.transform);
-            prefab.AddComponent<HealthHaver>();
+            HealthHaver health = prefab.AddComponent<HealthHaver>();
+            health.SetHealthMaximum(10f);
+            health.ForceSetCurrentHealth(10f);
             SpeculativeRigidbody rigidbody = prefab.AddComponent<SpeculativeRigidbody>();
             rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.EnemyCollider, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
             rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.EnemyHitBox, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 16 });

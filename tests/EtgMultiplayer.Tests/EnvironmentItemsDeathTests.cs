@@ -73,18 +73,17 @@ namespace EtgMultiplayer.Tests {
         [Fact]
         public void ACompanionOfTheHostsPlayerIsAnnouncedToTheClientAndEndedThereWhenItLeaves() {
             HostRun client = InRun();
-            string guid = Guid.NewGuid().ToString("N");
-            var body = new GameObject("test-companion");
-            body.SetActive(false);
-            body.transform.position = new Vector3(14f, 15f, 0f);
-            AIActor pet = body.AddComponent<AIActor>();
-            pet.EnemyGuid = guid;
+            const string guid = "00000000000000000000000000000001";
+            GameObject body = UnityEngine.Object.Instantiate(EnemyDatabase.GetOrLoadByGuid(guid).gameObject, new Vector3(14f, 15f, 0f), Quaternion.identity);
+            AIActor pet = body.GetComponent<AIActor>();
             game.Player.companions.Add(pet);
             try {
                 Match spawned = null;
                 Assert.True(game.RunUntil(() => (spawned = Regex.Match(game.LogText, @"COMPANION: key=(\d+) kind=actor id=" + guid + " owner=0 spawned=1")).Success, 5000), game.LogText);
-                // The client has no prefab for this actor, so it keeps the entry invisible.
-                Assert.True(game.RunUntil(() => client.LogText.Contains("COMPANION: identity unresolved actor:" + guid), 10000), client.LogText);
+                // The client makes its copy from the same database entry.
+                string copy = "EtgmCompanion_0_" + spawned.Groups[1].Value;
+                Assert.True(game.RunUntil(() => client.Find(copy).Contains(" at "), 10000), client.Find(copy) + client.LogText);
+                Assert.DoesNotContain("COMPANION: identity unresolved actor:" + guid, client.LogText);
 
                 game.Player.companions.Remove(pet);
                 string ended = "COMPANION: key=" + spawned.Groups[1].Value + " kind=actor id=actor owner=0 spawned=0 ";

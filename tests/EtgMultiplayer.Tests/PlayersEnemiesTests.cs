@@ -105,10 +105,7 @@ namespace EtgMultiplayer.Tests {
             const string guid = "00000000000000000000000000000001";
             GameObject body = UnityEngine.Object.Instantiate(EnemyDatabase.GetOrLoadByGuid(guid).gameObject, new Vector3(10f, 12f, 0f), Quaternion.identity);
             HealthHaver health = body.GetComponent<HealthHaver>();
-            health.SetHealthMaximum(10f);
-            health.ForceSetCurrentHealth(10f);
             AIActor actor = body.GetComponent<AIActor>();
-            body.SetActive(true);
             try {
                 object[] found = { actor, null };
                 Assert.True((bool)game.Call("TryFindEnemyActor", found));
@@ -159,10 +156,8 @@ namespace EtgMultiplayer.Tests {
         public void AnEnemyBulletFromItsBankIsSentToTheClientAndSoIsItsReflection() {
             HostRun client = InRun();
             GameObject body = UnityEngine.Object.Instantiate(EnemyDatabase.GetOrLoadByGuid("00000000000000000000000000000001").gameObject, new Vector3(8f, 9f, 0f), Quaternion.identity);
-            body.GetComponent<HealthHaver>().ForceSetCurrentHealth(10f);
             AIActor actor = body.GetComponent<AIActor>();
             AIBulletBank bank = body.GetComponent<AIBulletBank>();
-            body.SetActive(true);
             GameObject shot = null;
             try {
                 object[] found = { actor, null };

@@ -104,7 +104,6 @@ namespace EtgMultiplayer.Tests {
             AIActor boss = body.GetComponent<AIActor>();
             boss.ParentRoom = room;
             GenericIntroDoer intro = body.AddComponent<GenericIntroDoer>();
-            body.SetActive(true);
             room.RegisterEnemy(boss);
             string log = game.Client.LogText;
             int begins = Count(log, "BOSS-CLIENT-INTRO-BEGIN"), ends = Count(log, "BOSS-CLIENT-INTRO-END");

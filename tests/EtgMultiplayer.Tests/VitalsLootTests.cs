@@ -66,7 +66,6 @@ namespace EtgMultiplayer.Tests {
             GameObject body = UnityEngine.Object.Instantiate(EnemyDatabase.GetOrLoadByGuid("00000000000000000000000000000001").gameObject, new Vector3(12f, 12f, 0f), Quaternion.identity);
             AIActor actor = body.GetComponent<AIActor>();
             actor.ForceBlackPhantom = true;
-            body.SetActive(true);
             try {
                 object[] found = { actor, null };
                 Assert.True((bool)game.Call("TryFindEnemyActor", found));
