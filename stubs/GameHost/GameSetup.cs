@@ -41,9 +41,11 @@ namespace EtgmGameHost
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt_castle", dungeonPrefabPath = "Base_Castle" });
             manager.dungeonFloors.Add(new GameLevelDefinition { dungeonSceneName = "tt5", dungeonPrefabPath = "Base_Gungeon" });
 
-            // The main camera (its controller the game's camera) and the game's UI root: its GUI manager (drawn by a camera
-            // of its own), the notification banner, the three boss health bars and the pause menu's panel.
+            // The main camera (its controller the game's camera), in front of the room and looking into it, and the game's UI
+            // root: its GUI manager (drawn by a camera of its own), the notification banner, the three boss health bars and
+            // the pause menu's panel.
             GameObject view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.transform.position = new Vector3(RoomCells / 2f, RoomCells / 2f, -10f);
             view.AddComponent<Camera>();
             manager.MainCameraController = view.AddComponent<CameraController>();
             GameObject uiRoot = new GameObject("GameUIRoot");
@@ -84,6 +86,11 @@ namespace EtgmGameHost
             player.CurrentRoom = room;
             manager.PrimaryPlayer = player;
             body.AddComponent<FoyerWalk>();
+            // Where the player holds its gun: the height at which the game aims it (and a ping lands).
+            GameObject gunAttachPoint = new GameObject("GunAttachPoint");
+            gunAttachPoint.transform.SetParent(body.transform);
+            gunAttachPoint.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+            player.gunAttachPoint = gunAttachPoint.transform;
 
             EnemyDatabase enemies = new EnemyDatabase();
             enemies.Entries.Add(new EnemyDatabaseEntry { myGuid = "00000000000000000000000000000001", name = "Enemy", loadedPrefab = EnemyPrefab("00000000000000000000000000000001", "Enemy") });

@@ -351,6 +351,21 @@ namespace EtgMultiplayer.Tests {
 
         public ScreensApiDiagnosticsTestsMenus(InProcessGame game) { this.game = game; }
 
+        // Job 9 in a run: H on the client pings the world under its mouse through the main camera's view; the ping is
+        // held for the client's slot on the host.
+        [Fact]
+        public void APingTheClientsPlayerMakesWithHReachesTheHost() {
+            game.StartRun();
+            Assert.True(game.RunUntil(() => !GameManager.Instance.IsFoyer && !GameManager.Instance.IsLoadingLevel, 30000), game.LogText);
+            object[] ping = { 1, 0f, 0f };
+            Assert.True(game.RunUntil(() => {
+                if ((bool)game.Call("TryGetCoopPing", ping)) return true;
+                game.Client.Send("key H");
+                game.RunFrames(30);
+                return false;
+            }, 20000), game.Client.Output + game.Client.LogText);
+        }
+
         [Fact]
         public void OptionsMenuGetsTheModsKeyRowsAndRebindsThePanelKey() {
             // The menu as the game lays it out: visible, a keyboard tab holding one native row, the
