@@ -129,7 +129,7 @@ namespace EtgmGameHost
             SpeculativeRigidbody rigidbody = prefab.AddComponent<SpeculativeRigidbody>();
             rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.EnemyCollider, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
             rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.EnemyHitBox, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 16 });
-            prefab.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Brave/LitTk2dCustomFalloffTiltedCutout"));
+            prefab.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("EnemySprite"));
             tk2dSpriteCollectionData collection = new GameObject(name + "Collection").AddComponent<tk2dSpriteCollectionData>();
             collection.spriteDefinitions = new[] { new tk2dSpriteDefinition() };
             prefab.AddComponent<tk2dSprite>().Collection = collection;
