@@ -11,6 +11,7 @@
 //                 type TEXT      type these characters (into the focused df control and the GUI's focused text field)
 //                 mouse X Y | mouse LABEL   move the mouse to pixel X, Y (from the screen's top-left, as the GUI
 //                                counts) or onto the centre of the control drawn with this label
+//                 find NAME      where the live objects of this name are (and their health)
 //                 steam-join FRIEND   the overlay's "Join Game" on a friend (id or name)
 //                 quit           OnApplicationQuit and OnDestroy, then exit
 using System;
@@ -164,14 +165,32 @@ namespace EtgmGameHost
                     case "dflabels":
                         Say("shown: " + string.Join(" | ", ShownDfControls().ConvertAll(DfLabel).ToArray()));
                         break;
+                    case "find":
+                        Say(Find(rest));
+                        break;
                     case "steam-join":
                         Say(Steamworks.SteamOverlayStandIn.JoinFriendGame(rest));
                         break;
                     default:
-                        Say("unknown command '" + line + "' (key, keydown, keyup, click, labels, dfclick, dflabels, type, mouse, steam-join, quit)");
+                        Say("unknown command '" + line + "' (key, keydown, keyup, click, labels, dfclick, dflabels, type, mouse, find, steam-join, quit)");
                         break;
                 }
             }
+        }
+
+        // Where the live objects of this name are, with their health where they have one.
+        private static string Find(string name)
+        {
+            List<string> found = new List<string>();
+            foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
+            {
+                if (go.name != name) continue;
+                Vector3 p = go.transform.position;
+                HealthHaver health = go.GetComponent<HealthHaver>();
+                found.Add(string.Format(CultureInfo.InvariantCulture, "{0} at ({1:F2}, {2:F2})", name, p.x, p.y)
+                    + (health == null ? "" : string.Format(CultureInfo.InvariantCulture, " health {0:0.##}/{1:0.##}", health.GetCurrentHealth(), health.GetMaxHealth())));
+            }
+            return found.Count == 0 ? "no object '" + name + "'" : string.Join(" | ", found.ToArray());
         }
 
         // A user clicks a df control that is shown (it and the controls holding it are visible), enabled and, while a
