@@ -16,6 +16,10 @@ namespace EtgMultiplayer
         public uint ClaimId, CoinId; public byte Outcome; public uint ResultRevision;
         public long Amount; public ulong CommitSeq; public long CumulativeEarned; public ulong SourceEventId; public uint Ordinal;
         /// <summary>
+        /// The collector slot of a coin that the host grants to itself on its own touch (the host's slot).
+        /// </summary>
+        public const byte Granted = NetworkTopology.HostPlayer;
+        /// <summary>
         /// Any nonzero outcome counts, including values outside the named constants.
         /// </summary>
         public bool IsTerminal { get { return Outcome != CoinClaimOutcome.None; } }

@@ -51,7 +51,7 @@ namespace EtgMultiplayer
             // Expired leaves Latched as it was. The other outcomes clear it.
             if (result.Outcome == CoinClaimOutcome.Expired) { State = Expired; return true; }
             if (result.Outcome == CoinClaimOutcome.RejectedGone || result.Outcome == CoinClaimOutcome.GoneCollected || result.Outcome == CoinClaimOutcome.GoneExpired)
-            { TerminalState = result.Outcome == CoinClaimOutcome.GoneCollected ? CoinTerminalState.Collected : (result.Outcome == CoinClaimOutcome.GoneExpired ? CoinTerminalState.Expired : (byte)0); State = Gone; Latched = false; return true; }
+            { TerminalState = result.Outcome == CoinClaimOutcome.GoneCollected ? CoinLifecycle.Collected : (result.Outcome == CoinClaimOutcome.GoneExpired ? CoinLifecycle.Expired : (byte)0); State = Gone; Latched = false; return true; }
             return false;
         }
 

@@ -57,7 +57,7 @@ namespace EtgMultiplayer
         public bool IsTerminal(uint coinId)
         {
             // Unknown coins count as not terminal.
-            Record r; return records.TryGetValue(coinId, out r) && r.State != CoinTerminalState.Grounded;
+            Record r; return records.TryGetValue(coinId, out r) && r.State != CoinLifecycle.Live;
         }
 
         // A later terminal replaces a collect ground; first terminal otherwise wins.
@@ -67,14 +67,14 @@ namespace EtgMultiplayer
             if (records.TryGetValue(coinId, out existing))
             {
                 // The first terminal wins. A repeat is counted and leaves the record unchanged.
-                if (existing.State != CoinTerminalState.Grounded) { DuplicateTerminals++; return false; }
+                if (existing.State != CoinLifecycle.Live) { DuplicateTerminals++; return false; }
                 // Checked before any field changes, so a refusal leaves the Live record as it was.
                 if (!CanAllocateRevision()) return false;
                 // AuthoritativeTerminal keeps its old value, so a locally marked terminal stays
                 // non-authoritative.
                 existing.State = state; existing.Revision = nextRevision++; existing.CommitSeq = commitSeq;
                 records[coinId] = existing;
-                if (state == CoinTerminalState.Collected) CollectedCount++; else ExpiredCount++;
+                if (state == CoinLifecycle.Collected) CollectedCount++; else ExpiredCount++;
                 return true;
             }
             // Only a new coin grows the map, so only this path is refused at capacity. The refusal
@@ -83,7 +83,7 @@ namespace EtgMultiplayer
             if (!CanAllocateRevision()) return false;
             var r = new Record { CoinId = coinId, State = state, Revision = nextRevision++, CommitSeq = commitSeq };
             records[coinId] = r; order.Add(coinId);
-            if (state == CoinTerminalState.Collected) CollectedCount++; else ExpiredCount++;
+            if (state == CoinLifecycle.Collected) CollectedCount++; else ExpiredCount++;
             return true;
         }
 
@@ -95,16 +95,16 @@ namespace EtgMultiplayer
             if (coinId == 0 || nextRevision == 0) return false;
             Record existing;
             if (!records.TryGetValue(coinId, out existing)) return !AtCapacity;
-            return existing.State == CoinTerminalState.Grounded;
+            return existing.State == CoinLifecycle.Live;
         }
 
         public bool CanInstallTerminal(uint coinId, byte state, uint revision)
         {
-            if (coinId == 0 || revision == 0 || (state != CoinTerminalState.Collected && state != CoinTerminalState.Expired)) return false;
+            if (coinId == 0 || revision == 0 || (state != CoinLifecycle.Collected && state != CoinLifecycle.Expired)) return false;
             Record existing;
             if (!records.TryGetValue(coinId, out existing)) return !AtCapacity;
             // A Live record is replaced only by a strictly newer revision.
-            if (existing.State == CoinTerminalState.Grounded) return revision > existing.Revision;
+            if (existing.State == CoinLifecycle.Live) return revision > existing.Revision;
             // A local terminal may be adopted at any revision of the same state. An authoritative
             // one must match its revision exactly.
             return existing.State == state && (!existing.AuthoritativeTerminal || existing.Revision == revision);
@@ -113,12 +113,12 @@ namespace EtgMultiplayer
         // Installs an authoritative wire terminal.
         public bool InstallTerminal(uint coinId, byte state, uint revision)
         {
-            if (coinId == 0 || revision == 0 || (state != CoinTerminalState.Collected && state != CoinTerminalState.Expired)) return false;
+            if (coinId == 0 || revision == 0 || (state != CoinLifecycle.Collected && state != CoinLifecycle.Expired)) return false;
             Record existing;
             bool known = records.TryGetValue(coinId, out existing);
             // Same rule as CanInstallTerminal. The two must stay in step.
-            if (known && existing.State == CoinTerminalState.Grounded && revision <= existing.Revision) return false;
-            if (known && existing.State != CoinTerminalState.Grounded)
+            if (known && existing.State == CoinLifecycle.Live && revision <= existing.Revision) return false;
+            if (known && existing.State != CoinLifecycle.Live)
             {
                 if (existing.State != state) return false;
                 // Repeating the same authoritative install returns true and changes nothing.
@@ -127,9 +127,9 @@ namespace EtgMultiplayer
             if (!known && AtCapacity) { CapacityHolds++; BaselineRequests++; return false; }
             // Counters move only when a coin first becomes terminal, so adopting a local terminal
             // is not counted twice.
-            if (!known || existing.State == CoinTerminalState.Grounded)
+            if (!known || existing.State == CoinLifecycle.Live)
             {
-                if (state == CoinTerminalState.Collected) CollectedCount++; else ExpiredCount++;
+                if (state == CoinLifecycle.Collected) CollectedCount++; else ExpiredCount++;
             }
             // CommitSeq is kept from the existing record, and is 0 for a coin not seen before.
             existing.CoinId = coinId; existing.State = state; existing.Revision = revision; existing.AuthoritativeTerminal = true;
@@ -156,7 +156,7 @@ namespace EtgMultiplayer
             // least as new as the given revision.
             if (records.TryGetValue(coinId, out existing)) return existing.Revision >= revision;
             if (AtCapacity) { CapacityHolds++; BaselineRequests++; return false; }
-            var r = new Record { CoinId = coinId, State = CoinTerminalState.Grounded };
+            var r = new Record { CoinId = coinId, State = CoinLifecycle.Live };
             // Revision 0 means allocate one locally.
             if (revision == 0) { if (!CanAllocateRevision()) return false; r.Revision = nextRevision++; }
             else { r.Revision = revision; AdvanceRevision(revision); }
@@ -177,7 +177,7 @@ namespace EtgMultiplayer
             foreach (var terminal in terminals)
             {
                 if (terminal.CoinId == 0 || terminal.Revision == 0
-                    || (terminal.State != CoinTerminalState.Grounded && terminal.State != CoinTerminalState.Collected && terminal.State != CoinTerminalState.Expired)
+                    || (terminal.State != CoinLifecycle.Live && terminal.State != CoinLifecycle.Collected && terminal.State != CoinLifecycle.Expired)
                     || (frontier.HasValue && terminal.Revision > frontier.Value)) return false;
                 Record duplicate;
                 if (page.TryGetValue(terminal.CoinId, out duplicate))
@@ -191,25 +191,25 @@ namespace EtgMultiplayer
                 Record existing;
                 bool known = next.records.TryGetValue(terminal.CoinId, out existing);
                 // A terminal that replaces a Live record must be newer than it.
-                if (known && existing.State == CoinTerminalState.Grounded && terminal.State != CoinTerminalState.Grounded && terminal.Revision <= existing.Revision) return false;
-                if (known && existing.State != CoinTerminalState.Grounded)
+                if (known && existing.State == CoinLifecycle.Live && terminal.State != CoinLifecycle.Live && terminal.Revision <= existing.Revision) return false;
+                if (known && existing.State != CoinLifecycle.Live)
                 {
                     // A Live entry never revives a coin that is already terminal.
-                    if (terminal.State == CoinTerminalState.Grounded) continue;
+                    if (terminal.State == CoinLifecycle.Live) continue;
                     if (existing.State != terminal.State || (existing.AuthoritativeTerminal && existing.Revision != terminal.Revision)) return false;
                 }
-                if (terminal.State == CoinTerminalState.Grounded)
+                if (terminal.State == CoinLifecycle.Live)
                 {
                     // A Live entry for a known coin is accepted only when it is not newer than the
                     // local record. Otherwise the page is refused.
                     if (known) { if (existing.Revision >= terminal.Revision) continue; return false; }
                 }
                 // Live entries install as non-authoritative. The local CommitSeq survives.
-                var installed = terminal; installed.AuthoritativeTerminal = terminal.State != CoinTerminalState.Grounded;
+                var installed = terminal; installed.AuthoritativeTerminal = terminal.State != CoinLifecycle.Live;
                 if (known) installed.CommitSeq = existing.CommitSeq;
-                if (terminal.State != CoinTerminalState.Grounded && (!known || existing.State == CoinTerminalState.Grounded))
+                if (terminal.State != CoinLifecycle.Live && (!known || existing.State == CoinLifecycle.Live))
                 {
-                    if (terminal.State == CoinTerminalState.Collected) next.CollectedCount++; else next.ExpiredCount++;
+                    if (terminal.State == CoinLifecycle.Collected) next.CollectedCount++; else next.ExpiredCount++;
                 }
                 next.records[terminal.CoinId] = installed;
                 if (!known) next.order.Add(terminal.CoinId);
@@ -225,7 +225,7 @@ namespace EtgMultiplayer
                     // Only coins absent from liveIds are retired. A terminal at or behind the cut
                     // goes. A Live record goes only when a frontier is given and its revision is
                     // within both the frontier and the cut.
-                    bool retire = r.State == CoinTerminalState.Grounded ? (frontier.HasValue && r.Revision <= frontier.Value && r.Revision <= cut) : r.Revision <= cut;
+                    bool retire = r.State == CoinLifecycle.Live ? (frontier.HasValue && r.Revision <= frontier.Value && r.Revision <= cut) : r.Revision <= cut;
                     if (retire) { next.records.Remove(id); next.order.RemoveAt(i); }
                 }
             }
@@ -261,7 +261,7 @@ namespace EtgMultiplayer
             {
                 // Order entries with no record are dropped as the loop passes.
                 Record r; if (!records.TryGetValue(order[i], out r)) { order.RemoveAt(i); continue; }
-                if (r.Revision <= cutRevision && r.State != CoinTerminalState.Grounded) { records.Remove(r.CoinId); order.RemoveAt(i); removed++; }
+                if (r.Revision <= cutRevision && r.State != CoinLifecycle.Live) { records.Remove(r.CoinId); order.RemoveAt(i); removed++; }
             }
             return removed;
         }

@@ -22,6 +22,10 @@ namespace EtgMultiplayer
         public const byte ProtocolError = 4;
         public const byte RecoverRequired = 5;
         public const byte StaleBranch = 6;
+        // Other names for two of the outcomes above: a commit held while the join is not ready,
+        // and a same-commit report with another total.
+        public const byte PendingOrphan = PendingNotReady;
+        public const byte Corrupt = ProtocolError;
 
         public static string Name(byte outcome)
         {

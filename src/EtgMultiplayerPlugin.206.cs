@@ -218,8 +218,8 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     }
     void TickRecoveryBarrier()
     {
-        // Disposed is final, so nothing is rebound or re-evaluated after it.
-        if (recoveryReadiness.Stage == RecoveryStage.Disposed) return;
+        // Locked is final, so nothing is rebound or re-evaluated after it.
+        if (recoveryReadiness.Stage == RecoveryStage.Locked) return;
         WireSessionKey key = new WireSessionKey(wireSessionId, sessionEpoch);
         int floor = IsClient ? myFloor : hostFloorCounter;
         // Valid floors run from 1 to TrapOwnerFamily. Anything else suspends the barrier, except
@@ -233,7 +233,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         if (!RecoveryNamespaceMatches(recoveryReadiness.Current)
             || recoveryReadiness.LastReason == "suspended:waiting-floor")
             BeginRecoveryBarrier("tick-namespace", (ushort)floor);
-        if (recoveryReadiness.Stage == RecoveryStage.LoadingFloor)
+        if (recoveryReadiness.Stage == RecoveryStage.Discovering)
         {
             // The staged baseline is a modified copy of Current. It carries the income commit
             // sequence and the host seed, truncated to uint.
@@ -244,7 +244,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             if (recoveryReadiness.BeginInstalling())
                 recoveryReadiness.TryPublish(staged);
         }
-        if (recoveryReadiness.Stage == RecoveryStage.CatchingUp)
+        if (recoveryReadiness.Stage == RecoveryStage.Verifying)
             recoveryReadiness.Evaluate();
     }
     void EnsureHostDeathHooks()

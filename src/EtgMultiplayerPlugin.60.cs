@@ -755,11 +755,11 @@ namespace EtgMultiplayer
             {
                 if (coin.personalOwnerSlot >= 0)
                 {
-                    plugin.GrantPersonalCoinReturn(coin, NetworkTopology.HostPlayer, 0u, default(PeerHandle));
+                    plugin.GrantPersonalCoinReturn(coin, CoinClaimResult.Granted, 0u, default(PeerHandle));
                 }
                 else
                 {
-                    plugin.GrantTeamIncome(coin, NetworkTopology.HostPlayer, 0u, default(PeerHandle));
+                    plugin.GrantTeamIncome(coin, CoinClaimResult.Granted, 0u, default(PeerHandle));
                 }
                 // If the grant did not make the coin terminal, the latch is re-armed so the coin
                 // can be touched again.

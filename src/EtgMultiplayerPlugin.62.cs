@@ -411,12 +411,12 @@ namespace EtgMultiplayer
                     branch, commitSeq, cumulative, 0, hash);
                 IncomeApplyResult applied =
                     IncomeApplicator.Apply(wallet, commit, applicationReady);
-                if (applied.Outcome == IncomeOutcome.PendingNotReady)
+                if (applied.Outcome == IncomeOutcome.PendingOrphan)
                 {
                     incomePendingNotReady++;
                     return;
                 }
-                if (applied.Outcome == IncomeOutcome.ProtocolError ||
+                if (applied.Outcome == IncomeOutcome.Corrupt ||
                     applied.Outcome == IncomeOutcome.RecoverRequired)
                 {
                     incomeRecoverRequired++;
@@ -569,7 +569,7 @@ namespace EtgMultiplayer
                 if (coinTerminals.IsTerminal(coinId))
                 {
                     // Terminal state wins over the live snapshot.
-                    if (existing != null && existing.phase == CoinTerminalState.Grounded)
+                    if (existing != null && existing.phase == WorldCoinState.Rolling)
                         DestroyCoinReplica(coinId);
                     continue;
                 }
@@ -597,7 +597,7 @@ namespace EtgMultiplayer
                 {
                     // A replaced namespace adopts the baseline's revision.
                     if (replacingCoinNamespace) existing.revision = floatSeconds;
-                    if (existing.phase == CoinTerminalState.Grounded && existing.pickup != null)
+                    if (existing.phase == WorldCoinState.Rolling && existing.pickup != null)
                     {
                         FollowCoinWirePose(existing, new Vector2(
                             BitConverter.ToSingle(packet, offset + 8),
@@ -606,7 +606,7 @@ namespace EtgMultiplayer
                     }
                     // Non-rolling coins are left alone. A rolling coin without a body is rebuilt
                     // below.
-                    if (existing.phase != CoinTerminalState.Grounded || existing.pickup != null) continue;
+                    if (existing.phase != WorldCoinState.Rolling || existing.pickup != null) continue;
                     DestroyCoinReplica(coinId);
                 }
                 WorldCoin coin = new WorldCoin();
@@ -624,7 +624,7 @@ namespace EtgMultiplayer
                 coin.personalOwnerSlot = (coin.ordinal & 0x80000000U) != 0
                     ? (int)((coin.ordinal >> 24) & 0xF) : -1;
                 coin.floor = floor;
-                coin.phase = CoinTerminalState.Grounded;
+                coin.phase = WorldCoinState.Rolling;
                 worldCoins[coinId] = coin;
                 CreateCoinReplica(coin, templates[i]);
                 // A replica that produced no pickup leaves the baseline incomplete.
@@ -637,7 +637,7 @@ namespace EtgMultiplayer
             // Coins are collected first and destroyed after the loop, so no replica is destroyed
             // while worldCoins is being enumerated.
             foreach (KeyValuePair<uint, WorldCoin> pair in worldCoins)
-                if (pair.Value.phase == CoinTerminalState.Grounded && !seen.Contains(pair.Key) &&
+                if (pair.Value.phase == WorldCoinState.Rolling && !seen.Contains(pair.Key) &&
                     (replacingCoinNamespace || !coinSnapshotApplying ||
                      pair.Value.revision <= coinSnapshotRevisionBoundary))
                     (orphan ?? (orphan = new List<uint>())).Add(pair.Key);
@@ -658,7 +658,7 @@ namespace EtgMultiplayer
                 if (record.Value.State != 1) terminalRecords.Add(record);
             List<WorldCoin> coins = new List<WorldCoin>();
             foreach (KeyValuePair<uint, WorldCoin> pair in worldCoins)
-                if (pair.Value.phase == CoinTerminalState.Grounded) coins.Add(pair.Value);
+                if (pair.Value.phase == WorldCoinState.Rolling) coins.Add(pair.Value);
 
             // The header is 42 bytes plus a 2-byte terminal count, and each terminal takes 9
             // bytes. For example, 2 terminals and 3 coins give coinOffset 64 and a total of 64 +
@@ -755,7 +755,7 @@ namespace EtgMultiplayer
             coin.amount = amount;
             coin.position = position;
             coin.floor = IsClient ? myFloor : hostFloorCounter;
-            coin.phase = CoinTerminalState.Grounded;
+            coin.phase = WorldCoinState.Rolling;
             coin.revision = floatSeconds;
             coin.sourceEventId = eventId;
             coin.ordinal = ordinal;
@@ -776,7 +776,7 @@ namespace EtgMultiplayer
                 return;
             }
             // The ledger's revision replaces the wire value once the coin is grounded.
-            coin.revision = coinTerminals.RevisionOf(coinId); coin.phase = CoinTerminalState.Grounded;
+            coin.revision = coinTerminals.RevisionOf(coinId); coin.phase = WorldCoinState.Rolling;
             worldCoins[coinId] = coin;
             CreateCoinReplica(coin, template);
             // An ownership advisory that arrived before this coin can now complete.

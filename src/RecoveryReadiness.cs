@@ -6,6 +6,9 @@ namespace EtgMultiplayer {
         public const byte Bound = 0, LoadingFloor = 1, BaselineStaging = 2,
                           BaselineInstalling = 3, CatchingUp = 4, Ready = 5,
                           Suspended = 6, RecoveryError = 7, Disposed = 8;
+        // The barrier's names for the same stages: Discovering is the floor being loaded before
+        // staging, Verifying the catch-up that Evaluate runs, Locked the final Disposed.
+        public const byte Discovering = LoadingFloor, Verifying = CatchingUp, Locked = Disposed;
         /// <summary>
         /// Any value not listed, including 0, is named "Bound".
         /// </summary>
