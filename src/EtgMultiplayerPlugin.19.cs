@@ -320,7 +320,7 @@ namespace EtgMultiplayer
             // Missing for over 1.2 s, so later blanks are not held behind it forever.
             if (relay.TrackedCount == 0) { blankRelayGapSince = -1f; return; }
             ulong oldestFloor = relay.TerminalPrefix;
-            if (relay.StateOfSequence(oldestFloor) != TxnState.Unknown)
+            if (relay.StateOfSequence(oldestFloor) != ReliableReceiverState.Missing)
             {
                 blankRelayGapSince = -1f;
                 return;

@@ -292,22 +292,22 @@ namespace EtgMultiplayer
                     WireProtocol.OriginKey(peer.originBinding), 1, txn),
                 BlankPayloadHash(packet), Time.unscaledTime,
                 pendingBlankReplays.Count < 32 && receiver.TrackedCount < 8);
-            if (result.Outcome == ReceiveOutcome.Duplicate)
+            if (result.Outcome == TransactionOutcome.Duplicate)
             {
                 ++blankRequestsDuplicate;
                 // For a retransmit, Executed answers 2 and Queued or Executing answer 1, which
                 // both stop client retries. Any other state answers 0 with reason 2.
-                byte status = result.State == TxnState.Executed ? (byte)2 :
-                              (result.State == TxnState.Accepted || result.State == TxnState.Executing ? (byte)1 : (byte)0);
+                byte status = result.State == TransactionState.Executed ? (byte)2 :
+                              (result.State == TransactionState.Queued || result.State == TransactionState.Executing ? (byte)1 : (byte)0);
                 SendBlankAck((byte)peer.assignedSlot, txn, status,
                              status == 0 ? (byte)2 : (byte)0,
                              source);
                 return;
             }
-            if (result.Outcome == ReceiveOutcome.CoveredNeedsBaseline || result.Outcome == ReceiveOutcome.NeedBaseline ||
-                result.Outcome == ReceiveOutcome.ProtocolError || result.Outcome == ReceiveOutcome.RejectInvalid)
+            if (result.Outcome == TransactionOutcome.TooOld || result.Outcome == TransactionOutcome.OutsideWindow ||
+                result.Outcome == TransactionOutcome.Evicted || result.Outcome == TransactionOutcome.Aborted)
             { ++blankRequestsStale; SendBlankAck((byte)peer.assignedSlot, txn, 0, 2, source); return; }
-            if (result.Outcome == ReceiveOutcome.Busy)
+            if (result.Outcome == TransactionOutcome.QueueFull)
             { ++blankQueueRejects; SendBlankAck((byte)peer.assignedSlot, txn, 0, 1, source); return; }
             if (peer.assignedSlot < blankRequestsBySlot.Length) { ++blankRequestsBySlot[peer.assignedSlot]; }
             ++blankRequestsAccepted;
@@ -422,13 +422,13 @@ namespace EtgMultiplayer
             TransactionReceiveResult result = receiver.Receive(txn, new TransactionKey(CurrentBranchId(),
                     WireProtocol.OriginKey(0u), 1, txn),
                 BlankPayloadHash(packet), Time.unscaledTime, canQueue);
-            if (result.Outcome == ReceiveOutcome.Duplicate)
+            if (result.Outcome == TransactionOutcome.Duplicate)
             { ++blankRequestsDuplicate; return; }
-            if (result.Outcome == ReceiveOutcome.Busy)
+            if (result.Outcome == TransactionOutcome.QueueFull)
             { ++blankQueueRejects; return; }
             // Only Queued or Rebased relays go on to be replayed. Every other outcome is counted
             // as stale.
-            if (result.Outcome != ReceiveOutcome.AcceptedInOrder && result.Outcome != ReceiveOutcome.AcceptedOutOfOrder)
+            if (result.Outcome != TransactionOutcome.Queued && result.Outcome != TransactionOutcome.Rebased)
             { ++blankStaleRelays; return; }
             // The client already ran its own blank natively before requesting it. So its echo only
             // commits the sequence number and is never replayed, which would apply the blank

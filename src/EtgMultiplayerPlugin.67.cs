@@ -497,8 +497,8 @@ namespace EtgMultiplayer
             TransactionReceiveResult result = stream.Receive(seq,
                 new TransactionKey(CurrentBranchId(), WireProtocol.OriginKey(0u), 4, seq),
                 DeathStreamWire.PayloadHash(data), Time.unscaledTime, true);
-            if (result.Outcome == ReceiveOutcome.Duplicate) { deathStreamDuplicates++; return; }
-            if (result.Outcome == ReceiveOutcome.AcceptedOutOfOrder || result.Outcome == ReceiveOutcome.AcceptedInOrder)
+            if (result.Outcome == TransactionReceiveOutcome.Duplicate) { deathStreamDuplicates++; return; }
+            if (result.Outcome == TransactionReceiveOutcome.AcceptedFuture || result.Outcome == TransactionReceiveOutcome.AcceptedContiguous)
             {
                 deathStreamAccepted++;
                 // Release order is independent of arrival order: park by sequence and drain
@@ -506,11 +506,11 @@ namespace EtgMultiplayer
                 if (deathStreamHold.Count >= 512) { deathStreamRefused++; return; }
                 // Keyed by sequence, so a second copy of the same sequence replaces the first.
                 deathStreamHold[seq] = data;
-                if (result.Outcome == ReceiveOutcome.AcceptedOutOfOrder) { deathStreamHeld++; }
+                if (result.Outcome == TransactionReceiveOutcome.AcceptedFuture) { deathStreamHeld++; }
                 ConsumeDeathHoldInOrder(stream);
                 return;
             }
-            if (result.Outcome == ReceiveOutcome.NeedBaseline)
+            if (result.Outcome == TransactionReceiveOutcome.RefusedCheckpointRequired)
             {
                 // Remember the lowest refused sequence as the baseline candidate.
                 if (deathStreamBaselineSince < 0f) { deathStreamBaselineSince = Time.unscaledTime; }
@@ -588,7 +588,7 @@ namespace EtgMultiplayer
                 }
             }
             // A gap means the receiver holds later sequences while the head slot is still Free.
-            bool holdGap = stream.TrackedCount > 0 && stream.StateOfSequence(stream.TerminalPrefix) == TxnState.Unknown;
+            bool holdGap = stream.TrackedCount > 0 && stream.StateOfSequence(stream.TerminalPrefix) == TransactionState.Free;
             if (!holdGap) { deathStreamGapSince = -1f; return; }
             // The first tick that sees a gap only starts the clock; abandoning needs more than 3 s
             // of continuous gap.
@@ -597,7 +597,7 @@ namespace EtgMultiplayer
             // The budget caps abandons at 256 per tick, so one tick skips at most 256 missing
             // heads.
             int budget = 256;
-            while (budget-- > 0 && stream.TrackedCount > 0 && stream.StateOfSequence(stream.TerminalPrefix) == TxnState.Unknown && stream.AbandonMissingHead(stream.TerminalPrefix, 1))
+            while (budget-- > 0 && stream.TrackedCount > 0 && stream.StateOfSequence(stream.TerminalPrefix) == TransactionState.Free && stream.AbandonMissingHead(stream.TerminalPrefix, 1))
             {
                 deathStreamAbandons++;
                 // The consume cursor follows the new prefix after each abandon, so the drain below

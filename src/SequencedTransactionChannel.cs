@@ -73,6 +73,56 @@ namespace EtgMultiplayer
         public static string Name(byte outcome) { switch (outcome) { case ProtocolError: return "ProtocolError"; case Duplicate: return "Duplicate"; case CoveredNeedsBaseline: return "CoveredNeedsBaseline"; case AcceptedInOrder: return "AcceptedInOrder"; case AcceptedOutOfOrder: return "AcceptedOutOfOrder"; case NeedBaseline: return "NeedBaseline"; case Busy: return "Busy"; default: return "RejectInvalid"; } }
     }
 
+    /// <summary>
+    /// The blank callers' names for ReceiveOutcome: a request under the terminal prefix whose
+    /// decision is gone is TooOld, one beyond the gap window OutsideWindow, a same-position or
+    /// same-key conflict Evicted, a malformed one Aborted; QueueFull is Busy; Queued and Rebased
+    /// are the in-order and out-of-order admissions.
+    /// </summary>
+    public static class TransactionOutcome
+    {
+        public const byte Duplicate = ReceiveOutcome.Duplicate;
+        public const byte TooOld = ReceiveOutcome.CoveredNeedsBaseline;
+        public const byte OutsideWindow = ReceiveOutcome.NeedBaseline;
+        public const byte Evicted = ReceiveOutcome.ProtocolError;
+        public const byte Aborted = ReceiveOutcome.RejectInvalid;
+        public const byte QueueFull = ReceiveOutcome.Busy;
+        public const byte Queued = ReceiveOutcome.AcceptedInOrder;
+        public const byte Rebased = ReceiveOutcome.AcceptedOutOfOrder;
+    }
+
+    /// <summary>
+    /// The death stream's names for ReceiveOutcome: Contiguous is in order, Future out of order,
+    /// and a request beyond the gap window needs a checkpoint.
+    /// </summary>
+    public static class TransactionReceiveOutcome
+    {
+        public const byte Duplicate = ReceiveOutcome.Duplicate;
+        public const byte AcceptedContiguous = ReceiveOutcome.AcceptedInOrder;
+        public const byte AcceptedFuture = ReceiveOutcome.AcceptedOutOfOrder;
+        public const byte RefusedCheckpointRequired = ReceiveOutcome.NeedBaseline;
+    }
+
+    /// <summary>
+    /// The callers' names for TxnState: Free is a position never received (Unknown), Queued one
+    /// admitted and waiting (Accepted).
+    /// </summary>
+    public static class TransactionState
+    {
+        public const byte Free = TxnState.Unknown;
+        public const byte Queued = TxnState.Accepted;
+        public const byte Executing = TxnState.Executing;
+        public const byte Executed = TxnState.Executed;
+    }
+
+    /// <summary>
+    /// The blank relay's name for a position never received (TxnState.Unknown).
+    /// </summary>
+    public static class ReliableReceiverState
+    {
+        public const byte Missing = TxnState.Unknown;
+    }
+
     // The delivery sequence is deliberately operational and local to a receiver
     // epoch. It answers "have we already examined this ordered wire item"; it
     // is not copied into the transaction key or another node's identity space.
