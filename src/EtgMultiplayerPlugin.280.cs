@@ -200,7 +200,7 @@ namespace EtgMultiplayer
                     // running, simulation is possible and no caller is pending. A missing,
                     // disabled or quarantined projectile stays Unavailable.
                     status = ProjectileReflectionLeaseStatus.Busy;
-                    if (entry.authority.Phase == ProjectileReflectionPhase.Stable &&
+                    if (entry.authority.Phase == ProjectileReflectionAuthorityPhase.Idle &&
                         entry.endpoint.ExecutionState != ProjectileReflectionExecutionState.Running &&
                         entry.endpoint.CanSimulate && entry.pendingCaller == null)
                     {

@@ -247,7 +247,7 @@ namespace EtgMultiplayer
         {
             // Quarantine unless the handoff is Stable, the endpoint can simulate, and execution
             // has not completed.
-            if (entry.authority.Phase != ProjectileReflectionPhase.Stable
+            if (entry.authority.Phase != ProjectileReflectionHandoffPhase.Stable
                 || !entry.endpoint.CanSimulate
                 || entry.endpoint.ExecutionState == ProjectileReflectionExecutionState.Complete)
                 QuarantineNativeReflection(entry);

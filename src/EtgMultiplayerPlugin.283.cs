@@ -147,7 +147,7 @@ namespace EtgMultiplayer
                 // A lease that is not Current blocks the call. So does execution state 3, unless
                 // this is a continuation of the existing caller. Other reentries are refused and
                 // counted.
-                if (entry.authority.Phase != ProjectileReflectionPhase.Stable ||
+                if (entry.authority.Phase != ProjectileReflectionLeasePhase.Current ||
                     entry.endpoint.ExecutionState == 3)
                 {
                     if (entry.endpoint.ExecutionState == 3 &&
@@ -311,7 +311,7 @@ namespace EtgMultiplayer
             // Decided before the entry is closed and retired, so it uses the state the entry had
             // at retirement. Only an unsettled entry loses its projectile.
             bool destroySnapshot = destroyUnsettled && HostReflectionObjectCurrent(entry) &&
-                (entry.authority.Phase != ProjectileReflectionPhase.Stable ||
+                (entry.authority.Phase != ProjectileReflectionLeasePhase.Current ||
                 !entry.endpoint.CanSimulate ||
                 entry.endpoint.ExecutionState == 3);
             QuarantineUnsettledNativeReflection(entry);
@@ -363,7 +363,7 @@ namespace EtgMultiplayer
                 // Only settled entries are published: no pending caller, a Current lease,
                 // execution state 4, able to simulate, and an encoded applied state.
                 if (!HostReflectionCurrent(entry) || entry.pendingCaller != null ||
-                    entry.authority.Phase != ProjectileReflectionPhase.Stable ||
+                    entry.authority.Phase != ProjectileReflectionLeasePhase.Current ||
                     entry.endpoint.ExecutionState != 4 ||
                     !entry.endpoint.CanSimulate || entry.applied == null ||
                     entry.applied.encoded == null) continue;

@@ -249,12 +249,12 @@ namespace EtgMultiplayer
             if (authority == null || endpoint == null || request == null || !request.IsValid || captureStoppedState == null || !requester.IsValid) return false;
             // A request can only be arbitrated once the handoff has stopped and the endpoint is
             // not visual-only.
-            if (authority.Phase != ProjectileReflectionPhase.Stable || endpoint.ExecutionState == ProjectileReflectionExecutionState.VisualOnly) return false;
+            if (authority.Phase != ProjectileReflectionHandoffPhase.Stopped || endpoint.ExecutionState == ProjectileReflectionEndpointState.VisualOnly) return false;
             if (callerPending) return false;
             var requestResult = authority.Receive(request, requester, Time.unscaledTime, true);
             // A duplicate or unapplied request is refused, so a repeat never releases the endpoint
             // twice.
-            if (requestResult.Outcome != ReceiveOutcome.AcceptedInOrder || requestResult.State == TxnState.Aborted) return false;
+            if (requestResult.Outcome != RemoteStateResultKind.Applied || requestResult.State == MessageApplyState.DuplicateSame) return false;
             uint stoppedState;
             if (!endpoint.TryRelease(request, captureStoppedState, out stoppedState)) return false;
             var grantHolder = authority.Holder;
