@@ -485,6 +485,15 @@ namespace EtgMultiplayer
     /// callbacks run. Local attach and detach are refused during that time, so applying a remote
     /// change cannot produce a new outgoing packet.
     /// </summary>
+    /// <summary>
+    /// The plug-in's tick sizes its copy of the active records by ActiveCap, the most records one
+    /// snapshot carries (the controller's own scratch lists use the same).
+    /// </summary>
+    internal static class CompatPersistentVisualState
+    {
+        internal const int ActiveCap = CompatPersistentVisualWire.MaxSnapshotEntries;
+    }
+
     public sealed class CompatPersistentVisualController
     {
         private readonly ICompatVisualAssetResolver resolver;

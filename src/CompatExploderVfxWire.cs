@@ -25,6 +25,18 @@ namespace EtgMultiplayer
         public const byte FlagIsFreeze = 1 << 3;
         public const byte FlagUseDefaultExplosion = 1 << 4;
         public const byte ValidFlagsMask = FlagPlayDefaultSfx | FlagRotateToNormal | FlagDoScreenShake | FlagIsFreeze | FlagUseDefaultExplosion;
+        /// <summary>
+        /// The capture's names for the flag bits above (the last is set for the dungeon's default
+        /// explosion data).
+        /// </summary>
+        public enum Flag : byte
+        {
+            PlayDefaultSfx = FlagPlayDefaultSfx,
+            RotateEffectToNormal = FlagRotateToNormal,
+            ShakeCamera = FlagDoScreenShake,
+            GeneratesIce = FlagIsFreeze,
+            SuppressDungeonDefaultDuplicate = FlagUseDefaultExplosion
+        }
 
         public const float MaxCoord = 65536f;
         public const float MaxNormal = 65536f;

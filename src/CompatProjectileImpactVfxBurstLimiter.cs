@@ -28,6 +28,11 @@ namespace EtgMultiplayer
         private float windowStart = float.NegativeInfinity;
         private readonly int maxPerWindow;
 
+        /// <summary>
+        /// Tuning: the plug-in's sender allows 6 effects a window.
+        /// </summary>
+        internal CompatProjectileImpactVfxBurstLimiter() : this(6) { }
+
         internal CompatProjectileImpactVfxBurstLimiter(int maxPerWindow)
         {
             // Zero or negative limits become 1.

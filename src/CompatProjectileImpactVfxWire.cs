@@ -16,6 +16,26 @@ namespace EtgMultiplayer
         /// </summary>
         internal const int PacketSize = 48;
         internal const byte MaxSlot = 3;
+        /// <summary>The capture's names for CompatProjectileImpactVfxRules' flags.</summary>
+        internal enum Flag : byte
+        {
+            PlayDeathVfx = CompatProjectileImpactVfxRules.FlagPlayProjectileDeathVfx,
+            InheritRotation = CompatProjectileImpactVfxRules.FlagMidairInheritsRotation,
+            InheritFlipX = CompatProjectileImpactVfxRules.FlagFlipX,
+            InheritFlipY = CompatProjectileImpactVfxRules.FlagFlipY
+        }
+        /// <summary>
+        /// The capture's names for CompatProjectileImpactVfxKind: a midair death and an early kill
+        /// are DieInAir and DieInAirEarly, a self-destruction the projectile's own death.
+        /// </summary>
+        internal enum ImpactKind : byte
+        {
+            Enemy = CompatProjectileImpactVfxKind.Enemy,
+            Object = CompatProjectileImpactVfxKind.Object,
+            MidairDeath = CompatProjectileImpactVfxKind.DieInAir,
+            MidairEarlyKill = CompatProjectileImpactVfxKind.DieInAirEarly,
+            SelfDestruction = CompatProjectileImpactVfxKind.ProjectileDeath
+        }
         internal const float MaxCoordinate = 10000f;
         internal const float MaxNormalComponent = 2f;
         internal const float MaxVelocityComponent = 1000f;

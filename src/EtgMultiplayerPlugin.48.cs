@@ -525,7 +525,7 @@ namespace EtgMultiplayer
             if (current != null) { EndOwnedCompanionPet(current); }
             CompanionController native = null;
             foreach (LocalCompanion local in companionLocalLive) {
-                if (local.key != frame.Companion || local.kind != CompanionsWire.KindActor) { continue; }
+                if (local.key != frame.Companion || local.kind != CompanionKind.NativeAi) { continue; }
                 AIActor actor = local.target as AIActor;
                 if (actor == null) { break; }
                 native = actor.GetComponent<CompanionController>(); break;
@@ -673,7 +673,7 @@ namespace EtgMultiplayer
         }
 
         static bool IsCompanionOrbital(byte kind) {
-            return kind == CompanionsWire.KindOrbital || kind == CompanionsWire.KindOrbitalUpgrade;
+            return kind == CompanionKind.Orbital || kind == CompanionKind.SilenceOrbital;
         }
 
         /// <summary>
@@ -694,15 +694,15 @@ namespace EtgMultiplayer
                 return local.kind;
             }
             if (item == null || itemId <= 0) {
-                return CompanionsWire.KindOrbital;
+                return CompanionKind.Orbital;
             }
             if (companionOrbitalInstanceField == null
                 || companionOrbitalUpgradeField == null) { return 0; }
             GameObject instantiated = companionOrbitalInstanceField.GetValue(item) as GameObject;
             if (instantiated != instance) { return 0; }
             return (bool)companionOrbitalUpgradeField.GetValue(item)
-                ? CompanionsWire.KindOrbitalUpgrade
-                : CompanionsWire.KindOrbital;
+                ? CompanionKind.SilenceOrbital
+                : CompanionKind.Orbital;
         }
     }
 }

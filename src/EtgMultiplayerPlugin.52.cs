@@ -43,7 +43,7 @@ namespace EtgMultiplayer
         private readonly List<CompatPersistentVisualRecord>
             compatPersistentVisualTickScratch =
             new List<CompatPersistentVisualRecord>(
-                CompatPersistentVisualWire.MaxSnapshotEntries);
+                CompatPersistentVisualState.ActiveCap);
         private readonly CompatProjectileImpactVfxSenderState
             compatProjectileImpactSender = new
                 CompatProjectileImpactVfxSenderState();
@@ -52,7 +52,7 @@ namespace EtgMultiplayer
                 CompatProjectileImpactVfxReceiverState();
         private readonly CompatProjectileImpactVfxBurstLimiter
             compatProjectileImpactSenderLimiter = new
-                CompatProjectileImpactVfxBurstLimiter(6);
+                CompatProjectileImpactVfxBurstLimiter();
 
         public static void CompatExploderVfxPostfix(
             Vector3 position,
@@ -146,17 +146,18 @@ namespace EtgMultiplayer
             }
             byte flags = 0;
             if (data.playDefaultSFX) flags |= (byte)
-                CompatExploderVfxWire.FlagPlayDefaultSfx;
+                CompatExploderVfxWire.Flag.PlayDefaultSfx;
             if (data.rotateEffectToNormal) flags |= (byte)
-                CompatExploderVfxWire.FlagRotateToNormal;
+                CompatExploderVfxWire.Flag.RotateEffectToNormal;
             if (data.doScreenShake) flags |= (byte)
-                CompatExploderVfxWire.FlagDoScreenShake;
+                CompatExploderVfxWire.Flag.ShakeCamera;
             if (data.isFreezeExplosion ||
                 (damageTypes & CoreDamageTypes.Ice) != 0) flags |=
-                (byte)CompatExploderVfxWire.FlagIsFreeze;
+                (byte)CompatExploderVfxWire.Flag.GeneratesIce;
             if (data.useDefaultExplosion ||
                 (defaultData != null && ReferenceEquals(data, defaultData))) flags |=
-                (byte)CompatExploderVfxWire.FlagUseDefaultExplosion;
+                (byte)CompatExploderVfxWire.Flag.
+                    SuppressDungeonDefaultDuplicate;
             // An invalid radius drops the whole frame. NaN, infinity, a negative value or anything
             // above 64 all count as invalid. This check runs before the sequence bump, so dropped
             // frames use no sequence number.
@@ -269,7 +270,8 @@ namespace EtgMultiplayer
                     // The effect turns to the normal only when the flag is set and the normal is
                     // not zero. Otherwise it keeps identity rotation.
                     var rotation = (frame.Flags &
-                            (byte)CompatExploderVfxWire.FlagRotateToNormal) != 0 &&
+                            (byte)CompatExploderVfxWire.Flag.
+                                RotateEffectToNormal) != 0 &&
                         normal != Vector2.zero
                         ? Quaternion.Euler(0f, 0f, normal.ToAngle())
                         : Quaternion.identity;
@@ -297,7 +299,7 @@ namespace EtgMultiplayer
                     }
                 }
                 if ((frame.Flags &
-                    (byte)CompatExploderVfxWire.FlagPlayDefaultSfx) != 0)
+                    (byte)CompatExploderVfxWire.Flag.PlayDefaultSfx) != 0)
                 {
                     var emitter = RentCompatExplosionSoundEmitter(position);
                     if (emitter != null)
@@ -599,10 +601,11 @@ namespace EtgMultiplayer
             var plugin = Instance;
             if (plugin == null || __instance == null || lcr == null) return;
             byte flags = playProjectileDeathVfx
-                ? (byte)CompatProjectileImpactVfxRules.FlagPlayProjectileDeathVfx
+                ? (byte)CompatProjectileImpactVfxWire.Flag.PlayDeathVfx
                 : (byte)0;
             plugin.CaptureCompatProjectileImpactVfx(
-                __instance, (byte)CompatProjectileImpactVfxKind.Enemy, flags, lcr.Contact, lcr.Normal);
+                __instance, (byte)CompatProjectileImpactVfxWire.
+                    ImpactKind.Enemy, flags, lcr.Contact, lcr.Normal);
         }
 
         public static void CompatProjectileImpactObjectPostfix(
@@ -613,10 +616,11 @@ namespace EtgMultiplayer
             var plugin = Instance;
             if (plugin == null || __instance == null || lcr == null) return;
             byte flags = playProjectileDeathVfx
-                ? (byte)CompatProjectileImpactVfxRules.FlagPlayProjectileDeathVfx
+                ? (byte)CompatProjectileImpactVfxWire.Flag.PlayDeathVfx
                 : (byte)0;
             plugin.CaptureCompatProjectileImpactVfx(
-                __instance, (byte)CompatProjectileImpactVfxKind.Object, flags, lcr.Contact, lcr.Normal);
+                __instance, (byte)CompatProjectileImpactVfxWire.
+                    ImpactKind.Object, flags, lcr.Contact, lcr.Normal);
         }
 
         public static void CompatProjectileDieInAirPrefix(
@@ -636,18 +640,18 @@ namespace EtgMultiplayer
             if (!killedEarly &&
                 __instance.hitEffects.suppressMidairDeathVfx) return;
             var vfxKind = killedEarly
-                ? CompatProjectileImpactVfxKind.DieInAirEarly
-                : CompatProjectileImpactVfxKind.DieInAir;
+                ? CompatProjectileImpactVfxWire.ImpactKind.MidairEarlyKill
+                : CompatProjectileImpactVfxWire.ImpactKind.MidairDeath;
             byte flags = 0;
             if (__instance.hitEffects.midairInheritsRotation) flags |=
-                (byte)CompatProjectileImpactVfxRules.FlagMidairInheritsRotation;
+                (byte)CompatProjectileImpactVfxWire.Flag.InheritRotation;
             if (__instance.hitEffects.midairInheritsFlip &&
                 __instance.sprite != null)
             {
                 if (__instance.sprite.FlipX) flags |=
-                    (byte)CompatProjectileImpactVfxRules.FlagFlipX;
+                    (byte)CompatProjectileImpactVfxWire.Flag.InheritFlipX;
                 if (__instance.sprite.FlipY) flags |=
-                    (byte)CompatProjectileImpactVfxRules.FlagFlipY;
+                    (byte)CompatProjectileImpactVfxWire.Flag.InheritFlipY;
             }
             var transform = __instance.transform;
             // With no transform, the position falls back to the origin.
@@ -676,7 +680,8 @@ namespace EtgMultiplayer
                             __instance.transform.position.y)
                         : Vector2.zero;
             plugin.CaptureCompatProjectileImpactVfx(
-                __instance, (byte)CompatProjectileImpactVfxKind.ProjectileDeath, 0, center, Vector2.zero);
+                __instance, (byte)CompatProjectileImpactVfxWire.
+                    ImpactKind.SelfDestruction, 0, center, Vector2.zero);
         }
 
         private void CaptureCompatProjectileImpactVfx(
