@@ -547,16 +547,16 @@ namespace EtgMultiplayer
             out int minX, out int maxX, out int minY, out int maxY)
         {
             minX = maxX = minY = maxY = 0;
-            if (op.kind == GoopWire.OpAddCell)
+            if (op.kind == GoopOpWire.KindExplode)
             {
-                // Cell ops carry cell coordinates directly, truncated toward zero, not world
+                // Explode ops carry cell coordinates directly, truncated toward zero, not world
                 // units divided by grid.
                 minX = maxX = (int)op.ax;
                 minY = maxY = (int)op.ay;
                 return true;
             }
 
-            if (op.kind == GoopWire.OpRect)
+            if (op.kind == GoopOpWire.KindRectangle)
             {
                 // The box is widened outward with floor and ceil, and the per-cell test below does
                 // the exact filtering.
@@ -567,7 +567,7 @@ namespace EtgMultiplayer
                 return true;
             }
 
-            if (op.kind == GoopWire.OpLine)
+            if (op.kind == GoopOpWire.KindLine)
             {
                 float radius = op.cx;
                 minX = Mathf.FloorToInt((Mathf.Min(op.ax, op.bx) - radius) / grid);
@@ -579,11 +579,11 @@ namespace EtgMultiplayer
                 return true;
             }
 
-            if (op.kind == GoopWire.OpCircle || op.kind == GoopWire.OpRing)
+            if (op.kind == GoopOpWire.KindCircle || op.kind == GoopOpWire.KindRing)
             {
                 // Ring ops use by as their outer radius and bx as their inner radius. Circle ops
                 // use bx as their radius. The box always spans the outer extent.
-                float ringRadiusWorld = op.kind == GoopWire.OpRing ? op.by : op.bx;
+                float ringRadiusWorld = op.kind == GoopOpWire.KindRing ? op.by : op.bx;
                 minX = Mathf.FloorToInt(((op.ax - ringRadiusWorld) / grid));
                 maxX = Mathf.CeilToInt(((op.ax + ringRadiusWorld) / grid));
                 minY = Mathf.FloorToInt(((op.ay - ringRadiusWorld) / grid));
@@ -597,7 +597,7 @@ namespace EtgMultiplayer
 
         private static bool GoopOpCoversCell(GoopOpWire op, IntVector2 cell, float grid)
         {
-            if (op.kind == GoopWire.OpAddCell)
+            if (op.kind == GoopOpWire.KindExplode)
             {
                 return cell.x == (int)op.ax && cell.y == (int)op.ay;
             }
@@ -605,13 +605,13 @@ namespace EtgMultiplayer
             // Coverage is tested at each cell's origin corner, inclusively for rectangles.
             float worldX = cell.x * grid;
             float worldY = cell.y * grid;
-            if (op.kind == GoopWire.OpRect)
+            if (op.kind == GoopOpWire.KindRectangle)
             {
                 return worldX >= Mathf.Min(op.ax, op.bx) && worldX <= Mathf.Max(op.ax, op.bx)
                     && worldY >= Mathf.Min(op.ay, op.by) && worldY <= Mathf.Max(op.ay, op.by);
             }
 
-            if (op.kind == GoopWire.OpLine)
+            if (op.kind == GoopOpWire.KindLine)
             {
                 float x1 = op.ax / grid;
                 float y1 = op.ay / grid;
@@ -636,7 +636,7 @@ namespace EtgMultiplayer
             float deltaX = cell.x - (op.ax / grid);
             float deltaY = cell.y - (op.ay / grid);
             float distance = Mathf.Sqrt(deltaX * deltaX + deltaY * deltaY);
-            if (op.kind == GoopWire.OpRing)
+            if (op.kind == GoopOpWire.KindRing)
             {
                 return distance >= op.bx / grid && distance <= op.by / grid;
             }

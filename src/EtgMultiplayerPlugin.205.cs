@@ -88,12 +88,12 @@ namespace EtgMultiplayer
             if(pendingEnemySpawns.Count==0)return;
             // At most one enemy is created per call. When the governor refuses, the spawn stays
             // queued and only the deferral is counted.
-            if(!workGovernor.TryConsumeCreate(FrameWorkGovernor.CreateClassEnemy))
+            if(!workGovernor.TryConsumeCreate())
             {
-                workGovernor.NoteCreateDeferred(FrameWorkGovernor.CreateClassEnemy);
+                workGovernor.NoteCreateDeferred();
                 return;
             }
-            workGovernor.Enter(FrameWorkGovernor.PhaseCreate,
+            workGovernor.Enter(WorkStage.STAGE_ENEMIES,
                 Stopwatch.GetTimestamp()*1000.0/Stopwatch.Frequency);
             bool handled=false;
             try

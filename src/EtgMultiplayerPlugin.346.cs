@@ -60,18 +60,18 @@ namespace EtgMultiplayer
             int start = catalogSendCursor.TryGetValue(connection.handle, out var saved) ? saved : 0;
             int sent = 0;
             // note the waiting stream before entering the work gate
-            if (start < descriptorCatalog.Count) workGovernor.NoteStreamWaiting(FrameWorkGovernor.WorkClassBulk, slot, frameMs);
-            workGovernor.Enter(FrameWorkGovernor.PhaseControl, Stopwatch.GetTimestamp() * 1000d / Stopwatch.Frequency);
+            if (start < descriptorCatalog.Count) workGovernor.NoteStreamWaiting(FrameWorkStreamId.TemplateCatalogChunk, slot, frameMs);
+            workGovernor.Enter(FrameWorkMessageId.TemplateRequest, Stopwatch.GetTimestamp() * 1000d / Stopwatch.Frequency);
             while (start < descriptorCatalog.Count)
             {
-                var reservedMs = workGovernor.WorkEstimateMs(FrameWorkGovernor.WorkClassBulk);
+                var reservedMs = workGovernor.WorkEstimateMs(FrameWorkStreamId.TemplateCatalogChunk);
                 // The first chunk of each request is sent without a reservation, so every request
                 // makes at least one chunk of progress. Later chunks need budget from the
                 // governor.
-                if (sent > 0 && !workGovernor.TryReserveWorkFor(FrameWorkGovernor.WorkClassBulk, slot, reservedMs,
+                if (sent > 0 && !workGovernor.TryReserveWorkFor(FrameWorkStreamId.TemplateCatalogChunk, slot, reservedMs,
                     Stopwatch.GetTimestamp() * 1000d / Stopwatch.Frequency))
                 {
-                    workGovernor.NoteStreamDeferred(FrameWorkGovernor.WorkClassBulk, slot, Stopwatch.GetTimestamp() * 1000d / Stopwatch.Frequency);
+                    workGovernor.NoteStreamDeferred(FrameWorkStreamId.TemplateCatalogChunk, slot, Stopwatch.GetTimestamp() * 1000d / Stopwatch.Frequency);
                     catalogSendDeferred++;
                     // On deferral the cursor keeps the unsent start, and the next request resumes
                     // there.
@@ -92,14 +92,14 @@ namespace EtgMultiplayer
                 }
                 // The reservation is settled with the measured build and send time, even when
                 // nothing was sent.
-                workGovernor.SettleWork(FrameWorkGovernor.WorkClassBulk, reservedMs, ProfileSeconds(profileClock.ElapsedTicks - buildStart) * 1000d);
+                workGovernor.SettleWork(FrameWorkStreamId.TemplateCatalogChunk, reservedMs, ProfileSeconds(profileClock.ElapsedTicks - buildStart) * 1000d);
                 if (!consumed) { break; }
                 start += 16;
             }
             workGovernor.Exit(Stopwatch.GetTimestamp() * 1000d / Stopwatch.Frequency);
             // Once a stream completes its cursor is dropped, so a later request from the same peer
             // streams the whole catalog again from entry 0.
-            if (start >= descriptorCatalog.Count) { catalogSendCursor.Remove(connection.handle); workGovernor.ClearStreamWaiting(FrameWorkGovernor.WorkClassBulk, slot); catalogStreamsCompleted++; }
+            if (start >= descriptorCatalog.Count) { catalogSendCursor.Remove(connection.handle); workGovernor.ClearStreamWaiting(FrameWorkStreamId.TemplateCatalogChunk, slot); catalogStreamsCompleted++; }
             else { catalogSendCursor[connection.handle] = start; }
         }
 

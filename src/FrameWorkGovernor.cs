@@ -1237,6 +1237,13 @@ namespace EtgMultiplayer
             projectileCreateEstimateMs += (sample - projectileCreateEstimateMs) * 0.25;
         }
 
+        /// <summary>
+        /// The enemy spawn queue's calls, for the enemy create class.
+        /// </summary>
+        public bool TryConsumeCreate() { return TryConsumeCreate(CreateClassEnemy); }
+
+        public void NoteCreateDeferred() { NoteCreateDeferred(CreateClassEnemy); }
+
         public void NoteCreateDeferred(int createClass)
         {
             if (createClass < 0 || createClass >= CreateClassCount)

@@ -2,6 +2,13 @@ namespace EtgMultiplayer
 {
     public struct GoopOpWire
     {
+        // The op box's names for GoopWire's op kinds; an explosion's goop is added cell by cell.
+        public const byte KindCircle = GoopWire.OpCircle;
+        public const byte KindRing = GoopWire.OpRing;
+        public const byte KindLine = GoopWire.OpLine;
+        public const byte KindRectangle = GoopWire.OpRect;
+        public const byte KindExplode = GoopWire.OpAddCell;
+
         public ulong opId;
         public uint tick;
         public uint remainingTicks;
