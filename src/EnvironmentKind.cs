@@ -15,4 +15,15 @@ namespace EtgMultiplayer
         /// <summary>The cathedral crest door.</summary>
         internal const byte Door = 11;
     }
+
+    // Other callers' names for the same kinds: the crest door and the drill's chest.
+    internal static class RoomEnvironmentObjectKind
+    {
+        internal const byte CathedralCrest = EnvironmentKind.Door;
+    }
+
+    internal static class EnvObject
+    {
+        internal const byte Chest = EnvironmentKind.Chest;
+    }
 }

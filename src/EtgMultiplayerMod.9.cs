@@ -292,6 +292,15 @@ namespace EtgMultiplayer
         Present = InTarget
     }
 
+    /// <summary>
+    /// The restore's name for the flag of a chest held by a running drill: the drill holds the
+    /// chest's fuse (PreventFuse).
+    /// </summary>
+    public static class ChestFlags
+    {
+        public const DrillChestFlags Fused = DrillChestFlags.PreventFuse;
+    }
+
     [Flags]
     public enum DrillParticipantState : byte
     {

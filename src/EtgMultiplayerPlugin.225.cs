@@ -293,7 +293,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             writer.Write((byte)task.phase);
             writer.Write(task.kingMode);
             writer.Write(refs == null || task.gunPrefab == -1
-                ? task.gunPrefab : refs.WriteId(task.gunPrefab, EquipmentPickupKind.Gun));
+                ? task.gunPrefab : refs.WriteId(task.gunPrefab, RecoveryAssetRole.GunspeakChallengeGun));
             writer.Write(task.gunIndex);
             writer.Write(task.rewardSteps);
             // An absent ground reward is written as length 0, which the reader treats as none.
@@ -338,7 +338,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 rewardSteps = reader.ReadByte()
             };
             if (refs != null && task.gunPrefab != -1)
-                task.gunPrefab = refs.ReadId(task.gunPrefab, EquipmentPickupKind.Gun);
+                task.gunPrefab = refs.ReadId(task.gunPrefab, RecoveryAssetRole.GunspeakChallengeGun);
             int pickupBytes = reader.ReadInt32();
             // Caps the ground reward blob at MaxPickupStateBytes before reading it.
             RequireRecovery(pickupBytes >= 0 && pickupBytes <= MaxPickupStateBytes,

@@ -566,7 +566,7 @@ namespace EtgMultiplayer
 
         private void RecordHostPickupCommittedBossRush(byte slot, PickupState state)
         {
-            if (slot > 3 || state == null || state.kind != EquipmentPickupKind.Gun || state.pickupId < 0) return;
+            if (slot > 3 || state == null || state.kind != NetKind.Gun || state.pickupId < 0) return;
             HashSet<int> owned;
             if (!hostCommittedGunsBySlot.TryGetValue(slot, out owned))
             {

@@ -510,7 +510,7 @@ namespace EtgMultiplayer
             int id = pickup.GetInstanceID();
             if (coinIdByObject.ContainsKey(id) || netPickupsByObject.ContainsKey(id) || pendingLocalDrops.ContainsKey(id) || ContainsAnnouncedCoin(id))
                 return "already-known";
-            if (!(pickup is CurrencyPickup) && EquipmentKind(pickup) == EquipmentPickupKind.None) return "not-equipment";
+            if (!(pickup is CurrencyPickup) && EquipmentKind(pickup) == NetworkedEquipment.None) return "not-equipment";
             return null;
         }
 

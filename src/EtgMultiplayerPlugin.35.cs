@@ -471,7 +471,7 @@ namespace EtgMultiplayer {
                 !binding.Started || binding.Group.ForceStopped) return;
             AIBulletBank sourceBank = __instance.GetComponent<AIBulletBank>();
             int bank = sourceBank.Bullets.IndexOf(sourceBank.GetBullet(string.IsNullOrEmpty(__0.BankName) ? "default" : __0.BankName));
-            plugin.RegisterHostProjectile(__1, TrapOwnerFamily, NetworkProjectileKind.RoomChallenge, binding.CatalogId, (byte)bank,
+            plugin.RegisterHostProjectile(__1, TrapOwnerFamily, WorldPacketWires.Bullet, binding.CatalogId, (byte)bank,
                 (byte)binding.Group.Manager.ChallengeMode);
             List<ChainLightningModifier> links = (List<ChainLightningModifier>)CircleBurstLinkListField.GetValue(__instance);
             CircleBurstHostWave wave;

@@ -596,7 +596,7 @@ namespace EtgMultiplayer
                 token = CrestItemToken(item),
                 epoch = sessionEpoch,
                 floor = IsClient ? myFloor : hostFloorCounter,
-                door = EnvironmentId(EnvironmentKind.Door, binding.door),
+                door = EnvironmentId(RoomEnvironmentObjectKind.CathedralCrest, binding.door),
                 request = request,
                 slot = IsClient ? mySlot : (byte)0u,
                 x = door.x,

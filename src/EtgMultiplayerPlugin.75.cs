@@ -240,8 +240,7 @@ namespace EtgMultiplayer
             if (restoring)
             {
                 bool participating = (value.ParticipantState & DrillParticipantState.LocalOccupied) != 0;
-                // StartRequestedDrill blocks the chest's fuse while the drill sequence runs.
-                bool runningEffect = participating && (value.ChestFlags & DrillChestFlags.PreventFuse) != 0;
+                bool runningEffect = participating && (value.ChestFlags & ChestFlags.Fused) != 0;
                 if (!context.LocalParticipating) { if (runningEffect && manager != null) AkSoundEngine.PostEvent("Play_OBJ_paydaydrill_loop_01", manager.gameObject); }
                 if (player != null) { player.WarpToPoint(new Vector2(value.PlayerX, value.PlayerY), false, false); player.WarpFollowersToPlayer(false); player.WarpCompanionsToPlayer(false); }
                 context.LocalParticipating = participating;
@@ -413,7 +412,7 @@ namespace EtgMultiplayer
             {
                 Item = __instance, Source = __0, Chest = __1, Dungeon = GameManager.Instance.Dungeon,
                 RemoteRequested = __instance == plugin.pendingRemoteDrillItem,
-                ChestId = EnvironmentId(EnvironmentKind.Chest, __1), OriginalChestParent = __1.transform.parent, OriginalChestPosition = __1.transform.position,
+                ChestId = EnvironmentId(EnvObject.Chest, __1), OriginalChestParent = __1.transform.parent, OriginalChestPosition = __1.transform.position,
                 Operation = __originalMethod.Name == "HandleSeamlessTransitionToCombatRoom" ? DrillRoomOperation.Duplicate : DrillRoomOperation.Fallback
             };
             GameManager manager = GameManager.Instance;

@@ -8,4 +8,10 @@ namespace EtgMultiplayer
         /// <summary>A room challenge bullet under the trap owner.</summary>
         internal const byte RoomChallenge = 4;
     }
+
+    /// <summary>The challenge modifiers' name for a room challenge bullet's kind.</summary>
+    internal static class WorldPacketWires
+    {
+        internal const byte Bullet = NetworkProjectileKind.RoomChallenge;
+    }
 }
