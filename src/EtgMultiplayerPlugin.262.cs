@@ -100,18 +100,18 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         var frame=new PlayerCigaretteWire.Frame{Slot=IsClient?mySlot:(byte)0,Instance=source.Instance,Sequence=++cigaretteSequence,SourceTick=(uint)Environment.TickCount};
         if(source.Root!=null){
             var sprite=source.Root.GetComponent<tk2dSprite>();var animator=source.Root.GetComponent<tk2dSpriteAnimator>();var clip=animator.CurrentClip;
-            frame.Flags=(ushort)((PlayerCigaretteWire.RootAlive)|((source.Root.activeInHierarchy&&sprite.renderer.enabled)?PlayerCigaretteWire.RootVisible:0)|(animator.Playing?PlayerCigaretteWire.Playing:0)|(sprite.FlipX?PlayerCigaretteWire.FlipX:0)|(sprite.FlipY?PlayerCigaretteWire.FlipY:0)|(sprite.IsPerpendicular?PlayerCigaretteWire.Perpendicular:0));
+            frame.Flags=(ushort)((PlayerCigaretteWire.RootPresent)|((source.Root.activeInHierarchy&&sprite.renderer.enabled)?PlayerCigaretteWire.RootVisible:0)|(animator.Playing?PlayerCigaretteWire.RootAnimationPlaying:0)|(sprite.FlipX?PlayerCigaretteWire.RootFlipX:0)|(sprite.FlipY?PlayerCigaretteWire.RootFlipY:0)|(sprite.IsPerpendicular?PlayerCigaretteWire.RootPerpendicular:0));
             frame.Root=CaptureCigarettePose(source.Root.transform);frame.RootLayer=(byte)source.Root.layer;frame.RootSortingLayer=sprite.renderer.sortingLayerID;frame.RootSortingOrder=sprite.renderer.sortingOrder;frame.Sprite=(ushort)sprite.spriteId;frame.SpriteScale=sprite.scale;frame.Color=sprite.color;frame.Height=sprite.HeightOffGround;frame.Clip=clip==null?(ushort)PlayerCigaretteWire.NoClip:(ushort)animator.GetClipIdByName(clip.name);frame.AnimationFrame=clip==null?(ushort)0:(ushort)animator.CurrentFrame;
             var material=sprite.renderer!=null?sprite.renderer.sharedMaterial:null;var materials=sprite.Collection!=null&&sprite.Collection.inst!=null?sprite.Collection.inst.materialInsts:null;int materialIndex=materials!=null&&material!=null?Array.IndexOf(materials,material):-1;
             // If the exact material is not in the collection, the first one sharing its main
             // texture is used. If neither is found, NoMaterial is sent.
             if(materialIndex<0&&materials!=null&&material!=null){var texture=material.mainTexture;for(int i=0;i<materials.Length;i++)if(materials[i]!=null&&materials[i].mainTexture==texture){materialIndex=i;break;}}
             frame.Material=materialIndex<0?PlayerCigaretteWire.NoMaterial:(ushort)materialIndex;
-            if(material!=null){frame.RenderQueue=material.renderQueue;frame.TextureScale=material.mainTextureScale;frame.TextureOffset=material.mainTextureOffset;if(material.shader!=null&&material.shader.name=="Brave/DebrisPitfallShader"){frame.Flags|=PlayerCigaretteWire.Pitfall;frame.OverrideColor=material.GetColor("_OverrideColor");}}
+            if(material!=null){frame.RenderQueue=material.renderQueue;frame.TextureScale=material.mainTextureScale;frame.TextureOffset=material.mainTextureOffset;if(material.shader!=null&&material.shader.name=="Brave/DebrisPitfallShader"){frame.Flags|=PlayerCigaretteWire.RootOverrideColor;frame.OverrideColor=material.GetColor("_OverrideColor");}}
         }
         var smoke=source.Smoke;
         if(smoke!=null){
-            var renderer=smoke.GetComponent<ParticleSystemRenderer>();frame.Flags|=(ushort)(PlayerCigaretteWire.SmokeAlive|((smoke.gameObject.activeInHierarchy&&renderer.enabled)?PlayerCigaretteWire.SmokeVisible:0)|(smoke.emission.enabled?PlayerCigaretteWire.Emitting:0));
+            var renderer=smoke.GetComponent<ParticleSystemRenderer>();frame.Flags|=(ushort)(PlayerCigaretteWire.SmokePresent|((smoke.gameObject.activeInHierarchy&&renderer.enabled)?PlayerCigaretteWire.SmokeVisible:0)|(smoke.emission.enabled?PlayerCigaretteWire.SmokeEmission:0));
             frame.Smoke=CaptureCigarettePose(smoke.transform);frame.SmokeLayer=(byte)smoke.gameObject.layer;frame.SmokeSortingLayer=renderer.sortingLayerID;frame.SmokeSortingOrder=renderer.sortingOrder;frame.SimulationSpace=(byte)smoke.main.simulationSpace;
             // The scratch buffer only grows, and it always holds at least one particle.
             int capacity=Math.Max(1,smoke.main.maxParticles);if(cigaretteParticleScratch==null||cigaretteParticleScratch.Length<capacity)cigaretteParticleScratch=new ParticleSystem.Particle[capacity];

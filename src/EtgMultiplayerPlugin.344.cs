@@ -42,7 +42,7 @@ namespace EtgMultiplayer
         long deadEnemyGuidEvictions;
         long worldPacketsDroppedNoSession;
         readonly StateFrameCoalesceWire.CoalescedSubPacket[] coalescedUnpackScratch
-            = new StateFrameCoalesceWire.CoalescedSubPacket[StateFrameCoalesceWire.MaxSubPackets];
+            = new StateFrameCoalesceWire.CoalescedSubPacket[StateFrameCoalesceWire.MaxCount];
         readonly Dictionary<int, float> removedEnemyIds = new Dictionary<int, float>();
         readonly List<int> scratchEnemyIds = new List<int>();
         readonly Dictionary<int, PendingCorpseGrace> corpseGraces = new Dictionary<int, PendingCorpseGrace>();

@@ -50,6 +50,11 @@ internal static class PlayerCigaretteWire {
 	internal const ushort Pitfall = 1 << 9;
 	internal const ushort Lifecycle = RootAlive |
 		SmokeAlive | Emitting | Playing;
+	/// <summary>The capture's names for the flag bits above; an override colour is sent for the
+	/// pitfall material only.</summary>
+	internal const ushort RootPresent = RootAlive, SmokePresent = SmokeAlive,
+		SmokeEmission = Emitting, RootAnimationPlaying = Playing, RootFlipX = FlipX,
+		RootFlipY = FlipY, RootPerpendicular = Perpendicular, RootOverrideColor = Pitfall;
 	/// <summary>Clip and material index meaning none; readers treat it as no clip / out of range.</summary>
 	internal const ushort NoClip = ushort.MaxValue, NoMaterial = ushort.MaxValue;
 

@@ -19,6 +19,8 @@ internal static class StateFrameCoalesceWire {
     /// </summary>
     public const int CoalesceThresholdBytes = 576;
     public const int MaxSubPackets = 64;
+    /// <summary>The sender's name for MaxSubPackets.</summary>
+    public const int MaxCount = MaxSubPackets;
 
     private const byte MsgPlayerStateOpcode = 1;
     private const byte MsgProjectileSnapshotOpcode = 48;
