@@ -12,6 +12,12 @@ namespace EtgMultiplayer
   {
     internal const byte Message = 239,Arm = 1,Claim = 2,Blank = 3,Hit = 4,Stop = 5,HitAck = 6,StopAck = 7;
     internal const int Size = 108;
+    /// <summary>
+    /// The callers' names for the kinds above: what a client asks for, and the result that a
+    /// blank makes on the host (a stop; a result is either a hit or a stop).
+    /// </summary>
+    internal enum RequestKind : byte { Arm = ChallengeFriendlyFireWire.Arm, Blank = ChallengeFriendlyFireWire.Blank }
+    internal enum ResultKind : byte { Blank = ChallengeFriendlyFireWire.Stop }
     internal const byte BlackBullet = 1,IgnoreDamageCaps = 2,Survive = 4,KnownFlags = BlackBullet | IgnoreDamageCaps | Survive;
     internal const byte SpeedEffect = 1,DirectFire = 2,FireBullets = 4;
     internal struct Event

@@ -415,7 +415,7 @@ namespace EtgMultiplayer
                     // machine byte order.
                     pendingGunSoulBonfire = new byte[16];
                     Array.Copy(BitConverter.GetBytes(Magic), pendingGunSoulBonfire, 4);
-                    pendingGunSoulBonfire[4] = GunSoulResetWire.BonfireMessage;
+                    pendingGunSoulBonfire[4] = (byte)MessageType.ActivateBonfire;
                     pendingGunSoulBonfire[7] = BlankCapabilitySlots;
                     Array.Copy(BitConverter.GetBytes(saved.bonfireSequence), 0, pendingGunSoulBonfire, 8, 4);
                     Array.Copy(BitConverter.GetBytes((short)saved.pendingBonfireRoom.x), 0, pendingGunSoulBonfire, 12, 2);

@@ -95,7 +95,7 @@ namespace EtgMultiplayer
             {
                 ObserveAuthoredAudio(origin, state, emitter, bank, 4, 0u,
                     enemyOwner, emitterOwner, serial,
-                    AuthoredAudioDeliveryWire.Switch);
+                    AuthoredAudioObservationOperation.SwitchEvent);
             }
             finally
             {

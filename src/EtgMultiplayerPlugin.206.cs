@@ -549,7 +549,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                         flags = erased.displacerImage ? (byte)8 : (byte)0,
                         corpsePolicy = 0,
                         causeFlags = 0,
-                        variant = EnemyDeathProfiles.VariantDissolve
+                        variant = (byte)DeathVariant.Dissolve
                     });
                     deathVariantDissolve++;
                 }

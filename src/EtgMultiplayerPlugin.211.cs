@@ -296,7 +296,7 @@ namespace EtgMultiplayer
             if (opcode == 0xBF) return true;
             if (EtgMultiplayerTransportPolicy.ContainsRealtimeState(data, offset, count)) return true;
             TransportOpcodePolicy policy;
-            if (EtgMultiplayerTransportPolicy.TryGet(opcode, out policy) && policy.Channel == ChannelId.State) return true;
+            if (EtgMultiplayerTransportPolicy.TryGet(opcode, out policy) && policy.Channel == KnownTransportChannel.Realtime) return true;
             switch (opcode) {
                 case 0x01:
                 case 0x10:

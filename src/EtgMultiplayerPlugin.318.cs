@@ -582,7 +582,7 @@ namespace EtgMultiplayer
                     // A failed or indirect send is retried after 0.35 s. A direct send waits 3 s
                     // before the next attempt.
                     target.due = now + 0.35f;
-                    if (TrySendWorldPacketToPeer(chest.outcome, target.handle) == SendResult.Sent)
+                    if (TrySendWorldPacketToPeer(chest.outcome, target.handle) == EndpointSendRoute.Direct)
                     {
                         target.due = now + 3f;
                         ++shrineRelaysSent;

@@ -113,7 +113,7 @@ namespace EtgMultiplayer
         {
             GunSoulResetWire.Frame frame = transfer.frame;
             List<GunSoulResetWire.Step> steps = transfer.Steps();
-            if (frame.mode == GunSoulResetWire.Retirements)
+            if (frame.mode == GunSoulResetWire.Mode.Retirement)
             {
                 foreach (GunSoulResetWire.Step step in steps) ApplyGunSoulWorldRetirement(step);
             }
@@ -139,7 +139,7 @@ namespace EtgMultiplayer
                 {
                     gunSoulWorldHistoryApplied = frame.history;
                     gunSoulWorldPending.Remove(frame.history);
-                    if (frame.mode == GunSoulResetWire.History)
+                    if (frame.mode == GunSoulResetWire.Mode.Execution)
                     {
                         gunSoulRecoveryResults.Add(frame);
                         gunSoulCompletedSequence = Math.Max(gunSoulCompletedSequence, frame.sequence);

@@ -363,7 +363,7 @@ namespace EtgMultiplayer
             if (!(damage > 0f)) return;
             ChallengeFriendlyFireWire.Event arm = new ChallengeFriendlyFireWire.Event {
                 OwnerSlot = (byte)fixedSlot,
-                Kind = ChallengeFriendlyFireWire.Arm,
+                Kind = (byte)ChallengeFriendlyFireWire.RequestKind.Arm,
                 Room = NetworkRoomKey(group.Room.area.basePosition),
                 Generation = group.Generation,
                 ShotId = local.frame.id,
@@ -435,12 +435,12 @@ namespace EtgMultiplayer
                 // several blanks catch it.
                 if (armed.BlankSent) continue;
                 armed.BlankSent = true;
-                // Clients ask the host. The host applies directly the Stop result a blank request earns.
+                // Clients ask the host. The host applies the blank result directly.
                 if (plugin.IsClient)
                     plugin.SendChallengeFriendlyFireRequest(
-                        armed, ChallengeFriendlyFireWire.Blank);
+                        armed, (byte)ChallengeFriendlyFireWire.RequestKind.Blank);
                 else plugin.ChallengeFriendlyFireAcceptResult(
-                    armed, ChallengeFriendlyFireWire.Stop, 0,
+                    armed, (byte)ChallengeFriendlyFireWire.ResultKind.Blank, 0,
                     default(Vector2), default(Vector3), default(Vector2));
             }
             plugin.challengeFriendlyFireBlankCapture.Clear();
@@ -651,7 +651,7 @@ namespace EtgMultiplayer
             }
             ChallengeFriendlyFireWire.Event arm = new ChallengeFriendlyFireWire.Event {
                 OwnerSlot = (byte)armed.OwnerSlot,
-                Kind = ChallengeFriendlyFireWire.Arm,
+                Kind = (byte)ChallengeFriendlyFireWire.RequestKind.Arm,
                 Room = armed.RoomKey, Generation = armed.Generation,
                 ShotId = armed.ShotId, Damage = armed.Damage,
                 Flags = armed.Flags, DamageTypes = armed.DamageTypes,

@@ -70,6 +70,15 @@ namespace EtgMultiplayer
         internal const byte History = 1;
         internal const byte Retirements = 2;
         internal const byte HistoryEnd = 3;
+        /// <summary>
+        /// The replay's names for two frame modes: a history frame is an executed reset plan,
+        /// a retirements frame retires objects.
+        /// </summary>
+        internal static class Mode
+        {
+            internal const byte Execution = History;
+            internal const byte Retirement = Retirements;
+        }
 
         internal sealed class Step
         {
