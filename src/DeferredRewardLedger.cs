@@ -76,6 +76,12 @@ namespace EtgMultiplayer {
 
         public DeferredRewardLedger() : this(DefaultCapacity) { }
 
+        /// <summary>
+        /// A ledger for one source's rewards, with the default capacity. Each entry carries its own
+        /// source kind (given to Enqueue), so the ledger keeps none.
+        /// </summary>
+        public DeferredRewardLedger(DeferredRewardSourceKind sourceKind) : this(DefaultCapacity) { }
+
         public DeferredRewardLedger(int capacity) {
             // Zero or negative capacity falls back to 32.
             int n = capacity > 0 ? capacity : DefaultCapacity;

@@ -24,7 +24,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private Action<string> npcGunslingLogDelegate;
     [ThreadStatic] private static NpcGunslingTask npcGunslingRewardSpawning;
     private readonly DeferredRewardLedger npcGunslingRewardLedger =
-        new DeferredRewardLedger();
+        new DeferredRewardLedger(DeferredRewardSourceKind.GunslingGround);
 
     /// <summary>
     /// Rewrites every call to SetConsumableValue in the patched method into a call to
