@@ -67,9 +67,9 @@ namespace EtgMultiplayer
         /// sender's budget.
         /// </summary>
         private readonly ProjectileDestroyAudioBurstLimiter projectileDestroyAudioReceiverLimiter =
-            new ProjectileDestroyAudioBurstLimiter(6);
+            new ProjectileDestroyAudioBurstLimiter();
         private readonly ProjectileDestroyAudioBurstLimiter projectileDestroyAudioSenderLimiter =
-            new ProjectileDestroyAudioBurstLimiter(6);
+            new ProjectileDestroyAudioBurstLimiter();
         private readonly Dictionary<Projectile, List<MonoBehaviour>> pooledDisabledComponents =
             new Dictionary<Projectile, List<MonoBehaviour>>();
         private readonly Dictionary<Projectile, PooledCollisionIgnoreEntry> pooledCollisionIgnoreDeltas =

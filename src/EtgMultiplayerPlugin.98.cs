@@ -9,6 +9,8 @@ using BepInEx.Configuration;
 using Dungeonator;
 using HarmonyLib;
 using UnityEngine;
+// The trapdoor request handler's name for the trapdoor message that RatTrapdoorWire reads.
+using RatTrapdoorOpen = EtgMultiplayer.RatTrapdoorMessage;
 
 namespace EtgMultiplayer
 {
@@ -258,7 +260,7 @@ namespace EtgMultiplayer
                 }
                 else if (pending.packet[TickSlotGoopRequest] == TickSlotExitGate)
                 {
-                    RatTrapdoorMessage trap = RatTrapdoorWire.Read(pending.packet);
+                    RatTrapdoorOpen trap = RatTrapdoorWire.Read(pending.packet);
                     byte status = ApplyRatTrapdoorRequest(trap);
                     if (status == 4)
                     {

@@ -683,6 +683,11 @@ namespace EtgMultiplayer
         readonly Slot[] ring = new Slot[RingCapacity];
         struct Slot { internal int CellX, CellY; internal double At; internal bool Active; }
 
+        /// <summary>
+        /// Tuning: the plug-in's limiters allow 6 sounds a window.
+        /// </summary>
+        internal ProjectileDestroyAudioBurstLimiter() : this(6) { }
+
         internal ProjectileDestroyAudioBurstLimiter(int maxPerWindow)
         {
             // A non-positive limit is raised to 1, so some sound can always play.
