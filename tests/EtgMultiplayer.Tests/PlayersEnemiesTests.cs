@@ -133,6 +133,7 @@ namespace EtgMultiplayer.Tests {
             GameObject body = UnityEngine.Object.Instantiate(EnemyDatabase.GetOrLoadByGuid(guid).gameObject, new Vector3(10f, 12f, 0f), Quaternion.identity);
             HealthHaver health = body.GetComponent<HealthHaver>();
             AIActor actor = body.GetComponent<AIActor>();
+            actor.ParentRoom = game.Player.CurrentRoom;
             // It explodes as it dies: its death explosion shows an effect.
             var effect = new GameObject("test-explosion-effect");
             effect.SetActive(false);
