@@ -200,7 +200,7 @@ namespace EtgMultiplayer.Tests {
         // AIBulletBank.CreateProjectileFromBank in the same call (the per-tick scan would find it only on a later frame):
         // its record names the enemy's wire id and the bank entry, at the muzzle and angle it was fired with, and the next
         // frame sends it to the client in a birth group, where the bullet appears. A player's reflection of that bullet
-        // is then published too.
+        // is then published too, and a blank clears it on both ends.
         [Fact]
         public void AnEnemyBulletFromItsBankIsSentToTheClientAndSoIsItsReflection() {
             HostRun client = InRun();
@@ -233,6 +233,11 @@ namespace EtgMultiplayer.Tests {
                 PassiveReflectItem.ReflectBullet(shot.GetComponent<Projectile>(), true, game.Player, 10f, 1f, 1f, 0f);
                 Assert.Equal(applied + 1, (int)game.Field("nativeReflectionApplied"));
                 Assert.True(game.RunUntil(() => (int)game.Field("reflectionSnapshotsPublished") > published, 5000), game.LogText);
+
+                // A blank of the host's player clears the bullet on both ends.
+                game.Player.ForceBlank();
+                Assert.True(game.RunUntil(() => shot == null, 5000), "the blank left the host's bullet");
+                Assert.True(game.RunUntil(() => client.Find("EnemyBullet(Clone)").StartsWith("[GameHost] no object"), 10000), client.Find("EnemyBullet(Clone)") + client.LogText);
             } finally {
                 if (shot != null) UnityEngine.Object.Destroy(shot);
                 UnityEngine.Object.Destroy(body);
