@@ -3,7 +3,7 @@
 // one room (its cells naming it) and the floor's music controller, and whose floor list names the Foyer and two
 // floors; the main camera and the game's UI root; one local PlayerController (with its body: a collider at its
 // feet and a hitbox; its sprite, renderer and animator; its gun's attach point; its input, whose interact reads the
-// E key) in that room; the game's PhysicsEngine and SteamManager; content databases holding one enemy (its entry's
+// E key) in that room; the game's PhysicsEngine and SteamManager; content databases holding one enemy and one boss (each entry's
 // prefab), one gun, one coin and one passive item. The player
 // walks with the held arrow keys inside its room while in the Foyer, so users (and tests) can take it to the gate.
 // With --title, the game's title screen (its menu, CreateTitleMenu) stands over that Foyer until a new game
@@ -94,6 +94,7 @@ namespace EtgmGameHost
 
             EnemyDatabase enemies = new EnemyDatabase();
             enemies.Entries.Add(new EnemyDatabaseEntry { myGuid = "00000000000000000000000000000001", name = "Enemy", loadedPrefab = EnemyPrefab("00000000000000000000000000000001", "Enemy") });
+            enemies.Entries.Add(new EnemyDatabaseEntry { myGuid = OldKingGuid, name = "Old King", loadedPrefab = OldKingPrefab() });
             EnemyDatabase.Instance = enemies;
             Gun gun = new GameObject("Gun").AddComponent<Gun>();
             gun.PickupObjectId = 0;
@@ -155,6 +156,29 @@ namespace EtgmGameHost
             bullet.AddComponent<SpeculativeRigidbody>();
             bullet.AddComponent<Projectile>();
             prefab.AddComponent<AIBulletBank>().Bullets.Add(new AIBulletBank.Entry { Name = "default", BulletObject = bullet });
+            return actor;
+        }
+
+        // A boss, as the game holds one: the Old King (the boss whose identity the plug-in checks: its sprite collection,
+        // animation library and throne) is an enemy prefab with a boss's health under a health bar, its intro and its death
+        // controller, which handles its death by hand.
+        private const string OldKingGuid = "5729c8b5ffa7415bb3d01205663a33ef";
+
+        private static AIActor OldKingPrefab()
+        {
+            AIActor actor = EnemyPrefab(OldKingGuid, "Old King");
+            actor.sprite.Collection.name = "Boss_Old_Bullet_King_Collection";
+            actor.spriteAnimator.Library = new GameObject("Boss_Old_Bullet_King_Animation").AddComponent<tk2dSpriteAnimation>();
+            HealthHaver health = actor.healthHaver;
+            health.IsBoss = true;
+            health.HasHealthBar = true;
+            health.ManualDeathHandling = true;
+            health.SetHealthMaximum(100f);
+            health.ForceSetCurrentHealth(100f);
+            actor.gameObject.AddComponent<GenericIntroDoer>();
+            GameObject throne = new GameObject("OldBulletKingThrone");
+            throne.transform.SetParent(actor.transform.parent);
+            actor.gameObject.AddComponent<BulletKingDeathController>().thronePrefab = throne;
             return actor;
         }
 

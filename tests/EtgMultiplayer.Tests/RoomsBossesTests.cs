@@ -112,27 +112,24 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
-        // Job 19: a boss the host's game spawns (its copy made on the client from the same database entry) runs its intro
-        // (GenericIntroDoer running, the game's boss intro on), then fights under its health bar (registered with the UI
-        // root's boss bar as the intro ends) and dies. The host sends its boss frames (with its camera), and the client
-        // runs the intro, shows the bar, and drops bar and copy at the death.
+        // Job 19: a boss the host's game spawns (the Old King; its copy made on the client from the same database entry)
+        // runs its intro (GenericIntroDoer running, the game's boss intro on), then fights under its health bar (registered
+        // with the UI root's boss bar as the intro ends) and dies. The host sends its boss frames (with its camera), and the
+        // client runs the intro, shows the bar, drops the bar at the death, replays the death show through the copy's death
+        // controller, and then removes the copy.
         [Fact]
         public void ABossIntroBarAndDeathOnTheHostRunOnTheClient() {
             var room = game.Player.CurrentRoom;
-            GameObject body = Object.Instantiate(EnemyDatabase.GetOrLoadByGuid("00000000000000000000000000000001").gameObject, new Vector3(16f, 20f, 0f), Quaternion.identity);
+            GameObject body = Object.Instantiate(EnemyDatabase.GetOrLoadByGuid("5729c8b5ffa7415bb3d01205663a33ef").gameObject, new Vector3(16f, 20f, 0f), Quaternion.identity);
             HealthHaver health = body.GetComponent<HealthHaver>();
-            health.IsBoss = true;
-            health.HasHealthBar = true;
-            health.IsAlive = true;
-            health.SetHealthMaximum(100f);
-            health.ForceSetCurrentHealth(100f);
             AIActor boss = body.GetComponent<AIActor>();
             boss.ParentRoom = room;
-            GenericIntroDoer intro = body.AddComponent<GenericIntroDoer>();
+            GenericIntroDoer intro = body.GetComponent<GenericIntroDoer>();
             room.RegisterEnemy(boss);
             string log = game.Client.LogText;
             int begins = Count(log, "BOSS-CLIENT-INTRO-BEGIN"), ends = Count(log, "BOSS-CLIENT-INTRO-END");
             int shown = Count(log, "BOSS-BAR rebuild visible=1"), dropped = Count(log, "BOSS-BAR prune visible=0");
+            int shows = Count(log, "boss death show started via BulletKingDeathController.OnBossDeath");
             try {
                 object[] found = { boss, null };
                 Assert.True((bool)game.Call("TryFindEnemyActor", found));
@@ -151,7 +148,8 @@ namespace EtgMultiplayer.Tests {
                 health.ApplyDamage(100f, Vector2.up, "test", CoreDamageTypes.None, DamageCategory.Normal, false);
                 health.Die(Vector2.up);
                 Assert.True(game.RunUntil(() => Count(game.Client.LogText, "BOSS-BAR prune visible=0") > dropped, 10000), game.Client.LogText);
-                Assert.True(game.RunUntil(() => game.Client.Find(copy).StartsWith("[GameHost] no object"), 10000), game.Client.Find(copy));
+                Assert.True(game.RunUntil(() => Count(game.Client.LogText, "boss death show started via BulletKingDeathController.OnBossDeath") > shows, 10000), game.Client.LogText);
+                Assert.True(game.RunUntil(() => game.Client.Find(copy).StartsWith("[GameHost] no object"), 15000), game.Client.Find(copy));
                 Assert.DoesNotContain("NullReferenceException", game.LogText);
             } finally {
                 GameManager.IsBossIntro = false;
