@@ -86,7 +86,8 @@ public class Gun : PickupObject
     public event Action<Projectile> PostProcessProjectile;
     public bool PreventOutlines;
     public bool NoOwnerOverride;
-    public void Initialize(GameActor owner) { }
+    // The gun is given to its holder: its shots are the holder's.
+    public void Initialize(GameActor owner) { CurrentOwner = owner; }
     public Transform PrimaryHandAttachPoint;
     public void ToggleRenderers(bool gunVisible) { }
     public bool CanBeSold;
@@ -124,6 +125,7 @@ public class Gun : PickupObject
     public void CeaseAttack(bool canAttack = true, ProjectileData overrideProjectileData = null)
     {
         AkSoundEngine.PostEvent("stop_state_volume_lower_01", gameObject);
+        IsFiring = false;
     }
     public bool OwnerHasSynergy(CustomSynergyType synergy) { return false; }
     public void GainAmmo(int amount) { }
@@ -134,9 +136,14 @@ public class Gun : PickupObject
     public GunHandedness Handedness;
     public Projectile CriticalReplacementProjectile;
     public void MoveBulletsIntoClip(int numBullets) { }
+    // The trigger is pulled: the current module fires its projectile, and the gun is firing until CeaseAttack. A gun
+    // with no module or no bullet fires nothing.
     public AttackResult Attack(ProjectileData overrideProjectileData = null, GameObject overrideBulletObject = null)
     {
         AkSoundEngine.PostEvent("play_state_volume_lower_01", gameObject);
+        if (DefaultModule == null || DefaultModule.GetCurrentProjectile() == null) return AttackResult.Fail;
+        IsFiring = true;
+        ShootSingleProjectile(DefaultModule, overrideProjectileData, overrideBulletObject);
         return AttackResult.Success;
     }
     public enum AttackResult
@@ -190,10 +197,17 @@ public class Gun : PickupObject
         return true;
     }
     public virtual void OnDestroy() { }
+    // One shot of the module: a copy of its bullet at the gun, aimed along the gun, owned by the gun's holder, and handed
+    // to a player holder's post-processing.
     public void ShootSingleProjectile(ProjectileModule module, ProjectileData overrideProjectileData = null, GameObject overrideBulletObject = null)
     {
         Projectile prefab = module != null ? module.GetCurrentProjectile() : null;
-        if (prefab != null) LastProjectile = prefab;
+        if (prefab == null) return;
+        Projectile shot = UnityEngine.Object.Instantiate(prefab, transform.position, Quaternion.Euler(0f, 0f, CurrentAngle));
+        shot.Owner = CurrentOwner;
+        LastProjectile = shot;
+        PlayerController player = CurrentOwner as PlayerController;
+        if (player != null) player.DoPostProcessProjectile(shot);
     }
     public void BeginFiringBeam(ProjectileModule module)
     {

@@ -2,11 +2,14 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Projectile : BraveBehaviour
 {
-    public GameActor Owner { get; set; }
+    // The owner's setter stays a call of its own, never inlined into a caller compiled before the plug-in hooks it (a
+    // gun's patched ShootSingleProjectile), so a shot that sets its owner runs the setter's hooks.
+    public GameActor Owner { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
     public string OwnerName;
     public CoreDamageTypes damageTypes;
     public Gun PossibleSourceGun;
