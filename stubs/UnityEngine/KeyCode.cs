@@ -19,6 +19,7 @@ namespace UnityEngine
         T = 116,
         V = 118,
         X = 120,
+        Z = 122,
         Delete = 127,
         UpArrow = 273,
         DownArrow = 274,
