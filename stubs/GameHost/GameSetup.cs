@@ -1,11 +1,13 @@
 // The start: the least game state a run needs, made from the game stand-in's types: the player is in the
 // Foyer (the title screen left behind), its main gate in the room's top wall; a GameManager whose dungeon has
 // one room (its cells naming it) and the floor's music controller, and whose floor list names the Foyer and two
-// floors; the main camera and the game's UI root; one local PlayerController (with its body: a collider at its
-// feet and a hitbox; its sprite, renderer and animator; its gun's attach point; its input, whose interact reads the
-// E key) in that room; the game's PhysicsEngine and SteamManager; content databases holding one enemy and one boss (each entry's
-// prefab), one gun, one coin and one passive item. The player
-// walks with the held arrow keys inside its room while in the Foyer, so users (and tests) can take it to the gate.
+// floors; the main camera and the game's UI root; the game's resources holding the player's character as a prefab
+// (its body: a collider at its feet and a hitbox; its sprite, renderer and animator; its health; its gun's attach
+// point), of which the one local PlayerController in that room is a copy (with its input, whose interact reads the
+// E key); the game's PhysicsEngine and SteamManager; content databases holding one enemy and one boss (each entry's
+// prefab), one gun (its module's bullet a projectile prefab), one coin and one passive item. The player walks with
+// the held arrow keys inside its room, in the Foyer (so users and tests can take it to the gate) and in the run, and
+// fires its gun with the Z key (a placeholder).
 // With --title, the game's title screen (its menu, CreateTitleMenu) stands over that Foyer until a new game
 // starts; the player is chosen (CharacterSelect) only then.
 using Dungeonator;
@@ -66,31 +68,24 @@ namespace EtgmGameHost
             manager.IsFoyer = true;
             new GameObject("FoyerGungeonDoor").AddComponent<FoyerGungeonDoor>().transform.position = new Vector3(RoomCells / 2f, RoomCells, 0f);
 
-            GameObject body = new GameObject("PlayerController");
+            // The player: a copy of its character's prefab from the game's resources, as the game makes its player; what is
+            // its own goes on the copy: its input (player 0's actions, read from the keyboard), its stats and inventory, its
+            // slot and room, and the host program's keys that walk it and fire its gun.
+            PlayerController prefab = PlayerPrefab();
+            BraveResources.Add(CharacterSelectController.GetCharacterPathFromIdentity(prefab.characterIdentity), ".prefab", prefab.gameObject);
+            PlayerController player = Object.Instantiate(prefab);
+            GameObject body = player.gameObject;
+            body.name = "PlayerController";
             body.transform.position = new Vector3(RoomCells / 2f, RoomCells / 2f, 0f);
-            body.AddComponent<HealthHaver>();
-            SpeculativeRigidbody rigidbody = body.AddComponent<SpeculativeRigidbody>();
-            rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.PlayerCollider, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
-            rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.PlayerHitBox, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
-            // Its look: the sprite from its collection (drawn by its mesh renderer with a material) and the sprite's animator.
-            body.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
-            body.AddComponent<tk2dSprite>().Collection = new GameObject("PlayerCollection").AddComponent<tk2dSpriteCollectionData>();
-            body.AddComponent<tk2dSpriteAnimator>();
-            // Its input: player 0's actions, read from the keyboard.
             body.AddComponent<BraveInput>().PlayerIndex = 0;
-            PlayerController player = body.AddComponent<PlayerController>();
             player.stats = body.AddComponent<PlayerStats>();
             player.inventory = new GunInventory(player);
             player.PlayerIDX = 0;
             player.IsPrimaryPlayer = true;
             player.CurrentRoom = room;
             manager.PrimaryPlayer = player;
-            body.AddComponent<FoyerWalk>();
-            // Where the player holds its gun: the height at which the game aims it (and a ping lands).
-            GameObject gunAttachPoint = new GameObject("GunAttachPoint");
-            gunAttachPoint.transform.SetParent(body.transform);
-            gunAttachPoint.transform.localPosition = new Vector3(0f, 0.5f, 0f);
-            player.gunAttachPoint = gunAttachPoint.transform;
+            body.AddComponent<PlayerWalk>();
+            body.AddComponent<PlayerShoot>();
 
             EnemyDatabase enemies = new EnemyDatabase();
             enemies.Entries.Add(new EnemyDatabaseEntry { myGuid = "00000000000000000000000000000001", name = "Enemy", loadedPrefab = EnemyPrefab("00000000000000000000000000000001", "Enemy") });
@@ -104,6 +99,11 @@ namespace EtgmGameHost
             tk2dSpriteCollectionData gunCollection = new GameObject("GunCollection").AddComponent<tk2dSpriteCollectionData>();
             gunCollection.spriteDefinitions = new[] { new tk2dSpriteDefinition() };
             gun.gameObject.AddComponent<tk2dSprite>().Collection = gunCollection;
+            // Its one module, as each gun of the game has: semi-automatic, firing its bullet prefab.
+            ProjectileModule module = new ProjectileModule { shootStyle = ProjectileModule.ShootStyle.SemiAutomatic };
+            module.projectiles.Add(GunBullet());
+            gun.singleModule = module;
+            gun.DefaultModule = module;
             player.CurrentGun = player.inventory.AddGunToInventory(Object.Instantiate(gun, body.transform), true);
             CurrencyPickup coin = new GameObject("Coin").AddComponent<CurrencyPickup>();
             coin.PickupObjectId = 1;
@@ -123,6 +123,46 @@ namespace EtgmGameHost
             player.healthHaver.SetHealthMaximum(3f);
             player.healthHaver.ForceSetCurrentHealth(3f);
             new GameObject("TitleReturn").AddComponent<TitleReturn>();
+        }
+
+        // The player's character, as the game's resources hold it: a body with its health, its body (a collider at its feet
+        // and a hitbox), its sprite (from its collection, drawn by its mesh renderer with a material) and the sprite's
+        // animator, its controller, and where it holds its gun (the height at which the game aims it, and a ping lands).
+        // Kept out of the live scene under an inactive holder, as the enemy prefabs are.
+        private static PlayerController PlayerPrefab()
+        {
+            GameObject loaded = new GameObject("LoadedPrefabs");
+            loaded.SetActive(false);
+            GameObject body = new GameObject("PlayerController");
+            body.transform.SetParent(loaded.transform);
+            body.AddComponent<HealthHaver>();
+            SpeculativeRigidbody rigidbody = body.AddComponent<SpeculativeRigidbody>();
+            rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.PlayerCollider, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
+            rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.PlayerHitBox, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
+            body.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+            body.AddComponent<tk2dSprite>().Collection = new GameObject("PlayerCollection").AddComponent<tk2dSpriteCollectionData>();
+            body.AddComponent<tk2dSpriteAnimator>();
+            PlayerController player = body.AddComponent<PlayerController>();
+            GameObject gunAttachPoint = new GameObject("GunAttachPoint");
+            gunAttachPoint.transform.SetParent(body.transform);
+            gunAttachPoint.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+            player.gunAttachPoint = gunAttachPoint.transform;
+            return player;
+        }
+
+        // The gun's bullet: a projectile prefab (a body, the projectile, and its sprite from a collection of its own, by which
+        // a teammate's shot is told), kept under an inactive holder as the other loaded prefabs are.
+        private static Projectile GunBullet()
+        {
+            GameObject loaded = new GameObject("LoadedPrefabs");
+            loaded.SetActive(false);
+            GameObject bullet = new GameObject("GunBullet");
+            bullet.transform.SetParent(loaded.transform);
+            bullet.AddComponent<SpeculativeRigidbody>();
+            tk2dSpriteCollectionData collection = new GameObject("GunBulletCollection").AddComponent<tk2dSpriteCollectionData>();
+            collection.spriteDefinitions = new[] { new tk2dSpriteDefinition() };
+            bullet.AddComponent<tk2dSprite>().Collection = collection;
+            return bullet.AddComponent<Projectile>();
         }
 
         // An enemy's prefab, as its database entry loads it: a body with its health, its body (a collider at its feet and a
@@ -268,8 +308,8 @@ namespace EtgmGameHost
         }
     }
 
-    /// <summary>The player walking in the Foyer: held arrow keys move it, and its room's walls stop it.</summary>
-    internal sealed class FoyerWalk : MonoBehaviour
+    /// <summary>The player walking, in the Foyer and in the run: held arrow keys move it, and its room's walls stop it.</summary>
+    internal sealed class PlayerWalk : MonoBehaviour
     {
         private const float Speed = 8f;
 
@@ -277,7 +317,7 @@ namespace EtgmGameHost
         {
             GameManager manager = GameManager.Instance;
             PlayerController player = GetComponent<PlayerController>();
-            if (manager == null || !manager.IsFoyer || Foyer.DoMainMenu || manager.IsLoadingLevel || player == null || player.CurrentRoom == null) return;
+            if (manager == null || Foyer.DoMainMenu || manager.IsLoadingLevel || player == null || player.CurrentRoom == null) return;
             Vector2 step = Vector2.zero;
             if (Input.GetKey(KeyCode.UpArrow)) step.y += 1f;
             if (Input.GetKey(KeyCode.DownArrow)) step.y -= 1f;
@@ -289,6 +329,24 @@ namespace EtgmGameHost
             position.x = Mathf.Clamp(position.x, area.basePosition.x + 0.5f, area.basePosition.x + area.dimensions.x - 0.5f);
             position.y = Mathf.Clamp(position.y, area.basePosition.y + 0.5f, area.basePosition.y + area.dimensions.y - 0.5f);
             transform.position = position;
+        }
+    }
+
+    /// <summary>The player firing its gun with the shoot key, as the game's player controller fires a semi-automatic gun:
+    /// pressed, the gun attacks; released, it ceases. Z is a placeholder key (the plug-in names none).</summary>
+    internal sealed class PlayerShoot : MonoBehaviour
+    {
+        internal const KeyCode ShootKey = KeyCode.Z;
+
+        private void Update()
+        {
+            GameManager manager = GameManager.Instance;
+            PlayerController player = GetComponent<PlayerController>();
+            Gun gun = player != null ? player.CurrentGun : null;
+            if (gun == null) return;
+            if (Input.GetKeyUp(ShootKey)) gun.CeaseAttack();
+            if (manager == null || Foyer.DoMainMenu || manager.IsLoadingLevel) return;
+            if (Input.GetKeyDown(ShootKey)) gun.Attack();
         }
     }
 }
