@@ -151,7 +151,8 @@ namespace EtgmGameHost
         }
 
         // The gun's bullet: a projectile prefab (a body, the projectile, and its sprite from a collection of its own, by which
-        // a teammate's shot is told), kept under an inactive holder as the other loaded prefabs are.
+        // a teammate's shot is told, drawn by its mesh renderer with a material), kept under an inactive holder as the other
+        // loaded prefabs are.
         private static Projectile GunBullet()
         {
             GameObject loaded = new GameObject("LoadedPrefabs");
@@ -159,6 +160,7 @@ namespace EtgmGameHost
             GameObject bullet = new GameObject("GunBullet");
             bullet.transform.SetParent(loaded.transform);
             bullet.AddComponent<SpeculativeRigidbody>();
+            bullet.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
             tk2dSpriteCollectionData collection = new GameObject("GunBulletCollection").AddComponent<tk2dSpriteCollectionData>();
             collection.spriteDefinitions = new[] { new tk2dSpriteDefinition() };
             bullet.AddComponent<tk2dSprite>().Collection = collection;
