@@ -7,11 +7,13 @@ using UnityEngine;
 using Xunit;
 
 namespace EtgMultiplayer.Tests {
-    // Jobs 13 to 15 in a run on the in-process host with the client process in slot 1: the host player's character
-    // and shots, enemies announced and killed through the hooks on AIActor.OnEnable and HealthHaver (and a death
-    // explosion through the hooks on ExplodeOnDeath.OnTrigger and Exploder.HandleExplosion), an enemy bullet and its
-    // reflection through the hooks on AIBulletBank.CreateProjectileFromBank and PassiveReflectItem.ReflectBullet, a
-    // blank through the hook on PlayerController.ForceBlank; then the codecs and id rules those jobs rest on.
+    // Jobs 13 to 15 in a run on the in-process host with the client process in slot 1: each player's character, and its
+    // shots fired on the other end by its shadow player (the shoot key Z; the hooks on Gun's LastProjectile setter and
+    // PlayerController.DoPostProcessProjectile), enemies announced and killed through the hooks on AIActor.OnEnable
+    // and HealthHaver (and a death explosion through the hooks on ExplodeOnDeath.OnTrigger and
+    // Exploder.HandleExplosion), an enemy bullet and its reflection through the hooks on
+    // AIBulletBank.CreateProjectileFromBank and PassiveReflectItem.ReflectBullet, a blank through the hook on
+    // PlayerController.ForceBlank; then the codecs and id rules those jobs rest on.
     [Collection("InProcessGame")]
     public class PlayersEnemiesTests {
         private readonly InProcessGame game;
@@ -90,37 +92,46 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
+        // Job 13: the host's player fires as a user does (the shoot key pressed, held, released) and the client's shadow
+        // player for slot 0, a copy of the host's character holding a copy of its gun, fires those shots there; the
+        // client's player fires and the host's shadow player for slot 1 does. The host records each shot of its own gun
+        // with the gun that fired it: a duct-taped module names no gun, and a gun in another player's hands is not the
+        // local player's shot.
         [Fact]
-        public void AShotOfTheHostsOwnGunIsRecordedWithTheGunThatFiredIt() {
-            InRun();
-            var gun = new GameObject("test-gun").AddComponent<Gun>();
-            gun.PickupObjectId = 0;
-            gun.CurrentOwner = game.Player;
-            var shot = new GameObject("test-shot").AddComponent<Projectile>();
-            var module = new ProjectileModule();
-            module.projectiles.Add(shot);
-            try {
-                gun.ShootSingleProjectile(module);
-                Assert.Equal(0, (int)game.Call("PlayerShotSourceId", shot));
+        public void APlayersShotsAreFiredOnTheOtherEndByItsShadowPlayerAndRecordedWithTheGunThatFiredThem() {
+            HostRun client = InRun();
+            Func<int> clientShots = () => Regex.Matches(client.Find("GunBullet(Clone)"), @"GunBullet\(Clone\) at ").Count;
+            int before = clientShots();
+            Gun gun = game.Player.CurrentGun;
+            Projectile last = gun.LastProjectile;
+            Input.SimulateKeyDown(KeyCode.Z);
+            game.RunFrames(30);
+            Input.SimulateKeyUp(KeyCode.Z);
+            game.RunFrames(1);
+            Assert.True(gun.LastProjectile != null && gun.LastProjectile != last, "the host's gun fired nothing");
+            Assert.Equal(gun.PickupObjectId, (int)game.Call("PlayerShotSourceId", gun.LastProjectile));
+            Assert.True(game.RunUntil(() => client.Find("EtgmShadowPlayer_slot0").Contains(" at "), 10000), client.LogText);
+            Assert.True(game.RunUntil(() => clientShots() > before, 10000), client.Output + client.LogText);
 
-                // A duct-taped module names no gun, and a gun in another player's hands is not the local player's shot.
-                var taped = new ProjectileModule { IsDuctTapeModule = true };
-                var tapedShot = new GameObject("test-taped-shot").AddComponent<Projectile>();
-                taped.projectiles.Add(tapedShot);
-                gun.ShootSingleProjectile(taped);
-                Assert.Equal(-1, (int)game.Call("PlayerShotSourceId", tapedShot));
-                var other = new GameObject("test-other-shot").AddComponent<Projectile>();
-                var otherModule = new ProjectileModule();
-                otherModule.projectiles.Add(other);
-                gun.CurrentOwner = new GameObject("test-other-player").AddComponent<PlayerController>();
-                gun.ShootSingleProjectile(otherModule);
-                Assert.Equal(-1, (int)game.Call("PlayerShotSourceId", other));
-                UnityEngine.Object.Destroy(tapedShot.gameObject);
-                UnityEngine.Object.Destroy(other.gameObject);
-                UnityEngine.Object.Destroy(gun.CurrentOwner.gameObject);
+            client.Send("keydown Z");
+            game.RunFrames(30);
+            client.Send("keyup Z");
+            GameObject shadow = null;
+            Assert.True(game.RunUntil(() => (shadow = GameObject.Find("EtgmShadowPlayer_slot1")) != null, 10000), game.LogText);
+            Assert.True(game.RunUntil(() => StaticReferenceManager.AllProjectiles.Any(shot => shot != null && shot.Owner == shadow.GetComponent<PlayerController>()), 10000), game.LogText);
+
+            var other = new GameObject("test-other-player").AddComponent<PlayerController>();
+            var otherGun = new GameObject("test-gun").AddComponent<Gun>();
+            try {
+                gun.ShootSingleProjectile(new ProjectileModule { IsDuctTapeModule = true, projectiles = { gun.DefaultModule.GetCurrentProjectile() } });
+                Assert.Equal(-1, (int)game.Call("PlayerShotSourceId", gun.LastProjectile));
+                otherGun.PickupObjectId = gun.PickupObjectId;
+                otherGun.CurrentOwner = other;
+                otherGun.ShootSingleProjectile(gun.DefaultModule);
+                Assert.Equal(-1, (int)game.Call("PlayerShotSourceId", otherGun.LastProjectile));
             } finally {
-                UnityEngine.Object.Destroy(shot.gameObject);
-                UnityEngine.Object.Destroy(gun.gameObject);
+                UnityEngine.Object.Destroy(other.gameObject);
+                UnityEngine.Object.Destroy(otherGun.gameObject);
             }
         }
 
