@@ -2,7 +2,8 @@
 // (GUI.DrawnLabels). A click that the host program queued with GUI.QueueClick presses the mouse on the centre of the
 // control drawn with that label: the first button whose rect holds that point reports the click (a layout control,
 // which has no place here, reports it by its label). A press on a text field gives it the keyboard, its text
-// selected; characters queued with GUI.QueueText go into the text field that has the keyboard.
+// selected; characters queued with GUI.QueueText go into the text field that has the keyboard, and a key that goes
+// down (Input) reaches it as a key-down event: Backspace and Delete erase there.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -32,7 +33,8 @@ namespace UnityEngine
         public static bool TryGetDrawnRect(string label, out Rect rect) { return s_lastRects.TryGetValue(label ?? string.Empty, out rect); }
 
         // The GUI phase of a frame: a mouse-down and a mouse-up pass when a queued click's control is known, a
-        // key-down pass for each typed character, then the repaint pass; onGui runs the OnGUI methods once per pass.
+        // key-down pass for each typed character and for each key that went down in this frame, then the repaint pass;
+        // onGui runs the OnGUI methods once per pass.
         internal static void RunFrame(System.Action onGui)
         {
             string click = null;
@@ -58,6 +60,8 @@ namespace UnityEngine
             string typed = s_pendingText;
             s_pendingText = string.Empty;
             foreach (char character in typed) RunPass(onGui, EventType.KeyDown, character);
+            foreach (KeyCode key in Input.KeysDown())
+                if (key < KeyCode.Mouse0 || key > KeyCode.Mouse6) RunPass(onGui, EventType.KeyDown, '\0', key);
             DrawnLabels.Clear();
             s_rects.Clear();
             RunPass(onGui, EventType.Repaint, '\0');
@@ -66,10 +70,10 @@ namespace UnityEngine
             Event.current = null;
         }
 
-        private static void RunPass(System.Action onGui, EventType type, char character)
+        private static void RunPass(System.Action onGui, EventType type, char character, KeyCode key = KeyCode.None)
         {
             Vector3 mouse = Input.mousePosition;
-            Event.current = new Event { type = type, mousePosition = new Vector2(mouse.x, Screen.height - mouse.y), character = character };
+            Event.current = new Event { type = type, mousePosition = new Vector2(mouse.x, Screen.height - mouse.y), character = character, keyCode = key };
             s_fields = 0;
             color = Color.white;
             contentColor = Color.white;
@@ -96,7 +100,8 @@ namespace UnityEngine
         }
 
         // A text field, drawn with its text as its label: a press on it gives it the keyboard with its text
-        // selected, and a typed character then replaces the selection or is added at the end, up to maxLength.
+        // selected, and a typed character then replaces the selection or is added at the end, up to maxLength; Backspace
+        // erases the selection or the last character, Delete the selection (the cursor stays at the end).
         internal static string TextField(Rect position, string text, int maxLength)
         {
             string value = text ?? string.Empty;
@@ -115,6 +120,13 @@ namespace UnityEngine
                 if (s_fieldSelected) value = string.Empty;
                 s_fieldSelected = false;
                 if (value.Length < maxLength) value += e.character;
+                e.Use();
+            }
+            else if (e.type == EventType.KeyDown && s_keyboardField == field && (e.keyCode == KeyCode.Backspace || e.keyCode == KeyCode.Delete))
+            {
+                if (s_fieldSelected) value = string.Empty;
+                else if (e.keyCode == KeyCode.Backspace && value.Length > 0) value = value.Substring(0, value.Length - 1);
+                s_fieldSelected = false;
                 e.Use();
             }
             return value;
@@ -374,6 +386,7 @@ namespace UnityEngine
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public char character { get; set; }
+        internal KeyCode keyCode { get; set; }
 
         public void Use() { type = EventType.Used; }
     }

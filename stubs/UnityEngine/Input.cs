@@ -44,6 +44,9 @@ namespace UnityEngine
             s_up.Clear();
         }
 
+        // The GUI: the keys that went down in this frame.
+        internal static IEnumerable<KeyCode> KeysDown() { return s_down; }
+
         public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
         public static bool GetKeyUp(KeyCode key) { return s_up.Contains(key); }

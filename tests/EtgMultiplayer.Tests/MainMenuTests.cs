@@ -45,12 +45,18 @@ namespace EtgMultiplayer.Tests {
                 client.Send("dfclick EtgmBrowserJoin");
                 Assert.True(client.WaitForLog(30000, "Host assigned us slot 1"), client.LogText);
 
-                // The third has no Steam room to browse: it types the host's address and port into the address box of
-                // the panel's JOIN BY ID / IP page (the click selects the box's text, the typing replaces it).
+                // The third has no Steam room to browse: on the panel's JOIN BY ID / IP page it clears the address box
+                // with Backspace (the click selects the box's text), and CONNECT refuses the empty address in words.
                 Assert.True(Shows(lan, 60000, "XboxLiveButton=MULTIPLAYER"), lan.Output);
                 lan.Send("dfclick MULTIPLAYER");
                 lan.Send("dfclick JOIN BY ID / IP");
                 Assert.True(Shows(lan, 20000, "EtgmHostAddress=127.0.0.1", "EtgmConnect=CONNECT"), lan.Output);
+                lan.Send("dfclick EtgmHostAddress");
+                lan.Send("key Backspace");
+                Assert.True(Shows(lan, 20000, "| EtgmHostAddress | "), lan.Output);
+                lan.Send("dfclick EtgmConnect");
+                Assert.True(Shows(lan, 20000, "EtgmConnectionStatus=Enter an IPv4 address or IPv4:port; IPv6 is not supported."), lan.Output);
+                // Then it types the host's address and port into the box.
                 lan.Send("dfclick EtgmHostAddress");
                 lan.Send("type 127.0.0.1:" + hostPort);
                 Assert.True(Shows(lan, 20000, "EtgmHostAddress=127.0.0.1:" + hostPort + " |"), lan.Output);
