@@ -7,7 +7,7 @@
 // E key); the game's PhysicsEngine and SteamManager; content databases holding one enemy and one boss (each entry's
 // prefab), one gun (its module's bullet a projectile prefab), one coin and one passive item. The player walks with
 // the held arrow keys inside its room, in the Foyer (so users and tests can take it to the gate) and in the run, and
-// fires its gun with the Z key (a placeholder).
+// fires its gun with the Z key (a placeholder), again while it is held.
 // With --title, the game's title screen (its menu, CreateTitleMenu) stands over that Foyer until a new game
 // starts; the player is chosen (CharacterSelect) only then.
 using Dungeonator;
@@ -131,10 +131,7 @@ namespace EtgmGameHost
         // Kept out of the live scene under an inactive holder, as the enemy prefabs are.
         private static PlayerController PlayerPrefab()
         {
-            GameObject loaded = new GameObject("LoadedPrefabs");
-            loaded.SetActive(false);
-            GameObject body = new GameObject("PlayerController");
-            body.transform.SetParent(loaded.transform);
+            GameObject body = LoadedPrefab("PlayerController");
             body.AddComponent<HealthHaver>();
             SpeculativeRigidbody rigidbody = body.AddComponent<SpeculativeRigidbody>();
             rigidbody.PixelColliders.Add(new PixelCollider { CollisionLayer = CollisionLayer.PlayerCollider, ManualOffsetX = -6, ManualOffsetY = -4, ManualWidth = 12, ManualHeight = 8 });
@@ -155,16 +152,23 @@ namespace EtgmGameHost
         // loaded prefabs are.
         private static Projectile GunBullet()
         {
-            GameObject loaded = new GameObject("LoadedPrefabs");
-            loaded.SetActive(false);
-            GameObject bullet = new GameObject("GunBullet");
-            bullet.transform.SetParent(loaded.transform);
+            GameObject bullet = LoadedPrefab("GunBullet");
             bullet.AddComponent<SpeculativeRigidbody>();
             bullet.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
             tk2dSpriteCollectionData collection = new GameObject("GunBulletCollection").AddComponent<tk2dSpriteCollectionData>();
             collection.spriteDefinitions = new[] { new tk2dSpriteDefinition() };
             bullet.AddComponent<tk2dSprite>().Collection = collection;
             return bullet.AddComponent<Projectile>();
+        }
+
+        // A loaded prefab's object, under an inactive holder of its own.
+        private static GameObject LoadedPrefab(string name)
+        {
+            GameObject loaded = new GameObject("LoadedPrefabs");
+            loaded.SetActive(false);
+            GameObject prefab = new GameObject(name);
+            prefab.transform.SetParent(loaded.transform);
+            return prefab;
         }
 
         // An enemy's prefab, as its database entry loads it: a body with its health, its body (a collider at its feet and a
@@ -335,10 +339,13 @@ namespace EtgmGameHost
     }
 
     /// <summary>The player firing its gun with the shoot key, as the game's player controller fires a semi-automatic gun:
-    /// pressed, the gun attacks; released, it ceases. Z is a placeholder key (the plug-in names none).</summary>
+    /// pressed, the gun attacks; held, it attacks again each time the game's semi-automatic cooldown has passed (as a
+    /// teammate's copy of the gun does on the other end); released, it ceases. Z is a placeholder key (the plug-in names
+    /// none).</summary>
     internal sealed class PlayerShoot : MonoBehaviour
     {
         internal const KeyCode ShootKey = KeyCode.Z;
+        private float held;
 
         private void Update()
         {
@@ -348,7 +355,17 @@ namespace EtgmGameHost
             if (gun == null) return;
             if (Input.GetKeyUp(ShootKey)) gun.CeaseAttack();
             if (manager == null || Foyer.DoMainMenu || manager.IsLoadingLevel) return;
-            if (Input.GetKeyDown(ShootKey)) gun.Attack();
+            if (Input.GetKeyDown(ShootKey))
+            {
+                held = 0f;
+                gun.Attack();
+            }
+            else if (Input.GetKey(ShootKey) && gun.IsFiring && (held += Time.deltaTime) > BraveInput.ControllerFakeSemiAutoCooldown)
+            {
+                held = 0f;
+                gun.CeaseAttack();
+                gun.Attack();
+            }
         }
     }
 }

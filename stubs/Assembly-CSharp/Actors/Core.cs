@@ -520,6 +520,9 @@ public class PlayerController : GameActor
         }
     }
     public void CustomPostProcessProjectile(Projectile p, float arg1) { }
+    // A gun hands each shot here (the plug-in hooks it); kept a call of its own, never inlined into a gun's patched
+    // ShootSingleProjectile compiled before the hook, so the hook runs for every shot.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DoPostProcessProjectile(Projectile p) { }
     private StatModifier m_turboSpeedModifier;
     private StatModifier m_turboRollSpeedModifier;
