@@ -178,10 +178,7 @@ namespace EtgmGameHost
         // active, as copies of the game's prefabs do.
         private static AIActor EnemyPrefab(string guid, string name)
         {
-            GameObject loaded = new GameObject("LoadedPrefabs");
-            loaded.SetActive(false);
-            GameObject prefab = new GameObject(name);
-            prefab.transform.SetParent(loaded.transform);
+            GameObject prefab = LoadedPrefab(name);
             HealthHaver health = prefab.AddComponent<HealthHaver>();
             health.SetHealthMaximum(10f);
             health.ForceSetCurrentHealth(10f);
@@ -198,7 +195,7 @@ namespace EtgmGameHost
             actor.ActorName = name;
             actor.IsNormalEnemy = true;
             GameObject bullet = new GameObject(name + "Bullet");
-            bullet.transform.SetParent(loaded.transform);
+            bullet.transform.SetParent(prefab.transform.parent);
             bullet.AddComponent<SpeculativeRigidbody>();
             bullet.AddComponent<Projectile>();
             prefab.AddComponent<AIBulletBank>().Bullets.Add(new AIBulletBank.Entry { Name = "default", BulletObject = bullet });
