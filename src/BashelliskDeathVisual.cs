@@ -48,6 +48,8 @@ namespace EtgMultiplayer {
                         staging.Staging.transform.position = new Vector3(part.X, part.Y, part.Z);
                         staging.Staging.transform.rotation = Quaternion.Euler(part.AngleX, part.AngleY, part.Angle);
                         staging.Staging.transform.localScale = new Vector3(part.ScaleX, part.ScaleY, part.ScaleZ);
+                        if (!staging.Staging.activeSelf) staging.Seated = false;
+                        SetEffectVisible(staging.Staging, (part.Flags & 1) != 0);
                         if (staging.System != null) {
                             // A particle system only simulates forward, so a new seed or an older
                             // age reseats from zero; otherwise only the gap is simulated, e.g. age
@@ -59,7 +61,6 @@ namespace EtgMultiplayer {
                                 staging.Age = part.Age;
                             }
                         }
-                        SetEffectVisible(staging.Staging, (part.Flags & 1) != 0);
                         continue;
                     }
                     used.Add(part.Id);
