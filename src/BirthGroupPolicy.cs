@@ -261,7 +261,7 @@ namespace EtgMultiplayer
 
         internal static bool RequiresResample(byte mode)
         {
-            return mode == ModeResampleLatest || mode == ModeSeedAlign || mode == ModeAdvance;
+            return mode == ModeResampleLatest || mode == ModeSeedAlign;
         }
     }
 }
