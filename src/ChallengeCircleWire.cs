@@ -51,6 +51,7 @@ namespace EtgMultiplayer
       uint[] ids=new uint[total]; for(int index=0; index<total; ++index) ids[index]=BitConverter.ToUInt32(packet,HeaderSize+index*LinkRecordSize); value.ProjectileIds=ids; parsed=value; return true;
     }
     internal static bool IsShapeValid(byte[] packet, byte revision) {
+      if (packet == null || packet.Length < HeaderSize || BitConverter.ToUInt32(packet,0) != 1296520261u || packet[4] != Message || packet[7] != revision) return false;
       return IsShapeValidSlice(new PacketSlice(packet));
     }
 
