@@ -31,7 +31,9 @@ namespace EtgMultiplayer
         /// </summary>
         public static string GetText()
         {
-            string text = GetClipboardWin32();
+            string text = null;
+            try { text = GetClipboardWin32(); }
+            catch (Exception) { }
             if (!string.IsNullOrEmpty(text)) return text;
             try
             {
