@@ -336,8 +336,8 @@ if(roomRows>MaxCleanseRooms)throw new System.IO.InvalidDataException("Too many c
 previous=0;
 for(int i=0;i<roomRows;i++){
 int room=reader.ReadInt32();
-// Hashes must rise strictly from 0, so every stored hash is positive and unique.
-if(room==0||room<=previous)throw new System.IO.InvalidDataException("Invalid or unordered cleansed room hash.");
+// Hashes must be nonzero and rise strictly, so every stored hash is unique. Negative hashes are allowed.
+if(room==0||(i>0&&room<=previous))throw new System.IO.InvalidDataException("Invalid or unordered cleansed room hash.");
 meta.cleanseRooms[room]=1;previous=room;}
 if(reader.BaseStream.Position>reader.BaseStream.Length)throw new System.IO.InvalidDataException("Truncated shrine meta.");
 return meta;}
