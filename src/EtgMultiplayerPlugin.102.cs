@@ -25,14 +25,16 @@ namespace EtgMultiplayer
             // to detect that.
             float lookupRefreshAt = trapIndexRefreshAt;
             bool wakeSleeping = MasteryHiddenFloorRules.ShouldWakeSleepingTargetOnHost(!IsClient && hosting, sessionStarted, false);
-            BasicTrapController basic = FindFloorTrap(cachedBasicTraps, id, position, wakeSleeping, lookupRefreshAt);
-            ForgeCrushDoorController crush = basic == null ? FindFloorTrap(cachedCrushDoors, id, position, wakeSleeping, lookupRefreshAt) : null;
-            MineCartSwitch mine = basic == null && crush == null ? FindFloorTrap(cachedMineCartSwitches, id, position, wakeSleeping, lookupRefreshAt) : null;
-            ForgeFlamePipeController flamePipe = basic == null && crush == null && mine == null
+            // An id that exactly names a secret switch, door or bridge skips the floor-trap lookups.
+            bool floorTarget = !IsExactExtraTarget(id, position);
+            BasicTrapController basic = floorTarget ? FindFloorTrap(cachedBasicTraps, id, position, wakeSleeping, lookupRefreshAt) : null;
+            ForgeCrushDoorController crush = basic == null && floorTarget ? FindFloorTrap(cachedCrushDoors, id, position, wakeSleeping, lookupRefreshAt) : null;
+            MineCartSwitch mine = basic == null && crush == null && floorTarget ? FindFloorTrap(cachedMineCartSwitches, id, position, wakeSleeping, lookupRefreshAt) : null;
+            ForgeFlamePipeController flamePipe = basic == null && crush == null && mine == null && floorTarget
                 ? FindFloorTrap(cachedFlamePipes, id, position, wakeSleeping, lookupRefreshAt) : null;
-            BrazierController brazier = basic == null && crush == null && mine == null && flamePipe == null
+            BrazierController brazier = basic == null && crush == null && mine == null && flamePipe == null && floorTarget
                 ? FindFloorTrap(cachedBraziers, id, position, wakeSleeping, lookupRefreshAt) : null;
-            AlarmMushroom alarm = basic == null && crush == null && mine == null && flamePipe == null && brazier == null
+            AlarmMushroom alarm = basic == null && crush == null && mine == null && flamePipe == null && brazier == null && floorTarget
                 ? FindFloorTrap(cachedAlarmMushrooms, id, position, wakeSleeping, lookupRefreshAt) : null;
             SimpleSecretRoomTrigger hiddenSwitch = basic == null && crush == null && mine == null && flamePipe == null && brazier == null && alarm == null
                 ? FindSimpleSecretSwitch(id, position) : null;
@@ -181,6 +183,22 @@ namespace EtgMultiplayer
             // Status 1 is sent even when the action was a no-op or threw. It confirms receipt, not
             // a state change.
             SendEnvironmentAck(source, 1, txn, id, 0f);
+        }
+
+        private bool IsExactExtraTarget(int id, Vector2 position)
+        {
+            Component sw = FindSimpleSecretSwitch(id, position);
+            if (sw != null && EnvironmentId(6, sw) == id)
+            {
+                return true;
+            }
+            Component door = FindInteractableDoor(id, position);
+            if (door != null && EnvironmentId(6, door) == id)
+            {
+                return true;
+            }
+            Component bridge = FindInvisibleBridge(id, position);
+            return bridge != null && EnvironmentId(6, bridge) == id;
         }
 
         private void PublishFlamePipeBurst(ForgeFlamePipeController pipe)
