@@ -195,6 +195,18 @@ namespace EtgMultiplayer
                 if (existingBossReward != null)
                 {
                     if (existingBossReward.kind != kind) return;
+                    if (kind == 5 && existingBossReward.lastStatus == 7)
+                    {
+                        if (status == 7 && !existingBossReward.chestCarryApplied
+                            && !pendingEnvironmentReplays.ContainsKey(id))
+                            DeferEnvironmentReplay(id, packet, true);
+                        return;
+                    }
+                    if (kind == 12 && existingBossReward.destroyed && status == 6)
+                    {
+                        environmentColumnRegressions++;
+                        return;
+                    }
                     if ((int)(revision - existingBossReward.revision) <= 0) return;
                 }
                 DeferEnvironmentReplay(id, packet, false);
@@ -216,8 +228,14 @@ namespace EtgMultiplayer
                         && existingBossReward.bossRewardChestSpawned,
                     bossRewardChestInstance = existingBossReward == null
                         ? null : existingBossReward.bossRewardChestInstance,
-                    chestCarrySlot = packet[26],
-                    chestCarryToken = BitConverter.ToUInt32(packet, 32)
+                    chestCarrySlot = kind == 5 && status != 7
+                        ? (existingBossReward == null ? (byte)0 : existingBossReward.chestCarrySlot)
+                        : packet[26],
+                    chestCarryToken = kind == 5 && status != 7
+                        ? (existingBossReward == null ? 0u : existingBossReward.chestCarryToken)
+                        : BitConverter.ToUInt32(packet, 32),
+                    chestCarryApplied = kind == 5 && status != 7
+                        && existingBossReward != null && existingBossReward.chestCarryApplied
                 };
                 return;
             }
