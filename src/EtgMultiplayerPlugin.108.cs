@@ -490,10 +490,10 @@ namespace EtgMultiplayer
             RoomHandler room = gm.Dungeon.data.CheckInBoundsAndValid(cell.x, cell.y) ? gm.Dungeon.data.GetAbsoluteRoomFromPosition(cell) : null;
             if (room != null && room.SetRoomActive(true)) LogBoth("Woke sleeping elevator room " + room.GetRoomName() + " for departure checks.");
             // Activating only the elevator would leave it inactive in the hierarchy under an
-            // inactive parent. This climbs and activates ancestors until it reaches one that is
-            // already active.
-            for (Transform current = elevator.transform; current != null && !current.gameObject.activeSelf; current = current.parent)
-                current.gameObject.SetActive(true);
+            // inactive parent. This climbs to the root and activates every ancestor that is
+            // switched off.
+            for (Transform current = elevator.transform; current != null; current = current.parent)
+                if (!current.gameObject.activeSelf) current.gameObject.SetActive(true);
         }
 
         private void DrawExitGateHint()
