@@ -452,8 +452,8 @@ namespace EtgMultiplayer
             if (plugin.goopPrimitiveDepth > 0  ||  plugin.goopTransformDepth > 0)
                 return;
             if (__instance.goopDefinition == null || !__instance.goopDefinition.CanBeFrozen) return;
-            var world = new Vector2((__0.x + MinimapWorldScale) * DeadlyDeadlyGoopManager.GOOP_GRID_SIZE,
-                (__0.y + MinimapWorldScale) * DeadlyDeadlyGoopManager.GOOP_GRID_SIZE);
+            var world = new Vector2((__0.x + 0.5f) * DeadlyDeadlyGoopManager.GOOP_GRID_SIZE,
+                (__0.y + 0.5f) * DeadlyDeadlyGoopManager.GOOP_GRID_SIZE);
             GoopRecord(plugin, __instance, 6, world.x, world.y,
                 DeadlyDeadlyGoopManager.GOOP_GRID_SIZE * 0.9f, 0f, 0f, -1, false);
         }
