@@ -463,16 +463,16 @@ namespace EtgMultiplayer
                 return;
             float size = DeadlyDeadlyGoopManager.GOOP_GRID_SIZE;
             // Cells are counted inward: minimum bounds round up and maximum bounds round down, and
-            // the loops below stop before the maximum. For example, with x 3.0, radius 1.0 and
-            // grid size 0.25, minX is 8, maxX is 16, and columns 8 to 15 are scanned.
+            // the loops below include the maximum. For example, with x 3.0, radius 1.0 and
+            // grid size 0.25, minX is 8, maxX is 16, and columns 8 to 16 are scanned.
             int minX = Mathf.CeilToInt((__0.x - __1) / size);
             int maxX = Mathf.FloorToInt((__0.x + __1) / size);
             int minY = Mathf.CeilToInt((__0.y - __1) / size);
             int maxY = Mathf.FloorToInt((__0.y + __1) / size);
             Vector2 center = __0 / size;
             float radiusSquared = (__1 / size) * (__1 / size);
-            for (int x = minX; x < maxX; x++)
-                for (int y = minY; y < maxY; y++)
+            for (int x = minX; x <= maxX; x++)
+                for (int y = minY; y <= maxY; y++)
                 {
                     // Ignite checks every cell in the bounding square, while freeze and electrify
                     // also require the cell to lie inside the circle.
