@@ -238,6 +238,7 @@ namespace EtgMultiplayer
                 // Any op noted for it above this value means the cells changed during the read.
                 goopCutManagerCurrentWm = nextGoopOpId - 1;
                 goopCutManagerWmStart[goopCutManagerIndex] = goopCutManagerCurrentWm;
+                goopCutTotalCells -= goopCutManagerCells[goopCutManagerIndex].Count;
                 goopCutManagerCells[goopCutManagerIndex].Clear();
                 goopCutManagerPositions[goopCutManagerIndex].Clear();
                 goopCutManagerChunkKeys[goopCutManagerIndex].Clear();
