@@ -301,7 +301,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             saved.bonfires.Add(new GunSoulBonfireRecovery { pickupId = bonfire.pickupId, room = bonfire.room, position = bonfire.transform.position });
         }
         if (pending != null) foreach (var bonfire in pending.bonfires)
-            if (!saved.bonfires.Exists(existing => existing.pickupId == bonfire.pickupId || existing.room == bonfire.room)) saved.bonfires.Add(bonfire);
+            if (!saved.bonfires.Exists(existing => existing.room == bonfire.room)) saved.bonfires.Add(bonfire);
         saved.bonfires.Sort((left, right) => left.pickupId != right.pickupId ? left.pickupId.CompareTo(right.pickupId) : left.room.CompareTo(right.room));
         if (ExtraLifeItem.LastActivatedBonfire != null)
         { var lastRoom = ExtraLifeItem.LastActivatedBonfire.transform.position.GetAbsoluteRoom().area.basePosition; saved.lastBonfire = saved.bonfires.FindIndex(fire => fire.room == lastRoom); }
