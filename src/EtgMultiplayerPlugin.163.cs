@@ -779,8 +779,9 @@ namespace EtgMultiplayer
                 "SetCapableOfBeingStolenFrom", new Type[] {
                     typeof(bool), typeof(string), typeof(float?) });
             // The prefix runs before the shop's stealable state is set.
-            harmony.Patch(chaffShopSteal,
-                prefix: new HarmonyMethod(selfType, "ClientChaffShopStealingPrefix"));
+            if (chaffShopSteal != null)
+                harmony.Patch(chaffShopSteal,
+                    prefix: new HarmonyMethod(selfType, "ClientChaffShopStealingPrefix"));
 
             // ---- Empty/Holy Ammo Bottle ---------------------
             MethodInfo bottleCanUse = AccessTools.Method(typeof(EmptyBottleItem),
