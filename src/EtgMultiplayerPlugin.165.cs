@@ -281,6 +281,7 @@ namespace EtgMultiplayer
                 }
             }
 
+            bool[] secretStairsInRange = new bool[4];
             for (int i = 0; i < hiddenFloorCache.SecretInteractables.Length; i++)
             {
                 SecretFloorInteractableController interactable = hiddenFloorCache.SecretInteractables[i];
@@ -313,7 +314,11 @@ namespace EtgMultiplayer
                     float distanceSq = ((Vector2)remote.netPos - center).sqrMagnitude;
                     if (MasteryHiddenFloorRules.ShouldTriggerRemoteStairsEntry(canTrigger, valid, opened, loading, distanceSq, radiusSq))
                     {
-                        secretStairsRemoteDwell[slot] += Time.unscaledDeltaTime;
+                        if (!secretStairsInRange[slot])
+                        {
+                            secretStairsRemoteDwell[slot] += Time.unscaledDeltaTime;
+                        }
+                        secretStairsInRange[slot] = true;
                         PlayerVitals vitals;
                         bool falling = playerVitals.TryGetValue(slot, out vitals) && vitals != null && (vitals.flags & 2) != 0;
                         // The falling bit (flags & 2) lowers the required dwell to 0, so the entry
@@ -335,10 +340,13 @@ namespace EtgMultiplayer
                             return;
                         }
                     }
-                    else
-                    {
-                        secretStairsRemoteDwell[slot] = 0f;
-                    }
+                }
+            }
+            for (int slot = 1; slot <= 3; slot++)
+            {
+                if (!secretStairsInRange[slot])
+                {
+                    secretStairsRemoteDwell[slot] = 0f;
                 }
             }
 
