@@ -612,7 +612,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
     /// </summary>
     bool ClientHitCallbackAckSeen(uint sequence) {
         // A first sequence after a different newest entry starts a new run and resets the ring.
-        if (sequence == 1u && clientHitCallbackAckCursor > 0) {
+        if (sequence == 1u) {
             // The newest entry sits just behind the cursor, and adding Length before the modulo
             // keeps the index non-negative. With a ring of 8 and cursor 3 it reads index 2. A
             // repeated 1 directly after a 1 is kept and reported as a duplicate.
