@@ -388,7 +388,7 @@ namespace EtgMultiplayer
                 // player count as threats.
                 if(bullet==null||bullet.Owner!=null||!bullet.collidesWithPlayer||!plugin.remoteProjectileIds.ContainsKey(bullet))continue;
                 float sqr=(bullet.transform.position.XY()-center).sqrMagnitude;
-                if(sqr<radius)
+                if(sqr<radius*radius)
                 {
                     // Activate is private, so it is invoked through reflection and started as a
                     // coroutine on the item. The return means at most one activation per call.
