@@ -265,7 +265,7 @@ namespace EtgMultiplayer
             {
                 // The material is recorded only on the first enable, so repeated enables keep the
                 // first stored material.
-                if (meduziTransparentApplied.Add(sprite)) meduziNormalMaterials[sprite] = sprite.renderer.material;
+                if (meduziTransparentApplied.Add(sprite)) meduziNormalMaterials[sprite] = new Material(sprite.renderer.material);
                 Material material = sprite.renderer.material;
                 Shader shader = ShaderCache.Acquire(KeybulletBlendShader);
                 if (shader != null && material.shader != shader) { sprite.usesOverrideMaterial = true; material.shader = shader; }
