@@ -361,7 +361,8 @@ namespace EtgMultiplayer
             // every draw.
             if(view.sequence!=frame.Sequence)UploadMimicBeamMesh(view,frame);
             view.gameObject.layer=(int)frame.Layer;
-            view.renderer.sortingLayerName=frame.SortingLayerName;
+            view.renderer.sortingLayerName=frame.SortingLayerName!=null?
+                frame.SortingLayerName:template.sortingLayerName;
             view.renderer.sortingOrder=MimicBeamWire.RoundToInt(frame.SortingOrder);
             view.sequence=frame.Sequence; view.lastVertexCount=frame.Vertices.Length;
             view.usedAt=Time.unscaledTime;
