@@ -723,7 +723,7 @@ namespace EtgMultiplayer
         {
             switch (slot)
             {
-                case 1: return new Vector2(MinimapWorldScale, 0.25f);
+                case 1: return new Vector2(0.125f, 0.25f);
                 case 2: return new Vector2(-0.125f, 0.25f);
                 case 3: return new Vector2(0f, 0.5f);
                 default: return new Vector2(0.25f, 0f);
