@@ -168,7 +168,7 @@ namespace EtgMultiplayer
                     GameStatsManager.Instance.SetFlag(GungeonFlags.RAT_RAT_KEY_GIVEN_TO_RAT, true);
                     if (terminal.TeamOutcome == MinigameOutcome.PunchoutWin)
                     {
-                        GameStatsManager.Instance.SetFlag(GungeonFlags.META_SHOPPED, true);
+                        GameStatsManager.Instance.SetFlag(PunchoutWonFlag, true);
                     }
                 }
                 if (terminal.TeamOutcome == MinigameOutcome.PunchoutWin)
