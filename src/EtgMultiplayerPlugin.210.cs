@@ -144,6 +144,7 @@ namespace EtgMultiplayer
                                 ghostMaterial.shader = prototypeMaterial.shader;
                                 ghostMaterial.CopyPropertiesFromMaterial(prototypeMaterial);
                                 bodySprite.OverrideMaterialMode = prototypeSprite.OverrideMaterialMode;
+                                bodySprite.usesOverrideMaterial = true;
                             }
                             bodySprite.scale = prototypeSprite.scale;
                             bodySprite.transform.localScale = prototypeSprite.transform.localScale;
