@@ -170,10 +170,10 @@ namespace EtgMultiplayer {
             if (machine == null) return null;
             binding = new NpcBlocknerBinding(){Id = key, Npc = npc, Machine = machine, Room = room,
                 NativeRestartOnEnable = machine.Fsm.RestartOnEnable};
-            // This only arms the reset on the host, and only while the machine is idle in "Wait
+            // This only arms the reset on the host, and only while the machine is active in "Wait
             // For Fight End". The state change itself happens in TickNpcBlockner.
             binding.Reset = () => {
-                if (IsClient || binding.Machine.Fsm.Active ||
+                if (IsClient || !binding.Machine.Fsm.Active ||
                     binding.Machine.Fsm.ActiveState.Name != "Wait For Fight End") return;
                 binding.PendingReset = true;
                 if (binding.Npc.HostileObject != null)
