@@ -133,14 +133,23 @@ namespace EtgMultiplayer
                         floor = plugin.IsClient ? plugin.myFloor : plugin.hostFloorCounter,
                         key = "etgm-npc-conversation-" + Guid.NewGuid().ToString("N")
                     };
-                    // TalkingPlayer is set before the check because NpcConversationLockCurrent
-                    // requires it to point at the player.
+                    // Both sides of the pairing are set before the check because
+                    // NpcConversationLockCurrent requires them to point at each other. A failed
+                    // check undoes them.
                     if (existing)
                     {
                         npc.TalkingPlayer = player;
+                        player.TalkPartner = npc;
+                        player.IsTalking = true;
                     }
                     if (!NpcConversationLockCurrent(lease))
                     {
+                        if (existing)
+                        {
+                            npc.TalkingPlayer = null;
+                            player.TalkPartner = null;
+                            player.IsTalking = false;
+                        }
                         return RejectNpcConversationAction(__instance);
                     }
                     plugin.npcConversationLocks.Add(npc, lease);
