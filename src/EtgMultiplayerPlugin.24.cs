@@ -474,7 +474,7 @@ namespace EtgMultiplayer
                         baseMaterial = part.statusMaterial;
                         // The override colour is refreshed only when the status material is not
                         // already installed.
-                        if (part.sprite.renderer.sharedMaterial != baseMaterial)
+                        if (actor != null && part.sprite.renderer.sharedMaterial != baseMaterial)
                             baseMaterial.SetColor("_OverrideColor", actor.CurrentOverrideColor);
                     }
                     part.sprite.renderer.sharedMaterial = baseMaterial;
