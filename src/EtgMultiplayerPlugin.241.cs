@@ -244,7 +244,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 false, false);
         }
         debris.PreventFallingInPits = true;
-        item.pickup = instance.GetComponent<PickupObject>();
+        item.pickup = debris.GetComponentInChildren<PickupObject>();
         item.pickup.IgnoredByRat = item.ignoredByRat;
         item.pickup.ClearIgnoredByRatFlagOnPickup = item.clearIgnoredByRatOnPickup;
     }
