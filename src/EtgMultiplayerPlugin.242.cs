@@ -65,7 +65,7 @@ namespace EtgMultiplayer
                 // not move. The loop also ends once something else takes the phase off Waiting,
                 // and the rest of the native routine is then never run.
                 if (!native.MoveNext()) break;
-                game.waitingRemaining = Mathf.Max(0f, (float)remaining.GetValue(native));
+                game.waitingRemaining = Mathf.Max(0f, 5f - (float)remaining.GetValue(native));
                 yield return native.Current;
             }
         }
@@ -580,7 +580,7 @@ namespace EtgMultiplayer
                 if (game.recovered && game.controller != null &&
                     game.phase == NpcWinchesterPhase.Playing && !game.controller.Completed &&
                     NpcWinchesterTargetMask(NpcWinchesterTargets(game.controller)) == 15)
-                    StartCoroutine(game.controller.HandleReward());
+                    game.controller.StartCoroutine(game.controller.HandleReward());
         }
 
         /// <summary>
