@@ -139,7 +139,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             // Only the masked flag bits decide whether state changed. A frame goes out on a
             // change, while particles exist, once more after particles stop so receivers see the
             // empty set, or while bit 4 is set.
-            var source=cigaretteSources[index];var frame=CapturePlayerCigarette(source);ushort flags=(ushort)(frame.Flags&CoinGrantAckPacketSize);bool changed=!source.Sent||source.Previous!=flags;bool hasParticles=frame.Particles!=null&&frame.Particles.Length>0;bool freshStop=source.HadParticles&&!hasParticles;bool boundedState=(flags&4)!=0;
+            var source=cigaretteSources[index];var frame=CapturePlayerCigarette(source);ushort flags=(ushort)(frame.Flags&PlayerCigaretteWire.Lifecycle);bool changed=!source.Sent||source.Previous!=flags;bool hasParticles=frame.Particles!=null&&frame.Particles.Length>0;bool freshStop=source.HadParticles&&!hasParticles;bool boundedState=(flags&4)!=0;
             if(changed||hasParticles||freshStop||boundedState){foreach(var packet in PlayerCigaretteWire.Encode(frame,BlankCapabilitySlots,changed)){if(IsClient)SendWorldPacket(packet,manualPeer);else BroadcastWorldPacket(packet);}}
             // The loop runs backwards so RemoveAt skips nothing. A source is dropped after its
             // send once neither of the two lowest masked bits is set.
