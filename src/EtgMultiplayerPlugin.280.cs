@@ -512,7 +512,7 @@ namespace EtgMultiplayer
             if (local != null && ReferenceEquals(local.specRigidbody, shooter)) return TryDescribeReflectionActor(local, out identity);
             foreach (KeyValuePair<int, EnemyState> pair in enemyStates)
             {
-                if (pair.Value != null && pair.Value.floor == hostFloorCounter && pair.Value.actor != null &&
+                if (pair.Value != null && pair.Value.floor == (IsClient ? myFloor : hostFloorCounter) && pair.Value.actor != null &&
                     ReferenceEquals(pair.Value.actor.specRigidbody, shooter))
                 {
                     identity = new ProjectileReflectionActor(ProjectileReflectionActorKind.Enemy, pair.Key, default(ProjectileReflectionParticipant));
