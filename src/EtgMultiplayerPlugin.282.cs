@@ -353,32 +353,78 @@ namespace EtgMultiplayer
             SpeculativeRigidbody shooter;
             if (!TryResolveReflectionActor(observation.Owner, out owner) ||
                 !TryResolveReflectionShooter(observation.Shooter, out shooter)) return false;
-            entry.adoptedIdentity = false;
-            entry.adoptedOwner = observation.Owner;
-            entry.adoptedShooter = observation.Shooter;
-            ApplyReflectionObservation(projectile, observation);
-            if (!ProjectileReflectionAgunimNative.TryRestoreStopped(projectile, sidecar)) return false;
-            projectile.RemoveBulletScriptControl();
-            // The collision exception with the previous owner's body is dropped before Owner
-            // changes, because afterwards projectile.Owner no longer refers to that body.
-            if (projectile.Owner != null && projectile.Owner.specRigidbody != null)
-                projectile.specRigidbody.DeregisterSpecificCollisionException(
-                    projectile.Owner.specRigidbody);
-            projectile.Owner = owner;
-            projectile.allowSelfShooting = false;
-            projectile.SetNewShooter(shooter);
-            // The mask is recomputed after owner and shooter are both set.
-            projectile.UpdateCollisionMask();
-            entry.applied = CaptureNativeReflection(entry);
-            if (entry.applied == null) return false;
-            // The host's own recapture must hash exactly to the hash the client reported. If the
-            // reproduced state differs in any way, adoption is refused.
-            if (entry.applied.hash != resultHash) return false;
-            // The projectile sequence at adoption is recorded, then the host wrapper is read again
-            // from the adopted state.
-            entry.appliedWorldSequence = projectileSequence;
-            ReadHostProjectile(hostProjectiles[entry.id]);
-            return true;
+            // The stopped state, owner, shooter and collision exception are kept so a refused
+            // adoption puts the projectile back as it was.
+            GameActor previousOwner = projectile.Owner;
+            SpeculativeRigidbody previousShooter = projectile.Shooter;
+            bool previousAllowSelfShooting = projectile.allowSelfShooting;
+            SpeculativeRigidbody previousOwnerBody =
+                previousOwner == null ? null : previousOwner.specRigidbody;
+            bool previousOwnerException = previousOwnerBody != null &&
+                projectile.specRigidbody.IsSpecificCollisionException(previousOwnerBody);
+            var previousAdoptedIdentity = entry.adoptedIdentity;
+            var previousAdoptedOwner = entry.adoptedOwner;
+            var previousAdoptedShooter = entry.adoptedShooter;
+            NativeReflectionSnapshot previousApplied = entry.applied;
+            ProjectileReflectionObservation previousObservation =
+                default(ProjectileReflectionObservation);
+            ProjectileReflectionAgunimState previousSidecar =
+                default(ProjectileReflectionAgunimState);
+            bool restorable = entry.stopped != null && entry.stopped.encoded != null &&
+                ProjectileReflectionStateCodec.TryRead(entry.stopped.encoded,
+                    grant.Request.ExpectedLease, out previousObservation, out previousSidecar);
+            bool adopted = false;
+            try
+            {
+                entry.adoptedIdentity = false;
+                entry.adoptedOwner = observation.Owner;
+                entry.adoptedShooter = observation.Shooter;
+                ApplyReflectionObservation(projectile, observation);
+                if (!ProjectileReflectionAgunimNative.TryRestoreStopped(projectile, sidecar)) return false;
+                projectile.RemoveBulletScriptControl();
+                // The collision exception with the previous owner's body is dropped before Owner
+                // changes, because afterwards projectile.Owner no longer refers to that body.
+                if (projectile.Owner != null && projectile.Owner.specRigidbody != null)
+                    projectile.specRigidbody.DeregisterSpecificCollisionException(
+                        projectile.Owner.specRigidbody);
+                projectile.Owner = owner;
+                projectile.allowSelfShooting = false;
+                projectile.SetNewShooter(shooter);
+                // The mask is recomputed after owner and shooter are both set.
+                projectile.UpdateCollisionMask();
+                entry.applied = CaptureNativeReflection(entry);
+                if (entry.applied == null) return false;
+                // The host's own recapture must hash exactly to the hash the client reported. If the
+                // reproduced state differs in any way, adoption is refused.
+                if (entry.applied.hash != resultHash) return false;
+                // The projectile sequence at adoption is recorded, then the host wrapper is read again
+                // from the adopted state.
+                entry.appliedWorldSequence = projectileSequence;
+                ReadHostProjectile(hostProjectiles[entry.id]);
+                adopted = true;
+                return true;
+            }
+            finally
+            {
+                if (!adopted)
+                {
+                    entry.adoptedIdentity = previousAdoptedIdentity;
+                    entry.adoptedOwner = previousAdoptedOwner;
+                    entry.adoptedShooter = previousAdoptedShooter;
+                    entry.applied = previousApplied;
+                    if (restorable)
+                    {
+                        ApplyReflectionObservation(projectile, previousObservation);
+                        ProjectileReflectionAgunimNative.TryRestoreStopped(projectile, previousSidecar);
+                    }
+                    projectile.Owner = previousOwner;
+                    projectile.allowSelfShooting = previousAllowSelfShooting;
+                    projectile.SetNewShooter(previousShooter);
+                    if (previousOwnerException)
+                        projectile.specRigidbody.RegisterSpecificCollisionException(previousOwnerBody);
+                    projectile.UpdateCollisionMask();
+                }
+            }
         }
         private bool HandleInboundProjectileReflectionClient(
             ReflectionTransportPeer peer, ProjectileReflectionMessage message)

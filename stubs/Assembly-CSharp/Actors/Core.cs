@@ -835,14 +835,16 @@ public class SpeculativeRigidbody : BraveBehaviour
     public bool CanBePushed;
     public bool UpdateCollidersOnRotation;
     public bool UpdateCollidersOnScale;
-    public void RegisterSpecificCollisionException(SpeculativeRigidbody specRigidbody) { }
+    private readonly List<SpeculativeRigidbody> m_specificCollisionExceptions = new List<SpeculativeRigidbody>();
+    public void RegisterSpecificCollisionException(SpeculativeRigidbody specRigidbody) { if (!m_specificCollisionExceptions.Contains(specRigidbody)) m_specificCollisionExceptions.Add(specRigidbody); }
+    public bool IsSpecificCollisionException(SpeculativeRigidbody specRigidbody) { return m_specificCollisionExceptions.Contains(specRigidbody); }
     public void AddCollisionLayerIgnoreOverride(int replicaPlayerBodyIgnoreMask) { }
     public bool CanBeCarried;
     public void RemoveCollisionLayerIgnoreOverride(int replicaPlayerBodyIgnoreMask) { }
     public void DeregisterCarriedRigidbody(SpeculativeRigidbody body) { }
     public bool ForceAlwaysUpdate;
     public Vector2 UnitDimensions { get { PixelCollider c = PrimaryPixelCollider; return c != null ? c.UnitDimensions : Vector2.zero; } }
-    public void DeregisterSpecificCollisionException(SpeculativeRigidbody specRigidbody) { }
+    public void DeregisterSpecificCollisionException(SpeculativeRigidbody specRigidbody) { m_specificCollisionExceptions.Remove(specRigidbody); }
     public void UpdateColliderPositions() { PlaceColliders(); }
     public Action<SpeculativeRigidbody, Vector2, IntVector2> OnPostRigidbodyMovement;
 
