@@ -135,6 +135,8 @@ namespace EtgMultiplayer
             RequireRecovery(!clientJournalRestoreActive, "Client journal restoration is already in progress.");
             clientJournalRestoreActive = true;
             ClientJournalRestore attempt = null;
+            HashSet<int> previousGrants = null;
+            Dictionary<int, PendingDrop> previousDrops = null;
             try
             {
             // A journal is accepted only for this participant, session epoch, slot and host, and
@@ -238,6 +240,8 @@ namespace EtgMultiplayer
             InstallNpcContributionRecords(attempt.contributions);
             InstallLocalNpcTrades(attempt.trades);
             // Grants and pending drops are replaced, not merged, with the journal's sets.
+            previousGrants = new HashSet<int>(completedPickupGrants);
+            previousDrops = new Dictionary<int, PendingDrop>(pendingDrops);
             completedPickupGrants.Clear();
             foreach (int grant in attempt.snapshot.grants) { completedPickupGrants.Add(grant); }
             pendingDrops.Clear();
@@ -273,6 +277,13 @@ namespace EtgMultiplayer
                     CleanupNpcWinchesterRestore(attempt);
                     CleanupNpcGunslingRestore(attempt);
                     CleanupClientRecoveryStage(attempt);
+                    if (previousGrants != null)
+                    {
+                        completedPickupGrants.Clear();
+                        completedPickupGrants.UnionWith(previousGrants);
+                        pendingDrops.Clear();
+                        foreach (KeyValuePair<int, PendingDrop> item in previousDrops) { pendingDrops.Add(item.Key, item.Value); }
+                    }
                 }
                 throw;
             }
