@@ -144,7 +144,7 @@ namespace EtgMultiplayer
                 GameUIBossHealthController tracked;
                 foreach (KeyValuePair<HealthHaver, GameUIBossHealthController> entry in bossBarHealth)
                 {
-                    if (!visible.Contains(entry.Key))
+                    if (!visible.Contains(entry.Key) || entry.Value != BossController(entry.Key))
                     {
                         if (stale == null) stale = new List<HealthHaver>();
                         stale.Add(entry.Key);
