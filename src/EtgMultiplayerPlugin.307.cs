@@ -744,7 +744,8 @@ namespace EtgMultiplayer
                 WriteRunStatsRecord(packet, offset, slot, stats, true, null, null);
                 // This runs after WriteRunStatsRecord, so the participant id at record offset 36
                 // is the one filled in just above.
-                Array.Copy(stats.participantId.ToByteArray(), 0, packet, offset + 36, 16);
+                Guid recordId = stats != null ? stats.participantId : settlementIdentities[slot];
+                Array.Copy(recordId.ToByteArray(), 0, packet, offset + 36, 16);
             }
             // The checksum is written last, after every header field and all four records are in
             // place. Any field written after this line would invalidate it.
