@@ -265,7 +265,7 @@ namespace EtgMultiplayer
                     && SteamRejoinRules.CanJoin(
                         meta.Joinable, phase, SteamMatchmaking.GetLobbyData(roomId, "etgm_rejoin"),
                         OwnSteamId(), SteamMatchmaking.GetLobbyData(roomId, "etgm_midjoin") == "1",
-                        count, capacity) && (count < capacity || IsActualSteamMember(roomId, OwnSteamId()))
+                        (IsActualSteamMember(roomId, OwnSteamId()) && count > 0 ? count - 1 : count), capacity) && (count < capacity || IsActualSteamMember(roomId, OwnSteamId()))
             };
         }
 
