@@ -49,6 +49,7 @@ namespace EtgMultiplayer
         readonly List<int> scratchGraceIds = new List<int>();
         readonly TombstoneLedger exactDeadEnemyIds = new TombstoneLedger();
         readonly Dictionary<int, string> deadEnemyGuids = new Dictionary<int, string>();
+        readonly Queue<int> deadEnemyGuidOrder = new Queue<int>();
         readonly PoseBufferSlot poseSendBuffer = new PoseBufferSlot(36 + 96);
 
         /// <summary>
@@ -98,11 +99,15 @@ namespace EtgMultiplayer
         void RememberDeadEnemyGuid(int id, string guid) {
             if (string.IsNullOrEmpty(guid))
                 return;
+            if (!deadEnemyGuids.ContainsKey(id)) deadEnemyGuidOrder.Enqueue(id);
             deadEnemyGuids[id] = guid;
             if (deadEnemyGuids.Count <= 256)
                 return;
             int oldest = 0;
-            foreach (int key in deadEnemyGuids.Keys) { oldest = key; break; }
+            while (deadEnemyGuidOrder.Count > 0) {
+                oldest = deadEnemyGuidOrder.Dequeue();
+                if (deadEnemyGuids.ContainsKey(oldest)) break;
+            }
             deadEnemyGuids.Remove(oldest);
             deadEnemyGuidEvictions++;
         }
