@@ -207,7 +207,7 @@ PresentBlackPhantomDeath(actor, descriptor);
 bool sculptCorpse = descriptor.HasValue && descriptor.Value.corpsePolicy == 2;
 bool sculptBuilt = sculptCorpse && BuildNativeCorpse(actor, visual, guid, entityId, descriptor);
 // Normal corpse policy fallback.
-bool corpseWanted = !sculptBuilt && (!descriptor.HasValue || descriptor.Value.corpsePolicy == 1 || descriptor.Value.corpsePolicy == 2);
+bool corpseWanted = !dissolveComplete && !sculptBuilt && (!descriptor.HasValue || descriptor.Value.corpsePolicy == 1 || descriptor.Value.corpsePolicy == 2);
 if (!corpseWanted && !sculptBuilt) deathFxCorpseSkips++;
 else if (corpseWanted && (visual == null)) deathFxCorpseBodyMissing++;
 else if (corpseWanted && (visual.renderer == null)) deathFxCorpseRendererMissing++;
