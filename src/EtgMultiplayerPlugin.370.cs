@@ -331,7 +331,7 @@ namespace EtgMultiplayer
                         SpeculativeRigidbody projectileBody = projectile.specRigidbody;
                         Vector2 toRelodestone = projectileBody.UnitCenter - applierCenter;
                         float sqrDistance = Vector2.SqrMagnitude(toRelodestone);
-                        if (sqrDistance >= effectRadius ||
+                        if (sqrDistance >= effectRadius * effectRadius ||
                             projectileBody.GetComponent<BlackHoleDoer>() != null)
                         {
                             continue;
