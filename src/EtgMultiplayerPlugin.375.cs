@@ -81,7 +81,7 @@ namespace EtgMultiplayer
                 // carried.
                 clone.transform.rotation = preventRotation ? Quaternion.identity : localRot;
                 clone.transform.localScale = scale;
-                clone.transform.position = pos;
+                if (cloneSprite == null) clone.transform.position = pos;
             }
             catch (Exception e)
             {
