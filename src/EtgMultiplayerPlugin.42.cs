@@ -124,7 +124,7 @@ namespace EtgMultiplayer
                 // The client barrier ends when this process is no longer a client, when the host
                 // has been silent too long, or when the session already reached the barrier's
                 // floor in the same epoch.
-                if (!IsClient || Time.unscaledTime - client.lastSeen > ShrineInteractRangeSq || (sessionStarted && sessionEpoch == client.epoch && myFloor >= client.floor))
+                if (!IsClient || Time.unscaledTime - client.lastSeen > 8f || (sessionStarted && sessionEpoch == client.epoch && myFloor >= client.floor))
                 { ReleaseClientCheckpoint(); return; }
                 ProtectForRecovery();
                 // Capture runs once per barrier, only after the host sent phase 3 and the local
