@@ -629,6 +629,7 @@ namespace EtgMultiplayer
             // attributed to the local slot and cached for later ranges of the same silencer.
             if (silencer == null || !plugin.duelBlankerSlots.TryGetValue(silencer, out blankerSlot))
             {
+                blankerSlot = -1;
                 GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
                 if (user != null && gm != null && gm.PrimaryPlayer != null && user == gm.PrimaryPlayer)
                 {
