@@ -366,7 +366,7 @@ namespace EtgMultiplayer
                 crestOfferingEpoch = sessionEpoch;
                 return;
             }
-            if (!IsClient && !EnvironmentSceneReady() && !generationAssemblyOpen && !IsHostOrClientLoading() &&
+            if (!IsClient && EnvironmentSceneReady() && !generationAssemblyOpen && !IsHostOrClientLoading() &&
                 FloorAlreadyStandsHere(currentFloorDescriptor)) TickHostEnvironmentRequests(true);
             if (crestOfferings.Count == 0) return;
             // The loop runs over a copy, because calls inside it can change the dictionary.
