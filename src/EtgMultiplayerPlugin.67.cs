@@ -329,12 +329,12 @@ namespace EtgMultiplayer
             catch (Exception) {}
             if (freeze == null)
             { deathVariantControllerMissing++; return null; }
-            // Any variant other than 1 or 2 selects the instant-shatter name. Variant 4 is then
-            // refused, so the native clip choice plays.
+            // Any variant other than 1 or 2 selects the instant-shatter name. Variants outside 1
+            // to 3 are then refused, so the native clip choice plays.
             string name = variant == 1 ? freeze.deathFreezeAnim
                 : variant == 2 ? freeze.deathShatterAnim
                 : freeze.deathInstantShatterAnim;
-            if (variant == 4 || string.IsNullOrEmpty(name)) { deathVariantClipMissing++; return null; }
+            if (variant < 1 || variant > 3 || string.IsNullOrEmpty(name)) { deathVariantClipMissing++; return null; }
             tk2dSpriteAnimationClip clip = null;
             try { clip = animator.GetClipByName(name); } catch (Exception) {}
             if (clip == null) deathVariantClipMissing++;
