@@ -156,11 +156,11 @@ namespace EtgMultiplayer {
                 GameStatsManager.Instance.RegisterStatChange(stat, 1f);
                 if (GameStatsManager.Instance.m_flags.Contains(GungeonFlags.ENCOUNTERED_BEETLE_MERCHANT)) {  // Beetle Merchant's native descent-chance accrual
                     switch (stat) {
-                        case TrackedStats.ENEMIES_KILLED: GameStatsManager.Instance.AccumulatedBeetleMerchantChance = 0.20f; break;
-                        case TrackedStats.ENEMIES_KILLED_ANTIKNIGHT: GameStatsManager.Instance.AccumulatedBeetleMerchantChance = 0.40f; break;
-                        case TrackedStats.ENEMIES_KILLED_ANTILICH: GameStatsManager.Instance.AccumulatedBeetleMerchantChance = 0.60f; break;
-                        case TrackedStats.ENEMIES_KILLED_ANTIMAZE: GameStatsManager.Instance.AccumulatedBeetleMerchantChance = 0.80f; break;
-                        case TrackedStats.ENEMIES_KILLED_ANTIARMOR: GameStatsManager.Instance.AccumulatedBeetleMerchantChance = 1f; break;
+                        case TrackedStats.ENEMIES_KILLED: GameStatsManager.Instance.AccumulatedBeetleMerchantChance += 0.20f; break;
+                        case TrackedStats.ENEMIES_KILLED_ANTIKNIGHT: GameStatsManager.Instance.AccumulatedBeetleMerchantChance += 0.40f; break;
+                        case TrackedStats.ENEMIES_KILLED_ANTILICH: GameStatsManager.Instance.AccumulatedBeetleMerchantChance += 0.60f; break;
+                        case TrackedStats.ENEMIES_KILLED_ANTIMAZE: GameStatsManager.Instance.AccumulatedBeetleMerchantChance += 0.80f; break;
+                        case TrackedStats.ENEMIES_KILLED_ANTIARMOR: GameStatsManager.Instance.AccumulatedBeetleMerchantChance += 1f; break;
                     }
                 }
                 if (stat == TrackedStats.TIMES_KILLED_BLOBULON) GameManager.Instance.PrimaryPlayer.MasteryTokensCollectedThisRun++;
