@@ -178,7 +178,7 @@ namespace EtgMultiplayer
                 return AuthoredAudioPlaybackCurrent(lease, stream);
             }
             emitter.gameObject.transform.position = new Vector3(frame.X, frame.Y, frame.Z);
-            if (AkSoundEngine.SetObjectPosition(emitter.gameObject, frame.X, frame.Y, frame.Y, 0f, 0f, 1f, 0f, 1f, 0f) != AKRESULT.AK_Success) {
+            if (AkSoundEngine.SetObjectPosition(emitter.gameObject, frame.X, frame.Y, frame.Z, 0f, 0f, 1f, 0f, 1f, 0f) != AKRESULT.AK_Success) {
                 return RecoverAuthoredAudioPlayback(stream, frame, packet, held);
             }
             if (!AuthoredAudioPlaybackCurrent(lease, stream)) {
@@ -534,7 +534,7 @@ namespace EtgMultiplayer
                     return false;
                 }
                 emitter.gameObject.transform.position = new Vector3(frame.X, frame.Y, frame.Z);
-                if (AkSoundEngine.SetObjectPosition(emitter.gameObject, frame.X, frame.Y, frame.Y, 0f, 0f, 1f, 0f, 1f, 0f) != AKRESULT.AK_Success) {
+                if (AkSoundEngine.SetObjectPosition(emitter.gameObject, frame.X, frame.Y, frame.Z, 0f, 0f, 1f, 0f, 1f, 0f) != AKRESULT.AK_Success) {
                     return false;
                 }
                 consumed = true;
