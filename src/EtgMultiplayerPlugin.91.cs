@@ -339,6 +339,10 @@ namespace EtgMultiplayer
             if (!AuthoredAudioObservationAdmitted(observation))
             {
                 enemyScriptAudioSkipped++;
+                if (journal != null)
+                {
+                    journal.Cancel(sequence);
+                }
                 return;
             }
             authoredAudioPostsInFlight++;
