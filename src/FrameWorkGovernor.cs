@@ -1074,14 +1074,14 @@ namespace EtgMultiplayer
                 estimateMs = 0.0;
             // Without a stream there is no urgency, so control never exceeds its share on this
             // path.
-            if (workClass == WorkClassControl)
+            if (workClass == WorkClassControl || workClass == WorkClassBaseline)
             {
-                if (workUsedMs[WorkClassControl] + estimateMs > WorkClassShareMs[WorkClassControl])
+                if (workUsedMs[workClass] + estimateMs > WorkClassShareMs[workClass])
                     return false;
-                workUsedMs[WorkClassControl] += estimateMs;
-                workGranted[WorkClassControl]++;
-                workGrantedMs[WorkClassControl] += estimateMs;
-                if (bulkDeferredThisFrame > 0)
+                workUsedMs[workClass] += estimateMs;
+                workGranted[workClass]++;
+                workGrantedMs[workClass] += estimateMs;
+                if (workClass == WorkClassControl && bulkDeferredThisFrame > 0)
                     controlServedWhileBulkDeferred++;
                 return true;
             }
