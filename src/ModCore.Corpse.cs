@@ -116,12 +116,14 @@ namespace EtgMultiplayer {
             // Stale or repeated sequences are dropped, except kind 2 (damage), which is applied
             // even when its sequence is not newer.
             if(packet.Sequence<=coopPastDuelSequence&&packet.Kind!=2)return;
+            bool olderSequence=packet.Sequence<coopPastDuelSequence;
             // The sequence only ever moves forward, so a late damage packet cannot rewind it.
             if(packet.Sequence>coopPastDuelSequence)coopPastDuelSequence=packet.Sequence;
             if(!coopPastDuelActive)BeginCoopPastDuel(UnityEngine.Object.FindObjectOfType<CoopPastController>());
             bool phaseChanged=packet.Phase!=coopPastDuelPhase;
             bool roundChanged=packet.Round!=coopPastDuelRound;
             bool dialogueChanged=packet.DialogueStep!=coopPastDuelDialogueStep||packet.DialogueSpeaker!=coopPastDuelDialogueSpeaker;
+            if(!olderSequence) {
             coopPastDuelRound=packet.Round;
             coopPastDuelAliveMask=packet.AliveMask;
             coopPastDuelParticipantMask=packet.ParticipantMask;
@@ -133,6 +135,7 @@ namespace EtgMultiplayer {
             if(packet.Winner!=BlankCapabilitySlots)coopPastDuelWinner=packet.Winner;
             coopPastDuelDialogueStep=packet.DialogueStep;
             coopPastDuelDialogueSpeaker=packet.DialogueSpeaker;
+            }
             if(packet.Kind==2) {
                 // Damage packets return here, before the phase handling below, so they never
                 // change phase presentation.
