@@ -223,6 +223,7 @@ namespace EtgMultiplayer
                     }
                 }
             }
+            if (sprite != null && restoreMode) sprite.usesOverrideMaterial = false;
             if (unclamped != null) UnityEngine.Object.Destroy(unclamped);
             owner = null;
             scope = null;
