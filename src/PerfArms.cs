@@ -81,7 +81,7 @@ namespace EtgMultiplayer
         internal static int ArmForItem(string item)
         {
             if (item == "A") return 1;
-            if (item == "B") return 1;
+            if (item == "B") return 2;
             return -1;
         }
 
