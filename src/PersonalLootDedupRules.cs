@@ -72,7 +72,7 @@ namespace EtgMultiplayer
                 if (index >= length) return;
 
                 int tokenStart = index;
-                while (index < length && equipText[index] != ',')
+                while (index < length && equipText[index] != ',' && !char.IsWhiteSpace(equipText[index]))
                     index++;
                 int tokenEnd = index;
                 // Trailing spaces are trimmed here; leading ones were already skipped, so "  7 ,"
