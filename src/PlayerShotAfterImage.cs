@@ -114,7 +114,7 @@ namespace EtgMultiplayer
             {
                 // The holder outlives its source until the last shadow fades. Shadows are
                 // children, so they go with it.
-                if (active == 0) Destroy(gameObject);
+                if (source == null && active == 0) Destroy(gameObject);
                 return;
             }
 
