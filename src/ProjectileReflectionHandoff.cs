@@ -22,8 +22,8 @@ namespace EtgMultiplayer
         public ProjectileReflectionHandoff(ProjectileReflectionLease initialLease,
             ProjectileReflectionParticipant initialHolder)
         {
-            // The initial holder also becomes the fixed authority, and ResumeAuthority always
-            // hands control back to it. Its slot is registered here, so it counts toward
+            // The initial holder also becomes the fixed authority, and ResumeAuthority hands
+            // control back to the grant's previous holder. Its slot is registered here, so it counts toward
             // MaximumParticipants.
             if (!initialLease.IsValid || !initialHolder.IsValid)
                 throw new ArgumentException("Invalid reflection authority identity.");
@@ -229,12 +229,12 @@ namespace EtgMultiplayer
         {
             Record record = Find(grant == null ? null : grant.Request);
             // This needs Stable after a grant. The lease is kept and only the holder returns to
-            // the authority.
+            // the grant's previous holder.
             if (record == null || record.Grant == null || !record.Grant.SameGrant(grant) ||
                 phase != ProjectileReflectionPhase.Stable ||
                 !holder.Equals(authenticatedSource) || !currentLease.Equals(grant.Lease))
                 return false;
-            holder = authority;
+            holder = record.Grant.PreviousHolder;
             return true;
         }
         public bool ReportIndeterminate(ProjectileReflectionGrant grant,
