@@ -87,7 +87,8 @@ namespace EtgMultiplayer
         {
             // Removing from the map makes Restore run once. The null check also covers a destroyed
             // animator.
-            if (!active.Remove(actor) || animator == null) return;
+            ReplicaRootPlayback current;
+            if (!active.TryGetValue(actor, out current) || current != this || !active.Remove(actor) || animator == null) return;
             animator.MuteAudio = muteAudio; animator.playAutomatically = playAutomatically;
             // += keeps any handlers attached during the replay alongside the originals.
             animator.OnPlayAnimationCalled += onPlay;
