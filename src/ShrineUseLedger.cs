@@ -129,6 +129,7 @@ public sealed class ShrineUseLedger {
             }
             if (request.kind == ShrineUseKind.Failure) {
                 if (cached.decision.verdict == ShrineVerdict.Reserved) {
+                    reservations.Remove(request.shrineId);
                     cached.decision = new ShrineDecision { verdict = ShrineVerdict.Failed,
                         donationMask = beholsterDonationMask };
                 }
