@@ -156,14 +156,15 @@ namespace EtgMultiplayer {
             // and a rect that moves between press and release loses it.
             int id = rect.GetHashCode();
             Event current = Event.current;
-            bool hover = (current != null && rect.Contains(current.mousePosition)) || selected;
+            bool pointerOver = current != null && rect.Contains(current.mousePosition);
+            bool hover = pointerOver || selected;
             bool clicked = false;
-            if (current != null && current.type == EventType.MouseDown && current.button == 0 && hover) {
+            if (current != null && current.type == EventType.MouseDown && current.button == 0 && pointerOver) {
                 armedButton = id;
                 current.Use();
             } else if (current != null && current.type == EventType.MouseUp && current.button == 0 && armedButton == id) {
                 armedButton = 0;
-                if (hover) { clicked = true; current.Use(); }
+                if (pointerOver) { clicked = true; current.Use(); }
             }
             // An armed button stays highlighted even after the pointer leaves it.
             buttonHover = hover || armedButton == id;
