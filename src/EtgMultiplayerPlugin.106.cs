@@ -437,7 +437,9 @@ namespace EtgMultiplayer
                 // The refresh time is captured before FindTrap runs, so every later finder in this
                 // chain receives that earlier value.
                 float refreshAt = trapIndexRefreshAt;
-                BasicTrapController trap = FindTrap(id, position);
+                // An id that exactly names a secret switch, door or bridge skips the floor-trap lookups.
+                bool floorTarget = !IsExactExtraTarget(id, position);
+                BasicTrapController trap = floorTarget ? FindTrap(id, position) : null;
                 if (trap != null)
                 {
                     // A missing phase field counts as phase 0. Action 0 means the trap is already
@@ -460,25 +462,25 @@ namespace EtgMultiplayer
                         replayingTrap = false;
                     }
                 }
-                HangingObjectController hanging = FindHanging(id, position);
+                HangingObjectController hanging = floorTarget ? FindHanging(id, position) : null;
                 if (CallHangingFall(hanging))
                 {
                     EnvironmentLogThrottled("hanging-replay", "Environment replay id=" + id + " hanging fall index=" + packet[26]);
                     return true;
                 }
-                ForgeCrushDoorController crushDoor = FindCrushDoor(id, position, refreshAt);
+                ForgeCrushDoorController crushDoor = floorTarget ? FindCrushDoor(id, position, refreshAt) : null;
                 if (crushDoor != null)
                 {
                     try { replayingTrap = true; return TryStartCrushDoor(crushDoor); }
                     finally { replayingTrap = false; }
                 }
-                MineCartSwitch cartSwitch = FindMineCartSwitch(id, position, refreshAt);
+                MineCartSwitch cartSwitch = floorTarget ? FindMineCartSwitch(id, position, refreshAt) : null;
                 bool pointsDark;
                 if (cartSwitch != null && TryDecodeMineCartSwitchDirection(packet[26], out pointsDark))
                     return ApplyMineCartSwitchRoomState(cartSwitch, pointsDark);
-                ForgeFlamePipeController flamePipe = FindFlamePipe(id, position, refreshAt);
+                ForgeFlamePipeController flamePipe = floorTarget ? FindFlamePipe(id, position, refreshAt) : null;
                 if (flamePipe != null) return TryBurstFlamePipe(flamePipe);
-                BrazierController brazier = FindBrazier(id, position, refreshAt);
+                BrazierController brazier = floorTarget ? FindBrazier(id, position, refreshAt) : null;
                 bool brazierBreak;
                 float brazierAngle;
                 float brazierSpeed;
@@ -493,7 +495,7 @@ namespace EtgMultiplayer
                     }
                     finally { replayingTrap = false; }
                 }
-                AlarmMushroom mushroom = FindAlarmMushroom(id, position, refreshAt);
+                AlarmMushroom mushroom = floorTarget ? FindAlarmMushroom(id, position, refreshAt) : null;
                 if (mushroom != null) return TryReplayAlarmMushroomVisuals(mushroom);
                 SimpleSecretRoomTrigger secretSwitch = FindSimpleSecretSwitch(id, position);
                 if (secretSwitch != null) return ApplySimpleSecretSwitch(secretSwitch);
