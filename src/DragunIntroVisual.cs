@@ -283,9 +283,10 @@ namespace EtgMultiplayer
             effect.Staging.transform.position = new Vector3(part.X, part.Y, part.Z);
             effect.Staging.transform.rotation = Quaternion.Euler(part.AngleX, part.AngleY, part.Angle);
             effect.Staging.transform.localScale = new Vector3(part.ScaleX, part.ScaleY, part.ScaleZ);
+            // Deactivation clears the particles, so an effect shown again after being hidden is
+            // seated afresh at the frame's age.
+            if (shown && !effect.Staging.activeSelf) effect.Seated = false;
             SetEffectVisible(effect, shown);
-            // Hidden effects keep their old age, so when shown again they fast-forward by the
-            // whole hidden interval.
             if (!shown) return;
             // Simulate cannot rewind, so the effect is rebuilt when it is new, the seed changed or
             // the age went backwards. Otherwise it only advances by the gap: age 0.5 then 0.8
