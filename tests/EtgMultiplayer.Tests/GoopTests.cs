@@ -57,5 +57,17 @@ namespace EtgMultiplayer.Tests {
             Assert.True(Apply(index, 215, 11));
             Assert.True((bool)game.Call("GoopNativeCellExists", next, cell));
         }
+
+        // Job 20: a freeze circle smaller than a cell, on a gooped cell's corner, changes that cell, so the host
+        // publishes it.
+        [Fact]
+        public void ASmallFreezeOnAGoopedCellsCornerIsPublished() {
+            game.StartRun();
+            var manager = DeadlyDeadlyGoopManager.GetGoopManagerForGoopType(new GoopDefinition { name = "goop-freeze-test", CanBeFrozen = true });
+            manager.AddGoopCircle(new Vector2(3.1f, 4.1f), 0.1f);
+            long stamps = (long)game.Field("goopStamps");
+            manager.FreezeGoopCircle(new Vector2(3.01f, 4.01f), 0.05f);
+            Assert.Equal(stamps + 1, (long)game.Field("goopStamps"));
+        }
     }
 }
