@@ -84,6 +84,31 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
+        // Job 9: on the JOIN BY ID / IP page, the address copied with Ctrl+C (the click selects it) and erased with
+        // Backspace is pasted back with Ctrl+V.
+        [Fact]
+        public void TheAddressCopiedWithCtrlCIsPastedBackWithCtrlV() {
+            using (var lan = new HostRun("title-paste")) {
+                lan.Start("--title", "-etgm-listen", HostRun.FreeUdpPort().ToString(), "--seconds", "120");
+                Assert.True(Shows(lan, 90000, "XboxLiveButton=MULTIPLAYER"), lan.Output);
+                lan.Send("dfclick MULTIPLAYER");
+                lan.Send("dfclick JOIN BY ID / IP");
+                Assert.True(Shows(lan, 20000, "EtgmHostAddress=127.0.0.1"), lan.Output);
+                lan.Send("dfclick EtgmHostAddress");
+                lan.Send("keydown LeftControl");
+                lan.Send("key C");
+                Thread.Sleep(500);
+                lan.Send("keyup LeftControl");
+                lan.Send("key Backspace");
+                Assert.True(Shows(lan, 20000, "| EtgmHostAddress | "), lan.Output);
+                lan.Send("keydown LeftControl");
+                lan.Send("key V");
+                Assert.True(Shows(lan, 20000, "EtgmHostAddress=127.0.0.1"), lan.Output);
+                lan.Send("quit");
+                Assert.Equal(0, lan.WaitForExit(30000));
+            }
+        }
+
         // Asks the host program for the shown df controls until one answer holds every part (no parts: nothing shown).
         private static bool Shows(HostRun run, int milliseconds, params string[] parts) {
             var clock = Stopwatch.StartNew();
