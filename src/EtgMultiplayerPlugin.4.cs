@@ -456,7 +456,7 @@ namespace EtgMultiplayer
         {
             // A sequence of 1 after a different last entry is taken as a restart of the numbering,
             // so the old entries are dropped instead of matching new hits.
-            if (sequence == 1 && lifeOrbAckCursor > 0 && lifeOrbAckRing[(lifeOrbAckCursor + lifeOrbAckRing.Length - 1) % lifeOrbAckRing.Length] != 1) { Array.Clear(lifeOrbAckRing, 0, lifeOrbAckRing.Length); lifeOrbAckCursor = 0; }
+            if (sequence == 1 && lifeOrbAckRing[(lifeOrbAckCursor + lifeOrbAckRing.Length - 1) % lifeOrbAckRing.Length] != 1) { Array.Clear(lifeOrbAckRing, 0, lifeOrbAckRing.Length); lifeOrbAckCursor = 0; }
             for (int i = 0; i < lifeOrbAckRing.Length; i++) if (lifeOrbAckRing[i] == sequence) return true;
             // The ring overwrites its oldest entry, so dedup covers only the most recent
             // ring-length sequences.
