@@ -311,5 +311,21 @@ namespace EtgMultiplayer.Tests {
                 Assert.False(Seals(Authored(RoomEventTriggerCondition.ON_ENTER, RoomEventTriggerAction.UNSEAL_ROOM), true, true));
             }
         }
+
+        // Job 19: the host turns a boss body's transparency on, then off again; the body gets its own shader back.
+        [Fact]
+        public void ABossBodyMadeTransparentGetsItsShaderBackWhenTurnedOff() {
+            var body = new GameObject("meduzi");
+            body.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Brave/PlayerShader"));
+            body.AddComponent<tk2dSprite>();
+            var boss = body.AddComponent<AIActor>();
+            try {
+                game.Call("ApplyMeduziTransparency", boss, true);
+                game.Call("ApplyMeduziTransparency", boss, false);
+                Assert.Equal("Brave/PlayerShader", boss.sprite.renderer.material.shader.name);
+            } finally {
+                Object.Destroy(body);
+            }
+        }
     }
 }
