@@ -365,5 +365,32 @@ namespace EtgMultiplayer.Tests {
             packet[CompanionsWire.StateHeader + CompanionsWire.RecordHeaderSize] = 7;     // unprintable guid byte
             Assert.False(CompanionsWire.IsStateShape(packet, 255));
         }
+
+        // Job 22, the Gun Soul's bonfires: one lit in another room while an earlier one of the same item still waits in
+        // the pending recovery is saved beside it.
+        [Fact]
+        public void ABonfireLitInAnotherRoomIsSavedBesideAWaitingOneOfTheSameItem() {
+            InRun();
+            Type plugin = typeof(EtgMultiplayerPlugin);
+            object world = Activator.CreateInstance(plugin.GetNestedType("PendingGunSoulRecoveryWorld", BindingFlags.NonPublic));
+            Set(world, "player", game.Player);
+            Set(world, "data", GameManager.Instance.Dungeon.data);
+            Set(world, "epoch", game.Field("sessionEpoch"));
+            Set(world, "floor", game.Field("myFloor"));
+            object waiting = Activator.CreateInstance(plugin.GetNestedType("GunSoulBonfireRecovery", BindingFlags.NonPublic));
+            Set(waiting, "pickupId", 5);
+            Set(waiting, "room", new IntVector2(100, 100));
+            ((IList)Get(world, "bonfires")).Add(waiting);
+            var lit = new GameObject("bonfire").AddComponent<GunSoulRecoveryBonfire>();
+            lit.pickupId = 5;
+            FieldInfo pending = plugin.GetField("pendingGunSoulRecoveryWorld", Private);
+            pending.SetValue(game.Plugin, world);
+            try {
+                Assert.Equal(2, ((IList)Get(game.Call("CaptureGunSoulRecovery", game.Player, 0u), "bonfires")).Count);
+            } finally {
+                pending.SetValue(game.Plugin, null);
+                UnityEngine.Object.Destroy(lit.gameObject);
+            }
+        }
     }
 }
