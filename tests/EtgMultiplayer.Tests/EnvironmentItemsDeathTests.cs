@@ -392,5 +392,25 @@ namespace EtgMultiplayer.Tests {
                 UnityEngine.Object.Destroy(lit.gameObject);
             }
         }
+
+        // Job 22: the team's win at the parallel punchout, as the host's terminal tells the client, is kept in the
+        // punchout-won flag.
+        [Fact]
+        public void ATeamWinAtTheParallelPunchoutSetsThePunchoutWonFlag() {
+            var won = (GungeonFlags)typeof(EtgMultiplayerPlugin).GetField("PunchoutWonFlag", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var flags = new HashSet<GungeonFlags>(GameStatsManager.Instance.m_flags);
+            FieldInfo settled = typeof(EtgMultiplayerPlugin).GetField("parallelPunchoutSettledSessionId", Private);
+            object settledBefore = settled.GetValue(game.Plugin);
+            GameStatsManager.Instance.SetFlag(won, false);
+            try {
+                game.Call("HandleParallelPunchoutTerminal", MinigameAuthorityWire.BuildParallelTerminal(1, 255, new ParallelPunchoutTerminal {
+                    SessionId = 200, ParticipantsMask = 3, TeamOutcome = MinigameOutcome.PunchoutWin, WinnerSlot = 0, DoneMask = 3, WinMask = 1 }));
+                Assert.True(GameStatsManager.Instance.GetFlag(won));
+            } finally {
+                GameStatsManager.Instance.m_flags = flags;
+                settled.SetValue(game.Plugin, settledBefore);
+                game.Call("ClearMinigameResult");
+            }
+        }
     }
 }
