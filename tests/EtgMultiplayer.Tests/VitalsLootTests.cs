@@ -465,5 +465,37 @@ namespace EtgMultiplayer.Tests {
             Assert.False(JammedRules.IsStateShape(JammedRules.BuildStatePacket(3, 9u, ids, null, 2, 2, 48, 2), 255));
             Assert.False(JammedRules.IsStateShape(JammedRules.BuildStatePacket(3, 9u, ids, null, 0, 1, 0, 49), 255));
         }
+
+        // ---- Job 17: an NPC's machine begins an unlocked conversation with the host's free player in the run ----
+
+        [Fact]
+        public void AnNpcBeginsAConversationWithTheFreePlayerUnderTheConversationLock() {
+            InRun();
+            var talker = new GameObject("conversation-npc");
+            talker.transform.position = game.Player.transform.position;
+            var npc = talker.AddComponent<TalkDoerLite>();
+            var machine = talker.AddComponent<PlayMakerFSM>();
+            var locks = (IDictionary)game.Field("npcConversationLocks");
+            try {
+                machine.Fsm.States = new[] { new HutongGames.PlayMaker.FsmState(machine.Fsm) { Name = "Talk",
+                    Actions = new HutongGames.PlayMaker.FsmStateAction[] { new HutongGames.PlayMaker.Actions.BeginConversation() } } };
+                machine.Fsm.Init(machine);
+                machine.Fsm.Start();
+                machine.Fsm.SetState("Talk");
+                Assert.True(locks.Contains(npc));
+            } finally {
+                locks.Remove(npc);
+                npc.TalkingPlayer = null;
+                game.Player.TalkPartner = null;
+                game.Player.IsTalking = false;
+                game.Player.ClearInputOverride("conversation");
+                if (GameUIRoot.Instance != null) {
+                    GameUIRoot.Instance.ShowCoreUI("conversation");
+                    GameUIRoot.Instance.ToggleLowerPanels(true, false, "conversation");
+                }
+                if (GameManager.Instance.MainCameraController != null) GameManager.Instance.MainCameraController.SetManualControl(false);
+                UnityEngine.Object.Destroy(talker);
+            }
+        }
     }
 }
