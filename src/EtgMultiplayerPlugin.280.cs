@@ -493,7 +493,9 @@ namespace EtgMultiplayer
             }
             AIActor enemyActor = actor as AIActor;
             int enemyId;
-            if (enemyActor == null || !TryFindEnemyActor(enemyActor, out enemyId)) return false;
+            // On a client the enemy is looked up on the client's own floor.
+            if (enemyActor == null || !(IsClient ? enemyActor.healthHaver != null && TryFindEnemy(enemyActor.healthHaver, out enemyId, out EnemyState _)
+                : TryFindEnemyActor(enemyActor, out enemyId))) return false;
             identity = new ProjectileReflectionActor(ProjectileReflectionActorKind.Enemy, enemyId, default(ProjectileReflectionParticipant));
             return identity.IsValid;
         }
