@@ -327,5 +327,27 @@ namespace EtgMultiplayer.Tests {
                 Object.Destroy(body);
             }
         }
+
+        // Job 19, the client's boss bars (EtgMultiplayerPlugin.30.cs): a shown boss whose bar moves to another
+        // controller, here from the main bar to the secondary one, leaves the first. (It stayed on both.)
+        [Fact]
+        public void ABossBarThatMovesToAnotherControllerLeavesTheFirst() {
+            var room = game.Player.CurrentRoom;
+            var body = new GameObject("bar-boss");
+            var health = body.AddComponent<HealthHaver>();
+            var shown = new System.Collections.Generic.List<HealthHaver> { health };
+            GameUIRoot ui = GameUIRoot.Instance;
+            try {
+                game.Call("UpdateClientBossBars", shown, room, "main");
+                Assert.True(ui.bossController.IsActive);
+                health.UsesSecondaryBossBar = true;
+                game.Call("UpdateClientBossBars", shown, room, "secondary");
+                Assert.True(ui.bossController2.IsActive);
+                Assert.False(ui.bossController.IsActive);
+            } finally {
+                game.Call("UpdateClientBossBars", new System.Collections.Generic.List<HealthHaver>(), room, "");
+                Object.Destroy(body);
+            }
+        }
     }
 }
