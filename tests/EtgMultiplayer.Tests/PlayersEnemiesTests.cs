@@ -370,5 +370,28 @@ namespace EtgMultiplayer.Tests {
             next = -1;
             Assert.False(EntityIdAllocator.TryAllocate(ref next, out id));
         }
+
+        // Job 14: the host keeps the guids of its 256 latest dead enemies; once more than that have died in a run,
+        // the latest death's guid is still there. (Past 256, each new guid was dropped as soon as it was kept.)
+        [Fact]
+        public void TheLatestDeadEnemysGuidIsKeptAfterMoreThan256EnemiesDied() {
+            InRun();
+            GameObject prefab = EnemyDatabase.GetOrLoadByGuid("00000000000000000000000000000001").gameObject;
+            for (int i = 0; i < 258; i++) {
+                GameObject body = UnityEngine.Object.Instantiate(prefab, new Vector3(10f, 12f, 0f), Quaternion.identity);
+                AIActor actor = body.GetComponent<AIActor>();
+                actor.ParentRoom = game.Player.CurrentRoom;
+                try {
+                    object[] found = { actor, null };
+                    Assert.True((bool)game.Call("TryFindEnemyActor", found));
+                    body.GetComponent<HealthHaver>().Die(Vector2.up);
+                    Assert.True(game.RunUntil(() => !(bool)game.Call("TryFindEnemyActor", new object[] { actor, null }), 5000));
+                    if (i == 257) Assert.Equal(actor.EnemyGuid, game.Call("DeadEnemyGuid", (int)found[1]));
+                } finally {
+                    UnityEngine.Object.Destroy(body);
+                }
+            }
+            game.RunFrames(2);
+        }
     }
 }
