@@ -164,7 +164,7 @@ namespace EtgMultiplayer
             // No death is counted if the local slot was offline at the freeze or its record
             // belongs to another participant.
             if ((settlementConnectedMask & (1 << slot)) == 0 ||
-                settlementStats[slot].participantId != participantId) return;
+                (settlementStats[slot] != null ? settlementStats[slot].participantId : settlementIdentities[slot]) != participantId) return;
             GameStatsManager.Instance.RegisterStatChange(TrackedStats.NUMBER_DEATHS, 1f);
             settlementDeathRecorded = true;
         }
