@@ -629,7 +629,7 @@ namespace EtgMultiplayer
         {
             foreach (PlayerRunStats stats in settlementStats.Values)
             {
-                SendStatsEquipment(stats, settlementId, settlementRevision, send);
+                if (stats != null) SendStatsEquipment(stats, settlementId, settlementRevision, send);
             }
             // The final settlement packet goes after all equipment pages.
             send(finalSettlementPacket);
