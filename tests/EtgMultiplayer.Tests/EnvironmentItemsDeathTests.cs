@@ -412,5 +412,31 @@ namespace EtgMultiplayer.Tests {
                 game.Call("ClearMinigameResult");
             }
         }
+
+        // Job 21: the host's relodestone pull for the client's player takes an enemy bullet half its radius away.
+        [Fact]
+        public void TheHostsRelodestonePullForTheClientTakesAnEnemyBulletHalfItsRadiusAway() {
+            InRun();
+            object owner = ((IDictionary)game.Field("remotePlayers"))[1];
+            Assert.True(game.RunUntil(() => (bool)Get(owner, "hasPos"), 10000), game.LogText);
+            var body = new GameObject("test-enemy-bullet");
+            body.AddComponent<SpeculativeRigidbody>().Velocity = Vector2.up;
+            Projectile bullet = body.AddComponent<Projectile>();
+            bullet.collidesWithPlayer = true;
+            StaticReferenceManager.AddProjectile(bullet);
+            var tokens = (Dictionary<int, int>)game.Field("hostRelodestoneTokens");
+            tokens.TryGetValue(1, out int token);
+            tokens[1] = ++token;
+            try {
+                body.transform.position = (Vector3)Get(owner, "netPos") + new Vector3(5f, 0f, 0f);
+                var pull = (IEnumerator)game.Call("HostRelodestonePullRoutine", 1, token, 3f, 10f, 500f);
+                Assert.True(pull.MoveNext());
+                Assert.False(bullet.collidesWithPlayer, "the pull left the bullet alone");
+            } finally {
+                tokens[1] = token + 1;
+                StaticReferenceManager.RemoveProjectile(bullet);
+                UnityEngine.Object.Destroy(body);
+            }
+        }
     }
 }
