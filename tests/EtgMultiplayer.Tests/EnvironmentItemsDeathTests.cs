@@ -438,5 +438,33 @@ namespace EtgMultiplayer.Tests {
                 UnityEngine.Object.Destroy(body);
             }
         }
+
+        // Job 22: in the past duel's fight, a blank that no player fired (an item's, with no user) clears no one's shots.
+        [Fact]
+        public void ADuelBlankWithNoUserLeavesTheTeammatesShots() {
+            InRun();
+            object shot = Activator.CreateInstance(typeof(EtgMultiplayerPlugin).GetNestedType("PlayerShot", BindingFlags.NonPublic), true);
+            var visual = new GameObject("test-teammate-shot").AddComponent<tk2dSprite>();
+            visual.transform.position = new Vector3(40f, 40f, 0f);
+            Set(shot, "visual", visual);
+            var shots = (IDictionary)game.Field("teammateShots");
+            ulong key = (1UL << 32) | 77u;
+            shots[key] = shot;
+            FieldInfo active = typeof(EtgMultiplayerPlugin).GetField("coopPastDuelActive", Private);
+            FieldInfo phase = typeof(EtgMultiplayerPlugin).GetField("coopPastDuelPhase", Private);
+            object wasActive = active.GetValue(game.Plugin), wasPhase = phase.GetValue(game.Plugin);
+            active.SetValue(game.Plugin, true);
+            phase.SetValue(game.Plugin, (byte)2);
+            try {
+                new GameObject("test-item-blank").AddComponent<SilencerInstance>()
+                    .TriggerSilencer(new Vector2(40f, 40f), 50f, 5f, null, 0f, 0f, 0f, 0f, 0f, 0f, 0f, null);
+                Assert.True(shots.Contains(key), "the blank cleared slot 1's shot");
+            } finally {
+                active.SetValue(game.Plugin, wasActive);
+                phase.SetValue(game.Plugin, wasPhase);
+                shots.Remove(key);
+                UnityEngine.Object.Destroy(visual.gameObject);
+            }
+        }
     }
 }
