@@ -466,5 +466,14 @@ namespace EtgMultiplayer.Tests {
                 UnityEngine.Object.Destroy(visual.gameObject);
             }
         }
+
+        // A use that fails on the host frees the shrine, so a later claim may reserve it.
+        [Fact]
+        public void AFailedShrineUseFreesTheReservation() {
+            var ledger = new ShrineUseLedger();
+            Assert.Equal(ShrineVerdict.Reserved, ledger.Decide(Use(1, 5)).verdict);
+            Assert.Equal(ShrineVerdict.Failed, ledger.Decide(Use(1, 5, ShrineUseKind.Failure)).verdict);
+            Assert.Equal(ShrineVerdict.Reserved, ledger.Decide(Use(2, 6)).verdict);
+        }
     }
 }
