@@ -393,5 +393,26 @@ namespace EtgMultiplayer.Tests {
             }
             game.RunFrames(2);
         }
+
+        // An enemy's hit flash (job 14) on a clamped material turns the sprite's override on for the flash and off
+        // again when it ends, so the sprite follows its frames' materials after it.
+        [Fact]
+        public void AHitFlashHandsTheSpritesOverrideFlagBackWhenItEnds() {
+            var body = new GameObject("EtgmFlashTest");
+            try {
+                tk2dSprite sprite = body.AddComponent<tk2dSprite>();
+                var material = new Material((Shader)null);
+                material.SetColor("_OverrideColor", Color.clear);
+                material.EnableKeyword("BRIGHTNESS_CLAMP_ON");
+                sprite.renderer.sharedMaterial = material;
+                var flash = new object();
+                ScopedPresentationTint tint = ScopedPresentationTint.Begin(sprite.renderer, flash, sprite);
+                Assert.True(sprite.usesOverrideMaterial);
+                Assert.Same(material, tint.End(flash));
+                Assert.False(sprite.usesOverrideMaterial);
+            } finally {
+                UnityEngine.Object.Destroy(body);
+            }
+        }
     }
 }
