@@ -580,7 +580,7 @@ namespace EtgMultiplayer
             try
             {
                 if (AkSoundEngine.SetObjectPosition(emitter, position.x,
-                    position.y, position.y, 0f, 0f, 1f, 0f, 1f, 0f) !=
+                    position.y, position.z, 0f, 0f, 1f, 0f, 1f, 0f) !=
                     AKRESULT.AK_Success)
                 {
                     kickableKickAudioReplayFailed++;
