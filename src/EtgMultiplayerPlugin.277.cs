@@ -293,7 +293,7 @@ namespace EtgMultiplayer
             // Unity-null entry, which ClearProjectileDestroyAudio skips.
             owner.activeEmitters = projectileDestroyAudioEmitters;
             projectileDestroyAudioEmitters.Add(emitter);
-            if (AkSoundEngine.SetObjectPosition(emitter, position.x, position.y, position.y, 0f, 0f,
+            if (AkSoundEngine.SetObjectPosition(emitter, position.x, position.y, position.z, 0f, 0f,
                         1f, 0f, 1f, 0f) != AKRESULT.AK_Success ||
                 AkSoundEngine.PostEvent("Play_BOSS_lichC_zap_01", emitter, 1u,
                     ProjectileDestroyAudioEmitter.OnEnded, owner) == 0)
