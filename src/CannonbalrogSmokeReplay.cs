@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 
 namespace EtgMultiplayer {
-// Per-enemy receive state for Cannonbalrog smoke frames (client, EtgMultiplayerPlugin.35.cs). The chunks of one
+// Per-enemy receive state for Cannonbalrog smoke frames (client, EtgMultiplayerPlugin.CannonbalrogSmoke.cs). The chunks of one
 // sequence (CannonbalrogSmokeWire) are put together, checked against the SHA-256 digest every
 // chunk carries, and decoded with CannonbalrogSmokeCodec. A newer sequence abandons a partial
 // older one; a completed frame stays readable until it is StaleSeconds old or replaced.

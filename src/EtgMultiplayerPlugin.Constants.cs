@@ -88,7 +88,7 @@ namespace EtgMultiplayer
         private const float ReplicaBodyResyncEpsilon = 0.25f;
         // Seconds a death-replay corpse fades and sinks (FadeDeathFxCorpse). Tuning.
         private const float DeathFxLifetime = 1.5f;
-        // Half width of a player's hitbox in the co-op past duel (EtgMultiplayerPlugin.56.cs): "Radius 2 with a
+        // Half width of a player's hitbox in the co-op past duel (EtgMultiplayerPlugin.CoopPastDuel.Combat.cs): "Radius 2 with a
         // half-width of 0.5 gives 6.25". (The lobby browser also uses it as a column ratio.)
         private const float CoopPastDuelHitboxHalfWidth = 0.5f;
         // Damage source string of the host-routed ghost damage (GhostShotCollision, IsGhostDamage); mod-owned.
@@ -107,7 +107,7 @@ namespace EtgMultiplayer
 
         // ---- Goop baseline ----
 
-        // Cells a baseline may hold (EtgMultiplayerPlugin.126.cs): the receiver's cap on total decoded cells, 64 parts
+        // Cells a baseline may hold (EtgMultiplayerPlugin.Goop.BaselineCut.cs): the receiver's cap on total decoded cells, 64 parts
         // x 4096 (GoopWire).
         private const int GoopBaselineMaxCells = 262144;
         // Payload bytes of one chunk part (EncodeCellParts): a chunk datagram (header, payload, hash) must fit the

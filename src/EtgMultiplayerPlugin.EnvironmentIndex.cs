@@ -212,7 +212,7 @@ namespace EtgMultiplayer
             return table;
         }
 
-        // Open delegate over AIActor's own table-line check (bound in the static constructor, EtgMultiplayerPlugin.351.cs):
+        // Open delegate over AIActor's own table-line check (bound in the static constructor, EtgMultiplayerPlugin.StaticInit.cs):
         // roll damage reaches an enemy only when no table stands between it and the player.
         private static readonly Func<AIActor, SpeculativeRigidbody, SpeculativeRigidbody, bool> RollCheckTableRaycast;
     }

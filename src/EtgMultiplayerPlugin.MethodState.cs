@@ -13,7 +13,7 @@ namespace EtgMultiplayer
         internal static Action RoomVisibilityRecordFault;
 
         // Projectile-reflection inbound handlers and retries, bound by
-        // BindProjectileReflectionInboundHandlers and called per transport peer (EtgMultiplayerPlugin.284.cs).
+        // BindProjectileReflectionInboundHandlers and called per transport peer (EtgMultiplayerPlugin.ProjectileReflection.TransportAndPools.cs).
         private Func<ReflectionTransportPeer, ProjectileReflectionMessage, bool> inboundProjectileReflectionAuthority;
         private Func<ReflectionTransportPeer, ProjectileReflectionMessage, bool> inboundProjectileReflectionGrant;
         private Action<ReflectionTransportPeer, float> retryProjectileReflectionReports;

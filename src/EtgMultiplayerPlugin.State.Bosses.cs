@@ -12,13 +12,13 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.12.cs
+        // EtgMultiplayerPlugin.BabyDragun.cs
         private int babyDragunBuildRejected;
         private BabyDragunHost babyDragunHost;
         private int babyDragunMissingIdentity;
         private uint babyDragunNextInstance;
 
-        // EtgMultiplayerPlugin.16.cs
+        // EtgMultiplayerPlugin.BelloReaction.cs
         private uint belloFiringSequence;
         private BaseShopController belloGoneReplay;
         private BelloFiringFact belloLastLocalFact;
@@ -26,14 +26,14 @@ namespace EtgMultiplayer
         private uint belloReactionSequence;
         private Dictionary<int, BelloRemoteFiring> belloRemoteFiring = new Dictionary<int, BelloRemoteFiring>();
 
-        // EtgMultiplayerPlugin.17.cs
+        // EtgMultiplayerPlugin.BigShotgun.cs
         private HashSet<uint> belloBulletResources = new HashSet<uint>();
         private HashSet<int> bigShotgunClientTargets = new HashSet<int>();
         private static Transform bigShotgunConfirmedCopy;
         private HashSet<int> bigShotgunConsumedEnemies = new HashSet<int>();
         private uint nextBigShotgunVisualId;
 
-        // EtgMultiplayerPlugin.23.cs
+        // EtgMultiplayerPlugin.BossAssembly.Boarding.cs
         private int bossAssemblyIntrosStarted;
         private uint bossAssemblySequence;
         private float bossAssemblyTimer;
@@ -41,7 +41,7 @@ namespace EtgMultiplayer
         private uint nextBossBoardingToken;
         private List<BossAssembly> scratchBossAssemblySnapshot = new List<BossAssembly>();
 
-        // EtgMultiplayerPlugin.26.cs
+        // EtgMultiplayerPlugin.BossDeathAndDialogue.cs
         private Color32 bossDeathAppliedColor;
         private float bossDeathAppliedCurrentZoom;
         private float bossDeathAppliedFade;
@@ -77,7 +77,7 @@ namespace EtgMultiplayer
         private Dictionary<ushort, string> bossDialogueShown = new Dictionary<ushort, string>();
         private bool bossDialogueTimeInvariant;
 
-        // EtgMultiplayerPlugin.27.cs
+        // EtgMultiplayerPlugin.BossState.Host.cs
         private int bossAnimSamples;
         private float bossBarHostDiagAt;
         private int bossGateClosedFrames;
@@ -114,7 +114,7 @@ namespace EtgMultiplayer
         private float bossSendTimer;
         private uint bossSequence;
 
-        // EtgMultiplayerPlugin.28.cs
+        // EtgMultiplayerPlugin.BossState.Sync.cs
         private int bossBarNoFlag;
         private int bossBarNoHealth;
         private float bossGateClosedSeconds;
@@ -148,7 +148,7 @@ namespace EtgMultiplayer
         private float bossZoomWrittenCurrent;
         private HashSet<int> shownBossPortraits = new HashSet<int>();
 
-        // EtgMultiplayerPlugin.29.cs
+        // EtgMultiplayerPlugin.BossIntro.Snapshot.cs
         private Dictionary<int, float> bossAnimSampleAt = new Dictionary<int, float>();
         private int bossBarFramesLit;
         private int bossBarFramesWant;
@@ -164,7 +164,7 @@ namespace EtgMultiplayer
         private bool gullFeatherLogged;
         private int gullFeatherReplaySkips;
 
-        // EtgMultiplayerPlugin.30.cs
+        // EtgMultiplayerPlugin.BossBarsAndFlags.cs
         private int bossBarClears;
         private int bossBarDeregisters;
         private string bossBarDiagLast;
@@ -181,7 +181,7 @@ namespace EtgMultiplayer
         private WireSessionKey bossFlagProgressRun;
         private WireSessionKey normalLichParadoxRun;
 
-        // EtgMultiplayerPlugin.31.cs
+        // EtgMultiplayerPlugin.BossLightAndMusic.cs
         private Dungeon bossLightDungeon;
         private List<KeyValuePair<RoomHandler, BossLightHelper>> bossLightHelpers = new List<KeyValuePair<RoomHandler, BossLightHelper>>();
         private uint bossMusicAppliedSequence;
@@ -200,19 +200,19 @@ namespace EtgMultiplayer
         private List<PeerHandle> departedBossFlagRecipients = new List<PeerHandle>();
         private List<uint> finishedBossFlagProgress = new List<uint>();
 
-        // EtgMultiplayerPlugin.32.cs
+        // EtgMultiplayerPlugin.BossRevivalAndRewards.cs
         private bool bossMusicAppliedDragunTwo;
         private int bossMusicClientApplies;
         private IEnumerator bossNativeRevival;
         private bool bossRushDropHooksInstalled;
 
-        // EtgMultiplayerPlugin.34.cs
+        // EtgMultiplayerPlugin.BulletKingToadies.cs
         private int toadieEventErrors;
         private int toadieEventsApplied;
         private int toadieEventsMissed;
         private Dictionary<int, int> toadieEventsReplayed = new Dictionary<int, int>();
 
-        // EtgMultiplayerPlugin.35.cs
+        // EtgMultiplayerPlugin.CannonbalrogSmoke.cs
         private int cannonbalrogSmokeApplied;
         private int cannonbalrogSmokeCaptureErrors;
         private Dictionary<int, CannonbalrogSmokeCapture> cannonbalrogSmokeCaptures = new Dictionary<int, CannonbalrogSmokeCapture>();
@@ -238,17 +238,17 @@ namespace EtgMultiplayer
         private Dictionary<ushort, CannonbalrogSmokeStream> cannonbalrogSmokeStreams = new Dictionary<ushort, CannonbalrogSmokeStream>();
         private Dungeon cannonbalrogSmokeWorld;
 
-        // EtgMultiplayerPlugin.54.cs
+        // EtgMultiplayerPlugin.ConvictEndingReplay.cs
         private int convictEndingAborted;
         private int convictEndingAuthorityWritesBlocked;
         private int convictEndingReplays;
         private bool convictReplayHooksInstalled;
         private float convictReplayProbeAt;
 
-        // EtgMultiplayerPlugin.72.cs
+        // EtgMultiplayerPlugin.DoorLock.State.cs
         private Dictionary<int, uint> ratRefundPendingById = new Dictionary<int, uint>();
 
-        // EtgMultiplayerPlugin.74.cs
+        // EtgMultiplayerPlugin.DragunIntroAndBridge.cs
         private int dragunIntroApplyActorMissing;
         private float dragunIntroApplyLogAt;
         private int dragunIntroApplyOk;
@@ -270,24 +270,24 @@ namespace EtgMultiplayer
         private bool dragunThunderHookInstalled;
         private int dragunThunderSkipped;
 
-        // EtgMultiplayerPlugin.88.cs
+        // EtgMultiplayerPlugin.EnemyHealth.cs
         private Dictionary<int, AIActor> keybulletFadeActor = new Dictionary<int, AIActor>();
         private Dictionary<int, KeybulletFade> keybulletFades = new Dictionary<int, KeybulletFade>();
         private List<int> keybulletFadeScratch = new List<int>();
 
-        // EtgMultiplayerPlugin.90.cs
+        // EtgMultiplayerPlugin.EnemyReplicaLifecycle.cs
         private static AIActor advancedDragunPrefabResolved;
         private static int advancedDragunResolveAttempts;
         private static int advancedDragunResolveMisses;
         private int replacedDragunBodiesSilenced;
 
-        // EtgMultiplayerPlugin.95.cs
+        // EtgMultiplayerPlugin.EnemyTransmogrify.cs
         private int toadieSceptersApplied;
         private int toadieSceptersClipMissing;
         private int toadieSceptersDetached;
         private int toadieSceptersStale;
 
-        // EtgMultiplayerPlugin.117.cs
+        // EtgMultiplayerPlugin.FuselierTraps.cs
         private Dictionary<int, FuselierTrapBinding> fuselierTrapBindings = new Dictionary<int, FuselierTrapBinding>();
         private static FuselierTrapCapture fuselierTrapCapture;
         private int fuselierTrapClientFloor;
@@ -303,7 +303,7 @@ namespace EtgMultiplayer
         private bool fuselierTrapRoomKnown;
         private uint fuselierTrapSequence;
 
-        // EtgMultiplayerPlugin.131.cs
+        // EtgMultiplayerPlugin.GuideEndingAndGullIntro.cs
         private Dictionary<int, byte> bossIntroPhaseSeen = new Dictionary<int, byte>();
         private int guideClientDogSkips;
         private int guideClientLocalDogs;
@@ -320,31 +320,31 @@ namespace EtgMultiplayer
         private Dictionary<int, GullIntroVoice> gullIntroVoices = new Dictionary<int, GullIntroVoice>();
         private int gullIntroVoicesCreated;
 
-        // EtgMultiplayerPlugin.166.cs
+        // EtgMultiplayerPlugin.SleepingObjects.Doors.cs
         private HashSet<uint> appliedBossFlagProgress = new HashSet<uint>();
         private Dictionary<int, RatTrapdoorBinding> ratTrapdoors = new Dictionary<int, RatTrapdoorBinding>();
 
-        // EtgMultiplayerPlugin.182.cs
+        // EtgMultiplayerPlugin.MeduziAnimation.cs
         private List<int> meduziAnimationExpired = new List<int>();
         private HashSet<int> meduziAnimationLogs = new HashSet<int>();
         private Dictionary<int, uint> meduziAnimationSequences = new Dictionary<int, uint>();
         private Dictionary<int, uint> meduziCommandSequences = new Dictionary<int, uint>();
         private Dictionary<int, MeduziUnityPoseState> meduziUnityPoses = new Dictionary<int, MeduziUnityPoseState>();
 
-        // EtgMultiplayerPlugin.206.cs
+        // EtgMultiplayerPlugin.SessionAndEnemyTick.cs
         private List<int> scratchBossDeathIds = new List<int>();
 
-        // EtgMultiplayerPlugin.245.cs
+        // EtgMultiplayerPlugin.PastScene.Hooks.cs
         private float bossMusicNextSendAt;
         private bool bossMusicPlaying;
         private int bossMusicStops;
         private string bossMusicTrack;
         private bool bossMusicVictoryEnding;
 
-        // EtgMultiplayerPlugin.284.cs
+        // EtgMultiplayerPlugin.ProjectileReflection.TransportAndPools.cs
         private HashSet<int> meduziBankCaptureLogs = new HashSet<int>();
 
-        // EtgMultiplayerPlugin.290.cs
+        // EtgMultiplayerPlugin.RatBossRooms.cs
         private MetalGearRatRoomController hostMechRoomController;
         private ResourcefulRatController hostRatControllerCache;
         private ResourcefulRatBossRoomController hostRatRoomController;
@@ -361,37 +361,37 @@ namespace EtgMultiplayer
         private bool ratMazeNativeWarped;
         private RoomHandler ratMazeTerminalRoom;
 
-        // EtgMultiplayerPlugin.291.cs
+        // EtgMultiplayerPlugin.RatMaze.cs
         private Dictionary<int, RatMazeInput> ratMazeInputs = new Dictionary<int, RatMazeInput>();
         private float ratMazeInputTimer;
         private float ratMazePublishTimer;
         private Dictionary<JournalEntry, FloorDescriptor> ratNoteContexts = new Dictionary<JournalEntry, FloorDescriptor>();
         private ResourcefulRatMinesHiddenTrapdoor ratTrapdoorBlank;
 
-        // EtgMultiplayerPlugin.292.cs
+        // EtgMultiplayerPlugin.RatTrapdoorAndRecoveryInit.cs
         private Dictionary<int, RatTrapdoorMirror> ratTrapdoorMirrors = new Dictionary<int, RatTrapdoorMirror>();
         private RatTrapdoorMessage ratTrapdoorReplay;
 
-        // EtgMultiplayerPlugin.319.cs
+        // EtgMultiplayerPlugin.Shrine.Uses.cs
         private bool beholsterVisualsDirty;
 
-        // EtgMultiplayerPlugin.320.cs
+        // EtgMultiplayerPlugin.Shrine.Replays.cs
         private Dictionary<BeholsterShrineController, byte> beholsterCompletionMasks = new Dictionary<BeholsterShrineController, byte>();
         private float beholsterRecipeSendAt;
 
-        // EtgMultiplayerPlugin.334.cs
+        // EtgMultiplayerPlugin.TeleporterAndObstacleGhosts.cs
         private int convictEndingCompleted;
 
-        // EtgMultiplayerPlugin.365.cs
+        // EtgMultiplayerPlugin.Routines.EscapeAndDeathShows.cs
         private int mechDeathShows;
         private int ratBurrowShows;
 
-        // EtgMultiplayerPlugin.366.cs
+        // EtgMultiplayerPlugin.Routines.ChestAndConvict.cs
         private int convictDeathShows;
         private int convictEndingRefusals;
         private int convictReplayCompletions;
 
-        // EtgMultiplayerPlugin.368.cs
+        // EtgMultiplayerPlugin.Routines.GuideAndGunon.cs
         private int guideDeathShows;
         private int guideReplayCompletions;
 

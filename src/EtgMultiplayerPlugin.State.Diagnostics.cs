@@ -11,7 +11,7 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.5.cs
+        // EtgMultiplayerPlugin.AdrenalineAndAllocHooks.cs
         private bool allocCameraHooked;
         private int allocFrames;
         private int allocGcCount;
@@ -59,7 +59,7 @@ namespace EtgMultiplayer
         private static double hookProjectileCalls;
         private static long hookProjectileSum;
 
-        // EtgMultiplayerPlugin.6.cs
+        // EtgMultiplayerPlugin.AllocRecorderProbes.cs
         private int allocAnimCalls;
         private long allocAnimTicks;
         private int allocBaseSpriteCalls;
@@ -110,16 +110,16 @@ namespace EtgMultiplayer
         private float allocTBeforeRender;
         private float allocTCanvasTail;
 
-        // EtgMultiplayerPlugin.47.cs
+        // EtgMultiplayerPlugin.Combat.EnemyHits.cs
         private int statsInheritanceBlocked;
         private int statsRetainedRecords;
         private bool statsRetiredDirty;
         private List<PlayerRunStats> statsRetiredScratch = new List<PlayerRunStats>();
 
-        // EtgMultiplayerPlugin.117.cs
+        // EtgMultiplayerPlugin.FuselierTraps.cs
         private int hookCount;
 
-        // EtgMultiplayerPlugin.189.cs
+        // EtgMultiplayerPlugin.MetersAndAllocTimers.cs
         private int allocCameraFrameId;
         private List<CameraTiming> allocCameras = new List<CameraTiming>();
         private int allocCameraSummaryFrameId;
@@ -132,7 +132,7 @@ namespace EtgMultiplayer
         private bool allocMethodTimersInstalled;
         private static Dictionary<MethodBase, int> allocTimedIndex;
 
-        // EtgMultiplayerPlugin.203.cs
+        // EtgMultiplayerPlugin.UpdateLoopAndFileLog.cs
         private bool? debugModeOverride;
         private StreamWriter fileLog;
         private bool fileLogDirty;
@@ -142,10 +142,10 @@ namespace EtgMultiplayer
         private string readyFilePath;
         private int requestedListenPort;
 
-        // EtgMultiplayerPlugin.204.cs
+        // EtgMultiplayerPlugin.EnemyDeathAndFloorHooks.cs
         private bool eraseHookLogged;
 
-        // EtgMultiplayerPlugin.216.cs
+        // EtgMultiplayerPlugin.DiagnosticsAndShutdown.cs
         private uint statsApplyLast;
         private int statsApplyStale;
         private int statsChangedRecordsLast;
@@ -153,7 +153,7 @@ namespace EtgMultiplayer
         private int statsIdentitiesApplied;
         private int statsRecordsSent;
 
-        // EtgMultiplayerPlugin.275.cs
+        // EtgMultiplayerPlugin.PressureDoorsAndPerfItems.cs
         private int[] frameEventFrames;
         private string[] frameEventTags;
         private long frameEventTotal;
@@ -205,7 +205,7 @@ namespace EtgMultiplayer
         private double perfWindowStart = -1;
         private bool profileFramePending;
 
-        // EtgMultiplayerPlugin.276.cs
+        // EtgMultiplayerPlugin.Perf.Profiling.cs
         private float frameSeriesLastDump;
         private long[] perfAppliedDelayHistogram = new long[96];
         private double perfAppliedMaxMs;
@@ -249,13 +249,13 @@ namespace EtgMultiplayer
         private double profileRealFrameMs;
         private double profileWindowStart = -1;
 
-        // EtgMultiplayerPlugin.277.cs
+        // EtgMultiplayerPlugin.ProfileReportAndProjectilePool.cs
         private const int MAX_COMBAT_GHOSTS = 5;
 
-        // EtgMultiplayerPlugin.308.cs
+        // EtgMultiplayerPlugin.Settlement.Receive.cs
         private uint closingStatsRevision;
 
-        // EtgMultiplayerPlugin.325.cs
+        // EtgMultiplayerPlugin.SpiceAndPlayerStats.cs
         private bool hasStatsSnapshot;
         private int nextStatsSendEquipment;
         private int statsAccepted;
@@ -294,7 +294,7 @@ namespace EtgMultiplayer
         private float statsSnapshotTimer;
         private float[][] statsSnapshotValues = new float[0][];
 
-        // EtgMultiplayerPlugin.334.cs
+        // EtgMultiplayerPlugin.TeleporterAndObstacleGhosts.cs
         private long worldTickDetailLines;
         private System.Text.StringBuilder worldTickLine = new System.Text.StringBuilder();
     }

@@ -10,7 +10,7 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.2.cs
+        // EtgMultiplayerPlugin.ActiveItemUse.cs
         private List<Vector2> corpseBlastDirections = new List<Vector2>();
         private List<byte> corpseBlastFlags = new List<byte>();
         private int corpseBlastFxSent;
@@ -22,16 +22,16 @@ namespace EtgMultiplayer
         private int corpseBlastSynergyShields;
         private int corpseBlastSynergyUnattributed;
 
-        // EtgMultiplayerPlugin.3.cs
+        // EtgMultiplayerPlugin.ActiveItemProfiles.cs
         private int corpseBlastFxInvalid;
         private int corpseBlastFxPlayed;
         private int corpseBlastSynergyBulletsPresented;
         private int corpseBlastSynergyShieldsPresented;
 
-        // EtgMultiplayerPlugin.31.cs
+        // EtgMultiplayerPlugin.BossLightAndMusic.cs
         private Dictionary<ushort, EnemyVfxDyingBody> enemyVfxDying = new Dictionary<ushort, EnemyVfxDyingBody>();
 
-        // EtgMultiplayerPlugin.34.cs
+        // EtgMultiplayerPlugin.BulletKingToadies.cs
         private Dictionary<int, BulletKingNativeShow> bulletKingNativeShows = new Dictionary<int, BulletKingNativeShow>();
         private int bulletKingShowErrors;
         private int bulletKingShowResults;
@@ -39,13 +39,13 @@ namespace EtgMultiplayer
         private FieldInfo[] cacheCensusFields;
         private FieldInfo[] cacheCensusInstanceFields;
 
-        // EtgMultiplayerPlugin.47.cs
+        // EtgMultiplayerPlugin.Combat.EnemyHits.cs
         private int enemyHitsApplied;
 
-        // EtgMultiplayerPlugin.67.cs
+        // EtgMultiplayerPlugin.EnemyDeath.Visuals.cs
         private List<GameObject> corpseObjects = new List<GameObject>();
 
-        // EtgMultiplayerPlugin.82.cs
+        // EtgMultiplayerPlugin.EnemyChildAnimation.cs
         private int childAnimationAnimatorEnabled;
         private int childAnimationApplied;
         private int childAnimationClipResolved;
@@ -74,7 +74,7 @@ namespace EtgMultiplayer
         private List<long> enemyChildAnimationScratchKeys = new List<long>();
         private Dictionary<int, ChildAnimationView> enemyChildAnimationViews = new Dictionary<int, ChildAnimationView>();
 
-        // EtgMultiplayerPlugin.84.cs
+        // EtgMultiplayerPlugin.EnemyChildAnimator.Client.cs
         private int childPoseMissing;
         private int enemyChildApplied;
         private int enemyChildApplyErrors;
@@ -100,7 +100,7 @@ namespace EtgMultiplayer
         private float enemyChildSummaryAt;
         private int enemyChildUnknownClip;
 
-        // EtgMultiplayerPlugin.85.cs
+        // EtgMultiplayerPlugin.EnemyChildPose.cs
         private int childAnimatorEnabled;
         private int childClipResolved;
         private int childClipUnresolved;
@@ -119,7 +119,7 @@ namespace EtgMultiplayer
         private List<int> enemyChildPoseScratchIds = new List<int>();
         private List<long> enemyChildPoseScratchKeys = new List<long>();
 
-        // EtgMultiplayerPlugin.87.cs
+        // EtgMultiplayerPlugin.EnemyForm.cs
         private int enemyFormApplied;
         private List<EnemyFormWire.Record> enemyFormBatch = new List<EnemyFormWire.Record>();
         private Dictionary<int, Material> enemyFormDisplacerOutlineMaterials = new Dictionary<int, Material>();
@@ -136,7 +136,7 @@ namespace EtgMultiplayer
         private int enemyFormTraceLines;
         private int enemyFormUnknown;
 
-        // EtgMultiplayerPlugin.88.cs
+        // EtgMultiplayerPlugin.EnemyHealth.cs
         private int enemyFormClientLogFrame;
         private int enemyFormLoggedApplied;
         private int enemyFormLoggedRecv;
@@ -168,7 +168,7 @@ namespace EtgMultiplayer
         private int enemyHealthSpawnRecords;
         private float enemyHealthTimer;
 
-        // EtgMultiplayerPlugin.89.cs
+        // EtgMultiplayerPlugin.EnemyKillAndLaser.cs
         private List<PeerHandle> departedEnemyKillRecipients = new List<PeerHandle>();
         private int enemyHealthApplied;
         private HashSet<int> enemyHealthLoggedOnce = new HashSet<int>();
@@ -188,7 +188,7 @@ namespace EtgMultiplayer
         private Dictionary<int, EnemyLaserView> enemyLaserViews = new Dictionary<int, EnemyLaserView>();
         private List<uint> finishedEnemyKillProgress = new List<uint>();
 
-        // EtgMultiplayerPlugin.90.cs
+        // EtgMultiplayerPlugin.EnemyReplicaLifecycle.cs
         private const string AdvancedDragunResourcePrefix = "advanced-dragun";
         private List<AIActor> enemyLaserCandidateExpired = new List<AIActor>();
         private float enemyLaserDiagAt;
@@ -198,7 +198,7 @@ namespace EtgMultiplayer
         private const string OrbitalItemResourcePrefix = "orbital-item:";
         private const string StatueResourcePrefix = "statue:";
 
-        // EtgMultiplayerPlugin.91.cs
+        // EtgMultiplayerPlugin.EnemyShardBurst.cs
         private static FieldInfo enemyScriptAudioActorField;
         private long enemyScriptAudioCaptured;
         private Dictionary<int, int> enemyScriptAudioPerId = new Dictionary<int, int>();
@@ -216,7 +216,7 @@ namespace EtgMultiplayer
         private int shardReplayFrameMax;
         private int shardTraceLines;
 
-        // EtgMultiplayerPlugin.92.cs
+        // EtgMultiplayerPlugin.EnemyStatusAndFlash.cs
         private Dictionary<int, EnemyFlashState> enemyFlashByEntity = new Dictionary<int, EnemyFlashState>();
         private Dictionary<int, byte> enemyFlashSeqSeen = new Dictionary<int, byte>();
         private bool enemyStatusActive;
@@ -233,7 +233,7 @@ namespace EtgMultiplayer
         private Dictionary<int, EnemyStatusVfx> enemyStatusVfxByEntity = new Dictionary<int, EnemyStatusVfx>();
         private long shardBurstLogLines;
 
-        // EtgMultiplayerPlugin.93.cs
+        // EtgMultiplayerPlugin.EnemyStatusVfx.cs
         private int enemyStatusBurningBursts;
         private int enemyStatusDeferLogged;
         private Dictionary<string, GameActorEffect> enemyStatusEffectCache = new Dictionary<string, GameActorEffect>();
@@ -245,7 +245,7 @@ namespace EtgMultiplayer
         private int enemyStatusVfxSpawned;
         private static AIActorDebuffEffect wolfDebuffVisualEffect;
 
-        // EtgMultiplayerPlugin.95.cs
+        // EtgMultiplayerPlugin.EnemyTransmogrify.cs
         private EnemyTransmogrifyTracker enemyTransmogrifyTracker = new EnemyTransmogrifyTracker();
         private static int enemyVfxCallDepth;
         private static int enemyVfxFrameEventDepth;
@@ -255,7 +255,7 @@ namespace EtgMultiplayer
         private static string transmogrifySpawnedGuid;
         private static int transmogrifySpawnedWireId;
 
-        // EtgMultiplayerPlugin.96.cs
+        // EtgMultiplayerPlugin.EnemyVfx.cs
         private int enemyVfxBatches;
         private long enemyVfxCaptured;
         private int enemyVfxCapturedDying;
@@ -291,22 +291,22 @@ namespace EtgMultiplayer
         private int enemyVfxUnresolved;
         private HashSet<ushort> enemyVfxWaitingIds = new HashSet<ushort>();
 
-        // EtgMultiplayerPlugin.111.cs
+        // EtgMultiplayerPlugin.FloorReadyAndTrace.cs
         private bool corpseShadersPrewarmed;
 
-        // EtgMultiplayerPlugin.115.cs
+        // EtgMultiplayerPlugin.FoyerLobby.Ui.cs
         private Dictionary<RuntimeGameActorEffectData, FreezeHitOwner> freezeHitOwners = new Dictionary<RuntimeGameActorEffectData, FreezeHitOwner>();
 
-        // EtgMultiplayerPlugin.145.cs
+        // EtgMultiplayerPlugin.TeamVitalsHud.cs
         private HashSet<uint> appliedHuntProgress = new HashSet<uint>();
         private uint huntProgressEvent;
         private WireSessionKey huntProgressRun;
 
-        // EtgMultiplayerPlugin.146.cs
+        // EtgMultiplayerPlugin.ParticipantIdentity.cs
         private List<PeerHandle> departedHuntRecipients = new List<PeerHandle>();
         private List<uint> finishedHuntProgress = new List<uint>();
 
-        // EtgMultiplayerPlugin.149.cs
+        // EtgMultiplayerPlugin.Jammed.Decisions.cs
         private int jammedAdoptedEpoch;
         private int jammedAssignReceived;
         private int jammedAssignResends;
@@ -354,7 +354,7 @@ namespace EtgMultiplayer
         private int jammedTwinPairedRolls;
         private int jammedUnregistered;
 
-        // EtgMultiplayerPlugin.150.cs
+        // EtgMultiplayerPlugin.Jammed.Mirror.cs
         private float jammedBroadcastTimer;
         private int jammedMirrorFloor;
         private int jammedProbeLogs;
@@ -367,7 +367,7 @@ namespace EtgMultiplayer
         private int jammedRunsReset;
         private uint jammedSeenSessionEpoch;
 
-        // EtgMultiplayerPlugin.160.cs
+        // EtgMultiplayerPlugin.LordOfTheJammed.cs
         private int lotjActorHookSeen;
         private byte lotjAdoptedEpoch;
         private float lotjBroadcastTimer;
@@ -427,17 +427,17 @@ namespace EtgMultiplayer
         private int lotjStatesReceived;
         private int lotjVanillaTriggers;
 
-        // EtgMultiplayerPlugin.176.cs
+        // EtgMultiplayerPlugin.ItemTraps.SackKnightAndHammer.cs
         private static GoopDefinition cachedHammerFireGoop;
 
-        // EtgMultiplayerPlugin.189.cs
+        // EtgMultiplayerPlugin.MetersAndAllocTimers.cs
         private static FieldInfo rageFlagField;
 
-        // EtgMultiplayerPlugin.204.cs
+        // EtgMultiplayerPlugin.EnemyDeathAndFloorHooks.cs
         private int enemyIdSpaceExhausted;
         private int nextEnemyId;
 
-        // EtgMultiplayerPlugin.206.cs
+        // EtgMultiplayerPlugin.SessionAndEnemyTick.cs
         private bool canCreateEnemyDummiesThisFrame;
         private float enemyChildPoseTimer;
         private int enemyDummiesFrame;
@@ -456,7 +456,7 @@ namespace EtgMultiplayer
         private List<int> scratchRemoveIds = new List<int>();
         private int turboForceApplied;
 
-        // EtgMultiplayerPlugin.208.cs
+        // EtgMultiplayerPlugin.EnemyRemovalAndBodyFrames.cs
         private float enemyBodyDiagAt;
         private HashSet<int> enemyBodyDiagReported = new HashSet<int>();
         private int enemyBodyFrameInvalid;
@@ -480,7 +480,7 @@ namespace EtgMultiplayer
         private int replicaVisOn;
         private List<int> scratchGoneIds = new List<int>();
 
-        // EtgMultiplayerPlugin.209.cs
+        // EtgMultiplayerPlugin.EnemyChildAnimAndGhostTick.cs
         private int enemyChildAnimApplied;
         private int enemyChildAnimIndexMismatch;
         private Dictionary<int, float> enemyChildAnimLogAt = new Dictionary<int, float>();
@@ -500,13 +500,13 @@ namespace EtgMultiplayer
         private List<int> scratchDeadIds = new List<int>();
         private List<int> scratchOrphanGhostIds = new List<int>();
 
-        // EtgMultiplayerPlugin.216.cs
+        // EtgMultiplayerPlugin.DiagnosticsAndShutdown.cs
         private int corpseGraceOpened;
         private int corpseGraceResolved;
         private int shardBurstsCaptured;
         private int staleReplicaRequests;
 
-        // EtgMultiplayerPlugin.269.cs
+        // EtgMultiplayerPlugin.RageFaceAndShotOwners.cs
         private Vector2[] lastCasingPosition = new Vector2[4];
         private float[] lastCasingTime = new float[4];
         private HashSet<PeerHandle> rageFaceBlockedPeers = new HashSet<PeerHandle>();
@@ -527,17 +527,17 @@ namespace EtgMultiplayer
         private int sourceClockTraceHead;
         private SourceClockTraceRow[] sourceClockTraceRows = new SourceClockTraceRow[512];
 
-        // EtgMultiplayerPlugin.274.cs
+        // EtgMultiplayerPlugin.ShotModelAndPressureOrigin.cs
         private long predatorLockOnFailures;
         private long predatorLockOnFrames;
         private float predatorLockOnLastFailureLog;
         private long predatorLockOnTargets;
         private static MethodInfo predatorProcessNearestEnemy;
 
-        // EtgMultiplayerPlugin.284.cs
+        // EtgMultiplayerPlugin.ProjectileReflection.TransportAndPools.cs
         private Dictionary<AIBulletBank, int> enemyScriptOwners = new Dictionary<AIBulletBank, int>();
 
-        // EtgMultiplayerPlugin.289.cs
+        // EtgMultiplayerPlugin.ProjectileBirthGroups.cs
         private List<BirthBatchMember> birthBatchMembers = new List<BirthBatchMember>();
         private BirthBatchPlan birthBatchPlan = new BirthBatchPlan();
         private int birthGroupBatchesSent;
@@ -578,33 +578,33 @@ namespace EtgMultiplayer
         private List<uint> scratchEvictedPreparedIds = new List<uint>();
         private List<uint> scratchEvictedRemainingIds = new List<uint>();
 
-        // EtgMultiplayerPlugin.301.cs
+        // EtgMultiplayerPlugin.RocketsAndRollDamage.cs
         private bool replicaRollCollisionActive;
 
-        // EtgMultiplayerPlugin.305.cs
+        // EtgMultiplayerPlugin.NetworkRooms.State.cs
         private bool enemyScopeRosterObserved;
 
-        // EtgMultiplayerPlugin.324.cs
+        // EtgMultiplayerPlugin.BossArenaAndSpectre.cs
         private Dictionary<int, SpectreTeleportBehavior> spectreBehaviors = new Dictionary<int, SpectreTeleportBehavior>();
         private int spectreHauntPhasesReceived;
         private Dictionary<int, SpectrePhaseBroadcast> spectrePhaseLedger = new Dictionary<int, SpectrePhaseBroadcast>();
         private int spectrePhasesReceived;
         private float spectrePollTimer;
 
-        // EtgMultiplayerPlugin.345.cs
+        // EtgMultiplayerPlugin.ClientWorldPacketsAndCatalog.cs
         private List<int> enemyRecoveryIds = new List<int>();
         private int enemyRecoveryIdsSent;
         private int enemyRecoveryRequestsSent;
         private int staleReplicaLogs;
 
-        // EtgMultiplayerPlugin.348.cs
+        // EtgMultiplayerPlugin.WorldLoot.SecretRooms.cs
         private HashSet<RoomHandler> adoptedSecretRooms = new HashSet<RoomHandler>();
         private static int mimicDecisionsChest;
         private static int mimicDecisionsPedestal;
         private static int mimicRolls;
         private static int mimicRollsAveraged;
 
-        // EtgMultiplayerPlugin.3.2.cs
+        // EtgMultiplayerPlugin.ActiveItemProfiles.cs
         private Dictionary<int, GameObject> corpseBoundObjects = new Dictionary<int, GameObject>();
         private List<CorpseClaim> corpseClaims = new List<CorpseClaim>();
         private Dictionary<int, ushort> corpseEntityByInstance = new Dictionary<int, ushort>();

@@ -7,7 +7,7 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.124.cs
+        // EtgMultiplayerPlugin.Goop.Ops.cs
         private HashSet<ulong> appliedGoopOpIds = new HashSet<ulong>();
         private Queue<ulong> appliedGoopOpOrder = new Queue<ulong>();
         private ulong appliedGoopOpPrefix;
@@ -101,7 +101,7 @@ namespace EtgMultiplayer
         private bool hasAppliedGoopSequence;
         private List<GoopOpWire> receivedGoopOps = new List<GoopOpWire>();
 
-        // EtgMultiplayerPlugin.125.cs
+        // EtgMultiplayerPlugin.Goop.RepairAndCuts.cs
         private const int GoopBaselineChunkKeyMask = 0x1FFFFF;
         private List<KeyValuePair<IntVector2, GoopNativeCell>> goopBaselineInstall = new List<KeyValuePair<IntVector2, GoopNativeCell>>();
         private int goopBaselineInstallHead;
@@ -194,7 +194,7 @@ namespace EtgMultiplayer
         private int goopRequestedFloor;
         private int goopUnresolvedDropped;
 
-        // EtgMultiplayerPlugin.126.cs
+        // EtgMultiplayerPlugin.Goop.BaselineCut.cs
         private int goopBaselineCellsSent;
         private int goopBaselineChunksSent;
         private int goopBaselineCutFresh;
@@ -260,7 +260,7 @@ namespace EtgMultiplayer
         private float goopProactiveCutAt;
         private int goopProactiveCutFloor;
 
-        // EtgMultiplayerPlugin.127.cs
+        // EtgMultiplayerPlugin.Goop.BaselineTransfer.cs
         private BaselineTransferTracker baselineTransfers;
         private int goopBaselineAggregateRejects;
         private int goopBaselineAssemblyTimeouts;
@@ -286,7 +286,7 @@ namespace EtgMultiplayer
         private int goopChunkPartCountMismatch;
         private int goopChunkPartIndexReject;
 
-        // EtgMultiplayerPlugin.128.cs
+        // EtgMultiplayerPlugin.Goop.BaselineInstall.cs
         private int goopBaselineChunksReceived;
         private Dictionary<DeadlyDeadlyGoopManager, Dictionary<IntVector2, float>> goopBaselineClaim;
         private int goopBaselineClaimAcceptedExpired;

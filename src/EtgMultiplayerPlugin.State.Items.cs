@@ -9,7 +9,7 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.10.cs
+        // EtgMultiplayerPlugin.PlayerImpactAudio.Playback.cs
         private object authoredAudioDeliveryCaptureLease;
         private bool authoredAudioDeliveryClient;
         private uint authoredAudioDeliveryEpoch;
@@ -22,7 +22,7 @@ namespace EtgMultiplayer
         private List<byte[]> authoredAudioPackets = new List<byte[]>();
         private List<AuthoredAudioPeerDelivery> authoredAudioSendPeers = new List<AuthoredAudioPeerDelivery>();
 
-        // EtgMultiplayerPlugin.42.cs
+        // EtgMultiplayerPlugin.ChestCarry.Announces.cs
         private int chestCarryAcks;
         private int chestCarryAnnounceFailures;
         private int chestCarryAnnounceRetries;
@@ -43,7 +43,7 @@ namespace EtgMultiplayer
         private List<CachedChestData> chestCarryScratch = new List<CachedChestData>();
         private int chestCarrySpawned;
 
-        // EtgMultiplayerPlugin.43.cs
+        // EtgMultiplayerPlugin.ChestCarry.HostResolve.cs
         private int chestCarryDuplicates;
         private int chestCarryFailed;
         private Dictionary<int, TransactionLedger> chestCarryLedgers = new Dictionary<int, TransactionLedger>();
@@ -52,14 +52,14 @@ namespace EtgMultiplayer
         private int chestCarryResolveResent;
         private int chestCarryResolvesSent;
 
-        // EtgMultiplayerPlugin.51.cs
+        // EtgMultiplayerPlugin.Compat.ChestVisuals.cs
         private Action<byte[]> compatAttachedVfxForwardAction;
         private static bool compatAttachedVfxHooksReady;
         private CompatAttachedVfxRelay compatAttachedVfxRelay = new CompatAttachedVfxRelay();
         private Action<CompatAttachedVfxPlaybackRequest> compatAttachedVfxReplayAction;
         private Dictionary<Chest, int> hostChestReconnectIdByInstance = new Dictionary<Chest, int>();
 
-        // EtgMultiplayerPlugin.53.cs
+        // EtgMultiplayerPlugin.Compat.WorldPointVfx.cs
         private CompatProjectileImpactVfxBurstLimiter compatProjectileImpactReceiverLimiter = new CompatProjectileImpactVfxBurstLimiter(6);
         private int compatWorldPointVfxCaptured;
         private bool compatWorldPointVfxDefaultRegistered;
@@ -88,7 +88,7 @@ namespace EtgMultiplayer
         private bool consumablesHudCached;
         private float consumablesHudFoyerSince;
 
-        // EtgMultiplayerPlugin.54.cs
+        // EtgMultiplayerPlugin.ConvictEndingReplay.cs
         private int consumablesHudActedFrames;
         private dfLabel consumablesHudCachedLabel;
         private dfSprite consumablesHudCachedSprite;
@@ -99,7 +99,7 @@ namespace EtgMultiplayer
         private int consumablesHudRestores;
         private int consumablesHudWrites;
 
-        // EtgMultiplayerPlugin.60.cs
+        // EtgMultiplayerPlugin.Coin.WorldClaims.cs
         private int coinClaimGoneRejects;
         private int coinClaimLogBurst;
         private float coinClaimLogNextAt;
@@ -110,7 +110,7 @@ namespace EtgMultiplayer
         private uint nextCoinClaimId;
         private uint nextPersonalCoinSeq;
 
-        // EtgMultiplayerPlugin.61.cs
+        // EtgMultiplayerPlugin.Coin.Grants.cs
         private int coinClaimAcceptCount;
         private float coinClaimAcceptDistanceLast;
         private float coinClaimAcceptDistanceMax;
@@ -138,7 +138,7 @@ namespace EtgMultiplayer
         private int personalCoinsCreditsApplied;
         private int personalCoinsReturned;
 
-        // EtgMultiplayerPlugin.62.cs
+        // EtgMultiplayerPlugin.Coin.IncomeBaseline.cs
         private float coinBaselineRequestAt;
         private string failedIncomeJournalPath;
         private int incomeBaselineInstalls;
@@ -161,7 +161,7 @@ namespace EtgMultiplayer
         private byte[] writingIncomePayload;
         private WalletApplication writingIncomeWallet;
 
-        // EtgMultiplayerPlugin.65.cs
+        // EtgMultiplayerPlugin.Coin.IncomeState.cs
         private int coinClaimRetries;
         private float coinExpiryScanAt;
         private int coinRemoveResendsSent;
@@ -173,7 +173,7 @@ namespace EtgMultiplayer
         private int incomeBaselineCancels;
         private int incomeDeliveriesAbandoned;
 
-        // EtgMultiplayerPlugin.79.cs
+        // EtgMultiplayerPlugin.DropInfo.Rows.cs
         private int dropInfoBuilds;
         private SettlementIcon dropInfoCurrentIcon;
         private tk2dSpriteCollectionData dropInfoIconCollection;
@@ -195,7 +195,7 @@ namespace EtgMultiplayer
         private int dropInfoTextStyleGeneration;
         private GUIStyle dropInfoTitleStyle;
 
-        // EtgMultiplayerPlugin.80.cs
+        // EtgMultiplayerPlugin.DropInfo.Text.cs
         private float dropInfoLogAt;
         private DropInfoTextDocument dropInfoTextActive;
         private static DropInfoTextDocument dropInfoTextBuiltin;
@@ -222,10 +222,10 @@ namespace EtgMultiplayer
         private string dropInfoToggleNoticeText;
         private float dropInfoToggleNoticeUntil;
 
-        // EtgMultiplayerPlugin.111.cs
+        // EtgMultiplayerPlugin.FloorReadyAndTrace.cs
         private int nativeDescriptorLoads;
 
-        // EtgMultiplayerPlugin.139.cs
+        // EtgMultiplayerPlugin.HeartStorage.cs
         private Dictionary<uint, PendingHeartRequest> coldHeartWithdrawals = new Dictionary<uint, PendingHeartRequest>();
         private List<uint> expiredHeartRequests = new List<uint>();
         private Dictionary<RuntimeGameActorEffectData, int> healthEffectOwners = new Dictionary<RuntimeGameActorEffectData, int>();
@@ -257,7 +257,7 @@ namespace EtgMultiplayer
         private int heartWithdrawsSent;
         private bool heartWritingNative;
 
-        // EtgMultiplayerPlugin.146.cs
+        // EtgMultiplayerPlugin.ParticipantIdentity.cs
         private float contentDeferralLogTimer;
         private uint contentFingerprint;
         private string contentFingerprintDetail;
@@ -274,12 +274,12 @@ namespace EtgMultiplayer
         private OriginBindingTable originBindings = new OriginBindingTable();
         private int protocolMismatchRejects;
 
-        // EtgMultiplayerPlugin.150.cs
+        // EtgMultiplayerPlugin.Jammed.Mirror.cs
         private string keyConflictNotice;
         private GUIStyle keyConflictNoticeStyle;
         private float keyConflictNoticeUntil;
 
-        // EtgMultiplayerPlugin.161.cs
+        // EtgMultiplayerPlugin.Magnificence.cs
         private byte[] magnificenceAcceptedLedger = new byte[4];
         private float[] magnificenceAcceptedSum = new float[4];
         private byte magnificenceAdoptedEpoch;
@@ -321,14 +321,14 @@ namespace EtgMultiplayer
         private int magnificenceStateReceives;
         private int magnificenceStateSends;
 
-        // EtgMultiplayerPlugin.209.cs
+        // EtgMultiplayerPlugin.EnemyChildAnimAndGhostTick.cs
         private Dictionary<string, float> chestCarryLogLast = new Dictionary<string, float>();
         private int chestCarryLogSuppressed;
 
-        // EtgMultiplayerPlugin.214.cs
+        // EtgMultiplayerPlugin.SendPathAndPing.cs
         private int untoleratedDropEscalations;
 
-        // EtgMultiplayerPlugin.232.cs
+        // EtgMultiplayerPlugin.Npc.ResponsesAndRewardOrigin.cs
         private List<NpcResponse> npcResponseTickSnapshot = new List<NpcResponse>();
         private int npcRewardOriginLogs;
         private bool npcRewardOriginReady;
@@ -338,7 +338,7 @@ namespace EtgMultiplayer
         private static NpcRewardOrigin npcSpawnPending;
         private bool tickingNpcResponses;
 
-        // EtgMultiplayerPlugin.255.cs
+        // EtgMultiplayerPlugin.PickupHighlightAndDrops.cs
         private Queue<KeyValuePair<int, PickupOutcome>> deferredPickupOutcomes = new Queue<KeyValuePair<int, PickupOutcome>>();
         private int dropGateLogCount;
         private int personalLootBackfilled;
@@ -357,7 +357,7 @@ namespace EtgMultiplayer
         private int pickupOutcomeWaits;
         private int thrownGroundedLogCount;
 
-        // EtgMultiplayerPlugin.257.cs
+        // EtgMultiplayerPlugin.Pickups.SharedOutcomes.cs
         private Dictionary<Guid, DropReceiptWindow> dropReceiptWindows = new Dictionary<Guid, DropReceiptWindow>();
         private HashSet<int> pickupDefinitionsLogged = new HashSet<int>();
         private float pickupDiagAt;
@@ -370,13 +370,13 @@ namespace EtgMultiplayer
         private List<NetPickup> scratchPickupSnapshot = new List<NetPickup>();
         private Dictionary<int, byte[]> sellPickupRemovals = new Dictionary<int, byte[]>();
 
-        // EtgMultiplayerPlugin.258.cs
+        // EtgMultiplayerPlugin.Pickups.StateEncode.cs
         private HashSet<int> pickupHighlightSeenIds = new HashSet<int>();
         private int pickupSpawnCursor;
         private HashSet<int> pickupSpawnFailuresLogged = new HashSet<int>();
         private List<KeyValuePair<int, byte[]>> scratchPickupSpawns = new List<KeyValuePair<int, byte[]>>();
 
-        // EtgMultiplayerPlugin.293.cs
+        // EtgMultiplayerPlugin.Recovery.ClientPersistence.cs
         private Guid failedIncomeJournalBranch;
         private byte[] failedIncomeJournalBytes;
         private float incomePersistAt;
@@ -384,16 +384,16 @@ namespace EtgMultiplayer
         private bool incomePersistPending;
         private RecoveryFileWriter.Write incomeRecoveryWrite;
 
-        // EtgMultiplayerPlugin.310.cs
+        // EtgMultiplayerPlugin.Settlement.DrawAndSellControl.cs
         private Dictionary<int, SellPickupPresentation> sellPickupPresentations = new Dictionary<int, SellPickupPresentation>();
         private Dictionary<int, SellPitDelivery> sellPitDeliveries = new Dictionary<int, SellPitDelivery>();
         private Dictionary<int, SellPitReplay> sellPitReplays = new Dictionary<int, SellPitReplay>();
 
-        // EtgMultiplayerPlugin.311.cs
+        // EtgMultiplayerPlugin.SellPitAndSequentialPast.cs
         private List<int> sellPickupRetired = new List<int>();
         private Dictionary<int, byte> sellPitApplied = new Dictionary<int, byte>();
 
-        // EtgMultiplayerPlugin.339.cs
+        // EtgMultiplayerPlugin.WeaponDescriptors.cs
         private int descriptorAccepted;
         private int descriptorCollectionUnresolved;
         private int descriptorHashMismatch;
@@ -404,11 +404,11 @@ namespace EtgMultiplayer
         private float descriptorResendAt;
         private int descriptorStale;
 
-        // EtgMultiplayerPlugin.340.cs
+        // EtgMultiplayerPlugin.RemoteGun.Visuals.cs
         private int descriptorDrawnFromHash;
         private int descriptorGated;
 
-        // EtgMultiplayerPlugin.345.cs
+        // EtgMultiplayerPlugin.ClientWorldPacketsAndCatalog.cs
         private int catalogBroadcastChunks;
         private int catalogBroadcastCursor;
         private int catalogBroadcastDeferred;
@@ -420,11 +420,11 @@ namespace EtgMultiplayer
         private int terminalDescriptorsReceived;
         private int terminalReserveRefusals;
 
-        // EtgMultiplayerPlugin.348.cs
+        // EtgMultiplayerPlugin.WorldLoot.SecretRooms.cs
         private int personalBossLootCreated;
         private int personalWorldLootCreated;
 
-        // EtgMultiplayerPlugin.372.cs
+        // EtgMultiplayerPlugin.Routines.NpcResumes.cs
         private static FieldInfo chestCarryChestosField;
 
         // Etgm.Mod.cs

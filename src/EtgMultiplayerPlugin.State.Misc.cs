@@ -6,16 +6,16 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.217.cs
+        // EtgMultiplayerPlugin.DisconnectBanner.cs
         private float noticeClickBlockUntil;
 
-        // EtgMultiplayerPlugin.250.cs
+        // EtgMultiplayerPlugin.Pedestal.Placement.cs
         private bool configuringPedestalView;
 
-        // EtgMultiplayerPlugin.5.2.cs
+        // EtgMultiplayerPlugin.AdrenalineAndAllocHooks.cs
         private static int quarantinedPlacements;
 
-        // EtgMultiplayerPlugin.6.2.cs
+        // EtgMultiplayerPlugin.AllocRecorderProbes.cs
         private int explosionChains;
         private int explosionGeneration;
         private int explosionTriggers;

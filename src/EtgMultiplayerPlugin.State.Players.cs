@@ -11,7 +11,7 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.2.cs
+        // EtgMultiplayerPlugin.ActiveItemUse.cs
         private int activeItemAckRejected;
         private int activeItemAnswerAcknowledgements;
         private int activeItemAnswerGeneration;
@@ -36,7 +36,7 @@ namespace EtgMultiplayer
         private int activeItemUseUnprovenReplay;
         private Dictionary<int, uint> activeItemWatermarks = new Dictionary<int, uint>();
 
-        // EtgMultiplayerPlugin.3.cs
+        // EtgMultiplayerPlugin.ActiveItemProfiles.cs
         private int activeItemCorpseBlastAccepted;
         private int activeItemDamageCreditEvents;
         private int activeItemEscapeAccepted;
@@ -75,7 +75,7 @@ namespace EtgMultiplayer
         private int damageCreditLogged;
         private List<SummonedEntity> summonedEntities = new List<SummonedEntity>();
 
-        // EtgMultiplayerPlugin.4.cs
+        // EtgMultiplayerPlugin.ActiveItemLedger.cs
         private int activeItemAnswerReacks;
         private float activeItemDamageCreditAmount;
         private float activeItemDamageCreditAppliedAmount;
@@ -116,7 +116,7 @@ namespace EtgMultiplayer
         private int lifeOrbStateBits;
         private int lifeOrbStored;
 
-        // EtgMultiplayerPlugin.5.cs
+        // EtgMultiplayerPlugin.AdrenalineAndAllocHooks.cs
         private float aaFrameStartRealtime;
         private float aaNextIdleReportAt;
         private float aaReportAt;
@@ -134,7 +134,7 @@ namespace EtgMultiplayer
         private static MethodInfo lifeOrbDealtHandler;
         private static bool lifeOrbDealtHandlerResolved;
 
-        // EtgMultiplayerPlugin.9.cs
+        // EtgMultiplayerPlugin.PlayerImpactAudio.Capture.cs
         private uint playerImpactCaptureEpoch;
         private int playerImpactCaptureFloor;
         private static bool playerImpactCaptureReady;
@@ -151,7 +151,7 @@ namespace EtgMultiplayer
         private int playerImpactSendOriginChange;
         private Dictionary<UnityEngine.Object, PlayerImpactStream> playerImpactStreams = new Dictionary<UnityEngine.Object, PlayerImpactStream>();
 
-        // EtgMultiplayerPlugin.10.cs
+        // EtgMultiplayerPlugin.PlayerImpactAudio.Playback.cs
         private int playerImpactBytes;
         private int playerImpactCaptured;
         private int playerImpactCaptureFailures;
@@ -192,13 +192,13 @@ namespace EtgMultiplayer
         private PlayerImpactReceiveSlot[] playerImpactSlots = new PlayerImpactReceiveSlot[4];
         private int playerImpactStreamEvicted;
 
-        // EtgMultiplayerPlugin.12.cs
+        // EtgMultiplayerPlugin.BabyDragun.cs
         private List<LocalCompanion> companionLocalPool = new List<LocalCompanion>();
 
-        // EtgMultiplayerPlugin.17.cs
+        // EtgMultiplayerPlugin.BigShotgun.cs
         private PlayerShotOwnerLease localPlayerShotOwner;
 
-        // EtgMultiplayerPlugin.19.cs
+        // EtgMultiplayerPlugin.Blank.Reflection.cs
         private static SilencerInstance activeHandleSilenceInstance;
         private uint blackHoleInstance;
         private List<BlackHoleDoer> blackHoleRetiredSources = new List<BlackHoleDoer>();
@@ -207,7 +207,7 @@ namespace EtgMultiplayer
         private ulong blankRelayGapSeq;
         private static FieldInfo handleSilenceThisField;
 
-        // EtgMultiplayerPlugin.20.cs
+        // EtgMultiplayerPlugin.Blank.Requests.cs
         private int blankAckReserveRefusals;
         private int blankAcksReceived;
         private int blankCapabilityAccepted;
@@ -233,10 +233,10 @@ namespace EtgMultiplayer
         private int blankStaleRelays;
         private byte[] lastBlankRequestPacket;
 
-        // EtgMultiplayerPlugin.32.cs
+        // EtgMultiplayerPlugin.BossRevivalAndRewards.cs
         private PersonalLootTemplate activeBossPedestalRollTemplate;
 
-        // EtgMultiplayerPlugin.49.cs
+        // EtgMultiplayerPlugin.Companions.Local.cs
         private int companionEntryOverflow;
         private int companionFloor;
         private int companionHoverFallbackRegistered;
@@ -258,7 +258,7 @@ namespace EtgMultiplayer
         private long companionVariantUnpublishable;
         private uint nextCompanionKey;
 
-        // EtgMultiplayerPlugin.50.cs
+        // EtgMultiplayerPlugin.Companions.Wire.cs
         private int companionDefinitionPending;
         private int companionEndsReceived;
         private int companionEndsSent;
@@ -276,19 +276,19 @@ namespace EtgMultiplayer
         private HashSet<string> companionVariantLogged = new HashSet<string>();
         private long companionVariantRejected;
 
-        // EtgMultiplayerPlugin.51.cs
+        // EtgMultiplayerPlugin.Compat.ChestVisuals.cs
         private float companionDiagnosticTimer;
 
-        // EtgMultiplayerPlugin.60.cs
+        // EtgMultiplayerPlugin.Coin.WorldClaims.cs
         private uint localCoinSourceEventId;
 
-        // EtgMultiplayerPlugin.92.cs
+        // EtgMultiplayerPlugin.EnemyStatusAndFlash.cs
         private Dictionary<int, float> localPredictedFlashAt = new Dictionary<int, float>();
 
-        // EtgMultiplayerPlugin.114.cs
+        // EtgMultiplayerPlugin.FoyerLobby.State.cs
         private string localPlayerName;
 
-        // EtgMultiplayerPlugin.119.cs
+        // EtgMultiplayerPlugin.Ghost.Rooms.cs
         private const string GhostCorpseMarkerPrefix = "etgm-ghost-corpse-marker-";
         private Dictionary<int, GhostCorpseView> ghostCorpseViews = new Dictionary<int, GhostCorpseView>();
         private HealthHaver ghostDamageTarget;
@@ -305,7 +305,7 @@ namespace EtgMultiplayer
         private HashSet<int> scratchGhostCorpseLive = new HashSet<int>();
         private List<int> scratchGhostCorpseStale = new List<int>();
 
-        // EtgMultiplayerPlugin.120.cs
+        // EtgMultiplayerPlugin.Ghost.Shots.cs
         private int ghostBlankUseBlocked;
         private int ghostItemInputBlocked;
         private int ghostItemUseBlocked;
@@ -318,7 +318,7 @@ namespace EtgMultiplayer
         private List<GhostShotFrame> scratchGhostShotFrames = new List<GhostShotFrame>();
         private List<GhostShot> scratchGhostShots = new List<GhostShot>();
 
-        // EtgMultiplayerPlugin.133.cs
+        // EtgMultiplayerPlugin.RemoteGunChildren.cs
         private uint gunLightSequence;
         private ushort localEquipmentRevision;
         private int remoteGunChildEmits;
@@ -327,7 +327,7 @@ namespace EtgMultiplayer
         private int remoteGunChildRetired;
         private List<int> scratchGunChildSlots = new List<int>();
 
-        // EtgMultiplayerPlugin.137.cs
+        // EtgMultiplayerPlugin.GunSoul.RoomReset.cs
         private Dictionary<int, uint> gunSoulBonfireReceipts = new Dictionary<int, uint>();
         private uint gunSoulPersonalSequence;
         private HashSet<RoomHandler> gunSoulVisitedRooms = new HashSet<RoomHandler>();
@@ -335,7 +335,7 @@ namespace EtgMultiplayer
         private bool gunSoulWorldOnlineResultApplied;
         private GunSoulWorldTransfer gunSoulWorldPendingLive;
 
-        // EtgMultiplayerPlugin.138.cs
+        // EtgMultiplayerPlugin.GunSoul.WorldRecovery.cs
         private GunSoulRecovery gunSoulOnlineRevival;
         private bool gunSoulOnlineRevivalFailed;
         private List<GunSoulResetWire.Frame> gunSoulRecoveryResults = new List<GunSoulResetWire.Frame>();
@@ -347,47 +347,47 @@ namespace EtgMultiplayer
         private IEnumerator gunSoulWorldRecoveryRoutine;
         private float gunSoulWorldRequestAt;
 
-        // EtgMultiplayerPlugin.145.cs
+        // EtgMultiplayerPlugin.TeamVitalsHud.cs
         private TeamHudRowText[] teamRowText = new TeamHudRowText[4];
 
-        // EtgMultiplayerPlugin.146.cs
+        // EtgMultiplayerPlugin.ParticipantIdentity.cs
         private Dictionary<int, AdrenalineRoomState> adrenalineRooms = new Dictionary<int, AdrenalineRoomState>();
         private Dictionary<int, AdrenalineAttempt> localAdrenalineAttempts = new Dictionary<int, AdrenalineAttempt>();
         private Guid localIncarnationId;
         private PlayerShotProductionTarget[] playerShotAcceptedRecipients = new PlayerShotProductionTarget[3];
         private static Gun[] stockShadowGuns;
 
-        // EtgMultiplayerPlugin.152.cs
+        // EtgMultiplayerPlugin.Kickables.cs
         private uint localLayoutEpoch;
 
-        // EtgMultiplayerPlugin.155.cs
+        // EtgMultiplayerPlugin.CoopLifecycle.Downing.cs
         private PlayerController ghostFormPlayer;
         private Color ghostSavedChargedColor;
         private Color ghostSavedFlatColor;
         private float ghostSavedShaderFlag;
         private Color ghostSavedUnchargedColor;
 
-        // EtgMultiplayerPlugin.166.cs
+        // EtgMultiplayerPlugin.SleepingObjects.Doors.cs
         private HashSet<int> localForgeClearCreditedFloors = new HashSet<int>();
         private int remoteMimicPassiveTrackedFloor;
         private bool remoteMimicRingHeldOnFloor;
         private bool remoteMimicToothHeldOnFloor;
 
-        // EtgMultiplayerPlugin.206.cs
+        // EtgMultiplayerPlugin.SessionAndEnemyTick.cs
         private int lastActiveEnemySnapCount;
         private bool? lastLocalFlip;
 
-        // EtgMultiplayerPlugin.208.cs
+        // EtgMultiplayerPlugin.EnemyRemovalAndBodyFrames.cs
         private int companionReplicaRetiredClient;
 
-        // EtgMultiplayerPlugin.209.cs
+        // EtgMultiplayerPlugin.EnemyChildAnimAndGhostTick.cs
         private List<AIActor> companionTargets = new List<AIActor>();
         private List<AIActor> playerMeleeTargets = new List<AIActor>();
         private int playoutExtrapolatedFrames;
         private int playoutInterpolatedFrames;
         private int playoutLegacyFrames;
 
-        // EtgMultiplayerPlugin.216.cs
+        // EtgMultiplayerPlugin.DiagnosticsAndShutdown.cs
         private int barePoseRejects;
         private int duplicatePlayerSamples;
         private int playerShotBeamSkipped;
@@ -418,17 +418,17 @@ namespace EtgMultiplayer
         private int teammateShotsCreated;
         private int teammateShotsEnded;
 
-        // EtgMultiplayerPlugin.245.cs
+        // EtgMultiplayerPlugin.PastScene.Hooks.cs
         private Dictionary<Renderer, bool> localArkSceneRenderers = new Dictionary<Renderer, bool>();
 
-        // EtgMultiplayerPlugin.255.cs
+        // EtgMultiplayerPlugin.PickupHighlightAndDrops.cs
         private int localDropLogCount;
         private int throwGunLogCount;
 
-        // EtgMultiplayerPlugin.257.cs
+        // EtgMultiplayerPlugin.Pickups.SharedOutcomes.cs
         private List<KeyValuePair<int, LocalDrop>> scratchLocalDropSnapshot = new List<KeyValuePair<int, LocalDrop>>();
 
-        // EtgMultiplayerPlugin.262.cs
+        // EtgMultiplayerPlugin.PlayerFx.CigaretteAndCosmic.cs
         private tk2dSpriteAnimator cheeseTemplate;
         private uint cigaretteInstance;
         private float cigaretteNextSample;
@@ -442,7 +442,7 @@ namespace EtgMultiplayer
         private Texture playerCosmicTexture;
         private Dictionary<int, PlayerCosmicView> playerCosmicViews = new Dictionary<int, PlayerCosmicView>();
 
-        // EtgMultiplayerPlugin.265.cs
+        // EtgMultiplayerPlugin.PlayerFx.JetpackAndLifeOrb.cs
         private uint jetpackLastInstance;
         private float jetpackNextSample;
         private bool jetpackSent;
@@ -463,7 +463,7 @@ namespace EtgMultiplayer
         private int playerItemPoofSendFailed;
         private int playerItemPoofSent;
 
-        // EtgMultiplayerPlugin.267.cs
+        // EtgMultiplayerPlugin.PlayerMesh.Apply.cs
         private int meshBudgetDeferrals;
         private SteamSocketSend[] meshChunkSends = new SteamSocketSend[CompatBeamMeshWire.MaxChunks];
         private int meshChunksSent;
@@ -492,7 +492,7 @@ namespace EtgMultiplayer
         private List<KeyValuePair<ulong, PlayerMeshFrame>> scratchSupersededMeshSnapshot = new List<KeyValuePair<ulong, PlayerMeshFrame>>();
         private List<KeyValuePair<ulong, RemotePlayerMesh>> scratchTeammateMeshSnapshot = new List<KeyValuePair<ulong, RemotePlayerMesh>>();
 
-        // EtgMultiplayerPlugin.268.cs
+        // EtgMultiplayerPlugin.RemotePresentationAndTargets.cs
         private Dictionary<int, float> hideSince = new Dictionary<int, float>();
         private float hideSinceAt;
         private int metalSkinApplied;
@@ -511,14 +511,14 @@ namespace EtgMultiplayer
         private int presentationStealthFrames;
         private int presentationTicks;
 
-        // EtgMultiplayerPlugin.269.cs
+        // EtgMultiplayerPlugin.RageFaceAndShotOwners.cs
         private Dictionary<uint, float> pendingPlayerShotEnds = new Dictionary<uint, float>();
         private object playerShotLifetime;
         private uint playerShotSequence;
         private SourceOffsetEstimator[] playerShotSourceOffset = new SourceOffsetEstimator[4];
         private float playerShotTimer;
 
-        // EtgMultiplayerPlugin.270.cs
+        // EtgMultiplayerPlugin.PlayerShot.Production.cs
         private HashSet<string> beginCaptureDiagReasons = new HashSet<string>();
         private bool playerShotCaptureActive;
         private float playerShotCaptureBudgetAt;
@@ -539,7 +539,7 @@ namespace EtgMultiplayer
         private int playerShotRescanCursor;
         private HashSet<Projectile> queuedPlayerShotCaptures = new HashSet<Projectile>();
 
-        // EtgMultiplayerPlugin.271.cs
+        // EtgMultiplayerPlugin.PlayerShot.Batches.cs
         private byte[] playerShotBatchBuffer = new byte[24 + 20 * 52];
         private List<PlayerShotProductionEntry> playerShotBatchScratch = new List<PlayerShotProductionEntry>();
         private List<uint> playerShotEndScratch = new List<uint>();
@@ -570,7 +570,7 @@ namespace EtgMultiplayer
         private int teammateShotPoolHits;
         private int teammateShotPoolMisses;
 
-        // EtgMultiplayerPlugin.272.cs
+        // EtgMultiplayerPlugin.PlayerShot.Capture.cs
         private HashSet<uint> loggedEndedLatchIds = new HashSet<uint>();
         private Dictionary<string, NetworkProjectile> playerShotTemplates = new Dictionary<string, NetworkProjectile>();
         private readonly List<PlayerShotVariantDefinition> playerShotVariants = new List<PlayerShotVariantDefinition>();
@@ -585,7 +585,7 @@ namespace EtgMultiplayer
         private HashSet<string> unknownPlayerShots = new HashSet<string>();
         private HashSet<string> unknownPlayerShotVisuals = new HashSet<string>();
 
-        // EtgMultiplayerPlugin.273.cs
+        // EtgMultiplayerPlugin.PlayerShot.TeammateTick.cs
         private int playerShotModelExtrapFrames;
         private int playerShotModelHoldFrames;
         private float remoteCasingLogAt;
@@ -604,17 +604,17 @@ namespace EtgMultiplayer
         private long teammateTrailZonesSkipped;
         private int teammateTrailZonesSpawned;
 
-        // EtgMultiplayerPlugin.274.cs
+        // EtgMultiplayerPlugin.ShotModelAndPressureOrigin.cs
         private PressureContactScope activePressureContact;
         private int playerShotModelCorrectionsApplied;
         private int playerShotModelDemotionsObserved;
         private float playerShotModelDiagAt;
         private int playerShotModelFramesRendered;
 
-        // EtgMultiplayerPlugin.276.cs
+        // EtgMultiplayerPlugin.Perf.Profiling.cs
         private bool loadingActive;
 
-        // EtgMultiplayerPlugin.280.cs
+        // EtgMultiplayerPlugin.ProjectileReflection.Leases.cs
         private static NativeReflectionInvocation nativeReflectionInvocation;
         private int reflectionLeaseExpired;
         private int reflectionLeaseQueries;
@@ -623,7 +623,7 @@ namespace EtgMultiplayer
         private int reflectionLeaseRejected;
         private int reflectionLeaseReplies;
 
-        // EtgMultiplayerPlugin.283.cs
+        // EtgMultiplayerPlugin.ProjectileReflection.Snapshots.cs
         private int nativeReflectionApplied;
         private int nativeReflectionIndeterminate;
         private int nativeReflectionReentryRejected;
@@ -639,7 +639,7 @@ namespace EtgMultiplayer
         private int reflectionTransportRetired;
         private ReflectionTransportScope reflectionTransportScope;
 
-        // EtgMultiplayerPlugin.284.cs
+        // EtgMultiplayerPlugin.ProjectileReflection.TransportAndPools.cs
         private List<ReflectionTransportTickBudget> reflectionTransportBudgetPool = new List<ReflectionTransportTickBudget>();
         private bool reflectionTransportBusy;
         private bool reflectionTransportGrantDispatch;
@@ -648,15 +648,15 @@ namespace EtgMultiplayer
         private Dictionary<PeerHandle, ReflectionTransportTickBudget> reflectionTransportTickBudgets;
         private Stack<ReflectionTransportTick> reflectionTransportTicks = new Stack<ReflectionTransportTick>();
 
-        // EtgMultiplayerPlugin.301.cs
+        // EtgMultiplayerPlugin.RocketsAndRollDamage.cs
         private Dictionary<int, RoomHandler> activatedPlayerRooms = new Dictionary<int, RoomHandler>();
         private Stack<tk2dSprite> teammateShotVisualPool = new Stack<tk2dSprite>();
 
-        // EtgMultiplayerPlugin.305.cs
+        // EtgMultiplayerPlugin.NetworkRooms.State.cs
         private Dictionary<int, RoomHandler> observedPlayerRooms = new Dictionary<int, RoomHandler>();
         private long remoteRoomEntries;
 
-        // EtgMultiplayerPlugin.306.cs
+        // EtgMultiplayerPlugin.NetworkRooms.TickAndScarf.cs
         private static FieldInfo nativeCurrentlyVisible;
         private int scarfMeshAbsent;
         private int scarfMeshAbsentApplied;
@@ -676,15 +676,15 @@ namespace EtgMultiplayer
         private static int scopeDepth;
         private static int scopeDepthMax;
 
-        // EtgMultiplayerPlugin.308.cs
+        // EtgMultiplayerPlugin.Settlement.Receive.cs
         private Dictionary<string, RoomLedgerEntry> remoteRoomLedger = new Dictionary<string, RoomLedgerEntry>();
         private long remoteRoomLedgerRevision;
         private List<string> remoteRoomOrder = new List<string>();
 
-        // EtgMultiplayerPlugin.324.cs
+        // EtgMultiplayerPlugin.BossArenaAndSpectre.cs
         private byte spiceStage;
 
-        // EtgMultiplayerPlugin.325.cs
+        // EtgMultiplayerPlugin.SpiceAndPlayerStats.cs
         private int playerStatsSnapshotsSent;
         private uint spiceReportSequence;
         private float spiceSendTimer;
@@ -693,7 +693,7 @@ namespace EtgMultiplayer
         private int statueEyeSent;
         private uint statueEyeSequence;
 
-        // EtgMultiplayerPlugin.331.cs
+        // EtgMultiplayerPlugin.StunSuperhotAndTableRage.cs
         private bool superhotApplied;
         private IdleBroadcastCadence superhotBroadcast;
         private float superhotMultiplier;
@@ -703,12 +703,12 @@ namespace EtgMultiplayer
         private float superhotSendTimer;
         private GameObject superhotTimeSource;
 
-        // EtgMultiplayerPlugin.338.cs
+        // EtgMultiplayerPlugin.VersionBadgeAndVitals.cs
         private float vitalsBroadcastTimer;
         private int vitalsReportPage;
         private VitalsEquipmentWire.EncodedText[] vitalsSendEquipment = new VitalsEquipmentWire.EncodedText[4];
 
-        // EtgMultiplayerPlugin.339.cs
+        // EtgMultiplayerPlugin.WeaponDescriptors.cs
         private byte[] lastBuiltWeaponDescriptor;
         private float localSlashLatchUntil;
         private bool localSlashUnobservableLogged;
@@ -728,7 +728,7 @@ namespace EtgMultiplayer
         private Dictionary<int, RemoteWeaponDescriptor> remoteWeaponDescriptorHeads = new Dictionary<int, RemoteWeaponDescriptor>();
         private int secondaryFooterMisses;
 
-        // EtgMultiplayerPlugin.340.cs
+        // EtgMultiplayerPlugin.RemoteGun.Visuals.cs
         private int remoteChargeErrors;
         private byte remoteChargeLastFlags;
         private int remoteChargeLevelChanges;
@@ -749,7 +749,7 @@ namespace EtgMultiplayer
         private int remoteSecondaryVisualsCreated;
         private int remoteSecondaryVisualsDisposed;
 
-        // EtgMultiplayerPlugin.342.cs
+        // EtgMultiplayerPlugin.ReloadScene.Replay.cs
         private int gunVfxCriticalSpawned;
         private int gunVfxEmptySpawned;
         private int gunVfxFinalSpawned;
@@ -764,7 +764,7 @@ namespace EtgMultiplayer
         private int reloadSceneSpawned;
         private Dictionary<int, List<RemoteReloadSceneEntry>> remoteReloadScenes = new Dictionary<int, List<RemoteReloadSceneEntry>>();
 
-        // EtgMultiplayerPlugin.343.cs
+        // EtgMultiplayerPlugin.LifeOrbWolfAndCorpseGrace.cs
         private byte[][] envelopeBorrowBuffers = new byte[StateFrameCoalesceWire.MaxInnerPayload + 1][];
         private int gunVfxLogs;
         private int gunVfxRetired;
@@ -779,12 +779,12 @@ namespace EtgMultiplayer
         private Dictionary<int, RemoteLifeOrbState> remoteLifeOrbStates = new Dictionary<int, RemoteLifeOrbState>();
         private WolfHitScope wolfHitScope;
 
-        // EtgMultiplayerPlugin.365.cs
+        // EtgMultiplayerPlugin.Routines.EscapeAndDeathShows.cs
         private int activeItemEscapeProjectilesCleared;
         private int activeItemEscapeWorldHalves;
         private int activeItemRopeWorldHalves;
 
-        // EtgMultiplayerPlugin.374.cs
+        // EtgMultiplayerPlugin.Routines.ReinforcementAndTelefrag.cs
         private int remoteReloadClips;
         private int remoteReloadShells;
 

@@ -1,4 +1,4 @@
-// State of static handles (mostly reflection lookups) that the static constructor (EtgMultiplayerPlugin.351.cs) assigns.
+// State of static handles (mostly reflection lookups) that the static constructor (EtgMultiplayerPlugin.StaticInit.cs) assigns.
 // Fields of EtgMultiplayerPlugin that the pieces use; each is declared here once.
 using System;
 using System.Collections;
@@ -10,10 +10,10 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.12.cs
+        // EtgMultiplayerPlugin.BabyDragun.cs
         private static FieldInfo babyDragunOrbitalOwnerField;
 
-        // EtgMultiplayerPlugin.16.cs
+        // EtgMultiplayerPlugin.BelloReaction.cs
         private static FieldInfo belloEmptyField;
         private static FieldInfo belloHitCountField;
         private static FieldInfo belloItemsField;
@@ -26,24 +26,24 @@ namespace EtgMultiplayer
         private static FieldInfo belloStateField;
         private static MethodInfo belloStateSetter;
 
-        // EtgMultiplayerPlugin.17.cs
+        // EtgMultiplayerPlugin.BigShotgun.cs
         private static MethodInfo BigShotgunCreateCopy;
         private static MethodInfo BigShotgunSuck;
 
-        // EtgMultiplayerPlugin.19.cs
+        // EtgMultiplayerPlugin.Blank.Reflection.cs
         private static HashSet<Projectile> remoteBlankReflections;
 
-        // EtgMultiplayerPlugin.27.cs
+        // EtgMultiplayerPlugin.BossState.Host.cs
         private static FieldInfo BossIntroPhase;
         private static FieldInfo GullIntroGun;
         private static FieldInfo GullIntroPhase;
         private static FieldInfo GullIntroRunning;
 
-        // EtgMultiplayerPlugin.30.cs
+        // EtgMultiplayerPlugin.BossBarsAndFlags.cs
         private static FieldInfo BossBarActiveField;
         private static FieldInfo BossBarHealthHaversField;
 
-        // EtgMultiplayerPlugin.31.cs
+        // EtgMultiplayerPlugin.BossLightAndMusic.cs
         private static FieldInfo BossLightHealth;
         private static FieldInfo BossLightIntensity;
         private static FieldInfo BossLightLamp;
@@ -51,15 +51,15 @@ namespace EtgMultiplayer
         private static FieldInfo BossLightSpot;
         private static FieldInfo BossMusicVictoryStateField;
 
-        // EtgMultiplayerPlugin.34.cs
+        // EtgMultiplayerPlugin.BulletKingToadies.cs
         private static bool cacheCensusEnabled;
         private static MethodInfo ToadieDropScepterMethod;
         private static MethodInfo ToadieLoseHatMethod;
 
-        // EtgMultiplayerPlugin.35.cs
+        // EtgMultiplayerPlugin.CannonbalrogSmoke.cs
         private static FieldInfo CircleBurstLinkListField;
 
-        // EtgMultiplayerPlugin.102.cs
+        // EtgMultiplayerPlugin.TrapAndSwitchState.cs
         private static FloorTrapTargets<AlarmMushroom> cachedAlarmMushrooms;
         private static FloorTrapTargets<BasicTrapController> cachedBasicTraps;
         private static FloorTrapTargets<BrazierController> cachedBraziers;
@@ -70,11 +70,11 @@ namespace EtgMultiplayer
         private static List<GameObject> trapIndexRoots;
         private static List<BraveBehaviour> trapIndexScratch;
 
-        // EtgMultiplayerPlugin.107.cs
+        // EtgMultiplayerPlugin.ColumnsAndEscape.cs
         private static MethodInfo NativeColumnSpawnFlakes;
         private static FieldInfo NativeColumnState;
 
-        // EtgMultiplayerPlugin.113.cs
+        // EtgMultiplayerPlugin.FoyerShortcutAndRush.cs
         private static FieldInfo OptionsLastShortcutTargetField;
         private static MethodInfo RushCheckPlayers;
         private static FieldInfo RushDeparting;
@@ -85,7 +85,7 @@ namespace EtgMultiplayer
         private static FieldInfo RushSelection;
         private static MethodInfo RushSetSherpaText;
 
-        // EtgMultiplayerPlugin.117.cs
+        // EtgMultiplayerPlugin.FuselierTraps.cs
         private static int[] gapCam;
         private static List<string> gapCamNames;
         private static int[] gapFrom;
@@ -97,68 +97,68 @@ namespace EtgMultiplayer
         private static long[] gapMs;
         private static int[] gapTo;
 
-        // EtgMultiplayerPlugin.119.cs
+        // EtgMultiplayerPlugin.Ghost.Rooms.cs
         private static Color GhostCorpseMarkerColor;
         private static FieldInfo GhostRoomNativeVisible;
 
-        // EtgMultiplayerPlugin.120.cs
+        // EtgMultiplayerPlugin.Ghost.Shots.cs
         private static FieldInfo GhostCommandedDirectionField;
         private static FieldInfo GhostMovementModifiersField;
         private static MethodInfo GhostShotAimMethod;
 
-        // EtgMultiplayerPlugin.126.cs
+        // EtgMultiplayerPlugin.Goop.BaselineCut.cs
         private static List<int> goopBaselinePartCellCounts;
 
-        // EtgMultiplayerPlugin.127.cs
+        // EtgMultiplayerPlugin.Goop.BaselineTransfer.cs
         private static List<ushort> goopBaselineRasterDefinitions;
         private static List<GoopCellRecord> goopBaselineRasterScratch;
 
-        // EtgMultiplayerPlugin.131.cs
+        // EtgMultiplayerPlugin.GuideEndingAndGullIntro.cs
         private static FieldInfo BossIntroRunning;
         private static FieldInfo GuideDogField;
         private static MethodInfo GuideEndingRoutine;
         private static FieldInfo GuidePlayerField;
 
-        // EtgMultiplayerPlugin.137.cs
+        // EtgMultiplayerPlugin.GunSoul.RoomReset.cs
         private static FieldInfo GunSoulActiveEnemies;
         private static FieldInfo GunSoulReinforcements;
         private static FieldInfo GunSoulRoomReward;
         private static FieldInfo GunSoulTriggerMap;
 
-        // EtgMultiplayerPlugin.139.cs
+        // EtgMultiplayerPlugin.HeartStorage.cs
         private static bool HeartStorageAuthorityEnabled;
         private static FieldInfo NativeHangingHasFallen;
         private static FieldInfo NativeHangingSubsidiary;
 
-        // EtgMultiplayerPlugin.145.cs
+        // EtgMultiplayerPlugin.TeamVitalsHud.cs
         private static string[] slotLabels;
 
-        // EtgMultiplayerPlugin.149.cs
+        // EtgMultiplayerPlugin.Jammed.Decisions.cs
         private static InteractableInfoEntry[] KnownInteractableInfos;
 
-        // EtgMultiplayerPlugin.150.cs
+        // EtgMultiplayerPlugin.Jammed.Mirror.cs
         private static bool JammedProbeEnabled;
 
-        // EtgMultiplayerPlugin.155.cs
+        // EtgMultiplayerPlugin.CoopLifecycle.Downing.cs
         private static string[] CoopStrandedGunHideKeys;
         private static FieldInfo GhostChargedColorField;
         private static FieldInfo GhostQueuedAnimationField;
         private static FieldInfo GhostUnchargedColorField;
 
-        // EtgMultiplayerPlugin.157.cs
+        // EtgMultiplayerPlugin.SteamBoard.Layout.cs
         private static Color32 LobbyCoral;
 
-        // EtgMultiplayerPlugin.159.cs
+        // EtgMultiplayerPlugin.LobbyRemoval.cs
         private static Color32 LobbyRule;
 
-        // EtgMultiplayerPlugin.163.cs
+        // EtgMultiplayerPlugin.MasteryAndHiddenFloor.Install.cs
         private static MethodInfo ChestExplodeInSadnessMethod;
         private static MethodInfo MasteryMirrorStartMethod;
         private static GungeonFlags[] SecretBulletManFlags;
         private static HashSet<GungeonFlags> sharedBossFlags;
         private static HashSet<TrackedStats> sharedKillProgressStats;
 
-        // EtgMultiplayerPlugin.169.cs
+        // EtgMultiplayerPlugin.ItemTraps.SharedPassives.cs
         private static FieldInfo BelloCapableOfBeingStolenField;
         private static FieldInfo BelloPreTeleportTimerField;
         private static FieldInfo BelloTimeSinceLastHitField;
@@ -173,7 +173,7 @@ namespace EtgMultiplayer
         private static FieldInfo WallMimicGoopDoerField;
         private static FieldInfo WallMimicHiddenField;
 
-        // EtgMultiplayerPlugin.176.cs
+        // EtgMultiplayerPlugin.ItemTraps.SackKnightAndHammer.cs
         private static FieldInfo AuraOnReloadGunField;
         private static FieldInfo AuraOnReloadIndicatorField;
         private static FieldInfo BloodthirstKillsField;
@@ -187,10 +187,10 @@ namespace EtgMultiplayer
         private static FieldInfo HungrySatedField;
         private static FieldInfo SackKnightControllerField;
 
-        // EtgMultiplayerPlugin.182.cs
+        // EtgMultiplayerPlugin.MeduziAnimation.cs
         private static FieldInfo TalkingGunOwnerField;
 
-        // EtgMultiplayerPlugin.189.cs
+        // EtgMultiplayerPlugin.MetersAndAllocTimers.cs
         private static long[] allocMethodCalls;
         private static string[] allocMethodNames;
         private static int[] allocMethodStackIdx;
@@ -198,59 +198,59 @@ namespace EtgMultiplayer
         private static long[] allocMethodTicks;
         private static List<MethodBase> allocTimedMethods;
 
-        // EtgMultiplayerPlugin.204.cs
+        // EtgMultiplayerPlugin.EnemyDeathAndFloorHooks.cs
         private static Vector3 NativeEnemyExileOffset;
 
-        // EtgMultiplayerPlugin.232.cs
+        // EtgMultiplayerPlugin.Npc.ResponsesAndRewardOrigin.cs
         private static Dictionary<Type, NpcRewardSite> NpcRewardSites;
         private static MethodInfo NpcSpawnInternalMethod;
         private static MethodInfo NpcSpawnItemMethod;
 
-        // EtgMultiplayerPlugin.245.cs
+        // EtgMultiplayerPlugin.PastScene.Hooks.cs
         private static Dictionary<Type, FieldInfo[]> PastSceneControllerFields;
         private static Dictionary<Type, FieldInfo[]> PastSceneDeathFields;
 
-        // EtgMultiplayerPlugin.247.cs
+        // EtgMultiplayerPlugin.PastScene.Tick.cs
         private static Component[] EmptyPastComponents;
 
-        // EtgMultiplayerPlugin.255.cs
+        // EtgMultiplayerPlugin.PickupHighlightAndDrops.cs
         private static Color PickupHighlightColor;
         private static Color PickupHighlightRestColor;
 
-        // EtgMultiplayerPlugin.258.cs
+        // EtgMultiplayerPlugin.Pickups.StateEncode.cs
         private static FieldInfo PedestalDisplaySprite;
 
-        // EtgMultiplayerPlugin.262.cs
+        // EtgMultiplayerPlugin.PlayerFx.CigaretteAndCosmic.cs
         private static FieldInfo downwellControllerField;
         private static FieldInfo downwellSpriteField;
         private static PlayerCigaretteWire.Particle[] EmptyCigaretteParticles;
 
-        // EtgMultiplayerPlugin.265.cs
+        // EtgMultiplayerPlugin.PlayerFx.JetpackAndLifeOrb.cs
         private static FieldInfo jetpackInstanceField;
         private static List<int> playerMeshIndices;
 
-        // EtgMultiplayerPlugin.269.cs
+        // EtgMultiplayerPlugin.RageFaceAndShotOwners.cs
         private static FieldInfo rageFaceOwnerField;
         private static FieldInfo rageFaceRootField;
 
-        // EtgMultiplayerPlugin.273.cs
+        // EtgMultiplayerPlugin.PlayerShot.TeammateTick.cs
         private static bool TeammateTrailZoneDisabled;
 
-        // EtgMultiplayerPlugin.274.cs
+        // EtgMultiplayerPlugin.ShotModelAndPressureOrigin.cs
         private static Dictionary<Type, FieldInfo> playerShotOverrideMotionFields;
         private static List<Component> scratchPlayerShotComponents;
 
-        // EtgMultiplayerPlugin.275.cs
+        // EtgMultiplayerPlugin.PressureDoorsAndPerfItems.cs
         private static FieldInfo PressureDepressors;
 
-        // EtgMultiplayerPlugin.276.cs
+        // EtgMultiplayerPlugin.Perf.Profiling.cs
         private static string[] GhostProfileNames;
 
-        // EtgMultiplayerPlugin.289.cs
+        // EtgMultiplayerPlugin.ProjectileBirthGroups.cs
         private static bool birthGroupDiag;
         private static bool birthGroupTrace;
 
-        // EtgMultiplayerPlugin.290.cs
+        // EtgMultiplayerPlugin.RatBossRooms.cs
         private static MethodInfo BulletPastGunonPitfallMethod;
         private static MethodInfo MechRoomRewardPitfallMethod;
         private static FieldInfo RatBossRoomField;
@@ -258,7 +258,7 @@ namespace EtgMultiplayer
         private static FieldInfo RatMazeInitialized;
         private static MethodInfo RatMazeOcclusion;
 
-        // EtgMultiplayerPlugin.291.cs
+        // EtgMultiplayerPlugin.RatMaze.cs
         private static FieldInfo RatBlendColors;
         private static FieldInfo RatBlendDirty;
         private static FieldInfo RatMazeActive;
@@ -271,57 +271,57 @@ namespace EtgMultiplayer
         private static MethodInfo RatUpdateGoop;
         private static MethodInfo RatUpdatePositions;
 
-        // EtgMultiplayerPlugin.292.cs
+        // EtgMultiplayerPlugin.RatTrapdoorAndRecoveryInit.cs
         private static FieldInfo RatBlendTexture;
         private static FieldInfo RatCreatedRoom;
         private static FieldInfo RatHasCreatedRoom;
         private static MethodInfo RatUpdateDust;
 
-        // EtgMultiplayerPlugin.305.cs
+        // EtgMultiplayerPlugin.NetworkRooms.State.cs
         private static FieldInfo GenericIntroIsRunningField;
         private static FieldInfo GenericIntroWalkInField;
         private static MethodInfo NativeRoomExited;
         private static FieldInfo NativeRoomTriggerAreas;
         private static FieldInfo NativeTimedWaves;
 
-        // EtgMultiplayerPlugin.311.cs
+        // EtgMultiplayerPlugin.SellPitAndSequentialPast.cs
         private static int cachedPastBulletPickupId;
         private static FieldInfo SellPitExploded;
 
-        // EtgMultiplayerPlugin.319.cs
+        // EtgMultiplayerPlugin.Shrine.Uses.cs
         private static FieldInfo AdvancedUseCountField;
         private static FieldInfo BeholsterUseCountField;
         private static FieldInfo ChallengeUseCountField;
         private static FieldInfo SimpleUseCountField;
 
-        // EtgMultiplayerPlugin.320.cs
+        // EtgMultiplayerPlugin.Shrine.Replays.cs
         private static FieldInfo ChallengeParentRoomField;
         private static FieldInfo ShrineParentRoomField;
 
-        // EtgMultiplayerPlugin.321.cs
+        // EtgMultiplayerPlugin.Shrine.Leases.cs
         private static FieldInfo AdvancedTotalUseCountField;
 
-        // EtgMultiplayerPlugin.324.cs
+        // EtgMultiplayerPlugin.BossArenaAndSpectre.cs
         private static FieldInfo SpectreAngleField;
         private static FieldInfo SpectreStateField;
 
-        // EtgMultiplayerPlugin.325.cs
+        // EtgMultiplayerPlugin.SpiceAndPlayerStats.cs
         private static FieldInfo EnemyProjectileTurboModifier;
 
-        // EtgMultiplayerPlugin.328.cs
+        // EtgMultiplayerPlugin.SteamLobby.Invites.cs
         private static string[] SteamProbeArgs;
 
-        // EtgMultiplayerPlugin.331.cs
+        // EtgMultiplayerPlugin.StunSuperhotAndTableRage.cs
         private static FieldInfo talkingGunBoxesField;
 
-        // EtgMultiplayerPlugin.333.cs
+        // EtgMultiplayerPlugin.TeamRoomAndSettlementCards.cs
         private static bool[] SettlementHighlightStat;
 
-        // EtgMultiplayerPlugin.334.cs
+        // EtgMultiplayerPlugin.TeleporterAndObstacleGhosts.cs
         private static MethodInfo TeleporterNativeEffect;
         private static string[] worldSlotNames;
 
-        // EtgMultiplayerPlugin.351.cs
+        // EtgMultiplayerPlugin.StaticInit.cs
         private static AllocRecorderMode.Parsed allocRecMode;
         private static float allocReportIntervalSeconds;
         private static FieldInfo BloodbulonState;
@@ -415,7 +415,7 @@ namespace EtgMultiplayer
         private static Array ChallengeTrapStates;
         private static FieldInfo ChallengeTrapStateTimer;
 
-        // EtgMultiplayerMod.2.cs
+        // EtgMultiplayerMod.NestedStateClasses.cs
         private static FieldInfo BreakableShieldOwnerField;
     }
 }

@@ -11,10 +11,10 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.19.cs
+        // EtgMultiplayerPlugin.Blank.Reflection.cs
         private Dictionary<SilencerInstance, int> duelBlankerSlots = new Dictionary<SilencerInstance, int>();
 
-        // EtgMultiplayerPlugin.54.cs
+        // EtgMultiplayerPlugin.ConvictEndingReplay.cs
         private CoopPastController coopPastController;
         private bool coopPastDuelActive;
         private string coopPastDuelActiveDialogueText;
@@ -53,7 +53,7 @@ namespace EtgMultiplayer
         private List<DuelPendingHit> duelQueuedClientHits = new List<DuelPendingHit>();
         private Dictionary<ulong, DuelRemoteShotState> duelRemoteShotStates = new Dictionary<ulong, DuelRemoteShotState>();
 
-        // EtgMultiplayerPlugin.55.cs
+        // EtgMultiplayerPlugin.CoopPastDuel.Phases.cs
         private Vector2 coopPastDuelArenaCenter;
         private bool coopPastDuelCameraManual;
         private int coopPastDuelCultistSlot;
@@ -63,24 +63,24 @@ namespace EtgMultiplayer
         private float coopPastDuelOvertimeGraceUntil;
         private uint coopPastDuelSequence;
 
-        // EtgMultiplayerPlugin.56.cs
+        // EtgMultiplayerPlugin.CoopPastDuel.Combat.cs
         private uint coopPastDuelLocalSyntheticShotId;
 
-        // EtgMultiplayerPlugin.60.cs
+        // EtgMultiplayerPlugin.Coin.WorldClaims.cs
         private long metaCoinErrors;
         private int metaCoinsCollectedNative;
 
-        // EtgMultiplayerPlugin.61.cs
+        // EtgMultiplayerPlugin.Coin.Grants.cs
         private int metaCoinClaimsServed;
 
-        // EtgMultiplayerPlugin.65.cs
+        // EtgMultiplayerPlugin.Coin.IncomeState.cs
         private Dictionary<uint, MetaClaimResend> metaClaimResends = new Dictionary<uint, MetaClaimResend>();
         private int metaClaimResendsSent;
         private int metaClaimsSettled;
         private int metaClaimsStarved;
         private long metaCoinClaimsSent;
 
-        // EtgMultiplayerPlugin.67.cs
+        // EtgMultiplayerPlugin.EnemyDeath.Visuals.cs
         private Dictionary<int, uint> deathAckBySlot = new Dictionary<int, uint>();
         private bool deathAckDirty;
         private float deathAckLastSent;
@@ -120,7 +120,7 @@ namespace EtgMultiplayer
         private int deathVariantControllerMissing;
         private ulong nextDeathConsume;
 
-        // EtgMultiplayerPlugin.68.cs
+        // EtgMultiplayerPlugin.DeathSummary.Pages.cs
         private AmmonomiconDeathPageController deathSummaryAppliedPage;
         private string deathSummaryCaptureSkip;
         private int deathSummaryEquipmentCaptured;
@@ -135,24 +135,24 @@ namespace EtgMultiplayer
         private string deathSummaryTitles;
         private int deathSummaryWrites;
 
-        // EtgMultiplayerPlugin.85.cs
+        // EtgMultiplayerPlugin.EnemyChildPose.cs
         private bool deathDropBonesProbeLogged;
         private List<int> deathDropDeathIdStale = new List<int>();
         private int deathDropTraceLines;
 
-        // EtgMultiplayerPlugin.111.cs
+        // EtgMultiplayerPlugin.FloorReadyAndTrace.cs
         private int pastEnterLogged;
 
-        // EtgMultiplayerPlugin.138.cs
+        // EtgMultiplayerPlugin.GunSoul.WorldRecovery.cs
         private Dictionary<Peer, GunSoulWorldReceipt> gunSoulWorldReceipts = new Dictionary<Peer, GunSoulWorldReceipt>();
 
-        // EtgMultiplayerPlugin.149.cs
+        // EtgMultiplayerPlugin.Jammed.Decisions.cs
         private int curseRevision;
 
-        // EtgMultiplayerPlugin.152.cs
+        // EtgMultiplayerPlugin.Kickables.cs
         private ConfigEntry<bool> cfgAllowLayoutMismatch;
 
-        // EtgMultiplayerPlugin.155.cs
+        // EtgMultiplayerPlugin.CoopLifecycle.Downing.cs
         private int coopDodgeEndEdges;
         private int coopDodgeEndRetryUntilFrame;
         private FieldInfo coopDodgeRollDepthField;
@@ -173,13 +173,13 @@ namespace EtgMultiplayer
         private int gameOverRequestFailures;
         private int gameOverRequests;
 
-        // EtgMultiplayerPlugin.157.cs
+        // EtgMultiplayerPlugin.SteamBoard.Layout.cs
         private static ConfigEntry<bool> cfgDebugFakeJoin;
 
-        // EtgMultiplayerPlugin.188.cs
+        // EtgMultiplayerPlugin.NetworkMenu.Views.cs
         private static ConfigEntry<int> cfgRemotePort;
 
-        // EtgMultiplayerPlugin.202.cs
+        // EtgMultiplayerPlugin.Startup.cs
         private static ConfigEntry<bool> cfgChestCarryAuthority;
         private static ConfigEntry<bool> cfgDebugForceTurbo;
         private static ConfigEntry<bool> cfgDebugMode;
@@ -193,7 +193,7 @@ namespace EtgMultiplayer
         private static ConfigEntry<bool> cfgRemotePlayout;
         private static ConfigEntry<bool> cfgShrineAuthority;
 
-        // EtgMultiplayerPlugin.204.cs
+        // EtgMultiplayerPlugin.EnemyDeathAndFloorHooks.cs
         private int deathEraseHookFires;
         private int deathPolicyCorpseByPrefab;
         private int deathPolicyCorpseByRegistry;
@@ -202,15 +202,15 @@ namespace EtgMultiplayer
         private bool finalizedDeathHookLogged;
         private int spawnReceiveDiag;
 
-        // EtgMultiplayerPlugin.206.cs
+        // EtgMultiplayerPlugin.SessionAndEnemyTick.cs
         private int deathDescriptorRecoveryReplays;
         private int deathDescriptorsSent;
         private int finalizedDeathPublishes;
 
-        // EtgMultiplayerPlugin.208.cs
+        // EtgMultiplayerPlugin.EnemyRemovalAndBodyFrames.cs
         private int deathDescriptorMisses;
 
-        // EtgMultiplayerPlugin.216.cs
+        // EtgMultiplayerPlugin.DiagnosticsAndShutdown.cs
         private int deathAnglePlays;
         private int deathDescriptorResendsSent;
         private int deathDescriptorsApplied;
@@ -233,7 +233,7 @@ namespace EtgMultiplayer
         private int statsApplyAttempts;
         private int statsBroadcasts;
 
-        // EtgMultiplayerPlugin.245.cs
+        // EtgMultiplayerPlugin.PastScene.Hooks.cs
         private int pastBeamCalls;
         private int pastBeamNonNull;
         private int pastBodyPackets;
@@ -243,7 +243,7 @@ namespace EtgMultiplayer
         private uint pastSceneSequence;
         private HashSet<GameObject> pastSceneVfxPrefabs = new HashSet<GameObject>();
 
-        // EtgMultiplayerPlugin.247.cs
+        // EtgMultiplayerPlugin.PastScene.Tick.cs
         private int pastBodyFrames;
         private string pastBodyLast;
         private int pastBodyNullFrames;
@@ -258,27 +258,27 @@ namespace EtgMultiplayer
         private List<Renderer> pastSceneRemovedScratch = new List<Renderer>();
         private float pastSceneSampleAt;
 
-        // EtgMultiplayerPlugin.262.cs
+        // EtgMultiplayerPlugin.PlayerFx.CigaretteAndCosmic.cs
         private uint downwellShadowInstance;
         private uint downwellSourceInstance;
 
-        // EtgMultiplayerPlugin.271.cs
+        // EtgMultiplayerPlugin.PlayerShot.Batches.cs
         private long shipBulletHookCalls;
         private long shipBulletHookMatched;
 
-        // EtgMultiplayerPlugin.275.cs
+        // EtgMultiplayerPlugin.PressureDoorsAndPerfItems.cs
         private float[] runFrameRing = new float[3600];
         private int runFramesOver100;
         private int runFrameTotal;
         private int runFrameWrite;
 
-        // EtgMultiplayerPlugin.276.cs
+        // EtgMultiplayerPlugin.Perf.Profiling.cs
         private float runFrameNextLog;
 
-        // EtgMultiplayerPlugin.293.cs
+        // EtgMultiplayerPlugin.Recovery.ClientPersistence.cs
         private bool coopPastDuelInputLocked;
 
-        // EtgMultiplayerPlugin.308.cs
+        // EtgMultiplayerPlugin.Settlement.Receive.cs
         private float finalReadySendTimer;
         private int settlementAckIdMismatch;
         private int settlementAckMismatch;
@@ -296,7 +296,7 @@ namespace EtgMultiplayer
         private float settlementSendTimer;
         private int settlementViewModelBuilds;
 
-        // EtgMultiplayerPlugin.310.cs
+        // EtgMultiplayerPlugin.Settlement.DrawAndSellControl.cs
         private Dictionary<int, GUIStyle> settlementCardCellStyles;
         private GUIStyle settlementCellStyle;
         private GUIStyle settlementHeadStyle;
@@ -308,10 +308,10 @@ namespace EtgMultiplayer
         private GUIStyle settlementTitleStyle;
         private int settlementViewModelDraws;
 
-        // EtgMultiplayerPlugin.311.cs
+        // EtgMultiplayerPlugin.SellPitAndSequentialPast.cs
         private bool seqPastInputLocked;
 
-        // EtgMultiplayerPlugin.319.cs
+        // EtgMultiplayerPlugin.Shrine.Uses.cs
         private Dictionary<ShrineTransactionKey, ShrineAcceptedState> acceptedShrineStates = new Dictionary<ShrineTransactionKey, ShrineAcceptedState>();
         private IntVector2 capturedShrineCell;
         private ShrineOutcome capturedShrineOutcome;
@@ -337,7 +337,7 @@ namespace EtgMultiplayer
         private bool shrineTickActive;
         private Dictionary<ShrineTransactionKey, ShrineAuthorityTransaction> shrineTransactions = new Dictionary<ShrineTransactionKey, ShrineAuthorityTransaction>();
 
-        // EtgMultiplayerPlugin.320.cs
+        // EtgMultiplayerPlugin.Shrine.Replays.cs
         private CheckpointNativeContext shrineAppliedContext;
         private ShrineLease shrineContext;
         private bool shrineDeferredActive;
@@ -352,7 +352,7 @@ namespace EtgMultiplayer
         private int shrineSpentRepeatCursor;
         private Dictionary<int, float> spentShrineRepeatAt = new Dictionary<int, float>();
 
-        // EtgMultiplayerPlugin.321.cs
+        // EtgMultiplayerPlugin.Shrine.Leases.cs
         private Dictionary<int, ShrineAcceptedState> appliedSpentShrineStates = new Dictionary<int, ShrineAcceptedState>();
         private bool replayingShrine;
         private List<ShrineAcceptedState> retainedShrineReplayStates = new List<ShrineAcceptedState>();
@@ -366,41 +366,41 @@ namespace EtgMultiplayer
         private int shrineRequestsAnswered;
         private int shrineStateBroadcasts;
 
-        // EtgMultiplayerPlugin.322.cs
+        // EtgMultiplayerPlugin.Shrine.Deliveries.cs
         private bool shrineDeliveryActive;
 
-        // EtgMultiplayerPlugin.325.cs
+        // EtgMultiplayerPlugin.SpiceAndPlayerStats.cs
         private Guid equipmentSettlement;
         private Dictionary<int, StatsEquipmentTransfer> settlementEquipment = new Dictionary<int, StatsEquipmentTransfer>();
         private Dictionary<int, int> settlementEquipmentPages = new Dictionary<int, int>();
         private VitalsEquipmentWire.EncodedText[] statsSendEquipment = new VitalsEquipmentWire.EncodedText[4];
 
-        // EtgMultiplayerPlugin.331.cs
+        // EtgMultiplayerPlugin.StunSuperhotAndTableRage.cs
         private uint talkingGunInstance;
         private TalkingGunWire.Frame[] talkingGunLastSent = new TalkingGunWire.Frame[2];
         private uint talkingGunSequence;
         private static TalkingGunModifier talkingGunSpeaker;
 
-        // EtgMultiplayerPlugin.333.cs
+        // EtgMultiplayerPlugin.TeamRoomAndSettlementCards.cs
         private int coopPastDuelWinner;
         private double[] settlementBest = new double[6];
         private string settlementCardReport;
         private int settlementCardsDrawn;
 
-        // EtgMultiplayerPlugin.345.cs
+        // EtgMultiplayerPlugin.ClientWorldPacketsAndCatalog.cs
         private int deathCausePoisonedReceived;
         private int deathCauseTintReceived;
         private int deathDescriptorsCorpseNone;
         private int deathDescriptorsCorpseVisual;
         private int deathDescriptorsReceived;
 
-        // EtgMultiplayerPlugin.348.cs
+        // EtgMultiplayerPlugin.WorldLoot.SecretRooms.cs
         private int metaGhostTouches;
 
-        // EtgMultiplayerPlugin.355.cs
+        // EtgMultiplayerPlugin.Types.CoinsDoorsAndDropInfo.cs
         private static bool deathDropHooksReady;
 
-        // EtgMultiplayerPlugin.367.cs
+        // EtgMultiplayerPlugin.Routines.DaggerAndDeathAnims.cs
         private float deathDissolveLastValue;
         private int deathDissolveMissing;
         private int deathDissolvePlays;

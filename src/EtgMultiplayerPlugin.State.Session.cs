@@ -10,7 +10,7 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.2.cs
+        // EtgMultiplayerPlugin.ActiveItemUse.cs
         private RoomHandler pendingEscapeFrom;
         private RoomHandler pendingEscapeTo;
         private Vector2? pendingRoomObjectCell;
@@ -20,33 +20,33 @@ namespace EtgMultiplayer
         private RoomHandler pendingSummonRoom;
         private int pendingTeleporterResult;
 
-        // EtgMultiplayerPlugin.17.cs
+        // EtgMultiplayerPlugin.BigShotgun.cs
         private Dictionary<uint, PendingBigShotgun> pendingBigShotgun = new Dictionary<uint, PendingBigShotgun>();
 
-        // EtgMultiplayerPlugin.20.cs
+        // EtgMultiplayerPlugin.Blank.Requests.cs
         private int blanksBroadcastReceived;
 
-        // EtgMultiplayerPlugin.27.cs
+        // EtgMultiplayerPlugin.BossState.Host.cs
         private List<BossFrame> hostBossFrames = new List<BossFrame>();
         private bool hostBossPitTilesBlocked;
         private IntVector2 hostBossPitTilesRoom;
         private int hostBossStateClearRemaining;
 
-        // EtgMultiplayerPlugin.29.cs
+        // EtgMultiplayerPlugin.BossIntro.Snapshot.cs
         private int clientBossIntroFrames;
         private string clientOldKingIntroClip;
         private bool clientOldKingIntroStarted;
 
-        // EtgMultiplayerPlugin.30.cs
+        // EtgMultiplayerPlugin.BossBarsAndFlags.cs
         private List<uint> pendingCoopPastRewardEvents = new List<uint>();
 
-        // EtgMultiplayerPlugin.31.cs
+        // EtgMultiplayerPlugin.BossLightAndMusic.cs
         private bool clientBossMusicDragunTwo;
         private ushort clientBossMusicOwnerId;
         private string clientBossMusicTrack;
         private bool clientBossMusicVictoryEnding;
 
-        // EtgMultiplayerPlugin.32.cs
+        // EtgMultiplayerPlugin.BossRevivalAndRewards.cs
         private GameObject clientBossMusicAppliedEmitter;
         private int clientBossMusicAppliedOwnerId;
         private bool clientBossMusicAppliedPlaying;
@@ -55,11 +55,11 @@ namespace EtgMultiplayer
         private bool clientBossMusicHasApplied;
         private int clientBossMusicSilentRetries;
 
-        // EtgMultiplayerPlugin.42.cs
+        // EtgMultiplayerPlugin.ChestCarry.Announces.cs
         private Dictionary<uint, PendingChestCarry> pendingChestCarries = new Dictionary<uint, PendingChestCarry>();
         private List<uint> pendingChestCarryOrder = new List<uint>();
 
-        // EtgMultiplayerPlugin.43.cs
+        // EtgMultiplayerPlugin.ChestCarry.HostResolve.cs
         private List<long> hostCarryResolvedOrder = new List<long>();
         private HashSet<long> hostCarryResolvedTokens = new HashSet<long>();
         private List<long> hostCarryResolvePacketOrder = new List<long>();
@@ -68,7 +68,7 @@ namespace EtgMultiplayer
         private List<long> hostChestCarryOrder = new List<long>();
         private uint hostChestCarryToken;
 
-        // EtgMultiplayerPlugin.47.cs
+        // EtgMultiplayerPlugin.Combat.EnemyHits.cs
         private int hostHitsAppliedDeferred;
         private int hostHitsDeferred;
         private int hostHitsQueueMax;
@@ -76,36 +76,36 @@ namespace EtgMultiplayer
         private float postHitHealth;
         private float preHitHealth;
 
-        // EtgMultiplayerPlugin.51.cs
+        // EtgMultiplayerPlugin.Compat.ChestVisuals.cs
         private Dictionary<int, ClientChestReconnectState> clientChestReconnectStates = new Dictionary<int, ClientChestReconnectState>();
         private Dictionary<int, ClientCustomChestState> clientCustomChestStates = new Dictionary<int, ClientCustomChestState>();
         private Dictionary<int, HostChestReconnectRecord> hostChestReconnectRecords = new Dictionary<int, HostChestReconnectRecord>();
         private Dictionary<int, HostCustomChestBinding> hostCustomChestBindings = new Dictionary<int, HostCustomChestBinding>();
         private Dictionary<Chest, int> hostCustomChestIdByInstance = new Dictionary<Chest, int>();
 
-        // EtgMultiplayerPlugin.60.cs
+        // EtgMultiplayerPlugin.Coin.WorldClaims.cs
         private Dictionary<uint, CoinClaimTransaction> clientClaims = new Dictionary<uint, CoinClaimTransaction>();
 
-        // EtgMultiplayerPlugin.61.cs
+        // EtgMultiplayerPlugin.Coin.Grants.cs
         private Dictionary<ulong, PendingIncomeCommit> pendingIncomeCommits = new Dictionary<ulong, PendingIncomeCommit>();
         private Dictionary<uint, PendingPersonalCoinCredit> pendingPersonalCoinCredits = new Dictionary<uint, PendingPersonalCoinCredit>();
 
-        // EtgMultiplayerPlugin.65.cs
+        // EtgMultiplayerPlugin.Coin.IncomeState.cs
         private int clientWalletPersistValue;
 
-        // EtgMultiplayerPlugin.89.cs
+        // EtgMultiplayerPlugin.EnemyKillAndLaser.cs
         private Dictionary<AIActor, int> hostEnemyLaserCandidates = new Dictionary<AIActor, int>();
         private Dictionary<Gun, HostEnemyLaser> hostEnemyLaserGuns = new Dictionary<Gun, HostEnemyLaser>();
         private Dictionary<int, HostEnemyLaser> hostEnemyLasers = new Dictionary<int, HostEnemyLaser>();
         private Dictionary<uint, Dictionary<PeerHandle, EnemyKillProgressRecipient>> pendingEnemyKillProgress = new Dictionary<uint, Dictionary<PeerHandle, EnemyKillProgressRecipient>>();
 
-        // EtgMultiplayerPlugin.92.cs
+        // EtgMultiplayerPlugin.EnemyStatusAndFlash.cs
         private List<AIActor> pendingEnemySpawnPositions = new List<AIActor>();
 
-        // EtgMultiplayerPlugin.95.cs
+        // EtgMultiplayerPlugin.EnemyTransmogrify.cs
         private ClientTransmogrifyView clientTransmogrifyView;
 
-        // EtgMultiplayerPlugin.111.cs
+        // EtgMultiplayerPlugin.FloorReadyAndTrace.cs
         private byte clientArkReset;
         private bool clientFloorNativeWaitStarted;
         private bool clientFloorWaitFailed;
@@ -119,7 +119,7 @@ namespace EtgMultiplayer
         private bool pendingRoomSealed;
         private Queue<RecoveryReceiveWork> recoveryReceiveQueue = new Queue<RecoveryReceiveWork>();
 
-        // EtgMultiplayerPlugin.113.cs
+        // EtgMultiplayerPlugin.FoyerShortcutAndRush.cs
         private int clientFoyerShortcutSeq;
         private ushort hostFoyerShortcutSeq;
         private float nextClientShortcutRequestAt;
@@ -127,11 +127,11 @@ namespace EtgMultiplayer
         private byte pendingFoyerShortcutFlags;
         private string pendingFoyerShortcutTarget;
 
-        // EtgMultiplayerPlugin.124.cs
+        // EtgMultiplayerPlugin.Goop.Ops.cs
         private int clientGoopBaselinePhase;
         private Queue<PendingGoopOp> pendingGoopOps = new Queue<PendingGoopOp>();
 
-        // EtgMultiplayerPlugin.125.cs
+        // EtgMultiplayerPlugin.Goop.RepairAndCuts.cs
         private float clientGoopBaselineAt;
         private int clientGoopBaselineChunks;
         private int clientGoopBaselineFloor;
@@ -141,10 +141,10 @@ namespace EtgMultiplayer
         private uint clientGoopBaselineReceivedCells;
         private List<uint> clientGoopBaselineVerifiedIds = new List<uint>();
 
-        // EtgMultiplayerPlugin.126.cs
+        // EtgMultiplayerPlugin.Goop.BaselineCut.cs
         private uint hostGoopBaselineId;
 
-        // EtgMultiplayerPlugin.127.cs
+        // EtgMultiplayerPlugin.Goop.BaselineTransfer.cs
         private uint clientGoopBaselineDecodedCells;
         private ulong clientGoopBaselineDefinitionHash;
         private long clientGoopBaselineInstallCovered;
@@ -155,17 +155,17 @@ namespace EtgMultiplayer
         private long clientGoopBaselineInstallWanted;
         private long clientGoopBaselineInstallWritten;
 
-        // EtgMultiplayerPlugin.131.cs
+        // EtgMultiplayerPlugin.GuideEndingAndGullIntro.cs
         private bool clientEndingReplayAborted;
 
-        // EtgMultiplayerPlugin.137.cs
+        // EtgMultiplayerPlugin.GunSoul.RoomReset.cs
         private float clientRecoveryTimer;
         private RoomHandler networkGunSoulBonfire;
 
-        // EtgMultiplayerPlugin.139.cs
+        // EtgMultiplayerPlugin.HeartStorage.cs
         private Dictionary<uint, PendingHeartRequest> pendingHeartRequests = new Dictionary<uint, PendingHeartRequest>();
 
-        // EtgMultiplayerPlugin.145.cs
+        // EtgMultiplayerPlugin.TeamVitalsHud.cs
         private bool clientHostResumeApplied;
         private float clientHostResumeDiagTimer;
         private bool clientHostSelectingCharacter;
@@ -179,7 +179,7 @@ namespace EtgMultiplayer
         private string[] pingRowText = new string[4];
         private float recoveryHandshakeTimer;
 
-        // EtgMultiplayerPlugin.146.cs
+        // EtgMultiplayerPlugin.ParticipantIdentity.cs
         private int connectionNonce;
         private int connectionRetryCount;
         private float connectionRetryTimer;
@@ -192,10 +192,10 @@ namespace EtgMultiplayer
         private uint lastRosterEpoch;
         private int wireSessionHolders;
 
-        // EtgMultiplayerPlugin.159.cs
+        // EtgMultiplayerPlugin.LobbyRemoval.cs
         private Dictionary<Guid, PendingLobbyRemoval> pendingLobbyRemovals = new Dictionary<Guid, PendingLobbyRemoval>();
 
-        // EtgMultiplayerPlugin.166.cs
+        // EtgMultiplayerPlugin.SleepingObjects.Doors.cs
         private int clientDirectStunFloor;
         private Dictionary<int, float> clientDirectStunLastSentAt = new Dictionary<int, float>();
         private int clientHammerAuraFloor;
@@ -207,18 +207,18 @@ namespace EtgMultiplayer
         private Dictionary<int, float> clientReloadAuraLastFlushAt = new Dictionary<int, float>();
         private Dictionary<int, float> clientReloadAuraPendingDamage = new Dictionary<int, float>();
 
-        // EtgMultiplayerPlugin.169.cs
+        // EtgMultiplayerPlugin.ItemTraps.SharedPassives.cs
         private int clientHitCallbackAckCursor;
         private uint[] clientHitCallbackAckRing = new uint[64];
 
-        // EtgMultiplayerPlugin.176.cs
+        // EtgMultiplayerPlugin.ItemTraps.SackKnightAndHammer.cs
         private float clientHammerGoopLastSentAt;
         private float clientReloadAuraIgniteLastSentAt;
 
-        // EtgMultiplayerPlugin.182.cs
+        // EtgMultiplayerPlugin.MeduziAnimation.cs
         private static int clientDirectStunForwardDepth;
 
-        // EtgMultiplayerPlugin.188.cs
+        // EtgMultiplayerPlugin.NetworkMenu.Views.cs
         private bool connectionFromBrowser;
         private float networkConnectedAt;
         private float networkConnectStarted;
@@ -226,36 +226,36 @@ namespace EtgMultiplayer
         private int networkMenuBackFrame;
         private string recoveryError;
 
-        // EtgMultiplayerPlugin.189.cs
+        // EtgMultiplayerPlugin.MetersAndAllocTimers.cs
         private bool hostEndingWatchdogActive;
 
-        // EtgMultiplayerPlugin.193.cs
+        // EtgMultiplayerPlugin.MineCart.Requests.cs
         private byte[] pendingCartRequest;
         private float pendingCartRequestFirstSentAt;
         private int pendingCartRequestKey;
         private float pendingCartRequestNextRetryAt;
         private byte pendingCartRequestOp;
 
-        // EtgMultiplayerPlugin.203.cs
+        // EtgMultiplayerPlugin.UpdateLoopAndFileLog.cs
         private int sendBufferBytes;
 
-        // EtgMultiplayerPlugin.204.cs
+        // EtgMultiplayerPlugin.EnemyDeathAndFloorHooks.cs
         private Dictionary<int, FinalizedHostDeath> finalizedHostDeaths = new Dictionary<int, FinalizedHostDeath>();
 
-        // EtgMultiplayerPlugin.206.cs
+        // EtgMultiplayerPlugin.SessionAndEnemyTick.cs
         private int hostDeadReplicaPruned;
         private bool hostDeathHooksAttempted;
         private Dictionary<int, EnemyState> hostEnemyChildAnimCandidates = new Dictionary<int, EnemyState>();
         private float lastStateBackpressureAt;
         private List<PendingDeathResend> pendingEnemyRemovals = new List<PendingDeathResend>();
 
-        // EtgMultiplayerPlugin.209.cs
+        // EtgMultiplayerPlugin.EnemyChildAnimAndGhostTick.cs
         private uint clientRoomClearCycle;
         private uint latestClientRoomSequence;
         private Dictionary<int, float> peerFloorMismatchSince = new Dictionary<int, float>();
         private HashSet<PendingClientRoomClearTerminal> pendingClientRoomClearKeys = new HashSet<PendingClientRoomClearTerminal>();
 
-        // EtgMultiplayerPlugin.214.cs
+        // EtgMultiplayerPlugin.SendPathAndPing.cs
         private int broadcastPeerSends;
         private int broadcastPeerSkips;
         private SteamSocketSend[] broadcastSends = new SteamSocketSend[4];
@@ -288,7 +288,7 @@ namespace EtgMultiplayer
         private StateFrameCoalescer stateCoalescer = new StateFrameCoalescer();
         private int untoleratedDrops;
 
-        // EtgMultiplayerPlugin.216.cs
+        // EtgMultiplayerPlugin.DiagnosticsAndShutdown.cs
         private int hostHitActorGone;
         private int hostHitEnemyDead;
         private int hostHitNoCollider;
@@ -300,34 +300,34 @@ namespace EtgMultiplayer
         private StringBuilder peerLinkText = new StringBuilder();
         private int positionPacketsIn;
 
-        // EtgMultiplayerPlugin.245.cs
+        // EtgMultiplayerPlugin.PastScene.Hooks.cs
         private Dictionary<Renderer, PastSceneSource> hostPastSceneSources = new Dictionary<Renderer, PastSceneSource>();
         private Dictionary<Transform, uint> hostPastSceneTextIds = new Dictionary<Transform, uint>();
         private Dictionary<Transform, PastSceneWire.Frame> hostPastSceneTexts = new Dictionary<Transform, PastSceneWire.Frame>();
 
-        // EtgMultiplayerPlugin.257.cs
+        // EtgMultiplayerPlugin.Pickups.SharedOutcomes.cs
         private Dictionary<int, byte[]> pendingPickupSpawns = new Dictionary<int, byte[]>();
         private HashSet<int> pendingRecoveryPickupAcks = new HashSet<int>();
         private List<KeyValuePair<int, PendingDrop>> scratchPendingRetracts = new List<KeyValuePair<int, PendingDrop>>();
 
-        // EtgMultiplayerPlugin.258.cs
+        // EtgMultiplayerPlugin.Pickups.StateEncode.cs
         private int pendingDropCursor;
         private List<KeyValuePair<int, PendingDrop>> scratchPendingDropSnapshot = new List<KeyValuePair<int, PendingDrop>>();
 
-        // EtgMultiplayerPlugin.267.cs
+        // EtgMultiplayerPlugin.PlayerMesh.Apply.cs
         private Dictionary<uint, float> pendingPlayerMeshEnds = new Dictionary<uint, float>();
         private List<KeyValuePair<ulong, PlayerMeshFrame>> scratchPendingMeshSnapshot = new List<KeyValuePair<ulong, PlayerMeshFrame>>();
 
-        // EtgMultiplayerPlugin.269.cs
+        // EtgMultiplayerPlugin.RageFaceAndShotOwners.cs
         private List<PlayerShot> pendingPlayerShotReplays = new List<PlayerShot>();
 
-        // EtgMultiplayerPlugin.284.cs
+        // EtgMultiplayerPlugin.ProjectileReflection.TransportAndPools.cs
         private Stack<NetworkProjectile> clientProjectileStatePool = new Stack<NetworkProjectile>();
         private int hostProjectileRetirementFrame;
         private Stack<NetworkProjectile> hostProjectileStatePool = new Stack<NetworkProjectile>();
         private List<NetworkProjectile> retiredHostProjectileStates = new List<NetworkProjectile>();
 
-        // EtgMultiplayerPlugin.290.cs
+        // EtgMultiplayerPlugin.RatBossRooms.cs
         private bool clientMechCameraApplied;
         private bool clientMechDestroyedApplied;
         private RoomHandler clientMechRoom;
@@ -359,10 +359,10 @@ namespace EtgMultiplayer
         private bool hostRatRewardRemoteTriggered;
         private float hostRatRoomLookupAt;
 
-        // EtgMultiplayerPlugin.291.cs
+        // EtgMultiplayerPlugin.RatMaze.cs
         private RatMazeInput hostRatMazeInput = new RatMazeInput();
 
-        // EtgMultiplayerPlugin.292.cs
+        // EtgMultiplayerPlugin.RatTrapdoorAndRecoveryInit.cs
         private byte[] bufferedClientJournal;
         private string clientRecoveryPath;
         private bool clientRecoveryReloadRequired;
@@ -375,7 +375,7 @@ namespace EtgMultiplayer
         private SaveManager.SaveSlot? recoverySaveSlot;
         private bool recoverySelectingCharacter;
 
-        // EtgMultiplayerPlugin.293.cs
+        // EtgMultiplayerPlugin.Recovery.ClientPersistence.cs
         private bool clientRecoveryDirty;
         private int clientRecoveryRestores;
         private RecoveryFileWriter.Write clientRecoveryWrite;
@@ -390,55 +390,55 @@ namespace EtgMultiplayer
         private ClientRecoveryJournal writingClientJournal;
         private byte[] writingClientJournalBytes;
 
-        // EtgMultiplayerPlugin.294.cs
+        // EtgMultiplayerPlugin.Recovery.Handshake.cs
         private Dictionary<uint, DrillRoomEvent> pendingDrillRoomEvents = new Dictionary<uint, DrillRoomEvent>();
         private string recoveryHandshakeRejectReason;
         private float recoveryHandshakeRejectTimer;
 
-        // EtgMultiplayerPlugin.296.cs
+        // EtgMultiplayerPlugin.Recovery.JournalCodec.cs
         private static int recoveryChallengeChangeDepth;
         private static bool recoveryChallengeNoneKnown;
         private static Dungeon recoverySceneDungeon;
         private static bool recoverySceneEventsBound;
         private static FloorScenes recoveryScenes;
 
-        // EtgMultiplayerPlugin.301.cs
+        // EtgMultiplayerPlugin.RocketsAndRollDamage.cs
         private List<KeyValuePair<int, HostRocket>> hostRocketTick = new List<KeyValuePair<int, HostRocket>>();
 
-        // EtgMultiplayerPlugin.305.cs
+        // EtgMultiplayerPlugin.NetworkRooms.State.cs
         private Dictionary<int, ClientRoomClearWitness> clientRoomClearWitnesses = new Dictionary<int, ClientRoomClearWitness>();
 
-        // EtgMultiplayerPlugin.306.cs
+        // EtgMultiplayerPlugin.NetworkRooms.TickAndScarf.cs
         private float clientSealDiagAt;
 
-        // EtgMultiplayerPlugin.308.cs
+        // EtgMultiplayerPlugin.Settlement.Receive.cs
         private byte[][] hostVictoryOutcomePackets;
 
-        // EtgMultiplayerPlugin.313.cs
+        // EtgMultiplayerPlugin.RemotePoseAndPeers.cs
         private float peerAnnounceTimer;
         private int peerLeaveRequests;
 
-        // EtgMultiplayerPlugin.319.cs
+        // EtgMultiplayerPlugin.Shrine.Uses.cs
         private Queue<PendingHostShrineUse> pendingHostShrineUses = new Queue<PendingHostShrineUse>();
         private Dictionary<uint, PendingShrineInteraction> pendingShrineUses = new Dictionary<uint, PendingShrineInteraction>();
 
-        // EtgMultiplayerPlugin.320.cs
+        // EtgMultiplayerPlugin.Shrine.Replays.cs
         private List<ShrineReplayEntry> pendingShrineReplays = new List<ShrineReplayEntry>();
 
-        // EtgMultiplayerPlugin.324.cs
+        // EtgMultiplayerPlugin.BossArenaAndSpectre.cs
         private RoomHandler clientAgunimTorchesClearedRoom;
         private SpeculativeRigidbody clientBossArenaBoundBody;
         private bool clientBossBlankLimitApplied;
         private Dictionary<int, ClientSpectreView> clientSpectreViews = new Dictionary<int, ClientSpectreView>();
 
-        // EtgMultiplayerPlugin.328.cs
+        // EtgMultiplayerPlugin.SteamLobby.Invites.cs
         private string pendingSteamMenuAction;
 
-        // EtgMultiplayerPlugin.334.cs
+        // EtgMultiplayerPlugin.TeleporterAndObstacleGhosts.cs
         private float clientEndingStartDeadline;
         private bool hostVictoryReceived;
 
-        // EtgMultiplayerPlugin.338.cs
+        // EtgMultiplayerPlugin.VersionBadgeAndVitals.cs
         private uint contactProjectileId;
         private List<uint> expiredProjectileContacts = new List<uint>();
         private int pendingContactsDroppedNoSession;
@@ -454,11 +454,11 @@ namespace EtgMultiplayer
         private string versionBadgeTextTag;
         private float versionBadgeWidth;
 
-        // EtgMultiplayerPlugin.348.cs
+        // EtgMultiplayerPlugin.WorldLoot.SecretRooms.cs
         private List<SecretRoomSpawnRecord> clientSecretRoomSpawns = new List<SecretRoomSpawnRecord>();
         private HashSet<RoomHandler> clientSweptSecretRooms = new HashSet<RoomHandler>();
 
-        // EtgMultiplayerPlugin.358.cs
+        // EtgMultiplayerPlugin.Types.EnemyStateAndNpcs.cs
         private static uint connectionGenerationCounter;
     }
 }

@@ -10,16 +10,16 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.47.cs
+        // EtgMultiplayerPlugin.Combat.EnemyHits.cs
         private Dictionary<int, HealthHaver> recordedRoomDeathBodies = new Dictionary<int, HealthHaver>();
         private int recordedRoomDeathFloor;
 
-        // EtgMultiplayerPlugin.111.cs
+        // EtgMultiplayerPlugin.FloorReadyAndTrace.cs
         private float lobbyBeginBroadcastAt;
         private byte lobbyLoadAcks;
         private float lobbyLoadDeadline;
 
-        // EtgMultiplayerPlugin.113.cs
+        // EtgMultiplayerPlugin.FoyerShortcutAndRush.cs
         private float foyerGateDiagnosticAt;
         private float foyerGateScanTimer;
         private FoyerGungeonDoor foyerPartyDoor;
@@ -29,7 +29,7 @@ namespace EtgMultiplayer
         private ShortcutDefinition? foyerRushSelection;
         private byte lobbyHoldMask;
 
-        // EtgMultiplayerPlugin.114.cs
+        // EtgMultiplayerPlugin.FoyerLobby.State.cs
         private bool foyerLanScanned;
         private bool foyerLobbyCollapsed;
         private List<string> foyerLobbyEvents = new List<string>();
@@ -67,7 +67,7 @@ namespace EtgMultiplayer
         private float teamLeaveConfirmUntil;
         private int teamOwnSlot;
 
-        // EtgMultiplayerPlugin.115.cs
+        // EtgMultiplayerPlugin.FoyerLobby.Ui.cs
         private UnityEngine.Object foyerLobbyButtonMaterial;
         private FoyerCharacterSelectFlag foyerLobbyHiddenHint;
         private const string FoyerLobbyInput = "etgm-foyer-lobby";
@@ -78,12 +78,12 @@ namespace EtgMultiplayer
         private float lobbyNameAt;
         private float lobbyPrepareAt;
 
-        // EtgMultiplayerPlugin.145.cs
+        // EtgMultiplayerPlugin.TeamVitalsHud.cs
         private GUIStyle teamLatencyStyle;
         private GUIStyle teamNameStyle;
         private GUIStyle teamValueStyle;
 
-        // EtgMultiplayerPlugin.157.cs
+        // EtgMultiplayerPlugin.SteamBoard.Layout.cs
         private float lanCopyFeedbackUntil;
         private dfTextureSprite menuDivider;
         private dfTextureSprite menuGate;
@@ -93,7 +93,7 @@ namespace EtgMultiplayer
         private int steamBoardFakeCount;
         private dfLabel teamRoomNotice;
 
-        // EtgMultiplayerPlugin.159.cs
+        // EtgMultiplayerPlugin.LobbyRemoval.cs
         private Rect lobbyBadgeSlot;
         private float lobbyRemovalTickDeadline;
         private dfTextureSprite menuAddressRing;
@@ -116,10 +116,10 @@ namespace EtgMultiplayer
         private dfLabel menuVisibilityTitle;
         private bool steamJoining;
 
-        // EtgMultiplayerPlugin.169.cs
+        // EtgMultiplayerPlugin.ItemTraps.SharedPassives.cs
         private static bool sharedTeamPassiveFlagIdsBuilt;
 
-        // EtgMultiplayerPlugin.188.cs
+        // EtgMultiplayerPlugin.NetworkMenu.Views.cs
         private dfButton browserJoin;
         private NetworkAddressTextbox browserSearch;
         private bool directoryBusy;
@@ -128,7 +128,7 @@ namespace EtgMultiplayer
         private string steamJoinLobbyTarget;
         private bool steamRoomPageOpen;
 
-        // EtgMultiplayerPlugin.189.cs
+        // EtgMultiplayerPlugin.MetersAndAllocTimers.cs
         private dfLabel browserDetails;
         private dfTextureSprite[] browserIcons;
         private dfTextureSprite browserSearchIcon;
@@ -145,20 +145,20 @@ namespace EtgMultiplayer
         private int meterUpdates;
         private int meterVfxMissing;
 
-        // EtgMultiplayerPlugin.206.cs
+        // EtgMultiplayerPlugin.SessionAndEnemyTick.cs
         private float lobbyLoadStartedAt;
 
-        // EtgMultiplayerPlugin.275.cs
+        // EtgMultiplayerPlugin.PressureDoorsAndPerfItems.cs
         private uint roomStateSequence;
 
-        // EtgMultiplayerPlugin.293.cs
+        // EtgMultiplayerPlugin.Recovery.ClientPersistence.cs
         private PlayerController lobbyLoadLockedPlayer;
 
-        // EtgMultiplayerPlugin.294.cs
+        // EtgMultiplayerPlugin.Recovery.Handshake.cs
         private ulong steamSocketsBoundHost;
         private PeerHandle steamSocketsBoundPeer;
 
-        // EtgMultiplayerPlugin.299.cs
+        // EtgMultiplayerPlugin.ReplicaBodyPartsAndFoyerRestart.cs
         private byte appliedFoyerRestartSequence;
         private bool enteringFoyerRestart;
         private byte foyerRecoveryCharacter;
@@ -170,7 +170,7 @@ namespace EtgMultiplayer
         private byte foyerRestartSequence;
         private bool recoveringIntoFoyer;
 
-        // EtgMultiplayerPlugin.305.cs
+        // EtgMultiplayerPlugin.NetworkRooms.State.cs
         private Dictionary<int, int> publishedRoomSignatures = new Dictionary<int, int>();
         private Dictionary<int, uint> roomClearTerminalRoomsScratch = new Dictionary<int, uint>();
         private float roomEntryDiagAt;
@@ -183,7 +183,7 @@ namespace EtgMultiplayer
         private List<RoomHandler> scratchRoomList = new List<RoomHandler>();
         private List<int> scratchRoomSlots = new List<int>();
 
-        // EtgMultiplayerPlugin.306.cs
+        // EtgMultiplayerPlugin.NetworkRooms.TickAndScarf.cs
         private float roomObservationTimer;
         private float roomStateTimer;
         private long roomVisDiagDropped;
@@ -195,13 +195,13 @@ namespace EtgMultiplayer
         private long roomVisTransitionsInScope;
         private long roomVisTransitionsOutOfScope;
 
-        // EtgMultiplayerPlugin.308.cs
+        // EtgMultiplayerPlugin.Settlement.Receive.cs
         private Dictionary<string, RoomLedgerEntry> frozenRoomLedger = new Dictionary<string, RoomLedgerEntry>();
         private List<string> frozenRoomOrder = new List<string>();
         private Dictionary<string, RoomLedgerEntry> roomLedger = new Dictionary<string, RoomLedgerEntry>();
         private List<string> roomLedgerOrder = new List<string>();
 
-        // EtgMultiplayerPlugin.328.cs
+        // EtgMultiplayerPlugin.SteamLobby.Invites.cs
         private float steamAvailabilityRetryAt;
         private bool steamBridgeInstalled;
         private float steamClientEnterAt;
@@ -236,7 +236,7 @@ namespace EtgMultiplayer
         private string steamRosterText;
         private bool steamStartupChecked;
 
-        // EtgMultiplayerPlugin.329.cs
+        // EtgMultiplayerPlugin.SteamSession.cs
         private int steamCallbackGaps;
         private int steamCallbacks;
         private int steamCreateResults;
@@ -272,7 +272,7 @@ namespace EtgMultiplayer
         private double steamTimeoutGraceUntil;
         private double steamWorstCallbackGapSeconds;
 
-        // EtgMultiplayerPlugin.330.cs
+        // EtgMultiplayerPlugin.SteamDirectory.cs
         private float directoryCompletedAt;
         private string directoryCompletedClock = "";
         private Callback<LobbyDataUpdate_t> directoryDataUpdate;
@@ -296,7 +296,7 @@ namespace EtgMultiplayer
         private SteamLobbyCalls<LobbyEnter_t>.Slot steamMembershipRecovery;
         private float steamMembershipRecoveryDeadline;
 
-        // EtgMultiplayerPlugin.362.cs
+        // EtgMultiplayerPlugin.Types.ShrinesAndStatues.cs
         private long roomLedgerEvents;
 
         // EtgMultiplayerPlugin.Steam.cs

@@ -10,14 +10,14 @@ namespace EtgMultiplayer
 {
     public partial class EtgMultiplayerPlugin
     {
-        // EtgMultiplayerPlugin.3.cs
+        // EtgMultiplayerPlugin.ActiveItemProfiles.cs
         private TeleporterUse teleporterApplyingUse;
 
-        // EtgMultiplayerPlugin.4.cs
+        // EtgMultiplayerPlugin.ActiveItemLedger.cs
         private Dictionary<int, DrillTransitionContext> drillClientRooms = new Dictionary<int, DrillTransitionContext>();
         private List<ulong> teleporterFlashApplied = new List<ulong>();
 
-        // EtgMultiplayerPlugin.72.cs
+        // EtgMultiplayerPlugin.DoorLock.State.cs
         private List<DungeonDoorController> doorIndexControllerScratch = new List<DungeonDoorController>();
         private uint doorIndexEpoch;
         private int doorIndexFloor;
@@ -37,24 +37,24 @@ namespace EtgMultiplayer
         private HashSet<int> expiredDoorStates = new HashSet<int>();
         private List<InteractableLock> placedDoorLocks = new List<InteractableLock>();
 
-        // EtgMultiplayerPlugin.76.cs
+        // EtgMultiplayerPlugin.DrillRoomEvents.cs
         private DrillRoomEvent? drillReplayCreation;
 
-        // EtgMultiplayerPlugin.102.cs
+        // EtgMultiplayerPlugin.TrapAndSwitchState.cs
         private MethodInfo hangingFallInteracted;
         private int hangingTriggerPublishes;
         private int hangingTriggerReplays;
         private static Dungeon trapIndexDungeon;
         private static FloorScenes trapIndexScenes;
 
-        // EtgMultiplayerPlugin.103.cs
+        // EtgMultiplayerPlugin.EnvironmentApply.cs
         private int environmentNoWorkMissingCache;
         private int environmentRequestsApplied;
         private int environmentResolveBusyReplies;
         private int environmentTerminalReplies;
         private int environmentUnknownReplies;
 
-        // EtgMultiplayerPlugin.107.cs
+        // EtgMultiplayerPlugin.ColumnsAndEscape.cs
         private int environmentBroadcastCursor;
         private List<EnvironmentState> environmentBroadcastScratch = new List<EnvironmentState>();
         private long environmentColumnPublishes;
@@ -71,7 +71,7 @@ namespace EtgMultiplayer
         private TableFlipOrigin? tableChainOrigin;
         private FlippableCover tableRageSource;
 
-        // EtgMultiplayerPlugin.111.cs
+        // EtgMultiplayerPlugin.FloorReadyAndTrace.cs
         private float floorReadySendTimer;
         private int[] floorTransitionDispatch = new int[256];
         private int[] floorTransitionGates = new int[6];
@@ -88,14 +88,14 @@ namespace EtgMultiplayer
         private float floorTransitionTraceStarted;
         private string floorTransitionTraceWire;
 
-        // EtgMultiplayerPlugin.117.cs
+        // EtgMultiplayerPlugin.FuselierTraps.cs
         private static long gapLastTick;
 
-        // EtgMultiplayerPlugin.138.cs
+        // EtgMultiplayerPlugin.GunSoul.WorldRecovery.cs
         private uint drillRoomAppliedSequence;
         private uint drillRoomSentSequence;
 
-        // EtgMultiplayerPlugin.152.cs
+        // EtgMultiplayerPlugin.Kickables.cs
         private float kickableClock;
         private int kickableCursor;
         private int kickableKickAudioBuffered;
@@ -128,7 +128,7 @@ namespace EtgMultiplayer
         private Dictionary<int, KickableSnapshot> kickableSnapshots = new Dictionary<int, KickableSnapshot>();
         private int layoutMismatches;
 
-        // EtgMultiplayerPlugin.161.cs
+        // EtgMultiplayerPlugin.Magnificence.cs
         private bool mapTeleportHooksInstalled;
         private int mapTeleportPendingAttempts;
         private float mapTeleportPendingNextAt;
@@ -137,7 +137,7 @@ namespace EtgMultiplayer
         private static FieldInfo mapTeleportTargetField;
         private uint mapTeleportTxnCounter;
 
-        // EtgMultiplayerPlugin.193.cs
+        // EtgMultiplayerPlugin.MineCart.Requests.cs
         private Dictionary<int, float> cartAppearanceLogAt = new Dictionary<int, float>();
         private Dictionary<int, Vector2> cartAuthoritativePose = new Dictionary<int, Vector2>();
         private int cartBoardRejects;
@@ -171,7 +171,7 @@ namespace EtgMultiplayer
         private int mineCartLogSuppressed;
         private List<int> mineCartUnverifiedScratch = new List<int>();
 
-        // EtgMultiplayerPlugin.194.cs
+        // EtgMultiplayerPlugin.MineCart.Mirrors.cs
         private long cartAppearanceLogSuppressed;
         private int cartAppearanceTicks;
         private int cartDepthWrites;
@@ -192,7 +192,7 @@ namespace EtgMultiplayer
         private int cartWheelPlays;
         private int cartWheelStops;
 
-        // EtgMultiplayerPlugin.195.cs
+        // EtgMultiplayerPlugin.MineFlayerTrails.cs
         private int cartDriverEvacuations;
         private int cartPinsReleased;
         private bool mineFlayerTrailBound;
@@ -221,7 +221,7 @@ namespace EtgMultiplayer
         private Dictionary<uint, MineFlayerTrailStream> mineFlayerTrailStreams = new Dictionary<uint, MineFlayerTrailStream>();
         private Dungeon mineFlayerTrailWorld;
 
-        // EtgMultiplayerPlugin.206.cs
+        // EtgMultiplayerPlugin.SessionAndEnemyTick.cs
         private int floorFingerprintDungeonId;
         private uint floorFingerprintLastHash;
         private int floorFingerprintLines;
@@ -229,28 +229,28 @@ namespace EtgMultiplayer
         private int floorFingerprintRoomCount;
         private float nextFloorFingerprintCheck;
 
-        // EtgMultiplayerPlugin.209.cs
+        // EtgMultiplayerPlugin.EnemyChildAnimAndGhostTick.cs
         private Dictionary<string, float> viewportGateLogAt = new Dictionary<string, float>();
         private Dictionary<string, float> viewportRejectLogAt = new Dictionary<string, float>();
 
-        // EtgMultiplayerPlugin.216.cs
+        // EtgMultiplayerPlugin.DiagnosticsAndShutdown.cs
         private Dictionary<PathMover, MovingHazardNodeWait> movingHazardNodeWaits = new Dictionary<PathMover, MovingHazardNodeWait>();
         private uint movingHazardNodeWaitSequence;
 
-        // EtgMultiplayerPlugin.274.cs
+        // EtgMultiplayerPlugin.ShotModelAndPressureOrigin.cs
         private int pressureCollisionOriginFrame;
         private Dictionary<CollisionData, PressureCollisionOrigin> pressureCollisionOrigins = new Dictionary<CollisionData, PressureCollisionOrigin>();
         private uint pressureContactGeneration;
         private List<PressureDoorBinding> pressureDoorBindings = new List<PressureDoorBinding>();
         private List<PressureDoorTerminal> pressureDoorTerminals = new List<PressureDoorTerminal>();
 
-        // EtgMultiplayerPlugin.275.cs
+        // EtgMultiplayerPlugin.PressureDoorsAndPerfItems.cs
         private List<PressureDoorContact> pressureDoorContacts = new List<PressureDoorContact>();
         private float pressureDoorReplayClock;
         private int pressureDoorTerminalCursor;
         private float pressureDoorTerminalTimer;
 
-        // EtgMultiplayerPlugin.301.cs
+        // EtgMultiplayerPlugin.RocketsAndRollDamage.cs
         private HashSet<int> completedRocketIds = new HashSet<int>();
         private List<KeyValuePair<int, RocketEnd>> rocketEndTick = new List<KeyValuePair<int, RocketEnd>>();
         private int rocketLandingsApplied;
@@ -259,16 +259,16 @@ namespace EtgMultiplayer
         private Dictionary<int, RocketVisual> rocketVisuals = new Dictionary<int, RocketVisual>();
         private List<KeyValuePair<int, RocketVisual>> rocketVisualTick = new List<KeyValuePair<int, RocketVisual>>();
 
-        // EtgMultiplayerPlugin.306.cs
+        // EtgMultiplayerPlugin.NetworkRooms.TickAndScarf.cs
         private HashSet<RoomHandler> revealedMapRooms = new HashSet<RoomHandler>();
 
-        // EtgMultiplayerPlugin.333.cs
+        // EtgMultiplayerPlugin.TeamRoomAndSettlementCards.cs
         private List<DrillRoomEvent> drillRoomHistory = new List<DrillRoomEvent>();
 
-        // EtgMultiplayerPlugin.334.cs
+        // EtgMultiplayerPlugin.TeleporterAndObstacleGhosts.cs
         private uint teleporterTelefragOrdinal;
 
-        // EtgMultiplayerPlugin.368.cs
+        // EtgMultiplayerPlugin.Routines.GuideAndGunon.cs
         private int dungeonLayoutsCaptured;
         private int dungeonLayoutsReplayed;
 

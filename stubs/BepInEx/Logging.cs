@@ -22,7 +22,7 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Logging
 {
-    // Named only by a using alias in src (EtgMultiplayerPlugin.114.cs); nothing calls it.
+    // Named only by a using alias in src (EtgMultiplayerPlugin.FoyerLobby.State.cs); nothing calls it.
     public interface ILogger
     {
     }

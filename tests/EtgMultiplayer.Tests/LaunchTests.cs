@@ -2,7 +2,7 @@ using System.Reflection;
 using Xunit;
 
 namespace EtgMultiplayer.Tests {
-    // The run's start from the Foyer (F9 panel's launch, the lobby stages of EtgMultiplayerPlugin.115.cs,
+    // The run's start from the Foyer (F9 panel's launch, the lobby stages of EtgMultiplayerPlugin.FoyerLobby.Ui.cs,
     // StartSession, the load barrier): host and client gather at the gate, the party departs, both ends start the
     // session, the host loads the first floor and publishes its layout, the client loads the same floor, and
     // gameplay begins on both ends.

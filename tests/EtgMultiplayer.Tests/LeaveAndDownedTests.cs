@@ -123,7 +123,7 @@ namespace EtgMultiplayer.Tests {
         }
 
 
-        // Job 22, the settlement screen (EtgMultiplayerPlugin.333.cs) after a team wipe: the client's link stalls (its process stopped) past
+        // Job 22, the settlement screen (EtgMultiplayerPlugin.TeamRoomAndSettlementCards.cs) after a team wipe: the client's link stalls (its process stopped) past
         // the 8 s that the host waits, so the host's player is the only one connected when it dies: a wipe. The host's
         // settlement screen draws Return to Foyer as a label under an unlabeled button (UiTheme.Button); clicked where
         // the label is, RestartToFoyer tells the client (message 131) and both ends go back to the Foyer.

@@ -5,8 +5,8 @@ using System.Threading;
 using Xunit;
 
 namespace EtgMultiplayer.Tests {
-    // Jobs 6 and 9 on the title screen (`--title`): the plug-in's MULTIPLAYER panel (EtgMultiplayerPlugin.186.cs to
-    // .189.cs, .lobby.cs, .328.cs to .330.cs), clicked as a user clicks its df controls, from creating a Steam room
+    // Jobs 6 and 9 on the title screen (`--title`): the plug-in's MULTIPLAYER panel (EtgMultiplayerPlugin.NetworkMenu.*.cs,
+    // .MetersAndAllocTimers.cs, .lobby.cs, .SteamLobby.Invites.cs, .SteamSession.cs, .SteamDirectory.cs), clicked as a user clicks its df controls, from creating a Steam room
     // to START GAME taking the team to the Foyer.
     public class MainMenuTests {
         [Fact]

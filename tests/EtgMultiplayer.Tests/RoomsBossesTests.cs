@@ -87,7 +87,7 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
-        // Job 19: a replica boss whose intro draws on its child IntroDummy (EtgMultiplayerPlugin.27.cs) takes that child as its intro
+        // Job 19: a replica boss whose intro draws on its child IntroDummy (EtgMultiplayerPlugin.BossState.Host.cs) takes that child as its intro
         // silhouette, shown while the intro runs and hidden after it, the other way round from its shadow.
         [Fact]
         public void AReplicaBossShowsItsIntroDummyWhileItsIntroRuns() {
@@ -328,7 +328,7 @@ namespace EtgMultiplayer.Tests {
             }
         }
 
-        // Job 19, the client's boss bars (EtgMultiplayerPlugin.30.cs): a shown boss whose bar moves to another
+        // Job 19, the client's boss bars (EtgMultiplayerPlugin.BossBarsAndFlags.cs): a shown boss whose bar moves to another
         // controller, here from the main bar to the secondary one, leaves the first. (It stayed on both.)
         [Fact]
         public void ABossBarThatMovesToAnotherControllerLeavesTheFirst() {

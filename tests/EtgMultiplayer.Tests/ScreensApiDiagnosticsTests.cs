@@ -402,7 +402,7 @@ namespace EtgMultiplayer.Tests {
         }
     }
 
-    // Job 9, the T phrase wheel (EtgMultiplayerPlugin.354.cs) in a run, typed on the client host program as a user does: holding T opens the
+    // Job 9, the T phrase wheel (EtgMultiplayerPlugin.Types.CompatHudAndCrest.cs) in a run, typed on the client host program as a user does: holding T opens the
     // wheel, the mouse moved onto a phrase selects it, releasing T sends it; the host shows the client's phrase.
     [Collection("InProcessGame")]
     public class ScreensApiDiagnosticsTestsPhraseWheel {
