@@ -740,7 +740,7 @@ namespace EtgMultiplayer
                 postfix: new HarmonyMethod(typeof(EtgMultiplayerPlugin), "CompatExploderVfxPostfix"));
         }
 
-        internal bool TryClaimPr18HitOrDeathSource(int sourceKey)
+        internal bool TryClaimHitOrDeathSource(int sourceKey)
         {
             // The unchecked cast reinterprets TickCount instead of throwing once it turns
             // negative, e.g. -1 becomes 4294967295.

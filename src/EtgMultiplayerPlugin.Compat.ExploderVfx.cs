@@ -359,7 +359,7 @@ namespace EtgMultiplayer
                 CompatApi.ActiveVisualAssetResolver,
                 CompatApi.DefaultVisualAssets))
                 CompatApi.SetVisualAssetResolver(
-                    Pr12VisualAssetResolverAdapter.Instance);
+                    VisualAssetResolverAdapter.Instance);
             // The host and the controller are created together on first use and kept after that.
             if (compatPersistentVisualController == null)
             {

@@ -917,7 +917,7 @@ namespace EtgMultiplayer
             public bool ShellApplied;
             public bool LastAppliedOpen;
         }
-        private sealed partial class Pr12VisualAssetResolverAdapter : ICompatVisualAssetResolver
+        private sealed partial class VisualAssetResolverAdapter : ICompatVisualAssetResolver
         {
             /// <summary>
             /// A true result with a null asset counts as a miss. In that case, or on a plain miss,

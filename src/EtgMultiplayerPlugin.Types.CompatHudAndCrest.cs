@@ -9,9 +9,9 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private sealed partial class Pr12VisualAssetResolverAdapter : ICompatVisualAssetResolver
+        private sealed partial class VisualAssetResolverAdapter : ICompatVisualAssetResolver
         {
-            internal static readonly Pr12VisualAssetResolverAdapter Instance = new Pr12VisualAssetResolverAdapter();
+            internal static readonly VisualAssetResolverAdapter Instance = new VisualAssetResolverAdapter();
 
             /// <summary>
             /// Unity objects are looked up through the compat registry first. Anything else, or a

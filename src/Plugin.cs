@@ -72,20 +72,20 @@ namespace EtgMultiplayer
         {
             if (DefaultAttachedVfxResolver.ExternalKeyLookup == null)
                 DefaultAttachedVfxResolver.ExternalKeyLookup =
-                    LookupPr12VisualAssetKey;
+                    LookupVisualAssetKey;
             if (DefaultAttachedVfxResolver.ExternalPrefabLookup == null)
                 DefaultAttachedVfxResolver.ExternalPrefabLookup =
-                    LookupPr12VisualAssetPrefab;
+                    LookupVisualAssetPrefab;
             if (DefaultAttachedVfxResolver.ExternalKeyBytesLookup == null)
                 DefaultAttachedVfxResolver.ExternalKeyBytesLookup =
-                    TryLookupPr12VisualAssetByKeyBytes;
+                    TryLookupVisualAssetByKeyBytes;
         }
 
         /// <summary>
         /// An empty registry short-circuits, and only GameObject prefabs can carry a visual-asset
         /// key here.
         /// </summary>
-        private static string LookupPr12VisualAssetKey(object prefab)
+        private static string LookupVisualAssetKey(object prefab)
         {
             if (VisualAssets.Count == 0)
                 return null;
@@ -96,7 +96,7 @@ namespace EtgMultiplayer
             return TryGetVisualAssetKey(gameObject, out key) ? key : null;
         }
 
-        private static object LookupPr12VisualAssetPrefab(string effectKey)
+        private static object LookupVisualAssetPrefab(string effectKey)
         {
             if (VisualAssets.Count == 0 || string.IsNullOrEmpty(effectKey))
                 return null;
@@ -104,7 +104,7 @@ namespace EtgMultiplayer
             return TryResolveVisualAsset(effectKey, out gameObject) ? gameObject : null;
         }
 
-        private static bool TryLookupPr12VisualAssetByKeyBytes(
+        private static bool TryLookupVisualAssetByKeyBytes(
             byte[] buffer, int offset, int length, out string effectKey, out object prefab)
         {
             effectKey = null;
