@@ -193,16 +193,15 @@ namespace EtgMultiplayer
                 catch (Exception ex) { LogCritical("Seal patches failed: " + ex); }
                 try
                 {
-                    Action act1 = null;
                     // OnEnable is a non-public instance method, so the explicit binding flags are
                     // needed; GetMethod without them would not find it.
                     var onEnable = typeof(AIActor).GetMethod("OnEnable", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (onEnable != null)
                     {
-                        if (EtgMultiplayerPlugin.TryInstallStartupHook("EnemyEnableHook", act1 ?? (act1 = delegate
+                        if (EtgMultiplayerPlugin.TryInstallStartupHook("EnemyEnableHook", delegate
                         {
                             harmony.Patch(onEnable, new HarmonyMethod(typeof(EtgMultiplayerPlugin).GetMethod("EnemyEnableHook")), null, null, null, null);
-                        })))
+                        }))
                         {
                             Log.LogInfo("AIActor.OnEnable patched.");
                         }
