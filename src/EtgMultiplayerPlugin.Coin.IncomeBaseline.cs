@@ -384,7 +384,7 @@ namespace EtgMultiplayer
                 wallet.Reset(participantId, branch);
                 wallet.AdoptPendingBaseline(
                     commitSeq, cumulative,
-                    baselineIdFrom(branch, commitSeq, cumulative));
+                    BaselineIdFrom(branch, commitSeq, cumulative));
                 incomeBaselineId = wallet.PendingBaselineId;
                 incomeBaselineInstalled = true;
                 incomeBaselineRelabels++;
@@ -435,7 +435,7 @@ namespace EtgMultiplayer
             }
             // The id depends only on branch, commit and cumulative, so the same baseline always
             // yields the same id.
-            incomeBaselineId = baselineIdFrom(branch, commitSeq, cumulative);
+            incomeBaselineId = BaselineIdFrom(branch, commitSeq, cumulative);
             wallet.AdoptPendingBaseline(commitSeq, cumulative, incomeBaselineId);
             incomeBaselineInstalled = true;
             incomeBaselineInstalls++;
@@ -538,7 +538,7 @@ namespace EtgMultiplayer
             }
         }
 
-        private static Guid baselineIdFrom(Guid branch, ulong commitSeq, long cumulative)
+        private static Guid BaselineIdFrom(Guid branch, ulong commitSeq, long cumulative)
         {
             byte[] id = new byte[16];
             Array.Copy(branch.ToByteArray(), 0, id, 0, 16);

@@ -505,7 +505,7 @@ namespace EtgMultiplayer
         {
             WalletApplication wallet = LocalWallet();
             // The baseline id is derived from branch, commit sequence and cumulative total.
-            wallet.AdoptBaseline(commitSeq, cumulative, baselineIdFrom(wallet.BranchId, commitSeq, cumulative));
+            wallet.AdoptBaseline(commitSeq, cumulative, BaselineIdFrom(wallet.BranchId, commitSeq, cumulative));
             incomeBaselineId = wallet.PendingBaselineId;
             incomeBranchAuthority = wallet.BranchId;
             incomeWalletRestored = false;
