@@ -323,7 +323,7 @@ namespace EtgMultiplayer {
            offset += TickSlotExitGate) {
         BroadcastWorldPacket(ChallengePlaceableWire.Write(
           ++challengePlaceableSequence,
-          BlankCapabilitySlots,
+          WireRevision,
           records,
           offset,
           Math.Min(TickSlotExitGate, records.Count - offset)));

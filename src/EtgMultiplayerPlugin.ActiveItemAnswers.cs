@@ -10,7 +10,7 @@ namespace EtgMultiplayer
     {
         // Host answers to active-item requests (type 94, 28 bytes): 0-3 magic, 4 type 94, 5 result
         // (1 applied, 0 not), 6 reason (1-5 refused, 6 deferred, 7 indeterminate), 7
-        // BlankCapabilitySlots, 8-11 wire item id, 12-15 ordinal, 16-23 applied point, 24 profile,
+        // WireRevision, 8-11 wire item id, 12-15 ordinal, 16-23 applied point, 24 profile,
         // 25 initiator slot, 26 request flags, 27 teleporter result (profile 7). Recorded answers
         // are kept per initiator incarnation until every consumer has receipted them.
         private const int ActiveItemAnswerCapacity = 32;

@@ -37,7 +37,7 @@ namespace EtgMultiplayer
             var packet = new byte[28];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
             packet[4] = 95; packet[5] = damageCreditGeneration;
-            packet[7] = BlankCapabilitySlots;// remembers which build wrote this capability byte
+            packet[7] = WireRevision;// remembers which build wrote this capability byte
             Array.Copy(BitConverter.GetBytes(damageCreditSequence), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(damageCreditLedgerTotal), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes((int)damageCreditLedgerEvents), 0, packet, 16, 4);
@@ -53,7 +53,7 @@ namespace EtgMultiplayer
             if (!sessionStarted || packet.Length < 28) { activeItemDamageCreditIgnored++; return; }
             // The revision check runs before the client check, so even the host counts and logs
             // packets from a build with a different capability byte.
-            if (packet[7] != BlankCapabilitySlots) { activeItemDamageCreditIgnored++; LogBoth("Damage credit refused: revision=" + packet[7] + " this build speaks " + BlankCapabilitySlots); return; }
+            if (packet[7] != WireRevision) { activeItemDamageCreditIgnored++; LogBoth("Damage credit refused: revision=" + packet[7] + " this build speaks " + WireRevision); return; }
             if (!IsClient) return;
             byte generation = packet[5]; uint sequence = BitConverter.ToUInt32(packet, 8);
             float cumulative = BitConverter.ToSingle(packet, 12); int events = BitConverter.ToInt32(packet, 16);
@@ -89,7 +89,7 @@ namespace EtgMultiplayer
         private void HandleActiveItemUsed(byte[] packet)
         {
             if (!sessionStarted || packet.Length < 28) return;
-            if (packet[7] != BlankCapabilitySlots) { activeItemUseInvalid++; return; }
+            if (packet[7] != WireRevision) { activeItemUseInvalid++; return; }
             int ownerSlot = BitConverter.ToInt32(packet, 8);
             PlayerItem item = ReadActiveItem(ownerSlot);
             if (item == null) { activeItemUseInvalid++; return; }

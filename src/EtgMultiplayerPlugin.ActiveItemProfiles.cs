@@ -424,7 +424,7 @@ namespace EtgMultiplayer
             // Layout: bytes 0–3 hold Magic, byte 4 the type 94, 5 the result, 6 the reason, 8–11
             // the wire id, 12–15 the ordinal, 16–23 the point as two floats, and 24 the profile.
             byte[] data = new byte[28];
-            Array.Copy(BitConverter.GetBytes(Magic), 0, data, 0, 4); data[4] = 94; data[5] = result; data[6] = reason; data[7] = BlankCapabilitySlots;
+            Array.Copy(BitConverter.GetBytes(Magic), 0, data, 0, 4); data[4] = 94; data[5] = result; data[6] = reason; data[7] = WireRevision;
             data[TickSlotGoopRequest] = (byte)slot;
             Array.Copy(BitConverter.GetBytes(wireId), 0, data, 8, 4); Array.Copy(BitConverter.GetBytes(ordinal), 0, data, 12, 4);
             Array.Copy(BitConverter.GetBytes(point.x), 0, data, 16, 4); Array.Copy(BitConverter.GetBytes(point.y), 0, data, 20, 4); data[24] = profile;

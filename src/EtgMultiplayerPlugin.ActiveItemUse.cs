@@ -185,7 +185,7 @@ namespace EtgMultiplayer
             {
                 return;
             }
-            if (packet[7] != BlankCapabilitySlots)
+            if (packet[7] != WireRevision)
             {
                 activeItemUseInvalid++;
                 return;
@@ -819,7 +819,7 @@ namespace EtgMultiplayer
                 Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
                 packet[4] = 138;
                 packet[6] = (byte)count;
-                packet[7] = BlankCapabilitySlots;
+                packet[7] = WireRevision;
                 Array.Copy(BitConverter.GetBytes(wireId),   0, packet, 8, 4);
                 for (int i = 0; i < count; i++)
                 {

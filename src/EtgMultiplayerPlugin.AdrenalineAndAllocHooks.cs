@@ -235,7 +235,7 @@ namespace EtgMultiplayer
             plugin.localAdrenalineAttempts[key] = attempt;
             if (plugin.IsClient)
                 plugin.SendWorldPacket(
-                    AdrenalineWire.BuildAttempt(BlankCapabilitySlots, plugin.mySlot, attempt),
+                    AdrenalineWire.BuildAttempt(WireRevision, plugin.mySlot, attempt),
                     plugin.manualPeer);
             else
             {
@@ -320,7 +320,7 @@ namespace EtgMultiplayer
             // The host applies the same value it sends, so host and clients stay in step.
             ApplyAdrenalineMirror(adrenalineRooms.Count, multiplier);
             BroadcastWorldPacket(AdrenalineWire.BuildSnapshot(
-                (byte)BlankCapabilitySlots,
+                (byte)WireRevision,
                 new AdrenalineSnapshot
                 {
                     Sequence = ++adrenalineSnapshotSequence,
@@ -367,7 +367,7 @@ namespace EtgMultiplayer
                         group.LocalActive)
                         SendWorldPacket(
                             AdrenalineWire.BuildAttempt(
-                                BlankCapabilitySlots,
+                                WireRevision,
                                 mySlot,
                                 attempt),
                             manualPeer);

@@ -181,7 +181,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         ulong before = authoredAudioInbox.Stream;
         object lease = authoredAudioDeliveryLease;
         ulong sequence;
-        if (authoredAudioInbox.ReceiveSequence(packet, BlankCapabilitySlots, out sequence)) {
+        if (authoredAudioInbox.ReceiveSequence(packet, WireRevision, out sequence)) {
             ulong after = authoredAudioInbox.Stream;
             if (before != authoredAudioInbox.Stream) ClearAuthoredAudioPlayback();
             // Clearing playback can change scope or lease. The ack goes out only if the lease
@@ -202,7 +202,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         object lease = authoredAudioDeliveryLease;
         bool sent = false;
         try {
-            sent = TrySendWorldPacketToPeer(inbox.BuildAck(sequence, BlankCapabilitySlots),
+            sent = TrySendWorldPacketToPeer(inbox.BuildAck(sequence, WireRevision),
                                             target) == SendResult.Sent;
         } finally {
             if (!sent && ReferenceEquals(lease, authoredAudioDeliveryLease))
@@ -222,7 +222,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         if (!peers.TryGetValue(connection.handle, out current) || !ReferenceEquals(current, connection) ||
             !authoredAudioPeers.TryGetValue(connection.handle, out delivery) ||
             !ReferenceEquals(delivery.connection, connection) ||
-             !AuthoredAudioDeliveryWire.TryRead(packet, BlankCapabilitySlots, out frame) ||
+             !AuthoredAudioDeliveryWire.TryRead(packet, WireRevision, out frame) ||
              frame.Kind != 2) return;
         delivery.sender.Acknowledge(frame.Stream, frame.Sequence);
     }
@@ -259,7 +259,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             // stays off.
             if (authoredAudioNextStream == ulong.MaxValue) { ClearAuthoredAudioUplinkSend(); return false; }
             authoredAudioUplinkSender = new AuthoredAudioDeliverySender(
-                ++authoredAudioNextStream, BlankCapabilitySlots);
+                ++authoredAudioNextStream, WireRevision);
             authoredAudioUplinkScopeSet = true;
         }
         authoredAudioUplinkWire = wireSessionId;
@@ -296,7 +296,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                  }
                  frame.Stream = authoredAudioUplinkSender.Stream;
                  frame.Sequence = authoredAudioUplinkSender.NextSequence;
-                 byte[] packet = AuthoredAudioDeliveryWire.Encode(frame, BlankCapabilitySlots);
+                 byte[] packet = AuthoredAudioDeliveryWire.Encode(frame, WireRevision);
                  // On failure the observation is not acknowledged. It stays at the journal head
                  // and is retried next tick.
                  if (packet == null || !authoredAudioUplinkSender.EnqueueOwned(packet)) {
@@ -402,7 +402,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 updated.Kind = releaseRequired ? (byte)4 : (byte)3;
                 updated.Stream = authoredAudioUplinkSender.Stream;
                 updated.Sequence = authoredAudioUplinkSender.NextSequence;
-                byte[] packet = AuthoredAudioDeliveryWire.Encode(updated, BlankCapabilitySlots);
+                byte[] packet = AuthoredAudioDeliveryWire.Encode(updated, WireRevision);
                 // A failed move stays queued and is tried again on a later pass. A failed release
                 // is not requeued, and its tracked entry is not removed here.
                 if (packet == null || !authoredAudioUplinkSender.EnqueueOwned(packet)) {
@@ -435,7 +435,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         if (!IsClient || !EnsureAuthoredAudioUplinkScope() || authoredAudioUplinkSender == null) return;
         AuthoredAudioDeliveryWire.Frame frame;
-        if (AuthoredAudioDeliveryWire.TryRead(packet, BlankCapabilitySlots, out frame) &&
+        if (AuthoredAudioDeliveryWire.TryRead(packet, WireRevision, out frame) &&
             frame.Kind == 2)
             authoredAudioUplinkSender.Acknowledge(frame.Stream, frame.Sequence);
     }
@@ -472,7 +472,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         }
         ulong before = endpoint.inbox.Stream;
         ulong sequence;
-        if (endpoint.inbox.ReceiveSequence(packet, BlankCapabilitySlots, out sequence)) {
+        if (endpoint.inbox.ReceiveSequence(packet, WireRevision, out sequence)) {
             ulong after = endpoint.inbox.Stream;
             // A new upload stream invalidates relayed markers and the lane. If the scope, endpoint
             // or peer changed during the clear, no ack is sent.
@@ -542,7 +542,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             byte[] packet;
             if (!endpoint.inbox.TryBorrowHead(out packet)) break;
             AuthoredAudioDeliveryWire.Frame frame;
-            if (!AuthoredAudioDeliveryWire.TryRead(packet, BlankCapabilitySlots, out frame) ||
+            if (!AuthoredAudioDeliveryWire.TryRead(packet, WireRevision, out frame) ||
                 !AuthoredAudioDeliveryWire.IsDelivery(frame.Kind)) {
                 // Unreadable packets carry no trusted frame, so the sequence is read from bytes 24
                 // to 31 when the packet is at least 32 bytes long. A sequence of 0 retires

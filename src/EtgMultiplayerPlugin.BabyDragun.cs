@@ -107,7 +107,7 @@ namespace EtgMultiplayer
                 // encoded once per peer.
                 outbound.Stream = destination.sender.Stream;
                 outbound.Sequence = destination.sender.NextSequence;
-                byte[] packet = AuthoredAudioDeliveryWire.Encode(outbound, BlankCapabilitySlots);
+                byte[] packet = AuthoredAudioDeliveryWire.Encode(outbound, WireRevision);
                 if (packet == null) return false;
                 packets.Add(packet);
             }
@@ -164,7 +164,7 @@ namespace EtgMultiplayer
                 }
                 terminal.Stream = peer.sender.Stream;
                 terminal.Sequence = peer.sender.NextSequence;
-                byte[] packet = AuthoredAudioDeliveryWire.Encode(terminal, BlankCapabilitySlots);
+                byte[] packet = AuthoredAudioDeliveryWire.Encode(terminal, WireRevision);
                 // If encoding fails the emitter stays tracked on that peer.
                 if (packet != null)
                 {
@@ -282,7 +282,7 @@ namespace EtgMultiplayer
             // and terminals only with a higher sequence than the last applied one.
             byte[] birth = BabyDragunWire.BuildBirth(++host.sequence, host.instanceKey,
                 host.companionKey, wirePickup, baby.Segments.Count, host.roomX, host.roomY,
-                host.ownerSlot, BlankCapabilitySlots);
+                host.ownerSlot, WireRevision);
             // If the birth was not broadcast, the host is cleared so no poses go out for an
             // instance clients never saw.
             if (birth == null || !BroadcastWorldPacket(birth))
@@ -429,7 +429,7 @@ namespace EtgMultiplayer
                 SampleBabyDragunPart(segment, i + 1, ref host.parts[i + 1]);
             }
             byte[] pose = BabyDragunWire.BuildPose(++host.sequence, host.instanceKey,
-                host.companionKey, host.parts, total, host.ownerSlot, BlankCapabilitySlots);
+                host.companionKey, host.parts, total, host.ownerSlot, WireRevision);
             if (pose != null) BroadcastWorldPacket(pose);
             host.nextPoseAt = Time.unscaledTime + 0.075f;
         }
@@ -458,7 +458,7 @@ namespace EtgMultiplayer
 
         private void HandleBabyDragun(byte[] data)
         {
-            if (!IsClient || !BabyDragunWire.Valid(data, BlankCapabilitySlots)) return;
+            if (!IsClient || !BabyDragunWire.Valid(data, WireRevision)) return;
             // Layout: byte 5 message kind (1 birth, 3 terminal, otherwise pose), sequence at 8,
             // instance at 12, companion at 16, owner slot at 20.
             uint instance = BitConverter.ToUInt32(data, 12);
@@ -620,7 +620,7 @@ namespace EtgMultiplayer
         {
             if (host == null) return;
             byte[] terminal = BabyDragunWire.BuildTerminal(++host.sequence, host.instanceKey,
-                host.companionKey, host.ownerSlot, BlankCapabilitySlots);
+                host.companionKey, host.ownerSlot, WireRevision);
             if (terminal != null) BroadcastWorldPacket(terminal);
             // Only clears the field if this host is still current, so ending a stale host cannot
             // drop a newer one.

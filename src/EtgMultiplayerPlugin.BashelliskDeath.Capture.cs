@@ -254,9 +254,9 @@ namespace EtgMultiplayer
                 foreach (BashelliskSegment segment in head.Body)
                 {
                     if (segment == null) continue;
-                    // Segment count is capped at BlankCapabilitySlots, the same bound the client
+                    // Segment count is capped at 255, the same bound the client
                     // passes to the wire validator.
-                    if (capture.segments.Count >= BlankCapabilitySlots)
+                    if (capture.segments.Count >= 255)
                         throw new InvalidOperationException("Bashellisk native body exceeds capture bound");
                     capture.segments.Add(segment);
                     BashelliskBodyController body = segment as BashelliskBodyController;
@@ -485,7 +485,7 @@ namespace EtgMultiplayer
         {
             ++this.bashelliskDeathPackets;
             if (!this.IsClient || !this.sessionStarted
-                || !BashelliskDeathWire.Valid(packet, BlankCapabilitySlots))
+                || !BashelliskDeathWire.Valid(packet, WireRevision))
             {
                 if (++this.bashelliskDeathInvalid <= 4)
                     this.LogBoth("Bashellisk death packet refused [" + BashelliskDeathWire.LastRejection + "]");
@@ -509,7 +509,7 @@ namespace EtgMultiplayer
             // ignored until the streams are cleared.
             if (stream.closed) return;
             if (BraveTime.ScaledTimeSinceStartup >= stream.expiresAt) { stream.closed = true; stream.frame = null; stream.assembler = null; return; }
-            BashelliskDeathWire.Frame complete = stream.assembler.Accept(packet, BlankCapabilitySlots);
+            BashelliskDeathWire.Frame complete = stream.assembler.Accept(packet, WireRevision);
             if (complete == null) return;
             // Only the newest complete frame is kept. An unapplied older frame is overwritten.
             stream.frame = complete;

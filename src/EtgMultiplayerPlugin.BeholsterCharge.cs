@@ -310,7 +310,7 @@ namespace EtgMultiplayer
                 Enemy = (ushort)id,
                 Sequence = chargeSequence,
                 Sprites = sprites.ToArray()
-            }, BlankCapabilitySlots);
+            }, WireRevision);
             // sentAt moves only when the broadcast succeeded, so a failed send is retried on the
             // next tick without waiting out the 0.05 s throttle.
             if (packet != null && BroadcastWorldPacket(packet))
@@ -328,7 +328,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient || !sessionStarted) return;
             BeholsterChargeWire.Frame frame;
-            if (BeholsterChargeWire.TryRead(packet, BlankCapabilitySlots, out frame))
+            if (BeholsterChargeWire.TryRead(packet, WireRevision, out frame))
                 chargeReplay.Accept(frame, Time.unscaledTime,
                     IsEnemyTombstoned(frame.Enemy));
         }

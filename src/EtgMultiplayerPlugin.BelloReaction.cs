@@ -83,7 +83,7 @@ namespace EtgMultiplayer
             if ((p.belloLastLocalFact.Shop != shop || p.belloLastLocalFact.IsFiring != firing) || (shop != 0 && Time.unscaledTime >= p.belloLocalPublishAt))
             {
                 BelloFiringFact f = new BelloFiringFact(){Slot = p.mySlot, Shop = shop, IsFiring = firing, Sequence = ++p.belloFiringSequence};
-                p.SendWorldPacket(BelloReactionWire.WriteFiring(f, BlankCapabilitySlots), p.manualPeer);
+                p.SendWorldPacket(BelloReactionWire.WriteFiring(f, WireRevision), p.manualPeer);
                 p.belloLastLocalFact = f; p.belloLocalPublishAt = Time.unscaledTime + 0.1f;
             }
         }
@@ -194,7 +194,7 @@ namespace EtgMultiplayer
         private void HandleBelloFiring(byte[] packet, Peer connection)
         {
             // A fact is accepted only for the sender's own assigned slot.
-            BelloFiringFact fact; if (!BelloReactionWire.TryReadFiring(packet, BlankCapabilitySlots, out fact) || fact.Slot != connection.assignedSlot) return;
+            BelloFiringFact fact; if (!BelloReactionWire.TryReadFiring(packet, WireRevision, out fact) || fact.Slot != connection.assignedSlot) return;
             BelloRemoteFiring old;
             // The signed difference of the sequences is compared, so ordering survives
             // wrap-around. Duplicates and older facts are dropped.
@@ -215,7 +215,7 @@ namespace EtgMultiplayer
 
         private void HandleBelloReaction(byte[] packet)
         {
-            BelloReactionFrame frame; if (!BelloReactionWire.TryReadReaction(packet, BlankCapabilitySlots, out frame)) return;
+            BelloReactionFrame frame; if (!BelloReactionWire.TryReadReaction(packet, WireRevision, out frame)) return;
             BelloReactionFrame old;
             // Only the newest frame per shop is stored; TickBelloReactions applies it.
             if (belloReactions.TryGetValue(frame.Shop, out old) && (int)(frame.Sequence - old.Sequence) <= 0) return;
@@ -316,7 +316,7 @@ namespace EtgMultiplayer
                 EmptyFutureShops=(bool)belloEmptyField.GetValue(null), Facing=binding.Keeper.aiAnimator.FacingDirection, TeleportCompleted=binding.TeleportCompleted,
                 PreventTeleport=(bool)belloPreventTeleportField.GetValue(binding.Shop),
                 Clip=animator.CurrentClip != null ? animator.CurrentClip.name : "", AnimationFrame=(ushort)animator.CurrentFrame, Prices=prices.ToArray() };
-            if (!BroadcastWorldPacket(BelloReactionWire.WriteReaction(frame, BlankCapabilitySlots))) return; // retry on the next server tick
+            if (!BroadcastWorldPacket(BelloReactionWire.WriteReaction(frame, WireRevision))) return; // retry on the next server tick
             // Published values only advance after a successful broadcast, so a failed send is
             // repeated.
             binding.PublishedHitCount=hit; binding.PublishedState=state; binding.PublishAt=Time.unscaledTime+0.1f;

@@ -245,7 +245,7 @@ namespace EtgMultiplayer
             var packet = new byte[40];
             BitConverter.GetBytes(Magic).CopyTo(packet, 0);
             packet[4] = 125; packet[5] = mySlot;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             BitConverter.GetBytes(id).CopyTo(packet, 8);
             BitConverter.GetBytes(transaction).CopyTo(packet, 12);
             BitConverter.GetBytes(player.CenterPosition.x).CopyTo(packet, 16);
@@ -601,7 +601,7 @@ namespace EtgMultiplayer
             send.Targets.RemoveAll(target => !PlayerShotTargetIdentityCurrent(
                 target));
             send.Packet = EnvelopeCodec.Write(BigShotgunWire.Build(frame,
-                BlankCapabilitySlots), 2, (ushort)owner.floor,
+                WireRevision), 2, (ushort)owner.floor,
                 owner.epoch, owner.session, owner.binding);
         }
 

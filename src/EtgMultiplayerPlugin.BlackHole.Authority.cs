@@ -492,7 +492,7 @@ namespace EtgMultiplayer
                     Planets = (uint)view.Planets
                 };
             byte[] packet = BlackHolePresentationWire.Encode(
-                frame, BlankCapabilitySlots);
+                frame, WireRevision);
             if (IsClient)
                 SendWorldPacket(packet, manualPeer);
             else

@@ -63,7 +63,7 @@ namespace EtgMultiplayer
                 DestroysBullets = __instance.destroysBullets,
                 OuterLimits = ___m_cachedOuterLimitsSynergy
             };
-            byte[] packet = BlackHolePresentationWire.Encode(frame, BlankCapabilitySlots);
+            byte[] packet = BlackHolePresentationWire.Encode(frame, WireRevision);
             if (plugin.IsClient)
                 plugin.SendWorldPacket(packet, plugin.manualPeer);
             else
@@ -90,7 +90,7 @@ namespace EtgMultiplayer
                 Sequence = ++blackHoleSequence,
                 Ended = true
             };
-            byte[] packet = BlackHolePresentationWire.Encode(frame, BlankCapabilitySlots);
+            byte[] packet = BlackHolePresentationWire.Encode(frame, WireRevision);
             if (IsClient)
                 SendWorldPacket(packet, manualPeer);
             else

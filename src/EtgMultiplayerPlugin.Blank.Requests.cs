@@ -247,7 +247,7 @@ namespace EtgMultiplayer
 
         private void HandleBlankAck(byte[] packet)
         {
-            if (!IsClient || packet.Length < 16 || packet[7] != BlankCapabilitySlots) { return; }
+            if (!IsClient || packet.Length < 16 || packet[7] != WireRevision) { return; }
             uint txn = BitConverter.ToUInt32(packet, 8);
             byte status = packet[6];
             // Status 0 is a refusal (reasons 1 queue full, 2 stale or unknown, 3 invalid). It
@@ -268,7 +268,7 @@ namespace EtgMultiplayer
         private void HandleBlankUsed(byte[] packet, PeerHandle source)
         {
             if (IsClient || !hosting || packet.Length < 52) { return; }
-            if (packet[7] != BlankCapabilitySlots) { ++blankInvalidDatagrams; return; }
+            if (packet[7] != WireRevision) { ++blankInvalidDatagrams; return; }
             // A client may not send relays. Only the host produces flag 8.
             if ((packet[6] & 8) != 0) { ++blankInvalidDatagrams; return; }
             Peer peer;
@@ -380,14 +380,14 @@ namespace EtgMultiplayer
                 workGovernor.NoteWorkDeferred(0);
                 ++blankAckReserveRefusals;
             }
-            // Ack layout: magic, type 132, slot, status, BlankCapabilitySlots as a format check,
+            // Ack layout: magic, type 132, slot, status, WireRevision as a format check,
             // txn at 8, reason at 12.
             byte[] ack = new byte[16];
             Array.Copy(BitConverter.GetBytes(Magic), 0, ack, 0, 4);
             ack[4] = 132;
             ack[5] = slot;
             ack[6] = status;
-            ack[7] = BlankCapabilitySlots;
+            ack[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(txn), 0, ack, 8, 4);
             ack[12] = reason;
             long sendStarted = profileClock.ElapsedTicks;
@@ -398,7 +398,7 @@ namespace EtgMultiplayer
 
         private void HandleBlankRelay(byte[] packet)
         {
-            if (!IsClient || packet.Length < 52 || packet[7] != BlankCapabilitySlots) { return; }
+            if (!IsClient || packet.Length < 52 || packet[7] != WireRevision) { return; }
             // Only relayed blanks are accepted from the host.
             if ((packet[6] & 8) == 0) { ++blankInvalidDatagrams; return; }
             uint txn = BitConverter.ToUInt32(packet, 24);
@@ -496,7 +496,7 @@ namespace EtgMultiplayer
             int capabilityCount = 0, bool reflectsBullets = false)
         {
             // Layout: 0-3 magic, 4 type 128, 5 slot, 6 flags (1 silent, 2 walls, 4 objects, 8
-            // relay, 32 reflects), 7 BlankCapabilitySlots, then x, y, radius, time and txn at
+            // relay, 32 reflects), 7 WireRevision, then x, y, radius, time and txn at
             // 8-27. After that come the revision at 28, the id count at 32 and the ids from 36.
             // The size is at least 52, matching the receivers' length check. Five ids give 36 + 20
             // = 56 bytes.
@@ -511,7 +511,7 @@ namespace EtgMultiplayer
             if (relay) { flags |= 8; }
             if (reflectsBullets) { flags |= BlankFlagReflectsBullets; }
             datagram[6] = flags;
-            datagram[7] = BlankCapabilitySlots;
+            datagram[7] = WireRevision;
             // BitConverter uses the machine's byte order, so every player must share it.
             Array.Copy(BitConverter.GetBytes(center.x), 0, datagram, 8, 4);
             Array.Copy(BitConverter.GetBytes(center.y), 0, datagram, 12, 4);
@@ -524,9 +524,9 @@ namespace EtgMultiplayer
         private void WriteBlankCapability(byte[] packet, uint revision, int[] ids)
         {
             Array.Copy(BitConverter.GetBytes(revision), 0, packet, 28, 4);
-            // Ids beyond BlankCapabilitySlots are not written. The count byte names only those
+            // Ids beyond 255 are not written. The count byte names only those
             // that were written.
-            int count = ids == null ? 0 : Mathf.Min(ids.Length, BlankCapabilitySlots);
+            int count = ids == null ? 0 : Mathf.Min(ids.Length, 255);
             packet[32] = (byte)count;
             for (int i = 0; i < count; ++i)
             {
@@ -554,7 +554,7 @@ namespace EtgMultiplayer
                 border.reflectsEnemyBullets = true;
                 return border;
             }
-            if (count > BlankCapabilitySlots)
+            if (count > 255)
             {
                 ++blankCapabilityRejected;
                 blankCapabilityLastRefusal = "count=" + count;

@@ -515,7 +515,7 @@ namespace EtgMultiplayer
                 // sends at once, whatever this timer says.
                 state.nextSendAt = Time.unscaledTime + (active ? 0.5f : 2f);
                 var packet = BossActorVisualWire.Build(1, active, (ushort)kvp.Key, state.sequence,
-                    BlankCapabilitySlots, overheadPhase, overheadElapsed, overheadClipTime);
+                    WireRevision, overheadPhase, overheadElapsed, overheadClipTime);
                 if (BroadcastWorldPacket(packet)) bossActorVisualSent++;
                 if (active) LogBoth("BOSS-ACTOR-VISUAL tx id=" + kvp.Key + " seq=" + state.sequence + " sent=" + bossActorVisualSent);
             }
@@ -525,7 +525,7 @@ namespace EtgMultiplayer
         {
             // The host builds packets with this same constant, so both sides must agree on it for
             // validation to pass.
-            if (!IsClient || !BossActorVisualWire.Valid(data, BlankCapabilitySlots)) return;
+            if (!IsClient || !BossActorVisualWire.Valid(data, WireRevision)) return;
             int id = BossActorVisualWire.ReadId(data);
             // Packets for tombstoned enemies are ignored so a late one cannot recreate state for a
             // removed boss.

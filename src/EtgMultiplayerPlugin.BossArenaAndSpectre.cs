@@ -329,13 +329,13 @@ namespace EtgMultiplayer
 
         private void BroadcastSpectrePhase(int id, SpectrePhaseBroadcast entry)
         {
-            // Layout is magic in bytes 0-3, type 129 in byte 4, byte 7 BlankCapabilitySlots, id in
+            // Layout is magic in bytes 0-3, type 129 in byte 4, byte 7 WireRevision, id in
             // 8-9, phase in 10, count in 11, angle in 12-15 and revision in 16-19. Bytes 5, 6 and
             // 20-23 stay zero, and HandleSpectrePhase reads these same offsets.
             byte[] data = new byte[24];
             Array.Copy(BitConverter.GetBytes(Magic), 0, data, 0, 4);
             data[4] = 129;
-            data[5] = 0; data[6] = 0; data[7] = BlankCapabilitySlots;
+            data[5] = 0; data[6] = 0; data[7] = WireRevision;
             // Only the low 16 bits of the id are sent, matching the client's ushort read.
             Array.Copy(BitConverter.GetBytes(unchecked((ushort)id)), 0, data, 8, 2);
             data[10] = entry.phase;

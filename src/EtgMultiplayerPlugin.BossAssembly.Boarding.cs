@@ -107,7 +107,7 @@ namespace EtgMultiplayer
             packet[4] = 117;
             packet[5] = gate.phase;
             packet[6] = gate.present;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(gate.key), 0, packet, 8, 4);
             // The pre-increment makes the first sequence 1. Receivers reject 0.
             Array.Copy(BitConverter.GetBytes(++bossAssemblySequence), 0, packet, 12, 4);

@@ -698,7 +698,7 @@ namespace EtgMultiplayer
         /// Each call gets the next event id for this run, even when no peer qualifies. Every
         /// eligible peer gets its own 20-byte packet because bytes 12 to 15 carry that peer's
         /// originBinding. Layout: bytes 0 to 3 Magic, byte 4 fixed at 233, byte 5 kind, byte 6 left
-        /// zero, byte 7 BlankCapabilitySlots, bytes 8 to 11 event id, bytes 12 to 15 binding, bytes
+        /// zero, byte 7 WireRevision, bytes 8 to 11 event id, bytes 12 to 15 binding, bytes
         /// 16 to 19 flag. BitConverter writes in machine byte order.
         /// </summary>
         private void PublishBossFlagProgress(int flag, byte kind)
@@ -717,7 +717,7 @@ namespace EtgMultiplayer
                 Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
                 packet[4] = 233;
                 packet[5] = kind;
-                packet[7] = BlankCapabilitySlots;
+                packet[7] = WireRevision;
                 Array.Copy(BitConverter.GetBytes(eventId), 0, packet, 8, 4);
                 Array.Copy(BitConverter.GetBytes(peer.Value.originBinding),
                     0, packet, 12, 4);

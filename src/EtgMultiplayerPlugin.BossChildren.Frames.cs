@@ -139,7 +139,7 @@ namespace EtgMultiplayer
                 // If any chunk fails validation, nothing is sent and the sent state stays as it
                 // was, so the next call encodes again.
                 foreach (var c in chunks)
-                    if (!BossChildrenWire.Valid(c, BlankCapabilitySlots)) return;
+                    if (!BossChildrenWire.Valid(c, WireRevision)) return;
                 if (count > 0)
                 {
                     if (children.sentSamples == null || children.sentSamples.Length < count)
@@ -200,7 +200,7 @@ namespace EtgMultiplayer
             Array.Clear(payload, 0, bytes);
             ProjectileWire.WriteUInt32(payload, 0, Magic);
             payload[4] = 173;
-            payload[7] = BlankCapabilitySlots;
+            payload[7] = WireRevision;
             payload[5] = payload[6] = (byte)count;
             ProjectileWire.WriteUInt32(payload, 8, sequence);
             ProjectileWire.WriteUInt16(payload, 12, (ushort)id);

@@ -326,7 +326,7 @@ namespace EtgMultiplayer
             // input. Clients lock input and UI from bit 1.
             frame[5] = (byte)(retirement.viewEnded ? 0 : 1 | (startable ? 2 : 0));
             frame[6] = 0;
-            frame[7] = BlankCapabilitySlots;
+            frame[7] = WireRevision;
             // Zero is never sent as a sequence. After wraparound the counter goes from its maximum
             // straight to 1.
             if (++bossDeathViewSequence == 0)
@@ -351,7 +351,7 @@ namespace EtgMultiplayer
             frame[45] = color.g;
             frame[46] = color.b;
             frame[47] = color.a;
-            if (BossDeathViewWire.Valid(frame, BlankCapabilitySlots))
+            if (BossDeathViewWire.Valid(frame, WireRevision))
                 BroadcastWorldPacket(frame);
         }
 
@@ -362,7 +362,7 @@ namespace EtgMultiplayer
             bool first = bossDeathView.Frame == null;
             if (bossDeathView.Accept(
                     packet,
-                    BlankCapabilitySlots,
+                    WireRevision,
                     Time.unscaledTime,
                     BraveTime.ScaledTimeSinceStartup))
             {
@@ -679,7 +679,7 @@ namespace EtgMultiplayer
                 Seconds = 5.0f,
                 Text = text
             };
-            byte[] packet = BossDialogueWire.Encode(frame, BlankCapabilitySlots);
+            byte[] packet = BossDialogueWire.Encode(frame, WireRevision);
             if (packet == null || !BroadcastWorldPacket(packet))
                 return false;
             ++bossDialogueSent;
@@ -689,7 +689,7 @@ namespace EtgMultiplayer
         private void HandleBossDialogue(byte[] packet)
         {
             BossDialogueWire.Frame frame;
-            if (!BossDialogueWire.TryRead(packet, BlankCapabilitySlots, out frame))
+            if (!BossDialogueWire.TryRead(packet, WireRevision, out frame))
                 return;
             ++bossDialogueRx;
             uint latest;

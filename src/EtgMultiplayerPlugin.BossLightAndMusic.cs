@@ -45,7 +45,7 @@ namespace EtgMultiplayer
             Buffer.BlockCopy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
             packet[4] = 233;
             packet[5] = 12;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Buffer.BlockCopy(BitConverter.GetBytes(uniqueId), 0, packet, 8, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(recipient.originBinding), 0, packet, 12, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(grantAltCostume ? 1 : 0), 0, packet, 16, 4);
@@ -147,7 +147,7 @@ namespace EtgMultiplayer
         /// </summary>
         private static bool BossFlagProgressPacketValidSlice(PacketSlice data)
         {
-            if (data[7] != BlankCapabilitySlots || data[5] > 12 || data[6] != 0)
+            if (data[7] != WireRevision || data[5] > 12 || data[6] != 0)
             {
                 return false;
             }
@@ -733,10 +733,10 @@ namespace EtgMultiplayer
             // 0. The Dragun two bit is sent only while playing.
             byte[] packet = BossMusicWire.Build(bossMusicPlaying ? (byte)1 : (byte)0, bossMusicSequence,
                 (ushort)Math.Max(0, Math.Min(0xFFFF, bossMusicOwnerId)), bossMusicRoomX, bossMusicRoomY,
-                bossMusicTrack, BlankCapabilitySlots, bossMusicVictoryEnding,
+                bossMusicTrack, WireRevision, bossMusicVictoryEnding,
                 bossMusicPlaying && bossMusicDragunTwo);
             // A packet that fails Valid, including one whose track name is too long, is not sent.
-            if (packet != null && BossMusicWire.Valid(packet, BlankCapabilitySlots))
+            if (packet != null && BossMusicWire.Valid(packet, WireRevision))
             {
                 bool sent = BroadcastWorldPacket(packet);
                 if (verboseLogs && (bossMusicPlaying || sent || bossMusicSendLogCount < 8))

@@ -593,7 +593,7 @@ namespace EtgMultiplayer
                 }
             }
             p[6] = (byte)frames.Count;
-            p[7] = BlankCapabilitySlots;
+            p[7] = WireRevision;
             // The sequence grows with every packet built, whether or not the broadcast succeeds,
             // so peers can tell newer packets from older ones.
             ProjectileWire.WriteUInt32(p, 8, ++bossSequence);

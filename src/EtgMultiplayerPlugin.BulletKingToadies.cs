@@ -16,7 +16,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient || !sessionStarted) return;
             BulletKingToadieWire.Batch batch;
-            if (!BulletKingToadieWire.TryRead(data, BlankCapabilitySlots, out batch))
+            if (!BulletKingToadieWire.TryRead(data, WireRevision, out batch))
                 return;
             for (int i = 0; i < batch.Records.Length; i++)
             {
@@ -437,49 +437,49 @@ namespace EtgMultiplayer
             switch (opcode)
             {
             case 176:
-                valid = EnemyLaserWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                valid = EnemyLaserWire.ValidRange(data, offset, length, WireRevision);
                 return true;
             case 177:
-                valid = DaggerReticleWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                valid = DaggerReticleWire.ValidRange(data, offset, length, WireRevision);
                 return true;
             case 178:
                 // The final flag separates this plain charge record from the one that shares
                 // opcode 182.
-                valid = BeholsterChargeWire.ValidRange(data, offset, length, BlankCapabilitySlots, opcode, false);
+                valid = BeholsterChargeWire.ValidRange(data, offset, length, WireRevision, opcode, false);
                 return true;
             case 181:
-                valid = EnemyExplosionWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                valid = EnemyExplosionWire.ValidRange(data, offset, length, WireRevision);
                 return true;
             case 182:
                 PacketSlice trail = new PacketSlice(data, offset, length);
                 // Opcode 182 carries two layouts. Byte 5 equal to 1 selects the statue trail
                 // chunk, and anything else is checked as a charge record. The length test guards
                 // the index read on short slices.
-                valid = trail.Length > 5 && (trail[5] == 1 ? StatueTrailWire.ValidChunkRange(data, offset, length, BlankCapabilitySlots) : BeholsterChargeWire.ValidRange(data, offset, length, BlankCapabilitySlots, opcode, true));
+                valid = trail.Length > 5 && (trail[5] == 1 ? StatueTrailWire.ValidChunkRange(data, offset, length, WireRevision) : BeholsterChargeWire.ValidRange(data, offset, length, WireRevision, opcode, true));
                 return true;
             case 183:
-                valid = GullOutroWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                valid = GullOutroWire.ValidRange(data, offset, length, WireRevision);
                 return true;
             case 184:
-                valid = RoomLightingWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                valid = RoomLightingWire.ValidRange(data, offset, length, WireRevision);
                 return true;
             case 185:
-                valid = BashelliskDeathWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                valid = BashelliskDeathWire.ValidRange(data, offset, length, WireRevision);
                 return true;
             case 186:
-                valid = MimicBeamWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                valid = MimicBeamWire.ValidRange(data, offset, length, WireRevision);
                 return true;
             case 187:
-                valid = DragunIntroWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                valid = DragunIntroWire.ValidRange(data, offset, length, WireRevision);
                 return true;
             case 188:
-                valid = MineFlayerTrailWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                valid = MineFlayerTrailWire.ValidateRange(data, offset, length, WireRevision);
                 return true;
             case 189:
-                valid = CannonbalrogSmokeWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                valid = CannonbalrogSmokeWire.ValidateRange(data, offset, length, WireRevision);
                 return true;
             case 190:
-                valid = DemonWallDeathWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                valid = DemonWallDeathWire.ValidateRange(data, offset, length, WireRevision);
                 return true;
             default:
                 valid = false;

@@ -215,7 +215,7 @@ namespace EtgMultiplayer {
             // each time.
             if (cannonbalrogSmokeSend == null)
                 cannonbalrogSmokeSend = SendCannonbalrogSmokePacket;
-            cannonbalrogSmokeSender.Pump(now, BlankCapabilitySlots, 32, 37248, cannonbalrogSmokeSend);
+            cannonbalrogSmokeSender.Pump(now, WireRevision, 32, 37248, cannonbalrogSmokeSend);
         }
         private void LogCannonbalrogSmokeHost(float now) {
             if (cannonbalrogSmokeCaptures.Count == 0 || now - cannonbalrogSmokeHostDiagAt < 10f) return;
@@ -289,7 +289,7 @@ namespace EtgMultiplayer {
         private void HandleCannonbalrogSmoke(byte[] data) {
             if (!IsClient || !sessionStarted || !CanCreateEnemyDummies()) return;
             CannonbalrogSmokeWire.Header header;
-            if (!CannonbalrogSmokeWire.TryHeader(data, (byte)BlankCapabilitySlots, out header)) return;
+            if (!CannonbalrogSmokeWire.TryHeader(data, (byte)WireRevision, out header)) return;
             GameManager gm = GameManager.Instance;
             if (!gm || gm.IsLoadingLevel || !gm.Dungeon || gm.Dungeon.data == null ||
                 !AdvanceCannonbalrogSmokeClock(Time.unscaledTime)) return;
@@ -304,7 +304,7 @@ namespace EtgMultiplayer {
             }
             if (!CannonbalrogSmokeStreamAlive(header.EnemyId, stream, gm)) return;
             CannonbalrogSmokeCodec.Frame complete;
-            if (cannonbalrogSmokeReplay.Receive(data, BlankCapabilitySlots, Time.unscaledTime, out complete)) {
+            if (cannonbalrogSmokeReplay.Receive(data, WireRevision, Time.unscaledTime, out complete)) {
                 cannonbalrogSmokeCompleted++;
                 // Only a complete frame with Ended set closes the stream; partial data does not.
                 if (complete.Ended) CloseCannonbalrogSmokeStream(header.EnemyId, stream);
@@ -548,7 +548,7 @@ namespace EtgMultiplayer {
             // inactive.
             bool active = !wave.TellEnded && wave.TellInstance != null && wave.TellInstance.activeSelf;
             if (!active) wave.TellEnded = true;
-            byte[] packet = ChallengeCircleWire.WriteTell(BlankCapabilitySlots, NetworkRoomKey(wave.Group.Room.area.basePosition),
+            byte[] packet = ChallengeCircleWire.WriteTell(WireRevision, NetworkRoomKey(wave.Group.Room.area.basePosition),
                 wave.Group.Generation, wave.Wave, wave.CatalogId, wave.TellPosition.x, wave.TellPosition.y,
                 wave.TellPosition.z, wave.TellRotation.x, wave.TellRotation.y, wave.TellRotation.z, wave.TellRotation.w,
                 active);

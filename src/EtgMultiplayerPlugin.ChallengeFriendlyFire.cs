@@ -97,7 +97,7 @@ namespace EtgMultiplayer
                 value.Kind = value.Kind == 4 ? (byte)6 : (byte)7;
                 value.Damage = 0f;
                 SendWorldPacket(ChallengeFriendlyFireWire.Build(
-                    Magic, BlankCapabilitySlots, value), manualPeer);
+                    Magic, WireRevision, value), manualPeer);
             }
         }
 
@@ -249,7 +249,7 @@ namespace EtgMultiplayer
                 }
                 if (Time.unscaledTime < request.NextSend) continue;
                 SendWorldPacket(ChallengeFriendlyFireWire.Build(
-                    Magic, BlankCapabilitySlots, request.Value), manualPeer);
+                    Magic, WireRevision, request.Value), manualPeer);
                 request.NextSend = Time.unscaledTime
                     + 0.35f;
             }
@@ -296,7 +296,7 @@ namespace EtgMultiplayer
                     if (!heldByHigherPriority)
                     {
                         SendWorldPacket(ChallengeFriendlyFireWire.Build(
-                            Magic, BlankCapabilitySlots, delivery.Value), recipient.Key);
+                            Magic, WireRevision, delivery.Value), recipient.Key);
                     }
                 }
                 foreach (PeerHandle departed in challengeFriendlyFireDepartedRecipients)
@@ -545,7 +545,7 @@ namespace EtgMultiplayer
                 }
             }
             byte[] packet = ChallengeFriendlyFireWire.Build(
-                Magic, BlankCapabilitySlots, value);
+                Magic, WireRevision, value);
             // A retained result for the same shot goes first, so a new result must wait behind it.
             if (challengeFriendlyFireDeliveries.Exists(existing =>
                     existing.Value.OwnerSlot == value.OwnerSlot

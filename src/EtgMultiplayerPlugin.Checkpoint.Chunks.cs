@@ -197,9 +197,9 @@ namespace EtgMultiplayer {
             /// </summary>
             private bool CheckpointLocalBlocked { get { return recoveryRuntimeEnabled && (hostCheckpointBarrier!=null||clientCheckpointBarrier!=null||hostContinuationPending||clientHostResumeRequired); } }
     private static bool IsCompleteCheckpointPacket(byte[] packet){
-        // Every kind needs slot 0 to 3, byte 7 equal to BlankCapabilitySlots, a nonzero epoch, a
+        // Every kind needs slot 0 to 3, byte 7 equal to WireRevision, a nonzero epoch, a
         // floor from 1 to 65535 and three non-empty GUIDs.
-        if(packet.Length<96+8||packet[7]!=BlankCapabilitySlots||packet[6]>3||packet[5]<1||packet[5]>8||BitConverter.ToUInt32(packet,8)==0||
+        if(packet.Length<96+8||packet[7]!=WireRevision||packet[6]>3||packet[5]<1||packet[5]>8||BitConverter.ToUInt32(packet,8)==0||
            BitConverter.ToInt32(packet,12)<1||BitConverter.ToInt32(packet,12)>TrapOwnerFamily||ReadParticipantId(packet,16)==Guid.Empty||
            ReadParticipantId(packet,32)==Guid.Empty||ReadParticipantId(packet,48)==Guid.Empty)return false;
         int totalField=BitConverter.ToInt32(packet,4*16),backlog=BitConverter.ToInt32(packet,SettlementBacklogOffset);
@@ -223,7 +223,7 @@ namespace EtgMultiplayer {
             int metadata=jammedNoInstance?RecoveryHandshakeNonceOffset:96+8;
             byte[] packet = new byte[metadata+chunk];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4); packet[4] = 14; packet[5] = kind;
-            packet[6] = slot; packet[7] = BlankCapabilitySlots; Array.Copy(BitConverter.GetBytes(epoch), 0, packet, 8, 4);
+            packet[6] = slot; packet[7] = WireRevision; Array.Copy(BitConverter.GetBytes(epoch), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(floor), 0, packet, 12, 4);
             Array.Copy(id.ToByteArray(), 0, packet, 16, 16);
             Array.Copy(host.ToByteArray(), 0, packet, 32, 16);

@@ -246,88 +246,88 @@ namespace EtgMultiplayer
                     valid = DoorLockWire.ValidateStateRange(data, offset, length);
                     return true;
                 case 172:
-                    valid = BossPartsWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = BossPartsWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 173:
-                    valid = BossChildrenWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = BossChildrenWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 174:
                     valid = IsCompleteGenAuthorityPacketRange(data, offset, length);
                     return true;
                 case 175:
-                    valid = BossDeathViewWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = BossDeathViewWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 195:
-                    valid = EnemySubPartsWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                    valid = EnemySubPartsWire.ValidateRange(data, offset, length, WireRevision);
                     return true;
                 case 196:
-                    valid = EnemyChildAnimWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                    valid = EnemyChildAnimWire.ValidateRange(data, offset, length, WireRevision);
                     return true;
                 case 197:
                     valid = IsCompleteFoyerShortcutPacket(data, offset, length);
                     return true;
                 case 198:
-                    valid = EnemyChildPoseWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                    valid = EnemyChildPoseWire.ValidateRange(data, offset, length, WireRevision);
                     return true;
                 case 199:
-                    valid = MeduziCorpseWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = MeduziCorpseWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 200:
-                    valid = PlayerDownwellAfterImageWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = PlayerDownwellAfterImageWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 202:
-                    valid = MeduziPresentationWire.ValidStateRange(data, offset, length, BlankCapabilitySlots);
+                    valid = MeduziPresentationWire.ValidStateRange(data, offset, length, WireRevision);
                     return true;
                 case 203:
-                    valid = MeduziPresentationWire.ValidEventRange(data, offset, length, BlankCapabilitySlots);
+                    valid = MeduziPresentationWire.ValidEventRange(data, offset, length, WireRevision);
                     return true;
                 case 204:
-                    valid = MeduziPresentationWire.ValidProjectileRange(data, offset, length, BlankCapabilitySlots);
+                    valid = MeduziPresentationWire.ValidProjectileRange(data, offset, length, WireRevision);
                     return true;
                 case 205:
-                    valid = MeduziPresentationWire.ValidAnimationRange(data, offset, length, BlankCapabilitySlots);
+                    valid = MeduziPresentationWire.ValidAnimationRange(data, offset, length, WireRevision);
                     return true;
                 case 206:
-                    valid = BulletKingToadieWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = BulletKingToadieWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 207:
-                    valid = BossMusicWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = BossMusicWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 208:
-                    valid = BossActorVisualWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = BossActorVisualWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 209:
-                    valid = EnemyVfxWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = EnemyVfxWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 210:
-                    valid = EnemyChildAnimatorWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = EnemyChildAnimatorWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 211:
-                    valid = EnemyDeathDropWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = EnemyDeathDropWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 212:
-                    valid = EnemyFormWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = EnemyFormWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 213:
-                    valid = TreadnaughtPresentationWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = TreadnaughtPresentationWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 214:
-                    valid = BossDialogueWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = BossDialogueWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 215:
-                    valid = PlayerBurnBurstWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                    valid = PlayerBurnBurstWire.ValidateRange(data, offset, length, WireRevision);
                     return true;
                 case 216:
-                    valid = PlayerItemPoofWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                    valid = PlayerItemPoofWire.ValidateRange(data, offset, length, WireRevision);
                     return true;
                 case 218:
-                    valid = KickableKickAudioWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                    valid = KickableKickAudioWire.ValidateRange(data, offset, length, WireRevision);
                     return true;
                 case 219:
-                    valid = ScarfMeshWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                    valid = ScarfMeshWire.ValidateRange(data, offset, length, WireRevision);
                     return true;
                 case 220:
-                    valid = PlayerDustWire.ValidRange(data, offset, length, BlankCapabilitySlots);
+                    valid = PlayerDustWire.ValidRange(data, offset, length, WireRevision);
                     return true;
                 case 221:
                     {
@@ -341,7 +341,7 @@ namespace EtgMultiplayer
                         return true;
                     }
                 case 222:
-                    valid = StatusCrystalsWire.ValidateRange(data, offset, length, BlankCapabilitySlots);
+                    valid = StatusCrystalsWire.ValidateRange(data, offset, length, WireRevision);
                     return true;
                 case 223:
                     // Both bounds are inclusive: 20 to 764 bytes.

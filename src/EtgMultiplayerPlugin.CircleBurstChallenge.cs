@@ -38,7 +38,7 @@ namespace EtgMultiplayer
                     CatalogId = wave.CatalogId,
                     ProjectileIds = wave.ProjectileIds.ToArray()
                 };
-                wave.LinkPacket = ChallengeCircleWire.WriteLinks(BlankCapabilitySlots, scan);
+                wave.LinkPacket = ChallengeCircleWire.WriteLinks(WireRevision, scan);
             }
             // If the broadcast fails, NextLinksSendAt is left unchanged, so the send is retried on
             // the next tick instead of after 0.5 s.
@@ -86,7 +86,7 @@ namespace EtgMultiplayer
         {
             // Only clients consume these packets. Packets for a stale generation, a force-stopped
             // group or an unbound catalog id are discarded.
-            if (!IsClient || !ChallengeCircleWire.TryRead(packet, BlankCapabilitySlots, out var record)) return;
+            if (!IsClient || !ChallengeCircleWire.TryRead(packet, WireRevision, out var record)) return;
             if (!challengeRoomGroups.TryGetValue(record.Room, out var group) ||
                 group.Generation != record.Generation || group.ForceStopped ||
                 CircleBurstBinding(group, record.CatalogId) == null)

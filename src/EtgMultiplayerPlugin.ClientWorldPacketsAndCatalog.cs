@@ -82,7 +82,7 @@ namespace EtgMultiplayer
             if (packet[4] == 32) { HandleEnemyHit(packet, source, sender); return; }
             // A 0xE0 packet that fails to parse gets no handler and ends here, because every
             // remaining type sits in the else branch.
-            if (packet[4] == 0xE0) { GripMasterBanishEvent gripEvent; if (GripMasterBanishWire.TryRead(packet, BlankCapabilitySlots, out gripEvent)) { HandleGripMasterBanish(gripEvent, sender.assignedSlot); return; } }
+            if (packet[4] == 0xE0) { GripMasterBanishEvent gripEvent; if (GripMasterBanishWire.TryRead(packet, WireRevision, out gripEvent)) { HandleGripMasterBanish(gripEvent, sender.assignedSlot); return; } }
             else
             {
                 if (packet[4] == 0xDF) { HandleBelloFiring(packet, sender); return; }
@@ -171,9 +171,9 @@ namespace EtgMultiplayer
                 AddCatalogGuid(guid);
             }
             byte[] guidBytes = Encoding.ASCII.GetBytes(guid);
-            // The guid is cut to BlankCapabilitySlots bytes so its length fits the single length
+            // The guid is cut to 255 bytes so its length fits the single length
             // byte at offset 8.
-            int guidLength = Math.Min(guidBytes.Length, BlankCapabilitySlots);
+            int guidLength = Math.Min(guidBytes.Length, 255);
             // Uses the live actor position when an actor exists, else the last networked position.
             Vector3 p = state.actor != null ? state.actor.transform.position : state.net;
             // The sample sequence advances only when the position differs from the last one
@@ -290,7 +290,7 @@ namespace EtgMultiplayer
 
         /// <summary>
         /// Builds 8 + 3 bytes per id. The count is stored in one byte, so callers must keep count
-        /// at 255 or less, as HandleEnemyRequest does by chunking at BlankCapabilitySlots.
+        /// at 255 or less, as HandleEnemyRequest does by chunking at 255.
         /// </summary>
         private byte[] BuildEnemyRemovalPacket(List<int> ids, int start, int count, ICollection<int> bossDeathIds, ICollection<int> displacerImageIds = null)
         {
@@ -327,7 +327,7 @@ namespace EtgMultiplayer
         }
         /// <summary>
         /// Each record is 14 bytes, and a 4-byte stream sequence trails the records. Three deaths
-        /// give 8 + 42 + 4 = 54 bytes. Byte 7 carries BlankCapabilitySlots.
+        /// give 8 + 42 + 4 = 54 bytes. Byte 7 carries WireRevision.
         /// </summary>
         private byte[] BuildEnemyDeathPacket(List<EnemyDeathDescriptor> deaths, int start, int count, uint streamSeq)
         {
@@ -335,7 +335,7 @@ namespace EtgMultiplayer
             ProjectileWire.WriteUInt32(packet, 0, Magic);
             packet[4] = 26;
             packet[6] = (byte)count;
-            packet[7] = (byte)BlankCapabilitySlots;
+            packet[7] = (byte)WireRevision;
             for (int i = 0; i < count; i++)
             {
                 EnemyDeathDescriptor d = deaths[start + i];
@@ -350,11 +350,11 @@ namespace EtgMultiplayer
                 packet[p + 8] = d.variant;
                 packet[p + 9] = d.tintFlags;
                 // Each tint channel in 0..1 is scaled to 0..255, rounded, and clamped to
-                // BlankCapabilitySlots.
-                packet[p + 10] = (byte)Mathf.Clamp(Mathf.RoundToInt(d.deathTint.r * 255f), 0, BlankCapabilitySlots);
-                packet[p + 11] = (byte)Mathf.Clamp(Mathf.RoundToInt(d.deathTint.g * 255f), 0, BlankCapabilitySlots);
-                packet[p + 12] = (byte)Mathf.Clamp(Mathf.RoundToInt(d.deathTint.b * 255f), 0, BlankCapabilitySlots);
-                packet[p + 13] = (byte)Mathf.Clamp(Mathf.RoundToInt(d.deathTint.a * 255f), 0, BlankCapabilitySlots);
+                // 255.
+                packet[p + 10] = (byte)Mathf.Clamp(Mathf.RoundToInt(d.deathTint.r * 255f), 0, 255);
+                packet[p + 11] = (byte)Mathf.Clamp(Mathf.RoundToInt(d.deathTint.g * 255f), 0, 255);
+                packet[p + 12] = (byte)Mathf.Clamp(Mathf.RoundToInt(d.deathTint.b * 255f), 0, 255);
+                packet[p + 13] = (byte)Mathf.Clamp(Mathf.RoundToInt(d.deathTint.a * 255f), 0, 255);
             }
             DeathStreamWire.WriteStreamSeq(packet, streamSeq);
             return packet;
@@ -479,7 +479,7 @@ namespace EtgMultiplayer
                 if (string.IsNullOrEmpty(dc)) continue;
                 uint ti = CatalogIdFor(dc, 0, 0, 0, 0);
                 if (ti == 0) continue;
-                byte[] packet = ProjectileDescriptorWire.BuildTerminalDefinition(Magic, BlankCapabilitySlots, (ushort)m, ti, descriptorCatalogFingerprint);
+                byte[] packet = ProjectileDescriptorWire.BuildTerminalDefinition(Magic, WireRevision, (ushort)m, ti, descriptorCatalogFingerprint);
                 if (packet == null) continue;
                 double ms = workGovernor.WorkEstimateMs(0);
                 if (!workGovernor.TryReserveWork(0, ms, System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency)) { workGovernor.NoteWorkDeferred(0); terminalReserveRefusals++; }
@@ -489,15 +489,15 @@ namespace EtgMultiplayer
                 terminalDescriptorReplies++; missingEnemyIds.Remove(m);
             }
             // Every missing id, including those just sent a terminal definition, is also sent as a
-            // removal, in chunks of BlankCapabilitySlots.
-            for (int offset = 0; offset < missing.Count; offset += BlankCapabilitySlots)
-                SendWorldPacket(BuildEnemyRemovalPacket(missing, offset, Math.Min(BlankCapabilitySlots, missing.Count - offset), null, null), source);
+            // removal, in chunks of 255.
+            for (int offset = 0; offset < missing.Count; offset += 255)
+                SendWorldPacket(BuildEnemyRemovalPacket(missing, offset, Math.Min(255, missing.Count - offset), null, null), source);
         }
 
         private void HandleEnemyTerminalDefinition(byte[] packet)
         {
             ushort id; uint ordinal; uint fingerprint; ProjectileDescriptorWire.DescriptorError error;
-            if (!ProjectileDescriptorWire.ValidateTerminalDefinition(packet, BlankCapabilitySlots, out id, out ordinal, out fingerprint, out error))
+            if (!ProjectileDescriptorWire.ValidateTerminalDefinition(packet, WireRevision, out id, out ordinal, out fingerprint, out error))
             {
                 terminalDescriptorRejects++;
                 return;

@@ -274,7 +274,7 @@ namespace EtgMultiplayer
             byte[] array = new byte[37];
             Array.Copy(BitConverter.GetBytes(Magic), 0, array, 0, 4);
             array[4] = 74;
-            array[5] = BlankCapabilitySlots;
+            array[5] = WireRevision;
             Array.Copy(BitConverter.GetBytes(result.ClaimId), 0, array, 6, 4);
             Array.Copy(BitConverter.GetBytes(result.CoinId), 0, array, 10, 4);
             array[14] = result.Outcome;
@@ -504,7 +504,7 @@ namespace EtgMultiplayer
                 if (peer != null)
                 {
                     Guid branch = IncomeBranch();
-                    byte[] packet = PersonalCoinRules.BuildPacket(Magic, BlankCapabilitySlots, 1,
+                    byte[] packet = PersonalCoinRules.BuildPacket(Magic, WireRevision, 1,
                         (byte)owner, collectorSlot, branch, coin.coinId, coin.revision, amount);
                     SendRunPacket(packet, peer.handle);
                     PendingPersonalCoinCredit pending = new PendingPersonalCoinCredit();
@@ -538,7 +538,7 @@ namespace EtgMultiplayer
             Guid branch;
             uint coinId, revision;
             int amount;
-            if (!PersonalCoinRules.TryRead(packet, BlankCapabilitySlots, out type, out owner, out collector,
+            if (!PersonalCoinRules.TryRead(packet, WireRevision, out type, out owner, out collector,
                     out branch, out coinId, out revision, out amount))
             {
                 return;
@@ -567,7 +567,7 @@ namespace EtgMultiplayer
                 // The ack is sent for every packet, applied or re-sent. A lost ack would otherwise leave the
                 // host retrying until its own limit, which is harmless but noisy; the dedup below is what
                 // actually keeps it to one credit.
-                byte[] ack = PersonalCoinRules.BuildPacket(Magic, BlankCapabilitySlots, 2,
+                byte[] ack = PersonalCoinRules.BuildPacket(Magic, WireRevision, 2,
                     owner, collector, currentBranch, coinId, revision, amount);
                 SendRunPacket(ack, manualPeer);
                 if (personalCoinCreditDedup.TryClaimCredit(branch, currentBranch, mySlot, owner, coinId, amount))

@@ -24,7 +24,7 @@ namespace EtgMultiplayer
             byte[] packet = new byte[CoinGrantAckPacketSize];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
             packet[4] = SettlementBacklogOffset;
-            packet[5] = BlankCapabilitySlots;
+            packet[5] = WireRevision;
             Array.Copy(IncomeBranch().ToByteArray(), 0, packet, 6, 16);
             Array.Copy(BitConverter.GetBytes(commitSeq), 0, packet, 22, 8);
             // The ack reports the durable watermark, not the in-memory one, so the host never sees
@@ -668,7 +668,7 @@ namespace EtgMultiplayer
             byte[] packet = new byte[total];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
             packet[4] = 75;
-            packet[5] = BlankCapabilitySlots;
+            packet[5] = WireRevision;
             Array.Copy(IncomeBranch().ToByteArray(), 0, packet, 6, 16);
             Array.Copy(BitConverter.GetBytes(incomeLedger.CommitSeq), 0, packet, 22, 8);
             Array.Copy(BitConverter.GetBytes(incomeLedger.TotalCommitted), 0, packet, 30, 8);

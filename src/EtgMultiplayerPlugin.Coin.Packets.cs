@@ -221,7 +221,7 @@ namespace EtgMultiplayer
             byte[] p = new byte[38];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p, 0, 4);
             p[4] = 70;
-            p[5] = (byte)BlankCapabilitySlots;
+            p[5] = (byte)WireRevision;
             Array.Copy(BitConverter.GetBytes(announced.token), 0, p, 6, 4);
             Array.Copy(BitConverter.GetBytes(announced.pickupObjectId), 0, p, 10, 2);
             Array.Copy(BitConverter.GetBytes((ushort)announced.amount), 0, p, 12, 2);
@@ -294,7 +294,7 @@ namespace EtgMultiplayer
             byte[] p = new byte[65];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p, 0, 4);
             p[4] = 69;
-            p[5] = (byte)BlankCapabilitySlots;
+            p[5] = (byte)WireRevision;
             Array.Copy(commit.BranchId.ToByteArray(), 0, p, 6, 16);
             Array.Copy(BitConverter.GetBytes(commit.CommitSeq), 0, p, 22, 8);
             Array.Copy(BitConverter.GetBytes(commit.CumulativeEarned), 0, p, 30, 8);
@@ -329,7 +329,7 @@ namespace EtgMultiplayer
             byte[] p = new byte[38];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p, 0, 4);
             p[4] = 64;
-            p[5] = (byte)BlankCapabilitySlots;
+            p[5] = (byte)WireRevision;
             Array.Copy(BitConverter.GetBytes(coin.coinId), 0, p, 6, 4);
             Array.Copy(BitConverter.GetBytes(coin.pickupObjectId), 0, p, 10, 2);
             Array.Copy(BitConverter.GetBytes((ushort)coin.amount), 0, p, 12, 2);
@@ -347,7 +347,7 @@ namespace EtgMultiplayer
             byte[] p = new byte[22];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p, 0, 4);
             p[4] = 65;
-            p[5] = (byte)BlankCapabilitySlots;
+            p[5] = (byte)WireRevision;
             Array.Copy(BitConverter.GetBytes(coinId), 0, p, 6, 4);
             Array.Copy(BitConverter.GetBytes(claimId), 0, p, 10, 4);
             Array.Copy(BitConverter.GetBytes(at.x), 0, p, 14, 4);
@@ -365,7 +365,7 @@ namespace EtgMultiplayer
             byte[] p = new byte[65];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p, 0, 4);
             p[4] = 66;
-            p[5] = (byte)BlankCapabilitySlots;
+            p[5] = (byte)WireRevision;
             Array.Copy(commit.BranchId.ToByteArray(), 0, p, 6, 16);
             Array.Copy(BitConverter.GetBytes(commit.CommitSeq), 0, p, 22, 8);
             Array.Copy(BitConverter.GetBytes(commit.CumulativeEarned), 0, p, 30, 8);
@@ -387,7 +387,7 @@ namespace EtgMultiplayer
             byte[] p = new byte[22];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p, 0, 4);
             p[4] = 71;
-            p[5] = (byte)BlankCapabilitySlots;
+            p[5] = (byte)WireRevision;
             Array.Copy(BitConverter.GetBytes(token), 0, p, 6, 4);
             Array.Copy(BitConverter.GetBytes(coinId), 0, p, 10, 4);
             Array.Copy(BitConverter.GetBytes(revision), 0, p, 14, 4);
@@ -402,7 +402,7 @@ namespace EtgMultiplayer
             byte[] p = new byte[15];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p, 0, 4);
             p[4] = 67;
-            p[5] = (byte)BlankCapabilitySlots;
+            p[5] = (byte)WireRevision;
             Array.Copy(BitConverter.GetBytes(coinId), 0, p, 6, 4);
             p[10] = terminalState;
             Array.Copy(BitConverter.GetBytes(revision), 0, p, 11, 4);

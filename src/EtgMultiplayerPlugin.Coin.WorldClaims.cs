@@ -321,7 +321,7 @@ namespace EtgMultiplayer
             nextCoinClaimId = counter + 1u;
             // The slot is masked into the namespace byte so that claim ids from different peers
             // don't collide.
-            return CoinClaimIdNamespace.Compose((byte)(mySlot & BlankCapabilitySlots), counter);
+            return CoinClaimIdNamespace.Compose((byte)(mySlot & 255), counter);
         }
 
         private static bool IsTeamCoin(PickupObject pickup)

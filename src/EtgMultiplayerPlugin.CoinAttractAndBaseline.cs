@@ -451,8 +451,8 @@ namespace EtgMultiplayer
         {
             generation = 0;
             // The minimum of 14 bytes covers header bytes 0 to 5 plus the 8-byte generation
-            // trailer. Byte 5 must be the BlankCapabilitySlots marker.
-            if (packet == null || packet.Length < 14 || packet[5] != BlankCapabilitySlots) return false;
+            // trailer. Byte 5 must be the WireRevision marker.
+            if (packet == null || packet.Length < 14 || packet[5] != WireRevision) return false;
             generation = BitConverter.ToUInt64(packet, packet.Length - 8);
             // A zero generation is never stamped (StampCoinPacket substitutes coinNamespace), so a
             // zero trailer is treated as unstamped.
@@ -467,7 +467,7 @@ namespace EtgMultiplayer
         private static bool IsCompleteCoinPacket(byte[] packet, int size)
         {
             // size is the payload length without the 8-byte trailer.
-            return packet != null && packet.Length == size + 8 && packet[5] == BlankCapabilitySlots &&
+            return packet != null && packet.Length == size + 8 && packet[5] == WireRevision &&
                    BitConverter.ToUInt64(packet, size) != 0;
         }
         private bool AcceptCoinPacket(ref byte[] packet, Peer peer = null,

@@ -70,7 +70,7 @@ namespace EtgMultiplayer
                 byte[] packet = new byte[32];
                 Array.Copy(BitConverter.GetBytes(Magic), packet, 4);
                 packet[4] = RecoveryHandshakeSize;
-                packet[7] = BlankCapabilitySlots;
+                packet[7] = WireRevision;
                 Array.Copy(BitConverter.GetBytes(flip.Key), 0, packet, 8, 4);
                 Array.Copy(BitConverter.GetBytes(revision), 0, packet, 12, 4);
                 Array.Copy(BitConverter.GetBytes(position.x), 0, packet, 16, 4);

@@ -474,7 +474,7 @@ namespace EtgMultiplayer
             }
             // Slot zero has no remote Peer; its identity comes from the
             // primary player.
-            byte identity = BlankCapabilitySlots;
+            byte identity = 255;
             if (slot == 0 && GameManager.Instance != null &&
                 GameManager.Instance.PrimaryPlayer != null)
             {
@@ -482,7 +482,7 @@ namespace EtgMultiplayer
             }
             if (slot != 0 && remotePlayers.TryGetValue(slot, out Peer remote) && remote.hasIdentity)
                 identity = remote.charIdentity;
-            if (identity != BlankCapabilitySlots && stats.character != identity)
+            if (identity != 255 && stats.character != identity)
             { stats.character = identity; statsRevision++; }
             return stats;
         }

@@ -409,7 +409,7 @@ namespace EtgMultiplayer
         /// Clients send to the host, and the host routes the frame directly.
         /// </summary>
         void SendCompanionPet(CompanionPetWire.Frame frame) {
-            byte[] packet = CompanionPetWire.Build(frame, BlankCapabilitySlots);
+            byte[] packet = CompanionPetWire.Build(frame, WireRevision);
             if (IsClient) { SendWorldPacket(packet, manualPeer); }
             else { RouteCompanionPet(packet, frame); }
         }

@@ -401,9 +401,9 @@ namespace EtgMultiplayer
                 int index = System.Array.IndexOf(anim.Library.clips, anim.CurrentClip);
                 // A clip index outside the wire range leaves the previous clip in place, while the
                 // frame is clamped instead.
-                if (index >= 0 && index <= BlankCapabilitySlots)
+                if (index >= 0 && index <= 255)
                     entry.clip = (byte)index;
-                entry.frame = (byte)Mathf.Clamp(anim.CurrentFrame, 0, BlankCapabilitySlots);
+                entry.frame = (byte)Mathf.Clamp(anim.CurrentFrame, 0, 255);
             }
             // Flag bits are 2 horizontal flip, 4 moving, 8 visible, 16 vertical flip (hover guns
             // only) and 32 lute effect present.
@@ -619,7 +619,7 @@ namespace EtgMultiplayer
                 // marks the gun processor and 1 the active-item processor. Exceptions are
                 // swallowed so a failure here never reaches the patched game method.
                 plugin.RegisterCompanionHover(plugin.ReadHoverProcessorController(__instance,
-                    companionHoverProcessorField, __0), 0, (byte)Mathf.Clamp(__0, 0, BlankCapabilitySlots));
+                    companionHoverProcessorField, __0), 0, (byte)Mathf.Clamp(__0, 0, 255));
             }
             catch (Exception) {}
         }
@@ -631,7 +631,7 @@ namespace EtgMultiplayer
             try
             {
                 plugin.RegisterCompanionHover(plugin.ReadHoverProcessorController(__instance,
-                    companionHoverItemProcessorField, __0), 1, (byte)Mathf.Clamp(__0, 0, BlankCapabilitySlots));
+                    companionHoverItemProcessorField, __0), 1, (byte)Mathf.Clamp(__0, 0, 255));
             }
             catch (Exception) {}
         }

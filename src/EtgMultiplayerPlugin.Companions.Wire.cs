@@ -31,8 +31,8 @@ namespace EtgMultiplayer
                         {
                             // The first match wins, searching guns, then passives (kind 0), then
                             // active items (kind 1). The index is clamped to
-                            // 0..BlankCapabilitySlots before the byte cast.
-                            creatorIndex = (byte)Mathf.Clamp(index, 0, BlankCapabilitySlots);
+                            // 0..255 before the byte cast.
+                            creatorIndex = (byte)Mathf.Clamp(index, 0, 255);
                             return true;
                         }
                     }
@@ -52,7 +52,7 @@ namespace EtgMultiplayer
                         int index = CompanionHoverIndexOf(processors[p], companionHoverProcessorField, controller);
                         if (index >= 0)
                         {
-                            creatorIndex = (byte)Mathf.Clamp(index, 0, BlankCapabilitySlots);
+                            creatorIndex = (byte)Mathf.Clamp(index, 0, 255);
                             return true;
                         }
                     }
@@ -73,7 +73,7 @@ namespace EtgMultiplayer
                         if (index >= 0)
                         {
                             creatorKind = 1;
-                            creatorIndex = (byte)Mathf.Clamp(index, 0, BlankCapabilitySlots);
+                            creatorIndex = (byte)Mathf.Clamp(index, 0, 255);
                             return true;
                         }
                     }
@@ -245,7 +245,7 @@ namespace EtgMultiplayer
                 // The host always sends as slot 0, and clients send their own slot.
                 packet[5] = IsClient ? mySlot : (byte)0;
                 packet[6] = (byte)count;
-                packet[7] = BlankCapabilitySlots;
+                packet[7] = WireRevision;
                 ProjectileWire.WriteUInt32(packet, 8, ++companionSequence);
                 ProjectileWire.WriteUInt32(packet, 12, unchecked((uint)(IsClient ? myFloor : hostFloorCounter)));
                 ProjectileWire.WriteUInt32(packet, 16, LocalOriginBinding());
@@ -285,7 +285,7 @@ namespace EtgMultiplayer
             packet[4] = 159;
             packet[5] = IsClient ? mySlot : (byte)0;
             packet[6] = (byte)count;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             ProjectileWire.WriteUInt32(packet, 8, ++companionSequence);
             ProjectileWire.WriteUInt32(packet, 12, unchecked((uint)(IsClient ? myFloor : hostFloorCounter)));
             ProjectileWire.WriteUInt32(packet, 16, LocalOriginBinding());
@@ -299,8 +299,8 @@ namespace EtgMultiplayer
         private void RelayCompanionPacket(byte[] packet, PeerHandle source, bool ending)
         {
             Peer peer; if (!peers.TryGetValue(source, out peer) || peer.assignedSlot <= 0) return;
-            if (ending ? !CompanionsWire.IsEndsShape(packet, BlankCapabilitySlots)
-                       : !CompanionsWire.IsStateShape(packet, BlankCapabilitySlots)) return;
+            if (ending ? !CompanionsWire.IsEndsShape(packet, WireRevision)
+                       : !CompanionsWire.IsStateShape(packet, WireRevision)) return;
             // Binding and floor are checked against the host's own view before anything is applied
             // or forwarded.
             if (BitConverter.ToUInt32(packet, 16) != peer.originBinding ||
@@ -321,7 +321,7 @@ namespace EtgMultiplayer
 
         private void HandleCompanionState(byte[] data)
         {
-            if (!CompanionsWire.IsStateShape(data, BlankCapabilitySlots)) { companionStateRejected++; return; }
+            if (!CompanionsWire.IsStateShape(data, WireRevision)) { companionStateRejected++; return; }
             int slot = data[5];
             if (slot == mySlot) return;
             if (!TryAcceptCompanionPacket(data)) { companionStateRejected++; return; }
@@ -340,7 +340,7 @@ namespace EtgMultiplayer
 
         private void HandleCompanionEnds(byte[] data)
         {
-            if (!CompanionsWire.IsEndsShape(data, BlankCapabilitySlots)) { companionStateRejected++; return; }
+            if (!CompanionsWire.IsEndsShape(data, WireRevision)) { companionStateRejected++; return; }
             int slot = data[5];
             if (slot == mySlot) return;
             if (!TryAcceptCompanionPacket(data)) { companionStateRejected++; return; }

@@ -285,7 +285,7 @@ namespace EtgMultiplayer
             int compatBytes;
             // At most one packet is sent per tick. A client sends only to its host peer, and the
             // host broadcasts.
-            if (!compatAttachedVfxRelay.TryBuildNextPacket(source, BlankCapabilitySlots, out packet, out compatBytes))
+            if (!compatAttachedVfxRelay.TryBuildNextPacket(source, WireRevision, out packet, out compatBytes))
             {
                 return;
             }
@@ -296,7 +296,7 @@ namespace EtgMultiplayer
         private void HandleCompatAttachedVfx(byte[] data)
         {
             if (!IsClient || mySlot < 0 || mySlot > 3) { return; }
-            compatAttachedVfxRelay.HandleDownlink(data, BlankCapabilitySlots, (byte)mySlot,
+            compatAttachedVfxRelay.HandleDownlink(data, WireRevision, (byte)mySlot,
                 compatAttachedVfxReplayAction);
         }
 
@@ -306,7 +306,7 @@ namespace EtgMultiplayer
             // action rebroadcasts accepted packets to the other clients.
             if (!hosting || IsClient || connection == null
                 || connection.assignedSlot < 0 || connection.assignedSlot > 3) { return; }
-            compatAttachedVfxRelay.HandleUplink(data, BlankCapabilitySlots, (byte)connection.assignedSlot,
+            compatAttachedVfxRelay.HandleUplink(data, WireRevision, (byte)connection.assignedSlot,
                 compatAttachedVfxReplayAction, compatAttachedVfxForwardAction);
         }
 
@@ -396,7 +396,7 @@ namespace EtgMultiplayer
             if (record.Revision == 0U) { record.Revision = 1U; }
             record.CachedPacket = CompatChestReconnectWire.Build(record.SessionEpoch,
                 record.FloorGeneration, record.RoomKey, record.ChestId, record.Revision,
-                record.X, record.Y, record.IsOpen, record.Key, BlankCapabilitySlots);
+                record.X, record.Y, record.IsOpen, record.Key, WireRevision);
             // On a build failure the record stays with a null packet, so replay skips it until a
             // later track or open change builds one.
             if (record.CachedPacket == null) { return false; }
@@ -423,7 +423,7 @@ namespace EtgMultiplayer
             if (record.Revision == 0U) { record.Revision = 1U; }
             record.CachedPacket = CompatChestReconnectWire.Build(record.SessionEpoch,
                 record.FloorGeneration, record.RoomKey, record.ChestId, record.Revision,
-                record.X, record.Y, record.IsOpen, record.Key, BlankCapabilitySlots);
+                record.X, record.Y, record.IsOpen, record.Key, WireRevision);
             return record.CachedPacket != null;
         }
 
@@ -445,7 +445,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient) { return false; }
             CompatChestReconnectSnapshot snapshot;
-            if (!CompatChestReconnectWire.TryDecodeHeader(packet, BlankCapabilitySlots, out snapshot))
+            if (!CompatChestReconnectWire.TryDecodeHeader(packet, WireRevision, out snapshot))
             {
                 return false;
             }
@@ -548,7 +548,7 @@ namespace EtgMultiplayer
             ++binding.Revision;
             if (binding.Revision == 0U) { binding.Revision = 1U; }
             binding.CachedPacket = CompatCustomChestWire.Build(binding.ChestId, binding.Revision,
-                binding.X, binding.Y, binding.IsOpen, binding.Key, BlankCapabilitySlots);
+                binding.X, binding.Y, binding.IsOpen, binding.Key, WireRevision);
             if (binding.CachedPacket == null) { return false; }
             hostCustomChestIdByInstance[chest] = chestId;
             // Without a ready transport the packet is only cached. LastPublished is left as it
@@ -584,7 +584,7 @@ namespace EtgMultiplayer
             ++binding.Revision;
             if (binding.Revision == 0U) { binding.Revision = 1U; }
             binding.CachedPacket = CompatCustomChestWire.Build(binding.ChestId, binding.Revision,
-                binding.X, binding.Y, binding.IsOpen, binding.Key, BlankCapabilitySlots);
+                binding.X, binding.Y, binding.IsOpen, binding.Key, WireRevision);
             if (binding.CachedPacket == null) { return false; }
             if (sessionStarted && TransportReady)
             {
@@ -634,7 +634,7 @@ namespace EtgMultiplayer
             // restart with each new binding.
             if (!IsClient) { return false; }
             CompatCustomChestMessage message;
-            if (!CompatCustomChestWire.TryDecodeHeader(packet, BlankCapabilitySlots, out message)) { return false; }
+            if (!CompatCustomChestWire.TryDecodeHeader(packet, WireRevision, out message)) { return false; }
             ClientCustomChestState state;
             if (clientCustomChestStates.TryGetValue(message.ChestId, out state))
             {

@@ -13,10 +13,10 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Passed as the capability argument to every wire encode, read and snapshot call in this
+        /// Passed as the revision argument to every wire encode, read and snapshot call in this
         /// file, so the sending and receiving sides always use the same value.
         /// </summary>
-        internal const int BlankCapabilitySlots = 255;
+        internal const int WireRevision = 255;
 
         private uint compatExploderVfxSequence = 0;
         private static int compatExploderReplayDepth;
@@ -205,7 +205,7 @@ namespace EtgMultiplayer
                 ref frame, 0, nowMs,
                 out CompatExploderSuppressReason reason)) return;
             var payload = CompatExploderVfxWire.Encode(
-                frame, BlankCapabilitySlots);
+                frame, WireRevision);
             if (payload == null) return;
             // A client sends only to the host. The host broadcasts its own frames to all peers.
             if (IsClient) TrySendWorldPacketToPeer(payload, manualPeer);
@@ -219,7 +219,7 @@ namespace EtgMultiplayer
             if (!hosting || IsClient || !sessionStarted ||
                 connection == null) return;
             if (!CompatExploderVfxWire.TryRead(
-                data, BlankCapabilitySlots, out var frame)) return;
+                data, WireRevision, out var frame)) return;
             // A client may speak only for its own assigned slot. A frame naming any other owner is
             // dropped before the gate sees it.
             if (frame.OwnerSlot != connection.assignedSlot) return;
@@ -235,7 +235,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient || !sessionStarted) return;
             if (!CompatExploderVfxWire.TryRead(
-                data, BlankCapabilitySlots, out var frame)) return;
+                data, WireRevision, out var frame)) return;
             if (!compatExploderVfxGate.TryAcceptReceive(
                 ref frame, mySlot, true,
                 out CompatExploderSuppressReason ignored)) return;
@@ -406,7 +406,7 @@ namespace EtgMultiplayer
                 AssetKey = assetKey
             };
             if (!controller.TryLocalAttach(
-                ref record, BlankCapabilitySlots,
+                ref record, WireRevision,
                 out byte[] payload)) return false;
             if (IsClient) SendWorldPacket(payload, manualPeer);
             else BroadcastWorldPacket(payload);
@@ -422,7 +422,7 @@ namespace EtgMultiplayer
             if (compatPersistentVisualController == null) return false;
             byte slot = IsClient ? mySlot : (byte)0;
             if (!compatPersistentVisualController.TryLocalDetach(
-                slot, instanceId, BlankCapabilitySlots,
+                slot, instanceId, WireRevision,
                 out byte[] payload)) return false;
             if (IsClient) SendWorldPacket(payload, manualPeer);
             else BroadcastWorldPacket(payload);
@@ -443,7 +443,7 @@ namespace EtgMultiplayer
             var controller = EnsureCompatPersistentVisualController();
             if (!controller.HandleHostUplink(
                 packet, (byte)connection.assignedSlot,
-                BlankCapabilitySlots,
+                WireRevision,
                 out bool published)) return;
             // A packet the controller took without publishing is not relayed.
             if (!published) return;
@@ -465,7 +465,7 @@ namespace EtgMultiplayer
             if (!IsClient) return;
             var controller = EnsureCompatPersistentVisualController();
             controller.ApplyFromHost(
-                packet, mySlot, BlankCapabilitySlots);
+                packet, mySlot, WireRevision);
         }
 
         /// <summary>
@@ -478,7 +478,7 @@ namespace EtgMultiplayer
                 compatPersistentVisualController == null) return;
             var snapshot =
                 compatPersistentVisualController.BuildSnapshotPacket(
-                    BlankCapabilitySlots);
+                    WireRevision);
             if (snapshot != null) SendWorldPacket(snapshot, target);
         }
 
@@ -755,7 +755,7 @@ namespace EtgMultiplayer
                 RotationDeg = angle
             };
             var packet = CompatProjectileImpactVfxWire.Build(
-                ref payload, BlankCapabilitySlots);
+                ref payload, WireRevision);
             if (packet == null) return;
             if (IsClient)
                 SendWorldPacket(packet, manualPeer);
@@ -785,7 +785,7 @@ namespace EtgMultiplayer
         private bool ReceiveCompatProjectileImpactVfx(byte[] packet)
         {
             if (!CompatProjectileImpactVfxWire.TryRead(
-                packet, BlankCapabilitySlots, out var payload)) return false;
+                packet, WireRevision, out var payload)) return false;
             byte ownSlot = IsClient ? mySlot : (byte)0;
             var actor = PlayerShotPeer(payload.Slot);
             // The payload slot must map to a peer whose binding is the current one. Otherwise the

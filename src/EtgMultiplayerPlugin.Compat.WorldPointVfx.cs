@@ -520,7 +520,7 @@ namespace EtgMultiplayer
                 compatWorldPointVfxSendScratch,
                 0,
                 take,
-                BlankCapabilitySlots);
+                WireRevision);
             // Records are dequeued before Build, so a failed build or send loses them.
             if (packet == null)
             {
@@ -552,7 +552,7 @@ namespace EtgMultiplayer
             byte owner;
             int count;
             if (!CompatWorldPointVfxWire.TryReadInto(
-                    data, BlankCapabilitySlots, compatWorldPointVfxRecvScratch,
+                    data, WireRevision, compatWorldPointVfxRecvScratch,
                     out owner, out count))
             {
                 compatWorldPointVfxRejected++;
@@ -575,7 +575,7 @@ namespace EtgMultiplayer
             byte owner;
             int count;
             if (!CompatWorldPointVfxWire.TryReadInto(
-                    data, BlankCapabilitySlots, compatWorldPointVfxRecvScratch,
+                    data, WireRevision, compatWorldPointVfxRecvScratch,
                     out owner, out count))
             {
                 compatWorldPointVfxRejected++;
@@ -759,7 +759,7 @@ namespace EtgMultiplayer
                 PickupId = (ushort)pickup.PickupObjectId,
                 Sequence = plugin.consumablePickupVfxSequence
             };
-            byte[] packet = ConsumablePickupVfxWire.Build(value, BlankCapabilitySlots);
+            byte[] packet = ConsumablePickupVfxWire.Build(value, WireRevision);
             if (plugin.IsClient)
                 plugin.SendWorldPacket(packet, plugin.manualPeer);
             else
@@ -784,7 +784,7 @@ namespace EtgMultiplayer
                 ++consumablePickupVfxSequence;
             value.Sequence = consumablePickupVfxSequence;
             BroadcastWorldPacket(ConsumablePickupVfxWire.Build(
-                value, BlankCapabilitySlots));
+                value, WireRevision));
             // The host gets no echo of its own broadcast, so it plays the client's effect here.
             ReplayConsumablePickupVfx(value);
         }

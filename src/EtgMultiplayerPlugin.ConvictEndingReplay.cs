@@ -469,7 +469,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         coopPastDuelWinner = -1; coopPastDuelSpectateTarget = -1; coopPastDuelLocalSpectator = false;
         coopPastDuelLocalDead = false; coopPastDuelRewardsPublished = false; coopPastDuelCreditsTriggered = false;
         coopPastDuelWaitingSince = Time.unscaledTime; coopPastDuelStateResendAt = 0f; coopPastDuelDialogueStep = 0;
-        coopPastDuelDialogueSpeaker = BlankCapabilitySlots; coopPastDuelDialogueLineStartedAt = -1f;
+        coopPastDuelDialogueSpeaker = 255; coopPastDuelDialogueLineStartedAt = -1f;
         coopPastDuelActiveDialogueText = null; coopPastDuelTerminalCandidateActive = false; coopPastDuelTerminalDeadline = -1f;
         coopPastDuelTerminalBatchStartAliveMask = 0; coopPastDuelArenaReady = false;
         duelLocalProjectiles.Clear(); duelRemoteShotStates.Clear(); duelConsumedHits.Clear(); duelBlankTerminatedShots.Clear(); duelQueuedClientHits.Clear(); duelBatchHits.Clear(); duelBeamLastStepAt.Clear(); duelBeamStepCounter.Clear(); duelLastSwordSlashToken = null; duelLastSwordSlashShotId = 0;

@@ -714,7 +714,7 @@ namespace EtgMultiplayer
             // capability slots, 8-11 sequence. BitConverter writes in the machine's byte order.
             byte[] packet = new byte[12];
             Buffer.BlockCopy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
-            packet[4] = 92; packet[5] = mySlot; packet[6] = flags; packet[7] = BlankCapabilitySlots;
+            packet[4] = 92; packet[5] = mySlot; packet[6] = flags; packet[7] = WireRevision;
             Buffer.BlockCopy(BitConverter.GetBytes(cloverReportSequence), 0, packet, 8, 4);
             SendWorldPacket(packet, manualPeer);
             // Every send restarts the 0.5 s timer, so TickClover resends the report half a second

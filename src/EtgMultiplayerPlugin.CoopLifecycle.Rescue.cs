@@ -288,7 +288,7 @@ namespace EtgMultiplayer
             var packet = BuildPacket(97, mySlot, UnityEngine.Vector3.zero, 0, 0, 0);
             // Pre-increment makes the first pulse carry sequence 1, since the receiver rejects 0.
             Array.Copy(BitConverter.GetBytes(++localRescueSequence), 0, packet, 8, 4);
-            packet[12] = (byte)(target >= 0 ? target : BlankCapabilitySlots);
+            packet[12] = (byte)(target >= 0 ? target : 255);
             Array.Copy(BitConverter.GetBytes(death), 0, packet, 16, 4);
             if (IsClient) { SendWorldPacket(packet, manualPeer); }
             else { AcceptRescuePulse(0, packet); }
@@ -309,7 +309,7 @@ namespace EtgMultiplayer
             int target = packet[12]; int death = BitConverter.ToInt32(packet, 16);
             // A blank pulse, an invalid target or death, or a rescuer out of range
             // cancels this rescuer's own channel.
-            if (target == BlankCapabilitySlots) { CancelRescueChannel(rescuer, 5); return; }
+            if (target == 255) { CancelRescueChannel(rescuer, 5); return; }
             if (target > 3 || target == rescuer || IsCoopDown(rescuer) || !coopLives.TryGetValue(target, out CoopLife life)
                 || !life.downed || death != life.deaths) { CancelRescueChannel(rescuer, 5); return; }
             UnityEngine.Vector2 rescuerCenter, anchor;
@@ -498,7 +498,7 @@ namespace EtgMultiplayer
                     ? 0f : UnityEngine.Mathf.Max(0f, UnityEngine.Time.unscaledTime - life.episodeStart);
                 int at = 16 + slot * 60;
                 packet[at] = (byte)slot; packet[at + 1] = life.phase;
-                packet[at + 2] = life.rescuer < 0 ? (byte)BlankCapabilitySlots : (byte)life.rescuer; packet[at + 3] = life.reason;
+                packet[at + 2] = life.rescuer < 0 ? (byte)255 : (byte)life.rescuer; packet[at + 3] = life.reason;
                 Array.Copy(BitConverter.GetBytes(life.deaths), 0, packet, at + 4, 4);
                 Array.Copy(BitConverter.GetBytes(life.revivedDeaths), 0, packet, at + 8, 4);
                 Array.Copy(BitConverter.GetBytes(life.episodeTicks), 0, packet, at + 12, 4);
@@ -538,7 +538,7 @@ namespace EtgMultiplayer
             {
                 int at = 16 + i * 60;
                 int slot = packet[at];
-                var life = new CoopLife { phase = packet[at + 1], rescuer = packet[at + 2] == BlankCapabilitySlots ? -1 : packet[at + 2],
+                var life = new CoopLife { phase = packet[at + 1], rescuer = packet[at + 2] == 255 ? -1 : packet[at + 2],
                     reason = packet[at + 3], deaths = BitConverter.ToInt32(packet, at + 4),
                     revivedDeaths = BitConverter.ToInt32(packet, at + 8),
                     episodeTicks = BitConverter.ToSingle(packet, at + 12),

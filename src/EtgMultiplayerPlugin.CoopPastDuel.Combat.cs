@@ -72,7 +72,7 @@ namespace EtgMultiplayer
                 coopPastDuelParticipantMask, coopPastDuelConnectedMask,
                 hit.Attacker, hit.Target, hit.ShotId, hit.Damage, hit.DamageTypes,
                 hit.Direction.x, hit.Direction.y, hit.HitPoint.x, hit.HitPoint.y,
-                hit.AttackKind, hit.HitStep, BlankCapabilitySlots);
+                hit.AttackKind, hit.HitStep, WireRevision);
             // A null packet skips the broadcast, but the hit is still applied on the host.
             if (packet != null)
                 BroadcastWorldPacket(packet);
@@ -605,7 +605,7 @@ namespace EtgMultiplayer
             byte[] packet = CoopPastDuelWire.BuildAttack(++coopPastDuelLocalAttackSeq, coopPastDuelRound,
                 hit.Attacker, hit.Target, hit.ShotId, hit.Damage, hit.DamageTypes,
                 hit.Direction.x, hit.Direction.y, hit.HitPoint.x, hit.HitPoint.y,
-                hit.AttackKind, hit.HitStep, BlankCapabilitySlots);
+                hit.AttackKind, hit.HitStep, WireRevision);
             if (packet != null)
                 SendWorldPacket(packet, manualPeer);
         }

@@ -45,7 +45,7 @@ namespace EtgMultiplayer
             coopPastDuelCreditsTriggered = false;
             coopPastDuelWaitingSince = -1f;
             coopPastDuelDialogueStep = 0;
-            coopPastDuelDialogueSpeaker = BlankCapabilitySlots;
+            coopPastDuelDialogueSpeaker = 255;
             coopPastDuelDialogueLineStartedAt = -1f;
             coopPastDuelActiveDialogueText = null;
             coopPastDuelTerminalCandidateActive = false;
@@ -430,7 +430,7 @@ namespace EtgMultiplayer
                 {
                     Peer remote;
                     if (remotePlayers.TryGetValue(slot, out remote)
-                        && remote != null && remote.charIdentity != BlankCapabilitySlots)
+                        && remote != null && remote.charIdentity != 255)
                     {
                         identity = (PlayableCharacters)remote.charIdentity;
                     }
@@ -712,7 +712,7 @@ namespace EtgMultiplayer
                     ++coopPastDuelSequence, coopPastDuelRound, coopPastDuelAliveMask,
                     coopPastDuelParticipantMask, coopPastDuelConnectedMask, coopPastDuelWinner,
                     coopPastDuelFlags, coopPastDuelDialogueStep, coopPastDuelDialogueSpeaker,
-                    BlankCapabilitySlots);
+                    WireRevision);
                 if (packet != null)
                 {
                     BroadcastWorldPacket(packet);
@@ -818,7 +818,7 @@ namespace EtgMultiplayer
                 // showing. The host decides whether the line moves on.
                 byte[] packet = CoopPastDuelWire.BuildDialogueAdvance(
                     ++coopPastDuelLocalAttackSeq, coopPastDuelRound, coopPastDuelPhase,
-                    coopPastDuelDialogueStep, localSlot, BlankCapabilitySlots);
+                    coopPastDuelDialogueStep, localSlot, WireRevision);
                 if (packet != null && HasManualPeer)
                 {
                     SendWorldPacket(packet, manualPeer);

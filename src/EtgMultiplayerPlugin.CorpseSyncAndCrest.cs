@@ -78,7 +78,7 @@ namespace EtgMultiplayer
                     ProjectileWire.WriteUInt32(packet, 0, Magic);
                     packet[4] = 136;
                     packet[6] = (byte)count;
-                    packet[7] = BlankCapabilitySlots;
+                    packet[7] = WireRevision;
                 }
                 for (int i = 0; i < count; i++) ProjectileWire.WriteUInt16(packet, 8 + 2 * i, ids[offset + i]);
                 BroadcastWorldPacket(packet);
@@ -124,7 +124,7 @@ namespace EtgMultiplayer
             var packet = new byte[8 + CorpseStateSendLimit * 6];
             ProjectileWire.WriteUInt32(packet, 0, Magic);
             packet[4] = 135;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             return packet;
         }
         private readonly List<int> corpseKickScratch = new List<int>();
@@ -318,7 +318,7 @@ namespace EtgMultiplayer
                 // exactly one record and goes only to manualPeer.
                 packet[5] = mySlot;
                 packet[6] = 1;
-                packet[7] = BlankCapabilitySlots;
+                packet[7] = WireRevision;
                 ProjectileWire.WriteUInt16(packet, 8, (ushort)entityId);
                 // The short-to-ushort cast keeps the bit pattern, and the receiver reads it back
                 // as Int16 tenths.

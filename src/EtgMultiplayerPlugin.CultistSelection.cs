@@ -120,7 +120,7 @@ namespace EtgMultiplayer
         /// </summary>
         void HandleCrestDoorState(byte[] packet)
 		{
-			if (!IsClient || !CrestDoorWire.TryRead(packet, Magic, BlankCapabilitySlots, out var value))
+			if (!IsClient || !CrestDoorWire.TryRead(packet, Magic, WireRevision, out var value))
 				return;
 			foreach (CrestDoorTerminal terminal in crestDoorTerminals)
 				if (terminal.value.Id == value.Id)
@@ -149,7 +149,7 @@ namespace EtgMultiplayer
 						// If the counter wraps, 0 is skipped, so a sent sequence is never 0.
 						if (sequence == 0) sequence = ++crestDoorSequence;
 						Vector3 position = binding.door.transform.position;
-						BroadcastWorldPacket(CrestDoorWire.Build(Magic, (byte)BlankCapabilitySlots, new CrestDoorEvent {
+						BroadcastWorldPacket(CrestDoorWire.Build(Magic, (byte)WireRevision, new CrestDoorEvent {
 							Id = EnvironmentId(EnvironmentKind.Door, binding.door), Sequence = sequence,
 							X = position.x, Y = position.y
 						}));

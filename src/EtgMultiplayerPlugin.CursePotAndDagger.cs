@@ -333,7 +333,7 @@ namespace EtgMultiplayer
             byte[] packet = DaggerReticleWire.Encode(new DaggerReticleWire.Frame
             {
                 Enemy = (ushort)id, Sequence = daggerSequence, Lines = lines.ToArray()
-            }, BlankCapabilitySlots);
+            }, WireRevision);
             // sentAt moves only when the broadcast succeeds, so a failed send is retried on the
             // next tick.
             if (packet != null && BroadcastWorldPacket(packet)) owner.sentAt = now;
@@ -342,7 +342,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient || !sessionStarted) return;
             DaggerReticleWire.Frame frame;
-            if (DaggerReticleWire.TryRead(packet, BlankCapabilitySlots, out frame))
+            if (DaggerReticleWire.TryRead(packet, WireRevision, out frame))
                 daggerReplay.Accept(frame, Time.unscaledTime, IsEnemyTombstoned(frame.Enemy));
         }
         private static void AddDaggerCollection(DaggerTemplate template, tk2dSpriteCollectionData collection)

@@ -436,7 +436,7 @@ namespace EtgMultiplayer
                 Request = true
             };
             plugin.DispatchEnvironmentRequest(
-                DemonFaceWaterWire.Build(value, BlankCapabilitySlots), id, sequence);
+                DemonFaceWaterWire.Build(value, WireRevision), id, sequence);
         }
 
         public static void DemonFaceWaterHitPostfix(DemonFaceController __instance)

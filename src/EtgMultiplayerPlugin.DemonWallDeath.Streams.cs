@@ -127,7 +127,7 @@ namespace EtgMultiplayer
                                     out wireFrame))
                                 throw new InvalidOperationException(
                                     "DemonWall captured resource not represented");
-                            capture.packet = DemonWallDeathWire.Encode(wireFrame, BlankCapabilitySlots);
+                            capture.packet = DemonWallDeathWire.Encode(wireFrame, WireRevision);
                             if (capture.packet == null)
                                 throw new InvalidOperationException(
                                     "DemonWall encoding rejected");
@@ -265,7 +265,7 @@ namespace EtgMultiplayer
         private void HandleDemonWallDeath(byte[] data)
         {
             if (!CanCreateEnemyDummies() ||
-                !DemonWallDeathWire.Validate(data, BlankCapabilitySlots) ||
+                !DemonWallDeathWire.Validate(data, WireRevision) ||
                 !EnsureDemonWallDeathScope() || !AdvanceDemonWallDeathClock())
                 return;
             ushort id = DemonWallDeathWire.EnemyOf(data);
@@ -286,7 +286,7 @@ namespace EtgMultiplayer
                 return;
             }
             DemonWallDeathWire.Frame frame;
-            if (demonWallDeathReplay.Receive(data, BlankCapabilitySlots,
+            if (demonWallDeathReplay.Receive(data, WireRevision,
                     UnityEngine.Time.unscaledTime, out frame) && frame.Ended)
                 CloseDemonWallDeathStream(id, stream);
         }

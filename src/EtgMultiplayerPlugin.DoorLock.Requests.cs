@@ -289,7 +289,7 @@ namespace EtgMultiplayer {
             }
             // The host credits an unlock to its own slot and a bust to the blank slot value.
             byte actor = state == 1 ? (byte)LocalDoorSlot
-                : (byte)BlankCapabilitySlots;
+                : (byte)255;
             PublishDoorState(doorClass, lockMode, state, id, position, actor, 0u, 0);
         }
 
@@ -608,7 +608,7 @@ namespace EtgMultiplayer {
                 // Busted is published even when the lock was already busted, so this transaction
                 // always gets an answer; the actor is always the blank slot value.
                 PublishDoorState(pending.doorClass, pending.lockMode, 2,
-                    pending.id, doorCenter, (byte)BlankCapabilitySlots, pending.txn,
+                    pending.id, doorCenter, (byte)255, pending.txn,
                     pending.slot);
                 return;
             }
@@ -665,7 +665,7 @@ namespace EtgMultiplayer {
             // A key unlock is credited to the requester's slot; an unlock without a key carries
             // the blank slot value.
             byte actor = pending.want == 0 ? (byte)pending.slot
-                : (byte)BlankCapabilitySlots;
+                : (byte)255;
             PublishDoorState(pending.doorClass, pending.lockMode, 1,
                 pending.id, doorCenter, actor, pending.txn, pending.slot);
         }
@@ -702,7 +702,7 @@ namespace EtgMultiplayer {
             // published reports state 0, the blank unlocker and revision 1.
             if (doorStateById.TryGetValue(id, out state) == false) { state = 0; }
             byte unlockedBy;
-            if (doorUnlockerById.TryGetValue(id, out unlockedBy) == false) { unlockedBy = (byte)BlankCapabilitySlots; }
+            if (doorUnlockerById.TryGetValue(id, out unlockedBy) == false) { unlockedBy = (byte)255; }
             byte revision;
             if (doorRevisionById.TryGetValue(id, out revision) == false) { revision = 1; }
             if (revision == 0) { revision = 1; }

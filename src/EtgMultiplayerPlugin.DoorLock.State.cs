@@ -482,7 +482,7 @@ namespace EtgMultiplayer
                 if (doorClass == 1 && DoorLockWire.IsRatLockMode(lockMode) && state == 0) continue;
                 // Untracked doors are seeded with revision 1, so later updates compare against a
                 // baseline.
-                if (!doorStateById.ContainsKey(id)) { doorStateById[id] = state; doorUnlockerById[id] = BlankCapabilitySlots; }
+                if (!doorStateById.ContainsKey(id)) { doorStateById[id] = state; doorUnlockerById[id] = 255; }
                 if (!doorRevisionById.ContainsKey(id)) doorRevisionById[id] = 1;
                 SendDoorStateTo(target, doorClass, lockMode, id, position, 0, 0);
                 doorLockSnapshots++;
@@ -499,7 +499,7 @@ namespace EtgMultiplayer
             // Dormant resourceful-rat locks are not published.
             if (doorClass == 1 && DoorLockWire.IsRatLockMode(lockMode) && state == 0) return;
             // An unlocker is sent only for open doors, taken from the last known unlocker.
-            byte unlocked = (byte)(state == 1 ? (doorUnlockerById.ContainsKey(id) ? doorUnlockerById[id] : BlankCapabilitySlots) : BlankCapabilitySlots);
+            byte unlocked = (byte)(state == 1 ? (doorUnlockerById.ContainsKey(id) ? doorUnlockerById[id] : 255) : 255);
             PublishDoorState(doorClass, lockMode, state, id, position, unlocked, 0, LocalDoorSlot);
             doorLockSnapshots++;
         }

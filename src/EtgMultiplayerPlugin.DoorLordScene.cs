@@ -335,7 +335,7 @@ namespace EtgMultiplayer
             doorLordPublished++;
             doorLordPublishFlagMask |= frame.flags;
             if ((frame.flags & 4) != 0) doorLordPublishedEyeValid++;
-            BroadcastWorldPacket(DoorLordSceneWire.Build(BlankCapabilitySlots, frame));
+            BroadcastWorldPacket(DoorLordSceneWire.Build(WireRevision, frame));
         }
 
         private static tk2dSpriteAnimator FindDoorLordEye(DungeonDoorController door)
@@ -367,7 +367,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient || !sessionStarted) return;
             DoorLordSceneWire.Frame frame;
-            if (!DoorLordSceneWire.TryRead(data, BlankCapabilitySlots, out frame)) return;
+            if (!DoorLordSceneWire.TryRead(data, WireRevision, out frame)) return;
             // The client fixes its floor at the first frame. A later floor change clears all
             // scenes in the tick.
             if (doorLordHostFloor == 0) doorLordHostFloor = myFloor;
@@ -570,7 +570,7 @@ namespace EtgMultiplayer
                 {
                     var removed = new DoorLordSceneWire.Frame { kind = 5, enemy = scene.enemy,
                         ordinal = ++scene.ordinal, sequence = ++doorLordSequence };
-                    BroadcastWorldPacket(DoorLordSceneWire.Build(BlankCapabilitySlots, removed));
+                    BroadcastWorldPacket(DoorLordSceneWire.Build(WireRevision, removed));
                     if (ended == null) ended = new List<int>();
                     ended.Add(item.Key);
                     continue;

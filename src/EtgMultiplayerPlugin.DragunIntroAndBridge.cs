@@ -256,7 +256,7 @@ namespace EtgMultiplayer
 
         private void HandleDragunIntro(byte[] data)
         {
-            if (!IsClient || !sessionStarted || data == null || !DragunIntroWire.Valid(data, BlankCapabilitySlots)) return;
+            if (!IsClient || !sessionStarted || data == null || !DragunIntroWire.Valid(data, WireRevision)) return;
             GameManager game = GameManager.Instance;
             if (game == null || game.IsLoadingLevel || game.Dungeon == null) return;
             // Read the owner id only after Valid has accepted the packet.
@@ -273,7 +273,7 @@ namespace EtgMultiplayer
             // A closed stream stays in the dictionary, so later packets for its id are ignored
             // until ClearDragunIntroStreams.
             if (stream.Closed) return;
-            DragunIntroWire.Frame frame = stream.Assembler.Accept(data, BlankCapabilitySlots);
+            DragunIntroWire.Frame frame = stream.Assembler.Accept(data, WireRevision);
             if (frame == null) return;
             // A frame is drawn only within 0.35 s of arriving. After that the view is torn down
             // until fresh data comes.

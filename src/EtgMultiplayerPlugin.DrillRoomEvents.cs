@@ -126,7 +126,7 @@ namespace EtgMultiplayer
                 return;
             }
             SendWorldPacket(DrillRoomWire.BuildAcknowledgement(drillRoomAppliedSequence,
-                BlankCapabilitySlots), manualPeer);
+                WireRevision), manualPeer);
         }
 
         private void HandleDrillRoomAcknowledgement(byte[] packet, Peer peer)
@@ -221,7 +221,7 @@ namespace EtgMultiplayer
                             roomEvent.Operation = DrillRoomOperation.ChestState;
                             roomEvent.ParticipantState = DrillParticipantState.None;
                         }
-                        SendResult result = TrySendWorldPacketToPeer(DrillRoomWire.Build(roomEvent, BlankCapabilitySlots), peer.handle);
+                        SendResult result = TrySendWorldPacketToPeer(DrillRoomWire.Build(roomEvent, WireRevision), peer.handle);
                         if (result != SendResult.Sent && result != SendResult.BufferConsumed) break;
                         peer.drillRoomReplayCursor++;
                     }
@@ -258,7 +258,7 @@ namespace EtgMultiplayer
                 }
                 pendingDrillRoomEvents.Remove(next.Sequence);
                 drillRoomAppliedSequence = next.Sequence;
-                SendWorldPacket(DrillRoomWire.BuildAcknowledgement(drillRoomAppliedSequence, BlankCapabilitySlots), manualPeer);
+                SendWorldPacket(DrillRoomWire.BuildAcknowledgement(drillRoomAppliedSequence, WireRevision), manualPeer);
                 return;
             }
             Dungeon dungeon = game.Dungeon;
@@ -402,7 +402,7 @@ namespace EtgMultiplayer
                 ApplyDrillParticipant(next, context);
             pendingDrillRoomEvents.Remove(next.Sequence);
             drillRoomAppliedSequence = next.Sequence;
-            SendWorldPacket(DrillRoomWire.BuildAcknowledgement(drillRoomAppliedSequence, BlankCapabilitySlots), manualPeer);
+            SendWorldPacket(DrillRoomWire.BuildAcknowledgement(drillRoomAppliedSequence, WireRevision), manualPeer);
         }
         private void ClearDrillRooms()
         {

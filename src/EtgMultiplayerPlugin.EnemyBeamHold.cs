@@ -141,7 +141,7 @@ namespace EtgMultiplayer
             spec.capabilityRevision = revision;
             List<string> names = new List<string>();
             float radius = 0f;
-            for (int i = 0; i < ids.Length && i < BlankCapabilitySlots; i++)
+            for (int i = 0; i < ids.Length && i < 255; i++)
             {
                 if (ids[i] <= 0)
                 {
@@ -214,7 +214,7 @@ namespace EtgMultiplayer
                     {
                         continue;
                     }
-                    if (ids.Count >= BlankCapabilitySlots)
+                    if (ids.Count >= 255)
                     {
                         break;
                     }

@@ -45,7 +45,7 @@ namespace EtgMultiplayer
         private void HandleEnemyChildAnim(byte[] data)
         {
             if (!IsClient) return;
-            if (!EnemyChildAnimWire.Validate(data, BlankCapabilitySlots))
+            if (!EnemyChildAnimWire.Validate(data, WireRevision))
             {
                 enemyChildAnimRejected++;
                 return;

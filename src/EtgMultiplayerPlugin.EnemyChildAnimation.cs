@@ -286,7 +286,7 @@ namespace EtgMultiplayer {
             int start = 0;
             while (start < count) {
                 int chunk = Math.Min(21, count - start);
-                byte[] packet = EnemyChildAnimationWire.Build(BlankCapabilitySlots, enemyChildAnimationBatch, start, chunk);
+                byte[] packet = EnemyChildAnimationWire.Build(WireRevision, enemyChildAnimationBatch, start, chunk);
                 if (packet == null) { return; }
                 // A failed build or send stops the flush. The remaining records stay unsent and
                 // uncommitted, and because the queued count is already zero they are not retried;
@@ -305,7 +305,7 @@ namespace EtgMultiplayer {
         }
         private void HandleEnemyChildAnimation(byte[] data) {
             if (!IsClient) { return; }
-            if (!EnemyChildAnimationWire.Validate(data, BlankCapabilitySlots)) { childAnimationInvalid++; return; }
+            if (!EnemyChildAnimationWire.Validate(data, WireRevision)) { childAnimationInvalid++; return; }
             // Validate must have passed before byte 6 is read as the record count.
             int count = data[6];
             for (int index = 0; index < count; index++) {

@@ -459,7 +459,7 @@ namespace EtgMultiplayer
                 record.clipIndex = slot.lastClipIndex;
                 record.clipFps = animator.ClipFps;
                 // Example: frame 280 of a 300-frame clip is sent as 255, the most a byte can hold.
-                record.frame = (byte)Mathf.Clamp(EnemyChildPlayback.ReadFrame(animator), 0, Mathf.Min(clip.frames.Length - 1, BlankCapabilitySlots));
+                record.frame = (byte)Mathf.Clamp(EnemyChildPlayback.ReadFrame(animator), 0, Mathf.Min(clip.frames.Length - 1, 255));
                 if (animator.enabled && animator.gameObject.activeInHierarchy && animator.Playing && !animator.Paused)
                 {
                     // A single-frame Once clip cannot advance, so it is never reported as playing.
@@ -504,7 +504,7 @@ namespace EtgMultiplayer
             int count = this.enemyChildQueued;
             this.enemyChildQueued = 0;
             if (count <= 0) return;
-            byte[] packet = EnemyChildAnimatorWire.Build(this.enemyChildBatch, 0, count, BlankCapabilitySlots);
+            byte[] packet = EnemyChildAnimatorWire.Build(this.enemyChildBatch, 0, count, WireRevision);
             // Probe state is committed only after a successful broadcast. A dropped batch is
             // therefore diffed against the last values that were sent, and it goes out again.
             if (packet == null || !this.BroadcastWorldPacket(packet)) { this.enemyChildSendFailed++; return; }
@@ -552,7 +552,7 @@ namespace EtgMultiplayer
             if (!this.IsClient) return;
             // A packet that fails validation is rejected whole. A single record that fails to read
             // is skipped.
-            if (!EnemyChildAnimatorWire.Valid(data, BlankCapabilitySlots))
+            if (!EnemyChildAnimatorWire.Valid(data, WireRevision))
             {
                 this.enemyChildRejected++;
                 return;

@@ -19,7 +19,7 @@ namespace EtgMultiplayer
                 // 48, 48 and 4.
                 int n = Math.Min(48, count - start);
                 byte[] packet = EnemyChildPoseWire.Build(
-                    BlankCapabilitySlots, enemyChildPoseBatch, start, n);
+                    WireRevision, enemyChildPoseBatch, start, n);
                 if (packet == null)
                 {
                     return;
@@ -65,7 +65,7 @@ namespace EtgMultiplayer
             {
                 return;
             }
-            if (!EnemyChildPoseWire.Validate(data, BlankCapabilitySlots))
+            if (!EnemyChildPoseWire.Validate(data, WireRevision))
             {
                 childPoseInvalid++;
                 return;
@@ -554,8 +554,8 @@ namespace EtgMultiplayer
                 EnemyDeathDropWire.Record record = new EnemyDeathDropWire.Record();
                 record.id = (ushort)id;
                 record.kind = 0;
-                // The index is capped at BlankCapabilitySlots before the byte cast.
-                record.index = (byte)UnityEngine.Mathf.Clamp(index, 0, BlankCapabilitySlots);
+                // The index is capped at 255 before the byte cast.
+                record.index = (byte)UnityEngine.Mathf.Clamp(index, 0, 255);
                 record.nameHash = EnemyDeathDropWire.NameHash(helmet.helmetEffect.name);
                 record.forceX = EnemyDeathDropWire.QuantizeForce(force.x);
                 record.forceY = EnemyDeathDropWire.QuantizeForce(force.y);
@@ -716,7 +716,7 @@ namespace EtgMultiplayer
                     EnemyDeathDropWire.Record record = new EnemyDeathDropWire.Record();
                     record.id = (ushort)id;
                     record.kind = 2;
-                    record.index = (byte)UnityEngine.Mathf.Clamp(index, 0, BlankCapabilitySlots);
+                    record.index = (byte)UnityEngine.Mathf.Clamp(index, 0, 255);
                     ++deathDropBonesCaptured;
                     record.nameHash = EnemyDeathDropWire.NameHash(
                         prefabs[index] != null ? prefabs[index].name : string.Empty);
@@ -975,7 +975,7 @@ namespace EtgMultiplayer
                     EnemyDeathDropWire.Record record = new EnemyDeathDropWire.Record();
                     record.id = (ushort)id;
                     record.kind = 1;
-                    record.index = (byte)UnityEngine.Mathf.Clamp(index, 0, BlankCapabilitySlots);
+                    record.index = (byte)UnityEngine.Mathf.Clamp(index, 0, 255);
                     record.nameHash = EnemyDeathDropWire.NameHash(
                         sources[index] != null && sources[index].gameObject != null
                             ? sources[index].gameObject.name : string.Empty);

@@ -239,9 +239,9 @@ namespace EtgMultiplayer
             {
                 Vector2 impulseDirection = Vector2.zero;
                 // An impulse is applied only when a descriptor exists, its angle is not
-                // BlankCapabilitySlots, and bit 32 is clear; otherwise the debris triggers with a
+                // 255, and bit 32 is clear; otherwise the debris triggers with a
                 // zero direction.
-                if (descriptor.HasValue && descriptor.Value.angle != BlankCapabilitySlots && (descriptor.Value.flags & 32) == 0)
+                if (descriptor.HasValue && descriptor.Value.angle != 255 && (descriptor.Value.flags & 32) == 0)
                 {
                     float radians = EnemyDeathProfiles.AngleOf(descriptor.Value.angle) * Mathf.Deg2Rad;
                     impulseDirection = new Vector2(Mathf.Cos(radians), Mathf.Sin(radians));
@@ -633,7 +633,7 @@ namespace EtgMultiplayer
         private void HandleDeathAckPacket(byte[] data, Peer connection)
         {
             byte slot; uint prefixSeq;
-            if (!DeathStreamWire.ReadAck(data, BlankCapabilitySlots, out slot, out prefixSeq)) { deathStreamRefused++; return; }
+            if (!DeathStreamWire.ReadAck(data, WireRevision, out slot, out prefixSeq)) { deathStreamRefused++; return; }
             // The ack is stored under the connection's assigned slot, not the slot read from the
             // packet; unassigned connections are ignored.
             if (connection == null || connection.assignedSlot <= 0) { return; }

@@ -197,7 +197,7 @@ namespace EtgMultiplayer
             while (done < total)
             {
                 int count = Math.Min(maxPer, total - done);
-                byte[] packet = EnemyDeathDropWire.BuildBatch(BlankCapabilitySlots, pending, done, count);
+                byte[] packet = EnemyDeathDropWire.BuildBatch(WireRevision, pending, done, count);
                 if (packet == null || !BroadcastWorldPacket(packet))
                 {
                     deathDropDropped += count;
@@ -235,7 +235,7 @@ namespace EtgMultiplayer
             {
                 return;
             }
-            if (!EnemyDeathDropWire.Valid(data, BlankCapabilitySlots))
+            if (!EnemyDeathDropWire.Valid(data, WireRevision))
             {
                 deathDropInvalid++;
                 return;
@@ -587,7 +587,7 @@ namespace EtgMultiplayer
         {
             if (IsClient || !hosting || !sessionStarted || !EnemyExplosionWire.ValidFrame(frame)) return;
             if (explosionSends.Count >= 256) { explosionSendOverflow++; return; }
-            BroadcastWorldPacket(EnemyExplosionWire.Encode(frame, BlankCapabilitySlots));
+            BroadcastWorldPacket(EnemyExplosionWire.Encode(frame, WireRevision));
             explosionSends.Add(new ExplosionSend { frame = frame, next = Time.unscaledTime + 0.10f, expires = Time.unscaledTime + 0.75f, createdGameTime = BraveTime.ScaledTimeSinceStartup });
         }
 
@@ -611,7 +611,7 @@ namespace EtgMultiplayer
                             // which clients treat as removal of Target, keep their original phase.
                             send.frame.PhaseSeconds = BraveTime.ScaledTimeSinceStartup - send.createdGameTime;
                         }
-                        BroadcastWorldPacket(EnemyExplosionWire.Encode(send.frame, BlankCapabilitySlots));
+                        BroadcastWorldPacket(EnemyExplosionWire.Encode(send.frame, WireRevision));
                     }
                 }
                 if (now >= explosionPulseAt)
@@ -620,7 +620,7 @@ namespace EtgMultiplayer
                     uint sent = unchecked((uint)Environment.TickCount);
                     // A Kind 0 frame carrying only timestamps, sent every 0.2 s whether or not any
                     // explosion is tracked.
-                    BroadcastWorldPacket(EnemyExplosionWire.Encode(new EnemyExplosionWire.Frame { Kind = 0, CreatedMs = sent, SentMs = sent }, BlankCapabilitySlots));
+                    BroadcastWorldPacket(EnemyExplosionWire.Encode(new EnemyExplosionWire.Frame { Kind = 0, CreatedMs = sent, SentMs = sent }, WireRevision));
                 }
             }
             // Logs every 10 s, and only after something has been observed or received.
@@ -726,7 +726,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient) return;
             EnemyExplosionWire.Frame frame; uint age;
-            if (!EnemyExplosionWire.TryRead(packet, BlankCapabilitySlots, out frame) || !explosionReplay.Accept(frame, unchecked((uint)Environment.TickCount), out age)) return;
+            if (!EnemyExplosionWire.TryRead(packet, WireRevision, out frame) || !explosionReplay.Accept(frame, unchecked((uint)Environment.TickCount), out age)) return;
             explosionReceived++;
             if (frame.Kind == 4)
             {

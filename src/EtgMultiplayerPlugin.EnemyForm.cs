@@ -412,8 +412,8 @@ namespace EtgMultiplayer
                 if (!changed && !refresh) continue;
                 byte seq = prior.seq;
                 // The sequence advances only when something changed, so a 1 s refresh resends the
-                // same seq. After reaching BlankCapabilitySlots it wraps to 1, not 0.
-                if (changed) seq = seq == BlankCapabilitySlots ? (byte)1 : (byte)(seq + 1);
+                // same seq. After reaching 255 it wraps to 1, not 0.
+                if (changed) seq = seq == 255 ? (byte)1 : (byte)(seq + 1);
                 var record = new EnemyFormWire.Record
                 {
                     id = (ushort)id, adapter = adapter, state = state, flags = flags, seq = seq,
@@ -442,9 +442,9 @@ namespace EtgMultiplayer
             // override material, and bit 8 means an outline material exists.
             flags = actor.GetComponent<DisplacedImageController>() == null ? (byte)0 : (byte)32;
             var shadow = actor.ShadowObject == null ? null : actor.ShadowObject.GetComponent<tk2dSprite>();
-            // With no shadow sprite the alpha is sent as BlankCapabilitySlots. The receiver only
+            // With no shadow sprite the alpha is sent as 255. The receiver only
             // writes alpha where a shadow sprite exists.
-            shadowAlpha = shadow == null ? (byte)BlankCapabilitySlots
+            shadowAlpha = shadow == null ? (byte)255
                 : (byte)Mathf.RoundToInt(Mathf.Clamp01(shadow.color.a) * 255f);
             if (sprite.usesOverrideMaterial) flags |= 16;
             var outline = SpriteOutlineManager.GetOutlineMaterial(sprite);
@@ -461,7 +461,7 @@ namespace EtgMultiplayer
             for (int offset = 0; offset < total;)
             {
                 int count = Math.Min(144, total - offset);
-                var packet = EnemyFormWire.BuildBatch(BlankCapabilitySlots, source, offset, count);
+                var packet = EnemyFormWire.BuildBatch(WireRevision, source, offset, count);
                 // A batch that fails to build advances by one record, so the loop always ends.
                 if (packet == null) { offset++; continue; }
                 // A failed broadcast drops the rest of this batch. Unchanged records come back on
@@ -475,7 +475,7 @@ namespace EtgMultiplayer
         private void HandleEnemyForm(byte[] data)
         {
             if (!IsClient) return;
-            if (!EnemyFormWire.Valid(data, BlankCapabilitySlots)) { enemyFormInvalid++; return; }
+            if (!EnemyFormWire.Valid(data, WireRevision)) { enemyFormInvalid++; return; }
             // The record count sits at byte 5 and is read only after Valid accepts the packet.
             int count = data[5];
             for (int i = 0; i < count; i++)
@@ -494,7 +494,7 @@ namespace EtgMultiplayer
                     // counts as older than the last applied one and is dropped. An equal seq, as
                     // sent by a refresh, is applied again.
                     int diff = record.seq - lastSeq;
-                    if (diff < 0) diff += BlankCapabilitySlots;
+                    if (diff < 0) diff += 255;
                     if (diff > 127) continue;
                 }
                 ApplyEnemyForm(enemy, record);

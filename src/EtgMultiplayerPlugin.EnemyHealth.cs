@@ -437,7 +437,7 @@ namespace EtgMultiplayer
             // At most 82 records per packet, so 200 records go out as 82, 82 and 36.
             for (int offset = 0; offset < count; offset += 82) {
                 int records = Math.Min(82, count - offset);
-                byte[] packet = EnemyHealthWire.Build(mode, BlankCapabilitySlots,
+                byte[] packet = EnemyHealthWire.Build(mode, WireRevision,
                     batch.ids, batch.current, batch.max, batch.seq, offset, records);
                 // A build or broadcast failure stops the flush. The unsent records are not stored
                 // as sent, so the next tick builds them again.
@@ -485,7 +485,7 @@ namespace EtgMultiplayer
         {
             // host-authoritative only: only a client applies enemy health from the wire
             if (!IsClient) return;
-            if (!EnemyHealthWire.Validate(data, BlankCapabilitySlots)) return;
+            if (!EnemyHealthWire.Validate(data, WireRevision)) return;
             // Mode and count are read only after Validate has accepted the packet.
             byte mode = data[5]; int count = data[6];
             for (int i = 0; i < count; i++) {

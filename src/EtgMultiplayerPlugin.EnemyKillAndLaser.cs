@@ -127,7 +127,7 @@ namespace EtgMultiplayer {
                 byte[] packet = new byte[20];
                 Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
                 packet[4] = 231;
-                packet[7] = BlankCapabilitySlots;
+                packet[7] = WireRevision;
                 Array.Copy(BitConverter.GetBytes(id), 0, packet, 8, 4);
                 Array.Copy(BitConverter.GetBytes(connection.originBinding), 0, packet, 12, 4);
                 Array.Copy(BitConverter.GetBytes((int)stat), 0, packet, 16, 4);
@@ -141,7 +141,7 @@ namespace EtgMultiplayer {
             return EnemyKillProgressPacketValidSlice(new PacketSlice(data));
         }
         private static bool EnemyKillProgressPacketValidSlice(PacketSlice data) {
-            if (data[7] != BlankCapabilitySlots || data[5] != 0 || data[6] != 0) return false;
+            if (data[7] != WireRevision || data[5] != 0 || data[6] != 0) return false;
             if (data[4] == StatsEquipmentCapacity) return data.Length == 12 && data.ReadUInt32(8) != 0;
             return data.Length == 20 && data.ReadUInt32(8) != 0 && data.ReadUInt32(12) != 0 && sharedKillProgressStats.Contains((TrackedStats)data.ReadInt32(16));
         }
@@ -342,7 +342,7 @@ namespace EtgMultiplayer {
             // Zero is never used as a sequence; on wraparound the counter skips it.
             if (++enemyLaserSequence == 0) enemyLaserSequence++;
             frame.Sequence = enemyLaserSequence;
-            byte[] packet = EnemyLaserWire.Encode(frame, BlankCapabilitySlots);
+            byte[] packet = EnemyLaserWire.Encode(frame, WireRevision);
             // If the send fails, the record is left untouched, so the next observation counts as
             // changed and sends again.
             if (packet == null || !BroadcastWorldPacket(packet)) return;
@@ -361,7 +361,7 @@ namespace EtgMultiplayer {
         private void HandleEnemyLaser(byte[] packet) {
             if (!IsClient || !sessionStarted) return;
             EnemyLaserWire.Frame frame;
-            if (!EnemyLaserWire.TryRead(packet, BlankCapabilitySlots, out frame) ||
+            if (!EnemyLaserWire.TryRead(packet, WireRevision, out frame) ||
                     !enemyLaserReplay.Accept(frame, Time.unscaledTime,
                         IsEnemyTombstoned(frame.EnemyId))) { enemyLaserRejected++; return; }
             enemyLaserReceived++;

@@ -409,7 +409,7 @@ namespace EtgMultiplayer
         private void ApplyEnemyBodyFrame(int enemyId, EnemyState st, tk2dBaseSprite spr)
         {
             if (st.actor == null) return;
-            if (st.frameIndex == BlankCapabilitySlots)
+            if (st.frameIndex == 255)
                 return; // old/unknown host: no fabricated clip zero.
             tk2dSpriteAnimator anim = st.animator;
             // The cached animator is reused only while it sits on the actor's own object.
@@ -702,8 +702,8 @@ namespace EtgMultiplayer
                     state.childAnimLastClipName = clip.name;
                     state.childAnimLastClipHash = EnemyChildAnimWire.HashText(clip.name);
                     // A clip that is not found in the library, or whose index is past
-                    // BlankCapabilitySlots, is sent as index 0.
-                    state.childAnimLastClipIndex = found >= 0 && found <= BlankCapabilitySlots
+                    // 255, is sent as index 0.
+                    state.childAnimLastClipIndex = found >= 0 && found <= 255
                         ? (byte)found : (byte)0;
                 }
                 int frame = Mathf.Clamp(animator.CurrentFrame, 0, clip.frames.Length - 1);
@@ -769,7 +769,7 @@ namespace EtgMultiplayer
             while (offset < count)
             {
                 int batch = Math.Min(36, count - offset);
-                byte[] packet = EnemyChildAnimWire.Build(BlankCapabilitySlots,
+                byte[] packet = EnemyChildAnimWire.Build(WireRevision,
                     enemyChildAnimBatch, offset, batch);
                 if (packet == null) break;
                 if (!BroadcastWorldPacket(packet)) break;

@@ -882,10 +882,10 @@ namespace EtgMultiplayer
                 {
                     count = 41;
                 }
-                // BlankCapabilitySlots is used as the revision byte, and HandleEnemyShardBurst
+                // WireRevision is used as the revision byte, and HandleEnemyShardBurst
                 // validates against the same value.
                 byte[] packet = BuildEnemyShardBurstPacket(
-                    BlankCapabilitySlots,
+                    WireRevision,
                     shardBurstBatch,
                     sent,
                     count);
@@ -974,10 +974,10 @@ namespace EtgMultiplayer
                     {
                         continue;
                     }
-                    // Indices above BlankCapabilitySlots are not encoded. The search continues
+                    // Indices above 255 are not encoded. The search continues
                     // past such a match.
-                    if (c <= BlankCapabilitySlots &&
-                        o <= BlankCapabilitySlots)
+                    if (c <= 255 &&
+                        o <= 255)
                     {
                         clusterIndex = unchecked((byte)c);
                         objectIndex = unchecked((byte)o);
@@ -1030,7 +1030,7 @@ namespace EtgMultiplayer
             }
             if (!ValidateEnemyShardBurst(
                     data,
-                    BlankCapabilitySlots,
+                    WireRevision,
                     0,
                     -1))
             {

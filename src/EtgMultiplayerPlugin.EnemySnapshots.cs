@@ -95,7 +95,7 @@ namespace EtgMultiplayer {
         private static int PackEnemySnapshotChunkCount(List<KeyValuePair<int, EnemyState>> alive, int start) {
             int packetSize = 12;
             int count = 0;
-            int max = Math.Min(BlankCapabilitySlots, alive.Count - start);
+            int max = Math.Min(255, alive.Count - start);
             for (int i = 0; i < max; i++) {
                 EnemyState state = alive[start + i].Value;
                 int recordSize = EnemySnapWire.RecordSizeFor(state.hostSnapShadow, state.hostSnapHeight, state.hostSnapGunPose, state.hostSnapBeamHold, state.hostSnapClipFps, state.hostSnapTimeScale);
@@ -125,7 +125,7 @@ namespace EtgMultiplayer {
                     flip = ((BraveBehaviour)actor).sprite != null && ((BraveBehaviour)actor).sprite.FlipX;
                 } catch { /* destroyed sprite: keep false */ }
                 byte clip = 0;
-                byte frame = BlankCapabilitySlots;
+                byte frame = 255;
                 float animatorClipFps = 0f;
                 try {
                     tk2dSpriteAnimator animator = state.animator;
@@ -138,7 +138,7 @@ namespace EtgMultiplayer {
                     }
                     if (animator != null && animator.CurrentClip != null && (UnityEngine.Object)animator.Library != (UnityEngine.Object)null && animator.Library.clips != null) {
                         clip = ResolveHostClipIndex(state, animator.Library, animator.CurrentClip);
-                        frame = (byte)Mathf.Clamp(animator.CurrentFrame, 0, BlankCapabilitySlots);
+                        frame = (byte)Mathf.Clamp(animator.CurrentFrame, 0, 255);
                         animatorClipFps = animator.ClipFps;
                     }
                 } catch { /* destroyed animator: keep defaults */ }
@@ -167,7 +167,7 @@ namespace EtgMultiplayer {
                     | (((GameActor)actor).IsGone ? 32 : 0) | (inactive ? 64 : 0)
                     | (actor.HasBeenEngaged ? 128 : 0));
                 // Attached-shadow sprite id, read from the enemy's ShadowObject.
-                byte shadowId = BlankCapabilitySlots;
+                byte shadowId = 255;
                 try {
                     GameObject shadow = ((GameActor)actor).ShadowObject;
                     // Cache the concrete object, not only its sprite, so a replaced shadow
@@ -179,7 +179,7 @@ namespace EtgMultiplayer {
                     }
                     tk2dBaseSprite shadowSprite = state.hostShadowSprite;
                     // Clamped to 254 so a real sprite id never reads as the 255 "no shadow" value.
-                    if ((UnityEngine.Object)shadowSprite != (UnityEngine.Object)null) shadowId = (byte)Mathf.Clamp(shadowSprite.spriteId, 0, BlankCapabilitySlots - 1);
+                    if ((UnityEngine.Object)shadowSprite != (UnityEngine.Object)null) shadowId = (byte)Mathf.Clamp(shadowSprite.spriteId, 0, 255 - 1);
                 } catch { /* destroyed shadow: keep default */ }
                 float height = (UnityEngine.Object)((BraveBehaviour)actor).sprite != (UnityEngine.Object)null ? ((BraveBehaviour)actor).sprite.HeightOffGround : 0f;
                 byte beam = SampleEnemyBeamHoldActive(state) ? (byte)1 : (byte)0;
@@ -395,7 +395,7 @@ namespace EtgMultiplayer {
             // For example, frames 7 then 2 on one clip set it, and it stays set until the clip
             // changes or a frame is 255.
             state.bodyFrameRewound = state.clipIndex == sample.clip
-                && state.frameIndex != BlankCapabilitySlots && sample.frame != BlankCapabilitySlots
+                && state.frameIndex != 255 && sample.frame != 255
                 && (state.bodyFrameRewound || sample.frame < state.frameIndex);
             state.clipIndex = sample.clip;
             state.clipFps = sample.clipFps;

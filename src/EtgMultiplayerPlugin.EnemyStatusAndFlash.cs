@@ -409,7 +409,7 @@ namespace EtgMultiplayer
             ProjectileWire.WriteUInt32(packet, 0, Magic);
             packet[4] = 139;
             packet[6] = (byte)count;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             // Receivers require the length to be exactly 8 + count * 16, so a partial batch is
             // copied into a buffer of that size, cached per count. A full batch goes out in the
             // scratch buffer as it is.
@@ -436,7 +436,7 @@ namespace EtgMultiplayer
             // records need 8 + 3 * 16 = 56 bytes.
             bool basic = data.Length >= 8 && data.ReadUInt32(0) == Magic
                 && data[4] == 139 && data[6] <= 60
-                && data[7] == BlankCapabilitySlots
+                && data[7] == WireRevision
                 && data.Length == 8 + data[6] * 16;
             if (!basic) return false;
             for (int i = 0; i < data[6]; i++)

@@ -305,7 +305,7 @@ namespace EtgMultiplayer
             while (offset < total)
             {
                 int count = Math.Min(38, total - offset);
-                byte[] packet = EnemySubPartsWire.Build(BlankCapabilitySlots, enemySubPartsBatch, offset, count);
+                byte[] packet = EnemySubPartsWire.Build(WireRevision, enemySubPartsBatch, offset, count);
                 // On a build or send failure the rest of the batch is dropped and not committed.
                 // The queue count was already reset above, so those records are simply overwritten
                 // by the next sample.
@@ -327,7 +327,7 @@ namespace EtgMultiplayer
         private void HandleEnemySubParts(byte[] data)
         {
             if (!IsClient) return;
-            if (!EnemySubPartsWire.Validate(data, BlankCapabilitySlots)) { enemySubPartsInvalid++; return; }
+            if (!EnemySubPartsWire.Validate(data, WireRevision)) { enemySubPartsInvalid++; return; }
             // The record count comes from byte 6, after Validate has accepted the packet.
             int count = data[6];
             for (int i = 0; i < count; i++)

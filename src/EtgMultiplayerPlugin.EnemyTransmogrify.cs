@@ -252,7 +252,7 @@ namespace EtgMultiplayer
             // packet is built with that value.
             if (plugin.enemyTransmogrifyTracker.TryBuildHostPacket(
                     __state.oldWireId, transmogrifySpawnedWireId, guid, __state.prefabName,
-                    __state.posX, __state.posY, __state.vfxName, BlankCapabilitySlots, out packet))
+                    __state.posX, __state.posY, __state.vfxName, WireRevision, out packet))
                 plugin.BroadcastWorldPacket(packet);
         }
 
@@ -273,7 +273,7 @@ namespace EtgMultiplayer
         private void HandleEnemyTransmogrify(byte[] data)
         {
             EnemyTransmogrifyFrame change;
-            if (!EnemyTransmogrifyWire.TryRead(data, BlankCapabilitySlots, out change)) return;
+            if (!EnemyTransmogrifyWire.TryRead(data, WireRevision, out change)) return;
             // data[5] is read only after TryRead has accepted the frame. When the flag is set, the
             // puff is dropped unless manualPeer is known and has stablePoof.
             if ((data[5] & 8) != 0)

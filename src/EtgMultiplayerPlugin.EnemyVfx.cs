@@ -495,7 +495,7 @@ namespace EtgMultiplayer
                 for (int i = 0; i < chunk; i++) enemyVfxChunk[i] = enemyVfxQueue[sent + i];
                 uint sequence = ++enemyVfxSequence;
                 if (sequence == 0) sequence = ++enemyVfxSequence;
-                byte[] packet = EnemyVfxWire.Build(enemyVfxChunk, 0, chunk, sequence, BlankCapabilitySlots);
+                byte[] packet = EnemyVfxWire.Build(enemyVfxChunk, 0, chunk, sequence, WireRevision);
                 if (packet == null || !BroadcastWorldPacket(packet))
                 {
                     enemyVfxSendFailed += chunk;
@@ -510,7 +510,7 @@ namespace EtgMultiplayer
         private void HandleEnemyVfx(byte[] data)
         {
             if (!IsClient) return;
-            if (!EnemyVfxWire.Valid(data, BlankCapabilitySlots)) { enemyVfxInvalid++; return; }
+            if (!EnemyVfxWire.Valid(data, WireRevision)) { enemyVfxInvalid++; return; }
             int count = EnemyVfxWire.Count(data);
             for (int i = 0; i < count; i++)
             {

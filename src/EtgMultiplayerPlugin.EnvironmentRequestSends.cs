@@ -424,7 +424,7 @@ namespace EtgMultiplayer
             // Request packets share a layout. Offsets 0-3 hold Magic, 4 holds 125, 5 the sender
             // slot, 7 this marker, 8-11 the id, 12-15 the txn, 16-23 the position and 24 the
             // category.
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(id), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(txn), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(position.x), 0, packet, 16, 4);
@@ -462,7 +462,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
             packet[4] = 125;
             packet[5] = mySlot;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(id), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(txn), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(position.x), 0, packet, 16, 4);
@@ -576,7 +576,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
             packet[4] = 125;
             packet[5] = mySlot;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(id), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(txn), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(position.x), 0, packet, 16, 4);
@@ -630,7 +630,7 @@ namespace EtgMultiplayer
         private void HandleEnvironmentAck(byte[] packet)
         {
             if (!IsClient || packet.Length < 40 ||
-                packet[7] != BlankCapabilitySlots) return;
+                packet[7] != WireRevision) return;
             uint txn = BitConverter.ToUInt32(packet, 8);
             byte status = packet[6];
             // Acks carry the status at offset 6 and the txn at 8. Only statuses 1 to 4 are read,

@@ -71,9 +71,9 @@ namespace EtgMultiplayer
                 return;
             }
             // Everything below, including the special kinds, needs exactly 40 or 50 bytes and byte
-            // 7 equal to BlankCapabilitySlots (255).
+            // 7 equal to WireRevision (255).
             if (!IsClient || ((packet.Length != 40 && packet.Length != BossRewardChestPacketSize)
-                    || packet[7] != BlankCapabilitySlots))
+                    || packet[7] != WireRevision))
                 return;
             // A signed boss reward is a kind-5 packet with bit 8 set in the flags byte.
             bool signedBossRewardPacket = packet[TickSlotGoopRequest] == 5

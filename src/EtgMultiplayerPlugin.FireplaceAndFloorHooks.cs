@@ -57,14 +57,14 @@ namespace EtgMultiplayer
             uint sequence = ++environmentRequestCounter; if (sequence == 0) sequence = ++environmentRequestCounter;
             Vector3 p = fireplace.transform.position;
             FireplaceEvent value = new FireplaceEvent{Id=id,Sequence=sequence,Slot=mySlot,X=p.x,Y=p.y};
-            DispatchEnvironmentRequest(FireplaceWire.Build(Magic, BlankCapabilitySlots, true, value), id, sequence);
+            DispatchEnvironmentRequest(FireplaceWire.Build(Magic, WireRevision, true, value), id, sequence);
         }
 
         private byte ApplyFireplaceRequest(byte[] packet, int slot, bool waitForPosition = false)
         {
             FireplaceEvent value = default(FireplaceEvent);
             // If the read fails, value stays default, so the rejection log shows zeros.
-            if (IsClient || !hosting || !EnvironmentSceneReady() || !FireplaceWire.TryRead(packet, Magic, BlankCapabilitySlots, true, out value))
+            if (IsClient || !hosting || !EnvironmentSceneReady() || !FireplaceWire.TryRead(packet, Magic, WireRevision, true, out value))
                 return RejectFireplaceRequest("context-or-wire", value, slot, null, null);
             // The slot written in the packet must match the slot the packet arrived from.
             if (value.Slot != slot) return RejectFireplaceRequest("slot", value, slot, null, null);
@@ -109,11 +109,11 @@ namespace EtgMultiplayer
         {
             Vector3 p = binding.fireplace.transform.position; uint sequence = ++fireplaceSequence; if (sequence == 0) sequence = ++fireplaceSequence;
             FireplaceEvent value = new FireplaceEvent{Id=EnvironmentId(9, binding.fireplace),Sequence=sequence,X=p.x,Y=p.y,Flags=FireplaceNativeFlags(binding)};
-            BroadcastWorldPacket(FireplaceWire.Build(Magic, BlankCapabilitySlots, false, value));
+            BroadcastWorldPacket(FireplaceWire.Build(Magic, WireRevision, false, value));
         }
         private void HandleFireplaceState(byte[] packet)
         {
-            FireplaceEvent value; if (!IsClient || !sessionStarted || !FireplaceWire.TryRead(packet, Magic, BlankCapabilitySlots, false, out value)) return;
+            FireplaceEvent value; if (!IsClient || !sessionStarted || !FireplaceWire.TryRead(packet, Magic, WireRevision, false, out value)) return;
             // An older or equal state never replaces a newer one. The existing terminal is still
             // replayed so that it converges.
             FireplaceTerminal terminal = null; foreach (FireplaceTerminal existing in fireplaceTerminals) if (existing.value.Id == value.Id) { if (FireplaceWire.Supersedes(existing.value, value)) existing.value = value; terminal = existing; break; }

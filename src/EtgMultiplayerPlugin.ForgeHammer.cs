@@ -133,7 +133,7 @@ namespace EtgMultiplayer
             {
                 __instance.Deactivate();
                 __instance.m_state = ForgeHammerController.HammerState.Gone;
-                binding.TargetSlot = BlankCapabilitySlots;
+                binding.TargetSlot = 255;
                 return false;
             }
 
@@ -260,7 +260,7 @@ namespace EtgMultiplayer
                         (animator.Playing ? 4 : 0))
                 };
             }
-            BroadcastWorldPacket(ForgeHammerWire.Encode(frame, BlankCapabilitySlots));
+            BroadcastWorldPacket(ForgeHammerWire.Encode(frame, WireRevision));
             // An idle hammer (Gone and inactive) re-sends only every 12 s as a heartbeat. Anything
             // else re-sends every 0.05 s, about 20 frames per second.
             binding.PublishAt = Time.unscaledTime + (frame.Phase == ForgeHammerPhase.Gone &&
@@ -318,7 +318,7 @@ namespace EtgMultiplayer
         {
             ForgeHammerFrame frame;
             ForgeHammerBinding binding;
-            if (!ForgeHammerWire.TryRead(packet, BlankCapabilitySlots, out frame)) return;
+            if (!ForgeHammerWire.TryRead(packet, WireRevision, out frame)) return;
             // Only bindings that still have no id are matched, so a hammer already bound to one id
             // is never taken over by another.
             if (!forgeHammerIds.TryGetValue(frame.HammerId, out binding))

@@ -124,7 +124,7 @@ namespace EtgMultiplayer
             teamRoomJoined = false;
             teamOwnSlot = 0;
             Array.Clear(lobbyAcknowledgedRequests, 0, lobbyAcknowledgedRequests.Length);
-            lobbyLocalCharacter = BlankCapabilitySlots;
+            lobbyLocalCharacter = 255;
             foyerLanScanned = false;
             foyerLanAddresses.Clear();
             foyerLanIndex = 0;
@@ -308,7 +308,7 @@ namespace EtgMultiplayer
             byte[] packet = new byte[148];
             WritePacketHeader(packet, 166, 0, Vector3.zero, 0, 0, 0);
             packet[6] = lobbyMembers;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(lobbyEpoch), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(lobbyRevision), 0, packet, 12, 4);
             packet[16] = lobbyReady; packet[17] = lobbyStage;
@@ -371,7 +371,7 @@ namespace EtgMultiplayer
             if (!lobbyReadyPending || !IsClient || lobbyEpoch == 0 || mySlot == 0) return;
             byte[] packet = BuildPacket(165, mySlot, Vector3.zero, 0, 0, 0);
             packet[6] = lobbyReadyDesired ? (byte)1 : (byte)0;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(lobbyEpoch), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(lobbyRequestId), 0, packet, 12, 4);
             SendTo(packet, manualPeer); lobbyRequestAt = Time.unscaledTime + .4f;
@@ -430,14 +430,14 @@ namespace EtgMultiplayer
             byte[] packet = new byte[8 + bytes.Length];
             Array.Copy(BitConverter.GetBytes(Magic), packet, 4);
             packet[4] = 168; packet[5] = mySlot; packet[6] = (byte)bytes.Length;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(bytes, 0, packet, 8, bytes.Length); SendTo(packet, manualPeer);
         }
         private void SendOwnFoyerReady()
         {
             if (!IsClient || mySlot == 0 || lobbyEpoch == 0 || !HasManualPeer) return;
             byte[] packet = BuildPacket(169, mySlot, Vector3.zero, 0, 0, 0);
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(lobbyEpoch), 0, packet, 8, 4);
             SendTo(packet, manualPeer);
         }
@@ -507,7 +507,7 @@ namespace EtgMultiplayer
             if (lobbyStage == 1 && LocalFoyerReady())
             {
                 byte[] ready = BuildPacket(167, mySlot, Vector3.zero, 0, 0, 0);
-                ready[7] = BlankCapabilitySlots;
+                ready[7] = WireRevision;
                 Array.Copy(BitConverter.GetBytes(lobbyEpoch), 0, ready, 8, 4);
                 Array.Copy(BitConverter.GetBytes(lobbyStartId), 0, ready, 12, 4); SendTo(ready, manualPeer);
             }

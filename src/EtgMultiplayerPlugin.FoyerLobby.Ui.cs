@@ -107,8 +107,8 @@ namespace EtgMultiplayer
             byte character = (byte)GameManager.Instance.PrimaryPlayer.characterIdentity;
             if (lobbyLocalCharacter != character) {
                 // Changing character clears this player's ready bit (slot 0 on the host), except
-                // while the stored character still holds BlankCapabilitySlots.
-                if (lobbyLocalCharacter != BlankCapabilitySlots &&
+                // while the stored character still holds 255.
+                if (lobbyLocalCharacter != 255 &&
                     (lobbyReady & (1 << (IsClient ? mySlot : 0))) != 0) SetOwnLobbyReady(false);
                 lobbyLocalCharacter = character;
             }

@@ -350,7 +350,7 @@ namespace EtgMultiplayer
                     continue;
                 var gun = pickup as Gun;
                 if (gun != null)
-                    for (int module = 0; module <= BlankCapabilitySlots;
+                    for (int module = 0; module <= 255;
                          module++)
                     {
                         ProjectileModule shotModule;
@@ -363,7 +363,7 @@ namespace EtgMultiplayer
                             (shotModule.finalProjectile != null ? 1 : 0);
                         for (int variant = 0;
                              variant < projectileCount &&
-                             variant <= BlankCapabilitySlots;
+                             variant <= 255;
                              variant++)
                             AddProjectileEffectSources(
                                 gun,
@@ -380,7 +380,7 @@ namespace EtgMultiplayer
                                 : 0;
                         for (int variant = 0;
                              variant < chargeCount &&
-                             variant <= BlankCapabilitySlots;
+                             variant <= 255;
                              variant++)
                             AddProjectileEffectSources(
                                 gun,
@@ -543,7 +543,7 @@ namespace EtgMultiplayer
                 projectile.GetComponents<ModifyProjectileSynergyProcessor>();
             for (int component = 0;
                  component < synergyStatuses.Length &&
-                 component <= BlankCapabilitySlots;
+                 component <= 255;
                  component++)
             {
                 var status = synergyStatuses[component];
@@ -579,7 +579,7 @@ namespace EtgMultiplayer
                 projectile.GetComponents<ModifyBeamSynergyProcessor>();
             for (int component = 0;
                  component < beamStatuses.Length &&
-                 component <= BlankCapabilitySlots;
+                 component <= 255;
                  component++)
             {
                 var status = beamStatuses[component];
@@ -597,7 +597,7 @@ namespace EtgMultiplayer
                 projectile.GetComponents<ExplosiveModifier>();
             for (int component = 0;
                  component < explosives.Length &&
-                 component <= BlankCapabilitySlots;
+                 component <= 255;
                  component++)
             {
                 var explosive = explosives[component];

@@ -111,7 +111,7 @@ namespace EtgMultiplayer
             FuselierTrapWire.Record record = new FuselierTrapWire.Record {
                 enemy = (ushort)enemy, ordinal = ordinal, kind = kind, sequence = fuselierTrapSequence,
                 positionX = position.x, positionY = position.y, positionZ = position.z };
-            byte[] packet = FuselierTrapWire.Build(BlankCapabilitySlots, record);
+            byte[] packet = FuselierTrapWire.Build(WireRevision, record);
             if (packet != null) BroadcastWorldPacket(packet);
         }
 
@@ -200,7 +200,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient || !sessionStarted) return;
             FuselierTrapWire.Record record;
-            if (!FuselierTrapWire.TryRead(data, BlankCapabilitySlots, out record)) return;
+            if (!FuselierTrapWire.TryRead(data, WireRevision, out record)) return;
             if (fuselierTrapClientFloor == 0) fuselierTrapClientFloor = myFloor;
             if (record.kind == 3)
             {

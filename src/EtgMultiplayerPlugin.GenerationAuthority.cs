@@ -444,7 +444,7 @@ namespace EtgMultiplayer
         {
             int len = Math.Min(GenAuthorityChunkBytes, hostGenAuthorityBytes.Length - offset);
             // Every chunk carries a 56-byte header: bytes 0-3 the magic, 4 the 0xAE type, 5-6
-            // zero, 7 BlankCapabilitySlots, 8 floor, 12 epoch, 16 total snapshot length, 20 chunk
+            // zero, 7 WireRevision, 8 floor, 12 epoch, 16 total snapshot length, 20 chunk
             // offset, 24-55 the SHA-256 of the whole snapshot, then the payload. A 2500-byte
             // snapshot goes out as chunks at offsets 0, 1100 and 2200, and the last packet is 56 +
             // 300 = 356 bytes.
@@ -453,7 +453,7 @@ namespace EtgMultiplayer
             packet[4] = 0xAE;
             packet[5] = 0;
             packet[6] = 0;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(hostGenAuthorityFloor), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(hostGenAuthorityEpoch), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(hostGenAuthorityBytes.Length), 0, packet, 16, 4);
@@ -474,7 +474,7 @@ namespace EtgMultiplayer
             if (packet == null || packetLength < 56 ||
                 BitConverter.ToUInt32(packet, packetOffset) != Magic || packet[packetOffset + 4] != 0xAE ||
                 packet[packetOffset + 5] != 0 || packet[packetOffset + 6] != 0 ||
-                packet[packetOffset + 7] != BlankCapabilitySlots)
+                packet[packetOffset + 7] != WireRevision)
             {
                 return false;
             }

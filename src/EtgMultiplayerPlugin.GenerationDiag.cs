@@ -424,14 +424,14 @@ namespace EtgMultiplayer
                 // and every 2 s after a restore, so lost packets are repaired.
                 state.nextSendAt = Time.unscaledTime + (state.active ? .5f : 2f); // refresh; not per-frame
                 byte[] packet = LichCosmicWire.Build((ushort)candidate.Key, state.sequence, state.active,
-                    state.shader, state.texture, state.keywords, BlankCapabilitySlots);
+                    state.shader, state.texture, state.keywords, WireRevision);
                 if (BroadcastWorldPacket(packet)) lichCosmicSent++;
             }
         }
         private void HandleLichCosmic(byte[] data)
         {
             // Only clients accept these packets, and only when they pass the wire check.
-            if (!IsClient || !LichCosmicWire.Valid(data, BlankCapabilitySlots)) return;
+            if (!IsClient || !LichCosmicWire.Valid(data, WireRevision)) return;
             int id = LichCosmicWire.ReadId(data);
             uint sequence = LichCosmicWire.ReadSequence(data);
             LichCosmicState existingState;

@@ -63,7 +63,7 @@ namespace EtgMultiplayer
             {
                 // 255 means the peer has no usable character, so a tinted copy of the local sprite
                 // is shown instead.
-                if (p.charIdentity == BlankCapabilitySlots)
+                if (p.charIdentity == 255)
                 {
                     return MakeFallbackGhost(p);
                 }
@@ -433,9 +433,9 @@ namespace EtgMultiplayer
                 {
                     // The clip index refers to the pilot's library; map it by name.
                     tk2dSpriteAnimation poses = PilotPoseLibrary;
-                    // In the pilot's numbering, 255 (BlankCapabilitySlots) is never used as an
+                    // In the pilot's numbering, 255 is never used as an
                     // index, and an out-of-range index gives no pose.
-                    tk2dSpriteAnimationClip pose = p.presClip != BlankCapabilitySlots && poses != null && p.presClip < poses.clips.Length
+                    tk2dSpriteAnimationClip pose = p.presClip != 255 && poses != null && p.presClip < poses.clips.Length
                         ? poses.clips[(int)p.presClip] : null;
                     // When the ghost already uses the pilot library, the pose clip is used
                     // directly. Otherwise it is matched by clip name, and a missing name falls

@@ -334,7 +334,7 @@ namespace EtgMultiplayer
                     nextLocalGhostShotAt = ghostShotTime + 0.2f;
                     ghostShotIntents++;
                     if (IsClient)
-                        SendWorldPacket(GhostShotWire.BuildIntent(BlankCapabilitySlots, intent), manualPeer);
+                        SendWorldPacket(GhostShotWire.BuildIntent(WireRevision, intent), manualPeer);
                     else
                         AcceptGhostShotIntent(0, intent);
                 }
@@ -548,13 +548,13 @@ namespace EtgMultiplayer
                 scratchGhostShotFrames.Add(shot.frame);
                 if (scratchGhostShotFrames.Count == 32)
                 {
-                    BroadcastWorldPacket(GhostShotWire.BuildState(BlankCapabilitySlots, sequence, scratchGhostShotFrames));
+                    BroadcastWorldPacket(GhostShotWire.BuildState(WireRevision, sequence, scratchGhostShotFrames));
                     scratchGhostShotFrames.Clear();
                 }
             }
             if (scratchGhostShotFrames.Count > 0)
             {
-                BroadcastWorldPacket(GhostShotWire.BuildState(BlankCapabilitySlots, sequence, scratchGhostShotFrames));
+                BroadcastWorldPacket(GhostShotWire.BuildState(WireRevision, sequence, scratchGhostShotFrames));
                 scratchGhostShotFrames.Clear();
             }
         }

@@ -447,7 +447,7 @@ namespace EtgMultiplayer
                 goopCutHashes.Add(meta);
                 goopCutDatagrams.Add(GoopWire.BuildChunk(goopCutId, (ushort)p, (ushort)parts.Count,
                     chunk.chunkX, chunk.chunkY, 0, chunk.roomId, partCells.Count, parts[p],
-                    BlankCapabilitySlots));
+                    WireRevision));
             }
             // The encoded bytes now live in the datagrams, so the chunk's own copy is released.
             chunk.partBytes = null;
@@ -465,8 +465,8 @@ namespace EtgMultiplayer
             if (GoopTransferFloor != goopCutFloor) { goopCutAbandonFloor++; AbandonGoopBaselineCut("floor"); return true; }
             uint aggregate = GoopWire.AggregateChunkHash(goopCutHashes);
             byte[] begin = GoopWire.BuildBaselineBegin(goopCutId, goopHostTick, goopCutOrder.Count, goopCutDefFingerprint,
-                goopCutDecodedCells, BlankCapabilitySlots, opCut);
-            byte[] end = GoopWire.BuildBaselineEnd(goopCutId, aggregate, BlankCapabilitySlots);
+                goopCutDecodedCells, WireRevision, opCut);
+            byte[] end = GoopWire.BuildBaselineEnd(goopCutId, aggregate, WireRevision);
             long totalPayload = begin.Length + end.Length;
             for (int i = 0; i < goopCutDatagrams.Count; i++) totalPayload += goopCutDatagrams[i].Length;
             // The whole sequence (begin, chunks, end) must fit the 4 MiB (4194304 byte) cap.

@@ -75,7 +75,7 @@ namespace EtgMultiplayer
             while (i < cells.Count)
             {
                 int run = 1;
-                while (i + run < cells.Count && run < BlankCapabilitySlots && SameCell(cells[i], cells[i + run])) run++;
+                while (i + run < cells.Count && run < 255 && SameCell(cells[i], cells[i + run])) run++;
                 byte[] encoded = GoopWire.EncodeCellRun(cells[i], run);
                 if (current.Count > 0 && current.Count + encoded.Length > GoopBaselinePartPayload)
                 {
@@ -446,7 +446,7 @@ namespace EtgMultiplayer
         private void HandleGoopBaselineBegin(byte[] packet)
         {
             uint id, hash; int chunkCount; GoopWireError err;
-            if (!GoopWire.ValidateBaselineBegin(packet, BlankCapabilitySlots, out id, out hash, out chunkCount, out err))
+            if (!GoopWire.ValidateBaselineBegin(packet, WireRevision, out id, out hash, out chunkCount, out err))
             {
                 goopBaselineShapeRejects++;
                 return;
@@ -556,7 +556,7 @@ namespace EtgMultiplayer
             GoopChunkWire wire;
             List<GoopCellRecord> cells;
             GoopWireError err;
-            if (!GoopWire.ValidateChunk(packet, BlankCapabilitySlots, clientGoopBaselineId, 0, out wire, out cells, out err))
+            if (!GoopWire.ValidateChunk(packet, WireRevision, clientGoopBaselineId, 0, out wire, out cells, out err))
             {
                 goopBaselineShapeRejects++;
                 return;
@@ -650,7 +650,7 @@ namespace EtgMultiplayer
             uint expectedHash = GoopWire.ReadBaselineEndAggregate(packet);
             uint id = ReadGoopBaselineId(packet);
             GoopWireError err;
-            if (!GoopWire.ValidateBaselineEnd(packet, BlankCapabilitySlots, clientGoopBaselineId, expectedHash, out err))
+            if (!GoopWire.ValidateBaselineEnd(packet, WireRevision, clientGoopBaselineId, expectedHash, out err))
             {
                 goopBaselineShapeRejects++;
                 return;

@@ -25,9 +25,9 @@ namespace EtgMultiplayer
         private GoopCellRecord GoopNativeToWire(GoopNativeCell cell, ushort definitionIndex)
         {
             GoopCellRecord record = new GoopCellRecord();
-            // Indices above BlankCapabilitySlots all clamp to that same byte value.
-            record.definitionIndex = (byte)(definitionIndex <= BlankCapabilitySlots
-                ? definitionIndex : BlankCapabilitySlots);
+            // Indices above 255 all clamp to that same byte value.
+            record.definitionIndex = (byte)(definitionIndex <= 255
+                ? definitionIndex : 255);
             byte flags = 0;
             if (cell.isOnFire) flags |= 1;
             if (cell.isElectrified) flags |= 2;
@@ -39,7 +39,7 @@ namespace EtgMultiplayer
             record.stateFlags = flags;
             // goopGridPositionData has no strength/level field, so keep the
             // byte neutral.
-            record.strength = BlankCapabilitySlots;
+            record.strength = 255;
             record.remainingLife = QuantizeSeconds(cell.remainingLifespan);
             record.fireTimer = QuantizeSeconds(cell.remainingFireTimer);
             record.electrifiedTime = QuantizeSeconds(cell.remainingElectrifiedTime);

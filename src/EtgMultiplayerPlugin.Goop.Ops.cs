@@ -114,7 +114,7 @@ namespace EtgMultiplayer
                 wire.remainingTicks = remaining;
                 wires.Add(wire);
             }
-            return GoopWire.BuildOps(wires, sequence, goopHostTick, replay, BlankCapabilitySlots);
+            return GoopWire.BuildOps(wires, sequence, goopHostTick, replay, WireRevision);
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace EtgMultiplayer
             if (!IsClient) return;
             uint sequence;
             GoopWireError error;
-            if (!GoopWire.TryReadOpsInto(packet, BlankCapabilitySlots, null, receivedGoopOps, out sequence, out error))
+            if (!GoopWire.TryReadOpsInto(packet, WireRevision, null, receivedGoopOps, out sequence, out error))
             {
                 goopInvalidDrops++;
                 if (goopInvalidDrops <= 3)
@@ -658,7 +658,7 @@ namespace EtgMultiplayer
             uint cut;
             byte want;
             GoopWireError error;
-            if (!GoopWire.TryReadRequest(packet, BlankCapabilitySlots, out floor, out cut, out want, out error))
+            if (!GoopWire.TryReadRequest(packet, WireRevision, out floor, out cut, out want, out error))
             {
                 goopInvalidDrops++;
                 return;
@@ -1048,7 +1048,7 @@ namespace EtgMultiplayer
                         count,
                         goopSequence,
                         goopHostTick,
-                        BlankCapabilitySlots));
+                        WireRevision));
                 goopSettleJobSent += count;
                 goopSettleMarkersBuilt += count;
                 slots--;

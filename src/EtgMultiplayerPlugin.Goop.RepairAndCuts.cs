@@ -368,7 +368,7 @@ namespace EtgMultiplayer
             if (goopBaselineRequested && GoopBaselineWantAllowed(UnityEngine.Time.unscaledTime))
                 want |= 2;
             SendWorldPacket(GoopWire.BuildRequest((ushort)myFloor, GoopCut(), want,
-				BlankCapabilitySlots), manualPeer);
+				WireRevision), manualPeer);
         }
 
         private bool GoopBaselineWantAllowed(float now)
@@ -570,7 +570,7 @@ namespace EtgMultiplayer
                 if (!GoopBaselineWantAllowed(now))
                     { goopRepairWaits++; goopRepairPending = true; return; }
                 SendWorldPacket(GoopWire.BuildRequest((ushort)myFloor,
-                    GoopCut(), baselineWant, BlankCapabilitySlots), manualPeer);
+                    GoopCut(), baselineWant, WireRevision), manualPeer);
                 // After the baseline ask is sent, repair stays pending only while a snapshot is
                 // required.
                 goopRepairPending = goopSnapshotRequired;
@@ -647,7 +647,7 @@ namespace EtgMultiplayer
                 {
                     goopReplayRequests++;
                     SendWorldPacket(GoopWire.BuildRequest((ushort)myFloor, cut, want,
-                        BlankCapabilitySlots), manualPeer);
+                        WireRevision), manualPeer);
                     goopRepairWaitLogged = false;
                     LogBoth("Goop repair escalate (stall): cut=" + cut + " expected=" + goopNextExpectedOpId
                         + " unresolved=" + goopUnresolvedOpIds.Count + " want=" + want + " stall=" + (stalled ? 1 : 0));
@@ -687,7 +687,7 @@ namespace EtgMultiplayer
                 requestWant |= 2;
             SendResult sendResult = TrySendWorldPacketToPeer(
                 GoopWire.BuildRequest((ushort)myFloor, GoopCut(), requestWant,
-                BlankCapabilitySlots), manualPeer);
+                WireRevision), manualPeer);
             // Repair stays pending only when the send failed. Sent and BufferConsumed both count
             // as delivered, and either one also ends the baseline-tail wait.
             goopRepairPending = (sendResult != SendResult.Sent

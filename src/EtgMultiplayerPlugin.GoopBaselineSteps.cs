@@ -214,7 +214,7 @@ namespace EtgMultiplayer
                 " dropped=" + clientGoopBaselineInstallDropped + " ticks=" + goopBaselineClaimTicks);
             if (id != 0 && HasManualPeer && myFloor > 0)
                 SendWorldPacket(GoopWire.BuildBaselineApplied(id, (ushort)myFloor, (int)Math.Min(covered, int.MaxValue),
-                    clientGoopBaselineHash, BlankCapabilitySlots), manualPeer);
+                    clientGoopBaselineHash, WireRevision), manualPeer);
             if (id != 0) MarkGoopBaselineVerified(id);
             PublishGoopBaselineCut(clientGoopBaselineOpCut);
             clientGoopBaselinePhase = 0;
@@ -248,7 +248,7 @@ namespace EtgMultiplayer
             ushort floor;
             int cells;
             GoopWireError error;
-            if (IsClient || !hosting || !GoopWire.ValidateBaselineApplied(packet, BlankCapabilitySlots, out baselineId,
+            if (IsClient || !hosting || !GoopWire.ValidateBaselineApplied(packet, WireRevision, out baselineId,
                     out floor, out cells, out aggregate, out error)) return;
             Peer peer;
             if (!peers.TryGetValue(source, out peer) || peer.assignedSlot <= 0) return;

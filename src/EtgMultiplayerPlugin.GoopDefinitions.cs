@@ -61,7 +61,7 @@ namespace EtgMultiplayer
             {
                 // Only the host reports ends. The sequence is unchecked, so it wraps to 0 after
                 // uint.MaxValue.
-                BroadcastWorldPacket(GhostShotWire.BuildEnd(BlankCapabilitySlots,new GhostShotTerminal
+                BroadcastWorldPacket(GhostShotWire.BuildEnd(WireRevision,new GhostShotTerminal
                 {SampleSequence=unchecked(++ghostShotSampleSequence),Id=shot.frame.Id,Outcome=outcome,
                     Slot=shot.frame.Slot,X=shot.frame.X,Y=shot.frame.Y}));
             }
@@ -453,12 +453,12 @@ namespace EtgMultiplayer
                 w.nameHash=GoopWire.StableStringHash(w.name);w.contentHash=identity.Content;
                 list.Add(w);
             }
-            return GoopWire.BuildDefinitions(list,BlankCapabilitySlots);
+            return GoopWire.BuildDefinitions(list,WireRevision);
         }
         void HandleGoopDefinitions(byte[] packet)
         {
             List<GoopDefinitionWire> table;GoopWireError err;
-            if(!GoopWire.ValidateDefinitions(packet,BlankCapabilitySlots,out table,out err))
+            if(!GoopWire.ValidateDefinitions(packet,WireRevision,out table,out err))
             {
                 goopInvalidDrops++;NoteGoopDefinitionNeed();return;
             }

@@ -94,7 +94,7 @@ namespace EtgMultiplayer {
                 ___m_aiActor.spriteAnimator.enabled = false;
                 if (shadow != null) shadow.enabled = false;
                 plugin.remoteGripMasterBanishes.Add(message.Attempt, pendingBanish);
-                plugin.SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, message), peer.handle);
+                plugin.SendWorldPacket(GripMasterBanishWire.Build(WireRevision, message), peer.handle);
                 return false;
             }
             return true;
@@ -134,7 +134,7 @@ namespace EtgMultiplayer {
                 if (message.Kind == GripMasterBanishKind.Offer) {
                     // UDP duplicates are retried to the host only until an outcome exists; stale offers must never steal control.
                     if (owned != null && message.Attempt <= owned.Message.Attempt) {
-                        if (message.Attempt == owned.Message.Attempt && owned.Reply != null) SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, owned.Reply), manualPeer);
+                        if (message.Attempt == owned.Message.Attempt && owned.Reply != null) SendWorldPacket(GripMasterBanishWire.Build(WireRevision, owned.Reply), manualPeer);
                         return;
                     }
                     PlayerController localPlayer = GameManager.Instance.PrimaryPlayer;
@@ -163,7 +163,7 @@ namespace EtgMultiplayer {
                         // through release, a Closed before start, or the 8 s timeout.
                         if (accepted) localPlayer.CurrentInputState = PlayerInputState.NoInput;
                     }
-                    SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, reply), manualPeer);
+                    SendWorldPacket(GripMasterBanishWire.Build(WireRevision, reply), manualPeer);
                     return;
                 }
                 // Anything other than an Offer must match the current attempt.
@@ -172,7 +172,7 @@ namespace EtgMultiplayer {
                     // A Commit for a rejected or closed offer is ignored; a repeated Commit for a
                     // started banish only resends the stored reply, if any.
                     if (owned.Finished && !owned.Started) return;
-                    if (owned.Started) { if (owned.Reply != null) SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, owned.Reply), manualPeer); return; }
+                    if (owned.Started) { if (owned.Reply != null) SendWorldPacket(GripMasterBanishWire.Build(WireRevision, owned.Reply), manualPeer); return; }
                     RoomHandler destination = GameManager.Instance.Dungeon.data.rooms.Find(room => NetworkRoomKey(room.area.basePosition) == message.Destination);
                     // An unknown destination key abandons the banish locally; the host cancels it
                     // once its Commit timeout expires.
@@ -208,7 +208,7 @@ namespace EtgMultiplayer {
             if (!remoteGripMasterBanishes.TryGetValue(message.Attempt, out pending)) {
                 // A lost Closed packet must not leave a sealed controller waiting forever for its next retry.
                 GripMasterBanishEvent closed;
-                if (closedGripMasterBanishes.TryGetValue(message.Slot, out closed) && closed.Attempt == message.Attempt) SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, closed), remotePlayers[senderSlot].handle);
+                if (closedGripMasterBanishes.TryGetValue(message.Slot, out closed) && closed.Attempt == message.Attempt) SendWorldPacket(GripMasterBanishWire.Build(WireRevision, closed), remotePlayers[senderSlot].handle);
                 return;
             }
             if (pending.Message.Slot != senderSlot) return;
@@ -217,7 +217,7 @@ namespace EtgMultiplayer {
                 remoteGripMasterBanishes.Remove(message.Attempt);
                 GripMasterBanishEvent closed = pending.Message.WithKind(GripMasterBanishKind.Closed);
                 closedGripMasterBanishes[closed.Slot] = closed;
-                SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, closed), pending.Peer);
+                SendWorldPacket(GripMasterBanishWire.Build(WireRevision, closed), pending.Peer);
             } else if (message.Kind == GripMasterBanishKind.Accepted && pending.Message.Kind == GripMasterBanishKind.Offer) {
                 int rooms = pending.Behavior.RoomsToSendBackward;
                 GripMasterController controller = pending.Actor == null ? null : pending.Actor.GetComponent<GripMasterController>();
@@ -271,7 +271,7 @@ namespace EtgMultiplayer {
                         ReleaseOwnedGripMasterBanish(owned);
                         ownedGripMasterBanish = null;
                     } else if (owned.Reply != null && Time.unscaledTime - owned.SentAt >= 0.25f) {
-                        SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, owned.Reply), manualPeer);
+                        SendWorldPacket(GripMasterBanishWire.Build(WireRevision, owned.Reply), manualPeer);
                         owned.SentAt = Time.unscaledTime;
                     }
                 }
@@ -284,7 +284,7 @@ namespace EtgMultiplayer {
                 // 12 s in total. An Applied banish never times out here; only a lost actor or peer
                 // ends it.
                 if (pending.Actor == null || !peers.ContainsKey(pending.Peer) || pending.Message.Kind == GripMasterBanishKind.Offer && Time.unscaledTime - pending.CapturedAt >= 8f || pending.Message.Kind == GripMasterBanishKind.Commit && Time.unscaledTime - pending.CapturedAt >= finalizeTimeout) {
-                    SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, pending.Message.WithKind(GripMasterBanishKind.Cancel)), pending.Peer);
+                    SendWorldPacket(GripMasterBanishWire.Build(WireRevision, pending.Message.WithKind(GripMasterBanishKind.Cancel)), pending.Peer);
                     // The Cancel is kept as the slot's last outcome, so a client that missed it
                     // gets it again on its next retry.
                     closedGripMasterBanishes[pending.Message.Slot] = pending.Message.WithKind(GripMasterBanishKind.Cancel);
@@ -298,7 +298,7 @@ namespace EtgMultiplayer {
                         if (!pending.Animation.MoveNext()) {
                             GripMasterBanishEvent closed = pending.Message.WithKind(GripMasterBanishKind.Closed);
                             closedGripMasterBanishes[closed.Slot] = closed;
-                            SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, closed), pending.Peer);
+                            SendWorldPacket(GripMasterBanishWire.Build(WireRevision, closed), pending.Peer);
                             remoteGripMasterBanishes.Remove(closed.Attempt);
                         } else pending.Elapsed += GameManager.INVARIANT_DELTA_TIME;
                     }
@@ -322,7 +322,7 @@ namespace EtgMultiplayer {
             // Offers and Commits are resent every 0.25 s until answered; Applied entries are not.
             foreach (RemoteGripMasterBanish pending in remoteGripMasterBanishes.Values)
                 if (pending.Message.Kind != GripMasterBanishKind.Applied && Time.unscaledTime - pending.SentAt >= 0.25f) {
-                    SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, pending.Message), pending.Peer);
+                    SendWorldPacket(GripMasterBanishWire.Build(WireRevision, pending.Message), pending.Peer);
                     pending.SentAt = Time.unscaledTime;
                 }
         }

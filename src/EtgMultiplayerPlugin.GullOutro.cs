@@ -152,7 +152,7 @@ namespace EtgMultiplayer
                     // frame numbered 0 would look already drawn and be skipped.
                     gullOutroSequence = unchecked(gullOutroSequence + 1u); if (gullOutroSequence == 0u) { ++gullOutroSequence; }
                     // One frame may be split into several packets, and each is broadcast.
-                    var frames = GullOutroWire.Encode(new GullOutroWire.Frame { Enemy = (ushort)id, Sequence = gullOutroSequence, Parts = parts.ToArray() }, BlankCapabilitySlots);
+                    var frames = GullOutroWire.Encode(new GullOutroWire.Frame { Enemy = (ushort)id, Sequence = gullOutroSequence, Parts = parts.ToArray() }, WireRevision);
                     if (frames == null) { throw new InvalidOperationException("Gull native frame rejected"); }
                     foreach (var p in frames) { BroadcastWorldPacket(p); }
                 }
@@ -161,7 +161,7 @@ namespace EtgMultiplayer
         }
         private void HandleGullOutro(byte[] packet)
         {
-            if (!IsClient || !sessionStarted || !GullOutroWire.Valid(packet, BlankCapabilitySlots)) { return; }
+            if (!IsClient || !sessionStarted || !GullOutroWire.Valid(packet, WireRevision)) { return; }
             // The packet has been validated, so the ushort at offset 12 is the enemy id.
             int id = BitConverter.ToUInt16(packet, 12); if (gullOutroFinished.Contains(id)) { return; }
             GullOutroPending p;
@@ -170,7 +170,7 @@ namespace EtgMultiplayer
             if (!gullOutroPending.TryGetValue(id, out p)) { if (gullOutroPending.Count >= 8) { return; } gullOutroPending.Add(id, p = new GullOutroPending { at = Time.unscaledTime }); }
             // The assembler returns null until a whole frame has arrived; only a complete frame
             // replaces the pending one.
-            var f = p.assembler.Accept(packet, BlankCapabilitySlots); if (f == null) { return; }
+            var f = p.assembler.Accept(packet, WireRevision); if (f == null) { return; }
             p.frame = f; p.at = Time.unscaledTime;
         }
         private void DrawGullOutro(int id, GullOutroReplica replica, GullOutroWire.Frame frame)

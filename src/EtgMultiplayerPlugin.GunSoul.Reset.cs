@@ -410,13 +410,13 @@ namespace EtgMultiplayer
                 if (saved.bonfirePending)
                 {
                     // Frame layout: bytes 0-3 hold Magic, byte 4 the message type, byte 7
-                    // BlankCapabilitySlots, bytes 8-11 the bonfire sequence, 12-13 the room x and
+                    // WireRevision, bytes 8-11 the bonfire sequence, 12-13 the room x and
                     // 14-15 the room y as shorts. Bytes 5-6 stay zero. BitConverter writes in
                     // machine byte order.
                     pendingGunSoulBonfire = new byte[16];
                     Array.Copy(BitConverter.GetBytes(Magic), pendingGunSoulBonfire, 4);
                     pendingGunSoulBonfire[4] = (byte)MessageType.ActivateBonfire;
-                    pendingGunSoulBonfire[7] = BlankCapabilitySlots;
+                    pendingGunSoulBonfire[7] = WireRevision;
                     Array.Copy(BitConverter.GetBytes(saved.bonfireSequence), 0, pendingGunSoulBonfire, 8, 4);
                     Array.Copy(BitConverter.GetBytes((short)saved.pendingBonfireRoom.x), 0, pendingGunSoulBonfire, 12, 2);
                     Array.Copy(BitConverter.GetBytes((short)saved.pendingBonfireRoom.y), 0, pendingGunSoulBonfire, 14, 2);

@@ -133,12 +133,12 @@ namespace EtgMultiplayer
                         reset.steps.GetRange(piece * 32,
                             Math.Min(32, reset.steps.Count - piece * 32)) :
                         new List<GunSoulResetWire.Step>()
-                }, BlankCapabilitySlots));
+                }, WireRevision));
             }
         }
         private void HandleGunSoulReset(byte[] packet)
         {
-            if (!GunSoulResetWire.TryRead(packet, BlankCapabilitySlots, out var frame)) return;
+            if (!GunSoulResetWire.TryRead(packet, WireRevision, out var frame)) return;
             // Nonzero mode marks recovery frames. They matter only while recovery is running.
             if (frame.mode != 0)
             {
@@ -253,7 +253,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(Magic), packet, 4);
             packet[4] = 241;
             packet[5] = phase;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(sequence), 0, packet, 8, 4);
             SendWorldPacket(packet, manualPeer);
         }
@@ -324,7 +324,7 @@ namespace EtgMultiplayer
             var packet = new byte[16];
             Array.Copy(BitConverter.GetBytes(Magic), packet, 4);
             packet[4] = 242;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             // Pre-increment makes the first report 1, since the receiver rejects 0.
             Array.Copy(BitConverter.GetBytes(++self.localBonfireSequence), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes((short)room.area.basePosition.x), 0, packet, 12, 2);
@@ -348,7 +348,7 @@ namespace EtgMultiplayer
             if ((int)(sequence - previous) > 0) { gunSoulBonfireReceipts[slot] = sequence; networkGunSoulBonfire = room; }
             var ack = new byte[12];
             Array.Copy(BitConverter.GetBytes(Magic), ack, 4);
-            ack[4] = 241; ack[5] = 4; ack[7] = BlankCapabilitySlots;
+            ack[4] = 241; ack[5] = 4; ack[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(sequence), 0, ack, 8, 4);
             // Every valid report is acknowledged, even an old one, so the client stops resending.
             SendWorldPacket(ack, peer);

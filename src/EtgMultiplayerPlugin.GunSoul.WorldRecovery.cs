@@ -67,7 +67,7 @@ namespace EtgMultiplayer
         private void SendGunSoulWorldParts(GunSoulResetWire.Frame frame,List<GunSoulResetWire.Step> steps,PeerHandle target,int firstPart,int budget) {
             int parts=Math.Max(1,(steps.Count + 32 - 1) / 32);
             for (int index=firstPart;index<parts && index<firstPart + budget;index++) { var part=CopyGunSoulFrame(frame); part.part=(ushort)index; part.parts=(ushort)parts;
-                part.steps.AddRange(steps.GetRange(index * 32,Math.Min(32,steps.Count - index * 32))); SendWorldPacket(GunSoulResetWire.Encode(part,BlankCapabilitySlots),target); }
+                part.steps.AddRange(steps.GetRange(index * 32,Math.Min(32,steps.Count - index * 32))); SendWorldPacket(GunSoulResetWire.Encode(part,WireRevision),target); }
         }
         private void HandleGunSoulWorldRequest(byte[] packet,int slot) {
             var peer=FindPeerBySlot(slot); if (peer == null || currentEnvelopeBinding != peer.originBinding) return; CaptureGunSoulWorldRetirements();
@@ -81,7 +81,7 @@ namespace EtgMultiplayer
             if (!retained) BeginDrillRoomRecovery(peer);
             var summary=gunSoulReset != null ? CopyGunSoulFrame(gunSoulReset.frame) : new GunSoulResetWire.Frame { sequence=gunSoulSequence,phase=3,members=1 };
             summary.mode=3; summary.history=(uint)gunSoulWorldHistory.Count; summary.topologyCut=retained ? receipt.topologyCut : peer.drillRoomReplayCut;
-            SendWorldPacket(GunSoulResetWire.Encode(summary,BlankCapabilitySlots),peer.handle);
+            SendWorldPacket(GunSoulResetWire.Encode(summary,WireRevision),peer.handle);
             uint history=BitConverter.ToUInt32(packet,8); int first=packet[6] & 127;
             if (history > 0 && history <= gunSoulWorldHistory.Count) { var transfer=gunSoulWorldHistory[(int)history - 1]; SendGunSoulWorldParts(transfer,transfer.steps,peer.handle,first,4); }
             else if (history == gunSoulWorldHistory.Count + 1 && gunSoulReset != null) { var steps=gunSoulReset.frame.phase == 2 ? gunSoulReset.steps : new List<GunSoulResetWire.Step>(); SendGunSoulWorldParts(gunSoulReset.frame,steps,peer.handle,first,4); }
@@ -131,7 +131,7 @@ namespace EtgMultiplayer
             bool resend=Time.unscaledTime>=gunSoulWorldRequestAt;
             if (resend) { uint history=gunSoulWorldHistoryApplied + 1;
                 gunSoulWorldPending.TryGetValue(history,out var transfer); if (transfer == null && gunSoulWorldEnd != null && history > gunSoulWorldEnd.history) transfer=gunSoulWorldPendingLive;
-                var p=new byte[12]; Array.Copy(BitConverter.GetBytes(Magic),p,4); p[4]=241; p[5]=1; p[6]=(byte)(128 | (transfer != null ? transfer.MissingPart() : 0)); p[7]=BlankCapabilitySlots;
+                var p=new byte[12]; Array.Copy(BitConverter.GetBytes(Magic),p,4); p[4]=241; p[5]=1; p[6]=(byte)(128 | (transfer != null ? transfer.MissingPart() : 0)); p[7]=WireRevision;
                 Array.Copy(BitConverter.GetBytes(history),0,p,8,4); SendWorldPacket(p,manualPeer); gunSoulWorldRequestAt=Time.unscaledTime + .35f; }
             if (!personalReady || !topologyReady || gunSoulWorldEnd == null || gunSoulWorldRecoveryRoutine != null || drillRoomAppliedSequence < gunSoulWorldEnd.topologyCut || !GameManager.HasInstance || GameManager.Instance.Dungeon == null || GameManager.Instance.IsLoadingLevel) return;
             if (gunSoulWorldPending.TryGetValue(gunSoulWorldHistoryApplied + 1,out var next)) { if (next.parts == null || next.received != next.parts.Length || !GunSoulWorldRoomsReady(next.frame,next.Steps())) return;
@@ -142,7 +142,7 @@ namespace EtgMultiplayer
                 if (gunSoulWorldPendingLive.frame.phase >= 2 && !gunSoulWorldAppliedPlans.Contains(gunSoulWorldPendingLive.frame.sequence) && gunSoulWorldPendingLive.parts!=null && gunSoulWorldPendingLive.received==gunSoulWorldPendingLive.parts.Length && GunSoulWorldRoomsReady(gunSoulWorldPendingLive.frame,gunSoulWorldPendingLive.Steps())) { gunSoulWorldRecoveryRoutine=ReplayGunSoulWorldHistory(gunSoulWorldPendingLive,false);
                     StartCoroutine(gunSoulWorldRecoveryRoutine); } return; }
             gunSoulWorldRecoveryReady=true; if (!resend || (!clientRecoveryRequired && !clientHostResumeRequired)) return;
-            var release=new byte[12]; Array.Copy(BitConverter.GetBytes(Magic),release,4); release[4]=241; release[5]=2; release[6]=128; release[7]=BlankCapabilitySlots;
+            var release=new byte[12]; Array.Copy(BitConverter.GetBytes(Magic),release,4); release[4]=241; release[5]=2; release[6]=128; release[7]=WireRevision;
             Array.Copy(BitConverter.GetBytes(gunSoulWorldHistoryApplied),0,release,8,4); SendWorldPacket(release,manualPeer);
         }
         private void TickGunSoulOnlineRecovery() {
@@ -171,7 +171,7 @@ namespace EtgMultiplayer
                 gunSoulWorldOnlineStartSequence=realiteration.sequence; }
             gunSoulWorldOnlineResultApplied=true;
             if (!resend) return;
-            var release=new byte[12]; Array.Copy(BitConverter.GetBytes(Magic),release,4); release[4]=241; release[5]=3; release[6]=128; release[7]=BlankCapabilitySlots;
+            var release=new byte[12]; Array.Copy(BitConverter.GetBytes(Magic),release,4); release[4]=241; release[5]=3; release[6]=128; release[7]=WireRevision;
             Array.Copy(BitConverter.GetBytes(gunSoulWorldHistoryApplied),0,release,8,4); SendWorldPacket(release,manualPeer);
         }
         private bool GunSoulPeerWorldRecoveryReady(Peer peer) {

@@ -437,13 +437,13 @@ namespace EtgMultiplayer
                 if (source == null) continue;
                 // Capability slots are walked until TryGunShotModule reports none left. The cap
                 // keeps the index within 8 bits.
-                for (int capability = 0; capability <= BlankCapabilitySlots; capability++)
+                for (int capability = 0; capability <= 255; capability++)
                 {
                     ProjectileModule module;
                     if (!TryGunShotModule(source, capability, out module)) break;
                     if (module == null || module.chargeProjectiles == null) continue;
                     for (int charge = 0;
-                        charge < module.chargeProjectiles.Count && charge <= BlankCapabilitySlots;
+                        charge < module.chargeProjectiles.Count && charge <= 255;
                         charge++)
                     {
                         ProjectileModule.ChargeProjectile candidate =

@@ -167,7 +167,7 @@ namespace EtgMultiplayer
             if (!IsClient) { ApplyHostHeartDeposit(0, netId); SendHeartStorageSlot(0, 0); return; }
             if (!TransportReady || !HasManualPeer) return;
             uint txn = NextHeartTxn();
-            byte[] packet = EtgMultiplayerHeartStorageWire.BuildDeposit(BlankCapabilitySlots, mySlot, kind, txn, netId);
+            byte[] packet = EtgMultiplayerHeartStorageWire.BuildDeposit(WireRevision, mySlot, kind, txn, netId);
             // The deposit has already been sent once, so attempts starts at 1. Retries follow
             // every 0.35 s.
             PendingHeartRequest pending = new PendingHeartRequest { slot=mySlot, packet=packet, firstSentAt=Time.unscaledTime, nextRetryAt=Time.unscaledTime+0.35f, attempts=1 };
@@ -199,7 +199,7 @@ namespace EtgMultiplayer
             if (IsClient || !hosting || connection == null || connection.assignedSlot <= 0) return;
             if (!HeartStorageOn()) return;
             byte slot, kind; uint txn, netId;
-            if (!EtgMultiplayerHeartStorageWire.ReadDeposit(packet, BlankCapabilitySlots, out slot, out kind, out txn, out netId)) return;
+            if (!EtgMultiplayerHeartStorageWire.ReadDeposit(packet, WireRevision, out slot, out kind, out txn, out netId)) return;
             if (slot != connection.assignedSlot) { heartDepositsRejected++; return; }
             // A repeated txn is not applied again. The current slot state is resent with the same
             // txn so the retrying client still receives its ack.
@@ -219,8 +219,8 @@ namespace EtgMultiplayer
             HealthPickup typedPickup = pickup.pickup as HealthPickup;
             if (typedPickup == null || typedPickup.armorAmount > 0 || !(typedPickup.healAmount > 0f) || !HeartDispenser.DispenserOnFloor) { heartDepositsRejected++; return; }
             byte kind = EtgMultiplayerHeartStorageWire.HeartKindFor(typedPickup.healAmount);
-            if (heartHalfHearts[slot] >= BlankCapabilitySlots) { heartDepositsRejected++; return; }
-            try { CommitHostPickup(pickup, BlankCapabilitySlots); } catch (Exception ex) { LogBoth("Heart deposit removal failed: " + ex.Message); }
+            if (heartHalfHearts[slot] >= 255) { heartDepositsRejected++; return; }
+            try { CommitHostPickup(pickup, 255); } catch (Exception ex) { LogBoth("Heart deposit removal failed: " + ex.Message); }
             // Credit is given only if the pickup really ended up claimed. A commit that throws is
             // logged and then rejected here.
             if (!pickup.claimed) { heartDepositsRejected++; return; }
@@ -244,7 +244,7 @@ namespace EtgMultiplayer
             if (IsClient || !hosting || connection == null || connection.assignedSlot <= 0) return;
             if (!HeartStorageOn()) return;
             byte slot; uint txn;
-            if (!EtgMultiplayerHeartStorageWire.ReadWithdraw(packet, BlankCapabilitySlots, out slot, out txn)) return;
+            if (!EtgMultiplayerHeartStorageWire.ReadWithdraw(packet, WireRevision, out slot, out txn)) return;
             if (slot != connection.assignedSlot) { heartWithdrawsRejected++; return; }
             if (HeartTxnSeen(slot, txn)) { heartRequestsDuplicate++; SendHeartStorageSlot(slot, txn); return; }
             HeartTxnRecord(slot, txn);
@@ -267,7 +267,7 @@ namespace EtgMultiplayer
         {
             if (IsClient || !hosting) return;
             int value = slot < 4 ? heartHalfHearts[slot] : 0;
-            byte[] packet = EtgMultiplayerHeartStorageWire.BuildStorageSlot(BlankCapabilitySlots, heartStorageRevision, slot, value, txn);
+            byte[] packet = EtgMultiplayerHeartStorageWire.BuildStorageSlot(WireRevision, heartStorageRevision, slot, value, txn);
             BroadcastWorldPacket(packet); heartStateBroadcasts++;
         }
 
@@ -275,14 +275,14 @@ namespace EtgMultiplayer
         {
             if (!HeartStorageOn() || IsClient || !hosting) return;
             for (int i = 0; i < heartScratchSlots.Length; i++) { heartScratchSlots[i] = i; heartScratchValues[i] = heartHalfHearts[i]; }
-            byte[] packet = EtgMultiplayerHeartStorageWire.BuildStorage(BlankCapabilitySlots, heartStorageRevision, 4, heartScratchSlots, heartScratchValues, true);
+            byte[] packet = EtgMultiplayerHeartStorageWire.BuildStorage(WireRevision, heartStorageRevision, 4, heartScratchSlots, heartScratchValues, true);
             BroadcastWorldPacket(packet); heartStateBroadcasts++;
         }
 
         private void HandleHeartStoragePacket(byte[] data)
         {
             if (!IsClient || !HeartStorageOn()) return;
-            if (!EtgMultiplayerHeartStorageWire.IsStorageShape(data, BlankCapabilitySlots)) { heartStateRejects++; return; }
+            if (!EtgMultiplayerHeartStorageWire.IsStorageShape(data, WireRevision)) { heartStateRejects++; return; }
             uint revision = BitConverter.ToUInt32(data, 8);
             bool full = (data[5] & 1) != 0;
             if (!full)
@@ -358,12 +358,12 @@ namespace EtgMultiplayer
         {
             uint txn=NextHeartTxn();heartLastNativeWithdrawTxn=txn;
             if(!IsClient){int before=heartHalfHearts[0];int after=EtgMultiplayerHeartStorageWire.ClampRemove(before);if(after==before)heartWithdrawsRejected++;else heartWithdrawsApplied++;heartHalfHearts[0]=after;heartStorageRevision++;heartStoragePaidDrops[txn]=after<before?-1:0;SendHeartStorageSlot(0,0);return;}
-            // Once outstanding debt reaches BlankCapabilitySlots, further withdraws are neither
+            // Once outstanding debt reaches 255, further withdraws are neither
             // recorded nor sent.
-            if(heartWithdrawalDebt[mySlot]>=BlankCapabilitySlots)return;
+            if(heartWithdrawalDebt[mySlot]>=255)return;
             // The request is recorded and counted as debt even without transport. Its attempts
             // stay 0 until the retry loop sends it.
-            byte[] packet=EtgMultiplayerHeartStorageWire.BuildWithdraw(BlankCapabilitySlots,mySlot,txn);PendingHeartRequest pending=new PendingHeartRequest{slot=mySlot,packet=packet,firstSentAt=Time.unscaledTime,nextRetryAt=Time.unscaledTime+0.35f};pendingHeartRequests[txn]=pending;
+            byte[] packet=EtgMultiplayerHeartStorageWire.BuildWithdraw(WireRevision,mySlot,txn);PendingHeartRequest pending=new PendingHeartRequest{slot=mySlot,packet=packet,firstSentAt=Time.unscaledTime,nextRetryAt=Time.unscaledTime+0.35f};pendingHeartRequests[txn]=pending;
             heartWithdrawalDebt[mySlot]++;
             if(TransportReady&&HasManualPeer){SendWorldPacket(packet,manualPeer);pending.attempts++;heartWithdrawsSent++;}
         }

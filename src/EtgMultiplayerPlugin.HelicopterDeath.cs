@@ -355,7 +355,7 @@ namespace EtgMultiplayer
                 Visible = capture.Actor != null && capture.Actor.sprite != null && capture.Actor.sprite.renderer.enabled,
                 Flags = ended ? (byte)1 : (byte)0,
                 StartedMs = unchecked((uint)Environment.TickCount), Records = records };
-            byte[] data = HelicopterDeathWire.Encode(frame, BlankCapabilitySlots);
+            byte[] data = HelicopterDeathWire.Encode(frame, WireRevision);
             if (data == null || !BroadcastWorldPacket(data)) return;
             helicopterSent++;
         }
@@ -443,7 +443,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient) return;
             HelicopterDeathWire.Frame frame;
-            if (!HelicopterDeathWire.TryRead(data, BlankCapabilitySlots, out frame)) { helicopterInvalid++; return; }
+            if (!HelicopterDeathWire.TryRead(data, WireRevision, out frame)) { helicopterInvalid++; return; }
             HelicopterDeathLease lease;
             // A frame for an unknown lease starts replay from the enemy's known state. It is
             // dropped if the enemy is unknown or replay could not begin.

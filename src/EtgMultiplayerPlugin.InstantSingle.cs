@@ -345,7 +345,7 @@ namespace EtgMultiplayer
             }
             // The sequence skips 0 when it wraps.
             if (++plugin.instantSingleVisualSequence == 0) plugin.instantSingleVisualSequence++;
-            byte[] packet = InstantSingleVisualWire.Build(new InstantSingleVisualWire.Frame { Slot = plugin.IsClient ? plugin.mySlot : (byte)0, Sequence = plugin.instantSingleVisualSequence, GunId = scope.GunId, Calls = scope.Calls.ToArray(), Poses = poses }, BlankCapabilitySlots);
+            byte[] packet = InstantSingleVisualWire.Build(new InstantSingleVisualWire.Frame { Slot = plugin.IsClient ? plugin.mySlot : (byte)0, Sequence = plugin.instantSingleVisualSequence, GunId = scope.GunId, Calls = scope.Calls.ToArray(), Poses = poses }, WireRevision);
             if (plugin.IsClient) plugin.SendWorldPacket(packet, plugin.manualPeer); else plugin.BroadcastWorldPacket(packet);
         }
         void HandleInstantSingleVisualUplink(byte[] packet, Peer connection)
@@ -432,7 +432,7 @@ namespace EtgMultiplayer
         void QueueInstantSlow(byte slot, int id, int floor, float inTime, float holdTime, float outTime, float modifier)
         {
             uint sequence = NextInstantSlowSequence();
-            byte[] payload = InstantSlowWire.Build(slot, sequence, id, floor, inTime, holdTime, outTime, modifier, BlankCapabilitySlots);
+            byte[] payload = InstantSlowWire.Build(slot, sequence, id, floor, inTime, holdTime, outTime, modifier, WireRevision);
             // Build or wrap failures are counted and dropped.
             if (payload == null) { instantSlowInvalid++; return; }
             byte[] envelope = WrapWorldPacket(payload, false);

@@ -203,7 +203,7 @@ namespace EtgMultiplayer
         /// </summary>
         private void BroadcastInstantSlow(byte slot, uint sequence, int enemyId, int floor, float inTime, float holdTime, float outTime, float modifier, uint binding = 0u)
         {
-            byte[] payload = InstantSlowWire.Build(slot, sequence, enemyId, floor, inTime, holdTime, outTime, modifier, BlankCapabilitySlots);
+            byte[] payload = InstantSlowWire.Build(slot, sequence, enemyId, floor, inTime, holdTime, outTime, modifier, WireRevision);
             if (payload == null)
             {
                 instantSlowInvalid++;
@@ -295,7 +295,7 @@ namespace EtgMultiplayer
         private void HandleInstantSlow(byte[] packet, PeerHandle source)
         {
             InstantSlowFrame frame;
-            if (!InstantSlowWire.Valid(packet, BlankCapabilitySlots))
+            if (!InstantSlowWire.Valid(packet, WireRevision))
             {
                 instantSlowInvalid++;
                 return;

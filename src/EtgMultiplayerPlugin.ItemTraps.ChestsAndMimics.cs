@@ -105,7 +105,7 @@ namespace EtgMultiplayer
             BelloFiringFact fact;
             // A malformed packet leaves the room untouched. The original handler still runs,
             // because this is a void prefix.
-            if (!BelloReactionWire.TryReadFiring(packet, BlankCapabilitySlots, out fact)) return;
+            if (!BelloReactionWire.TryReadFiring(packet, WireRevision, out fact)) return;
             bool knownShop = false;
             // The first pass decides only whether the id names a main shop (a cat set, no
             // additional shop type) in the static shop list. The rule needs that answer before any
@@ -396,7 +396,7 @@ namespace EtgMultiplayer
         private static void BossFlagProgressPacketValidPostfix(byte[] data, ref bool __result)
         {
             if (__result || data == null || data.Length != 20) return;
-            if (data[4] != 233 || data[5] != 1 || data[6] != 0 || data[7] != BlankCapabilitySlots) return;
+            if (data[4] != 233 || data[5] != 1 || data[6] != 0 || data[7] != WireRevision) return;
             if (BitConverter.ToUInt32(data, 8) == 0u || BitConverter.ToUInt32(data, 12) == 0u) return;
             if (MasteryHiddenFloorRules.IsAdditionalSharedBossAchievement(BitConverter.ToInt32(data, 16), 42)) __result = true;
         }

@@ -684,7 +684,7 @@ namespace EtgMultiplayer
     {
         if (!IsClient) { return; }
         if (data == null || data.Length != 32) { return; }
-        if (data[7] != BlankCapabilitySlots) { return; }
+        if (data[7] != WireRevision) { return; }
         byte epoch = data[5];
         // Epoch 0 is never valid, because jammedAdoptedEpoch uses 0 to mean that nothing has been
         // adopted yet.
@@ -710,7 +710,7 @@ namespace EtgMultiplayer
         jammedStaleEpochValid = false;
         jammedAdoptedEpoch = epoch;
         jammedAssignReceived++;
-        // Assign layout: [5] epoch, [6] flags, [7] must equal BlankCapabilitySlots, [8..9] enemy
+        // Assign layout: [5] epoch, [6] flags, [7] must equal WireRevision, [8..9] enemy
         // id as 16 bits, [10..13] revision, then four floats at 16, 20, 24 and 28. Health after
         // comes before health before.
         int id = (int)BitConverter.ToUInt16(data, 8);
@@ -739,7 +739,7 @@ namespace EtgMultiplayer
     {
         if (!IsClient) { return; }
         if (data == null || data.Length < 14) { return; }
-        if (data[7] != BlankCapabilitySlots) { return; }
+        if (data[7] != WireRevision) { return; }
         byte epoch = data[5];
         if (epoch == 0) { return; }
         if (jammedStaleEpochValid && epoch == jammedStaleEpoch) { return; }
@@ -791,7 +791,7 @@ namespace EtgMultiplayer
             if (jammedSnapshotSet.Add(id)) { jammedSnapshotIds.Add(id); }
         }
         // This mask covers the first chunkCount bits. For example, 3 chunks need 0b111 = 7.
-        int all = jammedSnapshotChunks >= 8 ? BlankCapabilitySlots : (1 << jammedSnapshotChunks) - 1;
+        int all = jammedSnapshotChunks >= 8 ? 255 : (1 << jammedSnapshotChunks) - 1;
         if ((jammedSnapshotSeen & all) != all) { return; }
         // complete and atomic: only a full revision may replace local truth
         ApplyJammedSnapshotSet();

@@ -489,12 +489,12 @@ namespace EtgMultiplayer
         }
 
         /// <summary>
-        /// Cycles through 1..BlankCapabilitySlots and wraps back to 1, never to 0. From 0 it
-        /// returns 1, and from BlankCapabilitySlots it returns 1.
+        /// Cycles through 1..255 and wraps back to 1, never to 0. From 0 it
+        /// returns 1, and from 255 it returns 1.
         /// </summary>
         private static byte NextJammedRunId(byte current)
         {
-            return current >= BlankCapabilitySlots ? (byte)1 : (byte)(current + 1);
+            return current >= 255 ? (byte)1 : (byte)(current + 1);
         }
 
         private string DescribeJammed()

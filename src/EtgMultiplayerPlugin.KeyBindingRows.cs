@@ -378,7 +378,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
   uint sequence=++environmentRequestCounter;if(sequence==0)sequence=++environmentRequestCounter;
   var position=binding.item.transform.position;
   var message=new KickableEvent{Id=binding.id,Sequence=sequence,Slot=mySlot,X=position.x,Y=position.y};
-  DispatchEnvironmentRequest(KickableWire.Build(Magic,BlankCapabilitySlots,true,message),binding.id,sequence);
+  DispatchEnvironmentRequest(KickableWire.Build(Magic,WireRevision,true,message),binding.id,sequence);
  }
 }
 }

@@ -21,7 +21,7 @@ namespace EtgMultiplayer
         {
             KickableEvent value;
             if (IsClient || !hosting || !EnvironmentSceneReady() ||
-                !KickableWire.TryRead(packet, Magic, BlankCapabilitySlots, true, out value) ||
+                !KickableWire.TryRead(packet, Magic, WireRevision, true, out value) ||
                 value.Slot != slot || IsCoopDown(slot) ||
                 !TryCoopPosition(slot, out Vector2 position) ||
                 !IsFinite(position.x) || !IsFinite(position.y))
@@ -135,7 +135,7 @@ namespace EtgMultiplayer
             // resent.
             snapshot.repeats = motion ? 0 : 2;
             snapshot.resendAt = kickableClock + 0.25f;
-            BroadcastWorldPacket(KickableWire.Build(Magic, BlankCapabilitySlots,
+            BroadcastWorldPacket(KickableWire.Build(Magic, WireRevision,
                 false, snapshot.value));
         }
 
@@ -158,7 +158,7 @@ namespace EtgMultiplayer
         {
             KickableEvent incoming;
             if (!IsClient || !sessionStarted ||
-                !KickableWire.TryRead(packet, Magic, BlankCapabilitySlots,
+                !KickableWire.TryRead(packet, Magic, WireRevision,
                     false, out incoming)) return;
             KickableSnapshot current;
             if (kickableSnapshots.TryGetValue(incoming.Id, out current))
@@ -338,7 +338,7 @@ namespace EtgMultiplayer
                 if (snapshot.repeats > 0) snapshot.repeats--;
                 snapshot.resendAt = kickableClock +
                     (snapshot.repeats > 0 ? 0.25f : 12f);
-                BroadcastWorldPacket(KickableWire.Build(Magic, BlankCapabilitySlots,
+                BroadcastWorldPacket(KickableWire.Build(Magic, WireRevision,
                     false, snapshot.value));
                 budget--;
             }
@@ -392,7 +392,7 @@ namespace EtgMultiplayer
                     else
                         pending.packet = KickableKickAudioWire.Build(0,
                             pending.records, pending.start, pending.count,
-                            BlankCapabilitySlots);
+                            WireRevision);
                 }
                 else kickableKickAudioQueue.Dequeue();
                 kickableKickAudioQueueFull++;
@@ -457,7 +457,7 @@ namespace EtgMultiplayer
                 for (int i = 0; i < count; i++)
                     records[i] = kickableKickAudioQueue.Dequeue();
                 byte[] packet = KickableKickAudioWire.Build(0,
-                    records, 0, count, BlankCapabilitySlots);
+                    records, 0, count, WireRevision);
                 if (packet == null)
                 {
                     kickableKickAudioSendFailed += count;
@@ -530,7 +530,7 @@ namespace EtgMultiplayer
             if (!IsClient) return;
             byte ownerSlot;
             KickableKickAudioWire.Record[] records;
-            if (!KickableKickAudioWire.TryRead(data, BlankCapabilitySlots,
+            if (!KickableKickAudioWire.TryRead(data, WireRevision,
                 out ownerSlot, out records))
             {
                 kickableKickAudioRejected++;

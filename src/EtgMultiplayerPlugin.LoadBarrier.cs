@@ -92,7 +92,7 @@ namespace EtgMultiplayer
             if (pending == 0 || Time.unscaledTime < lobbyBeginBroadcastAt) return;
             lobbyBeginBroadcastAt = Time.unscaledTime + 0.5f;
             byte[] packet = BuildPacket(170, 0, Vector3.zero, 0, 0, 0);
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(sessionEpoch), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(1), 0, packet, 12, 4);
             foreach (Peer peer in peers.Values)

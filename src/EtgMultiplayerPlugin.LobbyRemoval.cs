@@ -354,7 +354,7 @@ namespace EtgMultiplayer
             // with code 0.
             byte[] packet = new byte[40];
             WritePacketHeader(packet, rejection ? (byte)8 : (byte)171, 0, Vector3.zero, rejection ? (byte)5 : (byte)0, 0, 0);
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(lobbyEpoch), 0, packet, 8, 4);
             // The slot is truncated to one byte, so only slots 0..255 round-trip.
             packet[12] = (byte)slot;

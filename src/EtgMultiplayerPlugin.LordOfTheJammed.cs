@@ -216,7 +216,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private void HandleLordOfTheJammedPulsePacket(int slot, byte[] data)
     {
         if (!hosting || slot <= 0) { lotjPulsesRejected++; return; }
-        if (!LordOfTheJammedRules.IsPulseShape(data, BlankCapabilitySlots))
+        if (!LordOfTheJammedRules.IsPulseShape(data, WireRevision))
         { lotjPulsesRejected++; return; }
         // Byte 6 carries the curse, so it is 0 to 255. Epoch 0 is accepted because a client that
         // has just reset has no adopted epoch yet.
@@ -234,7 +234,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         if (!IsClient) return;
         // Byte 6 bit 2 must be set on a state packet; bit 1 carries the present flag.
-        if (!LordOfTheJammedRules.IsStateShape(data, BlankCapabilitySlots)
+        if (!LordOfTheJammedRules.IsStateShape(data, WireRevision)
             || (data[6] & 2) == 0) { lotjStateRejects++; return; }
         byte epoch = data[5];
         // After a reset the retired epoch stays blocked, so its packets still in flight cannot be
@@ -369,9 +369,9 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 
     private static byte NextLordOfTheJammedEpoch(byte current)
     {
-        // Counts up to BlankCapabilitySlots and then wraps to 1, skipping 0, which clients treat
+        // Counts up to 255 and then wraps to 1, skipping 0, which clients treat
         // as no adopted epoch.
-        return current < BlankCapabilitySlots ? (byte)(current + 1) : (byte)1;
+        return current < 255 ? (byte)(current + 1) : (byte)1;
     }
 
     private void LordOfTheJammedProbeReaper()
@@ -491,37 +491,37 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         case 21:
             ushort definitionId; uint hash, encodedLength; ProjectileDescriptorWire.DescriptorError projectileError;
             valid = ProjectileDescriptorWire.ValidateTerminalDefinitionRange(data, offset, length,
-                BlankCapabilitySlots, out definitionId, out hash, out encodedLength, out projectileError); return true;
-        case 27: valid = ValidateEnemyShardBurst(data,BlankCapabilitySlots,offset,length); return true;
-        case 29: valid = EnemyChildAnimationWire.ValidateRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 30: valid = ConsumablePickupVfxWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 31: valid = EnemyTransmogrifyWire.ValidateRange(data,offset,length,BlankCapabilitySlots); return true;
+                WireRevision, out definitionId, out hash, out encodedLength, out projectileError); return true;
+        case 27: valid = ValidateEnemyShardBurst(data,WireRevision,offset,length); return true;
+        case 29: valid = EnemyChildAnimationWire.ValidateRange(data,offset,length,WireRevision); return true;
+        case 30: valid = ConsumablePickupVfxWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 31: valid = EnemyTransmogrifyWire.ValidateRange(data,offset,length,WireRevision); return true;
         case 32: valid = IsCompleteLowEnemyHit(data,offset,length); return true;
-        case 35: valid = InstantSlowWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 36: valid = PlayerDownwellAfterImageWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 37: valid = CompanionPetWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 38: valid = PlayerBattleStandardWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 39: valid = PlayerCosmicWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
+        case 35: valid = InstantSlowWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 36: valid = PlayerDownwellAfterImageWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 37: valid = CompanionPetWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 38: valid = PlayerBattleStandardWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 39: valid = PlayerCosmicWire.ValidRange(data,offset,length,WireRevision); return true;
         // Opcodes 40 and 41 share one validator, as do 46 and 47 and 104 and 105.
         case 40:
-        case 41: valid = PlayerRageFaceWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 42: valid = PlayerJetpackWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 43: valid = GunLightWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 45: valid = TalkingGunWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
+        case 41: valid = PlayerRageFaceWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 42: valid = PlayerJetpackWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 43: valid = GunLightWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 45: valid = TalkingGunWire.ValidRange(data,offset,length,WireRevision); return true;
         case 46:
-        case 47: valid = BlackHolePresentationWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 54: valid = InstantSingleVisualWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
+        case 47: valid = BlackHolePresentationWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 54: valid = InstantSingleVisualWire.ValidRange(data,offset,length,WireRevision); return true;
         case 55: valid = CoopSignalWire.ValidPayloadRange(data,offset,length); return true;
-        case 59: valid = CompatAttachedVfxWire.ValidateRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 60: CompatProjectileImpactVfxEvent impact; valid = CompatProjectileImpactVfxWire.TryReadRange(data,offset,length,BlankCapabilitySlots,out impact); return true;
-        case 61: CompatExploderVfxWire.Frame explosion; valid = CompatExploderVfxWire.TryReadRange(data,offset,length,BlankCapabilitySlots,out explosion); return true;
-        case 62: valid = CompatPersistentVisualWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 63: valid = CompatWorldPointVfxWire.ValidateRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 72: GoopWireError goopProducer; valid = GoopWire.ValidateOpsRange(data, offset, length, (byte)BlankCapabilitySlots, null, out goopProducer); return true;
-        case 73: GoopWireError goopRequest; valid = GoopWire.ValidateRequestRange(data, offset, length, BlankCapabilitySlots, out goopRequest); return true;
+        case 59: valid = CompatAttachedVfxWire.ValidateRange(data,offset,length,WireRevision); return true;
+        case 60: CompatProjectileImpactVfxEvent impact; valid = CompatProjectileImpactVfxWire.TryReadRange(data,offset,length,WireRevision,out impact); return true;
+        case 61: CompatExploderVfxWire.Frame explosion; valid = CompatExploderVfxWire.TryReadRange(data,offset,length,WireRevision,out explosion); return true;
+        case 62: valid = CompatPersistentVisualWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 63: valid = CompatWorldPointVfxWire.ValidateRange(data,offset,length,WireRevision); return true;
+        case 72: GoopWireError goopProducer; valid = GoopWire.ValidateOpsRange(data, offset, length, (byte)WireRevision, null, out goopProducer); return true;
+        case 73: GoopWireError goopRequest; valid = GoopWire.ValidateRequestRange(data, offset, length, WireRevision, out goopRequest); return true;
         case 77:
             uint baselineId, sessionGeneration; int baselineCount; GoopWireError baselineBegin;
-            valid = GoopWire.ValidateBaselineBeginRange(data, offset, length, BlankCapabilitySlots,
+            valid = GoopWire.ValidateBaselineBeginRange(data, offset, length, WireRevision,
                 out baselineId, out sessionGeneration, out baselineCount, out baselineBegin); return true;
         case 79:
             PacketSlice baselineEndPacket = new PacketSlice(data, offset, length);
@@ -530,29 +530,29 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             // from the same packet.
             valid = length == 14 && GoopWire.ValidateBaselineEndRange(data,
                 offset, length,
-                BlankCapabilitySlots,
+                WireRevision,
                 baselineEndPacket.ReadUInt32(6),
                 baselineEndPacket.ReadUInt32(10), out baselineEndError); return true;
         case 84:
             PacketSlice fixedPacket = new PacketSlice(data, offset, length);
             // Fixed at 1160 bytes, with byte 6 equal to 4 and byte 13 equal to
-            // BlankCapabilitySlots.
-            valid = length == 1160 && fixedPacket[6] == 4 && fixedPacket[13] == BlankCapabilitySlots; return true;
-        case 101: valid = PlayerCheeseWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 102: valid = PlayerCardboardWire.ValidRange(data, offset, length, BlankCapabilitySlots); return true;
-        case 103: valid = ProjectileDestroyAudioWire.ValidRange(data, offset, length, BlankCapabilitySlots); return true;
+            // WireRevision.
+            valid = length == 1160 && fixedPacket[6] == 4 && fixedPacket[13] == WireRevision; return true;
+        case 101: valid = PlayerCheeseWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 102: valid = PlayerCardboardWire.ValidRange(data, offset, length, WireRevision); return true;
+        case 103: valid = ProjectileDestroyAudioWire.ValidRange(data, offset, length, WireRevision); return true;
         case 104:
-        case 105: valid = PlayerCigaretteWire.ValidRange(data, offset, length, BlankCapabilitySlots); return true;
-        case 106: valid = NpcOxSourceWire.IsValidRange(data, offset, length, BlankCapabilitySlots); return true;
-        case 107: valid = NpcDoctorWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
+        case 105: valid = PlayerCigaretteWire.ValidRange(data, offset, length, WireRevision); return true;
+        case 106: valid = NpcOxSourceWire.IsValidRange(data, offset, length, WireRevision); return true;
+        case 107: valid = NpcDoctorWire.ValidRange(data,offset,length,WireRevision); return true;
         case 108:
             // Only the length is checked here, 81 to 209 bytes.
             valid = length >= 81 && length <= 209; return true;
         case 109:
             NpcTutorialKill tutorial;
-            valid = NpcTutorialWire.TryReadRange(data, offset, length, BlankCapabilitySlots, out tutorial); return true;
-        case 110: valid = BigShotgunWire.ValidRange(data,offset,length,BlankCapabilitySlots); return true;
-        case 111: valid = BabyDragunWire.ValidRange(data, offset, length, BlankCapabilitySlots); return true;
+            valid = NpcTutorialWire.TryReadRange(data, offset, length, WireRevision, out tutorial); return true;
+        case 110: valid = BigShotgunWire.ValidRange(data,offset,length,WireRevision); return true;
+        case 111: valid = BabyDragunWire.ValidRange(data, offset, length, WireRevision); return true;
         default:
             valid = false;
             return false;

@@ -253,13 +253,13 @@ namespace EtgMultiplayer
         private byte[] BuildMagnificenceStatePacket()
         {
             // The layout is: 0 magic, 4 type, 5 run epoch, 6 flags (bit 0 required), 7
-            // BlankCapabilitySlots, 8 revision, 12 item, 16 generated, 20 floor, 24..39 four
+            // WireRevision, 8 revision, 12 item, 16 generated, 20 floor, 24..39 four
             // accepted sums, and 40 pickups applied. AcceptMagnificenceState requires exactly 44
             // bytes.
             byte[] p = new byte[44];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p, 0, 4);
             p[4] = 142; p[5] = magnificenceRunEpoch;
-            p[6] = 1; p[7] = BlankCapabilitySlots;
+            p[6] = 1; p[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(magnificenceRevision), 0, p, 8, 4);
             Array.Copy(BitConverter.GetBytes(magnificenceItem), 0, p, 12, 4);
             Array.Copy(BitConverter.GetBytes(magnificenceGenerated), 0, p, 16, 4);
@@ -281,7 +281,7 @@ namespace EtgMultiplayer
         private void AcceptMagnificenceState(byte[] data)
         {
             if (data == null || data.Length != 44) return;
-            if (data[7] != BlankCapabilitySlots || (data[6] & 1) == 0) return;
+            if (data[7] != WireRevision || (data[6] & 1) == 0) return;
             byte epoch = data[5];
             // Epoch 0 is never published, so a packet carrying it is ignored.
             if (epoch == 0) return;
@@ -332,12 +332,12 @@ namespace EtgMultiplayer
         private byte[] BuildMagnificenceReportPacket()
         {
             // The layout is: 0 magic, 4 type, 5 adopted epoch, 6 local ledger, 7
-            // BlankCapabilitySlots, 8 cumulative sum, 12 sequence, 16 floor, and 20 last pickup
+            // WireRevision, 8 cumulative sum, 12 sequence, 16 floor, and 20 last pickup
             // id. The length is 24 bytes.
             byte[] p = new byte[24];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p, 0, 4);
             p[4] = 143; p[5] = magnificenceAdoptedEpoch;
-            p[6] = magnificenceLocalLedger; p[7] = BlankCapabilitySlots;
+            p[6] = magnificenceLocalLedger; p[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(magnificenceLocalSum), 0, p, 8, 4);
             Array.Copy(BitConverter.GetBytes(magnificenceLocalSeq), 0, p, 12, 4);
             Array.Copy(BitConverter.GetBytes((uint)Mathf.Max(0, myFloor)), 0, p, 16, 4);
@@ -368,7 +368,7 @@ namespace EtgMultiplayer
         private void HandleMagnificencePickupPacket(int slot, byte[] data)
         {
             if (data == null || data.Length != 24 ||
-                data[7] != BlankCapabilitySlots) return;
+                data[7] != WireRevision) return;
             AcceptMagnificenceReport(slot, data[5], data[6], BitConverter.ToSingle(data, 8),
                 BitConverter.ToUInt32(data, 12), (int)BitConverter.ToUInt32(data, 16),
                 BitConverter.ToInt32(data, 20));
@@ -468,8 +468,8 @@ namespace EtgMultiplayer
         // Zero is the wire's "no accepted epoch/ledger" value; never publish it.
         private static byte NextMagnificenceId(byte current)
         {
-            // For example, 0 becomes 1, and BlankCapabilitySlots wraps to 1.
-            return current >= BlankCapabilitySlots ? (byte)1 : (byte)(current + 1);
+            // For example, 0 becomes 1, and 255 wraps to 1.
+            return current >= 255 ? (byte)1 : (byte)(current + 1);
         }
 
         private string DescribeMagnificence()
@@ -681,7 +681,7 @@ namespace EtgMultiplayer
         private void HandleMapTeleportVerdict(byte[] data)
         {
             uint txn; byte verdict, reason;
-            if (!MapTeleportWire.ReadVerdict(data, BlankCapabilitySlots, out txn, out verdict, out reason))
+            if (!MapTeleportWire.ReadVerdict(data, WireRevision, out txn, out verdict, out reason))
             { mapTeleportRejected++; return; }
             // A verdict for a different transaction, or one arriving with nothing pending, is
             // ignored.

@@ -68,7 +68,7 @@ namespace EtgMultiplayer {
             float x, y;
             // A malformed request or a null connection is counted as rejected, and no verdict is
             // sent back.
-            if (!MapTeleportWire.ReadRequest(data, BlankCapabilitySlots, out slot, out requestId, out x, out y) || connection == null) {
+            if (!MapTeleportWire.ReadRequest(data, WireRevision, out slot, out requestId, out x, out y) || connection == null) {
                 mapTeleportRejected++;
                 return;
             }

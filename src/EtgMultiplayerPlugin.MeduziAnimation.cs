@@ -288,7 +288,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         // Pose samples (kind 3) use message type 205 and every other kind uses 203. The receiver
         // tracks the two separately.
         packet[4] = kind == 3 ? (byte)205 : (byte)203;
-        packet[7] = BlankCapabilitySlots;
+        packet[7] = WireRevision;
         // One counter serves both message types. It is pre-incremented, so the first packet
         // carries 1.
         Array.Copy(BitConverter.GetBytes(++meduziSequence), 0, packet, 8, 4);
@@ -312,8 +312,8 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 
     private void HandleMeduziAnimation(byte[] packet)
     {
-        if (!MeduziPresentationWire.ValidAnimation(packet, BlankCapabilitySlots) &&
-            !MeduziPresentationWire.ValidAnimationCommand(packet, BlankCapabilitySlots))
+        if (!MeduziPresentationWire.ValidAnimation(packet, WireRevision) &&
+            !MeduziPresentationWire.ValidAnimationCommand(packet, WireRevision))
             return;
         int id = BitConverter.ToUInt16(packet, 12);
         uint sequence = BitConverter.ToUInt32(packet, 8);

@@ -58,7 +58,7 @@ namespace EtgMultiplayer {
         /// </summary>
         private void FlushMeduziCorpseTerminals() {
             while (meduziCorpseOutbound.Count != 0)
-                BroadcastWorldPacket(MeduziCorpseWire.Build(BlankCapabilitySlots, meduziCorpseOutbound.Dequeue()));
+                BroadcastWorldPacket(MeduziCorpseWire.Build(WireRevision, meduziCorpseOutbound.Dequeue()));
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace EtgMultiplayer {
         /// </summary>
         private void ReplayMeduziCorpseTerminals(PeerHandle target) {
             foreach (var id in meduziCorpseTerminals)
-                SendWorldPacket(MeduziCorpseWire.Build(BlankCapabilitySlots, id), target);
+                SendWorldPacket(MeduziCorpseWire.Build(WireRevision, id), target);
         }
 
         private void ClearMeduziCorpses() {
@@ -181,7 +181,7 @@ namespace EtgMultiplayer {
             // these exact offsets, so keep them in step.
             var packet = new byte[56];
             Buffer.BlockCopy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
-            packet[4] = 204; packet[7] = BlankCapabilitySlots;
+            packet[4] = 204; packet[7] = WireRevision;
             // The sequence is incremented before writing, so the first packet carries 1.
             Buffer.BlockCopy(BitConverter.GetBytes(meduziSequence = meduziSequence + 1U), 0, packet, 8, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(id), 0, packet, 12, 4);
@@ -196,7 +196,7 @@ namespace EtgMultiplayer {
         }
 
         private void HandleMeduziProjectileVisual(byte[] packet) {
-            if (!MeduziPresentationWire.ValidProjectile(packet, BlankCapabilitySlots)) return;
+            if (!MeduziPresentationWire.ValidProjectile(packet, WireRevision)) return;
             var id = BitConverter.ToUInt32(packet, 12);
             var seq = BitConverter.ToUInt32(packet, 8);
             uint prior;

@@ -112,7 +112,7 @@ namespace EtgMultiplayer
             // id, 24-27 crawl z rotation. Bytes 5, 6 and 28-31 stay zero.
             byte[] buffer = new byte[32];
             Array.Copy(BitConverter.GetBytes(Magic), 0, buffer, 0, 4);
-            buffer[4] = 202; buffer[7] = BlankCapabilitySlots;
+            buffer[4] = 202; buffer[7] = WireRevision;
             // Visual and stone-wave packets draw from this one counter, so neither kind's sequence
             // is contiguous. It wraps after uint.MaxValue.
             Array.Copy(BitConverter.GetBytes(meduziSequence = unchecked(meduziSequence + 1U)), 0, buffer, 8, 4);
@@ -147,7 +147,7 @@ namespace EtgMultiplayer
 
         private void HandleMeduziVisual(byte[] packet)
         {
-            if (!MeduziPresentationWire.ValidState(packet, BlankCapabilitySlots)) return;
+            if (!MeduziPresentationWire.ValidState(packet, WireRevision)) return;
             int id = BitConverter.ToUInt16(packet, 12); uint sequence = BitConverter.ToUInt32(packet, 8); uint previous;
             // Parsed as tombstoned OR (already seen AND not newer). A tombstoned id is dropped
             // even on its first packet.
@@ -320,7 +320,7 @@ InstallMeduziBankAudio(harmony);
             // thickness, 36 max radius.
             byte[] packet = new byte[40];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4); packet[4] = 203;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(meduziSequence = unchecked(meduziSequence + 1U)), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes((ushort)id), 0, packet, 12, 2); packet[14] = 1;
             Array.Copy(BitConverter.GetBytes(duration), 0, packet, 16, 4);
@@ -335,7 +335,7 @@ InstallMeduziBankAudio(harmony);
             // 24-byte packets are animation packets that arrive through this same handler. They
             // are routed by length before the stone-event validation runs.
             if (packet != null && packet.Length == 24) { HandleMeduziAnimation(packet); return; }
-            if (!MeduziPresentationWire.ValidEvent(packet, EtgMultiplayerPlugin.BlankCapabilitySlots)) return;
+            if (!MeduziPresentationWire.ValidEvent(packet, EtgMultiplayerPlugin.WireRevision)) return;
             int id = BitConverter.ToUInt16(packet, 12); uint sequence = BitConverter.ToUInt32(packet, 8); uint previous;
             if (IsEnemyTombstoned(id) || meduziEventSeen.TryGetValue(id, out previous) && sequence <= previous) return;
             AIActor actor;

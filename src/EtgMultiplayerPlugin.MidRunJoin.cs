@@ -942,7 +942,7 @@ namespace EtgMultiplayer
                     valid = IsCompleteEnvironmentStateSlice(packet);
                     return true;
                 case 127:
-                    valid = MovingHazardWire.ValidSlice(packet, BlankCapabilitySlots);
+                    valid = MovingHazardWire.ValidSlice(packet, WireRevision);
                     return true;
                 case 130:
                     // Player-name packets are rejected while no plugin instance exists.
@@ -955,7 +955,7 @@ namespace EtgMultiplayer
                     int opCount;
                     uint checksum;
                     GoopWireError error;
-                    valid = GoopWire.ValidateBaselineAppliedRange(data, offset, length, BlankCapabilitySlots,
+                    valid = GoopWire.ValidateBaselineAppliedRange(data, offset, length, WireRevision,
                         out baselineId, out baselineTick, out opCount, out checksum, out error);
                     return true;
                 }
@@ -963,22 +963,22 @@ namespace EtgMultiplayer
                     valid = ValidEnemyStatusPacketSlice(packet);
                     return true;
                 case 144:
-                    valid = JammedRules.IsAssignShapeSlice(packet, BlankCapabilitySlots);
+                    valid = JammedRules.IsAssignShapeSlice(packet, WireRevision);
                     return true;
                 case 145:
-                    valid = JammedRules.IsStateShapeSlice(packet, BlankCapabilitySlots);
+                    valid = JammedRules.IsStateShapeSlice(packet, WireRevision);
                     return true;
                 case 146:
-                    valid = LordOfTheJammedRules.IsPulseShapeSlice(packet, BlankCapabilitySlots);
+                    valid = LordOfTheJammedRules.IsPulseShapeSlice(packet, WireRevision);
                     return true;
                 case 147:
-                    valid = LordOfTheJammedRules.IsStateShapeSlice(packet, BlankCapabilitySlots);
+                    valid = LordOfTheJammedRules.IsStateShapeSlice(packet, WireRevision);
                     return true;
                 case 150:
-                    valid = ShrineRules.IsUseShapeSlice(packet, BlankCapabilitySlots);
+                    valid = ShrineRules.IsUseShapeSlice(packet, WireRevision);
                     return true;
                 case 151:
-                    valid = ShrineRules.IsStateShapeSlice(packet, BlankCapabilitySlots);
+                    valid = ShrineRules.IsStateShapeSlice(packet, WireRevision);
                     return true;
                 case 155:
                     valid = ChestCarryWire.ValidateCarrySlice(packet);
@@ -990,10 +990,10 @@ namespace EtgMultiplayer
                     valid = ChestCarryWire.ValidateCarryRemoveSlice(packet);
                     return true;
                 case 158:
-                    valid = CompanionsWire.IsStateShapeSlice(packet, BlankCapabilitySlots);
+                    valid = CompanionsWire.IsStateShapeSlice(packet, WireRevision);
                     return true;
                 case 159:
-                    valid = CompanionsWire.IsEndsShapeSlice(packet, BlankCapabilitySlots);
+                    valid = CompanionsWire.IsEndsShapeSlice(packet, WireRevision);
                     return true;
                 default:
                     valid = false;
@@ -1002,14 +1002,14 @@ namespace EtgMultiplayer
         }
 
         /// <summary>
-        /// The packet must be exactly 32 bytes with byte 7 equal to BlankCapabilitySlots (255) and
+        /// The packet must be exactly 32 bytes with byte 7 equal to WireRevision (255) and
         /// byte 6 either 0 or 1. When byte 6 is 1, nothing else is checked. When it is 0, byte 27
         /// and the trailing uint at 28 (bytes 28–31) must agree: either 255 with a zero value, or a
         /// slot from 0 to 3 with a non-zero value.
         /// </summary>
         private static bool IsCompleteTableFlipSlice(PacketSlice data)
         {
-            if (data.Length != 32 || data[7] != BlankCapabilitySlots || data[6] > 1)
+            if (data.Length != 32 || data[7] != WireRevision || data[6] > 1)
             {
                 return false;
             }
@@ -1017,7 +1017,7 @@ namespace EtgMultiplayer
             {
                 return true;
             }
-            if (data[TickSlotGoopBaselineOutbox] == BlankCapabilitySlots)
+            if (data[TickSlotGoopBaselineOutbox] == 255)
             {
                 return data.ReadUInt32(28) == 0u;
             }

@@ -26,9 +26,9 @@ namespace EtgMultiplayer
             if (data.Length >= 26 && (data[TickSlotGoopRequest] == 22 || data[TickSlotGoopRequest] == TickSlotGoop))
                 return IsCompleteCustomChestSlice(data);
             if (data.Length >= 40 && data[TickSlotGoopRequest] == TickSlotExitGate)
-                return RatTrapdoorWire.ValidSlice(data, BlankCapabilitySlots);
+                return RatTrapdoorWire.ValidSlice(data, WireRevision);
             if (data.Length == 40 && data[TickSlotGoopRequest] == 21)
-                return RatBossRoomWire.ValidSlice(data, Magic, BlankCapabilitySlots);
+                return RatBossRoomWire.ValidSlice(data, Magic, WireRevision);
             if (IsNpcPersonalVariantPacketSlice(data))
                 return ValidNpcPersonalVariantPacketSlice(data);
             // Any kind not named below passes on length and byte 7 alone. Kind 5 may also use the
@@ -36,12 +36,12 @@ namespace EtgMultiplayer
             return
                 (data.Length == 40 ||
                  (data.Length == BossRewardChestPacketSize && data[TickSlotGoopRequest] == 5 && (data[TickSlotGoopBaselineOutbox] & 8) != 0)) &&
-                data[7] == BlankCapabilitySlots &&
-                (data[TickSlotGoopRequest] != 14 || TorchWire.ValidSlice(data, BlankCapabilitySlots)) &&
-                (data[TickSlotGoopRequest] != 15 || DemonFaceWaterWire.ValidSlice(data, BlankCapabilitySlots)) &&
-                (data[TickSlotGoopRequest] != 17 || NpcBlocknerWire.ValidSlice(data, BlankCapabilitySlots)) &&
-                (data[TickSlotGoopRequest] != 18 || ValidBigShotgunRequestSlice(data, BlankCapabilitySlots)) &&
-                (data[TickSlotGoopRequest] != 11 || CrestDoorWire.IsCompletePacketSlice(data, Magic, BlankCapabilitySlots));
+                data[7] == WireRevision &&
+                (data[TickSlotGoopRequest] != 14 || TorchWire.ValidSlice(data, WireRevision)) &&
+                (data[TickSlotGoopRequest] != 15 || DemonFaceWaterWire.ValidSlice(data, WireRevision)) &&
+                (data[TickSlotGoopRequest] != 17 || NpcBlocknerWire.ValidSlice(data, WireRevision)) &&
+                (data[TickSlotGoopRequest] != 18 || ValidBigShotgunRequestSlice(data, WireRevision)) &&
+                (data[TickSlotGoopRequest] != 11 || CrestDoorWire.IsCompletePacketSlice(data, Magic, WireRevision));
         }
         private static bool IsCompleteCustomChestSlice(PacketSlice data)
         {
@@ -53,7 +53,7 @@ namespace EtgMultiplayer
             if (data.Length < payload + 3 ||
                 data.ReadUInt32(0) != Magic ||
                 data[4] != 125 || data[5] != 0 || data[6] != 0 ||
-                data[7] != BlankCapabilitySlots || data[24] != 1) return false;
+                data[7] != WireRevision || data[24] != 1) return false;
             int sprite = data[26];
             // The name length is the byte at 26, from 3 to 128, and the slice must end exactly
             // where the name ends. For example, a non-goop slice with a 10-byte name is exactly 50
@@ -235,7 +235,7 @@ namespace EtgMultiplayer
             {
                 int slot = Array.IndexOf(
                     actor.GetComponents<AIBeamShooter>(), shooter);
-                if (slot < 0 || slot > BlankCapabilitySlots) return;
+                if (slot < 0 || slot > 255) return;
                 beamId = id | (slot << 16);
             }
             HostMimicBeam host;
@@ -391,8 +391,8 @@ namespace EtgMultiplayer
             }
             tk2dBaseSprite sprite = beam.GetComponent<tk2dBaseSprite>();
             result.SpriteId = sprite != null ? (ushort)sprite.spriteId : (ushort)0;
-            result.ColorR = result.ColorG = result.ColorB = BlankCapabilitySlots;
-            result.ColorA = BlankCapabilitySlots;
+            result.ColorR = result.ColorG = result.ColorB = 255;
+            result.ColorA = 255;
 
             float radius = 0f;
             Vector3[] normals = mesh.normals;
@@ -423,7 +423,7 @@ namespace EtgMultiplayer
                     v.R = rawColors[i].r; v.G = rawColors[i].g;
                     v.B = rawColors[i].b; v.A = rawColors[i].a;
                 }
-                else { v.R = v.G = v.B = v.A = BlankCapabilitySlots; }
+                else { v.R = v.G = v.B = v.A = 255; }
                 // The radius is the largest single-axis offset, a cube half-size rather than a
                 // Euclidean length. A vertex at (3, -4, 0) contributes 4.
                 float ax = Math.Abs(v.X), ay = Math.Abs(v.Y), az = Math.Abs(v.Z);
@@ -479,7 +479,7 @@ namespace EtgMultiplayer
             for (int i = 0; i < count; i++)
             {
                 byte[] bytes = MimicBeamWire.Encode(
-                    frame, BlankCapabilitySlots, i);
+                    frame, WireRevision, i);
                 // Counters are updated per frame. One failed fragment counts the whole frame as
                 // rejected, even though the other fragments were already broadcast.
                 if (bytes != null && bytes.Length <= 1164 &&
@@ -503,11 +503,11 @@ namespace EtgMultiplayer
             int chunk, count, vertexCount, indexCount;
             ushort rawId;
             uint rawSequence;
-            if (!MimicBeamWire.TryReadFragment(data, (byte)BlankCapabilitySlots,
+            if (!MimicBeamWire.TryReadFragment(data, (byte)WireRevision,
                 out rawId, out rawSequence, out chunk, out count,
                 out vertexCount, out indexCount))
             { mimicBeamRejected++; return; }
-            if (!MimicBeamWire.ValidFragment(data, BlankCapabilitySlots))
+            if (!MimicBeamWire.ValidFragment(data, WireRevision))
             { mimicBeamRejected++; return; }
             if (IsEnemyTombstoned(rawId))
             { mimicBeamRejected++; return; }
@@ -622,8 +622,8 @@ namespace EtgMultiplayer
             // rejected.
             bool duplicateChunk = pending.received[chunk];
             if (!(duplicateChunk
-                ? MimicBeamWire.MatchesSlice(data, BlankCapabilitySlots, pending.frame)
-                : MimicBeamWire.ReadInto(data, BlankCapabilitySlots,
+                ? MimicBeamWire.MatchesSlice(data, WireRevision, pending.frame)
+                : MimicBeamWire.ReadInto(data, WireRevision,
                     pending.frame, out copiedVertices, out copiedNormals,
                     out copiedUvs, out copiedColors)))
             {

@@ -89,15 +89,15 @@ namespace EtgMultiplayer
             // The layout is a 40-byte packet: key as Int32 at 8, pose x and y as Single at 12 and
             // 16, rider count at 20, driver at 21, and up to four rider slots from 22 to 25.
             if (!IsClient || packet.Length != 40) return;
-            if (packet[7] != BlankCapabilitySlots || packet[6] != 4) return;
+            if (packet[7] != WireRevision || packet[6] != 4) return;
             int key = BitConverter.ToInt32(packet, 8);
             if (key <= 0) return;
             byte count = packet[20];
             byte driver = packet[21];
-            // Slots run 0 to 3, and BlankCapabilitySlots stands for "no driver"; any other driver
+            // Slots run 0 to 3, and 255 stands for "no driver"; any other driver
             // byte rejects the packet.
             if (count > 4 ||
-                driver != BlankCapabilitySlots && driver > 3)
+                driver != 255 && driver > 3)
             {
                 cartStateRejects++;
                 return;
@@ -123,7 +123,7 @@ namespace EtgMultiplayer
                 }
                 cartRidersScratch.Add(rider);
             }
-            if (driver != BlankCapabilitySlots && !cartRidersScratch.Contains(driver))
+            if (driver != 255 && !cartRidersScratch.Contains(driver))
             {
                 cartStateRejects++;
                 return;
@@ -485,7 +485,7 @@ namespace EtgMultiplayer
                 LogBoth("[env-vis cart] tag=" + EnvVisTag() +
                     " key=" + key +
                     " riders=" + JoinSlots(riders) +
-                    " driver=" + (driver == BlankCapabilitySlots ? "-" : driver.ToString()) +
+                    " driver=" + (driver == 255 ? "-" : driver.ToString()) +
                     " local=" + localSlot +
                     " role=" + (role == 1 ? "driver" : role == 2 ? "pax" : "none") +
                     " occ=" + cart.occupation +
@@ -553,8 +553,8 @@ namespace EtgMultiplayer
                 int driver;
                 // Carts with no driver, and carts driven by this process, are skipped, because the
                 // local driver's own pose is the authoritative one.
-                if (!cartDrivers.TryGetValue(key, out driver) || driver == BlankCapabilitySlots ||
-                    driver == localSlot) continue; // BlankCapabilitySlots marks a cart without a driver
+                if (!cartDrivers.TryGetValue(key, out driver) || driver == 255 ||
+                    driver == localSlot) continue; // 255 marks a cart without a driver
                 Vector2 target;
                 if (!cartAuthoritativePose.TryGetValue(key, out target)) continue;
                 var handle = FindMineCartHandle(key, target);
@@ -610,7 +610,7 @@ namespace EtgMultiplayer
                 return;
             }
             int driver;
-            if (!cartDrivers.TryGetValue(key, out driver) || driver == BlankCapabilitySlots) // no driver
+            if (!cartDrivers.TryGetValue(key, out driver) || driver == 255) // no driver
             {
                 ReleaseLocalCartRole(player);
                 return;

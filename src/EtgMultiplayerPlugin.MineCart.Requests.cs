@@ -332,7 +332,7 @@ namespace EtgMultiplayer
             int driver;
             // The first rider of a new cart drives, and so does any rider who finds the driver
             // blank; later riders never take over here.
-            if (!cartDrivers.TryGetValue(key, out driver) || driver == BlankCapabilitySlots) cartDrivers[key] = slot;
+            if (!cartDrivers.TryGetValue(key, out driver) || driver == 255) cartDrivers[key] = slot;
         }
 
         private void RemoveCartRider(int key, int slot)
@@ -350,7 +350,7 @@ namespace EtgMultiplayer
         // op: 1 board, 2 leave, 3 pose.
         private byte[] BuildMineCartRequest(byte op, int key, Vector2 cartPosition, Vector2 playerPosition)
         {
-            // Layout: 0-3 Magic, 4 message type, 5 sender slot, 6 op, 7 BlankCapabilitySlots
+            // Layout: 0-3 Magic, 4 message type, 5 sender slot, 6 op, 7 WireRevision
             // marker, 8-11 key, 12-19 cart position, 20-27 player position, 28-39 zero.
             // BitConverter uses the machine's byte order on both ends.
             byte[] packet = new byte[40];
@@ -358,7 +358,7 @@ namespace EtgMultiplayer
             packet[4] = HostProjectileDensityHighThreshold;
             packet[5] = mySlot;
             packet[6] = op;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(key), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(cartPosition.x), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(cartPosition.y), 0, packet, 16, 4);
@@ -392,7 +392,7 @@ namespace EtgMultiplayer
                 int driver;
                 // A board counts as answered only once a driver is set as well, not just when this
                 // slot is listed as a rider.
-                bool drives = cartDrivers.TryGetValue(pendingCartRequestKey, out driver) && driver != BlankCapabilitySlots;
+                bool drives = cartDrivers.TryGetValue(pendingCartRequestKey, out driver) && driver != 255;
                 return aboard && drives;
             }
             return !aboard;
@@ -457,7 +457,7 @@ namespace EtgMultiplayer
             // slot is ignored.
             if (slot <= 0 || slot > 3) return;
             // The length check comes before any read, since the reads go up to byte 27.
-            if (packet.Length != 40 || packet[7] != BlankCapabilitySlots) return;
+            if (packet.Length != 40 || packet[7] != WireRevision) return;
             byte op = packet[6];
             int key = BitConverter.ToInt32(packet, 8);
             if (key <= 0) return;
@@ -556,13 +556,13 @@ namespace EtgMultiplayer
             if (!force && cartStateSentAt.TryGetValue(key, out last) && now - last < 0.1f) return;
             cartStateSentAt[key] = now;
             int driver;
-            if (!cartDrivers.TryGetValue(key, out driver)) driver = BlankCapabilitySlots;
+            if (!cartDrivers.TryGetValue(key, out driver)) driver = 255;
             byte[] packet = new byte[40];
             Array.Copy(BitConverter.GetBytes(Magic), packet, 4);
             packet[4] = 141;
             packet[5] = mySlot;
             packet[6] = 4;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(key), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(pose.x), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(pose.y), 0, packet, 16, 4);
@@ -583,11 +583,11 @@ namespace EtgMultiplayer
             packet[4] = 141;
             packet[5] = mySlot;
             packet[6] = 4;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(key), 0, packet, 8, 4);
             // The empty state leaves the position bytes zero, with no riders and a blank driver.
             packet[20] = 0;
-            packet[21] = BlankCapabilitySlots;
+            packet[21] = 255;
             BroadcastWorldPacket(packet);
             cartStatesSent++;
         }

@@ -491,7 +491,7 @@ namespace EtgMultiplayer
                                     Template = capture.template,
                                     Ended = capture.ended,
                                     Mesh = capture.frame
-                                }, BlankCapabilitySlots, now, capture.sampledAt))
+                                }, WireRevision, now, capture.sampledAt))
                                 mineFlayerTrailQueued.Add(pair.Key);
                         }
                         finally { SettleMineFlayerTrailWork(estimate, start); }
@@ -524,7 +524,7 @@ namespace EtgMultiplayer
             // the method group.
             if (mineFlayerTrailSend == null)
                 mineFlayerTrailSend = SendMineFlayerTrailPacket;
-            mineFlayerTrailSender.Pump(now, BlankCapabilitySlots,
+            mineFlayerTrailSender.Pump(now, WireRevision,
                 32,
                 37248, mineFlayerTrailSend);
         }
@@ -599,7 +599,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient || !sessionStarted || !CanCreateEnemyDummies()) return;
             MineFlayerTrailWire.Header header;
-            if (!MineFlayerTrailWire.TryHeader(data, (byte)BlankCapabilitySlots,
+            if (!MineFlayerTrailWire.TryHeader(data, (byte)WireRevision,
                     out header)) return;
             // An already-removed projectile retires its trail.
             if (removedProjectileIds.Contains(header.ProjectileId))
@@ -608,7 +608,7 @@ namespace EtgMultiplayer
                 return;
             }
             MineFlayerTrailWire.Frame incoming;
-            if (!mineFlayerTrailReplay.Receive(data, BlankCapabilitySlots,
+            if (!mineFlayerTrailReplay.Receive(data, WireRevision,
                     UnityEngine.Time.unscaledTime, out incoming)) return;
             if (incoming.Ended)
             {

@@ -101,7 +101,7 @@ namespace EtgMultiplayer
         private void SendMovingHazards(MovingHazardWire.Record[] records, int count, int floor)
         {
             if (++movingHazardSequence == 0) movingHazardSequence = 1;
-            byte[] packet = MovingHazardWire.Build(movingHazardSequence, floor, records, count, BlankCapabilitySlots);
+            byte[] packet = MovingHazardWire.Build(movingHazardSequence, floor, records, count, WireRevision);
             if (packet != null) BroadcastWorldPacket(packet);
         }
 
@@ -111,7 +111,7 @@ namespace EtgMultiplayer
             uint sequence;
             int floor;
             MovingHazardWire.Record[] records;
-            if (!MovingHazardWire.TryRead(packet, BlankCapabilitySlots, out sequence, out floor, out records)) return;
+            if (!MovingHazardWire.TryRead(packet, WireRevision, out sequence, out floor, out records)) return;
             if (floor != myFloor) return;
             if (movingHazardReceivedSequence != 0 && (int)(sequence - movingHazardReceivedSequence) <= 0) return;
             movingHazardReceivedSequence = sequence;

@@ -346,7 +346,7 @@ namespace EtgMultiplayer {
             binding.PendingCommand = command;
             binding.PendingAt = Time.unscaledTime;
             DispatchEnvironmentRequest(NpcBlocknerWire.Write(new NpcBlocknerFrame(){Id = binding.Id, Sequence = sequence,
-                Attempt = binding.Attempt, Phase = command, Slot = mySlot, Request = true}, BlankCapabilitySlots),
+                Attempt = binding.Attempt, Phase = command, Slot = mySlot, Request = true}, WireRevision),
                 binding.Id, sequence);
         }
         /// <summary>
@@ -453,7 +453,7 @@ namespace EtgMultiplayer {
                     BroadcastWorldPacket(NpcBlocknerWire.Write(new NpcBlocknerFrame(){Id = binding.Id,
                         Attempt = binding.Attempt, Sequence = ++binding.Sequence, Phase = binding.Phase,
                         Enemy = binding.Enemy, Rewarded = binding.Rewarded, X = position.x, Y = position.y,
-                        Facing = binding.Npc.aiAnimator.FacingDirection}, BlankCapabilitySlots));
+                        Facing = binding.Npc.aiAnimator.FacingDirection}, WireRevision));
                 }
             }
         }

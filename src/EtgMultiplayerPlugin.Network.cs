@@ -424,7 +424,7 @@ namespace EtgMultiplayer
         /// </summary>
         private void WriteWeaponFooter(byte[] pkt)
         {
-            pkt[32] = BlankCapabilitySlots;
+            pkt[32] = WireRevision;
             WriteDeathPresentation(pkt, GameManager.Instance != null ? GameManager.Instance.PrimaryPlayer : null);
             ushort gunId = TrapOwnerFamily;
             ushort aim = 0;
@@ -546,7 +546,7 @@ namespace EtgMultiplayer
                     secondaryCollection = CollectionHash(secondarySpriteObject.Collection);
                     secondaryClips = (byte)Mathf.Clamp(secondarySpriteObject.Collection != null &&
                         secondarySpriteObject.Collection.spriteDefinitions != null ?
-                        secondarySpriteObject.Collection.spriteDefinitions.Length : 0, 0, BlankCapabilitySlots);
+                        secondarySpriteObject.Collection.spriteDefinitions.Length : 0, 0, 255);
                 }
                 secondaryContent = GunContentHash(local, secondaryGunId);
                 secondaryPhase = GunPhase(local, player, true);
@@ -638,14 +638,14 @@ namespace EtgMultiplayer
             pkt[TickAllocSlotSteamSocketsFlow] = (byte)(flags | lifeOrbStateBits);
             // Colour channels go from the 0 to 1 range to bytes, so 0.5 becomes 127.5 and rounds
             // to 128.
-            pkt[48] = (byte)Mathf.Clamp(Mathf.RoundToInt(color.r * 255f), 0, BlankCapabilitySlots);
-            pkt[49] = (byte)Mathf.Clamp(Mathf.RoundToInt(color.g * 255f), 0, BlankCapabilitySlots);
-            pkt[50] = (byte)Mathf.Clamp(Mathf.RoundToInt(color.b * 255f), 0, BlankCapabilitySlots);
-            pkt[51] = (byte)Mathf.Clamp(Mathf.RoundToInt(color.a * 255f), 0, BlankCapabilitySlots);
-            pkt[52] = (byte)Mathf.Clamp(Mathf.RoundToInt(flat.r * 255f), 0, BlankCapabilitySlots);
-            pkt[53] = (byte)Mathf.Clamp(Mathf.RoundToInt(flat.g * 255f), 0, BlankCapabilitySlots);
-            pkt[54] = (byte)Mathf.Clamp(Mathf.RoundToInt(flat.b * 255f), 0, BlankCapabilitySlots);
-            pkt[55] = (byte)Mathf.Clamp(Mathf.RoundToInt(flat.a * 255f), 0, BlankCapabilitySlots);
+            pkt[48] = (byte)Mathf.Clamp(Mathf.RoundToInt(color.r * 255f), 0, 255);
+            pkt[49] = (byte)Mathf.Clamp(Mathf.RoundToInt(color.g * 255f), 0, 255);
+            pkt[50] = (byte)Mathf.Clamp(Mathf.RoundToInt(color.b * 255f), 0, 255);
+            pkt[51] = (byte)Mathf.Clamp(Mathf.RoundToInt(color.a * 255f), 0, 255);
+            pkt[52] = (byte)Mathf.Clamp(Mathf.RoundToInt(flat.r * 255f), 0, 255);
+            pkt[53] = (byte)Mathf.Clamp(Mathf.RoundToInt(flat.g * 255f), 0, 255);
+            pkt[54] = (byte)Mathf.Clamp(Mathf.RoundToInt(flat.b * 255f), 0, 255);
+            pkt[55] = (byte)Mathf.Clamp(Mathf.RoundToInt(flat.a * 255f), 0, 255);
             WriteQuantised(pkt, 40, offset.x);
             WriteQuantised(pkt, 42, offset.y);
             pkt[44] = phase;

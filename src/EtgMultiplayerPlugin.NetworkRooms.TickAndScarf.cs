@@ -631,7 +631,7 @@ namespace EtgMultiplayer
             // Sequence 0 is skipped when the counter wraps, so 0 is never sent.
             if (sequence == 0) { sequence = ++scarfMeshNextSeq; }
             // The host always sends as slot 0.
-            byte[] packet = ScarfMeshWire.Build(IsClient ? mySlot : (byte)0, 436, flags, layer, sequence, vertices, vertexCount, BlankCapabilitySlots);
+            byte[] packet = ScarfMeshWire.Build(IsClient ? mySlot : (byte)0, 436, flags, layer, sequence, vertices, vertexCount, WireRevision);
             if (packet == null) { scarfMeshSendFailed++; return; }
             if (vertices == null) { scarfMeshAbsent++; } else { scarfMeshCaptured++; }
             if (IsClient)

@@ -54,7 +54,7 @@ namespace EtgMultiplayer {
         }
         // Kept for replay to peers that join later and for republishing after a slot change.
         show.Tent.LocalFrame = frame;
-        byte[] payload = NpcDoctorWire.Write(frame, BlankCapabilitySlots, false);
+        byte[] payload = NpcDoctorWire.Write(frame, WireRevision, false);
         if (IsClient) SendWorldPacket(payload, manualPeer);
         else BroadcastWorldPacket(payload);
         show.SendAt = Time.unscaledTime + .05f;
@@ -125,10 +125,10 @@ namespace EtgMultiplayer {
     void ReplayDoctorPresentation(Peer peer) {
       foreach (DoctorTent tent in doctorTents)
         if (tent.LocalFrame != null) SendWorldPacket(NpcDoctorWire.Write(tent.LocalFrame,
-            BlankCapabilitySlots, true), peer.handle);
+            WireRevision, true), peer.handle);
       foreach (DoctorRemoteShow show in doctorRemoteShows)
         if (show.Frame.Slot != peer.assignedSlot) SendWorldPacket(NpcDoctorWire.Write(show.Frame,
-            BlankCapabilitySlots, true), peer.handle);
+            WireRevision, true), peer.handle);
     }
 
     /// <summary>
@@ -138,7 +138,7 @@ namespace EtgMultiplayer {
     void RepublishLocalDoctorPresentation() {
       foreach (DoctorTent tent in doctorTents) if (tent.LocalFrame != null) {
         tent.LocalFrame.Slot = mySlot; tent.LocalFrame.Sequence = ++doctorSequence;
-        SendWorldPacket(NpcDoctorWire.Write(tent.LocalFrame, BlankCapabilitySlots, true),
+        SendWorldPacket(NpcDoctorWire.Write(tent.LocalFrame, WireRevision, true),
             manualPeer); }
     }
 

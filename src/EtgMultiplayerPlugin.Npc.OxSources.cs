@@ -606,7 +606,7 @@ namespace EtgMultiplayer
             if (IsClient)
             {
                 SendWorldPacket(NpcOxSourceWire.Write(npcOxLocal,
-                    1, BlankCapabilitySlots), manualPeer);
+                    1, WireRevision), manualPeer);
                 return;
             }
             // The host merges its own progress through the same path as client reports, under its
@@ -630,7 +630,7 @@ namespace EtgMultiplayer
                     if (connection.participantId == slot.Key &&
                         connection.assignedSlot > 0 && !connection.recoveryRequired)
                         SendWorldPacket(NpcOxSourceWire.Write(slot.Value.Progress,
-                            2, BlankCapabilitySlots), connection.handle);
+                            2, WireRevision), connection.handle);
             }
         }
 

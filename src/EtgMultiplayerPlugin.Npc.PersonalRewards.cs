@@ -327,7 +327,7 @@ namespace EtgMultiplayer
         {
             // Total length must be exactly 54 plus two bytes per listed pickup, capped at 1164, so
             // at most 555 pickups. Chest id must be positive and request id nonzero.
-            if (packet.Length < 54 || packet[7] != BlankCapabilitySlots || packet[24] != 4
+            if (packet.Length < 54 || packet[7] != WireRevision || packet[24] != 4
                 || packet[26] > 1 || packet[TickSlotGoopBaselineOutbox] > 5 || packet.ReadInt32(8) <= 0
                 || packet.ReadUInt32(12) == 0 || packet.Length != 54 + packet.ReadUInt16(52) * 2
                 || packet.Length > 1164) return false;
@@ -387,7 +387,7 @@ namespace EtgMultiplayer
             BitConverter.GetBytes(Magic).CopyTo(packet, 0);
             packet[4] = 125;
             packet[5] = mySlot;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             // Clears the sign bit so the id is non-negative. For example, -1234 becomes
             // 2147482414.
             int clientChest = chest.GetInstanceID() & int.MaxValue;

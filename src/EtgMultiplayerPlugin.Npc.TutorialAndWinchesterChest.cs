@@ -114,13 +114,13 @@ namespace EtgMultiplayer
                 Sequence = ++npcTutorialSequence,
                 RoomX = room.area.basePosition.x,
                 RoomY = room.area.basePosition.y
-            }, BlankCapabilitySlots));
+            }, WireRevision));
         }
         private void HandleNpcTutorialKill(byte[] packet)
         {
             if (!IsClient) return;
             NpcTutorialKill value;
-            if (!NpcTutorialWire.TryRead(packet, BlankCapabilitySlots, out value)) return;
+            if (!NpcTutorialWire.TryRead(packet, WireRevision, out value)) return;
             int id = NetworkRoomKey(new IntVector2(value.RoomX, value.RoomY)); NpcTutorialBinding binding;
             if (!npcTutorialBindings.TryGetValue(id, out binding) || binding.Npc == null || binding.Machine == null) {
                 NpcTutorialKill existingPending;

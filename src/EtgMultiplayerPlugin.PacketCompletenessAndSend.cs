@@ -83,15 +83,15 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 55:
                 return CoopSignalWire.ValidPayload(data);
             case 103:
-                return ProjectileDestroyAudioWire.Valid(data, BlankCapabilitySlots);
+                return ProjectileDestroyAudioWire.Valid(data, WireRevision);
             case 106:
-                return NpcOxSourceWire.IsValid(data, BlankCapabilitySlots);
+                return NpcOxSourceWire.IsValid(data, WireRevision);
             case 217:
             case 254:
                 // Exactly 24 bytes, byte 6 is 0 or 1, the value at 8 is non-zero, and the float at
                 // 12 is finite and within 0 to 1. Only kind 254 also needs a non-negative int at
                 // 16.
-                if (data.Length != 24 || data[7] != BlankCapabilitySlots || data[6] > 1)
+                if (data.Length != 24 || data[7] != WireRevision || data[6] > 1)
                 {
                     return false;
                 }
@@ -108,7 +108,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 234:
                 return BossFlagProgressPacketValid(data);
             case 16:
-                return EnemySnapWire.IsCompletePacket(data, BlankCapabilitySlots);
+                return EnemySnapWire.IsCompletePacket(data, WireRevision);
             case 17:
                 return CompanionAdmission.IsRemovalPacket(data);
             case 20:
@@ -118,19 +118,19 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 26:
                 return DeathStreamWire.IsDeathPacket(data);
             case 164:
-                return DeathStreamWire.IsAck(data, BlankCapabilitySlots);
+                return DeathStreamWire.IsAck(data, WireRevision);
             case 19:
                 return IsCompleteEnemySpawn(data, 0, data.Length);
             case 21:
-                return ProjectileDescriptorWire.ValidateShape(data, BlankCapabilitySlots);
+                return ProjectileDescriptorWire.ValidateShape(data, WireRevision);
             case 22:
                 ushort catalogLimit;
                 uint catalogMask;
                 ProjectileDescriptorCatalog.CatalogError catalogProblem;
                 return ProjectileDescriptorCatalog.ValidateCatalogRequest(
-                    data, BlankCapabilitySlots, out catalogLimit, out catalogMask, out catalogProblem);
+                    data, WireRevision, out catalogLimit, out catalogMask, out catalogProblem);
             case 23:
-                return ProjectileDescriptorCatalog.ValidateCatalogShape(data, 0, data.Length, BlankCapabilitySlots);
+                return ProjectileDescriptorCatalog.ValidateCatalogShape(data, 0, data.Length, WireRevision);
             case 1:
                 return data.Length == 96 && WeaponFooterValid(data) && RoomFootprintWire.ValidPacket(data);
             case 6:
@@ -154,17 +154,17 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 }
 
                 return data.Length == 40
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data[5] == 0
                     && ReadParticipantId(data, 24) != Guid.Empty;
             case 3:
-                return TeamEntryWire.Valid(data, BlankCapabilitySlots);
+                return TeamEntryWire.Valid(data, WireRevision);
             case 7:
                 // Byte 6 must have bit 0 set and its high nibble clear, and byte 16 must be at
                 // most 3.
                 return data.Length == 40
                     && data[5] == 0
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && (data[6] & 1) != 0
                     && (data[6] & 0xF0) == 0
                     && data[16] <= 3
@@ -176,18 +176,18 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 169:
             case 170:
             case 171:
-                return FoyerLobbyRules.ValidateShape(data, BlankCapabilitySlots);
+                return FoyerLobbyRules.ValidateShape(data, WireRevision);
             case 52:
                 return data.Length == RecoveryHandshakeSize;
             case 235:
-                return data.Length == 12 && data[5] <= 3 && data[6] <= 4 && data[7] == BlankCapabilitySlots
+                return data.Length == 12 && data[5] <= 3 && data[6] <= 4 && data[7] == WireRevision
                        && BitConverter.ToUInt32(data, 8) != 0u;
             case 92:
                 // Bounded passive-sweep commands: masks outside the low three bits are wrong.
                 return data.Length == 12
                        && data[5] > 0 && data[5] <= 3
                        && (data[6] & ~7) == 0
-                       && data[7] == BlankCapabilitySlots
+                       && data[7] == WireRevision
                        && BitConverter.ToUInt32(data, 8) != 0u;
             case 53:
                 // Up to 4 records of 104 bytes after a 12-byte header, as a minimum length. For
@@ -248,7 +248,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 // Exact length 12 + n * 268 with n at most 4. For example, n = 2 needs 548 bytes.
                 return data.Length >= 12
                     && data[6] <= 4
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data.Length == 12 + data[6] * 268;
             case 48:
                 // At most 24 records of 52 bytes, as a minimum length. For example, 24 records
@@ -263,17 +263,17 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 120:
                 return IsCompletePlayerShotPacket(data, true, 0, -1);
             case 110:
-                return BigShotgunWire.Valid(data, BlankCapabilitySlots);
+                return BigShotgunWire.Valid(data, WireRevision);
             case 35:
-                return InstantSlowWire.Valid(data, BlankCapabilitySlots);
+                return InstantSlowWire.Valid(data, WireRevision);
             case 251:
-                return CoopPastDuelWire.IsComplete(data, BlankCapabilitySlots);
+                return CoopPastDuelWire.IsComplete(data, WireRevision);
             case 122:
                 // Between 1 and 240 four-byte entries after 8 bytes, with an exact length. For
                 // example, 240 entries make 968 bytes.
                 return data.Length >= 8
                     && data[6] > 0 && data[6] <= EnemyBeamHoldLogLineCap
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data.Length == 8 + data[6] * 4;
             case 121:
                 return IsCompletePlayerMesh(data);
@@ -283,139 +283,139 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 // At most 12 records of 104 bytes after 12 bytes, with an exact length.
                 return data.Length >= 12
                     && data[6] <= 12
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data.Length == 12 + data[6] * 104;
             case 214:
-                return BossDialogueWire.Valid(data, BlankCapabilitySlots);
+                return BossDialogueWire.Valid(data, WireRevision);
             case 172:
-                return BossPartsWire.Valid(data, BlankCapabilitySlots);
+                return BossPartsWire.Valid(data, WireRevision);
             case 173:
-                return BossChildrenWire.Valid(data, BlankCapabilitySlots);
+                return BossChildrenWire.Valid(data, WireRevision);
             case 249:
-                return MinigameAuthorityWire.Valid(data, BlankCapabilitySlots);
+                return MinigameAuthorityWire.Valid(data, WireRevision);
             case 202:
-                return MeduziPresentationWire.ValidState(data, BlankCapabilitySlots);
+                return MeduziPresentationWire.ValidState(data, WireRevision);
             case 204:
-                return MeduziPresentationWire.ValidProjectile(data, BlankCapabilitySlots);
+                return MeduziPresentationWire.ValidProjectile(data, WireRevision);
             case 205:
-                return MeduziPresentationWire.ValidAnimation(data, BlankCapabilitySlots);
+                return MeduziPresentationWire.ValidAnimation(data, WireRevision);
             case 203:
-                return MeduziPresentationWire.ValidEvent(data, BlankCapabilitySlots);
+                return MeduziPresentationWire.ValidEvent(data, WireRevision);
             case 175:
-                return BossDeathViewWire.Valid(data, BlankCapabilitySlots);
+                return BossDeathViewWire.Valid(data, WireRevision);
             case 245:
             case 250:
-                return PastSceneWire.ValidPacket(data, BlankCapabilitySlots);
+                return PastSceneWire.ValidPacket(data, WireRevision);
             case 207:
-                return BossMusicWire.Valid(data, BlankCapabilitySlots);
+                return BossMusicWire.Valid(data, WireRevision);
             case 208:
-                return BossActorVisualWire.Valid(data, BlankCapabilitySlots);
+                return BossActorVisualWire.Valid(data, WireRevision);
             case 252:
-                return LichCosmicWire.Valid(data, BlankCapabilitySlots);
+                return LichCosmicWire.Valid(data, WireRevision);
             case 209:
-                return EnemyVfxWire.Valid(data, BlankCapabilitySlots);
+                return EnemyVfxWire.Valid(data, WireRevision);
             case 243:
-                return FuselierTrapWire.Valid(data, BlankCapabilitySlots);
+                return FuselierTrapWire.Valid(data, WireRevision);
             case 253:
-                return ReinforcementVfxWire.Valid(data, BlankCapabilitySlots);
+                return ReinforcementVfxWire.Valid(data, WireRevision);
             case 210:
-                return EnemyChildAnimatorWire.Valid(data, BlankCapabilitySlots);
+                return EnemyChildAnimatorWire.Valid(data, WireRevision);
             case 176:
-                return EnemyLaserWire.Valid(data, BlankCapabilitySlots);
+                return EnemyLaserWire.Valid(data, WireRevision);
             case 177:
-                return DaggerReticleWire.Valid(data, BlankCapabilitySlots);
+                return DaggerReticleWire.Valid(data, WireRevision);
             case 182:
-                return StatueEyeWire.Valid(data, BlankCapabilitySlots);
+                return StatueEyeWire.Valid(data, WireRevision);
             case 183:
-                return GullOutroWire.Valid(data, BlankCapabilitySlots);
+                return GullOutroWire.Valid(data, WireRevision);
             case 184:
-                return RoomLightingWire.Valid(data, BlankCapabilitySlots);
+                return RoomLightingWire.Valid(data, WireRevision);
             case 185:
-                return BashelliskDeathWire.Valid(data, BlankCapabilitySlots);
+                return BashelliskDeathWire.Valid(data, WireRevision);
             case 186:
-                return MimicBeamWire.Valid(data, BlankCapabilitySlots);
+                return MimicBeamWire.Valid(data, WireRevision);
             case 187:
-                return DragunIntroWire.Valid(data, BlankCapabilitySlots);
+                return DragunIntroWire.Valid(data, WireRevision);
             case 188:
-                return MineFlayerTrailWire.Validate(data, BlankCapabilitySlots);
+                return MineFlayerTrailWire.Validate(data, WireRevision);
             case 189:
-                return CannonbalrogSmokeWire.Validate(data, BlankCapabilitySlots);
+                return CannonbalrogSmokeWire.Validate(data, WireRevision);
             case 190:
-                return DemonWallDeathWire.Validate(data, BlankCapabilitySlots);
+                return DemonWallDeathWire.Validate(data, WireRevision);
             case 247:
-                return HelicopterDeathWire.Valid(data, BlankCapabilitySlots);
+                return HelicopterDeathWire.Valid(data, WireRevision);
             case 181:
-                return EnemyExplosionWire.Valid(data, BlankCapabilitySlots);
+                return EnemyExplosionWire.Valid(data, WireRevision);
             case 61:
-                return CompatExploderVfxWire.Valid(data, BlankCapabilitySlots);
+                return CompatExploderVfxWire.Valid(data, WireRevision);
             case 191:
             case 192:
-                return AuthoredAudioDeliveryWire.Validate(data, BlankCapabilitySlots);
+                return AuthoredAudioDeliveryWire.Validate(data, WireRevision);
             case 201:
-                return PlayerImpactAudioWire.Validate(data, BlankCapabilitySlots);
+                return PlayerImpactAudioWire.Validate(data, WireRevision);
             case 30:
-                return ConsumablePickupVfxWire.Valid(data, BlankCapabilitySlots);
+                return ConsumablePickupVfxWire.Valid(data, WireRevision);
             case 215:
-                return PlayerBurnBurstWire.Validate(data, BlankCapabilitySlots);
+                return PlayerBurnBurstWire.Validate(data, WireRevision);
             case 216:
-                return PlayerItemPoofWire.Validate(data, BlankCapabilitySlots);
+                return PlayerItemPoofWire.Validate(data, WireRevision);
             case 59:
-                return CompatAttachedVfxWire.Validate(data, BlankCapabilitySlots);
+                return CompatAttachedVfxWire.Validate(data, WireRevision);
             case 63:
-                return CompatWorldPointVfxWire.Validate(data, BlankCapabilitySlots);
+                return CompatWorldPointVfxWire.Validate(data, WireRevision);
             case 127:
-                return MovingHazardWire.Valid(data, BlankCapabilitySlots);
+                return MovingHazardWire.Valid(data, WireRevision);
             case 220:
-                return PlayerDustWire.Valid(data, BlankCapabilitySlots);
+                return PlayerDustWire.Valid(data, WireRevision);
             case 218:
-                return KickableKickAudioWire.Validate(data, BlankCapabilitySlots);
+                return KickableKickAudioWire.Validate(data, WireRevision);
             case 219:
-                return ScarfMeshWire.Validate(data, BlankCapabilitySlots);
+                return ScarfMeshWire.Validate(data, WireRevision);
             case 101:
-                return PlayerCheeseWire.Valid(data, BlankCapabilitySlots);
+                return PlayerCheeseWire.Valid(data, WireRevision);
             case 102:
-                return PlayerCardboardWire.Valid(data, BlankCapabilitySlots);
+                return PlayerCardboardWire.Valid(data, WireRevision);
             case 104:
             case 105:
-                return PlayerCigaretteWire.Valid(data, BlankCapabilitySlots);
+                return PlayerCigaretteWire.Valid(data, WireRevision);
             case 36:
             case 200:
-                return PlayerDownwellAfterImageWire.Valid(data, BlankCapabilitySlots);
+                return PlayerDownwellAfterImageWire.Valid(data, WireRevision);
             case 39:
-                return PlayerCosmicWire.Valid(data, BlankCapabilitySlots);
+                return PlayerCosmicWire.Valid(data, WireRevision);
             case 62:
-                return CompatPersistentVisualWire.Valid(data, BlankCapabilitySlots);
+                return CompatPersistentVisualWire.Valid(data, WireRevision);
             case 38:
-                return PlayerBattleStandardWire.Valid(data, BlankCapabilitySlots);
+                return PlayerBattleStandardWire.Valid(data, WireRevision);
             case 40:
             case 41:
-                return PlayerRageFaceWire.Valid(data, BlankCapabilitySlots);
+                return PlayerRageFaceWire.Valid(data, WireRevision);
             case 42:
-                return PlayerJetpackWire.Valid(data, BlankCapabilitySlots);
+                return PlayerJetpackWire.Valid(data, WireRevision);
             case 43:
-                return GunLightWire.Valid(data, BlankCapabilitySlots);
+                return GunLightWire.Valid(data, WireRevision);
             case 45:
-                return TalkingGunWire.Valid(data, BlankCapabilitySlots);
+                return TalkingGunWire.Valid(data, WireRevision);
             case 46:
             case 47:
-                return BlackHolePresentationWire.Valid(data, BlankCapabilitySlots);
+                return BlackHolePresentationWire.Valid(data, WireRevision);
             case 54:
-                return InstantSingleVisualWire.Valid(data, BlankCapabilitySlots);
+                return InstantSingleVisualWire.Valid(data, WireRevision);
             case 60:
-                return CompatProjectileImpactVfxWire.Valid(data, BlankCapabilitySlots);
+                return CompatProjectileImpactVfxWire.Valid(data, WireRevision);
             case 199:
-                return MeduziCorpseWire.Valid(data, BlankCapabilitySlots);
+                return MeduziCorpseWire.Valid(data, WireRevision);
             case 225:
-                return PlayerArmorDropWire.Valid(data, BlankCapabilitySlots);
+                return PlayerArmorDropWire.Valid(data, WireRevision);
             case 193:
                 return ProjectileReflectionTransportWire.Validate(data);
             case 213:
-                return TreadnaughtPresentationWire.Valid(data, BlankCapabilitySlots);
+                return TreadnaughtPresentationWire.Valid(data, WireRevision);
             case 178:
-                return BeholsterChargeWire.Valid(data, BlankCapabilitySlots);
+                return BeholsterChargeWire.Valid(data, WireRevision);
             case 111:
             case 244:
-                return BabyDragunWire.Valid(data, BlankCapabilitySlots);
+                return BabyDragunWire.Valid(data, WireRevision);
             case 113:
             case 114:
                 return IsCompleteRocketPacket(data);
@@ -426,10 +426,10 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 // bytes.
                 return data.Length >= 12
                     && data[6] <= 128
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data.Length == 12 + data[6] * 8;
             case 248:
-                return DrillRoomWire.Valid(data, (byte)BlankCapabilitySlots);
+                return DrillRoomWire.Valid(data, (byte)WireRevision);
             case 64:
                 return IsCompleteCoinPacket(data, 38);
             case 65:
@@ -451,7 +451,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 75:
                 return CoinBaselineWire.Validate(data);
             case 28:
-                return PersonalCoinRules.IsValidSlice(data, 0, data.Length, BlankCapabilitySlots);
+                return PersonalCoinRules.IsValidSlice(data, 0, data.Length, WireRevision);
             case 72:
             case 73:
             case 76:
@@ -459,49 +459,49 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 78:
             case 79:
             case 134:
-                return GoopWire.ValidateShape(data, BlankCapabilitySlots);
+                return GoopWire.ValidateShape(data, WireRevision);
             case 136:
                 // Exact length 8 + n * 2 with n at most 120.
                 return data.Length >= 8
                     && data[6] <= 120
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data.Length == 8 + data[6] * 2;
             case 135:
                 // Exact length 8 + n * 6 with n at most 60.
                 return data.Length >= 8
                     && data[6] <= 60
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data.Length == 8 + data[6] * 6;
             case 137:
                 // Same 6-byte record as kind 135, but capped at 30 entries.
                 return data.Length >= 8
                     && data[6] <= 30
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data.Length == 8 + data[6] * 6;
             case 139:
                 return ValidEnemyStatusPacket(data);
             case 194:
-                return EnemyHealthWire.Validate(data, BlankCapabilitySlots);
+                return EnemyHealthWire.Validate(data, WireRevision);
             case 196:
-                return EnemyChildAnimWire.Validate(data, BlankCapabilitySlots);
+                return EnemyChildAnimWire.Validate(data, WireRevision);
             case 195:
-                return EnemySubPartsWire.Validate(data, BlankCapabilitySlots);
+                return EnemySubPartsWire.Validate(data, WireRevision);
             case 206:
-                return BulletKingToadieWire.Valid(data, (byte)BlankCapabilitySlots);
+                return BulletKingToadieWire.Valid(data, (byte)WireRevision);
             case 198:
-                return EnemyChildPoseWire.Validate(data, BlankCapabilitySlots);
+                return EnemyChildPoseWire.Validate(data, WireRevision);
             case 29:
-                return EnemyChildAnimationWire.Validate(data, BlankCapabilitySlots);
+                return EnemyChildAnimationWire.Validate(data, WireRevision);
             case 27:
-                return ValidateEnemyShardBurst(data, BlankCapabilitySlots, 0, -1);
+                return ValidateEnemyShardBurst(data, WireRevision, 0, -1);
             case 31:
-                return EnemyTransmogrifyWire.Validate(data, BlankCapabilitySlots);
+                return EnemyTransmogrifyWire.Validate(data, WireRevision);
             case 211:
-                return EnemyDeathDropWire.Valid(data, BlankCapabilitySlots);
+                return EnemyDeathDropWire.Valid(data, WireRevision);
             case 212:
-                return EnemyFormWire.Valid(data, BlankCapabilitySlots);
+                return EnemyFormWire.Valid(data, WireRevision);
             case 222:
-                return StatusCrystalsWire.Validate(data, BlankCapabilitySlots);
+                return StatusCrystalsWire.Validate(data, WireRevision);
             case 236:
                 // Kind 236 is shared: sub-kind 5 in byte 5 is a placeable, and any other value is
                 // a room packet.
@@ -510,13 +510,13 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                     return ChallengeRoomWire.IsValid(data);
                 }
 
-                return ChallengePlaceableWire.Valid(data, BlankCapabilitySlots);
+                return ChallengePlaceableWire.Valid(data, WireRevision);
             case 237:
-                return AdrenalineWire.Valid(data, BlankCapabilitySlots);
+                return AdrenalineWire.Valid(data, WireRevision);
             case 238:
-                return ChallengeCircleWire.IsShapeValid(data, BlankCapabilitySlots);
+                return ChallengeCircleWire.IsShapeValid(data, WireRevision);
             case 239:
-                return ChallengeFriendlyFireWire.IsComplete(data, Magic, BlankCapabilitySlots);
+                return ChallengeFriendlyFireWire.IsComplete(data, Magic, WireRevision);
             case 221:
                 // Byte 37 is read only after the 108-byte minimum. It counts 4-byte entries, up to
                 // 64. For example, 64 entries make 364 bytes.
@@ -529,30 +529,30 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 // Any length from 20 to 764 bytes inclusive.
                 return data.Length >= 20 && data.Length <= 764;
             case 107:
-                return NpcDoctorWire.Valid(data, BlankCapabilitySlots);
+                return NpcDoctorWire.Valid(data, WireRevision);
             case 109:
                 NpcTutorialKill tutorialKill;
-                return NpcTutorialWire.TryRead(data, BlankCapabilitySlots, out tutorialKill);
+                return NpcTutorialWire.TryRead(data, WireRevision, out tutorialKill);
             case 226:
             case 227:
             case 228:
-                return GhostShotWire.ValidateShape(data, BlankCapabilitySlots);
+                return GhostShotWire.ValidateShape(data, WireRevision);
             case 142:
-                return data.Length == 44 && data[7] == BlankCapabilitySlots && data[5] != 0;
+                return data.Length == 44 && data[7] == WireRevision && data[5] != 0;
             case 143:
-                return data.Length == 24 && data[7] == BlankCapabilitySlots && data[5] != 0;
+                return data.Length == 24 && data[7] == WireRevision && data[5] != 0;
             case 144:
-                return JammedRules.IsAssignShape(data, BlankCapabilitySlots);
+                return JammedRules.IsAssignShape(data, WireRevision);
             case 145:
-                return JammedRules.IsStateShape(data, BlankCapabilitySlots);
+                return JammedRules.IsStateShape(data, WireRevision);
             case 147:
-                return LordOfTheJammedRules.IsStateShape(data, BlankCapabilitySlots);
+                return LordOfTheJammedRules.IsStateShape(data, WireRevision);
             case 146:
-                return LordOfTheJammedRules.IsPulseShape(data, BlankCapabilitySlots);
+                return LordOfTheJammedRules.IsPulseShape(data, WireRevision);
             case 148:
-                return PlayerStatsWire.Validate(data, BlankCapabilitySlots);
+                return PlayerStatsWire.Validate(data, WireRevision);
             case 149:
-                return PlayerStatsWire.ValidateSnapshot(data, BlankCapabilitySlots);
+                return PlayerStatsWire.ValidateSnapshot(data, WireRevision);
             case 155:
                 return ChestCarryWire.ValidateCarry(data);
             case 156:
@@ -560,30 +560,30 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 157:
                 return ChestCarryWire.ValidateCarryRemove(data);
             case 162:
-                return MapTeleportWire.IsRequest(data, BlankCapabilitySlots);
+                return MapTeleportWire.IsRequest(data, WireRevision);
             case 163:
-                return MapTeleportWire.IsVerdict(data, BlankCapabilitySlots);
+                return MapTeleportWire.IsVerdict(data, WireRevision);
             case 158:
-                return CompanionsWire.IsStateShape(data, BlankCapabilitySlots);
+                return CompanionsWire.IsStateShape(data, WireRevision);
             case 159:
-                return CompanionsWire.IsEndsShape(data, BlankCapabilitySlots);
+                return CompanionsWire.IsEndsShape(data, WireRevision);
             case 37:
-                return CompanionPetWire.Valid(data, BlankCapabilitySlots);
+                return CompanionPetWire.Valid(data, WireRevision);
             case 160:
                 return DoorLockWire.ValidateRequest(data);
             case 161:
                 return DoorLockWire.ValidateState(data);
             case 150:
-                return ShrineRules.IsUseShape(data, BlankCapabilitySlots);
+                return ShrineRules.IsUseShape(data, WireRevision);
             case 151:
-                return ShrineRules.IsStateShape(data, BlankCapabilitySlots);
+                return ShrineRules.IsStateShape(data, WireRevision);
             case 152: case 153: case 154:
-                return EtgMultiplayerHeartStorageWire.IsCompletePacket(data, BlankCapabilitySlots);
+                return EtgMultiplayerHeartStorageWire.IsCompletePacket(data, WireRevision);
             case 138:
                 // Exact length 12 + n * 12 with n at most 60.
                 return data.Length >= 12
                     && data[6] <= 60
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data.Length == 12 + data[6] * 12;
             case 124:
                 return IsCompleteTableFlipSlice(new PacketSlice(data));
@@ -602,34 +602,34 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 // The count in byte 32 sets the length. Counts 0 to 4 all give 52 bytes, and a
                 // count of 10 gives 76.
                 return data.Length >= 52
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data.Length == Math.Max(52, 36 + data[32] * 4);
             case 132:
                 return data.Length == 16
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data[6] <= 2;
             case 133:
                 return data.Length == 40
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data[6] <= 4;
             case 140:
                 return data.Length == 40
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data[6] >= 1 && data[6] <= 3;
             case 141:
                 // Byte 21 is either the unset marker or a value from 0 to 3.
                 return data.Length == 40
-                    && data[7] == BlankCapabilitySlots
+                    && data[7] == WireRevision
                     && data[6] == 4
                     && data[20] <= 4
-                    && (data[21] == BlankCapabilitySlots || data[21] <= 3);
+                    && (data[21] == 255 || data[21] <= 3);
             case 129:
-                return data.Length == 24 && data[7] == BlankCapabilitySlots;
+                return data.Length == 24 && data[7] == WireRevision;
             case 130:
                 // This check needs a live instance, so it fails before the plugin instance exists.
                 return Instance != null && Instance.IsCompletePlayerNamePacket(data);
             case 117:
-                return data.Length == 128 && data[7] == BlankCapabilitySlots;
+                return data.Length == 128 && data[7] == WireRevision;
             case 88:
             case 89:
             case 118:
@@ -637,7 +637,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 246:
                 DoorLordSceneWire.Frame doorLordScene;
                 return DoorLordSceneWire.TryRead(
-                    data, BlankCapabilitySlots, out doorLordScene);
+                    data, WireRevision, out doorLordScene);
             case 15:
                 return IsCompleteWorldEnvelope(data);
             case 11:
@@ -652,20 +652,20 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 return IsCompleteSellControlPacket(data);
             case 84:
                 // Byte 13 must be the marker here, not byte 7.
-                return data[6] == 4 && data.Length == 1160 && data[13] == BlankCapabilitySlots;
+                return data[6] == 4 && data.Length == 1160 && data[13] == WireRevision;
             case 96:
                 return data[6] == 4 && data.Length == 256;
             case 240:
-                return GunSoulResetWire.IsCompletePacket(data, BlankCapabilitySlots);
+                return GunSoulResetWire.IsCompletePacket(data, WireRevision);
             case 241:
-                return data.Length == 12 && data[7] == BlankCapabilitySlots && data[5] >= 1 && data[5] <= 4;
+                return data.Length == 12 && data[7] == WireRevision && data[5] >= 1 && data[5] <= 4;
             case 242:
-                return data.Length == 16 && data[7] == BlankCapabilitySlots;
+                return data.Length == 16 && data[7] == WireRevision;
             case 97:
             case 99:
                 return data.Length == 24;
             case 98:
-                return data.Length == 60 && data[7] == BlankCapabilitySlots;
+                return data.Length == 60 && data[7] == WireRevision;
             case 179:
             case 180:
                 return NpcTradeWire.Complete(data);
@@ -678,7 +678,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 91:
             case 94:
             case 95:
-                return data.Length == 28 && data[7] == BlankCapabilitySlots;
+                return data.Length == 28 && data[7] == WireRevision;
             case 9:
                 // Only these five exact lengths are accepted.
                 return data.Length == 40 || data.Length == 44 || data.Length == 60 || data.Length == 64
@@ -686,14 +686,14 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 24:
                 // In kinds 24 and 25 the marker sits at byte 6, and byte 7 is a 0 or 1 value.
                 return data.Length == WeaponDescriptorSize
-                    && data[6] == BlankCapabilitySlots
+                    && data[6] == WireRevision
                     && (data[7] == 0 || data[7] == 1);
             case 25:
-                return data.Length == 12 && data[6] == BlankCapabilitySlots && data[7] == 1;
+                return data.Length == 12 && data[6] == WireRevision && data[7] == 1;
             case 13:
                 // Same length as the recovery handshake, with byte 6 equal to 1 or 2.
                 return data.Length == RecoveryHandshakeSize
-                       && data[7] == BlankCapabilitySlots && (data[6] == 1 || data[6] == 2);
+                       && data[7] == WireRevision && (data[6] == 1 || data[6] == 2);
             case 14:
                 return IsCompleteCheckpointPacket(data);
             case 197:
@@ -797,7 +797,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         // lean scale.
         byte valid = 0;
         byte flags = 0;
-        byte identity = BlankCapabilitySlots;
+        byte identity = 255;
         byte clipIndex = 0;
         byte frame = 0;
         byte lean = 128;
@@ -825,7 +825,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 if (shadowForm)
                 {
                     flags |= 64;
-                    clipIndex = BlankCapabilitySlots;
+                    clipIndex = 255;
                 }
                 tk2dBaseSprite sprite = player.sprite;
                 if (sprite != null && sprite.FlipX) flags |= 1;
@@ -869,7 +869,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                             : Array.IndexOf(poseClips, localPoseClip);
                     }
                     int reportedClipIndex = localPoseClipIndex;
-                    if (reportedClipIndex >= 0 && reportedClipIndex <= (shadowForm ? 254 : BlankCapabilitySlots))
+                    if (reportedClipIndex >= 0 && reportedClipIndex <= (shadowForm ? 254 : 255))
                     {
                         clipIndex = (byte)reportedClipIndex;
                     }
@@ -932,7 +932,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
 
         // Identity goes out only with a valid position and a known identity, and to the same
         // targets as the pose.
-        if (valid == 1 && identity != BlankCapabilitySlots)
+        if (valid == 1 && identity != 255)
         {
             // Broadcast the character identity on change and as an occasional
             // heartbeat so late joins pick it up.

@@ -399,7 +399,7 @@ namespace EtgMultiplayer
                     {
                         // 255 cannot equal any slot 1..3, so the stored identity no longer
                         // matches.
-                        mySlot = coalescedWorld[5]; lastSentIdentity = BlankCapabilitySlots;
+                        mySlot = coalescedWorld[5]; lastSentIdentity = 255;
                         // Any remote-player entry that now shares our own slot is removed.
                         RemoveRemotePlayer(mySlot);
                         LogBoth("Host assigned us slot " + mySlot);

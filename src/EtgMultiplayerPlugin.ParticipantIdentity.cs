@@ -213,7 +213,7 @@ namespace EtgMultiplayer
             byte[] packet = new byte[56];
             Array.Copy(BuildPacket(6, (byte)slot, Vector3.zero,
                 character, 0, 0), packet, 24);
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(identity.ToByteArray(), 0, packet, 8, 16);
             Array.Copy(BitConverter.GetBytes(binding), 0, packet, 24, 4);
             Array.Copy(wireSessionId.ToByteArray(), 0, packet, 28, 16);
@@ -271,7 +271,7 @@ namespace EtgMultiplayer
             // Layout: 8 participant, 24 process, 40 fingerprint, 44 admission attempt, 60 jail key
             // ID, 64 catalog stamps.
             byte[] hello = new byte[RocketHeaderSize];
-            Array.Copy(BuildPacket(9, mySlot, Vector3.zero, BlankCapabilitySlots, 0, 0), hello, 24);
+            Array.Copy(BuildPacket(9, mySlot, Vector3.zero, WireRevision, 0, 0), hello, 24);
             // Sets all three capability bits the host reads: 1 checkpoint deflate, 2 player-shot
             // shell, 4 stable poof.
             hello[7] = 7;
@@ -388,7 +388,7 @@ namespace EtgMultiplayer
             if (IsClient || !hosting) return;
             // Refusal code 4 means a protocol mismatch: wrong capability byte, packet size or jail
             // key ID.
-            if (packet[6] != BlankCapabilitySlots ||
+            if (packet[6] != WireRevision ||
                 packet.Length != RocketHeaderSize ||
                 BitConverter.ToInt32(packet, 60) != NpcJailKeyId)
             {
@@ -576,7 +576,7 @@ namespace EtgMultiplayer
             Array.Copy(wireSessionId.ToByteArray(), 0, packet, 24, 16);
             Array.Copy(BitConverter.GetBytes(binding), 0,
                 packet, 40, 4);
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             packet[44] = teamEntryCommitted || !Foyer.DoMainMenu ? (byte)1 : (byte)0;
             packet[45] = peer.checkpointDeflate ? (byte)1 : (byte)0;
             packet[46] = peer.playerShotShell ? (byte)1 : (byte)0;
@@ -669,7 +669,7 @@ namespace EtgMultiplayer
                 BitConverter.ToUInt32(packet, 0) == Magic &&
                 packet[4] == 6 && packet[5] <= 3 &&
                 packet[6] <= 254 &&
-                packet[7] == BlankCapabilitySlots &&
+                packet[7] == WireRevision &&
                 ReadParticipantId(packet, 8) != Guid.Empty &&
                 BitConverter.ToUInt32(packet, 24) != 0 &&
                 ReadParticipantId(packet, 28) != Guid.Empty &&

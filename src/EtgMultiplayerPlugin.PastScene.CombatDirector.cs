@@ -27,7 +27,7 @@ namespace EtgMultiplayer
             {
                 case 191:
                 case 192:
-                    valid = AuthoredAudioDeliveryWire.Validate(data, offset, length, BlankCapabilitySlots);
+                    valid = AuthoredAudioDeliveryWire.Validate(data, offset, length, WireRevision);
                     return true;
                 case 44:
                     valid = StateFrameCoalesceWire.IsValidPacket(data, offset, length);
@@ -40,12 +40,12 @@ namespace EtgMultiplayer
                     RoomFootprint footprint;
                     // Fixed 96-byte layout with the 255 marker at offset+32, checked before the
                     // footprint itself is parsed.
-                    valid = length == 96 && data[offset + 32] == BlankCapabilitySlots
+                    valid = length == 96 && data[offset + 32] == WireRevision
                         && RoomFootprintWire.TryReadAt(data, offset, length, out footprint);
                     return true;
                 }
                 case 16:
-                    valid = EnemySnapWire.IsCompleteRange(data, offset, length, BlankCapabilitySlots);
+                    valid = EnemySnapWire.IsCompleteRange(data, offset, length, WireRevision);
                     return true;
                 case 19:
                     valid = IsCompleteEnemySpawn(data, offset, length);
@@ -53,16 +53,16 @@ namespace EtgMultiplayer
                 case 152:
                 case 153:
                 case 154:
-                    valid = EtgMultiplayerHeartStorageWire.IsCompleteRange(data, offset, length, BlankCapabilitySlots);
+                    valid = EtgMultiplayerHeartStorageWire.IsCompleteRange(data, offset, length, WireRevision);
                     return true;
                 case 23:
-                    valid = ProjectileDescriptorCatalog.ValidateCatalogShape(data, offset, length, BlankCapabilitySlots);
+                    valid = ProjectileDescriptorCatalog.ValidateCatalogShape(data, offset, length, WireRevision);
                     return true;
                 case 201:
-                    valid = PlayerImpactAudioWire.Validate(data, offset, length, BlankCapabilitySlots);
+                    valid = PlayerImpactAudioWire.Validate(data, offset, length, WireRevision);
                     return true;
                 case 78:
-                    valid = GoopWire.ValidateChunkShape(data, offset, length, BlankCapabilitySlots);
+                    valid = GoopWire.ValidateChunkShape(data, offset, length, WireRevision);
                     return true;
                 case 179:
                 case 180:
@@ -70,7 +70,7 @@ namespace EtgMultiplayer
                     return true;
                 case 148:
                 case 149:
-                    valid = PlayerStatsWire.ValidateRange(data, offset, length, opcode, BlankCapabilitySlots);
+                    valid = PlayerStatsWire.ValidateRange(data, offset, length, opcode, WireRevision);
                     return true;
                 case 48:
                 {
@@ -87,7 +87,7 @@ namespace EtgMultiplayer
                     // Exact length, with the 255 marker at offset+7. Twelve entries give 12 +
                     // 12*104 = 1260 bytes.
                     valid = length >= 12 && count <= 12
-                        && data[so + 1] == BlankCapabilitySlots
+                        && data[so + 1] == WireRevision
                         && length == 12 + count * 104;
                     return true;
                 case 119:
@@ -106,32 +106,32 @@ namespace EtgMultiplayer
                 case 116:
                     // Exact length. 128 entries give 12 + 128*8 = 1036 bytes.
                     valid = length >= 12 && count <= 128
-                        && data[so + 1] == BlankCapabilitySlots
+                        && data[so + 1] == WireRevision
                         && length == 12 + count * 8;
                     return true;
                 case 129:
-                    valid = length == 24 && data[so + 1] == BlankCapabilitySlots;
+                    valid = length == 24 && data[so + 1] == WireRevision;
                     return true;
                 case 75:
                     valid = CoinBaselineWire.ValidateSlice(new PacketSlice(data, offset, length));
                     return true;
                 case 76:
-                    valid = GoopWire.ValidateDefinitionsShape(data, offset, length, BlankCapabilitySlots);
+                    valid = GoopWire.ValidateDefinitionsShape(data, offset, length, WireRevision);
                     return true;
                 case 28:
-                    valid = PersonalCoinRules.IsValidSlice(data, offset, length, BlankCapabilitySlots);
+                    valid = PersonalCoinRules.IsValidSlice(data, offset, length, WireRevision);
                     return true;
                 case 34:
                     // Exact length. Four entries give 12 + 4*268 = 1084 bytes.
                     valid = length >= 12 && count <= 4
-                        && data[so + 1] == BlankCapabilitySlots
+                        && data[so + 1] == WireRevision
                         && length == 12 + count * 268;
                     return true;
                 case 217:
                 case 254:
                     // A recognised opcode with a bad shape still returns true with valid left
                     // false, so the range validators below are never tried for it.
-                    if (length != 24 || data[so + 1] != BlankCapabilitySlots || count > 1) return true;
+                    if (length != 24 || data[so + 1] != WireRevision || count > 1) return true;
                     float brightness = BitConverter.ToSingle(data, offset + 12);
                     // For both opcodes the word at +8 must be nonzero and the float at +12 must be
                     // finite and within [0, 1]. Opcode 254 also needs a non-negative int at +16.
@@ -141,20 +141,20 @@ namespace EtgMultiplayer
                     return true;
                 case 162:
                     valid = MapTeleportWire.IsRequestSlice(
-                        new PacketSlice(data, offset, length), (byte)BlankCapabilitySlots);
+                        new PacketSlice(data, offset, length), (byte)WireRevision);
                     return true;
                 case 163:
                     valid = MapTeleportWire.IsVerdictSlice(
-                        new PacketSlice(data, offset, length), (byte)BlankCapabilitySlots);
+                        new PacketSlice(data, offset, length), (byte)WireRevision);
                     return true;
                 case 226:
                 case 227:
                 case 228:
                     valid = GhostShotWire.ValidateShapeSlice(
-                        new PacketSlice(data, offset, length), BlankCapabilitySlots);
+                        new PacketSlice(data, offset, length), WireRevision);
                     return true;
                 case 248:
-                    valid = DrillRoomWire.Valid(data, offset, length, BlankCapabilitySlots);
+                    valid = DrillRoomWire.Valid(data, offset, length, WireRevision);
                     return true;
                 default:
                     // Remaining opcodes go to the simple table first, then by range: below 112,

@@ -676,7 +676,7 @@ namespace EtgMultiplayer
             // The floor counter is truncated to 16 bits.
             frame.Floor = (ushort)hostFloorCounter;
             frame.Sequence = ++pastSceneSequence;
-            var packets = PastSceneWire.Encode(frame, BlankCapabilitySlots);
+            var packets = PastSceneWire.Encode(frame, WireRevision);
             if (frame.Source != null && frame.Source.StartsWith("body/", StringComparison.Ordinal))
                 pastBodyPackets += packets.Length;
             if (control) pastSceneControls[frame.Id] = packets;

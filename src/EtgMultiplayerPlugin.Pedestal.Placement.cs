@@ -257,7 +257,7 @@ namespace EtgMultiplayer
         /// several slots, the last slot index wins.
         /// </summary>
         private byte PedestalVariant(RewardPedestal pedestal)
-        { byte selected = 0; for (int zeroBased = 0; zeroBased < BlankCapabilitySlots; zeroBased++) { RewardPedestal shape = PedestalPrefab((byte)(zeroBased + 1)); if (shape == null || pedestal.name != shape.name && pedestal.name != shape.name + "(Clone)") continue; if (selected != 0 && PedestalPrefab(selected) != shape) return 0; selected = (byte)(zeroBased + 1); } return selected; }
+        { byte selected = 0; for (int zeroBased = 0; zeroBased < 255; zeroBased++) { RewardPedestal shape = PedestalPrefab((byte)(zeroBased + 1)); if (shape == null || pedestal.name != shape.name && pedestal.name != shape.name + "(Clone)") continue; if (selected != 0 && PedestalPrefab(selected) != shape) return 0; selected = (byte)(zeroBased + 1); } return selected; }
         /// <summary>
         /// Rejects ids of 0 or below, variant 0, a null state and non-finite positions. An existing
         /// entry with the same id is replaced. The reverse map is only filled when a native

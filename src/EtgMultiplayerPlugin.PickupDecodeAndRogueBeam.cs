@@ -710,7 +710,7 @@ namespace EtgMultiplayer
                 Spin = debris.angularVelocity
             };
             byte[] packet = PlayerArmorDropWire.Build(drop,
-                EtgMultiplayerPlugin.BlankCapabilitySlots);
+                EtgMultiplayerPlugin.WireRevision);
             if (instance.IsClient) {
                 instance.SendWorldPacket(packet, instance.manualPeer);
             } else {

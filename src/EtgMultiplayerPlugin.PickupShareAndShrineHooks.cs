@@ -524,7 +524,7 @@ namespace EtgMultiplayer
                 if (chest.outcome == null || chest.outcome.Length != 51)
                 {
                     chest.outcome = ShrineRules.BuildChestResult(
-                        BlankCapabilitySlots, (byte)entry.key.slot, entry.shrineId, entry.txn,
+                        WireRevision, (byte)entry.key.slot, entry.shrineId, entry.txn,
                         entry.cell.x, entry.cell.y, entry.outcome, entry.key.binding, entry.chestResult);
                     chest.lease = CaptureShrineLease(null);
                     foreach (ShrineDeliveryTarget target in chest.targets)

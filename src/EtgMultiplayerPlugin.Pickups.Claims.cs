@@ -71,7 +71,7 @@ namespace EtgMultiplayer
             // length including footer, 22 slot, 24-39 winner. Bytes 5, 6 and 23 stay zero.
             byte[] b = new byte[40 + stateLength];
             Array.Copy(BitConverter.GetBytes(Magic), 0, b, 0, 4);
-            b[4] = type; b[7] = (byte)BlankCapabilitySlots;
+            b[4] = type; b[7] = (byte)WireRevision;
             Array.Copy(BitConverter.GetBytes(id), 0, b, 8, 4);
             Array.Copy(BitConverter.GetBytes(position.x), 0, b, 12, 4);
             Array.Copy(BitConverter.GetBytes(position.y), 0, b, 16, 4);
@@ -91,11 +91,11 @@ namespace EtgMultiplayer
         {
             // 71 is the 40-byte header plus the 31-byte minimum state. The length must match the
             // declared state length exactly, so trailing bytes fail.
-            if (packet.Length < 71 || packet[7] != BlankCapabilitySlots) return false;
+            if (packet.Length < 71 || packet[7] != WireRevision) return false;
             // Only type 81 may carry a nonzero byte 23. The one exception is type 83 with slot 255
             // and byte 23 equal to 1.
             if (packet[4] != 81 && packet[23] != 0
-                && !(packet[4] == 83 && packet[22] == BlankCapabilitySlots && packet[23] == 1))
+                && !(packet[4] == 83 && packet[22] == 255 && packet[23] == 1))
                 return false;
             if (BitConverter.ToUInt16(packet, 20) > MaxPickupStateBytes) return false;
             return packet.Length == 40 + BitConverter.ToUInt16(packet, 20);
@@ -106,7 +106,7 @@ namespace EtgMultiplayer
             position = new Vector2(BitConverter.ToSingle(packet, 12), BitConverter.ToSingle(packet, 16));
             if (id <= 0 || !IsFinite(position.x) || !IsFinite(position.y)
                 || (packet[4] != 81 && packet[23] != 0
-                    && !(packet[4] == 83 && packet[22] == BlankCapabilitySlots && packet[23] == 1)))
+                    && !(packet[4] == 83 && packet[22] == 255 && packet[23] == 1)))
                 return null;
             if (Instance == null || Instance.pickupWireMap == null) return null;
             int wireLength = BitConverter.ToUInt16(packet, 20);

@@ -215,7 +215,7 @@ namespace EtgMultiplayer
             int netId;
             Vector2 position;
             PickupState state = ReadPickupMessage(packet, out netId, out position);
-            if (state == null || packet[22] > 3 && packet[22] != BlankCapabilitySlots) {
+            if (state == null || packet[22] > 3 && packet[22] != 255) {
                 return;
             }
             // For a grant already completed, a repeated removal is answered only once the journal
@@ -731,7 +731,7 @@ namespace EtgMultiplayer
                 return;
             }
             pickupRetracted++;
-            CommitHostPickup(entry, BlankCapabilitySlots);
+            CommitHostPickup(entry, 255);
             LogBoth(string.Concat(new object[] { "Pickup retracted ", netId, " by slot ", peer.assignedSlot, " operation=", operation }));
         }
 
@@ -819,7 +819,7 @@ namespace EtgMultiplayer
                     NetPickup entry = scratchPickupSnapshot[i];
                     if (entry.pedestalVariant == 0) {
                         if (entry.pickup == null) {
-                            CommitHostPickup(entry, BlankCapabilitySlots);
+                            CommitHostPickup(entry, 255);
                             continue;
                         }
                         if (!entry.pendingGroundAlignment) {

@@ -35,7 +35,7 @@ namespace EtgMultiplayer
             // ordered stream for all origins. The counter skips 0 when it wraps.
             if (++playerArmorDropSequence == 0) ++playerArmorDropSequence;
             value.Sequence = playerArmorDropSequence;
-            BroadcastWorldPacket(PlayerArmorDropWire.Build(value, BlankCapabilitySlots));
+            BroadcastWorldPacket(PlayerArmorDropWire.Build(value, WireRevision));
             ReplayPlayerArmorDrop(value);
         }
 
@@ -104,7 +104,7 @@ namespace EtgMultiplayer
             frame.Slot = plugin.IsClient ? plugin.mySlot : (byte)0;
             frame.Sequence = ++plugin.battleStandardSequence;
             frame.SourceTick = unchecked((uint)Environment.TickCount);
-            var packet = PlayerBattleStandardWire.Encode(frame, BlankCapabilitySlots);
+            var packet = PlayerBattleStandardWire.Encode(frame, WireRevision);
             if (plugin.IsClient) plugin.SendWorldPacket(packet, plugin.manualPeer);
             else plugin.BroadcastWorldPacket(packet);
         }
@@ -350,7 +350,7 @@ namespace EtgMultiplayer
         {
             var next = new PlayerBurnBurstPending {
                 ownerSlot = ownerSlot, binding = binding, expiresAt = Time.unscaledTime + 2f,
-                packet = PlayerBurnBurstWire.Build(ownerSlot, new[] { record }, 0, 1, BlankCapabilitySlots)
+                packet = PlayerBurnBurstWire.Build(ownerSlot, new[] { record }, 0, 1, WireRevision)
             };
             if (next.packet == null) { Interlocked.Increment(ref playerBurnBurstSendFailed); return; }
             // A client sends only to the host. The host sends to every assigned peer except the
@@ -456,7 +456,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient) return;
             byte owner; PlayerBurnBurstWire.Record[] records;
-            if (!PlayerBurnBurstWire.TryRead(data, BlankCapabilitySlots, out owner, out records))
+            if (!PlayerBurnBurstWire.TryRead(data, WireRevision, out owner, out records))
             { Interlocked.Increment(ref playerBurnBurstRejected); return; }
             // Our own bursts were shown locally when captured.
             if (owner == mySlot) { Interlocked.Add(ref playerBurnBurstOwnSlot, records.Length); return; }
@@ -468,7 +468,7 @@ namespace EtgMultiplayer
         {
             if (!hosting || IsClient || connection == null) return;
             byte owner; PlayerBurnBurstWire.Record[] records;
-            if (!PlayerBurnBurstWire.TryRead(data, BlankCapabilitySlots, out owner, out records))
+            if (!PlayerBurnBurstWire.TryRead(data, WireRevision, out owner, out records))
             { Interlocked.Increment(ref playerBurnBurstRejected); return; }
             // The origin slot is the replay mapping; it must match the
             // connection's assigned slot and current binding.

@@ -101,7 +101,7 @@ namespace EtgMultiplayer
             }
             // The host always sends as slot 0.
             var frame = new PlayerCardboardWire.Frame { Slot = this.IsClient ? this.mySlot : (byte)0, Sequence = ++this.cardboardSequence, SourceTick = (uint)Environment.TickCount, Boxes = boxes };
-            byte[] packet = PlayerCardboardWire.Encode(frame, BlankCapabilitySlots);
+            byte[] packet = PlayerCardboardWire.Encode(frame, WireRevision);
             if (this.IsClient) this.SendWorldPacket(packet, this.manualPeer);
             else this.BroadcastWorldPacket(packet);
         }
@@ -425,7 +425,7 @@ namespace EtgMultiplayer
                 frame.SpriteScaleX = spriteScale.x; frame.SpriteScaleY = spriteScale.y; frame.SpriteScaleZ = spriteScale.z;
                 frame.Material = (ushort)Array.IndexOf(shared.materialInsts, renderer.sharedMaterial);
             }
-            byte[] packet = PlayerCheeseWire.Encode(frame, BlankCapabilitySlots);
+            byte[] packet = PlayerCheeseWire.Encode(frame, WireRevision);
             if (this.IsClient) this.SendWorldPacket(packet, this.manualPeer);
             else this.BroadcastWorldPacket(packet);
         }

@@ -140,7 +140,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             // change, while particles exist, once more after particles stop so receivers see the
             // empty set, or while bit 4 is set.
             var source=cigaretteSources[index];var frame=CapturePlayerCigarette(source);ushort flags=(ushort)(frame.Flags&PlayerCigaretteWire.Lifecycle);bool changed=!source.Sent||source.Previous!=flags;bool hasParticles=frame.Particles!=null&&frame.Particles.Length>0;bool freshStop=source.HadParticles&&!hasParticles;bool boundedState=(flags&4)!=0;
-            if(changed||hasParticles||freshStop||boundedState){foreach(var packet in PlayerCigaretteWire.Encode(frame,BlankCapabilitySlots,changed)){if(IsClient)SendWorldPacket(packet,manualPeer);else BroadcastWorldPacket(packet);}}
+            if(changed||hasParticles||freshStop||boundedState){foreach(var packet in PlayerCigaretteWire.Encode(frame,WireRevision,changed)){if(IsClient)SendWorldPacket(packet,manualPeer);else BroadcastWorldPacket(packet);}}
             // The loop runs backwards so RemoveAt skips nothing. A source is dropped after its
             // send once neither of the two lowest masked bits is set.
             source.Previous=flags;source.Sent=true;source.HadParticles=hasParticles;if((flags&3)==0)cigaretteSources.RemoveAt(index);
@@ -196,7 +196,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     /// advances after a successful encode.
     /// </summary>
     private void TickPlayerCosmicSource()
-    {if(!sessionStarted||!LocalVitalsReady())return;var player=GameManager.Instance.PrimaryPlayer;if(playerCosmicLast==null&&!player.IsTemporaryEeveeForUnlock)return;var frame=CapturePlayerCosmic(player);if(playerCosmicLast!=null&&frame.Flags==playerCosmicLast.Flags&&frame.Shader==playerCosmicLast.Shader&&Time.unscaledTime<playerCosmicNextSend)return;frame.Slot=IsClient?mySlot:(byte)0;frame.Sequence=++playerCosmicSequence;var packet=PlayerCosmicWire.Encode(frame,BlankCapabilitySlots);if(packet==null)return;if(IsClient)SendWorldPacket(packet,manualPeer);else BroadcastWorldPacket(packet);playerCosmicLast=frame;playerCosmicNextSend=Time.unscaledTime+1f;}
+    {if(!sessionStarted||!LocalVitalsReady())return;var player=GameManager.Instance.PrimaryPlayer;if(playerCosmicLast==null&&!player.IsTemporaryEeveeForUnlock)return;var frame=CapturePlayerCosmic(player);if(playerCosmicLast!=null&&frame.Flags==playerCosmicLast.Flags&&frame.Shader==playerCosmicLast.Shader&&Time.unscaledTime<playerCosmicNextSend)return;frame.Slot=IsClient?mySlot:(byte)0;frame.Sequence=++playerCosmicSequence;var packet=PlayerCosmicWire.Encode(frame,WireRevision);if(packet==null)return;if(IsClient)SendWorldPacket(packet,manualPeer);else BroadcastWorldPacket(packet);playerCosmicLast=frame;playerCosmicNextSend=Time.unscaledTime+1f;}
 
     private void HandlePlayerCosmicUplink(byte[] packet,Peer connection)
     {if(packet[5]!=connection.assignedSlot||currentEnvelopeBinding!=connection.originBinding)return;ReceivePlayerCosmic(packet);var owned=WrapPoseForOrigin(packet,(ushort)hostFloorCounter,connection.originBinding);foreach(var peer in peers.Values)if(!ReferenceEquals(peer,connection)&&peer.assignedSlot>0)SendTo(owned,peer.handle);}

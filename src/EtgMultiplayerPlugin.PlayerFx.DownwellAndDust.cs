@@ -183,7 +183,7 @@ namespace EtgMultiplayer
             frame.Sequence = ++downwellSequence;
             frame.SourceTick = unchecked((uint)Environment.TickCount);
             byte[] packet = PlayerDownwellAfterImageWire.Encode(
-                frame, BlankCapabilitySlots, lifecycle);
+                frame, WireRevision, lifecycle);
             // When encoding yields nothing, the sent state is left as it was, so the frame is
             // retried.
             if (packet == null) return;
@@ -582,7 +582,7 @@ namespace EtgMultiplayer
                     Blue = tint.b,
                     Alpha = tint.a
                 };
-                byte[] packet = PlayerDustWire.Build(value, BlankCapabilitySlots);
+                byte[] packet = PlayerDustWire.Build(value, WireRevision);
                 if (plugin.IsClient) plugin.SendWorldPacket(packet, plugin.manualPeer);
                 else plugin.BroadcastWorldPacket(packet);
             }
@@ -638,7 +638,7 @@ namespace EtgMultiplayer
             // across all senders.
             if (++playerDustSequence == 0) playerDustSequence++;
             value.Sequence = playerDustSequence;
-            byte[] relay = PlayerDustWire.Build(value, BlankCapabilitySlots);
+            byte[] relay = PlayerDustWire.Build(value, WireRevision);
             BroadcastWorldPacket(relay);
             ReplayPlayerDust(value);
         }

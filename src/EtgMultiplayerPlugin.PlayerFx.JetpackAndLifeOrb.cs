@@ -37,7 +37,7 @@ namespace EtgMultiplayer
             }
             count = identified;
             if (count == 0) return;
-            byte[] packet = PlayerItemPoofWire.Build((byte)LocalPlayerItemPoofSlot(), records, 0, count, BlankCapabilitySlots);
+            byte[] packet = PlayerItemPoofWire.Build((byte)LocalPlayerItemPoofSlot(), records, 0, count, WireRevision);
             if (packet == null) {
                 playerItemPoofSendFailed += count;
                 return;
@@ -60,7 +60,7 @@ namespace EtgMultiplayer
             if (!IsClient) return;
             byte ownerSlot;
             PlayerItemPoofWire.Record[] records;
-            if (!PlayerItemPoofWire.TryRead(data, BlankCapabilitySlots, out ownerSlot, out records)) {
+            if (!PlayerItemPoofWire.TryRead(data, WireRevision, out ownerSlot, out records)) {
                 playerItemPoofRejected++;
                 return;
             }
@@ -77,7 +77,7 @@ namespace EtgMultiplayer
             if (!hosting || IsClient || connection == null) return;
             byte ownerSlot;
             PlayerItemPoofWire.Record[] records;
-            if (!PlayerItemPoofWire.TryRead(data, BlankCapabilitySlots, out ownerSlot, out records)) {
+            if (!PlayerItemPoofWire.TryRead(data, WireRevision, out ownerSlot, out records)) {
                 playerItemPoofRejected++;
                 return;
             }
@@ -176,7 +176,7 @@ namespace EtgMultiplayer
             captured.Slot = IsClient ? mySlot : (byte)0;
             captured.Sequence = ++jetpackSequence;
             captured.SourceTick = (uint)Environment.TickCount;
-            byte[] packet = PlayerJetpackWire.Encode(captured, BlankCapabilitySlots);
+            byte[] packet = PlayerJetpackWire.Encode(captured, WireRevision);
             if (IsClient) SendWorldPacket(packet, manualPeer);
             else BroadcastWorldPacket(packet);
         }
@@ -490,7 +490,7 @@ namespace EtgMultiplayer
         }
 
         private static bool IsCompletePlayerMeshSlice(PacketSlice packet) {
-            if (packet.Length < 64 || packet[7] != BlankCapabilitySlots) return false;
+            if (packet.Length < 64 || packet[7] != WireRevision) return false;
             int count = packet[6], liveVisual = packet.ReadUInt16(26), height = packet.ReadUInt16(28);
             // A mesh is sent in chunks of at most 72 vertices, 14 bytes each after a 64-byte
             // header. height is the chunk's first vertex. For example, with liveVisual 200 the

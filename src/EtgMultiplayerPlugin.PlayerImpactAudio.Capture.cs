@@ -249,7 +249,7 @@ namespace EtgMultiplayer
                     AuthoredAudioDeliveryWire.Frame frame;
                     if (!AuthoredAudioPlaybackCurrent(lease, stream)
                         || !authoredAudioInbox.TryBorrowHead(out packet)
-                        || !AuthoredAudioDeliveryWire.TryRead(packet, (byte)BlankCapabilitySlots, out frame)) {
+                        || !AuthoredAudioDeliveryWire.TryRead(packet, (byte)WireRevision, out frame)) {
                         break;
                     }
                     // Remembered so the catch can tell whether the inbox head is still the frame
@@ -280,7 +280,7 @@ namespace EtgMultiplayer
                     authoredAudioPlaybackHeldPacket = retryPacket;
                     AuthoredAudioDeliveryWire.Frame retryFrame;
                     // An unreadable held packet is dropped and counted as a failure.
-                    if (!AuthoredAudioDeliveryWire.TryRead(retryPacket, (byte)BlankCapabilitySlots, out retryFrame)) {
+                    if (!AuthoredAudioDeliveryWire.TryRead(retryPacket, (byte)WireRevision, out retryFrame)) {
                         authoredAudioPlaybackHeldPacket = null;
                         ++authoredAudioPlaybackFailures;
                         continue;
@@ -298,7 +298,7 @@ namespace EtgMultiplayer
                 authoredAudioPlaybackFailures++;
                 if (authoredAudioPlaybackHeldPacket != null) {
                     AuthoredAudioDeliveryWire.Frame heldFrame;
-                    if (AuthoredAudioDeliveryWire.TryRead(authoredAudioPlaybackHeldPacket, (byte)BlankCapabilitySlots, out heldFrame)) {
+                    if (AuthoredAudioDeliveryWire.TryRead(authoredAudioPlaybackHeldPacket, (byte)WireRevision, out heldFrame)) {
                         ReholdAuthoredAudioPlayback(heldFrame.EmitterLease, authoredAudioPlaybackHeldPacket);
                     }
                     authoredAudioPlaybackHeldPacket = null;
@@ -306,7 +306,7 @@ namespace EtgMultiplayer
                     byte[] activePacket;
                     AuthoredAudioDeliveryWire.Frame activeFrame;
                     if (authoredAudioInbox.TryBorrowHead(out activePacket)
-                        && AuthoredAudioDeliveryWire.TryRead(activePacket, (byte)BlankCapabilitySlots, out activeFrame)
+                        && AuthoredAudioDeliveryWire.TryRead(activePacket, (byte)WireRevision, out activeFrame)
                         && activeFrame.Sequence == pendingSequence
                         && !AuthoredAudioPlaybackRetry(pendingSequence)
                         && HoldAuthoredAudioPlayback(stream, activeFrame, activePacket)) {

@@ -13,7 +13,7 @@ namespace EtgMultiplayer
             // Only clients consume the host's relay. The host takes uplinks instead.
             if (!IsClient) return;
             PlayerImpactAudioPacket packet;
-            if (!PlayerImpactAudioWire.TryRead(data, (byte)BlankCapabilitySlots, out packet))
+            if (!PlayerImpactAudioWire.TryRead(data, (byte)WireRevision, out packet))
             {
                 playerImpactRecvRejected++;
                 return;
@@ -40,7 +40,7 @@ namespace EtgMultiplayer
                 return;
             }
             PlayerImpactAudioPacket packet;
-            if (!PlayerImpactAudioWire.TryRead(data, (byte)BlankCapabilitySlots, out packet))
+            if (!PlayerImpactAudioWire.TryRead(data, (byte)WireRevision, out packet))
             {
                 playerImpactRecvRejected++;
                 return;
@@ -194,7 +194,7 @@ namespace EtgMultiplayer
                 records[index].token = pending.token;
             }
             byte[] payload = PlayerImpactAudioWire.Encode((byte)playerImpactCaptureSlot,
-                playerImpactGeneration, records, 0, count, BlankCapabilitySlots);
+                playerImpactGeneration, records, 0, count, WireRevision);
             // The records have already left the queue, so a failed encode loses them. They are
             // counted as send failures.
             if (payload == null)
@@ -535,7 +535,7 @@ namespace EtgMultiplayer
                 {
                     connection = candidate.Value,
                     sender = new AuthoredAudioDeliverySender(
-                        ++authoredAudioNextStream, BlankCapabilitySlots)
+                        ++authoredAudioNextStream, WireRevision)
                 });
                 authoredAudioDeliveryNeedsBaseline = true;
             }
@@ -612,7 +612,7 @@ namespace EtgMultiplayer
                         frame.Stream = peer.sender.Stream;
                         frame.Sequence = peer.sender.NextSequence;
                         packets.Add(AuthoredAudioDeliveryWire.Encode(
-                            frame, BlankCapabilitySlots));
+                            frame, WireRevision));
                     }
                     for (int index = 0; index < destinations.Count; index++)
                     {
@@ -832,7 +832,7 @@ namespace EtgMultiplayer
                     frame.Stream = peer.sender.Stream;
                     frame.Sequence = peer.sender.NextSequence;
                     if (!peer.sender.EnqueueOwned(
-                        AuthoredAudioDeliveryWire.Encode(frame, BlankCapabilitySlots)))
+                        AuthoredAudioDeliveryWire.Encode(frame, WireRevision)))
                         throw new InvalidOperationException(
                             "Authored audio lifecycle handoff invariant");
                     // Keep the last frame sent, so the next Moved check compares against what

@@ -53,7 +53,7 @@ namespace EtgMultiplayer
             if (remote.material.HasProperty("_OverrideColor"))
                 remote.material.SetColor("_OverrideColor", (frame.flags & 4) == 0 ? new Color32(0, 0, 0, 0) : frame.tint);
             if (remote.material.HasProperty("_TintColor"))
-                remote.material.SetColor("_TintColor", (frame.flags & 8) == 0 ? new Color32((byte)BlankCapabilitySlots, (byte)BlankCapabilitySlots, (byte)BlankCapabilitySlots, (byte)BlankCapabilitySlots) : frame.tint);
+                remote.material.SetColor("_TintColor", (frame.flags & 8) == 0 ? new Color32((byte)255, (byte)255, (byte)255, (byte)255) : frame.tint);
             int vertexCount = frame.vertices.Length;
             int pattern = frame.pattern;
             int triangleCount = vertexCount / 4 * 6;
@@ -275,7 +275,7 @@ namespace EtgMultiplayer
                 if(endIds.Count>0)
                 {
                     byte[] ids=new byte[8+endIds.Count*4];
-                    WriteMeshUInt32(ids,0,Magic); ids[4]=122;ids[5]=IsClient?mySlot:(byte)0;ids[6]=(byte)endIds.Count;ids[7]=BlankCapabilitySlots;
+                    WriteMeshUInt32(ids,0,Magic); ids[4]=122;ids[5]=IsClient?mySlot:(byte)0;ids[6]=(byte)endIds.Count;ids[7]=WireRevision;
                     for(int i=0;i<endIds.Count;i++)WriteMeshUInt32(ids,8+i*4,endIds[i]);
                     if(IsClient)SendWorldPacket(ids,manualPeer);else BroadcastWorldPacket(ids);
                 }

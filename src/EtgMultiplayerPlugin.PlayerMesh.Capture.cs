@@ -292,7 +292,7 @@ namespace EtgMultiplayer {
                 // Returns null when the codec refuses the slice.
                 byte[] beamPacket = new byte[CompatBeamMeshCodec.PacketLength(count)];
                 return CompatBeamMeshCodec.TryEncodeChunkSlice(
-                    Magic, BlankCapabilitySlots, header, genericBeamEncodeScratch, 0,
+                    Magic, WireRevision, header, genericBeamEncodeScratch, 0,
                     frame.vertices.Length, start, count, 3, beamPacket, out int beamLength) ? beamPacket : null;
             }
             // A fixed 64-byte header plus 14 bytes per vertex: 72 vertices give 64 + 1008 = 1072
@@ -302,7 +302,7 @@ namespace EtgMultiplayer {
             packet[4] = 121;
             packet[5] = IsClient ? mySlot : (byte)0;
             packet[6] = (byte)count;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             WriteMeshUInt32(packet, 8, frame.shot.id);
             WriteMeshUInt32(packet, 12, frame.shot.sequence);
             WriteMeshShort(packet, 16, frame.shot.template);
@@ -451,7 +451,7 @@ namespace EtgMultiplayer {
             lease = null;
             int self = IsClient ? mySlot : 0;
             CompatBeamMeshHeader header;
-            if (!CompatBeamMeshCodec.TryDecodeHeader(packet, packet.Length, Magic, BlankCapabilitySlots,
+            if (!CompatBeamMeshCodec.TryDecodeHeader(packet, packet.Length, Magic, WireRevision,
                 3, self, pickupWireMap, out header)) return false;
             if (!TryPlayerShotOwner(header.Slot, IsClient ? myFloor : hostFloorCounter, currentEnvelopeBinding, out lease))
                 return false;
@@ -459,7 +459,7 @@ namespace EtgMultiplayer {
             uint beamSequence;
             bool beamCompleted;
             if (!EnsureGenericBeamReceiver().IngestPacket(packet, packet.Length, Magic,
-                BlankCapabilitySlots, 3, self, pickupWireMap, SampleArrivalTime(),
+                WireRevision, 3, self, pickupWireMap, SampleArrivalTime(),
                 out beamSlot, out beamSequence, out beamCompleted)) return false;
             // Count only a completed mesh advance.
             if (beamCompleted) playerMeshFramesReceived++;

@@ -9,7 +9,7 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin
     {
         // Player names (message 130, a world packet). Layout: 0-3 magic, 4 type 130, 5 slot (0-3),
-        // 6 name length in bytes (1-24), 7 BlankCapabilitySlots, 8.. the name in UTF-8, cleaned
+        // 6 name length in bytes (1-24), 7 WireRevision, 8.. the name in UTF-8, cleaned
         // with SteamRoomText.Clean(name, 24). A client sends its own name to the host; the host
         // sends its own (slot 0) and every connected client's name to all.
         private const int PlayerNameMaxBytes = 24;
@@ -44,7 +44,7 @@ namespace EtgMultiplayer
             packet[4] = 130;
             packet[5] = (byte)slot;
             packet[6] = (byte)bytes.Length;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(bytes, 0, packet, 8, bytes.Length);
             return packet;
         }
@@ -57,7 +57,7 @@ namespace EtgMultiplayer
         private static bool IsCompletePlayerNamePacketSlice(PacketSlice packet)
         {
             if (packet.Length < 9 || packet.ReadUInt32(0) != Magic || packet[4] != 130 || packet[5] > 3
-                || packet[7] != BlankCapabilitySlots || packet[6] == 0 || packet[6] > PlayerNameMaxBytes
+                || packet[7] != WireRevision || packet[6] == 0 || packet[6] > PlayerNameMaxBytes
                 || packet.Length != 8 + packet[6]) return false;
             // The name must be what the sender's Clean would have produced: no control or markup
             // characters, no padding.

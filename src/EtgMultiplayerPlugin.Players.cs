@@ -198,7 +198,7 @@ namespace EtgMultiplayer {
                ProjectileWire.WriteUInt32(packet, 0, Magic);
                packet[4] = 123;
                packet[5] = slot;
-               packet[7] = BlankCapabilitySlots;
+               packet[7] = WireRevision;
                Array.Copy(process.ToByteArray(), 0, packet, 8, 16);
                ProjectileWire.WriteUInt32(packet, 24, sequence);
                ProjectileWire.WriteSingle(packet, 28, bounds.xMin);
@@ -212,13 +212,13 @@ namespace EtgMultiplayer {
            }
            private static bool IsCompletePlayerViewportSlice(PacketSlice packet) {
                // Layout is 44 bytes: 0-3 magic, 4 type 123, 5 slot (1-3), 6 always zero, 7
-               // BlankCapabilitySlots, 8-23 process GUID (not all zero), 24-27 sequence, 28-43
+               // WireRevision, 8-23 process GUID (not all zero), 24-27 sequence, 28-43
                // xMin, yMin, xMax, yMax.
                if (packet.Length != 44
                        || packet[5] == 0
                        || packet[5] > 3
                        || packet[6] != 0
-                       || packet[7] != BlankCapabilitySlots
+                       || packet[7] != WireRevision
                        || packet.ReadUInt64(8) == 0
                            && packet.ReadUInt64(16) == 0) {
                    return false;
@@ -324,7 +324,7 @@ namespace EtgMultiplayer {
                LogBoth("Player viewport rejected (" + reason + "): slot="
                        + (packet != null && packet.Length > 5
                            ? (int)packet[5]
-                           : (int)BlankCapabilitySlots)
+                           : (int)255)
                        + " peerSlot=" + (peer != null ? peer.assignedSlot : -1)
                        + " peerProcess=" + (peer != null ? peer.processIdentity.ToString() : "-"));
            }

@@ -232,7 +232,7 @@ namespace EtgMultiplayer
             BroadcastWorldPacket(BuildRoomStatePacket(
                 rooms, 0, rooms.Count, terminal.value.Sequence, false));
             BroadcastWorldPacket(PressureDoorWire.Build(
-                Magic, BlankCapabilitySlots, false, terminal.value));
+                Magic, WireRevision, false, terminal.value));
         }
 
         public static void PressureDoorSealedPostfix(DungeonDoorController __instance)
@@ -279,7 +279,7 @@ namespace EtgMultiplayer
             PressureDoorEvent value;
             // Only clients accept door state.
             if (!IsClient || !sessionStarted || !PressureDoorWire.TryRead(
-                packet, Magic, BlankCapabilitySlots, false, out value)) return;
+                packet, Magic, WireRevision, false, out value)) return;
             for (int i = 0; i < pressureDoorTerminals.Count; i++)
             {
                 PressureDoorTerminal terminal = pressureDoorTerminals[i];

@@ -381,7 +381,7 @@ namespace EtgMultiplayer
             }
             plugin.projectileDestroyAudioCaptured++;
             if (!plugin.BroadcastWorldPacket(ProjectileDestroyAudioWire.Build(capture.projectile.id,
-                    position.x, position.y, position.z, BlankCapabilitySlots)))
+                    position.x, position.y, position.z, WireRevision)))
                 plugin.projectileDestroyAudioSendFailed++;
             return playingId;
         }

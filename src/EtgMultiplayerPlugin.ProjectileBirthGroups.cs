@@ -234,7 +234,7 @@ namespace EtgMultiplayer
                 // full chunk is 16 + 22 × 52 = 1160 bytes.
                 ProjectileWire.WriteUInt32(packet, 0, Magic);
                 packet[4] = 48;
-                packet[5] = BlankCapabilitySlots;
+                packet[5] = WireRevision;
                 packet[6] = (byte)rows;
                 packet[7] = 0;
                 ProjectileWire.WriteUInt32(packet, 8,
@@ -265,7 +265,7 @@ namespace EtgMultiplayer
                 // The seal goes out only after every chunk. It carries the surviving member count
                 // and must be exactly 16 bytes.
                 if (birthBatchPlan.WriteSealPacket(birthGroupSealScratch,
-                        BlankCapabilitySlots, count) == 16 &&
+                        WireRevision, count) == 16 &&
                     BroadcastProjectilePacket(birthGroupSealScratch))
                 {
                     birthGroupSealsSent++;
@@ -316,7 +316,7 @@ namespace EtgMultiplayer
         {
             uint groupKey;
             int total;
-            if (!BirthGroupPolicy.TryDecodeSeal(packet, BlankCapabilitySlots,
+            if (!BirthGroupPolicy.TryDecodeSeal(packet, WireRevision,
                     out groupKey, out total))
             {
                 birthGroupSealsRejected++;

@@ -481,8 +481,8 @@ namespace EtgMultiplayer
                 {
                     if (pair.Value != null && ReferenceEquals(pair.Value.pc, actor))
                     {
-                        // The slot must fit the capability range before the byte cast.
-                        Peer peer = FindPeerBySlot(pair.Key); if (peer == null || pair.Key < 0 || pair.Key > BlankCapabilitySlots) return false;
+                        // The slot must fit in a byte before the cast.
+                        Peer peer = FindPeerBySlot(pair.Key); if (peer == null || pair.Key < 0 || pair.Key > 255) return false;
                         identity = new ProjectileReflectionActor(ProjectileReflectionActorKind.Player, 0,
                             new ProjectileReflectionParticipant((byte)pair.Key, peer.incarnationId, peer.originBinding));
                         GameActor resolved;

@@ -269,21 +269,21 @@ namespace EtgMultiplayer
             // one broadcast per fight.
             if (minigameTerminalSent) return;
             if (outcome == MinigameOutcome.None) outcome = MinigameOutcome.Aborted;
-            // BlankCapabilitySlots (255) stands for no winner. A slot is named only on a win.
-            byte winner = outcome == MinigameOutcome.PunchoutWin ? minigameAuthority.ControllerSlot : (byte)BlankCapabilitySlots;
+            // 255 stands for no winner. A slot is named only on a win.
+            byte winner = outcome == MinigameOutcome.PunchoutWin ? minigameAuthority.ControllerSlot : (byte)255;
             int[] rewards = null;
             byte keys = 0;
             if (minigamePunchout != null && minigamePunchout.Opponent != null)
             {
                 // NumKeysDropped is clamped into 0..255 before the byte cast, so negative or large
                 // counts cannot wrap.
-                keys = (byte)Math.Min(BlankCapabilitySlots, Math.Max(0, minigamePunchout.Opponent.NumKeysDropped));
+                keys = (byte)Math.Min(255, Math.Max(0, minigamePunchout.Opponent.NumKeysDropped));
                 rewards = CopyPunchoutRewards(minigamePunchout.Opponent.DroppedRewardIds, 4, true);
             }
             // The flag is set before broadcasting, so a re-entrant teardown during the cleanup
             // below cannot send a second terminal.
             minigameTerminalSent = true;
-            byte[] packet = MinigameAuthorityWire.BuildTerminal(++minigameSequence, BlankCapabilitySlots, MinigameKind.Punchout,
+            byte[] packet = MinigameAuthorityWire.BuildTerminal(++minigameSequence, WireRevision, MinigameKind.Punchout,
                 outcome, winner, minigameAuthority.ControllerSlot, minigameAuthority.SpectatorMask, keys, rewards);
             BroadcastWorldPacket(packet);
             minigamePunchout = null;
@@ -315,7 +315,7 @@ namespace EtgMultiplayer
             if (actions.PunchoutSuper.WasPressed) buttons |= 1 << 6;
             // Frames with no new press send nothing.
             if (buttons == 0) return;
-            SendWorldPacket(MinigameAuthorityWire.BuildAction(++minigameSequence, BlankCapabilitySlots, MinigameKind.Punchout, mySlot, buttons, minigameAuthority.Round), manualPeer);
+            SendWorldPacket(MinigameAuthorityWire.BuildAction(++minigameSequence, WireRevision, MinigameKind.Punchout, mySlot, buttons, minigameAuthority.Round), manualPeer);
         }
 
         public void TickMinigameAuthority(float dt)
@@ -337,8 +337,8 @@ namespace EtgMultiplayer
             {
                 // A host with no live fight still tells clients the fight was aborted, once, so
                 // they do not stay locked.
-                if (!minigameTerminalSent) BroadcastWorldPacket(MinigameAuthorityWire.BuildTerminal(++minigameSequence, BlankCapabilitySlots,
-                    MinigameKind.Punchout, MinigameOutcome.Aborted, BlankCapabilitySlots, minigameAuthority.ControllerSlot, minigameAuthority.SpectatorMask, 0, null));
+                if (!minigameTerminalSent) BroadcastWorldPacket(MinigameAuthorityWire.BuildTerminal(++minigameSequence, WireRevision,
+                    MinigameKind.Punchout, MinigameOutcome.Aborted, 255, minigameAuthority.ControllerSlot, minigameAuthority.SpectatorMask, 0, null));
                 ClearMinigameAuthority(true);
                 return;
             }
@@ -348,8 +348,8 @@ namespace EtgMultiplayer
                 byte[] alive = ConnectedMinigameSlots();
                 if (alive.Length == 0)
                 {
-                    BroadcastWorldPacket(MinigameAuthorityWire.BuildTerminal(++minigameSequence, BlankCapabilitySlots,
-                        MinigameKind.Punchout, MinigameOutcome.Aborted, BlankCapabilitySlots, minigameAuthority.ControllerSlot, minigameAuthority.SpectatorMask, 0, null));
+                    BroadcastWorldPacket(MinigameAuthorityWire.BuildTerminal(++minigameSequence, WireRevision,
+                        MinigameKind.Punchout, MinigameOutcome.Aborted, 255, minigameAuthority.ControllerSlot, minigameAuthority.SpectatorMask, 0, null));
                     ClearMinigameAuthority(true);
                     return;
                 }
@@ -396,7 +396,7 @@ namespace EtgMultiplayer
                     width = unchecked((ushort)Math.Max(0, room.area.dimensions.x)); height = unchecked((ushort)Math.Max(0, room.area.dimensions.y));
                 }
             }
-            BroadcastWorldPacket(MinigameAuthorityWire.BuildState(++minigameSequence, BlankCapabilitySlots,
+            BroadcastWorldPacket(MinigameAuthorityWire.BuildState(++minigameSequence, WireRevision,
                 minigameAuthority.Kind, minigameAuthority.Phase, minigameAuthority.ControllerSlot,
                 minigameAuthority.SpectatorMask, minigameAuthority.Round, minigameAuthority.ConnectedMask,
                 bx, by, width, height, playerHealth, opponentHealth, timer, view));
@@ -411,14 +411,14 @@ namespace EtgMultiplayer
             if (minigamePunchout.Player != null)
             {
                 var player = minigamePunchout.Player;
-                view.PlayerId = (byte)Math.Max(0, Math.Min(BlankCapabilitySlots, player.PlayerID));
+                view.PlayerId = (byte)Math.Max(0, Math.Min(255, player.PlayerID));
                 view.PlayerStars = (byte)Math.Max(0, Math.Min(3, player.Stars));
                 view.PlayerVisible = player.gameObject.activeInHierarchy ? (byte)1 : (byte)0;
                 view.PlayerHealth = player.Health;
             }
             if (minigamePunchout.Opponent != null)
             {
-                view.OpponentPhase = (byte)Math.Max(0, Math.Min(BlankCapabilitySlots, minigamePunchout.Opponent.Phase));
+                view.OpponentPhase = (byte)Math.Max(0, Math.Min(255, minigamePunchout.Opponent.Phase));
                 view.OpponentVisible = minigamePunchout.Opponent.gameObject.activeInHierarchy ? (byte)1 : (byte)0;
                 view.OpponentHealth = minigamePunchout.Opponent.Health;
             }
@@ -459,7 +459,7 @@ namespace EtgMultiplayer
 
         public void HandleMinigameAuthority(byte[] data)
         {
-            if (!IsClient || !MinigameAuthorityWire.Valid(data, BlankCapabilitySlots)) return;
+            if (!IsClient || !MinigameAuthorityWire.Valid(data, WireRevision)) return;
             // Byte 13 selects the message: 4 is parallel start, 6 parallel status, 7 parallel
             // terminal, 1 shared state, 3 shared terminal. Other values are ignored.
             byte phase = data[13];
@@ -510,7 +510,7 @@ namespace EtgMultiplayer
 
         public void HandleMinigameAction(byte[] data, int assignedSlot)
         {
-            if (!hosting || !MinigameAuthorityWire.Valid(data, BlankCapabilitySlots)) return;
+            if (!hosting || !MinigameAuthorityWire.Valid(data, WireRevision)) return;
             if (data[13] == 5)
             {
                 // A report is accepted only for the slot assigned to the sending peer.
@@ -533,7 +533,7 @@ namespace EtgMultiplayer
                         // set.
                         if (peer.assignedSlot != assignedSlot || peer.transportRecoveryPending) continue;
                         parallelPunchoutTerminalRetryAt[assignedSlot] = Time.unscaledTime + 0.5f;
-                        SendWorldPacket(MinigameAuthorityWire.BuildParallelTerminal(++minigameSequence, BlankCapabilitySlots, parallelPunchoutLastTerminal), peer.handle);
+                        SendWorldPacket(MinigameAuthorityWire.BuildParallelTerminal(++minigameSequence, WireRevision, parallelPunchoutLastTerminal), peer.handle);
                         break;
                     }
                     return;

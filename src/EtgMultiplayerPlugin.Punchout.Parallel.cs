@@ -165,7 +165,7 @@ namespace EtgMultiplayer
                 instance.CoopCultist.gameObject.SetActive(parallelPunchoutStartFlags != 0);
             SetParallelPunchoutPitfallHeld(true);
             BroadcastWorldPacket(MinigameAuthorityWire.BuildParallelStart(
-                ++minigameSequence, BlankCapabilitySlots,
+                ++minigameSequence, WireRevision,
                 parallelPunchoutActiveSessionId, parallelPunchoutState.ParticipantMask,
                 parallelPunchoutStartFlags));
             GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
@@ -254,7 +254,7 @@ namespace EtgMultiplayer
                 Outcome = MinigameOutcome.Aborted, Phase = 0, HealthPct = 0, KeysDropped = 0
             };
             SendWorldPacket(MinigameAuthorityWire.BuildParallelReport(++minigameSequence,
-                BlankCapabilitySlots, parallelPunchoutClientFinalReport),
+                WireRevision, parallelPunchoutClientFinalReport),
                 manualPeer);
             parallelPunchoutSyncTimer = 1f;
             UpdateParallelPunchoutWaitingHud(parallelPunchoutLastStatus);
@@ -351,7 +351,7 @@ namespace EtgMultiplayer
                 // The final report is sent once here and then repeated every second by the tick
                 // until the terminal arrives and clears parallelPunchoutClientFinished.
                 SendWorldPacket(MinigameAuthorityWire.BuildParallelReport(++minigameSequence,
-                    BlankCapabilitySlots, parallelPunchoutClientFinalReport),
+                    WireRevision, parallelPunchoutClientFinalReport),
                     manualPeer);
                 parallelPunchoutSyncTimer = 1f;
                 UpdateParallelPunchoutWaitingHud(parallelPunchoutLastStatus);
@@ -370,7 +370,7 @@ namespace EtgMultiplayer
                 {
                     parallelPunchoutSyncTimer = 1f;
                     SendWorldPacket(MinigameAuthorityWire.BuildParallelReport(++minigameSequence,
-                        BlankCapabilitySlots, parallelPunchoutClientFinalReport),
+                        WireRevision, parallelPunchoutClientFinalReport),
                         manualPeer);
                     UpdateParallelPunchoutWaitingHud(parallelPunchoutLastStatus);
                     return;
@@ -408,7 +408,7 @@ namespace EtgMultiplayer
                 {
                     parallelPunchoutStartResendTimer = 1f;
                     BroadcastWorldPacket(MinigameAuthorityWire.BuildParallelStart(
-                        ++minigameSequence, BlankCapabilitySlots,
+                        ++minigameSequence, WireRevision,
                         parallelPunchoutActiveSessionId, parallelPunchoutState.ParticipantMask,
                         parallelPunchoutStartFlags));
                 }
@@ -453,7 +453,7 @@ namespace EtgMultiplayer
                 Phase = phase, HealthPct = healthPct, KeysDropped = keys
             };
             SendWorldPacket(MinigameAuthorityWire.BuildParallelReport(++minigameSequence,
-                BlankCapabilitySlots, report), manualPeer);
+                WireRevision, report), manualPeer);
         }
 
         void BroadcastParallelPunchoutStatus()
@@ -461,7 +461,7 @@ namespace EtgMultiplayer
             if (!parallelPunchoutState.IsActive) return;
             parallelPunchoutLastStatus = parallelPunchoutState.BuildStatus();
             BroadcastWorldPacket(MinigameAuthorityWire.BuildParallelStatus(++minigameSequence,
-                BlankCapabilitySlots, parallelPunchoutLastStatus));
+                WireRevision, parallelPunchoutLastStatus));
         }
 
         void TickPendingParallelPunchoutLoot()
@@ -533,7 +533,7 @@ namespace EtgMultiplayer
             HideParallelWaitingHud();
             ApplyParallelPunchoutTeamOutcome(terminal);
             BroadcastWorldPacket(MinigameAuthorityWire.BuildParallelTerminal(++minigameSequence,
-                BlankCapabilitySlots, parallelPunchoutLastTerminal));
+                WireRevision, parallelPunchoutLastTerminal));
             ShowParallelMinigameResult(terminal);
 
             // Spawning is capped at 6 keys and 8 rewards, while the log shows the raw values. For

@@ -432,14 +432,14 @@ namespace EtgMultiplayer
             {
                 // Start goes before status, so the target has the session id and participants
                 // before the progress. Each packet takes a fresh sequence number.
-                SendWorldPacket(MinigameAuthorityWire.BuildParallelStart(++minigameSequence, BlankCapabilitySlots, parallelPunchoutActiveSessionId, parallelPunchoutState.ParticipantMask, parallelPunchoutStartFlags), target);
-                SendWorldPacket(MinigameAuthorityWire.BuildParallelStatus(++minigameSequence, BlankCapabilitySlots, parallelPunchoutState.BuildStatus()), target);
+                SendWorldPacket(MinigameAuthorityWire.BuildParallelStart(++minigameSequence, WireRevision, parallelPunchoutActiveSessionId, parallelPunchoutState.ParticipantMask, parallelPunchoutStartFlags), target);
+                SendWorldPacket(MinigameAuthorityWire.BuildParallelStatus(++minigameSequence, WireRevision, parallelPunchoutState.BuildStatus()), target);
                 return;
             }
 
             if (parallelPunchoutHasLastTerminal)
             {
-                SendWorldPacket(MinigameAuthorityWire.BuildParallelTerminal(++minigameSequence, BlankCapabilitySlots, parallelPunchoutLastTerminal), target);
+                SendWorldPacket(MinigameAuthorityWire.BuildParallelTerminal(++minigameSequence, WireRevision, parallelPunchoutLastTerminal), target);
             }
         }
 

@@ -59,7 +59,7 @@ namespace EtgMultiplayer {
             frame.Sequence = ++rageFaceSequence;
             // TickCount can be negative, and the unchecked cast wraps it instead of failing.
             frame.SourceTick = unchecked((uint)Environment.TickCount);
-            byte[] packet = PlayerRageFaceWire.Encode(frame, BlankCapabilitySlots, observable);
+            byte[] packet = PlayerRageFaceWire.Encode(frame, WireRevision, observable);
             if (observable) QueuePlayerRageFaceEvent(packet, null);
             else if (IsClient) SendWorldPacket(packet, manualPeer);
             else BroadcastWorldPacket(packet);
@@ -353,7 +353,7 @@ namespace EtgMultiplayer {
                 data[offset + 4] != (ending ? (byte)WorldMsg.PlayerShotEnds : (byte)WorldMsg.PlayerPelletShots) ||
                 data[offset + 5] > 3 || data[offset + 6] == 0 ||
                 data[offset + 6] > (ending ? EnemyBeamHoldLogLineCap : 20) ||
-                data[offset + 7] != BlankCapabilitySlots ||
+                data[offset + 7] != WireRevision ||
                 length != 24 + data[offset + 6] * (ending ? 4 : 52) ||
                 BitConverter.ToUInt32(data, offset + 8) == 0 ||
                 BitConverter.ToInt32(data, offset + 12) < 0 ||
@@ -508,7 +508,7 @@ namespace EtgMultiplayer {
             packet[4] = type;
             packet[5] = (byte)localPlayerShotOwner.slot;
             packet[6] = (byte)count;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             // Zero is skipped because IsCompletePlayerShotPacket rejects a zero sequence. For
             // example, 4294967295 wraps to 0 and then to 1.
             if (++playerShotSequence == 0) playerShotSequence = 1;

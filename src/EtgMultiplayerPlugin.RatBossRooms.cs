@@ -42,7 +42,7 @@ namespace EtgMultiplayer
         {
             // Nothing is sent before the first state change, when the sequence is still zero.
             if (IsClient || !hosting || !sessionStarted || ratBossRoomSequence == 0) return;
-            byte[] packet = RatBossRoomWire.WriteState(ratBossRoomKey, ratBossRoomSequence, ratBossRoomFlags, Magic, BlankCapabilitySlots);
+            byte[] packet = RatBossRoomWire.WriteState(ratBossRoomKey, ratBossRoomSequence, ratBossRoomFlags, Magic, WireRevision);
             BroadcastWorldPacket(packet);
             // Each publish restarts the one-second resend timer in TickRatBossRooms.
             ratBossRoomPublishTimer = 1f;
@@ -53,7 +53,7 @@ namespace EtgMultiplayer
             if (IsClient || !hosting || !sessionStarted) return;
             if (ratBossRoomSequence != 0)
             {
-                byte[] packet = RatBossRoomWire.WriteState(ratBossRoomKey, ratBossRoomSequence, ratBossRoomFlags, Magic, BlankCapabilitySlots);
+                byte[] packet = RatBossRoomWire.WriteState(ratBossRoomKey, ratBossRoomSequence, ratBossRoomFlags, Magic, WireRevision);
                 SendWorldPacket(packet, target);
             }
 
@@ -78,7 +78,7 @@ namespace EtgMultiplayer
                         frame.X,
                         frame.Y,
                         Magic,
-                        BlankCapabilitySlots),
+                        WireRevision),
                     target);
             }
         }
@@ -154,7 +154,7 @@ namespace EtgMultiplayer
                 frame.X,
                 frame.Y,
                 Magic,
-                BlankCapabilitySlots));
+                WireRevision));
         }
 
         private bool TrySpawnClientRatMouseTrap(RatBossRoomFrame frame)
@@ -199,7 +199,7 @@ namespace EtgMultiplayer
         {
             RatBossRoomFrame frame;
             if (!IsClient || !sessionStarted ||
-                !RatBossRoomWire.TryRead(packet, Magic, BlankCapabilitySlots, out frame)) return;
+                !RatBossRoomWire.TryRead(packet, Magic, WireRevision, out frame)) return;
             if (frame.Operation == 5)
             {
                 // The difference is taken with unchecked wraparound, so ordering still holds after

@@ -29,7 +29,7 @@ namespace EtgMultiplayer
                 {
                     frame.Move = false;
                     ratMazeFrame = frame;
-                    BroadcastWorldPacket(RatMazeWire.Write(frame, Magic, BlankCapabilitySlots));
+                    BroadcastWorldPacket(RatMazeWire.Write(frame, Magic, WireRevision));
                     // The host republishes every 0.75 s as a heartbeat. TickRatMaze counts this
                     // timer down.
                     ratMazePublishTimer = .75f;
@@ -56,13 +56,13 @@ namespace EtgMultiplayer
                 frame.Room = NetworkRoomKey(decision.Room.area.basePosition);
             }
             ratMazeFrame = frame;
-            BroadcastWorldPacket(RatMazeWire.Write(frame, Magic, BlankCapabilitySlots));
+            BroadcastWorldPacket(RatMazeWire.Write(frame, Magic, WireRevision));
             ratMazePublishTimer = .75f;
         }
         private void HandleRatMazeState(byte[] packet)
         {
             RatMazeFrame frame;
-            if (!RatMazeFloor || !IsClient || !RatMazeWire.TryRead(packet, Magic, BlankCapabilitySlots, out frame)) return;
+            if (!RatMazeFloor || !IsClient || !RatMazeWire.TryRead(packet, Magic, WireRevision, out frame)) return;
             // The difference is cast to int so that a counter that has wrapped still counts as
             // newer. With a 32-bit unsigned counter, an old value of 4294967295 and a new value of
             // 1 give +2, so the frame is kept. A frame whose difference is negative is older and
@@ -239,13 +239,13 @@ namespace EtgMultiplayer
                 X = position.x, Y = position.y, FootOffsetX = foot.x, FootOffsetY = foot.y,
                 InExit = player.InExitCell
             };
-            SendWorldPacket(RatMazeInputWire.Write(frame, Magic, BlankCapabilitySlots), manualPeer);
+            SendWorldPacket(RatMazeInputWire.Write(frame, Magic, WireRevision), manualPeer);
         }
         private void HandleRatMazeInput(byte[] packet, Peer connection)
         {
             RatMazeInputFrame frame;
             if (!RatMazeFloor || IsClient || !EnvironmentSceneReady()
-                || !RatMazeInputWire.TryRead(packet, Magic, BlankCapabilitySlots, out frame)
+                || !RatMazeInputWire.TryRead(packet, Magic, WireRevision, out frame)
                 || frame.Slot != connection.assignedSlot || !CoopSlotConnected(frame.Slot) || IsCoopDown(frame.Slot)) return;
             RoomHandler room = FindRoomByKey(GameManager.Instance.Dungeon.data.rooms, frame.Room);
             PlayerVitals vitals;
@@ -542,7 +542,7 @@ namespace EtgMultiplayer
             value.Id = binding.Id; value.X = binding.State.X; value.Y = binding.State.Y; value.Slot = mySlot;
             // Zero is skipped when the counter wraps, so a sent request never carries sequence 0.
             value.Sequence = ++environmentRequestCounter; if (value.Sequence == 0) value.Sequence = ++environmentRequestCounter;
-            DispatchEnvironmentRequest(RatTrapdoorWire.Build(value, BlankCapabilitySlots), value.Id, value.Sequence);
+            DispatchEnvironmentRequest(RatTrapdoorWire.Build(value, WireRevision), value.Id, value.Sequence);
         }
     }
 }

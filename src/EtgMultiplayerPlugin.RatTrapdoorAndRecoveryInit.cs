@@ -147,20 +147,20 @@ namespace EtgMultiplayer
                 state.Sequence++;
                 if (state.Sequence == 0) state.Sequence++;
                 for (byte chunk = 0; chunk < 16; chunk++) if (changed[chunk])
-                { state.Chunk = chunk; BroadcastWorldPacket(RatTrapdoorWire.Build(state, BlankCapabilitySlots)); }
+                { state.Chunk = chunk; BroadcastWorldPacket(RatTrapdoorWire.Build(state, WireRevision)); }
             }
             if (binding.SnapshotCursor < 0 && Time.unscaledTime >= binding.SnapshotAt) binding.SnapshotCursor = 0;
             if (binding.SnapshotCursor >= 0 && state.Reveal >= 1f)
             {
                 if (!anything || !changed[0])
-                { state.Chunk = 0; BroadcastWorldPacket(RatTrapdoorWire.Build(state, BlankCapabilitySlots)); }
+                { state.Chunk = 0; BroadcastWorldPacket(RatTrapdoorWire.Build(state, WireRevision)); }
                 binding.SnapshotCursor = -1; binding.SnapshotAt = Time.unscaledTime + 3f; return;
             }
             for (int sent = 0; sent < 2 && binding.SnapshotCursor >= 0; )
             {
                 int chunk; binding.SnapshotCursor = (chunk = binding.SnapshotCursor) + 1;
                 if (!anything || !changed[chunk])
-                { state.Chunk = (byte)chunk; BroadcastWorldPacket(RatTrapdoorWire.Build(state, BlankCapabilitySlots)); sent++; }
+                { state.Chunk = (byte)chunk; BroadcastWorldPacket(RatTrapdoorWire.Build(state, WireRevision)); sent++; }
                 if (binding.SnapshotCursor == 16) { binding.SnapshotCursor = -1; binding.SnapshotAt = Time.unscaledTime + 3f; }
             }
         }

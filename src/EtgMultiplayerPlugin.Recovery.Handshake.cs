@@ -13,7 +13,7 @@ namespace EtgMultiplayer
     {
         /// <summary>
         /// Layout: 0-3 Magic, 4 fixed at 13 (receivers reject any other value), 5 slot, 6 kind, 7
-        /// BlankCapabilitySlots, 8-11 epoch, 12-15 floor, 16-31 process id. BitConverter uses
+        /// WireRevision, 8-11 epoch, 12-15 floor, 16-31 process id. BitConverter uses
         /// machine byte order.
         /// </summary>
         private static byte[] BuildRecoveryHandshake(
@@ -28,7 +28,7 @@ namespace EtgMultiplayer
             packet[4] = 13;
             packet[5] = slot;
             packet[6] = kind;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(epoch), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(floor), 0, packet, 12, 4);
             Array.Copy(process.ToByteArray(), 0, packet, 16, 16);
@@ -53,7 +53,7 @@ namespace EtgMultiplayer
                 || !source.IsValid
                 || BitConverter.ToUInt32(packet, 0) != Magic
                 || packet[4] != 13
-                || packet[7] != BlankCapabilitySlots
+                || packet[7] != WireRevision
                 || !sessionStarted
                 || BitConverter.ToUInt32(packet, 8) != sessionEpoch
                 || BitConverter.ToInt32(packet, 12) != (IsClient ? myFloor : hostFloorCounter)

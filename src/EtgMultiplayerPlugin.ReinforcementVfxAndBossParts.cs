@@ -186,10 +186,10 @@ namespace EtgMultiplayer {
             // 255 / 15 = 17 records per packet. For example, 40 records send packets starting at
             // 0, 17 and 34. The do-while sends one packet even with zero records, so clients see
             // the list go empty.
-            const int InterestCapacity = BlankCapabilitySlots / 15;
+            const int InterestCapacity = 255 / 15;
             int first = 0;
             do {
-                BroadcastWorldPacket(ReinforcementVfxWire.Encode(snapshot, first, BlankCapabilitySlots));
+                BroadcastWorldPacket(ReinforcementVfxWire.Encode(snapshot, first, WireRevision));
                 first += InterestCapacity;
             } while (first < records.Count);
             records.Clear();
@@ -197,7 +197,7 @@ namespace EtgMultiplayer {
 
         private void HandleReinforcementVfx(byte[] packet) {
             ReinforcementVfxWire.Snapshot snapshot; int reason;
-            if (!ReinforcementVfxWire.TryRead(packet, BlankCapabilitySlots, out snapshot, out reason) ||
+            if (!ReinforcementVfxWire.TryRead(packet, WireRevision, out snapshot, out reason) ||
                     !reinforcementReceiver.Accept(snapshot, reason,
                         BitConverter.ToUInt16(packet, 12))) return;
             reinforcementSnapshotLocalMs = unchecked((uint)Environment.TickCount);
@@ -450,7 +450,7 @@ namespace EtgMultiplayer {
                 // The header is 16 bytes: magic at 0–3, type at 4, count at 6, sequence at 8–11,
                 // enemy id at 12–13. Each segment is 32 bytes, so 32 segments make 1040 bytes.
                 byte[] packet = new byte[16 + segments.Count * 32];
-                Array.Copy(BitConverter.GetBytes(Magic), packet, 4); packet[4] = 172; packet[6] = (byte)segments.Count; packet[7] = BlankCapabilitySlots;
+                Array.Copy(BitConverter.GetBytes(Magic), packet, 4); packet[4] = 172; packet[6] = (byte)segments.Count; packet[7] = WireRevision;
                 // The sequence is shared by all bosses and skips 0 on wrap. Clients treat 0 as
                 // never received.
                 if (++bossPartsSequence == 0) bossPartsSequence++;
@@ -462,7 +462,7 @@ namespace EtgMultiplayer {
                     int prefab = BodyPrefabIndex(head, source);
                     // One segment without a prefab index that fits in a byte drops the whole
                     // packet for this boss.
-                    if (prefab < 0 || prefab > BlankCapabilitySlots) { writable = false; break; }
+                    if (prefab < 0 || prefab > 255) { writable = false; break; }
                     int offset = 16 + i * 32;
                     packet[offset] = (byte)prefab;
                     // Flags: 1 visible, 2 FlipX, 4 FlipY, 8 perpendicular.
@@ -484,7 +484,7 @@ namespace EtgMultiplayer {
         }
 
         private void HandleBossParts(byte[] packet) {
-            if (!IsClient || !BossPartsWire.Valid(packet, BlankCapabilitySlots)) return;
+            if (!IsClient || !BossPartsWire.Valid(packet, WireRevision)) return;
             int enemy = BitConverter.ToUInt16(packet, 12);
             if (IsEnemyTombstoned(enemy)) return;
             uint sequence = BitConverter.ToUInt32(packet, 8);

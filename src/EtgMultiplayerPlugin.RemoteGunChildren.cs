@@ -705,7 +705,7 @@ namespace EtgMultiplayer
                 candidate.Sequence = unchecked(++gunLightSequence);
                 candidate.SourceTick = unchecked((uint)System.Environment.TickCount);
                 byte[] encodedLight = GunLightWire.Encode(
-                    candidate, BlankCapabilitySlots);
+                    candidate, WireRevision);
                 if (IsClient) SendWorldPacket(encodedLight, manualPeer);
                 else BroadcastWorldPacket(encodedLight);
                 previous.Sent = true;

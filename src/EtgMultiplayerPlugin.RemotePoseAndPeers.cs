@@ -287,7 +287,7 @@ namespace EtgMultiplayer {
 			// at 22–23 and session id at 24–39.
 			byte[] inner = new byte[40]; byte[] pkt = BuildPacket(7, 0, Vector3.zero, mask, 0, 0);
 			Array.Copy(pkt, inner, 24);
-			inner[7] = BlankCapabilitySlots; inner[16] = reconnectWait.Slot;
+			inner[7] = WireRevision; inner[16] = reconnectWait.Slot;
 			// The current floor rides the roster so a late joiner follows into the floor
 			// already in play. Zero before the session has started.
 			ProjectileWire.WriteUInt16(inner, 22, (ushort)(sessionStarted ? hostFloorCounter : 0));
@@ -500,7 +500,7 @@ namespace EtgMultiplayer {
 			// Host-only queues belong to the endpoint that owns the room mutations they would replay.
 			pendingEnemyHits.Clear(); hitHistories.Clear();
 			ClearRemotePlayers(); ClearGhosts();
-			mySlot = 0; lastSentIdentity = BlankCapabilitySlots; hasRosterRevision = false;
+			mySlot = 0; lastSentIdentity = 255; hasRosterRevision = false;
 			// The bump makes the next roster newer than anything sent under the abandoned state.
 			rosterRevision ++;
 			ClearPingSnapshot();
@@ -620,7 +620,7 @@ namespace EtgMultiplayer {
 					if (kv.Value.contentVerified && kv.Value.assignedSlot > 0)
 						SendTo(BuildSlotAssignment(kv.Value), kv.Key);
 				BroadcastRoster();
-				if (lastSentIdentity != BlankCapabilitySlots)
+				if (lastSentIdentity != 255)
 					BroadcastPacket(BuildIdentityPacket(0, lastSentIdentity, participantId));
 				foreach (var kv in remotePlayers) if (kv.Value.hasIdentity) BroadcastPacket(BuildIdentityPacket(kv.Key, kv.Value.charIdentity, kv.Value.participantId));
 				BroadcastSessionState();

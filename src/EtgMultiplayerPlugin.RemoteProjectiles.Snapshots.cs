@@ -323,7 +323,7 @@ namespace EtgMultiplayer
             byte[] packet = ProjectileChunkScratch(count);
             ProjectileWire.WriteUInt32(packet, 0, Magic);
             packet[4] = 48;
-            packet[5] = BlankCapabilitySlots;
+            packet[5] = WireRevision;
             packet[6] = (byte)count;
             packet[7] = 0;
             ProjectileWire.WriteUInt32(packet, 8, ++projectileSequence);
@@ -407,7 +407,7 @@ namespace EtgMultiplayer
         {
             // The shape must be exact: at most 22 records, the header constants must match, and
             // the length must equal 16 + count*52.
-            if (packet == null || packet[6] > 22 || packet[5] != BlankCapabilitySlots ||
+            if (packet == null || packet[6] > 22 || packet[5] != WireRevision ||
                 packet[7] != 0 || packet.Length != 16 + packet[6] * 52)
             {
                 projectileSnapshotShapeRejected++;

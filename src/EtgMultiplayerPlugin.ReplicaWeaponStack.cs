@@ -64,7 +64,7 @@ namespace EtgMultiplayer
             int wanted = st.shadowSprite;
             // 255 is the sentinel for no shadow sprite id. An id equal to the cached shadowSid is
             // skipped, so SetSprite runs only on change.
-            if (wanted == BlankCapabilitySlots || wanted == view.shadowSid)
+            if (wanted == 255 || wanted == view.shadowSid)
             {
                 return;
             }
@@ -540,12 +540,12 @@ namespace EtgMultiplayer
                     if (stack.sprite != null && stack.lastSlot != slot)
                     {
                         // Bits 0-7 of the slot hold the gun's rotation in 2-degree steps, so 45
-                        // gives 90 degrees and 255 gives 510. BlankCapabilitySlots doubles as that
+                        // gives 90 degrees and 255 gives 510. The 255 below is that
                         // 0xFF mask. The rotation and its rebuild happen only when those low bits
                         // differ from the last applied slot.
-                        if (((stack.lastSlot ^ slot) & BlankCapabilitySlots) != 0)
+                        if (((stack.lastSlot ^ slot) & 255) != 0)
                         {
-                            stack.gun.transform.parent.localRotation = Quaternion.Euler(0f, 0f, (slot & BlankCapabilitySlots) * 2f);
+                            stack.gun.transform.parent.localRotation = Quaternion.Euler(0f, 0f, (slot & 255) * 2f);
                             stack.sprite.ForceRotationRebuild();
                         }
                         if ((slot & 256) != 0)

@@ -346,7 +346,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     /// checked in IsCompleteRocketPacketSlice. BinaryWriter writes little-endian. A prefab name
     /// over 96 UTF-8 bytes, or an empty one, produces a packet that the completeness check rejects.
     /// </summary>
-    static byte[] BuildRocketPacket(byte type,RocketFrame frame){byte[] template=Encoding.UTF8.GetBytes(frame.template??""),owner=Encoding.ASCII.GetBytes(frame.ownerGuid??"");using(MemoryStream ms=new MemoryStream()){using(BinaryWriter w=new BinaryWriter(ms)){w.Write(Magic);w.Write(type);w.Write(frame.phase);w.Write(frame.flags);w.Write((byte)BlankCapabilitySlots);
+    static byte[] BuildRocketPacket(byte type,RocketFrame frame){byte[] template=Encoding.UTF8.GetBytes(frame.template??""),owner=Encoding.ASCII.GetBytes(frame.ownerGuid??"");using(MemoryStream ms=new MemoryStream()){using(BinaryWriter w=new BinaryWriter(ms)){w.Write(Magic);w.Write(type);w.Write(frame.phase);w.Write(frame.flags);w.Write((byte)WireRevision);
         w.Write(frame.id);w.Write(frame.sequence);w.Write(frame.position.x);w.Write(frame.position.y);w.Write(frame.position.z);w.Write(frame.rotation);w.Write(frame.scale.x);w.Write(frame.scale.y);w.Write(frame.sprite);
         w.Write(frame.target.x);w.Write(frame.target.y);w.Write(frame.markerSprite);w.Write(frame.radius);w.Write(frame.damage);w.Write(frame.delay);w.Write((ushort)template.Length);w.Write((ushort)owner.Length);w.Write(frame.height);w.Write(frame.markerHeight);w.Write(template);w.Write(owner);return ms.ToArray();}}}
     static bool IsCompleteRocketPacket(byte[] packet){return IsCompleteRocketPacketSlice(new PacketSlice(packet));}
@@ -354,10 +354,10 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     /// The 80-byte header is the fixed part written by BuildRocketPacket, ending after
     /// markerHeight. The ushort at SettlementBacklogOffset (68) is the template-name byte count,
     /// and the one at WeaponMuzzleOverrideOffset (70) is the owner-GUID byte count. A packet passes
-    /// only if byte 7 is BlankCapabilitySlots, the template has 1 to 96 bytes, the owner has 0 or
+    /// only if byte 7 is WireRevision, the template has 1 to 96 bytes, the owner has 0 or
     /// 32 bytes, and the total length is exact. For example, a 12-byte name and a 32-byte owner
     /// give 80+12+32=124.
     /// </summary>
-    static bool IsCompleteRocketPacketSlice(PacketSlice packet){return packet.Length>=RocketHeaderSize&&packet[7]==BlankCapabilitySlots&&packet.ReadUInt16(SettlementBacklogOffset)>0&&packet.ReadUInt16(SettlementBacklogOffset)<=96&&(packet.ReadUInt16(WeaponMuzzleOverrideOffset)==0||packet.ReadUInt16(WeaponMuzzleOverrideOffset)==32)&&packet.Length==RocketHeaderSize+packet.ReadUInt16(SettlementBacklogOffset)+packet.ReadUInt16(WeaponMuzzleOverrideOffset);}
+    static bool IsCompleteRocketPacketSlice(PacketSlice packet){return packet.Length>=RocketHeaderSize&&packet[7]==WireRevision&&packet.ReadUInt16(SettlementBacklogOffset)>0&&packet.ReadUInt16(SettlementBacklogOffset)<=96&&(packet.ReadUInt16(WeaponMuzzleOverrideOffset)==0||packet.ReadUInt16(WeaponMuzzleOverrideOffset)==32)&&packet.Length==RocketHeaderSize+packet.ReadUInt16(SettlementBacklogOffset)+packet.ReadUInt16(WeaponMuzzleOverrideOffset);}
 }
 }

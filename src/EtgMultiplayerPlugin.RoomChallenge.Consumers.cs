@@ -657,7 +657,7 @@ namespace EtgMultiplayer
                 Flags = armed.Flags, DamageTypes = armed.DamageTypes,
                 HitIndex = armed.HitIndex, Source = armed.Source };
             byte[] packet = ChallengeFriendlyFireWire.Build(Magic,
-                BlankCapabilitySlots, arm);
+                WireRevision, arm);
             // Clients send to their host peer, and the host broadcasts to all guests.
             if (IsClient) SendWorldPacket(packet, manualPeer);
             else BroadcastWorldPacket(packet);
@@ -680,7 +680,7 @@ namespace EtgMultiplayer
             challengeFriendlyFireRequests.Add(new ChallengeFriendlyFireRequest {
                 Value = value, NextSend = Time.unscaledTime + 0.35f });
             SendWorldPacket(ChallengeFriendlyFireWire.Build(Magic,
-                BlankCapabilitySlots, value), manualPeer);
+                WireRevision, value), manualPeer);
         }
     }
 }

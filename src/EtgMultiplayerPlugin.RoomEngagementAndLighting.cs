@@ -476,7 +476,7 @@ namespace EtgMultiplayer
                 if (++roomLightingSequence == 0) roomLightingSequence++;
                 Array.Copy(BitConverter.GetBytes(roomLightingSequence),
                     0, packet, 8, 4);
-                if (RoomLightingWire.Valid(packet, BlankCapabilitySlots))
+                if (RoomLightingWire.Valid(packet, WireRevision))
                     BroadcastWorldPacket(packet);
                 // A TerminalRepeats of 0 means the observation keeps sending. A positive count
                 // removes it after that many more sends.
@@ -493,7 +493,7 @@ namespace EtgMultiplayer
         {
             GameManager gm = GameManager.Instance;
             if (!IsClient || !sessionStarted ||
-                !RoomLightingWire.Valid(packet, BlankCapabilitySlots) ||
+                !RoomLightingWire.Valid(packet, WireRevision) ||
                 gm == null || gm.IsLoadingLevel ||
                 gm.Dungeon == null || gm.Dungeon.data == null) return;
             // The room origin comes from bytes 12–19. Packets whose origin matches no room on the
@@ -517,7 +517,7 @@ namespace EtgMultiplayer
                 stream = new RoomLightingStream(origin.x, origin.y);
                 roomLightingStreams.Add(key, stream);
             }
-            stream.Accept(packet, BlankCapabilitySlots, Time.unscaledTime);
+            stream.Accept(packet, WireRevision, Time.unscaledTime);
         }
 
         void InstallRoomLightingHooks(Harmony harmony)
@@ -604,7 +604,7 @@ namespace EtgMultiplayer
                     plugin.roomLightingSequence++;
                 IntVector2 origin = room.area.basePosition;
                 observation.Packet = RoomLightingWire.Encode(
-                    BlankCapabilitySlots, plugin.roomLightingSequence,
+                    WireRevision, plugin.roomLightingSequence,
                     origin.x, origin.y, flags, values);
                 if (observation.Packet == null) throw new InvalidOperationException(
                     "Native room lighting sample rejected by wire bounds");

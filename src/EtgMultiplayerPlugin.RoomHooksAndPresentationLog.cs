@@ -431,7 +431,7 @@ namespace EtgMultiplayer
             // A byte cannot go past 255, which is odd and so sealed. The next flip is to unsealed,
             // so it wraps to 2 (even, unsealed) rather than to 0. Example run: 0, 1, 2 … 254, 255,
             // 2, 3.
-            remoteEntryDoorRevisions[room] = previous >= BlankCapabilitySlots
+            remoteEntryDoorRevisions[room] = previous >= 255
                 ? (byte)2
                 : (byte)(previous + 1);
         }

@@ -127,7 +127,7 @@ catch { }
 else
 {
 // Legacy/plugin-side death with no descriptor: only the animation profile service applies.
-byte angle = BlankCapabilitySlots;
+byte angle = 255;
 try
 {
 float facing = ((GameActor)actor).FacingDirection;

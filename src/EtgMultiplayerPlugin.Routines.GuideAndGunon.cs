@@ -152,7 +152,7 @@ namespace EtgMultiplayer
                 owned.Finished = true;
                 owned.Reply = owned.Message.WithKind(GripMasterBanishKind.Applied);
                 owned.SentAt = Time.unscaledTime;
-                SendWorldPacket(GripMasterBanishWire.Build(BlankCapabilitySlots, owned.Reply), manualPeer);
+                SendWorldPacket(GripMasterBanishWire.Build(WireRevision, owned.Reply), manualPeer);
             }
         }
 

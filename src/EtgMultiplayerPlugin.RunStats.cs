@@ -183,7 +183,7 @@ namespace EtgMultiplayer
         }
 
         /// <summary>Host, once a second: every slot's record (message 34: 0-3 magic, 4 type 34,
-        /// 5 0, 6 record count, 7 BlankCapabilitySlots, 8-11 stats revision, then the records),
+        /// 5 0, 6 record count, 7 WireRevision, 8-11 stats revision, then the records),
         /// followed by the equipment pages of each participant.</summary>
         private void BroadcastRunStats()
         {
@@ -206,7 +206,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
             packet[4] = TickSlotFlipMonitor;
             packet[6] = (byte)rows.Count;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(statsRevision), 0, packet, 8, 4);
             for (int i = 0; i < rows.Count; i++) WriteRunStatsNetworkRecord(packet, 12 + i * RunStatsRecordSize, rows[i].slot, rows[i]);
             BroadcastWorldPacket(packet);

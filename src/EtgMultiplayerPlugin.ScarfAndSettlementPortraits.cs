@@ -376,9 +376,9 @@ namespace EtgMultiplayer
             Texture texture;
             Rect uv;
             PlayerRunStats portraitStats = RowStatsOf(row);
-            // A character value of BlankCapabilitySlots (255) means no character, so the two
+            // A character value of 255 means no character, so the two
             // character lookups are skipped.
-            if (portraitStats != null && portraitStats.character != BlankCapabilitySlots
+            if (portraitStats != null && portraitStats.character != 255
                 && WikiSettlementPortraits.TryGet(portraitStats.character, out texture))
             {
                 Color wikiTint = GUI.color;
@@ -388,7 +388,7 @@ namespace EtgMultiplayer
                 GUI.color = wikiTint;
                 return;
             }
-            if (portraitStats != null && portraitStats.character != BlankCapabilitySlots
+            if (portraitStats != null && portraitStats.character != 255
                 && nativePortraits.TryGetValue((int)portraitStats.character, out texture)
                 && texture != null
                 && nativePortraitUvs.TryGetValue((int)portraitStats.character, out uv))

@@ -64,7 +64,7 @@ namespace EtgMultiplayer
                     foreach (Peer r in peers.Values) if (r.assignedSlot > 0 && r.lastRx < 8f) sale.recipients.Add(r.originBinding);
                     // A missing pickup is committed first. A moved or rescaled one is published
                     // again, and an unchanged one is rebroadcast at most every 0.1 s.
-                    if (sale.entry.pickup == null) CommitHostPickup(sale.entry, BlankCapabilitySlots);
+                    if (sale.entry.pickup == null) CommitHostPickup(sale.entry, 255);
                     else if (((Vector2)sale.entry.pickup.transform.position - sale.position).sqrMagnitude > 0f || sale.entry.pickup.transform.localScale.x != sale.scale) PublishSellPickup(sale);
                     else if (Time.unscaledTime >= sale.nextSend) { BroadcastWorldPacket(sale.packet); sale.nextSend = Time.unscaledTime + 0.1f; }
                 }
@@ -391,7 +391,7 @@ namespace EtgMultiplayer
                 {
                     Peer peer;
                     // Remote slots with no known character are skipped.
-                    if (!remotePlayers.TryGetValue(slot, out peer) || peer == null || peer.charIdentity == BlankCapabilitySlots) continue;
+                    if (!remotePlayers.TryGetValue(slot, out peer) || peer == null || peer.charIdentity == 255) continue;
                     ch = (PlayableCharacters)peer.charIdentity;
                 }
 

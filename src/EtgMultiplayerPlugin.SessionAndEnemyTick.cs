@@ -543,7 +543,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                     deaths.Add(new EnemyDeathDescriptor
                     {
                         id = kv.Key,
-                        angle = BlankCapabilitySlots,
+                        angle = 255,
                         cause = (byte)DeathCause.Unknown,
                         category = 0,
                         flags = erased.displacerImage ? (byte)8 : (byte)0,
@@ -674,9 +674,9 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             BroadcastEnemySnapshotChunk(scratchChangedEnemies, start, count);
             start += count;
         }
-        for (int off = 0; off < removeIds.Count; off += BlankCapabilitySlots)
+        for (int off = 0; off < removeIds.Count; off += 255)
         {
-            int cnt = Math.Min(BlankCapabilitySlots, removeIds.Count - off);
+            int cnt = Math.Min(255, removeIds.Count - off);
             byte[] rem = BuildEnemyRemovalPacket(removeIds, off, cnt,
                                                  bossDeathIds, scratchDisplacerImageIds);
             BroadcastWorldPacket(rem);

@@ -354,7 +354,7 @@ namespace EtgMultiplayer
         // The layout must stay in step with QueueSellPitStage and SendSellControlAck. Kinds 1 and
         // 3 must be exactly 24 bytes. Kind 2 must be exactly 40 bytes with the fixed marker bytes,
         // finite positions at 16 and 20, and a stage value of 1, 2 or 3 at 28.
-        if (packet.Length < 24 || packet[7] != BlankCapabilitySlots ||
+        if (packet.Length < 24 || packet[7] != WireRevision ||
             BitConverter.ToInt32(packet, 8) <= 0)
             return false;
         uint revision = BitConverter.ToUInt32(packet, 12);
@@ -376,7 +376,7 @@ namespace EtgMultiplayer
         {
         byte[] packet = BuildPickupControl(100, id);
         packet[6] = kind;
-        packet[7] = BlankCapabilitySlots;
+        packet[7] = WireRevision;
         Array.Copy(BitConverter.GetBytes(revision), 0, packet, 12, 4);
         SendWorldPacket(packet, manualPeer);
         }
@@ -481,7 +481,7 @@ namespace EtgMultiplayer
             if (outcome.removalPacket == null)
                 {
                 outcome.removalPacket = (byte[])outcome.packet.Clone();
-                outcome.removalPacket[22] = BlankCapabilitySlots;
+                outcome.removalPacket[22] = 255;
                 Array.Clear(outcome.removalPacket, 24, 16);
                 }
             packet = outcome.removalPacket;
@@ -520,7 +520,7 @@ namespace EtgMultiplayer
         Array.Copy(BitConverter.GetBytes(Magic), 0, stage, 0, 4);
         stage[4] = 100;
         stage[6] = 2;
-        stage[7] = BlankCapabilitySlots;
+        stage[7] = WireRevision;
         Array.Copy(BitConverter.GetBytes(state.id), 0, stage, 8, 4);
         Array.Copy(BitConverter.GetBytes(state.revision), 0, stage, 12, 4);
         Array.Copy(BitConverter.GetBytes(state.position.x), 0, stage, 16, 4);
@@ -704,7 +704,7 @@ namespace EtgMultiplayer
         {
         // Layout: a 40-byte header, then the state bytes, then an 8-byte trailer holding the
         // revision and the scale. 79 = 40 + 31 + 8 is the shortest legal packet.
-        if (packet.Length < 79 || packet[7] != BlankCapabilitySlots ||
+        if (packet.Length < 79 || packet[7] != WireRevision ||
             packet[22] != 0 || packet[TickSlotGoop] != 0)
             return false;
         int stateLength = BitConverter.ToUInt16(packet, 20);

@@ -21,7 +21,7 @@ namespace EtgMultiplayer
             // The reason must be 1 to 3, and the connected mask may only use the low four bits,
             // one per slot.
             if (packet[7] < 1 || packet[7] > 3 || (packet[12] & 0xF0) != 0) return;
-            if (packet[13] != BlankCapabilitySlots)
+            if (packet[13] != WireRevision)
             {
                 settlementProtocolRejected++;
                 return;
@@ -174,7 +174,7 @@ namespace EtgMultiplayer
             // settlement id at 28, branch at 44, 60 bytes in total.
             var ack = new byte[60];
             Array.Copy(BuildPacket(98, mySlot, Vector3.zero, 0, 0, 0), ack, 24);
-            ack[7] = BlankCapabilitySlots;
+            ack[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(settlementRevision), 0, ack, 8, 4);
             Array.Copy(BitConverter.GetBytes(settlementChecksum), 0, ack, 12, 4);
             Array.Copy(BitConverter.GetBytes(settlementCommitCut), 0, ack, 20, 8);

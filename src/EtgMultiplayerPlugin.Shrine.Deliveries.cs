@@ -130,7 +130,7 @@ namespace EtgMultiplayer
 			var lease = transaction.lease;
 			if (!ShrineLeaseCurrent(lease)) return;
 			var request = transaction.request;
-			var state = ShrineRules.BuildState(BlankCapabilitySlots, 0, request.shrineId, decision.verdict, request.txn, (byte)request.requesterSlot, decision.stateFlags, request.requesterBinding, decision.donationMask, decision.donationRevision, decision.donationCompletedRevision);
+			var state = ShrineRules.BuildState(WireRevision, 0, request.shrineId, decision.verdict, request.txn, (byte)request.requesterSlot, decision.stateFlags, request.requesterBinding, decision.donationMask, decision.donationRevision, decision.donationCompletedRevision);
 			if (request.donationSlot != 0 && (byte)decision.verdict == (byte)ShrineVerdict.Accepted) beholsterVisualsDirty = true;
 			shrineRequestsAnswered++;
 			// A rejection goes only to the requester and is never retained or repeated. During a
@@ -346,9 +346,9 @@ namespace EtgMultiplayer
 					valid=length>=24; return true;
 				case 17: valid=IsCompleteSimpleEnemyRemove(data,offset,length,count); return true;
 				case 20: valid=length>=8+2*count; return true;
-				case 22: valid=length==14 && data[offset+5]==BlankCapabilitySlots; return true;
-				case 24: valid=length==WeaponDescriptorSize && count==BlankCapabilitySlots && (revision==0 || revision==1); return true;
-				case 25: valid=length==12 && count==BlankCapabilitySlots && revision==1; return true;
+				case 22: valid=length==14 && data[offset+5]==WireRevision; return true;
+				case 24: valid=length==WeaponDescriptorSize && count==WireRevision && (revision==0 || revision==1); return true;
+				case 25: valid=length==12 && count==WireRevision && revision==1; return true;
 				// Records are 14 bytes plus a 4-byte trailer, so a count of 2 gives 40.
 				case 26: valid=length==8+14*count+4; return true;
 				case 82: case 85: case 86: case 87: case 88: case 89: case 90: case 97: case 99: case 115: case 118:
@@ -365,31 +365,31 @@ namespace EtgMultiplayer
 				case 80: case 81: case 83:
 					valid=IsCompleteSimplePickupState(data,offset,length,opcode,revision); return true;
 				case 93: valid=IsCompleteSimpleSellPickup(data,offset,length,revision); return true;
-				case 91: case 94: case 95: valid=length==28 && revision==BlankCapabilitySlots; return true;
-				case 92: valid=length==12 && data[offset+5] > 0 && data[offset+5] <= 3 && (count&~7)==0 && revision==BlankCapabilitySlots && BitConverter.ToUInt32(data,offset+8)!=0; return true;
+				case 91: case 94: case 95: valid=length==28 && revision==WireRevision; return true;
+				case 92: valid=length==12 && data[offset+5] > 0 && data[offset+5] <= 3 && (count&~7)==0 && revision==WireRevision && BitConverter.ToUInt32(data,offset+8)!=0; return true;
 				case 96: valid=count==4 && length==256; return true;
-				case 98: valid=length==60 && revision==BlankCapabilitySlots; return true;
+				case 98: valid=length==60 && revision==WireRevision; return true;
 				case 100: valid=IsCompleteSimpleSellControl(data,offset,length,count,revision); return true;
-				case 117: valid=length==128 && revision==BlankCapabilitySlots; return true;
-				case 122: valid=count>0 && count<=EnemyBeamHoldLogLineCap && revision==BlankCapabilitySlots && length==8+count*4; return true;
+				case 117: valid=length==128 && revision==WireRevision; return true;
+				case 122: valid=count>0 && count<=EnemyBeamHoldLogLineCap && revision==WireRevision && length==8+count*4; return true;
 				// The length is the larger of 52 and 36 plus four times byte 32. Byte 32 = 5 gives
 				// 56, and 4 or less gives 52.
-				case 128: valid=length>=52 && revision==BlankCapabilitySlots && length==Math.Max(52,36+data[offset+32]*4); return true;
-				case 132: valid=length==16 && revision==BlankCapabilitySlots && count<=2; return true;
-				case 133: valid=length==40 && revision==BlankCapabilitySlots && count<=4; return true;
-				case 136: valid=count<=120 && revision==BlankCapabilitySlots && length==8+count*2; return true;
-				case 135: valid=count<=60 && revision==BlankCapabilitySlots && length==8+count*6; return true;
-				case 137: valid=count<=30 && revision==BlankCapabilitySlots && length==8+count*6; return true;
-				case 138: valid=length>=12 && count<=60 && revision==BlankCapabilitySlots && length==12+count*12; return true;
-				case 140: valid=length==40 && revision==BlankCapabilitySlots && count>=1 && count<=3; return true;
-				case 141: valid=length==40 && revision==BlankCapabilitySlots && count==4 && data[offset+20]<=4 && (data[offset+21]==BlankCapabilitySlots || data[offset+21]<=3); return true;
-				case 142: valid=length==44 && revision==BlankCapabilitySlots && data[offset+5]!=0; return true;
-				case 143: valid=length==24 && revision==BlankCapabilitySlots && data[offset+5]!=0; return true;
-				case 164: valid=length==12 && revision==BlankCapabilitySlots; return true;
+				case 128: valid=length>=52 && revision==WireRevision && length==Math.Max(52,36+data[offset+32]*4); return true;
+				case 132: valid=length==16 && revision==WireRevision && count<=2; return true;
+				case 133: valid=length==40 && revision==WireRevision && count<=4; return true;
+				case 136: valid=count<=120 && revision==WireRevision && length==8+count*2; return true;
+				case 135: valid=count<=60 && revision==WireRevision && length==8+count*6; return true;
+				case 137: valid=count<=30 && revision==WireRevision && length==8+count*6; return true;
+				case 138: valid=length>=12 && count<=60 && revision==WireRevision && length==12+count*12; return true;
+				case 140: valid=length==40 && revision==WireRevision && count>=1 && count<=3; return true;
+				case 141: valid=length==40 && revision==WireRevision && count==4 && data[offset+20]<=4 && (data[offset+21]==255 || data[offset+21]<=3); return true;
+				case 142: valid=length==44 && revision==WireRevision && data[offset+5]!=0; return true;
+				case 143: valid=length==24 && revision==WireRevision && data[offset+5]!=0; return true;
+				case 164: valid=length==12 && revision==WireRevision; return true;
 				case 194: valid=IsCompleteSimpleEnemyHealth(data,offset,length,count,revision); return true;
-				case 235: valid=length==12 && data[offset+5]<=3 && count<=4 && revision==BlankCapabilitySlots && BitConverter.ToUInt32(data,offset+8)!=0; return true;
-				case 241: valid=length==12 && revision==BlankCapabilitySlots && data[offset+5]>=1 && data[offset+5]<=4; return true;
-				case 242: valid=length==16 && revision==BlankCapabilitySlots; return true;
+				case 235: valid=length==12 && data[offset+5]<=3 && count<=4 && revision==WireRevision && BitConverter.ToUInt32(data,offset+8)!=0; return true;
+				case 241: valid=length==12 && revision==WireRevision && data[offset+5]>=1 && data[offset+5]<=4; return true;
+				case 242: valid=length==16 && revision==WireRevision; return true;
 				default: valid=false; return false;
 			}
 		}
@@ -409,7 +409,7 @@ namespace EtgMultiplayer
 		{
 			// Holds 1 to 82 records of 14 bytes, at most 1156 bytes, with finite floats at record
 			// offsets 2 and 6.
-			if(revision!=BlankCapabilitySlots || data[offset+5] > 2 || count<=0 || count>82 || length!=8+14*count) return false;
+			if(revision!=WireRevision || data[offset+5] > 2 || count<=0 || count>82 || length!=8+14*count) return false;
 			for(int i=0;i<count;i++)
 			{
 				int entry=offset+8+i*14;
@@ -421,21 +421,21 @@ namespace EtgMultiplayer
 		{
 			// The body is size bytes, followed by a nonzero 64-bit trailer. Size 38 means 46
 			// bytes.
-			return length==size+8 && data[offset+5]==BlankCapabilitySlots && BitConverter.ToUInt64(data,offset+size)!=0;
+			return length==size+8 && data[offset+5]==WireRevision && BitConverter.ToUInt64(data,offset+size)!=0;
 		}
 		private static bool IsCompleteSimplePickupState(byte[] data,int offset,int length,byte opcode,byte revision)
 		{
 			// The byte at TickSlotGoop must be 0. Opcode 81 is exempt, and opcode 83 also accepts
-			// 1 when byte 22 equals BlankCapabilitySlots. The minimum of 71 forces a payload of at
+			// 1 when byte 22 equals 255. The minimum of 71 forces a payload of at
 			// least 31.
-			if(length<71 || revision!=BlankCapabilitySlots || (opcode!=81 && data[offset+TickSlotGoop]!=0 && (opcode!=83 || data[offset+22]!=BlankCapabilitySlots || data[offset+TickSlotGoop]!=1))) return false;
+			if(length<71 || revision!=WireRevision || (opcode!=81 && data[offset+TickSlotGoop]!=0 && (opcode!=83 || data[offset+22]!=255 || data[offset+TickSlotGoop]!=1))) return false;
 			int payload=BitConverter.ToUInt16(data,offset+20);
 			if(payload>MaxPickupStateBytes) return false;
 			return length==40+payload;
 		}
 		private static bool IsCompleteSimpleSellPickup(byte[] data,int offset,int length,byte revision)
 		{
-			if(length<79 || revision!=BlankCapabilitySlots || data[offset+22]!=0 || data[offset+TickSlotGoop]!=0) return false;
+			if(length<79 || revision!=WireRevision || data[offset+22]!=0 || data[offset+TickSlotGoop]!=0) return false;
 			int payload=BitConverter.ToUInt16(data,offset+20);
 			// Layout: 40-byte header, payload, a nonzero uint, then a float between 0 and 1.
 			if(payload<31 || payload>MaxPickupStateBytes || length!=40+payload+8 || BitConverter.ToUInt32(data,offset+40+payload)==0) return false;
@@ -444,7 +444,7 @@ namespace EtgMultiplayer
 		}
 		private static bool IsCompleteSimpleSellControl(byte[] data,int offset,int length,int kind,byte revision)
 		{
-			if(length<24 || revision!=BlankCapabilitySlots || BitConverter.ToInt32(data,offset+8)<=0) return false;
+			if(length<24 || revision!=WireRevision || BitConverter.ToInt32(data,offset+8)<=0) return false;
 			uint outcome=BitConverter.ToUInt32(data,offset+12);
 			if(kind==1) return length==24 && outcome==1u;
 			if(kind==3) return length==24 && outcome>0u && outcome<=3u;

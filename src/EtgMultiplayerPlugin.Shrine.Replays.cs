@@ -22,7 +22,7 @@ namespace EtgMultiplayer
             ShrineUseFields use;
             // Only a holder of the host lease handles relays, and only with decision 12; anything
             // else is dropped silently.
-            if (!TryShrineHostLease(out lease) || !ShrineRules.ReadUse(data, BlankCapabilitySlots, out use)
+            if (!TryShrineHostLease(out lease) || !ShrineRules.ReadUse(data, WireRevision, out use)
                 || use.decision != 12) return;
             // Update or create the key-owned replay from the newest lease.
             ShrineTransactionKey key = new ShrineTransactionKey(use.shrineId, use.senderSlot,
@@ -551,7 +551,7 @@ namespace EtgMultiplayer
                 {
                     // Once seeded, the recipe is rebroadcast every 3 seconds.
                     beholsterRecipeSendAt = now + 3f;
-                    byte[] recipe = ShrineRules.BuildState(BlankCapabilitySlots, 0, 0,
+                    byte[] recipe = ShrineRules.BuildState(WireRevision, 0, 0,
                         ShrineVerdict.Recipe, 0, 0, 0, LocalOriginBinding(),
                         shrineLedger.beholsterDonationMask,
                         shrineLedger.beholsterDonationRevision,
@@ -725,7 +725,7 @@ namespace EtgMultiplayer
                 ShrineTransactionKey key; byte shrineKind;
                 if (!shrineLedger.TrySpent(instanceId, out key, out shrineKind)) continue;
                 spentShrineRepeatAt[instanceId] = now + 3f;
-                byte[] state = ShrineRules.BuildState(BlankCapabilitySlots, 0, instanceId, ShrineVerdict.Spent,
+                byte[] state = ShrineRules.BuildState(WireRevision, 0, instanceId, ShrineVerdict.Spent,
                     ShrineRepeatTxn, (byte)key.slot, shrineKind, key.binding,
                     shrineLedger.beholsterDonationMask, shrineLedger.beholsterDonationRevision,
                     shrineLedger.beholsterCompletedRevision);

@@ -374,7 +374,7 @@ namespace EtgMultiplayer
                   if (hostRoll) flags |= 16;
                   Vector3 at = shrine.transform.position;
                   // Decision 1 is what the host decodes as a reservation.
-                  pending.packet = ShrineRules.BuildUse(BlankCapabilitySlots,
+                  pending.packet = ShrineRules.BuildUse(WireRevision,
                       (byte)lease.localSlot, identity, txn, at.x, at.y, 1u, flags,
                       lease.localBinding);
               }
@@ -418,7 +418,7 @@ namespace EtgMultiplayer
               ShrineOutcome.None : pending.outcome;
           // With no outcome the cell is sent as zero, so the host skips its room check for it.
           IntVector2 cell = outcome == ShrineOutcome.None ? IntVector2.Zero : pending.outcomeCell;
-          pending.packet = ShrineRules.BuildUse(BlankCapabilitySlots,
+          pending.packet = ShrineRules.BuildUse(WireRevision,
               (byte)pending.lease.localSlot, pending.shrineId, pending.txn, cell.x, cell.y,
               flags, (byte)outcome, pending.lease.localBinding);
           // Setting the retry time to now puts the rebuilt packet out on the next retry pass.
@@ -493,7 +493,7 @@ namespace EtgMultiplayer
           // been assigned a slot.
           if (IsClient || !hosting || connection == null || connection.assignedSlot <= 0) return;
           ShrineUseFields use;
-          if (!ShrineRules.ReadUse(packet, BlankCapabilitySlots, out use)) return;
+          if (!ShrineRules.ReadUse(packet, WireRevision, out use)) return;
           ShrineLease lease = CaptureShrineLease(connection);
           // The sender must claim its own slot and a binding that matches both the packet envelope
           // and the lease. Bits 4 and 8 of the decision are never accepted from a peer.
@@ -575,7 +575,7 @@ namespace EtgMultiplayer
       {
           ShrineUseFields use;
           if (!ShrineLeaseCurrent(pending.lease) ||
-                  !ShrineRules.ReadUse(pending.packet, BlankCapabilitySlots, out use)) return;
+                  !ShrineRules.ReadUse(pending.packet, WireRevision, out use)) return;
           ShrineUseKind adapterKind =
               use.decision == 1u ? ShrineUseKind.Reservation :
                   use.decision == 2u ? ShrineUseKind.OutcomeRequest :
@@ -728,7 +728,7 @@ namespace EtgMultiplayer
           ShrineLease lease;
           ShrineStateFields state;
           if (!TryShrineHostLease(out lease) ||
-                  !ShrineRules.ReadState(data, BlankCapabilitySlots, out state)) return;
+                  !ShrineRules.ReadState(data, WireRevision, out state)) return;
           // Donation state is applied only when its revision is newer, and this happens before the
           // verdict is looked at, so even a recipe state updates it.
           if (state.donationRevision > shrineLedger.beholsterDonationRevision)

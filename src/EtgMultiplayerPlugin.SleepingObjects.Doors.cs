@@ -314,7 +314,7 @@ namespace EtgMultiplayer
         if (!__instance.EnvironmentSceneReady())
             return;
         FireplaceEvent fireplaceEvent;
-        if (!FireplaceWire.TryRead(packet, Magic, BlankCapabilitySlots, true, out fireplaceEvent))
+        if (!FireplaceWire.TryRead(packet, Magic, WireRevision, true, out fireplaceEvent))
             return;
         // A fireplace that already has a binding needs no wake, so the scan is skipped.
         if (!MasteryHiddenFloorRules.ShouldWakeSleepingTargetOnHost(true, __instance.sessionStarted, FindFireplaceBinding(fireplaceEvent) != null))

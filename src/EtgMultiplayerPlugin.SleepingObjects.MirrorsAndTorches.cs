@@ -63,7 +63,7 @@ namespace EtgMultiplayer
             if (__instance == null || packet == null || __instance.IsClient || !__instance.hosting || !__instance.EnvironmentSceneReady()) return;
             KickableEvent ev;
             // A packet that fails to parse is left to the original handler.
-            if (!KickableWire.TryRead(packet, EtgMultiplayerPlugin.Magic, EtgMultiplayerPlugin.BlankCapabilitySlots, true, out ev)) return;
+            if (!KickableWire.TryRead(packet, EtgMultiplayerPlugin.Magic, EtgMultiplayerPlugin.WireRevision, true, out ev)) return;
             if (!MasteryHiddenFloorRules.ShouldWakeSleepingTargetOnHost(true, __instance.sessionStarted, FindKickable(ev.Id) != null)) return;
             var manager = GameManager.HasInstance ? GameManager.Instance : null;
             if (manager == null || manager.Dungeon == null || manager.Dungeon.data == null) return;

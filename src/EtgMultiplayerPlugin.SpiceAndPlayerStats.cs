@@ -37,7 +37,7 @@ namespace EtgMultiplayer
             packet[4] = 235;
             packet[5] = IsClient ? mySlot : (byte)0;
             packet[6] = stage;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(sequence), 0, packet, 8, 4);
             if (IsClient)
             {
@@ -239,12 +239,12 @@ namespace EtgMultiplayer
 
         private byte[] BuildPlayerStatsPacket(int slot, float[] values)
         {
-            return PlayerStatsWire.Build(Magic, slot, values, BlankCapabilitySlots);
+            return PlayerStatsWire.Build(Magic, slot, values, WireRevision);
         }
 
         private void AcceptPlayerStats(int slot, byte[] packet)
         {
-            if (!PlayerStatsWire.Read(packet, BlankCapabilitySlots, out int packetSlot, out float[] values))
+            if (!PlayerStatsWire.Read(packet, WireRevision, out int packetSlot, out float[] values))
             {
                 statsRejected++;
                 return;
@@ -272,7 +272,7 @@ namespace EtgMultiplayer
                 statsSnapshotSlots[i] = slots[i];
                 statsSnapshotValues[i] = statsTable.ValuesFor(slots[i]);
             }
-            return PlayerStatsWire.BuildSnapshot(Magic, (uint)statsTable.Revision, BlankCapabilitySlots,
+            return PlayerStatsWire.BuildSnapshot(Magic, (uint)statsTable.Revision, WireRevision,
                 statsSnapshotSlots, statsSnapshotValues, count);
         }
 
@@ -289,7 +289,7 @@ namespace EtgMultiplayer
         private void HandlePlayerStatsSnapshot(byte[] data)
         {
             RefreshPlayerStatsFloor();
-            if (!PlayerStatsWire.ReadSnapshot(data, BlankCapabilitySlots, out uint revision, statsSnapshotRows))
+            if (!PlayerStatsWire.ReadSnapshot(data, WireRevision, out uint revision, statsSnapshotRows))
             {
                 statsSnapshotRejected++;
                 return;
@@ -465,7 +465,7 @@ namespace EtgMultiplayer
                 packet[4] = TickSlotFlipMonitor;
                 packet[5] = 128;
                 packet[6] = 1;
-                packet[7] = BlankCapabilitySlots;
+                packet[7] = WireRevision;
                 // Layout: participant id at 12, settlement id at 28, slot at 44, page data from
                 // 48.
                 Array.Copy(stats.participantId.ToByteArray(), 0, packet, 12, 16);
@@ -839,7 +839,7 @@ namespace EtgMultiplayer
                 Enemy = (ushort)id,
                 Sequence = statueEyeSequence,
                 Sprites = sprites.ToArray()
-            }, BlankCapabilitySlots);
+            }, WireRevision);
             // A rejected encode throws, so the caller logs it.
             if (packet == null)
             {

@@ -933,8 +933,8 @@ namespace EtgMultiplayer
             EtgMultiplayerPlugin.BeginVersionBadgeIdentity(typeof(EtgMultiplayerPlugin).Assembly.Location);
             // Runs even when the Harmony block failed. The mode text shows "client" when a manual
             // peer is set; otherwise it shows "host OPEN" when hosting, or a prompt to open the
-            // room from the panel. BlankCapabilitySlots is printed as the protocol value.
-            LogBoth("EtG Multiplayer v0.392.5 protocol " + EtgMultiplayerPlugin.BlankCapabilitySlots + " initialized (" + (HasManualPeer ? ("client -> " + manualPeer) : (hosting ? "host OPEN" : "host, press panel to open")) + "). Press " + cfgToggleKey.Value + " to toggle the panel.");
+            // room from the panel. WireRevision is printed as the protocol value.
+            LogBoth("EtG Multiplayer v0.392.5 protocol " + EtgMultiplayerPlugin.WireRevision + " initialized (" + (HasManualPeer ? ("client -> " + manualPeer) : (hosting ? "host OPEN" : "host, press panel to open")) + "). Press " + cfgToggleKey.Value + " to toggle the panel.");
         }
     }
 }

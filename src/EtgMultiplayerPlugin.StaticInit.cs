@@ -701,14 +701,11 @@ namespace EtgMultiplayer
             LobbyMint = UiTheme.Mint;
             LobbySky = UiTheme.Sky;
             LobbyFaint = UiTheme.Faint;
-            // The alpha comes from BlankCapabilitySlots cast to byte. In the default unchecked
-            // context, a value outside 0..255 keeps only its low eight bits: 256 gives alpha 0 and
-            // 300 gives 44. The same cast feeds the two colours below.
-            LobbyDangerHover = new Color32(122, 46, 52, (byte)BlankCapabilitySlots);
+            LobbyDangerHover = new Color32(122, 46, 52, (byte)255);
             // The red channel takes WeaponMuzzleOverrideOffset through the same byte truncation.
             // Changing that constant for its own use also recolours this state.
-            LobbyDangerPressed = new Color32((byte)WeaponMuzzleOverrideOffset, 26, 31, (byte)BlankCapabilitySlots);
-            LobbyRule = new Color32(130, 103, 62, (byte)BlankCapabilitySlots);
+            LobbyDangerPressed = new Color32((byte)WeaponMuzzleOverrideOffset, 26, 31, (byte)255);
+            LobbyRule = new Color32(130, 103, 62, (byte)255);
             MasteryCrestOpenField = AccessTools.Field(typeof(CrestDoorController), "m_isOpen");
             MasteryCrestCryoField = AccessTools.Field(typeof(CrestDoorController), "m_cryoBool");
             MasterySecretOpenedField = AccessTools.Field(typeof(SecretFloorInteractableController), "m_hasOpened");

@@ -37,7 +37,7 @@ namespace EtgMultiplayer
       if (StatueEyeWire.Variant(packet) == 1)
       { HandleStatueTrail(packet); return; }
       BeholsterChargeWire.Frame frame;
-      if (StatueEyeWire.TryRead(packet, BlankCapabilitySlots, out frame))
+      if (StatueEyeWire.TryRead(packet, WireRevision, out frame))
       {
         // The tombstone flag goes to the replay, so a frame for a removed enemy is counted but can
         // be refused.
@@ -273,7 +273,7 @@ namespace EtgMultiplayer
       // The sequence skips 0 when it wraps around.
       if (++statueTrailSequence == 0) statueTrailSequence++;
       StatueTrailWire.Frame frame = BuildStatueTrailFrame(id, owner, emit ? sampled : null, mirrorChange);
-      byte[][] chunks = StatueTrailWire.Encode(frame, BlankCapabilitySlots);
+      byte[][] chunks = StatueTrailWire.Encode(frame, WireRevision);
       if (chunks == null) throw new InvalidOperationException("Statue trail frame rejected");
       bool delivered = true;
       // The non-short-circuit &= sends every chunk even after one broadcast fails. The emit log
@@ -330,7 +330,7 @@ namespace EtgMultiplayer
       StatueTrailWire.Frame chunk;
       byte index, expected;
       string[] materials;
-      if (!StatueTrailWire.TryReadChunk(packet, (byte)BlankCapabilitySlots, out chunk, out index, out expected, out materials)) return;
+      if (!StatueTrailWire.TryReadChunk(packet, (byte)WireRevision, out chunk, out index, out expected, out materials)) return;
       if (IsEnemyTombstoned(chunk.Enemy)) return;
       StatueTrailWire.Replay.Entry committed;
       if (statueTrailReplay.TryGetValue(chunk.Enemy, out committed))
@@ -374,7 +374,7 @@ namespace EtgMultiplayer
         StatueTrailWire.Frame part;
         byte fragmentIndex, fragmentExpected;
         string[] partMaterials;
-        if (!StatueTrailWire.TryReadChunk(pending.chunks[i], (byte)BlankCapabilitySlots, out part, out fragmentIndex, out fragmentExpected, out partMaterials)
+        if (!StatueTrailWire.TryReadChunk(pending.chunks[i], (byte)WireRevision, out part, out fragmentIndex, out fragmentExpected, out partMaterials)
             || part.Sequence != pending.sequence || part.Enemy != chunk.Enemy) return;
         // The material table is taken from the first chunk only.
         if (i == 0) materials = partMaterials;
@@ -390,7 +390,7 @@ namespace EtgMultiplayer
         Trails = trails.ToArray(), Materials = materials == null ? new string[0] : materials };
       // The node count must match the header total, and the frame must pass validation before it
       // is committed.
-      if (trails.Count != pending.total || !StatueTrailWire.ValidFrame(assembled, (byte)BlankCapabilitySlots, false)) return;
+      if (trails.Count != pending.total || !StatueTrailWire.ValidFrame(assembled, (byte)WireRevision, false)) return;
       AcceptStatueTrail(assembled);
       if (++statueTrailReceived <= 24)
         LogBoth("STATUE TRAIL rx enemy=" + assembled.Enemy + " seq=" + assembled.Sequence + " level=" + assembled.Level + " trails=" + assembled.Trails.Length);

@@ -263,7 +263,7 @@ namespace EtgMultiplayer
                     // sent as 15, 15 and 10. If a broadcast fails, the unsent records stay queued
                     // and are retried on the next tick.
                     int count = Math.Min(15, statusCrystalQueue.Count);
-                    if (!BroadcastWorldPacket(StatusCrystalsWire.Build(statusCrystalQueue, 0, count, BlankCapabilitySlots))) return;
+                    if (!BroadcastWorldPacket(StatusCrystalsWire.Build(statusCrystalQueue, 0, count, WireRevision))) return;
                     statusCrystalQueue.RemoveRange(0, count);
                 }
             }

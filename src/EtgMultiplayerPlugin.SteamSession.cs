@@ -774,9 +774,9 @@ namespace EtgMultiplayer
                 int i;
                 for (i = 0; i < data.Length; i++)
                 {
-                    // The payload is the index masked with BlankCapabilitySlots, so a received
+                    // The payload is the index masked with 255, so a received
                     // copy can be checked byte by byte against data.
-                    data[i] = (byte)(i & BlankCapabilitySlots);
+                    data[i] = (byte)(i & 255);
                 }
                 SendResult result = steamProbeTransport.TrySend(
                     self, ProbeSendPolicy(ChannelId.State), data, 0, data.Length);

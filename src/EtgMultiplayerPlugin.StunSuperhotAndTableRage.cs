@@ -313,7 +313,7 @@ namespace EtgMultiplayer
             // 217 with the active flag. Handlers read this flag at byte 6, the sequence at 8 and a
             // float at 12.
             byte[] packet = BuildPacket(IsClient ? (byte)254 : (byte)217,
-                IsClient ? mySlot : (byte)0, Vector3.zero, IsClient ? (local.rolling ? (byte)1 : (byte)0) : (byte)(active ? 1 : 0), BlankCapabilitySlots,
+                IsClient ? mySlot : (byte)0, Vector3.zero, IsClient ? (local.rolling ? (byte)1 : (byte)0) : (byte)(active ? 1 : 0), WireRevision,
                 (ushort)(IsClient ? myFloor : hostFloorCounter));
             Buffer.BlockCopy(BitConverter.GetBytes(superhotSendSequence), 0, packet, 8, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(IsClient ? local.movementRatio : superhotMultiplier), 0,
@@ -507,7 +507,7 @@ namespace EtgMultiplayer
             }
             // Inside a chain, the table inherits the chain's origin. Otherwise it gets a blank
             // slot unless the local primary player flipped it.
-            TableFlipOrigin origin = tableChainOrigin ?? new TableFlipOrigin { slot = BlankCapabilitySlots };
+            TableFlipOrigin origin = tableChainOrigin ?? new TableFlipOrigin { slot = 255 };
             if (!tableChainOrigin.HasValue && object.ReferenceEquals(TableNativeFlipper.GetValue(cover), GameManager.Instance.PrimaryPlayer))
             {
                 origin = new TableFlipOrigin { slot = 0, binding = LocalOriginBinding() };
@@ -521,7 +521,7 @@ namespace EtgMultiplayer
             if (!tableFlipOrigins.TryGetValue(id, out origin))
             {
                 // An unknown table writes the blank slot with a default binding.
-                origin.slot = BlankCapabilitySlots;
+                origin.slot = 255;
             }
             packet[TickSlotGoopBaselineOutbox] = origin.slot;
             BitConverter.GetBytes(origin.binding).CopyTo(packet, 28);
@@ -546,7 +546,7 @@ namespace EtgMultiplayer
             TableFlipOrigin origin;
             if (!plugin.tableFlipOrigins.TryGetValue(TableId(table), out origin))
             {
-                origin.slot = BlankCapabilitySlots;
+                origin.slot = 255;
             }
             // Tables flipped during this chain pick up this origin through CaptureTableFlipOrigin.
             plugin.tableChainOrigin = origin;
@@ -713,7 +713,7 @@ namespace EtgMultiplayer
                 return;
             }
             frame.Sequence = ++talkingGunSequence;
-            byte[] packet = TalkingGunWire.Encode(frame, BlankCapabilitySlots);
+            byte[] packet = TalkingGunWire.Encode(frame, WireRevision);
             if (IsClient)
             {
                 SendWorldPacket(packet, manualPeer);

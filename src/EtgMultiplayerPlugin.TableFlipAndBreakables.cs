@@ -68,7 +68,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
             packet[4] = 133; // world environment ack
             packet[6] = status;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(txn), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(id), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(applied), 0, packet, 16, 4);
@@ -146,7 +146,7 @@ namespace EtgMultiplayer
             // Layout: magic 0..3, type 124 at 4, marker 255 at 7, id 8, revision 12, position
             // 16/20, direction 24, flipped flag 25, pusher slot 26. The client reads the origin
             // slot at 27 and its binding at 28.
-            packet[4] = 124; packet[7] = BlankCapabilitySlots; Array.Copy(BitConverter.GetBytes(id), 0, packet, 8, 4);
+            packet[4] = 124; packet[7] = WireRevision; Array.Copy(BitConverter.GetBytes(id), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(revision), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(position.x), 0, packet, 16, 4);
             Array.Copy(BitConverter.GetBytes(position.y), 0, packet, 20, 4);
@@ -160,7 +160,7 @@ namespace EtgMultiplayer
         {
             // Pusher slots 0 to 3 are accepted. Byte 25 must be 1 because only flipped tables are
             // published.
-            if (!IsClient || packet.Length != 32 || packet[7] != BlankCapabilitySlots) return;
+            if (!IsClient || packet.Length != 32 || packet[7] != WireRevision) return;
             int id = BitConverter.ToInt32(packet, 8);
             uint revision = BitConverter.ToUInt32(packet, 12);
             byte direction = packet[24];
@@ -380,7 +380,7 @@ namespace EtgMultiplayer
             }
             // Requests are exactly 40 bytes, except exit-gate requests (byte 25 = 19), which may
             // be longer.
-            if (packet == null || packet.Length < 40 || packet[7] != BlankCapabilitySlots ||
+            if (packet == null || packet.Length < 40 || packet[7] != WireRevision ||
                 (packet.Length != 40 && packet[25] != 19)) return;
             if (packet[25] == 20)
             {
@@ -423,11 +423,11 @@ namespace EtgMultiplayer
                 demonFaceWaterIntent.Slot != (byte)connection.assignedSlot)) return;
             FireplaceEvent fireplaceIntent;
             if (fireplaceRequest && (!FireplaceWire.TryRead(packet, Magic,
-                    BlankCapabilitySlots, true, out fireplaceIntent) ||
+                    WireRevision, true, out fireplaceIntent) ||
                     fireplaceIntent.Slot != (byte)connection.assignedSlot)) return;
             KickableEvent kickableIntent;
             if (kickableRequest && (!KickableWire.TryRead(packet, Magic,
-                    BlankCapabilitySlots, true, out kickableIntent) ||
+                    WireRevision, true, out kickableIntent) ||
                     kickableIntent.Slot != (byte)connection.assignedSlot)) return;
             byte kind = packet[24];
             bool mirrorRequest = kind == 9;
@@ -440,7 +440,7 @@ namespace EtgMultiplayer
                 !mirrorRequest && kind != 4 && kind != 5 && kind != 6 && !tableFlipRequest) return;
             CrestDoorEvent crestRequest = default(CrestDoorEvent);
             if (crestDoorRequest && !CrestDoorWire.TryReadRequest(packet, Magic,
-                BlankCapabilitySlots, (byte)connection.assignedSlot, out crestRequest)) return;
+                WireRevision, (byte)connection.assignedSlot, out crestRequest)) return;
             int id = torchRequest ? torchIntent.Id : demonFaceWaterRequest
                 ? demonFaceWaterIntent.Id : crestDoorRequest ? crestRequest.Id
                 : BitConverter.ToInt32(packet, 8);
@@ -598,7 +598,7 @@ namespace EtgMultiplayer
                 GameManager flipManager = GameManager.HasInstance ? GameManager.Instance : null;
                 tableFlipOrigins[id] = packet[28] != 0
                     ? new TableFlipOrigin { slot = (byte)slot, binding = sender.originBinding }
-                    : new TableFlipOrigin { slot = BlankCapabilitySlots };
+                    : new TableFlipOrigin { slot = 255 };
                 target.ForceSetFlipper(flipManager != null ? flipManager.PrimaryPlayer : null);
                 if (packet[27] != 0) target.ForceBlank(2f, 0.5f);
                 target.Flip((Dungeonator.DungeonData.Direction)direction);

@@ -372,7 +372,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(Magic), report, 4);
             report[4] = RecoveryHandshakeSize;
             report[6] = 1;
-            report[7] = BlankCapabilitySlots;
+            report[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(id), 0, report, 8, 4);
             Array.Copy(BitConverter.GetBytes(revision), 0, report, 12, 4);
             Array.Copy(BitConverter.GetBytes(position.x), 0, report, 16, 4);
@@ -400,7 +400,7 @@ namespace EtgMultiplayer
         {
             // Anything other than an exact 32-byte report with the expected marker bytes is
             // dropped silently.
-            if (packet.Length != 32 || packet[6] != 1 || packet[7] != BlankCapabilitySlots)
+            if (packet.Length != 32 || packet[6] != 1 || packet[7] != WireRevision)
                 return;
             int id = BitConverter.ToInt32(packet, 8);
             uint revision = BitConverter.ToUInt32(packet, 12);
@@ -585,7 +585,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(Magic), packet, 4);
             // Byte 4 is the packet type; byte 5 stays zero.
             packet[4] = 125;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(state.id), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(state.revision), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(state.position.x), 0, packet, 16, 4);

@@ -505,7 +505,7 @@ namespace EtgMultiplayer
                 if (x.assignedSlot <= 0 || x.lastRx >= 8f || !PeerSendable(kv.Key)) continue;
                 byte[] packet = new byte[kind == 0 ? 48 : 16];
                 Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
-                packet[4] = 229; packet[6] = kind; packet[7] = BlankCapabilitySlots;
+                packet[4] = 229; packet[6] = kind; packet[7] = WireRevision;
                 Array.Copy(BitConverter.GetBytes(progressEvent), 0, packet, 8, 4);
                 Array.Copy(BitConverter.GetBytes(x.originBinding), 0, packet, 12, 4);
                 // Exactly 32 characters of the GUID are copied into bytes 16..47.
@@ -526,9 +526,9 @@ namespace EtgMultiplayer
         private static bool HuntProgressPacketValidSlice(PacketSlice data)
         {
             // Layout: 0..3 Magic, 4 type (230 is the ack), 5 must be zero, 6 kind, 7
-            // BlankCapabilitySlots, 8..11 event, 12..15 binding. Acks are 12 bytes with kind 0.
+            // WireRevision, 8..11 event, 12..15 binding. Acks are 12 bytes with kind 0.
             // Statue events (kind 1) are 16 bytes. Enemy events (kind 0) are 48 bytes.
-            if (data[7] != BlankCapabilitySlots || data[5] != 0) return false;
+            if (data[7] != WireRevision || data[5] != 0) return false;
             if (data[4] == 230) return data[6] == 0 && data.Length == 12 && data.ReadUInt32(8) != 0u;
             if (data[6] == 1) return data.Length == 16 && data.ReadUInt32(8) != 0u && data.ReadUInt32(12) != 0u;
             if (data[6] != 0) return false;

@@ -43,12 +43,12 @@ namespace EtgMultiplayer
             // The part count rounds up: 40 entries give 3 parts of 16, 16 and 8. Start is always a
             // multiple of 16, so start / 16 is the part index.
             var partCount = (descriptorCatalog.Count + 16 - 1) / 16;
-            return ProjectileDescriptorCatalog.BuildCatalogChunk(Magic, BlankCapabilitySlots, (ushort)hostFloorCounter, start / 16, partCount, descriptorCatalog.Count, descriptorCatalogFingerprint, descriptorCatalog, start, count);
+            return ProjectileDescriptorCatalog.BuildCatalogChunk(Magic, WireRevision, (ushort)hostFloorCounter, start / 16, partCount, descriptorCatalog.Count, descriptorCatalogFingerprint, descriptorCatalog, start, count);
         }
 
         private void HandleTemplateCatalogRequest(byte[] packet, Peer connection)
         {
-            if (!ProjectileDescriptorCatalog.ValidateCatalogRequest(packet, BlankCapabilitySlots, out var requestFloor, out var requestFingerprint, out _))
+            if (!ProjectileDescriptorCatalog.ValidateCatalogRequest(packet, WireRevision, out var requestFloor, out var requestFingerprint, out _))
             { return; }
             catalogRequestsReceived++;
             // With nothing to stream, the cursor and waiting state are left untouched.
@@ -110,7 +110,7 @@ namespace EtgMultiplayer
             // was actually sent.
             if (catalogRequestTimer > 0) { return; }
             catalogRequestTimer = 0.25f;
-            var request = ProjectileDescriptorCatalog.BuildCatalogRequest(Magic, BlankCapabilitySlots, (ushort)myFloor, descriptorCatalogFingerprint);
+            var request = ProjectileDescriptorCatalog.BuildCatalogRequest(Magic, WireRevision, (ushort)myFloor, descriptorCatalogFingerprint);
             SendWorldPacket(request, manualPeer);
             catalogRequestsSent++;
             catalogRequestReason = reason;
@@ -123,7 +123,7 @@ namespace EtgMultiplayer
 
         private void HandleTemplateCatalogChunk(byte[] packet)
         {
-            if (!ProjectileDescriptorCatalog.ValidateCatalogChunk(packet, BlankCapabilitySlots, out var floor, out var part, out var partCount, out var total, out var fingerprint, out var entries, out _) ||
+            if (!ProjectileDescriptorCatalog.ValidateCatalogChunk(packet, WireRevision, out var floor, out var part, out var partCount, out var total, out var fingerprint, out var entries, out _) ||
                 floor != (ushort)myFloor || total > 4096) { catalogRejects++; return; }
             catalogChunksReceived++;
             // A change in any header field starts a fresh assembly, and chunks gathered for the

@@ -233,25 +233,25 @@ namespace EtgMultiplayer {
                 // 'valid'. False means the opcode is not handled here. Opcode 224 must be exactly
                 // 32 bytes.
                 case 224: valid=length==32;return true;
-                case 225: valid=PlayerArmorDropWire.ValidSlice(slice,BlankCapabilitySlots);return true;
+                case 225: valid=PlayerArmorDropWire.ValidSlice(slice,WireRevision);return true;
                 case 229: case 230: valid=HuntProgressPacketValidSlice(slice);return true;
                 case 231: case 232: valid=EnemyKillProgressPacketValidSlice(slice);return true;
                 case 233: case 234: valid=BossFlagProgressPacketValidSlice(slice);return true;
                 // The byte at offset 5 selects between the placeable layout and the room layout.
-                case 236: valid=slice[5]==5?ChallengePlaceableWire.ValidSlice(slice,BlankCapabilitySlots):ChallengeRoomWire.IsValidSlice(slice);return true;
-                case 237: valid=AdrenalineWire.ValidSlice(slice,BlankCapabilitySlots);return true;
+                case 236: valid=slice[5]==5?ChallengePlaceableWire.ValidSlice(slice,WireRevision):ChallengeRoomWire.IsValidSlice(slice);return true;
+                case 237: valid=AdrenalineWire.ValidSlice(slice,WireRevision);return true;
                 case 238: valid=ChallengeCircleWire.IsShapeValidSlice(slice);return true;
-                case 239: valid=ChallengeFriendlyFireWire.IsCompleteSlice(slice,Magic,BlankCapabilitySlots);return true;
-                case 240: valid=GunSoulResetWire.IsCompleteSlice(slice,BlankCapabilitySlots);return true;
-                case 243: valid=FuselierTrapWire.ValidSlice(slice,BlankCapabilitySlots);return true;
-                case 244: valid=BabyDragunWire.ValidRange(data,offset,length,BlankCapabilitySlots);return true;
-                case 245: case 250: valid=PastSceneWire.ValidPacketRange(data,offset,length,BlankCapabilitySlots);return true;
-                case 246: valid=DoorLordSceneWire.TryReadSlice(slice,BlankCapabilitySlots,out DoorLordSceneWire.Frame torchPointFrame);return true;
-                case 247: valid=HelicopterDeathWire.ValidSlice(slice,BlankCapabilitySlots);return true;
-                case 249: valid=MinigameAuthorityWire.ValidSlice(slice,BlankCapabilitySlots);return true;
-                case 251: valid=CoopPastDuelWire.IsCompleteSlice(slice,BlankCapabilitySlots);return true;
-                case 252: valid=LichCosmicWire.ValidSlice(slice,BlankCapabilitySlots);return true;
-                case 253: valid=ReinforcementVfxWire.ValidSlice(slice,BlankCapabilitySlots);return true;
+                case 239: valid=ChallengeFriendlyFireWire.IsCompleteSlice(slice,Magic,WireRevision);return true;
+                case 240: valid=GunSoulResetWire.IsCompleteSlice(slice,WireRevision);return true;
+                case 243: valid=FuselierTrapWire.ValidSlice(slice,WireRevision);return true;
+                case 244: valid=BabyDragunWire.ValidRange(data,offset,length,WireRevision);return true;
+                case 245: case 250: valid=PastSceneWire.ValidPacketRange(data,offset,length,WireRevision);return true;
+                case 246: valid=DoorLordSceneWire.TryReadSlice(slice,WireRevision,out DoorLordSceneWire.Frame torchPointFrame);return true;
+                case 247: valid=HelicopterDeathWire.ValidSlice(slice,WireRevision);return true;
+                case 249: valid=MinigameAuthorityWire.ValidSlice(slice,WireRevision);return true;
+                case 251: valid=CoopPastDuelWire.IsCompleteSlice(slice,WireRevision);return true;
+                case 252: valid=LichCosmicWire.ValidSlice(slice,WireRevision);return true;
+                case 253: valid=ReinforcementVfxWire.ValidSlice(slice,WireRevision);return true;
                 default: valid=false;return false;
             }
         }
@@ -338,7 +338,7 @@ namespace EtgMultiplayer {
                 DamageTypes=(int)projectile.damageTypes|(triggerHit?0:0x40000000),
                 VelocityX=projectile.LastVelocity.x,VelocityY=projectile.LastVelocity.y,
                 Slot=plugin.mySlot,Request=true};
-            plugin.DispatchEnvironmentRequest(TorchWire.Build(value,BlankCapabilitySlots),value.Id,revision);
+            plugin.DispatchEnvironmentRequest(TorchWire.Build(value,WireRevision),value.Id,revision);
         }
         static bool TorchCollisionCanChangeState(TorchController torch,CoreDamageTypes damage,bool triggerHit) {
             bool extinguishes=torch.anyProjectileBreaks||((int)damage&(int)CoreDamageTypes.Water)!=0;
@@ -363,7 +363,7 @@ namespace EtgMultiplayer {
             foreach(TorchBinding binding in torchBindings) if(binding.Torch==torch&&binding.Dungeon==GameManager.Instance.Dungeon) {
                 // Two extra immediate transports cover prompt loss; the slow cadence repairs later loss/join.
                 binding.Repeats=baseline?0:2;binding.ResendAt=UnityEngine.Time.unscaledTime+(baseline?10f:.75f);break;}
-            BroadcastWorldPacket(TorchWire.Build(value,BlankCapabilitySlots));
+            BroadcastWorldPacket(TorchWire.Build(value,WireRevision));
         }
         byte ApplyTorchRequest(TorchEvent value) {
             bool environmentalDamage=(value.DamageTypes&0x40000000)!=0;
@@ -453,7 +453,7 @@ namespace EtgMultiplayer {
                 if(torchStates.TryGetValue(binding.Id,out value)) {
                     if(binding.Repeats>0)binding.Repeats--;
                     binding.ResendAt=now+(binding.Repeats>0?.75f:10f);
-                    BroadcastWorldPacket(TorchWire.Build(value,BlankCapabilitySlots));
+                    BroadcastWorldPacket(TorchWire.Build(value,WireRevision));
                 }
                 else if(binding.Torch!=null)PublishTorch(binding.Torch,Vector2.zero,true);
                 else continue;

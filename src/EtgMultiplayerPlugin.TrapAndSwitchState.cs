@@ -352,9 +352,9 @@ namespace EtgMultiplayer
             {
                 return;
             }
-            // The Harmony argument is clamped to 0..BlankCapabilitySlots before it is narrowed to
+            // The Harmony argument is clamped to 0..255 before it is narrowed to
             // a byte.
-            plugin.PublishHangingTriggered(__instance, (byte)Mathf.Clamp(__0, 0, BlankCapabilitySlots));
+            plugin.PublishHangingTriggered(__instance, (byte)Mathf.Clamp(__0, 0, 255));
         }
 
         public static void HangingObjectInteractPostfix(HangingObjectController __instance)

@@ -104,7 +104,7 @@ namespace EtgMultiplayer
             if (++treadnaughtSequence == 0) treadnaughtSequence++;
             TreadnaughtPresentationWire.Frame frame = new TreadnaughtPresentationWire.Frame { Enemy = (ushort)owner.id, Sequence = treadnaughtSequence, Particles = particles.ToArray(), Sprites = sprites.ToArray(), PathCount = (ushort)particles.Count };
             frame.PathHash = TreadnaughtPresentationWire.PathsHash(frame.Particles);
-            byte[] packet = TreadnaughtPresentationWire.Encode(frame, BlankCapabilitySlots);
+            byte[] packet = TreadnaughtPresentationWire.Encode(frame, WireRevision);
             if (packet == null) { TreadnaughtRejected("host-invalid-frame"); return; }
             if (BroadcastWorldPacket(packet)) { owner.sentAt = Time.unscaledTime; treadnaughtTx++; }
         }
@@ -113,7 +113,7 @@ namespace EtgMultiplayer
         {
             if (!IsClient || !sessionStarted || !CanCreateEnemyDummies()) return;
             TreadnaughtPresentationWire.Frame frame; EnemyState enemy;
-            if (!TreadnaughtPresentationWire.TryRead(packet, BlankCapabilitySlots, out frame) || IsEnemyTombstoned(frame.Enemy) || !enemyStates.TryGetValue(frame.Enemy, out enemy) || enemy.actor == null || enemy.floor != myFloor)
+            if (!TreadnaughtPresentationWire.TryRead(packet, WireRevision, out frame) || IsEnemyTombstoned(frame.Enemy) || !enemyStates.TryGetValue(frame.Enemy, out enemy) || enemy.actor == null || enemy.floor != myFloor)
             { TreadnaughtRejected("receive-owner-or-wire"); return; }
             if (!treadnaughtReplay.Accept(frame, Time.unscaledTime, false)) return;
             treadnaughtRx++;

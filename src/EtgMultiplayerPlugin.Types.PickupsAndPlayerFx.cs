@@ -865,12 +865,12 @@ namespace EtgMultiplayer
                         handle.Material.SetColor("_OverrideColor", (frame.Header.Flags & 4) != 0
                             ? tint : new Color32(0, 0, 0, 0));
                     // Flag 8 applies the tint. Without it every channel takes
-                    // BlankCapabilitySlots.
+                    // 255.
                     if (handle.Material.HasProperty("_TintColor"))
                         handle.Material.SetColor("_TintColor", (frame.Header.Flags & 8) != 0
                             ? tint
-                            : new Color32((byte)BlankCapabilitySlots, (byte)BlankCapabilitySlots,
-                                (byte)BlankCapabilitySlots, (byte)BlankCapabilitySlots));
+                            : new Color32((byte)255, (byte)255,
+                                (byte)255, (byte)255));
                 }
                 int vertexCount = frame.VertexCount;
                 // Integer division drops any trailing vertices that do not complete a quad. For

@@ -114,7 +114,7 @@ namespace EtgMultiplayer {
             if (versionBadgeText == null || !string.Equals(dllTag, versionBadgeTextTag) || en != versionBadgeTextEn) {
                 versionBadgeTextTag = dllTag;
                 versionBadgeTextEn = en;
-                versionBadgeText = VersionBadgeText(PluginVersion, NpcJailKeyId, dllTag) + " · wire " + (byte)BlankCapabilitySlots;
+                versionBadgeText = VersionBadgeText(PluginVersion, NpcJailKeyId, dllTag) + " · wire " + (byte)WireRevision;
                 versionBadgeWidth = Mathf.Ceil(versionBadgeStyle.CalcSize(new GUIContent(versionBadgeText)).x);
             }
             // The width is clamped to leave a 6-pixel margin on each side.
@@ -321,9 +321,9 @@ namespace EtgMultiplayer {
                 Vector2 boxOffset = collider.UnitCenter - (Vector2)p.transform.position;
                 Vector2 boxSize = collider.UnitDimensions;
                 byte curse = 0;
-                // Curse is clamped to the range 0 to BlankCapabilitySlots, and negatives become 0.
+                // Curse is clamped to the range 0 to 255, and negatives become 0.
                 // An exception leaves it at 0.
-                try { int raw = PlayerStats.GetTotalCurse(); curse = raw > 0 ? (byte)(raw >= BlankCapabilitySlots ? BlankCapabilitySlots : raw) : (byte)0; } catch (Exception) { }
+                try { int raw = PlayerStats.GetTotalCurse(); curse = raw > 0 ? (byte)(raw >= 255 ? 255 : raw) : (byte)0; } catch (Exception) { }
                 // Status bits mirror native reality every tick, so a native cure clears a stale wire bit.
                 byte statusBits = CollectLocalMeterBits();
                 // A zero sequence forces the first record to be built and sent.

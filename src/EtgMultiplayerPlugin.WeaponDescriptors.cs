@@ -162,7 +162,7 @@ namespace EtgMultiplayer
             ProjectileWire.WriteUInt32(buf, 0, Magic);
             buf[4] = 24;
             buf[5] = mySlot;
-            buf[6] = BlankCapabilitySlots;
+            buf[6] = WireRevision;
             ushort wireId = TrapOwnerFamily, spriteId = 0, hash = 0, contentHash = 0;
             ushort secondaryWireId = TrapOwnerFamily, secondarySpriteId = 0, secondaryHash = 0, secondaryContentHash = 0;
             Vector2 hand = Vector2.zero, muzzle = Vector2.zero, secondaryHand = Vector2.zero, secondaryMuzzle = Vector2.zero;
@@ -182,7 +182,7 @@ namespace EtgMultiplayer
                     spriteId = (ushort)Mathf.Clamp(s.spriteId, 0, TrapOwnerFamily);
                     hash = CollectionHash(s.Collection);
                     clips = (byte)Mathf.Clamp((s.Collection != null && s.Collection.spriteDefinitions != null)
-                        ? s.Collection.spriteDefinitions.Length : 0, 0, BlankCapabilitySlots);
+                        ? s.Collection.spriteDefinitions.Length : 0, 0, 255);
                 }
                 contentHash = GunContentHash(gun, wireId);
                 // Held-grip and muzzle anchors relative to the player's position.
@@ -206,7 +206,7 @@ namespace EtgMultiplayer
                     secondarySpriteId = (ushort)Mathf.Clamp(s.spriteId, 0, TrapOwnerFamily);
                     secondaryHash = CollectionHash(s.Collection);
                     secondaryClips = (byte)Mathf.Clamp((s.Collection != null && s.Collection.spriteDefinitions != null)
-                        ? s.Collection.spriteDefinitions.Length : 0, 0, BlankCapabilitySlots);
+                        ? s.Collection.spriteDefinitions.Length : 0, 0, 255);
                 }
                 secondaryContentHash = GunContentHash(secondaryGun, secondaryWireId);
                 Vector3 pp = player.transform.position;
@@ -322,7 +322,7 @@ namespace EtgMultiplayer
             // the sentinel wire id; or a present byte above 1.
             if (peer == null || data == null || data.Length != WeaponDescriptorSize ||
                 BitConverter.ToInt32(data, 0) != Magic || data[4] != 24 ||
-                data[5] != peer.assignedSlot || data[6] != BlankCapabilitySlots || (data[7] != 0 && data[7] != 1) ||
+                data[5] != peer.assignedSlot || data[6] != WireRevision || (data[7] != 0 && data[7] != 1) ||
                 BitConverter.ToUInt16(data, 8) == 0 || (data[7] == 1) != (BitConverter.ToUInt16(data, 10) == TrapOwnerFamily) ||
                 data[57] > 1)
             { descriptorRefused++; return false; }
@@ -449,7 +449,7 @@ namespace EtgMultiplayer
             // Byte 5 names the slot whose owner should answer. The host answers for its own slot
             // and forwards the rest.
             request[5] = (byte)peer.assignedSlot;
-            request[6] = BlankCapabilitySlots;
+            request[6] = WireRevision;
             request[7] = 1;
             ProjectileWire.WriteUInt16(request, 8, localEquipmentRevision);
             BroadcastWorldPacket(request);
@@ -466,11 +466,11 @@ namespace EtgMultiplayer
         internal void HandleWeaponDescriptorRequestFromHost(byte[] data)
         {
             if (data == null || data.Length < 12) { descriptorRefused++; return; }
-            if (data[5] == mySlot && data[6] == BlankCapabilitySlots) { descriptorRequestsAnswered++; SendWeaponDescriptor(); }
+            if (data[5] == mySlot && data[6] == WireRevision) { descriptorRequestsAnswered++; SendWeaponDescriptor(); }
         }
         private void HandleClientWeaponDescriptor(byte[] data, Peer connection)
         {
-            if (!hosting || IsClient || data == null || data.Length != WeaponDescriptorSize || connection == null || data[6] != BlankCapabilitySlots) { descriptorRefused++; return; }
+            if (!hosting || IsClient || data == null || data.Length != WeaponDescriptorSize || connection == null || data[6] != WireRevision) { descriptorRefused++; return; }
             // A sender may speak only for its own slot. It must also be the connection currently
             // registered under its handle.
             if (data[5] != connection.assignedSlot) { descriptorRefused++; return; }
@@ -488,7 +488,7 @@ namespace EtgMultiplayer
         }
         private void HandleClientWeaponDescriptorRequest(byte[] data, Peer connection)
         {
-            if (data == null || data.Length < 12 || data[6] != BlankCapabilitySlots) { descriptorRefused++; return; }
+            if (data == null || data.Length < 12 || data[6] != WireRevision) { descriptorRefused++; return; }
             if (data[5] == mySlot) { descriptorRequestsAnswered++; SendWeaponDescriptor(); return; }
             Peer target = PeerForSlot(data[5]);
             if (target == null || !target.handle.IsValid) { descriptorRefused++; return; }
@@ -513,7 +513,7 @@ namespace EtgMultiplayer
         }
         private static bool WeaponFooterValid(byte[] data)
         {
-            return data.Length >= 74 && data[32] == BlankCapabilitySlots;
+            return data.Length >= 74 && data[32] == WireRevision;
         }
         private void IngestWeaponFooter(Peer peer, byte[] data)
         {

@@ -580,7 +580,7 @@ namespace EtgMultiplayer
                         // The packet is handled only if it parses against the 255-slot bound, so a
                         // malformed banish packet is dropped without a call. The braces keep
                         // banishEvent local to this case.
-                        if (IsClient && GripMasterBanishWire.TryRead(data, BlankCapabilitySlots, out banishEvent))
+                        if (IsClient && GripMasterBanishWire.TryRead(data, WireRevision, out banishEvent))
                         {
                             HandleGripMasterBanish(banishEvent, 0);
                         }

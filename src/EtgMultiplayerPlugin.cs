@@ -572,7 +572,7 @@ namespace EtgMultiplayer
             packet[4] = DeathPresentationOffset;
             packet[5] = mySlot;
             packet[6] = 0;
-            packet[7] = BlankCapabilitySlots;
+            packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(wireId), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(pending.ordinal), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes(pending.point.x), 0, packet, 16, 4);

@@ -636,7 +636,7 @@ namespace EtgMultiplayer
                 };
                 byte[] packet = BulletKingToadieWire.Encode(new BulletKingToadieWire.Batch {
                     Records = new BulletKingToadieWire.Record[] { record },
-                }, BlankCapabilitySlots);
+                }, WireRevision);
                 if (packet == null)
                 {
                     return;

@@ -83,13 +83,13 @@ namespace EtgMultiplayer {
             if(advanceSequence||coopPastDuelSequence==0u)coopPastDuelSequence++;
             // The winner goes on the wire only in phases 3 and 4; otherwise it is blanked, and
             // clients keep their previous value.
-            byte[] packet=CoopPastDuelWire.BuildState(coopPastDuelSequence,coopPastDuelRound,coopPastDuelAliveMask,coopPastDuelParticipantMask,coopPastDuelConnectedMask,coopPastDuelPhase,coopPastDuelPhase==3||coopPastDuelPhase==4?coopPastDuelWinner:BlankCapabilitySlots,coopPastDuelFlags,coopPastDuelDialogueStep,coopPastDuelDialogueSpeaker,coopPastDuelOvertimeMask,BlankCapabilitySlots);
+            byte[] packet=CoopPastDuelWire.BuildState(coopPastDuelSequence,coopPastDuelRound,coopPastDuelAliveMask,coopPastDuelParticipantMask,coopPastDuelConnectedMask,coopPastDuelPhase,coopPastDuelPhase==3||coopPastDuelPhase==4?coopPastDuelWinner:255,coopPastDuelFlags,coopPastDuelDialogueStep,coopPastDuelDialogueSpeaker,coopPastDuelOvertimeMask,WireRevision);
             if(packet!=null)BroadcastWorldPacket(packet);
         }
         private void HandleCoopPastDuelUplink(byte[] data, Peer connection) {
             if(IsClient||!hosting||!coopPastDuelActive||connection==null)return;
             CoopPastDuelWire.Packet packet;
-            if(!CoopPastDuelWire.TryRead(data,BlankCapabilitySlots,out packet))return;
+            if(!CoopPastDuelWire.TryRead(data,WireRevision,out packet))return;
             // Packets from another round are ignored.
             if(packet.Round!=coopPastDuelRound)return;
             int slot=connection.assignedSlot;
@@ -108,7 +108,7 @@ namespace EtgMultiplayer {
         private void HandleCoopPastDuel(byte[] data) {
             if(!IsClient)return;
             CoopPastDuelWire.Packet packet;
-            if(!CoopPastDuelWire.TryRead(data,BlankCapabilitySlots,out packet))return;
+            if(!CoopPastDuelWire.TryRead(data,WireRevision,out packet))return;
             // A clear (kind 4) is honoured before the scene and sequence checks, so it works even
             // outside the duel scene.
             if(packet.Kind==4){ClearCoopPastDuel();return;}
@@ -132,7 +132,7 @@ namespace EtgMultiplayer {
             coopPastDuelFlags=packet.Flags;
             coopPastDuelOvertimeMask=packet.OvertimeMask;
             // A blank winner means the host is not in phase 3 or 4; keep the last known winner.
-            if(packet.Winner!=BlankCapabilitySlots)coopPastDuelWinner=packet.Winner;
+            if(packet.Winner!=255)coopPastDuelWinner=packet.Winner;
             coopPastDuelDialogueStep=packet.DialogueStep;
             coopPastDuelDialogueSpeaker=packet.DialogueSpeaker;
             }

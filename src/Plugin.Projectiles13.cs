@@ -454,7 +454,7 @@ namespace EtgMultiplayer
             }
             foreach (NetPickup pickup in owned)
             {
-                CommitHostPickup(pickup, BlankCapabilitySlots);
+                CommitHostPickup(pickup, 255);
             }
             // Only the local participant's choice spawns the note, placed at chest position plus
             // (1, 1.5).
