@@ -119,7 +119,7 @@ namespace EtgMultiplayer
                 if (packet[4] == 0x76) { HandleBossAssemblyAck(packet, source); return; }
                 if (packet[4] == 249) { HandleMinigameAction(packet, sender.assignedSlot); return; }
                 if (packet[4] == 128) { HandleBlankUsed(packet, source); return; }
-                if (packet[4] == DeathPresentationOffset) { HandleActiveItemUse(packet, source); return; }
+                if (packet[4] == 91) { HandleActiveItemUse(packet, source); return; }
                 if (packet[4] == SettlementHeaderSize) { HandlePickupShare(packet, source); return; }
                 if (packet[4] == 0x77) { RelayPlayerShotPacket(packet, source, false); return; }
                 if (packet[4] == 226) { AcceptGhostShotIntent(sender.assignedSlot, GhostShotWire.ReadIntent(packet)); return; }

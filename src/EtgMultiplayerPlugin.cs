@@ -569,7 +569,7 @@ namespace EtgMultiplayer
             // machine's byte order.
             byte[] packet = new byte[28];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
-            packet[4] = DeathPresentationOffset;
+            packet[4] = 91;
             packet[5] = mySlot;
             packet[6] = 0;
             packet[7] = WireRevision;
