@@ -44,7 +44,7 @@ namespace EtgMultiplayer
 		{
 			if (!nativeCorpseHooksInstalled || IsClient || !hosting || !sessionStarted || !CanCreateEnemyDummies() || actor == null || actor.CorpseObject == null || actor.CompanionOwner != null || actor.GetComponent<CompanionController>() != null)
 				return null;
-			return new NativeCorpseOwner { actor = actor, prefab = actor.CorpseObject, entity = entity, floor = hostFloorCounter, generation = nativeCorpseGeneration, expires = BraveTime.ScaledTimeSinceStartup + CorpseRemovalTombstoneSeconds };
+			return new NativeCorpseOwner { actor = actor, prefab = actor.CorpseObject, entity = entity, floor = hostFloorCounter, generation = nativeCorpseGeneration, expires = BraveTime.ScaledTimeSinceStartup + 45f };
 		}
 
 		private void RememberNativeCorpseOwner(ushort entity)

@@ -78,7 +78,7 @@ namespace EtgMultiplayer
                     var r = gullOutroReplicas[id];
                     // A replica ends when its corpse is gone, when its lifetime finishes, or when
                     // no frame has started a lifetime within 45 seconds of registration.
-                    if (r.corpse == null || (r.lifetime != null && r.lifetime.Finished(now, BraveTime.ScaledTimeSinceStartup)) || (r.lifetime == null && now - r.registeredAt >= CorpseRemovalTombstoneSeconds)) { FinishGullOutro(id); continue; }
+                    if (r.corpse == null || (r.lifetime != null && r.lifetime.Finished(now, BraveTime.ScaledTimeSinceStartup)) || (r.lifetime == null && now - r.registeredAt >= 45f)) { FinishGullOutro(id); continue; }
                     GullOutroPending p;
                     // Frames older than 3 seconds are ignored, and so is a frame whose sequence
                     // was already drawn.
