@@ -9,9 +9,9 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Besides its name, this value serves as the synergy flag bit in supply-drop trap IDs.
+        /// The synergy flag bit in supply-drop trap IDs.
         /// </summary>
-        private const int DropInfoTextMaxBytes = 64 * 1024;
+        private const int SupplyDropSynergyBit = 64 * 1024;
         /// <summary>
         /// This is bit 17, outside both the 0xFFFF mask and the 65536 synergy bit. On the host it
         /// decodes to pickup 0 with no synergy, which takes the plain emergency-crate branch.
@@ -187,10 +187,10 @@ namespace EtgMultiplayer
             if (IsFinite(center.x) && IsFinite(center.y)) {
                 int pickupId = __instance.PickupObjectId;
                 bool synergy = __0.HasActiveBonusSynergy(__instance.improvementSynergy);
-                // The pickup ID is masked to its low 16 bits and DropInfoTextMaxBytes (65536) is
+                // The pickup ID is masked to its low 16 bits and SupplyDropSynergyBit (65536) is
                 // added as a separate synergy bit. For example, pickup 77 with the synergy becomes
                 // 65613, and ApplySupplyDropTrapPrefix splits it back with the same two masks.
-                int wire = (pickupId & TrapOwnerFamily) + (synergy ? DropInfoTextMaxBytes : 0);
+                int wire = (pickupId & TrapOwnerFamily) + (synergy ? SupplyDropSynergyBit : 0);
                 plugin.SendCustomEnvironmentTrapRequest(wire, center, 187, 0);
             }
             // The activation sound plays locally even when no request was sent, and the original
@@ -227,7 +227,7 @@ namespace EtgMultiplayer
             var room = dungeon.data.GetAbsoluteRoomFromPosition(position.ToIntVector2());
             if (room == null) { __instance.SendEnvironmentAck(source, 3, txn, id, 0f); return false; }
             int pickupId = id & TrapOwnerFamily;
-            bool synergyWire = (id & DropInfoTextMaxBytes) != 0;
+            bool synergyWire = (id & SupplyDropSynergyBit) != 0;
             // Pickup 0, which is what the emergency-crate sentinel decodes to, skips the database
             // lookup and falls to the plain crate branch.
             var drop = pickupId > 0 ? PickupObjectDatabase.GetById(pickupId) as SupplyDropItem : null;

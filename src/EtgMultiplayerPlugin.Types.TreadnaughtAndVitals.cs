@@ -333,7 +333,7 @@ namespace EtgMultiplayer
                 // 65507 is the largest UDP payload over IPv4: 65535 minus an 8-byte UDP header and
                 // a 20-byte IP header.
                 maxDatagramBytes = 65507;
-                receiveBuffer = new byte[(int)DropInfoTextMaxBytes];
+                receiveBuffer = new byte[65536];
                 packetPool = new ReceivedPacketPool();
                 Clock = () => (double)UnityEngine.Time.realtimeSinceStartup;
                 handleIds = new Dictionary<IPEndPoint, int>();
