@@ -366,9 +366,9 @@ namespace EtgMultiplayer
             }
             minigameStateTimer -= dt;
             if (minigameStateTimer > 0f) return;
-            // Full state goes out at most once per EnemyStatusFastInterval (0.033 s, about 30 per
-            // second). Phase changes and handovers bypass this by forcing a send.
-            minigameStateTimer = EnemyStatusFastInterval;
+            // Full state goes out at most once per 0.033 s (about 30 per second). Phase changes and
+            // handovers bypass this by forcing a send.
+            minigameStateTimer = 0.033f;
             BroadcastMinigameState();
         }
 
