@@ -428,7 +428,7 @@ namespace EtgMultiplayer
                 // instead of re-arming. A lastEndUtc of 0 means the hold has never ended.
                 if (hold.lastEndUtc != 0 &&
                     now >= hold.lastEndUtc &&
-                    now - hold.lastEndUtc <= EnemyBeamHoldHardCapTicks)
+                    now - hold.lastEndUtc <= 10000000L)
                 {
                     LogEnemyBeamHoldSkip("late", hold.enemyId);
                     return;
