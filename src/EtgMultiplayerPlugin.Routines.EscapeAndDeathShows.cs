@@ -292,8 +292,7 @@ namespace EtgMultiplayer
                 ? room.hierarchyParent.GetComponentInChildren<ResourcefulRatBossRoomController>()
                 : null;
             tk2dSpriteAnimator grate = controller != null ? controller.grateAnimator : null;
-            // These waits reuse the Blobulord shadow fade and hold durations and run on scaled
-            // time.
+            // These waits run on scaled time.
             float shadowBegin = Time.time + BlobulordShadowFadeSeconds;
             while (actor != null && Time.time < shadowBegin)
                 yield return null;
@@ -302,7 +301,7 @@ namespace EtgMultiplayer
                 tk2dSpriteAnimationClip clip = grate.GetClipByName("rat_grate");
                 if (clip != null) grate.Play(clip);
             }
-            float grateEnd = Time.time + BlobulordShadowHoldSeconds;
+            float grateEnd = Time.time + 0.33f;
             while (actor != null && Time.time < grateEnd) yield return null;
             // If the actor was destroyed during the waits, this falls back to Vector2.zero and the
             // walk loop does not move anything.
