@@ -275,7 +275,7 @@ namespace EtgMultiplayer
             // retired mask. Ordinals too far below the watermark count as retired outright.
             // Nothing is sent back, not even a rejection.
             if (activeItemWatermarks.TryGetValue(sender.assignedSlot, out low) && ordinal <= low &&
-                (low - ordinal >= SWP_SHOWWINDOW ||
+                (low - ordinal >= 64u ||
                  (activeItemRetiredBits[sender.assignedSlot] & (1UL << (int)(low - ordinal))) != 0))
             {
                 activeItemUseUnprovenReplay++;
