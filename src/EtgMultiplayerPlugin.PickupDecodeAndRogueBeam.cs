@@ -610,7 +610,7 @@ namespace EtgMultiplayer
             float snappedAngle = candidateIndex * -45f;
             float bestDistance = gunAngle - snappedAngle;
             float snapDistance = Mathf.Round(bestDistance / 10f) * 10f;
-            return GunonAuthoredFacingDirection + snapDistance;
+            return -90f + snapDistance;
         }
 
         private static void ApplyGhostShipRotation(
