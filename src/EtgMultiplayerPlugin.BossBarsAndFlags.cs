@@ -532,7 +532,7 @@ namespace EtgMultiplayer
             EtgMultiplayerPlugin plugin = Instance;
             if (plugin == null || !plugin.sessionStarted || plugin.IsClient) return;
             plugin.PublishBossFlagProgress((int)flag,
-                (int)flag == GenAuthorityChunkBytes ? (byte)2 : (byte)10);
+                (int)flag == 1100 ? (byte)2 : (byte)10);
         }
 
         public static IEnumerable<CodeInstruction> LichParadoxProgressTranspiler(
