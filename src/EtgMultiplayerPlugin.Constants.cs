@@ -71,7 +71,7 @@ namespace EtgMultiplayer
         // UpdateTeammateShotModel); the -10 seed passes it. Tuning: about one shot sample.
         private const float PlayerShotModelMinBounceReanchorInterval = 0.05f;
         // Battle standard views, one per slot 0..3 (battleStandardViews).
-        private const int BlankSinkCount = 4;
+        private const int BattleStandardViewCount = 4;
 
         // ---- Players and enemies ----
 

@@ -581,7 +581,7 @@ namespace EtgMultiplayer
             }
             return instance;
         }
-        private readonly BattleStandardView[] battleStandardViews = new BattleStandardView[BlankSinkCount];
+        private readonly BattleStandardView[] battleStandardViews = new BattleStandardView[BattleStandardViewCount];
         private static readonly FieldInfo battleStandardRootField;
         private static readonly FieldInfo battleStandardSpriteField;
         private uint battleStandardSequence;
