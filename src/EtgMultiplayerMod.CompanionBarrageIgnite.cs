@@ -57,7 +57,7 @@ namespace EtgMultiplayer
             Vector2 aim = __0.unadjustedAimPoint.XY() - center;
             // An aim point closer than 0.01 units (squared 0.0001) has no usable direction, so the
             // request falls back to facing right.
-            Vector2 dir = aim.sqrMagnitude > CartStillStepSqr ? aim.normalized : Vector2.right;
+            Vector2 dir = aim.sqrMagnitude > 0.0001f ? aim.normalized : Vector2.right;
 
             // The ribbon origin is startDistance along the aim. The host adds every strike offset
             // to this point, and the distance check is made against it.

@@ -69,7 +69,7 @@ namespace EtgMultiplayer
             float delta = cumulative - damageCreditAppliedTotal;
             // Written as a negated comparison so a NaN delta is also rejected. Duplicates and
             // reordered older packets give a delta of zero or less and are dropped.
-            if (!(delta > CartStillStepSqr)) { activeItemDamageCreditIgnored++; return; }
+            if (!(delta > 0.0001f)) { activeItemDamageCreditIgnored++; return; }
             var gm = GameManager.HasInstance ? GameManager.Instance : null;
             var player = gm != null ? gm.PrimaryPlayer : null;
             // A ghost's applied total is advanced so credit earned while dead is never paid out

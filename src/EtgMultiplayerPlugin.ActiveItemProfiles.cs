@@ -46,9 +46,9 @@ namespace EtgMultiplayer
                         corpseBlastSynergyShieldsPresented++;
                     }
                     // The synergy bullet is presented only when flag bit 1 is set and the decoded
-                    // force is above the CartStillStepSqr threshold. A near-zero force draws no
+                    // force is above the 0.0001 threshold. A near-zero force draws no
                     // bullet.
-                    if ((flags & 1) != 0 && item != null && IsFinite(shardForce.x) && IsFinite(shardForce.y) && shardForce.sqrMagnitude > CartStillStepSqr
+                    if ((flags & 1) != 0 && item != null && IsFinite(shardForce.x) && IsFinite(shardForce.y) && shardForce.sqrMagnitude > 0.0001f
                         && PresentCorpseSynergyBullet(item, point, shardForce)) corpseBlastSynergyBulletsPresented++;
                     corpseBlastFxPlayed++;
                 }

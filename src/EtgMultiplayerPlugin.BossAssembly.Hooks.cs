@@ -362,9 +362,9 @@ namespace EtgMultiplayer
             float pursuitLift = Mathf.Max(0f, companyY - floor.y);
             // Periods at or below this small threshold hold the sweep at its minimum point, which
             // avoids dividing by zero.
-            float xPeriod = __instance.period.x > CartStillStepSqr
+            float xPeriod = __instance.period.x > 0.0001f
                 ? Mathf.PingPong(timer, __instance.period.x) / __instance.period.x : 0f;
-            float yPeriod = __instance.period.y > CartStillStepSqr
+            float yPeriod = __instance.period.y > 0.0001f
                 ? Mathf.PingPong(timer, __instance.period.y) / __instance.period.y : 0f;
             Vector2 area = floor +
                 new Vector2(Mathf.SmoothStep(__instance.minPoint.x, __instance.maxPoint.x, xPeriod),

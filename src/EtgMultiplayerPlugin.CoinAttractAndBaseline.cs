@@ -69,11 +69,11 @@ namespace EtgMultiplayer
         private static bool CoinAttractNearer(float distance, int slot, float bestDistance, int bestSlot)
         {
             if (bestSlot < 0) return true;
-            // Distances within CartStillStepSqr of each other count as a tie, and the lower slot
+            // Distances within 0.0001 of each other count as a tie, and the lower slot
             // wins. This makes the pick independent of dictionary order, so peers that evaluate
             // the same inputs agree.
-            if (distance < bestDistance - CartStillStepSqr) return true;
-            if (distance > bestDistance + CartStillStepSqr) return false;
+            if (distance < bestDistance - 0.0001f) return true;
+            if (distance > bestDistance + 0.0001f) return false;
             return slot < bestSlot;
         }
         
@@ -244,7 +244,7 @@ namespace EtgMultiplayer
                 }
                 Vector2 toTarget = (Vector2)target.netPos - coinPos;
                 // The coin is left alone when it is effectively on top of the target.
-                if (toTarget.sqrMagnitude < CartStillStepSqr) return;
+                if (toTarget.sqrMagnitude < 0.0001f) return;
                 if (wc.attractSlot != chosen)
                 {
                     wc.attractSlot = chosen; wc.attractSince = now; host.coinAttractSwitches++;

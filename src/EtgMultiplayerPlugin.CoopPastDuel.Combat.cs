@@ -334,9 +334,9 @@ namespace EtgMultiplayer
                     Vector2 direction = cur - prev;
                     // For a shot that barely moved, the direction falls back to the projectile's
                     // heading, then to +x, so Normalize never sees a zero vector.
-                    if (direction.sqrMagnitude < CartStillStepSqr)
+                    if (direction.sqrMagnitude < 0.0001f)
                         direction = projectile.Direction;
-                    if (direction.sqrMagnitude < CartStillStepSqr)
+                    if (direction.sqrMagnitude < 0.0001f)
                         direction = Vector2.right;
                     direction.Normalize();
 
@@ -423,7 +423,7 @@ namespace EtgMultiplayer
                 DuelTargetCandidate candidate = hitCandidates[0];
                 state.HitSlots.Add(candidate.Slot);
                 Vector2 direction = cur - prev;
-                Vector2 dir = direction.sqrMagnitude > CartStillStepSqr
+                Vector2 dir = direction.sqrMagnitude > 0.0001f
                     ? (cur - prev).normalized : Vector2.right;
                 duelBatchHits.Add(new DuelPendingHit
                 {
@@ -497,7 +497,7 @@ namespace EtgMultiplayer
                     ShotId = shotId,
                     Damage = damage,
                     DamageTypes = 0,
-                    Direction = delta.sqrMagnitude > CartStillStepSqr ? delta.normalized : Vector2.right,
+                    Direction = delta.sqrMagnitude > 0.0001f ? delta.normalized : Vector2.right,
                     HitPoint = center,
                     AttackKind = 1, // melee slash
                     HitStep = 0u
@@ -579,7 +579,7 @@ namespace EtgMultiplayer
                 }
                 if (!hit)
                     continue;
-                Vector2 dir = __instance.Direction.sqrMagnitude > CartStillStepSqr
+                Vector2 dir = __instance.Direction.sqrMagnitude > 0.0001f
                     ? __instance.Direction.normalized : Vector2.right;
                 DuelPendingHit packet = new DuelPendingHit
                 {

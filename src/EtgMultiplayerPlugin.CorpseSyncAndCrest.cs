@@ -219,9 +219,9 @@ namespace EtgMultiplayer
         {
             if (corpseFollowers.Count == 0 || !HasManualPeer) return;
             float now = Time.unscaledTime;
-            // CartStillStepSqr is used here only as a floor on dt, so a zero-length frame cannot
+            // 0.0001 is used here only as a floor on dt, so a zero-length frame cannot
             // divide by zero below.
-            float safeDt = Mathf.Max(dt, CartStillStepSqr);
+            float safeDt = Mathf.Max(dt, 0.0001f);
             corpseKickScratch.Clear();
             foreach (var kv in corpseFollowers)
             {

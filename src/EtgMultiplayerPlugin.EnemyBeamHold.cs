@@ -31,8 +31,7 @@ namespace EtgMultiplayer
         /// </summary>
         private const long EnemyBeamHoldHardCapTicks = 10000000L; // 1 real second
         /// <summary>
-        /// Used as a slope tolerance in EnemyBeamHoldTipSignature. A moving tip passes only if |vy|
-        /// &lt;= vx * 0.0001. With vx = 5, vy must lie within ±0.0005.
+        /// Squared step length at or below which a mine cart counts as standing still.
         /// </summary>
         private const float CartStillStepSqr = 0.0001f;
         /// <summary>
@@ -504,7 +503,7 @@ namespace EtgMultiplayer
                 {
                     return "velocity";
                 }
-                float threshold = velocityX * CartStillStepSqr;
+                float threshold = velocityX * 0.0001f;
                 if (velocityY > threshold || velocityY < -threshold)
                 {
                     return "velocity";

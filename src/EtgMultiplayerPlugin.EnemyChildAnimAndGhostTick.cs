@@ -620,7 +620,7 @@ namespace EtgMultiplayer
                             peer.smoothVel = Vector2.zero;
                             DrawSmoothing.Clear(ghost.transform);
                         }
-                        else if (gap > 0.000004f && dt > CartStillStepSqr)
+                        else if (gap > 0.000004f && dt > 0.0001f)
                         {
                             Vector2 predicted = (Vector2)cur + peer.smoothVel * dt;
                             Vector2 correction = predicted - (Vector2)target;

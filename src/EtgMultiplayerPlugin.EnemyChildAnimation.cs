@@ -57,7 +57,7 @@ namespace EtgMultiplayer {
                 hold.aimLogs++;
                 // A tip on or next to the firing center logs a zero direction instead of
                 // normalising a near-zero vector.
-                Vector2 dir = delta2.sqrMagnitude > CartStillStepSqr ? delta2.normalized : Vector2.zero;
+                Vector2 dir = delta2.sqrMagnitude > 0.0001f ? delta2.normalized : Vector2.zero;
                 LogEnemyBeamHold("aim epoch=" + hold.epoch + " tip=" + tipId + " slot=" + freeSlot + " frame=" + Time.frameCount + " new=" + (allocated ? "1" : "0") + " range=" + FormatEnemyBeamHoldFloat(delta2.magnitude) + " dir=" + FormatEnemyBeamHoldFloat(dir.x) + "," + FormatEnemyBeamHoldFloat(dir.y));
             }
         }

@@ -98,9 +98,9 @@ namespace EtgMultiplayer
                         // Alpha is restored only if it still matches the last value this code
                         // wrote, within the tolerance, so a change made since by other code is not
                         // overwritten.
-                        if (Mathf.Abs(bp.a - rec.lastWrittenAlpha) <= CartStillStepSqr) { bp.a = rec.originalAlpha; sprite.color = bp; }
+                        if (Mathf.Abs(bp.a - rec.lastWrittenAlpha) <= 0.0001f) { bp.a = rec.originalAlpha; sprite.color = bp; }
                         if (rec.shadow != null) { Color sd = rec.shadow.color;
-                            if (Mathf.Abs(sd.a - rec.lastWrittenShadowAlpha) <= CartStillStepSqr) { sd.a = rec.originalShadowAlpha; rec.shadow.color = sd; } }
+                            if (Mathf.Abs(sd.a - rec.lastWrittenShadowAlpha) <= 0.0001f) { sd.a = rec.originalShadowAlpha; rec.shadow.color = sd; } }
                         rec.originalShader = null; rec.originalMaterial = null;
                     }
                     if (active) {
@@ -150,7 +150,7 @@ namespace EtgMultiplayer
                     // When the shadow has changed, the old one gets its alpha back (if untouched
                     // since) and the new one's current alpha becomes its original.
                     if (!object.ReferenceEquals(shadowLive, rec.shadow)) {
-                        if (rec.shadow != null) { Color rs = rec.shadow.color; if (Mathf.Abs(rs.a - rec.lastWrittenShadowAlpha) <= CartStillStepSqr) { rs.a = rec.originalShadowAlpha; rec.shadow.color = rs; } }
+                        if (rec.shadow != null) { Color rs = rec.shadow.color; if (Mathf.Abs(rs.a - rec.lastWrittenShadowAlpha) <= 0.0001f) { rs.a = rec.originalShadowAlpha; rec.shadow.color = rs; } }
                         rec.shadow = shadowLive;
                         if (shadowLive != null) rec.originalShadowAlpha = shadowLive.color.a;
                         rec.lastWrittenShadowAlpha = shadowLive != null ? shadowLive.color.a : 0f;
@@ -177,10 +177,10 @@ namespace EtgMultiplayer
                         Color c = sprite.color;
                         // Same rule as above: the pre-fade alpha is restored only if nobody
                         // changed it after the last write.
-                        if (Mathf.Abs(c.a - rec.lastWrittenAlpha) <= CartStillStepSqr) { c.a = rec.originalAlpha; sprite.color = c; }
+                        if (Mathf.Abs(c.a - rec.lastWrittenAlpha) <= 0.0001f) { c.a = rec.originalAlpha; sprite.color = c; }
                         if (rec.shadow != null) {
                             Color sc = rec.shadow.color;
-                            if (Mathf.Abs(sc.a - rec.lastWrittenShadowAlpha) <= CartStillStepSqr) { sc.a = rec.originalShadowAlpha; rec.shadow.color = sc; }
+                            if (Mathf.Abs(sc.a - rec.lastWrittenShadowAlpha) <= 0.0001f) { sc.a = rec.originalShadowAlpha; rec.shadow.color = sc; }
                         }
                         rec.originalShader = null; rec.originalMaterial = null;
                     }

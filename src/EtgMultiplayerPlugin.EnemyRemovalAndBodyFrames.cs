@@ -342,7 +342,7 @@ namespace EtgMultiplayer
                     st.smoothVel = Vector2.zero;
                     DrawSmoothing.Clear(st.actor);
                 }
-                else if (diff > 0.000004f && dt > CartStillStepSqr)
+                else if (diff > 0.000004f && dt > 0.0001f)
                 {
                     Vector2 prev = pos;
                     Vector2 predicted = prev + st.smoothVel * dt;

@@ -239,7 +239,7 @@ namespace EtgMultiplayer
 
             // A near-zero direction falls back to right, so the animation and the stored flip
             // vector always get a unit vector.
-            if (dir.sqrMagnitude <= CartStillStepSqr) { dir = Vector2.right; }
+            if (dir.sqrMagnitude <= 0.0001f) { dir = Vector2.right; }
             else { dir.Normalize(); }
             brazier.m_flipped = true;
             brazier.m_cachedFlipVector = dir;

@@ -193,7 +193,7 @@ namespace EtgMultiplayer
                 // World scale is turned into local scale by dividing by the parent's scale. For
                 // example, ScaleX 2 under a parent scale of 0.5 gives a local scale of 4. A parent
                 // scale below 0.0001 is rejected so the division can't blow up.
-                sprite.transform.position = new Vector3(p.X, p.Y, p.Z); sprite.transform.rotation = Quaternion.Euler(0f, 0f, p.Angle); var pscale = sprite.transform.parent == null ? Vector3.one : sprite.transform.parent.lossyScale; if (Mathf.Abs(pscale.x) < CartStillStepSqr || Mathf.Abs(pscale.y) < CartStillStepSqr) { throw new InvalidOperationException("Gull parent scale is zero"); } sprite.transform.localScale = new Vector3(p.ScaleX / pscale.x, p.ScaleY / pscale.y, 1f);
+                sprite.transform.position = new Vector3(p.X, p.Y, p.Z); sprite.transform.rotation = Quaternion.Euler(0f, 0f, p.Angle); var pscale = sprite.transform.parent == null ? Vector3.one : sprite.transform.parent.lossyScale; if (Mathf.Abs(pscale.x) < 0.0001f || Mathf.Abs(pscale.y) < 0.0001f) { throw new InvalidOperationException("Gull parent scale is zero"); } sprite.transform.localScale = new Vector3(p.ScaleX / pscale.x, p.ScaleY / pscale.y, 1f);
                 sprite.scale = new Vector3(p.SpriteScaleX, p.SpriteScaleY, 1f); sprite.HeightOffGround = p.Height; sprite.FlipX = (p.Flags & 2) != 0; sprite.FlipY = (p.Flags & 4) != 0; ReplaySpriteMesh.For(replica.meshes, p.Id).Apply(sprite, (p.Flags & 8) != 0); sprite.color = new Color32(p.R, p.G, p.B, p.A);
                 // Depth is computed from Z plus the height off ground.
                 sprite.UpdateZDepthAttached(p.Z + p.Height, p.Y, sprite.IsPerpendicular); sprite.renderer.enabled = (p.Flags & 1) != 0;

@@ -285,7 +285,7 @@ namespace EtgMultiplayer
                 return true;
             }
             if (state.flags != state.hostAnchorFlags || state.spriteId != state.hostAnchorSpriteId
-                || (state.scale - state.hostAnchorScale).sqrMagnitude > CartStillStepSqr
+                || (state.scale - state.hostAnchorScale).sqrMagnitude > 0.0001f
                 || Mathf.Abs(state.stoppingTrailLifetime - state.hostAnchorStoppingTrail) > 0.01f) return true;
             // DeltaAngle handles wrap-around, so 359° against 1° counts as 2°, not 358°.
             if (Mathf.Abs(Mathf.DeltaAngle(state.angle, state.hostAnchorAngle)) > 2f) return true;

@@ -624,7 +624,7 @@ namespace EtgMultiplayer
             // or above 16.
             int n = Mathf.Min(16, Mathf.Max(1, Mathf.RoundToInt(stepDist / spacing)));
             // A near-zero step has no usable direction, so the spawns run along +x.
-            Vector2 dir = delta.sqrMagnitude > CartStillStepSqr ? delta.normalized : Vector2.right;
+            Vector2 dir = delta.sqrMagnitude > 0.0001f ? delta.normalized : Vector2.right;
             for (int i = 1; i <= n; i++)
             {
                 Vector2 spawn = __state + dir * (spacing * i);

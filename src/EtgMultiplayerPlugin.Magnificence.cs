@@ -353,9 +353,9 @@ namespace EtgMultiplayer
             // pickup.
             if (magnificenceAdoptedEpoch == 0 || magnificenceLocalSeq == 0) return false;
             // A report is outstanding only while the local sum exceeds what the host has
-            // acknowledged for this slot by more than CartStillStepSqr.
+            // acknowledged for this slot by more than 0.0001.
             return magnificenceLocalSum >
-                magnificenceAcceptedSum[mySlot] + CartStillStepSqr;
+                magnificenceAcceptedSum[mySlot] + 0.0001f;
         }
 
         private void SendMagnificenceReport()
@@ -400,7 +400,7 @@ namespace EtgMultiplayer
             float accepted = magnificenceAcceptedSum[slot];
             // Reports carry a cumulative sum, not a delta, so a resent or reordered report at or
             // below the accepted sum changes nothing and still counts as accepted.
-            if (sum <= accepted + CartStillStepSqr) return true;
+            if (sum <= accepted + 0.0001f) return true;
             // One report adds at most 16. With accepted 2 and sum 30, the item grows by 16 while
             // the accepted sum becomes 30, so the remaining 12 is never applied later.
             float delta = Mathf.Min(sum - accepted, 16f);

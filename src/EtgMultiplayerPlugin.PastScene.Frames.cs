@@ -152,7 +152,7 @@ namespace EtgMultiplayer {
             var destination=new Vector3(frame.Values[0],frame.Values[1],frame.Values[2]);
             // The player is moved only when off by more than 0.01 units. The rigidbody is then
             // reinitialised so collision follows the new position.
-            if((player.transform.position-destination).sqrMagnitude>CartStillStepSqr) {
+            if((player.transform.position-destination).sqrMagnitude>0.0001f) {
                 player.transform.position=destination;player.specRigidbody.Reinitialize();
             } player.IsVisible=frame.Visible;
             var animator=player.spriteAnimator;

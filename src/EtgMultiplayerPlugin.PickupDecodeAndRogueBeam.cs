@@ -465,7 +465,7 @@ namespace EtgMultiplayer
                     new Vector2(tf.position.x, tf.position.y);
                 // When the hitbox centre is within 0.01 units of the beam root there is no usable
                 // direction, so the hit points straight down.
-                if (dir.sqrMagnitude < CartStillStepSqr) dir = Vector2.down;
+                if (dir.sqrMagnitude < 0.0001f) dir = Vector2.down;
                 else dir.Normalize();
                 ApplyClientBeamDamage(player, hb, dir,
                     "H.M. Absolution", null);

@@ -464,7 +464,7 @@ namespace EtgMultiplayer
                 sprite.renderer.enabled = visible;
                 shot.appliedVisible = visible;
             }
-            if (!shot.visualPrimed || shot.appliedHeight != shot.height || Math.Abs(displayed.y - shot.appliedPosY) > CartStillStepSqr)
+            if (!shot.visualPrimed || shot.appliedHeight != shot.height || Math.Abs(displayed.y - shot.appliedPosY) > 0.0001f)
             {
                 sprite.UpdateZDepth();
                 shot.appliedHeight = shot.height;

@@ -676,7 +676,7 @@ namespace EtgMultiplayer
             if (visual.mirrored) muzzle.y = -muzzle.y;
             // An anchor shorter than 0.01 units (squared length under 0.0001) falls back to the
             // gun object's own position. The z offset of -0.1 is kept either way.
-            if (muzzle.sqrMagnitude < CartStillStepSqr)
+            if (muzzle.sqrMagnitude < 0.0001f)
                 return new Vector3(visual.go.transform.position.x, visual.go.transform.position.y,
                     visual.go.transform.position.z - 0.1f);
             return new Vector3(center.x + muzzle.x, center.y + muzzle.y,

@@ -257,7 +257,7 @@ namespace EtgMultiplayer
 
                     Vector2 current2 = projectile.transform.position;
                     // Smoothing is only applied when the frame step is larger than 0.0001 s.
-                    if (IsFinite(deltaTime) && deltaTime > CartStillStepSqr)
+                    if (IsFinite(deltaTime) && deltaTime > 0.0001f)
                     {
                         float corrected = SourceClock.Legacy
                             ? replicaPresentationTime : state.clock.DisplayTime;

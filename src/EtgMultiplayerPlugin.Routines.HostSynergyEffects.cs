@@ -208,7 +208,7 @@ namespace EtgMultiplayer
             for (int i = 2; i < remaining; i++) { due[i] = due[i - 1] + interval; }
             Vector2 cursor = startPosition;
             // A near-zero direction falls back to right so normalizing never yields a zero vector.
-            Vector2 chainDirection = direction.sqrMagnitude > CartStillStepSqr
+            Vector2 chainDirection = direction.sqrMagnitude > 0.0001f
                 ? direction.normalized : Vector2.right;
             bool bounceExplosion = false;
             int released = 0;

@@ -301,7 +301,7 @@ namespace EtgMultiplayer
                 // The UV rect is the bounding box of the first four sprite UVs. Each side is at
                 // least 0.0001, so a degenerate sprite never gives a zero-size rect. For example,
                 // x values 0.25..0.5 give x 0.25 and width 0.25.
-                uv = new Rect(minU, minV, Mathf.Max(CartStillStepSqr, maxU - minU), Mathf.Max(CartStillStepSqr, maxV - minV));
+                uv = new Rect(minU, minV, Mathf.Max(0.0001f, maxU - minU), Mathf.Max(0.0001f, maxV - minV));
                 return true;
             }
             catch (Exception) { return false; }

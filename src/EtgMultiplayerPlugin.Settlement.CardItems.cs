@@ -532,7 +532,7 @@ namespace EtgMultiplayer
                 float width = Mathf.Abs(bounds.size.x);
                 float height = Mathf.Abs(bounds.size.y);
                 // Rejects sprites below the minimum size before dividing by height.
-                if (width < CartStillStepSqr || height < CartStillStepSqr) return null;
+                if (width < 0.0001f || height < 0.0001f) return null;
                 float aspect = width / height;
                 int renderWidth = 128;
                 int renderHeight = 128;
@@ -596,7 +596,7 @@ namespace EtgMultiplayer
             // untrimmedBoundsDataExtents is the authored untrimmed source geometry.
             Vector3 ext = definition.untrimmedBoundsDataExtents;
             // If the height extent is near zero, aspect stays 0.
-            if (Mathf.Abs(ext.y) > CartStillStepSqr) icon.aspect = Mathf.Abs(ext.x / ext.y);
+            if (Mathf.Abs(ext.y) > 0.0001f) icon.aspect = Mathf.Abs(ext.x / ext.y);
             float minX = 1, maxX = 0, minY = 1, maxY = 0;
             for (int i = 0; i < 4; i++)
             {
@@ -605,7 +605,7 @@ namespace EtgMultiplayer
             }
             // Bounding box of the four corner UVs, with width and height kept above the minimum so
             // a degenerate sprite still gives a non-empty rect.
-            icon.uv = new Rect(minX, minY, Mathf.Max(CartStillStepSqr, maxX - minX), Mathf.Max(CartStillStepSqr, maxY - minY));
+            icon.uv = new Rect(minX, minY, Mathf.Max(0.0001f, maxX - minX), Mathf.Max(0.0001f, maxY - minY));
             icon.rotateClockwise = false;
             return icon;
         }

@@ -302,7 +302,7 @@ namespace EtgMultiplayer
                 Vector2 toAim = aimPoint - __instance.specRigidbody.UnitCenter;
                 // A squared distance of 0.0001 means within 0.01 units of the aim point. There
                 // Atan2 gives an unstable angle, so the current heading is kept.
-                if (toAim.sqrMagnitude > CartStillStepSqr)
+                if (toAim.sqrMagnitude > 0.0001f)
                 {
                     // 57.29578 converts radians from Atan2 into degrees, matching eulerAngles.z.
                     float desiredAngle = Mathf.Atan2(toAim.y, toAim.x) * 57.29578f;

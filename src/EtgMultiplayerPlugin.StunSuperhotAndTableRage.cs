@@ -241,9 +241,9 @@ namespace EtgMultiplayer
                         || player.CurrentInputState == PlayerInputState.NoMovement))
                 {
                     float speed = player.stats != null ? player.stats.MovementSpeed : 0f;
-                    // Speeds at or below CartStillStepSqr count as standing still, which also
+                    // Speeds at or below 0.0001 count as standing still, which also
                     // avoids dividing by a near-zero speed. The ratio is clamped to 0..1.
-                    local.movementRatio = speed > CartStillStepSqr
+                    local.movementRatio = speed > 0.0001f
                         ? Mathf.Clamp01(player.specRigidbody.Velocity.magnitude / speed) : 0f;
                     local.rolling = player.IsDodgeRolling;
                     for (int index = 0; index < player.passiveItems.Count; index++)

@@ -111,9 +111,9 @@ namespace EtgMultiplayer
                 // Projects the teammate onto the segment and clamps t to [0, 1]. Example: start
                 // (0,0), end (10,0) and teammate (4,2) give t = 0.4, closest point (4,0) and
                 // distance squared 4, which is within 6.76. A segment whose squared length is at
-                // or below CartStillStepSqr is treated as its start point, which avoids dividing
+                // or below 0.0001 is treated as its start point, which avoids dividing
                 // by a near-zero length.
-                float t = lengthSqr > CartStillStepSqr ? Mathf.Clamp01(Vector2.Dot(mate - start, delta) / lengthSqr) : 0f;
+                float t = lengthSqr > 0.0001f ? Mathf.Clamp01(Vector2.Dot(mate - start, delta) / lengthSqr) : 0f;
                 Vector2 closestPoint = start + delta * t;
                 if ((mate - closestPoint).sqrMagnitude <= radiusSqr) return true;
             }

@@ -450,7 +450,7 @@ namespace EtgMultiplayer
         {
             if (pickup == null || pickup.gameObject == null || !pickup.gameObject.activeInHierarchy || pickup.IsBeingSold) return true;
             // A position within 0.01 units of the world origin counts as not placed on the ground.
-            if (pickup.transform.position.sqrMagnitude <= CartStillStepSqr) return true;
+            if (pickup.transform.position.sqrMagnitude <= 0.0001f) return true;
             if (pickup.GetComponentInParent<PlayerController>() != null || pickup.GetComponentInParent<AIActor>() != null)
                 return true;
             if (pickup.GetComponentInParent<RewardPedestal>() != null || pickup.GetComponentInParent<ShopItemController>() != null)

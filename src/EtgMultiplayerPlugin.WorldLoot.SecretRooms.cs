@@ -97,9 +97,9 @@ namespace EtgMultiplayer
                 // Hierarchy scans include inactive children, but this checks activeSelf rather
                 // than activeInHierarchy. A pickup whose own object is active still qualifies
                 // while it sits under an inactive room parent. A pickup within the square root of
-                // CartStillStepSqr of the world origin is skipped. So is anything parented under a
+                // 0.0001 of the world origin is skipped. So is anything parented under a
                 // player, enemy, pedestal, shop item, chest or gun hand.
-                if (!localDup.gameObject.activeSelf || localDup.transform.position.sqrMagnitude <= CartStillStepSqr ||
+                if (!localDup.gameObject.activeSelf || localDup.transform.position.sqrMagnitude <= 0.0001f ||
                     localDup.GetComponentInParent<PlayerController>() != null ||
                     localDup.GetComponentInParent<AIActor>() != null || localDup.GetComponentInParent<RewardPedestal>() != null ||
                     localDup.GetComponentInParent<ShopItemController>() != null ||

@@ -647,7 +647,7 @@ namespace EtgMultiplayer
                     Vector2 delta = current - chainParent;
                     float step = delta.magnitude;
                     float limit = proxy.babySegmentDistances[index];
-                    if (step > CartStillStepSqr)
+                    if (step > 0.0001f)
                     {
                         // The segment keeps its direction from the parent but is moved to its
                         // recorded distance. With the parent at (0,0), the segment at (3,4) and a
