@@ -41,7 +41,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(damageCreditSequence), 0, packet, 8, 4);
             Array.Copy(BitConverter.GetBytes(damageCreditLedgerTotal), 0, packet, 12, 4);
             Array.Copy(BitConverter.GetBytes((int)damageCreditLedgerEvents), 0, packet, 16, 4);
-            packet[TickSlotGoopRequest] = 0;
+            packet[25] = 0;
             activeItemDamageCreditSent++;
             activeItemDamageCreditEvents = damageCreditLedgerEvents; activeItemDamageCreditAmount = delta;
             damageCreditDiagnostic = new DamageCreditDiagnostic { stage = 2, generation = damageCreditGeneration, sequence = damageCreditSequence, events = damageCreditLedgerEvents, total = damageCreditLedgerTotal, delta = delta };
@@ -97,12 +97,12 @@ namespace EtgMultiplayer
             uint ordinal = BitConverter.ToUInt32(packet, 12);
             // Answers to this guest's own requests at or below the restored ordinal are already
             // reflected locally and must not be applied again.
-            byte profile = packet[24]; bool restored = IsClient && mySlot != 0 && packet[TickSlotGoopRequest] == mySlot && ordinal <= activeItemRestoredOrdinal;
+            byte profile = packet[24]; bool restored = IsClient && mySlot != 0 && packet[25] == mySlot && ordinal <= activeItemRestoredOrdinal;
             if (HandleActiveItemShieldEndResult(packet, itemId, ordinal, profile)) return;
             TeleporterPrototypeItem teleporter = item as TeleporterPrototypeItem;
             if (profile == 7 && teleporter == null && packet[5] == 1) return;
             if (profile == 7 && packet[TickSlotGoopBaselineOutbox] == 6) {
-                if (restored || !IsClient || packet[TickSlotGoopRequest] != mySlot || packet[5] != 1) return;
+                if (restored || !IsClient || packet[25] != mySlot || packet[5] != 1) return;
                 ulong flashKey = ActiveItemHealKey(mySlot, ordinal);
                 if (teleporterFlashApplied.Contains(flashKey)) return;
                 Pixelator.Instance.FadeToColor(0.25f, Color.white, true, 0f);
@@ -126,9 +126,9 @@ namespace EtgMultiplayer
             PendingActiveItemRequest requestFromAnswer = null; int speakerFromAnswer = 0;
             if (IsClient)
             {
-                if (packet[TickSlotGoopRequest] > 0 || profile == 6)
+                if (packet[25] > 0 || profile == 6)
                 {
-                    byte[] packetAcknowledgement = ActiveItemAckLookup(packet[TickSlotGoopRequest], ordinal);
+                    byte[] packetAcknowledgement = ActiveItemAckLookup(packet[25], ordinal);
                     if (packetAcknowledgement != null)
                     {
                         // This mapping must match the reasons passed to SendActiveItemReceipt
@@ -141,7 +141,7 @@ namespace EtgMultiplayer
                         bool acknowledgementMatches = BitConverter.ToInt32(packetAcknowledgement, 8) == ownerSlot
                             && packetAcknowledgement[24] == profile
                             && packetAcknowledgement[6] == userReceiptReason
-                            && packetAcknowledgement[TickSlotGoopRequest] == packet[TickSlotGoopRequest];
+                            && packetAcknowledgement[25] == packet[25];
                         // A repeated answer for an already confirmed activation only re-sends the
                         // stored receipt. A mismatching one falls through and is handled as new.
                         if (acknowledgementMatches) {
@@ -158,7 +158,7 @@ namespace EtgMultiplayer
                     PendingActiveItemRequest pending = activeItemPending[i];
                     if (pending.itemId != itemId || pending.ordinal != ordinal) continue;
                     if (pending.profile == 5 && pending.flags == 64) continue;
-                    if (packet[TickSlotGoopRequest] != mySlot) continue;
+                    if (packet[25] != mySlot) continue;
                     if (packet[5] == 0 && packet[6] == 6) {
                         // The authority deferred the answer: keep the request pending.
                         pending.attempts = 0;
@@ -195,7 +195,7 @@ namespace EtgMultiplayer
                     }
                 }
                 // An answer to this client's own request that matched no pending entry
-                if (!movementAlreadyApplied && packet[TickSlotGoopRequest] == mySlot && HasManualPeer && ActiveItemAckLookup(mySlot, ordinal) == null && (packet[5] == 1 || indeterminate || (packet[5] == 0 && packet[6] == 7))) {
+                if (!movementAlreadyApplied && packet[25] == mySlot && HasManualPeer && ActiveItemAckLookup(mySlot, ordinal) == null && (packet[5] == 1 || indeterminate || (packet[5] == 0 && packet[6] == 7))) {
                     // The pending entry is gone but no receipt was recorded, so the request is
                     // rebuilt from the packet so a receipt can still be sent. Bit 128 of the flags
                     // is masked off.
@@ -203,17 +203,17 @@ namespace EtgMultiplayer
                     if (packet[5] == 1) { movementAlreadyApplied = true; requestFromAnswer = stale; speakerFromAnswer = mySlot; } else SendActiveItemReceipt(stale, indeterminate ? (byte)3 : (byte)2);
                 }
                 // Accepted request from another slot with a shared half: this client sends the consumer receipt
-                if (packet[TickSlotGoopRequest] != mySlot && (packet[TickSlotGoopRequest] > 0 || profile == 6) && packet[5] == 1 && HasManualPeer
-                    && ActiveProfileHasSharedHalf(profile) && ActiveItemAckLookup(packet[TickSlotGoopRequest], ordinal) == null)
+                if (packet[25] != mySlot && (packet[25] > 0 || profile == 6) && packet[5] == 1 && HasManualPeer
+                    && ActiveProfileHasSharedHalf(profile) && ActiveItemAckLookup(packet[25], ordinal) == null)
                 {
                     PendingActiveItemRequest adopted = new PendingActiveItemRequest { itemId = itemId, ordinal = ordinal, profile = profile, point = new Vector2(BitConverter.ToSingle(packet, 16), BitConverter.ToSingle(packet, 20)), flags = (byte)(packet[26] & ~128) };
-                    movementAlreadyApplied = true; requestFromAnswer = adopted; speakerFromAnswer = packet[TickSlotGoopRequest];
+                    movementAlreadyApplied = true; requestFromAnswer = adopted; speakerFromAnswer = packet[25];
                 }
             }
             // Everything past here applies only accepted results with a finite effect point.
             if (packet[5] != 1) return;
             if (!IsFinite(effectPointX) || !IsFinite(effectPointY)) return;
-            int slot = packet[TickSlotGoopRequest]; activeItemUseLastAccepted = "profile=" + profile + " item=" + itemId + " ordinal=" + ordinal + " slot=" + slot + " point=(" + effectPointX + ", " + effectPointY + ")";
+            int slot = packet[25]; activeItemUseLastAccepted = "profile=" + profile + " item=" + itemId + " ordinal=" + ordinal + " slot=" + slot + " point=(" + effectPointX + ", " + effectPointY + ")";
             // Profile 13 has no local application here; it only reaches the receipt step below.
             if (profile == 13)
             {

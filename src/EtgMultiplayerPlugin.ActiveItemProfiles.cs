@@ -425,7 +425,7 @@ namespace EtgMultiplayer
             // the wire id, 12–15 the ordinal, 16–23 the point as two floats, and 24 the profile.
             byte[] data = new byte[28];
             Array.Copy(BitConverter.GetBytes(Magic), 0, data, 0, 4); data[4] = 94; data[5] = result; data[6] = reason; data[7] = WireRevision;
-            data[TickSlotGoopRequest] = (byte)slot;
+            data[25] = (byte)slot;
             Array.Copy(BitConverter.GetBytes(wireId), 0, data, 8, 4); Array.Copy(BitConverter.GetBytes(ordinal), 0, data, 12, 4);
             Array.Copy(BitConverter.GetBytes(point.x), 0, data, 16, 4); Array.Copy(BitConverter.GetBytes(point.y), 0, data, 20, 4); data[24] = profile;
             return data;

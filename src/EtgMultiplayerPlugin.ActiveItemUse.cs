@@ -19,7 +19,7 @@ namespace EtgMultiplayer
                                                         byte profile, byte requestFlags)
         {
             // Attribute by the initiator's own slot, never by a connection handle.
-            int initiatorSlot = packet[TickSlotGoopRequest];
+            int initiatorSlot = packet[25];
             Peer initiator;
             Guid answeredBy;
             // A receipt on slot 0 with profile 6 is matched to the host's own incarnation, since

@@ -137,7 +137,7 @@ namespace EtgMultiplayer
             // Results on the host, results for another slot, and results whose byte 5 is not 1 are
             // consumed but change nothing.
             if (!IsClient ||
-                packet[TickSlotGoopRequest] != mySlot ||
+                packet[25] != mySlot ||
                 packet[5] != 1)
                 return true;
             // The loop runs backwards so RemoveAt does not skip the next entry. Every matching

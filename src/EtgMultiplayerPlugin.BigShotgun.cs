@@ -250,7 +250,7 @@ namespace EtgMultiplayer
             BitConverter.GetBytes(transaction).CopyTo(packet, 12);
             BitConverter.GetBytes(player.CenterPosition.x).CopyTo(packet, 16);
             BitConverter.GetBytes(player.CenterPosition.y).CopyTo(packet, 20);
-            packet[24] = 6; packet[TickSlotGoopRequest] = 18;
+            packet[24] = 6; packet[25] = 18;
             BitConverter.GetBytes(
                 player.CurrentRoom.area.basePosition.x).CopyTo(packet, 28);
             BitConverter.GetBytes(
@@ -277,7 +277,7 @@ namespace EtgMultiplayer
                 && packet.ReadUInt32(12) != 0
                 && IsFinite(packet.ReadSingle(16))
                 && IsFinite(packet.ReadSingle(20)) && packet[24] == 6
-                && packet[TickSlotGoopRequest] == 18 && packet[26] == 0
+                && packet[25] == 18 && packet[26] == 0
                 && packet[TickSlotGoopBaselineOutbox] == 0
                 && IsFinite(packet.ReadSingle(36));
         }

@@ -616,7 +616,7 @@ namespace EtgMultiplayer
             manager.RegisterStatChange(stat, value);
             EtgMultiplayerPlugin plugin = Instance;
             if (!inSession || plugin == null || !plugin.sessionStarted || plugin.IsClient) return;
-            plugin.PublishBossFlagProgress(TickSlotGoopRequest, 3);
+            plugin.PublishBossFlagProgress(25, 3);
         }
 
         public static IEnumerable<CodeInstruction> StoryPastProgressTranspiler(IEnumerable<CodeInstruction> original)

@@ -144,7 +144,7 @@ namespace EtgMultiplayer
                 if (packet[4] == 123) { HandlePlayerViewport(packet, sender); return; }
                 if (packet[4] == 130) { HandlePlayerNamePacket(packet); return; }
                 if (packet[4] == 24) { HandleClientWeaponDescriptor(packet, sender); return; }
-                if (packet[4] == TickSlotGoopRequest) { HandleClientWeaponDescriptorRequest(packet, sender); return; }
+                if (packet[4] == 25) { HandleClientWeaponDescriptorRequest(packet, sender); return; }
             }
         }
 

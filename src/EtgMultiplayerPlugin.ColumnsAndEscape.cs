@@ -76,7 +76,7 @@ namespace EtgMultiplayer
                 Array.Copy(BitConverter.GetBytes(position.x), 0, packet, 16, 4);
                 Array.Copy(BitConverter.GetBytes(position.y), 0, packet, 20, 4);
                 packet[24] = direction;
-                packet[TickSlotGoopRequest] = 1;
+                packet[25] = 1;
                 byte author;
                 if (tablePushAuthors.TryGetValue(flip.Key, out author))
                     packet[26] = author;

@@ -189,12 +189,12 @@ namespace EtgMultiplayer
         {
             int id = EnvironmentId(1, minor);
             // Pending requests and queued sends are cleared only for pots that had state. Queued
-            // sends are matched by kind 13 at the TickSlotGoopRequest offset and by the id at
+            // sends are matched by kind 13 at offset 25 and by the id at
             // offset 8.
             if (!cursePotStates.Remove(id)) return;
             ClearPendingEnvironmentRequestsForObject(id, 0);
             pendingEnvironmentSends.RemoveAll(p =>
-                p[TickSlotGoopRequest] == 13 &&
+                p[25] == 13 &&
                 BitConverter.ToInt32(p, 8) == id);
         }
 

@@ -383,7 +383,7 @@ namespace EtgMultiplayer {
                 position.x, position.y, lockMode);
             // want rides in byte 25 of the request. HandleDoorLockRequest reads it from the same
             // index, so both sides must keep this offset.
-            packet[TickSlotGoopRequest] = want;
+            packet[25] = want;
             return packet;
         }
 
@@ -449,7 +449,7 @@ namespace EtgMultiplayer {
                 out id, out x, out y, out lockMode) == false) {
                 return;
             }
-            want = packet[TickSlotGoopRequest];
+            want = packet[25];
             // want is 0 for a key open, 1 for an unlock and 2 for a bust; anything higher is
             // dropped before it is counted.
             if (want > 2) { return; }

@@ -263,7 +263,7 @@ namespace EtgMultiplayer
                 && GameManager.Options.ShaderQuality != GameOptions.GenericHighMedLowOption.VERY_LOW)
             {
                 GlobalSparksDoer.DoRandomParticleBurst(
-                    UnityEngine.Random.Range(TickSlotGoopRequest, 40),
+                    UnityEngine.Random.Range(25, 40),
                     brazier.specRigidbody.UnitBottomLeft.ToVector3ZisY(),
                     brazier.specRigidbody.UnitTopRight.ToVector3ZisY(),
                     Vector3.up, HudClockWidth, 0.5f, null, null, null,
@@ -463,7 +463,7 @@ namespace EtgMultiplayer
             // Request layout read here: int id at byte 8, position floats at 16 and 20, flip
             // marker byte at 24, damage float at 28, hit direction floats at 32 and 36.
             int id = System.BitConverter.ToInt32(packet, 8);
-            byte kind = packet[TickSlotGoopRequest];
+            byte kind = packet[25];
             float damage = System.BitConverter.ToSingle(packet, 28);
             Vector2 position = new Vector2(System.BitConverter.ToSingle(packet, 16),
                 System.BitConverter.ToSingle(packet, 20));

@@ -17,10 +17,6 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private const int TickSlotExitGate = 19;
-        /// <summary>
-        /// Used below as a byte offset into request packets. TickSlotExitGate is compared as a
-        /// value read at that offset.
-        /// </summary>
         private const int TickSlotGoopRequest = 25;
         private long environmentReplaysGaveUp; // replays abandoned after their patience ran out
         private int environmentReplaysGiveUpLogged; // throttled give-up logging
@@ -223,7 +219,7 @@ namespace EtgMultiplayer
                         BeginCrestOffering(transaction, pending.slot);
                     }
                 }
-                else if (pending.packet[TickSlotGoopRequest] == (byte)5 &&
+                else if (pending.packet[25] == (byte)5 &&
                     pending.packet[24] == 8)
                 {
                     // Deferred Truth chest conversion: retried while the request is
@@ -250,7 +246,7 @@ namespace EtgMultiplayer
                     SendEnvironmentAck(pending.source, status,
                         pending.txn, chestId, 0);
                 }
-                else if (pending.packet[TickSlotGoopRequest] ==
+                else if (pending.packet[25] ==
                     (byte)18)
                 {
                     byte status = ApplyBigShotgunRequest(pending.packet, pending.slot);
@@ -258,7 +254,7 @@ namespace EtgMultiplayer
                     SendEnvironmentAck(pending.source, status, pending.txn,
                         BitConverter.ToInt32(pending.packet, 8), 0);
                 }
-                else if (pending.packet[TickSlotGoopRequest] == TickSlotExitGate)
+                else if (pending.packet[25] == TickSlotExitGate)
                 {
                     RatTrapdoorOpen trap = RatTrapdoorWire.Read(pending.packet);
                     byte status = ApplyRatTrapdoorRequest(trap);
@@ -277,7 +273,7 @@ namespace EtgMultiplayer
                     SendEnvironmentAck(pending.source, status, pending.txn,
                         BitConverter.ToInt32(pending.packet, 8), 0);
                 }
-                else if (pending.packet[TickSlotGoopRequest] ==
+                else if (pending.packet[25] ==
                     (byte)17)
                 {
                     byte status = ApplyNpcBlocknerRequest(pending.packet, pending.slot);
@@ -296,7 +292,7 @@ namespace EtgMultiplayer
                     SendEnvironmentAck(pending.source, status, pending.txn,
                         BitConverter.ToInt32(pending.packet, 8), 0);
                 }
-                else if (pending.packet[TickSlotGoopRequest] == (byte)DiscreteSwitchKind.Fireplace)
+                else if (pending.packet[25] == (byte)DiscreteSwitchKind.Fireplace)
                 {
                     byte status = ApplyFireplaceRequest(
                         pending.packet,
@@ -315,21 +311,21 @@ namespace EtgMultiplayer
                     selectedClient.connection.environmentLedger.Update(pending.txn, status);
                     SendEnvironmentAck(pending.source, status, pending.txn, BitConverter.ToInt32(pending.packet, 8), 0);
                 }
-                else if (pending.packet[TickSlotGoopRequest] == (byte)DiscreteSwitchKind.Kickable)
+                else if (pending.packet[25] == (byte)DiscreteSwitchKind.Kickable)
                 {
                     byte status = ApplyKickableRequest(pending.packet, pending.slot);
                     selectedClient.connection.environmentLedger.Update(pending.txn, status);
                     SendEnvironmentAck(pending.source, status, pending.txn,
                         BitConverter.ToInt32(pending.packet, 8), 0);
                 }
-                else if (pending.packet[TickSlotGoopRequest] ==
+                else if (pending.packet[25] ==
                     (byte)DiscreteSwitchKind.Torch)
                 {
                     byte status = ApplyTorchRequest(pending.torch);
                     selectedClient.connection.environmentLedger.Update(pending.txn, status);
                     SendEnvironmentAck(pending.source, status, pending.txn, pending.torch.Id, 0);
                 }
-                else if (pending.packet[TickSlotGoopRequest] ==
+                else if (pending.packet[25] ==
                     (byte)DiscreteSwitchKind.DemonFaceWater)
                 {
                     byte status = ApplyDemonFaceWaterRequest(pending.demonFaceWater);
@@ -337,7 +333,7 @@ namespace EtgMultiplayer
                     SendEnvironmentAck(pending.source, status, pending.txn,
                         pending.demonFaceWater.Id, 0);
                 }
-                else if (pending.packet[TickSlotGoopRequest] == (byte)DiscreteSwitchKind.PlayerLever)
+                else if (pending.packet[25] == (byte)DiscreteSwitchKind.PlayerLever)
                 {
                     // The host cannot apply a room-door lever pull on behalf of a
                     // guest, so the request is answered as unsupported rather than
@@ -560,7 +556,7 @@ namespace EtgMultiplayer
                 }
                 long localStart = profileClock.ElapsedTicks;
                 byte kind = packet[24];
-                byte status = packet[TickSlotGoopRequest];
+                byte status = packet[25];
                 bool replayed;
                 if (status == (byte)EnvironmentStatus.Destroyed &&
                     !TryReplayBossRewardChestBirth(id))

@@ -33,7 +33,7 @@ namespace EtgMultiplayer
         private bool TrySendQueuedEnvironmentRequest(byte[] packet)
         {
             // A request that holds a chest-key escrow stays queued when the peer send does not go out.
-            if (packet[TickSlotGoopRequest] == 5 &&
+            if (packet[25] == 5 &&
                 HasChestKeyEscrow(BitConverter.ToUInt32(packet, 12)))
             {
                 SendResult rc = TrySendWorldPacketToPeer(packet, manualPeer);
@@ -55,7 +55,7 @@ namespace EtgMultiplayer
             for (int i = pendingEnvironmentSends.Count - 1; i >= 0; i--)
             {
                 byte[] p = pendingEnvironmentSends[i];
-                if (p[TickSlotGoopRequest] != 5) continue;
+                if (p[25] != 5) continue;
                 uint txn = BitConverter.ToUInt32(p, 12);
                 ChestKeyEscrow e;
                 if (!chestKeyEscrows.TryGetValue(txn, out e)) continue;
@@ -432,7 +432,7 @@ namespace EtgMultiplayer
             // Category 6 is a trap request, and offset 26 carries the direction only when it is
             // non-zero.
             packet[24] = 6;
-            packet[TickSlotGoopRequest] = 6;
+            packet[25] = 6;
             if (direction != 0) packet[26] = direction;
             return packet;
         }
@@ -470,7 +470,7 @@ namespace EtgMultiplayer
             // Category 5 is a flip, with kind 4 at offset 25, the direction at 26 and the
             // micro-blank flag at 27.
             packet[24] = 5;
-            packet[TickSlotGoopRequest] = 4;
+            packet[25] = 4;
             packet[26] = direction;
             packet[TickSlotGoopBaselineOutbox] = playerMicroBlank ? (byte)1 : (byte)0;
             return packet;
@@ -481,7 +481,7 @@ namespace EtgMultiplayer
             // host state for that id is destroyed and published, which makes sending pointless.
             if (packet == null || packet.Length != 40 ||
                 packet[24] != 4) return false;
-            byte kind = packet[TickSlotGoopRequest];
+            byte kind = packet[25];
             if (kind < 1 || kind > 3) return false;
             EnvironmentState state;
             return environmentStates.TryGetValue(BitConverter.ToInt32(packet, 8), out state) &&
@@ -547,7 +547,7 @@ namespace EtgMultiplayer
             {
                 byte[] packet = pendingEnvironmentSends[index];
                 // With onlyKind set, other kinds are skipped in place and keep their queue order.
-                if (onlyKind != 0 && packet[TickSlotGoopRequest] != onlyKind) { index++; continue; }
+                if (onlyKind != 0 && packet[25] != onlyKind) { index++; continue; }
                 // Terminal requests leave the queue without spending a token. The index stays put
                 // because RemoveAt shifts the next one down.
                 if (IsTerminalEnvironmentRequest(packet))
@@ -582,7 +582,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(position.x), 0, packet, 16, 4);
             Array.Copy(BitConverter.GetBytes(position.y), 0, packet, 20, 4);
             packet[24] = 4;
-            packet[TickSlotGoopRequest] = kind;
+            packet[25] = kind;
             if (kind == 2)
             {
                 // The flags are used only for kind 2. Bit 1 marks an enemy source, 2 an explosion
@@ -646,7 +646,7 @@ namespace EtgMultiplayer
             if (!pendingEnvironmentRequests.TryGetValue(txn, out oldRequest)) return;
             pendingEnvironmentRequests.Remove(txn);
             SettleChestKey(txn, status);
-            if (oldRequest.packet[TickSlotGoopRequest] == 18)
+            if (oldRequest.packet[25] == 18)
                 CompleteBigShotgun(txn, status);
             if (IsNpcPersonalVariantPacket(oldRequest.packet)) CompleteNpcPersonalVariant(txn, status);
             if (status == 1 || status == 2)
@@ -671,7 +671,7 @@ namespace EtgMultiplayer
             foreach (KeyValuePair<uint, ClientEnvironmentRequest> item in pendingEnvironmentRequests)
             {
                 if (item.Value.id != id || IsNpcPersonalVariantPacket(item.Value.packet)) continue;
-                if (item.Value.packet[TickSlotGoopRequest] == 18) continue;
+                if (item.Value.packet[25] == 18) continue;
                 if (HasChestKeyEscrow(item.Key)) continue; // an accepted chest key owns its refund
                 // A non-zero status matches the category at offset 24. Zero matches every sent
                 // request for the id.
@@ -685,7 +685,7 @@ namespace EtgMultiplayer
             for (int i = pendingEnvironmentSends.Count - 1; i >= 0; i--)
             {
                 byte[] p = pendingEnvironmentSends[i];
-                if (BitConverter.ToInt32(p, 8) != id || p[TickSlotGoopRequest] == 18 ||
+                if (BitConverter.ToInt32(p, 8) != id || p[25] == 18 ||
                     HasChestKeyEscrow(BitConverter.ToUInt32(p, 12))) continue;
                 // With status 0 only queued requests already terminal are dropped. Others for the
                 // same id stay queued.
@@ -755,7 +755,7 @@ namespace EtgMultiplayer
                 byte[] packet = pair.Value;
                 // Category 2 with kind 4 spawns a folding table. Category 1 replays stored state.
                 // Any other category is never resolved here.
-                bool resolved = packet[24] == 2 && packet[TickSlotGoopRequest] == 4
+                bool resolved = packet[24] == 2 && packet[25] == 4
                     ? TrySpawnFoldingTable(environmentStates[pair.Key])
                     : packet[24] == 1 && TryReplayEnvironmentState(packet, null, false);
                 // Only resolved entries leave the pending map. The rest are retried on later

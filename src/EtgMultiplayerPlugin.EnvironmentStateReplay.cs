@@ -51,7 +51,7 @@ namespace EtgMultiplayer
         private void HandleEnvironmentState(byte[] packet)
         {
             if (IsClient && packet.Length >= 40
-                && packet[TickSlotGoopRequest] == TickSlotExitGate)
+                && packet[25] == TickSlotExitGate)
             {
                 // Only status 1 is forwarded. Other statuses of this kind are dropped.
                 if (packet[24] == 1)
@@ -59,13 +59,13 @@ namespace EtgMultiplayer
                 return;
             }
             if (IsClient && packet.Length >= 40
-                && packet[TickSlotGoopRequest] == 22)
+                && packet[25] == 22)
             {
                 HandleCustomChestVisualState(packet);
                 return;
             }
             if (IsClient && packet.Length >= 48
-                && packet[TickSlotGoopRequest] == TickSlotGoop)
+                && packet[25] == TickSlotGoop)
             {
                 HandleCompatChestReconnectSnapshot(packet);
                 return;
@@ -76,7 +76,7 @@ namespace EtgMultiplayer
                     || packet[7] != WireRevision))
                 return;
             // A signed boss reward is a kind-5 packet with bit 8 set in the flags byte.
-            bool signedBossRewardPacket = packet[TickSlotGoopRequest] == 5
+            bool signedBossRewardPacket = packet[25] == 5
                     && (packet[TickSlotGoopBaselineOutbox] & 8) != 0;
             // The flag and the packet length must agree. A 50-byte packet without the flag, or a
             // 40-byte packet with it, is dropped.
@@ -91,57 +91,57 @@ namespace EtgMultiplayer
                     || packet[43] > 2 || BitConverter.ToUInt16(packet, 44) > 0x7F
                     || !IsFinite(BitConverter.ToSingle(packet, 46))) return;
             }
-            if (packet[TickSlotGoopRequest] == 20)
+            if (packet[25] == 20)
             {
                 HandleRatMazeState(packet);
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 21)
+            if (packet[25] == 21)
             {
                 HandleRatBossRoomPacket(packet);
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 17)
+            if (packet[25] == 17)
             {
                 HandleNpcBlocknerState(packet);
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 16)
+            if (packet[25] == 16)
             {
                 HandleSellPitState(packet);
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 13)
+            if (packet[25] == 13)
             {
                 HandleCursePotState(packet);
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 15)
+            if (packet[25] == 15)
             {
                 HandleDemonFaceWaterState(DemonFaceWaterWire.Read(packet));
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 11)
+            if (packet[25] == 11)
             {
                 HandleCrestDoorState(packet);
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 10)
+            if (packet[25] == 10)
             {
                 HandleKickableState(packet);
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 9)
+            if (packet[25] == 9)
             {
                 HandleFireplaceState(packet);
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 8)
+            if (packet[25] == 8)
             {
                 HandlePressureDoorState(packet);
                 return;
             }
-            if (packet[TickSlotGoopRequest] == 14)
+            if (packet[25] == 14)
             {
                 HandleTorchState(TorchWire.Read(packet));
                 return;
@@ -152,7 +152,7 @@ namespace EtgMultiplayer
             int id = BitConverter.ToInt32(packet, 8);
             uint revision = BitConverter.ToUInt32(packet, 12);
             byte status = packet[24];
-            byte kind = packet[TickSlotGoopRequest];
+            byte kind = packet[25];
             // The flags byte may be at most 15 for chests and 3 otherwise. A status above 5 is
             // allowed only for a column at 6 or a chest at 7, 8, a fuse status or 12. The kind
             // must be 1 to 12 or 24. Columns take only status 6 or 1, and kind 7 takes only status
@@ -415,7 +415,7 @@ namespace EtgMultiplayer
         private bool TryReplayEnvironmentState(byte[] packet, Component target = null, bool indexedOnly = false)
         {
             int id = BitConverter.ToInt32(packet, 8);
-            byte kind = packet[TickSlotGoopRequest];
+            byte kind = packet[25];
             Vector2 position = new Vector2(BitConverter.ToSingle(packet, 16), BitConverter.ToSingle(packet, 20));
             if (kind == 5 && packet[24] == 7)
                 return TryReplayChestCarrySource(id, position);

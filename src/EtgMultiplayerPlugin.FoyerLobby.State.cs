@@ -335,8 +335,8 @@ namespace EtgMultiplayer
                 if (lobbyNames.TryGetValue(slot, out name))
                 {
                     byte[] bytes = Encoding.UTF8.GetBytes(SteamRoomText.Clean(name, 24));
-                    packet[24 + TickSlotGoopRequest * slot] = (byte)bytes.Length;
-                    Array.Copy(bytes, 0, packet, TickSlotGoopRequest + TickSlotGoopRequest * slot, bytes.Length);
+                    packet[24 + 25 * slot] = (byte)bytes.Length;
+                    Array.Copy(bytes, 0, packet, 25 + 25 * slot, bytes.Length);
                 }
                 Array.Copy(BitConverter.GetBytes(lobbyAcknowledgedRequests[slot]), 0, packet, RecoveryHandshakeSize + 4 * slot, 4);
             }
@@ -496,8 +496,8 @@ namespace EtgMultiplayer
             lobbyNames.Clear();
             for (int slot = 0; slot <= 3; slot++)
             {
-                int length = packet[24 + TickSlotGoopRequest * slot];
-                int offset = TickSlotGoopRequest + TickSlotGoopRequest * slot;
+                int length = packet[24 + 25 * slot];
+                int offset = 25 + 25 * slot;
                 if (length > 0 && length <= packet.Length - offset) lobbyNames[slot] = SteamRoomText.Clean(Encoding.UTF8.GetString(packet, offset, length), 24);
             }
             if (lobbyReadyPending &&

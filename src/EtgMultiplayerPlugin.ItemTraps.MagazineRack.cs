@@ -295,7 +295,7 @@ namespace EtgMultiplayer
             // original replay method. The rack id is read at byte 8 and its position as two floats
             // at 16 and 20.
             if (__instance == null || packet == null || packet.Length < 40
-                || packet[TickSlotGoopRequest] != 6
+                || packet[25] != 6
                 || packet[26] != 247)
             {
                 return true;

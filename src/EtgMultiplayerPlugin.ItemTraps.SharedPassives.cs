@@ -92,7 +92,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
     /// </summary>
     static bool TryReplayChestStateTrapPrefix(EtgMultiplayerPlugin __instance, byte[] packet, ref bool __result) {
         if (__instance == null || packet == null || packet.Length < 40
-            || packet[TickSlotGoopRequest] != 6) return true;
+            || packet[25] != 6) return true;
         int action = MasteryHiddenFloorRules.ClassifyChestStateTrapAction(
             __instance.IsClient, __instance.sessionStarted, packet[26],
             250, 249, 248);

@@ -659,7 +659,7 @@ namespace EtgMultiplayer
             // either irrelevant to this mod or make a normal shared hotkey
             // noisy and misleading.
             return type <= GungeonActions.GungeonActionType.Pause ||
-                type == (GungeonActions.GungeonActionType)TickSlotGoopRequest ||
+                type == (GungeonActions.GungeonActionType)25 ||
                 type == (GungeonActions.GungeonActionType)30 ||
                 type == (GungeonActions.GungeonActionType)26 ||
                 type == GungeonActions.GungeonActionType.Blank ||

@@ -255,7 +255,7 @@ namespace EtgMultiplayer
                 Array.Copy(BitConverter.GetBytes(value.Id), 0, packet, 8, 4);
                 Array.Copy(BitConverter.GetBytes(value.X), 0, packet, 16, 4);
                 Array.Copy(BitConverter.GetBytes(value.Y), 0, packet, 20, 4);
-                packet[TickSlotGoopRequest] = 1;
+                packet[25] = 1;
                 if (!TryReplayEnvironmentState(packet, null, false)) return;
                 ClearPendingEnvironmentReplay(value.Id);
             }

@@ -23,11 +23,11 @@ namespace EtgMultiplayer
             // Branches are tried in order and the first matching kind decides the result. Custom
             // chest slices are checked before the fixed 40-byte kinds because their length varies
             // with the sprite name.
-            if (data.Length >= 26 && (data[TickSlotGoopRequest] == 22 || data[TickSlotGoopRequest] == TickSlotGoop))
+            if (data.Length >= 26 && (data[25] == 22 || data[25] == TickSlotGoop))
                 return IsCompleteCustomChestSlice(data);
-            if (data.Length >= 40 && data[TickSlotGoopRequest] == TickSlotExitGate)
+            if (data.Length >= 40 && data[25] == TickSlotExitGate)
                 return RatTrapdoorWire.ValidSlice(data, WireRevision);
-            if (data.Length == 40 && data[TickSlotGoopRequest] == 21)
+            if (data.Length == 40 && data[25] == 21)
                 return RatBossRoomWire.ValidSlice(data, Magic, WireRevision);
             if (IsNpcPersonalVariantPacketSlice(data))
                 return ValidNpcPersonalVariantPacketSlice(data);
@@ -35,18 +35,18 @@ namespace EtgMultiplayer
             // boss reward size, but only when bit 8 of the baseline byte is set.
             return
                 (data.Length == 40 ||
-                 (data.Length == BossRewardChestPacketSize && data[TickSlotGoopRequest] == 5 && (data[TickSlotGoopBaselineOutbox] & 8) != 0)) &&
+                 (data.Length == BossRewardChestPacketSize && data[25] == 5 && (data[TickSlotGoopBaselineOutbox] & 8) != 0)) &&
                 data[7] == WireRevision &&
-                (data[TickSlotGoopRequest] != 14 || TorchWire.ValidSlice(data, WireRevision)) &&
-                (data[TickSlotGoopRequest] != 15 || DemonFaceWaterWire.ValidSlice(data, WireRevision)) &&
-                (data[TickSlotGoopRequest] != 17 || NpcBlocknerWire.ValidSlice(data, WireRevision)) &&
-                (data[TickSlotGoopRequest] != 18 || ValidBigShotgunRequestSlice(data, WireRevision)) &&
-                (data[TickSlotGoopRequest] != 11 || CrestDoorWire.IsCompletePacketSlice(data, Magic, WireRevision));
+                (data[25] != 14 || TorchWire.ValidSlice(data, WireRevision)) &&
+                (data[25] != 15 || DemonFaceWaterWire.ValidSlice(data, WireRevision)) &&
+                (data[25] != 17 || NpcBlocknerWire.ValidSlice(data, WireRevision)) &&
+                (data[25] != 18 || ValidBigShotgunRequestSlice(data, WireRevision)) &&
+                (data[25] != 11 || CrestDoorWire.IsCompletePacketSlice(data, Magic, WireRevision));
         }
         private static bool IsCompleteCustomChestSlice(PacketSlice data)
         {
             // The goop variant carries 8 more fixed bytes, so the name starts at 48 instead of 40.
-            bool goop = data[TickSlotGoopRequest] == TickSlotGoop;
+            bool goop = data[25] == TickSlotGoop;
             int payload = goop ? 48 : 40;
             // Requiring at least payload + 3 bytes ensures byte 26 and the shortest legal name are
             // present before either is read.

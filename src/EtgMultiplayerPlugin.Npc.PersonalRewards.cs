@@ -320,7 +320,7 @@ namespace EtgMultiplayer
         {
             // A variant request is recognised by the value 16 at offset 25, which
             // RequestNpcPersonalVariant writes there.
-            return packet.Length >= 40 && packet[TickSlotGoopRequest] == 16;
+            return packet.Length >= 40 && packet[25] == 16;
         }
         static bool ValidNpcPersonalVariantPacket(byte[] packet) { return ValidNpcPersonalVariantPacketSlice(new PacketSlice(packet)); }
         static bool ValidNpcPersonalVariantPacketSlice(PacketSlice packet)
@@ -400,7 +400,7 @@ namespace EtgMultiplayer
             BitConverter.GetBytes(chest.transform.position.x).CopyTo(packet, 16);
             BitConverter.GetBytes(chest.transform.position.y).CopyTo(packet, 20);
             packet[24] = 4;
-            packet[TickSlotGoopRequest] = 16;
+            packet[25] = 16;
             packet[26] = (byte)(glitch ? 1 : 0);
             packet[TickSlotGoopBaselineOutbox] = recognized;
             BitConverter.GetBytes(chest.mimicOffset.x).CopyTo(packet, 28);

@@ -634,7 +634,7 @@ namespace EtgMultiplayer {
 				if (p.assignedSlot > 0 && !(p.lastRx >= 8f)) {
 					// The state is built per peer because each one gets its own resume flag.
 					byte[] state = BuildFloorDescriptor(floor);
-					state[TickSlotGoopRequest] = p.hostResumeRequired ? (byte)1 : (byte)0;
+					state[25] = p.hostResumeRequired ? (byte)1 : (byte)0;
 					SendTo(state, p.handle);
 				}
 		}

@@ -364,7 +364,7 @@ namespace EtgMultiplayer
             return packet.Length == 24 && revision >= 1u && revision <= 3u;
         if (packet[6] != 2 || packet.Length != 40 ||
             revision < 1u || revision > 3u ||
-            packet[24] != 5 || packet[TickSlotGoopRequest] != 16)
+            packet[24] != 5 || packet[25] != 16)
             return false;
         float stage = BitConverter.ToSingle(packet, 28);
         return IsFinite(BitConverter.ToSingle(packet, 16)) &&
@@ -526,7 +526,7 @@ namespace EtgMultiplayer
         Array.Copy(BitConverter.GetBytes(state.position.x), 0, stage, 16, 4);
         Array.Copy(BitConverter.GetBytes(state.position.y), 0, stage, 20, 4);
         stage[24] = 5;
-        stage[TickSlotGoopRequest] = 16;
+        stage[25] = 16;
         // The float at offset 28 carries hitPoints. Receivers accept only 1, 2 or 3 here.
         Array.Copy(BitConverter.GetBytes(state.hitPoints), 0, stage, 28, 4);
         // Stage N sits at index N-1, so an acknowledged count of r makes TickSellPitDelivery send

@@ -450,7 +450,7 @@ namespace EtgMultiplayer
 			if(kind==3) return length==24 && outcome>0u && outcome<=3u;
 			// Kind 2 is 40 bytes, with finite floats at 16 and 20 and a damage of exactly 1, 2 or
 			// 3.
-			if(kind!=2 || length!=40 || outcome==0u || outcome>3u || data[offset+24]!=5 || data[offset+TickSlotGoopRequest]!=16) return false;
+			if(kind!=2 || length!=40 || outcome==0u || outcome>3u || data[offset+24]!=5 || data[offset+25]!=16) return false;
 			for(int sample=0;sample<2;sample++) if(!IsFinite(BitConverter.ToSingle(data,offset+16+sample*4))) return false;
 			float damage=BitConverter.ToSingle(data,offset+28);
 			return damage==1f || damage==2f || damage==3f;

@@ -378,7 +378,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(position.x), 0, report, 16, 4);
             Array.Copy(BitConverter.GetBytes(position.y), 0, report, 20, 4);
             report[24] = direction;
-            report[TickSlotGoopRequest] = 1;
+            report[25] = 1;
             // Records which revision this push was based on.
             tablePendingPushRevisions[id] = revision;
             SendWorldPacket(report, manualPeer);
@@ -405,7 +405,7 @@ namespace EtgMultiplayer
             int id = BitConverter.ToInt32(packet, 8);
             uint revision = BitConverter.ToUInt32(packet, 12);
             byte direction = packet[24];
-            if (id <= 0 || revision == 0 || packet[TickSlotGoopRequest] != 1 || !IsEnvironmentDirection(direction))
+            if (id <= 0 || revision == 0 || packet[25] != 1 || !IsEnvironmentDirection(direction))
                 return;
             uint current;
             // Only a report based on the host's current revision is applied, so a push against a
@@ -470,7 +470,7 @@ namespace EtgMultiplayer
                 ClientEnvironmentRequest request = pair.Value;
                 // A nonzero onlyKind limits retries and expiry to requests whose byte 25 equals
                 // it.
-                if (onlyKind != 0 && request.packet[TickSlotGoopRequest] != onlyKind)
+                if (onlyKind != 0 && request.packet[25] != onlyKind)
                     continue;
                 int requestStepKind = ClassifyEnvironmentRequest(now, request.firstSentAt, request.nextRetryAt);
                 // 2 means expired, 1 means a retry is due, and any other value leaves the request
@@ -508,7 +508,7 @@ namespace EtgMultiplayer
                 // Every expired request settles its chest key with 0. Kind 18 and NPC personal
                 // variant requests are also completed with 0.
                 SettleChestKey(request.txn, 0);
-                if (request.packet[TickSlotGoopRequest] == 18)
+                if (request.packet[25] == 18)
                     CompleteBigShotgun(request.txn, 0);
                 if (IsNpcPersonalVariantPacket(request.packet))
                     CompleteNpcPersonalVariant(request.txn, 0);
@@ -591,7 +591,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(state.position.x), 0, packet, 16, 4);
             Array.Copy(BitConverter.GetBytes(state.position.y), 0, packet, 20, 4);
             packet[24] = status;
-            packet[TickSlotGoopRequest] = state.kind;
+            packet[25] = state.kind;
             // Byte 27 flags: 1 co-op chest, 2 chest revival, 4 truth chest, 8 reward tail. Bit 8
             // is set exactly when the packet is 50 bytes.
             packet[TickSlotGoopBaselineOutbox] =

@@ -128,7 +128,7 @@ namespace EtgMultiplayer
                     if (frame.Values[18] != 0f) controlBits |= 1 << 7;
                     for (int i = 22; i <= 24; i++)
                         if (frame.Values[i] != 0f) controlBits |= 1 << (i - 14);
-                    controlBits |= (int)frame.Values[TickSlotGoopRequest] << 11;
+                    controlBits |= (int)frame.Values[25] << 11;
                 }
                 // A sample is dropped here only when nothing coarse has changed and the sample
                 // interval has not elapsed. Kind 12 frames are never dropped here. Anything that

@@ -445,7 +445,7 @@ namespace EtgMultiplayer
             peer.lastDescriptorRequestAt = Time.unscaledTime;
             byte[] request = new byte[12];
             ProjectileWire.WriteUInt32(request, 0, Magic);
-            request[4] = TickSlotGoopRequest;
+            request[4] = 25;
             // Byte 5 names the slot whose owner should answer. The host answers for its own slot
             // and forwards the rest.
             request[5] = (byte)peer.assignedSlot;

@@ -594,7 +594,7 @@ namespace EtgMultiplayer
             packet[26] = (byte)(pending.flags | 0x80);
             packet[6] = kind;
             // A receipt for the client's own request names its own slot as the owner.
-            packet[TickSlotGoopRequest] = mySlot;
+            packet[25] = mySlot;
             // Only one receipt is sent per owner and ordinal. A repeat is skipped while the first
             // one is still remembered.
             if (!RememberActiveItemAck(mySlot, pending.ordinal, packet)) return;
@@ -610,7 +610,7 @@ namespace EtgMultiplayer
             packet[26] = (byte)(shared.flags | 0x80);
             packet[6] = kind;
             // A consumer receipt names the slot that owns the shared use, not this client's slot.
-            packet[TickSlotGoopRequest] = (byte)ownerSlot;
+            packet[25] = (byte)ownerSlot;
             if (!RememberActiveItemAck(ownerSlot, shared.ordinal, packet)) return;
             SendWorldPacket(packet, manualPeer);
             activeItemAnswerConfirmationsSent++;
