@@ -66,7 +66,7 @@ namespace EtgMultiplayer
             byte[] packet = BuildActiveItemUsedPacket(slot, itemId, ordinal, profile, point, result, reason);
             if (packet == null) return null;
             packet[26] = (byte)(flags & ~0x80);
-            packet[TickSlotGoopBaselineOutbox] = profile == 7 ? (byte)pendingTeleporterResult : (byte)0;
+            packet[27] = profile == 7 ? (byte)pendingTeleporterResult : (byte)0;
             return packet;
         }
 

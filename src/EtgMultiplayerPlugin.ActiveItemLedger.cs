@@ -101,7 +101,7 @@ namespace EtgMultiplayer
             if (HandleActiveItemShieldEndResult(packet, itemId, ordinal, profile)) return;
             TeleporterPrototypeItem teleporter = item as TeleporterPrototypeItem;
             if (profile == 7 && teleporter == null && packet[5] == 1) return;
-            if (profile == 7 && packet[TickSlotGoopBaselineOutbox] == 6) {
+            if (profile == 7 && packet[27] == 6) {
                 if (restored || !IsClient || packet[25] != mySlot || packet[5] != 1) return;
                 ulong flashKey = ActiveItemHealKey(mySlot, ordinal);
                 if (teleporterFlashApplied.Contains(flashKey)) return;
@@ -225,7 +225,7 @@ namespace EtgMultiplayer
             }
             else if (profile == 7)
             {
-                if (!ApplyEscapeOnThisProcess(teleporter, new Vector2(effectPointX, effectPointY), slot, ordinal, packet[TickSlotGoopBaselineOutbox]))
+                if (!ApplyEscapeOnThisProcess(teleporter, new Vector2(effectPointX, effectPointY), slot, ordinal, packet[27]))
                 { activeItemPresentationFailed++; LogBoth("Active-item escape result ordinal=" + ordinal + " cannot be applied on this process yet; it stays unconfirmed"); return; }
             }
             else if (profile == 8) { activeItemSummonAnnounced++; }
@@ -241,7 +241,7 @@ namespace EtgMultiplayer
                 // Own teleporter results with the low three bits of this byte clear are confirmed
                 // from ConfirmTeleporterMovement instead. ReceiptPending keeps a repeated answer
                 // from starting a second coroutine.
-                if (speakerFromAnswer == mySlot && profile == 7 && (packet[TickSlotGoopBaselineOutbox] & 7) == 0)
+                if (speakerFromAnswer == mySlot && profile == 7 && (packet[27] & 7) == 0)
                 {
                     if (teleporterUses.TryGetValue(ordinal, out previousUse) && !previousUse.ReceiptPending) { previousUse.ReceiptPending = true; StartCoroutine(ConfirmTeleporterMovement(requestFromAnswer, previousUse)); }
                     return;

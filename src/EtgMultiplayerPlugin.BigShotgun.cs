@@ -239,8 +239,8 @@ namespace EtgMultiplayer
                 new PendingBigShotgun { Enemy = id, Controller = controller,
                     Copy = copy });
             bigShotgunClientTargets.Add(id);
-            // The byte layout must match ValidBigShotgunRequestSlice exactly. Bytes 6, 26 and the
-            // TickSlotGoopBaselineOutbox slot are never written, so they stay zero as the
+            // The byte layout must match ValidBigShotgunRequestSlice exactly. Bytes 6, 26 and
+            // 27 are never written, so they stay zero as the
             // validator requires.
             var packet = new byte[40];
             BitConverter.GetBytes(Magic).CopyTo(packet, 0);
@@ -278,7 +278,7 @@ namespace EtgMultiplayer
                 && IsFinite(packet.ReadSingle(16))
                 && IsFinite(packet.ReadSingle(20)) && packet[24] == 6
                 && packet[25] == 18 && packet[26] == 0
-                && packet[TickSlotGoopBaselineOutbox] == 0
+                && packet[27] == 0
                 && IsFinite(packet.ReadSingle(36));
         }
 

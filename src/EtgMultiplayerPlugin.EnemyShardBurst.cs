@@ -531,12 +531,12 @@ namespace EtgMultiplayer
             {
                 return null;
             }
-            // Header is 8 bytes: u32 Magic, the TickSlotGoopBaselineOutbox tag, a zero byte, the
+            // Header is 8 bytes: u32 Magic, the tag 27, a zero byte, the
             // record count and the revision. Each record then takes 28 bytes, so the 41-record
             // maximum is 8 + 28 * 41 = 1156 bytes.
             byte[] packet = new byte[8 + 28 * count];
             ProjectileWire.WriteUInt32(packet, 0, Magic);
-            packet[4] = TickSlotGoopBaselineOutbox;
+            packet[4] = 27;
             packet[5] = 0;
             packet[6] = unchecked((byte)count);
             packet[7] = revision;
@@ -628,7 +628,7 @@ namespace EtgMultiplayer
             {
                 return false;
             }
-            if (data[start + 4] != TickSlotGoopBaselineOutbox)
+            if (data[start + 4] != 27)
             {
                 return false;
             }

@@ -519,7 +519,7 @@ namespace EtgMultiplayer
                     Vector2 direction = new Vector2(System.BitConverter.ToSingle(packet, 32),
                         System.BitConverter.ToSingle(packet, 36));
                     // Flag bits 1, 2 and 4 map in order to the last three ApplyDamage arguments.
-                    byte damageFlags = packet[TickSlotGoopBaselineOutbox];
+                    byte damageFlags = packet[27];
                     major.ApplyDamage(Mathf.Min(damage, 100000f), direction,
                         (damageFlags & 1) != 0,
                         (damageFlags & 2) != 0,

@@ -606,7 +606,7 @@ namespace EtgMultiplayer
                         status == (byte)EnvironmentStatus.Destroyed;
                     bool pureAvailabilityStatus = status == (byte)EnvironmentStatus.Destroyed &&
                         (kind == 7 || kind == 12 ||
-                        (packet[TickSlotGoopBaselineOutbox] & 12) != 0);
+                        (packet[27] & 12) != 0);
                     bool authorityBounded = status == 24 && kind == 1;
                     bool certified = completeCertifiedAbsent ||
                         healingQuery || pureAvailabilityStatus || authorityBounded;

@@ -472,7 +472,7 @@ namespace EtgMultiplayer
             packet[24] = 5;
             packet[25] = 4;
             packet[26] = direction;
-            packet[TickSlotGoopBaselineOutbox] = playerMicroBlank ? (byte)1 : (byte)0;
+            packet[27] = playerMicroBlank ? (byte)1 : (byte)0;
             return packet;
         }
         private bool IsTerminalEnvironmentRequest(byte[] packet)
@@ -587,7 +587,7 @@ namespace EtgMultiplayer
             {
                 // The flags are used only for kind 2. Bit 1 marks an enemy source, 2 an explosion
                 // and 4 a forced override, so an enemy explosion is 3.
-                packet[TickSlotGoopBaselineOutbox] = (byte)((isSourceEnemy ? 1 : 0) |
+                packet[27] = (byte)((isSourceEnemy ? 1 : 0) |
                     (isExplosion ? 2 : 0) | (forceDamageOverride ? 4 : 0));
                 Array.Copy(BitConverter.GetBytes(sourceDirection.x), 0, packet, 32, 4);
                 Array.Copy(BitConverter.GetBytes(sourceDirection.y), 0, packet, 36, 4);

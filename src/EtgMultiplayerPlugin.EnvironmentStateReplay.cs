@@ -77,7 +77,7 @@ namespace EtgMultiplayer
                 return;
             // A signed boss reward is a kind-5 packet with bit 8 set in the flags byte.
             bool signedBossRewardPacket = packet[25] == 5
-                    && (packet[TickSlotGoopBaselineOutbox] & 8) != 0;
+                    && (packet[27] & 8) != 0;
             // The flag and the packet length must agree. A 50-byte packet without the flag, or a
             // 40-byte packet with it, is dropped.
             if (signedBossRewardPacket != (packet.Length == BossRewardChestPacketSize))
@@ -157,15 +157,15 @@ namespace EtgMultiplayer
             // allowed only for a column at 6 or a chest at 7, 8, a fuse status or 12. The kind
             // must be 1 to 12 or 24. Columns take only status 6 or 1, and kind 7 takes only status
             // 5.
-            if (id <= 0 || revision == 0 || packet[TickSlotGoopBaselineOutbox] > (kind == 5 ? 15 : 3)
+            if (id <= 0 || revision == 0 || packet[27] > (kind == 5 ? 15 : 3)
                 || (status > 5 && (kind != 12 || status != 6)
                     && (kind != 5 || (status != 7 && status != 8 && !IsChestFuseStatus(status) && status != 12)))
                 || (kind != 24 && (kind < 1 || kind > 12)
                     || (kind == 12 && status != 6 && status != 1) || (kind == 7 && status != 5))) return;
             // A mimic-transformed chest must carry no slot and no truth flag.
             if (kind == 5 && status == 12
-                && (packet[26] != 0 || (packet[TickSlotGoopBaselineOutbox] & 4) != 0)) return;
-            if (kind == 24 && (status != 1 || packet[26] != 0 || packet[TickSlotGoopBaselineOutbox] != 0)) return;
+                && (packet[26] != 0 || (packet[27] & 4) != 0)) return;
+            if (kind == 24 && (status != 1 || packet[26] != 0 || packet[27] != 0)) return;
             // A carry needs slot 0 to 3 and a nonzero token.
             if (kind == 5 && status == 7 && (packet[26] > 3 || BitConverter.ToUInt32(packet, 32) == 0)) return;
             Vector2 position = new Vector2(BitConverter.ToSingle(packet, 16), BitConverter.ToSingle(packet, 20));
@@ -189,7 +189,7 @@ namespace EtgMultiplayer
                 bool holdState = kind == 2 || kind == 1 || kind == 3 || kind == 12
                     || (kind == 24 && status == 1)
                     || (kind == 5 && (signedBossRewardPacket || status == 3 || status == 7
-                        || (packet[TickSlotGoopBaselineOutbox] & 4) != 0
+                        || (packet[27] & 4) != 0
                         || status == 1 || status == 11 || status == 12));
                 if (!holdState) return;
                 if (existingBossReward != null)
@@ -220,9 +220,9 @@ namespace EtgMultiplayer
                     lastStatus = status,
                     terminalTrigger = kind == 7
                         && existingBossReward != null && existingBossReward.terminalTrigger,
-                    coopChest = (packet[TickSlotGoopBaselineOutbox] & 1) != 0,
-                    chestRevival = (packet[TickSlotGoopBaselineOutbox] & 2) != 0,
-                    truthChest = (packet[TickSlotGoopBaselineOutbox] & 4) != 0,
+                    coopChest = (packet[27] & 1) != 0,
+                    chestRevival = (packet[27] & 2) != 0,
+                    truthChest = (packet[27] & 4) != 0,
                     bossRewardChest = rewardChest,
                     bossRewardChestSpawned = existingBossReward != null
                         && existingBossReward.bossRewardChestSpawned,
@@ -303,9 +303,9 @@ namespace EtgMultiplayer
                 destroyed = status == 1 || (kind == 5 && (status == 11 || status == 12)),
                 lastStatus = status,
                 terminalTrigger = kind == 7 && previous != null && previous.terminalTrigger,
-                coopChest = (packet[TickSlotGoopBaselineOutbox] & 1) != 0,
-                chestRevival = (packet[TickSlotGoopBaselineOutbox] & 2) != 0,
-                truthChest = (packet[TickSlotGoopBaselineOutbox] & 4) != 0,
+                coopChest = (packet[27] & 1) != 0,
+                chestRevival = (packet[27] & 2) != 0,
+                truthChest = (packet[27] & 4) != 0,
                 bossRewardChest = rewardChest,
                 bossRewardChestSpawned = previous != null && previous.bossRewardChestSpawned,
                 bossRewardChestInstance = previous == null ? null : previous.bossRewardChestInstance

@@ -593,7 +593,7 @@ namespace EtgMultiplayer
             // Byte 25 is the resume flag and byte 26 the lobby member mask. The mask is zeroed on
             // resume because the client rejects a nonzero mask together with resume.
             packet[25] = floor.resume ? (byte)1 : (byte)0; packet[26] = floor.resume ? (byte)0 : floor.lobbyMembers;
-            packet[TickSlotGoopBaselineOutbox] = floor.bossRushMode;
+            packet[27] = floor.bossRushMode;
             Array.Copy(sceneBytes, 0, packet, 28, sceneBytes.Length);
             if (!transportSupportsRouteIndex && floor.scene == ResourcefulRatScene) Array.Copy(floor.ratSolution, 0, packet, 28 + sceneBytes.Length, 6);
             return packet;

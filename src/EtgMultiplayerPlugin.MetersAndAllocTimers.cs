@@ -46,7 +46,7 @@ namespace EtgMultiplayer
                 return;
             }
 
-            if (Input.GetKeyDown((KeyCode)TickSlotGoopBaselineOutbox) ||
+            if (Input.GetKeyDown((KeyCode)27) ||
                 (BraveInput.PlayerlessInstance != null && BraveInput.PlayerlessInstance.ActiveActions != null &&
                  BraveInput.PlayerlessInstance.ActiveActions.CancelAction.WasPressed))
             {

@@ -1017,11 +1017,11 @@ namespace EtgMultiplayer
             {
                 return true;
             }
-            if (data[TickSlotGoopBaselineOutbox] == 255)
+            if (data[27] == 255)
             {
                 return data.ReadUInt32(28) == 0u;
             }
-            return data[TickSlotGoopBaselineOutbox] <= 3 &&
+            return data[27] <= 3 &&
                    data.ReadUInt32(28) != 0u;
         }
     }

@@ -35,7 +35,7 @@ namespace EtgMultiplayer
             // boss reward size, but only when bit 8 of the baseline byte is set.
             return
                 (data.Length == 40 ||
-                 (data.Length == BossRewardChestPacketSize && data[25] == 5 && (data[TickSlotGoopBaselineOutbox] & 8) != 0)) &&
+                 (data.Length == BossRewardChestPacketSize && data[25] == 5 && (data[27] & 8) != 0)) &&
                 data[7] == WireRevision &&
                 (data[25] != 14 || TorchWire.ValidSlice(data, WireRevision)) &&
                 (data[25] != 15 || DemonFaceWaterWire.ValidSlice(data, WireRevision)) &&
@@ -61,7 +61,7 @@ namespace EtgMultiplayer
             if (sprite < 3 ||
                 sprite > 128 ||
                 data.Length != payload + sprite ||
-                (data[TickSlotGoopBaselineOutbox] & ~1) != 0) return false;
+                (data[27] & ~1) != 0) return false;
             // Reserved bytes must be zero: 28..39 normally, and only 40..47 for goop, whose 28..39
             // hold the extra fields checked below.
             for (int i = goop ? 40 : 28;

@@ -328,7 +328,7 @@ namespace EtgMultiplayer
             // Total length must be exactly 54 plus two bytes per listed pickup, capped at 1164, so
             // at most 555 pickups. Chest id must be positive and request id nonzero.
             if (packet.Length < 54 || packet[7] != WireRevision || packet[24] != 4
-                || packet[26] > 1 || packet[TickSlotGoopBaselineOutbox] > 5 || packet.ReadInt32(8) <= 0
+                || packet[26] > 1 || packet[27] > 5 || packet.ReadInt32(8) <= 0
                 || packet.ReadUInt32(12) == 0 || packet.Length != 54 + packet.ReadUInt16(52) * 2
                 || packet.Length > 1164) return false;
             for (int offset = 16; offset <= 20; offset += 4) if (!IsFinite(packet.ReadSingle(offset))) return false;
@@ -402,7 +402,7 @@ namespace EtgMultiplayer
             packet[24] = 4;
             packet[25] = 16;
             packet[26] = (byte)(glitch ? 1 : 0);
-            packet[TickSlotGoopBaselineOutbox] = recognized;
+            packet[27] = recognized;
             BitConverter.GetBytes(chest.mimicOffset.x).CopyTo(packet, 28);
             BitConverter.GetBytes(chest.mimicOffset.y).CopyTo(packet, 32);
             // Glitch requests leave the Guid bytes zero. Otherwise MimicGuid must parse as a Guid,

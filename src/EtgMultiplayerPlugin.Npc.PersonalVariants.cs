@@ -116,7 +116,7 @@ namespace EtgMultiplayer
             if (packet == null || packet.Length < 54 || (packet.Length - 54) % 2 != 0) return null;
             // Header offsets: 8 source, 12 request, 16/20 position, 26 glitch flag, 27 template,
             // 28/32 mimic offset, 36-51 mimic GUID. Bytes 52-53 are not read here.
-            NpcPersonalVariant variant = new NpcPersonalVariant { source = BitConverter.ToInt32(packet, 8), request = BitConverter.ToUInt32(packet, 12), glitch = packet[26] == 1, template = packet[TickSlotGoopBaselineOutbox], position = new Vector2(BitConverter.ToSingle(packet, 16), BitConverter.ToSingle(packet, 20)), offset = new IntVector2(BitConverter.ToInt32(packet, 28), BitConverter.ToInt32(packet, 32)) };
+            NpcPersonalVariant variant = new NpcPersonalVariant { source = BitConverter.ToInt32(packet, 8), request = BitConverter.ToUInt32(packet, 12), glitch = packet[26] == 1, template = packet[27], position = new Vector2(BitConverter.ToSingle(packet, 16), BitConverter.ToSingle(packet, 20)), offset = new IntVector2(BitConverter.ToInt32(packet, 28), BitConverter.ToInt32(packet, 32)) };
             byte[] guid = new byte[16];
             Array.Copy(packet, 36, guid, 0, guid.Length);
             variant.mimic = new Guid(guid).ToString("N");

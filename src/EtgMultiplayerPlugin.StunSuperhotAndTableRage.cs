@@ -523,7 +523,7 @@ namespace EtgMultiplayer
                 // An unknown table writes the blank slot with a default binding.
                 origin.slot = 255;
             }
-            packet[TickSlotGoopBaselineOutbox] = origin.slot;
+            packet[27] = origin.slot;
             BitConverter.GetBytes(origin.binding).CopyTo(packet, 28);
         }
 

@@ -594,7 +594,7 @@ namespace EtgMultiplayer
             packet[25] = state.kind;
             // Byte 27 flags: 1 co-op chest, 2 chest revival, 4 truth chest, 8 reward tail. Bit 8
             // is set exactly when the packet is 50 bytes.
-            packet[TickSlotGoopBaselineOutbox] =
+            packet[27] =
                 (byte)((state.coopChest ? 1 : 0) |
                        (state.chestRevival ? 2 : 0) |
                        (state.truthChest ? 4 : 0) |

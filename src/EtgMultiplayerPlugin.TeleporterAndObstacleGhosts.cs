@@ -277,9 +277,9 @@ namespace EtgMultiplayer
             if (plugin.remotePlayers.TryGetValue(plugin.applyingEffectSlot, out peer)) {
                 byte[] packet = plugin.BuildActiveItemUsedPacket(plugin.applyingEffectSlot, item.PickupObjectId, plugin.teleporterTelefragOrdinal, 7, Vector2.zero, 1, 0);
                 if (packet == null) return;
-                // The byte at TickSlotGoopBaselineOutbox is overwritten with 6 after the packet is
+                // Byte 27 is overwritten with 6 after the packet is
                 // built.
-                packet[TickSlotGoopBaselineOutbox] = 6;
+                packet[27] = 6;
                 plugin.SendWorldPacket(packet, peer.handle);
             }
         }

@@ -155,7 +155,7 @@ namespace EtgMultiplayer
         {
             // Layout: 0 magic, 4 type 24, 5 slot, 6 capability byte, 7 kind (1 = no gun), 8
             // revision, 10 wire id, 12 sprite id, 14 collection hash, 16 content hash, 18 to 25
-            // hand and muzzle anchors, 26 clip count, identity byte at TickSlotGoopBaselineOutbox,
+            // hand and muzzle anchors, 26 clip count, 27 identity byte,
             // 28 tick, 32 floor, 36 origin binding, 40 to 56 the same fields for the secondary, 57
             // secondary present.
             byte[] buf = new byte[WeaponDescriptorSize];
@@ -229,7 +229,7 @@ namespace EtgMultiplayer
             WriteQuantised(buf, 22, muzzle.x);
             WriteQuantised(buf, 24, muzzle.y);
             buf[26] = clips;
-            buf[TickSlotGoopBaselineOutbox] = identity;
+            buf[27] = identity;
             // This millisecond stamp wraps at 2^32. Receivers order stamps by their wrapping int
             // difference, not by size.
             ProjectileWire.WriteUInt32(buf, 28, (uint)(Time.unscaledTime * 1000f));
@@ -307,7 +307,7 @@ namespace EtgMultiplayer
             // tick, the floor and the origin binding are left out, so animation frames and
             // movement never bump the revision.
             return a[7] == b[7] && a[10] == b[10] && a[11] == b[11] && a[14] == b[14] && a[15] == b[15] &&
-                a[16] == b[16] && a[17] == b[17] && a[26] == b[26] && a[TickSlotGoopBaselineOutbox] == b[TickSlotGoopBaselineOutbox] && a[40] == b[40] && a[41] == b[41] &&
+                a[16] == b[16] && a[17] == b[17] && a[26] == b[26] && a[27] == b[27] && a[40] == b[40] && a[41] == b[41] &&
                 a[44] == b[44] && a[45] == b[45] && a[46] == b[46] && a[47] == b[47] && a[56] == b[56] && a[57] == b[57];
         }
         private static bool SameWeaponSample(byte[] a, byte[] b)
@@ -357,7 +357,7 @@ namespace EtgMultiplayer
                 collectionHash = BitConverter.ToUInt16(data, 14), contentHash = BitConverter.ToUInt16(data, 16),
                 handAnchor = new Vector2(ReadQuantised(data, 18), ReadQuantised(data, 20)),
                 muzzleAnchor = new Vector2(ReadQuantised(data, 22), ReadQuantised(data, 24)),
-                clipCount = data[26], variant = data[TickSlotGoopBaselineOutbox],
+                clipCount = data[26], variant = data[27],
                 sourceTick = BitConverter.ToUInt32(data, 28), receivedAt = (long)(Time.unscaledTime * 1000f),
                 secondaryGunId = secondaryGunId, secondaryBaseSpriteId = BitConverter.ToUInt16(data, 42),
                 secondaryCollectionHash = BitConverter.ToUInt16(data, 44), secondaryContentHash = BitConverter.ToUInt16(data, 46),
