@@ -429,7 +429,7 @@ namespace EtgMultiplayer
                 plugin.QueueClientRoomReplicaDamage(
                     __instance.Owner.CurrentRoom,
                     __instance.Owner.CenterPosition,
-                    EnemyShardBurstForceUnits,
+                    100f,
                     __instance.DamageToEnemiesOnShot, CoreDamageTypes.None, false, null);
             }
         }

@@ -32,7 +32,7 @@ namespace EtgMultiplayer
                 // the reachable range is about ±3276.7.
                 Vector2 point = new Vector2(BitConverter.ToInt16(data, offset) / 10f, BitConverter.ToInt16(data, offset + 2) / 10f);
                 if (!IsFinite(point.x) || !IsFinite(point.y)) { corpseBlastFxInvalid++; continue; }
-                Vector2 shardForce = new Vector2(BitConverter.ToInt16(data, offset + 4) / EnemyShardBurstForceUnits, BitConverter.ToInt16(data, offset + 6) / EnemyShardBurstForceUnits);
+                Vector2 shardForce = new Vector2(BitConverter.ToInt16(data, offset + 4) / 100f, BitConverter.ToInt16(data, offset + 6) / 100f);
                 byte flags = data[offset + 8];
                 // A failure in one point's presentation is counted and logged. The loop then moves
                 // on, so the remaining points still play.

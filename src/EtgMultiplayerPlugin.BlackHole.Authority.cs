@@ -574,7 +574,7 @@ namespace EtgMultiplayer
             if (IsClient)
             {
                 // A client damages only its replica targets in the room within
-                // EnemyShardBurstForceUnits; the host uses the room's own nearby-enemy query with
+                // 100 units; the host uses the room's own nearby-enemy query with
                 // the same radius.
                 foreach (AIActor enemy in PlayerReplicaRoomTargets(
                              room, playerProjectileTargets))
@@ -582,7 +582,7 @@ namespace EtgMultiplayer
                     float distance =
                         (enemy.CenterPosition -
                          source.transform.position.XY()).magnitude;
-                    if (distance < EnemyShardBurstForceUnits)
+                    if (distance < 100f)
                     {
                         source.OuterLimitsProcessEnemy(
                             enemy, distance);
@@ -593,7 +593,7 @@ namespace EtgMultiplayer
             {
                 room.ApplyActionToNearbyEnemies(
                     source.transform.position.XY(),
-                    EnemyShardBurstForceUnits,
+                    100f,
                     source.OuterLimitsProcessEnemy);
             }
             AkSoundEngine.PostEvent(

@@ -125,7 +125,7 @@ namespace EtgMultiplayer
             // Writing !(radius > 0f) also rejects NaN, since every comparison with NaN is false.
             // These bounds are the same ones HandleBlankUsed and HandleBlankRelay check, so they
             // must stay in step or the host refuses the request with reason 3.
-            if (!(radius > 0f) || radius > EnemyShardBurstForceUnits ||
+            if (!(radius > 0f) || radius > 100f ||
                 timeAtMaxRadius < 0f || timeAtMaxRadius > 10f)
             {
                 ++blankInvalidDatagrams;
@@ -281,7 +281,7 @@ namespace EtgMultiplayer
             float y = BitConverter.ToSingle(packet, 12);
             float radius = BitConverter.ToSingle(packet, 16);
             float ringTime = BitConverter.ToSingle(packet, 20);
-            if (!IsFinite(x) || !IsFinite(y) || !(radius > 0f) || radius > EnemyShardBurstForceUnits ||
+            if (!IsFinite(x) || !IsFinite(y) || !(radius > 0f) || radius > 100f ||
                 !IsFinite(ringTime) || ringTime < 0f || ringTime > 10f)
             { ++blankInvalidDatagrams; SendBlankAck((byte)peer.assignedSlot, txn, 0, 3, source); return; }
 
@@ -407,7 +407,7 @@ namespace EtgMultiplayer
             float y = BitConverter.ToSingle(packet, 12);
             float radius = BitConverter.ToSingle(packet, 16);
             float ringTime = BitConverter.ToSingle(packet, 20);
-            if (!IsFinite(x) || !IsFinite(y) || !(radius > 0f) || radius > EnemyShardBurstForceUnits ||
+            if (!IsFinite(x) || !IsFinite(y) || !(radius > 0f) || radius > 100f ||
                 !IsFinite(ringTime) || ringTime < 0f || ringTime > 10f)
             { ++blankInvalidDatagrams; return; }
 

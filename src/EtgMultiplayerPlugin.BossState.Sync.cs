@@ -102,7 +102,7 @@ namespace EtgMultiplayer
                 if (frame.gullExecutedPhase <= 12 && frame.gullExecutedPhase <= frame.phase &&
                     frame.phase <= ((frame.flags & 8) != 0 ? 14 : 6) &&
                     frame.health > 0.0f && frame.maximum >= frame.health && frame.maximum <= 100000000f &&
-                    Mathf.Abs(frame.scale) <= EnemyShardBurstForceUnits && frame.zoomTarget >= 0.01f && frame.zoomTarget <= 16f &&
+                    Mathf.Abs(frame.scale) <= 100f && frame.zoomTarget >= 0.01f && frame.zoomTarget <= 16f &&
                     frame.zoomCurrent >= 0.01f && frame.zoomCurrent <= 16f && frame.shadowSprite >= 0 && !incoming.ContainsKey(frame.id))
                 {
                     if (!BossIntroFieldsValid(frame.flags, frame.introSprite, frame.gunSprite))

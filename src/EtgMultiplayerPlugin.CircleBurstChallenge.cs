@@ -200,7 +200,7 @@ namespace EtgMultiplayer
                 link.RequiresSameProjectileClass = true;
                 link.LinkVFXPrefab = modifier.ChainLightningVFX;
                 link.damageTypes = CoreDamageTypes.Electric;
-                link.maximumLinkDistance = EnemyShardBurstForceUnits;
+                link.maximumLinkDistance = 100f;
                 link.damagePerHit = 0.5f;
                 link.damageCooldown = 1f;
                 link.UsesDispersalParticles = false;

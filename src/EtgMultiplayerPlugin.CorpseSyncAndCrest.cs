@@ -149,7 +149,7 @@ namespace EtgMultiplayer
         {
             // Hundredths. Example: 1.234 becomes 123. The clamp limits the range to plus or minus
             // 320.
-            int q = Mathf.RoundToInt(value * EnemyShardBurstForceUnits);
+            int q = Mathf.RoundToInt(value * 100f);
             return (short)Mathf.Clamp(q, -32000, 32000);
         }
         private static short QuantiseCorpsePosition(float value)

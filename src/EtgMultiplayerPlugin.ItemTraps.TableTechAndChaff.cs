@@ -218,7 +218,7 @@ namespace EtgMultiplayer
             }
 
             plugin.QueueClientRoomReplicaDamage(owner.CurrentRoom, owner.CenterPosition,
-                EnemyShardBurstForceUnits, __instance.DamageToEnemiesInRoom, CoreDamageTypes.None, false, null);
+                100f, __instance.DamageToEnemiesInRoom, CoreDamageTypes.None, false, null);
         }
 
         /// <summary>
@@ -634,7 +634,7 @@ namespace EtgMultiplayer
                 __instance.SoulDamage, localOwner))
             {
                 plugin.QueueClientRoomReplicaDamage(__0.CurrentRoom, __0.transform.position.XY(),
-                    EnemyShardBurstForceUnits, __instance.SoulDamage, CoreDamageTypes.None, true, __instance.OnBurstDamageVFX);
+                    100f, __instance.SoulDamage, CoreDamageTypes.None, true, __instance.OnBurstDamageVFX);
             }
             return true;
         }

@@ -300,7 +300,7 @@ namespace EtgMultiplayer
         BlackPhantomProperties.GlobalPercentIncrease = 2.5f;
         BlackPhantomProperties.GlobalFlatIncrease = 10f;
         BlackPhantomProperties.GlobalBossPercentIncrease = 0.2f;
-        BlackPhantomProperties.GlobalBossFlatIncrease = EnemyShardBurstForceUnits;
+        BlackPhantomProperties.GlobalBossFlatIncrease = 100f;
         jammedRulesApplied = true;
     }
 

@@ -570,7 +570,7 @@ namespace EtgMultiplayer
             normalPercent = 2.5f;
             normalFlat = 10f;
             bossPercent = 0.2f;
-            bossFlat = EnemyShardBurstForceUnits;
+            bossFlat = 100f;
             cap = 175f;
         }
 

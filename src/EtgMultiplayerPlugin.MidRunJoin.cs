@@ -452,13 +452,13 @@ namespace EtgMultiplayer
                     // Cells whose four neighbours are all walkable get a bonus of 100, so any open
                     // cell beats any closed one. For example, an open cell 7 units from the
                     // pedestal scores 107, while a closed cell 12 units away scores 12.
-                    float score = d + (openLshape ? EnemyShardBurstForceUnits : 0f);
+                    float score = d + (openLshape ? 100f : 0f);
                     if (d >= 5f && score > fallbackScore)
                     {
                         fallbackScore = score;
                         fallback = p;
                     }
-                    else if (fallbackScore < EnemyShardBurstForceUnits && d > fallbackScore)
+                    else if (fallbackScore < 100f && d > fallbackScore)
                     {
                         fallbackScore = d;
                         fallback = p;

@@ -58,7 +58,7 @@ namespace EtgMultiplayer
                 !double.IsNaN(vitals.armorLost) && vitals.armorLost >= 0d && vitals.armorLost <= 1e9d &&
                 vitals.deaths >= 0 &&
                 IsFinite(vitals.hitboxOffset.x) && IsFinite(vitals.hitboxOffset.y) &&
-                vitals.hitboxOffset.sqrMagnitude <= EnemyShardBurstForceUnits &&
+                vitals.hitboxOffset.sqrMagnitude <= 100f &&
                 IsFinite(vitals.hitboxSize.x) && IsFinite(vitals.hitboxSize.y) &&
                 vitals.hitboxSize.x > 0f && vitals.hitboxSize.y > 0f &&
                 vitals.hitboxSize.x <= 10f && vitals.hitboxSize.y <= 10f;

@@ -121,7 +121,7 @@ namespace EtgMultiplayer
             networkAddressInput.RelativePosition = new Vector3(0f, 98f * s, 0f);
             if (steamCreate)
             {
-                networkSteamRoomNameInput.RelativePosition = new Vector3(0f, EnemyShardBurstForceUnits * s, 0f);
+                networkSteamRoomNameInput.RelativePosition = new Vector3(0f, 100f * s, 0f);
                 networkSteamPublicButton.RelativePosition = new Vector3(0f, 157f * s, 0f);
                 networkSteamFriendsButton.RelativePosition = new Vector3(0f, 208f * s, 0f);
                 networkSteamCreateButton.RelativePosition = new Vector3(0f, 277f * s, 0f);

@@ -431,7 +431,7 @@ namespace EtgMultiplayer
                 if (fid == 0 || duplicateId || kind < 1 || kind > 3 || (flags & ~allowedFlags) != 0 ||
                     (trapProjectile ? packet[o + 6] != 0 || packet[o + 7] != 0 : FromWireGunId(template) == TrapOwnerFamily) ||
                     position.sqrMagnitude > 1e10f || velocity.sqrMagnitude > 1e10f ||
-                    Mathf.Abs(scale.x) > EnemyShardBurstForceUnits || Mathf.Abs(scale.y) > EnemyShardBurstForceUnits || Mathf.Abs(height) > 1000f)
+                    Mathf.Abs(scale.x) > 100f || Mathf.Abs(scale.y) > 100f || Mathf.Abs(height) > 1000f)
                 {
                     shotFrameRejected++;
                     ShotDropLog("frame-rejected", "0x77 frame rejected by the sanity check (slot=" + slot + " kind=" + kind + " flags=" + flags + " scale=" + scale.x + "," + scale.y + " height=" + height + "): the whole packet is dropped, rejected=" + shotFrameRejected);

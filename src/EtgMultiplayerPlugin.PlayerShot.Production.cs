@@ -689,7 +689,7 @@ namespace EtgMultiplayer
                    IsFinite(f.velocity.x) && IsFinite(f.velocity.y) && IsFinite(f.angle) &&
                    IsFinite(f.scale.x) && IsFinite(f.scale.y) && IsFinite(shot.height) &&
                    f.position.sqrMagnitude <= 1e10f && f.velocity.sqrMagnitude <= 1e10f &&
-                   Mathf.Abs(f.scale.x) <= EnemyShardBurstForceUnits && Mathf.Abs(f.scale.y) <= EnemyShardBurstForceUnits &&
+                   Mathf.Abs(f.scale.x) <= 100f && Mathf.Abs(f.scale.y) <= 100f &&
                    Mathf.Abs(shot.height) <= 1000f;
         }
     }

@@ -518,7 +518,7 @@ namespace EtgMultiplayer
             {
                 return 0;
             }
-            if (health >= EnemyShardBurstForceUnits)
+            if (health >= 100f)
             {
                 return 100;
             }

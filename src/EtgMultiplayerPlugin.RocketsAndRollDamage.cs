@@ -46,13 +46,13 @@ namespace EtgMultiplayer
             frame.height = BitConverter.ToSingle(packet, 72);
             frame.markerHeight = BitConverter.ToSingle(packet, SettlementBossesOffset);
             // Ids and sequences must be positive. Damage and delay must be within 0 to 10. Radius
-            // and both scale axes are bounded by EnemyShardBurstForceUnits.
+            // and both scale axes are bounded by 100.
             if (frame.id <= 0 || frame.sequence == 0 || frame.sprite < 0 ||
                 frame.markerSprite < 0 || frame.radius < 0f ||
-                frame.radius > EnemyShardBurstForceUnits || frame.damage < 0f ||
+                frame.radius > 100f || frame.damage < 0f ||
                 frame.damage > 10f || frame.delay < 0f || frame.delay > 10f ||
-                Mathf.Abs(frame.scale.x) > EnemyShardBurstForceUnits ||
-                Mathf.Abs(frame.scale.y) > EnemyShardBurstForceUnits)
+                Mathf.Abs(frame.scale.x) > 100f ||
+                Mathf.Abs(frame.scale.y) > 100f)
                 return null;
             try
             {

@@ -257,7 +257,7 @@ namespace EtgMultiplayer
             settlementCardCellStyles = new Dictionary<int, GUIStyle>();
         // Styles are cached per rounded zoom key. The font size comes from whichever zoom first
         // created that key.
-        int key = Mathf.RoundToInt(Mathf.Clamp(zoom, 0.5f, 1.5f) * EnemyShardBurstForceUnits);
+        int key = Mathf.RoundToInt(Mathf.Clamp(zoom, 0.5f, 1.5f) * 100f);
         GUIStyle style;
         if (!settlementCardCellStyles.TryGetValue(key, out style) ||
             style == null)

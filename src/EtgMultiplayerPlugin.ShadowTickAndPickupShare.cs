@@ -169,8 +169,8 @@ namespace EtgMultiplayer
                 // The aim point sits 100 units from the pivot along the aim direction. At 90
                 // degrees it is pivot + (0, 100, 0).
                 Vector3 aimFromActive = activeOrigin + new Vector3(
-                    Mathf.Cos(aimRad) * EnemyShardBurstForceUnits,
-                    Mathf.Sin(aimRad) * EnemyShardBurstForceUnits, 0f);
+                    Mathf.Cos(aimRad) * 100f,
+                    Mathf.Sin(aimRad) * 100f, 0f);
                 if (rig != null && rig.pc != null)
                     rig.pc.unadjustedAimPoint = aimFromActive;
                 gun.HandleAimRotation(aimFromActive);
