@@ -560,13 +560,13 @@ namespace EtgMultiplayer
                 floorTransitionLastDispatch = floorTransitionLastPacket;
             }
             int gateIndex = (int)gate;
-            // Each counter stops at ShrineRepeatTxn instead of growing without bound.
-            if (floorTransitionGates[gateIndex] < ShrineRepeatTxn)
+            // Each counter stops at uint.MaxValue instead of growing without bound.
+            if (floorTransitionGates[gateIndex] < uint.MaxValue)
             {
                 floorTransitionGates[gateIndex]++;
             }
             if (gate == FloorPacketTraceGate.Dispatch &&
-                floorTransitionDispatch[type] < ShrineRepeatTxn)
+                floorTransitionDispatch[type] < uint.MaxValue)
             {
                 floorTransitionDispatch[type]++;
             }

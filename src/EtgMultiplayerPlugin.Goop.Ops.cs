@@ -120,11 +120,11 @@ namespace EtgMultiplayer
         /// <summary>
         /// Converts the lifespan left to ticks at 50 per second, rounding up so any positive
         /// remainder gives at least 1. For example, 1.23 s gives 61.5, truncated to 61, plus 1 is
-        /// 62. A float.MaxValue lifespan returns ShrineRepeatTxn instead of a count.
+        /// 62. A float.MaxValue lifespan returns uint.MaxValue instead of a count.
         /// </summary>
         private uint RemainingTicks(float recordedAt, float lifespanSeconds)
         {
-            if (lifespanSeconds == float.MaxValue) return ShrineRepeatTxn;
+            if (lifespanSeconds == float.MaxValue) return uint.MaxValue;
             float remainingSeconds = recordedAt + lifespanSeconds - BraveTime.ScaledTimeSinceStartup;
             if (remainingSeconds <= 0f) return 0u;
             double ticks = remainingSeconds * 50f;

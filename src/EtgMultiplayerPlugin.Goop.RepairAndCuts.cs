@@ -713,8 +713,8 @@ namespace EtgMultiplayer
             }
             // The cut is one below the lowest unresolved id, so the host resends from the first
             // gap. For example, with 120 applied and {105, 110} unresolved, the cut is 104. A
-            // value beyond the uint range is replaced by ShrineRepeatTxn.
-            return cut <= uint.MaxValue ? (uint)cut : ShrineRepeatTxn;
+            // value beyond the uint range is replaced by uint.MaxValue.
+            return cut <= uint.MaxValue ? (uint)cut : uint.MaxValue;
         }
 
         private static uint ReadGoopBaselineId(byte[] packet)

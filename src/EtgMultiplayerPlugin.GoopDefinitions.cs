@@ -288,7 +288,7 @@ namespace EtgMultiplayer
                 int cycle=path.IndexOf(definition);
                 if(cycle>=0)
                 {
-                    hash=MixBits(hash,ShrineRepeatTxn);hash=MixBits(hash,(uint)cycle);break;
+                    hash=MixBits(hash,4294967295u);hash=MixBits(hash,(uint)cycle);break;
                 }
                 // A chain longer than 64 links gives 0, and every caller treats 0 as unusable. The
                 // path list is shared per thread, so it must be cleared on every exit.
@@ -299,14 +299,14 @@ namespace EtgMultiplayer
                 definition=definition.CheeseModifierEffect==null?null:definition.CheeseModifierEffect.CheeseGoop;
             }
             path.Clear();
-            hash=MixBits(hash,ShrineRepeatTxn-1);
+            hash=MixBits(hash,4294967295u-1);
             // Zero means "no fingerprint" when resolving, when indexing and on the wire, so a real
             // hash of zero is moved to 1.
             return hash==0?1UL:hash;
         }
         static uint MixGoopString(uint hash,string value)
         {
-            if(value==null)return MixBits(hash,ShrineRepeatTxn);
+            if(value==null)return MixBits(hash,4294967295u);
             hash=MixBits(hash,(uint)value.Length);
             for(int i=0;i<value.Length;i++)hash=MixBits(hash,value[i]);
             return hash;

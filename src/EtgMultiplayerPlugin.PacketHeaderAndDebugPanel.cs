@@ -156,7 +156,7 @@ namespace EtgMultiplayer
         private static void NotePeerDatagramDecoded(Peer peer, byte type, byte channel) {
             // The counter stops at 0xFFFFFFFF instead of wrapping to 0, which would make every
             // later report look like loss.
-            if (peer.peerDatagramsDecoded != ShrineRepeatTxn) {
+            if (peer.peerDatagramsDecoded != uint.MaxValue) {
                 peer.peerDatagramsDecoded++;
             }
             NotePeerTrace(peer, type, channel, false);

@@ -729,9 +729,9 @@ namespace EtgMultiplayer
             if (playerImpactStreams.Count >= 256) {
                 PlayerImpactEvictStream();
             }
-            // When the shot counter equals ShrineRepeatTxn no new stream is created and a failure
+            // When the shot counter equals uint.MaxValue no new stream is created and a failure
             // is counted.
-            if (playerImpactNextShotId == ShrineRepeatTxn) {
+            if (playerImpactNextShotId == uint.MaxValue) {
                 playerImpactCaptureFailures++;
                 return null;
             }

@@ -223,9 +223,9 @@ namespace EtgMultiplayer
             PlayerShot shot = new PlayerShot();
             shot.ownerLease = localPlayerShotOwner;
             shot.frame = new NetworkProjectile();
-            // Ids stop at ShrineRepeatTxn instead of wrapping, because the receiver rejects id 0
+            // Ids stop at uint.MaxValue instead of wrapping, because the receiver rejects id 0
             // and a wrapped counter would collide with live ids.
-            if (nextPlayerShotId == ShrineRepeatTxn)
+            if (nextPlayerShotId == uint.MaxValue)
             {
                 playerShotIdExhausted++;
                 return;

@@ -197,9 +197,9 @@ namespace EtgMultiplayer
             if (projectile.Owner != playerShotProductionContext.player)
             { LogBeginCaptureReject("owner-mismatch", projectile); return false; }
             context = playerShotProductionContext;
-            // Once ids reach ShrineRepeatTxn, no more shots are captured until a namespace change
+            // Once ids reach uint.MaxValue, no more shots are captured until a namespace change
             // resets nextPlayerShotId.
-            if (nextPlayerShotId == ShrineRepeatTxn) { playerShotIdExhausted++; return false; }
+            if (nextPlayerShotId == uint.MaxValue) { playerShotIdExhausted++; return false; }
             // There are two separate limits: 1024 local entries and 4096 entries in total,
             // including relayed ones.
             if (playerShotLocalReserved >= 1024 ||

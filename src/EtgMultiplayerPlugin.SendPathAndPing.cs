@@ -451,9 +451,9 @@ namespace EtgMultiplayer
                 {
                     txPeer.lastTxAt = Time.unscaledTime;
                     NotePeerTrace(txPeer, pkt[4], (byte)policy.Channel, true);
-                    // Stops at ShrineRepeatTxn instead of wrapping; this count is stamped into
+                    // Stops at uint.MaxValue instead of wrapping; this count is stamped into
                     // outgoing heartbeats.
-                    if (txPeer.datagramsSentTo != ShrineRepeatTxn)
+                    if (txPeer.datagramsSentTo != uint.MaxValue)
                         txPeer.datagramsSentTo++;
                 }
                 ProfileSend(pkt.Length);
@@ -528,8 +528,8 @@ namespace EtgMultiplayer
             // awaiting recovery.
             untoleratedDrops++;
             if (peer == null || peer.transportRecoveryPending) return;
-            // The per-peer count stops at ShrineRepeatTxn instead of wrapping.
-            if (peer.untoleratedDrops != ShrineRepeatTxn) peer.untoleratedDrops++;
+            // The per-peer count stops at uint.MaxValue instead of wrapping.
+            if (peer.untoleratedDrops != uint.MaxValue) peer.untoleratedDrops++;
             long dropped = peer.untoleratedDrops;
             if (dropped == 1 || dropped % 16 == 0)
                 LogBoth("Local drop of a reliable datagram: where=" + where + " type=0x" + opcode.ToString("X2") +
@@ -789,7 +789,7 @@ namespace EtgMultiplayer
                     transmitted.lastTxAt = Time.unscaledTime;
                     // The opcode is byte 4 of the slice, hence the offset.
                     NotePeerTrace(transmitted, pkt[offset + 4], (byte)policy.Channel, true);
-                    if (transmitted.datagramsSentTo != ShrineRepeatTxn)
+                    if (transmitted.datagramsSentTo != uint.MaxValue)
                         transmitted.datagramsSentTo++;
                 }
                 ProfileSend(count);

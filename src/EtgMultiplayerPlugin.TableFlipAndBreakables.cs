@@ -13,7 +13,7 @@ namespace EtgMultiplayer
     {
         private const uint Magic = 1296520261u;
         /// <summary>
-        /// Equals uint.MaxValue, the point where table revisions wrap to 1.
+        /// Equals uint.MaxValue, the transaction number that marks a shrine repeat.
         /// </summary>
         private const uint ShrineRepeatTxn = 4294967295u;
         private const int TickSlotGoopBaselineOutbox = 27;
@@ -194,7 +194,7 @@ namespace EtgMultiplayer
             bool authoritativeCorrection = packet[26] == mySlot && mySlot != 0 &&
                 target != null && target.IsFlipped && (byte)target.DirectionFlipped == direction &&
                 tablePendingPushRevisions.TryGetValue(id, out pendingRevision) &&
-                pendingRevision == current && revision == (current == ShrineRepeatTxn ? 1u : unchecked(current + 1u)) &&
+                pendingRevision == current && revision == (current == uint.MaxValue ? 1u : unchecked(current + 1u)) &&
                 (TableWorldPosition(target) - position).sqrMagnitude < 4f;
             // At most 4096 deferred flips are kept. A new table id past that is dropped before any
             // state is recorded. The second check covers a table that was found but could not be

@@ -356,9 +356,9 @@ namespace EtgMultiplayer
                     " had a non-finite point; not replicated");
                 return 0;
             }
-            // Once the counter holds ShrineRepeatTxn, no more ordinals are issued, so the counter
+            // Once the counter holds uint.MaxValue, no more ordinals are issued, so the counter
             // cannot wrap to 0. Callers read 0 as "nothing submitted".
-            if (activeItemUseOrdinal == ShrineRepeatTxn)
+            if (activeItemUseOrdinal == uint.MaxValue)
             {
                 return 0;
             }
