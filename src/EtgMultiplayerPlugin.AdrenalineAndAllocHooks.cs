@@ -704,10 +704,10 @@ namespace EtgMultiplayer
                     + " worstFrameHookMs=" + aaWinWorstHookMs.ToString(
                         "0.00", CultureInfo.InvariantCulture)
                     + " worstFrameCalls=" + aaWinWorstCalls);
-                // A window with no hook calls pushes the next idle report HudClockWidth seconds
+                // A window with no hook calls pushes the next idle report 120 seconds
                 // ahead. Any call makes the next report due at once.
                 aaNextIdleReportAt = aaWinCalls == 0
-                    ? now + HudClockWidth
+                    ? now + 120f
                     : now;
             }
             aaReportAt = now;

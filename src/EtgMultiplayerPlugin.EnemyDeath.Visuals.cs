@@ -130,7 +130,7 @@ namespace EtgMultiplayer
                 // The ember count scales with hitbox area at 75 per square unit, with a floor of
                 // 1. A 1.5 × 2 hitbox gives 225, and a 0.1 × 0.1 hitbox gives 0, raised to 1.
                 GlobalSparksDoer.DoRandomParticleBurst(Mathf.Max(1, (int)(75f * unitArea)),
-                    bottomLeft, topRight, new Vector3(1f, 1f, 0f), HudClockWidth, 0.75f, null, null, null, GlobalSparksDoer.SparksType.EMBERS_SWIRLING);
+                    bottomLeft, topRight, new Vector3(1f, 1f, 0f), 120f, 0.75f, null, null, null, GlobalSparksDoer.SparksType.EMBERS_SWIRLING);
                 deathEmberBursts++;
             }
             catch (Exception) { deathEmberBurstsSkipped++; }

@@ -419,7 +419,7 @@ namespace EtgMultiplayer
                             try
                             {
                                 GlobalSparksDoer.DoRandomParticleBurst(n, uBL, uTR, new Vector3(1f, 1f, 0f),
-                                    HudClockWidth, 0.75f, null, null, null,
+                                    120f, 0.75f, null, null, null,
                                     GlobalSparksDoer.SparksType.EMBERS_SWIRLING);
                                 enemyStatusBurningBursts++;
                             }

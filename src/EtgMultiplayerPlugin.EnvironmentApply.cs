@@ -266,7 +266,7 @@ namespace EtgMultiplayer
                     UnityEngine.Random.Range(25, 40),
                     brazier.specRigidbody.UnitBottomLeft.ToVector3ZisY(),
                     brazier.specRigidbody.UnitTopRight.ToVector3ZisY(),
-                    Vector3.up, HudClockWidth, 0.5f, null, null, null,
+                    Vector3.up, 120f, 0.5f, null, null, null,
                     GlobalSparksDoer.SparksType.EMBERS_SWIRLING);
             }
 

@@ -297,7 +297,7 @@ namespace EtgMultiplayer
             // open team room.
             if (!directory && !teamRoom && !choose && !lanRoom && !join)
             {
-                LobbyPlace(networkSteamStatus, 68f, 142f, width - 540f, HudClockWidth, units);
+                LobbyPlace(networkSteamStatus, 68f, 142f, width - 540f, 120f, units);
                 LobbyLabelStyle(networkSteamStatus, 16f);
                 networkSteamStatus.WordWrap = true;
                 LobbyPlace(networkSteamHostButton, 68f, 270f, width - 540f, 52f, units);

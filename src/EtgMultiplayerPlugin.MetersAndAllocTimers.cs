@@ -301,7 +301,7 @@ namespace EtgMultiplayer
                     count = Mathf.FloorToInt(state.embers); state.embers -= count;
                     try
                     {
-                        GlobalSparksDoer.DoRandomParticleBurst(count, low, high, new Vector3(1f, 1f, 0f), HudClockWidth, 0.75f, null, null, null, GlobalSparksDoer.SparksType.EMBERS_SWIRLING);
+                        GlobalSparksDoer.DoRandomParticleBurst(count, low, high, new Vector3(1f, 1f, 0f), 120f, 0.75f, null, null, null, GlobalSparksDoer.SparksType.EMBERS_SWIRLING);
                         meterBursts++;
                     }
                     catch (Exception) { meterVfxMissing++; }

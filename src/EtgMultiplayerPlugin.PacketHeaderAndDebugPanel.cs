@@ -349,7 +349,7 @@ namespace EtgMultiplayer
         private void DrawPanel(int id) {
             GUILayout.BeginVertical();
             // The scroll area is at least 120px and at most 458px tall.
-            networkPanelScroll = GUILayout.BeginScrollView(networkPanelScroll, GUILayout.Height(Mathf.Max(HudClockWidth, Mathf.Min(458f, Screen.height - 66f))));
+            networkPanelScroll = GUILayout.BeginScrollView(networkPanelScroll, GUILayout.Height(Mathf.Max(120f, Mathf.Min(458f, Screen.height - 66f))));
             if (DebugModeEnabled) {
                 bool godMode = GUILayout.Toggle(DebugGodModeSelected, MenuText("God Mode", "角色无敌"));
                 if (godMode != DebugGodModeSelected) {

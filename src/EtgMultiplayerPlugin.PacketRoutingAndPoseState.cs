@@ -106,10 +106,10 @@ namespace EtgMultiplayer
                 && portrait != null)
             {
                 UnityEngine.GUI.color = new UnityEngine.Color(1f, 1f, 1f, reveal);
-                // HudClockWidth (120) fits the 128 medallion with a 4 px inset on each side.
+                // 120 fits the 128 medallion with a 4 px inset on each side.
                 UnityEngine.GUI.DrawTextureWithTexCoords(
                     new UnityEngine.Rect(medallion.x + 4f * scale, medallion.y + 4f * scale,
-                        EtgMultiplayerPlugin.HudClockWidth * scale, EtgMultiplayerPlugin.HudClockWidth * scale),
+                        120f * scale, 120f * scale),
                     portrait, new UnityEngine.Rect(0f, 0f, 1f, 1f), true);
                 UnityEngine.GUI.color = oldColor;
             }

@@ -292,7 +292,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         lobbyLoadMembers = sessionMembers;
         // A lobby of fewer than two members gets no shared-load membership.
         if (FoyerLobbyRules.Count(lobbyLoadMembers) < 2) lobbyLoadMembers = 0;
-        lobbyLoadDeadline = Time.unscaledTime + HudClockWidth;
+        lobbyLoadDeadline = Time.unscaledTime + 120f;
         lobbyLoadStartedAt = Time.unscaledTime;
         hostFloorCounter = 0;
         EnsureHostDeathHooks();

@@ -710,7 +710,7 @@ namespace EtgMultiplayer
             LobbyPlace(networkSteamJoinButton, designWidth - 366f,
                 LobbyTopActionY(LobbyScreenScale(layoutScale, guiSize.y, Screen.height)), 220f, 44f, layoutScale);
             networkSteamBrowseButton.IsVisible = false;
-            LobbyPlace(networkSteamStatus, 36f, designHeight - HudClockWidth, rightWidth - 72f, 32f, layoutScale);
+            LobbyPlace(networkSteamStatus, 36f, designHeight - 120f, rightWidth - 72f, 32f, layoutScale);
             LobbyLabelStyle(networkSteamStatus, 16f);
             LobbyPlace(teamRoomNotice, 36f, designHeight - 186f, rightWidth - 72f, 60f, layoutScale);
             LobbyLabelStyle(teamRoomNotice, 16f);

@@ -40,7 +40,7 @@ namespace EtgMultiplayer
     private void LogBoth(string msg) { ProfileLog(); WriteFileLog(msg, false); Log.LogInfo(msg); }
     /// <summary>
     /// Repeatable status lines are throttled. The same text is dropped until RepeatAt, while
-    /// different text logs at once and restarts the window. For example, with HudClockWidth of 2
+    /// different text logs at once and restarts the window. For example, with a 2-second window
     /// and "waiting" logged at now=10, a second "waiting" at 11 is dropped and one at 12 is logged.
     /// </summary>
     private void LogStatusSample(ref StatusLogSample sample, string message, float now, bool canRepeat)
@@ -54,7 +54,7 @@ namespace EtgMultiplayer
         if (sample.Text == message && now < sample.RepeatAt)
           return;
         sample.Text = message;
-        sample.RepeatAt = now + HudClockWidth;
+        sample.RepeatAt = now + 120f;
       }
       LogBoth(message);
     }

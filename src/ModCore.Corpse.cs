@@ -292,7 +292,7 @@ namespace EtgMultiplayer {
                 // unit of area. Example: a 1×1 box becomes 0.7×0.7 = 0.49, so ceil(19.6) = 20
                 // particles.
                 Vector3 min=actor.sprite.WorldBottomLeft.ToVector3ZisY(0f),max=actor.sprite.WorldTopRight.ToVector3ZisY(0f);Vector3 inset=(max-min)*0.15f;min+=inset;max-=inset;int count=Mathf.CeilToInt(40f*(max.x-min.x)*(max.y-min.y));
-                GlobalSparksDoer.DoRandomParticleBurst(count,min,max,Vector3.up/2f,HudClockWidth,0.2f,default(float?),UnityEngine.Random.Range(1f,1.65f),default(Color?),GlobalSparksDoer.SparksType.BLACK_PHANTOM_SMOKE);
+                GlobalSparksDoer.DoRandomParticleBurst(count,min,max,Vector3.up/2f,120f,0.2f,default(float?),UnityEngine.Random.Range(1f,1.65f),default(Color?),GlobalSparksDoer.SparksType.BLACK_PHANTOM_SMOKE);
             }
             // The death effect plays even at low shader quality, when the smoke burst is skipped.
             actor.PlayEffectOnActor(ResourceCache.Acquire("Global VFX/VFX_BlackPhantomDeath") as GameObject,Vector3.zero,false,false,false);
