@@ -398,7 +398,7 @@ namespace EtgMultiplayer
             {
                 if (!p.sessionStarted || !p.IsClient) return true;
                 // At least 22 bytes are needed because the enemy id is a ushort at offset 20.
-                if (data == null || data.Length < 22 || data[4] != TickSlotSettlement) return true;
+                if (data == null || data.Length < 22 || data[4] != 33) return true;
                 uint sequence = BitConverter.ToUInt32(data, 8);
                 EtgMultiplayerPlugin.PendingEnemyHit pending;
                 if (!p.pendingEnemyHits.TryGetValue(sequence, out pending)) return true;

@@ -372,7 +372,7 @@ namespace EtgMultiplayer
         /// </summary>
         private static byte[] BuildHitAck(uint sequence, int id, float applied, float remaining)
         {
-            byte[] bytes = BuildPacket(TickSlotSettlement, 0, Vector3.zero, 0, 0, 0);
+            byte[] bytes = BuildPacket(33, 0, Vector3.zero, 0, 0, 0);
             Array.Copy(BitConverter.GetBytes(sequence), 0, bytes, 8, 4);
             Array.Copy(BitConverter.GetBytes(applied), 0, bytes, 12, 4);
             Array.Copy(BitConverter.GetBytes(remaining), 0, bytes, 16, 4);

@@ -666,7 +666,7 @@ namespace EtgMultiplayer
                 type == (GungeonActions.GungeonActionType)28 ||
                 type == (GungeonActions.GungeonActionType)31 ||
                 type == (GungeonActions.GungeonActionType)32 ||
-                type == (GungeonActions.GungeonActionType)TickSlotSettlement;
+                type == (GungeonActions.GungeonActionType)33;
         }
 
         /// <summary>

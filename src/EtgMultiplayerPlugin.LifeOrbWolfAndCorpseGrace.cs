@@ -693,7 +693,7 @@ namespace EtgMultiplayer
                 || innerType == 138
                 || innerType == 254
                 || innerType == 217
-                || innerType == TickSlotSettlement
+                || innerType == 33
                 || innerType == 120
                 || innerType == 123
                 || innerType == 125

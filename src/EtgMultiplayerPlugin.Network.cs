@@ -632,7 +632,7 @@ namespace EtgMultiplayer
             }
             if (secondaryPresent) secondaryPresenceSamples++;
 
-            ProjectileWire.WriteUInt16(pkt, TickSlotSettlement, gunId);
+            ProjectileWire.WriteUInt16(pkt, 33, gunId);
             ProjectileWire.WriteUInt16(pkt, TickSlotProcessTransportRecovery, (ushort)Mathf.Clamp(spriteId, 0, TrapOwnerFamily));
             ProjectileWire.WriteUInt16(pkt, 37, aim);
             pkt[TickAllocSlotSteamSocketsFlow] = (byte)(flags | lifeOrbStateBits);

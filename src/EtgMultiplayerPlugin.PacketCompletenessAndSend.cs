@@ -11,9 +11,6 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private uint playerStateSourceTick;
     private long envelopedPosePacketsOut;
     private long poseTx;
-    /// <summary>
-    /// Besides its name, this value serves as byte offset 33 in the 52-byte kind 32 check.
-    /// </summary>
     private const int TickSlotSettlement = 33;
     /// <summary>
     /// Serves as byte offset 34 in the 52-byte kind 32 check.
@@ -220,7 +217,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                     return data.Length == 32
                         || (data.Length == 52
                             && data[32] == 8
-                            && data[TickSlotSettlement] == 0
+                            && data[33] == 0
                             && data[TickSlotFlipMonitor] == 0
                             && data[TickSlotProcessTransportRecovery] == 0);
                 }

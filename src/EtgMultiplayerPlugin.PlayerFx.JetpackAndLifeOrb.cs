@@ -453,7 +453,7 @@ namespace EtgMultiplayer
             if (projectile == null || projectile.Owner != GameManager.Instance.PrimaryPlayer
                     || plugin.ShadowDrawsPlayerShot(GameManager.Instance.PrimaryPlayer, projectile)) return;
             NetworkProjectile ignored = null;
-            plugin.CaptureLocalPlayerMesh(projectile, ___m_extantLink, ref ignored, TickSlotSettlement);
+            plugin.CaptureLocalPlayerMesh(projectile, ___m_extantLink, ref ignored, 33);
         }
 
         /// <summary>
@@ -505,11 +505,11 @@ namespace EtgMultiplayer
         private tk2dBaseSprite ResolvePlayerMeshSprite(PlayerMeshFrame frame) {
             Projectile projectile = ResolveProjectilePrefab(frame.shot, null);
             if (projectile == null) return null;
-            // Part 0 is the projectile's main sprite, and TickSlotSettlement is the
+            // Part 0 is the projectile's main sprite, and 33 is the
             // chain-lightning link. Other parts are 1-based indices into the child sprites,
             // inactive ones included.
             if (frame.part == 0) return PlayerShotSprite(projectile);
-            if (frame.part == TickSlotSettlement) {
+            if (frame.part == 33) {
                 ChainLightningModifier link = projectile.GetComponent<ChainLightningModifier>();
                 return link != null && link.LinkVFXPrefab != null ? link.LinkVFXPrefab.GetComponent<tk2dTiledSprite>() : null;
             }

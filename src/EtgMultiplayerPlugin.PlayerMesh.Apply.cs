@@ -48,8 +48,8 @@ namespace EtgMultiplayer
             }
             remote.material.shader = frame.shader == 1 ? ShaderCache.Acquire("tk2d/CutoutVertexColorTintableTilted") : frame.shader == 2 ? ShaderCache.Acquire("Brave/LitTk2dCustomFalloffTintableTiltedCutoutEmissive") : sourceMaterial.shader;
             if (remote.material.HasProperty("_EmissivePower")) remote.material.SetFloat("_EmissivePower", frame.emission);
-            if (remote.material.HasProperty("_BlackBullet")) remote.material.SetFloat("_BlackBullet", frame.part == TickSlotSettlement ? frame.blackBullet : 0f);
-            if (remote.material.HasProperty("_EmissiveColorPower")) remote.material.SetFloat("_EmissiveColorPower", frame.part == TickSlotSettlement ? frame.emissiveColorPower : 0f);
+            if (remote.material.HasProperty("_BlackBullet")) remote.material.SetFloat("_BlackBullet", frame.part == 33 ? frame.blackBullet : 0f);
+            if (remote.material.HasProperty("_EmissiveColorPower")) remote.material.SetFloat("_EmissiveColorPower", frame.part == 33 ? frame.emissiveColorPower : 0f);
             if (remote.material.HasProperty("_OverrideColor"))
                 remote.material.SetColor("_OverrideColor", (frame.flags & 4) == 0 ? new Color32(0, 0, 0, 0) : frame.tint);
             if (remote.material.HasProperty("_TintColor"))

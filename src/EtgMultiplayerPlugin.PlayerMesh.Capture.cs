@@ -114,9 +114,9 @@ namespace EtgMultiplayer {
                 else
                 {
                     tk2dBaseSprite baseAsset = PlayerShotSprite(prefab);
-                    // Part TickSlotSettlement is accepted without a collection match. Any other
+                    // Part 33 is accepted without a collection match. Any other
                     // part needs the base sprite's collection to match.
-                    bool found = part == TickSlotSettlement ||
+                    bool found = part == 33 ||
                         (baseAsset != null && baseAsset.Collection == sprite.Collection);
                     if (!found)
                     {
@@ -227,9 +227,9 @@ namespace EtgMultiplayer {
                 material.shader.name == "Brave/LitTk2dCustomFalloffTintableTiltedCutoutEmissive" ? (byte)2 : (byte)0;
             captured.emission = material.HasProperty("_EmissivePower") ? material.GetFloat("_EmissivePower") : 0f;
             // Only settlement parts read these channels.
-            captured.blackBullet = captured.part == TickSlotSettlement && material.HasProperty("_BlackBullet") ?
+            captured.blackBullet = captured.part == 33 && material.HasProperty("_BlackBullet") ?
                 material.GetFloat("_BlackBullet") : 0f;
-            captured.emissiveColorPower = captured.part == TickSlotSettlement &&
+            captured.emissiveColorPower = captured.part == 33 &&
                 material.HasProperty("_EmissiveColorPower") ? material.GetFloat("_EmissiveColorPower") : 0f;
             // The tint is a Color32, so each Color assigned here is clamped to four bytes.
             captured.tint = Color.white;
@@ -499,7 +499,7 @@ namespace EtgMultiplayer {
             // Position sqrMagnitude 1e10 bounds the distance to 100000 units. Part may not exceed
             // 33 and kind must be 1 or 2.
             if (frame.shot.id == 0 || frame.shot.sequence == 0 || frame.shot.kind < 1 || frame.shot.kind > 2 ||
-                frame.part > TickSlotSettlement || (frame.flags & ~15) != 0 ||
+                frame.part > 33 || (frame.flags & ~15) != 0 ||
                 frame.shader > 2 || !ValidQuadPattern(frame.pattern) ||
                 !IsFinite(frame.shot.position.x) || !IsFinite(frame.shot.position.y) ||
                 !IsFinite(frame.shot.position.z) || frame.shot.position.sqrMagnitude > 10000000000f ||

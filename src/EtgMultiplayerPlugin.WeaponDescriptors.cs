@@ -529,7 +529,7 @@ namespace EtgMultiplayer
                 DisposeRemoteSecondaryGunVisual(peer.assignedSlot, "footer-invalid");
                 return;
             }
-            peer.remoteGunId = FromWireGunId(BitConverter.ToUInt16(data, TickSlotSettlement));
+            peer.remoteGunId = FromWireGunId(BitConverter.ToUInt16(data, 33));
             IngestDeathPresentation(peer, data);
             peer.remoteGunSprite = BitConverter.ToUInt16(data, TickSlotProcessTransportRecovery);
             peer.remoteGunAngle = BitConverter.ToUInt16(data, 37);

@@ -251,7 +251,7 @@ namespace EtgMultiplayer
                 // ends at byte 22, which sets the minimum length.
                 if (plugin == null || !plugin.sessionStarted || !plugin.IsClient ||
                     data == null || data.Length < 22 ||
-                    data[4] != TickSlotSettlement || plugin.punchoutHooked == 0)
+                    data[4] != 33 || plugin.punchoutHooked == 0)
                 {
                     return true;
                 }
