@@ -108,7 +108,7 @@ namespace EtgMultiplayer
             // point is more than 64 units from the peer's last network position (4096 is a squared
             // distance).
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
+                ((Vector2)peer.netPos - position).sqrMagnitude > 4096f || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -233,7 +233,7 @@ namespace EtgMultiplayer
 
             Peer peer; GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
+                ((Vector2)peer.netPos - position).sqrMagnitude > 4096f || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -298,7 +298,7 @@ namespace EtgMultiplayer
 
             Peer peer; GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
+                ((Vector2)peer.netPos - position).sqrMagnitude > 4096f || gm == null || gm.Dungeon == null || !PickupObjectDatabase.HasInstance)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -377,7 +377,7 @@ namespace EtgMultiplayer
 
             Peer peer; GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null)
+                ((Vector2)peer.netPos - position).sqrMagnitude > 4096f || gm == null || gm.Dungeon == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -563,7 +563,7 @@ namespace EtgMultiplayer
 
             PlayerController p1 = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
             // Only ignites within 64 units (squared 4096) of the local player are forwarded.
-            bool nearLocal = p1 != null && (p1.CenterPosition - __1.XY()).sqrMagnitude <= MagnificenceItemCap;
+            bool nearLocal = p1 != null && (p1.CenterPosition - __1.XY()).sqrMagnitude <= 4096f;
             if (!MasteryHiddenFloorRules.ShouldSendClientCompanionRadialIgniteRequest(
                 plugin.IsClient,
                 plugin.sessionStarted,
@@ -587,7 +587,7 @@ namespace EtgMultiplayer
 
             Peer peer; GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gm == null || gm.Dungeon == null)
+                ((Vector2)peer.netPos - position).sqrMagnitude > 4096f || gm == null || gm.Dungeon == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;

@@ -216,7 +216,7 @@ namespace EtgMultiplayer
                 !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
                 !__instance.enemyStates.TryGetValue(id, out state) || state == null || state.floor != __instance.hostFloorCounter ||
                 state.actor == null || state.actor.healthHaver == null || state.actor.healthHaver.IsDead ||
-                ((Vector2)peer.netPos - state.actor.CenterPosition).sqrMagnitude > MagnificenceItemCap)
+                ((Vector2)peer.netPos - state.actor.CenterPosition).sqrMagnitude > 4096f)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -299,7 +299,7 @@ namespace EtgMultiplayer
                 !__instance.enemyStates.TryGetValue(enemyId, out state) || state == null || state.floor != __instance.hostFloorCounter ||
                 state.actor == null || state.actor.healthHaver == null || state.actor.healthHaver.IsDead ||
                 state.actor.behaviorSpeculator == null ||
-                ((Vector2)peer.netPos - state.actor.CenterPosition).sqrMagnitude > MagnificenceItemCap)
+                ((Vector2)peer.netPos - state.actor.CenterPosition).sqrMagnitude > 4096f)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -403,7 +403,7 @@ namespace EtgMultiplayer
             Peer peer;
             if (__instance.IsCoopDown(slot) ||
                 !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap ||
+                ((Vector2)peer.netPos - position).sqrMagnitude > 4096f ||
                 !GameManager.HasInstance || GameManager.Instance.Dungeon == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
@@ -680,7 +680,7 @@ namespace EtgMultiplayer
             if (!MasteryHiddenFloorRules.TryUnpackGoopLineParams(id, out mode, out deg, out len, out radius) ||
                 __instance.IsCoopDown(slot) ||
                 !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap)
+                ((Vector2)peer.netPos - position).sqrMagnitude > 4096f)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -759,7 +759,7 @@ namespace EtgMultiplayer
             Peer peer;
             if (__instance.IsCoopDown(slot) ||
                 !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap)
+                ((Vector2)peer.netPos - position).sqrMagnitude > 4096f)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;

@@ -207,9 +207,9 @@ namespace EtgMultiplayer
         {
             if (__instance == null || !MasteryHiddenFloorRules.IsGoopIgniteTrapRequest(!__instance.IsClient && __instance.hosting, __instance.sessionStarted, direction, 226, id)) { return true; }
             Peer peer;
-            // MagnificenceItemCap is compared against a squared distance: 4096 allows up to 64
+            // 4096 is compared against a squared distance: it allows up to 64
             // units, much wider than the 8-unit goop checks.
-            if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter || ((UnityEngine.Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap)
+            if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter || ((UnityEngine.Vector2)peer.netPos - position).sqrMagnitude > 4096f)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -294,7 +294,7 @@ namespace EtgMultiplayer
             Peer peer;
             var gameManager = GameManager.HasInstance ? GameManager.Instance : null;
             // Dungeon data must exist before the host will spawn anything into the level.
-            if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter || ((UnityEngine.Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gameManager == null || gameManager.Dungeon == null || gameManager.Dungeon.data == null)
+            if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter || ((UnityEngine.Vector2)peer.netPos - position).sqrMagnitude > 4096f || gameManager == null || gameManager.Dungeon == null || gameManager.Dungeon.data == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
@@ -331,7 +331,7 @@ namespace EtgMultiplayer
             if (__instance == null || !MasteryHiddenFloorRules.IsDecoySpawnTrapRequest(!__instance.IsClient && __instance.hosting, __instance.sessionStarted, direction, 223, id)) { return true; }
             Peer peer;
             var gameManager = GameManager.HasInstance ? GameManager.Instance : null;
-            if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter || ((UnityEngine.Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || gameManager == null || gameManager.Dungeon == null || gameManager.Dungeon.data == null)
+            if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter || ((UnityEngine.Vector2)peer.netPos - position).sqrMagnitude > 4096f || gameManager == null || gameManager.Dungeon == null || gameManager.Dungeon.data == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;

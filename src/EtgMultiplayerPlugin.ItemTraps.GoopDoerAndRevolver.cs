@@ -46,7 +46,7 @@ namespace EtgMultiplayer
             if(__instance.IsCoopDown(slot)||!__instance.remotePlayers.TryGetValue(slot,out actor)||actor==null||!actor.hasPos||actor.floor!=__instance.hostFloorCounter||
                !__instance.enemyStates.TryGetValue(id,out state)||state==null||state.floor!=__instance.hostFloorCounter||state.actor==null||!state.actor.IsNormalEnemy||
                state.actor.healthHaver==null||state.actor.healthHaver.IsDead||!state.actor.healthHaver.IsVulnerable||state.actor.healthHaver.IsBoss||
-               state.actor.FlagToSetOnDeath==GungeonFlags.BOSS_DRAGUN||((Vector2)actor.netPos-state.actor.CenterPosition).sqrMagnitude>MagnificenceItemCap)
+               state.actor.FlagToSetOnDeath==GungeonFlags.BOSS_DRAGUN||((Vector2)actor.netPos-state.actor.CenterPosition).sqrMagnitude>4096f)
             {
                 // Rejected requests are acknowledged with status 3. Applied requests get status 1.
                 __instance.SendEnvironmentAck(source,3,txn,id,0);
@@ -253,7 +253,7 @@ namespace EtgMultiplayer
             // Range is checked against the reported position, not the enemy, because the enemy may
             // already be dead on the host.
             if(__instance.IsCoopDown(slot)||!__instance.remotePlayers.TryGetValue(slot,out actor)||actor==null||
-               !actor.hasPos||actor.floor!=__instance.hostFloorCounter||((Vector2)actor.netPos-position).sqrMagnitude>MagnificenceItemCap)
+               !actor.hasPos||actor.floor!=__instance.hostFloorCounter||((Vector2)actor.netPos-position).sqrMagnitude>4096f)
             {
                 __instance.SendEnvironmentAck(source,3,txn,id,0f);
                 return false;
@@ -339,7 +339,7 @@ namespace EtgMultiplayer
             // A projectile that is unknown, player-owned or more than 64 units from the peer is
             // left unchanged, but the request is still acknowledged with status 1.
             if(__instance.hostProjectiles.TryGetValue((uint)id,out network)&&network!=null&&network.projectile!=null&&
-               !(network.projectile.Owner is PlayerController)&&((Vector2)actor.netPos-network.projectile.transform.position.XY()).sqrMagnitude<=MagnificenceItemCap)
+               !(network.projectile.Owner is PlayerController)&&((Vector2)actor.netPos-network.projectile.transform.position.XY()).sqrMagnitude<=4096f)
             {
                 // Reflect the projectile toward enemies without giving it a player
                 // owner. Bullet-script movement is removed.

@@ -268,7 +268,7 @@ namespace EtgMultiplayer
             // a squared distance, so 4096 allows up to 64 units (64 × 64 = 4096).
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out player)
                 || player == null || !player.hasPos || player.floor != __instance.hostFloorCounter
-                || ((Vector2)player.netPos - position).sqrMagnitude > MagnificenceItemCap)
+                || ((Vector2)player.netPos - position).sqrMagnitude > 4096f)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;

@@ -54,7 +54,7 @@ namespace EtgMultiplayer
                 || actor == null
                 || !actor.hasPos
                 || actor.floor != __instance.hostFloorCounter
-                || ((Vector2)actor.netPos - position).sqrMagnitude > MagnificenceItemCap
+                || ((Vector2)actor.netPos - position).sqrMagnitude > 4096f
                 || gm == null
                 || gm.Dungeon == null
                 || gm.Dungeon.data == null)
@@ -306,7 +306,7 @@ namespace EtgMultiplayer
 
             PlayerController pc = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
             // Counts as near when in the same room or within 64 units of the local player.
-            bool nearLocalPlayer = pc != null && (pc.CurrentRoom == __1 || (pc.CenterPosition - __0).sqrMagnitude <= MagnificenceItemCap);
+            bool nearLocalPlayer = pc != null && (pc.CurrentRoom == __1 || (pc.CenterPosition - __0).sqrMagnitude <= 4096f);
             if (!MasteryHiddenFloorRules.ShouldSendClientRadialSlowRequest(
                     plugin.IsClient, plugin.sessionStarted, plugin.replayingTrap, __1 != null, nearLocalPlayer))
             {
@@ -341,7 +341,7 @@ namespace EtgMultiplayer
                 || actor == null
                 || !actor.hasPos
                 || actor.floor != __instance.hostFloorCounter
-                || ((Vector2)actor.netPos - position).sqrMagnitude > MagnificenceItemCap
+                || ((Vector2)actor.netPos - position).sqrMagnitude > 4096f
                 || gm == null
                 || gm.Dungeon == null
                 || gm.Dungeon.data == null)

@@ -78,7 +78,7 @@ namespace EtgMultiplayer
             // lies too far from the sender's last known position.
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out Peer p) ||
                 p == null || !p.hasPos || p.floor != __instance.hostFloorCounter ||
-                ((Vector2)p.netPos - position).sqrMagnitude > MagnificenceItemCap)
+                ((Vector2)p.netPos - position).sqrMagnitude > 4096f)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0);
                 return false;
@@ -243,7 +243,7 @@ namespace EtgMultiplayer
             GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out Peer p) ||
                 p == null || !p.hasPos || p.floor != __instance.hostFloorCounter ||
-                ((UnityEngine.Vector2)p.netPos - position).sqrMagnitude > MagnificenceItemCap ||
+                ((UnityEngine.Vector2)p.netPos - position).sqrMagnitude > 4096f ||
                 gm == null || gm.Dungeon == null ||
                 !PickupObjectDatabase.HasInstance)
             {
@@ -572,7 +572,7 @@ namespace EtgMultiplayer
             GameManager gm = GameManager.HasInstance ? GameManager.Instance : null;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out Peer p) ||
                 p == null || !p.hasPos || p.floor != __instance.hostFloorCounter ||
-                ((Vector2)p.netPos - position).sqrMagnitude > MagnificenceItemCap ||
+                ((Vector2)p.netPos - position).sqrMagnitude > 4096f ||
                 gm == null || gm.Dungeon == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0);

@@ -177,7 +177,7 @@ namespace EtgMultiplayer {
                 enemy.floor != __instance.hostFloorCounter || enemy.actor == null ||
                 !enemy.actor.IsNormalEnemy || enemy.actor.IsHarmlessEnemy ||
                 enemy.actor.healthHaver == null || enemy.actor.healthHaver.IsDead ||
-                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > MagnificenceItemCap) {
+                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > 4096f) {
                 // Ack status 3 rejects the report; 1 confirms it. Returning false keeps the
                 // original handler from also processing it.
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
@@ -207,7 +207,7 @@ namespace EtgMultiplayer {
                 enemy.floor != __instance.hostFloorCounter || enemy.actor == null ||
                 !enemy.actor.IsNormalEnemy || enemy.actor.IsHarmlessEnemy ||
                 enemy.actor.healthHaver == null || enemy.actor.healthHaver.IsDead ||
-                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > MagnificenceItemCap) {
+                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > 4096f) {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
             }
@@ -235,7 +235,7 @@ namespace EtgMultiplayer {
                 enemy.floor != __instance.hostFloorCounter || enemy.actor == null ||
                 !enemy.actor.IsNormalEnemy || enemy.actor.IsHarmlessEnemy ||
                 enemy.actor.healthHaver == null || enemy.actor.healthHaver.IsDead ||
-                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > MagnificenceItemCap) {
+                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > 4096f) {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
             }
@@ -346,7 +346,7 @@ namespace EtgMultiplayer {
                 !enemy.actor.IsNormalEnemy || enemy.actor.healthHaver == null ||
                 enemy.actor.healthHaver.IsDead || enemy.actor.healthHaver.IsBoss ||
                 enemy.actor.IsTransmogrified ||
-                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > MagnificenceItemCap ||
+                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > 4096f ||
                 !PickupObjectDatabase.HasInstance ||
                 packet == null || packet.Length < 32 + sizeof(int)) {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
@@ -415,7 +415,7 @@ namespace EtgMultiplayer {
                 !__instance.enemyStates.TryGetValue(id, out enemy) || enemy == null ||
                 enemy.floor != __instance.hostFloorCounter ||
                 enemy.actor == null || enemy.actor.healthHaver == null || enemy.actor.healthHaver.IsDead ||
-                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > MagnificenceItemCap) {
+                ((Vector2)peer.netPos - enemy.actor.CenterPosition).sqrMagnitude > 4096f) {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;
             }
@@ -465,7 +465,7 @@ namespace EtgMultiplayer {
             if (!MasteryHiddenFloorRules.TryUnpackPickupIdAndAngleDeg(id, out pickupId, out angle) ||
                 __instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null ||
                 !peer.hasPos || peer.floor != __instance.hostFloorCounter ||
-                ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap || manager == null ||
+                ((Vector2)peer.netPos - position).sqrMagnitude > 4096f || manager == null ||
                 manager.Dungeon == null || !PickupObjectDatabase.HasInstance) {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
                 return false;

@@ -553,7 +553,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         Peer senderPeer;
         if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out senderPeer) ||
             senderPeer == null || !senderPeer.hasPos || senderPeer.floor != __instance.hostFloorCounter ||
-            ((Vector2)senderPeer.netPos - position).sqrMagnitude > MagnificenceItemCap)
+            ((Vector2)senderPeer.netPos - position).sqrMagnitude > 4096f)
         {
             __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
             return false;

@@ -449,7 +449,7 @@ namespace EtgMultiplayer
             // position, because sqrMagnitude is compared with 4096.
             if (__instance.IsCoopDown(slot)
                 || !__instance.remotePlayers.TryGetValue(slot, out Peer peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter
-                || ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap
+                || ((Vector2)peer.netPos - position).sqrMagnitude > 4096f
                 || gameManager == null || gameManager.Dungeon == null || gameManager.Dungeon.data == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
@@ -514,7 +514,7 @@ namespace EtgMultiplayer
             // networked position (squared distance 4096) the request is refused with ack 3.
             if (__instance.IsCoopDown(slot)
                 || !__instance.remotePlayers.TryGetValue(slot, out Peer peer) || peer == null || !peer.hasPos || peer.floor != __instance.hostFloorCounter
-                || ((Vector2)peer.netPos - position).sqrMagnitude > MagnificenceItemCap
+                || ((Vector2)peer.netPos - position).sqrMagnitude > 4096f
                 || gameManager == null || gameManager.Dungeon == null || gameManager.Dungeon.data == null)
             {
                 __instance.SendEnvironmentAck(source, 3, txn, id, 0f);
