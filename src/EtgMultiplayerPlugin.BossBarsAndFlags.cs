@@ -662,7 +662,7 @@ namespace EtgMultiplayer
             manager.RegisterStatChange(stat, value);
             EtgMultiplayerPlugin plugin = Instance;
             if (!inSession || plugin == null || !plugin.sessionStarted || plugin.IsClient) return;
-            plugin.PublishBossFlagProgress(BossRewardChestPacketSize, 5);
+            plugin.PublishBossFlagProgress(50, 5);
         }
 
         public static IEnumerable<CodeInstruction> JammedBossAchievementTranspiler(IEnumerable<CodeInstruction> original)

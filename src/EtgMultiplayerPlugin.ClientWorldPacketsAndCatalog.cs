@@ -92,7 +92,7 @@ namespace EtgMultiplayer
                 if (packet[4] == 237) { HandleClientAdrenalinePacket(packet, source); return; }
                 if (packet[4] == 0xEF) { HandleClientChallengeFriendlyFirePacket(packet, sender); return; }
                 if (packet[4] == 137) { HandleCorpseKick(packet); return; }
-                if (packet[4] == BossRewardChestPacketSize) { HandleProjectileContact(packet, source); return; }
+                if (packet[4] == 50) { HandleProjectileContact(packet, source); return; }
                 if (packet[4] == 193) { HandleProjectileReflectionTransport(packet, source); return; }
                 if (packet[4] == 52) { AcceptVitalsReport(sender.assignedSlot, packet); return; }
                 if (packet[4] == 254) { if (currentEnvelopeBinding == sender.originBinding) HandleSuperhotReport(packet, sender); return; }

@@ -32,7 +32,7 @@ namespace EtgMultiplayer
             Array.Copy(BitConverter.GetBytes(wallet.DurableAppliedCommit), 0, packet, 30, 8);
             Array.Copy(BitConverter.GetBytes(wallet.DurableAppliedEarned), 0, packet, 38, 8);
             Array.Copy(BitConverter.GetBytes(wallet.WalletRevision), 0, packet, 46, 4);
-            packet[BossRewardChestPacketSize] = state;
+            packet[50] = state;
             incomeAcksSent++;
             SendRunPacket(StampCoinPacket(packet, 0), manualPeer);
         }

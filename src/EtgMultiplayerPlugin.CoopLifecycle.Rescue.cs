@@ -17,9 +17,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Also serves as the byte offset of the not-alive flag within each 60-byte slot record.
-        /// </summary>
         private const int BossRewardChestPacketSize = 50;
         /// <summary>
         /// Also serves as the byte offset of the revival kind within each slot record.
@@ -508,7 +505,7 @@ namespace EtgMultiplayer
                 Array.Copy(BitConverter.GetBytes(life.anchor.x), 0, packet, at + 40, 4);
                 Array.Copy(BitConverter.GetBytes(life.anchor.y), 0, packet, at + 44, 4);
                 packet[at + 48] = life.profile;
-                packet[at + 49] = life.downed ? (byte)1 : (byte)0; packet[at + BossRewardChestPacketSize] = life.phase == 0 ? (byte)0 : (byte)1;
+                packet[at + 49] = life.downed ? (byte)1 : (byte)0; packet[at + 50] = life.phase == 0 ? (byte)0 : (byte)1;
                 packet[at + CoinGrantAckPacketSize] = (byte)life.revival;
                 Array.Copy(BitConverter.GetBytes(life.progress), 0, packet, at + 52, 4);
                 Array.Copy(BitConverter.GetBytes(life.ghostSpeed), 0, packet, at + 56, 4);
@@ -558,7 +555,7 @@ namespace EtgMultiplayer
                     || life.episodeTicks < 0f || life.episodeTicks > 86400f
                     || !IsFinite(life.anchor.x) || !IsFinite(life.anchor.y) || life.anchor.sqrMagnitude > 1e+07f
                     || !IsFinite(life.ghostSpeed) || life.ghostSpeed < 0f || life.profile > 3 || life.reason > 9
-                    || packet[at + 49] > 1 || packet[at + BossRewardChestPacketSize] > 1 || packet[at + CoinGrantAckPacketSize] > 5
+                    || packet[at + 49] > 1 || packet[at + 50] > 1 || packet[at + CoinGrantAckPacketSize] > 5
                     || life.reviveFloor < 0 || life.reviveFloor > TrapOwnerFamily
                     || LifeIsDown(life.phase) != life.downed
                     || (life.downed && life.reason != 9 && life.deaths <= life.revivedDeaths))

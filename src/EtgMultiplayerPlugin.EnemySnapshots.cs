@@ -588,7 +588,7 @@ namespace EtgMultiplayer {
                 ProfileStaleSample(staleSample);
                 enemyStaleRejects += staleSample; }
             // Logs the first unknown-id warning and then every 50th one.
-            if (queuedSpawns > 0) { unseenSnapWarnings++; if (unseenSnapWarnings == 1 || unseenSnapWarnings % BossRewardChestPacketSize == 0) LogBoth("snap: " + queuedSpawns + "/" + n + " unknown ids, warnings=" + unseenSnapWarnings); }
+            if (queuedSpawns > 0) { unseenSnapWarnings++; if (unseenSnapWarnings == 1 || unseenSnapWarnings % 50 == 0) LogBoth("snap: " + queuedSpawns + "/" + n + " unknown ids, warnings=" + unseenSnapWarnings); }
         }
 
         // Apply authoritative death before IsGone/Die can touch the host or any replica pool

@@ -198,9 +198,9 @@ namespace EtgMultiplayer
             }
             if (!hasIgnitableGoop) { return; }
             plugin.clientJetpackIgniteLastSentAt = now;
-            // Same radius encoding as the cigarette, passed through BossRewardChestPacketSize
+            // Same radius encoding as the cigarette, passed through 50
             // instead of a pickup id.
-            plugin.SendCustomEnvironmentTrapRequest(BossRewardChestPacketSize, igniteCenter, 226, 0);
+            plugin.SendCustomEnvironmentTrapRequest(50, igniteCenter, 226, 0);
         }
 
         private static bool ApplyIgniteGoopCircleTrapPrefix(EtgMultiplayerPlugin __instance, int id, int slot, uint txn, PeerHandle source, UnityEngine.Vector2 position, byte direction)

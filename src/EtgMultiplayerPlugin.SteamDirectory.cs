@@ -291,11 +291,11 @@ namespace EtgMultiplayer
                 directoryLocations.BeginQuery(SteamSocketsBridgeRoot());
                 if (directoryFriends)
                 {
-                    // Friends are capped at 500 and pending lobbies at BossRewardChestPacketSize.
+                    // Friends are capped at 500 and pending lobbies at 50.
                     // The set's Add skips lobbies shared by several friends, and a request that
                     // was not issued is removed so completion does not wait on it.
                     int count=Math.Min(SteamFriends.GetFriendCount(EFriendFlags.k_EFriendFlagImmediate),500);
-                    for(int i=0;i<count && directoryPending.Count<BossRewardChestPacketSize;i++){
+                    for(int i=0;i<count && directoryPending.Count<50;i++){
                         CSteamID friend=SteamFriends.GetFriendByIndex(i,EFriendFlags.k_EFriendFlagImmediate); FriendGameInfo_t info=new FriendGameInfo_t();
                         if(SteamFriends.GetFriendGamePlayed(friend,out info) && info.m_gameID.AppID()==SteamUtils.GetAppID() && info.m_steamIDLobby.m_SteamID!=0 && directoryPending.Add(info.m_steamIDLobby.m_SteamID) && !SteamMatchmaking.RequestLobbyData(info.m_steamIDLobby)) directoryPending.Remove(info.m_steamIDLobby.m_SteamID);
                     }
@@ -311,7 +311,7 @@ namespace EtgMultiplayer
                 // ReadDirectoryRoom.
                 SteamMatchmaking.AddRequestLobbyListFilterSlotsAvailable(0);
                 SteamMatchmaking.AddRequestLobbyListDistanceFilter(directoryNearby?ELobbyDistanceFilter.k_ELobbyDistanceFilterClose:ELobbyDistanceFilter.k_ELobbyDistanceFilterWorldwide);
-                SteamMatchmaking.AddRequestLobbyListResultCountFilter(BossRewardChestPacketSize);
+                SteamMatchmaking.AddRequestLobbyListResultCountFilter(50);
                 if(directoryQuery==null)directoryQuery=CallResult<LobbyMatchList_t>.Create(null);
                 directoryQuery.Set(SteamMatchmaking.RequestLobbyList(),(LobbyMatchList_t data,bool io)=>{
                     // The generation captured here is bumped by every cancel, failure and forced
@@ -319,7 +319,7 @@ namespace EtgMultiplayer
                     if(generation!=directoryGeneration||!directoryBusy)return;
                     try{
                         if(io){FailDirectory(MenuText("Steam query failed. Please try again.","Steam 查询失败，请重试。"));return;}
-                        for(int i=0;i<(long)data.m_nLobbiesMatching && i<BossRewardChestPacketSize;i++){
+                        for(int i=0;i<(long)data.m_nLobbiesMatching && i<50;i++){
                             SteamRoomListing room=ReadDirectoryRoom(SteamMatchmaking.GetLobbyByIndex(i).m_SteamID);
                             if(room!=null)directoryIncoming.Add(room);
                         }

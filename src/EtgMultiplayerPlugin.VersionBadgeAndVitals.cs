@@ -216,7 +216,7 @@ namespace EtgMultiplayer {
             // Id 0 and ids already pending are ignored, so the first report keeps its timers. Once
             // 512 contacts are pending, new ones are dropped.
             if (id == 0 || pendingProjectileContacts.ContainsKey(id) || pendingProjectileContacts.Count >= 512) return;
-            byte[] packet = BuildPacket(BossRewardChestPacketSize, mySlot, Vector3.zero, 0, 0, 0);
+            byte[] packet = BuildPacket(50, mySlot, Vector3.zero, 0, 0, 0);
             // Byte 6 bit 0 carries killedEarly, and HandleProjectileContact reads it back from the
             // same bit.
             packet[6] = (byte)(killedEarly ? 1 : 0);
