@@ -387,7 +387,7 @@ namespace EtgMultiplayer
             // Alpha sits at +68, which is 56 + 12 as written by WriteBossChildColor.
             part.material.SetColor("_CrackBaseColor", new Color(
                 BitConverter.ToSingle(packet, at + 56), BitConverter.ToSingle(packet, at + 60),
-                BitConverter.ToSingle(packet, at + 64), BitConverter.ToSingle(packet, at + SettlementBacklogOffset)));
+                BitConverter.ToSingle(packet, at + 64), BitConverter.ToSingle(packet, at + 68)));
         }
         private static void ApplyBossChildOverrideColor(BossChildView part, byte[] packet, int at)
         {

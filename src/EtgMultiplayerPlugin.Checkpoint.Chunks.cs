@@ -202,7 +202,7 @@ namespace EtgMultiplayer {
         if(packet.Length<96+8||packet[7]!=WireRevision||packet[6]>3||packet[5]<1||packet[5]>8||BitConverter.ToUInt32(packet,8)==0||
            BitConverter.ToInt32(packet,12)<1||BitConverter.ToInt32(packet,12)>TrapOwnerFamily||ReadParticipantId(packet,16)==Guid.Empty||
            ReadParticipantId(packet,32)==Guid.Empty||ReadParticipantId(packet,48)==Guid.Empty)return false;
-        int totalField=BitConverter.ToInt32(packet,4*16),backlog=BitConverter.ToInt32(packet,SettlementBacklogOffset);
+        int totalField=BitConverter.ToInt32(packet,4*16),backlog=BitConverter.ToInt32(packet,68);
         // All kinds except 4 and 7 are header-only: exactly 104 bytes with zero total and offset.
         // Kinds 1 and 3 also carry a clone slot of 0 to 4 in byte 72.
         if(packet[5]!=4&&packet[5]!=7)return packet.Length==96+8&&totalField==0&&backlog==0&&(packet[5]!=1&&packet[5]!=3||packet[5+67]<=4);
@@ -234,7 +234,7 @@ namespace EtgMultiplayer {
             if(sender!=null){
                 int encoded=sender.bytes.Length|(jammedNoInstance?JammedNoInstanceKey:0);
                 Array.Copy(BitConverter.GetBytes(encoded),0,packet,4*16,4);
-                Array.Copy(BitConverter.GetBytes(offset),0,packet,SettlementBacklogOffset,4);
+                Array.Copy(BitConverter.GetBytes(offset),0,packet,68,4);
                 Array.Copy(sender.digest,0,packet,72,32);
                 if(jammedNoInstance)Array.Copy(BitConverter.GetBytes(sender.rawLength),0,packet,96+8,4);
                 Array.Copy(sender.bytes,offset,packet,metadata,chunk);
@@ -243,7 +243,7 @@ namespace EtgMultiplayer {
         }
         private static bool ReceiveCheckpointChunk(ref CheckpointReceiver receiver, byte[] packet){
             if(!IsCompleteCheckpointPacket(packet)||(packet[5]!=4&&packet[5]!=7))return false;
-            int packedTotal=BitConverter.ToInt32(packet,4*16),offset=BitConverter.ToInt32(packet,SettlementBacklogOffset);
+            int packedTotal=BitConverter.ToInt32(packet,4*16),offset=BitConverter.ToInt32(packet,68);
             int total=packedTotal&int.MaxValue,raw=packedTotal<0?BitConverter.ToInt32(packet,96+8):0,payload=packedTotal<0?RecoveryHandshakeNonceOffset:96+8;
             // The first chunk of a transfer fixes its total, raw length and digest. The chunk map
             // holds ceil(total / 896) flags, e.g. 3 for 2000 bytes.

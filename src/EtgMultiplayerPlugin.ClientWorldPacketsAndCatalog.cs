@@ -106,7 +106,7 @@ namespace EtgMultiplayer
                 if (packet[4] == SettlementMissingOffset) { HandleGoopRequest(packet, sender); return; }
                 if (packet[4] == 0x41) { HandleCoinClaim(packet, sender); return; }
                 if (packet[4] == WeaponMuzzleOverrideOffset) { HandleCoinAnnounce(packet, sender); return; }
-                if (packet[4] == SettlementBacklogOffset) { HandleCoinGrantAck(packet, sender); return; }
+                if (packet[4] == 68) { HandleCoinGrantAck(packet, sender); return; }
                 if (packet[4] == 0x1C) { HandleCoinPersonalCredit(packet, sender); return; }
                 if (packet[4] == 82) { HandlePickupClaim(packet, source); return; }
                 if (packet[4] == 85) { HandlePickupAck(packet, source); return; }

@@ -23,7 +23,7 @@ namespace EtgMultiplayer
             WalletApplication wallet = LocalWallet();
             byte[] packet = new byte[CoinGrantAckPacketSize];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
-            packet[4] = SettlementBacklogOffset;
+            packet[4] = 68;
             packet[5] = WireRevision;
             Array.Copy(IncomeBranch().ToByteArray(), 0, packet, 6, 16);
             Array.Copy(BitConverter.GetBytes(commitSeq), 0, packet, 22, 8);

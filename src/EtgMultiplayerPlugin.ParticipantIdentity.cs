@@ -565,7 +565,7 @@ namespace EtgMultiplayer
         {
             // A wire session must exist before its ID is copied in at offset 24.
             EnsureWireSession();
-            byte[] packet = new byte[SettlementBacklogOffset];
+            byte[] packet = new byte[68];
             CompatCatalogHello.Write(packet, 52,
                 pickupWireMap.CatalogStamp, pickupWireMap.LayoutStamp);
             Array.Copy(BuildPacket(3, (byte)peer.assignedSlot, Vector3.zero,

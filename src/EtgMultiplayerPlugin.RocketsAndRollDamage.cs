@@ -56,7 +56,7 @@ namespace EtgMultiplayer
                 return null;
             try
             {
-                var templateLength = BitConverter.ToUInt16(packet, SettlementBacklogOffset);
+                var templateLength = BitConverter.ToUInt16(packet, 68);
                 var ownerLength = BitConverter.ToUInt16(packet, WeaponMuzzleOverrideOffset);
                 // The strict UTF-8 decoder throws on invalid bytes, and lengths that run past the
                 // packet throw ArgumentOutOfRangeException. Both are ArgumentExceptions and reject

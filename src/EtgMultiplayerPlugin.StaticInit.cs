@@ -357,7 +357,7 @@ namespace EtgMultiplayer
             EnemyGunNormalPosition = AccessTools.Field(typeof(AIShooter), "attachPointCachedPosition");
             EnemyGunFlippedPosition = AccessTools.Field(typeof(AIShooter), "attachPointCachedFlippedPosition");
             // Same rule as the boss flag set: each entry is a raw number cast to TrackedStats.
-            // SettlementBacklogOffset, WeaponMuzzleOverrideOffset, SettlementMissingOffset,
+            // WeaponMuzzleOverrideOffset, SettlementMissingOffset,
             // SettlementBossesOffset and RocketHeaderSize serve here as stat numbers. Editing any
             // of them for their own purpose also moves an entry of this set.
             sharedKillProgressStats = new HashSet<TrackedStats> {
@@ -365,7 +365,7 @@ namespace EtgMultiplayer
                 (TrackedStats)65,
                 (TrackedStats)66,
                 (TrackedStats)67,
-                (TrackedStats)SettlementBacklogOffset,
+                (TrackedStats)68,
                 (TrackedStats)69,
                 (TrackedStats)WeaponMuzzleOverrideOffset,
                 (TrackedStats)71,
