@@ -481,7 +481,7 @@ namespace EtgMultiplayer
             // stated rather than assumed. 4 GetTotalMemory calls / frame.
             long t0 = Stopwatch.GetTimestamp();
             long sink = 0;
-            for (int i = 0; i < MaxDatagramsPerFrame; i++)
+            for (int i = 0; i < 200; i++)
                 sink += AllocNow();
             long t1 = Stopwatch.GetTimestamp();
             // Reading sink keeps the summed results in use. The branch is not expected to run.

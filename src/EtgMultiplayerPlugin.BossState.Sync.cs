@@ -582,9 +582,9 @@ namespace EtgMultiplayer
         private void ReportBossRoomMatch(BossFrame frame, PlayerController player, bool match, AIActor actor)
         {
             if (!this.verboseLogs) return;
-            // This logs only in verbose mode, capped at MaxDatagramsPerFrame lines overall. It
+            // This logs only in verbose mode, capped at 200 lines overall. It
             // logs the first result and any change at once, and otherwise at most once per second.
-            if (this.bossRoomMatchLogs >= MaxDatagramsPerFrame) return;
+            if (this.bossRoomMatchLogs >= 200) return;
             float now = Time.unscaledTime;
             bool changed = this.bossRoomMatchKnown && match != this.bossRoomMatchLast;
             if (this.bossRoomMatchKnown && !changed && now - this.bossRoomMatchLoggedAt < 1.0f) return;

@@ -289,7 +289,7 @@ namespace EtgMultiplayer
                     // The sale value is a tenth of the purchase price rounded up and never below
                     // 0, e.g. 45 gives 5.
                     stats.Append(DropInfoTextSale()).Append(' ')
-                        .Append(Mathf.Clamp(Mathf.CeilToInt(pickup.PurchasePrice * 0.1f), 0, MaxDatagramsPerFrame));
+                        .Append(Mathf.Clamp(Mathf.CeilToInt(pickup.PurchasePrice * 0.1f), 0, 200));
                 }
             }
 

@@ -62,11 +62,11 @@ namespace EtgMultiplayer {
                 // ResolveStandardCharmEffect can return.
                 if (cachedStandardCharmEffect == null) cachedStandardCharmEffect = charmEffect;
                 bool devolverContext = (__2 != null && __2.PossibleSourceGun != null &&
-                                        __2.PossibleSourceGun.PickupObjectId == MaxDatagramsPerFrame)
+                                        __2.PossibleSourceGun.PickupObjectId == 200)
                                        || (p.devolverScope != null && !p.devolverScope.beam &&
                                            p.devolverScope.projectile != null &&
                                            p.devolverScope.projectile.PossibleSourceGun != null &&
-                                           p.devolverScope.projectile.PossibleSourceGun.PickupObjectId == MaxDatagramsPerFrame);
+                                           p.devolverScope.projectile.PossibleSourceGun.PickupObjectId == 200);
                 float lastStatusSent;
                 // -999 makes the first report for an enemy pass any interval check.
                 if (!p.clientCharmStatusLastSentAt.TryGetValue(enemyId, out lastStatusSent)) lastStatusSent = -999f;

@@ -604,7 +604,7 @@ namespace EtgMultiplayer
         internal string AllocCameraSummary()
         {
             if (allocCameras.Count == 0) return "cam none";
-            StringBuilder sb = new StringBuilder(MaxDatagramsPerFrame);
+            StringBuilder sb = new StringBuilder(200);
             int emitted = 0;
             for (int i = 0; i < allocCameras.Count; i++)
             {

@@ -791,9 +791,9 @@ namespace EtgMultiplayer
                     bigResult + ":" + steamProbeTransport.LastError);
                 SteamPacket received = default(SteamPacket);
                 int attempts = 0;
-                // Polls at most MaxDatagramsPerFrame times and sleeps 10 ms after each miss,
+                // Polls at most 200 times and sleeps 10 ms after each miss,
                 // blocking the calling thread for that time.
-                while (attempts++ < MaxDatagramsPerFrame && !steamProbeTransport.TryReceiveSteam(out received))
+                while (attempts++ < 200 && !steamProbeTransport.TryReceiveSteam(out received))
                 {
                     // Give the local socket a moment; this is a bounded poll.
                     System.Threading.Thread.Sleep(10);

@@ -342,7 +342,7 @@ namespace EtgMultiplayer
             var file = WorldLootInstallFile();
             // The counter starts at -1 and is checked before it increments, so one install writes
             // at most 202 lines. Failed writes still count toward the cap.
-            if (file == null || worldLootInstallLines > MaxDatagramsPerFrame) { return; }
+            if (file == null || worldLootInstallLines > 200) { return; }
             worldLootInstallLines++;
             try { File.AppendAllText(file, line + Environment.NewLine); }
             catch (Exception) { }
