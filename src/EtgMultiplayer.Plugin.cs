@@ -320,13 +320,13 @@ namespace EtgMultiplayer {
       }
       if (records.Count == 0) return;
       for (int offset = 0; offset < records.Count;
-           offset += TickSlotExitGate) {
+           offset += 19) {
         BroadcastWorldPacket(ChallengePlaceableWire.Write(
           ++challengePlaceableSequence,
           WireRevision,
           records,
           offset,
-          Math.Min(TickSlotExitGate, records.Count - offset)));
+          Math.Min(19, records.Count - offset)));
       }
     }
     void HandleRoomChallengePlaceables(byte[] packet) {

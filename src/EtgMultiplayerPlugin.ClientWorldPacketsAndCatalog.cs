@@ -197,7 +197,7 @@ namespace EtgMultiplayer
             }
             byte[] p2 = new byte[26 + guidLength];
             Array.Copy(BitConverter.GetBytes(Magic), 0, p2, 0, 4);
-            p2[4] = TickSlotExitGate;
+            p2[4] = 19;
             Array.Copy(BitConverter.GetBytes((ushort)id), 0, p2, 6, 2);
             p2[8] = (byte)guidLength;
             Array.Copy(guidBytes, 0, p2, 9, guidLength);

@@ -254,7 +254,7 @@ namespace EtgMultiplayer
                     SendEnvironmentAck(pending.source, status, pending.txn,
                         BitConverter.ToInt32(pending.packet, 8), 0);
                 }
-                else if (pending.packet[25] == TickSlotExitGate)
+                else if (pending.packet[25] == 19)
                 {
                     RatTrapdoorOpen trap = RatTrapdoorWire.Read(pending.packet);
                     byte status = ApplyRatTrapdoorRequest(trap);

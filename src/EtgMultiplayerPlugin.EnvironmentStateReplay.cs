@@ -51,7 +51,7 @@ namespace EtgMultiplayer
         private void HandleEnvironmentState(byte[] packet)
         {
             if (IsClient && packet.Length >= 40
-                && packet[25] == TickSlotExitGate)
+                && packet[25] == 19)
             {
                 // Only status 1 is forwarded. Other statuses of this kind are dropped.
                 if (packet[24] == 1)

@@ -315,7 +315,7 @@ namespace EtgMultiplayer
             packet[18] = lobbyStage == 2
                 ? (byte)Mathf.Clamp(Mathf.CeilToInt(lobbyCountdownAt - Time.unscaledTime), 0, 3)
                 : (byte)0;
-            packet[TickSlotExitGate] = lobbyFoyerMask;
+            packet[19] = lobbyFoyerMask;
             Array.Copy(BitConverter.GetBytes(lobbyStartId), 0, packet, 20, 4);
             packet[HostProjectileDensityHighThreshold] = lobbyHoldMask;
             for (int slot = 1; slot <= 3; slot++)
@@ -482,7 +482,7 @@ namespace EtgMultiplayer
             byte oldMembers = lobbyMembers, oldStage = lobbyStage, oldRules = lobbyRules;
             lobbyEpoch = epoch; lobbySeenRevision = revision;
             lobbyMembers = packet[6]; lobbyReady = packet[16]; lobbyStage = packet[17];
-            lobbySeconds = packet[18]; lobbyFoyerMask = packet[TickSlotExitGate];
+            lobbySeconds = packet[18]; lobbyFoyerMask = packet[19];
             lobbyStartId = BitConverter.ToUInt32(packet, 20);
             lobbyHoldMask = packet[HostProjectileDensityHighThreshold];
             for (int index = 1; index <= 3; index++) lobbyHoldSeconds[index] = packet[HostProjectileDensityHighThreshold + index];

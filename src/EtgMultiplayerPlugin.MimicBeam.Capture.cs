@@ -25,7 +25,7 @@ namespace EtgMultiplayer
             // with the sprite name.
             if (data.Length >= 26 && (data[25] == 22 || data[25] == TickSlotGoop))
                 return IsCompleteCustomChestSlice(data);
-            if (data.Length >= 40 && data[25] == TickSlotExitGate)
+            if (data.Length >= 40 && data[25] == 19)
                 return RatTrapdoorWire.ValidSlice(data, WireRevision);
             if (data.Length == 40 && data[25] == 21)
                 return RatBossRoomWire.ValidSlice(data, Magic, WireRevision);

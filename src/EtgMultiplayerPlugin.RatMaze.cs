@@ -398,7 +398,7 @@ namespace EtgMultiplayer
         }
         private RatTrapdoorBinding BindRatTrapdoor(ResourcefulRatMinesHiddenTrapdoor door)
         {
-            int id = EnvironmentId(TickSlotExitGate, door);
+            int id = EnvironmentId(19, door);
             RatTrapdoorBinding binding;
             if (!ratTrapdoors.TryGetValue(id, out binding))
             {

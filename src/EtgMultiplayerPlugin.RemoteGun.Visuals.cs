@@ -631,7 +631,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             else
             {
                 // Charge time advances by frame time scaled by this slot's stat, defaulting to 1.
-                state.elapsed += BraveTime.DeltaTime * statsTable.ValueFor(slot, TickSlotExitGate, 1f);
+                state.elapsed += BraveTime.DeltaTime * statsTable.ValueFor(slot, 19, 1f);
             }
             ProjectileModule module = ResolveChargedModule(resource != null ? resource.nativeGun : null);
             if (module == null)

@@ -182,7 +182,7 @@ namespace EtgMultiplayer
         foreach (ResourcefulRatMinesHiddenTrapdoor trapdoor in HiddenFloorCandidates<ResourcefulRatMinesHiddenTrapdoor>())
         {
             if (trapdoor == null) continue;
-            if (trapdoor.gameObject.scene.IsValid() && EnvironmentId(TickSlotExitGate, trapdoor) == value.Id)
+            if (trapdoor.gameObject.scene.IsValid() && EnvironmentId(19, trapdoor) == value.Id)
             {
                 RoomHandler room = ResolveHiddenFloorRoom(trapdoor, game.Dungeon);
                 __instance.WakeHiddenFloorRoom(room, trapdoor.transform);
