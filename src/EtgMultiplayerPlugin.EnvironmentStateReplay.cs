@@ -65,7 +65,7 @@ namespace EtgMultiplayer
                 return;
             }
             if (IsClient && packet.Length >= 48
-                && packet[25] == TickSlotGoop)
+                && packet[25] == 23)
             {
                 HandleCompatChestReconnectSnapshot(packet);
                 return;

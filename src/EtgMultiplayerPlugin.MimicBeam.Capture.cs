@@ -23,7 +23,7 @@ namespace EtgMultiplayer
             // Branches are tried in order and the first matching kind decides the result. Custom
             // chest slices are checked before the fixed 40-byte kinds because their length varies
             // with the sprite name.
-            if (data.Length >= 26 && (data[25] == 22 || data[25] == TickSlotGoop))
+            if (data.Length >= 26 && (data[25] == 22 || data[25] == 23))
                 return IsCompleteCustomChestSlice(data);
             if (data.Length >= 40 && data[25] == 19)
                 return RatTrapdoorWire.ValidSlice(data, WireRevision);
@@ -46,7 +46,7 @@ namespace EtgMultiplayer
         private static bool IsCompleteCustomChestSlice(PacketSlice data)
         {
             // The goop variant carries 8 more fixed bytes, so the name starts at 48 instead of 40.
-            bool goop = data[25] == TickSlotGoop;
+            bool goop = data[25] == 23;
             int payload = goop ? 48 : 40;
             // Requiring at least payload + 3 bytes ensures byte 26 and the shortest legal name are
             // present before either is read.

@@ -175,7 +175,7 @@ namespace EtgMultiplayer
 
             NetPickup existing;
             if (netPickupsById.TryGetValue(netId, out existing)) {
-                if (existing.pickupObjectId != state.pickupId || existing.pedestalVariant != packet[TickSlotGoop]) {
+                if (existing.pickupObjectId != state.pickupId || existing.pedestalVariant != packet[23]) {
                     return;
                 }
                 // The position update below applies only when the packet's owner matches the

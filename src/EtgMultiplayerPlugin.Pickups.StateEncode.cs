@@ -128,12 +128,12 @@ namespace EtgMultiplayer
                 // for the backoff instead of retrying every frame.
                 wait.Retry(now, 2.8f);
                 pickupSpawnRetryAt[pair.Key] = wait;
-                // A zero byte at TickSlotGoop means an owned shared pickup, and any other value is
+                // A zero byte at 23 means an owned shared pickup, and any other value is
                 // a pedestal. The participant id is read at offset 24.
-                NetPickup created = pair.Value[TickSlotGoop] == 0
+                NetPickup created = pair.Value[23] == 0
                     ? CreateOwnedSharedPickup(net, state, position, ReadParticipantId(pair.Value, 24))
                     : CreatePedestalPickup(net, state, position,
-                        ReadParticipantId(pair.Value, 24), pair.Value[TickSlotGoop], null);
+                        ReadParticipantId(pair.Value, 24), pair.Value[23], null);
                 if (created != null)
                 {
                     pendingPickupSpawns.Remove(pair.Key);

@@ -437,7 +437,7 @@ namespace EtgMultiplayer
         {
         // Only removals marked as a sale for the current floor are deferred. Returning false lets
         // the caller remove the pickup right away.
-        if (packet[TickSlotGoop] != 1 || BitConverter.ToUInt16(packet, 5) != myFloor)
+        if (packet[23] != 1 || BitConverter.ToUInt16(packet, 5) != myFloor)
             return false;
         SellPickupPresentation sale;
         if (sellPickupPresentations.TryGetValue(id, out sale) &&
@@ -494,7 +494,7 @@ namespace EtgMultiplayer
             // changed. The marker and host floor counter are what DeferSellPickupRemoval checks on
             // the receiving side.
             packet = (byte[])packet.Clone();
-            packet[TickSlotGoop] = 1;
+            packet[23] = 1;
             Array.Copy(BitConverter.GetBytes((ushort)hostFloorCounter), 0, packet, 5, 2);
             }
         SendRunPacket(packet, peer.handle);
@@ -705,7 +705,7 @@ namespace EtgMultiplayer
         // Layout: a 40-byte header, then the state bytes, then an 8-byte trailer holding the
         // revision and the scale. 79 = 40 + 31 + 8 is the shortest legal packet.
         if (packet.Length < 79 || packet[7] != WireRevision ||
-            packet[22] != 0 || packet[TickSlotGoop] != 0)
+            packet[22] != 0 || packet[23] != 0)
             return false;
         int stateLength = BitConverter.ToUInt16(packet, 20);
         if (stateLength < 31 || stateLength > MaxPickupStateBytes ||

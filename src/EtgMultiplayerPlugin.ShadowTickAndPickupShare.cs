@@ -631,7 +631,7 @@ namespace EtgMultiplayer
                         entry.position, entry.owner, 0);
                     if (message == null) return;
                     // Byte 23 of the built message is overwritten with the pedestal variant.
-                    message[TickSlotGoop] = entry.pedestalVariant;
+                    message[23] = entry.pedestalVariant;
                 }
                 SendWorldPacket(message, peer.handle);
             }

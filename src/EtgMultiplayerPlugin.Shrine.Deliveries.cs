@@ -425,17 +425,17 @@ namespace EtgMultiplayer
 		}
 		private static bool IsCompleteSimplePickupState(byte[] data,int offset,int length,byte opcode,byte revision)
 		{
-			// The byte at TickSlotGoop must be 0. Opcode 81 is exempt, and opcode 83 also accepts
+			// The byte at 23 must be 0. Opcode 81 is exempt, and opcode 83 also accepts
 			// 1 when byte 22 equals 255. The minimum of 71 forces a payload of at
 			// least 31.
-			if(length<71 || revision!=WireRevision || (opcode!=81 && data[offset+TickSlotGoop]!=0 && (opcode!=83 || data[offset+22]!=255 || data[offset+TickSlotGoop]!=1))) return false;
+			if(length<71 || revision!=WireRevision || (opcode!=81 && data[offset+23]!=0 && (opcode!=83 || data[offset+22]!=255 || data[offset+23]!=1))) return false;
 			int payload=BitConverter.ToUInt16(data,offset+20);
 			if(payload>MaxPickupStateBytes) return false;
 			return length==40+payload;
 		}
 		private static bool IsCompleteSimpleSellPickup(byte[] data,int offset,int length,byte revision)
 		{
-			if(length<79 || revision!=WireRevision || data[offset+22]!=0 || data[offset+TickSlotGoop]!=0) return false;
+			if(length<79 || revision!=WireRevision || data[offset+22]!=0 || data[offset+23]!=0) return false;
 			int payload=BitConverter.ToUInt16(data,offset+20);
 			// Layout: 40-byte header, payload, a nonzero uint, then a float between 0 and 1.
 			if(payload<31 || payload>MaxPickupStateBytes || length!=40+payload+8 || BitConverter.ToUInt32(data,offset+40+payload)==0) return false;
