@@ -493,7 +493,7 @@ namespace EtgMultiplayer
         }
         int SettlementWidthBucket()
         {
-            return Screen.width >= MaxPickupStateBytes ? 0 : 1;
+            return Screen.width >= 900 ? 0 : 1;
         }
         void SettlementEnsureView()
         {
