@@ -138,7 +138,7 @@ namespace EtgMultiplayer
                 if (packet[4] == TickSlotProcessTransportRecovery) { HandleInstantSlow(packet, source); return; }
                 if (packet[4] == 121) { RelayPlayerMeshPacket(packet, source, false); return; }
                 if (packet[4] == 0x7A) { RelayPlayerMeshPacket(packet, source, true); return; }
-                if (packet[4] == RecoveryHandshakeSize) { HandleClientTablePush(packet, sender); return; }
+                if (packet[4] == 124) { HandleClientTablePush(packet, sender); return; }
                 if (packet[4] == 125) { HandleEnvironmentRequest(packet, sender); return; }
                 if (packet[4] == HostProjectileDensityHighThreshold) { HandleMineCartRequest(packet, sender); return; }
                 if (packet[4] == 123) { HandlePlayerViewport(packet, sender); return; }

@@ -69,7 +69,7 @@ namespace EtgMultiplayer
                 // 26 author. BitConverter uses the machine's byte order.
                 byte[] packet = new byte[32];
                 Array.Copy(BitConverter.GetBytes(Magic), packet, 4);
-                packet[4] = RecoveryHandshakeSize;
+                packet[4] = 124;
                 packet[7] = WireRevision;
                 Array.Copy(BitConverter.GetBytes(flip.Key), 0, packet, 8, 4);
                 Array.Copy(BitConverter.GetBytes(revision), 0, packet, 12, 4);

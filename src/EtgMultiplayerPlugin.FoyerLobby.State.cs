@@ -338,7 +338,7 @@ namespace EtgMultiplayer
                     packet[24 + 25 * slot] = (byte)bytes.Length;
                     Array.Copy(bytes, 0, packet, 25 + 25 * slot, bytes.Length);
                 }
-                Array.Copy(BitConverter.GetBytes(lobbyAcknowledgedRequests[slot]), 0, packet, RecoveryHandshakeSize + 4 * slot, 4);
+                Array.Copy(BitConverter.GetBytes(lobbyAcknowledgedRequests[slot]), 0, packet, 124 + 4 * slot, 4);
             }
             if (target.IsValid) SendTo(packet, target);
             else
@@ -501,7 +501,7 @@ namespace EtgMultiplayer
                 if (length > 0 && length <= packet.Length - offset) lobbyNames[slot] = SteamRoomText.Clean(Encoding.UTF8.GetString(packet, offset, length), 24);
             }
             if (lobbyReadyPending &&
-                BitConverter.ToUInt32(packet, RecoveryHandshakeSize + 4 * mySlot) == lobbyRequestId &&
+                BitConverter.ToUInt32(packet, 124 + 4 * mySlot) == lobbyRequestId &&
                 (lobbyStage != 0 || ((lobbyReady & (1 << mySlot)) != 0) == lobbyReadyDesired))
                 lobbyReadyPending = false;
             if (lobbyStage == 1 && LocalFoyerReady())

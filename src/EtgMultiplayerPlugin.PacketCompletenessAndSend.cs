@@ -26,7 +26,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private const int EnemyBeamHoldLogLineCap = 240;
     private BepInEx.Configuration.ConfigEntry<float> cfgSendRateHz;
     /// <summary>
-    /// Exact length of kind 52 and kind 13 packets.
+    /// Exact length of kind 13 (recovery handshake) packets.
     /// </summary>
     private const int RecoveryHandshakeSize = 124;
     private bool localSessionLeftNatively;
@@ -175,7 +175,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 171:
                 return FoyerLobbyRules.ValidateShape(data, WireRevision);
             case 52:
-                return data.Length == RecoveryHandshakeSize;
+                return data.Length == 124;
             case 235:
                 return data.Length == 12 && data[5] <= 3 && data[6] <= 4 && data[7] == WireRevision
                        && BitConverter.ToUInt32(data, 8) != 0u;

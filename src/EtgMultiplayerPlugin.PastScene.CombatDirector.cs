@@ -95,7 +95,7 @@ namespace EtgMultiplayer
                     valid = IsCompletePlayerShotPacket(data, opcode == 120, offset, length);
                     return true;
                 case 52:
-                    valid = length == RecoveryHandshakeSize;
+                    valid = length == 124;
                     return true;
                 case 53:
                     // Only a minimum length is checked, so bytes after the last 104-byte entry

@@ -478,9 +478,9 @@ namespace EtgMultiplayer
                 // A negative SpriteId keeps the current sprite. Other values are clamped to
                 // 0..TrapOwnerFamily.
                 if (observation.SpriteId >= 0) state.spriteId = (ushort)Mathf.Clamp(observation.SpriteId, 0, TrapOwnerFamily);
-                // Bits in RecoveryHandshakeSize are kept. Bit 0 is set from Black and bit 1 from
+                // Bits in 124 are kept. Bit 0 is set from Black and bit 1 from
                 // PlayerCollision.
-                state.flags = (byte)((state.flags & RecoveryHandshakeSize) |
+                state.flags = (byte)((state.flags & 124) |
                     (observation.Black ? 1 : 0) | (observation.PlayerCollision ? 2 : 0));
                 state.sequence = snapshot.WorldSequence;
                 state.lastPacket = Time.unscaledTime;

@@ -370,7 +370,7 @@ namespace EtgMultiplayer
             // floats at 16 and 20, direction at 24 and 1 at 25. Both sides must change together.
             byte[] report = new byte[32];
             Array.Copy(BitConverter.GetBytes(Magic), report, 4);
-            report[4] = RecoveryHandshakeSize;
+            report[4] = 124;
             report[6] = 1;
             report[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(id), 0, report, 8, 4);

@@ -372,7 +372,7 @@ namespace EtgMultiplayer {
         }
 
         byte[] BuildVitalsReportPacket(int slot) {
-            byte[] packet = new byte[RecoveryHandshakeSize];
+            byte[] packet = new byte[124];
             ProjectileWire.WriteUInt32(packet, 0, Magic); packet[4] = 52; packet[5] = (byte)slot;
             string equipment = SelfEquipText();
             // The revision bumps on the first equipment text and on any change. A null list keeps
