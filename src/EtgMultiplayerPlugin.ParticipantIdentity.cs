@@ -279,7 +279,7 @@ namespace EtgMultiplayer
             Array.Copy(connectionProcessId.ToByteArray(), 0, hello, 24, 16);
             Array.Copy(BitConverter.GetBytes(fingerprint), 0, hello, 40, 4);
             Array.Copy(admissionAttemptId.ToByteArray(), 0, hello, 44, 16);
-            Array.Copy(BitConverter.GetBytes(NpcJailKeyId), 0, hello, 60, 4);
+            Array.Copy(BitConverter.GetBytes(WireProtocol.CompatibilityRevision), 0, hello, 60, 4);
             CompatCatalogHello.Write(hello, 64, pickupWireMap.CatalogStamp, pickupWireMap.LayoutStamp);
             SendTo(hello, manualPeer);
         }
@@ -390,7 +390,7 @@ namespace EtgMultiplayer
             // key ID.
             if (packet[6] != WireRevision ||
                 packet.Length != RocketHeaderSize ||
-                BitConverter.ToInt32(packet, 60) != NpcJailKeyId)
+                BitConverter.ToInt32(packet, 60) != WireProtocol.CompatibilityRevision)
             {
                 protocolMismatchRejects++;
                 SendTo(BuildPacket(8, 0, Vector3.zero, 4, 0, 0), endpoint); return;
@@ -581,7 +581,7 @@ namespace EtgMultiplayer
             packet[45] = peer.checkpointDeflate ? (byte)1 : (byte)0;
             packet[46] = peer.playerShotShell ? (byte)1 : (byte)0;
             packet[47] = peer.stablePoof ? (byte)1 : (byte)0;
-            Array.Copy(BitConverter.GetBytes(NpcJailKeyId), 0, packet, 48, 4);
+            Array.Copy(BitConverter.GetBytes(WireProtocol.CompatibilityRevision), 0, packet, 48, 4);
             return packet;
         }
         private bool ParticipantSlotReserved(int slot)

@@ -969,7 +969,7 @@ namespace EtgMultiplayer
                 SteamLobbyMetadata meta = new SteamLobbyMetadata();
                 meta.MetadataVersion = 2;
                 meta.TransportCapability = capability;
-                meta.Protocol = NpcJailKeyId;
+                meta.Protocol = WireProtocol.CompatibilityRevision;
                 meta.Recovery = 10;
                 meta.ContentHash = steamContentHash;
                 meta.HostSteamId = OwnSteamId();
@@ -1071,7 +1071,7 @@ namespace EtgMultiplayer
             // These are the same values written in PublishSteamMetadata. The protocol id, the
             // recovery value 10, the content hash and the capability must change together, or
             // every readback fails.
-            if (!parsed.MatchesCapabilities(NpcJailKeyId, 10, steamContentHash, ActiveSteamTransportCapability))
+            if (!parsed.MatchesCapabilities(WireProtocol.CompatibilityRevision, 10, steamContentHash, ActiveSteamTransportCapability))
             {
                 steamMetadataFailed += 1;
                 SetSteamEvent("metadata-readback-mismatch");

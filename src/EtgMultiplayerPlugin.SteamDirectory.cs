@@ -57,7 +57,7 @@ namespace EtgMultiplayer
             if (steamLobbyId.m_SteamID == 0) return false;
             string[,] tags = {
                 {"etgm_mod", DiscoveryMod}, {"etgm_discovery", "1"},
-                {"etgm_proto", NpcJailKeyId.ToString(CultureInfo.InvariantCulture)},
+                {"etgm_proto", WireProtocol.CompatibilityRevision.ToString(CultureInfo.InvariantCulture)},
                 {"etgm_name", SteamRoomText.Clean(steamRoomName, 64)}, {"etgm_phase", phase},
                 {"etgm_mode", "standard"}, {"etgm_rejoin", steamParticipantBindings.RecoveryMembers},
                 {"etgm_midjoin", allowMidRunJoin && (!sessionStarted || MidRunJoinAllowedInCurrentScene()) ? "1" : "0"},
@@ -177,7 +177,7 @@ namespace EtgMultiplayer
             uint contentFp = LocalContentFingerprint();
             // A zero content fingerprint counts as incompatible.
             if (contentFp == 0 || !meta.MatchesCapabilities(
-                    NpcJailKeyId, 10, contentFp.ToString("X8"),
+                    WireProtocol.CompatibilityRevision, 10, contentFp.ToString("X8"),
                     ActiveSteamTransportCapability))
                 return false;
             ulong ownerValue = SteamMatchmaking.GetLobbyOwner(lobby).m_SteamID;
@@ -248,7 +248,7 @@ namespace EtgMultiplayer
             int advertised; int count = int.TryParse(SteamMatchmaking.GetLobbyData(roomId,"etgm_members"),NumberStyles.None,CultureInfo.InvariantCulture,out advertised)
                 && advertised >= members && advertised <= capacity ? advertised : members;
             uint fp = LocalContentFingerprint();
-            bool compatible = fp != 0 && meta.MatchesCapabilities(NpcJailKeyId, 10, fp.ToString("X8"), ActiveSteamTransportCapability);
+            bool compatible = fp != 0 && meta.MatchesCapabilities(WireProtocol.CompatibilityRevision, 10, fp.ToString("X8"), ActiveSteamTransportCapability);
             // A full room is joinable only when we are already a member, which is the seat-return
             // case.
             return new SteamRoomListing {
@@ -306,7 +306,7 @@ namespace EtgMultiplayer
                 SteamMatchmaking.AddRequestLobbyListStringFilter("etgm_mod",DiscoveryMod,ELobbyComparison.k_ELobbyComparisonEqual);
                 SteamMatchmaking.AddRequestLobbyListStringFilter("etgm_discovery","1",ELobbyComparison.k_ELobbyComparisonEqual);
                 // Without this filter, incompatible rooms are listed but marked not compatible.
-                if(directoryOnlyCompatible)SteamMatchmaking.AddRequestLobbyListStringFilter("etgm_proto",NpcJailKeyId.ToString(),ELobbyComparison.k_ELobbyComparisonEqual);
+                if(directoryOnlyCompatible)SteamMatchmaking.AddRequestLobbyListStringFilter("etgm_proto",WireProtocol.CompatibilityRevision.ToString(),ELobbyComparison.k_ELobbyComparisonEqual);
                 // Zero open slots still matches full rooms. Fullness is judged later in
                 // ReadDirectoryRoom.
                 SteamMatchmaking.AddRequestLobbyListFilterSlotsAvailable(0);

@@ -61,7 +61,7 @@ namespace EtgMultiplayer
                 steamError = e.Message;
                 // A throwing JoinLobby is reported to the session as a failed enter for this
                 // generation, so the state machine records the failure.
-                steamLobby.HandleLobbyEnter(steamOperation, false, "", "", 0, NpcJailKeyId, 10,
+                steamLobby.HandleLobbyEnter(steamOperation, false, "", "", 0, WireProtocol.CompatibilityRevision, 10,
                     steamContentHash, ActiveSteamTransportCapability, false, false);
                 SetSteamEvent("join-call-failed:" + e.Message); return false;
             }
@@ -108,7 +108,7 @@ namespace EtgMultiplayer
                 && SteamMatchmaking.GetLobbyData(room, "etgm_midjoin") == "1"
                 && limit > 0 && members <= limit;
             SteamLobbyDecision next = steamLobby.HandleLobbyEnter(generation, success, lobby, hostId,
-                members, NpcJailKeyId, 10, steamContentHash, ActiveSteamTransportCapability, invalidAuthority, midJoinOffer);
+                members, WireProtocol.CompatibilityRevision, 10, steamContentHash, ActiveSteamTransportCapability, invalidAuthority, midJoinOffer);
             steamLobbyId = success && !stale ? room : default(CSteamID);
             if (success) {
                 steamRoomName = SteamRoomText.Clean(SteamMatchmaking.GetLobbyData(room, "etgm_name"), 64);

@@ -114,7 +114,7 @@ namespace EtgMultiplayer {
             if (versionBadgeText == null || !string.Equals(dllTag, versionBadgeTextTag) || en != versionBadgeTextEn) {
                 versionBadgeTextTag = dllTag;
                 versionBadgeTextEn = en;
-                versionBadgeText = VersionBadgeText(PluginVersion, NpcJailKeyId, dllTag) + " · wire " + (byte)WireRevision;
+                versionBadgeText = VersionBadgeText(PluginVersion, WireProtocol.CompatibilityRevision, dllTag) + " · wire " + (byte)WireRevision;
                 versionBadgeWidth = Mathf.Ceil(versionBadgeStyle.CalcSize(new GUIContent(versionBadgeText)).x);
             }
             // The width is clamped to leave a 6-pixel margin on each side.
