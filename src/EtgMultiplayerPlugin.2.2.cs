@@ -45,7 +45,7 @@ namespace EtgMultiplayer
 		private void DrawCenteredHint(string text, Color color)
 		{
 			float scale = HudScale();
-			UiSkin.DrawTip(new Rect((Screen.width - 460f * scale) * 0.5f, Screen.height - 130f * scale, 460f * scale, VersionBadgeTop * scale),
+			UiSkin.DrawTip(new Rect((Screen.width - 460f * scale) * 0.5f, Screen.height - 130f * scale, 460f * scale, 28f * scale),
 				text, Mathf.Max(14, Mathf.RoundToInt(14f * scale)), color);
 		}
     }

@@ -35,7 +35,7 @@ namespace EtgMultiplayer
 			float y = Screen.height * 0.28f;
 			Rect banner = UiSkin.BannerRect(Screen.width * 0.5f, y, width, height);
 			UiSkin.DrawBanner(banner, BuildDisconnectBanner(waitingSlots), Mathf.Max(14, Mathf.RoundToInt(14f * scale)));
-			if (!paused && UiSkin.DrawButton(new Rect(banner.x + width * 0.25f, banner.yMax - 36f * scale, width * 0.5f, VersionBadgeTop * scale), MenuText("Leave Session", "退出联机"), Mathf.Max(13, Mathf.RoundToInt(13f * scale)), false))
+			if (!paused && UiSkin.DrawButton(new Rect(banner.x + width * 0.25f, banner.yMax - 36f * scale, width * 0.5f, 28f * scale), MenuText("Leave Session", "退出联机"), Mathf.Max(13, Mathf.RoundToInt(13f * scale)), false))
 			{
 				noticeClickBlockUntil = Time.unscaledTime + 1f;
 				LeaveMultiplayerToMainMenu();

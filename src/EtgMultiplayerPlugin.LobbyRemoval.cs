@@ -49,8 +49,8 @@ namespace EtgMultiplayer
             // front.
             LobbySendBack(backgroundLayers);
             menuSubtitle = CreateNetworkMenuLabel("EtgmPageSubtitle", 0f, 22f);
-            menuFieldTitle = CreateNetworkMenuLabel("EtgmPageFieldTitle", 0f, VersionBadgeTop);
-            menuVisibilityTitle = CreateNetworkMenuLabel("EtgmPageVisibility", 0f, VersionBadgeTop);
+            menuFieldTitle = CreateNetworkMenuLabel("EtgmPageFieldTitle", 0f, 28f);
+            menuVisibilityTitle = CreateNetworkMenuLabel("EtgmPageVisibility", 0f, 28f);
             menuFacts = CreateNetworkMenuLabel("EtgmPageFacts", 0f, 160f);
             menuFacts.WordWrap = true;
             menuGateCaption = CreateNetworkMenuLabel("EtgmPageGateCaption", 0f, 36f);
@@ -98,7 +98,7 @@ namespace EtgMultiplayer
             LobbyPlaceRaw(menuBottomRule, 0f, (height - 86f) * units, screen.x, line);
             LobbyPlace(menuTitleBar, 36f, 22f, 4f, 58f, units);
             LobbyPlace(networkMenuTitle, 52f, 20f, 544f, 36f, units);
-            LobbyLabelStyle(networkMenuTitle, VersionBadgeTop);
+            LobbyLabelStyle(networkMenuTitle, 28f);
             LobbyPlace(menuSubtitle, 54f, 60f, 614f, 22f, units);
             // The link error replaces the subtitle only when no manual peer, hosting or Steam join
             // is active.
@@ -229,11 +229,11 @@ namespace EtgMultiplayer
             {
                 float fieldWidth = width - 540f;
                 menuFieldTitle.Text = MenuText("ROOM NAME", "房间名称");
-                LobbyPlace(menuFieldTitle, 68f, 134f, fieldWidth, VersionBadgeTop, units);
+                LobbyPlace(menuFieldTitle, 68f, 134f, fieldWidth, 28f, units);
                 LobbyHeading(menuFieldTitle, 22f);
                 LobbyPlace(networkSteamRoomNameInput, 68f, 172f, fieldWidth, 54f, units);
                 menuVisibilityTitle.Text = MenuText("VISIBILITY (STEAM + LAN HYBRID)", "房间可见性（默认 Steam + 局域网双通）");
-                LobbyPlace(menuVisibilityTitle, 68f, 246f, fieldWidth, VersionBadgeTop, units);
+                LobbyPlace(menuVisibilityTitle, 68f, 246f, fieldWidth, 28f, units);
                 LobbyHeading(menuVisibilityTitle, 22f);
                 LobbyPlace(networkSteamPublicButton, 68f, 284f, (fieldWidth - 12f) / 2f, 68f, units);
                 LobbyPlace(networkSteamFriendsButton, 80f + (fieldWidth - 12f) / 2f, 284f, (fieldWidth - 12f) / 2f, 68f, units);

@@ -89,9 +89,9 @@ namespace EtgMultiplayer
             var slotColor = seqPastTransitionNextSlot >= 0 ? SlotColor(seqPastTransitionNextSlot) : (UnityEngine.Color)UiTheme.Brass;
             UiTheme.Fill(new UnityEngine.Rect(panel.x + 6f * scale, panel.y + 6f * scale,
                 panel.width - 12f * scale, 4f * scale), slotColor);
-            // VersionBadgeTop (28) is reused as the left inset. Width minus 56 leaves 28 on each
+            // 28 is the left inset. Width minus 56 leaves 28 on each
             // side.
-            UiTheme.ShadowedLabel(new UnityEngine.Rect(panel.x + VersionBadgeTop * scale, panel.y + 24f * scale,
+            UiTheme.ShadowedLabel(new UnityEngine.Rect(panel.x + 28f * scale, panel.y + 24f * scale,
                 panel.width - 56f * scale, 38f * scale),
                 MenuText("PAST KILLED  ·  NEXT TEAMMATE", "过去已改写  ·  前往下一位队友的过去"),
                 UnityEngine.Mathf.Max(12, UnityEngine.Mathf.RoundToInt(24f * scale)),
@@ -139,7 +139,7 @@ namespace EtgMultiplayer
                 ? MenuText((seqPastTransitionRemaining + " other teammate Past(s) queued after this"), "之后还有 " + seqPastTransitionRemaining + " 位队友的过去")
                 : MenuText("Final Past in queue", "队列中的最后一位过去");
             UiTheme.Label(new UnityEngine.Rect(panel.x + 194f * scale, panel.y + 142f * scale,
-                panel.width - 224f * scale, EtgMultiplayerPlugin.VersionBadgeTop * scale), queueLine,
+                panel.width - 224f * scale, 28f * scale), queueLine,
                 UnityEngine.Mathf.Max(10, UnityEngine.Mathf.RoundToInt(16f * scale)),
                 UiTheme.Muted, UnityEngine.TextAnchor.MiddleLeft, false);
             UiTheme.Label(new UnityEngine.Rect(panel.x + 194f * scale, panel.y + 178f * scale,

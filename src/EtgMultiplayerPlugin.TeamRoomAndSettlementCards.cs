@@ -476,13 +476,13 @@ namespace EtgMultiplayer {
             int iconCount = overflow ? Mathf.Max(1, capacity - 1) : row.items.Count;
             int chipCount = iconCount + (overflow ? 1 : 0);
             float chipPitch = 4f;
-            float chipW = chipCount * VersionBadgeTop + Mathf.Max(0, chipCount - 1) * chipPitch;
+            float chipW = chipCount * 28f + Mathf.Max(0, chipCount - 1) * chipPitch;
             float startX = x + (w - chipW) * 0.5f;
-            float chipY = y + (h - VersionBadgeTop) * 0.5f;
+            float chipY = y + (h - 28f) * 0.5f;
             Color guiColor = GUI.color;
             for (int i = 0; i < iconCount; ++i) {
                 int itemId = row.items[i];
-                Rect chip = SettlementRect(o, s, startX + i * 32f, chipY, VersionBadgeTop, VersionBadgeTop);
+                Rect chip = SettlementRect(o, s, startX + i * 32f, chipY, 28f, 28f);
                 UiTheme.Fill(chip, UiTheme.Surface);
                 UiTheme.Frame(chip, UiTheme.WithAlpha(UiTheme.Border, 0.7f), Mathf.Max(1f, Mathf.Round(s)));
                 SettlementIcon icon;
@@ -506,7 +506,7 @@ namespace EtgMultiplayer {
                 }
             }
             if (overflow) {
-                Rect chip = SettlementRect(o, s, startX + iconCount * 32f, chipY, VersionBadgeTop, VersionBadgeTop);
+                Rect chip = SettlementRect(o, s, startX + iconCount * 32f, chipY, 28f, 28f);
                 UiTheme.Chip(chip, "+" + (row.items.Count - iconCount), SettlementPx(11f, s),
                     UiTheme.BrassDeep, UiTheme.BrassBright);
             }

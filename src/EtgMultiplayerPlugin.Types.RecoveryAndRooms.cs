@@ -140,7 +140,7 @@ namespace EtgMultiplayer
                         if ((missing & 1 << seat) != 0)
                         {
                             string label = MenuText("Pause for ", "暂停等待 ") + slotLabels[seat] + " · " + p.DisplayName(seat);
-                            if (UiSkin.DrawButton(new Rect(rect.x, y, width, VersionBadgeTop * scale), label, size))
+                            if (UiSkin.DrawButton(new Rect(rect.x, y, width, 28f * scale), label, size))
                             {
                                 // The target is resolved by seat when the button is pressed. Tick
                                 // later compares against this exact object to detect a replaced
@@ -155,7 +155,7 @@ namespace EtgMultiplayer
                             y += 30f * scale;
                         }
                 }
-                else if (!p.IsClient && UiSkin.DrawButton(new Rect(rect.x, y, width, VersionBadgeTop * scale), MenuText("Continue now", "立即继续"), size))
+                else if (!p.IsClient && UiSkin.DrawButton(new Rect(rect.x, y, width, 28f * scale), MenuText("Continue now", "立即继续"), size))
                 {
                     Clear(p); p.BroadcastRoster(); return true;
                 }
@@ -168,7 +168,7 @@ namespace EtgMultiplayer
                 }
                 // Leave is offered to every side, host or client, paused or not, and is centred at
                 // half width.
-                if (UiSkin.DrawButton(new Rect(rect.x + width * .25f, y, width * .5f, VersionBadgeTop * scale), MenuText("Leave Session", "退出联机"), size))
+                if (UiSkin.DrawButton(new Rect(rect.x + width * .25f, y, width * .5f, 28f * scale), MenuText("Leave Session", "退出联机"), size))
                 {
                     // Blocks the banner for one unscaled second, so this click is not also taken
                     // by the next notice.

@@ -232,7 +232,7 @@ namespace EtgMultiplayer
             // 32 with width screenWidth - 398, and the rule runs from 36 with width screenWidth -
             // 406.
             float ruleWidth = screenWidth - 406.0f;
-            LobbyPlace(networkSteamStatus, 36.0f, 216.0f, screenWidth - 72.0f, VersionBadgeTop, scale);
+            LobbyPlace(networkSteamStatus, 36.0f, 216.0f, screenWidth - 72.0f, 28f, scale);
             LobbyLabelStyle(networkSteamStatus, 14.0f);
             networkSteamStatus.Color = LobbyMuted;
 
