@@ -101,7 +101,7 @@ namespace EtgMultiplayer
                 if (packet[4] == 143) { HandleMagnificencePickupPacket(sender.assignedSlot, packet); return; }
                 if (packet[4] == 0x92) { HandleLordOfTheJammedPulsePacket(sender.assignedSlot, packet); return; }
                 if (packet[4] == 148) { AcceptPlayerStats(sender.assignedSlot, packet); return; }
-                if (packet[4] == RocketHeaderSize) { HandlePickupDrop(packet, source); return; }
+                if (packet[4] == 80) { HandlePickupDrop(packet, source); return; }
                 if (packet[4] == 90) { HandlePickupRetract(packet, source); return; }
                 if (packet[4] == SettlementMissingOffset) { HandleGoopRequest(packet, sender); return; }
                 if (packet[4] == 0x41) { HandleCoinClaim(packet, sender); return; }

@@ -679,7 +679,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 9:
                 // Only these five exact lengths are accepted.
                 return data.Length == 40 || data.Length == 44 || data.Length == 60 || data.Length == 64
-                    || data.Length == RocketHeaderSize;
+                    || data.Length == 80;
             case 24:
                 // In kinds 24 and 25 the marker sits at byte 6, and byte 7 is a 0 or 1 value.
                 return data.Length == WeaponDescriptorSize

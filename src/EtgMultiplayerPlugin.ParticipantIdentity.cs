@@ -270,7 +270,7 @@ namespace EtgMultiplayer
             }
             // Layout: 8 participant, 24 process, 40 fingerprint, 44 admission attempt, 60 jail key
             // ID, 64 catalog stamps.
-            byte[] hello = new byte[RocketHeaderSize];
+            byte[] hello = new byte[80];
             Array.Copy(BuildPacket(9, mySlot, Vector3.zero, WireRevision, 0, 0), hello, 24);
             // Sets all three capability bits the host reads: 1 checkpoint deflate, 2 player-shot
             // shell, 4 stable poof.
@@ -389,7 +389,7 @@ namespace EtgMultiplayer
             // Refusal code 4 means a protocol mismatch: wrong capability byte, packet size or jail
             // key ID.
             if (packet[6] != WireRevision ||
-                packet.Length != RocketHeaderSize ||
+                packet.Length != 80 ||
                 BitConverter.ToInt32(packet, 60) != WireProtocol.CompatibilityRevision)
             {
                 protocolMismatchRejects++;

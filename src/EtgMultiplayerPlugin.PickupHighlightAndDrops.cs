@@ -783,7 +783,7 @@ namespace EtgMultiplayer
                 PendingDrop pending = new PendingDrop();
                 pending.state = state;
                 pending.escrow = drop;
-                byte[] message = BuildPickupMessage(RocketHeaderSize, dropId, state, drop.pickup.transform.position, participantId, mySlot);
+                byte[] message = BuildPickupMessage(80, dropId, state, drop.pickup.transform.position, participantId, mySlot);
                 if (message == null)
                 {
                     return;

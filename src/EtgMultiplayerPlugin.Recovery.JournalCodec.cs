@@ -140,7 +140,7 @@ namespace EtgMultiplayer
                 // 60.
                 RequireRecovery(drop.operation > 0 && drop.operation < journal.nextDrop && seen.Add(drop.operation)
                     && drop.packet != null && drop.packet.Length <= 1200 && IsCompletePacket(drop.packet)
-                    && drop.packet[4] == 15 && drop.packet[40] == RocketHeaderSize
+                    && drop.packet[4] == 15 && drop.packet[40] == 80
                     && BitConverter.ToUInt32(drop.packet, 8) == journal.epoch && BitConverter.ToUInt16(drop.packet, 6) == 0
                     && BitConverter.ToInt32(drop.packet, 44) == drop.operation
                     && ReadParticipantId(drop.packet, 60) == journal.identity, "Invalid pending recovery drop.");

@@ -358,7 +358,7 @@ namespace EtgMultiplayer
             EnemyGunFlippedPosition = AccessTools.Field(typeof(AIShooter), "attachPointCachedFlippedPosition");
             // Same rule as the boss flag set: each entry is a raw number cast to TrackedStats.
             // WeaponMuzzleOverrideOffset, SettlementMissingOffset,
-            // SettlementBossesOffset and RocketHeaderSize serve here as stat numbers. Editing any
+            // and SettlementBossesOffset serve here as stat numbers. Editing any
             // of them for their own purpose also moves an entry of this set.
             sharedKillProgressStats = new HashSet<TrackedStats> {
                 (TrackedStats)22,
@@ -376,7 +376,7 @@ namespace EtgMultiplayer
                 (TrackedStats)SettlementBossesOffset,
                 (TrackedStats)77,
                 (TrackedStats)78,
-                (TrackedStats)RocketHeaderSize,
+                (TrackedStats)80,
                 (TrackedStats)94,
             };
             EnemyProjectileTurboModifier = AccessTools.Field(
