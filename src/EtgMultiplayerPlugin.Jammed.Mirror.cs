@@ -287,7 +287,7 @@ namespace EtgMultiplayer
                 main = actor.sprite.renderer.sharedMaterial.shader.name;
             int bodies = health != null && health.bodySprites != null ?
                 health.bodySprites.Count : -1;
-            if (jammedProbeLogs < EnemyBeamHoldLogLineCap)
+            if (jammedProbeLogs < 240)
             {
                 jammedProbeLogs++;
                 LogBoth("JAMMED-PROBE: tag=" + tag +
@@ -300,7 +300,7 @@ namespace EtgMultiplayer
             if (health == null || health.bodySprites == null)
                 return;
             for (int i = 0; i < health.bodySprites.Count &&
-                i < 8 && jammedProbeLogs < EnemyBeamHoldLogLineCap; i++)
+                i < 8 && jammedProbeLogs < 240; i++)
             {
                 tk2dBaseSprite body = health.bodySprites[i];
                 if (body == null) continue;
@@ -329,7 +329,7 @@ namespace EtgMultiplayer
             if (jammedMirrors.Count != jammedProbeMirrors)
             {
                 jammedProbeMirrors = jammedMirrors.Count;
-                if (jammedProbeLogs < EnemyBeamHoldLogLineCap)
+                if (jammedProbeLogs < 240)
                 {
                     jammedProbeLogs++;
                     LogBoth("JAMMED-PROBE: tag=mirrors role=" +
@@ -345,7 +345,7 @@ namespace EtgMultiplayer
             foreach (KeyValuePair<int, JammedMirror> entry in jammedMirrors)
             {
                 if (sampled <= 0 ||
-                    jammedProbeLogs >= EnemyBeamHoldLogLineCap)
+                    jammedProbeLogs >= 240)
                     break;
                 sampled--;
                 AIActor actor = null;

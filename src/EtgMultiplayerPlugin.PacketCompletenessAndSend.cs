@@ -21,7 +21,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     /// </summary>
     private const int TickSlotProcessTransportRecovery = 35;
     /// <summary>
-    /// Upper bound on the entry count of a kind 122 packet.
+    /// Caps the [beamhold] log lines; one truncation marker follows the last.
     /// </summary>
     private const int EnemyBeamHoldLogLineCap = 240;
     private BepInEx.Configuration.ConfigEntry<float> cfgSendRateHz;
@@ -269,7 +269,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                 // Between 1 and 240 four-byte entries after 8 bytes, with an exact length. For
                 // example, 240 entries make 968 bytes.
                 return data.Length >= 8
-                    && data[6] > 0 && data[6] <= EnemyBeamHoldLogLineCap
+                    && data[6] > 0 && data[6] <= 240
                     && data[7] == WireRevision
                     && data.Length == 8 + data[6] * 4;
             case 121:

@@ -270,7 +270,7 @@ namespace EtgMultiplayer
                 foreach(KeyValuePair<uint,float> pending in scratchMeshEndSnapshot)
                 {
                     if(Time.unscaledTime>pending.Value){pendingPlayerMeshEnds.Remove(pending.Key);continue;}
-                    if(endIds.Count<EnemyBeamHoldLogLineCap)endIds.Add(pending.Key);
+                    if(endIds.Count<240)endIds.Add(pending.Key);
                 }
                 if(endIds.Count>0)
                 {

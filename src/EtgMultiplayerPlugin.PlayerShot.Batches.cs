@@ -124,7 +124,7 @@ namespace EtgMultiplayer {
                 int start = window.IndexOf(head);
                 // Frame batches hold at most 20 records, which bounds them to 24 + 20 × 52 = 1064
                 // bytes.
-                int limit = ending ? EnemyBeamHoldLogLineCap : 20;
+                int limit = ending ? 240 : 20;
                 for (int offset = 0; offset < window.Count; offset++) {
                     PlayerShotProductionEntry entry = window[(start + offset) % window.Count];
                     // A batch shares one header and one target, so it takes only entries with the

@@ -352,7 +352,7 @@ namespace EtgMultiplayer {
             if (length < 24 || BitConverter.ToUInt32(data, offset) != Magic ||
                 data[offset + 4] != (ending ? (byte)WorldMsg.PlayerShotEnds : (byte)WorldMsg.PlayerPelletShots) ||
                 data[offset + 5] > 3 || data[offset + 6] == 0 ||
-                data[offset + 6] > (ending ? EnemyBeamHoldLogLineCap : 20) ||
+                data[offset + 6] > (ending ? 240 : 20) ||
                 data[offset + 7] != WireRevision ||
                 length != 24 + data[offset + 6] * (ending ? 4 : 52) ||
                 BitConverter.ToUInt32(data, offset + 8) == 0 ||
@@ -498,7 +498,7 @@ namespace EtgMultiplayer {
         private byte[] BuildPlayerShotHeader(byte type, int count, int recordSize,
                                              uint sourceMillis, byte[] packet = null) {
             if (!PrepareLocalPlayerShotOwner() || count <= 0 ||
-                count > (type == (byte)WorldMsg.PlayerShotEnds ? EnemyBeamHoldLogLineCap : 20)) return null;
+                count > (type == (byte)WorldMsg.PlayerShotEnds ? 240 : 20)) return null;
             // A packet passed in must already hold 24 + count × recordSize bytes.
             packet = packet ?? new byte[24 + count * recordSize];
             // The legacy path writes in BitConverter's machine byte order.

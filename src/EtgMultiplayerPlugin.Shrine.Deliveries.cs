@@ -371,7 +371,7 @@ namespace EtgMultiplayer
 				case 98: valid=length==60 && revision==WireRevision; return true;
 				case 100: valid=IsCompleteSimpleSellControl(data,offset,length,count,revision); return true;
 				case 117: valid=length==128 && revision==WireRevision; return true;
-				case 122: valid=count>0 && count<=EnemyBeamHoldLogLineCap && revision==WireRevision && length==8+count*4; return true;
+				case 122: valid=count>0 && count<=240 && revision==WireRevision && length==8+count*4; return true;
 				// The length is the larger of 52 and 36 plus four times byte 32. Byte 32 = 5 gives
 				// 56, and 4 or less gives 52.
 				case 128: valid=length>=52 && revision==WireRevision && length==Math.Max(52,36+data[offset+32]*4); return true;

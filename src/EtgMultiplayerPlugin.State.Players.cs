@@ -564,7 +564,7 @@ namespace EtgMultiplayer
         private int playerShotProductionWouldBlock;
         private static long playerShotRangeUncapped;
         private List<PlayerShotProductionTarget> playerShotTargetScratch = new List<PlayerShotProductionTarget>();
-        private uint[] playerShotVersionScratch = new uint[EnemyBeamHoldLogLineCap];
+        private uint[] playerShotVersionScratch = new uint[240];
         private List<PlayerShotProductionEntry> playerShotWindowScratch = new List<PlayerShotProductionEntry>();
         private Stack<PlayerShot> teammateShotPool = new Stack<PlayerShot>();
         private int teammateShotPoolHits;
