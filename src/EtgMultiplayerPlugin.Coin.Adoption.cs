@@ -243,7 +243,7 @@ namespace EtgMultiplayer
             // The confirmed cut fills bytes 34-37, the last four of the 38-byte packet. The other
             // fields are token at 6, pickup id at 10, client amount at 12, position at 14 and 18,
             // source event at 22 and ordinal at 30.
-            uint confirmedCut = BitConverter.ToUInt32(packet, TickSlotFlipMonitor);
+            uint confirmedCut = BitConverter.ToUInt32(packet, 34);
 
             // Announces from a connection without an assigned slot above 0 are dropped without
             // reply.

@@ -297,7 +297,7 @@ namespace EtgMultiplayer
                 if (!payloads.TryGetValue(coinId, out firstOffset)) { payloads.Add(coinId, offset); continue; }
                 // An identical repeated live coin is redundant; a conflicting
                 // repeat rejects the whole baseline.
-                for (int j = 4; j < TickSlotFlipMonitor; j++)
+                for (int j = 4; j < 34; j++)
                 {
                     if (packet[firstOffset + j] != packet[offset + j]) return false;
                 }
@@ -697,7 +697,7 @@ namespace EtgMultiplayer
                 Array.Copy(BitConverter.GetBytes(c.sourceEventId), 0, packet, o + 20, 8);
                 Array.Copy(BitConverter.GetBytes(c.ordinal), 0, packet, o + 28, 4);
                 Array.Copy(BitConverter.GetBytes((ushort)c.floor), 0, packet, o + 32, 2);
-                Array.Copy(BitConverter.GetBytes((ushort)0), 0, packet, o + TickSlotFlipMonitor, 2);
+                Array.Copy(BitConverter.GetBytes((ushort)0), 0, packet, o + 34, 2);
                 o += 36;
             }
             return StampCoinPacket(packet, generation);
@@ -725,7 +725,7 @@ namespace EtgMultiplayer
                 BitConverter.ToSingle(packet, 18));
             uint floatSeconds = BitConverter.ToUInt32(packet, 22);
             ulong eventId = BitConverter.ToUInt64(packet, 26);
-            uint ordinal = BitConverter.ToUInt32(packet, TickSlotFlipMonitor);
+            uint ordinal = BitConverter.ToUInt32(packet, 34);
             // Zero is an invalid wire id and revision; revisions at or behind
             // the compacted cut are stale.
             if (coinId == 0 || floatSeconds == 0 ||

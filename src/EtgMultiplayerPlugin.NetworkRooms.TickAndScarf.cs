@@ -103,7 +103,7 @@ namespace EtgMultiplayer
                     }
                     // The room is added to revealedMapRooms before the reveal call, so each room
                     // is revealed at most once per floor and a reveal that throws is not retried.
-                    if ((networkState.flags & TickSlotFlipMonitor) != 0 && !revealedMapRooms.Contains(room) && Minimap.Instance != null)
+                    if ((networkState.flags & 34) != 0 && !revealedMapRooms.Contains(room) && Minimap.Instance != null)
                     {
                         revealedMapRooms.Add(room);
                         try { Minimap.Instance.RevealMinimapRoom(room, saveThisReveal: true, processForMinimap: true, drawLines: false); }

@@ -12,9 +12,6 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private long envelopedPosePacketsOut;
     private long poseTx;
     private const int TickSlotSettlement = 33;
-    /// <summary>
-    /// Serves as byte offset 34 in the 52-byte kind 32 check.
-    /// </summary>
     private const int TickSlotFlipMonitor = 34;
     /// <summary>
     /// Serves as byte offset 35 in the 52-byte kind 32 check.
@@ -218,7 +215,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                         || (data.Length == 52
                             && data[32] == 8
                             && data[33] == 0
-                            && data[TickSlotFlipMonitor] == 0
+                            && data[34] == 0
                             && data[TickSlotProcessTransportRecovery] == 0);
                 }
 

@@ -204,7 +204,7 @@ namespace EtgMultiplayer
             MirrorParticipantHistory();
             byte[] packet = new byte[12 + rows.Count * RunStatsRecordSize];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
-            packet[4] = TickSlotFlipMonitor;
+            packet[4] = 34;
             packet[6] = (byte)rows.Count;
             packet[7] = WireRevision;
             Array.Copy(BitConverter.GetBytes(statsRevision), 0, packet, 8, 4);

@@ -462,7 +462,7 @@ namespace EtgMultiplayer
             {
                 byte[] packet = new byte[280];
                 Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
-                packet[4] = TickSlotFlipMonitor;
+                packet[4] = 34;
                 packet[5] = 128;
                 packet[6] = 1;
                 packet[7] = WireRevision;

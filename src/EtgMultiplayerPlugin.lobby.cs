@@ -268,7 +268,7 @@ namespace EtgMultiplayer
                     // Cells 0 and 1 share the first column, with name and host stacked. Cell c
                     // from 2 on uses column ratio c - 1.
                     float left = 36.0f + ruleWidth * columnRatios[column < 2 ? 0 : column - 1];
-                    LobbyPlace(browserCells[row, column], left, rowTop + (column == 0 ? 6 : column == 1 ? TickSlotFlipMonitor : 20), column < 2 ? ruleWidth * 0.41f : ruleWidth * 0.13f - 4.0f, column == 1 ? 22.0f : 28.0f, scale);
+                    LobbyPlace(browserCells[row, column], left, rowTop + (column == 0 ? 6 : column == 1 ? 34 : 20), column < 2 ? ruleWidth * 0.41f : ruleWidth * 0.13f - 4.0f, column == 1 ? 22.0f : 28.0f, scale);
                     LobbyLabelMetrics(browserCells[row, column], column == 1 ? 14 : column == 0 ? 20 : 16);
                 }
             }
