@@ -135,7 +135,7 @@ namespace EtgMultiplayer
                 if (packet[4] == 154) { HandleHeartWithdrawPacket(packet, sender); return; }
                 if (packet[4] == 120) { RelayPlayerShotPacket(packet, source, true); return; }
                 if (packet[4] == 110) { RelayBigShotgunVisual(packet, source); return; }
-                if (packet[4] == TickSlotProcessTransportRecovery) { HandleInstantSlow(packet, source); return; }
+                if (packet[4] == 35) { HandleInstantSlow(packet, source); return; }
                 if (packet[4] == 121) { RelayPlayerMeshPacket(packet, source, false); return; }
                 if (packet[4] == 0x7A) { RelayPlayerMeshPacket(packet, source, true); return; }
                 if (packet[4] == 124) { HandleClientTablePush(packet, sender); return; }

@@ -13,9 +13,6 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     private long poseTx;
     private const int TickSlotSettlement = 33;
     private const int TickSlotFlipMonitor = 34;
-    /// <summary>
-    /// Serves as byte offset 35 in the 52-byte kind 32 check.
-    /// </summary>
     private const int TickSlotProcessTransportRecovery = 35;
     /// <summary>
     /// Caps the [beamhold] log lines; one truncation marker follows the last.
@@ -216,7 +213,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
                             && data[32] == 8
                             && data[33] == 0
                             && data[34] == 0
-                            && data[TickSlotProcessTransportRecovery] == 0);
+                            && data[35] == 0);
                 }
 
                 if (data.Length >= 32 && (data[6] & 0xFC) == 4)

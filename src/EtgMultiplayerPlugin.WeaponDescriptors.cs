@@ -531,7 +531,7 @@ namespace EtgMultiplayer
             }
             peer.remoteGunId = FromWireGunId(BitConverter.ToUInt16(data, 33));
             IngestDeathPresentation(peer, data);
-            peer.remoteGunSprite = BitConverter.ToUInt16(data, TickSlotProcessTransportRecovery);
+            peer.remoteGunSprite = BitConverter.ToUInt16(data, 35);
             peer.remoteGunAngle = BitConverter.ToUInt16(data, 37);
             peer.remoteGunState = data[TickAllocSlotSteamSocketsFlow];
             peer.remoteGunOffset = new Vector2(ReadQuantised(data, 40), ReadQuantised(data, 42));
