@@ -62,7 +62,7 @@ namespace EtgMultiplayer
             if (packet[4] == 102) { HandlePlayerCardboardUplink(packet, sender); return; }
             if (packet[4] == 104 || packet[4] == 105) { HandlePlayerCigaretteUplink(packet, sender); return; }
             if (packet[4] == 200 || packet[4] == 36) { HandlePlayerDownwellAfterImageUplink(packet, sender); return; }
-            if (packet[4] == TickAllocSlotSteamSocketsFlow) { HandlePlayerCosmicUplink(packet, sender); return; }
+            if (packet[4] == 39) { HandlePlayerCosmicUplink(packet, sender); return; }
             if (packet[4] == 62) { HandleCompatPersistentVisualUplink(packet, sender); return; }
             if (packet[4] == 38) { HandlePlayerBattleStandardUplink(packet, sender); return; }
             if (packet[4] == 40 || packet[4] == 41) { HandlePlayerRageFaceUplink(packet, sender); return; }

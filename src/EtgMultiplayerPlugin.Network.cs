@@ -635,7 +635,7 @@ namespace EtgMultiplayer
             ProjectileWire.WriteUInt16(pkt, 33, gunId);
             ProjectileWire.WriteUInt16(pkt, 35, (ushort)Mathf.Clamp(spriteId, 0, TrapOwnerFamily));
             ProjectileWire.WriteUInt16(pkt, 37, aim);
-            pkt[TickAllocSlotSteamSocketsFlow] = (byte)(flags | lifeOrbStateBits);
+            pkt[39] = (byte)(flags | lifeOrbStateBits);
             // Colour channels go from the 0 to 1 range to bytes, so 0.5 becomes 127.5 and rounds
             // to 128.
             pkt[48] = (byte)Mathf.Clamp(Mathf.RoundToInt(color.r * 255f), 0, 255);

@@ -533,7 +533,7 @@ namespace EtgMultiplayer
             IngestDeathPresentation(peer, data);
             peer.remoteGunSprite = BitConverter.ToUInt16(data, 35);
             peer.remoteGunAngle = BitConverter.ToUInt16(data, 37);
-            peer.remoteGunState = data[TickAllocSlotSteamSocketsFlow];
+            peer.remoteGunState = data[39];
             peer.remoteGunOffset = new Vector2(ReadQuantised(data, 40), ReadQuantised(data, 42));
             if (data.Length >= 52)
             {
