@@ -103,7 +103,7 @@ namespace EtgMultiplayer
                 if (packet[4] == 148) { AcceptPlayerStats(sender.assignedSlot, packet); return; }
                 if (packet[4] == 80) { HandlePickupDrop(packet, source); return; }
                 if (packet[4] == 90) { HandlePickupRetract(packet, source); return; }
-                if (packet[4] == SettlementMissingOffset) { HandleGoopRequest(packet, sender); return; }
+                if (packet[4] == 73) { HandleGoopRequest(packet, sender); return; }
                 if (packet[4] == 0x41) { HandleCoinClaim(packet, sender); return; }
                 if (packet[4] == WeaponMuzzleOverrideOffset) { HandleCoinAnnounce(packet, sender); return; }
                 if (packet[4] == 68) { HandleCoinGrantAck(packet, sender); return; }

@@ -726,7 +726,7 @@ namespace EtgMultiplayer
             ConsumablePickupVfxKind kind;
             HealthPickup health = pickup as HealthPickup;
             AmmoPickup ammo = pickup as AmmoPickup;
-            if (health != null && (pickup.PickupObjectId == SettlementMissingOffset ||
+            if (health != null && (pickup.PickupObjectId == 73 ||
                 pickup.PickupObjectId == 85 ||
                 pickup.PickupObjectId == 120))
             {

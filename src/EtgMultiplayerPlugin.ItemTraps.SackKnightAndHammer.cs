@@ -375,7 +375,7 @@ namespace EtgMultiplayer
                 mod.QueueEnemyHit(id, st, dmg, toward, CoreDamageTypes.None, DamageCategory.Normal, false, null, false, 32, 0f);
                 // Poison is requested only for a positive enemy id, with direction 205 and the
                 // synergy active.
-                if (owner.HasActiveBonusSynergy((CustomSynergyType)SettlementMissingOffset, false) && id > 0)
+                if (owner.HasActiveBonusSynergy((CustomSynergyType)73, false) && id > 0)
                     mod.SendCustomEnvironmentTrapRequest(id, tgt.UnitCenter, 205, 0);
             }
         }

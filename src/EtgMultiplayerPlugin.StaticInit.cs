@@ -357,7 +357,7 @@ namespace EtgMultiplayer
             EnemyGunNormalPosition = AccessTools.Field(typeof(AIShooter), "attachPointCachedPosition");
             EnemyGunFlippedPosition = AccessTools.Field(typeof(AIShooter), "attachPointCachedFlippedPosition");
             // Same rule as the boss flag set: each entry is a raw number cast to TrackedStats.
-            // WeaponMuzzleOverrideOffset, SettlementMissingOffset,
+            // WeaponMuzzleOverrideOffset
             // and SettlementBossesOffset serve here as stat numbers. Editing any
             // of them for their own purpose also moves an entry of this set.
             sharedKillProgressStats = new HashSet<TrackedStats> {
@@ -370,7 +370,7 @@ namespace EtgMultiplayer
                 (TrackedStats)WeaponMuzzleOverrideOffset,
                 (TrackedStats)71,
                 (TrackedStats)72,
-                (TrackedStats)SettlementMissingOffset,
+                (TrackedStats)73,
                 (TrackedStats)74,
                 (TrackedStats)75,
                 (TrackedStats)SettlementBossesOffset,
