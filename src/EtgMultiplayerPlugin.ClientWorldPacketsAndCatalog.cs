@@ -105,7 +105,7 @@ namespace EtgMultiplayer
                 if (packet[4] == 90) { HandlePickupRetract(packet, source); return; }
                 if (packet[4] == 73) { HandleGoopRequest(packet, sender); return; }
                 if (packet[4] == 0x41) { HandleCoinClaim(packet, sender); return; }
-                if (packet[4] == WeaponMuzzleOverrideOffset) { HandleCoinAnnounce(packet, sender); return; }
+                if (packet[4] == 70) { HandleCoinAnnounce(packet, sender); return; }
                 if (packet[4] == 68) { HandleCoinGrantAck(packet, sender); return; }
                 if (packet[4] == 0x1C) { HandleCoinPersonalCredit(packet, sender); return; }
                 if (packet[4] == 82) { HandlePickupClaim(packet, source); return; }

@@ -353,11 +353,11 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     /// <summary>
     /// The 80-byte header is the fixed part written by BuildRocketPacket, ending after
     /// markerHeight. The ushort at 68 is the template-name byte count,
-    /// and the one at WeaponMuzzleOverrideOffset (70) is the owner-GUID byte count. A packet passes
+    /// and the one at 70 is the owner-GUID byte count. A packet passes
     /// only if byte 7 is WireRevision, the template has 1 to 96 bytes, the owner has 0 or
     /// 32 bytes, and the total length is exact. For example, a 12-byte name and a 32-byte owner
     /// give 80+12+32=124.
     /// </summary>
-    static bool IsCompleteRocketPacketSlice(PacketSlice packet){return packet.Length>=RocketHeaderSize&&packet[7]==WireRevision&&packet.ReadUInt16(68)>0&&packet.ReadUInt16(68)<=96&&(packet.ReadUInt16(WeaponMuzzleOverrideOffset)==0||packet.ReadUInt16(WeaponMuzzleOverrideOffset)==32)&&packet.Length==RocketHeaderSize+packet.ReadUInt16(68)+packet.ReadUInt16(WeaponMuzzleOverrideOffset);}
+    static bool IsCompleteRocketPacketSlice(PacketSlice packet){return packet.Length>=RocketHeaderSize&&packet[7]==WireRevision&&packet.ReadUInt16(68)>0&&packet.ReadUInt16(68)<=96&&(packet.ReadUInt16(70)==0||packet.ReadUInt16(70)==32)&&packet.Length==RocketHeaderSize+packet.ReadUInt16(68)+packet.ReadUInt16(70);}
 }
 }

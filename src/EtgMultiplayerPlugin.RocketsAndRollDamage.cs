@@ -57,7 +57,7 @@ namespace EtgMultiplayer
             try
             {
                 var templateLength = BitConverter.ToUInt16(packet, 68);
-                var ownerLength = BitConverter.ToUInt16(packet, WeaponMuzzleOverrideOffset);
+                var ownerLength = BitConverter.ToUInt16(packet, 70);
                 // The strict UTF-8 decoder throws on invalid bytes, and lengths that run past the
                 // packet throw ArgumentOutOfRangeException. Both are ArgumentExceptions and reject
                 // the packet. ASCII decoding replaces bad bytes instead of throwing.

@@ -357,9 +357,8 @@ namespace EtgMultiplayer
             EnemyGunNormalPosition = AccessTools.Field(typeof(AIShooter), "attachPointCachedPosition");
             EnemyGunFlippedPosition = AccessTools.Field(typeof(AIShooter), "attachPointCachedFlippedPosition");
             // Same rule as the boss flag set: each entry is a raw number cast to TrackedStats.
-            // WeaponMuzzleOverrideOffset
-            // and SettlementBossesOffset serve here as stat numbers. Editing any
-            // of them for their own purpose also moves an entry of this set.
+            // SettlementBossesOffset serves here as a stat number. Editing it for its own purpose
+            // also moves an entry of this set.
             sharedKillProgressStats = new HashSet<TrackedStats> {
                 (TrackedStats)22,
                 (TrackedStats)65,
@@ -367,7 +366,7 @@ namespace EtgMultiplayer
                 (TrackedStats)67,
                 (TrackedStats)68,
                 (TrackedStats)69,
-                (TrackedStats)WeaponMuzzleOverrideOffset,
+                (TrackedStats)70,
                 (TrackedStats)71,
                 (TrackedStats)72,
                 (TrackedStats)73,
@@ -702,9 +701,7 @@ namespace EtgMultiplayer
             LobbySky = UiTheme.Sky;
             LobbyFaint = UiTheme.Faint;
             LobbyDangerHover = new Color32(122, 46, 52, (byte)255);
-            // The red channel takes WeaponMuzzleOverrideOffset through the same byte truncation.
-            // Changing that constant for its own use also recolours this state.
-            LobbyDangerPressed = new Color32((byte)WeaponMuzzleOverrideOffset, 26, 31, (byte)255);
+            LobbyDangerPressed = new Color32((byte)70, 26, 31, (byte)255);
             LobbyRule = new Color32(130, 103, 62, (byte)255);
             MasteryCrestOpenField = AccessTools.Field(typeof(CrestDoorController), "m_isOpen");
             MasteryCrestCryoField = AccessTools.Field(typeof(CrestDoorController), "m_cryoBool");
