@@ -28,7 +28,7 @@ namespace EtgMultiplayer
             for (var offset = 16; offset <= 36; offset += 4)
                 if (!IsFinite(BitConverter.ToSingle(packet, offset)))
                     return null;
-            foreach (var offset in new int[] { 44, 48, 56, 60, 64, 72, SettlementBossesOffset })
+            foreach (var offset in new int[] { 44, 48, 56, 60, 64, 72, 76 })
                 if (!IsFinite(BitConverter.ToSingle(packet, offset)))
                     return null;
             frame.position = new Vector3(BitConverter.ToSingle(packet, 16),
@@ -44,7 +44,7 @@ namespace EtgMultiplayer
             frame.damage = BitConverter.ToSingle(packet, 60);
             frame.delay = BitConverter.ToSingle(packet, 64);
             frame.height = BitConverter.ToSingle(packet, 72);
-            frame.markerHeight = BitConverter.ToSingle(packet, SettlementBossesOffset);
+            frame.markerHeight = BitConverter.ToSingle(packet, 76);
             // Ids and sequences must be positive. Damage and delay must be within 0 to 10. Radius
             // and both scale axes are bounded by 100.
             if (frame.id <= 0 || frame.sequence == 0 || frame.sprite < 0 ||

@@ -357,8 +357,6 @@ namespace EtgMultiplayer
             EnemyGunNormalPosition = AccessTools.Field(typeof(AIShooter), "attachPointCachedPosition");
             EnemyGunFlippedPosition = AccessTools.Field(typeof(AIShooter), "attachPointCachedFlippedPosition");
             // Same rule as the boss flag set: each entry is a raw number cast to TrackedStats.
-            // SettlementBossesOffset serves here as a stat number. Editing it for its own purpose
-            // also moves an entry of this set.
             sharedKillProgressStats = new HashSet<TrackedStats> {
                 (TrackedStats)22,
                 (TrackedStats)65,
@@ -372,7 +370,7 @@ namespace EtgMultiplayer
                 (TrackedStats)73,
                 (TrackedStats)74,
                 (TrackedStats)75,
-                (TrackedStats)SettlementBossesOffset,
+                (TrackedStats)76,
                 (TrackedStats)77,
                 (TrackedStats)78,
                 (TrackedStats)80,
