@@ -17,7 +17,7 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Used only as a TrackedStats index, cast from this number.
+        /// Byte offset of the float duration in the settlement packet.
         /// </summary>
         private const int SettlementDurationOffset = 84;
 
@@ -87,10 +87,10 @@ namespace EtgMultiplayer
             GameStats session = (GameStats)NativeSessionStats.GetValue(manager);
             // The paid total is the session value plus every per-character value for this stat. A
             // missing session counts as zero.
-            float paid = session == null ? 0f : session.GetStatValue((TrackedStats)SettlementDurationOffset);
+            float paid = session == null ? 0f : session.GetStatValue((TrackedStats)84);
             foreach (GameStats stats in manager.m_characterStats.Values)
             {
-                paid += stats.GetStatValue((TrackedStats)SettlementDurationOffset);
+                paid += stats.GetStatValue((TrackedStats)84);
             }
             return new NpcShopPersonal
             {
@@ -125,13 +125,13 @@ namespace EtgMultiplayer
             float paid = 0f;
             foreach (GameStats stats in manager.m_characterStats.Values)
             {
-                paid += stats.GetStatValue((TrackedStats)SettlementDurationOffset);
+                paid += stats.GetStatValue((TrackedStats)84);
             }
             GameStats session = (GameStats)NativeSessionStats.GetValue(manager);
             // Sets the session share so that session plus all per-character values add up to the
             // saved total, which is how capture reads it back. For example, saved 5 with
             // characters summing 3 stores 2 in the session stats.
-            session.SetStat((TrackedStats)SettlementDurationOffset, saved.ratKeyPaid - paid);
+            session.SetStat((TrackedStats)84, saved.ratKeyPaid - paid);
             manager.CurrentResRatShopSeed = saved.ratSeed;
             manager.AccumulatedBeetleMerchantChance = saved.beetleChance;
             manager.AccumulatedUsedBeetleMerchantChance = saved.beetleUsedChance;
