@@ -338,7 +338,7 @@ namespace EtgMultiplayer
                 coinAnnounceCapacityRejects++;
                 SendWorldPacket(BuildCoinAdopt(announceToken, 0u, 1u), connection.handle);
                 // Logs the first three capacity rejects, then every 64th.
-                if (coinAnnounceCapacityRejects <= 3 || coinAnnounceCapacityRejects % ReplicaStackChangeLogCap == 0)
+                if (coinAnnounceCapacityRejects <= 3 || coinAnnounceCapacityRejects % 64L == 0)
                     LogBoth("Coin announce deferred: active announce window full (" + window.Active.Count +
                         " keys, count=" + coinAnnounceCapacityRejects + ").");
                 return;

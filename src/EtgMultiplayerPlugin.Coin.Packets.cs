@@ -76,7 +76,7 @@ namespace EtgMultiplayer
                             // Log throttle: the first 8 vanishings, then every 64th (64, 128,
                             // ...).
                             if (coinAnnounceVanished <= 8 ||
-                                (coinAnnounceVanished % ReplicaStackChangeLogCap) == 0)
+                                (coinAnnounceVanished % 64L) == 0)
                                 LogBoth("COIN-ANNOUNCE-VANISHED token=" + token +
                                     " coinId=" + state.adoptedCoinId +
                                     " hasReplica=0 terminal=0 personal=" +
@@ -103,7 +103,7 @@ namespace EtgMultiplayer
                     {
                         coinAnnounceVanished++;
                         if (coinAnnounceVanished <= 8 ||
-                            (coinAnnounceVanished % ReplicaStackChangeLogCap) == 0)
+                            (coinAnnounceVanished % 64L) == 0)
                             LogBoth("COIN-ANNOUNCE-VANISHED token=" + token +
                                 " coinId=0 hasReplica=0 terminal=0 personal=-1 inactive=0 count=" +
                                 coinAnnounceVanished);
@@ -133,7 +133,7 @@ namespace EtgMultiplayer
                         {
                             coinAnnounceVanished++;
                             if (coinAnnounceVanished <= 8 ||
-                                (coinAnnounceVanished % ReplicaStackChangeLogCap) == 0)
+                                (coinAnnounceVanished % 64L) == 0)
                                 LogBoth("COIN-ANNOUNCE-VANISHED token=" + token +
                                     " coinId=0 hasReplica=0 terminal=0 personal=-1 inactive=1 count=" +
                                     coinAnnounceVanished);

@@ -248,7 +248,7 @@ namespace EtgMultiplayer
                 if (wc.attractSlot != chosen)
                 {
                     wc.attractSlot = chosen; wc.attractSince = now; host.coinAttractSwitches++;
-                    if (host.coinAttractSwitches <= ReplicaStackChangeLogCap)
+                    if (host.coinAttractSwitches <= 64L)
                         host.LogBoth("COIN-ATTRACT coin=" + wc.coinId + " slot=" + chosen + " mode=redirect" +
                                      " dRemote=" + toTarget.magnitude.ToString("F1") +
                                      " poseAge=" + (now - target.poseUpdatedAt).ToString("F2") +

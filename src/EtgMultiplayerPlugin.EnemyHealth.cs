@@ -369,7 +369,7 @@ namespace EtgMultiplayer
         private void LogEnemyHealthHost(int id, EnemyHealthLast state)
         {
             if (!verboseLogs) return;
-            if (enemyHealthHostLogs >= ReplicaStackChangeLogCap) return;
+            if (enemyHealthHostLogs >= 64L) return;
             enemyHealthHostLogs++;
             LogBoth("ENEMY-HEALTH key=" + id + " host=" + EnemyHealthNumber(state.current)
                 + " local=" + EnemyHealthNumber(state.current)
