@@ -211,7 +211,7 @@ namespace EtgMultiplayer {
         int limit=packet[5]==4?MaxCheckpointPlayerBytes:1048576,offset=96+8;
         // A set high bit in the total field marks a packed payload. The low 31 bits give the
         // packed length, the raw length sits at byte 104, and data starts at 108 instead of 104.
-        if(totalField<0){totalField&=int.MaxValue;offset=RecoveryHandshakeNonceOffset;if(packet.Length<offset||!CheckpointDeflate.ValidLengths(totalField,BitConverter.ToInt32(packet,96+8),limit))return false;}
+        if(totalField<0){totalField&=int.MaxValue;offset=108;if(packet.Length<offset||!CheckpointDeflate.ValidLengths(totalField,BitConverter.ToInt32(packet,96+8),limit))return false;}
         // A data chunk must start on a multiple of 896 below the total and hold the rest of the
         // payload, at most 896 bytes. For a 2000-byte total the offsets are 0, 896 and 1792, and
         // the last packet holds 208 bytes.
@@ -220,7 +220,7 @@ namespace EtgMultiplayer {
         private static byte[] BuildCheckpointPacket(byte kind, byte slot, uint epoch, int floor, Guid id, Guid host, Guid process, CheckpointSender sender = null, int offset = 0, byte cloneSlot = 0) {
             int chunk=sender==null?0:Math.Min(CheckpointChunkBytes,sender.bytes.Length-offset);
             bool jammedNoInstance=sender!=null&&sender.rawLength!=0;
-            int metadata=jammedNoInstance?RecoveryHandshakeNonceOffset:96+8;
+            int metadata=jammedNoInstance?108:96+8;
             byte[] packet = new byte[metadata+chunk];
             Array.Copy(BitConverter.GetBytes(Magic), 0, packet, 0, 4); packet[4] = 14; packet[5] = kind;
             packet[6] = slot; packet[7] = WireRevision; Array.Copy(BitConverter.GetBytes(epoch), 0, packet, 8, 4);
@@ -244,7 +244,7 @@ namespace EtgMultiplayer {
         private static bool ReceiveCheckpointChunk(ref CheckpointReceiver receiver, byte[] packet){
             if(!IsCompleteCheckpointPacket(packet)||(packet[5]!=4&&packet[5]!=7))return false;
             int packedTotal=BitConverter.ToInt32(packet,4*16),offset=BitConverter.ToInt32(packet,68);
-            int total=packedTotal&int.MaxValue,raw=packedTotal<0?BitConverter.ToInt32(packet,96+8):0,payload=packedTotal<0?RecoveryHandshakeNonceOffset:96+8;
+            int total=packedTotal&int.MaxValue,raw=packedTotal<0?BitConverter.ToInt32(packet,96+8):0,payload=packedTotal<0?108:96+8;
             // The first chunk of a transfer fixes its total, raw length and digest. The chunk map
             // holds ceil(total / 896) flags, e.g. 3 for 2000 bytes.
             if(receiver==null){receiver=new CheckpointReceiver{stored=new byte[total],digest=new byte[32],rawLength=raw,

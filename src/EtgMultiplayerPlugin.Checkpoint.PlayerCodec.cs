@@ -25,7 +25,7 @@ namespace EtgMultiplayer
         /// </summary>
         private const int MaxCheckpointPlayerBytes = 262144;
         /// <summary>
-        /// Byte offset where the 4-byte entries of opcode 221 start.
+        /// Byte offset of the 16-byte nonce in recovery handshake packets.
         /// </summary>
         private const int RecoveryHandshakeNonceOffset = 108;
 
@@ -335,9 +335,9 @@ namespace EtgMultiplayer
                         // Layout: a fixed 108-byte header, a count at byte 37 of at most 64, then
                         // that many 4-byte values. A count of 3 needs exactly 108 + 12 = 120
                         // bytes. The length test comes first, so reading byte 37 stays in range.
-                        valid = slice.Length >= RecoveryHandshakeNonceOffset
+                        valid = slice.Length >= 108
                             && slice[37] <= 64
-                            && slice.Length == RecoveryHandshakeNonceOffset + slice[37] * 4;
+                            && slice.Length == 108 + slice[37] * 4;
                         return true;
                     }
                 case 222:

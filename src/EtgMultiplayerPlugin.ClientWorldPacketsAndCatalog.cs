@@ -28,7 +28,7 @@ namespace EtgMultiplayer
             if (!TryGetClientWorldSender(source, packet[4], out sender)) return;
             // Only sub-types 8, 5 and 7 (byte 6) of this type get past the recovery gates; other
             // sub-types reach the same handler further down only once recovery allows gameplay.
-            if (packet[4] == RecoveryHandshakeNonceOffset && (packet[6] == (byte)8 || packet[6] == (byte)5 || packet[6] == (byte)7)) { HandleCrestOfferingPacket(packet, source); return; }
+            if (packet[4] == 108 && (packet[6] == (byte)8 || packet[6] == (byte)5 || packet[6] == (byte)7)) { HandleCrestOfferingPacket(packet, source); return; }
             if (packet[4] == 134) { HandleGoopBaselineApplied(packet, source); return; }
             if (packet[4] == GoopBaselineInstallCellsPerFrame) { HandleAuthoredAudioDeliveryAck(packet, sender); return; }
             // Accepted only when the sender's origin binding matches the current envelope binding;
@@ -47,7 +47,7 @@ namespace EtgMultiplayer
             // readiness allows gameplay requests.
             if (packet[4] != 20 && !recoveryReadiness.AllowGameplayRequest()) { if (packet[4] == 123) ViewportGateRejected("recovery barrier", recoveryReadiness.StageName); return; }
             if (packet[4] == 191) { HandleAuthoredAudioUplink(packet, sender); return; }
-            if (packet[4] == RecoveryHandshakeNonceOffset) { HandleCrestOfferingPacket(packet, source); return; }
+            if (packet[4] == 108) { HandleCrestOfferingPacket(packet, source); return; }
             if (packet[4] == 55) { HandleCoopSignalUplink(packet, sender); return; }
             if (packet[4] == 201) { HandlePlayerImpactAudioUplink(packet, sender); return; }
             if (packet[4] == 30) { HandleConsumablePickupVfxUplink(packet, sender); return; }

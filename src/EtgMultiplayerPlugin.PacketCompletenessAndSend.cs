@@ -511,9 +511,9 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
             case 221:
                 // Byte 37 is read only after the 108-byte minimum. It counts 4-byte entries, up to
                 // 64. For example, 64 entries make 364 bytes.
-                return data.Length >= RecoveryHandshakeNonceOffset
+                return data.Length >= 108
                     && data[37] <= 64
-                    && data.Length == RecoveryHandshakeNonceOffset + data[37] * 4;
+                    && data.Length == 108 + data[37] * 4;
             case 224:
                 return data.Length == 32;
             case 223:
