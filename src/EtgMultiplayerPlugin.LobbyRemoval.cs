@@ -122,7 +122,7 @@ namespace EtgMultiplayer
             menuTabRule.IsVisible = directory || choose;
             // The search ring only belongs to the directory page.
             if (!directory) { menuSearchRing.IsVisible = false; }
-            LobbyPlace(menuGate, width - 372f, 188f, DropInfoPanelTopOffset, DropInfoPanelTopOffset, units);
+            LobbyPlace(menuGate, width - 372f, 188f, 288f, 288f, units);
             LobbyPlace(menuGateCaption, width - 412f, 494f, 368f, 36f, units);
             menuGateCaption.Text = MenuText("ASSEMBLY FOYER", "集结前厅");
             LobbyHeading(menuGateCaption, 24f);
@@ -261,7 +261,7 @@ namespace EtgMultiplayer
                     "版本与内容     创建后自动校验");
                 LobbyPlace(menuFacts, 68f, 486f, fieldWidth, 132f, units);
                 LobbyLabelStyle(menuFacts, 17f);
-                LobbyPlace(networkSteamCreateButton, width - 324f, height - 66f, DropInfoPanelTopOffset, 48f, units);
+                LobbyPlace(networkSteamCreateButton, width - 324f, height - 66f, 288f, 48f, units);
                 networkSteamRoomNameInput.TextScale = LobbyTextScale(20f, networkSteamRoomNameInput.Font.FontSize, LobbyPixelsPerUnit(networkSteamRoomNameInput));
                 networkSteamRoomNameInput.Color = UiTheme.Backdrop;
                 bool busyCreate = steamLobby != null && steamLobby.Phase == SteamLobbyPhase.CreatingLobby;
@@ -291,7 +291,7 @@ namespace EtgMultiplayer
                 LobbyLabelStyle(networkSteamStatus, 18f);
                 LobbyLabelStyle(networkMenuStatus, 18f);
                 networkMenuStatus.WordWrap = networkSteamStatus.WordWrap = true;
-                LobbyPlace(networkConnectButton, width - 324f, height - 66f, DropInfoPanelTopOffset, 48f, units);
+                LobbyPlace(networkConnectButton, width - 324f, height - 66f, 288f, 48f, units);
             }
             // Fallback layout for any view not matched above, such as the Steam view without an
             // open team room.

@@ -149,7 +149,7 @@ namespace EtgMultiplayer
             networkMenuStatus.Height = (choose ? 62f : 76f) * s;
             networkAddressLabel.IsVisible = networkAddressInput.IsVisible = join;
             networkConnectButton.IsVisible = join;
-            networkConnectButton.RelativePosition = new Vector3(0f, DropInfoPanelTopOffset * s, 0f);
+            networkConnectButton.RelativePosition = new Vector3(0f, 288f * s, 0f);
             networkConnectButton.IsEnabled = !connecting;
             networkAddressInput.ReadOnly = connecting;
             networkAddressInput.IsInteractive = !connecting;

@@ -705,7 +705,7 @@ namespace EtgMultiplayer
                 LobbyPlace(networkSteamHostButton, 244f, designHeight - 66f, 250f, 48f, layoutScale);
             }
             LobbyPlace(networkSteamStartButton, designWidth - 324f, designHeight - 66f,
-                DropInfoPanelTopOffset, 48f, layoutScale);
+                288f, 48f, layoutScale);
             // The leave button's y comes from the on-screen scale, not the design scale.
             LobbyPlace(networkSteamJoinButton, designWidth - 366f,
                 LobbyTopActionY(LobbyScreenScale(layoutScale, guiSize.y, Screen.height)), 220f, 44f, layoutScale);
@@ -727,7 +727,7 @@ namespace EtgMultiplayer
                 ? "browser_check_on" : "browser_check_off", true, false);
             LobbyButtonIcon(networkSteamFriendsButton, steamRoomVisibility == SteamRoomVisibility.Friends
                 ? "browser_check_on" : "browser_check_off", true, false);
-            LobbyPlace(menuGate, rightWidth / 2f - 144f, 200f, DropInfoPanelTopOffset, DropInfoPanelTopOffset, layoutScale);
+            LobbyPlace(menuGate, rightWidth / 2f - 144f, 200f, 288f, 288f, layoutScale);
             LobbyPlace(menuGateCaption, rightWidth / 2f - 184f, 490f, 368f, 38f, layoutScale);
             // The divider runs from y 112 down to 112 units above the bottom edge.
             LobbyPlace(menuDivider, designWidth - 350f, 112f, 1f, designHeight - 224f, layoutScale);

@@ -291,7 +291,7 @@ namespace EtgMultiplayer
             browserPageLabel.Color = LobbyMuted;
             LobbyPlace(browserPrevious, screenWidth - 470.0f, screenHeight - 112.0f, 48.0f, 26.0f, scale);
             LobbyPlace(browserNext, screenWidth - 414.0f, screenHeight - 112.0f, 48.0f, 26.0f, scale);
-            LobbyPlace(browserJoin, screenWidth - 324.0f, screenHeight - 66.0f, DropInfoPanelTopOffset, 48.0f, scale);
+            LobbyPlace(browserJoin, screenWidth - 324.0f, screenHeight - 66.0f, 288f, 48.0f, scale);
             LobbyPlace(networkSteamCreateButton, screenWidth - 366.0f, LobbyTopActionY(LobbyScreenScale(scale, virtualScreen.y, Screen.height)), 220.0f, 44.0f, scale);
         }
 
