@@ -272,7 +272,7 @@ namespace EtgMultiplayer
             if (value.Operation == DrillRoomOperation.ParticipantCameraHold || (restoring && (value.ParticipantState & DrillParticipantState.CameraHeld) != 0)) { context.LocalCameraHeld = true; if (camera != null) { camera.SetManualControl(true, true); if (player != null) camera.OverridePosition = (Vector3)player.CenterPosition; } }
             if (value.Operation == DrillRoomOperation.ParticipantCameraRelease || (restoring && (value.ParticipantState & DrillParticipantState.CameraHeld) == 0 && context.LocalCameraHeld)) { context.LocalCameraHeld = false; if (camera != null) camera.SetManualControl(false, false); }
             // The sequence's fade arguments are not sent; receivers always use these fixed values.
-            if (value.Operation == DrillRoomOperation.ParticipantFade && Pixelator.HasInstance && Pixelator.Instance != null) Pixelator.Instance.FadeToColor(0.25f, Color.white, true, MinimapWorldScale);
+            if (value.Operation == DrillRoomOperation.ParticipantFade && Pixelator.HasInstance && Pixelator.Instance != null) Pixelator.Instance.FadeToColor(0.25f, Color.white, true, 0.125f);
         }
 
         /// <summary>

@@ -552,7 +552,7 @@ namespace EtgMultiplayer
                     GlobalSparksDoer.DoRandomParticleBurst(100,
                         room.area.basePosition.ToVector3(),
                         room.area.basePosition.ToVector3() + room.area.dimensions.ToVector3(),
-                        Vector3.up / 3f, 180f, 0f, MinimapWorldScale, duration, Color.yellow, GlobalSparksDoer.SparksType.FLOATY_CHAFF);
+                        Vector3.up / 3f, 180f, 0f, 0.125f, duration, Color.yellow, GlobalSparksDoer.SparksType.FLOATY_CHAFF);
                 }
                 if (allowStealing && StaticReferenceManager.AllShops != null)
                 {
