@@ -549,7 +549,7 @@ namespace EtgMultiplayer
             // little-endian. For example, commitSeq 1 with cumulative 0 flips only the low bit of
             // byte 0 before the constant tweaks.
             for (int i = 0; i < 16; i++) id[i] ^= tweak[i];
-            id[0] ^= (byte)'R'; id[1] ^= CoinGrantAckPacketSize;
+            id[0] ^= (byte)'R'; id[1] ^= 51;
             return new Guid(id);
         }
 

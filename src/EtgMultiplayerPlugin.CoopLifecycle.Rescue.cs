@@ -18,9 +18,6 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
         private const int BossRewardChestPacketSize = 50;
-        /// <summary>
-        /// Also serves as the byte offset of the revival kind within each slot record.
-        /// </summary>
         private const int CoinGrantAckPacketSize = 51;
 
         private IEnumerator bossRevival;
@@ -506,7 +503,7 @@ namespace EtgMultiplayer
                 Array.Copy(BitConverter.GetBytes(life.anchor.y), 0, packet, at + 44, 4);
                 packet[at + 48] = life.profile;
                 packet[at + 49] = life.downed ? (byte)1 : (byte)0; packet[at + 50] = life.phase == 0 ? (byte)0 : (byte)1;
-                packet[at + CoinGrantAckPacketSize] = (byte)life.revival;
+                packet[at + 51] = (byte)life.revival;
                 Array.Copy(BitConverter.GetBytes(life.progress), 0, packet, at + 52, 4);
                 Array.Copy(BitConverter.GetBytes(life.ghostSpeed), 0, packet, at + 56, 4);
             }
@@ -544,7 +541,7 @@ namespace EtgMultiplayer
                     anchor = new UnityEngine.Vector2(BitConverter.ToSingle(packet, at + 40),
                         BitConverter.ToSingle(packet, at + 44)), anchorFloor = hostFloor,
                     profile = packet[at + 48],
-                    downed = packet[at + 49] == 1, revival = (CoopRevivalKind)packet[at + CoinGrantAckPacketSize],
+                    downed = packet[at + 49] == 1, revival = (CoopRevivalKind)packet[at + 51],
                     progress = BitConverter.ToSingle(packet, at + 52),
                     ghostSpeed = BitConverter.ToSingle(packet, at + 56) };
                 // Reject malformed lifecycle ordering before touching host/client state.
@@ -555,7 +552,7 @@ namespace EtgMultiplayer
                     || life.episodeTicks < 0f || life.episodeTicks > 86400f
                     || !IsFinite(life.anchor.x) || !IsFinite(life.anchor.y) || life.anchor.sqrMagnitude > 1e+07f
                     || !IsFinite(life.ghostSpeed) || life.ghostSpeed < 0f || life.profile > 3 || life.reason > 9
-                    || packet[at + 49] > 1 || packet[at + 50] > 1 || packet[at + CoinGrantAckPacketSize] > 5
+                    || packet[at + 49] > 1 || packet[at + 50] > 1 || packet[at + 51] > 5
                     || life.reviveFloor < 0 || life.reviveFloor > TrapOwnerFamily
                     || LifeIsDown(life.phase) != life.downed
                     || (life.downed && life.reason != 9 && life.deaths <= life.revivedDeaths))

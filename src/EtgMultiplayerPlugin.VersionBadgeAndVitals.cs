@@ -276,7 +276,7 @@ namespace EtgMultiplayer {
             }
             // The ack goes out for every report, including unknown ids and shots the host keeps
             // authority over, so the client's retry loop always stops.
-            byte[] ack = BuildPacket(CoinGrantAckPacketSize, 0, Vector3.zero, 0, 0, 0);
+            byte[] ack = BuildPacket(51, 0, Vector3.zero, 0, 0, 0);
             ProjectileWire.WriteUInt32(ack, 8, id);
             SendWorldPacket(ack, source);
         }
