@@ -140,7 +140,7 @@ namespace EtgMultiplayer
                 if (packet[4] == 0x7A) { RelayPlayerMeshPacket(packet, source, true); return; }
                 if (packet[4] == 124) { HandleClientTablePush(packet, sender); return; }
                 if (packet[4] == 125) { HandleEnvironmentRequest(packet, sender); return; }
-                if (packet[4] == HostProjectileDensityHighThreshold) { HandleMineCartRequest(packet, sender); return; }
+                if (packet[4] == 140) { HandleMineCartRequest(packet, sender); return; }
                 if (packet[4] == 123) { HandlePlayerViewport(packet, sender); return; }
                 if (packet[4] == 130) { HandlePlayerNamePacket(packet); return; }
                 if (packet[4] == 24) { HandleClientWeaponDescriptor(packet, sender); return; }

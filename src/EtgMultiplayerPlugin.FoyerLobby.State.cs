@@ -317,11 +317,11 @@ namespace EtgMultiplayer
                 : (byte)0;
             packet[19] = lobbyFoyerMask;
             Array.Copy(BitConverter.GetBytes(lobbyStartId), 0, packet, 20, 4);
-            packet[HostProjectileDensityHighThreshold] = lobbyHoldMask;
+            packet[140] = lobbyHoldMask;
             for (int slot = 1; slot <= 3; slot++)
             {
                 float at;
-                packet[HostProjectileDensityHighThreshold + slot] = lobbyHolds.TryGetValue(slot, out at)
+                packet[140 + slot] = lobbyHolds.TryGetValue(slot, out at)
                     ? (byte)Mathf.Clamp(Mathf.CeilToInt(at - Time.unscaledTime), 0, 30)
                     : (byte)0;
             }
@@ -484,8 +484,8 @@ namespace EtgMultiplayer
             lobbyMembers = packet[6]; lobbyReady = packet[16]; lobbyStage = packet[17];
             lobbySeconds = packet[18]; lobbyFoyerMask = packet[19];
             lobbyStartId = BitConverter.ToUInt32(packet, 20);
-            lobbyHoldMask = packet[HostProjectileDensityHighThreshold];
-            for (int index = 1; index <= 3; index++) lobbyHoldSeconds[index] = packet[HostProjectileDensityHighThreshold + index];
+            lobbyHoldMask = packet[140];
+            for (int index = 1; index <= 3; index++) lobbyHoldSeconds[index] = packet[140 + index];
             lobbyRules = packet[144];
             if (packet.Length > 145) lobbySteamOriginMask = packet[145];
             if (lobbyMembers != oldMembers) NoteMemberMaskChange(oldMembers, lobbyMembers);

@@ -246,7 +246,7 @@ namespace EtgMultiplayer
                 // With this availability reason the status label grows and the facts block is
                 // hidden to make room for it.
                 bool sandboxBlocked = steamAvailabilityReason == "sockets-bridge-installation";
-                LobbyPlace(networkSteamStatus, 68f, 430f, fieldWidth, sandboxBlocked ? HostProjectileDensityHighThreshold : 48, units);
+                LobbyPlace(networkSteamStatus, 68f, 430f, fieldWidth, sandboxBlocked ? 140 : 48, units);
                 LobbyLabelStyle(networkSteamStatus, 16f);
                 networkSteamStatus.WordWrap = true;
                 menuFacts.IsVisible = !sandboxBlocked;

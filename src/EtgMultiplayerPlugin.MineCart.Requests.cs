@@ -355,7 +355,7 @@ namespace EtgMultiplayer
             // BitConverter uses the machine's byte order on both ends.
             byte[] packet = new byte[40];
             Array.Copy(BitConverter.GetBytes(Magic), packet, 4);
-            packet[4] = HostProjectileDensityHighThreshold;
+            packet[4] = 140;
             packet[5] = mySlot;
             packet[6] = op;
             packet[7] = WireRevision;
