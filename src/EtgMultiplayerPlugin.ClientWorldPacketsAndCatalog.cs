@@ -30,7 +30,7 @@ namespace EtgMultiplayer
             // sub-types reach the same handler further down only once recovery allows gameplay.
             if (packet[4] == 108 && (packet[6] == (byte)8 || packet[6] == (byte)5 || packet[6] == (byte)7)) { HandleCrestOfferingPacket(packet, source); return; }
             if (packet[4] == 134) { HandleGoopBaselineApplied(packet, source); return; }
-            if (packet[4] == GoopBaselineInstallCellsPerFrame) { HandleAuthoredAudioDeliveryAck(packet, sender); return; }
+            if (packet[4] == 192) { HandleAuthoredAudioDeliveryAck(packet, sender); return; }
             // Accepted only when the sender's origin binding matches the current envelope binding;
             // otherwise the packet is dropped silently.
             if (packet[4] == 100) { if (currentEnvelopeBinding != sender.originBinding) return; HandleSellControl(packet, source); return; }

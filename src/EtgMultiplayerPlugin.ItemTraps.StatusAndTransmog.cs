@@ -9,7 +9,6 @@ using UnityEngine;
 
 namespace EtgMultiplayer {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin {
-        private const int GoopBaselineInstallCellsPerFrame = 192;
         /// <summary>
         /// Thread-static marker naming the transmog item whose beam tick is running; zero means no
         /// tick, and the transmogrify prefix then reports nothing.
@@ -394,10 +393,10 @@ namespace EtgMultiplayer {
             if (MasteryHiddenFloorRules.ShouldSendClientDejamEnemyRequest(
                     p.IsClient, p.sessionStarted,
                     local != null && __0.Owner == local, __instance.Dejams, enemy.IsBlackPhantom, enemyId)) {
-                // The dejam report reuses GoopBaselineInstallCellsPerFrame as its direction code;
-                // the host prefix matches the same constant.
+                // The dejam report uses 192 as its direction code; the host prefix matches the
+                // same number.
                 p.SendCustomEnvironmentTrapRequest(enemyId, enemy.CenterPosition,
-                    GoopBaselineInstallCellsPerFrame, 0);
+                    192, 0);
             }
             // The local projectile processing always continues; the report is sent in addition.
             return true;
@@ -408,7 +407,7 @@ namespace EtgMultiplayer {
                                                       byte direction) {
             if (__instance == null || !MasteryHiddenFloorRules.IsDejamEnemyTrapRequest(
                     !__instance.IsClient && __instance.hosting, __instance.sessionStarted,
-                    direction, GoopBaselineInstallCellsPerFrame, id)) return true;
+                    direction, 192, id)) return true;
             Peer peer; EnemyState enemy;
             if (__instance.IsCoopDown(slot) || !__instance.remotePlayers.TryGetValue(slot, out peer) || peer == null ||
                 !peer.hasPos || peer.floor != __instance.hostFloorCounter ||

@@ -171,7 +171,7 @@ namespace EtgMultiplayer
             if (muzzle == null) { gunVfxDropped++; return; }
             // The masked field shifted down six bits, plus one, is the number of flashes, clamped
             // to 1..4. A field value of 2 spawns three.
-            int spawnCount = ((flags & GoopBaselineInstallCellsPerFrame) >> 6) + 1;
+            int spawnCount = ((flags & 192) >> 6) + 1;
             if (spawnCount < 1) spawnCount = 1;
             if (spawnCount > 4) spawnCount = 4;
             // Maps 0..360 to (-180, 180]. For example, 270 becomes -90 and 180 stays 180.

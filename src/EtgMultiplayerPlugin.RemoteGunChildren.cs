@@ -385,7 +385,7 @@ namespace EtgMultiplayer
                 {
                     // The burst count is the masked bits shifted down by 6, plus one, kept within
                     // 1..4. A shifted value of 2 gives 3 bursts.
-                    int repeats = ((flags & GoopBaselineInstallCellsPerFrame)
+                    int repeats = ((flags & 192)
                         >> 6) + 1;
                     if (repeats < 1) repeats = 1;
                     if (repeats > 4) repeats = 4;

@@ -279,7 +279,7 @@ namespace EtgMultiplayer
             // Clamps the per-frame corpse state budget to 1..60. A constant of 0 or below still
             // sends one, and anything above 60 is cut to 60.
             CorpseStateSendLimit = Math.Min(
-                Math.Max(1, GoopBaselineInstallCellsPerFrame), 60);
+                Math.Max(1, 192), 60);
             // Max(1, 578) is 578, and Min(578, 120) is 120, so this limit is 120.
             CorpseRemovalSendLimit = Math.Min(
                 Math.Max(1, 578), 120);
