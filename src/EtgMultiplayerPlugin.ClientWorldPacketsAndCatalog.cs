@@ -74,7 +74,7 @@ namespace EtgMultiplayer
             if (packet[4] == 60) { HandleCompatProjectileImpactVfxUplink(packet, sender); return; }
             if (packet[4] == 220) { HandlePlayerDustUplink(packet, sender); return; }
             if (packet[4] == 225) { HandlePlayerArmorDropUplink(packet, sender); return; }
-            if (packet[4] == StatsCardSize) { HandleRoomState(packet); return; }
+            if (packet[4] == 116) { HandleRoomState(packet); return; }
             // Enemy requests are the one gameplay type exempt from both recovery gates, so a
             // recovering client can still rebuild its enemy set.
             if (packet[4] == 20) { HandleEnemyRequest(packet, source); return; }

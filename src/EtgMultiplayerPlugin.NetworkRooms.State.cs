@@ -242,7 +242,7 @@ namespace EtgMultiplayer
             else if (!roomStateSendBuffers.TryGetValue(size, out packet))
                 roomStateSendBuffers[size] = packet = new byte[size];
             ProjectileWire.WriteUInt32(packet, 0, Magic);
-            packet[4] = StatsCardSize; packet[5] = 0; packet[6] = (byte)count;
+            packet[4] = 116; packet[5] = 0; packet[6] = (byte)count;
             packet[7] = WireRevision; ProjectileWire.WriteUInt32(packet, 8, sequence);
             for(int i=0;i<count;i++)
             {

@@ -391,13 +391,13 @@ namespace EtgMultiplayer {
             // The down anchor and ghost speed follow the 104-byte record, which starts at offset 8
             // and so ends at 112.
             ProjectileWire.WriteSingle(packet, 112, localDownAnchor.x);
-            ProjectileWire.WriteSingle(packet, StatsCardSize, localDownAnchor.y);
+            ProjectileWire.WriteSingle(packet, 116, localDownAnchor.y);
             ProjectileWire.WriteSingle(packet, 120, localGhostSpeed);
             return packet;
         }
 
         void AcceptVitalsReport(int slot, byte[] packet) {
-            Vector2 downAnchor = new Vector2(BitConverter.ToSingle(packet, 112), BitConverter.ToSingle(packet, StatsCardSize));
+            Vector2 downAnchor = new Vector2(BitConverter.ToSingle(packet, 112), BitConverter.ToSingle(packet, 116));
             float ghostSpeed = BitConverter.ToSingle(packet, 120);
             // Reports are rejected when the anchor is non-finite or lies more than about 3162
             // units from the origin, since 3162 squared is 1e7.

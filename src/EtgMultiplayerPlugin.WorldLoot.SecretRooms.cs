@@ -634,7 +634,7 @@ namespace EtgMultiplayer
                 if (!player.HealthAndArmorSwapped)
                     return health.armorAmount > 0 ||
                         player.healthHaver.GetCurrentHealth() < player.healthHaver.GetMaxHealth() ||
-                        player.HasActiveBonusSynergy((CustomSynergyType)StatsCardSize, false);
+                        player.HasActiveBonusSynergy((CustomSynergyType)116, false);
                 return health.healAmount > 0f ||
                     player.healthHaver.GetCurrentHealth() < player.healthHaver.GetMaxHealth();
             }
@@ -682,7 +682,7 @@ namespace EtgMultiplayer
                 // native trigger directly, and the pickup counts as collected.
                 if (health != null && !player.HealthAndArmorSwapped && health.armorAmount == 0 &&
                     player.healthHaver.GetCurrentHealth() == player.healthHaver.GetMaxHealth() &&
-                    player.HasActiveBonusSynergy((CustomSynergyType)StatsCardSize, false))
+                    player.HasActiveBonusSynergy((CustomSynergyType)116, false))
                 {
                     health.OnTrigger(player.specRigidbody, health.specRigidbody, null);
                     return true;

@@ -8,7 +8,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const int StatsCardSize = 116;
         /// <summary>
         /// The card spans bytes 152 through 267, since 152 plus 116 is 268.
         /// </summary>
