@@ -78,7 +78,7 @@ namespace EtgMultiplayer
                 // epoch, slot and token gives the same item. Example: epoch 2, slot 1, token hash
                 // 100 gives 62 + 7919 + 100 + 20903 = 28984. The sum may wrap, and the mask clears
                 // the sign bit so Random always gets a non-negative seed.
-                var seed = unchecked(sessionEpoch * 31u + (uint)(slot * SeedFloorStride) + (uint)Math.Abs(token.GetHashCode()) + 20903u);
+                var seed = unchecked(sessionEpoch * 31u + (uint)(slot * 7919) + (uint)Math.Abs(token.GetHashCode()) + 20903u);
                 var random = new System.Random((int)(seed & int.MaxValue));
                 bool wantGun;
                 // A slot's first uncached roll is always a gun. The flag is set at roll time,

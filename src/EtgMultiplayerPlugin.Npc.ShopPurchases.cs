@@ -413,7 +413,7 @@ namespace EtgMultiplayer
             // Clients salt by slot: slot 0 gives 7919 and slot 2 gives 23757. The host uses a
             // fixed salt.
             int slotSalt = plugin.IsClient ? (plugin.mySlot + 1) *
-                SeedFloorStride : 104729;
+                7919 : 104729;
             int participantSalt = plugin.participantId.GetHashCode();
             // Shop placement, for example at (10, 2): 310 ^ 262 = 48. Shops at different spots on
             // a floor get different seeds.

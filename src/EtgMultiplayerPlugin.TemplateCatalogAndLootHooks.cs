@@ -234,10 +234,10 @@ namespace EtgMultiplayer
             // comparison.
             int qualityInt = Mathf.Clamp((int)quality, 0, 5);
             // The seed wraps rather than overflows: epoch times 31, plus slot times
-            // SeedFloorStride, plus the absolute token hash. For example, epoch 2, slot 1 and hash
+            // 7919, plus the absolute token hash. For example, epoch 2, slot 1 and hash
             // -5 give 62 + 7919 + 5 = 7986. The same epoch, slot and token always give the same
             // pick from the same pool.
-            uint visitSeed = unchecked(sessionEpoch * 31u + (uint)(slot * SeedFloorStride) +
+            uint visitSeed = unchecked(sessionEpoch * 31u + (uint)(slot * 7919) +
                 (uint)Math.Abs(token.GetHashCode()));
             // System.Random needs a non-negative seed, so the top bit is masked off. Next below is
             // the only draw, so the result depends on the seed and on the order of entries in the
