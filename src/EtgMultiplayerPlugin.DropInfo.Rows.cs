@@ -403,7 +403,7 @@ namespace EtgMultiplayer
                 case 3:
                     return new Color(0.31f, BlobulordShadowFadeSeconds, 0.91f);
                 case 4:
-                    return new Color(0.75f, 0.44f, HurtBlinkSeconds);
+                    return new Color(0.75f, 0.44f, 0.85f);
                 case 5:
                     return new Color(0.94f, 0.71f, 0.16f);
             }

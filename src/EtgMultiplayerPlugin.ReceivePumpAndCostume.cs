@@ -111,7 +111,7 @@ namespace EtgMultiplayer
                     var isDamaged = !inGhostForm && Time.unscaledTime < presentation.hurtFlashUntil;
                     var overrideColor =
                         inGhostForm ? Color.clear
-                        : isDamaged ? new Color(1f, 1f, 1f, HurtBlinkSeconds)
+                        : isDamaged ? new Color(1f, 1f, 1f, 0.85f)
                         : (p.hasRemoteOverrideColor ? p.remoteOverrideColor : new Color(1f, 1f, 1f, 0f));
                     // Colors are set only when they differ, to skip redundant material writes.
                     if (mat.GetColor(RemoteOverrideColorId) != overrideColor) mat.SetColor(RemoteOverrideColorId, overrideColor);

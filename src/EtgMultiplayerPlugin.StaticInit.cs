@@ -867,11 +867,10 @@ namespace EtgMultiplayer
             // Shifts by 500 units on x and y and leaves z unchanged.
             NativeEnemyExileOffset = new Vector3(500f, 500f, 0f);
             replicaStrictOff = Environment.GetEnvironmentVariable("ETGM_REPLICA_STRICT_OFF") == "1";
-            // Three tint colours, all at alpha 0.8. The second colour's green channel is
-            // HurtBlinkSeconds, so changing that timing value also changes this colour.
+            // Three tint colours, all at alpha 0.8.
             GhostColors = new[] {
                 new Color(0.40f, 0.9f, 1.00f, 0.8f),
-                new Color(1f, HurtBlinkSeconds, 0.30f, 0.8f),
+                new Color(1f, 0.85f, 0.30f, 0.8f),
                 new Color(1.00f, 0.45f, 0.7f, 0.8f)
             };
             // In the Win32 SetWindowPos API, HWND_BOTTOM is the handle value 1. Passed as the
