@@ -524,7 +524,7 @@ namespace EtgMultiplayer
                     if (syn.active)
                     {
                         rowRect = new Rect(0f, row.y, width, row.height);
-                        UiTheme.Fill(rowRect, Color.Lerp(UiTheme.Band, UiTheme.Mint, HurtFlashSeconds));
+                        UiTheme.Fill(rowRect, Color.Lerp(UiTheme.Band, UiTheme.Mint, 0.14f));
                         UiTheme.Fill(new Rect(rowRect.x, rowRect.y, 2f * unit, rowRect.height), UiTheme.Mint);
                     }
                     string badgeText = syn.active ? DropInfoTextSynergyActive() : "";

@@ -517,7 +517,7 @@ public bool SteamHasLobby { get { return steamLobby != null && steamLobby.Curren
             // The banner is 460 units scaled, narrowed to fit the screen with 20-unit margins on
             // each side. The font never goes below 15.
             float width = Mathf.Min(460f * scale, Screen.width - 40f * scale);
-            float y = Screen.height * HurtFlashSeconds;
+            float y = Screen.height * 0.14f;
             Rect box = UiSkin.BannerRect(Screen.width * 0.5f, y, width, 66f * scale);
             UiSkin.DrawBanner(box, steamNotice,
                 Mathf.Max(15, Mathf.RoundToInt(15f * scale)));
