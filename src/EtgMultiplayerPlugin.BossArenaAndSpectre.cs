@@ -605,9 +605,9 @@ namespace EtgMultiplayer
             if (shadow == null) return;
             Color color = shadow.color;
             alpha = Mathf.Clamp01(alpha);
-            // Colours within CorpseMotionEpsilon are left alone to avoid rewriting the sprite
+            // Colours within 0.02 are left alone to avoid rewriting the sprite
             // every frame.
-            if (Mathf.Abs(color.a - alpha) > CorpseMotionEpsilon)
+            if (Mathf.Abs(color.a - alpha) > 0.02f)
                 shadow.color = new Color(color.r, color.g, color.b, alpha);
         }
 

@@ -342,10 +342,10 @@ namespace EtgMultiplayer
                                    sent.flashSeq != flashSeq ||
                                    sent.flashCollider != flashCollider ||
                                    sent.flags != flags ||
-                                   Mathf.Abs(sent.tint.r - tint.r) > CorpseMotionEpsilon ||
-                                   Mathf.Abs(sent.tint.g - tint.g) > CorpseMotionEpsilon ||
-                                   Mathf.Abs(sent.tint.b - tint.b) > CorpseMotionEpsilon ||
-                                   Mathf.Abs(sent.tint.a - tint.a) > CorpseMotionEpsilon;
+                                   Mathf.Abs(sent.tint.r - tint.r) > 0.02f ||
+                                   Mathf.Abs(sent.tint.g - tint.g) > 0.02f ||
+                                   Mathf.Abs(sent.tint.b - tint.b) > 0.02f ||
+                                   Mathf.Abs(sent.tint.a - tint.a) > 0.02f;
                     if (!changed && !refresh) continue;
                     if (changed) enemyStatusChanges++;
                     if (enemyStatusLogged < 4L)

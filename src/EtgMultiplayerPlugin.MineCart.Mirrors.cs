@@ -352,10 +352,10 @@ namespace EtgMultiplayer
             string lastClip;
             float lastFraction;
             // The clip is not replayed while the clip name is the same and the fraction has moved
-            // less than CorpseMotionEpsilon, so the fps is not rewritten every frame.
+            // less than 0.02, so the fps is not rewritten every frame.
             if (cartWheelClip.TryGetValue(key, out lastClip) && lastClip == clipName &&
                 cartWheelFraction.TryGetValue(key, out lastFraction) &&
-                Mathf.Abs(lastFraction - fraction) < CorpseMotionEpsilon) return;
+                Mathf.Abs(lastFraction - fraction) < 0.02f) return;
             cartWheelClip[key] = clipName;
             cartWheelFraction[key] = fraction;
             ApplyCartAnimation(bodyAnimator, child, clipName, fraction);

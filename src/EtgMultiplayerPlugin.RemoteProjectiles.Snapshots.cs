@@ -8,7 +8,6 @@ namespace EtgMultiplayer
 {
     public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
     {
-        private const float CorpseMotionEpsilon = 0.02f;
 
         private const float ReceiveSoftSeconds = 0.002f;
 
@@ -248,7 +247,7 @@ namespace EtgMultiplayer
                         // never less than 0.02. Example: 10 u/s at 0.016 s gives 0.32. The negated
                         // test also replaces NaN with the minimum.
                         float maxJump = recentSpeed * deltaTime * 2f;
-                        if (!(maxJump > CorpseMotionEpsilon)) maxJump = CorpseMotionEpsilon;
+                        if (!(maxJump > 0.02f)) maxJump = 0.02f;
                         Vector2 offset = targetPosition - drawn;
                         float distance = offset.magnitude;
                         if (distance > maxJump)

@@ -375,12 +375,12 @@ namespace EtgMultiplayer
                         float closeness = Mathf.Clamp01(1f - distance / effectRadius);
                         float acceleration = gravitationalForce * closeness * closeness;
                         Vector2 toward = (applierCenter - projectileBody.UnitCenter).normalized;
-                        float deltaTime = Mathf.Clamp(BraveTime.DeltaTime, 0f, CorpseMotionEpsilon);
+                        float deltaTime = Mathf.Clamp(BraveTime.DeltaTime, 0f, 0.02f);
                         Vector2 deltaVelocity = toward * acceleration * deltaTime;
                         Vector2 newVelocity = velocity + deltaVelocity;
-                        if (BraveTime.DeltaTime > CorpseMotionEpsilon && BraveTime.DeltaTime > 0f)
+                        if (BraveTime.DeltaTime > 0.02f && BraveTime.DeltaTime > 0f)
                         {
-                            newVelocity *= CorpseMotionEpsilon / BraveTime.DeltaTime;
+                            newVelocity *= 0.02f / BraveTime.DeltaTime;
                         }
                         projectileBody.Velocity = newVelocity;
                         // Bullet-script control is dropped so the script does not overwrite the
