@@ -126,7 +126,7 @@ namespace EtgMultiplayer {
         /// </summary>
         internal static byte[] BuildFoyerShortcutRequestPacket(byte slot, bool dirRight) {
             byte[] pkt = new byte[24];
-            WritePacketHeader(pkt, GhostShotGunId, slot, Vector3.zero, 0, 0, 0);
+            WritePacketHeader(pkt, 197, slot, Vector3.zero, 0, 0, 0);
             pkt[6] = 1;
             pkt[7] = dirRight ? (byte)1 : (byte)2;
             return pkt;
@@ -148,7 +148,7 @@ namespace EtgMultiplayer {
                 ext = 24;
             }
             byte[] pkt = new byte[ext];
-            WritePacketHeader(pkt, GhostShotGunId, 0, Vector3.zero, 0, 0, 0);
+            WritePacketHeader(pkt, 197, 0, Vector3.zero, 0, 0, 0);
             byte flags = 0;
             if (animate) {
                 flags |= 1;
@@ -192,8 +192,8 @@ namespace EtgMultiplayer {
             definedIndex = -1;
             targetLevelName = "";
             // On failure every out value keeps its default (index -1, empty name). Byte 4 must
-            // carry GhostShotGunId and byte 6 must be subtype 2.
-            if (data == null || data.Length < 12 || data[4] != GhostShotGunId) {
+            // carry 197 and byte 6 must be subtype 2.
+            if (data == null || data.Length < 12 || data[4] != 197) {
                 return false;
             }
             if (data[6] != 2) {

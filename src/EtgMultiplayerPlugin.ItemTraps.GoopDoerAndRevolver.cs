@@ -191,7 +191,7 @@ namespace EtgMultiplayer
             // The enemy is marked as sent only after the wire check passes, so a request dropped
             // above can still be sent later on this floor.
             if(!plugin.clientGoopDoerSentEnemies.Add(id))return;
-            plugin.SendCustomEnvironmentTrapRequest(id,actor.CenterPosition,GhostShotGunId,sourceWire);
+            plugin.SendCustomEnvironmentTrapRequest(id,actor.CenterPosition,197,sourceWire);
         }
 
         private static AppliesGoopDoerModifier FindGoopDoerInModule(ProjectileModule mod)
@@ -248,7 +248,7 @@ namespace EtgMultiplayer
             PeerHandle source,Vector2 position,byte direction,byte[] packet)
         {
             if(__instance==null||!MasteryHiddenFloorRules.IsAppliesGoopDoerTrapRequest(!__instance.IsClient&&__instance.hosting,
-                __instance.sessionStarted,direction,GhostShotGunId,id))return true;
+                __instance.sessionStarted,direction,197,id))return true;
             Peer actor;
             // Range is checked against the reported position, not the enemy, because the enemy may
             // already be dead on the host.

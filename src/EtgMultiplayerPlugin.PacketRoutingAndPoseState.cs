@@ -442,7 +442,7 @@ namespace EtgMultiplayer
                 if (originalType == 166) { AcceptLobbyState(coalescedWorld); return; }
                 if (originalType == 170) { AcceptLobbyGameplayBegin(coalescedWorld); return; }
                 if (originalType == 171) { AcceptLobbyKick(coalescedWorld); return; }
-                if (originalType == GhostShotGunId) { HandleFoyerShortcutSyncClient(coalescedWorld); return; }
+                if (originalType == 197) { HandleFoyerShortcutSyncClient(coalescedWorld); return; }
                 if (IsPlayerPacket(originalType)) { ApplyRemotePlayerPacket(coalescedWorld, coalescedWorld[5], from); return; }
                 if (originalType == 44) { DispatchStateCoalescedBatch(wireData, from, true, coalescedCount); return; }
                 HandleWorldPacket(coalescedWorld, from);
@@ -466,7 +466,7 @@ namespace EtgMultiplayer
             if (originalType == 167) { AcceptLobbyAck(coalescedWorld, from); return; }
             if (originalType == 168) { AcceptLobbyName(coalescedWorld, from); return; }
             if (originalType == 169) { AcceptFoyerReady(coalescedWorld, from); return; }
-            if (originalType == GhostShotGunId) { HandleFoyerShortcutSyncHost(coalescedWorld, from); return; }
+            if (originalType == 197) { HandleFoyerShortcutSyncHost(coalescedWorld, from); return; }
             if (originalType == 13) { HandleRecoveryHandshake(coalescedWorld, from); return; }
             if (originalType == 14) { HandleCheckpointPacket(coalescedWorld, from); return; }
             if (originalType == 15) { DispatchWorldEnvelope(wireData, from, world, worldInner, coalescedCount); return; }
