@@ -37,7 +37,7 @@ namespace EtgMultiplayer
             if (packet[4] == 241) { HandleGunSoulAck(packet, sender.assignedSlot); return; }
             if (packet[4] == 44) { HandleStateCoalescedBatch(packet, source, false); return; }
             if (packet[4] == 230) { HandleHuntProgressAck(packet, sender); return; }
-            if (packet[4] == StatsEquipmentCapacity) { HandleEnemyKillProgressAck(packet, sender); return; }
+            if (packet[4] == 232) { HandleEnemyKillProgressAck(packet, sender); return; }
             if (packet[4] == 234) { HandleBossFlagProgressAck(packet, sender); return; }
             if (packet[4] == 248 && packet[5] == 15) { if (currentEnvelopeBinding == sender.originBinding) HandleDrillRoomAcknowledgement(packet, sender); return; }
             // While this sender still needs recovery, only enemy requests (type 20) pass. A

@@ -142,7 +142,7 @@ namespace EtgMultiplayer {
         }
         private static bool EnemyKillProgressPacketValidSlice(PacketSlice data) {
             if (data[7] != WireRevision || data[5] != 0 || data[6] != 0) return false;
-            if (data[4] == StatsEquipmentCapacity) return data.Length == 12 && data.ReadUInt32(8) != 0;
+            if (data[4] == 232) return data.Length == 12 && data.ReadUInt32(8) != 0;
             return data.Length == 20 && data.ReadUInt32(8) != 0 && data.ReadUInt32(12) != 0 && sharedKillProgressStats.Contains((TrackedStats)data.ReadInt32(16));
         }
         private void HandleEnemyKillProgress(byte[] packet) {
@@ -171,7 +171,7 @@ namespace EtgMultiplayer {
             // this one still stops the host from resending.
             byte[] ack = new byte[12];
             Array.Copy(packet, 0, ack, 0, 12);
-            ack[4] = StatsEquipmentCapacity;
+            ack[4] = 232;
             SendWorldPacket(ack, manualPeer);
         }
         private void HandleEnemyKillProgressAck(byte[] packet, Peer connection) {

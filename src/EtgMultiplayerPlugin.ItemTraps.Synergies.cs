@@ -168,7 +168,7 @@ public sealed partial class EtgMultiplayerPlugin : BaseUnityPlugin
         byte[] packet = BuildEnvironmentTrapRequestPacket(customId, position, txn, direction);
         // For these directions the four bytes at offset 32 carry sourceWire. The host handlers for
         // 231 and 232 read the item's wire id back from that offset.
-        if (direction == 197 || direction == 193 || direction == StatsEquipmentCapacity ||
+        if (direction == 197 || direction == 193 || direction == 232 ||
             direction == 231 || direction == 222)
             ProjectileWire.WriteUInt32(packet, 32, unchecked((uint)sourceWire));
         DispatchEnvironmentRequest(packet, customId, txn);
