@@ -423,7 +423,7 @@ namespace EtgMultiplayer
             List<byte[]> parts = EncodeCellParts(raster, out encodedBytes);
             goopCutEncodedBytes += encodedBytes;
             goopCutDecodedCells += raster.Count;
-            if (goopCutDecodedCells > MaxCheckpointPlayerBytes)
+            if (goopCutDecodedCells > 262144)
             { goopBaselineTooManyCells++; AbandonGoopBaselineCut("decoded-overflow"); return true; }
             chunk.partCount = (ushort)parts.Count;
             chunk.partBytes = parts.ToArray();
