@@ -401,7 +401,7 @@ namespace EtgMultiplayer
                 case 2:
                     return new Color(0.35f, 0.76f, 0.36f);
                 case 3:
-                    return new Color(0.31f, BlobulordShadowFadeSeconds, 0.91f);
+                    return new Color(0.31f, 0.66f, 0.91f);
                 case 4:
                     return new Color(0.75f, 0.44f, 0.85f);
                 case 5:

@@ -333,7 +333,7 @@ namespace EtgMultiplayer
                     clientMechCameraApplied = true;
                     // The zoom set here is the value compared on later ticks when the zoom is
                     // reasserted.
-                    camera.SetZoomScaleImmediate(BlobulordShadowFadeSeconds);
+                    camera.SetZoomScaleImmediate(0.66f);
                     camera.LockToRoom = true;
                     // The global projectile and beam depth are set once per hold and reset only in
                     // ReleaseClientMechCamera.
@@ -343,8 +343,8 @@ namespace EtgMultiplayer
                 else
                 {
                     // Reassert the zoom and room lock while the hold lasts.
-                    if (camera.OverrideZoomScale != BlobulordShadowFadeSeconds)
-                        camera.SetZoomScaleImmediate(BlobulordShadowFadeSeconds);
+                    if (camera.OverrideZoomScale != 0.66f)
+                        camera.SetZoomScaleImmediate(0.66f);
                     if (!camera.LockToRoom) camera.LockToRoom = true;
                 }
                 return;

@@ -293,7 +293,7 @@ namespace EtgMultiplayer
                 : null;
             tk2dSpriteAnimator grate = controller != null ? controller.grateAnimator : null;
             // These waits run on scaled time.
-            float shadowBegin = Time.time + BlobulordShadowFadeSeconds;
+            float shadowBegin = Time.time + 0.66f;
             while (actor != null && Time.time < shadowBegin)
                 yield return null;
             if (actor != null && grate != null)
