@@ -66,7 +66,7 @@ namespace EtgMultiplayer
             if (__instance.IsGhost ||
                 p.localDowned || (__instance.healthHaver != null && __instance.healthHaver.IsDead) ||
                 IsShadowPlayer(__instance)) { return; }
-            float radius = ArgFloat(__args, 0, ShrineInteractRangeSq);
+            float radius = ArgFloat(__args, 0, 25f);
             float ringTime = ArgFloat(__args, 1, 0.5f);
             bool silent = ArgBool(__args, 2, false);
             bool breaksWalls = ArgBool(__args, 3, true);
@@ -89,7 +89,7 @@ namespace EtgMultiplayer
             Vector2 explosion = (__args != null && __args.Length > 0 && __args[0] is Vector2)
                                 ? (Vector2)__args[0]
                                 : (__instance.Owner != null ? __instance.Owner.CenterPosition : Vector2.zero);
-            float radius = ArgFloat(__args, 1, ShrineInteractRangeSq);
+            float radius = ArgFloat(__args, 1, 25f);
             float ringTime = ArgFloat(__args, 2, 0.5f);
             bool silent = ArgBool(__args, 3, false);
             bool breaksWalls = ArgBool(__args, 4, true);

@@ -109,7 +109,7 @@ namespace EtgMultiplayer {
 			// 0.5 over 0.05 s gives 10 before the clamp.
 			float dt = localTime - player.lastPoseRenderTime;
 			Vector2 delta = (Vector2)(p - player.netPos);
-			player.velocity = (player.hasPos && dt > 0.005f && dt < 0.5f && delta.sqrMagnitude < 16f) ? Vector2.ClampMagnitude(delta / dt, ShrineInteractRangeSq) : Vector2.zero;
+			player.velocity = (player.hasPos && dt > 0.005f && dt < 0.5f && delta.sqrMagnitude < 16f) ? Vector2.ClampMagnitude(delta / dt, 25f) : Vector2.zero;
 			player.prevNetPos = player.hasPos ? player.netPos : p;
 			player.netPos = player.lastPos = p;
 			player.history.Add(p.x, p.y, localTime, seq);
@@ -241,7 +241,7 @@ namespace EtgMultiplayer {
 			// Velocity from the observed base step, clamped; never trust a wire velocity.
 			float dt = Time.unscaledTime - rp.lastPacketTime;
 			Vector2 delta = (Vector2)(p - rp.netPos);
-			rp.velocity = (rp.hasPos && dt > 0.005f && dt < 0.5f && delta.sqrMagnitude < 16f) ? Vector2.ClampMagnitude(delta / dt, ShrineInteractRangeSq) : Vector2.zero;
+			rp.velocity = (rp.hasPos && dt > 0.005f && dt < 0.5f && delta.sqrMagnitude < 16f) ? Vector2.ClampMagnitude(delta / dt, 25f) : Vector2.zero;
 			rp.prevNetPos = rp.hasPos ? rp.netPos : p;
 			rp.netPos = rp.lastPos = p;
 			rp.history.Add(p.x, p.y, Time.unscaledTime, seq);
