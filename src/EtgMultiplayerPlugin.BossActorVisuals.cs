@@ -394,7 +394,7 @@ namespace EtgMultiplayer
                 // at 1 from 0.99 s on, where the hold plus the fade ends. For example, at elapsed
                 // 0.66 s the alpha is (0.66 - 0.33) / 0.66 = 0.5. The time base is unscaled, so
                 // pausing or slow motion does not stretch the fade.
-                float alpha = elapsed < BlobulordShadowHoldSeconds ? 0f : elapsed < OccDiagFullTarget ? Mathf.Clamp01((elapsed - BlobulordShadowHoldSeconds) / BlobulordShadowFadeSeconds) : 1f;
+                float alpha = elapsed < BlobulordShadowHoldSeconds ? 0f : elapsed < 0.99f ? Mathf.Clamp01((elapsed - BlobulordShadowHoldSeconds) / BlobulordShadowFadeSeconds) : 1f;
                 var color = blobulordShadowBaseColor;
                 color.a = alpha;
                 sprite.color = color;

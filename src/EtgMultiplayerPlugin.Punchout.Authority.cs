@@ -434,8 +434,8 @@ namespace EtgMultiplayer
             view.TimerSecondOnes = (byte)(totalSeconds % 10);
             view.HideUi = Math.Max(0f, Math.Min(1f, minigamePunchout.HideUiAmount));
             view.HideControls = Math.Max(0f, Math.Min(1f, minigamePunchout.HideControlsUiAmount));
-            // The HUD counts as visible until the hide amount reaches OccDiagFullTarget (0.99).
-            view.HudVisible = view.HideUi < OccDiagFullTarget ? (byte)1 : (byte)0;
+            // The HUD counts as visible until the hide amount reaches 0.99.
+            view.HudVisible = view.HideUi < 0.99f ? (byte)1 : (byte)0;
             return view;
         }
 

@@ -35,7 +35,7 @@ namespace EtgMultiplayer
             {
                 sale.displayFrame = Time.frameCount;
                 Vector2 target = sale.position; float scale = sale.scale;
-                if (sellPickupRemovals.ContainsKey(sale.id)) { scale = 0.01f; target = sale.firstPosition + new Vector2((obj.sprite.GetBounds().extents.x * (sale.firstScale - scale)) / OccDiagFullTarget, 0f); }
+                if (sellPickupRemovals.ContainsKey(sale.id)) { scale = 0.01f; target = sale.firstPosition + new Vector2((obj.sprite.GetBounds().extents.x * (sale.firstScale - scale)) / 0.99f, 0f); }
                 // Scale only ever shrinks here. The position moves by the same fraction of its
                 // remaining distance as the scale does, so both arrive together. For example,
                 // going from displayScale 1 toward 0.01 with DeltaTime 0.1 steps the scale to
