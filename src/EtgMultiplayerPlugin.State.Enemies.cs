@@ -604,7 +604,7 @@ namespace EtgMultiplayer
         private static int mimicRolls;
         private static int mimicRollsAveraged;
 
-        // EtgMultiplayerPlugin.ActiveItemProfiles.cs
+        // EtgMultiplayerPlugin.NativeCorpseHooks.cs
         private Dictionary<int, GameObject> corpseBoundObjects = new Dictionary<int, GameObject>();
         private List<CorpseClaim> corpseClaims = new List<CorpseClaim>();
         private Dictionary<int, ushort> corpseEntityByInstance = new Dictionary<int, ushort>();

@@ -12,10 +12,10 @@ namespace EtgMultiplayer
         // EtgMultiplayerPlugin.Pedestal.Placement.cs
         private bool configuringPedestalView;
 
-        // EtgMultiplayerPlugin.AdrenalineAndAllocHooks.cs
+        // EtgMultiplayerPlugin.NativeEnemyPlacementHooks.cs
         private static int quarantinedPlacements;
 
-        // EtgMultiplayerPlugin.AllocRecorderProbes.cs
+        // EtgMultiplayerPlugin.NativeExplosionHooks.cs
         private int explosionChains;
         private int explosionGeneration;
         private int explosionTriggers;
