@@ -460,7 +460,7 @@ namespace EtgMultiplayer
                 return;
             }
             tk2dSpriteAnimationClip clip = animator.Library.clips[state.clipIndex];
-            if (clip == null || clip.name != BulletBrosIntroClip || clip.frames == null || clip.frames.Length == 0)
+            if (clip == null || clip.name != "intro" || clip.frames == null || clip.frames.Length == 0)
             {
                 return;
             }

@@ -371,7 +371,7 @@ namespace EtgMultiplayer
             // If a clip other than the intro has taken over the root, it keeps playing and its
             // audio stays as it is.
             if (root != null && root.CurrentClip != null
-                && root.CurrentClip.name != BulletBrosIntroClip)
+                && root.CurrentClip.name != "intro")
                 return;
             if (root != null) root.Stop();
             ReleaseMeduziRootAudio(clientMeduziIntroId);
@@ -398,9 +398,9 @@ namespace EtgMultiplayer
             if (root != state.actor.spriteAnimator || !root.enabled) return false;
             bool introOwned = clientMeduziIntroStarted && clientMeduziIntroId == id
                               && root.CurrentClip != null
-                              && root.CurrentClip.name == BulletBrosIntroClip;
+                              && root.CurrentClip.name == "intro";
             // Any clip other than the intro ends the client intro.
-            if (introOwned && clip.name != BulletBrosIntroClip)
+            if (introOwned && clip.name != "intro")
             {
                 EndClientMeduziIntro();
                 introOwned = false;
