@@ -9,7 +9,7 @@ namespace EtgMultiplayer
     public sealed partial class EtgMultiplayerPlugin
     {
         // Replays of host environment states allowed per frame (EnvironmentReplayAllowed spends
-        // them; ResetEnvironmentScanBudget zeroes the count at frame start).
+        // them; ResetEnvironmentScanBudget restores the count at frame start).
         private const int EnvironmentReplaysPerFrame = 8;
 
         private static bool IsFinite(float value)
@@ -22,7 +22,6 @@ namespace EtgMultiplayer
         private void TickEnvironment(float dt)
         {
             if (!sessionStarted || (!IsClient && !hosting)) return;
-            environmentReplaysThisFrame = EnvironmentReplaysPerFrame;
             bool ready = EnvironmentSceneReady();
             if (IsClient)
             {

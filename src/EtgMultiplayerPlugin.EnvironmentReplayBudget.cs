@@ -407,7 +407,7 @@ namespace EtgMultiplayer
         private void ResetEnvironmentScanBudget()
         {
             environmentScansThisFrame = 0;
-            environmentReplaysThisFrame = 0;
+            environmentReplaysThisFrame = EnvironmentReplaysPerFrame;
         }
 
         /// <summary>
